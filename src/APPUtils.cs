@@ -1,0 +1,7 @@
+using UnityEngine;
+
+/// <summary>
+/// This class has no members.
+/// </summary>
+class APPUtils {
+}

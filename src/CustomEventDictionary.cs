@@ -1,0 +1,5 @@
+using UnityEngine;
+using AdvancedInspector;
+
+[System.Serializable]
+public class CustomEventDictionary : UDictionary<string, string> {}

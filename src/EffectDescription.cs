@@ -1,0 +1,7 @@
+using UnityEngine;
+
+
+public class EffectDescription : MonoBehaviour 
+{
+	public string Description;
+}

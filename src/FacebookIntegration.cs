@@ -1,0 +1,17 @@
+using UnityEngine;
+using Facebook.MiniJSON;
+
+public class FacebookIntegration : Singleton<FacebookIntegration>
+{
+	protected override void Awake ()
+	{
+		base.Awake ();
+		// Starts the Facebook SDK once, as the singleton wakes.
+		FB.Init (OnInititialised);
+	}
+
+	private void OnInititialised ()
+	{
+		APPDebug.Log("Facebook initialised");
+	}
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class NPCLevel : MonoBehaviour
+{
+    public int Level { get; set; }
+    public int RewardLevel { get; set; }
+
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+using AdvancedInspector;
+
+
+[System.Serializable]
+public class PropDictionary : UDictionary<string, Prop> {}
