@@ -1,0 +1,7 @@
+using Xunit;
+
+public class EngineTests
+{
+	[Fact]
+	public void Placeholder() { }
+}
