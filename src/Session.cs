@@ -67,7 +67,7 @@ public class Session : Singleton<Session>
 	protected override void Awake()
 	{		
 		this.LocalServerIP = null;
-		this.serverType = ServerType.Production;
+		this.serverType = (Resources.Load<TextAsset>("LocalServerIP") != null) ? ServerType.Local : ServerType.Production;
 		
 		if( this.serverType == ServerType.Local )
 		{
