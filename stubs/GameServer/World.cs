@@ -1,0 +1,391 @@
+// Stands in for the game's server state: devices, players and what the client sends, kept in memory, with the endpoint and command handlers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServer
+{
+	/// <summary>One player account: the player JSON (what Player.Deserialize reads) and the per-mode state kept beside it.</summary>
+	public class PlayerRecord
+	{
+		public string Id;
+		public string DeviceId;
+		public string SessionKey;
+		public long Sessions;
+		public JObject Data;
+		public JObject Pit;
+		public JObject Catacombs;
+		public JArray Inbox = new JArray();
+		public string GuildId;
+		public int GoldTransactions;
+	}
+
+	public class World
+	{
+		public readonly Dictionary<string, string> Devices = new Dictionary<string, string>();        // device id -> player id
+		public readonly Dictionary<string, PlayerRecord> Players = new Dictionary<string, PlayerRecord>();
+		public readonly Dictionary<string, string> SocialAccounts = new Dictionary<string, string>(); // Kongregate user id -> device id
+		public readonly Dictionary<string, JObject> Guilds = new Dictionary<string, JObject>();
+		public readonly Dictionary<string, JArray> GuildChat = new Dictionary<string, JArray>();
+		/// <summary>What v1/config/patch serves: { configResourceId: [ JSON-Patch op, ... ] }.</summary>
+		public JObject ConfigPatches = new JObject();
+
+		static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
+		static int SecondsToMidnight { get { return (int)(DateTime.UtcNow.Date.AddDays(1) - DateTime.UtcNow).TotalSeconds; } }
+		static string NewId() { return Guid.NewGuid().ToString("N"); } // word characters only: the client swaps keys with "sessionKey=(\w+)?"
+
+		public Reply Handle(Request r)
+		{
+			switch (r.Path)
+			{
+				case "ping": return new Reply(new JObject { ["pong"] = Now });
+				case "v1/config/patch": return new Reply(ConfigPatches);
+				case "v1/check/version": return string.IsNullOrEmpty(r.Get("version")) ? new Reply("", 406) : new Reply(new JObject());
+				case "v1/auth/deviceexists": return DeviceExists(r.Get("deviceId"));
+				case "v1/auth/new": return NewPlayer(r.Get("deviceId"), r.Get("name"));
+				case "v1/auth/devicelogin": return DeviceLogin(r);
+				case "v1/auth/devicedelete": Devices.Remove(r.Get("deviceId") ?? ""); return new Reply(new JObject());
+				case "v1/auth/socialaccountexists": return SocialAccountExists(r.Get("userId"));
+				case "v1/auth/socialaccountassoc": SocialAccounts[r.Get("userId")] = r.Get("deviceId"); return new Reply(new JObject());
+				case "v1/ranking/getrange": return Ranking(r); // sent without player or sessionKey
+			}
+
+			Reply fail;
+			PlayerRecord p = Auth(r, out fail);
+			if (p == null) return fail;
+			JObject d = p.Data;
+			switch (r.Path)
+			{
+				case "v1/player/regeneratesession":
+				case "v1/player/kongplayerid":
+				case "v1/player/configpatch":
+				case "v1/inbox/markasread":
+					return new Reply(new JObject { ["success"] = true });
+				case "v1/player/heartbeat": return new Reply(new JObject { ["active_guild_members"] = p.GuildId == null ? 0 : Members(p.GuildId).Count() });
+				case "v1/player/get": return new Reply(d);
+				case "v1/player/getplayerinfo": return Other(r.Get("id_requested_player"));
+				case "v1/player/stamina": return new Reply(new JObject { ["stamina"] = d["stamina"], ["secondsToMoreStamina"] = d["secondsToMoreStamina"] });
+				case "v1/player/missions": return new Reply(new JObject { ["missions"] = d["missions"], ["secondsToMoreMissions"] = SecondsToMidnight });
+				case "v1/player/rategame":
+					if (r.Method == "POST") { d["showRatingPrompt"] = false; d["rateGameStatus"] = r.Get("status"); }
+					return new Reply(new JObject { ["showRatingPrompt"] = d["showRatingPrompt"] });
+				case "v1/player/shop": return Shop(p);
+				case "v1/player/pit": return new Reply(p.Pit);
+				case "v1/player/catacombs": return new Reply(p.Catacombs);
+				case "v1/player/challenges": return new Reply(new JObject { ["seconds_left"] = SecondsToMidnight });
+				case "v1/player/goldconversion": return new Reply(new JObject { ["transactions"] = p.GoldTransactions, ["seconds_to_refresh"] = SecondsToMidnight });
+				case "v1/player/bounties": return new Reply(new JObject { ["serverTimeSeconds"] = Now, ["availableBounties"] = new JArray(), ["activeBounties"] = new JArray(), ["bountyArchetypeCooldowns"] = new JArray(), ["timeUntilNewBounties"] = (long)SecondsToMidnight, ["bountyIdsWithBonusVideoWatched"] = new JArray() });
+				case "v1/player/pushnotifications": return new Reply(new JObject { ["success"] = true, ["num_recipients"] = r.Json?["player_ids"]?.Count() ?? 0 });
+				case "v1/inbox/get": return new Reply(p.Inbox);
+				case "v1/inbox/collect":
+					var mail = p.Inbox.FirstOrDefault(m => (string)m["id"] == r.Get("message"));
+					if (mail == null) return new Reply("", 404);
+					mail.Remove();
+					return new Reply(new JObject { ["success"] = true });
+				case "v1/matchmaking/getmatches": return Matches(p);
+				case "v1/guild/get": return GuildOf(p);
+				case "v1/guild/getmembers": return new Reply(new JArray(Members(r.Get("guild")).Select(m => Member(m))));
+				case "v1/guild/getguilds": return new Reply(new JArray(Guilds.Values.Where(g => string.IsNullOrEmpty(r.Get("name")) || ((string)g["name"]).Contains(r.Get("name"))).Select(Summary)));
+				case "v1/guild/getinvitableplayers": return new Reply(new JArray(Players.Values.Where(o => o.GuildId == null && o != p && !(bool)o.Data["blockInvites"]).Select(o => Member(o, false))));
+				case "v1/guild/getmessagesguild": return new Reply(p.GuildId != null && GuildChat.ContainsKey(p.GuildId) ? GuildChat[p.GuildId] : new JArray());
+				case "v1/guildwars/get":
+				case "v1/guildwars/geteventdata": return new Reply(new JObject { ["battleKeys"] = d["battleKeys"], ["signedUp"] = false });
+				case "v1/guildwars/getmyguildmembersrange":
+				case "v1/guildwars/getguildmembersrange": return new Reply(new JObject { ["rankWithinGuild"] = -1, ["ranks"] = new JArray() });
+				case "v1/guildwars/getrange": return new Reply(new JObject { ["rank"] = -1, ["leaderboardEntries"] = new JArray() });
+				case "v1/guildwars/getwinners": return new Reply(new JObject { ["rank"] = -1, ["eventWinners"] = new JArray(), ["rankWithinGuild"] = -1, ["ranks"] = new JArray() });
+				case "v1/packet/execute": return Execute(p, r.Json);
+			}
+			Server.Log("no handler for " + r.Method + " " + r.Path);
+			return new Reply("", 404);
+		}
+
+		/// <summary>The player named by "player"; a wrong sessionKey is refused with 403, as the client expects of a stale session.</summary>
+		PlayerRecord Auth(Request r, out Reply fail)
+		{
+			PlayerRecord p;
+			fail = null;
+			if (r.Get("player") == null || !Players.TryGetValue(r.Get("player"), out p)) { fail = new Reply("", 404); return null; }
+			if (r.Fields.ContainsKey("sessionKey") && r.Get("sessionKey") != p.SessionKey) { fail = new Reply("", 403); return null; }
+			return p;
+		}
+
+		Reply DeviceExists(string deviceId)
+		{
+			string id;
+			bool exists = deviceId != null && Devices.TryGetValue(deviceId, out id);
+			var data = new JObject { ["players"] = exists ? new JArray(Devices[deviceId]) : new JArray() };
+			return new Reply(new JObject { ["exists"] = exists, ["data"] = data });
+		}
+
+		Reply NewPlayer(string deviceId, string name)
+		{
+			if (string.IsNullOrEmpty(deviceId)) return new Reply("", 400);
+			var p = new PlayerRecord { Id = NewId(), DeviceId = deviceId };
+			p.Data = new JObject
+			{
+				["id"] = p.Id, ["name"] = name ?? "", ["language"] = "English",
+				["gems"] = 0, ["gold"] = 0, ["fragments"] = 0, ["raidKeys"] = 0, ["battleKeys"] = 0, ["guildPointsBalance"] = 0,
+				["fame"] = 0, ["fameLevel"] = 0, ["stamina"] = 10, ["secondsToMoreStamina"] = 0,
+				["premiumTimeEnd"] = 0L, ["premiumTimeRemaining"] = 0L,
+				["guildId"] = null, ["guildForWarEvent"] = null, ["blockInvites"] = false, ["cheater"] = false, ["showRatingPrompt"] = false,
+				["archetypes"] = new JArray(), ["collection"] = new JArray(), ["teamOrders"] = new JObject(),
+				["feederCards"] = new JObject(), ["wildcards"] = new JObject(), ["craftingMaterials"] = new JObject(),
+				["dungeonStars"] = new JObject(), ["completedDungeons"] = new JArray(), ["introducedLocations"] = new JArray(),
+				["completedOnboardingSteps"] = new JArray(), ["purchasedOffers"] = new JArray(), ["completedSpecialOffers"] = new JArray(),
+				["storedIds"] = new JArray(), ["missions"] = new JArray(), ["quests"] = new JObject(),
+				["dailyLogin"] = new JObject { ["loginPreviousReward"] = 0L, ["currentMonth"] = 0, ["currentDay"] = 0, ["dailyRewards"] = new JArray(), ["claimedSRCards"] = new JArray(), ["claimedDailyRewards"] = new JArray(), ["canCollectReward"] = false, ["secondsToNextDailyBonus"] = (long)SecondsToMidnight },
+			};
+			p.Pit = new JObject
+			{
+				["stamina"] = 5, ["secondsToMoreStamina"] = 0, ["purchasedStamina"] = 0, ["playerEvent"] = null, ["currentEvent"] = null, ["nextEvent"] = null,
+				["score"] = 0, ["winStreak"] = 0, ["secondsToNextEventStart"] = 0, ["secondsToCurrentEventEnd"] = 0, ["archetypeCooldowns"] = new JObject(),
+				["secondsToWinStreakEnd"] = 0, ["totalPitBattles"] = 0, ["totalPitWins"] = 0, ["playerEventRank"] = 0, ["currentEventRank"] = 0,
+			};
+			p.Catacombs = new JObject
+			{
+				["attemptsLeft"] = 3, ["currentAttempt"] = null, ["secondsToMoreAttempts"] = 0, ["maxScores"] = new JObject(), ["completedLevels"] = new JArray(),
+				["secondsToCooldown"] = 0, ["totalCatacombsDungeonsEntered"] = 0, ["totalCatacombsDungeonsWon"] = 0,
+			};
+			Players[p.Id] = p;
+			Devices[deviceId] = p.Id;
+			return new Reply(new JObject { ["playerId"] = p.Id });
+		}
+
+		Reply DeviceLogin(Request r)
+		{
+			PlayerRecord p;
+			string owner;
+			if (r.Get("playerId") == null || !Players.TryGetValue(r.Get("playerId"), out p)) return new Reply("", 404);
+			if (r.Get("deviceId") == null || !Devices.TryGetValue(r.Get("deviceId"), out owner) || owner != p.Id) return new Reply("", 401);
+			p.SessionKey = NewId();
+			p.Sessions++;
+			return new Reply(new JObject
+			{
+				["sessionKey"] = p.SessionKey, ["numSessions"] = p.Sessions,
+				["subscription"] = null, ["collect"] = false, ["secondsToSubscriptionEnd"] = 0L, ["secondsToNextCollection"] = 0L,
+			});
+		}
+
+		Reply SocialAccountExists(string userId)
+		{
+			string device;
+			if (userId == null || !SocialAccounts.TryGetValue(userId, out device) || !Devices.ContainsKey(device))
+				return new Reply(new JObject { ["exists"] = false });
+			var p = Players[Devices[device]];
+			var players = new JArray(new JObject { ["name"] = p.Data["name"], ["fameLevel"] = p.Data["fameLevel"] });
+			return new Reply(new JObject { ["exists"] = true, ["data"] = new JObject { ["deviceId"] = device, ["players"] = players } });
+		}
+
+		Reply Other(string id)
+		{
+			PlayerRecord o;
+			return id != null && Players.TryGetValue(id, out o) ? new Reply(o.Data) : new Reply("", 404);
+		}
+
+		Reply Shop(PlayerRecord p)
+		{
+			return new Reply(new JObject
+			{
+				["serverTimeSeconds"] = Now, ["activeGachaBoxes"] = new JObject(), ["active_gacha_boxes"] = new JArray(), ["expiration"] = new JObject(),
+				["activatedSpecialOffers"] = new JObject(), ["activeSpecialOffers"] = new JObject(), ["store"] = new JArray(), ["timestamps"] = new JObject(),
+				["premiumTimeEnd"] = p.Data["premiumTimeEnd"], ["premiumTimeRemaining"] = p.Data["premiumTimeRemaining"],
+			});
+		}
+
+		/// <summary>Arena opponents: the other players with at least two heroes, keyed Easy/Normal/Hard by score.</summary>
+		Reply Matches(PlayerRecord p)
+		{
+			string[] difficulty = { "Easy", "Normal", "Hard" };
+			var others = Players.Values.Where(o => o != p && o.Data["archetypes"].Count() >= 2).OrderBy(o => (int)o.Pit["score"]).Take(3).ToList();
+			return new Reply(new JArray(others.Select((o, i) => new JObject { [difficulty[i]] = new JObject { [o.Id] = o.Data } })));
+		}
+
+		Reply Ranking(Request r)
+		{
+			var ranked = Players.Values.OrderByDescending(o => (int)o.Pit["score"]).ToList();
+			int start = int.Parse(r.Get("start") ?? "0"), count = int.Parse(r.Get("count") ?? "10");
+			int root = ranked.FindIndex(o => o.Id == r.Get("rootPlayer"));
+			start = Math.Max(0, root >= 0 ? root + start : start); // with rootPlayer, start is relative to that player's place
+			var entries = ranked.Skip(start).Take(count).Select((o, i) => new JObject
+			{
+				["score"] = o.Pit["score"], ["rank"] = start + i + 1, ["fameLevel"] = o.Data["fameLevel"], ["name"] = o.Data["name"], ["id"] = o.Id, ["premiumTime"] = (long)o.Data["premiumTimeRemaining"] > 0,
+			});
+			return new Reply(new JObject
+			{
+				["totalPlayers"] = ranked.Count, ["rootPlayerRank"] = root + 1, ["rootPlayerScore"] = root >= 0 ? ranked[root].Pit["score"] : 0, ["players"] = new JArray(entries),
+			});
+		}
+
+		IEnumerable<PlayerRecord> Members(string guildId) { return Players.Values.Where(o => o.GuildId != null && o.GuildId == guildId); }
+
+		JObject Member(PlayerRecord o, bool withPosition = true)
+		{
+			var m = new JObject { ["playerId"] = o.Id, ["name"] = o.Data["name"], ["fameLevel"] = o.Data["fameLevel"], ["arenaScore"] = o.Pit["score"], ["language"] = o.Data["language"], ["giftPoints"] = 0 };
+			if (withPosition) m["position"] = o.Data["guildPosition"] ?? "Member";
+			return m;
+		}
+
+		JObject Summary(JObject g)
+		{
+			var s = (JObject)g.DeepClone();
+			s["membersCount"] = Members((string)g["id"]).Count();
+			return s;
+		}
+
+		Reply GuildOf(PlayerRecord p)
+		{
+			if (p.GuildId == null || !Guilds.ContainsKey(p.GuildId))
+				return new Reply(new JObject { ["guildInvitations"] = new JArray(), ["guildsToJoin"] = new JArray(Guilds.Values.Select(Summary)), ["joinRequests"] = new JArray() });
+			var members = new JArray(Members(p.GuildId).Select(m => Member(m)));
+			return new Reply(new JObject
+			{
+				["playerGuild"] = Summary(Guilds[p.GuildId]), ["booster_requests"] = new JArray(), ["members"] = members, ["arenaScore"] = members.Sum(m => (int)m["arenaScore"]),
+				["active_guild_members"] = members.Count, ["seconds_to_next_booster_card_request"] = 0, ["seconds_to_next_donations_interval"] = SecondsToMidnight,
+				["remaining_donations"] = 5, ["seconds_to_next_message_all"] = 0, ["seconds_to_next_gift_points_interval"] = SecondsToMidnight, ["gift_collections"] = 0,
+			});
+		}
+
+		/// <summary>v1/packet/execute: { packetId: [ { cmd, resp }, ... ] }, one entry per command, in order.</summary>
+		Reply Execute(PlayerRecord p, JObject payload)
+		{
+			var answer = new JObject();
+			foreach (JObject packet in payload["packets"] ?? new JArray())
+			{
+				var results = new JArray();
+				foreach (JObject command in packet["commands"] ?? new JArray())
+				{
+					string cmd = (string)command["cmd"];
+					JObject resp = Command(p, cmd, command["args"] as JObject ?? new JObject());
+					results.Add(new JObject { ["cmd"] = cmd, ["resp"] = resp });
+				}
+				answer[(string)packet["id"]] = results;
+			}
+			return new Reply(answer);
+		}
+
+		static void Add(JObject counts, string key, int amount) { if (key != null) counts[key] = (int)(counts[key] ?? 0) + amount; }
+		static void AddOnce(JToken list, JToken value) { if (value != null && !((JArray)list).Any(v => JToken.DeepEquals(v, value))) ((JArray)list).Add(value); }
+
+		/// <summary>Applies one command to the player and builds the "resp" its validate reads. Prices live in the client's config, which this stand-in does not have.</summary>
+		JObject Command(PlayerRecord p, string cmd, JObject a)
+		{
+			JObject d = p.Data;
+			var resp = new JObject { ["success"] = true, ["retry"] = false };
+			switch (cmd)
+			{
+				case "name_update": d["name"] = a["name"]; break;
+				case "set_language": d["language"] = a["language"]; break;
+				case "set_block_invites": d["blockInvites"] = a["block"]; break;
+				case "complete_onboarding_step":
+					AddOnce(d["completedOnboardingSteps"], a["onboarding_step"]);
+					resp["addedcards"] = new JArray();
+					resp["completeonboardingrewardcontainers"] = a["reward_containers"] ?? new JArray();
+					break;
+				case "add_archetype":
+					if (!d["archetypes"].Any(x => (string)x["id"] == (string)a["archetype"]))
+						((JArray)d["archetypes"]).Add(new JObject { ["id"] = a["archetype"], ["experience"] = 0, ["level"] = 0, ["deck"] = new JArray(), ["abilityLevels"] = new JObject() });
+					break;
+				case "train_archetype":
+					var hero = d["archetypes"].FirstOrDefault(x => (string)x["id"] == (string)a["archetype"]);
+					if (hero != null) { hero["level"] = (int)hero["level"] + 1; hero["experience"] = 0; }
+					break;
+				case "set_card_as_viewed":
+					var card = d["collection"].FirstOrDefault(x => (string)x["id"] == (string)a["card"]?["id"]);
+					if (card != null) card["isNew"] = false;
+					break;
+				case "add_crafting_materials": Add((JObject)d["craftingMaterials"], (string)a["material"], (int)(a["quantity"] ?? 0)); break;
+				case "add_mission_progress":
+					var mission = d["missions"].FirstOrDefault(x => (string)x["configId"] == (string)a["mission"]);
+					if (mission == null) ((JArray)d["missions"]).Add(mission = new JObject { ["configId"] = a["mission"], ["progress"] = 0 });
+					mission["progress"] = (int)mission["progress"] + (int)(a["progress"] ?? 0);
+					break;
+				case "activate_quest":
+				case "see_quest":
+					if (d["quests"][(string)a["quest"]] == null) d["quests"][(string)a["quest"]] = new JObject { ["seen"] = cmd == "see_quest", ["progress"] = new JObject() };
+					if (cmd == "see_quest") d["quests"][(string)a["quest"]]["seen"] = true;
+					break;
+				case "add_quest_progress":
+					if (d["quests"][(string)a["quest"]] == null) d["quests"][(string)a["quest"]] = new JObject { ["seen"] = false, ["progress"] = new JObject() };
+					Add((JObject)d["quests"][(string)a["quest"]]["progress"], (string)a["objective"], (int)(a["progress"] ?? 0));
+					break;
+				case "complete_quest":
+					((JObject)d["quests"]).Remove((string)a["quest"] ?? "");
+					resp["activatedQuests"] = new JArray();
+					break;
+				case "start_daily_login": resp["can_collect"] = d["dailyLogin"]["canCollectReward"]; break;
+				case "daily_quests_start":
+					resp["todayEasyQuests"] = new JArray();
+					resp["todayHardQuests"] = new JArray();
+					resp["secondsToNextDailyQuests"] = SecondsToMidnight;
+					break;
+				case "activate_special_offer":
+					resp["timeActivatedSeconds"] = Now;
+					resp["serverTimeSeconds"] = Now;
+					break;
+				case "catacombs_enter":
+					p.Catacombs["attemptsLeft"] = Math.Max(0, (int)p.Catacombs["attemptsLeft"] - 1);
+					p.Catacombs["totalCatacombsDungeonsEntered"] = (int)p.Catacombs["totalCatacombsDungeonsEntered"] + 1;
+					p.Catacombs["currentAttempt"] = a["attempt_data"];
+					resp["time_stamp"] = Now;
+					break;
+				case "catacombs_update": p.Catacombs["currentAttempt"] = a["attempt_data"]; break;
+				case "catacombs_win":
+					p.Catacombs["totalCatacombsDungeonsWon"] = (int)p.Catacombs["totalCatacombsDungeonsWon"] + 1;
+					p.Catacombs["currentAttempt"] = a["attempt_data"] ?? p.Catacombs["currentAttempt"];
+					break;
+				case "catacombs_lose":
+				case "catacombs_reset": p.Catacombs["currentAttempt"] = null; break;
+				case "pit_win":
+				case "pit_lose":
+					bool win = cmd == "pit_win";
+					p.Pit["totalPitBattles"] = (int)p.Pit["totalPitBattles"] + 1;
+					if (win) p.Pit["totalPitWins"] = (int)p.Pit["totalPitWins"] + 1;
+					p.Pit["winStreak"] = win ? (int)p.Pit["winStreak"] + 1 : 0;
+					PlayerRecord opponent;
+					Players.TryGetValue((string)a["opponent"] ?? "", out opponent);
+					resp["points"] = 0;
+					resp["win_streak"] = p.Pit["winStreak"];
+					resp["rank"] = Players.Values.Count(o => (int)o.Pit["score"] > (int)p.Pit["score"]) + 1;
+					resp["opponent_score"] = opponent == null ? 0 : (int)opponent.Pit["score"];
+					resp["opponent_rank"] = opponent == null ? 0 : Players.Values.Count(o => (int)o.Pit["score"] > (int)opponent.Pit["score"]) + 1;
+					break;
+				case "guild_create":
+					var guild = new JObject
+					{
+						["id"] = NewId(), ["name"] = a["name"], ["motto"] = a["motto"], ["crestBG"] = int.Parse((string)a["crestBG"] ?? "0"), ["crestIcon"] = int.Parse((string)a["crestIcon"] ?? "0"),
+						["crestBGColor"] = int.Parse((string)a["crestBGColor"] ?? "0"), ["language"] = a["language"] ?? "English", ["minFameLevel"] = int.Parse((string)a["minFameLevel"] ?? "0"),
+						["accessType"] = a["accessType"] ?? "Open", ["arenaScore"] = 0, ["members"] = new JArray(), ["messages"] = new JArray(), ["joinRequests"] = new JArray(), ["lateDeclarer"] = false,
+					};
+					Guilds[(string)guild["id"]] = guild;
+					p.GuildId = (string)guild["id"];
+					d["guildId"] = p.GuildId;
+					d["guildPosition"] = "Leader";
+					resp["playerGuild"] = Summary(guild);
+					break;
+				case "guild_join":
+					resp["success"] = a["guildId"] != null && Guilds.ContainsKey((string)a["guildId"]);
+					if ((bool)resp["success"]) { p.GuildId = (string)a["guildId"]; d["guildId"] = p.GuildId; d["guildPosition"] = "Member"; }
+					break;
+				case "guild_leave":
+				case "guild_reset": p.GuildId = null; d["guildId"] = null; d["guildPosition"] = null; break;
+				case "guild_send_chat_message":
+					if (p.GuildId == null) break;
+					if (!GuildChat.ContainsKey(p.GuildId)) GuildChat[p.GuildId] = new JArray();
+					GuildChat[p.GuildId].Add(new JObject { ["id"] = NewId(), ["timestamp"] = Now, ["guildId"] = p.GuildId, ["message"] = a["message"], ["data"] = a["data"], ["playerName"] = d["name"], ["playerId"] = p.Id });
+					break;
+				case "guild_request_booster_card": resp["id"] = NewId(); break;
+				case "refresh_bounties": resp["success"] = false; resp["gemsDeducted"] = 0; break;
+				case "convert_gems_to_gold":
+					p.GoldTransactions++;
+					resp["gold"] = 0; resp["gems"] = 0; resp["executions"] = new JArray();
+					break;
+				default:
+					Server.Log("command without its own handling: " + cmd);
+					break;
+			}
+			return resp;
+		}
+	}
+}
