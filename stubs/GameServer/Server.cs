@@ -47,7 +47,7 @@ namespace GameServer
 			World = new World();
 			Listen(port, World.Handle);
 			if (contentPort > 0)
-				Listen(contentPort, r => r.Path == "bundle_sizes.json" ? new Reply(new JObject()) : new Reply("", 404));
+				Listen(contentPort, r => r.Path.EndsWith("bundle_sizes.json") ? new Reply(new JObject()) : new Reply("", 404));
 		}
 
 		public static void Stop()
