@@ -16,7 +16,7 @@ namespace UnityEngine.UI
 	public class Selectable : UIBehaviour
 	{
 		[SerializeField] bool m_Interactable = true;
-		[SerializeField] ColorBlock m_Colors;
+		[SerializeField] ColorBlock m_Colors = new ColorBlock { normalColor = Color.white };
 
 		public bool interactable { get { return m_Interactable; } set { m_Interactable = value; } }
 		public ColorBlock colors { get { return m_Colors; } set { m_Colors = value; } }
