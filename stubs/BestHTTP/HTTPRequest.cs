@@ -135,6 +135,7 @@ namespace BestHTTP
 			bool connectTimedOut = false;
 			var handler = new SocketsHttpHandler
 			{
+				UseProxy = false, // as the plug-in: straight to the host unless a proxy is set on it
 				ConnectCallback = async (context, ct) =>
 				{
 					var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
