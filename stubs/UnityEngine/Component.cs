@@ -8,6 +8,7 @@ namespace UnityEngine
 	public class Component : Object
 	{
 		internal GameObject owner;
+		internal bool awoken, started, enableSent;
 
 		public GameObject gameObject { get { return owner; } }
 		public Transform transform { get { return owner != null ? owner.transform : null; } }
@@ -39,7 +40,7 @@ namespace UnityEngine
 
 	public class Behaviour : Component
 	{
-		bool isEnabled = true;
+		internal bool isEnabled = true;
 
 		public bool enabled
 		{
@@ -80,8 +81,14 @@ namespace UnityEngine
 
 	public sealed class Coroutine : YieldInstruction
 	{
+		internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 		internal IEnumerator routine;
 		internal MonoBehaviour owner;
+		internal string methodName;
+		internal object waitFor;
+		internal float resumeAt;
+		internal int yieldFrame;
+		internal bool yieldedAtEnd;
 		internal bool done;
 	}
 

@@ -9,24 +9,28 @@ namespace UnityEngine
 	{
 		internal readonly List<Component> components = new List<Component>();
 		internal bool activeSelfFlag = true;
-		internal int sceneId;
+		internal int sceneId;		// the scene it belongs to; -1 after DontDestroyOnLoad
 
 		public GameObject() : this("New Game Object") { }
 		public GameObject(string name) : this(name, new Type[0]) { }
-		public GameObject(string name, params Type[] components)
+		public GameObject(string name, params Type[] components) : this(typeof(Transform), name)
 		{
-			this.name = name;
-			Engine.Register(this);
-			AddTransform(typeof(Transform));
 			foreach (Type t in components)
 				AddComponent(t);
+		}
+
+		// A registered object with only its transform, no lifecycle yet (used by Instantiate).
+		internal GameObject(Type transformType, string name)
+		{
+			this.name = name;
+			AddTransform(transformType);
+			Engine.Register(this);
 		}
 
 		internal void AddTransform(Type type)
 		{
 			var t = (Transform)Activator.CreateInstance(type);
 			t.owner = this;
-			t.name = name;
 			components.Insert(0, t);
 		}
 

@@ -8,12 +8,28 @@ namespace UnityEngine
 	public class Object
 	{
 		static int nextInstanceId = 1;
-		readonly int instanceId = nextInstanceId++;
+		int instanceId = nextInstanceId++;
 		internal bool destroyed;
 
-		public string name { get; set; }
+		string objectName;
+
+		// A component's name is its GameObject's.
+		public string name
+		{
+			get { var c = this as Component; return c != null && !ReferenceEquals(c.owner, null) ? c.owner.name : objectName; }
+			set { var c = this as Component; if (c != null && !ReferenceEquals(c.owner, null)) c.owner.name = value; else objectName = value; }
+		}
 
 		public int GetInstanceID() { return instanceId; }
+
+		// A field-for-field copy with its own identity (Instantiate of objects that are not GameObjects or components).
+		internal Object CloneObject()
+		{
+			var copy = (Object)MemberwiseClone();
+			copy.instanceId = nextInstanceId++;
+			copy.destroyed = false;
+			return copy;
+		}
 
 		public override string ToString() { return (name ?? "") + " (" + GetType().FullName + ")"; }
 		public override bool Equals(object other) { return CompareObjects(this, other as Object) && (other == null || other is Object); }
