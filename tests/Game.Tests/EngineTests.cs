@@ -1,7 +1,28 @@
+using UnityEngine;
 using Xunit;
 
 public class EngineTests
 {
+	// src/DestroyEffect.cs destroys its parent when enabled: on an inactive child nothing happens until the child is
+	// activated, and then the parent with its children goes at the end of that frame, not at once.
 	[Fact]
-	public void Placeholder() { }
+	public void DestroyEffectRemovesItsParentAtTheEndOfTheFrameItIsEnabled()
+	{
+		Engine.Reset();
+		var effect = new GameObject("Effect");
+		var trigger = new GameObject("Trigger");
+		trigger.transform.SetParent(effect.transform);
+		trigger.SetActive(false);
+		trigger.AddComponent<DestroyEffect>();
+
+		Engine.Step(1f / 30f);
+		Assert.True(effect != null);
+
+		trigger.SetActive(true);
+		Assert.True(effect != null);
+
+		Engine.Step(1f / 30f);
+		Assert.True(effect == null);
+		Assert.True(trigger == null);
+	}
 }
