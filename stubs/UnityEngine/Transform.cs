@@ -41,12 +41,11 @@ namespace UnityEngine
 			Engine.OnParentChanged(this, wasActive);
 		}
 
-		public Transform root { get { return parentTransform == null ? this : parentTransform.root; } }
+		internal Transform root { get { return parentTransform == null ? this : parentTransform.root; } }
 		public int childCount { get { return children.Count; } }
 		public Transform GetChild(int index) { return children[index]; }
 		public IEnumerator GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
 
-		public int GetSiblingIndex() { return parentTransform == null ? 0 : parentTransform.children.IndexOf(this); }
 		public void SetSiblingIndex(int index)
 		{
 			if (parentTransform == null) return;
@@ -67,7 +66,7 @@ namespace UnityEngine
 		public Vector3 localScale { get { return localScl; } set { localScl = value; } }
 		public Vector3 localEulerAngles { get { return M.ToEuler(localRot); } set { localRot = M.Euler(value); } }
 
-		public Vector3 lossyScale { get { return parentTransform == null ? localScl : M.Mul(parentTransform.lossyScale, localScl); } }
+		internal Vector3 lossyScale { get { return parentTransform == null ? localScl : M.Mul(parentTransform.lossyScale, localScl); } }
 
 		public Vector3 position
 		{
@@ -84,9 +83,8 @@ namespace UnityEngine
 		public Vector3 eulerAngles { get { return M.ToEuler(rotation); } set { rotation = M.Euler(value); } }
 		public Vector3 forward { get { return M.Rotate(rotation, M.V(0f, 0f, 1f)); } }
 		public Vector3 right { get { return M.Rotate(rotation, M.V(1f, 0f, 0f)); } }
-		public Vector3 up { get { return M.Rotate(rotation, M.V(0f, 1f, 0f)); } }
 
-		public Vector3 TransformPoint(Vector3 p)
+		internal Vector3 TransformPoint(Vector3 p)
 		{
 			Vector3 local = M.Add(localPos, M.Rotate(localRot, M.Mul(localScl, p)));
 			return parentTransform == null ? local : parentTransform.TransformPoint(local);
@@ -98,11 +96,9 @@ namespace UnityEngine
 			return M.Div(M.Rotate(M.Inverse(localRot), M.Sub(local, localPos)), localScl);
 		}
 
-		public void Rotate(Vector3 eulers) { localRot = M.Mul(localRot, M.Euler(eulers)); }
 		public void Rotate(Vector3 axis, float angle) { localRot = M.Mul(localRot, M.AngleAxis(angle, axis)); }
 
 		public void LookAt(Transform target) { LookAt(target.position, M.V(0f, 1f, 0f)); }
-		public void LookAt(Transform target, Vector3 worldUp) { LookAt(target.position, worldUp); }
 		public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, M.V(0f, 1f, 0f)); }
 		public void LookAt(Vector3 worldPosition, Vector3 worldUp)
 		{

@@ -37,7 +37,6 @@ namespace UnityEngine
 
 		public static void OpenURL(string url) { Debug.Log("Application.OpenURL: " + url); }
 		public static void CaptureScreenshot(string filename) { }
-		public static void CaptureScreenshot(string filename, int superSize) { }
 
 		// Sends OnApplicationQuit and tells the host's loop to stop (Engine.QuitRequested).
 		public static void Quit()
@@ -64,7 +63,6 @@ namespace UnityEngine
 		static int level = 3;
 
 		public static int GetQualityLevel() { return level; }
-		public static void SetQualityLevel(int index) { level = index; }
 		public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = index; }
 	}
 

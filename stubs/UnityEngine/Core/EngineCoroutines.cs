@@ -85,7 +85,11 @@ namespace UnityEngine
 				if (!more)
 				{
 					co.stack.Pop();
-					if (co.stack.Count == 0) co.done = true;
+					if (co.stack.Count == 0)
+					{
+						co.done = true;
+						ResumeWaiters(co);
+					}
 					continue;
 				}
 				object current = top.Current;
@@ -104,6 +108,17 @@ namespace UnityEngine
 				if (realtime != null) co.resumeAt = Time.realtimeSinceStartup + realtime.seconds;
 				return;
 			}
+		}
+
+		// A coroutine waiting on another goes on as soon as that one ends.
+		static void ResumeWaiters(Coroutine finished)
+		{
+			foreach (Coroutine w in coroutines.ToList())
+				if (!w.done && w.waitFor == (object)finished)
+				{
+					w.waitFor = null;
+					Advance(w);
+				}
 		}
 
 		static bool Ready(Coroutine co, bool endOfFrame)

@@ -15,7 +15,6 @@ namespace UnityEngine
 		internal TextAsset(byte[] bytes) { data = bytes; }
 
 		public string text { get { return Encoding.UTF8.GetString(data); } }
-		public byte[] bytes { get { return data; } }
 		public override string ToString() { return text; }
 	}
 
@@ -42,12 +41,6 @@ namespace UnityEngine
 				return asset;
 			}
 			return null;
-		}
-
-		public static Object Load(string path, Type systemTypeInstance)
-		{
-			Object o = Load(path);
-			return o != null && systemTypeInstance.IsInstanceOfType(o) ? o : null;
 		}
 
 		public static T Load<T>(string path) where T : Object { return Load(path) as T; }
