@@ -1,0 +1,75 @@
+// Stand-in for UnityEngine.Input, Touch, TouchPhase, KeyCode and TouchScreenKeyboard (Unity engine): a device with no
+// touches, no keys or buttons pressed, and an on-screen keyboard that holds its text until someone sets it done.
+using System;
+
+namespace UnityEngine
+{
+	public enum TouchPhase
+	{
+		Began,
+		Moved,
+		Stationary,
+		Ended,
+		Canceled
+	}
+
+	public struct Touch
+	{
+		public int fingerId { get; set; }
+		public Vector2 position { get; set; }
+		public Vector2 deltaPosition { get; set; }
+		public TouchPhase phase { get; set; }
+		public int tapCount { get; set; }
+	}
+
+	public enum KeyCode
+	{
+		None = 0,
+		Backspace = 8,
+		Tab = 9,
+		Return = 13,
+		Escape = 27,
+		Space = 32,
+		UpArrow = 273,
+		DownArrow = 274,
+		RightArrow = 275,
+		LeftArrow = 276,
+		Mouse0 = 323,
+		Mouse1 = 324,
+		Mouse2 = 325
+	}
+
+	public static class Input
+	{
+		public static bool multiTouchEnabled { get; set; } = true;
+		public static int touchCount { get { return 0; } }
+		public static Vector3 mousePosition { get { return Vector3.zero; } }
+
+		/// <summary>There are no touches, so every index is out of range (as in Unity).</summary>
+		public static Touch GetTouch(int index) { throw new ArgumentException("Index out of bounds."); }
+
+		public static bool GetKey(KeyCode key) { return false; }
+		public static bool GetKeyDown(KeyCode key) { return false; }
+		public static bool GetKeyUp(KeyCode key) { return false; }
+		public static bool GetMouseButton(int button) { return false; }
+		public static bool GetMouseButtonDown(int button) { return false; }
+		public static bool GetMouseButtonUp(int button) { return false; }
+	}
+
+	public enum TouchScreenKeyboardType
+	{
+		Default
+	}
+
+	public class TouchScreenKeyboard
+	{
+		/// <summary>Opens a keyboard holding text; it stays active and not done until done is set.</summary>
+		public static TouchScreenKeyboard Open(string text) { return new TouchScreenKeyboard { text = text ?? "", active = true }; }
+		public static TouchScreenKeyboard Open(string text, TouchScreenKeyboardType keyboardType) { return Open(text); }
+
+		public string text { get; set; }
+		public bool active { get; set; }
+		public bool done { get; set; }
+		public bool wasCanceled { get; set; }
+	}
+}
