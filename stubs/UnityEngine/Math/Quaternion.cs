@@ -106,7 +106,7 @@ namespace UnityEngine
 		{
 			a %= 360f;
 			if (a < 0f) a += 360f;
-			return a >= 360f ? 0f : a;
+			return a >= 360f || a == 0f ? 0f : a;
 		}
 
 		public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }

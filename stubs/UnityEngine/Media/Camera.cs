@@ -37,8 +37,9 @@ namespace UnityEngine
 		public float depth { get; set; }
 		public int cullingMask { get; set; } = -1;
 
-		public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
-		public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
+		// Without a target texture the camera draws to a landscape 1920x1080 screen.
+		public int pixelWidth { get { return targetTexture != null ? targetTexture.width : 1920; } }
+		public int pixelHeight { get { return targetTexture != null ? targetTexture.height : 1080; } }
 		public float aspect { get { return pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f; } }
 
 		/// <summary>Draws nothing.</summary>
