@@ -40,8 +40,23 @@ namespace UnityEngine
 		public void SetBool(int id, bool value) { values[id] = value; }
 		public bool GetBool(string name) { return GetBool(StringToHash(name)); }
 		public bool GetBool(int id) { object v; return values.TryGetValue(id, out v) && v is bool && (bool)v; }
-		public void SetTrigger(string name) { values[StringToHash(name)] = true; }
-		public void SetTrigger(int id) { values[id] = true; }
+		public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
+
+		/// <summary>Sets the trigger; when the controller maps it to a state (triggerStates), that state is entered at once and the trigger used up.</summary>
+		public void SetTrigger(int id)
+		{
+			values[id] = true;
+			if (runtimeAnimatorController == null) return;
+			foreach (var entry in runtimeAnimatorController.triggerStates)
+			{
+				if (StringToHash(entry.Key) != id) continue;
+				int dot = entry.Value.IndexOf('.');
+				int layer = dot < 0 ? 0 : Math.Max(0, runtimeAnimatorController.layers.IndexOf(entry.Value.Substring(0, dot)));
+				Play(entry.Value, layer, 0f);
+				values[id] = false;
+				return;
+			}
+		}
 		public void ResetTrigger(string name) { values[StringToHash(name)] = false; }
 		public void ResetTrigger(int id) { values[id] = false; }
 
@@ -55,7 +70,11 @@ namespace UnityEngine
 			string fullPath = stateName;
 			int dot = stateName.LastIndexOf('.');
 			if (dot >= 0)
+			{
 				shortName = stateName.Substring(dot + 1);
+				if (layer < 0 && runtimeAnimatorController != null)
+					l = Math.Max(0, runtimeAnimatorController.layers.IndexOf(stateName.Substring(0, dot)));
+			}
 			else
 				fullPath = (GetLayerName(l) ?? "Base Layer") + "." + stateName;
 			states[l] = new AnimatorStateInfo(StringToHash(fullPath), StringToHash(shortName), float.IsInfinity(normalizedTime) ? 0f : normalizedTime, speed);
@@ -138,11 +157,13 @@ namespace UnityEngine
 		public bool defaultBool { get; set; }
 	}
 
-	/// <summary>A controller held as data: its layer names, state paths ("Layer.State"), parameters and clips.</summary>
+	/// <summary>A controller held as data: its layer names, state paths ("Layer.State"), parameters, clips, and for each
+	/// trigger the state ("Layer.State") it leads to, standing in for the state graph.</summary>
 	public class RuntimeAnimatorController : Object
 	{
 		public List<string> layers = new List<string> { "Base Layer" };
 		public List<string> states = new List<string>();
+		public Dictionary<string, string> triggerStates = new Dictionary<string, string>();
 		public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
 		public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
 	}
