@@ -45,6 +45,12 @@ namespace UnityEngine
 
 		public static T Load<T>(string path) where T : Object { return Load(path) as T; }
 
+		public static Object Load(string path, Type type)
+		{
+			Object found = Load(path);
+			return found != null && (type == null || type.IsInstanceOfType(found)) ? found : null;
+		}
+
 		public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation { isDone = true }; }
 	}
 }
