@@ -9,7 +9,6 @@ using System;
 #pragma warning restore 219
 using UnityEngine;
 using UnityEngine.UI;
-using FrontEnd;
 
 public class GuildUI : Singleton<GuildUI> {
 	public enum EShowJoinType {
@@ -739,18 +738,18 @@ public class GuildUI : Singleton<GuildUI> {
 		{
 			Singleton<MessageBoxManager>.Instance.Enqueue
 			( 
-				FrontEnd.StringExtension.Localise( "GW_GUILD_NO_LEAVE" ), 
+				StringExtension.Localise( "GW_GUILD_NO_LEAVE" ), 
 				false,
-				new System.Collections.Generic.List<MessageBox.ButtonData>() { new MessageBox.ButtonData(FrontEnd.StringExtension.Localise( "FE_OK"), MessageBox.ButtonData.ButtonType.Generic) } 
+				new System.Collections.Generic.List<MessageBox.ButtonData>() { new MessageBox.ButtonData(StringExtension.Localise( "FE_OK"), MessageBox.ButtonData.ButtonType.Generic) } 
 			);
 		}
 		else if (Singleton<GuildController>.Instance.PlayerGuild.members.Count == 1 && Singleton<GuildWarController>.Instance.DeletingGuildForbidden)
 		{
 			Singleton<MessageBoxManager>.Instance.Enqueue
 			( 
-				FrontEnd.StringExtension.Localise( "GW_GUILD_NO_LEAVE" ), 
+				StringExtension.Localise( "GW_GUILD_NO_LEAVE" ), 
 				false,
-				new System.Collections.Generic.List<MessageBox.ButtonData>() { new MessageBox.ButtonData(FrontEnd.StringExtension.Localise( "FE_OK"), MessageBox.ButtonData.ButtonType.Generic) } 
+				new System.Collections.Generic.List<MessageBox.ButtonData>() { new MessageBox.ButtonData(StringExtension.Localise( "FE_OK"), MessageBox.ButtonData.ButtonType.Generic) } 
 			);
 		}
 		else if (member.position == EGuildPosition.Leader && Singleton<GuildController>.Instance.PlayerGuild.members.Count > 1) {

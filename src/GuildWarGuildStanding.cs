@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using APP;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using LitJson;
 
 /// <summary>
 /// Member standings popup for either the player's own guild (opponentGuild null) or another guild

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using APP;
 
 /// <summary>
 /// Leaderboard row; tapping it opens that guild's standings.

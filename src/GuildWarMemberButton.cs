@@ -1,4 +1,3 @@
-using APP;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

@@ -156,7 +156,7 @@ public class GuildWarRewardDescription : MonoBehaviour
 					// make sure card is loaded
 					if (!reward.onDemandCard.IsLoaded)
 					{
-						APP.APPDebug.LogError("GuildWarRewardDescription - On demand card not loaded");
+						APPDebug.LogError("GuildWarRewardDescription - On demand card not loaded");
 						return string.Empty;
 					}
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using APP;
 
 /// <summary>
 /// Top-prize panel for a single tier. It runs as a coroutine because an on-demand card may need

@@ -1,12 +1,10 @@
 using System.Linq;
-using TPM;
 using TMPro;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using RSG;
 
 
 /// <summary>
