@@ -18,11 +18,11 @@ public class GuildBoosterButton : MonoBehaviour
         set 
         {
             title.text = Card.GetElementString(value);
-            // The gem image is optional; the None element hides it, since only real elements have
+            // The gem image is optional; the Neutral element hides it, since only real elements have
             // an icon.
             if(elementGem)
             {
-                if(value == Card.ECardElement.None)
+                if(value == Card.ECardElement.Neutral)
                 {
                     elementGem.gameObject.SetActive(false);
                 }

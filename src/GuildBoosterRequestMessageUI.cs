@@ -44,9 +44,9 @@ public class GuildBoosterRequestMessageUI : GuildChatBase
         {
             boosterRequest = value;
 
-            // For the None element the gem stays hidden; other elements only swap the sprite and
+            // For the Neutral element the gem stays hidden; other elements only swap the sprite and
             // never reactivate it.
-            if( boosterRequest.Request.element == Card.ECardElement.None ) elementGem.gameObject.SetActive(false);
+            if( boosterRequest.Request.element == Card.ECardElement.Neutral ) elementGem.gameObject.SetActive(false);
             else elementGem.sprite = Singleton<CardManager>.Instance.ElementSprites[ (int)boosterRequest.Request.element ].ElementIcon;
             // The element name builds the localisation key, e.g. Fire gives "GUILD_BOOSTERS_FIRE".
             boosterType.text = StringExtension.Localise(string.Format("GUILD_BOOSTERS_{0}", boosterRequest.Request.element.ToString().ToUpper()));

@@ -140,11 +140,11 @@ public class GuildController : Singleton<GuildController>, IConfigResource
 		joinRequestExpirationInSeconds = c.joinRequestExpirationInSeconds;
 		maxJoinRequests = c.maxJoinRequests;
 
-		// Rebuilds the per-rarity list from the server's rarity-keyed map, NORMAL through
-		// LEGENDARY, so that index i matches (int)rarity again. Every rarity in that range must be
+		// Rebuilds the per-rarity list from the server's rarity-keyed map, Common through
+		// SSRare, so that index i matches (int)rarity again. Every rarity in that range must be
 		// present in the map, or the indexer throws.
 		giftPointsPerRarity = new List<int>();
-		for(int i = (int)Card.ECardRarity.NORMAL; i <= (int)Card.ECardRarity.LEGENDARY; i++)
+		for(int i = (int)Card.ECardRarity.Common; i <= (int)Card.ECardRarity.SSRare; i++)
 		{
 			giftPointsPerRarity.Add(c.giftPointsPerRarity[(Card.ECardRarity)(i)]);
 		}
@@ -1348,7 +1348,7 @@ public class GuildController : Singleton<GuildController>, IConfigResource
 			{
 
 				// Moving to LEADER has its own announcement, whatever the old position was.
-				if(new_position == EGuildPosition.LEADER)
+				if(new_position == EGuildPosition.Leader)
 				{
 					List<string> unlocal_string = new List<string> {"GUILD_SOCIAL_MESSAGE_NEW_LEADER", member.name};
 					Chat.PublishMessageWithData(unlocal_string, "pull");

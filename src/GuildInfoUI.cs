@@ -190,13 +190,13 @@ public class GuildInfoUI : GuildInfoBase
 	}
 	
 	/// <summary>
-	/// An invite-only guild the player has already asked to join hides the button even if fame,
+	/// An approval guild the player has already asked to join hides the button even if fame,
 	/// size and access would allow it, so the request is not sent twice.
 	/// </summary>
 	bool JoinButtonAvailable()
 	{
 		bool isAvailable = this.Guild != null && this.Guild.minFameLevel <= Singleton<Session>.Instance.Player.FameLevel && this.Guild.accessType != EGuildAccess.Closed && this.Guild.GetMemberCount() < Singleton<GuildController>.Instance.maximumSize;
-		if(this.Guild != null && this.Guild.accessType == EGuildAccess.InviteOnly && Singleton<GuildController>.Instance.PlayerJoinRequests.Contains(this.Guild.id))
+		if(this.Guild != null && this.Guild.accessType == EGuildAccess.Approval && Singleton<GuildController>.Instance.PlayerJoinRequests.Contains(this.Guild.id))
 		{
 			return false;
 		}

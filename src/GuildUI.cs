@@ -417,13 +417,13 @@ public class GuildUI : Singleton<GuildUI> {
 	}
 
 	/// <summary>
-	/// This cycles Open up to ByInvitationOnly and wraps around. It assumes the enum values are
+	/// This cycles Open up to Closed and wraps around. It assumes the enum values are
 	/// contiguous between those two members.
 	/// </summary>
 	public void NextMembershipType(ref EGuildAccess membership_type) {
 		int type_int = (int)membership_type;
 		type_int++;
-		if (type_int > (int)EGuildAccess.ByInvitationOnly) {
+		if (type_int > (int)EGuildAccess.Closed) {
 			type_int = (int)EGuildAccess.Open;
 		}
 
@@ -434,7 +434,7 @@ public class GuildUI : Singleton<GuildUI> {
 		int type_int = (int)membership_type;
 		type_int--;
 		if (type_int < (int)EGuildAccess.Open) {
-			type_int = (int)EGuildAccess.ByInvitationOnly;
+			type_int = (int)EGuildAccess.Closed;
 		}
 		
 		membership_type = (EGuildAccess)type_int;

@@ -211,7 +211,7 @@ public class GuildWarEventPopUp : MonoBehaviour {
 		// guildMember is null when the player has no guild, so commandAllowed is then false.
 		GuildMember guildMember = GuildController.Instance.PlayerGuild != null ? GuildController.Instance.PlayerGuild.GetMember(Session.Instance.PlayerId) : null;
 		// Only the guild master and co-leaders may sign the guild up.
-		bool commandAllowed = guildMember != null && (guildMember.position == EGuildPosition.GuildMaster || guildMember.position == EGuildPosition.CoLeader );
+		bool commandAllowed = guildMember != null && (guildMember.position == EGuildPosition.Leader || guildMember.position == EGuildPosition.CoLeader );
 
 		if ( backButton != null ) {
 			backButton.onClick.RemoveAllListeners( );
