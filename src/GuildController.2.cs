@@ -267,9 +267,8 @@ public class GuildController : Singleton<GuildController>, IConfigResource
 		SecondsToNextBoosterDonationsInterval = boosterDonationIntervalInSeconds;
 		BoosterDonationsLeft = maxBoosterDonationsPerInterval;
 		SecondsToNextMessageAll = 0;
-		// This assignment copies the property into itself, so the gift timer keeps its default of
-		// zero until the first Pull.
-		SecondsToNextGiftPointsInterval = SecondsToNextGiftPointsInterval;
+		// -1 keeps the gift timer stopped until the first Pull sets it.
+		SecondsToNextGiftPointsInterval = -1;
 		PlayerJoinRequests = new HashSet<string>();
 		GiftCollections = 0;
 	}
@@ -507,7 +506,10 @@ public class GuildController : Singleton<GuildController>, IConfigResource
 								// This Pop pairs with the Push made for a non-null on_pulled. The
 								// early return below skips the Pop and callback at the end of the
 								// method, and the callback is never invoked.
-								Singleton<ConnectingUI>.Instance.Pop();
+								if(on_pulled != null)
+								{
+									Singleton<ConnectingUI>.Instance.Pop();
+								}
 
 								string kicker_name = Convert.ToString(ret["kicked"]);
 								if(Singleton<GuildUI>.Instance != null)

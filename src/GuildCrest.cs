@@ -26,6 +26,7 @@ public class GuildCrest : MonoBehaviour
 
     public void Set(int bg_i, int bg_color_i, int icon_i)
     {
+        bg.sprite = Singleton<GuildUI>.Instance.crestBackgrounds[bg_i];
         bgBorder.sprite = Singleton<GuildUI>.Instance.crestBackgroundBorders[bg_i];
         bg.color = Singleton<GuildUI>.Instance.crestBackgroundColours[bg_color_i];
         // Icons are loaded on demand; when one is not loaded yet, the icon keeps whatever sprite

@@ -796,7 +796,7 @@ public class GuildInfoUI : GuildInfoBase
 		}
 		
 		// Reset scroll position.
-		guildMemberList.anchoredPosition = Vector2.zero;
+		searchResultsList.anchoredPosition = Vector2.zero;
 		
 		string language = Singleton<LocalisationManager>.Instance.LanguageInLocalToLanguageInEnglish(playerSearchLanguage.text);
 		int minimumFame = guildUI.searchMinFame;

@@ -1680,6 +1680,8 @@ public class GuildWarController : Singleton<GuildWarController>, IConfigResource
         if (GuildController.Instance.PlayerGuild == null)
         {
             APPDebug.LogError("GuildWarController - EndBattle: Player has left the Guild!!");
+            if (action != null)
+                action();
             return ;
         }
 
