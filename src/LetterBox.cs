@@ -34,6 +34,7 @@ public class LetterBox : Singleton<LetterBox>
 		{
 			// Snaps once within one unit, since Lerp alone never lands on the target.
 			CurrentHeight = DesiredHeight;
+			UpdateBars();
 		}
 	}
 	void UpdateBars()

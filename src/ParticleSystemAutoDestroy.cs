@@ -115,7 +115,7 @@ public class ParticleSystemAutoDestroy : MonoBehaviour {
 				}
 			}
 			if (Temp) {
-				FadingInLights = true;
+				FadingInLights = false;
 			}
 		}
 		
