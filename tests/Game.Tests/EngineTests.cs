@@ -1,6 +1,9 @@
 using UnityEngine;
 using Xunit;
 
+// Every test drives the one static engine, so none runs beside another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class EngineTests
 {
 	// src/DestroyEffect.cs destroys its parent when enabled: on an inactive child nothing happens until the child is
