@@ -5,9 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using Onboarding;
-using PlayerData.BattleMap;
-using PlayerData.Marketplace;
-using Progression.Packages;
 
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using APP;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -214,7 +213,7 @@ public class MilestoneRewardsController : MonoBehaviour
         }
 
         if (c == null)
-            APP.APPDebug.LogError("Couldn't find canvas to put rewards ui into");
+            APPDebug.LogError("Couldn't find canvas to put rewards ui into");
 
         GameObject p = Instantiate(prefab);
         // worldPositionStays false keeps the prefab's layout values relative to the canvas.

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using APP;
-using Assets.Mono.jalveDorData.Account;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

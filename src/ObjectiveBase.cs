@@ -152,7 +152,7 @@ public abstract class ObjectiveBase : MonoBehaviour, IConfigResource
     /**
      * Add progress, valid amounts are between 0 and (quantity - Progress)
      */
-    public int AddProgress(int amount)
+    public int AddProgress(int amount = 1)
     {
         if (amount > 0)
         {

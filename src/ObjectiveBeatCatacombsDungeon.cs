@@ -38,6 +38,6 @@ public class ObjectiveBeatCatacombsDungeon : ObjectiveCatacombs
 
     public override void Go()
     {
-        FrontEnd.Instance.OnLocationTapped(FrontEnd.MapLocation.Catacombs);
+        FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.DoomTower);
     }
 }

@@ -23,6 +23,6 @@ public class ObjectiveCollectCatacombsReward : ObjectiveCatacombs
     public override void Go()
     {
         // Go to The Gauntlet
-        FrontEnd.Instance.OnLocationTapped(FrontEnd.MapLocation.Catacombs);
+        FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.DoomTower);
     }
 }

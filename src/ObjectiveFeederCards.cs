@@ -13,7 +13,7 @@ public abstract class ObjectiveFeederCards : ObjectiveBase
 	[AdvancedInspector.Inspect("IsSpecificRarity")]
 	public Card.ECardRarity rarity;
 	
-	public override void GetConfig(ref CoreLib.ConfigBase o)
+	public override void GetConfig(ref ConfigBase o)
 	{
 		if (o == null) o = new ObjectiveHaveFeederCardsConfig();
 		base.GetConfig(ref o);

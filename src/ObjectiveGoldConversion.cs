@@ -9,7 +9,7 @@ public class ObjectiveGoldConversion : ObjectiveBase
         public bool multiUse;
     }
 
-    public override void GetConfig(ref CoreLib.ConfigBase o)
+    public override void GetConfig(ref ConfigBase o)
     {
         // The subclass config is created before the base call so the base fills its shared fields
         // into this object and the cast below succeeds.

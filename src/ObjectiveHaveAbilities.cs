@@ -10,7 +10,7 @@ public class ObjectiveHaveAbilities : ObjectiveBase
         public ArchetypeAbility.AbilityType abilityType;
     }
 
-    public override void GetConfig(ref CoreLib.ConfigBase o)
+    public override void GetConfig(ref ConfigBase o)
     {
         if (o == null) o = new ObjectiveHaveAbilityConfig();
         base.GetConfig(ref o);

@@ -10,7 +10,7 @@ public class ObjectiveHaveArchetype : ObjectiveArchetype
         public int level;
     }
 
-    public override void GetConfig(ref CoreLib.ConfigBase o)
+    public override void GetConfig(ref ConfigBase o)
     {
         if (o == null) o = new ObjectiveHaveArchetypeConfig();
         base.GetConfig(ref o);

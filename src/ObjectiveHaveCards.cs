@@ -56,7 +56,7 @@ public abstract class ObjectiveCards : ObjectiveBase
 		return requirement;
 	}
 
-	public override void GetConfig(ref CoreLib.ConfigBase o)
+	public override void GetConfig(ref ConfigBase o)
 	{
 		// The config is created here only when no subclass has already created one, so
 		// ObjectiveHaveCardsConfig survives this call.
@@ -156,7 +156,7 @@ public class ObjectiveHaveCards : ObjectiveCards
         public int level;
     }
 
-    public override void GetConfig(ref CoreLib.ConfigBase o)
+    public override void GetConfig(ref ConfigBase o)
     {
         if (o == null) o = new ObjectiveHaveCardsConfig();
         base.GetConfig(ref o);

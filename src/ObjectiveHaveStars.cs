@@ -22,7 +22,7 @@ public class ObjectiveHaveStars : ObjectiveStars
         int starsCollected = 0;
 
         // With Any, every difficulty counts, so a dungeon can contribute up to nine stars.
-        if (this.type == ObjectiveStars.Type.Any)
+        if (this.type == ObjectiveStars.EType.Location)
         {
             // A set location counts all of its dungeons, open or not.
             if (this.location)
@@ -114,7 +114,7 @@ public class ObjectiveHaveStars : ObjectiveStars
         get
         {
             // Any without a location has no text of its own and falls through to the empty string.
-            if (this.type == ObjectiveStars.Type.Any)
+            if (this.type == ObjectiveStars.EType.Location)
             {
                 if (this.location)
                 {

@@ -40,7 +40,7 @@ public class ObjectivePitFights : ObjectiveBase
 				);
 			return;
 		}
-		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Pit);
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
 		// The quest is stored on Pit after the location tap.
 		Pit.Instance.PitQuest = quest;
 	}

@@ -78,6 +78,6 @@ public class ObjectiveReachCatacombsWave : ObjectiveCatacombs
 
 	public override void Go()
 	{
-        FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Catacombs);
+        FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.DoomTower);
 	}
 }

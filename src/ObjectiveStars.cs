@@ -32,7 +32,7 @@ public abstract class ObjectiveStars : ObjectiveBase
 		return type == EType.Location;
 	}
 
-	public override void GetConfig(ref CoreLib.ConfigBase o)
+	public override void GetConfig(ref ConfigBase o)
 	{
 		if (o == null) o = new ObjectiveStarsConfig();
 		base.GetConfig(ref o);
@@ -117,7 +117,7 @@ public abstract class ObjectiveStars : ObjectiveBase
                     if (Singleton<DungeonManager>.Instance.IsDungeonOpen(location.dungeons[0], DungeonBase.EDungeonDifficulty.NORMAL))
                     {
                         FrontEnd.Instance.DungeonSequence = location;
-                        Singleton<WorldMap>.Instance.OpenDungeon(FrontEnd.Instance.DungeonSequence);
+                        Singleton<WorldMap>.Instance.OpenDungeon(FrontEnd.Instance.DungeonSequence, null);
                     }
                 }
                 else

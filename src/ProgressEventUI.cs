@@ -65,7 +65,7 @@ public class ProgressEventUI : MonoBehaviour {
             if(ProgressEvent.type == ProgressEvents.EventType.MissionComplete) {
                 Singleton<Onboarding.OnboardingManager>.Instance.SendEvent("MissionComplete");
             }
-            if(ProgressEvent.type == ProgressEvents.EventType.FameLevelUp) {
+            if(ProgressEvent.type == ProgressEvents.EventType.FameLevel) {
                 Singleton<Onboarding.OnboardingManager>.Instance.SendEvent("FameLevelUp");
             }
             Destroy(gameObject);

@@ -653,7 +653,7 @@ public class QuestManager : Singleton<QuestManager>, IConfigResource {
         }
     }
 
-    public void OnDungeonComplete(DungeonBase d, bool raided) {
+    public void OnDungeonComplete(DungeonBase d, bool raided = false) {
         ActiveQuests.ForEach(x => x.OnDungeonComplete(d, raided));
         ActivateNewQuestsIfNeeded();
     }

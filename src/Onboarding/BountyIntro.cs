@@ -1,7 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using FrontEnd;
-using Quest;
 
 namespace Onboarding
 {
@@ -27,7 +25,7 @@ namespace Onboarding
 
 			case "PulseBountyBoard":
 				PathedMapLocation BountyLoc = WorldMap.Instance.tavernSubLocations.Find(delegate(PathedMapLocation x) {
-					return x.location == MapLocation.Bounty;
+					return x.location == FrontEnd.MapLocation.Bounty;
 				});
 
 				if (BountyLoc) {
@@ -51,7 +49,7 @@ namespace Onboarding
 
 			case "OpenBountyBoard":
 				PathedMapLocation bountyLoc = WorldMap.Instance.tavernSubLocations.Find(delegate(PathedMapLocation x) {
-					return x.location == MapLocation.Bounty;
+					return x.location == FrontEnd.MapLocation.Bounty;
 				});
 
 				if (bountyLoc) {
@@ -76,7 +74,7 @@ namespace Onboarding
 				}
 
 				PathedMapLocation BountyLoc2 = WorldMap.Instance.tavernSubLocations.Find(delegate(PathedMapLocation x) {
-					return x.location == MapLocation.Bounty;
+					return x.location == FrontEnd.MapLocation.Bounty;
 				});
 
 				if (BountyLoc2) {
@@ -144,7 +142,7 @@ namespace Onboarding
 		{
 			SM.SendEvent("BountyCardClicked");
 			// This restriction stays until the "Finished" state clears it.
-			FrontEnd.Instance.teamOrderWindow.SetPartyRestriction(PartyRequirement.SpecificArchetype, BountyManager.Instance.BountyOnboardingArchetype);
+			FrontEnd.Instance.teamOrderWindow.SetPartyRestriction(Quest.PartyRequirement.SpecificArchetype, BountyManager.Instance.BountyOnboardingArchetype);
 			GameObject card = BountiesUI.Instance.GetFirstBountyCard();
 			Button cardButton = card.GetComponent<Button>();
 			if (cardButton)
@@ -156,7 +154,7 @@ namespace Onboarding
 
 		#region IDisableMapItems implementation
 
-		public bool IsDisabled (MapLocation location)
+		public bool IsDisabled (FrontEnd.MapLocation location)
 		{
 			return false; // other items can be clicked
 		}

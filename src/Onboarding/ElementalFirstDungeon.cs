@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using SXML;
 
 namespace Onboarding
 {
@@ -253,7 +252,7 @@ namespace Onboarding
 			// one-member team is built from the player's current archetype.
 			if (change.To == "GoToBattle")  {
 				Session s = Singleton<Session>.Instance;
-				Player.Player p = s.Player;
+				Player p = s.Player;
 				p.OnLocationIntroduced(dungeonSequence.Id);
 				DungeonFlow df = Singleton<DungeonFlow>.Instance;
 				df.Dungeon = dungeon;

@@ -199,7 +199,7 @@ namespace Onboarding
 				DisableButton(Singleton<CardManagement>.Instance.collectionButton.gameObject);
 				Singleton<CardManagement>.Instance.editDeckButton.gameObject.AddComponent<UIPulse>();
 
-                foreach (var hero in Singleton<CardManagement>.Instance.heroes)
+                foreach (Transform hero in Singleton<CardManagement>.Instance.heroes)
                 {
 					hero.gameObject.AddComponent<UIPulse>();
                 }
@@ -416,11 +416,8 @@ namespace Onboarding
                 {
                     p.Remove();
                 }
-                foreach (var hero in Singleton<CardManagement>.Instance.heroes)
+                foreach (Transform hero in Singleton<CardManagement>.Instance.heroes)
                 {
-                    // A pulse is added and then removed at once, which runs Remove on every hero
-                    // whether or not it still had a pulse.
-                    hero.gameObject.AddComponent<UIPulse>();
                     p = hero.GetComponent<UIPulse>();
                     if (p != null)
                     {

@@ -162,7 +162,7 @@ namespace Onboarding
 
                 AddPulse(Singleton<CardManagement>.Instance.editDeckButton.gameObject);
 
-                foreach (var hero in Singleton<CardManagement>.Instance.heroes)
+                foreach (Transform hero in Singleton<CardManagement>.Instance.heroes)
                 {
                     var heroCollectionItem = hero.GetComponentInChildren<HeroCollectionItem>();
 
@@ -338,7 +338,7 @@ namespace Onboarding
                     EnableButton(cardButtonInDeck.gameObject);
                 }
 
-                foreach (var hero in Singleton<CardManagement>.Instance.heroes)
+                foreach (Transform hero in Singleton<CardManagement>.Instance.heroes)
                 {
                     var p = hero.gameObject.GetComponent<UIPulse>();
                     if (p != null)

@@ -26,9 +26,9 @@ namespace Onboarding
             if (Singleton<Session>.Instance.Player.FameLevel > 0 && Singleton<ProgressEvents>.Instance && Singleton<ProgressEvents>.Instance.CurrentEventUI)
             {
                 var ui = Singleton<ProgressEvents>.Instance.CurrentEventUI.GetComponent<ProgressEventUI>();
-                // Only message events with a mentor text field are used; other progress events are
+                // Only fame level events with a mentor text field are used; other progress events are
                 // left alone and the step waits.
-                if (ui && ui.ProgressEvent != null && ui.ProgressEvent.type == ProgressEvents.Event.Type.Message && ui.mentorText)
+                if (ui && ui.ProgressEvent != null && ui.ProgressEvent.type == ProgressEvents.EventType.FameLevel && ui.mentorText)
                 {
                     // Requires at least one message; Messages[0] throws when the list is empty.
                     ui.mentorText.text = Messages[0].BodyText.Localise();

@@ -1,8 +1,5 @@
 using UnityEngine;
 using System;
-using FrontEnd;
-using MaterialUI;
-using I2.Loc;
 
 namespace Onboarding
 {
@@ -49,7 +46,7 @@ namespace Onboarding
 			// and the next line throws.
 			var config = o as HireBreeConfig;
 			ForcedArchetype = Singleton<ConfigResourceManager>.Instance.GetResource<Archetype>(config.forcedArchetype);
-			hireBreeQuest = Load<Quest>(config.hireBreeQuestId);
+			hireBreeQuest = ConfigBase.Load<Quest>(config.hireBreeQuestId);
 		}
 
 		#region ConfigPatch
@@ -133,7 +130,7 @@ namespace Onboarding
 			{
 				SendEvent("BreeInParty");
 			}
-			else if (SM.CurrentState == "Inactive" && FrontEnd.FrontEnd.Instance && Session.Instance.Player.FameLevel > 0)
+			else if (SM.CurrentState == "Inactive" && FrontEnd.Instance && Session.Instance.Player.FameLevel > 0)
 			{
 				// Closing the quest list comes first, so the objective is only sent once QuestUI
 				// reaches "Inactive", which may be a later frame.

@@ -1,10 +1,6 @@
 using System.Collections.Generic;
-using FrontEnd;
 using UnityEngine;
-using MaterialUI;
-using FSM;
 using System.Xml.Serialization;
-using I2.Loc;
 
 namespace Onboarding
 {
@@ -60,7 +56,7 @@ namespace Onboarding
 		{
 			if (e == "Map")
 			{
-				DisableButton(FrontEnd.FrontEnd.Instance.inventorySideButton);
+				DisableButton(FrontEnd.Instance.inventorySideButton);
 			}
 
 			if (SM.HasTransition(e))

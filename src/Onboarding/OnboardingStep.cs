@@ -505,13 +505,13 @@ namespace Onboarding
 		
 		
 		
-		protected OnboardingMessageUI CreateNextMessageUI(Action on_click_ok)
+		protected OnboardingMessageUI CreateNextMessageUI(Action on_click_ok = null)
 		{
 			OnboardingMessageUI messageUI = CreateMessageUI(CurrentMessage++, on_click_ok);
 			return messageUI;
 		}
 		
-		protected OnboardingMessageUI CreateMessageUI( int message_i, Action on_click_ok)
+		protected OnboardingMessageUI CreateMessageUI( int message_i, Action on_click_ok = null)
 		{
 			// Only one message exists at a time; the previous one is destroyed first.
 			DestroyUIElement();
@@ -617,7 +617,7 @@ namespace Onboarding
 		
 		
 		
-		protected ConversationUI CreateNextConversation(Action on_click_ok, Action<int> onAdvance = null)
+		protected ConversationUI CreateNextConversation(Action on_click_ok = null, Action<int> onAdvance = null)
 		{
 			ConversationUI conversationUI = CreateConversationUI(CurrentConversation++, on_click_ok, onAdvance);
 			return conversationUI;

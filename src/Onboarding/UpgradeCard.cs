@@ -91,12 +91,12 @@ namespace Onboarding
 
 		#region IDisableMapItems implementation
 		/// <summary>
-		/// Locks Dungeon1 on the map while this step is active so the player cannot leave for a
+		/// Locks the Campaign on the map while this step is active so the player cannot leave for a
 		/// mission mid-tutorial.
 		/// </summary>
 		public bool IsDisabled (FrontEnd.MapLocation location)
 		{
-			if(location == FrontEnd.MapLocation.Dungeon1)
+			if(location == FrontEnd.MapLocation.Campaign)
 			{
 				if(SM.CurrentState == OnboardingSM.StateInactive)
 				{

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using OnboardingMessageUI = TextureDisplayMessageUI;
 using UnityEngine;
 
 namespace Onboarding
@@ -102,7 +101,7 @@ namespace Onboarding
             // Keeps the first enemy hidden every frame until Intro reactivates it.
             if (SM.CurrentState == "PreIntro")
             {
-                var enemies = Game.Instance.GetEnemies();
+                var enemies = Game.Instance.GetEnemies(0);
                 if (enemies.Count > 0)
                 {
                     //Enemy
@@ -111,7 +110,7 @@ namespace Onboarding
             }
             else if (SM.CurrentState == "WaitForDragonIdle")
             {
-                var enemies = Game.Instance.GetEnemies();
+                var enemies = Game.Instance.GetEnemies(0);
                 if (enemies.Count > 0)
                 {
                     // Waits for the first enemy's current action to finish, then lifts the
@@ -125,7 +124,7 @@ namespace Onboarding
             }
             else if (SM.CurrentState == "CastBubble")
             {
-                var allies = Game.Instance.GetAllies();
+                var allies = Game.Instance.GetAllies(0);
                 // Only fires with exactly one ally, and only once that ally can play a card.
                 if (allies.Count == 1)
                 {
@@ -196,14 +195,14 @@ namespace Onboarding
                 // Keeps the letterbox up after the conversation; WaitForDragonIdle turns it off
                 // once the enemy is idle.
                 m.LeaveLetterboxed = true;
-                var enemies = Game.Instance.GetEnemies();
+                var enemies = Game.Instance.GetEnemies(0);
                 if (enemies.Count > 0)
                 {
                     enemies[0].Performer.gameObject.SetActive(true);
                     enemies[0].Performer.DoIntro();
                 }
 
-                var allies = Game.Instance.GetAllies();
+                var allies = Game.Instance.GetAllies(0);
                 foreach (var combatant in allies)
                 {
                     if (combatant.Archetype.Id == breeArchetype.Id)
@@ -236,7 +235,7 @@ namespace Onboarding
             }
             else if (change.To == "CastBubble")
             {
-                var allies = Game.Instance.GetAllies();
+                var allies = Game.Instance.GetAllies(0);
                 foreach (var combatant in allies)
                 {
                     // Gives every ally a bubble shield, wired up by hand in this order: level
@@ -253,7 +252,7 @@ namespace Onboarding
             else if (change.To == "CastLB")
             {
                 CreateNextMessageUI();
-                var allies = Game.Instance.GetAllies();
+                var allies = Game.Instance.GetAllies(0);
                 if (allies.Count > 0 && allies[0].LimitBreakCard)
                 {
                     var dmgCharge = allies[0].LimitBreakCard.GetComponent<DamageCharge>();
@@ -271,7 +270,7 @@ namespace Onboarding
             else if (change.To == "LBOutro")
             {
                 GameCamera.SetAdjustForHeight(false);
-                var enemies = Game.Instance.GetEnemies();
+                var enemies = Game.Instance.GetEnemies(0);
                 if (enemies.Count > 0)
                 {
                     enemies[0].Performer.gameObject.SetActive(true);
