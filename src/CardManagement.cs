@@ -13,6 +13,12 @@ using Debug = UnityEngine.Debug;
 /// state machine. The activation entries added in Start show and hide objects for each state.
 /// </summary>
 public class CardManagement : Singleton<CardManagement> {
+    public const string StateChooseHero = "ChooseHero";
+    public const string StateCardDetails = "CardDetails";
+    public const string StateUpgrade = "Upgrade";
+    public const string StateDeck = "Deck";
+    public const string EventBack = "Back";
+
 
     /// <summary>
     /// SwitchSorting cycles in declaration order, and each upper-cased name forms a label key.

@@ -8,6 +8,8 @@ using System.Collections.Generic;
 /// </summary>
 public class DungeonCompletion : Singleton<DungeonCompletion>
 {
+	public const string EventDeactivate = "Deactivate";
+
 	public Dictionary<Archetype, float> StartingLevels;
 	public int startingStars;
 	public int kills;
