@@ -402,17 +402,11 @@ public class DailyQuests : Singleton<DailyQuests>, IConfigResource
     }
 
     /// <summary>
-    /// Rewards are indexed by subcategory value; an empty list returns null rather than an empty
-    /// list.
+    /// Rewards are indexed by subcategory value.
     /// </summary>
     public List<RewardContainer> GetRewards(Quest.ESubcategory category)
     {
-        if (dailyQuestRewards[(int)category].rewards.Count > 0)
-        {
-            return dailyQuestRewards[(int)category].rewards;
-        }
-
-        return null;
+        return dailyQuestRewards[(int)category].rewards;
     }
 
     #region IConfigResource implementation

@@ -380,12 +380,12 @@ public class Mission : MonoBehaviour, IConfigResource
 		if ( missionType == Type.UpgradeCards )
 		{
 			var total_amount = progress;
-			if ( haveCardsData.Match(card) )
+			if ( upgradeCardsData.Match(card) )
 			{
 				total_amount += levels;
 			}
 
-			// The difference is levels when the card matches haveCardsData and 0 otherwise. A zero
+			// The difference is levels when the card matches upgradeCardsData and 0 otherwise. A zero
 			// difference is ignored by AddProgress.
 			AddProgress ( total_amount - progress );
 		}

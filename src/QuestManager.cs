@@ -99,8 +99,7 @@ public class QuestManager : Singleton<QuestManager>, IConfigResource {
                 } else {
                     CompletedQuests.Add(quest_id);
 
-                    // Only regular quests feed chapter progress here, whereas CompleteQuest counts
-                    // every non-Achievement quest.
+                    // Only regular quests feed chapter progress.
                     if (q.IsRegularQuest()) {
                         CompletedChapterQuests.Add(quest_id);
                     }
@@ -155,7 +154,7 @@ public class QuestManager : Singleton<QuestManager>, IConfigResource {
         // selection at the end of this method already treats q as done.
         CompletedQuests.Add(q.Id);
 
-        if (q.questCategory != Quest.ECategory.Achievement) {
+        if (q.IsRegularQuest()) {
             CompletedChapterQuests.Add(q.Id);
         }
 

@@ -841,7 +841,7 @@ public class QuestUI : Singleton<QuestUI>
         Singleton<FrontEnd>.Instance.activeRewardsReceivedUI = go;
         collection.Clear();
 
-        collection.Initialise(representativeRewards, null, representativeFeederCardRewards, null, null, representativeMaterialRewards, null, null, null, null, true, true, true);
+        collection.Initialise(representativeRewards, null, representativeFeederCardRewards, null, null, representativeMaterialRewards, representativeCardRewards, null, null, null, true, true, true);
         collection.Layout();
         collection.Reveal(rewardsReceivedUI.RewardAppearTime, rewardsReceivedUI.PerRewardDelay, rewardsReceivedUI.RewardAudio, collection.transform, () => { }, 0);
         // The "chapter" rewards are cleared after the popup has been built, so they are shown
