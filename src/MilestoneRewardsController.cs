@@ -60,12 +60,11 @@ public class MilestoneRewardsController : MonoBehaviour
         float previousMilestoneCompletion =
             Milestones.FindAll(x => x.score <= counting).Count;
 
-        // What is the completion of the currently worked on milestone?
-        float counterToNextMilestone = (counting - GetPreviousMilestoneScore((int) counting)) /
+        // What is the completion of the currently worked on milestone? None once all are reached.
+        float counterToNextMilestone = previousMilestoneCompletion == Milestones.Count ? 0.0f :
+            (counting - GetPreviousMilestoneScore((int) counting)) /
             (float) (GetNextMilestoneScore((int) counting) - GetPreviousMilestoneScore((int) counting));
 
-        // Past the last milestone the next score is 0, so the fraction goes negative. At 35 with
-        // milestones 10, 20 and 30: (3 + 5/-30) / 3 is about 0.94, not 1.
         return (previousMilestoneCompletion + counterToNextMilestone) / Milestones.Count;
     }
 

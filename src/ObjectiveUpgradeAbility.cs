@@ -116,11 +116,13 @@ public class ObjectiveUpgradeAbility : ObjectiveBase
 			{
 				//check if complete
 				bool completed = false;
+				bool atMaxLevel = false;
 				foreach(Archetype a in Singleton<Session>.Instance.Player.Archetypes)
 				{
 					//check they're at max level
 					if(q.IsHeroCorrect(a) && a.Level == Singleton<Session>.Instance.Player.ArchetypeLevelCap)
 					{
+						atMaxLevel = true;
 						foreach (ArchetypeAbility aa in a.Abilities)
 						{
 						    if(aa.Level < aa.LevelCap)
@@ -131,9 +133,8 @@ public class ObjectiveUpgradeAbility : ObjectiveBase
 					}
 				}
 				
-				// With no matching max-level heroes the flag stays false, so progress is still
-				// added.
-				if(!completed)
+				// Progress needs a matching max-level hero with every ability at its cap.
+				if(atMaxLevel && !completed)
 				{
 					return AddProgress(1);
 				}

@@ -470,9 +470,8 @@ namespace Onboarding
 					}
 					
 					LayoutElement le = messageUI.MessageBody.GetComponent<LayoutElement>();
-					// The width override applies only when OverrideWidth is greater than
-					// message_i; 0 leaves the prefab width.
-					if(le != null && Messages[message_i].OverrideWidth > message_i)
+					// 0 leaves the prefab width.
+					if(le != null && Messages[message_i].OverrideWidth > 0)
 					{
 						le.preferredWidth = Messages[message_i].OverrideWidth;
 					}

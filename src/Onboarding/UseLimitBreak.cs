@@ -47,6 +47,14 @@ namespace Onboarding
             breeDeck = ConfigBase.Load<Card>(config.breeDeck);
         }
 
+        public override void ApplyConfigPatches()
+        {
+            if (ConfigPatchManager.Instance != null)
+            {
+                ConfigPatchManager.Instance.ApplyConfigPatches<UseLimitBreakConfig>(this);
+            }
+        }
+
         /// <summary>
         /// Only forwards events the current state can act on, so callers learn from the return
         /// value whether it was consumed.
