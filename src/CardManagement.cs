@@ -19,7 +19,6 @@ public class CardManagement : Singleton<CardManagement> {
     public const string StateDeck = "Deck";
     public const string EventBack = "Back";
 
-
     /// <summary>
     /// SwitchSorting cycles in declaration order, and each upper-cased name forms a label key.
     /// </summary>
