@@ -1,0 +1,7 @@
+/// <summary>
+/// A GameObject reference that is filled in at run time (see RuntimeReference).
+/// </summary>
+[System.Serializable]
+public class RuntimeGameObjectReference : RuntimeReference<UnityEngine.GameObject>
+{
+}
