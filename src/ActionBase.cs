@@ -453,7 +453,7 @@ public class ActionBase : MonoBehaviour
 				{
 					foreach (Performer current2 in this.TargetList)
 					{
-						if (this.Card && this.Card.CardType == CardType.Spell)
+						if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 						{
 							if (current2.Combatant.Faction != this.Performer.Combatant.Faction)
 							{
@@ -478,7 +478,7 @@ public class ActionBase : MonoBehaviour
 					{
 						for (int i = 0; i < this.TargetList.Count; i++)
 						{
-							if (this.Card && this.Card.CardType == CardType.Spell)
+							if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 							{
 								if (this.TargetList[i].Combatant.Faction != this.Performer.Combatant.Faction)
 								{
@@ -526,7 +526,7 @@ public class ActionBase : MonoBehaviour
 					value.DestroyInstances();
 					foreach (Performer current2 in this.TargetList)
 					{
-						if (this.Card && this.Card.CardType == CardType.Spell)
+						if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 						{
 							if (current2.Combatant.Faction != this.Performer.Combatant.Faction)
 							{
@@ -570,7 +570,7 @@ public class ActionBase : MonoBehaviour
 					value.DestroyInstances();
 					foreach (Performer current2 in this.TargetList)
 					{
-						if (this.Card && this.Card.CardType == CardType.Spell)
+						if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 						{
 							if (current2.Combatant.Faction != this.Performer.Combatant.Faction)
 							{
@@ -627,7 +627,7 @@ public class ActionBase : MonoBehaviour
 		bool flag2 = false;
 		// The blocked effect applies only to a spell's target impact prop on a shielded performer
 		// of the other faction, and only when this action can be blocked.
-		if (this.CanBeBlocked && this.Card && this.Card.CardType == CardType.Spell && performer.HasShieldEffect && prop_name == this.ImpactTargetProp && performer.Combatant && this.Performer.Combatant && performer.Combatant.Faction != this.Performer.Combatant.Faction)
+		if (this.CanBeBlocked && this.Card && this.Card.CardType == Card.ECardType.Attack && performer.HasShieldEffect && prop_name == this.ImpactTargetProp && performer.Combatant && this.Performer.Combatant && performer.Combatant.Faction != this.Performer.Combatant.Faction)
 		{
 			flag2 = true;
 			if (Singleton<Globals>.Instance.genericBlockedEffectPrefab)
@@ -940,7 +940,7 @@ public class ActionBase : MonoBehaviour
 
 	public void OnTauntStateChanged()
 	{
-		if (this.Card && this.Card.CardType == CardType.Spell)
+		if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 		{
 			bool flag = true;
 			// For spells, if taunt rules no longer allow the current target, a random targetable
@@ -1323,7 +1323,7 @@ public class ActionBase : MonoBehaviour
 			}
 		}
 		// Limit-break camera events are honoured only for the player's faction.
-		if (this.Performer && this.Performer.Combatant && this.Performer.Combatant.Faction == Faction.Player)
+		if (this.Performer && this.Performer.Combatant && this.Performer.Combatant.Faction == 0)
 		{
 			if (name == "LBCamOn")
 			{
@@ -1424,7 +1424,7 @@ public class ActionBase : MonoBehaviour
 						}
 						for (int i = 1; i < this.TargetList.Count; i++)
 						{
-							if (this.Card.CardType != CardType.Spell || this.TargetList[i].Combatant.Faction != this.Performer.Combatant.Faction)
+							if (this.Card.CardType != Card.ECardType.Attack || this.TargetList[i].Combatant.Faction != this.Performer.Combatant.Faction)
 							{
 								ParticleProjectile particleProjectile = this.CloneProjectile(component, false);
 								if (particleProjectile)
@@ -1568,7 +1568,7 @@ public class ActionBase : MonoBehaviour
 			{
 				for (int i = 0; i < this.TargetList.Count; i++)
 				{
-					if (this.Card.CardType != CardType.Spell || this.TargetList[i].Combatant.Faction != this.Performer.Combatant.Faction)
+					if (this.Card.CardType != Card.ECardType.Attack || this.TargetList[i].Combatant.Faction != this.Performer.Combatant.Faction)
 					{
 						if (this.TargetList[i] != target_combatant)
 						{

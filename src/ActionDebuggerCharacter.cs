@@ -96,7 +96,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
 
 		// Player fighters and Pit mode take their cards from the archetype's play-card abilities.
 		// These replace the combatant's card list before ResetCards.
-		if (combatant.Faction == CombatantDefinition.Faction.Player || Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Pit)
+		if (combatant.Faction == 0 || Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Pit)
 		{
 			if (combatant.Archetype)
 			{
@@ -167,7 +167,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
 			}
 		}
 
-		if (MyCombatant.Faction == CombatantDefinition.Faction.Player || Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Pit)
+		if (MyCombatant.Faction == 0 || Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Pit)
 		{
 			for (int i = 0; i < Singleton<ArchetypeManager>.Instance.archetypes.Count; i++)
 			{
@@ -300,7 +300,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
 
 	public void SelectCharacter(int i)
 	{
-		if (MyCombatant.Faction == CombatantDefinition.Faction.Player || Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Pit)
+		if (MyCombatant.Faction == 0 || Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Pit)
 		{
 			StartCoroutine(CreatePlayerArchetype(i));
 		}
@@ -395,7 +395,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
 
 			if (faction != -1 && index != -1)
 			{
-				ActionDebugger.SelectedCombatant = Game.Instance.GetAllies((CombatantDefinition.Faction)faction)[index];
+				ActionDebugger.SelectedCombatant = Game.Instance.GetAllies(faction)[index];
 				ActionDebugger.UpdateSelectedCard();
 			}
 
@@ -416,7 +416,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
 	{
 		// enemy_i becomes MyCombatant's position among the player's enemies, which is also its
 		// slot in ActionDebugger.Enemies.
-		var enemies = Game.Instance.GetEnemies(CombatantDefinition.Faction.Player);
+		var enemies = Game.Instance.GetEnemies(0);
 		int enemy_i = 0;
 
 		foreach (var item in enemies)
@@ -505,7 +505,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
 
 		if (faction != -1 && index != -1)
 		{
-			ActionDebugger.SelectedCombatant = Game.Instance.GetAllies((CombatantDefinition.Faction)faction)[index];
+			ActionDebugger.SelectedCombatant = Game.Instance.GetAllies(faction)[index];
 			ActionDebugger.UpdateSelectedCard();
 		}
 

@@ -43,7 +43,7 @@ public class ActivationController
         if (allow_hiding) {
             UIShowHide ush = g.GetComponent<UIShowHide>();
             if (ush)
-                ush.InitialState = f() ? UIShowHide.EState.Shown : UIShowHide.EState.Hidden;
+                ush.InitialState = f() ? UIShowHide.EState.Showing : UIShowHide.EState.Hidden;
         }
     }
 

@@ -1,5 +1,3 @@
-using SimpleFSM;
-using Spine.Unity;
 using UnityEngine;
 
 /// <summary>

@@ -176,7 +176,7 @@ public class BattleCrescendoManager : Singleton<BattleCrescendoManager>, IConfig
 	{
 		if (Singleton<ConfigPatchManager>.Instance != null)
 		{
-			Singleton<ConfigPatchManager>.Instance.ApplyConfigPatches<BattleCrescendoManagerConfig>(this, deleteConfig: false);
+			Singleton<ConfigPatchManager>.Instance.ApplyConfigPatches<BattleCrescendoManagerConfig>(this, force: false);
 		}
 	}
 }

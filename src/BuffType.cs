@@ -53,7 +53,7 @@ public class BuffType
 	/// </summary>
 	private List<string> RestrictCardSpeeds()
 	{
-		return UserDefinedEnum.Restrict("CardSpeeds", CardSpeed);
+		return UserDefinedEnum.Restrict("CardSpeeds", CardSpeed, false);
 	}
 
 	/// <summary>

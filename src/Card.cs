@@ -1558,8 +1558,8 @@ public class Card : EffectTarget, ICardFeeder, IConfigResource
             healthModifier.AdditionalModifiers = new List<string>();
         }
 
-        List<CardStatsModifier> cardStatModifiers = GetActiveEffectsOfType<CardStatsModifier>();       
-        List<AddModifiers> addModifiers = GetActiveEffectsOfType<AddModifiers>();
+        List<CardStatsModifier> cardStatModifiers = GetActiveEffectsOfType<CardStatsModifier>(true);       
+        List<AddModifiers> addModifiers = GetActiveEffectsOfType<AddModifiers>(true);
 
         foreach (DealDamage dd in GetEffectsToCast<DealDamage>())
         {
@@ -1568,7 +1568,7 @@ public class Card : EffectTarget, ICardFeeder, IConfigResource
             // Without an owner, damage gets only the neutral combined factor and absolute value.
             if (Owner)
             {
-                List<HealthModificationScaler> healthModifiers = GetActiveEffectsOfType<HealthModificationScaler>();
+                List<HealthModificationScaler> healthModifiers = GetActiveEffectsOfType<HealthModificationScaler>(true);
                 foreach (HealthModificationScaler healthModifier in healthModifiers)
                 {
                     if (WillExpireBeforeCast(healthModifier))
@@ -1576,7 +1576,7 @@ public class Card : EffectTarget, ICardFeeder, IConfigResource
                         continue;
                     }
                     // we do not apply "debuff" effects to damage
-                    if (healthModifier.Direction == HealthModificationScaler.Directional.Up)
+                    if (healthModifier.Direction == HealthModificationScaler.ModifierDirection.Dealing)
                     {
                         if (healthModifier.Match(dd))
                         {
@@ -1917,7 +1917,7 @@ public class Card : EffectTarget, ICardFeeder, IConfigResource
                     if (healthModificationScaler)
                     {
                         bool applyToCardDamage = true;
-                        if (healthModificationScaler.Direction == HealthModificationScaler.Directional.Up && this.CardType != ECardType.Attack)
+                        if (healthModificationScaler.Direction == HealthModificationScaler.ModifierDirection.Dealing && this.CardType != ECardType.Attack)
                         {
                             applyToCardDamage = false;
                         }
@@ -2269,13 +2269,13 @@ public class Card : EffectTarget, ICardFeeder, IConfigResource
         List<Targeting> effects = GetEffectsToCast<Targeting>();
         if (effects.Count > 0)
         {
-            // An attack card's primary effect is the first enemy-targeting effect that has a
-            // target mode; it may be null. Other card types use the first effect.
+            // An attack card's primary effect is the first enemy-targeting effect that is not a
+            // Self one; it may be null. Other card types use the first effect.
             if (this.CardType == ECardType.Attack)
             {
                 for (int i = 0; i < effects.Count; ++i)
                 {
-                    if (effects[i].TargetMode != Targeting.ETargetMode.None && 
+                    if (effects[i].TargetMode != Targeting.ETargetMode.Self && 
                         effects[i].TargetFaction == Targeting.ETargetFaction.Enemy)
                     {
                         result = effects[i];

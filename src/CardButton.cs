@@ -884,10 +884,10 @@ public class CardButton : MonoBehaviour, IOnDemandDisplayStatus
             RequiresHeroIcon.gameObject.SetActive(false);
             if (Singleton<Session>.Instance && Singleton<Session>.Instance.Player && !Singleton<Session>.Instance.Player.CanEquip(card))
             {
-                // A card with no class and neutral element shows one fixed archetype's icon.
+                // A Melee card with neutral element shows one fixed archetype's icon.
                 // Otherwise every archetype able to equip the card sets the icon, so the last
                 // match in the list wins.
-                if (card.archetypeClass == Archetype.EClass.None && card.CardElement == Card.ECardElement.Neutral)
+                if (card.archetypeClass == Archetype.Class.Melee && card.CardElement == Card.ECardElement.Neutral)
                 {
                     foreach (Archetype arch in Singleton<ArchetypeManager>.Instance.archetypes)
                     {

@@ -716,26 +716,26 @@ public abstract class CardEffectBase : EvolutionTarget, IConfigResource
 						{
 							// For example DefenceUp with a TurnCharge active looks up
 							// "EFFECT_DEFENCEUP_ACTIVE_ACTIONS".
-							return ("EFFECT_" + name + "_ACTIVE_" + timeType).Localise(currentCounter, valueString);
+							return string.Format(("EFFECT_" + name + "_ACTIVE_" + timeType).Localise(), currentCounter, valueString);
 						}
 						else
 						{
 							if (DisplayTargetTypeInInfo)
-								return ("EFFECT_" + name + "_" + timeType + "_" + targeting.TargetMode.ToString().ToUpper()).Localise(currentCounter, valueString);
+								return string.Format(("EFFECT_" + name + "_" + timeType + "_" + targeting.TargetMode.ToString().ToUpper()).Localise(), currentCounter, valueString);
 							else
-								return ("EFFECT_" + name + "_" + timeType).Localise(currentCounter, valueString);
+								return string.Format(("EFFECT_" + name + "_" + timeType).Localise(), currentCounter, valueString);
 						}
 					}
 					else if (targeting is CardTargeting)
 					{
 						if (active)
 						{
-							return ("EFFECT_" + name + "_ACTIVE_" + timeType).Localise(currentCounter, valueString);
+							return string.Format(("EFFECT_" + name + "_ACTIVE_" + timeType).Localise(), currentCounter, valueString);
 						}
 						else
 						{
 							// Inactive card info shows the total count, not the remaining count.
-							return ("EFFECT_" + name + "_CARD_" + timeType).Localise(numTotalCounter, valueString);
+							return string.Format(("EFFECT_" + name + "_CARD_" + timeType).Localise(), numTotalCounter, valueString);
 						}
 					}
 				}
@@ -743,7 +743,7 @@ public abstract class CardEffectBase : EvolutionTarget, IConfigResource
 				{
 					if ((targeting as CardTargeting).DeckEffectorText != string.Empty)
 					{
-						return (targeting as CardTargeting).DeckEffectorText.Localise() + ": " + ((timeType + "_REMAINING").Localise(currentCounter, valueString));
+						return (targeting as CardTargeting).DeckEffectorText.Localise() + ": " + (string.Format((timeType + "_REMAINING").Localise(), currentCounter, valueString));
 					}
 				}
 			}

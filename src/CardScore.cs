@@ -39,7 +39,7 @@ public class CardScore
 					{
 						continue;
 					}
-					else if (target.TargetMode == Targeting.ETargetMode.All ||
+					else if (target.TargetMode == Targeting.ETargetMode.Multi ||
 							 target.TargetFaction != Targeting.ETargetFaction.Enemy)
 					{
 						continue;
@@ -172,7 +172,7 @@ public class CardScore
 		}
 
 		if (Card.GetComponentInChildren<DisableCard>() != null ||
-			Card.CurrentState != Card.ECardState.Enabled)
+			Card.CurrentState != Card.ECardState.Inactive)
 		{
 			Score = 0;
 		}

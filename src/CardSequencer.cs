@@ -119,7 +119,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 							Card card = target.GetComponent<Card>();
 							if (card && card.CardButton)
 							{
-								if (effect.TargetFaction == Targeting.ETargetFaction.Friendly)
+								if (effect.TargetFaction == Targeting.ETargetFaction.Ally)
                                     card.CardButton.ShutdownParticleEffect("TargetedFriendly", true);
                                 else
                                     card.CardButton.ShutdownParticleEffect("Targeted", true);
@@ -266,7 +266,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
         bool action_finished = true;
 
         // this will be null if this is a debug card
-        if (Action && Action.CurrentState != ActionBase.ActionState.Finished)
+        if (Action && Action.CurrentState != ActionBase.State.Inactive)
         {
             action_finished = false;
         }
@@ -360,7 +360,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
                         Card card = target.GetComponent<Card>();
                         if (card && card.CardButton)
                         {
-                            if (card_targeting.TargetFaction == Targeting.ETargetFaction.Friendly)
+                            if (card_targeting.TargetFaction == Targeting.ETargetFaction.Ally)
                                 card.CardButton.ShutdownParticleEffect("TargetedFriendly", false);
                             else
                                 card.CardButton.ShutdownParticleEffect("Targeted", false);
@@ -681,7 +681,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 
                     // Offensive damage on an enemy with a shield shows no activation text unless
                     // its status type ignores shields.
-                    bool no_floaty_text_because_of_shields1 = Card.CardType == Card.ECardType.Offensive && Card.Owner && combatant.Faction != Card.Owner.Faction &&
+                    bool no_floaty_text_because_of_shields1 = Card.CardType == Card.ECardType.Attack && Card.Owner && combatant.Faction != Card.Owner.Faction &&
                                                 damage != null && combatant.CurrentShield != null;
 
                     // check to see if this effect even cares about shields
@@ -713,7 +713,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
                         Perk perk = effect.GetComponent<Perk>();
                         // Effects with their own floaty text, perks, or status type None show no
                         // activation text.
-                        if (text == null && perk == null && ce.StatusEffectType != StatusEffect.TYPE.None)
+                        if (text == null && perk == null && ce.StatusEffectType != Card.ECardEffect.None)
                         {
                             CombatantLog.CreateFloater(Game.FloatyTextType.Generic, combatant, ce.StatusEffectActivate);
                         }
@@ -785,7 +785,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
                             {
                                 if (perk_activator == null || perk_activator.PerkedUp)
                                 {
-                                    if (card_targeting.TargetFaction == Targeting.ETargetFaction.Friendly)
+                                    if (card_targeting.TargetFaction == Targeting.ETargetFaction.Ally)
                                     {
                                         card.CardButton.CreateParticleEffect("TargetedFriendly", true, true);
                                     }
@@ -834,7 +834,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
         foreach (Targeting targeting in Card.GetEffectsToCast<Targeting>())
         {
 			// Only offensive cards roll dodges, and only for enemy-faction targeting.
-			if (Card.CardType == Card.ECardType.Offensive &&
+			if (Card.CardType == Card.ECardType.Attack &&
 				targeting && targeting.TargetFaction == Targeting.ETargetFaction.Enemy)
             {
                 List<GameObject> new_targets = targeting.GetTargets();

@@ -156,14 +156,14 @@ public class CardTargeting : Targeting
 		// weed out bad targets
 		foreach (Card target in targets)
 		{
-			// Only cards that are not limit break and are in the Normal state can be picked.
+			// Only cards that are not limit break and are in the Inactive state can be picked.
 			if (target.LimitBreak)
 			{
 				// is limit break
 				continue;
 			}
 			
-			if (target.CurrentState != Card.ECardState.Normal)
+			if (target.CurrentState != Card.ECardState.Inactive)
 			{
 				// can't be stunned, evaded, dead, etc
 				continue;

@@ -188,7 +188,7 @@ public class CardUI : MonoBehaviour
 			}
 			else
 			{
-				if (Game.Instance.GameManager.IsFactionReadyToPlayCard(Faction.Hero))
+				if (Game.Instance.GameManager.IsFactionReadyToPlayCard(0))
 				{
 					BoardContainer.material = null;
 				}
@@ -202,7 +202,7 @@ public class CardUI : MonoBehaviour
 					}
 				}
 
-				if (Game.Instance.GameManager.GetNumberOfCombatantsReadyToPlayCards(Faction.Hero) > 1)
+				if (Game.Instance.GameManager.GetNumberOfCombatantsReadyToPlayCards(0) > 1)
 				{
 					SwitchHeroButton.interactable = true;
 					SwitchHeroButtonDesaturate.SetDesaturation(0);
@@ -395,7 +395,7 @@ public class CardUI : MonoBehaviour
 				}
 			}
 		}
-		else if (Game.Instance.GameManager.GetNumberOfCombatantsReadyToPlayCards(Faction.Hero) > 1 && Singleton<DungeonFlow>.Instance)
+		else if (Game.Instance.GameManager.GetNumberOfCombatantsReadyToPlayCards(0) > 1 && Singleton<DungeonFlow>.Instance)
 		{
 			Singleton<DungeonFlow>.Instance.PlayerTeam.CycleActiveMemberOrder();
 		}

@@ -117,7 +117,7 @@ public abstract class Charge : MonoBehaviour, ICardLevelUp, IConfigResource
 		EffectTarget effectTarget = GetComponent<EffectTarget>();
         if (effectTarget)
         {
-            List<TurnSpeedModifier> modifiers = effectTarget.GetActiveEffectsOfType<TurnSpeedModifier>();
+            List<TurnSpeedModifier> modifiers = effectTarget.GetActiveEffectsOfType<TurnSpeedModifier>(true);
 
             List<TurnSpeedModifier> applicableModifiers = new List<TurnSpeedModifier>();
             // Modifiers that use notches are left out here, so only the time/amount-based

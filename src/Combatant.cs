@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using System;
 using System.Linq;
-using APP;
 using Onboarding;
 using AdvancedInspector;
 
@@ -1193,7 +1192,7 @@ public class Combatant : EffectTarget, IConfigResource
 			else
 			{
 				Singleton<OnboardingManager>.Instance.SendEvent("CardPlayed");
-				APP.Analytics.OnHeroCastCard(Archetype, c);
+				Analytics.OnHeroCastCard(Archetype, c);
 			}
 		}
 		CardInPlay = c;
@@ -1830,7 +1829,7 @@ public class Combatant : EffectTarget, IConfigResource
 
 				health.MaxHealthOffset = amount;
 
-				if (modify.Mode == ModifyMaxHealth.ModifierType.Immediate)
+				if (modify.Mode == ModifyMaxHealth.EMode.Increase)
 					health.RawModifyHealth(modify.Amount);
             }
 		}
@@ -2022,7 +2021,7 @@ public class Combatant : EffectTarget, IConfigResource
 					}
 
 					Sprite icon = null;
-					if (effect.StatusEffectType != CardEffectBase.EStatusEffectType.None && Singleton<CardManager>.Instance)
+					if (effect.StatusEffectType != Card.ECardEffect.None && Singleton<CardManager>.Instance)
 					{
 						// The status effect type is used as an index into the perk icon list.
 						icon = Singleton<CardManager>.Instance.PerkIcons[(int)effect.StatusEffectType];

@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using TMPro;
 using System.Linq;
 using System.Collections.Generic;
-using UnityExtensions;
 
 /// <summary>
 /// Shows one combatant's hand and limit break meter. Visibility state comes from the Animator when
@@ -522,7 +521,7 @@ public class CombatantCardUI : AnimationStateManager
             // The switch button needs more than one player hero, more than one combatant ready,
             // and this hand Showing.
             if (Singleton<DungeonFlow>.Instance.PlayerTeam.GetNumberPlayerControlledHeroes() > 1
-                && Game.Instance.GameManager.GetNumberOfCombatantsReadyToPlayCards() > 1
+                && Game.Instance.GameManager.GetNumberOfCombatantsReadyToPlayCards(Combatant.Faction) > 1
                 && IsInState(CombatantCardUI.State.Showing))
             {
                 show_switch_button = true;
@@ -830,7 +829,7 @@ public class CombatantCardUI : AnimationStateManager
             {
                 if (slot.CardUI && slot.Slot)
                 {
-                    var effects = slot.CardUI.Card.GetActiveEffectsOfType<DestroyCard>();
+                    var effects = slot.CardUI.Card.GetActiveEffectsOfType<DestroyCard>(false);
                     for (int i = 0; i < effects.Count; i++)
                     {
                         effects[i].UpdateDestruction(); // keep updating

@@ -171,10 +171,10 @@ public class CombatantUI : AnimationStateManager
 
         if(LimitBreakBarFill && this.Combatant)
         {
-            bool Flashing;
-            float FlashTimer;
-            int Notches;
-            float Charge = this.Combatant.GetLimitBreakCharge(out Flashing, out FlashTimer, out Notches);
+            bool Flashing = false;
+            float FlashTimer = 0;
+            int Notches = 0;
+            float Charge = this.Combatant.GetLimitBreakCharge(ref Flashing, ref FlashTimer, ref Notches);
 
             // While flashing or full, the bar eases toward the charge at 10 per second. Below full
             // and not flashing, it snaps to the exact value.
@@ -319,7 +319,7 @@ public class CombatantUI : AnimationStateManager
         {
             int TurnTime = 0;
             int RemainingTurnTime = 0;
-            this.Combatant.GetChargeNotches(out TurnTime, out RemainingTurnTime);
+            this.Combatant.GetChargeNotches(ref TurnTime, ref RemainingTurnTime);
 
             for(int nc = 0; nc < this.Notches.Length; nc++)
             {
@@ -460,10 +460,10 @@ public class CombatantUI : AnimationStateManager
             colourIndex = (int)card.CardElement;
             ActionText.text = card.GetColouredTitle();
 
-            int min;
-            int cur;
-            bool weak;
-            card.GetValue(out min, out cur, out weak);
+            int min = 0;
+            int cur = 0;
+            bool weak = false;
+            card.GetValue(ref min, ref cur, ref weak);
             // An arrow shows whether the card's current value is above or below its minimum. Equal
             // values show no arrow.
             if(cur > min)

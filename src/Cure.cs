@@ -62,12 +62,12 @@ public class Cure : CardEffectBase {
 			foreach ( CardEffectBase effect in effects ) {
 				// Cure All Effect of type
 				if (CuredEffects.Count == 0 && CardManager.Instance.CurableEffects.Contains(effect.StatusEffectType)) {
-					effect.Terminate( DestroyMode , TextTag );	//治療フラグが立っている場合はここでTerminate
+					effect.Terminate( DestroyMode , TextTag, null );	//治療フラグが立っている場合はここでTerminate
 				}
 
 				// Cure only selected effects
 				if (CuredEffects.Contains(effect.StatusEffectType)) {
-					effect.Terminate( DestroyMode , TextTag );
+					effect.Terminate( DestroyMode , TextTag, null );
 				}
 			}
 		}

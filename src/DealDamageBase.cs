@@ -48,7 +48,7 @@ public abstract class DealDamageBase : HealthModifier
 
         // Modifier order is parent, element, attack type, status, then damage type. A change in
         // order counts as a change in the list.
-        if(StatusEffectType != Card.ECardEffect.Unknown)
+        if(StatusEffectType != Card.ECardEffect.None)
         {
             new_types.Add(StatusEffectType.ToString().ToUpper());
         }
@@ -117,7 +117,7 @@ public abstract class DealDamageBase : HealthModifier
             FlurryCharge fc = charge as FlurryCharge;
             if(charge == null || fc != null)
             {
-                if(StatusEffectType == Card.ECardEffect.Unknown ||
+                if(StatusEffectType == Card.ECardEffect.None ||
 		           StatusEffectType == Card.ECardEffect.Splash ||
                    StatusEffectType == Card.ECardEffect.Recoil ||
                    StatusEffectType == Card.ECardEffect.Counter ||
@@ -134,11 +134,11 @@ public abstract class DealDamageBase : HealthModifier
                         // The key is built as
                         // EFFECT_DEAL_[ATTACK_][ELEMENT_]DAMAGE_<MODE>[_FLURRY][counter tag], and
                         // every combination must exist in the localisation table.
-                        if (ct.TargetMode != Targeting.ETargetMode.Splash && AttackType != Card.ECardAttackType.Unknown)
+                        if (ct.TargetMode != Targeting.ETargetMode.Splash && AttackType != Card.ECardAttackType.None)
                         {
                             text += AttackType.ToString().ToUpper() + "_";
                         }
-                        if (Element != Card.ECardElement.Unknown)
+                        if (Element != Card.ECardElement.Neutral)
                         {
                             text += Element.ToString().ToUpper() + "_";
                         }

@@ -73,9 +73,9 @@ public class DestroyCard : DisableCard
 	/// </remarks>
 	public override void OnFinished()
 	{
-		// Nothing happens unless the card is waiting for discard, so the effect only finishes for
+		// Nothing happens unless the card is inactive (in the hand), so the effect only finishes for
 		// a card in that state.
-		if (TargetCard.CurrentState == global::Card.ECardState.WaitingForDiscard)
+		if (TargetCard.CurrentState == global::Card.ECardState.Inactive)
 		{
 			if (TargetCard)
 			{

@@ -475,7 +475,7 @@ public partial class Game : MonoBehaviour
 		if ( ShouldUseCoinTossResult() ) {
 			// In PvP, every combatant on the side that lost the toss gets the speed-boost effect.
 			if ( CoinTossWinner != faction ) {
-				combatant.InstantiateEffect( coinTossSpeedBoostPrefab, Combatant.EInstantiationLevel.Archetype );
+				combatant.InstantiateEffect( coinTossSpeedBoostPrefab, archetype.Level );
 			}
 		}
 
@@ -1215,7 +1215,7 @@ public partial class Game : MonoBehaviour
 							is_visible = true;
 							Vector3 pos = TurnPointer.transform.localPosition;
 							Transform text_root = combatant.Performer.GetAttachment( AttachmentPoint.TextRoot );
-							if ( ( text_root ) && ( Instance.WorldPosToUI( text_root.position, out pos ) ) ) {
+							if ( ( text_root ) && ( Instance.WorldPosToUI( text_root.position, ref pos ) ) ) {
 								if ( initialising ) {
 									TurnPointer.transform.localPosition = pos + offset;
 								}
@@ -1237,7 +1237,7 @@ public partial class Game : MonoBehaviour
 							is_visible = true;
 							Vector3 pos = TurnPointer.transform.localPosition;
 							Transform text_root = combatant.Performer.GetAttachment( AttachmentPoint.TextRoot );
-							if ( ( text_root ) && ( Instance.WorldPosToUI( text_root.position, out pos ) ) ) {
+							if ( ( text_root ) && ( Instance.WorldPosToUI( text_root.position, ref pos ) ) ) {
 								if ( initialising ) {
 									TurnPointer.transform.localPosition = pos + offset;
 								}
@@ -1576,7 +1576,7 @@ public partial class Game : MonoBehaviour
 		foreach ( Combatant enemy in enemies ) {
 			// Living taunting enemies must be chosen first. With no taunters, any enemy is picked,
 			// including dead or resurrecting ones.
-			List<Taunt> taunts = enemy.GetActiveEffectsOfType<Taunt>();
+			List<Taunt> taunts = enemy.GetActiveEffectsOfType<Taunt>(false);
 			if ( taunts.Count > 0 ) {
 				HealthComponent health = enemy.GetComponent<HealthComponent>();
 				if ( ( health ) && ( health.IsAlive() ) ) {
@@ -1598,7 +1598,7 @@ public partial class Game : MonoBehaviour
 		List<Combatant> potential_targets = new List<Combatant>();
 		List<Combatant> enemies = Instance.GetEnemies( caster.Faction );
 		foreach ( Combatant enemy in enemies ) {
-			List<Taunt> taunts = enemy.GetActiveEffectsOfType<Taunt>();
+			List<Taunt> taunts = enemy.GetActiveEffectsOfType<Taunt>(false);
 			if ( taunts.Count > 0 ) {
 				HealthComponent health = enemy.GetComponent<HealthComponent>();
 				if ( ( health ) && ( health.IsAlive() ) ) {
@@ -1676,6 +1676,20 @@ public partial class Game : MonoBehaviour
 		Vector3 new_posf = new Vector3( ui_pos.x / rect.rect.width, ui_pos.y / rect.rect.height, 0 );
 		Vector3 world_pos = MainCamera.GetComponent<Camera>().ViewportToWorldPoint( new_posf );
 		return world_pos;
+	}
+
+	// The inverse of UIPosToWorld. ui_pos is written only when the point is in front of the camera
+	// and on screen.
+	public bool WorldPosToUI( Vector3 world_pos, ref Vector3 ui_pos )
+	{
+		Vector3 viewport_pos = MainCamera.WorldToViewportPoint( world_pos );
+		if ( viewport_pos.z < 0 || viewport_pos.x < 0 || viewport_pos.x > 1 || viewport_pos.y < 0 || viewport_pos.y > 1 ) {
+			return false;
+		}
+
+		RectTransform rect = MainCanvas.transform as RectTransform;
+		ui_pos = new Vector3( viewport_pos.x * rect.rect.width, viewport_pos.y * rect.rect.height, 0 );
+		return true;
 	}
 
 	public void ShowTargetingForCombatant( Combatant combatant, bool forever = false, Card preview_card = null )

@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Linq;
-using Assets.Scripts.Content;
 using System.Collections.Generic;
 
 /// <summary>

@@ -160,7 +160,7 @@ public abstract class HealthModificationScaler : CardEffectBase, IDataChanged, I
         var combatant = GetComponentInParent<Combatant>();
         if (combatant != null)
         {
-            var shields = combatant.GetActiveEffectsOfType<Shield>();
+            var shields = combatant.GetActiveEffectsOfType<Shield>(false);
             for (int i = 0; i < shields.Count; i++)
             {
                 var shld = shields[i];
@@ -242,7 +242,7 @@ public abstract class HealthModificationScaler : CardEffectBase, IDataChanged, I
         {
             if (BuffTypes[i].TargetType == BuffType.EBuffType.HasStatusEffectApplied)
             {
-                List<CardEffectBase> current_effects = c.GetActiveEffectsOfType<CardEffectBase>();
+                List<CardEffectBase> current_effects = c.GetActiveEffectsOfType<CardEffectBase>(false);
                 for (int j = 0; j < current_effects.Count; j++)
                 {
                     if (current_effects[j].StatusEffectType == BuffTypes[i].StatusEffect)

@@ -185,7 +185,7 @@ public abstract class HealthModifier : CardEffectBase, IChargeNotify
 
         float damage_over_time_ramp_factor = 1.0f;
 
-        if(StatusEffectType != Card.ECardEffect.Unknown)
+        if(StatusEffectType != Card.ECardEffect.None)
         {
             if(StatusEffectType == Card.ECardEffect.Drown)
             {

@@ -75,7 +75,7 @@ public class HeroLoopedAction : HeroAction {
 				if (TargetList[i] == null || TargetList[i].Combatant == null) {
 					continue;
 				}
-				else if (Card.CardType == CardType.Spell && TargetList[i].Combatant.Faction == Performer.Combatant.Faction) {
+				else if (Card.CardType == Card.ECardType.Attack && TargetList[i].Combatant.Faction == Performer.Combatant.Faction) {
 					continue;
 				}
 				
@@ -205,7 +205,7 @@ public class HeroLoopedAction : HeroAction {
 							else {
 								// Without a projectile, each hit advances its charge at once;
 								// spells also play a hit reaction.
-								if (Card.CardType == CardType.Spell) {
+								if (Card.CardType == Card.ECardType.Attack) {
 									Performer.DoEvent("HitReact");
 								}
 								if (flurry_charge != null) {

@@ -21,7 +21,7 @@ public class OnlyElementalDamageBrag : BragBase
 		// Fails on the first plain-damage attack card, meaning an attack with no element; ability
 		// cards never count against it.
 		if (!Failed && !card.AbilityCard && card.CardType == Card.ECardType.Attack &&
-			card.CardElement == Card.ECardElement.None)
+			card.CardElement == Card.ECardElement.Neutral)
 		{
 			Failed = true;
 		}

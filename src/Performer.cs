@@ -877,7 +877,7 @@ public class Performer : MonoBehaviour
         //event triggering...
         if (CurrentAction)
         {
-            if (CurrentAction.CurrentState == ActionBase.State.Dead) //action killed us!
+            if (CurrentAction.CurrentState == ActionBase.State.Inactive) //action killed us!
             {
                 CleanUpCurrentAction();
             }
@@ -1233,8 +1233,8 @@ public class Performer : MonoBehaviour
 
     public bool IsPreparingToPerformAction()
     {
-        // Relies on the order of State: any state before AnimatingImpact counts as preparing.
-        if (CurrentAction != null && CurrentAction.CurrentState < ActionBase.State.AnimatingImpact)
+        // Relies on the order of State: any state before PerformingAction counts as preparing.
+        if (CurrentAction != null && CurrentAction.CurrentState < ActionBase.State.PerformingAction)
         {
             return true;
         }
@@ -1508,14 +1508,14 @@ public class Performer : MonoBehaviour
     }
 
     /// <summary>
-    /// With an action, it counts as finished only once the action is Dead and the Combat layer is
+    /// With an action, it counts as finished only once the action is back to Inactive and the Combat layer is
     /// idle.
     /// </summary>
     public bool HasFinishedCurrentAction()
     {
         if (CurrentAction)
         {
-            if (CurrentAction.CurrentState == ActionBase.State.Dead)
+            if (CurrentAction.CurrentState == ActionBase.State.Inactive)
             {
                 return IsIdle();
             }
@@ -2674,7 +2674,7 @@ public class Performer : MonoBehaviour
             List<Performer> to_hide = new List<Performer>();
             if (cam_bundle.HideTeam)
             {
-                List<Combatant> list = (cam_bundle.TeamToHide == CustomCameraBundle.ETeamSelect.Allies) ? Game.Instance.GetAllies(Combatant.Faction) : Game.Instance.GetEnemies(Combatant.Faction);
+                List<Combatant> list = (cam_bundle.TeamToHide == Targeting.ETargetFaction.Ally) ? Game.Instance.GetAllies(Combatant.Faction) : Game.Instance.GetEnemies(Combatant.Faction);
 
                 foreach (Combatant combatant in list)
                 {
@@ -2756,7 +2756,7 @@ public class Performer : MonoBehaviour
     /// </summary>
     public void RefreshCustomIdle()
     {
-        List<CardEffectBase> effects = this.Combatant.GetActiveEffectsOfType<CardEffectBase>();
+        List<CardEffectBase> effects = this.Combatant.GetActiveEffectsOfType<CardEffectBase>(false);
         if (CanSleep)
         {
             bool sleep = false;
@@ -2788,7 +2788,7 @@ public class Performer : MonoBehaviour
     public void RefreshCustomMaterial()
     {
         CustomMaterial = null;
-        List<CardEffectBase> effects = this.Combatant.GetActiveEffectsOfType<CardEffectBase>();
+        List<CardEffectBase> effects = this.Combatant.GetActiveEffectsOfType<CardEffectBase>(false);
         foreach (CardEffectBase effect in effects)
         {
             if (effect.CustomMaterial)

@@ -48,7 +48,7 @@ public class Resurrect : CardEffectLevelUpBase
 		// without leftover buffs or debuffs; permanent and ability-driven effects stay.
 		if ((bool)TargetCombatant)
 		{
-			CardEffectBase[] activeEffectsOfType = TargetCombatant.GetActiveEffectsOfType<CardEffectBase>(false);
+			var activeEffectsOfType = TargetCombatant.GetActiveEffectsOfType<CardEffectBase>(false);
 			foreach (CardEffectBase cardEffectBase in activeEffectsOfType)
 			{
 				if (!cardEffectBase.permanent && cardEffectBase.Ability == null)

@@ -339,7 +339,7 @@ public class Shield : CardEffectBase, ICardLevelUp
 
 	public override string GetEffectName()
 	{
-		if (StatusEffectType == EStatusEffectType.NORMAL)
+		if (StatusEffectType == Card.ECardEffect.None)
 		{
 			return "SHIELD";
 		}

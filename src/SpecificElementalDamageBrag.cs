@@ -56,7 +56,7 @@ public class SpecificElementalDamageBrag : BragBase {
 
 	public override void OnCardUsed(Card card) {
 		// Attacks with no element set neither flag.
-		if (card.IsAttack () && card.CardElement != Card.ECardElement.None) {
+		if (card.IsAttack () && card.CardElement != Card.ECardElement.Neutral) {
 			ElementalDamageDealt = true;
 			if (card.CardElement == Element) {
 				MatchingElementalDamageDealt = true;

@@ -68,7 +68,7 @@ public class SwapCombatant : CardEffectBase
 		// the new visuals.
 		component.Performer = gameObject2.GetComponentInChildren<Performer>();
 		component.Performer.Combatant = component;
-		CardEffectBase[] activeEffectsOfType = component.GetActiveEffectsOfType<CardEffectBase>(false);
+		var activeEffectsOfType = component.GetActiveEffectsOfType<CardEffectBase>(false);
 		foreach (CardEffectBase cardEffectBase in activeEffectsOfType)
 		{
 			cardEffectBase.Terminate(EStatusEffectDestroyMode.Terminate, string.Empty, null);

@@ -59,7 +59,7 @@ public abstract class Targeting : MonoBehaviour, IConfigResource
         }
         if (TargetMode == ETargetMode.Single && TargetFaction == ETargetFaction.Enemy) {
             if (Caster != null) {
-                List<Bamboozle> active = Caster.GetActiveEffectsOfType<Bamboozle>();
+                List<Bamboozle> active = Caster.GetActiveEffectsOfType<Bamboozle>(false);
                 if (active.Count > 0) {
                     return true;
                 }
@@ -282,7 +282,7 @@ public abstract class Targeting : MonoBehaviour, IConfigResource
 
             foreach (Combatant c in combatants)
             {
-                List<Taunt> list = c.GetActiveEffectsOfType<Taunt>();
+                List<Taunt> list = c.GetActiveEffectsOfType<Taunt>(false);
                 if (list.Count > 0)
                 {
                     HealthComponent hc = c.GetComponent<HealthComponent>();
