@@ -232,11 +232,7 @@ public class CombatantCardUI : AnimationStateManager
 		}
 
         // Limit break
-        if (Combatant.GetLimitBreakCardPrefab() != null)
-        {
-            var limit_break_card = GameObject.Instantiate(Combatant.GetLimitBreakCardPrefab());
-        }
-        else
+        if (Combatant.GetLimitBreakCardPrefab() == null)
         {
             LimitBreakContent.SetActive(false);
         }

@@ -368,9 +368,7 @@ public partial class Game : MonoBehaviour
 					}
 				}
 			}
-			else {
-				// Every call adds another CombatantAI component to a non-player hero, because
-				// there is no check for an existing one.
+			else if ( hero.Combatant.gameObject.GetComponent<CombatantAI>() == null ) {
 				hero.Combatant.gameObject.AddComponent<CombatantAI>();
 			}
 		}

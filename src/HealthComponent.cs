@@ -422,7 +422,7 @@ public class HealthComponent : MonoBehaviour
 
 		// Killing-blow reports fire only for player team kills. Modifier names are matched against
 		// the card effect names, upper-cased, to credit kills by effect.
-		if (_CurrentHealth <= 0 && Singleton<DungeonFlow>.Instance.PlayerTeam.IsMember(damage_dealer))
+		if (prev_health > 0 && _CurrentHealth <= 0 && Singleton<DungeonFlow>.Instance.PlayerTeam.IsMember(damage_dealer))
 		{
 			IEnumerable<Card.ECardEffect> types = Enum.GetValues(typeof(Card.ECardEffect)).Cast<Card.ECardEffect>();
 			IEnumerable<string> names = types.Select(x => x.ToString().ToUpperInvariant());
@@ -489,7 +489,7 @@ public class HealthComponent : MonoBehaviour
 			}
 		}
 
-        if(!IsAlive())
+        if(prev_health > 0 && !IsAlive())
         {
             WhoKilled = damage_dealer;
         }

@@ -62,7 +62,7 @@ public class Resurrect : CardEffectLevelUpBase
 			}
 			if ((bool)TargetCombatant.CardInPlay)
 			{
-				UnityEngine.Object.Destroy(TargetCombatant.CardInPlay);
+				UnityEngine.Object.Destroy(TargetCombatant.CardInPlay.gameObject);
 				TargetCombatant.CardInPlay = null;
 			}
 		}
