@@ -54,6 +54,16 @@ namespace UnityEngine
 			return transform.position + transform.rotation * local;
 		}
 
+		/// <summary>The inverse of ViewportToWorldPoint: viewport (x, y) and z world units in front of the camera.</summary>
+		public Vector3 WorldToViewportPoint(Vector3 position)
+		{
+			Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+			float halfHeight = orthographic ? orthographicSize : (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * local.z;
+			float halfWidth = halfHeight * aspect;
+			if (halfHeight == 0f) return new Vector3(0.5f, 0.5f, local.z);
+			return new Vector3((local.x / halfWidth + 1f) * 0.5f, (local.y / halfHeight + 1f) * 0.5f, local.z);
+		}
+
 		public Vector3 ScreenToWorldPoint(Vector3 position)
 		{
 			return ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
