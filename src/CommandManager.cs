@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AdvancedInspector;
 using BestHTTP;
-using Facebook.MiniJSON;
 using Newtonsoft.Json;
 using UnityEngine;
 

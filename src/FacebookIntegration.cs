@@ -1,5 +1,4 @@
 using UnityEngine;
-using Facebook.MiniJSON;
 
 public class FacebookIntegration : Singleton<FacebookIntegration>
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AdvancedInspector;
 using UnityEngine;
-using RedBlueGames;
 using Newtonsoft.Json;
 using BestHTTP;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using APP;
 using AdvancedInspector;
 
 #if UNITY_EDITOR

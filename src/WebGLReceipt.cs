@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using UnityEngine;
-using CD.Systems;
 
 /// <summary>
 /// Holds the transaction id and product id of one store purchase.
