@@ -358,7 +358,7 @@ public class FrontEnd : Singleton<FrontEnd>
         MailBoxUI.Instance.Pull();
 
         GuildController.Instance.ClearDuelPlayers();
-        GuildController.Instance.Pull();
+        GuildController.Instance.Pull(null);
 
         Singleton<OnboardingManager>.Instance.SendEvent("MapFromLoad");
         
@@ -410,7 +410,7 @@ public class FrontEnd : Singleton<FrontEnd>
             }
             else
             {
-                Catacombs.Instance.Pull();
+                Catacombs.Instance.Pull(null);
             }
         }
 

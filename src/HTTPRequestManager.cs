@@ -437,7 +437,7 @@ public class HTTPRequestManager : Singleton<HTTPRequestManager>, IConfigResource
 			// If we're in a dungeon and we close the app, refund the key
 			if (dungeonStateMachine && dungeonStateMachine.CurrentState == "Room")
 			{
-				if (DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.Normal ||
+				if (DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.Campaign ||
 					DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.Challenge)
 				{
 					DungeonFlow.Instance.PayKeysForDungeon(true);

@@ -102,7 +102,7 @@ public partial class PlayerProfileUI : Singleton<PlayerProfileUI> {
     /// server this does nothing.
     /// </summary>
     public void PopulatePit() {
-        if(Singleton<Session>.Instance.GetServerType() == Session.ServerType.DEVELOPMENT) { 
+        if(Singleton<Session>.Instance.GetServerType() == Session.ServerType.Local) { 
             CommandManager.Command cmd = new CommandManager.Command();
             cmd.cmd = "admin_populate_pit";
             CommandManager.Packet packet = new CommandManager.Packet();
