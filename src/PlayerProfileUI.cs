@@ -65,6 +65,18 @@ public partial class PlayerProfileUI : Singleton<PlayerProfileUI> {
     }
 
     /// <summary>
+    /// Adds every archetype the player doesn't have yet, one per frame.
+    /// </summary>
+    private System.Collections.IEnumerator UnlockAllArchetypesCoRoutine() {
+        foreach(Archetype archetype in Singleton<ArchetypeManager>.Instance.archetypes) {
+            if(!Singleton<Session>.Instance.Player.HasArchetype(archetype)) {
+                Singleton<Session>.Instance.Player.AddArchetype(archetype);
+                yield return null;
+            }
+        }
+    }
+
+    /// <summary>
     /// Completes every dungeon of every sequence except the one whose lock is named "FakeDungeon",
     /// and marks each sequence's location as introduced.
     /// </summary>

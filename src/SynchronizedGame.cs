@@ -209,7 +209,7 @@ public class SynchronizedGame : MonoBehaviour, ICombatantActivityManager
                         }
 
                         //set the ability references in the effects we want our card to trigger to point to the ability we're using, otherwise we end up with a null
-                        CardEffectBase[] efs = cardComp.GetEffectsToCast<CardEffectBase>();
+                        List<CardEffectBase> efs = cardComp.GetEffectsToCast<CardEffectBase>();
                         foreach ( CardEffectBase ef in efs )
                         {
                             ef.Ability = manualTrigger.Ability;
