@@ -58,16 +58,13 @@ public static class Analytics
     {
         Dictionary<string, object> commonProps = new Dictionary<string, object>();
 
-        commonProps["google_play_services_id"] = UnityEngine.Social.localUser.authenticated ? UnityEngine.Social.localUser.id : null;
-        commonProps["google_play_services_alias"] = UnityEngine.Social.localUser.authenticated ? UnityEngine.Social.localUser.userName : null;
-
         if (UnityEngine.PlayerPrefs.HasKey("common_props"))
         {
-            // A persisted snapshot replaces the dictionary built above, including the Google Play
-            // id and alias just set. Those two keys then come only from whatever the snapshot held
-            // when it was saved.
             commonProps = JsonConvert.DeserializeObject<Dictionary<string, object>>(UnityEngine.PlayerPrefs.GetString("common_props"));
         }
+
+        commonProps["google_play_services_id"] = UnityEngine.Social.localUser.authenticated ? UnityEngine.Social.localUser.id : null;
+        commonProps["google_play_services_alias"] = UnityEngine.Social.localUser.authenticated ? UnityEngine.Social.localUser.userName : null;
 
         // The two A/B keys are always present, null when unknown, so the exported schema stays
         // stable.
@@ -379,9 +376,8 @@ public static class Analytics
             loadoutPayload["end_type"] = currentPlayPayload["end_type"];
             if (DungeonFlow.Instance != null && DungeonFlow.Instance.PlayerTeam != null && DungeonFlow.Instance.PlayerTeam.Members != null)
             {
-                // The hero_N index here counts only non-null team members in team order.
-                // OnHeroCastCard keys the card lists by the archetype's index in the player's full
-                // roster, so the two numbers may differ.
+                // The hero_N index here counts only non-null team members in team order, as in
+                // OnHeroCastCard.
                 int playerTeamIndex = 0;
                 foreach (CombatTeamMember member in DungeonFlow.Instance.PlayerTeam.Members)
                 {
@@ -2084,9 +2080,8 @@ public static class Analytics
         CombatTeamMember member = DungeonFlow.Instance.PlayerTeam.Members.Find(x => x.Archetype.Id == a.Id);
         if (member.Archetype != null)
         {
-            // The key uses the index in the player's full roster. A hero that is not in the roster
-            // gets -1, which gives the key "hero_-1_cards".
-            int playerTeamIndex = Session.Instance.Player.Archetypes.IndexOf(member.Archetype);
+            // The key uses the hero's index among the team members with an archetype.
+            int playerTeamIndex = DungeonFlow.Instance.PlayerTeam.Members.FindAll(x => x != null && x.Archetype != null).IndexOf(member);
             string archetypePrefix = string.Format("hero_{0}_cards", playerTeamIndex);
             if (!currentPlayPayload.ContainsKey(archetypePrefix))
             {

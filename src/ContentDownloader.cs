@@ -140,6 +140,8 @@ public class ContentDownloader : Singleton<ContentDownloader>, IConfigResource
 		AssetBundleManager.SetSourceAssetBundleDirectory(string.Format("/{0}/{1}/", "AssetBundles", Utility.GetPlatformName()));
 		SetRemoteUri(server_type);
         
+        // On failure this run ends; the retry after NetworkFailure starts a new one.
+        bool failed = false;
         if ( bundleSizes == null )
 		{
             var bundleSizeRequest = new HTTPRequest(new Uri(AssetBundleManager.GetBundleUrl("bundle_sizes.json")), HTTPMethods.Get, (request, response) =>
@@ -150,6 +152,7 @@ public class ContentDownloader : Singleton<ContentDownloader>, IConfigResource
                     }
                     else
                     {
+                        failed = true;
 			            Session.Instance.GetComponent<StateMachine>().SendEvent("NetworkFailure");
                     }
 
@@ -160,8 +163,11 @@ public class ContentDownloader : Singleton<ContentDownloader>, IConfigResource
             bundleSizeRequest.Send();
         }
 
-        while (bundleSizes == null)
+        while (bundleSizes == null && !failed)
             yield return new WaitForEndOfFrame();
+
+        if (failed)
+            yield break;
 
         AssetBundleLoadManifestOperation init_request = AssetBundleManager.Initialize();
 		

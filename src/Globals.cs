@@ -241,6 +241,7 @@ public class Globals : Singleton<Globals>, ISerializationCallbackReceiver, IConf
 	public void LoadConfig(object o)
 	{
 		GlobalsConfig p = o as GlobalsConfig;
+		uiTweenTime = p.uiTweenTime;
 		// Copies the list so later edits to the loaded config do not touch levelUpData. The items
 		// themselves stay shared.
 		levelUpData = new List<LevelUpData>(p.levelUpData);

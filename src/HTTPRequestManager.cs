@@ -185,13 +185,13 @@ public class HTTPRequestManager : Singleton<HTTPRequestManager>, IConfigResource
 			}
 			else if(req.request.RawData != null)
 			{
-				// Raw JSON bodies are deserialised, given the new key, and serialised again, so
+				// Raw JSON bodies are parsed, given the new key, and serialised again, so
 				// the signature below must be computed after this step.
-				CommandManager.PacketPayload p = JsonConvert.DeserializeObject<CommandManager.PacketPayload>(Encoding.UTF8.GetString(r.RawData));
+				JObject p = JObject.Parse(Encoding.UTF8.GetString(r.RawData));
 				
-				p.sessionKey = sessionKey;
+				p["sessionKey"] = sessionKey;
 				
-				r.RawData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(p));
+				r.RawData = Encoding.UTF8.GetBytes(p.ToString(Formatting.None));
 			}
 			else
 			{
@@ -412,9 +412,9 @@ public class HTTPRequestManager : Singleton<HTTPRequestManager>, IConfigResource
 		
 		requests.ForEach(x => {
 			
-			// Always send 'ping', sso update and config patch requests, otherwise it depends on the mode
+			// Always send 'ping', submission version, sso update and config patch requests, otherwise it depends on the mode
 
-			if(x.request.CurrentUri.Host == "sso.api.example" || x.request.CurrentUri.PathAndQuery == "/ping" || x.request.CurrentUri.PathAndQuery.Contains("/v1/config/patch") || mode == "loggedin" || (mode == "login" && x.request.CurrentUri.PathAndQuery != "/v1/packet/execute"))
+			if(x.request.CurrentUri.Host == "sso.api.example" || x.request.CurrentUri.Host == "submission-version.example" || x.request.CurrentUri.PathAndQuery == "/ping" || x.request.CurrentUri.PathAndQuery.Contains("/v1/config/patch") || mode == "loggedin" || (mode == "login" && x.request.CurrentUri.PathAndQuery != "/v1/packet/execute"))
 			{
 				// inFlight stops the same request from being sent again each frame while a
 				// response is pending.

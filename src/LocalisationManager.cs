@@ -185,7 +185,7 @@ public class LocalisationManager : Singleton<LocalisationManager>
             yield return SetLanguage(GetApplicationLanguage());
 		}
 
-		Ready = true;
+		Ready = ActivePackage != null;
 	}
 	
 	private Dictionary<string, Dictionary<string, string>> hardcoded = new Dictionary<string, Dictionary<string, string>> () {

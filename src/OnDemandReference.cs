@@ -331,6 +331,11 @@ public class OnDemandReferenceLoader
 			{
 				i.Load(owner);
 			}
+			else
+			{
+				// Nothing to load: it counts as loaded.
+				loadedItems.Add(i);
+			}
 		}
 	}
 	
