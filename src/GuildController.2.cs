@@ -140,11 +140,11 @@ public class GuildController : Singleton<GuildController>, IConfigResource
 		joinRequestExpirationInSeconds = c.joinRequestExpirationInSeconds;
 		maxJoinRequests = c.maxJoinRequests;
 
-		// Rebuilds the per-rarity list from the server's rarity-keyed map, NORMAL through
-		// LEGENDARY, so that index i matches (int)rarity again. Every rarity in that range must be
+		// Rebuilds the per-rarity list from the server's rarity-keyed map, Common through
+		// SSRare, so that index i matches (int)rarity again. Every rarity in that range must be
 		// present in the map, or the indexer throws.
 		giftPointsPerRarity = new List<int>();
-		for(int i = (int)Card.ECardRarity.NORMAL; i <= (int)Card.ECardRarity.LEGENDARY; i++)
+		for(int i = (int)Card.ECardRarity.Common; i <= (int)Card.ECardRarity.SSRare; i++)
 		{
 			giftPointsPerRarity.Add(c.giftPointsPerRarity[(Card.ECardRarity)(i)]);
 		}
@@ -267,9 +267,8 @@ public class GuildController : Singleton<GuildController>, IConfigResource
 		SecondsToNextBoosterDonationsInterval = boosterDonationIntervalInSeconds;
 		BoosterDonationsLeft = maxBoosterDonationsPerInterval;
 		SecondsToNextMessageAll = 0;
-		// This assignment copies the property into itself, so the gift timer keeps its default of
-		// zero until the first Pull.
-		SecondsToNextGiftPointsInterval = SecondsToNextGiftPointsInterval;
+		// -1 keeps the gift timer stopped until the first Pull sets it.
+		SecondsToNextGiftPointsInterval = -1;
 		PlayerJoinRequests = new HashSet<string>();
 		GiftCollections = 0;
 	}
@@ -507,7 +506,10 @@ public class GuildController : Singleton<GuildController>, IConfigResource
 								// This Pop pairs with the Push made for a non-null on_pulled. The
 								// early return below skips the Pop and callback at the end of the
 								// method, and the callback is never invoked.
-								Singleton<ConnectingUI>.Instance.Pop();
+								if(on_pulled != null)
+								{
+									Singleton<ConnectingUI>.Instance.Pop();
+								}
 
 								string kicker_name = Convert.ToString(ret["kicked"]);
 								if(Singleton<GuildUI>.Instance != null)
@@ -1348,7 +1350,7 @@ public class GuildController : Singleton<GuildController>, IConfigResource
 			{
 
 				// Moving to LEADER has its own announcement, whatever the old position was.
-				if(new_position == EGuildPosition.LEADER)
+				if(new_position == EGuildPosition.Leader)
 				{
 					List<string> unlocal_string = new List<string> {"GUILD_SOCIAL_MESSAGE_NEW_LEADER", member.name};
 					Chat.PublishMessageWithData(unlocal_string, "pull");
