@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using APP;
 using AdvancedInspector;
 
 #if UNITY_EDITOR
@@ -186,7 +185,7 @@ public class LocalisationManager : Singleton<LocalisationManager>
             yield return SetLanguage(GetApplicationLanguage());
 		}
 
-		Ready = true;
+		Ready = ActivePackage != null;
 	}
 	
 	private Dictionary<string, Dictionary<string, string>> hardcoded = new Dictionary<string, Dictionary<string, string>> () {
