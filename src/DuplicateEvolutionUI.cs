@@ -1,4 +1,3 @@
-using PlayerData.BattleMap;
 using UnityEngine;
 using UnityEngine.UI;
 

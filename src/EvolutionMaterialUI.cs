@@ -1,4 +1,3 @@
-using PlayerData.Marketplace;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

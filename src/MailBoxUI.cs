@@ -4,7 +4,6 @@ using Newtonsoft.Json.Converters;
 using BestHTTP;
 using UnityEngine;
 using UnityEngine.UI;
-using DG.Tweening;
 using Onboarding;
 
 public class MailBoxUI : Singleton<MailBoxUI>

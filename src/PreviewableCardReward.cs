@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using AdvancedInspector;
-using APP;
 using UnityEngine;
 
 // used as an 'on demand' graphic, lets MilestoneRewardUI know when the graphic has completed loading

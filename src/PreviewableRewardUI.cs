@@ -37,30 +37,30 @@ public class PreviewableRewardUI : RewardUI
 				Singleton<MessageBoxManager>.Instance.Enqueue(
 					string.Format("{0}:\n\n{1}", Title, Body),
 					true,
-					buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
-					onPreClose: null,
-					linkedDialog: null,
-					extraContent: CreateCustomContent.Invoke());
+					desired_buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
+					auto_dismiss: null,
+					prefab: null,
+					custom_content: CreateCustomContent.Invoke());
 			}
 			else if (Title != string.Empty)
 			{
 				Singleton<MessageBoxManager>.Instance.Enqueue(
 					Title,
 					true,
-					buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
-					onPreClose: null,
-					linkedDialog: null,
-					extraContent: CreateCustomContent.Invoke());
+					desired_buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
+					auto_dismiss: null,
+					prefab: null,
+					custom_content: CreateCustomContent.Invoke());
 			}
 			else
 			{
 				Singleton<MessageBoxManager>.Instance.Enqueue(
 					string.Empty,
 					true,
-					buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
-					onPreClose: null,
-					linkedDialog: null,
-					extraContent: CreateCustomContent.Invoke());
+					desired_buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
+					auto_dismiss: null,
+					prefab: null,
+					custom_content: CreateCustomContent.Invoke());
 			}
 		}
 		else
@@ -70,20 +70,20 @@ public class PreviewableRewardUI : RewardUI
 				Singleton<MessageBoxManager>.Instance.Enqueue(
 					string.Format("{0}:\n\n{1}", Title, Body),
 					true,
-					buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
-					onPreClose: null,
-					linkedDialog: null,
-					extraContent: null);
+					desired_buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
+					auto_dismiss: null,
+					prefab: null,
+					custom_content: null);
 			}
 			else if (Title != string.Empty)
 			{
 				Singleton<MessageBoxManager>.Instance.Enqueue(
 					Title,
 					true,
-					buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
-					onPreClose: null,
-					linkedDialog: null,
-					extraContent: null);
+					desired_buttons: new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(("FE_OK").Localise(), MessageBox.ButtonData.ButtonType.Generic) },
+					auto_dismiss: null,
+					prefab: null,
+					custom_content: null);
 			}
 		}
 	}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ralrerix.Networking;
 using Prime31;
 using UnityEngine;
 using Random = UnityEngine.Random;
@@ -135,7 +134,7 @@ public class ShopBoosterCardPack : BaseShopPack, IConfigResource
 		var element1 = elementsList[UnityEngine.Random.Range(0, elementsList.Count)];
 		elementsList.Remove(element1);
 
-		List<FeederCard> feederCards = new List<FeederCard>(Ralrerix.ConfigResourceManager.Instance.GetResources<FeederCard>());
+		List<FeederCard> feederCards = new List<FeederCard>(ConfigResourceManager.Instance.GetResources<FeederCard>());
 		feederCards.RemoveAll(x => Shop.Instance.feederCardsToExclude.Contains(x));
 
 		for (int stackIndex = 0; stackIndex < LootTables.Count; stackIndex++) /* iterate over the stacks */ 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ralrerix.Networking;
 using Prime31;
 using UnityEngine;
 using Random = UnityEngine.Random;
@@ -110,7 +109,7 @@ public class ShopHeroCardPack : BaseShopPack, IConfigResource
 
 				if (wildcardTableItem != null)
 				{
-					var wildcards_list = new List<Wildcard>(Ralrerix.ConfigResourceManager.Instance.GetResources<Wildcard>());
+					var wildcards_list = new List<Wildcard>(ConfigResourceManager.Instance.GetResources<Wildcard>());
 
 					var wildcardToReturn = wildcards_list.Find(x => x.rarity == wildcardTableItem.Rarity);
 

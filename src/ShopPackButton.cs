@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using System;
 using System.Collections.Generic;
-using Blueprints;
 
 /// <summary>
 /// Shop tile for one pack, showing price, a limited-time countdown and free-pack state.

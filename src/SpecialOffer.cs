@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Converters;
 using UnityEngine;
-using Ralrerix.Networking;
 using Newtonsoft.Json;
 using Prime31;
 using UnityEngine.Serialization;
@@ -419,11 +418,11 @@ public class SpecialOffer : IAPOffer
 		{
 			var materials = new Dictionary<CraftingMaterial, int>();
 		
-			var rewards = GetComponents<Ralrerix.Reward>();
+			var rewards = GetComponents<Reward>();
 
 
 			foreach(var reward in rewards)
-				if(reward.rewardType == Ralrerix.Reward.RewardType.CraftingMaterial)
+				if(reward.rewardType == Reward.RewardType.CraftingMaterial)
 				{
 					if(!materials.ContainsKey(reward.craftingMaterial))
 						materials[reward.craftingMaterial] = 0;
@@ -452,10 +451,10 @@ public class SpecialOffer : IAPOffer
 	{
 		get
 		{
-			var rewards = GetComponents<Ralrerix.Reward>();
+			var rewards = GetComponents<Reward>();
 			var amount = 0;
 
-			foreach(var reward in rewards.Where(x=> x.rewardType == Ralrerix.Reward.RewardType.Gold))
+			foreach(var reward in rewards.Where(x=> x.rewardType == Reward.RewardType.Gold))
 				amount += reward.GetReward();
 
 			return amount;
@@ -466,9 +465,9 @@ public class SpecialOffer : IAPOffer
 	{
 		get
 		{
-			var rewards = GetComponents<Ralrerix.Reward>();
+			var rewards = GetComponents<Reward>();
 			var amount = 0;
-			foreach(var reward in rewards.Where(x=> x.rewardType == Ralrerix.Reward.RewardType.Gems))
+			foreach(var reward in rewards.Where(x=> x.rewardType == Reward.RewardType.Gems))
 				amount += reward.GetReward();
 			return amount;
 		}
