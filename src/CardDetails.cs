@@ -99,7 +99,7 @@ public class CardDetails : MonoBehaviour, IBackButtonClosable
 
 		if(Card != null)
 		{
-			Singleton<CardManagement>.Instance.RefreshCardButtons();
+			Singleton<CardManagement>.Instance.RefreshCardButtons(true);
 
 			detailsElements.Refresh();
 
@@ -598,7 +598,7 @@ public class CardDetails : MonoBehaviour, IBackButtonClosable
 						rewards.Add(feeder, resale_feeder);
 					}
 
-					if(feeder.rarity == FeederCard.Rarity.Common)
+					if(feeder.rarity == Card.ECardRarity.Common)
 					{
 						break;
 					}

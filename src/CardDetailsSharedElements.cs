@@ -255,7 +255,7 @@ public class CardDetailsSharedElements
             // This is the value at the last level index, and the unbuffed default is what gets
             // displayed.
             Card.GetValue(CardManager.Instance.GetTotalLevels(Card.CardRarity)-1, ref defaultValue, ref buffed_value, ref isGoldCard);
-            if (Card.CardType == Card.ECardType.BasicAttack)
+            if (Card.CardType == Card.ECardType.Attack)
             {
                 if (mode == Mode.Upgrade)
                     maxValueLabel.text = "Damage:".Localise("CM_DAMAGE");

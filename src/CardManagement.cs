@@ -1313,7 +1313,7 @@ public class CardManagement : Singleton<CardManagement> {
                     
                 case Filter.Might: {
                         cards.ForEach(x => {
-                            if (x.Content.archetypeClass == Archetype.Class.Might)
+                            if (x.Content.archetypeClass == Archetype.Class.Melee)
                                 x.gameObject.SetActive(true);
                             else
                                 x.gameObject.SetActive(false);
@@ -1374,7 +1374,7 @@ public class CardManagement : Singleton<CardManagement> {
                     
                 case Filter.Neutral: {
                         cards.ForEach(x => {
-                            if (x.Content.CardElement == Card.EElement.Neutral)
+                            if (x.Content.CardElement == Card.ECardElement.Neutral)
                                 x.gameObject.SetActive(true);
                             else
                                 x.gameObject.SetActive(false);

@@ -136,7 +136,7 @@ public class CardOpeningUI : Singleton<CardOpeningUI>
                 var craftingRewards = Singleton<ReceivedRewardsManager>.Instance.GetCraftingMaterialRewards(new List<string>() { "pack_purchase" });
                 var ptRewards = Singleton<ReceivedRewardsManager>.Instance.GetPremiumTimeRewards(new List<string>() { "pack_purchase" });
 
-                rewardCollection.Initialise(rewards, feederItems: feederCardRewards, craftingItems: craftingRewards, cards: cardRewards, premiumTime: ptRewards);
+                rewardCollection.Initialise(rewards, feeder_card_rewards: feederCardRewards, crafting_material_rewards: craftingRewards, card_rewards: cardRewards, premium_time_item_rewards: ptRewards);
                 rewardCollection.Layout();
                 rewardCollection.Reveal(RewardAppearTime, PerRewardDelay, RewardAudio, rewardCollection.transform.parent, () => { });
 

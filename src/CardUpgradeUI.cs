@@ -77,7 +77,7 @@ public class CardUpgradeUI : MonoBehaviour
             bool temp2 = false;
 
             // Only the main stat is kept. The max value and the percent flag are discarded.
-            value.GetValue(out this.mainStatBeforeUpgrade, out temp, out temp2);
+            value.GetValue(ref this.mainStatBeforeUpgrade, ref temp, ref temp2);
         }
     }
 
@@ -199,7 +199,7 @@ public class CardUpgradeUI : MonoBehaviour
         int maxValue = 0;
         bool isPercent = false;
 
-        this.Card.GetValue(out mainStat, out maxValue, out isPercent);
+        this.Card.GetValue(ref mainStat, ref maxValue, ref isPercent);
 
         if (this.detailsElements != null && this.detailsElements.cardButton)
         {
@@ -1289,7 +1289,7 @@ public class CardUpgradeUI : MonoBehaviour
 
             int temp = 0;
             bool temp2 = false;
-            this.Card.GetValue(out this.mainStatBeforeUpgrade, out temp, out temp2);
+            this.Card.GetValue(ref this.mainStatBeforeUpgrade, ref temp, ref temp2);
 
             if (this.detailsElements != null && this.detailsElements.cardButton)
             {

@@ -402,12 +402,12 @@ public class CraftingUI : Singleton<CraftingUI>
 		});
 
 		// Icons are indexed by reward type; any currency other than gems shows the gold icon.
-		Reward.RewardType type = craftingRequirement.baseCurrency == Globals.ECurrency.Gems? Reward.RewardType.Gem: Reward.RewardType.Gold;
+		Reward.RewardType type = craftingRequirement.baseCurrency == Globals.ECurrency.Gems? Reward.RewardType.Gems: Reward.RewardType.Gold;
 		BaseCurrencyIcon.sprite = Singleton<Globals>.Instance.rewardSmallIcons[((int)type)];
 		if(craftingRequirement.extraCost > 0)
 		{
 			ExtraCurrencyGO.SetActive(true);
-			type = craftingRequirement.extraCurrency == Globals.ECurrency.Gems? Reward.RewardType.Gem: Reward.RewardType.Gold;
+			type = craftingRequirement.extraCurrency == Globals.ECurrency.Gems? Reward.RewardType.Gems: Reward.RewardType.Gold;
 			ExtraCurrencyIcon.sprite = Singleton<Globals>.Instance.rewardSmallIcons[((int)type)];
 		}
 		else

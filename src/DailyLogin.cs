@@ -455,9 +455,9 @@ public class DailyLogin : Singleton<DailyLogin>, IConfigResource
 			JArray addedCards = cmdResponse["added_cards"] as JArray;
 
 			List<Card.CardPersistence> added_cards = new List<Card.CardPersistence>();
-			foreach(JToken card in addedCards)
+			foreach(JToken added_card in addedCards)
 			{
-				added_cards.Add(JsonConvert.DeserializeObject<Card.CardPersistence>(JsonConvert.SerializeObject(card)));
+				added_cards.Add(JsonConvert.DeserializeObject<Card.CardPersistence>(JsonConvert.SerializeObject(added_card)));
 			}
 
 			string card_id = (string)cmdResponse["card_id"];

@@ -54,8 +54,8 @@ public class HeroCollectionItem : MonoBehaviour {
 				if (_Archetype.elements.Count > 0)
 				{
 					Card.ECardElement element = _Archetype.elements[0];
-					// The "ALL" element has no icon entry, so the existing sprite is kept.
-					if (element != Card.ECardElement.ALL)
+					// A Neutral hero keeps the existing sprite.
+					if (element != Card.ECardElement.Neutral)
 					{
 						ElementIcon.sprite = Singleton<CardManager>.Instance.ElementSprites[(int)element].ElementIcon;
 					}
@@ -160,7 +160,7 @@ public class HeroCollectionItem : MonoBehaviour {
 			xp = 1f;
 			level = Singleton<Session>.Instance.Player.ArchetypeLevelCap+1;
 			
-			if (LevelUp.GetState() == UIShowHide.State.Showing)
+			if (LevelUp.GetState() == UIShowHide.EState.Showing)
 			{
 				Invoke("DisplayLevelCapped", 0.1f);
 			}

@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System;
 using BestHTTP;
-using Globals = AppConstants.Globals;
 
 public class Shop : Singleton<Shop>, IConfigResource
 {
@@ -452,14 +451,14 @@ public class Shop : Singleton<Shop>, IConfigResource
             if (req.State != HTTPRequestStates.Finished) { 
                 if (on_pulled != null && connecting_ui)
                     ConnectingUI.Instance.Pop();
-                MessageBoxManager.Instance.Enqueue(StringExtension.Localise("OFFLINE_PROBLEM"), true, new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(StringExtension.Localise("FE_OK"), MessageBox.ButtonData.ButtonType.Generic) }, delegate() { ReturnToFrontEnd.ReturnToTitle(); return true; });
+                MessageBoxManager.Instance.Enqueue(StringExtension.Localise("OFFLINE_PROBLEM"), true, new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(StringExtension.Localise("FE_OK"), MessageBox.ButtonData.ButtonType.Generic) }, delegate() { Session.Instance.Reboot(); return true; });
                 return;
             }
 
             if (resp.StatusCode == 500) {
                 if (on_pulled != null && connecting_ui)
                     ConnectingUI.Instance.Pop();
-                MessageBoxManager.Instance.Enqueue(StringExtension.Localise("OFFLINE_PROBLEM"), true, new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(StringExtension.Localise("FE_OK"), MessageBox.ButtonData.ButtonType.Generic) }, delegate() { ReturnToFrontEnd.ReturnToTitle(); return true; });
+                MessageBoxManager.Instance.Enqueue(StringExtension.Localise("OFFLINE_PROBLEM"), true, new List<MessageBox.ButtonData>() { new MessageBox.ButtonData(StringExtension.Localise("FE_OK"), MessageBox.ButtonData.ButtonType.Generic) }, delegate() { Session.Instance.Reboot(); return true; });
                 return;
             }
 
@@ -497,11 +496,11 @@ public class Shop : Singleton<Shop>, IConfigResource
                             if (!string.IsNullOrEmpty(lastClosed))
                             {
                                 long seconds_left = 0;
-                                if (offer.activeDurationInSeconds > 0) {
+                                if (offer.durationInSeconds > 0) {
                                     // Remaining time is the duration minus the elapsed time since
                                     // activation. For example, a duration of 3600 activated at
                                     // 1000 with server time 1600 gives 3000 seconds left.
-                                    seconds_left = Convert.ToInt64 (offer.activeDurationInSeconds) - (ServerTimeSeconds - ActivatedSpecialOffers [offer.Id]);
+                                    seconds_left = Convert.ToInt64 (offer.durationInSeconds) - (ServerTimeSeconds - ActivatedSpecialOffers [offer.Id]);
                                 } else if (offer.activeDurationDays > 0) {
                                     DateTime endDate;
                                     if (!string.IsNullOrEmpty (offer.specificEndDate)) {

@@ -38,6 +38,29 @@ public class SpecialOffer : IAPOffer
 
 	public string whenInTavernTime;
 
+	// - day-based availability, counted from specificEndDate or the session's date (Shop.Pull)
+
+	public int					activeDurationDays;
+	public string				specificEndDate;
+
+	// - what the server grants when the offer is accepted; Shop.Pull mirrors the first one set
+
+	public class AcceptedItem
+	{
+		public CraftingMaterial	craftingMaterial;
+		public Wildcard			wildcard;
+		public int				quantity;
+	}
+
+	public class AcceptReward
+	{
+		public int				amount;
+		public Card				card;
+		public AcceptedItem		item;
+	}
+
+	public AcceptReward			acceptGemReward, acceptFragmentReward, acceptCardReward, acceptMaterialReward, acceptItemReward;
+
 	private bool											HasDuration()
 	{
 		return hasDuration;
@@ -206,7 +229,7 @@ public class SpecialOffer : IAPOffer
 			if(wildcard.IsWildcard ()) 
 			{
 				wildcardRewards.Add(wildcard.Id);
-				wildcard.GiveReward (location, showReceivedRewards: false, deck: null, receivedRewardsConfirmAction: null);
+				wildcard.GiveReward (location, is_purchase: false, added_cards: null, randomRewardId: null);
 			}
 		}
 

@@ -235,7 +235,7 @@ public class StoreItem : MonoBehaviour, IConfigResource
         gold = 0;
         foreach (RewardContainer reward in this.GetComponents<RewardContainer>())
         {
-            if (reward.IsBasicReward() && (reward.basicReward.rewardType == BasicReward.RewardType.kGoldCurrency))
+            if (reward.IsBasicReward() && (reward.basicReward.rewardType == Reward.RewardType.Gold))
             {
                 gold += reward.basicReward.GetReward();
             }

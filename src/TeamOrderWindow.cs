@@ -168,7 +168,7 @@ public class TeamOrderWindow : MonoBehaviour
             return false;
         }
 
-        if (gameMode == DungeonFlow.EGameMode.Normal &&
+        if (gameMode == DungeonFlow.EGameMode.Campaign &&
             SelectedTeam != null && SelectedTeam.Count == 1 && Archetypes.Count == 1) {
             return false;
         }
@@ -193,7 +193,7 @@ public class TeamOrderWindow : MonoBehaviour
     /// </summary>
     private bool AllowEditingTeam()
     {
-        if (gameMode == DungeonFlow.EGameMode.Normal) {
+        if (gameMode == DungeonFlow.EGameMode.Campaign) {
             if (Archetypes.Count == 1) {
                 return false;
             }
@@ -281,7 +281,7 @@ public class TeamOrderWindow : MonoBehaviour
         }
 
         // A single team member is automatically added in normal mode
-        if (game_mode == DungeonFlow.EGameMode.Normal) {
+        if (game_mode == DungeonFlow.EGameMode.Campaign) {
             if (max_team_size == 1 && Archetypes.Count == 1) {
                 // Autofill indexes the caller's archetypes list, not the reordered Archetypes.
                 AddArchetypeToTeam(archetypes[0]);
@@ -358,7 +358,7 @@ public class TeamOrderWindow : MonoBehaviour
     {
         List<Card.ECardElement> ratingElements = new List<Card.ECardElement>();
 
-        if (gameMode == DungeonFlow.EGameMode.Normal) {
+        if (gameMode == DungeonFlow.EGameMode.Campaign) {
             if (Singleton<FrontEnd>.Instance.dungeonsUI.Dungeon) {
                 return Singleton<FrontEnd>.Instance.dungeonsUI.Dungeon.EnemyElements;
             }
@@ -1117,12 +1117,12 @@ public class TeamOrderWindow : MonoBehaviour
         }
 
         if (ShouldShowHeroCollection()) {
-            CollectionPanel.GetComponent<UIShowHide>().TweenToShowingPos();
-            elementWheel.GetComponent<UIShowHide>().TweenToShowingPos();
+            CollectionPanel.GetComponent<UIShowHide>().TweenToShowingPos(5f);
+            elementWheel.GetComponent<UIShowHide>().TweenToShowingPos(5f);
         }
         else {
-            CollectionPanel.GetComponent<UIShowHide>().TweenToHiddenPos();
-            elementWheel.GetComponent<UIShowHide>().TweenToHiddenPos();
+            CollectionPanel.GetComponent<UIShowHide>().TweenToHiddenPos(5f);
+            elementWheel.GetComponent<UIShowHide>().TweenToHiddenPos(5f);
         }
     }
     #endregion Update
