@@ -97,15 +97,15 @@ public class GoldConversion : Singleton<GoldConversion>, IConfigResource
 	}
 	
 	/// <summary>
-	/// Counts down only while time remains. Transactions reset only when the countdown hits exactly
-	/// zero, so a tick that jumps past zero leaves them unreset.
+	/// Counts down only while time remains. Transactions reset once the countdown reaches zero, even
+	/// when a tick jumps past it.
 	/// </summary>
 	void DecrementSecondsToRefresh( int seconds )
 	{
 		if ( SecondsToRefresh > 0 )
 		{
 			SecondsToRefresh -= seconds;
-			if ( SecondsToRefresh == 0 )
+			if ( SecondsToRefresh <= 0 )
 			{
 				// refresh transactions
 				Transactions = 0;

@@ -88,7 +88,7 @@ public class MailBoxUI : Singleton<MailBoxUI>
 			
 			if (message.secondsLeft>0) {
 				message.secondsLeft -= seconds;
-				if (message.secondsLeft == 0) {
+				if (message.secondsLeft <= 0) {
 					bPulled = true;
 				}
 			}
@@ -126,7 +126,7 @@ public class MailBoxUI : Singleton<MailBoxUI>
     {
 		messages.Clear ();
 
-		string actionUri = string.Format("/v1/inbox/get?player={0}",
+		string actionUri = string.Format("v1/inbox/get?player={0}",
 			Session.Instance.PlayerId);
 
 		HTTPRequest request = new HTTPRequest(new System.Uri(Session.Instance.GetUri(actionUri)),
@@ -353,7 +353,7 @@ public class MailBoxUI : Singleton<MailBoxUI>
 				{
 					ConnectingUI.Instance.Push();
 
-					string actionUri = string.Format("/v1/inbox/collect?player={0}&message={1}",
+					string actionUri = string.Format("v1/inbox/collect?player={0}&message={1}",
 						Session.Instance.PlayerId, 
 						message_id);
 
@@ -401,7 +401,7 @@ public class MailBoxUI : Singleton<MailBoxUI>
 					message.read = true;
 					Refresh();
 
-					string actionUri = string.Format("/v1/inbox/markasread?player={0}&message={1}", 
+					string actionUri = string.Format("v1/inbox/markasread?player={0}&message={1}", 
 						Session.Instance.PlayerId,
 						message_id);
 

@@ -430,14 +430,14 @@ public class MergeLegendaryUI : Singleton<MergeLegendaryUI>
     #region Merge
     private void Merge()
     {
-        // Clears the preview so checks and the request act on the card's real state.
-        ResetCard();
-
         if (this.Card == null)
         {
             APPDebug.LogError("Error merging. The Legendary is null");
             return;
         }
+
+        // Clears the preview so checks and the request act on the card's real state.
+        ResetCard();
 
         if (!CanMerge())
         {

@@ -33,12 +33,14 @@ public class PremiumTime : Singleton<PremiumTime>, IConfigResource {
     public void LoadConfig(object o) {
         var config = o as PremiumTimeConfig;
         // Ids that resolve to no resource are skipped; each resolved item is cloned and parented
-        // under this object.
+        // under this object, and the clones become the listed items.
+        premiumTimeItems = new List<PremiumTimeItem>();
         foreach(string id in config.premiumTimeItems) {
             PremiumTimeItem item = Singleton<ConfigResourceManager>.Instance.GetResource<PremiumTimeItem>(id);
             if(item != null) {
                 GameObject go = GameObject.Instantiate(item.gameObject);
                 go.transform.SetParent(transform);
+                premiumTimeItems.Add(go.GetComponent<PremiumTimeItem>());
             }
         }
     }

@@ -16,13 +16,14 @@ public class PremiumTimeItemUI : MonoBehaviour {
         get {
             return premiumTimeItem;
         }
-        // Only Days and Minutes set the duration text; an Hours item leaves whatever text was
-        // there before.
         set {
             premiumTimeItem = value;
             switch(value.unit) {
                 case global::PremiumTimeItem.EDurationUnit.Days:
                     duration.text = string.Format("PREMIUM_TIME_DAYS".Localise(), premiumTimeItem.duration.ToString());
+                    break;
+                case global::PremiumTimeItem.EDurationUnit.Hours:
+                    duration.text = string.Format("PREMIUM_TIME_HOURS".Localise(), premiumTimeItem.duration.ToString());
                     break;
                 case global::PremiumTimeItem.EDurationUnit.Minutes:
                     duration.text = string.Format("PREMIUM_TIME_MINUTES".Localise(), premiumTimeItem.duration.ToString());

@@ -156,9 +156,7 @@ public class RewardContainer : MonoBehaviour, IConfigResource
                 }
             default:
                 {
-                    // This calls the same override again, so a type value not listed above
-                    // recurses until the stack overflows.
-                    return ToString();
+                    return base.ToString();
                 }
         }
     }

@@ -600,7 +600,7 @@ public class Shop : Singleton<Shop>, IConfigResource
                     // marks it for the check above.
                     if (recentlyCompleted.Children().Contains(offer.Id)) {
                         if (Session.Instance.Player.HasCompletedSpecialOffer(offer.Id)) {
-                            break;
+                            continue;
                         }
 
                         Session.Instance.Player.StoreSpecialOfferCompleted(offer.Id);

@@ -67,7 +67,7 @@ public class ShopBoosterCardPack : BaseShopPack, IConfigResource
 		foreach (var tableItem in stackAssignments)
 		{
 			weightingsCounter += tableItem.Weight;
-			if (weightingsCounter >= number)
+			if (weightingsCounter > number)
 			{
 				stackAssignment = tableItem;
 				break;
@@ -149,7 +149,7 @@ public class ShopBoosterCardPack : BaseShopPack, IConfigResource
 			foreach (var tableItem in boosterCardLootTable.LootTableItems)
 			{
 				weightingsCounter += tableItem.Weight;
-				if (weightingsCounter >= number)
+				if (weightingsCounter > number)
 				{
 					rewardTable = tableItem;
 					break;

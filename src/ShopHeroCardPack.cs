@@ -87,7 +87,7 @@ public class ShopHeroCardPack : BaseShopPack, IConfigResource
 			foreach (var tableItem in lootTable.LootTableItems)
 			{
 				weightingsCounter += tableItem.Weight;
-				if (weightingsCounter >= number)
+				if (weightingsCounter > number)
 				{
 					rewardTable = tableItem;
 					break;
@@ -100,7 +100,7 @@ public class ShopHeroCardPack : BaseShopPack, IConfigResource
 				foreach (var tableItem in lootTable.WildcardTableItems)
 				{
 					weightingsCounter += tableItem.Weight;
-					if (weightingsCounter >= number)
+					if (weightingsCounter > number)
 					{
 						wildcardTableItem = tableItem;
 						break;

@@ -53,6 +53,7 @@ public class SubscriptionUI : Singleton<SubscriptionUI>
 		// Renewal buys the discounted offer attached to the current subscription, not
 		// SubscriptionToBuy.
 		renewButton.onClick.AddListener(() => {
+			Singleton<ConnectingUI>.Instance.Push();
 			Singleton<Shop>.Instance.BuyIAP(Singleton<SubscriptionsManager>.Instance.Subscription.discountedOffer);
 		});
 		// The connecting overlay is pushed before the purchase starts, so the player cannot tap

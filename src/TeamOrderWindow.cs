@@ -1162,7 +1162,7 @@ public class TeamOrderWindow : MonoBehaviour
         if (SelectedTeam != null) {
             List<Archetype> save_team = new List<Archetype>();
             foreach (var m in SelectedTeam) {
-                save_team.Add(m.Archetype);
+                save_team.Add(m != null ? m.Archetype : null);
             }
             Singleton<Session>.Instance.Player.SetTeamOrder(GameMode, save_team);
         }
