@@ -1318,7 +1318,7 @@ public class CardManagement : Singleton<CardManagement> {
                     
                 case Filter.Might: {
                         cards.ForEach(x => {
-                            if (x.Content.archetypeClass == Archetype.Class.Might)
+                            if (x.Content.archetypeClass == Archetype.Class.Melee)
                                 x.gameObject.SetActive(true);
                             else
                                 x.gameObject.SetActive(false);
@@ -1379,7 +1379,7 @@ public class CardManagement : Singleton<CardManagement> {
                     
                 case Filter.Neutral: {
                         cards.ForEach(x => {
-                            if (x.Content.CardElement == Card.EElement.Neutral)
+                            if (x.Content.CardElement == Card.ECardElement.Neutral)
                                 x.gameObject.SetActive(true);
                             else
                                 x.gameObject.SetActive(false);

@@ -4,7 +4,6 @@ using Newtonsoft.Json.Converters;
 using BestHTTP;
 using UnityEngine;
 using UnityEngine.UI;
-using DG.Tweening;
 using Onboarding;
 
 public class MailBoxUI : Singleton<MailBoxUI>
@@ -89,7 +88,7 @@ public class MailBoxUI : Singleton<MailBoxUI>
 			
 			if (message.secondsLeft>0) {
 				message.secondsLeft -= seconds;
-				if (message.secondsLeft == 0) {
+				if (message.secondsLeft <= 0) {
 					bPulled = true;
 				}
 			}
@@ -127,7 +126,7 @@ public class MailBoxUI : Singleton<MailBoxUI>
     {
 		messages.Clear ();
 
-		string actionUri = string.Format("/v1/inbox/get?player={0}",
+		string actionUri = string.Format("v1/inbox/get?player={0}",
 			Session.Instance.PlayerId);
 
 		HTTPRequest request = new HTTPRequest(new System.Uri(Session.Instance.GetUri(actionUri)),
@@ -354,7 +353,7 @@ public class MailBoxUI : Singleton<MailBoxUI>
 				{
 					ConnectingUI.Instance.Push();
 
-					string actionUri = string.Format("/v1/inbox/collect?player={0}&message={1}",
+					string actionUri = string.Format("v1/inbox/collect?player={0}&message={1}",
 						Session.Instance.PlayerId, 
 						message_id);
 
@@ -402,7 +401,7 @@ public class MailBoxUI : Singleton<MailBoxUI>
 					message.read = true;
 					Refresh();
 
-					string actionUri = string.Format("/v1/inbox/markasread?player={0}&message={1}", 
+					string actionUri = string.Format("v1/inbox/markasread?player={0}&message={1}", 
 						Session.Instance.PlayerId,
 						message_id);
 

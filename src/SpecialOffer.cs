@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Converters;
 using UnityEngine;
-using Ralrerix.Networking;
 using Newtonsoft.Json;
 using Prime31;
 using UnityEngine.Serialization;
@@ -38,6 +37,29 @@ public class SpecialOffer : IAPOffer
 	public string				archetypeRewardTitle, archetypeRewardSpeech;
 
 	public string whenInTavernTime;
+
+	// - day-based availability, counted from specificEndDate or the session's date (Shop.Pull)
+
+	public int					activeDurationDays;
+	public string				specificEndDate;
+
+	// - what the server grants when the offer is accepted; Shop.Pull mirrors the first one set
+
+	public class AcceptedItem
+	{
+		public CraftingMaterial	craftingMaterial;
+		public Wildcard			wildcard;
+		public int				quantity;
+	}
+
+	public class AcceptReward
+	{
+		public int				amount;
+		public Card				card;
+		public AcceptedItem		item;
+	}
+
+	public AcceptReward			acceptGemReward, acceptFragmentReward, acceptCardReward, acceptMaterialReward, acceptItemReward;
 
 	private bool											HasDuration()
 	{
@@ -207,7 +229,7 @@ public class SpecialOffer : IAPOffer
 			if(wildcard.IsWildcard ()) 
 			{
 				wildcardRewards.Add(wildcard.Id);
-				wildcard.GiveReward (location, showReceivedRewards: false, deck: null, receivedRewardsConfirmAction: null);
+				wildcard.GiveReward (location, is_purchase: false, added_cards: null, randomRewardId: null);
 			}
 		}
 
@@ -419,11 +441,11 @@ public class SpecialOffer : IAPOffer
 		{
 			var materials = new Dictionary<CraftingMaterial, int>();
 		
-			var rewards = GetComponents<Ralrerix.Reward>();
+			var rewards = GetComponents<Reward>();
 
 
 			foreach(var reward in rewards)
-				if(reward.rewardType == Ralrerix.Reward.RewardType.CraftingMaterial)
+				if(reward.rewardType == Reward.RewardType.CraftingMaterial)
 				{
 					if(!materials.ContainsKey(reward.craftingMaterial))
 						materials[reward.craftingMaterial] = 0;
@@ -452,10 +474,10 @@ public class SpecialOffer : IAPOffer
 	{
 		get
 		{
-			var rewards = GetComponents<Ralrerix.Reward>();
+			var rewards = GetComponents<Reward>();
 			var amount = 0;
 
-			foreach(var reward in rewards.Where(x=> x.rewardType == Ralrerix.Reward.RewardType.Gold))
+			foreach(var reward in rewards.Where(x=> x.rewardType == Reward.RewardType.Gold))
 				amount += reward.GetReward();
 
 			return amount;
@@ -466,9 +488,9 @@ public class SpecialOffer : IAPOffer
 	{
 		get
 		{
-			var rewards = GetComponents<Ralrerix.Reward>();
+			var rewards = GetComponents<Reward>();
 			var amount = 0;
-			foreach(var reward in rewards.Where(x=> x.rewardType == Ralrerix.Reward.RewardType.Gems))
+			foreach(var reward in rewards.Where(x=> x.rewardType == Reward.RewardType.Gems))
 				amount += reward.GetReward();
 			return amount;
 		}
