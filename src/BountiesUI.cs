@@ -1,15 +1,10 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
-using ExtensionMethods;
 using System;
 using System.Linq;
 using System.Collections;
-using Fuse;
-using Fuse.Localisation;
-using Fuse.Integration;
 
-using GameDataEditor;
 using Onboarding;
 using FuseMisc;
 using TMPro;

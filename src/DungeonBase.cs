@@ -3,8 +3,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using AdvancedInspector;
-using ClientAPI;
-using KongregateAPI;
 
 public abstract class DungeonBase : MonoBehaviour, IConfigResource
 {

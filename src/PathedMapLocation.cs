@@ -1,11 +1,6 @@
 using UnityEngine;
 
-using KnightsAndKnaves.UI;
-using KnightsAndKnaves.Story;
 using Onboarding;
-
-using Ghost;
-using Ghost.Localization;
 
 
 public class PathedMapLocation : MapLocation, IPathedLocation

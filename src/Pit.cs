@@ -1,4 +1,4 @@
-using AssemblyCSharp;
+using AdvancedInspector;
 using System;
 using System.Collections;
 using System.Collections.Generic;
