@@ -72,7 +72,7 @@ public class CampaignNodeUI : MonoBehaviour
 
         if (Singleton<DungeonFlow>.Instance && FlourishContainer)
         {
-            if (Singleton<DungeonFlow>.Instance.Difficulty == DungeonBase.EDungeonDifficulty.NONE)
+            if (Singleton<DungeonFlow>.Instance.Difficulty == DungeonBase.EDungeonDifficulty.NORMAL)
             {
                 FlourishContainer.SetActive(false);
             }
@@ -160,7 +160,7 @@ public class CampaignNodeUI : MonoBehaviour
         DungeonName.text = dungeon.DungeonNameWithDifficulty(Singleton<DungeonFlow>.Instance.Difficulty);
         NumBattles.text = dungeon.GetRoomCount().ToString();
         // Co-op capable dungeons count as one hero only when the sequence is single player.
-        if ((dungeon.multiplayerMode == DungeonBase.MultiplayerMode.SinglePlayerOrCoOp && seq.singlePlayer) ||
+        if ((dungeon.multiplayerMode == DungeonBase.MultiplayerMode.Default && seq.singlePlayer) ||
             this.Dungeon.multiplayerMode == DungeonBase.MultiplayerMode.SinglePlayer)
         {
             NumHeroes.text = 1.ToString();
@@ -173,8 +173,8 @@ public class CampaignNodeUI : MonoBehaviour
         // element icons
         for (int i = 0; i < ElementIcons.Length; ++i)
         {
-            // Slots past the enemy elements, or holding None, are hidden.
-            if (i < enemy_elements.Count && enemy_elements[i] != Card.ECardElement.None)
+            // Slots past the enemy elements, or holding Neutral, are hidden.
+            if (i < enemy_elements.Count && enemy_elements[i] != Card.ECardElement.Neutral)
             {
                 ElementIcons[i].sprite = Singleton<CardManager>.Instance.GetElementIcon(enemy_elements[i]);
                 ElementIcons[i].gameObject.SetActive(true);

@@ -148,7 +148,7 @@ public class CampaignObjectivesPopUp : MonoBehaviour, IBackButtonClosable
 					// Cleared before Initialise so reassigning a dungeon replaces the previous
 					// rewards instead of appending to them.
 					rewardCollection.Clear();
-					rewardCollection.Initialise (globalRewards, null, feederCardRewards, null, null, specificCraftingMaterialRewards, null, materialChances, genericMaterials, null, bTooltips: true, bLocked: true);
+					rewardCollection.Initialise (globalRewards, null, feederCardRewards, null, null, specificCraftingMaterialRewards, null, materialChances, genericMaterials, null);
 				}
             }
             else

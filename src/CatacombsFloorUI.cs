@@ -53,7 +53,7 @@ public class CatacombsFloorUI : MonoBehaviour
     foreach (var dungeon in catacombsLevel.dungeons)
       dungeon.EnemyElements.ForEach(x => elements.Add(x));
     foreach (var element in elements)
-      if(element != Card.ECardElement.NEUTRAL)
+      if(element != Card.ECardElement.Neutral)
       {
         var sprite = CardManager.Instance.GetElementIcon(element);
         var go = GameObject.Instantiate(elementPrefab.gameObject);

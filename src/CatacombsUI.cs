@@ -260,7 +260,7 @@ public class CatacombsUI : Singleton<CatacombsUI>
         if (Singleton<Catacombs>.Instance.CurrentAttempt.level + 1 < Singleton<Catacombs>.Instance.levels.Count)
           text = string.Format("You've completed floor {0} of the Gauntlet! Time to have a go at floor {1}!".Localise("GAUNTLET_FLOOR_COMPLETE_NEXT"), Singleton<Catacombs>.Instance.CurrentAttempt.level + 1, Singleton<Catacombs>.Instance.CurrentAttempt.level + 2);
 
-        dungeonCompletionInstance.GetComponent<DungeonCompletionUI>().Show(item_names: new List<string>(), extra_descriptions: new List<string>() { text });
+        dungeonCompletionInstance.GetComponent<DungeonCompletionUI>().Show(givers: new List<string>(), messages: new List<string>() { text });
       }
       else
       {
@@ -289,7 +289,7 @@ public class CatacombsUI : Singleton<CatacombsUI>
         // Needs to be done before clearing the ReceivedRewards list.  Cannot track reward_amounts as they are already going to have been added to the player.
         Analytics.OnCatacombsRewards("catacombs");
 
-        dungeonCompletionInstance.GetComponent<DungeonCompletionUI>().Show(item_names: new List<string>() { "catacombs" }, models: null, extra_descriptions: null);
+        dungeonCompletionInstance.GetComponent<DungeonCompletionUI>().Show(givers: new List<string>() { "catacombs" }, messages: null);
       }
       else
         SM.SendEvent("Back");
@@ -344,7 +344,7 @@ public class CatacombsUI : Singleton<CatacombsUI>
       GameObject.Destroy(child.gameObject);
 
     foreach (var element in elementTypes)
-      if (element != Card.ECardElement.NEUTRAL)
+      if (element != Card.ECardElement.Neutral)
       {
         var sprite = CardManager.Instance.GetElementIcon(element);
         var go = GameObject.Instantiate(elementPrefab.gameObject);

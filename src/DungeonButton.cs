@@ -33,7 +33,7 @@ public class DungeonButton : MonoBehaviour
 				// dungeon twice per click.
 				GetComponent<Button>().onClick.AddListener(() => {
 					Singleton<DungeonFlow>.Instance.Dungeon = value;
-					Singleton<DungeonFlow>.Instance.GameMode = value.IsChallengeDungeon ? DungeonFlow.EGameMode.Challenge : DungeonFlow.EGameMode.Dungeon;
+					Singleton<DungeonFlow>.Instance.GameMode = value.IsChallengeDungeon ? DungeonFlow.EGameMode.Challenge : DungeonFlow.EGameMode.Campaign;
 					Singleton<FrontEnd>.Instance.StartDungeonCrawl();
 					Singleton<DungeonFlow>.Instance.StartDungeon();
 				});

@@ -315,11 +315,11 @@ public class DungeonFlow : Singleton<DungeonFlow> {
 	}
 
 	public void StartDungeon() {
-		// Requires the Dungeon property to have been set. Unlockers marked DungeonStart are
+		// Requires the Dungeon property to have been set. Unlockers marked DungeonBegin are
 		// granted here, and those marked DungeonBeaten are granted on a win.
 		OnboardingUnlocker[] unlockers = dungeonInstance.GetComponents<OnboardingUnlocker>();
 		foreach(OnboardingUnlocker o in unlockers) {
-			if (o.When == OnboardingUnlocker.EWhenUnlocked.DungeonStart) {
+			if (o.When == OnboardingUnlocker.EWhenUnlocked.DungeonBegin) {
 				o.Add();
 			}
 		}

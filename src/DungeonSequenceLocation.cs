@@ -96,7 +96,7 @@ public class DungeonSequenceLocation : LocationBase, IPathedLocation
 						                 dungeonSequence.dungeonSequenceName.Localise (),
 						                 lockingDungeonSequence.GetDisplayName (),
 						                 lockingDungeonSequence.GetDisplayName (dungeonSequence.dungeonLock, DungeonBase.EDungeonDifficulty.NORMAL));
-					Singleton<MessageBoxManager>.Instance.Enqueue(content, true);
+					Singleton<MessageBoxManager>.Instance.Enqueue(content, true, null);
 				}
 			}
 		}
@@ -133,7 +133,7 @@ public class DungeonSequenceLocation : LocationBase, IPathedLocation
 						dungeonSequence.dungeonSequenceName.Localise (),
 						lockingDungeonSequence.GetDisplayName (),
 						lockingDungeonSequence.GetDisplayName (dungeonSequence.dungeonLock, DungeonBase.EDungeonDifficulty.NORMAL));
-					Singleton<MessageBoxManager>.Instance.Enqueue(content, true);
+					Singleton<MessageBoxManager>.Instance.Enqueue(content, true, null);
 				}
 			}
 		}

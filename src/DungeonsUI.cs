@@ -676,7 +676,7 @@ public class DungeonsUI : MonoBehaviour
 	{
 		get
 		{
-			return (Dungeon.multiplayerMode == DungeonBase.MultiplayerMode.Unset && dungeonSequence.singlePlayer || Dungeon.multiplayerMode == DungeonBase.MultiplayerMode.SinglePlayer);
+			return (Dungeon.multiplayerMode == DungeonBase.MultiplayerMode.Default && dungeonSequence.singlePlayer || Dungeon.multiplayerMode == DungeonBase.MultiplayerMode.SinglePlayer);
 		}
 	}
 
@@ -732,7 +732,7 @@ public class DungeonsUI : MonoBehaviour
 	{
 		Singleton<DungeonFlow>.Instance.Dungeon = Dungeon;
 		Singleton<DungeonFlow>.Instance.DungeonSequence = dungeonSequence;
-		Singleton<DungeonFlow>.Instance.GameMode = Dungeon.IsChallengeDungeon ? DungeonFlow.EGameMode.DUNGEONCHALLENGE : DungeonFlow.EGameMode.DUNGEON;
+		Singleton<DungeonFlow>.Instance.GameMode = Dungeon.IsChallengeDungeon ? DungeonFlow.EGameMode.Challenge : DungeonFlow.EGameMode.Campaign;
 		
 		if (!SinglePlayer && Singleton<FrontEnd>.Instance.teamOrderWindow.SelectedTeam.Count > 1)
 		{
@@ -786,7 +786,7 @@ public class DungeonsUI : MonoBehaviour
 			}
 
 			int playerCount = SinglePlayer ? 1 : 2; 
-			Singleton<FrontEnd>.Instance.teamOrderWindow.Show(Dungeon.IsChallengeDungeon ? DungeonFlow.EGameMode.DUNGEONCHALLENGE : DungeonFlow.EGameMode.DUNGEON, playerCount, Singleton<Session>.Instance.Player.Archetypes, battleButton, TeamOrderLayout);
+			Singleton<FrontEnd>.Instance.teamOrderWindow.Show(Dungeon.IsChallengeDungeon ? DungeonFlow.EGameMode.Challenge : DungeonFlow.EGameMode.Campaign, playerCount, Singleton<Session>.Instance.Player.Archetypes, battleButton, TeamOrderLayout);
 		}
 	}
 

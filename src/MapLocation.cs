@@ -207,9 +207,9 @@ public abstract class LocationBase : MonoBehaviour
                 if (Singleton<DungeonManager>.Instance && dungeon_sequence_location.dungeonSequence)
                 {
                     int playerStars = 0;
-                    // Returns the maximum number of stars and gives the player's stars through the
-                    // out parameter.
-                    int maxStars = Singleton<DungeonManager>.Instance.GetDungeonSequenceStars(dungeon_sequence_location.dungeonSequence, out playerStars);
+                    // Returns the player's stars and gives the possible stars through the ref
+                    // parameter (the two names below are the other way round).
+                    int maxStars = Singleton<DungeonManager>.Instance.GetDungeonSequenceStars(dungeon_sequence_location.dungeonSequence, ref playerStars);
 
                     campaign_map_location_label.SetStars(maxStars, playerStars);
 

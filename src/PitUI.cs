@@ -305,7 +305,7 @@ public class PitUI : Singleton<PitUI>
             // the quest is cleared instead, since the result screen already set up the milestones.
             if (change.From != "Victory" && change.From != "Defeat")
             {
-                Singleton<Pit>.Instance.milestoneRewardsController.Initialise(Singleton<Pit>.Instance.CurrentEvent.Milestones, Singleton<Pit>.Instance.Score, Singleton<Pit>.Instance.CurrentEvent.MaxScore, showRewardPopup: true);
+                Singleton<Pit>.Instance.milestoneRewardsController.Initialise(Singleton<Pit>.Instance.CurrentEvent.Milestones, Singleton<Pit>.Instance.Score, Singleton<Pit>.Instance.CurrentEvent.MaxScore, clear_rewards: true);
             }
             else
             {
@@ -396,7 +396,7 @@ public class PitUI : Singleton<PitUI>
         if (change.To == "Inactive" && change.From != string.Empty)
         {
             Singleton<Pit>.Instance.PitQuest = null;
-            Singleton<Pit>.Instance.UnloadUI();
+            Singleton<Pit>.Instance.UnloadUI(null);
         }
     }
 
