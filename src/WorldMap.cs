@@ -35,7 +35,7 @@ public partial class WorldMap : Singleton<WorldMap> {
 	void Start() {
 		Tavern = false;
 
-		if (pitAlertBadge && Singleton<Pit>.InstanceExists) {
+		if (pitAlertBadge && Singleton<Pit>.Instance) {
 			activation.Add(pitAlertBadge, () => {
 				return Singleton<Pit>.Instance.ShouldShowEventFinished();
 			});
@@ -102,7 +102,7 @@ public partial class WorldMap : Singleton<WorldMap> {
 				ui.transform.SetParent(Canvas.transform, true);
 				l.UI = ui;
                 var campaign_ui = ui.GetComponent<CampaignMapLocationLabel>();
-				if (campaign_ui && Singleton<DungeonManager>.InstanceExists) {
+				if (campaign_ui && Singleton<DungeonManager>.Instance) {
 					// This is filled through the ref argument and gives the total for the star
 					// display.
 					int max_stars = 0;
@@ -357,6 +357,68 @@ public partial class WorldMap : Singleton<WorldMap> {
 		}
 	}
 
+	/// <summary>
+	/// The reverse of CloseTavern: the tavern is selected and labelled as the way back, the other
+	/// locations leave and the tavern's sub-locations come in.
+	/// </summary>
+	public IEnumerator OpenTavern() {
+		Singleton<OnboardingManager>.Instance.SendEvent("OpenTavern");
+		yield return StartCoroutine(OpenView(FrontEnd.MapLocation.Tavern, tavernSubLocations.ConvertAll(x => (LocationBase)x)));
+	}
+
+	/// <summary>
+	/// The reverse of CloseCampaign, with the dungeon sequence locations coming in.
+	/// </summary>
+	public IEnumerator OpenCampaign() {
+		Singleton<OnboardingManager>.Instance.SendEvent("OpenCampaign");
+		yield return StartCoroutine(OpenView(FrontEnd.MapLocation.Campaign, dungeonSequenceLocations.ConvertAll(x => (LocationBase)x)));
+	}
+
+	IEnumerator OpenView(FrontEnd.MapLocation selected, List<LocationBase> sub_locations) {
+		MapLocation selectedLocation = mapLocations.Find(x => x.location == selected);
+		if (TouchCamera && selectedLocation) {
+			TouchCamera.ApplyOverride("DungeonZoomOut", selectedLocation.gameObject, iTween.EaseType.easeOutCubic);
+		}
+
+		foreach (MapLocation l in mapLocations) {
+			if (l.location == selected) {
+				l.SetTrigger("Select");
+				var text_comp = l.UI.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+				var tag_comp = l.UI.GetComponentInChildren<TextTag>();
+				if (text_comp && tag_comp) {
+					text_comp.text = "MS_BACK_TO_MAIN".Localise();
+					tag_comp.Tag = "MS_BACK_TO_MAIN";
+				}
+			}
+			else {
+				l.SetTrigger("Disappear");
+			}
+		}
+
+		yield return new WaitForSeconds(0.1f);
+
+		foreach (LocationBase l in sub_locations) {
+			if (l.gameObject.activeInHierarchy) {
+				l.SetTrigger("Appear");
+			}
+		}
+	}
+
+	/// <summary>
+	/// The dungeon screen is already open; the map behind it moves to the campaign view and back
+	/// onto the sequence, so closing the screen returns there.
+	/// </summary>
+	IEnumerator OpenDungeonCoroutine(DungeonSequenceLocation location, DungeonBase dungeon) {
+		if (Tavern) {
+			yield return StartCoroutine(CloseTavern());
+		}
+		if (!Campaign) {
+			Campaign = true;
+			yield return StartCoroutine(OpenCampaign());
+			location.ZoomIn();
+		}
+	}
+
 	IEnumerator coroutine;
 	IEnumerator tavernCoroutine;
 
@@ -465,7 +527,7 @@ public partial class WorldMap : Singleton<WorldMap> {
 	/// Campaign mode also sets the Campaign flag and zooms out from the selected sequence.
 	/// </summary>
 	public void OnEnterMap(DungeonFlow.EGameMode game_mode, DungeonSequence selected_dungeon_seq) {
-		if (game_mode == DungeonFlow.EGameMode.kCampaign) {
+		if (game_mode == DungeonFlow.EGameMode.Campaign) {
 			Campaign = true;
 			
 			foreach (MapLocation l in mapLocations) {
