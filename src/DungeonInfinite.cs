@@ -231,10 +231,10 @@ public class DungeonInfinite : DungeonBase
 				c = GetRandomCombatant ();
 			}
 
-			// Only the combatant and the room's level increase are copied; the entry's own
-			// levelOffset and maxInRoom are not carried into the room.
+			// The combatant and its levelOffset, raised by the room's level increase, are copied;
+			// maxInRoom is not carried into the room.
 			combatant.combatant = c.combatant;
-            combatant.levelOffset += increaseForRoom;
+            combatant.levelOffset = c.levelOffset + increaseForRoom;
 			room.combatants.Add (combatant);
 		}
 		

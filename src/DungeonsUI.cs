@@ -572,7 +572,8 @@ public class DungeonsUI : MonoBehaviour
 				Analytics.OnNavAction("campaign", "main_area", "enter");
 			}
 
-			battleButton.gameObject.AddComponent<UIPulse>();
+			if (battleButton.GetComponent<UIPulse>() == null)
+				battleButton.gameObject.AddComponent<UIPulse>();
 
 			if (Singleton<FrontEnd>.Instance.DungeonSequence == null)
 				DungeonSequence = Singleton<DungeonManager>.Instance.dungeonSequences[0];

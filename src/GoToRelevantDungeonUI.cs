@@ -154,16 +154,16 @@ public class GoToRelevantDungeonUI : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The order of these checks decides the bucket. The one-star test runs first, so a dungeon
-	/// passing both tests counts as Raid.
+	/// The order of these checks decides the bucket. The three-star test runs first, since every
+	/// three-starred dungeon is also one-starred.
 	/// </summary>
 	private static EDungeonStatus GetDungeonKey(DungeonBase dungeon, DungeonBase.EDungeonDifficulty difficulty)
 	{
-		if (Session.Instance.Player.HasOneStarredDungeon(dungeon, difficulty))
+		if (Session.Instance.Player.HasThreeStarredDungeon(dungeon, difficulty))
 		{
 			return EDungeonStatus.Raid;
 		}
-		else if (Session.Instance.Player.HasThreeStarredDungeon(dungeon, difficulty))
+		else if (Session.Instance.Player.HasOneStarredDungeon(dungeon, difficulty))
 		{
 			return EDungeonStatus.AutoBattle;
 		}

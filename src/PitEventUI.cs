@@ -121,7 +121,7 @@ public class PitEventUI : Singleton<PitEventUI>
 
             Singleton<ConnectingUI>.Instance.Push();
             // Asks for the top entries starting at 0, one for each winner slot.
-            string uri = string.Format("/v1/ranking/getrange?event={0}&start={1}&count={2}", Singleton<Pit>.Instance.PlayerEvent.Id, 0, eventWinnerEntries.Length);
+            string uri = string.Format("v1/ranking/getrange?event={0}&start={1}&count={2}", Singleton<Pit>.Instance.PlayerEvent.Id, 0, eventWinnerEntries.Length);
             BestHTTP.HTTPRequest r = new BestHTTP.HTTPRequest(new Uri(Singleton<Session>.Instance.GetUri(uri)), BestHTTP.HTTPMethods.Get, (request, response) =>
             {
                 Singleton<ConnectingUI>.Instance.Pop();

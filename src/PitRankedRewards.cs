@@ -73,7 +73,7 @@ public class PitRankedRewards : MonoBehaviour, IConfigResource
     /// <summary>
     /// rank is zero-based. Tiers are filled from the last index down, each taking tierSize ranks.
     /// With sizes [_, 5, 3]: ranks 0-2 give tier 2, ranks 3-7 give tier 1, and higher ranks give
-    /// -1.
+    /// tier 0, the open-ended last tier. A negative rank gives -1.
     /// </summary>
     public int GetTierForRank(int rank)
     {
@@ -89,6 +89,8 @@ public class PitRankedRewards : MonoBehaviour, IConfigResource
                 if (level <= 0)
                     return i;
             }
+
+            return 0;
         }
 
         return -1;
@@ -128,7 +130,7 @@ public class PitRankedRewards : MonoBehaviour, IConfigResource
     /// <summary>
     /// Builds the one-based rank range label for a tier. A negative tierSize before the tier is
     /// reached marks an open-ended range, shown as "start+". With sizes [_, 5, 3] and r at index 1:
-    /// start is 4 and end is 9, giving "8 - 4".
+    /// start is 4 and end is 9, giving "4 - 8".
     /// </summary>
     public string GetTierSizeString(RankedReward r)
     {
@@ -159,7 +161,7 @@ public class PitRankedRewards : MonoBehaviour, IConfigResource
         else if ((end - start) == 1)
             return string.Format("{0}", start);
         else
-            return string.Format("{0} - {1}", end - 1, start);
+            return string.Format("{0} - {1}", start, end - 1);
     }
 
     public void GiveReward(int rank, System.Action on_give_rewards)

@@ -663,7 +663,7 @@ public class PitUI : Singleton<PitUI>
 		Singleton<ConnectingUI>.Instance.Push();
 
         int range_start = -2;
-        string url = string.Format("/v1/ranking/getrange?start={0}&count={1}&rootPlayer={2}", range_start, 5, Singleton<Session>.Instance.PlayerId);
+        string url = string.Format("v1/ranking/getrange?start={0}&count={1}&rootPlayer={2}", range_start, 5, Singleton<Session>.Instance.PlayerId);
 		var request = new BestHTTP.HTTPRequest(new Uri(Singleton<Session>.Instance.GetUri(url)), BestHTTP.HTTPMethods.Get,
             (request_response, response) =>
             {
@@ -748,7 +748,7 @@ public class PitUI : Singleton<PitUI>
         {
             rangeStart = -2;
         }
-		string url = string.Format("/v1/ranking/getrange?start={0}&count={1}", rangeStart, NumLeaderboardEntries);
+		string url = string.Format("v1/ranking/getrange?start={0}&count={1}", rangeStart, NumLeaderboardEntries);
         if (relative_to_player)
         {
             url += "&rootPlayer=" + Singleton<Session>.Instance.PlayerId;
