@@ -572,7 +572,8 @@ public class DungeonsUI : MonoBehaviour
 				Analytics.OnNavAction("campaign", "main_area", "enter");
 			}
 
-			battleButton.gameObject.AddComponent<UIPulse>();
+			if (battleButton.GetComponent<UIPulse>() == null)
+				battleButton.gameObject.AddComponent<UIPulse>();
 
 			if (Singleton<FrontEnd>.Instance.DungeonSequence == null)
 				DungeonSequence = Singleton<DungeonManager>.Instance.dungeonSequences[0];
@@ -676,7 +677,7 @@ public class DungeonsUI : MonoBehaviour
 	{
 		get
 		{
-			return (Dungeon.multiplayerMode == DungeonBase.MultiplayerMode.Unset && dungeonSequence.singlePlayer || Dungeon.multiplayerMode == DungeonBase.MultiplayerMode.SinglePlayer);
+			return (Dungeon.multiplayerMode == DungeonBase.MultiplayerMode.Default && dungeonSequence.singlePlayer || Dungeon.multiplayerMode == DungeonBase.MultiplayerMode.SinglePlayer);
 		}
 	}
 
@@ -732,7 +733,7 @@ public class DungeonsUI : MonoBehaviour
 	{
 		Singleton<DungeonFlow>.Instance.Dungeon = Dungeon;
 		Singleton<DungeonFlow>.Instance.DungeonSequence = dungeonSequence;
-		Singleton<DungeonFlow>.Instance.GameMode = Dungeon.IsChallengeDungeon ? DungeonFlow.EGameMode.DUNGEONCHALLENGE : DungeonFlow.EGameMode.DUNGEON;
+		Singleton<DungeonFlow>.Instance.GameMode = Dungeon.IsChallengeDungeon ? DungeonFlow.EGameMode.Challenge : DungeonFlow.EGameMode.Campaign;
 		
 		if (!SinglePlayer && Singleton<FrontEnd>.Instance.teamOrderWindow.SelectedTeam.Count > 1)
 		{
@@ -786,7 +787,7 @@ public class DungeonsUI : MonoBehaviour
 			}
 
 			int playerCount = SinglePlayer ? 1 : 2; 
-			Singleton<FrontEnd>.Instance.teamOrderWindow.Show(Dungeon.IsChallengeDungeon ? DungeonFlow.EGameMode.DUNGEONCHALLENGE : DungeonFlow.EGameMode.DUNGEON, playerCount, Singleton<Session>.Instance.Player.Archetypes, battleButton, TeamOrderLayout);
+			Singleton<FrontEnd>.Instance.teamOrderWindow.Show(Dungeon.IsChallengeDungeon ? DungeonFlow.EGameMode.Challenge : DungeonFlow.EGameMode.Campaign, playerCount, Singleton<Session>.Instance.Player.Archetypes, battleButton, TeamOrderLayout);
 		}
 	}
 
