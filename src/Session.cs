@@ -46,6 +46,18 @@ public class Session : Singleton<Session>
 	public bool ShouldAuthenticateSocialUser { get; set; }
 		
 	public Player Player { get; set; }
+
+	/// <summary>
+	/// The savegame that Player.SaveSavegame last kept on the device, or null when there is none.
+	/// </summary>
+	public Hashtable.SavedHashtable Savegame
+	{
+		get
+		{
+			string json = PlayerPrefs.GetString("Savegame", string.Empty);
+			return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<Hashtable.SavedHashtable>(json);
+		}
+	}
 		
 	private string pauseState = "CheckConnectivity";
 
