@@ -9,7 +9,6 @@ using System;
 #pragma warning restore 219
 using UnityEngine;
 using UnityEngine.UI;
-using FrontEnd;
 
 public class GuildUI : Singleton<GuildUI> {
 	public enum EShowJoinType {
@@ -418,13 +417,13 @@ public class GuildUI : Singleton<GuildUI> {
 	}
 
 	/// <summary>
-	/// This cycles Open up to ByInvitationOnly and wraps around. It assumes the enum values are
+	/// This cycles Open up to Closed and wraps around. It assumes the enum values are
 	/// contiguous between those two members.
 	/// </summary>
 	public void NextMembershipType(ref EGuildAccess membership_type) {
 		int type_int = (int)membership_type;
 		type_int++;
-		if (type_int > (int)EGuildAccess.ByInvitationOnly) {
+		if (type_int > (int)EGuildAccess.Closed) {
 			type_int = (int)EGuildAccess.Open;
 		}
 
@@ -435,7 +434,7 @@ public class GuildUI : Singleton<GuildUI> {
 		int type_int = (int)membership_type;
 		type_int--;
 		if (type_int < (int)EGuildAccess.Open) {
-			type_int = (int)EGuildAccess.ByInvitationOnly;
+			type_int = (int)EGuildAccess.Closed;
 		}
 		
 		membership_type = (EGuildAccess)type_int;
@@ -739,18 +738,18 @@ public class GuildUI : Singleton<GuildUI> {
 		{
 			Singleton<MessageBoxManager>.Instance.Enqueue
 			( 
-				FrontEnd.StringExtension.Localise( "GW_GUILD_NO_LEAVE" ), 
+				StringExtension.Localise( "GW_GUILD_NO_LEAVE" ), 
 				false,
-				new System.Collections.Generic.List<MessageBox.ButtonData>() { new MessageBox.ButtonData(FrontEnd.StringExtension.Localise( "FE_OK"), MessageBox.ButtonData.ButtonType.Generic) } 
+				new System.Collections.Generic.List<MessageBox.ButtonData>() { new MessageBox.ButtonData(StringExtension.Localise( "FE_OK"), MessageBox.ButtonData.ButtonType.Generic) } 
 			);
 		}
 		else if (Singleton<GuildController>.Instance.PlayerGuild.members.Count == 1 && Singleton<GuildWarController>.Instance.DeletingGuildForbidden)
 		{
 			Singleton<MessageBoxManager>.Instance.Enqueue
 			( 
-				FrontEnd.StringExtension.Localise( "GW_GUILD_NO_LEAVE" ), 
+				StringExtension.Localise( "GW_GUILD_NO_LEAVE" ), 
 				false,
-				new System.Collections.Generic.List<MessageBox.ButtonData>() { new MessageBox.ButtonData(FrontEnd.StringExtension.Localise( "FE_OK"), MessageBox.ButtonData.ButtonType.Generic) } 
+				new System.Collections.Generic.List<MessageBox.ButtonData>() { new MessageBox.ButtonData(StringExtension.Localise( "FE_OK"), MessageBox.ButtonData.ButtonType.Generic) } 
 			);
 		}
 		else if (member.position == EGuildPosition.Leader && Singleton<GuildController>.Instance.PlayerGuild.members.Count > 1) {

@@ -470,9 +470,8 @@ namespace Onboarding
 					}
 					
 					LayoutElement le = messageUI.MessageBody.GetComponent<LayoutElement>();
-					// The width override applies only when OverrideWidth is greater than
-					// message_i; 0 leaves the prefab width.
-					if(le != null && Messages[message_i].OverrideWidth > message_i)
+					// 0 leaves the prefab width.
+					if(le != null && Messages[message_i].OverrideWidth > 0)
 					{
 						le.preferredWidth = Messages[message_i].OverrideWidth;
 					}
@@ -505,13 +504,13 @@ namespace Onboarding
 		
 		
 		
-		protected OnboardingMessageUI CreateNextMessageUI(Action on_click_ok)
+		protected OnboardingMessageUI CreateNextMessageUI(Action on_click_ok = null)
 		{
 			OnboardingMessageUI messageUI = CreateMessageUI(CurrentMessage++, on_click_ok);
 			return messageUI;
 		}
 		
-		protected OnboardingMessageUI CreateMessageUI( int message_i, Action on_click_ok)
+		protected OnboardingMessageUI CreateMessageUI( int message_i, Action on_click_ok = null)
 		{
 			// Only one message exists at a time; the previous one is destroyed first.
 			DestroyUIElement();
@@ -617,7 +616,7 @@ namespace Onboarding
 		
 		
 		
-		protected ConversationUI CreateNextConversation(Action on_click_ok, Action<int> onAdvance = null)
+		protected ConversationUI CreateNextConversation(Action on_click_ok = null, Action<int> onAdvance = null)
 		{
 			ConversationUI conversationUI = CreateConversationUI(CurrentConversation++, on_click_ok, onAdvance);
 			return conversationUI;
