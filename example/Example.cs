@@ -1,0 +1,262 @@
+// The start: builds what the game's first scene held (the boot managers with their inspector values, the Session and
+// GameFlow state graphs, blank placeholders for art and prefabs) and the scenes the boot loads, then runs the frame loop
+// against the server stand-in. Usage: Example [frames] [PlayerPrefs file] [--no-server]; no frame count runs until stopped.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using HutongGames.PlayMaker;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static class Example
+{
+	/// <summary>Every state entered by the Session and GameFlow machines ("Session: Login"), and every event they got ("Session got Failure").</summary>
+	public static readonly List<string> Log = new List<string>();
+
+	public static void Main(string[] args)
+	{
+		int frames = 0;
+		string prefs = "PlayerPrefs.json";
+		bool server = true;
+		foreach (string a in args)
+		{
+			int n;
+			if (a == "--no-server") server = false;
+			else if (int.TryParse(a, out n)) frames = n;
+			else prefs = a;
+		}
+		if (server) GameServer.Server.Start();
+		Setup(prefs);
+		Run(frames);
+		GameServer.Server.Stop();
+	}
+
+	/// <summary>Runs frames of 1/30 s (with a short real sleep, so HTTP answers arrive) until the count is reached (none: forever), the game quits or until() holds.</summary>
+	public static void Run(int frames, Func<bool> until = null)
+	{
+		for (int i = 0; (frames <= 0 || i < frames) && !Engine.QuitRequested && (until == null || !until()); i++)
+		{
+			Engine.Step(1f / 30f);
+			Thread.Sleep(5);
+		}
+	}
+
+	/// <summary>The first scene: the persistent managers, as Unity would load them, and the scenes the boot loads registered by name.</summary>
+	public static void Setup(string playerPrefsPath)
+	{
+		Log.Clear();
+		Engine.PlayerPrefsPath = playerPrefsPath;
+		Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+		Engine.RegisterScene("startup", null);
+		Engine.RegisterScene("empty", null);
+		Engine.RegisterScene("eventsystem", null);
+		Engine.RegisterScene("WorldMap_01", () => Build("WorldMap", Panel("WorldMap"), null, Types("WorldMap")));
+		Engine.RegisterScene("frontend", FrontEndScene);
+
+		// Prefabs sit under an inactive root: they never wake, their copies do.
+		var prefabs = new GameObject("Prefabs");
+		prefabs.SetActive(false);
+		Object.DontDestroyOnLoad(prefabs);
+		Player player = Child(prefabs, "Player").AddComponent<Player>();
+		Archetype archetype = Child(prefabs, "Archetype").AddComponent<Archetype>();
+		SetConfigId(archetype, "initial_archetype");
+		ConnectingWidget widget = Child(prefabs, "ConnectingWidget").AddComponent<ConnectingWidget>();
+		widget.progress = Child(Child(widget.gameObject, "Bar"), "Progress").AddComponent<Image>();
+		widget.text = Child(widget.gameObject, "Text").AddComponent<Text>();
+		widget.sizeText = Child(widget.gameObject, "Size").AddComponent<Text>();
+		GameObject messageBox = Child(prefabs, "MessageBox");
+		Blank(messageBox.AddComponent<MessageBox>(), 0);
+		messageBox.AddComponent<Button>();
+		messageBox.AddComponent<CanvasGroup>();
+
+		Build("ConfigPatchManager", null, null, typeof(ConfigPatchManager));
+		Build("ConfigResourceManager", null, go => go.GetComponent<ConfigResourceManager>().resources.Add(archetype), typeof(ConfigResourceManager));
+		Build("HTTPRequestManager", null, null, typeof(HTTPRequestManager));
+		Build("CommandManager", null, null, typeof(CommandManager));
+		Build("ContentDownloader", null, null, typeof(ContentDownloader));
+		Build("LocalisationManager", null, null, typeof(LocalisationManager));
+		Build("ConnectingUI", null, go => go.GetComponent<ConnectingUI>().uiPrefab = widget.gameObject, typeof(ConnectingUI));
+		Build("MessageBoxManager", null, go => go.GetComponent<MessageBoxManager>().ui = messageBox, typeof(MessageBoxManager));
+		Build("Kongregate", null, null, typeof(KongregateGameObject));
+		Build("SubscriptionsManager", null, null, typeof(SubscriptionsManager));
+		Build("OnboardingManager", null, null, typeof(Onboarding.OnboardingManager));
+		Build("ArchetypeManager", null, go =>
+		{
+			var m = go.GetComponent<ArchetypeManager>();
+			m.initialArchetype = archetype;
+			m.archetypes.Add(archetype);
+		}, typeof(ArchetypeManager));
+		// The game's data managers that the player load and the front end use, as far as they are in the build.
+		foreach (Type t in Types("Globals", "QuestManager", "MissionManager", "DailyLogin", "DailyQuests", "DungeonManager", "DungeonFlow",
+			"Shop", "Pit", "Catacombs", "Challenges", "GoldConversion", "BountyManager", "GuildController", "GuildWarController",
+			"ProgressEvents", "NotificationManager"))
+			Build(t.Name, Panel(t.Name), null, t);
+		Build("Session", SessionGraph(), go => go.GetComponent<Session>().sessionObjectPrefabs.Add(player.gameObject), typeof(StateLog), typeof(Session));
+		Build("GameFlow", GameFlowGraph(), null, typeof(StateLog), typeof(GameFlow));
+		Build("AsyncLevelLoader", null, null, typeof(AsyncLevelLoader));
+	}
+
+	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
+	static void FrontEndScene()
+	{
+		foreach (Type t in Types("FrontEnd", "MailBoxUI", "CardManagement", "TavernUI", "CatacombsUI", "BountiesUI", "PitUI", "QuestUI"))
+			Build(t.Name, Panel(t.Name), null, t);
+	}
+
+	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.
+	static Fsm SessionGraph()
+	{
+		FsmTransition[] interrupts = { T("NetworkFailure", "RecoverableDisconnect"), T("Maintenance", "RecoverableDisconnect"),
+			T("Failure", "KickedOut"), T("DownloadFailed", "KickedOut"), T("Banned", "KickedOut"), T("SpaceFailure", "KickedOut"),
+			T("BadVersion", "ForceUpgrade"), T("Pause", "Paused"), T("Reset", "Resetting") };
+		Func<string, FsmTransition[], FsmState> state = (name, own) => new FsmState(name, own.Concat(interrupts).ToArray());
+		return new Fsm
+		{
+			Name = "Session",
+			StartState = "CheckConnectivity",
+			States = new[]
+			{
+				state("CheckConnectivity", new[] { T("Success", "CheckVersion") }),
+				state("CheckVersion", new[] { T("Success", "CheckDeviceOnServer") }),
+				state("CheckDeviceOnServer", new[] { T("Success", "Login"), T("NewDevice", "New") }),
+				state("New", new[] { T("Success", "Login") }),
+				state("Login", new[] { T("Success", "LoggedIn") }),
+				state("LoggedIn", new FsmTransition[0]),
+				state("Reconnect", new[] { T("Success", "LoggedIn") }),
+				new FsmState("Paused", T("Resume", "Reconnect"), T("Reset", "Resetting")),
+				new FsmState("RecoverableDisconnect", T("Resume", "CheckConnectivity"), T("Reset", "Resetting")),
+				new FsmState("KickedOut", T("Reset", "Resetting")),
+				new FsmState("ForceUpgrade", T("Reset", "Resetting")),
+				new FsmState("Resetting", T("Reset", "CheckConnectivity")),
+			},
+		};
+	}
+
+	// GameFlow: a started session loads the player (from any state, as LoggedIn comes again after a reconnect), then the front end.
+	static Fsm GameFlowGraph()
+	{
+		return new Fsm
+		{
+			Name = "GameFlow",
+			StartState = "Boot",
+			States = new[] { new FsmState("Boot"), new FsmState("LoadPlayer", T("PlayerLoaded", "FrontEnd")), new FsmState("FrontEnd") },
+			GlobalTransitions = new[] { T("SessionStarted", "LoadPlayer") },
+		};
+	}
+
+	// The graph of a screen's own machine: Inactive until Activate, back on Deactivate.
+	static Fsm Panel(string name)
+	{
+		return new Fsm
+		{
+			Name = name,
+			StartState = "Inactive",
+			States = new[] { new FsmState("Inactive"), new FsmState("Active") },
+			GlobalTransitions = new[] { T("Activate", "Active"), T("Deactivate", "Inactive") },
+		};
+	}
+
+	static FsmTransition T(string e, string to) { return new FsmTransition(e, to); }
+
+	/// <summary>A scene object as Unity loads one: components added while inactive, fields set (blanks, then set), then awoken.</summary>
+	static GameObject Build(string name, Fsm graph, Action<GameObject> set, params Type[] types)
+	{
+		var go = new GameObject(name);
+		go.SetActive(false);
+		if (graph != null)
+			Machine(go, graph);
+		foreach (Type t in types)
+			Blank(go.AddComponent(t), 0);
+		if (set != null) set(go);
+		go.SetActive(true);
+		return go;
+	}
+
+	static void Machine(GameObject go, Fsm graph)
+	{
+		var sm = go.GetComponent<StateMachine>() ?? go.AddComponent<StateMachine>();
+		sm.FSM = go.GetComponent<PlayMakerFSM>();
+		sm.FSM.Fsm = graph;
+	}
+
+	/// <summary>Gives every empty inspector reference to a GameObject or a plain component a blank child holding it (not singletons or config
+	/// resources, which the start sets itself); a state machine gets the Inactive/Active graph.</summary>
+	static void Blank(Component c, int depth)
+	{
+		if (c == null || depth > 1) return;
+		for (Type t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+			foreach (FieldInfo f in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+			{
+				Type ft = f.FieldType;
+				if (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.IsDefined(typeof(NonSerializedAttribute)) || f.GetValue(c) as Object != null)
+					continue;
+				if (ft == typeof(GameObject))
+					f.SetValue(c, Child(c.gameObject, f.Name));
+				else if (typeof(Component).IsAssignableFrom(ft) && !ft.IsAbstract && !typeof(IConfigResource).IsAssignableFrom(ft) && !IsSingleton(ft))
+				{
+					GameObject holder = Child(c.gameObject, f.Name);
+					if (ft == typeof(StateMachine)) Machine(holder, Panel(f.Name));
+					Component placeholder = holder.GetComponent(ft) ?? holder.AddComponent(ft);
+					f.SetValue(c, placeholder);
+					Blank(placeholder, depth + 1);
+				}
+			}
+	}
+
+	static bool IsSingleton(Type t)
+	{
+		for (; t != null; t = t.BaseType)
+			if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Singleton<>)) return true;
+		return false;
+	}
+
+	static GameObject Child(GameObject parent, string name)
+	{
+		var go = new GameObject(name);
+		go.transform.SetParent(parent.transform, false);
+		return go;
+	}
+
+	// The game's classes by name, those that are in the build (the others are reported and left out).
+	static Type[] Types(params string[] names)
+	{
+		var found = new List<Type>();
+		foreach (string name in names)
+		{
+			Type t = typeof(Session).Assembly.GetType(name);
+			if (t == null) Debug.Log("Example: " + name + " is not in the build; left out");
+			else found.Add(t);
+		}
+		return found.ToArray();
+	}
+
+	// A config resource's id is set in the editor; here a fixed one, so a second start finds the same hero.
+	static void SetConfigId(Component c, string id)
+	{
+		FieldInfo field = null;
+		for (Type t = c.GetType(); field == null && t != null; t = t.BaseType)
+			field = t.GetField("configId", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+		var configId = new ConfigId();
+		typeof(ConfigId).GetField("value", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(configId, id);
+		field.SetValue(c, configId);
+	}
+}
+
+/// <summary>Sits beside a StateMachine (its only observer is its own object) and logs the states it enters and the events it gets.</summary>
+public class StateLog : MonoBehaviour
+{
+	void OnStateMachineStateChange(StateMachine.StateChange change)
+	{
+		Example.Log.Add(change.FSM + ": " + change.To);
+		Debug.Log("[" + change.FSM + "] " + change.From + " -> " + change.To + (change.EventTrigger.Length > 0 ? " on " + change.EventTrigger : ""));
+	}
+
+	void OnStateMachineReceiveEvent(string e)
+	{
+		Example.Log.Add(name + " got " + e);
+	}
+}
