@@ -284,8 +284,11 @@ namespace GameServer
 					resp["completeonboardingrewardcontainers"] = a["reward_containers"] ?? new JArray();
 					break;
 				case "add_archetype":
-					if (!d["archetypes"].Any(x => (string)x["id"] == (string)a["archetype"]))
-						((JArray)d["archetypes"]).Add(new JObject { ["id"] = a["archetype"], ["experience"] = 0, ["level"] = 0, ["deck"] = new JArray(), ["abilityLevels"] = new JObject() });
+				case "hire_archetype":
+					// Player.AddArchetype sends the hero's persistence (id, experience, level, deck, abilityLevels); an id alone is taken too.
+					var added = a["archetype"] as JObject ?? new JObject { ["id"] = a["archetype"], ["experience"] = 0, ["level"] = 0, ["deck"] = new JArray(), ["abilityLevels"] = new JObject() };
+					if (!d["archetypes"].Any(x => (string)x["id"] == (string)added["id"]))
+						((JArray)d["archetypes"]).Add(added);
 					break;
 				case "train_archetype":
 					var hero = d["archetypes"].FirstOrDefault(x => (string)x["id"] == (string)a["archetype"]);
