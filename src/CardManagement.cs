@@ -13,6 +13,11 @@ using Debug = UnityEngine.Debug;
 /// state machine. The activation entries added in Start show and hide objects for each state.
 /// </summary>
 public class CardManagement : Singleton<CardManagement> {
+    public const string StateChooseHero = "ChooseHero";
+    public const string StateCardDetails = "CardDetails";
+    public const string StateUpgrade = "Upgrade";
+    public const string StateDeck = "Deck";
+    public const string EventBack = "Back";
 
     /// <summary>
     /// SwitchSorting cycles in declaration order, and each upper-cased name forms a label key.
@@ -1313,7 +1318,7 @@ public class CardManagement : Singleton<CardManagement> {
                     
                 case Filter.Might: {
                         cards.ForEach(x => {
-                            if (x.Content.archetypeClass == Archetype.Class.Might)
+                            if (x.Content.archetypeClass == Archetype.Class.Melee)
                                 x.gameObject.SetActive(true);
                             else
                                 x.gameObject.SetActive(false);
@@ -1374,7 +1379,7 @@ public class CardManagement : Singleton<CardManagement> {
                     
                 case Filter.Neutral: {
                         cards.ForEach(x => {
-                            if (x.Content.CardElement == Card.EElement.Neutral)
+                            if (x.Content.CardElement == Card.ECardElement.Neutral)
                                 x.gameObject.SetActive(true);
                             else
                                 x.gameObject.SetActive(false);

@@ -305,7 +305,7 @@ public class PitUI : Singleton<PitUI>
             // the quest is cleared instead, since the result screen already set up the milestones.
             if (change.From != "Victory" && change.From != "Defeat")
             {
-                Singleton<Pit>.Instance.milestoneRewardsController.Initialise(Singleton<Pit>.Instance.CurrentEvent.Milestones, Singleton<Pit>.Instance.Score, Singleton<Pit>.Instance.CurrentEvent.MaxScore, showRewardPopup: true);
+                Singleton<Pit>.Instance.milestoneRewardsController.Initialise(Singleton<Pit>.Instance.CurrentEvent.Milestones, Singleton<Pit>.Instance.Score, Singleton<Pit>.Instance.CurrentEvent.MaxScore, clear_rewards: true);
             }
             else
             {
@@ -396,7 +396,7 @@ public class PitUI : Singleton<PitUI>
         if (change.To == "Inactive" && change.From != string.Empty)
         {
             Singleton<Pit>.Instance.PitQuest = null;
-            Singleton<Pit>.Instance.UnloadUI();
+            Singleton<Pit>.Instance.UnloadUI(null);
         }
     }
 
@@ -663,7 +663,7 @@ public class PitUI : Singleton<PitUI>
 		Singleton<ConnectingUI>.Instance.Push();
 
         int range_start = -2;
-        string url = string.Format("/v1/ranking/getrange?start={0}&count={1}&rootPlayer={2}", range_start, 5, Singleton<Session>.Instance.PlayerId);
+        string url = string.Format("v1/ranking/getrange?start={0}&count={1}&rootPlayer={2}", range_start, 5, Singleton<Session>.Instance.PlayerId);
 		var request = new BestHTTP.HTTPRequest(new Uri(Singleton<Session>.Instance.GetUri(url)), BestHTTP.HTTPMethods.Get,
             (request_response, response) =>
             {
@@ -748,7 +748,7 @@ public class PitUI : Singleton<PitUI>
         {
             rangeStart = -2;
         }
-		string url = string.Format("/v1/ranking/getrange?start={0}&count={1}", rangeStart, NumLeaderboardEntries);
+		string url = string.Format("v1/ranking/getrange?start={0}&count={1}", rangeStart, NumLeaderboardEntries);
         if (relative_to_player)
         {
             url += "&rootPlayer=" + Singleton<Session>.Instance.PlayerId;
