@@ -17,6 +17,8 @@ public static class Example
 	/// <summary>Every state entered by the Session and GameFlow machines ("Session: Login"), and every event they got ("Session got Failure").</summary>
 	public static readonly List<string> Log = new List<string>();
 
+	static Component authenticationStep;
+
 	public static void Main(string[] args)
 	{
 		int frames = 0;
@@ -72,6 +74,12 @@ public static class Example
 		Blank(messageBox.AddComponent<MessageBox>(), 0);
 		messageBox.AddComponent<Button>();
 		messageBox.AddComponent<CanvasGroup>();
+		// The onboarding step a player finishes before sign-in is offered (FrontEnd.authenticationPrerequisiteStep): a blank one.
+		foreach (Type t in Types("Onboarding.InstantCompleteStep"))
+		{
+			authenticationStep = Child(prefabs, "AuthenticationStep").AddComponent(t);
+			SetConfigId(authenticationStep, "authentication_prerequisite");
+		}
 
 		Build("ConfigPatchManager", null, null, typeof(ConfigPatchManager));
 		Build("ConfigResourceManager", null, go => go.GetComponent<ConfigResourceManager>().resources.Add(archetype), typeof(ConfigResourceManager));
@@ -104,7 +112,11 @@ public static class Example
 	static void FrontEndScene()
 	{
 		foreach (Type t in Types("FrontEnd", "MailBoxUI", "CardManagement", "TavernUI", "CatacombsUI", "BountiesUI", "PitUI", "QuestUI"))
-			Build(t.Name, Panel(t.Name), null, t);
+		{
+			Component c = Build(t.Name, Panel(t.Name), null, t).GetComponent(t);
+			FieldInfo step = t.GetField("authenticationPrerequisiteStep");
+			if (step != null) step.SetValue(c, authenticationStep);
+		}
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.

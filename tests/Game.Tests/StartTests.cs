@@ -26,6 +26,8 @@ public class StartTests
 			Assert.Equal(new[] { "Boot", "LoadPlayer", "FrontEnd" }, States("GameFlow"));
 			Assert.Equal(first, second);
 			Assert.Single(GameServer.Server.World.Players);
+			// The hero GameFlow gave the new player (ArchetypeManager.initialArchetype) came back with it, so none was added again.
+			Assert.Single(GameServer.Server.World.Players.Values.Single().Data["archetypes"]);
 		}
 		finally
 		{
