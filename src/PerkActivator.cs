@@ -29,7 +29,7 @@ public class PerkActivator : MonoBehaviour
 	/// True when the perk came from the roll, so the card tells the player as it is charged; a
 	/// forced perk stays silent.
 	/// </summary>
-	public bool NeedsToInformOfPerk { get; private set; }
+	public bool NeedsToInformOfPerk { get; set; }
 
 	public string ActivationText
 	{
