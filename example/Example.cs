@@ -101,7 +101,7 @@ public static class Example
 		// The game's data managers that the player load and the front end use, as far as they are in the build.
 		foreach (Type t in Types("Globals", "QuestManager", "MissionManager", "DailyLogin", "DailyQuests", "DungeonManager", "DungeonFlow",
 			"Shop", "Pit", "Catacombs", "Challenges", "GoldConversion", "BountyManager", "GuildController", "GuildWarController",
-			"ProgressEvents", "NotificationManager"))
+			"ProgressEvents", "NotificationManager", "MailMan", "BragManager", "BountyLoot", "PremiumTime"))
 			Build(t.Name, Panel(t.Name), null, t);
 		Build("Session", SessionGraph(), go => go.GetComponent<Session>().sessionObjectPrefabs.Add(player.gameObject), typeof(StateLog), typeof(Session));
 		Build("GameFlow", GameFlowGraph(), null, typeof(StateLog), typeof(GameFlow));
@@ -111,7 +111,7 @@ public static class Example
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
 	static void FrontEndScene()
 	{
-		foreach (Type t in Types("FrontEnd", "MailBoxUI", "CardManagement", "TavernUI", "CatacombsUI", "BountiesUI", "PitUI", "QuestUI"))
+		foreach (Type t in Types("FrontEnd", "MailBoxUI", "CardManagement", "TavernUI", "CatacombsUI", "BountiesUI", "PitUI", "QuestUI", "EvolutionUI"))
 		{
 			Component c = Build(t.Name, Panel(t.Name), null, t).GetComponent(t);
 			FieldInfo step = t.GetField("authenticationPrerequisiteStep");
@@ -208,11 +208,17 @@ public static class Example
 					continue;
 				if (ft == typeof(GameObject))
 					f.SetValue(c, Child(c.gameObject, f.Name));
-				else if (typeof(Component).IsAssignableFrom(ft) && !ft.IsAbstract && !typeof(IConfigResource).IsAssignableFrom(ft) && !IsSingleton(ft))
+				else if (typeof(Component).IsAssignableFrom(ft) && !typeof(IConfigResource).IsAssignableFrom(ft) && !IsSingleton(ft))
 				{
+					bool game = ft.Assembly == typeof(Session).Assembly;
+					if (ft.IsAbstract && !game) ft = ft.Assembly.GetTypes().FirstOrDefault(x => ft.IsAssignableFrom(x) && !x.IsAbstract); // e.g. a LayoutGroup
+					if (ft == null || ft.IsAbstract) continue;
 					GameObject holder = Child(c.gameObject, f.Name);
+					holder.AddComponent<RectTransform>(); // screen parts are UI: a canvas or a panel has a RectTransform
 					if (ft == typeof(StateMachine)) Machine(holder, Panel(f.Name));
 					Component placeholder = holder.GetComponent(ft) ?? holder.AddComponent(ft);
+					// A game script standing in for a prefab or a part of the screen is there but disabled: it doesn't run on blank fields.
+					if (game && ft != typeof(StateMachine)) ((Behaviour)placeholder).enabled = false;
 					f.SetValue(c, placeholder);
 					Blank(placeholder, depth + 1);
 				}
