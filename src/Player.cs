@@ -860,12 +860,9 @@ public class Player : MonoBehaviour
 
 		LoadAudioPreferences();
 
-		if ( response[ "quests" ] != null || response[ "completedQuests" ] != null )
-		{
-			Dictionary<string, Quest.Persistence> quests = response[ "quests" ] != null ? response[ "quests" ].ToObject<Dictionary<string, Quest.Persistence>>() : null;
-			List<string> completed_quests = response[ "completedQuests" ] != null ? response[ "completedQuests" ].ToObject<List<string>>() : null;
-			Singleton<QuestManager>.Instance.Initialise( quests, completed_quests );
-		}
+		Dictionary<string, Quest.Persistence> quests = response[ "quests" ] != null ? response[ "quests" ].ToObject<Dictionary<string, Quest.Persistence>>() : null;
+		List<string> completed_quests = response[ "completedQuests" ] != null ? response[ "completedQuests" ].ToObject<List<string>>() : null;
+		Singleton<QuestManager>.Instance.Initialise( quests, completed_quests );
 
 		if ( response[ "dailyLogin" ] != null && response[ "dailyLogin" ].Type == JTokenType.Object )
 		{

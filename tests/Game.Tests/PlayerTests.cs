@@ -18,7 +18,10 @@ public class PlayerTests
 		new GameObject("CardManager").AddComponent<CardManager>().totalLevels.AddRange(new[] { 1, 1, 1, 1, 1 });
 		new GameObject("CommandManager").AddComponent<CommandManager>().enabled = false; // packets stay queued: no server here
 
-		cardPrefab = new GameObject("Card").AddComponent<Card>();
+		GameObject card = new GameObject("Card");
+		card.SetActive(false); // as in a prefab, its CardSequencer wakes with the Card beside it
+		cardPrefab = card.AddComponent<Card>();
+		card.SetActive(true);
 		cardPrefab.ResetId();
 		archetypePrefab = new GameObject("Hero").AddComponent<Archetype>();
 		archetypePrefab.ResetId();
