@@ -56,7 +56,7 @@ public static class Example
 		Engine.RegisterScene("startup", null);
 		Engine.RegisterScene("empty", null);
 		Engine.RegisterScene("eventsystem", null);
-		Engine.RegisterScene("WorldMap_01", () => Build("WorldMap", Panel("WorldMap"), null, Types("WorldMap")));
+		Engine.RegisterScene("WorldMap_01", () => Build("WorldMap", Panel("WorldMap"), null, typeof(WorldMap)));
 		Engine.RegisterScene("frontend", FrontEndScene);
 
 		// Prefabs sit under an inactive root: they never wake, their copies do.
@@ -75,11 +75,8 @@ public static class Example
 		messageBox.AddComponent<Button>();
 		messageBox.AddComponent<CanvasGroup>();
 		// The onboarding step a player finishes before sign-in is offered (FrontEnd.authenticationPrerequisiteStep): a blank one.
-		foreach (Type t in Types("Onboarding.InstantCompleteStep"))
-		{
-			authenticationStep = Child(prefabs, "AuthenticationStep").AddComponent(t);
-			SetConfigId(authenticationStep, "authentication_prerequisite");
-		}
+		authenticationStep = Child(prefabs, "AuthenticationStep").AddComponent<Onboarding.InstantCompleteStep>();
+		SetConfigId(authenticationStep, "authentication_prerequisite");
 
 		Build("ConfigPatchManager", null, null, typeof(ConfigPatchManager));
 		Build("ConfigResourceManager", null, go => go.GetComponent<ConfigResourceManager>().resources.Add(archetype), typeof(ConfigResourceManager));
@@ -98,10 +95,11 @@ public static class Example
 			m.initialArchetype = archetype;
 			m.archetypes.Add(archetype);
 		}, typeof(ArchetypeManager));
-		// The game's data managers that the player load and the front end use, as far as they are in the build.
-		foreach (Type t in Types("Globals", "QuestManager", "MissionManager", "DailyLogin", "DailyQuests", "DungeonManager", "DungeonFlow",
-			"Shop", "Pit", "Catacombs", "Challenges", "GoldConversion", "BountyManager", "GuildController", "GuildWarController",
-			"ProgressEvents", "NotificationManager", "MailMan", "BragManager", "BountyLoot", "PremiumTime"))
+		// The game's data managers that the player load and the front end use.
+		foreach (Type t in new[] { typeof(Globals), typeof(QuestManager), typeof(MissionManager), typeof(DailyLogin), typeof(DailyQuests),
+			typeof(DungeonManager), typeof(DungeonFlow), typeof(Shop), typeof(Pit), typeof(Catacombs), typeof(Challenges), typeof(GoldConversion),
+			typeof(BountyManager), typeof(GuildController), typeof(GuildWarController), typeof(ProgressEvents), typeof(NotificationManager),
+			typeof(MailMan), typeof(BragManager), typeof(BountyLoot), typeof(PremiumTime) })
 			Build(t.Name, Panel(t.Name), null, t);
 		Build("Session", SessionGraph(), go => go.GetComponent<Session>().sessionObjectPrefabs.Add(player.gameObject), typeof(StateLog), typeof(Session));
 		Build("GameFlow", GameFlowGraph(), null, typeof(StateLog), typeof(GameFlow));
@@ -111,7 +109,8 @@ public static class Example
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
 	static void FrontEndScene()
 	{
-		foreach (Type t in Types("FrontEnd", "MailBoxUI", "CardManagement", "TavernUI", "CatacombsUI", "BountiesUI", "PitUI", "QuestUI", "EvolutionUI"))
+		foreach (Type t in new[] { typeof(FrontEnd), typeof(MailBoxUI), typeof(CardManagement), typeof(TavernUI), typeof(CatacombsUI),
+			typeof(BountiesUI), typeof(PitUI), typeof(QuestUI), typeof(EvolutionUI) })
 		{
 			Component c = Build(t.Name, Panel(t.Name), null, t).GetComponent(t);
 			FieldInfo step = t.GetField("authenticationPrerequisiteStep");
@@ -237,19 +236,6 @@ public static class Example
 		var go = new GameObject(name);
 		go.transform.SetParent(parent.transform, false);
 		return go;
-	}
-
-	// The game's classes by name, those that are in the build (the others are reported and left out).
-	static Type[] Types(params string[] names)
-	{
-		var found = new List<Type>();
-		foreach (string name in names)
-		{
-			Type t = typeof(Session).Assembly.GetType(name);
-			if (t == null) Debug.Log("Example: " + name + " is not in the build; left out");
-			else found.Add(t);
-		}
-		return found.ToArray();
 	}
 
 	// A config resource's id is set in the editor; here a fixed one, so a second start finds the same hero.
