@@ -5,11 +5,9 @@ using UnityEngine.SocialPlatforms;
 
 namespace GooglePlayGames
 {
-	public class PlayGamesPlatform : ISocialPlatform
+	public class PlayGamesPlatform : GuestPlatform
 	{
 		static PlayGamesPlatform instance;
-
-		readonly ILocalUser user = new GuestUser();
 
 		public static PlayGamesPlatform Instance { get { return instance ?? (instance = new PlayGamesPlatform()); } }
 
@@ -20,22 +18,8 @@ namespace GooglePlayGames
 			return Instance;
 		}
 
-		public ILocalUser localUser { get { return user; } }
-
 		public void SignOut()
 		{
-		}
-
-		public void LoadAchievements(Action<IAchievement[]> callback)
-		{
-			if (callback != null)
-				callback(new IAchievement[0]);
-		}
-
-		public void ReportProgress(string achievementID, double progress, Action<bool> callback)
-		{
-			if (callback != null)
-				callback(false);
 		}
 
 		public void IncrementAchievement(string achievementID, int steps, Action<bool> callback)
@@ -44,8 +28,5 @@ namespace GooglePlayGames
 				callback(false);
 		}
 
-		public void ShowAchievementsUI()
-		{
-		}
 	}
 }

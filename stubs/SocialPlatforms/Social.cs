@@ -29,7 +29,7 @@ namespace UnityEngine.SocialPlatforms
 	}
 
 	/// <summary>A player who is not signed in and whom no sign-in admits.</summary>
-	internal sealed class GuestUser : ILocalUser
+	public sealed class GuestUser : ILocalUser
 	{
 		public string userName { get { return string.Empty; } }
 		public string id { get { return "0"; } }
@@ -43,7 +43,7 @@ namespace UnityEngine.SocialPlatforms
 	}
 
 	/// <summary>The platform in use before another is activated: a guest, nothing loaded or reported.</summary>
-	internal sealed class GuestPlatform : ISocialPlatform
+	public class GuestPlatform : ISocialPlatform
 	{
 		readonly ILocalUser user = new GuestUser();
 
