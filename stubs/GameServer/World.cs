@@ -127,14 +127,14 @@ namespace GameServer
 			{
 				["id"] = p.Id, ["name"] = name ?? "", ["language"] = "English",
 				["gems"] = 0, ["gold"] = 0, ["fragments"] = 0, ["raidKeys"] = 0, ["battleKeys"] = 0, ["guildPointsBalance"] = 0,
-				["fame"] = 0, ["fameLevel"] = 0, ["stamina"] = 10, ["secondsToMoreStamina"] = 0,
+				["fame"] = 0, ["fameLevel"] = 0, ["stamina"] = 10, ["maxStamina"] = 10, ["secondsToMoreStamina"] = 0, ["stats"] = new JObject(),
 				["premiumTimeEnd"] = 0L, ["premiumTimeRemaining"] = 0L,
 				["guildId"] = null, ["guildForWarEvent"] = null, ["blockInvites"] = false, ["cheater"] = false, ["showRatingPrompt"] = false,
-				["archetypes"] = new JArray(), ["collection"] = new JArray(), ["teamOrders"] = new JObject(),
+				["archetypes"] = new JArray(), ["cards"] = new JArray(), ["teamOrders"] = new JObject(),
 				["feederCards"] = new JObject(), ["wildcards"] = new JObject(), ["craftingMaterials"] = new JObject(),
-				["dungeonStars"] = new JObject(), ["completedDungeons"] = new JArray(), ["introducedLocations"] = new JArray(),
+				["dungeonStars"] = new JObject(), ["completedDungeons"] = new JArray(), ["introducedLocations"] = new JArray(), ["visitedLocations"] = new JArray(),
 				["completedOnboardingSteps"] = new JArray(), ["purchasedOffers"] = new JArray(), ["completedSpecialOffers"] = new JArray(),
-				["storedIds"] = new JArray(), ["missions"] = new JArray(), ["quests"] = new JObject(),
+				["storedIds"] = new JArray(), ["missions"] = new JArray(), ["quests"] = new JObject(), ["completedQuests"] = new JArray(),
 				["dailyLogin"] = new JObject { ["loginPreviousReward"] = 0L, ["currentMonth"] = 0, ["currentDay"] = 0, ["dailyRewards"] = new JArray(), ["claimedSRCards"] = new JArray(), ["claimedDailyRewards"] = new JArray(), ["canCollectReward"] = false, ["secondsToNextDailyBonus"] = (long)SecondsToMidnight },
 			};
 			p.Pit = new JObject
@@ -266,6 +266,7 @@ namespace GameServer
 		}
 
 		static void Add(JObject counts, string key, int amount) { if (key != null) counts[key] = (int)(counts[key] ?? 0) + amount; }
+		static JObject Quest(JObject d, string id) { return (JObject)(d["quests"][id] ?? (d["quests"][id] = new JObject { ["configId"] = id, ["Seen"] = false, ["objectives"] = new JObject() })); }
 		static void AddOnce(JToken list, JToken value) { if (value != null && !((JArray)list).Any(v => JToken.DeepEquals(v, value))) ((JArray)list).Add(value); }
 
 		/// <summary>Applies one command to the player and builds the "resp" its validate reads. Prices live in the client's config, which this stand-in does not have.</summary>
@@ -285,17 +286,40 @@ namespace GameServer
 					break;
 				case "add_archetype":
 				case "hire_archetype":
-					// Player.AddArchetype sends the hero's persistence (id, experience, level, deck, abilityLevels); an id alone is taken too.
-					var added = a["archetype"] as JObject ?? new JObject { ["id"] = a["archetype"], ["experience"] = 0, ["level"] = 0, ["deck"] = new JArray(), ["abilityLevels"] = new JObject() };
-					if (!d["archetypes"].Any(x => (string)x["id"] == (string)added["id"]))
-						((JArray)d["archetypes"]).Add(added);
+					// Player.AddArchetype sends the hero's persistence (id, experience, level, deck, abilityLevels) and its deck's cards.
+					var added = (JObject)a["archetype"];
+					if (d["archetypes"].Any(x => (string)x["id"] == (string)added["id"])) break;
+					((JArray)d["archetypes"]).Add(added);
+					foreach (var c in a["cards"] ?? new JArray()) ((JArray)d["cards"]).Add(c);
+					break;
+				case "set_deck":
+					var owner = d["archetypes"].FirstOrDefault(x => (string)x["id"] == (string)a["archetype"]);
+					if (owner != null) owner["deck"] = a["deck"];
+					break;
+				case "set_team_order": d["teamOrders"][(string)a["mode"]] = a["archetypes"]; break;
+				case "add_card": ((JArray)d["cards"]).Add(a["card"]); break;
+				case "add_feeder_cards": Add((JObject)d["feederCards"], (string)a["feeder_card"], (int)(a["quantity"] ?? 1)); break;
+				case "add_wildcards": Add((JObject)d["wildcards"], (string)a["wildcard"], (int)(a["quantity"] ?? 1)); break;
+				case "give_rewards": // the reward ids' contents are in the client's config; only the wildcards of a special offer are plain
+					foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1);
+					break;
+				case "set_dungeon_stars": d["dungeonStars"][(string)a["dungeon"]] = a["stars"]; break;
+				case "complete_dungeon": AddOnce(d["completedDungeons"], a["dungeon"]); break;
+				case "introduce_location": AddOnce(d["introducedLocations"], a["location"]); break;
+				case "visit_location": AddOnce(d["visitedLocations"], a["location"]); break;
+				case "store_id": AddOnce(d["storedIds"], a["id"]); break;
+				case "save_savegame": d["savegame"] = a["savegame"]; break;
+				case "admin_gimme_stuff": // as Player.GimmeStuff gives on the client
+					foreach (var pair in new[] { ("gems", 10000), ("gold", 100000), ("fragments", 10000), ("raidKeys", 100) }) d[pair.Item1] = (int)d[pair.Item1] + pair.Item2;
+					d["stamina"] = d["maxStamina"];
+					foreach (var m in ((JObject)d["craftingMaterials"]).Properties()) m.Value = (int)m.Value + 100;
 					break;
 				case "train_archetype":
 					var hero = d["archetypes"].FirstOrDefault(x => (string)x["id"] == (string)a["archetype"]);
 					if (hero != null) { hero["level"] = (int)hero["level"] + 1; hero["experience"] = 0; }
 					break;
 				case "set_card_as_viewed":
-					var card = d["collection"].FirstOrDefault(x => (string)x["id"] == (string)a["card"]?["id"]);
+					var card = d["cards"].FirstOrDefault(x => (string)x["id"] == (string)a["card"]?["id"]);
 					if (card != null) card["isNew"] = false;
 					break;
 				case "add_crafting_materials": Add((JObject)d["craftingMaterials"], (string)a["material"], (int)(a["quantity"] ?? 0)); break;
@@ -304,17 +328,16 @@ namespace GameServer
 					if (mission == null) ((JArray)d["missions"]).Add(mission = new JObject { ["configId"] = a["mission"], ["progress"] = 0 });
 					mission["progress"] = (int)mission["progress"] + (int)(a["progress"] ?? 0);
 					break;
-				case "activate_quest":
-				case "see_quest":
-					if (d["quests"][(string)a["quest"]] == null) d["quests"][(string)a["quest"]] = new JObject { ["seen"] = cmd == "see_quest", ["progress"] = new JObject() };
-					if (cmd == "see_quest") d["quests"][(string)a["quest"]]["seen"] = true;
-					break;
+				case "activate_quest": Quest(d, (string)a["quest"]); break;
+				case "see_quest": Quest(d, (string)a["quest"])["Seen"] = true; break;
 				case "add_quest_progress":
-					if (d["quests"][(string)a["quest"]] == null) d["quests"][(string)a["quest"]] = new JObject { ["seen"] = false, ["progress"] = new JObject() };
-					Add((JObject)d["quests"][(string)a["quest"]]["progress"], (string)a["objective"], (int)(a["progress"] ?? 0));
+					var objectives = (JObject)Quest(d, (string)a["quest"])["objectives"];
+					var objective = objectives[(string)a["objective"]] ?? (objectives[(string)a["objective"]] = new JObject { ["configId"] = a["objective"], ["progress"] = 0 });
+					objective["progress"] = (int)objective["progress"] + (int)(a["progress"] ?? 0);
 					break;
 				case "complete_quest":
 					((JObject)d["quests"]).Remove((string)a["quest"] ?? "");
+					AddOnce(d["completedQuests"], a["quest"]);
 					resp["activatedQuests"] = new JArray();
 					break;
 				case "start_daily_login": resp["can_collect"] = d["dailyLogin"]["canCollectReward"]; break;
