@@ -1,0 +1,138 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+// The jobs of progressB (dungeons, map, bounties, catacombs, challenges, arena), each from the entry the game calls, against a booted
+// player and the server stand-in.
+[Collection("Engine")]
+public class ProgressBJobTests : IDisposable
+{
+	readonly string prefs = Path.Combine(Path.GetTempPath(), "ProgressBJobTests-" + Guid.NewGuid().ToString("N") + ".json");
+
+	public ProgressBJobTests()
+	{
+		Server.Start();
+		Engine.Reset();
+		Example.Setup(prefs);
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
+		Example.Run(30);
+	}
+
+	public void Dispose()
+	{
+		Engine.Reset();
+		Server.Stop();
+		File.Delete(prefs);
+	}
+
+	static void Until(Func<bool> done)
+	{
+		var clock = Stopwatch.StartNew();
+		Example.Run(0, () => done() || clock.Elapsed.TotalSeconds > 20);
+		Assert.True(done());
+	}
+
+	static PlayerRecord Record { get { return Server.World.Players.Values.Single(); } }
+
+	static JObject Sent(string cmd)
+	{
+		Until(() => Server.World.Commands.ToArray().Any(c => (string)c["cmd"] == cmd));
+		return (JObject)Server.World.Commands.ToArray().Last(c => (string)c["cmd"] == cmd)["args"];
+	}
+
+	static string State(Component c) { return c.GetComponent<StateMachine>().CurrentState; }
+
+	// J14: the board pulls v1/player/bounties, keeps the server's timers and opens its screen (with the cleared card when nothing is offered).
+	[Fact]
+	public void TheBountyBoardOpensWithTheServersTimers()
+	{
+		BountiesUI.Instance.ShowUI();
+		Until(() => BountiesUI.Instance.IsOpen);
+		Assert.Equal("Active", State(BountiesUI.Instance));
+		Assert.True(BountyManager.Instance.TimeUntilNewBounties > 0);
+		Assert.Equal(1, BountiesUI.Instance.BountyList.transform.childCount);
+	}
+
+	// J18: the Gauntlet pulls v1/player/catacombs, takes the attempts left and opens on its first floor.
+	[Fact]
+	public void TheGauntletOpensWithTheServersKeys()
+	{
+		Record.Catacombs["attemptsLeft"] = 2;
+		Catacombs.Instance.ActivateUI();
+		Until(() => State(CatacombsUI.Instance) != "Inactive");
+		Assert.Equal(2, Catacombs.Instance.AttemptsLeft);
+	}
+
+	// J21: with no event running the arena answers closed after its pull.
+	[Fact]
+	public void TheArenaPullsItsStateBeforeOpening()
+	{
+		Record.Pit["score"] = 40;
+		Pit.Instance.ShowUI();
+		Until(() => Pit.Instance.Score == 40);
+	}
+
+	// J20: the challenge pull names no running challenge, so the map says "coming soon".
+	[Fact]
+	public void WithNoChallengeRunningTheMapSaysComingSoon()
+	{
+		Challenges.Instance.ActivateUI();
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Assert.Null(Challenges.Instance.ActiveChallenge);
+	}
+
+	// J23: a won arena match reports the team, opponent and difficulty, and takes the server's points and streak.
+	[Fact]
+	public void AnArenaWinIsReportedAndTheStreakTaken()
+	{
+		Record.Pit["score"] = 40;
+		Pit.Instance.ShowUI();
+		Until(() => Pit.Instance.Score == 40);
+		Pit.Instance.Opponent = new Matchmaking.Opponent { playerId = "rival", difficulty = Pit.MatchDifficulty.Hard };
+		bool done = false;
+		Pit.Instance.OnWin(() => done = true);
+		Until(() => done);
+		JObject args = Sent("pit_win");
+		Assert.Equal("rival", (string)args["opponent"]);
+		Assert.Equal((int)Pit.MatchDifficulty.Hard, (int)args["difficulty"]);
+		Assert.Equal(1, Pit.Instance.WinStreak);
+	}
+
+	// J24: buying arena keys sends pit_buy_attempt and, once accepted, takes the price in gems and refills the keys.
+	[Fact]
+	public void BuyingArenaKeysTakesGemsAndRefills()
+	{
+		Record.Pit["stamina"] = 0;
+		Pit.Instance.ShowUI();
+		Until(() => Pit.Instance.Stamina == 0);
+		Pit.Instance.staminaCost = new LevelUpDataWithBaseIntValue { baseValue = 30, levelUpData = new LevelUpData() };
+		Session.Instance.Player.Gems = 50;
+		Pit.Instance.RefillStamina();
+		Sent("pit_buy_attempt");
+		Until(() => Session.Instance.Player.Gems == 20);
+		Assert.Equal(Pit.Instance.MaxStamina, Pit.Instance.Stamina);
+	}
+
+	// J13: a finished chapter gives its rewards locally and records them with give_rewards.
+	[Fact]
+	public void AFinishedChapterGivesItsRewards()
+	{
+		var chapter = new GameObject("Chapter").AddComponent<Chapter>();
+		Reward gems = chapter.gameObject.AddComponent<Reward>();
+		gems.rewardType = Reward.RewardType.Gems;
+		gems.baseAmountOffset = 7;
+		var id = new ConfigId();
+		typeof(ConfigId).GetField("value", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(id, "chapter_gems");
+		typeof(Reward).GetField("configId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(gems, id);
+		int before = Session.Instance.Player.Gems;
+		chapter.OnComplete();
+		Assert.Equal(before + 7, Session.Instance.Player.Gems);
+		Assert.Equal(new[] { "chapter_gems" }, Sent("give_rewards")["rewards"].Select(x => (string)x));
+	}
+}
