@@ -46,6 +46,17 @@ public class ProgressBJobTests : IDisposable
 		return (JObject)Server.World.Commands.ToArray().Last(c => (string)c["cmd"] == cmd)["args"];
 	}
 
+	// A config resource's id, as the editor sets it.
+	static T SetId<T>(T c, string value) where T : Component
+	{
+		var id = new ConfigId();
+		typeof(ConfigId).GetField("value", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(id, value);
+		Type t = c.GetType();
+		while (t.GetField("configId", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly) == null) t = t.BaseType;
+		t.GetField("configId", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly).SetValue(c, id);
+		return c;
+	}
+
 	static string State(Component c) { return c.GetComponent<StateMachine>().CurrentState; }
 
 	// J14: the board pulls v1/player/bounties, keeps the server's timers and opens its screen (with the cleared card when nothing is offered).
@@ -69,15 +80,6 @@ public class ProgressBJobTests : IDisposable
 		Assert.Equal(2, Catacombs.Instance.AttemptsLeft);
 	}
 
-	// J21: with no event running the arena answers closed after its pull.
-	[Fact]
-	public void TheArenaPullsItsStateBeforeOpening()
-	{
-		Record.Pit["score"] = 40;
-		Pit.Instance.ShowUI();
-		Until(() => Pit.Instance.Score == 40);
-	}
-
 	// J20: the challenge pull names no running challenge, so the map says "coming soon".
 	[Fact]
 	public void WithNoChallengeRunningTheMapSaysComingSoon()
@@ -87,7 +89,7 @@ public class ProgressBJobTests : IDisposable
 		Assert.Null(Challenges.Instance.ActiveChallenge);
 	}
 
-	// J23: a won arena match reports the team, opponent and difficulty, and takes the server's points and streak.
+	// J21/J23: the arena pulls its state (score); a won match reports the team, opponent and difficulty, and takes the server's points and streak.
 	[Fact]
 	public void AnArenaWinIsReportedAndTheStreakTaken()
 	{
@@ -127,12 +129,29 @@ public class ProgressBJobTests : IDisposable
 		Reward gems = chapter.gameObject.AddComponent<Reward>();
 		gems.rewardType = Reward.RewardType.Gems;
 		gems.baseAmountOffset = 7;
-		var id = new ConfigId();
-		typeof(ConfigId).GetField("value", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(id, "chapter_gems");
-		typeof(Reward).GetField("configId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(gems, id);
+		SetId(gems, "chapter_gems");
 		int before = Session.Instance.Player.Gems;
 		chapter.OnComplete();
 		Assert.Equal(before + 7, Session.Instance.Player.Gems);
 		Assert.Equal(new[] { "chapter_gems" }, Sent("give_rewards")["rewards"].Select(x => (string)x));
+	}
+
+	// J5/J8: in an open sequence NORMAL dungeons open one by one as the fights before them are won; ELITE opens once the last is done.
+	[Fact]
+	public void WinningADungeonOpensTheNextAndTheLastOpensElite()
+	{
+		var sequence = SetId(new GameObject("Sequence").AddComponent<DungeonSequence>(), "sequence");
+		sequence.transform.SetParent(DungeonManager.Instance.transform, false);
+		sequence.dungeons = new[] { "first", "second" }.Select(x => (DungeonBase)SetId(new GameObject(x).AddComponent<Dungeon>(), x)).ToList();
+		DungeonManager.Instance.CachedOpenDungeonSequences = null;
+		Func<DungeonBase.EDungeonDifficulty, string[]> open = d => DungeonManager.Instance.GetOpenDungeons(sequence, d).Select(x => x.Id).ToArray();
+		Assert.Equal(new[] { "first" }, open(DungeonBase.EDungeonDifficulty.NORMAL));
+
+		Session.Instance.Player.OnDungeonComplete(sequence, sequence.dungeons[0], false);
+		Assert.Equal(new[] { "first", "second" }, open(DungeonBase.EDungeonDifficulty.NORMAL));
+		Assert.Empty(open(DungeonBase.EDungeonDifficulty.ELITE));
+
+		Session.Instance.Player.OnDungeonComplete(sequence, sequence.dungeons[1], false);
+		Assert.Equal(new[] { "first" }, open(DungeonBase.EDungeonDifficulty.ELITE));
 	}
 }
