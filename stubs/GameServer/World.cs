@@ -30,6 +30,8 @@ namespace GameServer
 		public readonly Dictionary<string, JArray> GuildChat = new Dictionary<string, JArray>();
 		/// <summary>What v1/config/patch serves: { configResourceId: [ JSON-Patch op, ... ] }.</summary>
 		public JObject ConfigPatches = new JObject();
+		/// <summary>Every command executed, in order: { cmd, args } as the client sent it.</summary>
+		public readonly List<JObject> Commands = new List<JObject>();
 
 		static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
 		static int SecondsToMidnight { get { return (int)(DateTime.UtcNow.Date.AddDays(1) - DateTime.UtcNow).TotalSeconds; } }
@@ -257,6 +259,7 @@ namespace GameServer
 				foreach (JObject command in packet["commands"] ?? new JArray())
 				{
 					string cmd = (string)command["cmd"];
+					Commands.Add(command);
 					JObject resp = Command(p, cmd, command["args"] as JObject ?? new JObject());
 					results.Add(new JObject { ["cmd"] = cmd, ["resp"] = resp });
 				}
