@@ -1,0 +1,172 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+// The guild jobs of shared/survey/guild.md section 1, each from the GuildController call the game makes, against the server stand-in.
+public class GuildJobTests
+{
+	static GuildController Guilds { get { return GuildController.Instance; } }
+	static GameServer.World World { get { return GameServer.Server.World; } }
+
+	// G6: the guild is created on the server with the draft's fields; the player leads it and holds it as PlayerGuild.
+	[Fact]
+	public void CreateGuildMakesThePlayerItsLeader()
+	{
+		Boot(() =>
+		{
+			Guild created = Create("Wolves");
+			Assert.Equal("Wolves", created.name);
+			JObject args = Sent("guild_create");
+			Assert.Equal("Howl", (string)args["motto"]);
+			Assert.Equal(created.id, World.Players[Session.Instance.PlayerId].GuildId);
+		});
+	}
+
+	// G2: a pull fills the guild's members (the leader) and the cooldowns the server gives.
+	[Fact]
+	public void PullLoadsTheMembersAndCooldowns()
+	{
+		Boot(() =>
+		{
+			Create("Wolves");
+			Pull();
+			GuildMember leader = Guilds.PlayerGuild.members.Single();
+			Assert.Equal(Session.Instance.PlayerId, leader.playerId);
+			Assert.Equal(EGuildPosition.Leader, leader.position);
+			Assert.Equal(5, Guilds.BoosterDonationsLeft);
+			Assert.True(Guilds.SecondsToNextGiftPointsInterval > 0);
+		});
+	}
+
+	// G4 + G5: a guild found by name is joined; the pull after the join makes it the player's guild.
+	[Fact]
+	public void SearchedGuildIsJoined()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens");
+			System.Collections.Generic.List<Guild> found = null;
+			Guilds.SearchForGuild("Rav", false, "English", 0, 100, l => found = l);
+			Run(() => found != null);
+			Guild ravens = found.Single();
+			bool joined = false;
+			Guilds.JoinGuild(ravens, () => joined = true);
+			Run(() => joined);
+			Assert.Equal("g1", Guilds.PlayerGuild.id);
+			Assert.Equal("g1", World.Players[Session.Instance.PlayerId].GuildId);
+		});
+	}
+
+	// G11: leaving clears the guild at once and on the server.
+	[Fact]
+	public void LeaveGuildTakesThePlayerOut()
+	{
+		Boot(() =>
+		{
+			Create("Wolves");
+			Guilds.LeaveGuild();
+			Assert.Null(Guilds.PlayerGuild);
+			Run(() => World.Players[Session.Instance.PlayerId].GuildId == null);
+			Assert.Null(World.Players[Session.Instance.PlayerId].GuildId);
+		});
+	}
+
+	// G12: a line said in the chat reaches the server and comes back in the history when the chat is joined.
+	[Fact]
+	public void ChatLineComesBackInTheHistory()
+	{
+		Boot(() =>
+		{
+			Guilds.maxMessagesToShow = 50; // an inspector value
+			Guild guild = Create("Wolves");
+			Chat.PublishMessage("hello guild");
+			Run(() => World.GuildChat.ContainsKey(guild.id));
+			Chat.JoinGuildChat(guild.id);
+			Run(() => Guilds.MessageChatItems.Count > 0);
+			Assert.Equal("hello guild", Guilds.MessageChatItems.Single().Message.message);
+		});
+	}
+
+	// G14: a booster request goes to the chat list and to the server with its element; the server's id is kept.
+	[Fact]
+	public void BoosterRequestIsSentAndGetsItsId()
+	{
+		Boot(() =>
+		{
+			Guild guild = Create("Wolves");
+			Guilds.RequestBoosters(Card.ECardElement.Fire);
+			GuildBoosterCardRequest request = Guilds.BoosterRequestChatItems.Single().Request;
+			Run(() => request.id != null);
+			JObject args = Sent("guild_request_booster_card");
+			Assert.Equal("Fire", (string)args["element"]);
+			Assert.Equal(guild.id, (string)args["guildId"]);
+		});
+	}
+
+	static Guild Create(string name)
+	{
+		bool created = false;
+		Guilds.CreateGuild(new Guild(name) { motto = "Howl" }, () => created = true);
+		Run(() => created);
+		return Guilds.PlayerGuild;
+	}
+
+	static void Pull()
+	{
+		bool pulled = false;
+		Guilds.Pull(() => pulled = true);
+		Run(() => pulled);
+	}
+
+	static void OtherGuild(string id, string name)
+	{
+		World.Guilds[id] = new JObject { ["id"] = id, ["name"] = name, ["motto"] = "", ["crestBG"] = 0, ["crestIcon"] = 0, ["crestBGColor"] = 0, ["language"] = "English",
+			["minFameLevel"] = 0, ["accessType"] = "Open", ["arenaScore"] = 0, ["members"] = new JArray(), ["messages"] = new JArray(), ["joinRequests"] = new JArray() };
+	}
+
+	/// <summary>The args of the last command of that name the server got (waiting for it to be sent).</summary>
+	static JObject Sent(string cmd)
+	{
+		Func<JObject> last = () => { lock (World) return World.Commands.LastOrDefault(c => (string)c["cmd"] == cmd); };
+		Run(() => last() != null);
+		Assert.NotNull(last());
+		return (JObject)last()["args"];
+	}
+
+	/// <summary>Boots a new device to the front end (as StartTests does), runs the job, and tears down.</summary>
+	static void Boot(Action job)
+	{
+		string prefs = Path.Combine(Path.GetTempPath(), "GuildJobTests-" + Guid.NewGuid().ToString("N") + ".json");
+		StartServer();
+		try
+		{
+			Engine.Reset();
+			Example.Setup(prefs);
+			Run(() => Example.Log.Contains("GameFlow: FrontEnd"));
+			Example.Run(30);
+			job();
+		}
+		finally
+		{
+			Engine.Reset();
+			GameServer.Server.Stop();
+			File.Delete(prefs);
+		}
+	}
+
+	/// <summary>Starts the server stand-in, waiting while another test run on this machine holds its port.</summary>
+	internal static void StartServer()
+	{
+		for (int i = 0; ; i++)
+			try { GameServer.Server.Start(); return; }
+			catch (System.Net.HttpListenerException) when (i < 120) { System.Threading.Thread.Sleep(500); }
+	}
+
+	static void Run(Func<bool> done)
+	{
+		Example.Run(600, done);
+	}
+}
