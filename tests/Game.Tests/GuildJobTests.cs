@@ -106,6 +106,67 @@ public class GuildJobTests
 		});
 	}
 
+	// G8: a player found by the invite search is invited to the leader's guild.
+	[Fact]
+	public void LeaderInvitesAFoundPlayer()
+	{
+		Boot(() =>
+		{
+			Guild guild = Create("Wolves");
+			Pull();
+			OtherPlayer("p2", null);
+			System.Collections.Generic.List<PlayerInfo> found = null;
+			Guilds.SearchForPlayers("", "English", 0, l => found = l);
+			Run(() => found != null);
+			Guilds.SendInvite(guild, found.Single());
+			JObject args = Sent("guild_invite");
+			Assert.Equal("p2", (string)args["invitedPlayer"]);
+			Assert.Equal(guild.id, (string)args["guildId"]);
+		});
+	}
+
+	// G10: promoting a member sends the new position and announces the promotion in the chat.
+	[Fact]
+	public void LeaderPromotesAMember()
+	{
+		Boot(() =>
+		{
+			Guild guild = Create("Wolves");
+			OtherPlayer("p2", guild.id);
+			Pull();
+			bool done = false;
+			Guilds.ChangeMemberPosition(EGuildPosition.Elder, "p2", () => done = true);
+			Run(() => done);
+			JObject args = Sent("guild_change_member_position");
+			Assert.Equal("Elder", (string)args["position"]);
+			Assert.Equal("p2", (string)args["target_player_id"]);
+			Assert.Contains("GUILD_SOCIAL_MESSAGES_PLAYER_PROMOTED", (string)Sent("guild_send_chat_message")["message"]);
+		});
+	}
+
+	// G13: a message to all members is sent with the guild, then a "pull" goes to the chat.
+	[Fact]
+	public void LeaderMessagesAllMembers()
+	{
+		Boot(() =>
+		{
+			Guild guild = Create("Wolves");
+			OtherPlayer("p2", guild.id);
+			Pull();
+			Guilds.MessageAll("Raid at nine");
+			JObject args = Sent("guild_message_all");
+			Assert.Equal("Raid at nine", (string)args["message"]);
+			Assert.Equal(guild.id, (string)args["guildId"]);
+			Assert.Equal("pull", (string)Sent("guild_send_chat_message")["data"]);
+		});
+	}
+
+	static void OtherPlayer(string id, string guildId)
+	{
+		var data = new JObject { ["id"] = id, ["name"] = "Bree", ["fameLevel"] = 1, ["language"] = "English", ["blockInvites"] = false, ["guildPosition"] = "Member" };
+		World.Players[id] = new GameServer.PlayerRecord { Id = id, GuildId = guildId, Data = data, Pit = new JObject { ["score"] = 0 } };
+	}
+
 	static Guild Create(string name)
 	{
 		bool created = false;
