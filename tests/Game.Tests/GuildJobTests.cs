@@ -161,6 +161,21 @@ public class GuildJobTests
 		});
 	}
 
+	// W1: a war pull takes the player's battle keys and sign-up from the server, then calls back.
+	[Fact]
+	public void WarPullLoadsBattleKeys()
+	{
+		Boot(() =>
+		{
+			lock (World) World.Players[Session.Instance.PlayerId].Data["battleKeys"] = 4;
+			bool pulled = false;
+			GuildWarController.Instance.Pull(() => pulled = true);
+			Run(() => pulled);
+			Assert.Equal(4, Session.Instance.Player.BattleKeys);
+			Assert.False(GuildWarController.Instance.SignedUp);
+		});
+	}
+
 	static void OtherPlayer(string id, string guildId)
 	{
 		var data = new JObject { ["id"] = id, ["name"] = "Bree", ["fameLevel"] = 1, ["language"] = "English", ["blockInvites"] = false, ["guildPosition"] = "Member" };
