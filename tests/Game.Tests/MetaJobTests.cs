@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using Prime31;
+using UnityEngine;
+using Xunit;
+
+public class MetaJobTests : IDisposable
+{
+	readonly string prefs = Path.Combine(Path.GetTempPath(), "MetaJobTests-" + Guid.NewGuid().ToString("N") + ".json");
+
+	// J1: a gem pack bought through the shop goes to the store, which answers unpaid: nothing is granted, the shop is ready again.
+	[Fact]
+	public void AnUnpaidGemPackGrantsNothing()
+	{
+		Player player = Boot();
+		GemOffer offer = new GameObject("Gems").AddComponent<GemOffer>();
+		offer.ResetId();
+		offer.iap = "gems_100";
+		Shop.Instance.iapOffers.Add(offer);
+		int gems = player.Gems;
+
+		Shop.Instance.BuyIAP(offer);
+		Frames(30);
+
+		Assert.True(Shop.Ready);
+		Assert.Equal(gems, player.Gems);
+		Assert.False(player.HasPurchasedOffer(offer.Id));
+	}
+
+	// J12: the mail box pulls the server's inbox; collecting a gift takes it off the server and gives its gold.
+	[Fact]
+	public void CollectingAMailGiftGivesItsGold()
+	{
+		Player player = Boot();
+		Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
+		int gold = player.Gold;
+
+		MailBoxUI.Instance.Open();
+		Frames(30);
+		MailBoxUI.Instance.Collect("m1");
+		Frames(30);
+
+		Assert.Equal(gold + 50, player.Gold);
+		Assert.Empty(Record().Inbox);
+	}
+
+	// The new device's boot to the front end against the server stand-in, as StartTests does; gives the loaded player.
+	Player Boot()
+	{
+		Server.Start();
+		Engine.Reset();
+		Example.Setup(prefs);
+		var clock = Stopwatch.StartNew();
+		Stopwatch upFor = null;
+		Example.Run(0, () =>
+		{
+			if (upFor == null && Example.Log.Contains("GameFlow: FrontEnd")) upFor = Stopwatch.StartNew();
+			return clock.Elapsed.TotalSeconds > 20 || (upFor != null && upFor.Elapsed.TotalSeconds > 1);
+		});
+		Assert.NotNull(upFor);
+		return Session.Instance.Player;
+	}
+
+	static void Frames(int n) { Example.Run(n); }
+
+	static PlayerRecord Record() { return Server.World.Players[Session.Instance.PlayerId]; }
+
+	public void Dispose()
+	{
+		GoogleIAB.PurchasesSucceedForTest = false;
+		Engine.Reset();
+		Server.Stop();
+		File.Delete(prefs);
+	}
+}
