@@ -48,6 +48,35 @@ public class MetaJobTests : IDisposable
 		Assert.Empty(Record().Inbox);
 	}
 
+	// J10: a single gem-to-gold exchange is sent as convert_gems_to_gold; once the server answers, the next exchange is priced one on.
+	[Fact]
+	public void AGoldConversionIsSentAndCounted()
+	{
+		Boot();
+		GoldConversion.Instance.Pull();
+		Frames(15);
+
+		GoldConversion.Instance.SingleConvert();
+		Frames(45);
+
+		Assert.Equal(1, Record().GoldTransactions);
+		Assert.Equal(1, GoldConversion.Instance.Transactions);
+	}
+
+	// J4: a shop pull takes the server's clock as the shop's baseline and hands back to its caller.
+	[Fact]
+	public void AShopPullSyncsTheServerClock()
+	{
+		Boot();
+		bool pulled = false;
+
+		Shop.Instance.Pull(() => pulled = true);
+		Frames(15);
+
+		Assert.True(pulled);
+		Assert.InRange(Shop.Instance.ServerTimeSeconds, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+	}
+
 	// The new device's boot to the front end against the server stand-in, as StartTests does; gives the loaded player.
 	Player Boot()
 	{
