@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -75,6 +76,23 @@ public class MetaJobTests : IDisposable
 
 		Assert.True(pulled);
 		Assert.InRange(Shop.Instance.ServerTimeSeconds, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+	}
+
+	// J21: a gold reward given in the front end adds its gold to the player and is tallied under its giver for the "rewards received" screen.
+	[Fact]
+	public void AGoldRewardIsGivenAndTalliedUnderItsGiver()
+	{
+		Player player = Boot();
+		new GameObject("ReceivedRewardsManager").AddComponent<ReceivedRewardsManager>();
+		Reward reward = new GameObject("Reward").AddComponent<Reward>();
+		reward.rewardType = Reward.RewardType.Gold;
+		reward.baseAmountOffset = 30;
+		int gold = player.Gold;
+
+		reward.GiveReward("special_offer");
+
+		Assert.Equal(gold + 30, player.Gold);
+		Assert.Equal(30, ReceivedRewardsManager.Instance.GetRewards(new List<string> { "special_offer" })[Reward.RewardType.Gold]);
 	}
 
 	// The new device's boot to the front end against the server stand-in, as StartTests does; gives the loaded player.
