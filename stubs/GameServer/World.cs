@@ -30,6 +30,8 @@ namespace GameServer
 		public readonly Dictionary<string, JArray> GuildChat = new Dictionary<string, JArray>();
 		/// <summary>What v1/config/patch serves: { configResourceId: [ JSON-Patch op, ... ] }.</summary>
 		public JObject ConfigPatches = new JObject();
+		/// <summary>The server's gem pack catalogue: { offerId: gems granted }; a paid buy_gem_offer adds them.</summary>
+		public JObject GemOffers = new JObject();
 
 		static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
 		static int SecondsToMidnight { get { return (int)(DateTime.UtcNow.Date.AddDays(1) - DateTime.UtcNow).TotalSeconds; } }
@@ -380,6 +382,11 @@ namespace GameServer
 					break;
 				case "guild_request_booster_card": resp["id"] = NewId(); break;
 				case "refresh_bounties": resp["success"] = false; resp["gemsDeducted"] = 0; break;
+				case "buy_gem_offer":
+					resp["gems"] = GemOffers[(string)a["offer"] ?? ""] ?? 0;
+					Add(d, "gems", (int)resp["gems"]);
+					resp["premiumTimeEnd"] = d["premiumTimeEnd"]; resp["premiumTimeRemaining"] = d["premiumTimeRemaining"];
+					break;
 				case "convert_gems_to_gold":
 					p.GoldTransactions++;
 					resp["gold"] = 0; resp["gems"] = 0; resp["executions"] = new JArray();
