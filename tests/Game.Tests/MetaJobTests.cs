@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using Prime31;
+using UnityEngine;
+using Xunit;
+
+public class MetaJobTests : IDisposable
+{
+	readonly string prefs = Path.Combine(Path.GetTempPath(), "MetaJobTests-" + Guid.NewGuid().ToString("N") + ".json");
+
+	// J1: a gem pack bought through the shop goes to the store; unpaid, nothing is granted and the shop is ready again.
+	[Fact]
+	public void AGemPackGrantsItsGemsOnlyWhenPaid()
+	{
+		Player player = Boot();
+		GemOffer offer = new GameObject("Gems").AddComponent<GemOffer>();
+		offer.ResetId();
+		offer.iap = "gems_100";
+		Shop.Instance.iapOffers.Add(offer);
+		offer.transform.SetParent(Shop.Instance.transform); // as the shop holds its offers
+		int gems = player.Gems;
+
+		Shop.Instance.BuyIAP(offer);
+		Frames(30);
+
+		Assert.True(Shop.Ready);
+		Assert.Equal(gems, player.Gems);
+		Assert.False(player.HasPurchasedOffer(offer.Id));
+
+		// Paid (only this test's own call makes it so): the server's buy_gem_offer answer gives the pack's gems.
+		Server.World.GemOffers[offer.Id] = 100;
+		GoogleIAB.PurchasesSucceedForTest = true;
+		Shop.Instance.BuyIAP(offer);
+		Frames(30);
+
+		Assert.Equal(gems + 100, player.Gems);
+		Assert.True(player.HasPurchasedOffer(offer.Id));
+	}
+
+	// J12: the mail box pulls the server's inbox; collecting a gift takes it off the server and gives its gold.
+	[Fact]
+	public void CollectingAMailGiftGivesItsGold()
+	{
+		Player player = Boot();
+		Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
+		int gold = player.Gold;
+
+		MailBoxUI.Instance.Open();
+		Frames(30);
+		MailBoxUI.Instance.Collect("m1");
+		Frames(30);
+
+		Assert.Equal(gold + 50, player.Gold);
+		Assert.Empty(Record().Inbox);
+	}
+
+	// J10: a single gem-to-gold exchange is sent as convert_gems_to_gold; once the server answers, the next exchange is priced one on.
+	[Fact]
+	public void AGoldConversionIsSentAndCounted()
+	{
+		Boot();
+		GoldConversion.Instance.Pull();
+		Frames(15);
+
+		GoldConversion.Instance.SingleConvert();
+		Frames(45);
+
+		Assert.Equal(1, Record().GoldTransactions);
+		Assert.Equal(1, GoldConversion.Instance.Transactions);
+	}
+
+	// J4: a shop pull takes the server's clock as the shop's baseline and hands back to its caller.
+	[Fact]
+	public void AShopPullSyncsTheServerClock()
+	{
+		Boot();
+		bool pulled = false;
+
+		Shop.Instance.Pull(() => pulled = true);
+		Frames(15);
+
+		Assert.True(pulled);
+		Assert.InRange(Shop.Instance.ServerTimeSeconds, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+	}
+
+	// J21: a gold reward given in the front end adds its gold to the player and is tallied under its giver for the "rewards received" screen.
+	[Fact]
+	public void AGoldRewardIsGivenAndTalliedUnderItsGiver()
+	{
+		Player player = Boot();
+		new GameObject("ReceivedRewardsManager").AddComponent<ReceivedRewardsManager>();
+		Reward reward = new GameObject("Reward").AddComponent<Reward>();
+		reward.rewardType = Reward.RewardType.Gold;
+		reward.baseAmountOffset = 30;
+		int gold = player.Gold;
+
+		reward.GiveReward("special_offer");
+
+		Assert.Equal(gold + 30, player.Gold);
+		Assert.Equal(30, ReceivedRewardsManager.Instance.GetRewards(new List<string> { "special_offer" })[Reward.RewardType.Gold]);
+	}
+
+	// The new device's boot to the front end against the server stand-in, as StartTests does; gives the loaded player.
+	Player Boot()
+	{
+		Server.Start();
+		Engine.Reset();
+		Example.Setup(prefs);
+		var clock = Stopwatch.StartNew();
+		Stopwatch upFor = null;
+		Example.Run(0, () =>
+		{
+			if (upFor == null && Example.Log.Contains("GameFlow: FrontEnd")) upFor = Stopwatch.StartNew();
+			return clock.Elapsed.TotalSeconds > 20 || (upFor != null && upFor.Elapsed.TotalSeconds > 1);
+		});
+		Assert.NotNull(upFor);
+		return Session.Instance.Player;
+	}
+
+	static void Frames(int n) { Example.Run(n); }
+
+	static PlayerRecord Record() { return Server.World.Players[Session.Instance.PlayerId]; }
+
+	public void Dispose()
+	{
+		GoogleIAB.PurchasesSucceedForTest = false;
+		Engine.Reset();
+		Server.Stop();
+		File.Delete(prefs);
+	}
+}
