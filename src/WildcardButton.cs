@@ -1,98 +1,19 @@
-using System.Collections;
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
 
 /// <summary>
-/// Shows one wildcard (Wildcard): its name and its on-demand picture, which fades in on the
-/// front once loaded. Turned past 90 degrees it shows its back, as CardButton does.
+/// Shows one wildcard (Wildcard), as OnDemandPictureButton does.
 /// </summary>
-public class WildcardButton : MonoBehaviour
+public class WildcardButton : OnDemandPictureButton<Wildcard>
 {
-	public TextMeshProUGUI Title;
-	public Image Icon;
-	public CanvasGroup FrontCanvas;
-	public GameObject Back;
-	public GameObject amountLeft;
-	public Button removeButton;
 	public GameObject selected;
 
-	private Wildcard card;
-	private bool loaded;
-
-	public Wildcard Card
+	protected override string GetTitle(Wildcard c)
 	{
-		get { return card; }
-		set
-		{
-			card = value;
-			loaded = false;
-			if (Title)
-			{
-				Title.text = card ? card.title.Localise() : string.Empty;
-			}
-			if (card && Singleton<Session>.Instance != null)
-			{
-				Singleton<Session>.Instance.StartCoroutine(LoadImage(card));
-			}
-			else
-			{
-				loaded = card != null;
-			}
-		}
+		return c.title.Localise();
 	}
 
-	/// <summary>
-	/// Runs on the Session so the load goes on while this button is inactive; a button destroyed
-	/// or given another card meanwhile is left alone.
-	/// </summary>
-	private IEnumerator LoadImage(Wildcard c)
+	protected override OnDemandSprite GetSprite(Wildcard c)
 	{
-		if (c.sprite != null && !c.sprite.IsNull)
-		{
-			yield return c.sprite.Load(Singleton<Session>.Instance);
-		}
-
-		if (this != null && card == c)
-		{
-			if (Icon && c.sprite != null && !c.sprite.IsNull)
-			{
-				Icon.sprite = c.sprite.GetReference();
-			}
-			loaded = true;
-		}
-	}
-
-	private bool IsFacingFront()
-	{
-		float rot = transform.eulerAngles.y;
-		return Mathf.Abs(rot) < 90f || Mathf.Abs(rot) > 270f;
-	}
-
-	void LateUpdate()
-	{
-		bool front = IsFacingFront();
-		if (Back)
-		{
-			Back.SetActive(!front);
-		}
-		if (FrontCanvas)
-		{
-			// The front fades in (in about a tenth of a second) once the picture is there.
-			FrontCanvas.alpha = (front && loaded) ? Mathf.Clamp01(FrontCanvas.alpha + Time.deltaTime * 12f) : 0f;
-		}
-	}
-
-	public void RotateTo(float angle, float delay = 0f)
-	{
-		const float anim_duration = 0.5f;
-
-		iTween.RotateTo(this.gameObject, iTween.Hash(
-			"rotation", new Vector3(0f, angle, 0f),
-			"islocal", true,
-			"easetype", iTween.EaseType.easeOutBack,
-			"delay", delay * anim_duration,
-			"time", anim_duration
-			));
+		return c.sprite;
 	}
 }
