@@ -28,9 +28,10 @@ public class CombatJobTests
 		typeof(OnboardingManager).GetField("activeSteps", BindingFlags.Instance | BindingFlags.NonPublic)
 			.SetValue(Make<OnboardingManager>(), new List<OnboardingStep>());
 		Make<GameFlow>();
-		DungeonFlow flow = Make<DungeonFlow>();
-		flow.PlayerTeam = new CombatTeam();
-		flow.Dungeon = Make<Dungeon>();
+		Make<MissionManager>();
+		Make<QuestManager>();
+		Make<DungeonFlow>().Dungeon = Make<Dungeon>();
+		Engine.Step(0.1f);
 		var go = new GameObject("Game");
 		go.SetActive(false);
 		Game game = go.AddComponent<Game>();
@@ -96,41 +97,103 @@ public class CombatJobTests
 		return root;
 	}
 
-	// J3 + J7: a card played charges for its notches, then on its turn deals its damage to the chosen enemy.
-	[Fact]
-	public void PlayedAttackCardDamagesItsTarget()
+	static GameObject Attack(int damage)
 	{
-		Game game = Battle();
-		Combatant hero = Fighter(game, 0, 50), monster = Fighter(game, 1, 40);
-		Engine.Step(0.1f);
-		Card card = hero.CreateAndSetUpCard(CardPrefab<DealDamage>(Targeting.ETargetFaction.Enemy, d => d.Damage = 15)).GetComponent<Card>();
-		hero.TargetCombatant = monster;
-
-		hero.UseCard(card);
-		Assert.Equal(Card.ECardState.Charging, card.CurrentState);
-		Assert.Equal(2f, hero.NotchCharge.EndValue);
-
-		card.PerformCardAction();
-		Assert.Equal(25, monster.GetComponent<HealthComponent>().CurrentHealth);
-		Assert.Equal(50, hero.GetComponent<HealthComponent>().CurrentHealth);
+		return CardPrefab<DealDamage>(Targeting.ETargetFaction.Enemy, d => d.Damage = damage);
 	}
 
-	// J6 (+J5): the turn clock: both sides pick their card, charge notch by notch and act in turn order (allies first).
+	static void Member(Combatant hero, bool autoPlay)
+	{
+		CombatTeam team = DungeonFlow.Instance.PlayerTeam;
+		team.AddTeamMember((Archetype)null, autoPlay);
+		team.Members[0].CurrentState = CombatTeamMember.State.Active;
+		team.Members[0].Combatant = hero;
+	}
+
+	static void BeginRound(Game game)
+	{
+		Engine.Step(0.1f);
+		game.InitialiseRound();
+		game.GameManager.BeginRound();
+	}
+
+	// J3: on the hero's turn (enemies pick first) the card it plays (UseCard, as the drag sends it) charges for its notches.
+	[Fact]
+	public void PlayedCardChargesForItsNotches()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50, Attack(15)), monster = Fighter(game, 1, 40, Attack(10));
+		Member(hero, false);
+		BeginRound(game);
+		Assert.Equal(monster, game.GameManager.GetCombatantReadyToPlayCard());
+		monster.UseCard(monster.GetComponentInChildren<Card>());
+		Card card = hero.GetComponentInChildren<Card>();
+		hero.TargetCombatant = monster;
+
+		hero.SendMessage("UseCard", card);
+		Engine.Step(0.1f);
+		Assert.Equal(Card.ECardState.Charging, card.CurrentState);
+		Assert.Equal(2f, hero.NotchCharge.EndValue);
+		Assert.True(game.GameManager.CanCombatantCharge(hero));
+	}
+
+	// J7: effects land on their targets: a shield on the caster soaks an enemy hit, the rest hurts; a heal restores.
+	[Fact]
+	public void ShieldAbsorbsAndHealRestores()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50,
+			CardPrefab<Shield>(Targeting.ETargetFaction.Ally, s => s.Health = 10),
+			CardPrefab<Heal>(Targeting.ETargetFaction.Ally, h => h.Amount = 3));
+		Combatant monster = Fighter(game, 1, 40, Attack(15));
+		Engine.Step(0.1f);
+		Card[] heroCards = hero.GetComponentsInChildren<Card>();
+		Card shield = Array.Find(heroCards, c => c.GetComponentInChildren<Shield>(true));
+		Card heal = Array.Find(heroCards, c => c.GetComponentInChildren<Heal>(true));
+		HealthComponent health = hero.GetComponent<HealthComponent>();
+
+		hero.UseCard(shield);
+		shield.PerformCardAction();
+		monster.TargetCombatant = hero;
+		Card attack = monster.GetComponentInChildren<Card>();
+		monster.UseCard(attack);
+		attack.PerformCardAction();
+		Assert.Equal(45, health.CurrentHealth);
+
+		hero.UseCard(heal);
+		heal.PerformCardAction();
+		Assert.Equal(48, health.CurrentHealth);
+	}
+
+	// J5: the AI scores its hand; at full health a heal is wasted, so it plays its attack on the enemy.
+	[Fact]
+	public void AIPlaysItsBestCard()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50);
+		Combatant monster = Fighter(game, 1, 40,
+			CardPrefab<Heal>(Targeting.ETargetFaction.Ally, h => h.Amount = 20), Attack(10));
+		monster.gameObject.AddComponent<CombatantAI>();
+		Member(hero, false);
+		BeginRound(game);
+
+		for (int i = 0; i < 10 && monster.CardInPlay == null; i++)
+			Engine.Step(0.1f);
+		Assert.NotNull(monster.CardInPlay);
+		Assert.NotNull(monster.CardInPlay.GetComponentInChildren<DealDamage>(true));
+		Assert.Equal(hero, monster.TargetCombatant);
+	}
+
+	// J6: the turn clock: both sides pick their card, charge notch by notch and act in turn order (allies first).
 	[Fact]
 	public void TurnClockChargesAndActsInOrder()
 	{
 		Game game = Battle();
-		Combatant hero = Fighter(game, 0, 50, CardPrefab<DealDamage>(Targeting.ETargetFaction.Enemy, d => d.Damage = 15));
-		Combatant monster = Fighter(game, 1, 40, CardPrefab<DealDamage>(Targeting.ETargetFaction.Enemy, d => d.Damage = 10));
-		CombatTeam team = DungeonFlow.Instance.PlayerTeam;
-		team.AddTeamMember((Archetype)null, true);
-		team.Members[0].CurrentState = CombatTeamMember.State.Active;
-		team.Members[0].Combatant = hero;
+		Combatant hero = Fighter(game, 0, 50, Attack(15)), monster = Fighter(game, 1, 40, Attack(10));
+		Member(hero, true);
 		hero.gameObject.AddComponent<CombatantAI>();
 		monster.gameObject.AddComponent<CombatantAI>();
-		Engine.Step(0.1f);
-		game.InitialiseRound();
-		game.GameManager.BeginRound();
+		BeginRound(game);
 
 		HealthComponent heroHealth = hero.GetComponent<HealthComponent>(), monsterHealth = monster.GetComponent<HealthComponent>();
 		for (int i = 0; i < 200 && monsterHealth.CurrentHealth == 40; i++)
