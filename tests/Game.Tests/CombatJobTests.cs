@@ -205,4 +205,36 @@ public class CombatJobTests
 			Engine.Step(0.1f);
 		Assert.Equal(40, heroHealth.CurrentHealth);
 	}
+
+	// J12: a brag objective hears the cards the player's heroes use: a heal fails "use no heal/shield cards".
+	[Fact]
+	public void HealingFailsTheNoDefenseBrag()
+	{
+		Game game = Battle();
+		GameObject prefab = CardPrefab<Heal>(Targeting.ETargetFaction.Ally, h => h.Amount = 5);
+		prefab.GetComponent<Card>().DefenseType = Card.ECardDefenseType.Heal;
+		Combatant hero = Fighter(game, 0, 50, prefab);
+		Member(hero, false);
+		var brag = Make<UseNoDefenseCardsBrag>();
+		BragManager.Instance.RegisterBrag(brag);
+		Engine.Step(0.1f);
+		hero.UseCard(hero.GetComponentInChildren<Card>());
+		Assert.True(brag.Completed);
+
+		hero.PerformCardAction();
+		Assert.False(brag.Completed);
+	}
+
+	// J11: the speed button cycles 1x -> 2x and remembers the choice per game mode.
+	[Fact]
+	public void SpeedButtonCyclesAndIsRemembered()
+	{
+		PlayerPrefs.SetInt("InvalidSpeed", 1);
+		Game game = Battle();
+		game.ToggleGameSpeed();
+		Assert.Equal(2f, game.GameSpeed);
+		Assert.Equal(2, PlayerPrefs.GetInt("InvalidSpeed"));
+		Assert.True(game.SpeedButton.GetComponentsInChildren<UnityEngine.UI.Image>()[2].gameObject.activeSelf);
+		PlayerPrefs.SetInt("InvalidSpeed", 1);
+	}
 }
