@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Onboarding;
+using UnityEngine;
+using Xunit;
+
+// Jobs of shared/survey/combat.md section 1, run on the smallest battle: a Game + SynchronizedGame object,
+// the singletons the battle path reads, and bare combatants (Combatant + HealthComponent, a Performer without animation).
+[Collection("Engine")]
+public class CombatJobTests
+{
+	static T Make<T>() where T : MonoBehaviour
+	{
+		return new GameObject(typeof(T).Name).AddComponent<T>();
+	}
+
+	// The battle scene's roots; the Game component is switched off so its Start (CreateStuff: prefabs, HUDs) stays out.
+	static Game Battle()
+	{
+		Engine.Reset();
+		Make<Session>();
+		Make<CardManager>();
+		Make<SoundManager>();
+		Make<BragManager>();
+		Make<BattleCrescendoManager>();
+		Make<CardSpeeds>().SecondsPerNotch = 1f;
+		typeof(OnboardingManager).GetField("activeSteps", BindingFlags.Instance | BindingFlags.NonPublic)
+			.SetValue(Make<OnboardingManager>(), new List<OnboardingStep>());
+		Make<GameFlow>();
+		Make<MissionManager>();
+		Make<QuestManager>();
+		Make<DungeonFlow>().Dungeon = Make<Dungeon>();
+		Engine.Step(0.1f);
+		var go = new GameObject("Game");
+		go.SetActive(false);
+		Game game = go.AddComponent<Game>();
+		game.AlliesMarker = new GameObject("Allies").transform;
+		game.EnemiesMarker = new GameObject("Enemies").transform;
+		game.SpeedButton = new GameObject("Speed");
+		var arrows = new GameObject("Arrows");
+		arrows.transform.SetParent(game.SpeedButton.transform, false);
+		for (int i = 0; i < 4; i++)
+			new GameObject("Arrow").AddComponent<UnityEngine.UI.Image>().transform.SetParent(arrows.transform, false);
+		var camera = new GameObject("Main Camera");
+		camera.SetActive(false);
+		game.MainCamera = camera.AddComponent<Camera>();
+		GameCamera view = camera.AddComponent<GameCamera>();
+		view.PlayCardStaticTime = view.PreActionStaticTime = -1f;
+		go.AddComponent<SynchronizedGame>();
+		go.SetActive(true);
+		game.enabled = false;
+		return game;
+	}
+
+	// A combatant as Game.SetUpCombatant leaves it (without HUD): the deck's cards are drawn at its Start.
+	static Combatant Fighter(Game game, int faction, int health, params GameObject[] deck)
+	{
+		var go = new GameObject("Fighter" + faction);
+		go.SetActive(false);
+		Combatant c = go.AddComponent<Combatant>();
+		c.Faction = faction;
+		c.CardPrefabs = new List<GameObject>(deck);
+		c.CardsInHand = deck.Length;
+		go.AddComponent<HealthComponent>().MaxHealth = health;
+		var performer = new GameObject("Performer");
+		performer.transform.SetParent(go.transform, false);
+		c.Performer = performer.AddComponent<Performer>();
+		c.Performer.Combatant = c;
+		c.Performer.enabled = false;
+		go.SetActive(true);
+		game.Combatants.Add(c);
+		return c;
+	}
+
+	// A card prefab: Card + CardSequencer whose one element applies the child effect when the card is charged.
+	static GameObject CardPrefab<T>(Targeting.ETargetFaction faction, Action<T> set) where T : CardEffectBase
+	{
+		var root = new GameObject("Card");
+		root.SetActive(false);
+		var effect = new GameObject("Effect");
+		effect.SetActive(false);
+		effect.transform.SetParent(root.transform, false);
+		CombatantTargeting targeting = effect.AddComponent<CombatantTargeting>();
+		targeting.TargetMode = Targeting.ETargetMode.Single;
+		targeting.TargetFaction = faction;
+		set(effect.AddComponent<T>());
+		CardSequencer sequencer = root.AddComponent<CardSequencer>();
+		var element = new CardSequenceElement { Engine = sequencer, WhenToTrigger = CardSequencer.TriggerType.OnCharged };
+		element.targetEffects.Add(targeting);
+		sequencer.Sequencer = new List<CardSequenceElement> { element };
+		Card card = root.AddComponent<Card>();
+		card.CardSpeed = "Custom";
+		card.ChargeTurns = 2;
+		card.CardType = faction == Targeting.ETargetFaction.Enemy ? Card.ECardType.Attack : Card.ECardType.Defense;
+		root.SetActive(true);
+		return root;
+	}
+
+	static GameObject Attack(int damage)
+	{
+		return CardPrefab<DealDamage>(Targeting.ETargetFaction.Enemy, d => d.Damage = damage);
+	}
+
+	static void Member(Combatant hero, bool autoPlay)
+	{
+		CombatTeam team = DungeonFlow.Instance.PlayerTeam;
+		team.AddTeamMember((Archetype)null, autoPlay);
+		team.Members[0].CurrentState = CombatTeamMember.State.Active;
+		team.Members[0].Combatant = hero;
+	}
+
+	static void BeginRound(Game game)
+	{
+		Engine.Step(0.1f);
+		game.InitialiseRound();
+		game.GameManager.BeginRound();
+	}
+
+	// J3: on the hero's turn (enemies pick first) the card it plays (UseCard, as the drag sends it) charges for its notches.
+	[Fact]
+	public void PlayedCardChargesForItsNotches()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50, Attack(15)), monster = Fighter(game, 1, 40, Attack(10));
+		Member(hero, false);
+		BeginRound(game);
+		Assert.Equal(monster, game.GameManager.GetCombatantReadyToPlayCard());
+		monster.UseCard(monster.GetComponentInChildren<Card>());
+		Card card = hero.GetComponentInChildren<Card>();
+		hero.TargetCombatant = monster;
+
+		hero.SendMessage("UseCard", card);
+		Engine.Step(0.1f);
+		Assert.Equal(Card.ECardState.Charging, card.CurrentState);
+		Assert.Equal(2f, hero.NotchCharge.EndValue);
+		Assert.True(game.GameManager.CanCombatantCharge(hero));
+	}
+
+	// J7: effects land on their targets: a shield on the caster soaks an enemy hit, the rest hurts; a heal restores.
+	[Fact]
+	public void ShieldAbsorbsAndHealRestores()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50,
+			CardPrefab<Shield>(Targeting.ETargetFaction.Ally, s => s.Health = 10),
+			CardPrefab<Heal>(Targeting.ETargetFaction.Ally, h => h.Amount = 3));
+		Combatant monster = Fighter(game, 1, 40, Attack(15));
+		Engine.Step(0.1f);
+		Card[] heroCards = hero.GetComponentsInChildren<Card>();
+		Card shield = Array.Find(heroCards, c => c.GetComponentInChildren<Shield>(true));
+		Card heal = Array.Find(heroCards, c => c.GetComponentInChildren<Heal>(true));
+		HealthComponent health = hero.GetComponent<HealthComponent>();
+
+		hero.UseCard(shield);
+		shield.PerformCardAction();
+		monster.TargetCombatant = hero;
+		Card attack = monster.GetComponentInChildren<Card>();
+		monster.UseCard(attack);
+		attack.PerformCardAction();
+		Assert.Equal(45, health.CurrentHealth);
+
+		hero.UseCard(heal);
+		heal.PerformCardAction();
+		Assert.Equal(48, health.CurrentHealth);
+	}
+
+	// J5: the AI scores its hand; at full health a heal is wasted, so it plays its attack on the enemy.
+	[Fact]
+	public void AIPlaysItsBestCard()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50);
+		Combatant monster = Fighter(game, 1, 40,
+			CardPrefab<Heal>(Targeting.ETargetFaction.Ally, h => h.Amount = 20), Attack(10));
+		monster.gameObject.AddComponent<CombatantAI>();
+		Member(hero, false);
+		BeginRound(game);
+
+		for (int i = 0; i < 10 && monster.CardInPlay == null; i++)
+			Engine.Step(0.1f);
+		Assert.NotNull(monster.CardInPlay);
+		Assert.NotNull(monster.CardInPlay.GetComponentInChildren<DealDamage>(true));
+		Assert.Equal(hero, monster.TargetCombatant);
+	}
+
+	// J6: the turn clock: both sides pick their card, charge notch by notch and act in turn order (allies first).
+	[Fact]
+	public void TurnClockChargesAndActsInOrder()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50, Attack(15)), monster = Fighter(game, 1, 40, Attack(10));
+		Member(hero, true);
+		hero.gameObject.AddComponent<CombatantAI>();
+		monster.gameObject.AddComponent<CombatantAI>();
+		BeginRound(game);
+
+		HealthComponent heroHealth = hero.GetComponent<HealthComponent>(), monsterHealth = monster.GetComponent<HealthComponent>();
+		for (int i = 0; i < 200 && monsterHealth.CurrentHealth == 40; i++)
+			Engine.Step(0.1f);
+		Assert.Equal(25, monsterHealth.CurrentHealth);
+		Assert.Equal(50, heroHealth.CurrentHealth);
+		Assert.Equal(2, DungeonFlow.Instance.CurrentTurn);
+		for (int i = 0; i < 50 && heroHealth.CurrentHealth == 50; i++)
+			Engine.Step(0.1f);
+		Assert.Equal(40, heroHealth.CurrentHealth);
+	}
+
+	// J12: a brag objective hears the cards the player's heroes use: a heal fails "use no heal/shield cards".
+	[Fact]
+	public void HealingFailsTheNoDefenseBrag()
+	{
+		Game game = Battle();
+		GameObject prefab = CardPrefab<Heal>(Targeting.ETargetFaction.Ally, h => h.Amount = 5);
+		prefab.GetComponent<Card>().DefenseType = Card.ECardDefenseType.Heal;
+		Combatant hero = Fighter(game, 0, 50, prefab);
+		Member(hero, false);
+		var brag = Make<UseNoDefenseCardsBrag>();
+		BragManager.Instance.RegisterBrag(brag);
+		Engine.Step(0.1f);
+		hero.UseCard(hero.GetComponentInChildren<Card>());
+		Assert.True(brag.Completed);
+
+		hero.PerformCardAction();
+		Assert.False(brag.Completed);
+	}
+
+	// J11: the speed button cycles 1x -> 2x and remembers the choice per game mode.
+	[Fact]
+	public void SpeedButtonCyclesAndIsRemembered()
+	{
+		PlayerPrefs.SetInt("InvalidSpeed", 1);
+		Game game = Battle();
+		game.ToggleGameSpeed();
+		Assert.Equal(2f, game.GameSpeed);
+		Assert.Equal(2, PlayerPrefs.GetInt("InvalidSpeed"));
+		Assert.True(game.SpeedButton.GetComponentsInChildren<UnityEngine.UI.Image>()[2].gameObject.activeSelf);
+		PlayerPrefs.SetInt("InvalidSpeed", 1);
+	}
+}
