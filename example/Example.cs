@@ -99,7 +99,7 @@ public static class Example
 		foreach (Type t in new[] { typeof(Globals), typeof(QuestManager), typeof(MissionManager), typeof(DailyLogin), typeof(DailyQuests),
 			typeof(DungeonManager), typeof(DungeonFlow), typeof(Shop), typeof(Pit), typeof(Catacombs), typeof(Challenges), typeof(GoldConversion),
 			typeof(BountyManager), typeof(GuildController), typeof(GuildWarController), typeof(ProgressEvents), typeof(NotificationManager),
-			typeof(MailMan), typeof(BragManager), typeof(BountyLoot), typeof(PremiumTime) })
+			typeof(MailMan), typeof(BragManager), typeof(BountyLoot), typeof(PremiumTime), typeof(ReceivedRewardsManager) })
 			Build(t.Name, Panel(t.Name), null, t);
 		Build("Session", SessionGraph(), go => go.GetComponent<Session>().sessionObjectPrefabs.Add(player.gameObject), typeof(StateLog), typeof(Session));
 		Build("GameFlow", GameFlowGraph(), null, typeof(StateLog), typeof(GameFlow));
