@@ -36,6 +36,82 @@ public class ProgressAJobTests
 		});
 	}
 
+	// J3: at load the quest manager picks new quests within the category caps and tells the server; a game event then moves the
+	// active quest's objective, and the server adds the gain.
+	[Fact]
+	public void QuestsAreActivatedWithinTheirCapAndProgressReachesTheServer()
+	{
+		Play(() =>
+		{
+			QuestManager.Instance.maxQuestsOfCategory[(int)Quest.ECategory.Explore] = 1;
+			QuestManager.Instance.quests.Add(NameQuest("Name yourself", 1));
+			QuestManager.Instance.quests.Add(NameQuest("Name yourself again", 1));
+		}, () =>
+		{
+			Quest quest = QuestManager.Instance.ActiveQuests.Single();
+			QuestManager.Instance.OnSetPlayerName();
+			Frames(45);
+			Assert.True(quest.Complete);
+			var record = (JObject)ServerPlayer()["quests"];
+			Assert.Equal(new[] { quest.Id }, record.Properties().Select(x => x.Name).ToArray());
+			Assert.Equal(1, (int)record[quest.Id]["progress"][quest.GetComponent<ObjectiveBase>().Id]);
+		});
+	}
+
+	// J4: collecting a finished quest gives its reward, completes it on the server and activates the quest that waited on it.
+	[Fact]
+	public void CollectingAQuestGivesItsRewardAndActivatesTheNextQuest()
+	{
+		Quest first = null, second = null;
+		Play(() =>
+		{
+			QuestManager.Instance.maxQuestsOfCategory[(int)Quest.ECategory.Explore] = 2;
+			first = NameQuest("Done", 0);
+			Gold(first.gameObject, 30);
+			second = NameQuest("Next", 1);
+			second.prerequisiteQuests.Add(first);
+			QuestManager.Instance.quests.Add(first);
+			QuestManager.Instance.quests.Add(second);
+		}, () =>
+		{
+			QuestManager.Instance.ActiveQuests.Single().CollectRewards();
+			Frames(45);
+			Assert.Equal(30, Session.Instance.Player.Gold);
+			Assert.Contains(first.Id, QuestManager.Instance.CompletedQuests);
+			Assert.Equal(new[] { second.Id }, QuestManager.Instance.ActiveQuests.Select(x => x.Id).ToArray());
+			Assert.Equal(new[] { second.Id }, ((JObject)ServerPlayer()["quests"]).Properties().Select(x => x.Name).ToArray());
+		});
+	}
+
+	// J6: a quest the player opens is marked as seen, here and on the server.
+	[Fact]
+	public void AnOpenedQuestIsMarkedAsSeen()
+	{
+		Play(() =>
+		{
+			QuestManager.Instance.maxQuestsOfCategory[(int)Quest.ECategory.Explore] = 1;
+			QuestManager.Instance.quests.Add(NameQuest("Look", 1));
+		}, () =>
+		{
+			Quest quest = QuestManager.Instance.ActiveQuests.Single();
+			quest.MarkAsSeen();
+			Frames(45);
+			Assert.True((bool)ServerPlayer()["quests"][quest.Id]["seen"]);
+		});
+	}
+
+	// A quest of the Explore category whose one objective is to set the player's name (quantity times).
+	static Quest NameQuest(string name, int quantity)
+	{
+		Quest q = Prefab<Quest>(name);
+		q.questName = name;
+		q.questCategory = Quest.ECategory.Explore;
+		var o = q.gameObject.AddComponent<ObjectiveSetPlayerName>();
+		o.ResetId();
+		o.quantity = quantity;
+		return q;
+	}
+
 	// A prefab: a component on an object under an inactive root kept across scene loads (it never wakes; its copies do), with a fresh config id.
 	static T Prefab<T>(string name) where T : Component
 	{
@@ -68,6 +144,7 @@ public class ProgressAJobTests
 		{
 			Engine.Reset();
 			Example.Setup(prefs);
+			QuestManager.Instance.maxQuestsOfCategory = new int[(int)Quest.ECategory.Num];
 			configure();
 			var clock = Stopwatch.StartNew();
 			Example.Run(0, () => clock.Elapsed.TotalSeconds > 20 || Example.Log.Contains("GameFlow: FrontEnd"));
