@@ -864,6 +864,11 @@ public class Player : MonoBehaviour
 		List<string> completed_quests = response[ "completedQuests" ] != null ? response[ "completedQuests" ].ToObject<List<string>>() : null;
 		Singleton<QuestManager>.Instance.Initialise( quests, completed_quests );
 
+		// Today's daily quests and the countdown to the next set (none yet: the countdown asks the server at once).
+		List<string> easy_quests = response[ "todayEasyQuests" ] != null ? response[ "todayEasyQuests" ].ToObject<List<string>>() : new List<string>();
+		List<string> hard_quests = response[ "todayHardQuests" ] != null ? response[ "todayHardQuests" ].ToObject<List<string>>() : new List<string>();
+		Singleton<DailyQuests>.Instance.Initialise( easy_quests, hard_quests, response[ "secondsToNextDailyQuests" ] != null ? (long)response[ "secondsToNextDailyQuests" ] : 0 );
+
 		if ( response[ "dailyLogin" ] != null && response[ "dailyLogin" ].Type == JTokenType.Object )
 		{
 			Singleton<DailyLogin>.Instance.Initialise( response[ "dailyLogin" ].ToObject<DailyLogin.DailyLoginPersistence>() );
