@@ -304,6 +304,7 @@ namespace GameServer
 					if (mission == null) ((JArray)d["missions"]).Add(mission = new JObject { ["configId"] = a["mission"], ["progress"] = 0 });
 					mission["progress"] = (int)mission["progress"] + (int)(a["progress"] ?? 0);
 					break;
+				case "collect_mission_rewards": ((JArray)d["missions"]).Where(x => (string)x["configId"] == (string)a["mission"]).ToList().ForEach(x => x.Remove()); break;
 				case "activate_quest":
 				case "see_quest":
 					if (d["quests"][(string)a["quest"]] == null) d["quests"][(string)a["quest"]] = new JObject { ["seen"] = cmd == "see_quest", ["progress"] = new JObject() };
