@@ -100,6 +100,48 @@ public class ProgressAJobTests
 		});
 	}
 
+	// J8: with daily quests open, the loaded player's countdown runs out and today's set is asked of the server, whose countdown
+	// to the next set then runs.
+	[Fact]
+	public void DailyQuestsAreRequestedWhenTheCountdownRunsOut()
+	{
+		Play(() => DailyQuests.Instance.dailyQuestsActive = true, () =>
+		{
+			Frames(60);
+			Assert.NotNull(DailyQuests.Instance.todayEasyQuests);
+			Assert.True(DailyQuests.Instance.secondsToNextDailyQuests > 1);
+		});
+	}
+
+	// J9: a mission the server assigned is loaded with the map, gold collected moves it on the server, and collecting it gives
+	// its reward and ends it.
+	[Fact]
+	public void AMissionProgressesAndIsCollected()
+	{
+		Mission mission = null;
+		Play(() =>
+		{
+			mission = Prefab<Mission>("Collect gold");
+			mission.missionType = Mission.Type.CollectGold;
+			mission.quantity = 20;
+			Gold(mission.gameObject, 5);
+			MissionManager.Instance.missions.Add(mission);
+		}, () =>
+		{
+			((JArray)ServerPlayer()["missions"]).Add(new JObject { ["configId"] = mission.Id, ["progress"] = 0 });
+			Session.Instance.Player.PullMissions();
+			Frames(15);
+			Gold(new GameObject("Chest"), 20).GiveReward("dungeon");
+			Frames(45);
+			Assert.Equal(20, (int)ServerPlayer()["missions"].Single()["progress"]);
+			MissionManager.Instance.CollectReward(mission.Id);
+			Frames(45);
+			Assert.Equal(25, Session.Instance.Player.Gold);
+			Assert.Empty(MissionManager.Instance.ActiveMissions);
+			Assert.Empty(ServerPlayer()["missions"]);
+		});
+	}
+
 	// A quest of the Explore category whose one objective is to set the player's name (quantity times).
 	static Quest NameQuest(string name, int quantity)
 	{
