@@ -107,7 +107,8 @@ public class ProgressAJobTests
 	{
 		Play(() => DailyQuests.Instance.dailyQuestsActive = true, () =>
 		{
-			Frames(60);
+			var clock = Stopwatch.StartNew(); // the countdown runs on real seconds
+			Example.Run(0, () => clock.Elapsed.TotalSeconds > 5 || DailyQuests.Instance.secondsToNextDailyQuests > 1);
 			Assert.NotNull(DailyQuests.Instance.todayEasyQuests);
 			Assert.True(DailyQuests.Instance.secondsToNextDailyQuests > 1);
 		});
@@ -139,6 +140,31 @@ public class ProgressAJobTests
 			Assert.Equal(25, Session.Instance.Player.Gold);
 			Assert.Empty(MissionManager.Instance.ActiveMissions);
 			Assert.Empty(ServerPlayer()["missions"]);
+		});
+	}
+
+	// J11: a progress event added and shown pops up its screen on the front end canvas, handed the event.
+	[Fact]
+	public void AProgressEventPopsUpOnTheFrontEnd()
+	{
+		Play(() =>
+		{
+			// The popup's machine comes first on it, so it has started when the popup's Start sends Activate.
+			var machine = Prefab<StateMachine>("HireHeroPopup");
+			GameObject popup = machine.gameObject;
+			machine.FSM = popup.GetComponent<PlayMakerFSM>() ?? popup.AddComponent<PlayMakerFSM>();
+			machine.FSM.Fsm = new HutongGames.PlayMaker.Fsm { Name = "Popup", StartState = "Inactive", States = new[] { new HutongGames.PlayMaker.FsmState("Inactive",
+				new HutongGames.PlayMaker.FsmTransition("Activate", "Active")), new HutongGames.PlayMaker.FsmState("Active") } };
+			popup.AddComponent<ProgressEventHireHero>();
+			ProgressEvents.Instance.ui = Enumerable.Repeat(popup, 7).ToList();
+		}, () =>
+		{
+			ProgressEvents.Instance.Add(new ProgressEvents.ProgressEventHireHero(Session.Instance.Player.Archetypes[0]));
+			ProgressEvents.Instance.Show();
+			Frames(3);
+			GameObject shown = ProgressEvents.Instance.CurrentEventUI;
+			Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, shown.transform.parent);
+			Assert.Equal("Active", shown.GetComponent<StateMachine>().CurrentState);
 		});
 	}
 
