@@ -333,6 +333,7 @@ namespace GameServer
 					if (mission == null) ((JArray)d["missions"]).Add(mission = new JObject { ["configId"] = a["mission"], ["progress"] = 0 });
 					mission["progress"] = (int)mission["progress"] + (int)(a["progress"] ?? 0);
 					break;
+				case "collect_mission_rewards": ((JArray)d["missions"]).Where(x => (string)x["configId"] == (string)a["mission"]).ToList().ForEach(x => x.Remove()); break;
 				case "activate_quest": Quest(d, (string)a["quest"]); break;
 				case "see_quest": Quest(d, (string)a["quest"])["Seen"] = true; break;
 				case "add_quest_progress":
