@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
-public static class Example
+public static partial class Example
 {
 	/// <summary>Every state entered by the Session and GameFlow machines ("Session: Login"), and every event they got ("Session got Failure").</summary>
 	public static readonly List<string> Log = new List<string>();
