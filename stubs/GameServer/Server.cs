@@ -1,5 +1,6 @@
 // Stands in for the game's server: HTTP on 127.0.0.1 (the client's Local server), answering from World's in-memory state.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -40,11 +41,14 @@ namespace GameServer
 		static readonly List<HttpListener> listeners = new List<HttpListener>();
 		public static World World { get; private set; }
 		public static bool Verbose = true;
+		/// <summary>Every request served since Start, in order (tests read what the client sent).</summary>
+		public static readonly ConcurrentQueue<Request> Requests = new ConcurrentQueue<Request>();
 
 		public static void Start(int port = 9000, int contentPort = 7888)
 		{
 			Stop();
 			World = new World();
+			Requests.Clear();
 			Listen(port, World.Handle);
 			if (contentPort > 0)
 				Listen(contentPort, r => r.Path.EndsWith("bundle_sizes.json") ? new Reply(new JObject()) : new Reply("", 404));
@@ -104,6 +108,7 @@ namespace GameServer
 				using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
 					raw = reader.ReadToEnd();
 				Request req = Parse(ctx.Request, raw);
+				Requests.Enqueue(req);
 				string signed = ctx.Request.HttpMethod == "GET" ? ctx.Request.Url.PathAndQuery : raw;
 				string sign = ctx.Request.Headers[signHeader];
 				if (sign != null && sign != Sign(signed))
