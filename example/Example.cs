@@ -71,7 +71,11 @@ public static class Example
 		widget.text = Child(widget.gameObject, "Text").AddComponent<Text>();
 		widget.sizeText = Child(widget.gameObject, "Size").AddComponent<Text>();
 		GameObject messageBox = Child(prefabs, "MessageBox");
-		Blank(messageBox.AddComponent<MessageBox>(), 0);
+		MessageBox box = messageBox.AddComponent<MessageBox>();
+		box.buttonPrefab = Child(prefabs, "MessageBoxButton"); // a button with its label, as MessageBox.Start fills it
+		box.buttonPrefab.AddComponent<Button>();
+		Child(box.buttonPrefab, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		Blank(box, 0);
 		messageBox.AddComponent<Button>();
 		messageBox.AddComponent<CanvasGroup>();
 		// The onboarding step a player finishes before sign-in is offered (FrontEnd.authenticationPrerequisiteStep): a blank one.
