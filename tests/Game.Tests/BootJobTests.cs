@@ -1,0 +1,209 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+using GameServer;
+using UnityEngine;
+using Xunit;
+
+// The boot area's jobs (survey boot.md section 1), each from the entry the game calls, against the server stand-in.
+public class BootJobTests : IDisposable
+{
+	readonly string prefs = Path.Combine(Path.GetTempPath(), "BootJobTests-" + Guid.NewGuid().ToString("N") + ".json");
+
+	public void Dispose()
+	{
+		Engine.Reset();
+		Server.Stop();
+		File.Delete(prefs);
+	}
+
+	// J2: the 5-minute keep-alive regenerates the session; a pause and resume reconnects and sends a heartbeat.
+	[Fact]
+	public void KeepAliveRegeneratesTheSessionAndAResumeReconnects()
+	{
+		Boot();
+		Engine.Step(300f);
+		Until(() => Sent("v1/player/regeneratesession") != null);
+		Assert.Equal(Session.Instance.SessionKey, Sent("v1/player/regeneratesession").Get("sessionKey"));
+
+		Engine.SendToAll("OnApplicationPause", true);
+		Engine.Step(0.1f);
+		Engine.SendToAll("OnApplicationPause", false);
+		Until(() => Sent("v1/player/heartbeat") != null);
+		Assert.Equal(new[] { "Paused", "Reconnect", "LoggedIn" }, States("Session").Skip(States("Session").Length - 3));
+	}
+
+	// J3: resetting progress deletes the device on the server and reboots into a brand new player.
+	[Fact]
+	public void ResetProgressRebootsIntoANewPlayer()
+	{
+		Boot();
+		string first = Session.Instance.PlayerId;
+		Session.Instance.ResetProgress();
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Run(0.2);
+		MessageBoxManager.Instance.DismissActiveMessageBox();
+		Until(() => States("Session").Count(s => s == "LoggedIn") == 2);
+
+		Assert.Contains("Resetting", States("Session"));
+		Assert.Contains("New", States("Session").SkipWhile(s => s != "Resetting"));
+		Assert.NotEqual(first, Session.Instance.PlayerId);
+		Assert.Equal(2, Server.World.Players.Count);
+	}
+
+	// J9: a request refused with 403 (the server dropped the session key) while logged in reboots and logs in again.
+	[Fact]
+	public void AStaleSessionKeyRebootsAndLogsInAgain()
+	{
+		Boot();
+		lock (Server.World) Server.World.Players[Session.Instance.PlayerId].SessionKey = "expired";
+		Engine.Step(300f); // the keep-alive request meets the 403
+		Until(() => States("Session").Count(s => s == "LoggedIn") == 2);
+
+		Assert.Contains("Resetting", States("Session"));
+		Assert.Equal(Server.World.Players[Session.Instance.PlayerId].SessionKey, Session.Instance.SessionKey);
+	}
+
+	// J6: a patch the server serves for a config resource is applied to the live component once the session is logged in.
+	[Fact]
+	public void AServerConfigPatchIsAppliedToTheLiveComponent()
+	{
+		Start();
+		Globals.Instance.ResetId(); // the id the editor gives it
+		Server.World.ConfigPatches[Globals.Instance.Id] = JArray.Parse("[{\"op\":\"replace\",\"path\":\"/gemToGoldConversionRate\",\"value\":7}]");
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
+		Until(() => Globals.Instance.gemToGoldConversionRate == 7, 5);
+	}
+
+	// J8: the front end pulls the modes' state when it is ready, and a tap on a map location opens it.
+	[Fact]
+	public void TheFrontEndPullsTheModesAndATapOpensTheTavern()
+	{
+		Boot();
+		foreach (string pull in new[] { "v1/player/stamina", "v1/player/missions", "v1/player/shop", "v1/player/pit", "v1/player/catacombs", "v1/inbox/get", "v1/player/bounties" })
+			Assert.NotNull(Sent(pull));
+
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Tavern);
+		Assert.True(WorldMap.Instance.Tavern);
+	}
+
+	// J10: queued packets are flushed to the server, which runs their commands; a reply that fails validation fails the session.
+	[Fact]
+	public void AQueuedPacketRunsOnTheServerAndAFailedValidationKicksTheSessionOut()
+	{
+		Boot();
+		object reply = null;
+		var packet = new CommandManager.Packet { validate = r => { reply = r; return false; } };
+		packet.commands.Add(new CommandManager.Command { cmd = "set_block_invites", args = { { "block", true } } });
+		CommandManager.Instance.AddPacket(packet);
+		Until(() => States("Session").Last() == "KickedOut");
+
+		Assert.NotNull(reply);
+		Assert.True((bool)Server.World.Players[Session.Instance.PlayerId].Data["blockInvites"]);
+	}
+
+	// J11: picking a language in the settings switches the localisation, keeps it in PlayerPrefs and tells the server.
+	[Fact]
+	public void ALanguagePickedInSettingsIsSetKeptAndSentToTheServer()
+	{
+		Boot();
+		Settings settings = SettingsPanel();
+		settings.french.isOn = true;
+		settings.OnLanguageChanged();
+		Until(() => (string)Server.World.Players[Session.Instance.PlayerId].Data["language"] == "French");
+
+		Assert.Equal("French", LocalisationManager.Instance.ActiveLanguage);
+		Assert.Equal("French", PlayerPrefs.GetString("language"));
+	}
+
+	// J12: volumes set in the settings panel are saved when it closes and the master volume reaches the listener.
+	[Fact]
+	public void SettingsVolumesAreSavedOnClosingAndReachTheListener()
+	{
+		Boot();
+		Settings settings = SettingsPanel();
+		var sm = settings.GetComponent<StateMachine>();
+		sm.SendEvent("Activate");
+		Run(0.1);
+		settings.masterVolume.value = 0.25f;
+		settings.OnMasterVolumeChanged();
+		sm.SendEvent("Deactivate");
+		Run(0.1);
+
+		Assert.Equal(0.25f, PlayerPrefs.GetFloat("MasterVolume", 1f));
+		Assert.Equal(0.25f, AudioListener.volume);
+	}
+
+	// J13: a name typed after ChangeName is shown and sent to the server (name_update).
+	[Fact]
+	public void ANameChangeIsShownAndSentToTheServer()
+	{
+		Boot();
+		var go = Example.Build("PlayerProfileUI", Example.Panel("PlayerProfileUI"), null, typeof(TouchScreenKeyboardWrapper), typeof(PlayerProfileUI));
+		go.GetComponent<PlayerProfileUI>().ChangeName();
+		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(go.GetComponent<TouchScreenKeyboardWrapper>());
+		keyboard.text = "Aldric";
+		keyboard.active = false;
+		keyboard.done = true;
+		Until(() => (string)Server.World.Players[Session.Instance.PlayerId].Data["name"] == "Aldric");
+
+		Assert.Equal("Aldric", go.GetComponent<PlayerProfileUI>().nickname.text);
+	}
+
+	// ---- helpers ----
+
+	void Boot()
+	{
+		Start();
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
+		Run(1f);
+	}
+
+	// The server and the first scene, not yet run.
+	void Start()
+	{ var dbg = new StreamWriter("/tmp/jboot_console.txt") { AutoFlush = true }; Console.SetOut(dbg); Console.SetError(dbg); //DBG
+		for (int i = 0; ; i++) // the port may be held a moment by another run of the server on this machine
+			try { Server.Start(); break; }
+			catch (System.Net.HttpListenerException) when (i < 60) { System.Threading.Thread.Sleep(1000); }
+		Engine.Reset();
+		Example.Setup(prefs);
+	}
+
+	// The settings panel as its scene holds it (Inactive/Active machine, blank widgets, each in its own row: Start hides rows).
+	static Settings SettingsPanel()
+	{
+		var go = Example.Build("Settings", Example.Panel("Settings"), panel =>
+		{
+			foreach (Component c in typeof(Settings).GetFields().Select(f => f.GetValue(panel.GetComponent<Settings>())).OfType<Component>())
+				if (c.transform.parent == panel.transform) c.transform.SetParent(new GameObject("Row") { transform = { parent = panel.transform } }.transform, false);
+		}, typeof(Settings));
+		Run(0.1);
+		return go.GetComponent<Settings>();
+	}
+
+	static void Until(Func<bool> done, double seconds = 20)
+	{
+		var clock = Stopwatch.StartNew();
+		Example.Run(0, () => done() || clock.Elapsed.TotalSeconds > seconds);
+		Assert.True(done(), "timed out after " + string.Join(", ", Example.Log.Skip(Example.Log.Count - 8)));
+	}
+
+	static void Run(double seconds)
+	{
+		var clock = Stopwatch.StartNew();
+		Example.Run(0, () => clock.Elapsed.TotalSeconds > seconds);
+	}
+
+	static Request Sent(string path)
+	{
+		return Server.Requests.LastOrDefault(r => r.Path == path);
+	}
+
+	static string[] States(string machine)
+	{
+		return Example.Log.Where(x => x.StartsWith(machine + ": ")).Select(x => x.Substring(machine.Length + 2)).ToArray();
+	}
+}
