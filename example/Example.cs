@@ -164,7 +164,7 @@ public static class Example
 	}
 
 	// The graph of a screen's own machine: Inactive until Activate, back on Deactivate.
-	static Fsm Panel(string name)
+	public static Fsm Panel(string name)
 	{
 		return new Fsm
 		{
@@ -178,7 +178,7 @@ public static class Example
 	static FsmTransition T(string e, string to) { return new FsmTransition(e, to); }
 
 	/// <summary>A scene object as Unity loads one: components added while inactive, fields set (blanks, then set), then awoken.</summary>
-	static GameObject Build(string name, Fsm graph, Action<GameObject> set, params Type[] types)
+	public static GameObject Build(string name, Fsm graph, Action<GameObject> set, params Type[] types)
 	{
 		var go = new GameObject(name);
 		go.SetActive(false);
