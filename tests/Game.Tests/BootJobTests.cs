@@ -164,7 +164,7 @@ public class BootJobTests : IDisposable
 
 	// The server and the first scene, not yet run.
 	void Start()
-	{ var dbg = new StreamWriter("/tmp/jboot_console.txt") { AutoFlush = true }; Console.SetOut(dbg); Console.SetError(dbg); //DBG
+	{
 		for (int i = 0; ; i++) // the port may be held a moment by another run of the server on this machine
 			try { Server.Start(); break; }
 			catch (System.Net.HttpListenerException) when (i < 60) { System.Threading.Thread.Sleep(1000); }
