@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using GameServer;
+using Prime31;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The boot area's jobs (survey boot.md section 1), each from the entry the game calls, against the server stand-in.
@@ -151,6 +154,90 @@ public class BootJobTests : IDisposable
 		Until(() => (string)Server.World.Players[Session.Instance.PlayerId].Data["name"] == "Aldric");
 
 		Assert.Equal("Aldric", go.GetComponent<PlayerProfileUI>().nickname.text);
+	}
+
+	// J15: the arena asks the server for matches and keeps the opponents that field at least two heroes.
+	[Fact]
+	public void MatchmakingFindsAnOpponentWithTwoHeroes()
+	{
+		Boot();
+		lock (Server.World)
+		{
+			PlayerRecord me = Server.World.Players[Session.Instance.PlayerId];
+			var rival = new PlayerRecord { Id = "rival", Data = (JObject)me.Data.DeepClone(), Pit = (JObject)me.Pit.DeepClone(), Catacombs = me.Catacombs };
+			rival.Data["id"] = "rival";
+			((JArray)rival.Data["archetypes"]).Add(rival.Data["archetypes"][0].DeepClone());
+			Server.World.Players["rival"] = rival;
+		}
+		var matchmaking = Example.Build("Matchmaking", null, go => go.GetComponent<Matchmaking>().playerPrefab = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>(), typeof(Matchmaking)).GetComponent<Matchmaking>();
+		bool found = false;
+		matchmaking.FindMatches(() => found = true);
+		Until(() => found);
+
+		Assert.Equal("rival", matchmaking.Opponents.Single().playerId);
+		Assert.Equal(2, matchmaking.Opponents.Single().player.Archetypes.Count);
+	}
+
+	// J16: an analytics hook sends its event with the common properties of the player.
+	[Fact]
+	public void AnAnalyticsEventCarriesTheCommonProperties()
+	{
+		Boot();
+		Analytics.OnFameLevelUp();
+
+		var e = KongregateAPI.GetAPI().Analytics.Events.Last();
+		Assert.Equal("player_level_ups", e.Name);
+		Assert.Equal(1, Convert.ToInt32(e.Properties["new_level"]));
+		Assert.Equal(Session.Instance.PlayerId, e.Properties["server_player_id"]);
+	}
+
+	// J17: message boxes are shown one at a time, the next one when the shown one's button closes it.
+	[Fact]
+	public void MessageBoxesAreShownOneAtATime()
+	{
+		Boot();
+		bool pressed = false;
+		GameObject first = MessageBoxManager.Instance.Enqueue("first", true, new List<MessageBox.ButtonData> { new MessageBox.ButtonDataAction("OK", b => pressed = true) });
+		GameObject second = MessageBoxManager.Instance.Enqueue("second", true, new List<MessageBox.ButtonData> { new MessageBox.ButtonData("OK") });
+		Run(0.2);
+		Assert.True(first.activeSelf);
+		Assert.False(second.activeSelf);
+
+		first.GetComponentsInChildren<Button>().Last().onClick.Invoke();
+		Run(0.2);
+		Assert.True(pressed);
+		Assert.True(second.activeSelf);
+	}
+
+	// J19: new music crossfades: the old track fades out and goes, the new one plays at the player's music volume.
+	[Fact]
+	public void MusicCrossfadesToTheNewTrackAtThePlayersVolume()
+	{
+		Boot();
+		Session.Instance.Player.MusicVolume = 0.5f;
+		var music = Example.Build("MusicManager", null, go => go.GetComponent<MusicManager>().Music = Enum.GetNames(typeof(MusicManager.MusicType))
+			.Select(n => new MusicManager.MusicList { clips = new List<AudioClip> { new AudioClip { name = n, length = 60 } }, fadeOutSpeed = 2 }).ToList(), typeof(MusicManager)).GetComponent<MusicManager>();
+		music.PlayMusic(MusicManager.MusicType.Map);
+		Run(0.2);
+		music.PlayMusic(MusicManager.MusicType.Battle);
+		Run(1);
+
+		AudioSource playing = music.GetComponents<AudioSource>().Single();
+		Assert.Equal("Battle", playing.clip.name);
+		Assert.Equal(0.4f, playing.volume, 3);
+	}
+
+	// J20: local notifications are scheduled with the OS when the app goes to the background and cancelled on return.
+	[Fact]
+	public void LocalNotificationsAreScheduledOnPauseAndCancelledOnResume()
+	{
+		Boot();
+		NotificationManager.Instance.AddLocalNotification("stamina", "Your stamina is full", DateTime.Now.AddHours(1));
+		Engine.SendToAll("OnApplicationPause", true);
+		Assert.Contains(EtceteraAndroid.ScheduledNotifications, n => n.subtitle == "Your stamina is full");
+
+		Engine.SendToAll("OnApplicationPause", false);
+		Assert.DoesNotContain(EtceteraAndroid.ScheduledNotifications, n => n.subtitle == "Your stamina is full");
 	}
 
 	// ---- helpers ----
