@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Input, Touch, TouchPhase, KeyCode and TouchScreenKeyboard (Unity engine): a device with no
-// touches, no keys or buttons pressed, and an on-screen keyboard that holds its text until someone sets it done.
+// touches, no keys or buttons pressed but the keys the host taps (Engine.TapKey), and an on-screen keyboard that holds its text until someone sets it done.
 using System;
 
 namespace UnityEngine
@@ -48,12 +48,21 @@ namespace UnityEngine
 		/// <summary>There are no touches, so every index is out of range (as in Unity).</summary>
 		public static Touch GetTouch(int index) { throw new ArgumentException("Index out of bounds."); }
 
-		public static bool GetKey(KeyCode key) { return false; }
-		public static bool GetKeyDown(KeyCode key) { return false; }
-		public static bool GetKeyUp(KeyCode key) { return false; }
+		internal static KeyCode tapped;
+		internal static int tappedAt = -10;
+
+		public static bool GetKey(KeyCode key) { return GetKeyDown(key); }
+		public static bool GetKeyDown(KeyCode key) { return key == tapped && Time.frameCount == tappedAt; }
+		public static bool GetKeyUp(KeyCode key) { return key == tapped && Time.frameCount == tappedAt + 1; }
 		public static bool GetMouseButton(int button) { return false; }
 		public static bool GetMouseButtonDown(int button) { return false; }
 		public static bool GetMouseButtonUp(int button) { return false; }
+	}
+
+	public static partial class Engine
+	{
+		/// <summary>Host: a tap of the key (e.g. the Android back key, Escape): down on the next frame, up on the frame after.</summary>
+		public static void TapKey(KeyCode key) { Input.tapped = key; Input.tappedAt = Time.frameCount + 1; }
 	}
 
 	public enum TouchScreenKeyboardType
