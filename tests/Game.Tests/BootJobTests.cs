@@ -209,6 +209,24 @@ public class BootJobTests : IDisposable
 		Assert.True(second.activeSelf);
 	}
 
+	// J18: the back key closes the open message box first; with nothing left open it quits the game.
+	[Fact]
+	public void TheBackKeyClosesTheMessageBoxThenQuits()
+	{
+		Boot();
+		Example.Build("ButtonInputManager", null, null, typeof(ButtonInputManager));
+		GameObject box = MessageBoxManager.Instance.Enqueue("box", true, new List<MessageBox.ButtonData> { new MessageBox.ButtonData("OK") });
+		Run(0.2);
+		Engine.TapKey(KeyCode.Escape);
+		Run(0.2);
+		Assert.False(box);
+		Assert.False(Engine.QuitRequested);
+
+		Engine.TapKey(KeyCode.Escape);
+		Run(0.2);
+		Assert.True(Engine.QuitRequested);
+	}
+
 	// J19: new music crossfades: the old track fades out and goes, the new one plays at the player's music volume.
 	[Fact]
 	public void MusicCrossfadesToTheNewTrackAtThePlayersVolume()
