@@ -71,7 +71,11 @@ public static partial class Example
 		widget.text = Child(widget.gameObject, "Text").AddComponent<Text>();
 		widget.sizeText = Child(widget.gameObject, "Size").AddComponent<Text>();
 		GameObject messageBox = Child(prefabs, "MessageBox");
-		Blank(messageBox.AddComponent<MessageBox>(), 0);
+		MessageBox box = messageBox.AddComponent<MessageBox>();
+		box.buttonPrefab = Child(prefabs, "MessageBoxButton"); // a button with its label, as MessageBox.Start fills it
+		box.buttonPrefab.AddComponent<Button>();
+		Child(box.buttonPrefab, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		Blank(box, 0);
 		messageBox.AddComponent<Button>();
 		messageBox.AddComponent<CanvasGroup>();
 		// The onboarding step a player finishes before sign-in is offered (FrontEnd.authenticationPrerequisiteStep): a blank one.
@@ -160,7 +164,7 @@ public static partial class Example
 	}
 
 	// The graph of a screen's own machine: Inactive until Activate, back on Deactivate.
-	static Fsm Panel(string name)
+	public static Fsm Panel(string name)
 	{
 		return new Fsm
 		{
@@ -174,7 +178,7 @@ public static partial class Example
 	static FsmTransition T(string e, string to) { return new FsmTransition(e, to); }
 
 	/// <summary>A scene object as Unity loads one: components added while inactive, fields set (blanks, then set), then awoken.</summary>
-	static GameObject Build(string name, Fsm graph, Action<GameObject> set, params Type[] types)
+	public static GameObject Build(string name, Fsm graph, Action<GameObject> set, params Type[] types)
 	{
 		var go = new GameObject(name);
 		go.SetActive(false);
