@@ -19,9 +19,17 @@ namespace GameServer
 		public JArray Inbox = new JArray();
 		public string GuildId;
 		public int GoldTransactions;
+		public JObject Bounties;                                  // v1/player/bounties, begun in World.Bounties
+		public JObject GachaBoxes = new JObject();                // { boxId: GachaBoxData } of the shop's active boxes
+		public List<string> Invites = new List<string>();         // guild ids that invited this player
+		public List<string> JoinRequests = new List<string>();    // guild ids this player asked to join
+		public string KickedBy;                                   // name of who kicked this player, until guild_reset
+		public string Subscription;                               // gem subscription offer id, if bought
+		public bool SubscriptionCollect;
+		public long SubscriptionEnd;
 	}
 
-	public class World
+	public partial class World
 	{
 		public readonly Dictionary<string, string> Devices = new Dictionary<string, string>();        // device id -> player id
 		public readonly Dictionary<string, PlayerRecord> Players = new Dictionary<string, PlayerRecord>();
@@ -79,7 +87,10 @@ namespace GameServer
 				case "v1/player/catacombs": return new Reply(p.Catacombs);
 				case "v1/player/challenges": return new Reply(new JObject { ["seconds_left"] = SecondsToMidnight });
 				case "v1/player/goldconversion": return new Reply(new JObject { ["transactions"] = p.GoldTransactions, ["seconds_to_refresh"] = SecondsToMidnight });
-				case "v1/player/bounties": return new Reply(new JObject { ["serverTimeSeconds"] = Now, ["availableBounties"] = new JArray(), ["activeBounties"] = new JArray(), ["bountyArchetypeCooldowns"] = new JArray(), ["timeUntilNewBounties"] = (long)SecondsToMidnight, ["bountyIdsWithBonusVideoWatched"] = new JArray() });
+				case "v1/player/bounties":
+					var bounties = (JObject)Bounties(p).DeepClone();
+					bounties["serverTimeSeconds"] = Now; bounties["timeUntilNewBounties"] = (long)SecondsToMidnight;
+					return new Reply(bounties);
 				case "v1/player/pushnotifications": return new Reply(new JObject { ["success"] = true, ["num_recipients"] = r.Json?["player_ids"]?.Count() ?? 0 });
 				case "v1/inbox/get": return new Reply(p.Inbox);
 				case "v1/inbox/collect":
@@ -94,7 +105,7 @@ namespace GameServer
 				case "v1/guild/getinvitableplayers": return new Reply(new JArray(Players.Values.Where(o => o.GuildId == null && o != p && !(bool)o.Data["blockInvites"]).Select(o => Member(o, false))));
 				case "v1/guild/getmessagesguild": return new Reply(p.GuildId != null && GuildChat.ContainsKey(p.GuildId) ? GuildChat[p.GuildId] : new JArray());
 				case "v1/guildwars/get":
-				case "v1/guildwars/geteventdata": return new Reply(new JObject { ["battleKeys"] = d["battleKeys"], ["signedUp"] = false });
+				case "v1/guildwars/geteventdata": return new Reply(WarData(p));
 				case "v1/guildwars/getmyguildmembersrange":
 				case "v1/guildwars/getguildmembersrange": return new Reply(new JObject { ["rankWithinGuild"] = -1, ["ranks"] = new JArray() });
 				case "v1/guildwars/getrange": return new Reply(new JObject { ["rank"] = -1, ["leaderboardEntries"] = new JArray() });
@@ -168,7 +179,7 @@ namespace GameServer
 			return new Reply(new JObject
 			{
 				["sessionKey"] = p.SessionKey, ["numSessions"] = p.Sessions,
-				["subscription"] = null, ["collect"] = false, ["secondsToSubscriptionEnd"] = 0L, ["secondsToNextCollection"] = 0L,
+				["subscription"] = p.Subscription, ["collect"] = p.SubscriptionCollect, ["secondsToSubscriptionEnd"] = Math.Max(0L, p.SubscriptionEnd - Now), ["secondsToNextCollection"] = 0L,
 			});
 		}
 
@@ -192,7 +203,7 @@ namespace GameServer
 		{
 			return new Reply(new JObject
 			{
-				["serverTimeSeconds"] = Now, ["activeGachaBoxes"] = new JObject(), ["active_gacha_boxes"] = new JArray(), ["expiration"] = new JObject(),
+				["serverTimeSeconds"] = Now, ["activeGachaBoxes"] = p.GachaBoxes.DeepClone(), ["active_gacha_boxes"] = new JArray(), ["expiration"] = new JObject(),
 				["activatedSpecialOffers"] = new JObject(), ["activeSpecialOffers"] = new JObject(), ["store"] = new JArray(), ["timestamps"] = new JObject(),
 				["premiumTimeEnd"] = p.Data["premiumTimeEnd"], ["premiumTimeRemaining"] = p.Data["premiumTimeRemaining"],
 			});
@@ -241,11 +252,14 @@ namespace GameServer
 		Reply GuildOf(PlayerRecord p)
 		{
 			if (p.GuildId == null || !Guilds.ContainsKey(p.GuildId))
-				return new Reply(new JObject { ["guildInvitations"] = new JArray(), ["guildsToJoin"] = new JArray(Guilds.Values.Select(Summary)), ["joinRequests"] = new JArray() });
+				return new Reply(p.KickedBy != null ? new JObject { ["kicked"] = p.KickedBy } : new JObject
+				{
+					["guildInvitations"] = new JArray(p.Invites.Where(Guilds.ContainsKey).Select(i => Summary(Guilds[i]))), ["guildsToJoin"] = new JArray(Guilds.Values.Select(Summary)), ["joinRequests"] = new JArray(p.JoinRequests),
+				});
 			var members = new JArray(Members(p.GuildId).Select(m => Member(m)));
 			return new Reply(new JObject
 			{
-				["playerGuild"] = Summary(Guilds[p.GuildId]), ["booster_requests"] = new JArray(), ["members"] = members, ["arenaScore"] = members.Sum(m => (int)m["arenaScore"]),
+				["playerGuild"] = Summary(Guilds[p.GuildId]), ["booster_requests"] = Guilds[p.GuildId]["boosterCardRequests"] ?? new JArray(), ["members"] = members, ["arenaScore"] = members.Sum(m => (int)m["arenaScore"]),
 				["active_guild_members"] = members.Count, ["seconds_to_next_booster_card_request"] = 0, ["seconds_to_next_donations_interval"] = SecondsToMidnight,
 				["remaining_donations"] = 5, ["seconds_to_next_message_all"] = 0, ["seconds_to_next_gift_points_interval"] = SecondsToMidnight, ["gift_collections"] = 0,
 			});
@@ -321,6 +335,7 @@ namespace GameServer
 					break;
 				case "train_archetype":
 					var hero = d["archetypes"].FirstOrDefault(x => (string)x["id"] == (string)a["archetype"]);
+					Add(d, "gold", -Price(cmd, "cost", null, (string)a["archetype"] + ":" + hero?["level"], (string)a["archetype"])); // Costs: gold by "archetype:level" or archetype
 					if (hero != null) { hero["level"] = (int)hero["level"] + 1; hero["experience"] = 0; }
 					break;
 				case "set_card_as_viewed":
@@ -345,7 +360,10 @@ namespace GameServer
 					AddOnce(d["completedQuests"], a["quest"]);
 					resp["activatedQuests"] = new JArray();
 					break;
-				case "start_daily_login": resp["can_collect"] = d["dailyLogin"]["canCollectReward"]; break;
+				case "start_daily_login": // today's reward is collectable until claimed
+					d["dailyLogin"]["canCollectReward"] = (long)d["dailyLogin"]["loginPreviousReward"] < new DateTimeOffset(DateTime.UtcNow.Date).ToUnixTimeSeconds();
+					resp["can_collect"] = d["dailyLogin"]["canCollectReward"];
+					break;
 				case "daily_quests_start":
 					resp["todayEasyQuests"] = new JArray();
 					resp["todayHardQuests"] = new JArray();
@@ -376,7 +394,8 @@ namespace GameServer
 					p.Pit["winStreak"] = win ? (int)p.Pit["winStreak"] + 1 : 0;
 					PlayerRecord opponent;
 					Players.TryGetValue((string)a["opponent"] ?? "", out opponent);
-					resp["points"] = 0;
+					resp["points"] = Price(cmd, "points", null, (string)a["difficulty"]); // Costs: arena points by opponent difficulty
+					Add(p.Pit, "score", (int)resp["points"]);
 					resp["win_streak"] = p.Pit["winStreak"];
 					resp["rank"] = Players.Values.Count(o => (int)o.Pit["score"] > (int)p.Pit["score"]) + 1;
 					resp["opponent_score"] = opponent == null ? 0 : (int)opponent.Pit["score"];
@@ -400,14 +419,17 @@ namespace GameServer
 					if ((bool)resp["success"]) { p.GuildId = (string)a["guildId"]; d["guildId"] = p.GuildId; d["guildPosition"] = "Member"; }
 					break;
 				case "guild_leave":
-				case "guild_reset": p.GuildId = null; d["guildId"] = null; d["guildPosition"] = null; break;
+				case "guild_reset": p.GuildId = null; d["guildId"] = null; d["guildPosition"] = null; p.KickedBy = null; break;
 				case "guild_send_chat_message":
 					if (p.GuildId == null) break;
 					if (!GuildChat.ContainsKey(p.GuildId)) GuildChat[p.GuildId] = new JArray();
 					GuildChat[p.GuildId].Add(new JObject { ["id"] = NewId(), ["timestamp"] = Now, ["guildId"] = p.GuildId, ["message"] = a["message"], ["data"] = a["data"], ["playerName"] = d["name"], ["playerId"] = p.Id });
 					break;
-				case "guild_request_booster_card": resp["id"] = NewId(); break;
-				case "refresh_bounties": resp["success"] = false; resp["gemsDeducted"] = 0; break;
+				case "guild_request_booster_card":
+					resp["id"] = NewId();
+					if (p.GuildId != null && Guilds.ContainsKey(p.GuildId))
+						List(Guilds[p.GuildId], "boosterCardRequests").Add(new JObject { ["id"] = resp["id"], ["chatTimeStamp"] = a["chat_time_stamp"], ["timeStamp"] = Now, ["element"] = a["element"], ["playerId"] = p.Id, ["donations"] = new JArray() });
+					break;
 				case "buy_gem_offer":
 					resp["gems"] = GemOffers[(string)a["offer"] ?? ""] ?? 0;
 					Add(d, "gems", (int)resp["gems"]);
@@ -415,10 +437,12 @@ namespace GameServer
 					break;
 				case "convert_gems_to_gold":
 					p.GoldTransactions++;
-					resp["gold"] = 0; resp["gems"] = 0; resp["executions"] = new JArray();
+					resp["gold"] = Price(cmd, "gold", null, (string)a["mode"]); resp["gems"] = Price(cmd, "gems", null, (string)a["mode"]); // Costs: { gems, gold } by mode
+					resp["executions"] = (int)resp["gold"] > 0 ? new JArray(new JObject { ["gold"] = resp["gold"], ["mult"] = 1 }) : new JArray();
+					Add(d, "gems", -(int)resp["gems"]); Add(d, "gold", (int)resp["gold"]);
 					break;
 				default:
-					Server.Log("command without its own handling: " + cmd);
+					if (!MoreCommand(p, cmd, a, resp)) Server.Log("command without its own handling: " + cmd);
 					break;
 			}
 			return resp;

@@ -1,0 +1,376 @@
+// Stands in for the game's server: the packet commands beyond the boot's, each answered with the keys its validate reads, from the state in World.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServer
+{
+	public partial class World
+	{
+		/// <summary>
+		/// The prices and amounts that live in the client's game config, which this stand-in doesn't have; a test or the start fills it in.
+		/// Shape: { command: number (any item) | { itemId: number | { key: number } } } — e.g. { "open_gacha_box": { "box1": 50 },
+		/// "buy_shop_pack": { "pack1": { "gems": 10, "fragments": 200 } }, "unlock_ability": { "fireball": { "gold_cost": 100, "material_cost": 2 } } }.
+		/// Where nothing is set, the cost the client sent in its args is echoed, else 0. Each handler names its item ids and keys below.
+		/// </summary>
+		public JObject Costs = new JObject();
+		/// <summary>What the server's config would pick as a reward: { command: { itemId: { responseKey: value } } }, merged over the handler's defaults.</summary>
+		public JObject Rewards = new JObject();
+		/// <summary>The cards a reward container, box, pack or store item gives, which the server creates: { id: [ card configId, ... ] }.</summary>
+		public JObject Contents = new JObject();
+		/// <summary>The bounty ids the server offers (from its config); a player's available bounties start as these.</summary>
+		public JArray BountyIds = new JArray();
+
+		static readonly string[] currencies = { "gold", "gems", "fragments" }; // Globals.ECurrency, sent as its number
+
+		/// <summary>A number from Costs (see there) for the first of the ids found; an object entry is read at key; missing: sent, else 0.</summary>
+		int Price(string cmd, string key, JToken sent, params string[] ids)
+		{
+			JToken t = Costs[cmd];
+			if (t is JObject items) t = ids.Select(i => items[i ?? ""]).FirstOrDefault(x => x != null);
+			if (t is JObject keys) t = keys[key];
+			if (t != null && (t.Type == JTokenType.Integer || t.Type == JTokenType.Float)) return (int)t;
+			return sent != null && (sent.Type == JTokenType.Integer || sent.Type == JTokenType.Float) ? (int)sent : 0;
+		}
+
+		/// <summary>Sets the defaults into resp, then what Rewards holds for the command and the first of the ids found.</summary>
+		void Pick(JObject resp, string cmd, JObject defaults, params string[] ids)
+		{
+			foreach (var d in defaults.Properties()) resp[d.Name] = d.Value;
+			var items = Rewards[cmd] as JObject;
+			var pick = items == null ? null : ids.Select(i => items[i ?? ""] as JObject).FirstOrDefault(x => x != null);
+			if (pick != null) foreach (var v in pick.Properties()) resp[v.Name] = v.Value.DeepClone();
+		}
+
+		/// <summary>Creates the cards that Contents lists for the ids in the player's collection and returns their persistence (Card.CardPersistence).</summary>
+		static JArray NewCards(JObject d, JObject contents, params string[] ids)
+		{
+			var added = new JArray();
+			foreach (string configId in ids.Where(i => i != null && contents[i] is JArray).SelectMany(i => contents[i]).Select(c => (string)c))
+			{
+				var card = new JObject { ["configId"] = configId, ["level"] = 0, ["experience"] = 0, ["id"] = Guid.NewGuid().ToString(), ["evolutionLevel"] = 0, ["evolutionResults"] = new JObject(), ["addedTime"] = Now, ["isNew"] = true };
+				((JArray)d["cards"]).Add(card);
+				added.Add(card.DeepClone());
+			}
+			return added;
+		}
+
+		static void RemoveCards(JObject d, IEnumerable<string> ids)
+		{
+			var gone = new HashSet<string>(ids.Where(i => i != null));
+			foreach (var c in d["cards"].Where(c => gone.Contains((string)c["id"])).ToList()) c.Remove();
+		}
+
+		static string Currency(JToken t) { return t == null ? "gems" : t.Type == JTokenType.Integer ? currencies[(int)t] : ((string)t).ToLowerInvariant(); }
+		static JToken Hero(JObject d, JToken id) { return d["archetypes"].FirstOrDefault(x => (string)x["id"] == (string)id); }
+		JObject GuildById(PlayerRecord p, JToken id) { JObject g; return Guilds.TryGetValue((string)id ?? p.GuildId ?? "", out g) ? g : null; }
+		static JArray List(JObject o, string key) { return (JArray)(o[key] as JArray ?? (o[key] = new JArray())); }
+
+		/// <summary>The player's bounties (v1/player/bounties), begun with the offered ids.</summary>
+		JObject Bounties(PlayerRecord p)
+		{
+			return p.Bounties ?? (p.Bounties = new JObject { ["availableBounties"] = BountyIds.DeepClone(), ["activeBounties"] = new JArray(), ["bountyArchetypeCooldowns"] = new JArray(), ["bountyIdsWithBonusVideoWatched"] = new JArray() });
+		}
+
+		/// <summary>v1/guildwars/get and geteventdata: the keys and sign-up, with the guild's hero loan requests.</summary>
+		JObject WarData(PlayerRecord p)
+		{
+			var g = GuildById(p, null);
+			return new JObject
+			{
+				["battleKeys"] = p.Data["battleKeys"], ["signedUp"] = g != null && (bool)(g["signedUp"] ?? false),
+				["archetype_requests"] = g == null ? new JArray() : List(g, "archetypeRequests"), ["seconds_to_archetype_request"] = 0,
+			};
+		}
+
+		/// <summary>The commands added after the boot's: true when cmd is one of them.</summary>
+		bool MoreCommand(PlayerRecord p, string cmd, JObject a, JObject resp)
+		{
+			JObject d = p.Data, g;
+			switch (cmd)
+			{
+				// Dungeons. Stamina cost: Costs["enter_dungeon_sequence"] by "dungeon:difficulty", dungeon, "sequence:difficulty" or sequence
+				// (leaving reports the same cost, as the client checks both against one rule, and spends nothing more).
+				case "enter_dungeon_sequence":
+				case "leave_dungeon_sequence":
+					string seq = (string)a["dungeon_sequence"], dun = (string)a["dungeon"], diff = (string)a["difficulty"];
+					resp["cost"] = Price("enter_dungeon_sequence", "cost", a["cost"], dun + ":" + diff, dun, seq + ":" + diff, seq);
+					if (cmd == "enter_dungeon_sequence") d["stamina"] = Math.Max(0, (int)d["stamina"] - (int)resp["cost"]);
+					resp["stamina"] = d["stamina"];
+					resp["secondsToMoreStamina"] = d["secondsToMoreStamina"];
+					break;
+				case "raid_dungeon": // one raid key per raid
+					d["raidKeys"] = Math.Max(0, (int)d["raidKeys"] - 1);
+					resp["raidkeys"] = 1;
+					break;
+				case "give_dungeon_key_reward": Add(d, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break; // Costs: stamina given by reward id
+				case "give_pit_key_reward": Add(p.Pit, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break;
+				case "give_milestone_rewards": foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1); break;
+				case "collect_mission_rewards": foreach (var m in d["missions"].Where(m => (string)m["configId"] == (string)a["mission"]).ToList()) m.Remove(); break;
+
+				// Bounties. Rewards["complete_bounty"][bountyId] picks the containers; Costs["refresh_bounties"] is the gem price.
+				case "begin_bounty":
+					var begin = (JObject)a["begin_bounty_data"];
+					List(Bounties(p), "availableBounties").Where(x => (string)x == (string)begin["bountyId"]).ToList().ForEach(x => x.Remove());
+					List(Bounties(p), "activeBounties").Add(new JObject { ["bountyId"] = begin["bountyId"], ["startTime"] = Now, ["archetypeIds"] = begin["archetypeIds"], ["bonusLootPercentage"] = 0 });
+					break;
+				case "complete_bounty":
+					List(Bounties(p), "activeBounties").Where(x => (string)x["bountyId"] == (string)a["bountyId"]).ToList().ForEach(x => x.Remove());
+					Pick(resp, cmd, new JObject { ["guaranteedRewardContainerId"] = null, ["bonusRewardContainerId"] = null, ["isBonusRandom"] = false, ["bonusRandomRewardId"] = null }, (string)a["bountyId"]);
+					resp["cardsGiven"] = NewCards(d, Contents, (string)resp["guaranteedRewardContainerId"], (string)resp["bonusRewardContainerId"]);
+					break;
+				case "refresh_bounties":
+					resp["gemsDeducted"] = Price(cmd, "cost", null, "");
+					Add(d, "gems", -(int)resp["gemsDeducted"]);
+					var active = List(Bounties(p), "activeBounties").Select(x => (string)x["bountyId"]).ToList();
+					Bounties(p)["availableBounties"] = new JArray(BountyIds.Where(x => !active.Contains((string)x)));
+					break;
+				case "watch_incentivised_video": // a bounty's bonus video; the drop-rate video changes nothing kept here
+					if (a["bountyId"] != null) AddOnce(List(Bounties(p), "bountyIdsWithBonusVideoWatched"), a["bountyId"]);
+					break;
+
+				// Cards, heroes and crafting. Costs: upgrade_card "cost" (gold) by card configId; craft_wildcard { gold, gems } by wildcard id;
+				// sell_card { gems, fragments } per sold card's configId; unlock_ability/upgrade_ability { gold_cost, material_cost, material }
+				// by "ability:level" or ability; train_archetype gold by "archetype:level" or archetype.
+				case "upgrade_card":
+					var upgraded = (JObject)a["card"];
+					resp["cost"] = Price(cmd, "cost", a["cost"], (string)upgraded["configId"]);
+					Add(d, "gold", -(int)resp["cost"]);
+					RemoveCards(d, (a["input_cards"] ?? new JArray()).Select(c => (string)c["id"]));
+					foreach (var f in a["feeder_cards"] ?? new JArray()) Add((JObject)d["feederCards"], (string)f, -1);
+					var stored = d["cards"].FirstOrDefault(c => (string)c["id"] == (string)upgraded["id"]);
+					if (stored != null) stored.Replace(upgraded); // the client sends the card as its preview left it
+					break;
+				case "merge_legendary_card":
+					resp["success"] = d["cards"].Any(c => (string)c["id"] == (string)a["legendary_id"]) && d["cards"].Any(c => (string)c["id"] == (string)a["sr_id"]);
+					if ((bool)resp["success"]) RemoveCards(d, new[] { (string)a["sr_id"] });
+					break;
+				case "craft_wildcard":
+					RemoveCards(d, (a["used_cards"] ?? new JArray()).Select(c => (string)c["id"]));
+					foreach (var w in a["used_wc"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, -1);
+					Add((JObject)d["wildcards"], (string)a["wildcard_id"], 1);
+					foreach (string c in currencies) Add(d, c, -Price(cmd, c, null, (string)a["wildcard_id"]));
+					break;
+				case "sell_card":
+					var sold = (a["cards"] ?? new JArray()).ToList();
+					RemoveCards(d, sold.Select(c => (string)c["id"]));
+					resp["gems"] = sold.Sum(c => Price(cmd, "gems", null, (string)c["configId"]));
+					resp["fragments"] = sold.Sum(c => Price(cmd, "fragments", null, (string)c["configId"]));
+					resp["added_cards"] = new JArray();
+					Add(d, "gold", (int)(a["gold"] ?? 0));
+					Add(d, "gems", (int)resp["gems"]);
+					Add(d, "fragments", (int)resp["fragments"]);
+					break;
+				case "unlock_ability":
+				case "upgrade_ability":
+					var hero = Hero(d, a["archetype"]);
+					var levels = hero == null ? new JObject() : (JObject)(hero["abilityLevels"] as JObject ?? (hero["abilityLevels"] = new JObject()));
+					string ability = (string)a["ability"], level = (string)levels[ability ?? ""] ?? "-1";
+					resp["gold_cost"] = Price(cmd, "gold_cost", null, ability + ":" + level, ability);
+					resp["material_cost"] = Price(cmd, "material_cost", null, ability + ":" + level, ability);
+					var material = ((Costs[cmd] as JObject)?[ability ?? ""] as JObject)?["material"];
+					Add(d, "gold", -(int)resp["gold_cost"]);
+					if (material != null) Add((JObject)d["craftingMaterials"], (string)material, -(int)resp["material_cost"]);
+					if (hero != null) levels[ability] = cmd == "unlock_ability" ? 0 : int.Parse(level) + 1;
+					break;
+
+				// Shop. Costs: open_gacha_box gems by box id; buy_shop_pack { gems, fragments } (or one number) by pack id; gem_purchase gems by
+				// purchase id or store item id; buy_premium_time { cost, currency (name, default gems), seconds } by item id; Contents give the cards.
+				case "open_gacha_box":
+					resp["gems"] = Price(cmd, "gems", a["cost"], (string)a["box"]);
+					Add(d, "gems", -(int)resp["gems"]);
+					resp["added_cards"] = NewCards(d, Contents, (string)a["box"]);
+					resp["activeGachaBoxes"] = p.GachaBoxes.DeepClone();
+					resp["items"] = new JArray();
+					break;
+				case "buy_shop_pack":
+					string currency = Currency(a["currency"]);
+					resp["cost"] = Price(cmd, currency, a["cost"], (string)a["pack"]);
+					Add(d, currency, -(int)resp["cost"]);
+					Pick(resp, cmd, new JObject { ["extra_rewards"] = new JObject() }, (string)a["pack"]);
+					resp["premiumTimeEnd"] = d["premiumTimeEnd"]; resp["premiumTimeRemaining"] = d["premiumTimeRemaining"];
+					break;
+				case "gem_purchase":
+					resp["gems"] = Price(cmd, "gems", a["cost"], (string)a["purchase_id"], (string)a["store_item_id"]);
+					Add(d, "gems", -(int)resp["gems"]);
+					resp["added_cards"] = NewCards(d, Contents, (string)a["store_item_id"]);
+					break;
+				case "buy_premium_time":
+					string item = (string)a["premiumTimeItem"];
+					resp["cost"] = Price(cmd, "cost", a["cost"], item);
+					var paidIn = ((Costs[cmd] as JObject)?[item ?? ""] as JObject)?["currency"];
+					Add(d, paidIn == null ? "gems" : ((string)paidIn).ToLowerInvariant(), -(int)resp["cost"]);
+					d["premiumTimeEnd"] = Math.Max(Now, (long)d["premiumTimeEnd"]) + Price(cmd, "seconds", null, item);
+					d["premiumTimeRemaining"] = (long)d["premiumTimeEnd"] - Now;
+					resp["premiumTimeEnd"] = d["premiumTimeEnd"]; resp["premiumTimeRemaining"] = d["premiumTimeRemaining"];
+					break;
+				case "buy_iap_offer": AddOnce(d["purchasedOffers"], a["offer"]); break;
+				case "buy_subscription_offer": // GemOffers[offer] is the gems of each collection; Costs["buy_subscription_offer"] its "seconds" by offer id
+					AddOnce(d["purchasedOffers"], a["offer"]);
+					p.Subscription = (string)a["offer"];
+					p.SubscriptionCollect = true;
+					p.SubscriptionEnd = Now + Price(cmd, "seconds", null, p.Subscription);
+					break;
+				case "collect_subscription":
+					resp["gems"] = p.SubscriptionCollect && p.Subscription != null ? (int)(GemOffers[p.Subscription] ?? 0) : 0;
+					Add(d, "gems", (int)resp["gems"]);
+					p.SubscriptionCollect = false;
+					break;
+				case "admin_reset_gacha": p.GachaBoxes = new JObject(); break;
+
+				// Daily login. Rewards["claim_daily_reward"][day] picks { reward_container_id, is_gems_reward, is_wildcard_reward };
+				// Rewards["claim_srcard"][month] picks { card_id }.
+				case "claim_daily_reward":
+					var login = (JObject)d["dailyLogin"];
+					int day = (int)login["currentDay"];
+					Pick(resp, cmd, new JObject { ["reward_container_id"] = null, ["is_gems_reward"] = false, ["is_wildcard_reward"] = false }, day.ToString());
+					resp["added_cards"] = NewCards(d, Contents, (string)resp["reward_container_id"]);
+					var days = List(login, "dailyRewards");
+					while (days.Count <= day) days.Add(false);
+					days[day] = true;
+					List(login, "claimedDailyRewards").Add(resp["reward_container_id"]);
+					login["currentDay"] = day + 1;
+					login["loginPreviousReward"] = Now;
+					login["canCollectReward"] = false;
+					login["secondsToNextDailyBonus"] = (long)SecondsToMidnight;
+					resp["seconds_to_next_daily_bonus"] = (long)SecondsToMidnight;
+					break;
+				case "claim_srcard":
+					var month = (int)d["dailyLogin"]["currentMonth"];
+					Pick(resp, cmd, new JObject { ["card_id"] = null }, month.ToString());
+					resp["added_cards"] = new JArray();
+					if (resp["card_id"].Type != JTokenType.Null) resp["added_cards"] = NewCards(d, new JObject { ["sr"] = new JArray(resp["card_id"]) }, "sr");
+					List((JObject)d["dailyLogin"], "claimedSRCards").Add(month);
+					d["dailyLogin"]["canCollectReward"] = false;
+					resp["seconds_to_next_daily_bonus"] = (long)SecondsToMidnight;
+					break;
+
+				// Arena and gauntlet. Costs: pit_buy_attempt gems by the number of refills bought before; catacombs_buy_attempt gems by level.
+				case "pit_enter": p.Pit["stamina"] = Math.Max(0, (int)p.Pit["stamina"] - 1); break;
+				case "pit_buy_attempt":
+					Add(d, "gems", -Price(cmd, "cost", null, (string)p.Pit["purchasedStamina"]));
+					p.Pit["stamina"] = Math.Max((int)p.Pit["stamina"], 5); // the full count NewPlayer starts with
+					Add(p.Pit, "purchasedStamina", 1);
+					break;
+				case "pit_quit":
+					Add(p.Pit, "totalPitBattles", 1);
+					p.Pit["winStreak"] = 0;
+					break;
+				case "pit_reset": p.Pit["playerEvent"] = null; break;
+				case "catacombs_buy_attempt":
+					Add(d, "gems", -Price(cmd, "cost", null, (string)a["level"]));
+					Add(p.Catacombs, "attemptsLeft", 1);
+					break;
+				case "admin_populate_pit": // the Local server's debug fill: three opponents copied from this player's heroes and cards
+					for (int i = 1; i <= 3; i++)
+					{
+						var bot = new PlayerRecord { Id = NewId(), Data = (JObject)d.DeepClone(), Pit = (JObject)p.Pit.DeepClone(), Catacombs = (JObject)p.Catacombs?.DeepClone() };
+						bot.Data["id"] = bot.Id; bot.Data["name"] = "Bot " + i; bot.Data["guildId"] = null; bot.Pit["score"] = 10 * i;
+						Players[bot.Id] = bot;
+					}
+					break;
+
+				// Guilds.
+				case "guild_invite_decline": p.Invites.Remove((string)a["guildId"]); break;
+				case "guild_invite":
+					PlayerRecord invited = null;
+					resp["success"] = Players.TryGetValue((string)a["invitedPlayer"] ?? "", out invited) && GuildById(p, a["guildId"]) != null;
+					if ((bool)resp["success"] && !invited.Invites.Contains((string)a["guildId"])) invited.Invites.Add((string)a["guildId"]);
+					break;
+				case "guild_request_join":
+					resp["success"] = (g = GuildById(p, a["guildId"])) != null;
+					if (g == null) break;
+					List(g, "joinRequests").Add(new JObject { ["playerId"] = p.Id, ["playerName"] = d["name"], ["chatTimeStamp"] = a["chat_timestamp"] });
+					if (!p.JoinRequests.Contains((string)g["id"])) p.JoinRequests.Add((string)g["id"]);
+					break;
+				case "guild_accept_join_request":
+				case "guild_deny_join_request":
+					PlayerRecord asker = null;
+					resp["success"] = (g = GuildById(p, a["guildId"])) != null && Players.TryGetValue((string)a["requesting_player_id"] ?? "", out asker);
+					if (!(bool)resp["success"]) break;
+					List(g, "joinRequests").Where(r => (string)r["playerId"] == asker.Id).ToList().ForEach(r => r.Remove());
+					asker.JoinRequests.Remove((string)g["id"]);
+					if (cmd == "guild_accept_join_request" && asker.GuildId == null) { asker.GuildId = (string)g["id"]; asker.Data["guildId"] = asker.GuildId; asker.Data["guildPosition"] = "Member"; }
+					break;
+				case "guild_message_all":
+					resp["success"] = (g = GuildById(p, a["guildId"])) != null;
+					if (g != null) List(g, "messages").Add(new JObject { ["timeStamp"] = Now, ["content"] = a["message"], ["id"] = NewId(), ["playerId"] = p.Id });
+					break;
+				case "guild_edit":
+					if ((g = GuildById(p, a["guildId"])) == null) break;
+					foreach (var pair in new[] { ("crest_bg", "crestBG"), ("crest_bg_color", "crestBGColor"), ("crest_icon", "crestIcon"), ("min_fame_level", "minFameLevel"), ("access_type", "accessType"), ("motto", "motto"), ("language", "language") })
+						if (a[pair.Item1] != null) g[pair.Item2] = a[pair.Item1];
+					break;
+				case "guild_kick":
+				case "guild_change_member_position":
+					PlayerRecord target = null;
+					resp["success"] = Players.TryGetValue((string)(a["kicked_id"] ?? a["target_player_id"]) ?? "", out target) && target.GuildId != null && target.GuildId == (string)a["guildId"];
+					if (!(bool)resp["success"]) break;
+					if (cmd == "guild_change_member_position") { target.Data["guildPosition"] = a["position"]; break; }
+					target.GuildId = null; target.Data["guildId"] = null; target.Data["guildPosition"] = null; target.KickedBy = (string)d["name"];
+					break;
+				case "guild_donate_booster_card":
+					var request = (GuildById(p, a["guildId"])?["boosterCardRequests"] as JArray)?.FirstOrDefault(r => (string)r["id"] == (string)a["request_id"]);
+					resp["success"] = request != null;
+					if (request == null) break;
+					List((JObject)request, "donations").Add(new JObject { ["boosterId"] = a["booster_id"], ["playerId"] = p.Id, ["collected"] = false });
+					Add((JObject)d["feederCards"], (string)a["booster_id"], -1);
+					break;
+				case "guild_collect_booster_card_donation": // the donations to this player's requests become its boosters
+					foreach (var r in (GuildById(p, a["guildId"])?["boosterCardRequests"] as JArray ?? new JArray()).Where(x => (string)x["playerId"] == p.Id))
+						foreach (var given in r["donations"] ?? new JArray())
+							if (!(bool)given["collected"]) { given["collected"] = true; Add((JObject)d["feederCards"], (string)given["boosterId"], 1); }
+					break;
+
+				// Guild wars. Costs: purchase_battle_keys gems per key; guild_war_battle_end "score" by "win" or "lose".
+				// Rewards["guild_war_event_spin_wheel"][""] picks { reward_container_id }.
+				case "purchase_battle_keys":
+					int count = (int)(a["count"] ?? 1);
+					resp["cost"] = Price(cmd, "cost", null, "") * count;
+					Add(d, "gems", -(int)resp["cost"]);
+					Add(d, "battleKeys", count);
+					Add(d, "battleKeysPurchasedDuringCurrentWar", count);
+					break;
+				case "guild_war_event_sign_up":
+					resp["success"] = (g = GuildById(p, a["guildId"])) != null;
+					if (g != null) g["signedUp"] = true;
+					break;
+				case "guild_war_battle_end":
+				case "guid_war_battle_quit": // sic: the client's spelling
+					var loan = (GuildById(p, null)?["archetypeRequests"] as JArray)?.FirstOrDefault(r => (string)r["requesterId"] == p.Id && (string)r["archetypeId"] == (string)a["donated_archetype"]);
+					if (loan != null) loan["used"] = true;
+					if (cmd == "guid_war_battle_quit") break;
+					d["battleKeys"] = Math.Max(0, (int)d["battleKeys"] - 1);
+					resp["score"] = Price(cmd, "score", null, (bool)(a["win"] ?? false) ? "win" : "lose");
+					resp["battleKeys"] = d["battleKeys"];
+					resp["guildPointsBalance"] = d["guildPointsBalance"];
+					if (a["bragId"] != null) resp["totalAwarded"] = d["battleKeysAwarded"] ?? 0;
+					break;
+				case "guild_war_request_archetype":
+					resp["success"] = (g = GuildById(p, null)) != null;
+					if (g == null) break;
+					resp["request"] = new JObject { ["timeStamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ["requesterId"] = p.Id, ["guildId"] = g["id"], ["donorId"] = null, ["archetypeId"] = null, ["used"] = false };
+					List(g, "archetypeRequests").Add(resp["request"].DeepClone());
+					break;
+				case "guild_war_donate_archetype":
+					var ask = (GuildById(p, null)?["archetypeRequests"] as JArray)?.FirstOrDefault(r => (string)r["requesterId"] == (string)a["requester"] && string.IsNullOrEmpty((string)r["donorId"]));
+					resp["success"] = ask != null;
+					if (ask == null) break;
+					ask["donorId"] = p.Id; ask["archetypeId"] = a["archetype"];
+					resp["request_timestamp"] = ask["timeStamp"];
+					break;
+				case "guild_war_event_spin_wheel":
+					Pick(resp, cmd, new JObject { ["reward_container_id"] = null }, "");
+					resp["added_cards"] = NewCards(d, Contents, (string)resp["reward_container_id"]);
+					break;
+				case "kill_enemy":               // the rewards' contents are in the client's config; the client tells the rest with its own commands
+				case "guild_collect_bonus_gift": // the same: reward ids only
+				case "report_cheat":             // kept in Commands only
+					break;
+				default: return false;
+			}
+			return true;
+		}
+	}
+}
