@@ -51,8 +51,10 @@ namespace AssetBundles
 			return new AssetBundleLoadManifestOperation();
 		}
 
-		/// <summary>Whether the bundle still has to be downloaded: never, nothing is downloaded.</summary>
-		public static bool IsDownload(string assetBundleName) { return false; }
+		static readonly HashSet<string> fetched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+		/// <summary>Whether the bundle still has to be downloaded: until it is first loaded in this run (no cache is kept between runs).</summary>
+		public static bool IsDownload(string assetBundleName) { return !fetched.Contains(assetBundleName); }
 
 		public static AssetBundleLoadOperation LoadAssetBundle(string assetBundleName, bool isLoadingAssetBundleManifest)
 		{
@@ -104,6 +106,7 @@ namespace AssetBundles
 			if (!loaded.TryGetValue(assetBundleName, out bundle))
 				loaded[assetBundleName] = bundle = new LoadedAssetBundle(assetBundleName);
 			bundle.ReferencedCount++;
+			fetched.Add(assetBundleName);
 		}
 	}
 }
