@@ -57,6 +57,43 @@ public class BootJobTests : IDisposable
 		Assert.Equal(2, Server.World.Players.Count);
 	}
 
+	// J4: the Kongregate stand-in's user is a guest, and a guest is never linked: the account check run when the Kongregate
+	// window closes, and the bind, ask the server nothing (the linking path needs a signed-in user, which the stand-in has not).
+	[Fact]
+	public void AGuestIsNeverLinkedToAKongregateAccount()
+	{
+		Boot();
+		Session.ShouldCheckSocialAccountProgress = true; // as a resume sets it
+		SettingsPanel().OpenKongregateWindow();
+		Run(0.2);
+		Session.Instance.BindSocialAccountIfNeeded();
+		Run(0.5);
+
+		Assert.False(Session.ShouldCheckSocialAccountProgress);
+		Assert.DoesNotContain(Server.Requests, r => r.Path.StartsWith("v1/auth/socialaccount") || r.Path == "v1/player/kongplayerid");
+	}
+
+	// J5: the boot initialises the downloader from the content host; Download All (yes) fetches the remote bundles and
+	// Clear Cache (yes) has the cache cleaned at the next start.
+	[Fact]
+	public void ContentIsDownloadedAndTheCacheCleanedAtTheNextStart()
+	{
+		Boot();
+		Assert.True(ContentDownloader.Instance.Initialised);
+		Assert.NotNull(Sent("bundle_sizes.json"));
+		ContentDownloader.Instance.remoteBundles.Add("j5_heroes");
+		Assert.False(ContentDownloader.Instance.AllDownloaded);
+		ContentDownloader.Instance.DownloadAll();
+		PressYes();
+		Assert.True(ContentDownloader.Instance.AllDownloaded);
+
+		ContentDownloader.Instance.CleanCache();
+		PressYes();
+		Assert.Equal(1, PlayerPrefs.GetInt("clean_cache", 0));
+		Start(); // the next start's ContentDownloader.Awake cleans the cache and clears the flag
+		Assert.Equal(0, PlayerPrefs.GetInt("clean_cache", 1));
+	}
+
 	// J9: a request refused with 403 (the server dropped the session key) while logged in reboots and logs in again.
 	[Fact]
 	public void AStaleSessionKeyRebootsAndLogsInAgain()
@@ -79,6 +116,29 @@ public class BootJobTests : IDisposable
 		Server.World.ConfigPatches[Globals.Instance.Id] = JArray.Parse("[{\"op\":\"replace\",\"path\":\"/gemToGoldConversionRate\",\"value\":7}]");
 		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
 		Until(() => Globals.Instance.gemToGoldConversionRate == 7, 5);
+	}
+
+	// J7: loading the battle scene first loads the on-demand assets of the teams (a hero's performer, from the Resources
+	// folder), then the scene; the loaded references are kept by GUID.
+	[Fact]
+	public void TheBattleSceneLoadsWithItsOnDemandAssets()
+	{
+		Boot();
+		var performer = new GameObject("KnightPerformer");
+		Engine.AddResource("heroes/knight", performer);
+		Engine.RegisterScene("gff_hybrid_double_trouble", () => new GameObject("Arena"));
+		var combatant = new GameObject("KnightCombatant");
+		combatant.SetActive(false);
+		var hero = new GameObject("Knight").AddComponent<Archetype>();
+		hero.combatantPrefab = combatant.AddComponent<Combatant>();
+		foreach (var (field, value) in new[] { ("guid", "knight-guid"), ("name", "knight"), ("assetBundleName", "heroes") }) // as the inspector sets them
+			typeof(OnDemandReference<GameObject, GameObject>).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(hero.combatantPrefab.performerParent, value);
+		DungeonFlow.Instance.Dungeon = new GameObject("Dungeon").AddComponent<Dungeon>();
+		DungeonFlow.Instance.PlayerTeam.AddTeamMember(hero);
+		AsyncLevelLoader.Instance.LoadLevels(new List<string> { "gff_hybrid_double_trouble" });
+		Until(() => GameObject.Find("Arena") != null);
+
+		Assert.Same(performer, ((OnDemandGameObject)AsyncLevelLoader.Instance.OnDemandReferences["knight-guid"]).GetReference());
 	}
 
 	// J8: the front end pulls the modes' state when it is ready, and a tap on a map location opens it.
@@ -287,6 +347,15 @@ public class BootJobTests : IDisposable
 		}, typeof(Settings));
 		Run(0.1);
 		return go.GetComponent<Settings>();
+	}
+
+	// Presses Yes (the last button: cancel buttons come first) on the message box being shown.
+	static void PressYes()
+	{
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Run(0.2);
+		UnityEngine.Object.FindObjectOfType<MessageBox>().GetComponentsInChildren<Button>().Last().onClick.Invoke();
+		Run(0.2);
 	}
 
 	static void Until(Func<bool> done, double seconds = 20)
