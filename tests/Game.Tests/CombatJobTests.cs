@@ -165,6 +165,34 @@ public class CombatJobTests
 		Assert.Equal(48, health.CurrentHealth);
 	}
 
+	// J7: a damage-over-time effect skips the notch of the turn it lands in (OnApply sets its NotchCharge to -1; that
+	// turn's AdvanceNotches comes when the action queue drains), then charges a notch per turn and deals its damage.
+	[Fact]
+	public void DamageOverTimeChargesPerNotch()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50, CardPrefab<DealDamage>(Targeting.ETargetFaction.Enemy,
+			d => { d.Damage = 6; d.gameObject.AddComponent<NotchCharge>().EndValue = 3; }));
+		Combatant monster = Fighter(game, 1, 40);
+		Engine.Step(0.1f);
+		hero.TargetCombatant = monster;
+		hero.UseCard(hero.GetComponentInChildren<Card>());
+		hero.PerformCardAction();
+		NotchCharge charge = monster.GetActiveEffects()[0].GetComponent<NotchCharge>();
+		HealthComponent health = monster.GetComponent<HealthComponent>();
+
+		monster.SendMessageToActiveEffects("AdvanceNotches");
+		Assert.Equal(0f, charge.ChargeCounter.CurrentValue);
+		monster.SendMessageToActiveEffects("AdvanceNotches");
+		Assert.Equal(1f, charge.ChargeCounter.CurrentValue);
+		Assert.Equal(38, health.CurrentHealth);
+		monster.SendMessageToActiveEffects("AdvanceNotches");
+		monster.SendMessageToActiveEffects("AdvanceNotches");
+		Engine.Step(0.1f);
+		Assert.Empty(monster.GetActiveEffects());
+		Assert.Equal(34, health.CurrentHealth);
+	}
+
 	// J5: the AI scores its hand; at full health a heal is wasted, so it plays its attack on the enemy.
 	[Fact]
 	public void AIPlaysItsBestCard()
