@@ -1,0 +1,137 @@
+// The start's meta content and screens: a starting hero with two cards, a hero for hire with one, a spare card, the card
+// graphics table, and the deck (CardManagement), tavern (TavernUI) and team (TeamOrderWindow) screens with their parts and graphs.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using HutongGames.PlayMaker;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static partial class Example
+{
+	static GameObject metaPrefabs;
+
+	/// <summary>The cards every meta job uses: the starting hero's two, the spare one and the hired hero's one (all Melee, neutral).</summary>
+	public static readonly List<Card> MetaCards = new List<Card>();
+
+	/// <summary>The hero the tavern offers for hire.</summary>
+	public static Archetype HireHero;
+
+	// Game content: cards, a second hero, the hire and train prices, the card graphics table (one blank entry per element and rarity).
+	static void MetaContent(GameObject prefabs, Archetype initial)
+	{
+		metaPrefabs = prefabs;
+		MetaCards.Clear();
+		foreach (string id in new[] { "strike", "guard", "lunge", "bash" })
+		{
+			Card card = Child(prefabs, id).AddComponent<Card>();
+			SetConfigId(card, id);
+			card.Title = id;
+			card.CardSpeed = "Custom";
+			card.ChargeTurns = 1;
+			MetaCards.Add(card);
+		}
+		Player player = prefabs.GetComponentInChildren<Player>(true);
+		player.maxSameCardsInDeck = 2;
+		player.archetypeLevelCaps.baseValue = 10;
+		HireHero = Child(prefabs, "Hero2").AddComponent<Archetype>();
+		SetConfigId(HireHero, "second_archetype");
+		foreach (Archetype a in new[] { initial, HireHero })
+		{
+			a.elements.Add(Card.ECardElement.Neutral);
+			a.experienceLevels.baseValue = 100;
+		}
+		initial.initialCards.AddRange(MetaCards.Take(2));
+		HireHero.initialCards.Add(MetaCards[3]);
+		ConfigResourceManager.Instance.resources.AddRange(MetaCards.Cast<MonoBehaviour>().Concat(new[] { HireHero }));
+		ArchetypeManager.Instance.archetypes.Add(HireHero);
+		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
+		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;
+
+		// Message boxes get real buttons (a Button with its label), and desaturated UI a blank material.
+		GameObject boxButton = MessageBoxManager.Instance.ui.GetComponent<MessageBox>().buttonPrefab;
+		boxButton.AddComponent<Button>();
+		Child(boxButton, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		typeof(Globals).GetField("uiDesaturationMaterial", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Material((Shader)null));
+		CardManager cards = Build("CardManager", null, null, typeof(CardManager)).GetComponent<CardManager>();
+		foreach (object rarity in Enum.GetValues(typeof(Card.ECardRarity)))
+		{
+			cards.totalLevels.Add(5);
+			cards.CardRarityGraphics.Add(new CardManager.CardBorderComponents());
+			cards.rarityIcons.Add(new CardManager.RarityIcons { filledIcons = new List<Sprite>() });
+		}
+		cards.CardTypeGraphics = new Sprite[Enum.GetValues(typeof(Card.ECardTypeIcon)).Length];
+		cards.ElementSprites = Enum.GetValues(typeof(Card.ECardElement)).Cast<object>().Select(e => new CardManager.ElementalSprites
+		{
+			CardGraphics = new CardManager.CardGraphics
+			{
+				SpeedBorder = new Sprite[3],
+				RarityGraphics = Enum.GetValues(typeof(Card.ECardRarity)).Cast<object>().Select(r => new CardManager.CardRarityStuff()).ToList(),
+			},
+		}).ToArray();
+	}
+
+	// The frontend scene's meta screens get their graphs and the prefabs their lists are built from.
+	static void MetaScreens()
+	{
+		CardManagement deck = CardManagement.Instance;
+		Machine(deck.gameObject, Graph("CardManagement", new[] { new FsmState("Inactive", T("Activate", "ChooseHero")),
+			new FsmState("ChooseHero", T("Back", "Inactive")), new FsmState("Deck", T("Back", "ChooseHero")), new FsmState("Collection", T("Back", "ChooseHero")),
+			new FsmState("CardDetails"), new FsmState("Upgrade") }, T("Deck", "Deck"), T("ChooseHero", "ChooseHero"), T("Collection", "Collection"),
+			T("Details", "CardDetails"), T("CloseDetails", "Deck"), T("Upgrade", "Upgrade"), T("Quit", "Inactive"), T("Deactivate", "Inactive")));
+		deck.storeButton.gameObject.AddComponent<UIDesaturate>();
+		deck.cardProxyPrefab = Proxy(CardButtonPrefab());
+		deck.heroPrefab = HeroItem("HeroItem");
+
+		TavernUI tavern = TavernUI.Instance;
+		Machine(tavern.gameObject, Graph("Tavern", new[] { new FsmState("Inactive"), new FsmState("HireScreen"), new FsmState("UpgradeScreen") },
+			T("HireScreen", "HireScreen"), T("UpgradeScreen", "UpgradeScreen"), T("Back", "Inactive"), T("HireHero", "Inactive")));
+		tavern.archetypeItemPrefab = HeroItem("TavernHero").gameObject;
+		tavern.hireHeroPrefab = tavern.trainHeroPrefab = TrainDialog();
+	}
+
+	// A screen's graph: starts in its first state; the global transitions lead from any state.
+	static Fsm Graph(string name, FsmState[] states, params FsmTransition[] global)
+	{
+		return new Fsm { Name = name, StartState = states[0].Name, States = states, GlobalTransitions = global };
+	}
+
+	// A prefab's root under the prefab holder, its game scripts blanked and working.
+	static GameObject MetaPrefab(string name, params Type[] types)
+	{
+		GameObject go = Child(metaPrefabs, name);
+		go.AddComponent<RectTransform>();
+		foreach (Type t in types)
+			Blank(go.GetComponent(t) ?? go.AddComponent(t), 0);
+		return go;
+	}
+
+	static GameObject CardButtonPrefab()
+	{
+		GameObject go = MetaPrefab("CardButton", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
+		go.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
+		return go;
+	}
+
+	static GameObject Proxy(GameObject button)
+	{
+		GameObject go = MetaPrefab("CardProxy");
+		go.AddComponent<CardButtonProxy>().prefab = button;
+		return go;
+	}
+
+	static HeroCollectionItem HeroItem(string name)
+	{
+		return MetaPrefab(name, typeof(Button), typeof(UIDesaturate), typeof(HeroCollectionItem)).GetComponent<HeroCollectionItem>();
+	}
+
+	static GameObject TrainDialog()
+	{
+		GameObject go = MetaPrefab("TrainHero", typeof(TrainArchetypeDialog));
+		HeroItem("Hero").transform.SetParent(go.transform, false);
+		go.GetComponent<TrainArchetypeDialog>().trainButton.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+		return go;
+	}
+}

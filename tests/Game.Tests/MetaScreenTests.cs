@@ -1,0 +1,96 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+// Meta jobs run from the start's screens, as a tap would call them.
+public class MetaScreenTests : IDisposable
+{
+	readonly string prefs = Path.Combine(Path.GetTempPath(), "MetaScreenTests-" + Guid.NewGuid().ToString("N") + ".json");
+
+	// J19: in the deck screen, dropping a spare card on a deck card puts it in the hero's deck and sends the deck to the server.
+	[Fact]
+	public void DroppingASpareCardOnTheDeckEquipsIt()
+	{
+		Player player = Boot();
+		Card spare = player.AddCardToCollection(Example.MetaCards[2], true).GetComponent<Card>();
+		CardManagement screen = CardManagement.Instance;
+
+		screen.Open();
+		Frames(3);
+		screen.editDeckButton.onClick.Invoke();
+		Frames(3);
+		CardButton deckButton = screen.deckList.GetComponentsInChildren<CardButton>()[0];
+		Card replaced = deckButton.Card;
+		CardButton spareButton = screen.deckScreenCollectionList.GetComponentsInChildren<CardButton>().First(b => b.Card == spare);
+		spareButton.GetComponent<CardButtonDragAndDrop>().DropAction(spareButton.gameObject, deckButton.gameObject);
+		Frames(45);
+
+		Assert.Equal("Deck", screen.SM.CurrentState);
+		Assert.Contains(spare, player.Archetypes[0].Deck);
+		Assert.DoesNotContain(replaced, player.Archetypes[0].Deck);
+		Assert.Contains(spare.PersistenceId, Record().Data["archetypes"][0]["deck"].Select(x => (string)x));
+	}
+
+	// J13: the tavern hires the hero on offer for its price once confirmed, then trains it a level for gold.
+	[Fact]
+	public void TheTavernHiresAndTrainsAHero()
+	{
+		Player player = Boot();
+		player.Gold = 1000;
+		TavernUI tavern = TavernUI.Instance;
+
+		tavern.OpenHireScreen();
+		Frames(3);
+		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
+		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>();
+		Frames(3);
+		box = UnityEngine.Object.FindObjectOfType<MessageBox>();
+		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		Frames(45);
+
+		Archetype hired = player.Archetypes.Single(a => a.Id == Example.HireHero.Id);
+		Assert.Equal(500, player.Gold);
+		Assert.Equal(2, Record().Data["archetypes"].Count());
+
+		tavern.OpenUpgradeScreen(hired);
+		Frames(3);
+		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
+		Frames(45);
+
+		Assert.Equal(1, hired.Level);
+		Assert.Equal(400, player.Gold);
+	}
+
+	// The new device's boot to the front end against the server stand-in, as StartTests does; gives the loaded player.
+	Player Boot()
+	{
+		Server.Start();
+		Engine.Reset();
+		Example.Setup(prefs);
+		var clock = Stopwatch.StartNew();
+		Stopwatch upFor = null;
+		Example.Run(0, () =>
+		{
+			if (upFor == null && Example.Log.Contains("GameFlow: FrontEnd")) upFor = Stopwatch.StartNew();
+			return clock.Elapsed.TotalSeconds > 20 || (upFor != null && upFor.Elapsed.TotalSeconds > 1);
+		});
+		Assert.NotNull(upFor);
+		return Session.Instance.Player;
+	}
+
+	static void Frames(int n) { Example.Run(n); }
+
+	static PlayerRecord Record() { return Server.World.Players[Session.Instance.PlayerId]; }
+
+	public void Dispose()
+	{
+		Engine.Reset();
+		Server.Stop();
+		File.Delete(prefs);
+	}
+}
