@@ -42,6 +42,7 @@ public static partial class Example
 		{
 			a.elements.Add(Card.ECardElement.Neutral);
 			a.experienceLevels.baseValue = 100;
+			(a.GetComponent<HealthData>() ?? a.gameObject.AddComponent<HealthData>()).baseValueOffset = 100;
 		}
 		initial.initialCards.AddRange(MetaCards.Take(2));
 		HireHero.initialCards.Add(MetaCards[3]);
