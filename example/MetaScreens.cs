@@ -42,6 +42,7 @@ public static partial class Example
 		{
 			a.elements.Add(Card.ECardElement.Neutral);
 			a.experienceLevels.baseValue = 100;
+			if (a.combatantPrefab == null) a.combatantPrefab = Child(prefabs, a.name + "Combatant").AddComponent<Combatant>();
 			(a.GetComponent<HealthData>() ?? a.gameObject.AddComponent<HealthData>()).baseValueOffset = 100;
 		}
 		initial.initialCards.AddRange(MetaCards.Take(2));
@@ -56,6 +57,7 @@ public static partial class Example
 		boxButton.AddComponent<Button>();
 		Child(boxButton, "Label").AddComponent<TMPro.TextMeshProUGUI>();
 		typeof(Globals).GetField("uiDesaturationMaterial", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Material((Shader)null));
+		Build("SoundManager", null, go => go.GetComponent<SoundManager>().Sounds = new AudioClip[Enum.GetValues(typeof(SoundManager.ESound)).Length], typeof(SoundManager));
 		CardManager cards = Build("CardManager", null, null, typeof(CardManager)).GetComponent<CardManager>();
 		foreach (object rarity in Enum.GetValues(typeof(Card.ECardRarity)))
 		{
@@ -91,6 +93,15 @@ public static partial class Example
 			T("HireScreen", "HireScreen"), T("UpgradeScreen", "UpgradeScreen"), T("Back", "Inactive"), T("HireHero", "Inactive")));
 		tavern.archetypeItemPrefab = HeroItem("TavernHero").gameObject;
 		tavern.hireHeroPrefab = tavern.trainHeroPrefab = TrainDialog();
+
+		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+		team.CollectionItemPrefab = HeroItem("TeamHero").gameObject;
+		team.TeamItemPrefab = MetaPrefab("TeamSlot", typeof(NewHeroTeamItem));
+		foreach (GameObject panel in new[] { team.CollectionPanel, team.elementWheel })
+		{
+			panel.AddComponent<RectTransform>();
+			panel.AddComponent<UIShowHide>();
+		}
 	}
 
 	// A screen's graph: starts in its first state; the global transitions lead from any state.

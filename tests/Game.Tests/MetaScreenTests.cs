@@ -66,6 +66,24 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(400, player.Gold);
 	}
 
+	// J20: the team window, shown as a dungeon shows it, takes the tapped hero into the team and saves the order to the server.
+	[Fact]
+	public void ATappedHeroJoinsTheTeamAndTheOrderIsSaved()
+	{
+		Player player = Boot();
+		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+
+		team.Show(DungeonFlow.EGameMode.Challenge, 1, player.Archetypes, null, new GameObject("Layout").AddComponent<RectTransform>());
+		Frames(3);
+		team.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null);
+		team.SaveTeamOrder();
+		Frames(45);
+
+		Assert.Equal(player.Archetypes[0], team.SelectedTeam[0].Archetype);
+		Assert.Equal(player.Archetypes[0], player.TeamOrders[DungeonFlow.EGameMode.Challenge][0]);
+		Assert.Equal(player.Archetypes[0].Id, (string)Record().Data["teamOrders"]["Challenge"][0]);
+	}
+
 	// The new device's boot to the front end against the server stand-in, as StartTests does; gives the loaded player.
 	Player Boot()
 	{
