@@ -47,9 +47,8 @@ public class MetaScreenTests : IDisposable
 		tavern.OpenHireScreen();
 		Frames(3);
 		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
-		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>();
 		Frames(3);
-		box = UnityEngine.Object.FindObjectOfType<MessageBox>();
+		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "hire this hero?": yes
 		box.OnAction(box.BoxData.buttonsAndMessages[0]);
 		Frames(45);
 
