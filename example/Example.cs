@@ -56,7 +56,7 @@ public static partial class Example
 		Engine.RegisterScene("startup", null);
 		Engine.RegisterScene("empty", null);
 		Engine.RegisterScene("eventsystem", null);
-		Engine.RegisterScene("WorldMap_01", () => Build("WorldMap", Panel("WorldMap"), null, typeof(WorldMap)));
+		Engine.RegisterScene("WorldMap_01", () => MapLocations(Build("WorldMap", Panel("WorldMap"), null, typeof(WorldMap))));
 		Engine.RegisterScene("frontend", FrontEndScene);
 
 		// Prefabs sit under an inactive root: they never wake, their copies do.
@@ -104,6 +104,7 @@ public static partial class Example
 		Build("Session", SessionGraph(), go => go.GetComponent<Session>().sessionObjectPrefabs.Add(player.gameObject), typeof(StateLog), typeof(Session));
 		Build("GameFlow", GameFlowGraph(), null, typeof(StateLog), typeof(GameFlow));
 		Build("AsyncLevelLoader", null, null, typeof(AsyncLevelLoader));
+		ProgressContent();
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
@@ -116,6 +117,7 @@ public static partial class Example
 			FieldInfo step = t.GetField("authenticationPrerequisiteStep");
 			if (step != null) step.SetValue(c, authenticationStep);
 		}
+		ProgressScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.
