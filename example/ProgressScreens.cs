@@ -16,6 +16,7 @@ public static partial class Example
 		FrontEnd frontEnd = FrontEnd.Instance;
 		Machine(frontEnd.dungeonsUI.gameObject, Panel("Dungeons"));
 		frontEnd.dungeons = frontEnd.dungeonsUI.GetComponent<StateMachine>();
+		new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
 		foreach (Type t in new[] { typeof(PlayerProfileUI), typeof(LetterBox), typeof(DailyQuestsUI) })
 			Build(t.Name, Panel(t.Name), null, t);
 		// The guild screen's info panel has its own machine, its parts, and the booster request button it lists once per element.
@@ -72,6 +73,18 @@ public static partial class Example
 			ProgressEvents.Instance.ui.Add(popup);
 			ProgressEvents.Instance.eventSprites.Add(null);
 		}
+		// The message box's button: a Button with its label.
+		GameObject button = MessageBoxManager.Instance.ui.GetComponent<MessageBox>().buttonPrefab;
+		button.AddComponent<Button>();
+		Child(button, "Text").AddComponent<TMPro.TextMeshProUGUI>();
+		// Sounds: a blank clip slot for each.
+		Build("SoundManager", null, go => go.GetComponent<SoundManager>().Sounds = new AudioClip[(int)SoundManager.ESound.LAST], typeof(SoundManager));
+		// The rating prompt, asked for once the first dungeon is won with one hero.
+		Onboarding.OnboardingManager.Instance.dungeonToAllowRating = Content<Dungeon>("FirstDungeon");
+		Onboarding.OnboardingManager.Instance.numArchetypesToAllowRating = 1;
+		RatingPrompt prompt = Content<RatingPrompt>("RatingPrompt");
+		Blank(prompt, 0);
+		Globals.Instance.ratingPromptPrefab = prompt.gameObject;
 		// The hero whose ownership unlocks bounties: the first one.
 		BountyManager.Instance.BountyOnboardingArchetype = ArchetypeManager.Instance.initialArchetype;
 		BountyLoot.Instance.BountyOnboardingStep = Content<Onboarding.InstantCompleteStep>("BountyIntro");

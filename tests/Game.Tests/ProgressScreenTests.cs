@@ -71,4 +71,49 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal("Active", State(QuestUI.Instance));
 		Assert.DoesNotContain("Exception", errors.ToString());
 	}
+
+	// progressB J1: the new player's map introduces the arena once its fame level is reached: its popup comes up at the arena's
+	// building, and the introduction reaches the server.
+	[Fact]
+	public void TheMapIntroducesTheArenaAtItsBuilding()
+	{
+		Boot();
+		var popup = ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventLocationUI>();
+		var ev = (ProgressEvents.ProgressEventLocation)popup.ProgressEvent;
+		Assert.Equal(FrontEnd.MapLocation.KingsArena, ev.location);
+		Assert.Equal(FrontEnd.MapLocation.KingsArena, ev.locationObject.GetComponent<MapLocation>().location);
+		Assert.Equal("Active", State(popup));
+		Assert.Contains(Pit.Instance.Id, ServerPlayer()["introducedLocations"].Select(x => (string)x));
+	}
+
+	// progressB J2: a tap on the arena's building asks the server for its state and, with no tournament on, says it is closed.
+	[Fact]
+	public void TappingTheArenaOpensIt()
+	{
+		Boot();
+		GameServer.Server.World.Players.Values.Single().Pit["stamina"] = 3;
+		MapLocation arena = WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena);
+		arena.SendMessage("OnMouseUp");
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Assert.Equal(3, Pit.Instance.Stamina);
+		Assert.DoesNotContain("Exception", errors.ToString());
+	}
+
+	// progressA J2: once the first dungeon is won and the server asks for a rating, the prompt comes up on the front end.
+	[Fact]
+	public void TheRatingPromptShowsAfterTheFirstDungeon()
+	{
+		Boot();
+		ServerPlayer()["showRatingPrompt"] = true;
+		Session.Instance.Player.PullRateGame();
+		Until(() => Session.Instance.Player.ShowRatingPrompt);
+		Onboarding.OnboardingManager.Instance.PromptForRatingIfAppropriate(0);
+		Example.Run(2);
+		Assert.Null(RatingPrompt.Instance);
+		var sequence = Example.Content<DungeonSequence>("Sequence");
+		Session.Instance.Player.OnDungeonComplete(sequence, Onboarding.OnboardingManager.Instance.dungeonToAllowRating, false);
+		Onboarding.OnboardingManager.Instance.PromptForRatingIfAppropriate(0);
+		Example.Run(2);
+		Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, RatingPrompt.Instance.transform.parent);
+	}
 }
