@@ -52,10 +52,7 @@ public static partial class Example
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
 		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;
 
-		// Message boxes get real buttons (a Button with its label), and desaturated UI a blank material.
-		GameObject boxButton = MessageBoxManager.Instance.ui.GetComponent<MessageBox>().buttonPrefab;
-		boxButton.AddComponent<Button>();
-		Child(boxButton, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		// Desaturated UI gets a blank material.
 		typeof(Globals).GetField("uiDesaturationMaterial", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Material((Shader)null));
 		Build("SoundManager", null, go => go.GetComponent<SoundManager>().Sounds = new AudioClip[Enum.GetValues(typeof(SoundManager.ESound)).Length], typeof(SoundManager));
 		CardManager cards = Build("CardManager", null, null, typeof(CardManager)).GetComponent<CardManager>();
