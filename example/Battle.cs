@@ -1,0 +1,164 @@
+// The start's core loop content: one dungeon sequence with one dungeon (one room, one monster), the hero's combatant and
+// card, the DungeonFlow and DungeonCompletion graphs, the dungeon screen and team window of the front end, a map pin for
+// the sequence, and the battle scene "gff_hybrid_double_trouble" (Game + SynchronizedGame with its HUD prefabs).
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using HutongGames.PlayMaker;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static partial class Example
+{
+	static DungeonSequence sequence;
+
+	static void BattleSetup(GameObject prefabs)
+	{
+		var resources = ConfigResourceManager.Instance.resources;
+		Card attack = Attack(prefabs, "battle_attack", 20);
+		resources.Add(attack);
+		Archetype hero = ArchetypeManager.Instance.initialArchetype;
+		hero.initialCards = new List<Card> { attack };
+		hero.gameObject.AddComponent<HealthData>().baseValueOffset = 60;
+		hero.combatantPrefab = Fighter(prefabs, "HeroCombatant", attack);
+		resources.Add(hero.combatantPrefab);
+		Combatant monster = Fighter(prefabs, "Monster", Attack(prefabs, "monster_attack", 5));
+		monster.gameObject.AddComponent<HealthData>().baseValueOffset = 30;
+
+		Dungeon dungeon = Child(prefabs, "Dungeon").AddComponent<Dungeon>();
+		SetConfigId(dungeon, "first_dungeon");
+		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = monster } } };
+		typeof(Dungeon).GetField("rooms", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dungeon, new List<DungeonBase.Room> { room });
+		dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
+		dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
+		dungeon.challengeValues = new[] { new DungeonBase.ChallengeValues(20, 50), new DungeonBase.ChallengeValues(20, 50), new DungeonBase.ChallengeValues(20, 50) };
+		sequence = Child(prefabs, "Sequence").AddComponent<DungeonSequence>();
+		SetConfigId(sequence, "first_sequence");
+		sequence.dungeons = new List<DungeonBase> { dungeon };
+		sequence.sceneName = "dungeon_01";
+		sequence.staminaCost = 1;
+		DungeonManager.Instance.dungeonSequences.Add(sequence);
+
+		Build("CardManager", null, go =>
+		{
+			var cards = go.GetComponent<CardManager>();
+			cards.ElementSprites = new CardManager.ElementalSprites[Enum.GetValues(typeof(Card.ECardElement)).Length];
+			for (int i = 0; i < cards.ElementSprites.Length; i++) cards.ElementSprites[i] = new CardManager.ElementalSprites();
+			cards.PerkIcons = new Sprite[Enum.GetValues(typeof(Card.ECardEffect)).Length];
+		}, typeof(CardManager));
+		Build("CardSpeeds", null, go => go.GetComponent<CardSpeeds>().SecondsPerNotch = 1f, typeof(CardSpeeds));
+		Build("SoundManager", null, null, typeof(SoundManager));
+		Build("BattleCrescendoManager", null, null, typeof(BattleCrescendoManager));
+		Machine(DungeonFlow.Instance.gameObject, new Fsm
+		{
+			Name = "DungeonFlow",
+			StartState = "Idle",
+			States = new[] { new FsmState("Idle", T("Start", "Initialise")), new FsmState("Initialise", T("Initialised", "Room")),
+				new FsmState("Room", T("Win", "FightFinished"), T("Lose", "FightFinished")), new FsmState("FightFinished", T("NextRoom", "Room")) },
+			GlobalTransitions = new[] { T("Quit", "Idle") },
+		});
+		Build("DungeonCompletion", new Fsm
+		{
+			Name = "DungeonCompletion",
+			StartState = "Inactive",
+			States = new[] { new FsmState("Inactive", T("StartDungeonCrawl", "DungeonCrawling")), new FsmState("DungeonCrawling", T("FinishDungeonCrawl", "ShowUI")),
+				new FsmState("ShowUI", T("Deactivate", "Inactive"), T("Restart", "DungeonCrawling")) },
+		}, null, typeof(DungeonCompletion));
+		Engine.RegisterScene("gff_hybrid_double_trouble", BattleScene);
+		Engine.RegisterScene("frontend", () => { FrontEndScene(); DungeonScreens(); });
+	}
+
+	static GameObject Inactive(string name)
+	{
+		var go = new GameObject(name);
+		go.SetActive(false);
+		return go;
+	}
+
+	// A scene's prefab: under an inactive root it never wakes; its copies do.
+	static GameObject Prefab(GameObject root, string name, params Type[] types)
+	{
+		GameObject go = Child(root, name);
+		foreach (Type t in types) Blank(go.AddComponent(t), 0);
+		return go;
+	}
+
+	// An attack card: the sequencer applies its child's damage to one enemy when the card is charged.
+	static Card Attack(GameObject prefabs, string id, int damage)
+	{
+		GameObject root = Child(prefabs, id);
+		GameObject effect = Child(root, "Effect");
+		effect.SetActive(false);
+		CombatantTargeting targeting = effect.AddComponent<CombatantTargeting>();
+		targeting.TargetMode = Targeting.ETargetMode.Single;
+		targeting.TargetFaction = Targeting.ETargetFaction.Enemy;
+		effect.AddComponent<DealDamage>().Damage = damage;
+		CardSequencer sequencer = root.AddComponent<CardSequencer>();
+		var element = new CardSequenceElement { Engine = sequencer, WhenToTrigger = CardSequencer.TriggerType.OnCharged };
+		element.targetEffects.Add(targeting);
+		sequencer.Sequencer = new List<CardSequenceElement> { element };
+		Card card = root.AddComponent<Card>();
+		SetConfigId(card, id);
+		card.CardSpeed = "Custom";
+		card.ChargeTurns = 1;
+		card.CardType = Card.ECardType.Attack;
+		return card;
+	}
+
+	// A combatant prefab with its performer under a placement parent (copied into the slot by Game.SetUpCombatant).
+	static Combatant Fighter(GameObject prefabs, string id, params Card[] deck)
+	{
+		GameObject go = Child(prefabs, id);
+		Combatant c = go.AddComponent<Combatant>();
+		SetConfigId(c, id);
+		c.CardPrefabs = new List<GameObject>();
+		foreach (Card card in deck) c.CardPrefabs.Add(card.gameObject);
+		c.CardsInHand = deck.Length;
+		GameObject performer = Child(Child(go, "Placement"), "Performer");
+		performer.AddComponent<Animator>();
+		c.Performer = performer.AddComponent<Performer>();
+		return c;
+	}
+
+	// The front end's dungeon screen (its own Inactive/Active machine), the team window and the map pin of the sequence.
+	static void DungeonScreens()
+	{
+		FrontEnd frontEnd = FrontEnd.Instance;
+		Build("LetterBox", null, null, typeof(LetterBox));
+		GameObject screen = Build("Dungeons", Panel("Dungeons"), go =>
+		{
+			var ui = go.GetComponent<DungeonsUI>();
+			ui.chooseTeamItems.AddComponent<CanvasGroup>();
+			ui.dungeonScrollRect.AddComponent<ScrollRect>();
+			foreach (GameObject b in new[] { ui.normalButton, ui.eliteButton, ui.epicButton }) b.AddComponent<UIDesaturate>();
+			ui.battleButton.gameObject.AddComponent<Image>();
+			ui.moreLootUntil.transform.SetParent(Child(go, "MoreLootTimer").transform, false); // shown and hidden as a whole
+			ui.dungeonInfoPrefab = Prefab(Inactive("FrontEndPrefabs"), "CampaignNode", typeof(CampaignNodeUI));
+			foreach (CampaignNodeUI node in new[] { ui.dungeonInfoPrefab.GetComponent<CampaignNodeUI>(), ui.selectedDungeonInfo })
+				node.LootIcons = new[] { Child(Child(node.gameObject, "Loot"), "Icon").AddComponent<Image>() };
+		}, typeof(DungeonsUI));
+		frontEnd.dungeons = screen.GetComponent<StateMachine>();
+		frontEnd.dungeonsUI = screen.GetComponent<DungeonsUI>();
+		frontEnd.teamOrderWindow = Build("TeamOrderWindow", null, null, typeof(TeamOrderWindow)).GetComponent<TeamOrderWindow>();
+		var pin = Build("SequencePin", null, go => go.GetComponent<DungeonSequenceLocation>().dungeonSequence = sequence, typeof(DungeonSequenceLocation));
+		WorldMap.Instance.dungeonSequenceLocations.Add(pin.GetComponent<DungeonSequenceLocation>());
+	}
+
+	// The battle scene: Game and SynchronizedGame on one object, its markers, speed button, camera and HUD prefabs.
+	static void BattleScene()
+	{
+		GameObject prefabs = Inactive("BattlePrefabs");
+		Build("Game", null, go =>
+		{
+			Game game = go.GetComponent<Game>();
+			Transform arrows = Child(game.SpeedButton, "Arrows").transform;
+			for (int i = 0; i < 4; i++) Child(arrows.gameObject, "Arrow").AddComponent<Image>();
+			game.CharacterHUD = Prefab(prefabs, "CharacterHUD", typeof(CombatantUI));
+			game.PlayerCardUI = Prefab(prefabs, "PlayerCardUI", typeof(CombatantCardUI));
+			game.CameraPrefab = Prefab(prefabs, "Camera", typeof(Camera), typeof(Animator), typeof(GameCamera));
+			GameCamera view = game.CameraPrefab.GetComponent<GameCamera>();
+			view.PlayCardStaticTime = view.PreActionStaticTime = -1f;
+		}, typeof(Game), typeof(SynchronizedGame));
+	}
+}
