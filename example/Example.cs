@@ -104,6 +104,7 @@ public static partial class Example
 		Build("Session", SessionGraph(), go => go.GetComponent<Session>().sessionObjectPrefabs.Add(player.gameObject), typeof(StateLog), typeof(Session));
 		Build("GameFlow", GameFlowGraph(), null, typeof(StateLog), typeof(GameFlow));
 		Build("AsyncLevelLoader", null, null, typeof(AsyncLevelLoader));
+		BattleSetup(prefabs);
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
