@@ -38,6 +38,7 @@ public static partial class Example
 		sequence.dungeons = new List<DungeonBase> { dungeon };
 		sequence.sceneName = "dungeon_01";
 		sequence.staminaCost = 1;
+		sequence.singlePlayer = true;
 		DungeonManager.Instance.dungeonSequences.Add(sequence);
 
 		Build("CardManager", null, go =>
@@ -140,7 +141,17 @@ public static partial class Example
 		}, typeof(DungeonsUI));
 		frontEnd.dungeons = screen.GetComponent<StateMachine>();
 		frontEnd.dungeonsUI = screen.GetComponent<DungeonsUI>();
-		frontEnd.teamOrderWindow = Build("TeamOrderWindow", null, null, typeof(TeamOrderWindow)).GetComponent<TeamOrderWindow>();
+		frontEnd.teamOrderWindow = Build("TeamOrderWindow", null, go =>
+		{
+			var team = go.GetComponent<TeamOrderWindow>();
+			foreach (GameObject panel in new[] { team.CollectionPanel, team.elementWheel })
+			{
+				panel.AddComponent<RectTransform>();
+				panel.AddComponent<UIShowHide>();
+			}
+			team.CollectionItemPrefab = Prefab(Inactive("FrontEndPrefabs"), "HeroItem", typeof(HeroCollectionItem), typeof(Button));
+			team.TeamItemPrefab = Prefab(team.CollectionItemPrefab.transform.parent.gameObject, "TeamItem", typeof(NewHeroTeamItem));
+		}, typeof(TeamOrderWindow)).GetComponent<TeamOrderWindow>();
 		var pin = Build("SequencePin", null, go => go.GetComponent<DungeonSequenceLocation>().dungeonSequence = sequence, typeof(DungeonSequenceLocation));
 		WorldMap.Instance.dungeonSequenceLocations.Add(pin.GetComponent<DungeonSequenceLocation>());
 	}
