@@ -117,12 +117,17 @@ namespace GameServer
 			}
 			Log(ctx.Request.HttpMethod + " " + ctx.Request.Url.PathAndQuery + " -> " + reply.Status);
 			byte[] body = Encoding.UTF8.GetBytes(reply.Body);
-			ctx.Response.StatusCode = reply.Status;
-			ctx.Response.ContentType = "application/json";
-			ctx.Response.Headers[signHeader] = Sign(reply.Body);
-			ctx.Response.ContentLength64 = body.Length;
-			try { ctx.Response.OutputStream.Write(body, 0, body.Length); ctx.Response.Close(); }
+			try
+			{
+				ctx.Response.StatusCode = reply.Status;
+				ctx.Response.ContentType = "application/json";
+				ctx.Response.Headers[signHeader] = Sign(reply.Body);
+				ctx.Response.ContentLength64 = body.Length;
+				ctx.Response.OutputStream.Write(body, 0, body.Length);
+				ctx.Response.Close();
+			}
 			catch (HttpListenerException) { }
+			catch (ObjectDisposedException) { } // the server was stopped while this request was answered
 		}
 
 		static Request Parse(HttpListenerRequest http, string raw)
