@@ -107,7 +107,7 @@ public static partial class Example
 		return card;
 	}
 
-	// A combatant prefab with its performer under a placement parent (copied into the slot by Game.SetUpCombatant).
+	// A combatant prefab and its performer under a placement parent (the on-demand reference Game.SetUpCombatant copies into the slot).
 	static Combatant Fighter(GameObject prefabs, string id, params Card[] deck)
 	{
 		GameObject go = Child(prefabs, id);
@@ -116,9 +116,10 @@ public static partial class Example
 		c.CardPrefabs = new List<GameObject>();
 		foreach (Card card in deck) c.CardPrefabs.Add(card.gameObject);
 		c.CardsInHand = deck.Length;
-		GameObject performer = Child(Child(go, "Placement"), "Performer");
+		GameObject performer = Child(Child(prefabs, id + "Placement"), "Performer");
 		performer.AddComponent<Animator>();
-		c.Performer = performer.AddComponent<Performer>();
+		performer.AddComponent<Performer>();
+		c.performerParent.SetReference(performer.transform.parent.gameObject);
 		return c;
 	}
 
@@ -163,10 +164,22 @@ public static partial class Example
 		Build("Game", null, go =>
 		{
 			Game game = go.GetComponent<Game>();
+			game.TimeLineUI = null; // optional: this scene shows no turn order
+			foreach (string type in Enum.GetNames(typeof(Game.FloatyTextType))) game.FloatyTextPrefabs.Add(Child(prefabs, type));
+			game.MainCamera = null; // made from CameraPrefab in place of the scene's "Main Camera"
+			new GameObject("Main Camera").AddComponent<Camera>();
 			Transform arrows = Child(game.SpeedButton, "Arrows").transform;
 			for (int i = 0; i < 4; i++) Child(arrows.gameObject, "Arrow").AddComponent<Image>();
-			game.CharacterHUD = Prefab(prefabs, "CharacterHUD", typeof(CombatantUI));
-			game.PlayerCardUI = Prefab(prefabs, "PlayerCardUI", typeof(CombatantCardUI));
+			game.CharacterHUD = Prefab(prefabs, "CharacterHUD", typeof(Animator), typeof(CombatantUI));
+			game.PlayerCardUI = Prefab(prefabs, "PlayerCardUI", typeof(Animator), typeof(CombatantCardUI));
+			var hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
+			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();
+			hand.BoardBG.AddComponent<Image>();
+			CardUI.HeroEntry entry = game.CardUI.SingleHeroUI;
+			entry.Icon = Child(game.CardUI.gameObject, "Icon").AddComponent<Image>();
+			entry.Banner = Child(game.CardUI.gameObject, "Banner").AddComponent<Image>();
+			entry.Title = Child(game.CardUI.gameObject, "Title").AddComponent<TMPro.TextMeshProUGUI>();
+			entry.Container = Child(game.CardUI.gameObject, "Hero").transform;
 			game.CameraPrefab = Prefab(prefabs, "Camera", typeof(Camera), typeof(Animator), typeof(GameCamera));
 			GameCamera view = game.CameraPrefab.GetComponent<GameCamera>();
 			view.PlayCardStaticTime = view.PreActionStaticTime = -1f;

@@ -16,6 +16,7 @@ public class BattleFromStartTests : IDisposable
 	public BattleFromStartTests()
 	{
 		Server.Start();
+		Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
 		Engine.Reset();
 		Example.Setup(prefs);
 		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
@@ -47,9 +48,7 @@ public class BattleFromStartTests : IDisposable
 	[Fact]
 	public void ADungeonEnteredFromTheFrontEndIsWonAndItsStarsRecorded()
 	{
-		Console.WriteLine("DBG open=" + DungeonManager.Instance.OpenDungeonSequences.Count + " state=" + FrontEnd.Instance.dungeons.CurrentState + " loc=" + WorldMap.Instance.dungeonSequenceLocations.Count);
 		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
-		Console.WriteLine("DBG state=" + FrontEnd.Instance.dungeons.CurrentState + " fe=" + FrontEnd.Instance.DungeonSequence + " ui=" + FrontEnd.Instance.dungeonsUI.DungeonSequence + FrontEnd.Instance.dungeonsUI.gameObject.activeInHierarchy + (FrontEnd.Instance.dungeonsUI.gameObject == FrontEnd.Instance.dungeons.gameObject) + FrontEnd.Instance.dungeons.Observers.Count);
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
 		Assert.Equal("first_dungeon", screen.Dungeon.Id);
@@ -58,5 +57,32 @@ public class BattleFromStartTests : IDisposable
 		screen.Battle();
 		Assert.Equal("first_sequence", (string)Sent("enter_dungeon_sequence")["dungeon_sequence"]);
 		Until(() => Flow == "Room" && Game.Instance != null);
+
+		// The intro's animation event starts the round; the hero plays its card on the monster when its turn comes (as a drop on
+		// the monster's HUD sends it). The chain stops after this exchange: the hand is refilled only by CombatantCardUI.LateUpdate,
+		// which needs its card slots and an Animator in its "Showing" state (see the report), so the fight can't yet be won.
+		Combatant hero = Game.Instance.Combatants.Find(c => c.Faction == 0), monster = Game.Instance.Combatants.Find(c => c.Faction == 1);
+		HealthComponent monsterHealth = monster.GetComponent<HealthComponent>();
+		bool introPlayed = false, played = false;
+		var clock = Stopwatch.StartNew();
+		Example.Run(0, () =>
+		{
+			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
+			{
+				introPlayed = true;
+				Game.Instance.IntroUI.StartGame(); // the intro animation's event
+			}
+			Card card = hero.GetComponentInChildren<Card>();
+			if (!played && card && Game.Instance.GameManager.GetCombatantReadyToPlayCard() == hero)
+			{
+				played = true;
+				hero.TargetCombatant = monster;
+				hero.SendMessage("UseCard", card);
+			}
+			return monsterHealth.CurrentHealth < 30 || clock.Elapsed.TotalSeconds > 20;
+		});
+		Assert.Equal(10, monsterHealth.CurrentHealth);
+		Assert.Equal(1, DungeonFlow.Instance.CurrentTurn);
+		Assert.Equal("Room", Flow);
 	}
 }
