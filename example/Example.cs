@@ -110,6 +110,7 @@ public static partial class Example
 		Build("AsyncLevelLoader", null, null, typeof(AsyncLevelLoader));
 		MetaContent(prefabs, archetype);
 		ProgressContent();
+		BattleSetup(prefabs);
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
