@@ -1,0 +1,107 @@
+// The guild screens of the frontend scene (GuildUI with its GuildInfoUI), as their prefabs held them: the parts the code
+// reads, the state graphs with the state and event names of GuildUI.cs/GuildInfoUI.cs, and the row prefabs they build.
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using HutongGames.PlayMaker;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static partial class Example
+{
+	// Called by Setup: the guild controller's inspector values.
+	static void GuildContent()
+	{
+		GuildController c = GuildController.Instance;
+		c.heartBeatPeriodInSeconds = 30;
+		c.maximumSize = 30;
+		c.maxMessagesToShow = 50;
+		c.numberOfBoostersToRequest = 5;
+	}
+
+	// Called by FrontEndScene: GuildUI and its GuildInfoUI.
+	static void GuildScreens()
+	{
+		var prefabs = new GameObject("GuildPrefabs");
+		prefabs.SetActive(false);
+		var crestSprite = new Sprite();
+		Engine.AddResource("GuildCrestIcon", crestSprite);
+		var crestIcon = new OnDemandSprite();
+		typeof(OnDemandSprite).BaseType.GetField("name", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(crestIcon, "GuildCrestIcon");
+
+		var go = new GameObject("GuildUI");
+		go.SetActive(false);
+		Machine(go, Graph("GuildUI", "Active", new[] { "OpenGuild", "JoinGuild", "SearchGuild", "CreateGuild" },
+			S("JoinGuild", "Back", "Inactive"), S("SearchGuild", "Back", "JoinGuild"), S("CreateGuild", "Back", "JoinGuild", "GuildCreated", "OpenGuild"), S("OpenGuild", "Back", "Inactive")));
+		go.AddComponent<StateLog>();
+		GuildUI ui = go.AddComponent<GuildUI>();
+		ui.crestIcons = new List<OnDemandSprite> { crestIcon };
+		ui.crestBackgrounds = new List<Sprite> { new Sprite() };
+		ui.crestBackgroundBorders = new List<Sprite> { new Sprite() };
+		ui.crestBackgroundColours = new List<Color> { Color.white };
+		ui.guildCrestPrefab = Part<GuildCrest>(prefabs, "GuildCrest").gameObject;
+		ui.guildButtonPrefab = Part<GuildButton>(prefabs, "GuildButton").gameObject;
+
+		var info = Child(go, "GuildInfo");
+		Machine(info, Graph("GuildInfo", "Inactive", new[] { "OpenGuild", "Chat", "InvitePlayers", "JoinGuild", "CreateGuild", "SearchGuild" },
+			S("GuildHub", "Manage", "Manage", "Back", "Inactive"), S("Chat", "Back", "Inactive"), S("Manage", "Save", "GuildHub", "Back", "GuildHub"),
+			S("InvitePlayers", "Back", "GuildHub"), S("JoinGuild", "Back", "Inactive", "Deny", "Inactive"), S("CreateGuild", "Back", "Inactive"),
+			S("SearchGuild", "Back", "GuildHub")));
+		info.AddComponent<StateLog>();
+		GuildInfoUI infoUI = info.AddComponent<GuildInfoUI>();
+		infoUI.guildUI = ui;
+		infoUI.guildMemberButtonPrefab = Part<GuildMemberButton>(prefabs, "GuildMemberButton").gameObject;
+		infoUI.guildInviteButtonPrefab = Part<GuildInviteButton>(prefabs, "GuildInviteButton").gameObject;
+		infoUI.requestBoosterButtonPrefab = Part<GuildBoosterButton>(prefabs, "GuildBoosterButton").gameObject;
+		infoUI.requestBoosterButtonPrefab.AddComponent<Button>();
+		infoUI.neutralChatPrefab = Part<GuildChatElement>(prefabs, "NeutralChat").gameObject;
+		infoUI.playerChatPrefab = Part<GuildChatElement>(prefabs, "PlayerChat").gameObject;
+		infoUI.infoChatPrefab = Part<GuildInfoMessageUI>(prefabs, "InfoChat").gameObject;
+		infoUI.requestJoinPrefab = Part<GuildJoinRequestMessageUI>(prefabs, "JoinRequest").gameObject;
+		infoUI.requestBoosterPrefab = Part<GuildBoosterRequestMessageUI>(prefabs, "BoosterRequest").gameObject;
+		var duel = Child(prefabs, "GuildDuel");
+		Machine(duel, Graph("GuildDuel", "ChooseOpponent", new string[0],
+			S("ChooseOpponent", "ChooseTeam", "ChooseTeam", "Back", "Inactive"), S("ChooseTeam", "Back", "ChooseOpponent")));
+		GuildDuelUI duelUI = duel.AddComponent<GuildDuelUI>();
+		duelUI.guildDuelMemberButtonPrefab = Part<GuildDuelMemberButton>(prefabs, "GuildDuelMemberButton").gameObject;
+		Blank(duelUI, 0);
+		infoUI.guildDuelPrefab = duel;
+		Blank(infoUI, 0);
+		ui.guildInfo = infoUI;
+		Blank(ui, 0);
+		go.SetActive(true);
+	}
+
+	/// <summary>A prefab part: the component on a child of root, its own parts blank.</summary>
+	static T Part<T>(GameObject root, string name) where T : Component
+	{
+		T c = Child(root, name).AddComponent<T>();
+		Blank(c, 0);
+		return c;
+	}
+
+	// A screen graph: Inactive goes to the first state on Activate; every other state takes the shared events to the state of
+	// that name; each state's own edges (event, state, ...) come first; Quit leaves from anywhere.
+	static Fsm Graph(string name, string first, string[] shared, params FsmState[] own)
+	{
+		var states = new List<FsmState> { new FsmState("Inactive", T("Activate", first)) };
+		foreach (FsmState s in own)
+		{
+			FsmState known = states.FirstOrDefault(x => x.Name == s.Name);
+			if (known != null) { known.Transitions = known.Transitions.Concat(s.Transitions).ToArray(); continue; }
+			states.Add(s);
+		}
+		if (!states.Any(s => s.Name == first)) states.Add(new FsmState(first));
+		foreach (FsmState s in states)
+			if (s.Name != "Inactive" || name == "GuildInfo")
+				s.Transitions = s.Transitions.Concat(shared.Select(e => T(e, e == "OpenGuild" && name == "GuildInfo" ? "GuildHub" : e))).ToArray();
+		return new Fsm { Name = name, StartState = "Inactive", States = states.ToArray(), GlobalTransitions = new[] { T("Quit", "Inactive"), T("Deactivate", "Inactive") } };
+	}
+
+	static FsmState S(string name, params string[] edges)
+	{
+		var t = new List<FsmTransition>();
+		for (int i = 0; i < edges.Length; i += 2) t.Add(T(edges[i], edges[i + 1]));
+		return new FsmState(name, t.ToArray());
+	}
+}
