@@ -104,6 +104,7 @@ public static partial class Example
 		Build("Session", SessionGraph(), go => go.GetComponent<Session>().sessionObjectPrefabs.Add(player.gameObject), typeof(StateLog), typeof(Session));
 		Build("GameFlow", GameFlowGraph(), null, typeof(StateLog), typeof(GameFlow));
 		Build("AsyncLevelLoader", null, null, typeof(AsyncLevelLoader));
+		GuildContent();
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
@@ -116,6 +117,7 @@ public static partial class Example
 			FieldInfo step = t.GetField("authenticationPrerequisiteStep");
 			if (step != null) step.SetValue(c, authenticationStep);
 		}
+		GuildScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.
