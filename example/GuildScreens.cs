@@ -6,6 +6,7 @@ using System.Reflection;
 using HutongGames.PlayMaker;
 using UnityEngine;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 public static partial class Example
 {
@@ -17,6 +18,34 @@ public static partial class Example
 		c.maximumSize = 30;
 		c.maxMessagesToShow = 50;
 		c.numberOfBoostersToRequest = 5;
+		c.memberStars = new[] { new Sprite(), new Sprite(), new Sprite(), new Sprite() };
+
+		// The English localisation package the content download loads (an empty look-up: every text is its tag), and its font.
+		var content = new GameObject("GuildContent");
+		content.SetActive(false);
+		Object.DontDestroyOnLoad(content);
+		LocalisationPackage english = Child(content, "English").AddComponent<LocalisationPackage>();
+		english.language = english.languageString = "English";
+		english.font = OnDemand<OnDemandTextMeshProFont>("EnglishFont");
+		Engine.AddResource("English", english.gameObject);
+		Engine.AddResource("EnglishFont", ScriptableObject.CreateInstance<TMPro.TextMeshProFont>());
+		LocalisationManager.Instance.packageInfos = new List<LocalisationManager.LocalisationPackageInfo>
+		{
+			new LocalisationManager.LocalisationPackageInfo { language = "English", languageString = "English", package = OnDemand<OnDemandGameObject>("English") }
+		};
+
+		// The card manager's element art (the booster buttons tint by element).
+		if (CardManager.Instance == null)
+			Build("CardManager", null, go => go.GetComponent<CardManager>().ElementSprites = System.Enum.GetValues(typeof(Card.ECardElement)).Cast<object>()
+				.Select(e => new CardManager.ElementalSprites { ElementIcon = new Sprite() }).ToArray(), typeof(CardManager));
+	}
+
+	/// <summary>An on-demand reference to the asset of that name (the start's Resources hold it).</summary>
+	static T OnDemand<T>(string name) where T : new()
+	{
+		var r = new T();
+		typeof(T).BaseType.GetField("name", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(r, name);
+		return r;
 	}
 
 	// Called by FrontEndScene: GuildUI and its GuildInfoUI.
@@ -26,8 +55,7 @@ public static partial class Example
 		prefabs.SetActive(false);
 		var crestSprite = new Sprite();
 		Engine.AddResource("GuildCrestIcon", crestSprite);
-		var crestIcon = new OnDemandSprite();
-		typeof(OnDemandSprite).BaseType.GetField("name", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(crestIcon, "GuildCrestIcon");
+		var crestIcon = OnDemand<OnDemandSprite>("GuildCrestIcon");
 
 		var go = new GameObject("GuildUI");
 		go.SetActive(false);
