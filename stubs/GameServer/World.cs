@@ -245,7 +245,7 @@ namespace GameServer
 			var members = new JArray(Members(p.GuildId).Select(m => Member(m)));
 			return new Reply(new JObject
 			{
-				["playerGuild"] = Summary(Guilds[p.GuildId]), ["booster_requests"] = new JArray(), ["members"] = members, ["arenaScore"] = members.Sum(m => (int)m["arenaScore"]),
+				["playerGuild"] = Summary(Guilds[p.GuildId]), ["booster_requests"] = Guilds[p.GuildId]["boosterRequests"] ?? new JArray(), ["members"] = members, ["arenaScore"] = members.Sum(m => (int)m["arenaScore"]),
 				["active_guild_members"] = members.Count, ["seconds_to_next_booster_card_request"] = 0, ["seconds_to_next_donations_interval"] = SecondsToMidnight,
 				["remaining_donations"] = 5, ["seconds_to_next_message_all"] = 0, ["seconds_to_next_gift_points_interval"] = SecondsToMidnight, ["gift_collections"] = 0,
 			});
