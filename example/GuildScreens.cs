@@ -34,6 +34,15 @@ public static partial class Example
 			new LocalisationManager.LocalisationPackageInfo { language = "English", languageString = "English", package = OnDemand<OnDemandGameObject>("English") }
 		};
 
+		// One booster (feeder card) to give and get in the guild, and the reward row that shows one.
+		c.giftPointsPerRarity = new List<int> { 1, 2, 4, 8, 16 };
+		FeederCard booster = Child(content, "FireBooster").AddComponent<FeederCard>();
+		booster.Element = Card.ECardElement.Fire;
+		SetConfigId(booster, "fire_booster");
+		ConfigResourceManager.Instance.resources.Add(booster);
+		Globals.Instance.feederCardRewardUIPrefab = Part<FeederCardButton>(content, "FeederCardReward").gameObject;
+		Globals.Instance.feederCardRewardUIPrefab.AddComponent<Button>();
+
 		// The card manager's element art (the booster buttons tint by element).
 		if (CardManager.Instance == null)
 			Build("CardManager", null, go => go.GetComponent<CardManager>().ElementSprites = System.Enum.GetValues(typeof(Card.ECardElement)).Cast<object>()
@@ -86,6 +95,7 @@ public static partial class Example
 		infoUI.playerChatPrefab = Part<GuildChatElement>(prefabs, "PlayerChat").gameObject;
 		infoUI.infoChatPrefab = Part<GuildInfoMessageUI>(prefabs, "InfoChat").gameObject;
 		infoUI.requestJoinPrefab = Part<GuildJoinRequestMessageUI>(prefabs, "JoinRequest").gameObject;
+		infoUI.boosterDonorPrefab = Part<Text>(prefabs, "BoosterDonor").gameObject;
 		infoUI.requestBoosterPrefab = Part<GuildBoosterRequestMessageUI>(prefabs, "BoosterRequest").gameObject;
 		var duel = Child(prefabs, "GuildDuel");
 		Machine(duel, Graph("GuildDuel", "ChooseOpponent", new string[0],

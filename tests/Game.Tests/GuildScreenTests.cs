@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The guild jobs of shared/survey/guild.md section 1 that start on the guild screens, each from the handler a tap calls.
@@ -65,6 +66,90 @@ public class GuildScreenTests
 			Assert.Equal("g1", (string)args["guildId"]);
 			Assert.Equal("Approval", (string)args["access_type"]);
 		});
+	}
+
+	// G3: the heartbeat (every heartBeatPeriodInSeconds) takes the count of active members from the server.
+	[Fact]
+	public void HeartbeatCountsTheActiveMembers()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			Run(() => Guilds.ActiveMembers == 2);
+			OtherPlayer("p3", "g1"); // no pull comes: only a heartbeat tells of the third
+			Run(() => Guilds.ActiveMembers == 3, 1200);
+			Assert.Equal(3, Guilds.ActiveMembers);
+		});
+	}
+
+	// G9: a join request shows in the guild chat; its accept button tells the server and the row goes.
+	[Fact]
+	public void AcceptButtonOfAJoinRequest()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			World.Players[Me].Data["guildPosition"] = "Leader";
+			World.Guilds["g1"]["joinRequests"] = new JArray { new JObject { ["playerId"] = "p3", ["playerName"] = "Cole", ["chatTimeStamp"] = 0 } };
+			GuildInfoUI info = OpenChat();
+			GuildJoinRequestMessageUI row = info.chatHistoryItems.GetComponentsInChildren<GuildJoinRequestMessageUI>().Single();
+			row.acceptButton.onClick.Invoke();
+			Assert.Equal("p3", (string)Sent("guild_accept_join_request")["requesting_player_id"]);
+			Run(() => row == null);
+			Assert.Empty(Guilds.JoinRequestChatItems);
+		});
+	}
+
+	// G15: the donate button of a guildmate's booster request opens the window of fitting boosters; a tap gives one.
+	[Fact]
+	public void DonateABoosterToAGuildmate()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			Requests(new JObject { ["id"] = "r1", ["playerId"] = "p2", ["element"] = "Fire", ["donations"] = new JArray() });
+			FeederCard booster = ConfigResourceManager.Instance.GetResource<FeederCard>("fire_booster");
+			Session.Instance.Player.AddFeederCard(booster, false, 1, false);
+			GuildInfoUI info = OpenChat();
+			info.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().Single().donateButton.onClick.Invoke();
+			info.donateBoosterList.GetComponentInChildren<Button>().onClick.Invoke();
+			JObject args = Sent("guild_donate_booster_card");
+			Assert.Equal("r1", (string)args["request_id"]);
+			Assert.Equal("fire_booster", (string)args["booster_id"]);
+			Assert.DoesNotContain(booster, Session.Instance.Player.FeederCards);
+		});
+	}
+
+	// G16: opening the chat collects the boosters guildmates gave to the player's request.
+	[Fact]
+	public void ChatCollectsDonatedBoosters()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			var donation = new JObject { ["boosterId"] = "fire_booster", ["playerId"] = "p2", ["collected"] = false };
+			Requests(new JObject { ["id"] = "r1", ["playerId"] = Me, ["element"] = "Fire", ["donations"] = new JArray { donation } });
+			OpenChat();
+			Assert.Equal("g1", (string)Sent("guild_collect_booster_card_donation")["guildId"]);
+			Assert.Equal("fire_booster", Session.Instance.Player.FeederCards.Single().Id);
+		});
+	}
+
+	/// <summary>Taps the guild on the map and then the chat tab.</summary>
+	static GuildInfoUI OpenChat()
+	{
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+		Run(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+		UI.guildInfo.SM.SendEvent("Chat");
+		Run(() => false, 2);
+		return UI.guildInfo;
+	}
+
+	static void Requests(params JObject[] requests)
+	{
+		foreach (JObject r in requests) { r["timeStamp"] = 0; r["chatTimeStamp"] = 0; }
+		World.Guilds["g1"]["boosterRequests"] = new JArray(requests);
 	}
 
 	static void OtherPlayer(string id, string guildId)
