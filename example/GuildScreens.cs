@@ -14,16 +14,20 @@ public static partial class Example
 	static void GuildContent()
 	{
 		GuildController c = GuildController.Instance;
+		var content = new GameObject("GuildContent");
+		content.SetActive(false);
+		Object.DontDestroyOnLoad(content);
 		c.heartBeatPeriodInSeconds = 30;
 		c.maximumSize = 30;
 		c.maxMessagesToShow = 50;
 		c.numberOfBoostersToRequest = 5;
+		SetConfigId(c, "guild_controller");
+		// The guild duel's arena (a config resource of its own, as the dungeons are).
+		c.dungeon = Child(content, "GuildDuelDungeon").AddComponent<PVPDungeon>();
+		SetConfigId(c.dungeon, "guild_duel");
 		c.memberStars = new[] { new Sprite(), new Sprite(), new Sprite(), new Sprite() };
 
 		// The English localisation package the content download loads (an empty look-up: every text is its tag), and its font.
-		var content = new GameObject("GuildContent");
-		content.SetActive(false);
-		Object.DontDestroyOnLoad(content);
 		LocalisationPackage english = Child(content, "English").AddComponent<LocalisationPackage>();
 		english.language = english.languageString = "English";
 		english.font = OnDemand<OnDemandTextMeshProFont>("EnglishFont");

@@ -136,6 +136,14 @@ public class GuildScreenTests
 		});
 	}
 
+	// G20: a server config patch for the guild controller reaches its values when the boot applies the patches.
+	[Fact]
+	public void ServerPatchChangesTheGuildConfig()
+	{
+		Boot(() => Assert.Equal(12, Guilds.maximumSize),
+			() => World.ConfigPatches["guild_controller"] = new JArray { new JObject { ["op"] = "replace", ["path"] = "/maximumSize", ["value"] = 12 } });
+	}
+
 	/// <summary>Taps the guild on the map and then the chat tab.</summary>
 	static GuildInfoUI OpenChat()
 	{
@@ -180,13 +188,14 @@ public class GuildScreenTests
 	}
 
 	/// <summary>Boots a new device to the front end (as StartTests does), runs the job, and tears down.</summary>
-	internal static void Boot(Action job)
+	internal static void Boot(Action job, Action before = null)
 	{
 		string prefs = Path.Combine(Path.GetTempPath(), "GuildScreenTests-" + Guid.NewGuid().ToString("N") + ".json");
 		GuildJobTests.StartServer();
 		try
 		{
 			Engine.Reset();
+			if (before != null) before();
 			Example.Setup(prefs);
 			Run(() => Example.Log.Contains("GameFlow: FrontEnd"));
 			Example.Run(30);
