@@ -64,10 +64,10 @@ public class KongregateAPI
 		Raise(Kongregate.SWRVE_RESOURCES_UPDATED);
 	}
 
-	/// <summary>Starts the API once; later calls return the same one.</summary>
+	/// <summary>Starts the API once per run (an engine reset, a new run, drops its event pump); later calls return the same one.</summary>
 	public static KongregateAPI Initialize(long gameId, string apiKey)
 	{
-		if (api == null)
+		if (api == null || api.pump == null)
 			api = new KongregateAPI(gameId, apiKey);
 		return api;
 	}
