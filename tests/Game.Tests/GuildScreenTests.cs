@@ -140,7 +140,7 @@ public class GuildScreenTests
 	[Fact]
 	public void ServerPatchChangesTheGuildConfig()
 	{
-		Boot(() => Assert.Equal(12, Guilds.maximumSize),
+		Boot(() => { Run(() => Guilds.maximumSize == 12); Assert.Equal(12, Guilds.maximumSize); },
 			() => World.ConfigPatches["guild_controller"] = new JArray { new JObject { ["op"] = "replace", ["path"] = "/maximumSize", ["value"] = 12 } });
 	}
 
