@@ -111,6 +111,7 @@ public static partial class Example
 		MetaContent(prefabs, archetype);
 		ProgressContent();
 		BattleSetup(prefabs);
+		GuildContent();
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
@@ -125,6 +126,7 @@ public static partial class Example
 		}
 		MetaScreens();
 		ProgressScreens();
+		GuildScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.

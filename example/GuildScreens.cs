@@ -1,0 +1,149 @@
+// The guild screens of the frontend scene (GuildUI with its GuildInfoUI), as their prefabs held them: the parts the code
+// reads, the state graphs with the state and event names of GuildUI.cs/GuildInfoUI.cs, and the row prefabs they build.
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using HutongGames.PlayMaker;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static partial class Example
+{
+	// Called by Setup: the guild controller's inspector values.
+	static void GuildContent()
+	{
+		GuildController c = GuildController.Instance;
+		var content = new GameObject("GuildContent");
+		content.SetActive(false);
+		Object.DontDestroyOnLoad(content);
+		c.heartBeatPeriodInSeconds = 30;
+		c.maximumSize = 30;
+		c.maxMessagesToShow = 50;
+		c.numberOfBoostersToRequest = 5;
+		SetConfigId(c, "guild_controller");
+		// The guild duel's arena (a config resource of its own, as the dungeons are).
+		c.dungeon = Child(content, "GuildDuelDungeon").AddComponent<PVPDungeon>();
+		SetConfigId(c.dungeon, "guild_duel");
+		c.memberStars = new[] { new Sprite(), new Sprite(), new Sprite(), new Sprite() };
+
+		// The English localisation package the content download loads (an empty look-up: every text is its tag), and its font.
+		LocalisationPackage english = Child(content, "English").AddComponent<LocalisationPackage>();
+		english.language = english.languageString = "English";
+		english.font = OnDemand<OnDemandTextMeshProFont>("EnglishFont");
+		Engine.AddResource("English", english.gameObject);
+		Engine.AddResource("EnglishFont", ScriptableObject.CreateInstance<TMPro.TextMeshProFont>());
+		LocalisationManager.Instance.packageInfos = new List<LocalisationManager.LocalisationPackageInfo>
+		{
+			new LocalisationManager.LocalisationPackageInfo { language = "English", languageString = "English", package = OnDemand<OnDemandGameObject>("English") }
+		};
+
+		// One booster (feeder card) to give and get in the guild, and the reward row that shows one.
+		c.giftPointsPerRarity = new List<int> { 1, 2, 4, 8, 16 };
+		FeederCard booster = Child(content, "FireBooster").AddComponent<FeederCard>();
+		booster.Element = Card.ECardElement.Fire;
+		SetConfigId(booster, "fire_booster");
+		ConfigResourceManager.Instance.resources.Add(booster);
+		Globals.Instance.feederCardRewardUIPrefab = Part<FeederCardButton>(content, "FeederCardReward").gameObject;
+		Globals.Instance.feederCardRewardUIPrefab.AddComponent<Button>();
+
+		// The card manager's element art (the booster buttons tint by element).
+		if (CardManager.Instance == null)
+			Build("CardManager", null, go => go.GetComponent<CardManager>().ElementSprites = System.Enum.GetValues(typeof(Card.ECardElement)).Cast<object>()
+				.Select(e => new CardManager.ElementalSprites { ElementIcon = new Sprite() }).ToArray(), typeof(CardManager));
+	}
+
+	/// <summary>An on-demand reference to the asset of that name (the start's Resources hold it).</summary>
+	static T OnDemand<T>(string name) where T : new()
+	{
+		var r = new T();
+		typeof(T).BaseType.GetField("name", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(r, name);
+		return r;
+	}
+
+	// Called by FrontEndScene: GuildUI and its GuildInfoUI.
+	static void GuildScreens()
+	{
+		var prefabs = new GameObject("GuildPrefabs");
+		prefabs.SetActive(false);
+		var crestSprite = new Sprite();
+		Engine.AddResource("GuildCrestIcon", crestSprite);
+		var crestIcon = OnDemand<OnDemandSprite>("GuildCrestIcon");
+
+		var go = new GameObject("GuildUI");
+		go.SetActive(false);
+		Machine(go, Graph("GuildUI", "Active", new[] { "OpenGuild", "JoinGuild", "SearchGuild", "CreateGuild" },
+			S("JoinGuild", "Back", "Inactive"), S("SearchGuild", "Back", "JoinGuild"), S("CreateGuild", "Back", "JoinGuild", "GuildCreated", "OpenGuild"), S("OpenGuild", "Back", "Inactive")));
+		go.AddComponent<StateLog>();
+		GuildUI ui = go.AddComponent<GuildUI>();
+		ui.crestIcons = new List<OnDemandSprite> { crestIcon };
+		ui.crestBackgrounds = new List<Sprite> { new Sprite() };
+		ui.crestBackgroundBorders = new List<Sprite> { new Sprite() };
+		ui.crestBackgroundColours = new List<Color> { Color.white };
+		ui.guildCrestPrefab = Part<GuildCrest>(prefabs, "GuildCrest").gameObject;
+		ui.guildButtonPrefab = Part<GuildButton>(prefabs, "GuildButton").gameObject;
+
+		var info = Child(go, "GuildInfo");
+		Machine(info, Graph("GuildInfo", "Inactive", new[] { "OpenGuild", "Chat", "InvitePlayers", "JoinGuild", "CreateGuild", "SearchGuild" },
+			S("GuildHub", "Manage", "Manage", "Back", "Inactive"), S("Chat", "Back", "Inactive"), S("Manage", "Save", "GuildHub", "Back", "GuildHub"),
+			S("InvitePlayers", "Back", "GuildHub"), S("JoinGuild", "Back", "Inactive", "Deny", "Inactive"), S("CreateGuild", "Back", "Inactive"),
+			S("SearchGuild", "Back", "GuildHub")));
+		info.AddComponent<StateLog>();
+		GuildInfoUI infoUI = info.AddComponent<GuildInfoUI>();
+		infoUI.guildUI = ui;
+		infoUI.guildMemberButtonPrefab = Part<GuildMemberButton>(prefabs, "GuildMemberButton").gameObject;
+		infoUI.guildInviteButtonPrefab = Part<GuildInviteButton>(prefabs, "GuildInviteButton").gameObject;
+		infoUI.requestBoosterButtonPrefab = Part<GuildBoosterButton>(prefabs, "GuildBoosterButton").gameObject;
+		infoUI.requestBoosterButtonPrefab.AddComponent<Button>();
+		infoUI.neutralChatPrefab = Part<GuildChatElement>(prefabs, "NeutralChat").gameObject;
+		infoUI.playerChatPrefab = Part<GuildChatElement>(prefabs, "PlayerChat").gameObject;
+		infoUI.infoChatPrefab = Part<GuildInfoMessageUI>(prefabs, "InfoChat").gameObject;
+		infoUI.requestJoinPrefab = Part<GuildJoinRequestMessageUI>(prefabs, "JoinRequest").gameObject;
+		infoUI.boosterDonorPrefab = Part<Text>(prefabs, "BoosterDonor").gameObject;
+		infoUI.requestBoosterPrefab = Part<GuildBoosterRequestMessageUI>(prefabs, "BoosterRequest").gameObject;
+		var duel = Child(prefabs, "GuildDuel");
+		Machine(duel, Graph("GuildDuel", "ChooseOpponent", new string[0],
+			S("ChooseOpponent", "ChooseTeam", "ChooseTeam", "Back", "Inactive"), S("ChooseTeam", "Back", "ChooseOpponent")));
+		GuildDuelUI duelUI = duel.AddComponent<GuildDuelUI>();
+		duelUI.guildDuelMemberButtonPrefab = Part<GuildDuelMemberButton>(prefabs, "GuildDuelMemberButton").gameObject;
+		Blank(duelUI, 0);
+		infoUI.guildDuelPrefab = duel;
+		Blank(infoUI, 0);
+		ui.guildInfo = infoUI;
+		Blank(ui, 0);
+		go.SetActive(true);
+	}
+
+	/// <summary>A prefab part: the component on a child of root, its own parts blank.</summary>
+	static T Part<T>(GameObject root, string name) where T : Component
+	{
+		T c = Child(root, name).AddComponent<T>();
+		Blank(c, 0);
+		return c;
+	}
+
+	// A screen graph: Inactive goes to the first state on Activate; every other state takes the shared events to the state of
+	// that name; each state's own edges (event, state, ...) come first; Quit leaves from anywhere.
+	static Fsm Graph(string name, string first, string[] shared, params FsmState[] own)
+	{
+		var states = new List<FsmState> { new FsmState("Inactive", T("Activate", first)) };
+		foreach (FsmState s in own)
+		{
+			FsmState known = states.FirstOrDefault(x => x.Name == s.Name);
+			if (known != null) { known.Transitions = known.Transitions.Concat(s.Transitions).ToArray(); continue; }
+			states.Add(s);
+		}
+		if (!states.Any(s => s.Name == first)) states.Add(new FsmState(first));
+		foreach (FsmState s in states)
+			if (s.Name != "Inactive" || name == "GuildInfo")
+				s.Transitions = s.Transitions.Concat(shared.Select(e => T(e, e == "OpenGuild" && name == "GuildInfo" ? "GuildHub" : e))).ToArray();
+		return new Fsm { Name = name, StartState = "Inactive", States = states.ToArray(), GlobalTransitions = new[] { T("Quit", "Inactive"), T("Deactivate", "Inactive") } };
+	}
+
+	static FsmState S(string name, params string[] edges)
+	{
+		var t = new List<FsmTransition>();
+		for (int i = 0; i < edges.Length; i += 2) t.Add(T(edges[i], edges[i + 1]));
+		return new FsmState(name, t.ToArray());
+	}
+}

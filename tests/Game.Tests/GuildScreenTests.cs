@@ -1,0 +1,216 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// The guild jobs of shared/survey/guild.md section 1 that start on the guild screens, each from the handler a tap calls.
+[Collection("Engine")]
+public class GuildScreenTests
+{
+	static GuildController Guilds { get { return GuildController.Instance; } }
+	static GuildUI UI { get { return GuildUI.Instance; } }
+	static GameServer.World World { get { return GameServer.Server.World; } }
+	static string Me { get { return Session.Instance.PlayerId; } }
+
+	// G1: tapping the guild on the map opens GuildUI on the player's guild: its hub with a row per member.
+	[Fact]
+	public void GuildTapOpensThePlayersGuild()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			Run(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+			Assert.Equal("OpenGuild", UI.SM.CurrentState);
+			Assert.Equal("Ravens", UI.guildInfo.Guild.name);
+			Run(() => false, 2);
+			Assert.Equal(2, UI.guildInfo.guildMemberList.GetComponentsInChildren<GuildMemberButton>().Length);
+		});
+	}
+
+	// G5: without a guild the screen lists the guilds to join; the join button of a row joins it and opens it.
+	[Fact]
+	public void JoinButtonOfAListedGuildJoinsIt()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", "p2");
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			Run(() => UI.SM.CurrentState == "JoinGuild");
+			GuildButton row = UI.guildList.GetComponentsInChildren<GuildButton>().Single();
+			Assert.Equal("Ravens", row.title.text);
+			row.joinButton.onClick.Invoke();
+			Run(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+			Assert.Equal("g1", World.Players[Me].GuildId);
+			Assert.Equal("g1", UI.guildInfo.Guild.id);
+		});
+	}
+
+	// G7: the leader edits the guild in Manage; Save sends the edit with the new membership type.
+	[Fact]
+	public void ManageThenSaveSendsTheEdit()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			World.Players[Me].Data["guildPosition"] = "Leader";
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			Run(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+			UI.guildInfo.SM.SendEvent("Manage");
+			UI.NextMembershipType();
+			UI.guildInfo.SM.SendEvent("Save");
+			JObject args = Sent("guild_edit");
+			Assert.Equal("g1", (string)args["guildId"]);
+			Assert.Equal("Approval", (string)args["access_type"]);
+		});
+	}
+
+	// G3: the heartbeat (every heartBeatPeriodInSeconds) takes the count of active members from the server.
+	[Fact]
+	public void HeartbeatCountsTheActiveMembers()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			Run(() => Guilds.ActiveMembers == 2);
+			OtherPlayer("p3", "g1"); // no pull comes: only a heartbeat tells of the third
+			Run(() => Guilds.ActiveMembers == 3, 1200);
+			Assert.Equal(3, Guilds.ActiveMembers);
+		});
+	}
+
+	// G9: a join request shows in the guild chat; its accept button tells the server and the row goes.
+	[Fact]
+	public void AcceptButtonOfAJoinRequest()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			World.Players[Me].Data["guildPosition"] = "Leader";
+			World.Guilds["g1"]["joinRequests"] = new JArray { new JObject { ["playerId"] = "p3", ["playerName"] = "Cole", ["chatTimeStamp"] = 0 } };
+			GuildInfoUI info = OpenChat();
+			GuildJoinRequestMessageUI row = info.chatHistoryItems.GetComponentsInChildren<GuildJoinRequestMessageUI>().Single();
+			row.acceptButton.onClick.Invoke();
+			Assert.Equal("p3", (string)Sent("guild_accept_join_request")["requesting_player_id"]);
+			Run(() => row == null);
+			Assert.Empty(Guilds.JoinRequestChatItems);
+		});
+	}
+
+	// G15: the donate button of a guildmate's booster request opens the window of fitting boosters; a tap gives one.
+	[Fact]
+	public void DonateABoosterToAGuildmate()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			Requests(new JObject { ["id"] = "r1", ["playerId"] = "p2", ["element"] = "Fire", ["donations"] = new JArray() });
+			FeederCard booster = ConfigResourceManager.Instance.GetResource<FeederCard>("fire_booster");
+			Session.Instance.Player.AddFeederCard(booster, false, 1, false);
+			GuildInfoUI info = OpenChat();
+			info.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().Single().donateButton.onClick.Invoke();
+			info.donateBoosterList.GetComponentInChildren<Button>().onClick.Invoke();
+			JObject args = Sent("guild_donate_booster_card");
+			Assert.Equal("r1", (string)args["request_id"]);
+			Assert.Equal("fire_booster", (string)args["booster_id"]);
+			Assert.DoesNotContain(booster, Session.Instance.Player.FeederCards);
+		});
+	}
+
+	// G16: opening the chat collects the boosters guildmates gave to the player's request.
+	[Fact]
+	public void ChatCollectsDonatedBoosters()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			var donation = new JObject { ["boosterId"] = "fire_booster", ["playerId"] = "p2", ["collected"] = false };
+			Requests(new JObject { ["id"] = "r1", ["playerId"] = Me, ["element"] = "Fire", ["donations"] = new JArray { donation } });
+			OpenChat();
+			Assert.Equal("g1", (string)Sent("guild_collect_booster_card_donation")["guildId"]);
+			Assert.Equal("fire_booster", Session.Instance.Player.FeederCards.Single().Id);
+		});
+	}
+
+	// G20: a server config patch for the guild controller reaches its values when the boot applies the patches.
+	[Fact]
+	public void ServerPatchChangesTheGuildConfig()
+	{
+		Boot(() => { Run(() => Guilds.maximumSize == 12); Assert.Equal(12, Guilds.maximumSize); },
+			() => World.ConfigPatches["guild_controller"] = new JArray { new JObject { ["op"] = "replace", ["path"] = "/maximumSize", ["value"] = 12 } });
+	}
+
+	/// <summary>Taps the guild on the map and then the chat tab.</summary>
+	static GuildInfoUI OpenChat()
+	{
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+		Run(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+		UI.guildInfo.SM.SendEvent("Chat");
+		Run(() => false, 2);
+		return UI.guildInfo;
+	}
+
+	static void Requests(params JObject[] requests)
+	{
+		foreach (JObject r in requests) { r["timeStamp"] = 0; r["chatTimeStamp"] = 0; }
+		World.Guilds["g1"]["boosterRequests"] = new JArray(requests);
+	}
+
+	static void OtherPlayer(string id, string guildId)
+	{
+		var data = new JObject { ["id"] = id, ["name"] = "Bree", ["fameLevel"] = 1, ["language"] = "English", ["blockInvites"] = false, ["guildPosition"] = "Member" };
+		World.Players[id] = new GameServer.PlayerRecord { Id = id, GuildId = guildId, Data = data, Pit = new JObject { ["score"] = 0 } };
+	}
+
+	/// <summary>A guild on the server with these members (the player among them by Me; others are made).</summary>
+	static void OtherGuild(string id, string name, params string[] members)
+	{
+		World.Guilds[id] = new JObject { ["id"] = id, ["name"] = name, ["motto"] = "", ["crestBG"] = 0, ["crestIcon"] = 0, ["crestBGColor"] = 0, ["language"] = "English",
+			["minFameLevel"] = 0, ["accessType"] = "Open", ["arenaScore"] = 0, ["members"] = new JArray(), ["messages"] = new JArray(), ["joinRequests"] = new JArray() };
+		foreach (string m in members)
+		{
+			if (m == Me) { World.Players[m].GuildId = id; World.Players[m].Data["guildId"] = id; }
+			else OtherPlayer(m, id);
+		}
+	}
+
+	/// <summary>The args of the last command of that name the server got (waiting for it to be sent).</summary>
+	static JObject Sent(string cmd)
+	{
+		Func<JObject> last = () => { lock (World) return World.Commands.LastOrDefault(c => (string)c["cmd"] == cmd); };
+		Run(() => last() != null);
+		Assert.NotNull(last());
+		return (JObject)last()["args"];
+	}
+
+	/// <summary>Boots a new device to the front end (as StartTests does), runs the job, and tears down.</summary>
+	internal static void Boot(Action job, Action before = null)
+	{
+		string prefs = Path.Combine(Path.GetTempPath(), "GuildScreenTests-" + Guid.NewGuid().ToString("N") + ".json");
+		GuildJobTests.StartServer();
+		try
+		{
+			Engine.Reset();
+			if (before != null) before();
+			Example.Setup(prefs);
+			Run(() => Example.Log.Contains("GameFlow: FrontEnd"));
+			Example.Run(30);
+			job();
+		}
+		finally
+		{
+			Engine.Reset();
+			GameServer.Server.Stop();
+			File.Delete(prefs);
+		}
+	}
+
+	internal static void Run(Func<bool> done, int frames = 600)
+	{
+		Example.Run(frames, done);
+	}
+}
