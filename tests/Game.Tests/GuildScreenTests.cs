@@ -157,7 +157,7 @@ public class GuildScreenTests
 	static void Requests(params JObject[] requests)
 	{
 		foreach (JObject r in requests) { r["timeStamp"] = 0; r["chatTimeStamp"] = 0; }
-		World.Guilds["g1"]["boosterRequests"] = new JArray(requests);
+		World.Guilds["g1"]["boosterCardRequests"] = new JArray(requests);
 	}
 
 	static void OtherPlayer(string id, string guildId)
