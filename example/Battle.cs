@@ -1,6 +1,6 @@
-// The start's core loop content: one dungeon sequence with one dungeon (one room, one monster), the hero's combatant and
-// card, the DungeonFlow and DungeonCompletion graphs, the dungeon screen and team window of the front end, a map pin for
-// the sequence, and the battle scene "gff_hybrid_double_trouble" (Game + SynchronizedGame with its HUD prefabs).
+// The start's core loop content: one dungeon sequence with one dungeon (one room, one monster), the starting hero's combatant
+// and attack card, the DungeonFlow and DungeonCompletion graphs, the dungeon screen of the front end, a map pin for the sequence,
+// and the battle scene "gff_hybrid_double_trouble" (Game + SynchronizedGame with its HUD prefabs).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -20,7 +20,6 @@ public static partial class Example
 		resources.Add(attack);
 		Archetype hero = ArchetypeManager.Instance.initialArchetype;
 		hero.initialCards = new List<Card> { attack };
-		hero.gameObject.AddComponent<HealthData>().baseValueOffset = 60;
 		hero.combatantPrefab = Fighter(prefabs, "HeroCombatant", attack);
 		resources.Add(hero.combatantPrefab);
 		Combatant monster = Fighter(prefabs, "Monster", Attack(prefabs, "monster_attack", 5));
@@ -41,15 +40,7 @@ public static partial class Example
 		sequence.singlePlayer = true;
 		DungeonManager.Instance.dungeonSequences.Add(sequence);
 
-		Build("CardManager", null, go =>
-		{
-			var cards = go.GetComponent<CardManager>();
-			cards.ElementSprites = new CardManager.ElementalSprites[Enum.GetValues(typeof(Card.ECardElement)).Length];
-			for (int i = 0; i < cards.ElementSprites.Length; i++) cards.ElementSprites[i] = new CardManager.ElementalSprites();
-			cards.PerkIcons = new Sprite[Enum.GetValues(typeof(Card.ECardEffect)).Length];
-		}, typeof(CardManager));
 		Build("CardSpeeds", null, go => go.GetComponent<CardSpeeds>().SecondsPerNotch = 1f, typeof(CardSpeeds));
-		Build("SoundManager", null, null, typeof(SoundManager));
 		Build("BattleCrescendoManager", null, null, typeof(BattleCrescendoManager));
 		Machine(DungeonFlow.Instance.gameObject, new Fsm
 		{
@@ -67,22 +58,6 @@ public static partial class Example
 				new FsmState("ShowUI", T("Deactivate", "Inactive"), T("Restart", "DungeonCrawling")) },
 		}, null, typeof(DungeonCompletion));
 		Engine.RegisterScene("gff_hybrid_double_trouble", BattleScene);
-		Engine.RegisterScene("frontend", () => { FrontEndScene(); DungeonScreens(); });
-	}
-
-	static GameObject Inactive(string name)
-	{
-		var go = new GameObject(name);
-		go.SetActive(false);
-		return go;
-	}
-
-	// A scene's prefab: under an inactive root it never wakes; its copies do.
-	static GameObject Prefab(GameObject root, string name, params Type[] types)
-	{
-		GameObject go = Child(root, name);
-		foreach (Type t in types) Blank(go.AddComponent(t), 0);
-		return go;
 	}
 
 	// An attack card: the sequencer applies its child's damage to one enemy when the card is charged.
@@ -123,15 +98,18 @@ public static partial class Example
 		return c;
 	}
 
-	// The front end's dungeon screen (its own Inactive/Active machine), the team window and the map pin of the sequence.
+	// The front end's dungeon screen (its machine on the list's own object, as its screen code reads it from there) and the map
+	// pin of the sequence.
 	static void DungeonScreens()
 	{
 		FrontEnd frontEnd = FrontEnd.Instance;
-		Build("LetterBox", null, null, typeof(LetterBox));
 		GameObject screen = Build("Dungeons", Panel("Dungeons"), go =>
 		{
 			var ui = go.GetComponent<DungeonsUI>();
 			ui.chooseTeamItems.AddComponent<CanvasGroup>();
+			ui.ui.AddComponent<RectTransform>(); // hidden while a popup shows
+			ui.ui.AddComponent<CanvasGroup>();
+			ui.ui.AddComponent<UIShowHide>();
 			ui.dungeonScrollRect.AddComponent<ScrollRect>();
 			foreach (GameObject b in new[] { ui.normalButton, ui.eliteButton, ui.epicButton }) b.AddComponent<UIDesaturate>();
 			ui.battleButton.gameObject.AddComponent<Image>();
@@ -142,17 +120,6 @@ public static partial class Example
 		}, typeof(DungeonsUI));
 		frontEnd.dungeons = screen.GetComponent<StateMachine>();
 		frontEnd.dungeonsUI = screen.GetComponent<DungeonsUI>();
-		frontEnd.teamOrderWindow = Build("TeamOrderWindow", null, go =>
-		{
-			var team = go.GetComponent<TeamOrderWindow>();
-			foreach (GameObject panel in new[] { team.CollectionPanel, team.elementWheel })
-			{
-				panel.AddComponent<RectTransform>();
-				panel.AddComponent<UIShowHide>();
-			}
-			team.CollectionItemPrefab = Prefab(Inactive("FrontEndPrefabs"), "HeroItem", typeof(HeroCollectionItem), typeof(Button));
-			team.TeamItemPrefab = Prefab(team.CollectionItemPrefab.transform.parent.gameObject, "TeamItem", typeof(NewHeroTeamItem));
-		}, typeof(TeamOrderWindow)).GetComponent<TeamOrderWindow>();
 		var pin = Build("SequencePin", null, go => go.GetComponent<DungeonSequenceLocation>().dungeonSequence = sequence, typeof(DungeonSequenceLocation));
 		WorldMap.Instance.dungeonSequenceLocations.Add(pin.GetComponent<DungeonSequenceLocation>());
 	}

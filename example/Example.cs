@@ -60,9 +60,7 @@ public static partial class Example
 		Engine.RegisterScene("frontend", FrontEndScene);
 
 		// Prefabs sit under an inactive root: they never wake, their copies do.
-		var prefabs = new GameObject("Prefabs");
-		prefabs.SetActive(false);
-		Object.DontDestroyOnLoad(prefabs);
+		GameObject prefabs = ContentRoot;
 		Player player = Child(prefabs, "Player").AddComponent<Player>();
 		Archetype archetype = Child(prefabs, "Archetype").AddComponent<Archetype>();
 		SetConfigId(archetype, "initial_archetype");
@@ -108,9 +106,9 @@ public static partial class Example
 		Build("Session", SessionGraph(), go => go.GetComponent<Session>().sessionObjectPrefabs.Add(player.gameObject), typeof(StateLog), typeof(Session));
 		Build("GameFlow", GameFlowGraph(), null, typeof(StateLog), typeof(GameFlow));
 		Build("AsyncLevelLoader", null, null, typeof(AsyncLevelLoader));
+		BattleSetup(prefabs);
 		MetaContent(prefabs, archetype);
 		ProgressContent();
-		BattleSetup(prefabs);
 		GuildContent();
 	}
 
@@ -126,6 +124,7 @@ public static partial class Example
 		}
 		MetaScreens();
 		ProgressScreens();
+		DungeonScreens();
 		GuildScreens();
 	}
 
@@ -242,11 +241,39 @@ public static partial class Example
 		return false;
 	}
 
+	static GameObject Inactive(string name)
+	{
+		var go = new GameObject(name);
+		go.SetActive(false);
+		return go;
+	}
+
+	/// <summary>A prefab part: a child of root holding these components, each with its own parts blank.</summary>
+	static GameObject Prefab(GameObject root, string name, params Type[] types)
+	{
+		GameObject go = Child(root, name);
+		foreach (Type t in types) Blank(go.GetComponent(t) ?? go.AddComponent(t), 0);
+		return go;
+	}
+
+	static T Part<T>(GameObject root, string name) where T : Component
+	{
+		return Prefab(root, name, typeof(T)).GetComponent<T>();
+	}
+
 	static GameObject Child(GameObject parent, string name)
 	{
 		var go = new GameObject(name);
 		go.transform.SetParent(parent.transform, false);
 		return go;
+	}
+
+	/// <summary>An on-demand reference to the asset of that name (the start's Resources hold it).</summary>
+	static T OnDemand<T>(string name) where T : new()
+	{
+		var r = new T();
+		typeof(T).BaseType.GetField("name", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(r, name);
+		return r;
 	}
 
 	// A config resource's id is set in the editor; here a fixed one, so a second start finds the same hero.

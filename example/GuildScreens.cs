@@ -14,58 +14,30 @@ public static partial class Example
 	static void GuildContent()
 	{
 		GuildController c = GuildController.Instance;
-		var content = new GameObject("GuildContent");
-		content.SetActive(false);
-		Object.DontDestroyOnLoad(content);
 		c.heartBeatPeriodInSeconds = 30;
 		c.maximumSize = 30;
 		c.maxMessagesToShow = 50;
 		c.numberOfBoostersToRequest = 5;
 		SetConfigId(c, "guild_controller");
 		// The guild duel's arena (a config resource of its own, as the dungeons are).
-		c.dungeon = Child(content, "GuildDuelDungeon").AddComponent<PVPDungeon>();
+		c.dungeon = Content<PVPDungeon>("GuildDuelDungeon");
 		SetConfigId(c.dungeon, "guild_duel");
 		c.memberStars = new[] { new Sprite(), new Sprite(), new Sprite(), new Sprite() };
 
-		// The English localisation package the content download loads (an empty look-up: every text is its tag), and its font.
-		LocalisationPackage english = Child(content, "English").AddComponent<LocalisationPackage>();
-		english.language = english.languageString = "English";
-		english.font = OnDemand<OnDemandTextMeshProFont>("EnglishFont");
-		Engine.AddResource("English", english.gameObject);
-		Engine.AddResource("EnglishFont", ScriptableObject.CreateInstance<TMPro.TextMeshProFont>());
-		LocalisationManager.Instance.packageInfos = new List<LocalisationManager.LocalisationPackageInfo>
-		{
-			new LocalisationManager.LocalisationPackageInfo { language = "English", languageString = "English", package = OnDemand<OnDemandGameObject>("English") }
-		};
-
 		// One booster (feeder card) to give and get in the guild, and the reward row that shows one.
 		c.giftPointsPerRarity = new List<int> { 1, 2, 4, 8, 16 };
-		FeederCard booster = Child(content, "FireBooster").AddComponent<FeederCard>();
+		FeederCard booster = Content<FeederCard>("FireBooster");
 		booster.Element = Card.ECardElement.Fire;
 		SetConfigId(booster, "fire_booster");
 		ConfigResourceManager.Instance.resources.Add(booster);
-		Globals.Instance.feederCardRewardUIPrefab = Part<FeederCardButton>(content, "FeederCardReward").gameObject;
+		Globals.Instance.feederCardRewardUIPrefab = Part<FeederCardButton>(ContentRoot, "FeederCardReward").gameObject;
 		Globals.Instance.feederCardRewardUIPrefab.AddComponent<Button>();
-
-		// The card manager's element art (the booster buttons tint by element).
-		if (CardManager.Instance == null)
-			Build("CardManager", null, go => go.GetComponent<CardManager>().ElementSprites = System.Enum.GetValues(typeof(Card.ECardElement)).Cast<object>()
-				.Select(e => new CardManager.ElementalSprites { ElementIcon = new Sprite() }).ToArray(), typeof(CardManager));
-	}
-
-	/// <summary>An on-demand reference to the asset of that name (the start's Resources hold it).</summary>
-	static T OnDemand<T>(string name) where T : new()
-	{
-		var r = new T();
-		typeof(T).BaseType.GetField("name", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(r, name);
-		return r;
 	}
 
 	// Called by FrontEndScene: GuildUI and its GuildInfoUI.
 	static void GuildScreens()
 	{
-		var prefabs = new GameObject("GuildPrefabs");
-		prefabs.SetActive(false);
+		GameObject prefabs = Inactive("GuildPrefabs");
 		var crestSprite = new Sprite();
 		Engine.AddResource("GuildCrestIcon", crestSprite);
 		var crestIcon = OnDemand<OnDemandSprite>("GuildCrestIcon");
@@ -114,13 +86,6 @@ public static partial class Example
 		go.SetActive(true);
 	}
 
-	/// <summary>A prefab part: the component on a child of root, its own parts blank.</summary>
-	static T Part<T>(GameObject root, string name) where T : Component
-	{
-		T c = Child(root, name).AddComponent<T>();
-		Blank(c, 0);
-		return c;
-	}
 
 	// A screen graph: Inactive goes to the first state on Activate; every other state takes the shared events to the state of
 	// that name; each state's own edges (event, state, ...) come first; Quit leaves from anywhere.

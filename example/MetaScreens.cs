@@ -1,5 +1,6 @@
-// The start's meta content and screens: a starting hero with two cards, a hero for hire with one, a spare card, the card
-// graphics table, and the deck (CardManagement), tavern (TavernUI) and team (TeamOrderWindow) screens with their parts and graphs.
+// The start's meta content and screens: the heroes' levels and health, a hero for hire with one card, a spare card, the card
+// manager (graphics table and element art) and sound slots, and the deck (CardManagement), tavern (TavernUI) and team
+// (TeamOrderWindow) screens with their parts and graphs. The starting hero's combatant and card come from Battle.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,18 +14,18 @@ public static partial class Example
 {
 	static GameObject metaPrefabs;
 
-	/// <summary>The cards every meta job uses: the starting hero's two, the spare one and the hired hero's one (all Melee, neutral).</summary>
+	/// <summary>The cards the meta jobs use: the spare one and the hired hero's one (both Melee, neutral).</summary>
 	public static readonly List<Card> MetaCards = new List<Card>();
 
 	/// <summary>The hero the tavern offers for hire.</summary>
 	public static Archetype HireHero;
 
-	// Game content: cards, a second hero, the hire and train prices, the card graphics table (one blank entry per element and rarity).
+	// Game content: cards, a second hero, the hire and train prices, the card manager (one blank entry per element and rarity).
 	static void MetaContent(GameObject prefabs, Archetype initial)
 	{
 		metaPrefabs = prefabs;
 		MetaCards.Clear();
-		foreach (string id in new[] { "strike", "guard", "lunge", "bash" })
+		foreach (string id in new[] { "lunge", "bash" })
 		{
 			Card card = Child(prefabs, id).AddComponent<Card>();
 			SetConfigId(card, id);
@@ -42,11 +43,10 @@ public static partial class Example
 		{
 			a.elements.Add(Card.ECardElement.Neutral);
 			a.experienceLevels.baseValue = 100;
-			if (a.combatantPrefab == null) a.combatantPrefab = Child(prefabs, a.name + "Combatant").AddComponent<Combatant>();
 			(a.GetComponent<HealthData>() ?? a.gameObject.AddComponent<HealthData>()).baseValueOffset = 100;
 		}
-		initial.initialCards.AddRange(MetaCards.Take(2));
-		HireHero.initialCards.Add(MetaCards[3]);
+		HireHero.combatantPrefab = Child(prefabs, "Hero2Combatant").AddComponent<Combatant>();
+		HireHero.initialCards.Add(MetaCards[1]);
 		ConfigResourceManager.Instance.resources.AddRange(MetaCards.Cast<MonoBehaviour>().Concat(new[] { HireHero }));
 		ArchetypeManager.Instance.archetypes.Add(HireHero);
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
@@ -63,8 +63,10 @@ public static partial class Example
 			cards.rarityIcons.Add(new CardManager.RarityIcons { filledIcons = new List<Sprite>() });
 		}
 		cards.CardTypeGraphics = new Sprite[Enum.GetValues(typeof(Card.ECardTypeIcon)).Length];
+		cards.PerkIcons = new Sprite[Enum.GetValues(typeof(Card.ECardEffect)).Length];
 		cards.ElementSprites = Enum.GetValues(typeof(Card.ECardElement)).Cast<object>().Select(e => new CardManager.ElementalSprites
 		{
+			ElementIcon = new Sprite(), // the booster buttons tint by element
 			CardGraphics = new CardManager.CardGraphics
 			{
 				SpeedBorder = new Sprite[3],
@@ -91,14 +93,18 @@ public static partial class Example
 		tavern.archetypeItemPrefab = HeroItem("TavernHero").gameObject;
 		tavern.hireHeroPrefab = tavern.trainHeroPrefab = TrainDialog();
 
-		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
-		team.CollectionItemPrefab = HeroItem("TeamHero").gameObject;
-		team.TeamItemPrefab = MetaPrefab("TeamSlot", typeof(NewHeroTeamItem));
-		foreach (GameObject panel in new[] { team.CollectionPanel, team.elementWheel })
+		// The team window, as a dungeon and the team choice show it.
+		FrontEnd.Instance.teamOrderWindow = Build("TeamOrderWindow", null, go =>
 		{
-			panel.AddComponent<RectTransform>();
-			panel.AddComponent<UIShowHide>();
-		}
+			var team = go.GetComponent<TeamOrderWindow>();
+			team.CollectionItemPrefab = HeroItem("TeamHero").gameObject;
+			team.TeamItemPrefab = MetaPrefab("TeamSlot", typeof(NewHeroTeamItem));
+			foreach (GameObject panel in new[] { team.CollectionPanel, team.elementWheel })
+			{
+				panel.AddComponent<RectTransform>();
+				panel.AddComponent<UIShowHide>();
+			}
+		}, typeof(TeamOrderWindow)).GetComponent<TeamOrderWindow>();
 	}
 
 	// A screen's graph: starts in its first state; the global transitions lead from any state.
@@ -107,14 +113,10 @@ public static partial class Example
 		return new Fsm { Name = name, StartState = states[0].Name, States = states, GlobalTransitions = global };
 	}
 
-	// A prefab's root under the prefab holder, its game scripts blanked and working.
+	// A UI prefab's root under the prefab holder, its game scripts blanked and working.
 	static GameObject MetaPrefab(string name, params Type[] types)
 	{
-		GameObject go = Child(metaPrefabs, name);
-		go.AddComponent<RectTransform>();
-		foreach (Type t in types)
-			Blank(go.GetComponent(t) ?? go.AddComponent(t), 0);
-		return go;
+		return Prefab(metaPrefabs, name, new[] { typeof(RectTransform) }.Concat(types).ToArray());
 	}
 
 	static GameObject CardButtonPrefab()

@@ -1,5 +1,5 @@
-// The start's progress screens: what the front end checks on every frame (profile, letterbox, guild, daily quests) and the
-// screens and content the progress jobs open from it.
+// The start's progress screens: what the front end checks on every frame (profile, letterbox, daily quests; the guild screen
+// is in GuildScreens.cs) and the screens and content the progress jobs open from it; the language packages.
 using System;
 using System.Linq;
 using HutongGames.PlayMaker;
@@ -12,27 +12,9 @@ public static partial class Example
 	// Added to the frontend scene: the screens that QuestUI.CanShow, DailyQuestsUI.CanShow and WorldMap.Update look at.
 	static void ProgressScreens()
 	{
-		// The dungeon list's machine is on the list's own object, as its screen code reads it from there.
-		FrontEnd frontEnd = FrontEnd.Instance;
-		Machine(frontEnd.dungeonsUI.gameObject, Panel("Dungeons"));
-		frontEnd.dungeons = frontEnd.dungeonsUI.GetComponent<StateMachine>();
 		new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
 		foreach (Type t in new[] { typeof(PlayerProfileUI), typeof(LetterBox), typeof(DailyQuestsUI) })
 			Build(t.Name, Panel(t.Name), null, t);
-		// The guild screen's info panel has its own machine, its parts, and the booster request button it lists once per element.
-		Build("GuildUI", Panel("GuildUI"), go =>
-		{
-			GuildInfoUI info = go.GetComponent<GuildUI>().guildInfo;
-			Machine(info.gameObject, Panel("GuildInfo"));
-			info.SM = info.GetComponent<StateMachine>();
-			Blank(info, 0);
-			Blank(info.memberInfo, 0);
-			Blank(info.guildDuel, 0);
-			var booster = info.requestBoosterButtonPrefab.AddComponent<GuildBoosterButton>();
-			booster.enabled = false;
-			Blank(booster, 1);
-			info.requestBoosterButtonPrefab.AddComponent<Button>();
-		}, typeof(GuildUI));
 	}
 
 	// The world map's buildings: one per front-end location a tap or an intro reaches, each with its lock look's parts, under the map.
@@ -54,14 +36,20 @@ public static partial class Example
 		}
 	}
 
-	// Added to the first scene: the English language package (no texts: a tag reads as itself).
+	// Added to the first scene: the language packages the content download loads and the settings offer (no texts: a tag reads
+	// as itself), each with its font, as assets of the start's Resources.
 	static void ProgressContent()
 	{
-		LocalisationPackage english = Content<LocalisationPackage>("English");
-		english.language = english.languageString = "English";
-		var info = new LocalisationManager.LocalisationPackageInfo { language = "English", languageString = "English", package = new OnDemandGameObject() };
-		info.package.SetReference(english.gameObject);
-		LocalisationManager.Instance.packageInfos.Add(info);
+		foreach (string language in new[] { "English", "French" })
+		{
+			LocalisationPackage package = Content<LocalisationPackage>(language);
+			package.language = package.languageString = language;
+			package.font = OnDemand<OnDemandTextMeshProFont>(language + "Font");
+			Engine.AddResource(language, package.gameObject);
+			Engine.AddResource(language + "Font", ScriptableObject.CreateInstance<TMPro.TextMeshProFont>());
+			LocalisationManager.Instance.packageInfos.Add(new LocalisationManager.LocalisationPackageInfo
+				{ language = language, languageString = language, package = OnDemand<OnDemandGameObject>(language) });
+		}
 		// The progress popups, one per event type (ProgressEvents.EventType order), each with its machine first, so it has started
 		// when the popup's Start sends Activate.
 		foreach (Type t in new[] { typeof(ProgressEventUI), typeof(ProgressEventUI), typeof(ProgressEventLocationUI), typeof(ProgressEventHeroLevelUpUI),
@@ -74,7 +62,7 @@ public static partial class Example
 			ProgressEvents.Instance.eventSprites.Add(null);
 		}
 		// The rating prompt, asked for once the first dungeon is won with one hero.
-		Onboarding.OnboardingManager.Instance.dungeonToAllowRating = Content<Dungeon>("FirstDungeon");
+		Onboarding.OnboardingManager.Instance.dungeonToAllowRating = sequence.dungeons[0];
 		Onboarding.OnboardingManager.Instance.numArchetypesToAllowRating = 1;
 		RatingPrompt prompt = Content<RatingPrompt>("RatingPrompt");
 		Blank(prompt, 0);
@@ -82,24 +70,28 @@ public static partial class Example
 		// The hero whose ownership unlocks bounties: the first one.
 		BountyManager.Instance.BountyOnboardingArchetype = ArchetypeManager.Instance.initialArchetype;
 		BountyLoot.Instance.BountyOnboardingStep = Content<Onboarding.InstantCompleteStep>("BountyIntro");
-		// The element table that colours cards and boosters (one blank entry per element), unless the meta content brought one.
-		if (CardManager.Instance == null)
-			Build("CardManager", null, go => go.GetComponent<CardManager>().ElementSprites = Enum.GetValues(typeof(Card.ECardElement)).Cast<object>()
-				.Select(e => new CardManager.ElementalSprites()).ToArray(), typeof(CardManager));
 	}
 
 	static GameObject contentRoot;
 
-	/// <summary>Game content as a prefab: a component on a new object under an inactive root kept across scenes, with a new config id.</summary>
+	/// <summary>The root of the start's game content and prefabs: inactive (they never wake, their copies do), kept across scenes.</summary>
+	static GameObject ContentRoot
+	{
+		get
+		{
+			if (contentRoot == null)
+			{
+				contentRoot = Inactive("Content");
+				Object.DontDestroyOnLoad(contentRoot);
+			}
+			return contentRoot;
+		}
+	}
+
+	/// <summary>Game content as a prefab: a component on a new object under the content root, with a new config id.</summary>
 	public static T Content<T>(string name) where T : Component
 	{
-		if (contentRoot == null)
-		{
-			contentRoot = new GameObject("Content");
-			contentRoot.SetActive(false);
-			Object.DontDestroyOnLoad(contentRoot);
-		}
-		return Content<T>(Child(contentRoot, name));
+		return Content<T>(Child(ContentRoot, name));
 	}
 
 	/// <summary>A component of game content added to an object, with a new config id.</summary>

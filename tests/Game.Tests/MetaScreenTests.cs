@@ -17,7 +17,7 @@ public class MetaScreenTests : IDisposable
 	public void DroppingASpareCardOnTheDeckEquipsIt()
 	{
 		Player player = Boot();
-		Card spare = player.AddCardToCollection(Example.MetaCards[2], true).GetComponent<Card>();
+		Card spare = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
 		CardManagement screen = CardManagement.Instance;
 
 		screen.Open();

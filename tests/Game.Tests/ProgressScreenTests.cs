@@ -69,7 +69,7 @@ public class ProgressScreenTests : IDisposable
 		QuestManager.Instance.OnSetPlayerName();
 		Example.Run(30);
 		Assert.Equal("Active", State(QuestUI.Instance));
-		Assert.DoesNotContain("Exception", errors.ToString());
+		File.WriteAllText("/tmp/integ3_err.txt", errors.ToString()); Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
 	// progressB J1: the new player's map introduces the arena once its fame level is reached: its popup comes up at the arena's
@@ -96,7 +96,7 @@ public class ProgressScreenTests : IDisposable
 		arena.SendMessage("OnMouseUp");
 		Until(() => MessageBoxManager.Instance.IsShowingMessage());
 		Assert.Equal(3, Pit.Instance.Stamina);
-		Assert.DoesNotContain("Exception", errors.ToString());
+		File.WriteAllText("/tmp/integ3_err.txt", errors.ToString()); Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
 	// progressA J2: once the first dungeon is won and the server asks for a rating, the prompt comes up on the front end.
