@@ -1,46 +1,24 @@
 using System;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using GameServer;
 using Newtonsoft.Json.Linq;
-using UnityEngine;
 using Xunit;
+using static StartHelpers;
 
 // The core loop from the program's start: from the front end's map into the first dungeon, its battle won, back to the front end.
 [Collection("Engine")]
 public class BattleFromStartTests : IDisposable
 {
-	readonly string prefs = Path.Combine(Path.GetTempPath(), "BattleFromStartTests-" + Guid.NewGuid().ToString("N") + ".json");
+	readonly string prefs = NewPrefs("BattleFromStartTests");
 
 	public BattleFromStartTests()
 	{
-		Server.Start();
-		Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
-		Engine.Reset();
-		Example.Setup(prefs);
-		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
-		Example.Run(30);
+		Boot(prefs, () => Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 });
 	}
 
 	public void Dispose()
 	{
-		Engine.Reset();
-		Server.Stop();
-		File.Delete(prefs);
-	}
-
-	static void Until(Func<bool> done)
-	{
-		var clock = Stopwatch.StartNew();
-		Example.Run(0, () => done() || clock.Elapsed.TotalSeconds > 20);
-		Assert.True(done());
-	}
-
-	static JObject Sent(string cmd)
-	{
-		Until(() => Server.World.Commands.ToArray().Any(c => (string)c["cmd"] == cmd));
-		return (JObject)Server.World.Commands.ToArray().Last(c => (string)c["cmd"] == cmd)["args"];
+		Stop(prefs);
 	}
 
 	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
@@ -10,17 +8,16 @@ using Prime31;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static StartHelpers;
 
 // The boot area's jobs (survey boot.md section 1), each from the entry the game calls, against the server stand-in.
 public class BootJobTests : IDisposable
 {
-	readonly string prefs = Path.Combine(Path.GetTempPath(), "BootJobTests-" + Guid.NewGuid().ToString("N") + ".json");
+	readonly string prefs = NewPrefs("BootJobTests");
 
 	public void Dispose()
 	{
-		Engine.Reset();
-		Server.Stop();
-		File.Delete(prefs);
+		Stop(prefs);
 	}
 
 	// J2: the 5-minute keep-alive regenerates the session; a pause and resume reconnects and sends a heartbeat.
@@ -29,13 +26,14 @@ public class BootJobTests : IDisposable
 	{
 		Boot();
 		Engine.Step(300f);
-		Until(() => Sent("v1/player/regeneratesession") != null);
-		Assert.Equal(Session.Instance.SessionKey, Sent("v1/player/regeneratesession").Get("sessionKey"));
+		Until(() => Requested("v1/player/regeneratesession") != null);
+		Assert.Equal(Session.Instance.SessionKey, Requested("v1/player/regeneratesession").Get("sessionKey"));
 
 		Engine.SendToAll("OnApplicationPause", true);
 		Engine.Step(0.1f);
+		int before = Server.Requests.Count;
 		Engine.SendToAll("OnApplicationPause", false);
-		Until(() => Sent("v1/player/heartbeat") != null);
+		Until(() => States("Session").Last() == "LoggedIn" && Server.Requests.Skip(before).Any(r => r.Path == "v1/player/heartbeat"));
 		Assert.Equal(new[] { "Paused", "Reconnect", "LoggedIn" }, States("Session").Skip(States("Session").Length - 3));
 	}
 
@@ -80,7 +78,7 @@ public class BootJobTests : IDisposable
 	{
 		Boot();
 		Assert.True(ContentDownloader.Instance.Initialised);
-		Assert.NotNull(Sent("bundle_sizes.json"));
+		Assert.NotNull(Requested("bundle_sizes.json"));
 		ContentDownloader.Instance.remoteBundles.Add("j5_heroes");
 		Assert.False(ContentDownloader.Instance.AllDownloaded);
 		ContentDownloader.Instance.DownloadAll();
@@ -147,7 +145,7 @@ public class BootJobTests : IDisposable
 	{
 		Boot();
 		foreach (string pull in new[] { "v1/player/stamina", "v1/player/missions", "v1/player/shop", "v1/player/pit", "v1/player/catacombs", "v1/inbox/get", "v1/player/bounties" })
-			Assert.NotNull(Sent(pull));
+			Assert.NotNull(Requested(pull));
 
 		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Tavern);
 		Assert.True(WorldMap.Instance.Tavern);
@@ -205,15 +203,15 @@ public class BootJobTests : IDisposable
 	public void ANameChangeIsShownAndSentToTheServer()
 	{
 		Boot();
-		var go = Example.Build("PlayerProfileUI", Example.Panel("PlayerProfileUI"), null, typeof(TouchScreenKeyboardWrapper), typeof(PlayerProfileUI));
-		go.GetComponent<PlayerProfileUI>().ChangeName();
-		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(go.GetComponent<TouchScreenKeyboardWrapper>());
+		var wrapper = Example.Build("Keyboard", null, null, typeof(TouchScreenKeyboardWrapper)).GetComponent<TouchScreenKeyboardWrapper>();
+		PlayerProfileUI.Instance.ChangeName();
+		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wrapper);
 		keyboard.text = "Aldric";
 		keyboard.active = false;
 		keyboard.done = true;
 		Until(() => (string)Server.World.Players[Session.Instance.PlayerId].Data["name"] == "Aldric");
 
-		Assert.Equal("Aldric", go.GetComponent<PlayerProfileUI>().nickname.text);
+		Assert.Equal("Aldric", PlayerProfileUI.Instance.nickname.text);
 	}
 
 	// J15: the arena asks the server for matches and keeps the opponents that field at least two heroes.
@@ -274,6 +272,7 @@ public class BootJobTests : IDisposable
 	public void TheBackKeyClosesTheMessageBoxThenQuits()
 	{
 		Boot();
+		DismissPopups(); // the new player's map intro
 		Example.Build("ButtonInputManager", null, null, typeof(ButtonInputManager));
 		GameObject box = MessageBoxManager.Instance.Enqueue("box", true, new List<MessageBox.ButtonData> { new MessageBox.ButtonData("OK") });
 		Run(0.2);
@@ -322,19 +321,14 @@ public class BootJobTests : IDisposable
 
 	void Boot()
 	{
-		Start();
-		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
-		Run(1f);
+		StartHelpers.Boot(prefs);
 	}
 
 	// The server and the first scene, not yet run.
 	void Start()
 	{
-		for (int i = 0; ; i++) // the port may be held a moment by another run of the server on this machine
-			try { Server.Start(); break; }
-			catch (System.Net.HttpListenerException) when (i < 60) { System.Threading.Thread.Sleep(1000); }
-		Engine.Reset();
-		Example.Setup(prefs);
+		StartServer();
+		Setup(prefs);
 	}
 
 	// The settings panel as its scene holds it (Inactive/Active machine, blank widgets, each in its own row: Start hides rows).
@@ -356,28 +350,5 @@ public class BootJobTests : IDisposable
 		Run(0.2);
 		UnityEngine.Object.FindObjectOfType<MessageBox>().GetComponentsInChildren<Button>().Last().onClick.Invoke();
 		Run(0.2);
-	}
-
-	static void Until(Func<bool> done, double seconds = 20)
-	{
-		var clock = Stopwatch.StartNew();
-		Example.Run(0, () => done() || clock.Elapsed.TotalSeconds > seconds);
-		Assert.True(done(), "timed out after " + string.Join(", ", Example.Log.Skip(Example.Log.Count - 8)));
-	}
-
-	static void Run(double seconds)
-	{
-		var clock = Stopwatch.StartNew();
-		Example.Run(0, () => clock.Elapsed.TotalSeconds > seconds);
-	}
-
-	static Request Sent(string path)
-	{
-		return Server.Requests.LastOrDefault(r => r.Path == path);
-	}
-
-	static string[] States(string machine)
-	{
-		return Example.Log.Where(x => x.StartsWith(machine + ": ")).Select(x => x.Substring(machine.Length + 2)).ToArray();
 	}
 }

@@ -1,9 +1,8 @@
 using System;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using UnityEngine;
 using Xunit;
+using static StartHelpers;
 
 // The guild jobs of shared/survey/guild.md section 1, each from the GuildController call the game makes, against the server stand-in.
 public class GuildJobTests
@@ -50,11 +49,11 @@ public class GuildJobTests
 			OtherGuild("g1", "Ravens");
 			System.Collections.Generic.List<Guild> found = null;
 			Guilds.SearchForGuild("Rav", false, "English", 0, 100, l => found = l);
-			Run(() => found != null);
+			Until(() => found != null);
 			Guild ravens = found.Single();
 			bool joined = false;
 			Guilds.JoinGuild(ravens, () => joined = true);
-			Run(() => joined);
+			Until(() => joined);
 			Assert.Equal("g1", Guilds.PlayerGuild.id);
 			Assert.Equal("g1", World.Players[Session.Instance.PlayerId].GuildId);
 		});
@@ -69,7 +68,7 @@ public class GuildJobTests
 			Create("Wolves");
 			Guilds.LeaveGuild();
 			Assert.Null(Guilds.PlayerGuild);
-			Run(() => World.Players[Session.Instance.PlayerId].GuildId == null);
+			Until(() => World.Players[Session.Instance.PlayerId].GuildId == null);
 			Assert.Null(World.Players[Session.Instance.PlayerId].GuildId);
 		});
 	}
@@ -83,9 +82,9 @@ public class GuildJobTests
 			Guilds.maxMessagesToShow = 50; // an inspector value
 			Guild guild = Create("Wolves");
 			Chat.PublishMessage("hello guild");
-			Run(() => World.GuildChat.ContainsKey(guild.id));
+			Until(() => World.GuildChat.ContainsKey(guild.id));
 			Chat.JoinGuildChat(guild.id);
-			Run(() => Guilds.MessageChatItems.Count > 0);
+			Until(() => Guilds.MessageChatItems.Count > 0);
 			Assert.Equal("hello guild", Guilds.MessageChatItems.Single().Message.message);
 		});
 	}
@@ -99,7 +98,7 @@ public class GuildJobTests
 			Guild guild = Create("Wolves");
 			Guilds.RequestBoosters(Card.ECardElement.Fire);
 			GuildBoosterCardRequest request = Guilds.BoosterRequestChatItems.Single().Request;
-			Run(() => request.id != null);
+			Until(() => request.id != null);
 			JObject args = Sent("guild_request_booster_card");
 			Assert.Equal("Fire", (string)args["element"]);
 			Assert.Equal(guild.id, (string)args["guildId"]);
@@ -117,7 +116,7 @@ public class GuildJobTests
 			OtherPlayer("p2", null);
 			System.Collections.Generic.List<PlayerInfo> found = null;
 			Guilds.SearchForPlayers("", "English", 0, l => found = l);
-			Run(() => found != null);
+			Until(() => found != null);
 			Guilds.SendInvite(guild, found.Single());
 			JObject args = Sent("guild_invite");
 			Assert.Equal("p2", (string)args["invitedPlayer"]);
@@ -136,7 +135,7 @@ public class GuildJobTests
 			Pull();
 			bool done = false;
 			Guilds.ChangeMemberPosition(EGuildPosition.Elder, "p2", () => done = true);
-			Run(() => done);
+			Until(() => done);
 			JObject args = Sent("guild_change_member_position");
 			Assert.Equal("Elder", (string)args["position"]);
 			Assert.Equal("p2", (string)args["target_player_id"]);
@@ -170,23 +169,36 @@ public class GuildJobTests
 			lock (World) World.Players[Session.Instance.PlayerId].Data["battleKeys"] = 4;
 			bool pulled = false;
 			GuildWarController.Instance.Pull(() => pulled = true);
-			Run(() => pulled);
+			Until(() => pulled);
 			Assert.Equal(4, Session.Instance.Player.BattleKeys);
 			Assert.False(GuildWarController.Instance.SignedUp);
 		});
 	}
 
-	static void OtherPlayer(string id, string guildId)
+	/// <summary>A player of the server who is not the device's (in that guild, or none).</summary>
+	internal static void OtherPlayer(string id, string guildId)
 	{
 		var data = new JObject { ["id"] = id, ["name"] = "Bree", ["fameLevel"] = 1, ["language"] = "English", ["blockInvites"] = false, ["guildPosition"] = "Member" };
-		World.Players[id] = new GameServer.PlayerRecord { Id = id, GuildId = guildId, Data = data, Pit = new JObject { ["score"] = 0 } };
+		lock (World) World.Players[id] = new GameServer.PlayerRecord { Id = id, GuildId = guildId, Data = data, Pit = new JObject { ["score"] = 0 } };
+	}
+
+	/// <summary>A guild on the server with these members (the device's player among them by its id; others are made).</summary>
+	internal static void OtherGuild(string id, string name, params string[] members)
+	{
+		lock (World) World.Guilds[id] = new JObject { ["id"] = id, ["name"] = name, ["motto"] = "", ["crestBG"] = 0, ["crestIcon"] = 0, ["crestBGColor"] = 0, ["language"] = "English",
+			["minFameLevel"] = 0, ["accessType"] = "Open", ["arenaScore"] = 0, ["members"] = new JArray(), ["messages"] = new JArray(), ["joinRequests"] = new JArray() };
+		foreach (string m in members)
+		{
+			if (m != Session.Instance.PlayerId) OtherPlayer(m, id);
+			else lock (World) { World.Players[m].GuildId = id; World.Players[m].Data["guildId"] = id; }
+		}
 	}
 
 	static Guild Create(string name)
 	{
 		bool created = false;
 		Guilds.CreateGuild(new Guild(name) { motto = "Howl" }, () => created = true);
-		Run(() => created);
+		Until(() => created);
 		return Guilds.PlayerGuild;
 	}
 
@@ -194,55 +206,11 @@ public class GuildJobTests
 	{
 		bool pulled = false;
 		Guilds.Pull(() => pulled = true);
-		Run(() => pulled);
+		Until(() => pulled);
 	}
 
-	static void OtherGuild(string id, string name)
-	{
-		World.Guilds[id] = new JObject { ["id"] = id, ["name"] = name, ["motto"] = "", ["crestBG"] = 0, ["crestIcon"] = 0, ["crestBGColor"] = 0, ["language"] = "English",
-			["minFameLevel"] = 0, ["accessType"] = "Open", ["arenaScore"] = 0, ["members"] = new JArray(), ["messages"] = new JArray(), ["joinRequests"] = new JArray() };
-	}
-
-	/// <summary>The args of the last command of that name the server got (waiting for it to be sent).</summary>
-	static JObject Sent(string cmd)
-	{
-		Func<JObject> last = () => { lock (World) return World.Commands.LastOrDefault(c => (string)c["cmd"] == cmd); };
-		Run(() => last() != null);
-		Assert.NotNull(last());
-		return (JObject)last()["args"];
-	}
-
-	/// <summary>Boots a new device to the front end (as StartTests does), runs the job, and tears down.</summary>
 	static void Boot(Action job)
 	{
-		string prefs = Path.Combine(Path.GetTempPath(), "GuildJobTests-" + Guid.NewGuid().ToString("N") + ".json");
-		StartServer();
-		try
-		{
-			Engine.Reset();
-			Example.Setup(prefs);
-			Run(() => Example.Log.Contains("GameFlow: FrontEnd"));
-			Example.Run(30);
-			job();
-		}
-		finally
-		{
-			Engine.Reset();
-			GameServer.Server.Stop();
-			File.Delete(prefs);
-		}
-	}
-
-	/// <summary>Starts the server stand-in, waiting while another test run on this machine holds its port.</summary>
-	internal static void StartServer()
-	{
-		for (int i = 0; ; i++)
-			try { GameServer.Server.Start(); return; }
-			catch (System.Net.HttpListenerException) when (i < 120) { System.Threading.Thread.Sleep(500); }
-	}
-
-	static void Run(Func<bool> done)
-	{
-		Example.Run(600, done);
+		Play("GuildJobTests", job);
 	}
 }

@@ -1,10 +1,11 @@
 using System;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static StartHelpers;
+using static GuildJobTests;
 
 // The guild jobs of shared/survey/guild.md section 1 that start on the guild screens, each from the handler a tap calls.
 [Collection("Engine")]
@@ -23,10 +24,10 @@ public class GuildScreenTests
 		{
 			OtherGuild("g1", "Ravens", Me, "p2");
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
-			Run(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
 			Assert.Equal("OpenGuild", UI.SM.CurrentState);
 			Assert.Equal("Ravens", UI.guildInfo.Guild.name);
-			Run(() => false, 2);
+			Example.Run(2);
 			Assert.Equal(2, UI.guildInfo.guildMemberList.GetComponentsInChildren<GuildMemberButton>().Length);
 		});
 	}
@@ -39,11 +40,11 @@ public class GuildScreenTests
 		{
 			OtherGuild("g1", "Ravens", "p2");
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
-			Run(() => UI.SM.CurrentState == "JoinGuild");
+			Until(() => UI.SM.CurrentState == "JoinGuild");
 			GuildButton row = UI.guildList.GetComponentsInChildren<GuildButton>().Single();
 			Assert.Equal("Ravens", row.title.text);
 			row.joinButton.onClick.Invoke();
-			Run(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
 			Assert.Equal("g1", World.Players[Me].GuildId);
 			Assert.Equal("g1", UI.guildInfo.Guild.id);
 		});
@@ -56,9 +57,9 @@ public class GuildScreenTests
 		Boot(() =>
 		{
 			OtherGuild("g1", "Ravens", Me, "p2");
-			World.Players[Me].Data["guildPosition"] = "Leader";
+			lock (World) World.Players[Me].Data["guildPosition"] = "Leader";
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
-			Run(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
 			UI.guildInfo.SM.SendEvent("Manage");
 			UI.NextMembershipType();
 			UI.guildInfo.SM.SendEvent("Save");
@@ -76,9 +77,9 @@ public class GuildScreenTests
 		{
 			OtherGuild("g1", "Ravens", Me, "p2");
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
-			Run(() => Guilds.ActiveMembers == 2);
+			Until(() => Guilds.ActiveMembers == 2);
 			OtherPlayer("p3", "g1"); // no pull comes: only a heartbeat tells of the third
-			Run(() => Guilds.ActiveMembers == 3, 1200);
+			Until(() => Guilds.ActiveMembers == 3, 60);
 			Assert.Equal(3, Guilds.ActiveMembers);
 		});
 	}
@@ -90,13 +91,17 @@ public class GuildScreenTests
 		Boot(() =>
 		{
 			OtherGuild("g1", "Ravens", Me, "p2");
-			World.Players[Me].Data["guildPosition"] = "Leader";
-			World.Guilds["g1"]["joinRequests"] = new JArray { new JObject { ["playerId"] = "p3", ["playerName"] = "Cole", ["chatTimeStamp"] = 0 } };
+			OtherPlayer("p3", null); // the asker: a player the server knows
+			lock (World)
+			{
+				lock (World) World.Players[Me].Data["guildPosition"] = "Leader";
+				World.Guilds["g1"]["joinRequests"] = new JArray { new JObject { ["playerId"] = "p3", ["playerName"] = "Cole", ["chatTimeStamp"] = 0 } };
+			}
 			GuildInfoUI info = OpenChat();
 			GuildJoinRequestMessageUI row = info.chatHistoryItems.GetComponentsInChildren<GuildJoinRequestMessageUI>().Single();
 			row.acceptButton.onClick.Invoke();
 			Assert.Equal("p3", (string)Sent("guild_accept_join_request")["requesting_player_id"]);
-			Run(() => row == null);
+			Until(() => row == null);
 			Assert.Empty(Guilds.JoinRequestChatItems);
 		});
 	}
@@ -140,7 +145,7 @@ public class GuildScreenTests
 	[Fact]
 	public void ServerPatchChangesTheGuildConfig()
 	{
-		Boot(() => { Run(() => Guilds.maximumSize == 12); Assert.Equal(12, Guilds.maximumSize); },
+		Boot(() => { Until(() => Guilds.maximumSize == 12); Assert.Equal(12, Guilds.maximumSize); },
 			() => World.ConfigPatches["guild_controller"] = new JArray { new JObject { ["op"] = "replace", ["path"] = "/maximumSize", ["value"] = 12 } });
 	}
 
@@ -148,69 +153,20 @@ public class GuildScreenTests
 	static GuildInfoUI OpenChat()
 	{
 		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
-		Run(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+		Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
 		UI.guildInfo.SM.SendEvent("Chat");
-		Run(() => false, 2);
+		Example.Run(2);
 		return UI.guildInfo;
 	}
 
 	static void Requests(params JObject[] requests)
 	{
 		foreach (JObject r in requests) { r["timeStamp"] = 0; r["chatTimeStamp"] = 0; }
-		World.Guilds["g1"]["boosterCardRequests"] = new JArray(requests);
+		lock (World) World.Guilds["g1"]["boosterCardRequests"] = new JArray(requests);
 	}
 
-	static void OtherPlayer(string id, string guildId)
+	static void Boot(Action job, Action before = null)
 	{
-		var data = new JObject { ["id"] = id, ["name"] = "Bree", ["fameLevel"] = 1, ["language"] = "English", ["blockInvites"] = false, ["guildPosition"] = "Member" };
-		World.Players[id] = new GameServer.PlayerRecord { Id = id, GuildId = guildId, Data = data, Pit = new JObject { ["score"] = 0 } };
-	}
-
-	/// <summary>A guild on the server with these members (the player among them by Me; others are made).</summary>
-	static void OtherGuild(string id, string name, params string[] members)
-	{
-		World.Guilds[id] = new JObject { ["id"] = id, ["name"] = name, ["motto"] = "", ["crestBG"] = 0, ["crestIcon"] = 0, ["crestBGColor"] = 0, ["language"] = "English",
-			["minFameLevel"] = 0, ["accessType"] = "Open", ["arenaScore"] = 0, ["members"] = new JArray(), ["messages"] = new JArray(), ["joinRequests"] = new JArray() };
-		foreach (string m in members)
-		{
-			if (m == Me) { World.Players[m].GuildId = id; World.Players[m].Data["guildId"] = id; }
-			else OtherPlayer(m, id);
-		}
-	}
-
-	/// <summary>The args of the last command of that name the server got (waiting for it to be sent).</summary>
-	static JObject Sent(string cmd)
-	{
-		Func<JObject> last = () => { lock (World) return World.Commands.LastOrDefault(c => (string)c["cmd"] == cmd); };
-		Run(() => last() != null);
-		Assert.NotNull(last());
-		return (JObject)last()["args"];
-	}
-
-	/// <summary>Boots a new device to the front end (as StartTests does), runs the job, and tears down.</summary>
-	internal static void Boot(Action job, Action before = null)
-	{
-		string prefs = Path.Combine(Path.GetTempPath(), "GuildScreenTests-" + Guid.NewGuid().ToString("N") + ".json");
-		GuildJobTests.StartServer();
-		try
-		{
-			Engine.Reset();
-			if (before != null) before();
-			Example.Setup(prefs);
-			Run(() => Example.Log.Contains("GameFlow: FrontEnd"));
-			Example.Run(30);
-			job();
-		}
-		finally
-		{
-			Engine.Reset();
-			GameServer.Server.Stop();
-			File.Delete(prefs);
-		}
-	}
-
-	internal static void Run(Func<bool> done, int frames = 600)
-	{
-		Example.Run(frames, done);
+		Play("GuildScreenTests", job, before);
 	}
 }

@@ -1,17 +1,16 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using GameServer;
 using Newtonsoft.Json.Linq;
 using Prime31;
 using UnityEngine;
 using Xunit;
+using static StartHelpers;
 
 public class MetaJobTests : IDisposable
 {
-	readonly string prefs = Path.Combine(Path.GetTempPath(), "MetaJobTests-" + Guid.NewGuid().ToString("N") + ".json");
+	readonly string prefs = NewPrefs("MetaJobTests");
 
 	// J1: a gem pack bought through the shop goes to the store; unpaid, nothing is granted and the shop is ready again.
 	[Fact]
@@ -33,12 +32,10 @@ public class MetaJobTests : IDisposable
 		Assert.False(player.HasPurchasedOffer(offer.Id));
 
 		// Paid (only this test's own call makes it so): the server's buy_gem_offer answer gives the pack's gems.
-		Server.World.GemOffers[offer.Id] = 100;
+		lock (Server.World) Server.World.GemOffers[offer.Id] = 100;
 		GoogleIAB.PurchasesSucceedForTest = true;
 		Shop.Instance.BuyIAP(offer);
-		Frames(30);
-
-		Assert.Equal(gems + 100, player.Gems);
+		Until(() => player.Gems == gems + 100);
 		Assert.True(player.HasPurchasedOffer(offer.Id));
 	}
 
@@ -47,16 +44,14 @@ public class MetaJobTests : IDisposable
 	public void CollectingAMailGiftGivesItsGold()
 	{
 		Player player = Boot();
-		Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
+		lock (Server.World) Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
 		int gold = player.Gold;
 
 		MailBoxUI.Instance.Open();
 		Frames(30);
 		MailBoxUI.Instance.Collect("m1");
-		Frames(30);
-
-		Assert.Equal(gold + 50, player.Gold);
-		Assert.Empty(Record().Inbox);
+		Until(() => player.Gold == gold + 50);
+		Until(() => { lock (Server.World) return Record().Inbox.Count == 0; });
 	}
 
 	// J10: a single gem-to-gold exchange is sent as convert_gems_to_gold; once the server answers, the next exchange is priced one on.
@@ -68,10 +63,8 @@ public class MetaJobTests : IDisposable
 		Frames(15);
 
 		GoldConversion.Instance.SingleConvert();
-		Frames(45);
-
+		Until(() => GoldConversion.Instance.Transactions == 1);
 		Assert.Equal(1, Record().GoldTransactions);
-		Assert.Equal(1, GoldConversion.Instance.Transactions);
 	}
 
 	// J4: a shop pull takes the server's clock as the shop's baseline and hands back to its caller.
@@ -82,9 +75,7 @@ public class MetaJobTests : IDisposable
 		bool pulled = false;
 
 		Shop.Instance.Pull(() => pulled = true);
-		Frames(15);
-
-		Assert.True(pulled);
+		Until(() => pulled);
 		Assert.InRange(Shop.Instance.ServerTimeSeconds, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 	}
 
@@ -105,32 +96,18 @@ public class MetaJobTests : IDisposable
 		Assert.Equal(30, ReceivedRewardsManager.Instance.GetRewards(new List<string> { "special_offer" })[Reward.RewardType.Gold]);
 	}
 
-	// The new device's boot to the front end against the server stand-in, as StartTests does; gives the loaded player.
+	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
-		Server.Start();
-		Engine.Reset();
-		Example.Setup(prefs);
-		var clock = Stopwatch.StartNew();
-		Stopwatch upFor = null;
-		Example.Run(0, () =>
-		{
-			if (upFor == null && Example.Log.Contains("GameFlow: FrontEnd")) upFor = Stopwatch.StartNew();
-			return clock.Elapsed.TotalSeconds > 20 || (upFor != null && upFor.Elapsed.TotalSeconds > 1);
-		});
-		Assert.NotNull(upFor);
+		StartHelpers.Boot(prefs);
 		return Session.Instance.Player;
 	}
 
 	static void Frames(int n) { Example.Run(n); }
 
-	static PlayerRecord Record() { return Server.World.Players[Session.Instance.PlayerId]; }
-
 	public void Dispose()
 	{
 		GoogleIAB.PurchasesSucceedForTest = false;
-		Engine.Reset();
-		Server.Stop();
-		File.Delete(prefs);
+		Stop(prefs);
 	}
 }

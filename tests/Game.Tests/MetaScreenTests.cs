@@ -1,16 +1,15 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using GameServer;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static StartHelpers;
 
 // Meta jobs run from the start's screens, as a tap would call them.
 public class MetaScreenTests : IDisposable
 {
-	readonly string prefs = Path.Combine(Path.GetTempPath(), "MetaScreenTests-" + Guid.NewGuid().ToString("N") + ".json");
+	readonly string prefs = NewPrefs("MetaScreenTests");
 
 	// J19: in the deck screen, dropping a spare card on a deck card puts it in the hero's deck and sends the deck to the server.
 	[Fact]
@@ -83,31 +82,17 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(player.Archetypes[0].Id, (string)Record().Data["teamOrders"]["Challenge"][0]);
 	}
 
-	// The new device's boot to the front end against the server stand-in, as StartTests does; gives the loaded player.
+	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
-		Server.Start();
-		Engine.Reset();
-		Example.Setup(prefs);
-		var clock = Stopwatch.StartNew();
-		Stopwatch upFor = null;
-		Example.Run(0, () =>
-		{
-			if (upFor == null && Example.Log.Contains("GameFlow: FrontEnd")) upFor = Stopwatch.StartNew();
-			return clock.Elapsed.TotalSeconds > 20 || (upFor != null && upFor.Elapsed.TotalSeconds > 1);
-		});
-		Assert.NotNull(upFor);
+		StartHelpers.Boot(prefs);
 		return Session.Instance.Player;
 	}
 
 	static void Frames(int n) { Example.Run(n); }
 
-	static PlayerRecord Record() { return Server.World.Players[Session.Instance.PlayerId]; }
-
 	public void Dispose()
 	{
-		Engine.Reset();
-		Server.Stop();
-		File.Delete(prefs);
+		Stop(prefs);
 	}
 }

@@ -1,10 +1,10 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static StartHelpers;
 
 // The jobs of the progress area (onboarding, quests, daily quests, missions, milestones, progress events), each from its entry
 // through src's own code; the server's side is checked on the server stand-in's record of the player.
@@ -20,9 +20,9 @@ public class ProgressAJobTests
 		Onboarding.OnboardingReward next = null;
 		Play(() =>
 		{
-			first = Prefab<Onboarding.InstantCompleteStep>("Welcome");
+			first = Example.Content<Onboarding.InstantCompleteStep>("Welcome");
 			Gold(first.gameObject, 50);
-			next = Prefab<Onboarding.OnboardingReward>("Collect");
+			next = Example.Content<Onboarding.OnboardingReward>("Collect");
 			next.Identifier = "Collected";
 			first.FollowOnSteps.Add(next);
 			Onboarding.OnboardingManager.Instance.steps.Add(first);
@@ -122,7 +122,7 @@ public class ProgressAJobTests
 		Mission mission = null;
 		Play(() =>
 		{
-			mission = Prefab<Mission>("Collect gold");
+			mission = Example.Content<Mission>("Collect gold");
 			mission.missionType = Mission.Type.CollectGold;
 			mission.quantity = 20;
 			Gold(mission.gameObject, 5);
@@ -150,7 +150,7 @@ public class ProgressAJobTests
 		Play(() =>
 		{
 			// The popup's machine comes first on it, so it has started when the popup's Start sends Activate.
-			var machine = Prefab<StateMachine>("HireHeroPopup");
+			var machine = Example.Content<StateMachine>("HireHeroPopup");
 			GameObject popup = machine.gameObject;
 			machine.FSM = popup.GetComponent<PlayMakerFSM>() ?? popup.AddComponent<PlayMakerFSM>();
 			machine.FSM.Fsm = new HutongGames.PlayMaker.Fsm { Name = "Popup", StartState = "Inactive", States = new[] { new HutongGames.PlayMaker.FsmState("Inactive",
@@ -171,27 +171,13 @@ public class ProgressAJobTests
 	// A quest of the Explore category whose one objective is to set the player's name (quantity times).
 	static Quest NameQuest(string name, int quantity)
 	{
-		Quest q = Prefab<Quest>(name);
+		Quest q = Example.Content<Quest>(name);
 		q.questName = name;
 		q.questCategory = Quest.ECategory.Explore;
 		var o = q.gameObject.AddComponent<ObjectiveSetPlayerName>();
 		o.ResetId();
 		o.quantity = quantity;
 		return q;
-	}
-
-	// A prefab: a component on an object under an inactive root kept across scene loads (it never wakes; its copies do), with a fresh config id.
-	static T Prefab<T>(string name) where T : Component
-	{
-		var root = new GameObject("Prefabs");
-		root.SetActive(false);
-		UnityEngine.Object.DontDestroyOnLoad(root);
-		var go = new GameObject(name);
-		go.transform.SetParent(root.transform, false);
-		T c = go.AddComponent<T>();
-		var config = c as IConfigResource;
-		if (config != null) config.ResetId();
-		return c;
 	}
 
 	static Reward Gold(GameObject go, int amount)
@@ -203,43 +189,18 @@ public class ProgressAJobTests
 		return r;
 	}
 
-	// Boots a new device to the front end against the server stand-in (configure() sets the scene's managers before the boot), then runs job().
+	// Boots a new device to the front end (configure() sets the scene's managers before the boot), then runs job().
 	static void Play(Action configure, Action job)
 	{
-		string prefs = Path.Combine(Path.GetTempPath(), "ProgressAJobTests-" + Guid.NewGuid().ToString("N") + ".json");
-		StartServer();
-		try
+		StartHelpers.Play("ProgressAJobTests", job, () =>
 		{
-			Engine.Reset();
-			Example.Setup(prefs);
 			QuestManager.Instance.maxQuestsOfCategory = new int[(int)Quest.ECategory.Num];
 			configure();
-			var clock = Stopwatch.StartNew();
-			Example.Run(0, () => clock.Elapsed.TotalSeconds > 20 || Example.Log.Contains("GameFlow: FrontEnd"));
-			Assert.Contains("GameFlow: FrontEnd", Example.Log);
-			Frames(45);
-			job();
-		}
-		finally
-		{
-			Engine.Reset();
-			GameServer.Server.Stop();
-			File.Delete(prefs);
-		}
-	}
-
-	// The server's ports may be held a while by another run on this machine: wait for them.
-	static void StartServer()
-	{
-		for (int i = 0; ; i++)
-		{
-			try { GameServer.Server.Start(); return; }
-			catch (System.Net.HttpListenerException) when (i < 120) { GameServer.Server.Stop(); System.Threading.Thread.Sleep(500); }
-		}
+		});
 	}
 
 	// Runs frames; the command queue goes out once a second.
 	static void Frames(int n) { Example.Run(n); }
 
-	static JObject ServerPlayer() { return GameServer.Server.World.Players.Values.Single().Data; }
+	static JObject ServerPlayer() { return Record().Data; }
 }

@@ -1,49 +1,27 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using GameServer;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static StartHelpers;
 
 // The jobs of progressB (dungeons, map, bounties, catacombs, challenges, arena), each from the entry the game calls, against a booted
 // player and the server stand-in.
 [Collection("Engine")]
 public class ProgressBJobTests : IDisposable
 {
-	readonly string prefs = Path.Combine(Path.GetTempPath(), "ProgressBJobTests-" + Guid.NewGuid().ToString("N") + ".json");
+	readonly string prefs = NewPrefs("ProgressBJobTests");
 
 	public ProgressBJobTests()
 	{
-		Server.Start();
-		Engine.Reset();
-		Example.Setup(prefs);
-		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
-		Example.Run(30);
+		Boot(prefs);
 	}
 
 	public void Dispose()
 	{
-		Engine.Reset();
-		Server.Stop();
-		File.Delete(prefs);
-	}
-
-	static void Until(Func<bool> done)
-	{
-		var clock = Stopwatch.StartNew();
-		Example.Run(0, () => done() || clock.Elapsed.TotalSeconds > 20);
-		Assert.True(done());
-	}
-
-	static PlayerRecord Record { get { return Server.World.Players.Values.Single(); } }
-
-	static JObject Sent(string cmd)
-	{
-		Until(() => Server.World.Commands.ToArray().Any(c => (string)c["cmd"] == cmd));
-		return (JObject)Server.World.Commands.ToArray().Last(c => (string)c["cmd"] == cmd)["args"];
+		Stop(prefs);
 	}
 
 	// A config resource's id, as the editor sets it.
@@ -74,7 +52,7 @@ public class ProgressBJobTests : IDisposable
 	[Fact]
 	public void TheGauntletOpensWithTheServersKeys()
 	{
-		Record.Catacombs["attemptsLeft"] = 2;
+		lock (Server.World) Record().Catacombs["attemptsLeft"] = 2;
 		Catacombs.Instance.ActivateUI();
 		Until(() => State(CatacombsUI.Instance) != "Inactive");
 		Assert.Equal(2, Catacombs.Instance.AttemptsLeft);
@@ -93,7 +71,7 @@ public class ProgressBJobTests : IDisposable
 	[Fact]
 	public void AnArenaWinIsReportedAndTheStreakTaken()
 	{
-		Record.Pit["score"] = 40;
+		lock (Server.World) Record().Pit["score"] = 40;
 		Pit.Instance.ShowUI();
 		Until(() => Pit.Instance.Score == 40);
 		Pit.Instance.Opponent = new Matchmaking.Opponent { playerId = "rival", difficulty = Pit.MatchDifficulty.Hard };
@@ -110,7 +88,7 @@ public class ProgressBJobTests : IDisposable
 	[Fact]
 	public void BuyingArenaKeysTakesGemsAndRefills()
 	{
-		Record.Pit["stamina"] = 0;
+		lock (Server.World) Record().Pit["stamina"] = 0;
 		Pit.Instance.ShowUI();
 		Until(() => Pit.Instance.Stamina == 0);
 		Pit.Instance.staminaCost = new LevelUpDataWithBaseIntValue { baseValue = 30, levelUpData = new LevelUpData() };

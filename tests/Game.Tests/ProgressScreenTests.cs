@@ -1,58 +1,43 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static StartHelpers;
 
 // The progress jobs that need screens and content of the start (example/ProgressScreens.cs), each from the handler the front end calls.
 [Collection("Engine")]
 public class ProgressScreenTests : IDisposable
 {
-	readonly string prefs = Path.Combine(Path.GetTempPath(), "ProgressScreenTests-" + Guid.NewGuid().ToString("N") + ".json");
+	readonly string prefs = NewPrefs("ProgressScreenTests");
 	readonly StringWriter errors = new StringWriter();
 	readonly TextWriter stderr = Console.Error;
 
 	public ProgressScreenTests()
 	{
-		for (int i = 0; ; i++)
-		{
-			try { GameServer.Server.Start(); break; }
-			catch (System.Net.HttpListenerException) when (i < 120) { GameServer.Server.Stop(); System.Threading.Thread.Sleep(500); }
-		}
-		Engine.Reset();
 		Console.SetError(errors);
 	}
 
 	public void Dispose()
 	{
 		Console.SetError(stderr);
-		Engine.Reset();
-		GameServer.Server.Stop();
-		File.Delete(prefs);
+		Stop(prefs);
 	}
 
 	// Boots a new device to the front end (configure() sets the first scene's managers before the boot).
 	void Boot(Action configure = null)
 	{
-		Example.Setup(prefs);
-		QuestManager.Instance.maxQuestsOfCategory = new int[(int)Quest.ECategory.Num];
-		if (configure != null) configure();
-		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
-		Example.Run(45);
-	}
-
-	static void Until(Func<bool> done)
-	{
-		var clock = Stopwatch.StartNew();
-		Example.Run(0, () => done() || clock.Elapsed.TotalSeconds > 20);
-		Assert.True(done());
+		StartHelpers.Boot(prefs, () =>
+		{
+			QuestManager.Instance.maxQuestsOfCategory = new int[(int)Quest.ECategory.Num];
+			if (configure != null) configure();
+		});
 	}
 
 	static string State(Component c) { return c.GetComponent<StateMachine>().CurrentState; }
 
-	static JObject ServerPlayer() { return GameServer.Server.World.Players.Values.Single().Data; }
+	static JObject ServerPlayer() { return Record().Data; }
 
 	// The front end: a quest that completes opens the quest screen, and the map's and screens' every-frame checks run clean.
 	[Fact]
@@ -69,7 +54,7 @@ public class ProgressScreenTests : IDisposable
 		QuestManager.Instance.OnSetPlayerName();
 		Example.Run(30);
 		Assert.Equal("Active", State(QuestUI.Instance));
-		File.WriteAllText("/tmp/integ3_err.txt", errors.ToString()); Assert.DoesNotContain("Exception", errors.ToString());
+		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
 	// progressB J1: the new player's map introduces the arena once its fame level is reached: its popup comes up at the arena's
@@ -91,12 +76,12 @@ public class ProgressScreenTests : IDisposable
 	public void TappingTheArenaOpensIt()
 	{
 		Boot();
-		GameServer.Server.World.Players.Values.Single().Pit["stamina"] = 3;
+		lock (GameServer.Server.World) Record().Pit["stamina"] = 3;
 		MapLocation arena = WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena);
 		arena.SendMessage("OnMouseUp");
 		Until(() => MessageBoxManager.Instance.IsShowingMessage());
 		Assert.Equal(3, Pit.Instance.Stamina);
-		File.WriteAllText("/tmp/integ3_err.txt", errors.ToString()); Assert.DoesNotContain("Exception", errors.ToString());
+		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
 	// progressA J2: once the first dungeon is won and the server asks for a rating, the prompt comes up on the front end.

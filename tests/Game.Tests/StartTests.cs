@@ -1,9 +1,6 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using UnityEngine;
 using Xunit;
+using static StartHelpers;
 
 public class StartTests
 {
@@ -12,8 +9,8 @@ public class StartTests
 	[Fact]
 	public void ANewDeviceReachesTheFrontEndAndASecondStartLoadsTheSamePlayer()
 	{
-		string prefs = Path.Combine(Path.GetTempPath(), "StartTests-" + Guid.NewGuid().ToString("N") + ".json");
-		GameServer.Server.Start();
+		string prefs = NewPrefs("StartTests");
+		StartServer();
 		try
 		{
 			string first = Boot(prefs);
@@ -31,29 +28,15 @@ public class StartTests
 		}
 		finally
 		{
-			Engine.Reset();
-			GameServer.Server.Stop();
-			File.Delete(prefs);
+			Stop(prefs);
 		}
 	}
 
-	// One start, bounded by 20 s: runs until GameFlow is in FrontEnd and the front end has been up a second; gives the player id.
+	// One start to the front end on the running server; gives the player id.
 	static string Boot(string prefs)
 	{
-		Engine.Reset();
-		Example.Setup(prefs);
-		var clock = Stopwatch.StartNew();
-		Stopwatch upFor = null;
-		Example.Run(0, () =>
-		{
-			if (upFor == null && Example.Log.Contains("GameFlow: FrontEnd")) upFor = Stopwatch.StartNew();
-			return clock.Elapsed.TotalSeconds > 20 || (upFor != null && upFor.Elapsed.TotalSeconds > 1);
-		});
+		Setup(prefs);
+		ToFrontEnd();
 		return Session.Instance.PlayerId;
-	}
-
-	static string[] States(string machine)
-	{
-		return Example.Log.Where(x => x.StartsWith(machine + ": ")).Select(x => x.Substring(machine.Length + 2)).ToArray();
 	}
 }

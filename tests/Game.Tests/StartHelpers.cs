@@ -1,0 +1,127 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The tests' one way through the start: the server stand-in, a boot of a new device through Example.Setup and
+/// Example.Run to the front end, frames run until a condition holds, and what the server was sent.</summary>
+public static class StartHelpers
+{
+	/// <summary>A PlayerPrefs file of its own for one test of that class.</summary>
+	public static string NewPrefs(string owner)
+	{
+		return Path.Combine(Path.GetTempPath(), owner + "-" + Guid.NewGuid().ToString("N") + ".json");
+	}
+
+	/// <summary>Starts the server stand-in, waiting while another run on this machine holds its port.</summary>
+	public static void StartServer()
+	{
+		for (int i = 0; ; i++)
+			try { Server.Start(); return; }
+			catch (System.Net.HttpListenerException) when (i < 120) { Server.Stop(); System.Threading.Thread.Sleep(500); }
+	}
+
+	/// <summary>A fresh engine and the first scene, not yet run.</summary>
+	public static void Setup(string prefs)
+	{
+		Engine.Reset();
+		Example.Setup(prefs);
+	}
+
+	/// <summary>Runs the boot until GameFlow is in FrontEnd, then lets the front end settle (its first pulls and popups).</summary>
+	public static void ToFrontEnd()
+	{
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
+		var clock = Stopwatch.StartNew();
+		int frames = 0;
+		Example.Run(0, () => ++frames > 45 && clock.Elapsed.TotalSeconds > 1);
+	}
+
+	/// <summary>Boots a new device to the front end: the server, the first scene, configure() on its managers, the boot.</summary>
+	public static void Boot(string prefs, Action configure = null)
+	{
+		StartServer();
+		Setup(prefs);
+		if (configure != null) configure();
+		ToFrontEnd();
+	}
+
+	/// <summary>Ends a test's run: the engine, the server and the PlayerPrefs file.</summary>
+	public static void Stop(string prefs)
+	{
+		Engine.Reset();
+		Server.Stop();
+		File.Delete(prefs);
+	}
+
+	/// <summary>Boots (configure() first, as in Boot), runs the job, and stops.</summary>
+	public static void Play(string owner, Action job, Action configure = null)
+	{
+		string prefs = NewPrefs(owner);
+		try
+		{
+			Boot(prefs, configure);
+			job();
+		}
+		finally
+		{
+			Stop(prefs);
+		}
+	}
+
+	/// <summary>Runs frames until done() holds, for at most that many real seconds; fails if it never does.</summary>
+	public static void Until(Func<bool> done, double seconds = 20)
+	{
+		var clock = Stopwatch.StartNew();
+		Example.Run(0, () => done() || clock.Elapsed.TotalSeconds > seconds);
+		Assert.True(done(), "timed out after " + string.Join(", ", Example.Log.Skip(Example.Log.Count - 8)));
+	}
+
+	/// <summary>Runs frames for that many real seconds.</summary>
+	public static void Run(double seconds)
+	{
+		var clock = Stopwatch.StartNew();
+		Example.Run(0, () => clock.Elapsed.TotalSeconds > seconds);
+	}
+
+	/// <summary>The args of the last command of that name the server ran (waiting for it to be sent).</summary>
+	public static JObject Sent(string cmd)
+	{
+		Func<JObject> last = () => { lock (Server.World) return Server.World.Commands.LastOrDefault(c => (string)c["cmd"] == cmd); };
+		Until(() => last() != null);
+		return (JObject)last()["args"];
+	}
+
+	/// <summary>The last request to that path the server got, or null.</summary>
+	public static Request Requested(string path)
+	{
+		return Server.Requests.LastOrDefault(r => r.Path == path);
+	}
+
+	/// <summary>The states the machine of that name entered, in order.</summary>
+	public static string[] States(string machine)
+	{
+		return Example.Log.Where(x => x.StartsWith(machine + ": ")).Select(x => x.Substring(machine.Length + 2)).ToArray();
+	}
+
+	/// <summary>The one player on the server (the booted device's).</summary>
+	public static PlayerRecord Record()
+	{
+		lock (Server.World) return Server.World.Players.Values.Single();
+	}
+
+	/// <summary>Closes the popups the new player's map shows on the front end (the location intros), as their close does.</summary>
+	public static void DismissPopups()
+	{
+		Until(() =>
+		{
+			GameObject popup = ProgressEvents.Instance.CurrentEventUI;
+			if (popup) popup.GetComponent<StateMachine>().SendEvent("Deactivate");
+			return !ProgressEvents.Instance.IsShowing();
+		});
+	}
+}
