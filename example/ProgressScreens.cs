@@ -15,6 +15,17 @@ public static partial class Example
 		new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
 		foreach (Type t in new[] { typeof(PlayerProfileUI), typeof(LetterBox), typeof(DailyQuestsUI) })
 			Build(t.Name, Panel(t.Name), null, t);
+		// The evolution tutorial's panel: its intro, then the rewards popup.
+		Build("EvoOnboardingUI", new Fsm { Name = "EvoOnboardingUI", StartState = "Inactive", States = new[] { new FsmState("Inactive",
+			T("Activate", "Onboarding")), new FsmState("Onboarding", T("ShowRewardPopUp", "RewardPopUp")), new FsmState("RewardPopUp") },
+			GlobalTransitions = new[] { T("Deactivate", "Inactive") } }, go =>
+		{
+			var ui = go.GetComponent<EvoOnboardingUI>();
+			ui.evoStep1Prefab = EvoIntro.gameObject;
+			ui.rewardsPreview.AddComponent<RewardCollection>();
+			ui.rewardsPopUpPrefab = Prefab(ContentRoot, "RewardsReceivedUI", typeof(RewardsReceivedUI));
+			ui.evoSteps = new System.Collections.Generic.List<Onboarding.OnboardingStep> { EvoIntro };
+		}, typeof(EvoOnboardingUI));
 	}
 
 	// The world map's buildings: one per front-end location a tap or an intro reaches, each with its lock look's parts, under the map.
@@ -67,9 +78,54 @@ public static partial class Example
 		RatingPrompt prompt = Content<RatingPrompt>("RatingPrompt");
 		Blank(prompt, 0);
 		Globals.Instance.ratingPromptPrefab = prompt.gameObject;
+		// The evolution artisan's first level, open from the start (the Apothecary and the evolution tutorial read it).
+		Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>().evolutionArtisanLevels = new System.Collections.Generic.List<Player.ArtisanLevel>
+			{ new Player.ArtisanLevel() };
+		// The milestone rewards of the arena and the gauntlet: a controller on each, driven by its object's machine.
+		foreach (Component mode in new Component[] { Pit.Instance, Catacombs.Instance })
+		{
+			Machine(mode.gameObject, MilestoneGraph(mode.GetType().Name));
+			var controller = mode.gameObject.AddComponent<MilestoneRewardsController>();
+			controller.rewardCategory = mode.GetType().Name.ToLowerInvariant();
+			MilestoneRewardsUI ui = Part<MilestoneRewardsUI>(ContentRoot, "MilestoneRewardsUI");
+			ui.milestonePrefab = Prefab(ContentRoot, "MilestoneRewardUI", typeof(MilestoneRewardUI));
+			ui.milestoneBackgroundTints = new System.Collections.Generic.List<Color>();
+			controller.uiPrefab = ui.gameObject;
+			controller.rewardsReceivedPrefab = Prefab(ContentRoot, "RewardsReceivedUI", typeof(RewardsReceivedUI));
+			Pit.Instance.milestoneRewardsController = Pit.Instance.milestoneRewardsController ?? controller;
+		}
+		// The evolution tutorial's first step, which the map's arrival starts: it opens the evolution panel, whose preview
+		// shows the gold the step gives (a reward container the server hands back on its completion).
+		EvoIntro = Content<Onboarding.NewEvoOnboarding1>("NewEvoOnboarding1");
+		Machine(EvoIntro.gameObject, new Fsm { Name = "NewEvoOnboarding1", StartState = "Waiting", States = new[] { new FsmState("Waiting",
+			T("Map", "Intro")), new FsmState("Intro", T("Deactivate", "Finished")), new FsmState("Finished") } });
+		EvoReward = Content<RewardContainer>(EvoIntro.gameObject);
+		ConfigResourceManager.Instance.resources.Add(EvoReward);
+		EvoReward.basicReward = Content<Reward>(EvoReward.gameObject);
+		EvoReward.basicReward.rewardType = Reward.RewardType.Gold;
+		EvoReward.basicReward.baseAmountOffset = 40;
+		EvoReward.quantity = 1;
 		// The hero whose ownership unlocks bounties: the first one.
 		BountyManager.Instance.BountyOnboardingArchetype = ArchetypeManager.Instance.initialArchetype;
 		BountyLoot.Instance.BountyOnboardingStep = Content<Onboarding.InstantCompleteStep>("BountyIntro");
+	}
+
+	/// <summary>The evolution tutorial's first step (a tutorial step to activate) and the reward it gives and its panel previews.</summary>
+	public static Onboarding.OnboardingStep EvoIntro;
+	public static RewardContainer EvoReward;
+
+	// A milestone controller's machine: the count, then the rewards given (at the end, or banked), then closed.
+	static Fsm MilestoneGraph(string name)
+	{
+		return new Fsm
+		{
+			Name = name,
+			StartState = "Inactive",
+			States = new[] { new FsmState("Inactive", T("Activate", "Count")),
+				new FsmState("Count", T("DisplayReceivedRewards", "ReceivedRewards"), T("Finished", "Finished")),
+				new FsmState("ReceivedRewards", T("Finished", "Finished")), new FsmState("Finished", T("DisplayReceivedRewards", "ReceivedRewards")) },
+			GlobalTransitions = new[] { T("Deactivate", "Inactive") },
+		};
 	}
 
 	static GameObject contentRoot;

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using static StartHelpers;
 
@@ -100,5 +102,84 @@ public class ProgressScreenTests : IDisposable
 		Onboarding.OnboardingManager.Instance.PromptForRatingIfAppropriate(0);
 		Example.Run(2);
 		Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, RatingPrompt.Instance.transform.parent);
+	}
+
+	static Reward Gold(GameObject go, int amount)
+	{
+		var r = Example.Content<Reward>(go);
+		r.rewardType = Reward.RewardType.Gold;
+		r.baseAmountOffset = amount;
+		return r;
+	}
+
+	// progressA J10: one dungeon into a two-dungeon gauntlet run, its rewards screen counts to the first milestone and offers
+	// to collect; collecting (confirmed) resets the run on the server, gives the milestone's gold, tells the server and shows it.
+	[Fact]
+	public void GauntletMilestoneRewardsAreCollectedEarly()
+	{
+		MilestoneReward milestone = null;
+		Reward gold25 = null;
+		DungeonBase dungeon = null;
+		Boot(() =>
+		{
+			milestone = Example.Content<MilestoneReward>("Floor1Milestone1");
+			milestone.score = 1;
+			gold25 = Gold(milestone.gameObject, 25);
+			dungeon = Onboarding.OnboardingManager.Instance.dungeonToAllowRating;
+			Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "Floor1",
+				milestones = new List<MilestoneReward> { milestone }, dungeons = new List<DungeonBase> { dungeon, dungeon },
+				failureReward = Example.Content<CatacombsFailureReward>("Floor1Failure") } };
+		});
+		lock (GameServer.Server.World) Record().Catacombs["currentAttempt"] = JObject.FromObject(new { level = 0, score = 1, dungeon = dungeon.Id,
+			archetypes = new[] { Session.Instance.Player.Archetypes[0].Id }, archetypeHealthValues = new[] { 10 } });
+		Catacombs.Instance.Pull(null);
+		Until(() => Catacombs.Instance.CurrentAttempt != null);
+		Example.Run(3);
+		int gold = Session.Instance.Player.Gold;
+		CatacombsUI.Instance.ShowRewards();
+		var controller = Catacombs.Instance.GetComponent<MilestoneRewardsController>();
+		Until(() => State(controller) == "Finished");
+		var ui = controller.UI.GetComponent<MilestoneRewardsUI>();
+		Assert.True(ui.bankRewards.gameObject.activeSelf);
+		ui.bankRewards.onClick.Invoke();
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Example.Run(2);
+		Console.Out.WriteLine("BUTTONS " + string.Join("|", UnityEngine.Object.FindObjectsOfType<Button>().Select(b => b.name + ":" + b.GetComponentInChildren<TMPro.TextMeshProUGUI>()?.text)));
+		UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>() != null
+			&& b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == "FE_YES").onClick.Invoke();
+		Assert.Equal(new[] { gold25.Id }, Sent("give_milestone_rewards")["rewards"].Select(x => (string)x));
+		Assert.Equal(gold + 25, Session.Instance.Player.Gold);
+		Assert.NotNull(controller.RewardsReceivedUI);
+		Assert.Contains(GameServer.Server.World.Commands, c => (string)c["cmd"] == "catacombs_reset");
+	}
+
+	// progressA J12: on the map the evolution tutorial opens its panel with the reward it previews; its collect button ends
+	// the step, whose reward the server hands back, and the rewards popup shows it.
+	[Fact]
+	public void TheEvolutionTutorialPreviewsAndGivesItsReward()
+	{
+		Boot(() =>
+		{
+			// The daily login calendar waits on a tutorial step that unlocks the evolution tutorial when done.
+			var first = Example.Content<Onboarding.OnboardingReward>("CalendarStep");
+			first.Identifier = "CalendarSeen";
+			first.FollowOnSteps.Add(Example.EvoIntro);
+			DailyLogin.Instance.onboardingStepRequirement = first;
+			Onboarding.OnboardingManager.Instance.steps.Add(first);
+			Onboarding.OnboardingManager.Instance.unlockedSteps.Add(Example.EvoIntro);
+		});
+		Onboarding.OnboardingManager.Instance.SendEvent("CalendarSeen");
+		Example.Run(2);
+		Onboarding.OnboardingManager.Instance.SendEventToAll("Map"); // as the front end does when the map shows
+		Example.Run(5);
+		Console.Out.WriteLine("EVO " + State(EvoOnboardingUI.Instance) + " " + EvoOnboardingUI.Instance.ui.activeSelf + " step " + string.Join(",", Onboarding.OnboardingManager.Instance.GetComponentsInChildren<Onboarding.OnboardingStep>(true).Select(x => x.name + "/" + x.gameObject.activeSelf + "/" + x.GetComponent<StateMachine>()?.CurrentState)) + " " + errors);
+		Until(() => State(EvoOnboardingUI.Instance) == "Onboarding" && EvoOnboardingUI.Instance.ui.activeSelf);
+		Assert.Single(EvoOnboardingUI.Instance.rewardsPreview.transform.Cast<Transform>());
+		int gold = Session.Instance.Player.Gold;
+		EvoOnboardingUI.Instance.collectRewardsButton.onClick.Invoke();
+		Until(() => State(EvoOnboardingUI.Instance) == "RewardPopUp");
+		Assert.Equal(gold + 40, Session.Instance.Player.Gold);
+		Assert.Contains(Example.EvoIntro.Id, ServerPlayer()["completedOnboardingSteps"].Select(x => (string)x));
+		Assert.NotNull(EvoOnboardingUI.Instance.ui.GetComponentInChildren<RewardsReceivedUI>());
 	}
 }
