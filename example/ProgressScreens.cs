@@ -22,6 +22,7 @@ public static partial class Example
 		{
 			var ui = go.GetComponent<EvoOnboardingUI>();
 			ui.evoStep1Prefab = EvoIntro.gameObject;
+			ui.rewardsPreview.AddComponent<RectTransform>();
 			ui.rewardsPreview.AddComponent<RewardCollection>();
 			ui.rewardsPopUpPrefab = Prefab(ContentRoot, "RewardsReceivedUI", typeof(RewardsReceivedUI));
 			ui.evoSteps = new System.Collections.Generic.List<Onboarding.OnboardingStep> { EvoIntro };
@@ -105,6 +106,9 @@ public static partial class Example
 		EvoReward.basicReward.rewardType = Reward.RewardType.Gold;
 		EvoReward.basicReward.baseAmountOffset = 40;
 		EvoReward.quantity = 1;
+		// The reward tiles are UI.
+		foreach (GameObject tile in new[] { Globals.Instance.largeGenericRewardUIPrefab, Globals.Instance.smallGenericRewardUIPrefab, Globals.Instance.smallMaterialRewardUIPrefab })
+			if (!tile.GetComponent<RectTransform>()) tile.AddComponent<RectTransform>();
 		// The hero whose ownership unlocks bounties: the first one.
 		BountyManager.Instance.BountyOnboardingArchetype = ArchetypeManager.Instance.initialArchetype;
 		BountyLoot.Instance.BountyOnboardingStep = Content<Onboarding.InstantCompleteStep>("BountyIntro");

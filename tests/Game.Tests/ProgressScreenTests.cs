@@ -144,7 +144,6 @@ public class ProgressScreenTests : IDisposable
 		ui.bankRewards.onClick.Invoke();
 		Until(() => MessageBoxManager.Instance.IsShowingMessage());
 		Example.Run(2);
-		Console.Out.WriteLine("BUTTONS " + string.Join("|", UnityEngine.Object.FindObjectsOfType<Button>().Select(b => b.name + ":" + b.GetComponentInChildren<TMPro.TextMeshProUGUI>()?.text)));
 		UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>() != null
 			&& b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == "FE_YES").onClick.Invoke();
 		Assert.Equal(new[] { gold25.Id }, Sent("give_milestone_rewards")["rewards"].Select(x => (string)x));
@@ -171,8 +170,6 @@ public class ProgressScreenTests : IDisposable
 		Onboarding.OnboardingManager.Instance.SendEvent("CalendarSeen");
 		Example.Run(2);
 		Onboarding.OnboardingManager.Instance.SendEventToAll("Map"); // as the front end does when the map shows
-		Example.Run(5);
-		Console.Out.WriteLine("EVO " + State(EvoOnboardingUI.Instance) + " " + EvoOnboardingUI.Instance.ui.activeSelf + " step " + string.Join(",", Onboarding.OnboardingManager.Instance.GetComponentsInChildren<Onboarding.OnboardingStep>(true).Select(x => x.name + "/" + x.gameObject.activeSelf + "/" + x.GetComponent<StateMachine>()?.CurrentState)) + " " + errors);
 		Until(() => State(EvoOnboardingUI.Instance) == "Onboarding" && EvoOnboardingUI.Instance.ui.activeSelf);
 		Assert.Single(EvoOnboardingUI.Instance.rewardsPreview.transform.Cast<Transform>());
 		int gold = Session.Instance.Player.Gold;
