@@ -15,6 +15,17 @@ public static partial class Example
 		new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
 		foreach (Type t in new[] { typeof(PlayerProfileUI), typeof(LetterBox), typeof(DailyQuestsUI) })
 			Build(t.Name, Panel(t.Name), null, t);
+		// The quest screen's machine (the quest list, a quest's details and rewards, the achievements tab) and its rows.
+		QuestUI quests = QuestUI.Instance;
+		Machine(quests.gameObject, new Fsm { Name = "QuestUI", StartState = "Inactive", States = new[] {
+			new FsmState("Inactive", T("Activate", "QuestList")),
+			new FsmState("QuestList", T("Details", "QuestDetails"), T("ShowRewards", "ShowRewards"), T("ToggleAchievements", "AchievementList")),
+			new FsmState("QuestDetails", T("Back", "QuestList")), new FsmState("ShowRewards", T("Back", "QuestList")),
+			new FsmState("AchievementList", T("Details", "AchievementDetails"), T("ToggleAchievements", "QuestList")),
+			new FsmState("AchievementDetails", T("Back", "AchievementList")) },
+			GlobalTransitions = new[] { T("Refresh", "QuestList"), T("Deactivate", "Inactive") } });
+		quests.questButton = Prefab(ContentRoot, "QuestButton", typeof(Button), typeof(QuestButton));
+		quests.achievementButtonPrefab = Prefab(ContentRoot, "AchievementButton", typeof(Button), typeof(AchievementButton));
 		// The evolution tutorial's panel: its intro, then the rewards popup.
 		Build("EvoOnboardingUI", new Fsm { Name = "EvoOnboardingUI", StartState = "Inactive", States = new[] { new FsmState("Inactive",
 			T("Activate", "Onboarding")), new FsmState("Onboarding", T("ShowRewardPopUp", "RewardPopUp")), new FsmState("RewardPopUp") },
@@ -109,6 +120,11 @@ public static partial class Example
 		// The reward tiles are UI.
 		foreach (GameObject tile in new[] { Globals.Instance.largeGenericRewardUIPrefab, Globals.Instance.smallGenericRewardUIPrefab, Globals.Instance.smallMaterialRewardUIPrefab })
 			if (!tile.GetComponent<RectTransform>()) tile.AddComponent<RectTransform>();
+		// Blank icons of the quest categories and reward types.
+		QuestManager.Instance.questCategoryIcons = new Sprite[(int)Quest.ECategory.Num];
+		Globals.Instance.rewardUISprites = Enumerable.Repeat<Sprite>(null, Enum.GetValues(typeof(Reward.RewardType)).Length).ToList();
+		// The tutorial step that opens the quest screen's achievements tab.
+		QuestManager.Instance.unlockAchievementTabOnboardingStep = Content<Onboarding.InstantCompleteStep>("AchievementsIntro");
 		// The hero whose ownership unlocks bounties: the first one.
 		BountyManager.Instance.BountyOnboardingArchetype = ArchetypeManager.Instance.initialArchetype;
 		BountyLoot.Instance.BountyOnboardingStep = Content<Onboarding.InstantCompleteStep>("BountyIntro");

@@ -55,7 +55,7 @@ public class ProgressScreenTests : IDisposable
 		});
 		QuestManager.Instance.OnSetPlayerName();
 		Example.Run(30);
-		Assert.Equal("Active", State(QuestUI.Instance));
+		Assert.Equal("QuestList", State(QuestUI.Instance));
 		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
@@ -178,5 +178,37 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal(gold + 40, Session.Instance.Player.Gold);
 		Assert.Contains(Example.EvoIntro.Id, ServerPlayer()["completedOnboardingSteps"].Select(x => (string)x));
 		Assert.NotNull(EvoOnboardingUI.Instance.ui.GetComponentInChildren<RewardsReceivedUI>());
+	}
+
+	// progressA J5: once its tutorial step is done, the quest screen shows the achievements tab; a finished achievement there is
+	// collected in place: its gold is given, the server completes it, and the list no longer holds it.
+	[Fact]
+	public void AnAchievementIsCollectedInItsTab()
+	{
+		Quest achievement = null;
+		Boot(() =>
+		{
+			QuestManager.Instance.maxQuestsOfCategory[(int)Quest.ECategory.Achievement] = 1;
+			achievement = Example.Content<Quest>("First steps");
+			achievement.questCategory = Quest.ECategory.Achievement;
+			Example.Content<ObjectiveSetPlayerName>(achievement.gameObject).quantity = 0;
+			Gold(achievement.gameObject, 15);
+			QuestManager.Instance.quests.Add(achievement);
+			Onboarding.OnboardingManager.Instance.steps.Add(QuestManager.Instance.unlockAchievementTabOnboardingStep);
+		});
+		QuestUI.Instance.GetComponent<StateMachine>().SendEvent("Activate");
+		Example.Run(2);
+		Assert.True(QuestUI.Instance.AchievementTab.activeSelf);
+		QuestUI.Instance.GetComponent<StateMachine>().SendEvent("ToggleAchievements"); // the tab's tap
+		Example.Run(2);
+		var row = QuestUI.Instance.achievementsList.GetComponentInChildren<AchievementButton>();
+		Assert.Equal(achievement.Id, row.Quest.Id);
+		int gold = Session.Instance.Player.Gold;
+		row.collectButton.onClick.Invoke();
+		Assert.Equal(achievement.Id, (string)Sent("complete_quest")["quest"]);
+		Assert.Equal(gold + 15, Session.Instance.Player.Gold);
+		Assert.Equal("AchievementList", State(QuestUI.Instance));
+		Assert.Null(QuestUI.Instance.achievementsList.GetComponentInChildren<AchievementButton>());
+		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 }
