@@ -211,4 +211,31 @@ public class ProgressScreenTests : IDisposable
 		Assert.Null(QuestUI.Instance.achievementsList.GetComponentInChildren<AchievementButton>());
 		Assert.DoesNotContain("Exception", errors.ToString());
 	}
+
+	// progressA J7: an unfinished achievement's details offer "Go", which takes the player to its place: for arena fights, the
+	// arena is opened from the map (here it says it is closed) and keeps the quest.
+	[Fact]
+	public void AnAchievementsGoButtonOpensTheArena()
+	{
+		Quest achievement = null;
+		Boot(() =>
+		{
+			QuestManager.Instance.maxQuestsOfCategory[(int)Quest.ECategory.Achievement] = 1;
+			achievement = Example.Content<Quest>("Arena fighter");
+			achievement.questCategory = Quest.ECategory.Achievement;
+			Example.Content<ObjectivePitFights>(achievement.gameObject).quantity = 3;
+			QuestManager.Instance.quests.Add(achievement);
+			Onboarding.OnboardingManager.Instance.steps.Add(QuestManager.Instance.unlockAchievementTabOnboardingStep);
+		});
+		QuestUI.Instance.GetComponent<StateMachine>().SendEvent("Activate");
+		QuestUI.Instance.GetComponent<StateMachine>().SendEvent("ToggleAchievements");
+		Example.Run(2);
+		QuestUI.Instance.achievementsList.GetComponentInChildren<AchievementButton>().GetComponent<Button>().onClick.Invoke();
+		Assert.Equal("AchievementDetails", State(QuestUI.Instance));
+		Assert.Equal("0/3", QuestUI.Instance.AchievementProgress.text);
+		QuestUI.Instance.AchievementGoButton.onClick.Invoke();
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Assert.Equal(achievement.Id, Pit.Instance.PitQuest.Id);
+		Assert.NotNull(Requested("v1/player/pit"));
+	}
 }
