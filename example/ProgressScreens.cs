@@ -125,6 +125,24 @@ public static partial class Example
 		Globals.Instance.rewardUISprites = Enumerable.Repeat<Sprite>(null, Enum.GetValues(typeof(Reward.RewardType)).Length).ToList();
 		// The tutorial step that opens the quest screen's achievements tab.
 		QuestManager.Instance.unlockAchievementTabOnboardingStep = Content<Onboarding.InstantCompleteStep>("AchievementsIntro");
+		// The tutorial's narrators (names read as their tags, blank icons, white text).
+		var tutorial = Onboarding.OnboardingManager.Instance;
+		int narrators = Enum.GetValues(typeof(Onboarding.OnboardingStep.ENarrator)).Length;
+		tutorial.NarratorName = Enum.GetNames(typeof(Onboarding.OnboardingStep.ENarrator));
+		tutorial.NarratorTextColor = Enumerable.Repeat(Color.white, narrators).ToArray();
+		tutorial.NarratorIconSmall = new Sprite[narrators];
+		tutorial.NarratorBanner = new Sprite[narrators];
+		// The fame introduction: a tutorial modal whose message shows the player's fame, name and stamina (its widgets) with
+		// the narrator above the message box.
+		FameModal = Content<Onboarding.OnboardingModal>("FameIntroModal");
+		FameModal.ActivateEvent = "FameLevelUp";
+		Machine(FameModal.gameObject, new Fsm { Name = "FameIntroModal", StartState = "Inactive", States = new[] { new FsmState("Inactive",
+			T("Activate", "Active")), new FsmState("Active", T("OK", "Finished"), T("Deactivate", "Finished")), new FsmState("Finished") } });
+		OnboardingMessageUI message = Part<OnboardingMessageUI>(ContentRoot, "FameIntroMessage");
+		Part<FameIntroUI>(message.gameObject, "Fame");
+		Part<StaminaIntroUI>(message.gameObject, "Stamina");
+		FameModal.Messages.Add(new Onboarding.OnboardingStep.OnboardingMessage { UIPrefab = message, BodyText = "ONBOARDING_FAME_INTRO",
+			OkButton = true, ExtraUIElements = new System.Collections.Generic.List<GameObject>() });
 		// The hero whose ownership unlocks bounties: the first one.
 		BountyManager.Instance.BountyOnboardingArchetype = ArchetypeManager.Instance.initialArchetype;
 		BountyLoot.Instance.BountyOnboardingStep = Content<Onboarding.InstantCompleteStep>("BountyIntro");
@@ -133,6 +151,8 @@ public static partial class Example
 	/// <summary>The evolution tutorial's first step (a tutorial step to activate) and the reward it gives and its panel previews.</summary>
 	public static Onboarding.OnboardingStep EvoIntro;
 	public static RewardContainer EvoReward;
+	/// <summary>The fame introduction (a tutorial step to activate).</summary>
+	public static Onboarding.OnboardingModal FameModal;
 
 	// A milestone controller's machine: the count, then the rewards given (at the end, or banked), then closed.
 	static Fsm MilestoneGraph(string name)

@@ -238,4 +238,27 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal(achievement.Id, Pit.Instance.PitQuest.Id);
 		Assert.NotNull(Requested("v1/player/pit"));
 	}
+
+	// progressA J13: the fame introduction's message comes up on the front end's tutorial layer and its widgets show the
+	// player's fame level, name and stamina as they change, with the narrator above the message box; OK ends the step.
+	[Fact]
+	public void TheFameIntroductionShowsThePlayersFameAndStamina()
+	{
+		Boot(() => Onboarding.OnboardingManager.Instance.steps.Add(Example.FameModal));
+		Onboarding.OnboardingManager.Instance.SendEvent("FameLevelUp");
+		Example.Run(2);
+		var message = FrontEnd.Instance.OnboardingUILayer.GetComponentInChildren<OnboardingMessageUI>();
+		Player player = Session.Instance.Player;
+		Assert.Equal((player.FameLevel + 1).ToString(), message.GetComponentInChildren<FameIntroUI>().fameLevel.text);
+		player.PlayerName = "Ada";
+		message.MessageBox.localPosition = new Vector3(0, 50, 0);
+		message.MessageBox.sizeDelta = new Vector2(300, 120);
+		Example.Run(1);
+		Assert.Equal("Ada", message.GetComponentInChildren<FameIntroUI>().playerName.text);
+		Assert.Equal(player.Stamina + "/" + player.MaxStamina, message.GetComponentInChildren<StaminaIntroUI>().staminaText.text);
+		Assert.Equal(170, message.Character.localPosition.y);
+		message.OkButton.onClick.Invoke();
+		Assert.Equal(Example.FameModal.Id, (string)Sent("complete_onboarding_step")["onboarding_step"]);
+		Assert.DoesNotContain("Exception", errors.ToString());
+	}
 }
