@@ -104,7 +104,7 @@ public static partial class Example
 			ui.milestoneBackgroundTints = new System.Collections.Generic.List<Color>();
 			controller.uiPrefab = ui.gameObject;
 			controller.rewardsReceivedPrefab = Prefab(ContentRoot, "RewardsReceivedUI", typeof(RewardsReceivedUI));
-			Pit.Instance.milestoneRewardsController = Pit.Instance.milestoneRewardsController ?? controller;
+			if (mode is Pit) Pit.Instance.milestoneRewardsController = controller;
 		}
 		// The evolution tutorial's first step, which the map's arrival starts: it opens the evolution panel, whose preview
 		// shows the gold the step gives (a reward container the server hands back on its completion).
