@@ -149,7 +149,7 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal(new[] { gold25.Id }, Sent("give_milestone_rewards")["rewards"].Select(x => (string)x));
 		Assert.Equal(gold + 25, Session.Instance.Player.Gold);
 		Assert.NotNull(controller.RewardsReceivedUI);
-		Assert.Contains(GameServer.Server.World.Commands, c => (string)c["cmd"] == "catacombs_reset");
+		Sent("catacombs_reset");
 	}
 
 	// progressA J12: on the map the evolution tutorial opens its panel with the reward it previews; its collect button ends
