@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Animator and its companions (Unity engine): holds the states played and the parameters set;
-// there is no state graph, so states change only through Play/CrossFade and time does not advance.
+// there is no state graph, so states change only through Play/CrossFade (or a trigger the controller maps to a state); a layer
+// starts in its first listed state, and a state's normalized time runs on with the clock (clips one second long).
 using System;
 using System.Collections.Generic;
 
@@ -9,6 +10,7 @@ namespace UnityEngine
 	{
 		readonly Dictionary<int, object> values = new Dictionary<int, object>();
 		readonly Dictionary<int, AnimatorStateInfo> states = new Dictionary<int, AnimatorStateInfo>();
+		readonly Dictionary<int, float> entered = new Dictionary<int, float>();
 		readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
 
 		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
@@ -78,11 +80,13 @@ namespace UnityEngine
 			else
 				fullPath = (GetLayerName(l) ?? "Base Layer") + "." + stateName;
 			states[l] = new AnimatorStateInfo(StringToHash(fullPath), StringToHash(shortName), float.IsInfinity(normalizedTime) ? 0f : normalizedTime, speed);
+			entered[l] = Time.time;
 		}
 		public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f)
 		{
 			int l = layer < 0 ? 0 : layer;
 			states[l] = new AnimatorStateInfo(stateNameHash, stateNameHash, normalizedTime, speed);
+			entered[l] = Time.time;
 		}
 
 		/// <summary>Without a graph to blend through, a cross-fade enters the state at once.</summary>
@@ -93,7 +97,13 @@ namespace UnityEngine
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
 		{
 			AnimatorStateInfo info;
-			return states.TryGetValue(layerIndex, out info) ? info : default(AnimatorStateInfo);
+			if (!states.ContainsKey(layerIndex) && ValidLayer(layerIndex))
+			{
+				string first = runtimeAnimatorController.states.Find(s => s.StartsWith(GetLayerName(layerIndex) + ".", StringComparison.Ordinal));
+				if (first != null) Play(first, layerIndex, 0f);
+			}
+			if (!states.TryGetValue(layerIndex, out info)) return default(AnimatorStateInfo);
+			return new AnimatorStateInfo(info.fullPathHash, info.shortNameHash, info.normalizedTime + (Time.time - entered[layerIndex]) * speed, speed);
 		}
 		public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return default(AnimatorStateInfo); }
 		public bool IsInTransition(int layerIndex) { return false; }
