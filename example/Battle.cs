@@ -92,9 +92,20 @@ public static partial class Example
 		foreach (Card card in deck) c.CardPrefabs.Add(card.gameObject);
 		c.CardsInHand = deck.Length;
 		GameObject performer = Child(Child(prefabs, id + "Placement"), "Performer");
-		performer.AddComponent<Animator>();
+		Animator animator = performer.AddComponent<Animator>();
+		animator.avatar = new Avatar();
+		animator.runtimeAnimatorController = Controller(new[] { "Base Layer", "Combat", "HitReact" },
+			new[] { "Combat.Idle", "HitReact.Idle", "HitReact.Death", "HitReact.Celebrate" }, "Death", "HitReact.Death", "Celebrate", "HitReact.Celebrate");
 		performer.AddComponent<Performer>();
 		c.performerParent.SetReference(performer.transform.parent.gameObject);
+		return c;
+	}
+
+	// An animator's graph as data: its layers, states (the first of a layer is its default) and trigger -> state pairs.
+	static RuntimeAnimatorController Controller(string[] layers, string[] states, params string[] triggers)
+	{
+		var c = new RuntimeAnimatorController { layers = new List<string>(layers), states = new List<string>(states) };
+		for (int i = 0; i < triggers.Length; i += 2) c.triggerStates[triggers[i]] = triggers[i + 1];
 		return c;
 	}
 
@@ -142,6 +153,11 @@ public static partial class Example
 			var hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
 			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();
 			hand.BoardBG.AddComponent<Image>();
+			game.PlayerCardUI.GetComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" },
+				new[] { "Base Layer.Hidden", "Base Layer.Idle" }, "Show", "Base Layer.Idle", "Hide", "Base Layer.Hidden");
+			hand.CardSlotPrefab = Child(prefabs, "CardSlot");
+			Child(hand.CardSlotPrefab, "Empty").AddComponent<Image>();
+			hand.CardPrefab = CardButtonPrefab();
 			CardUI.HeroEntry entry = game.CardUI.SingleHeroUI;
 			entry.Icon = Child(game.CardUI.gameObject, "Icon").AddComponent<Image>();
 			entry.Banner = Child(game.CardUI.gameObject, "Banner").AddComponent<Image>();
