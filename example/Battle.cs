@@ -101,6 +101,26 @@ public static partial class Example
 		return c;
 	}
 
+	// The results screen's star rows (three stars, each with its objective's text).
+	static void CompletionParts(GameObject go)
+	{
+		var ui = go.GetComponent<DungeonCompletionUI>();
+		ui.moreLootUntil.transform.SetParent(Child(go, "MoreLootTimer").transform, false); // shown and hidden as a whole
+		GameObject rewards = Child(ui.rewardCollection.gameObject, "Rewards");
+		rewards.AddComponent<RectTransform>();
+		ui.rewardCollection.RewardContainers = new RewardCollection.RewardContainerDictionary();
+		ui.rewardCollection.RewardContainers.Add(6, new RewardCollection.RewardContainer { Container = rewards, Layout = rewards.AddComponent<HorizontalLayoutGroup>() });
+		ui.TopStars = new Image[3];
+		ui.ObjectiveStars = new Image[3];
+		ui.ObjectiveText = new TMPro.TextMeshProUGUI[3];
+		for (int i = 0; i < 3; i++)
+		{
+			ui.TopStars[i] = Child(ui.starsObject, "Star").AddComponent<Image>();
+			ui.ObjectiveStars[i] = Child(ui.starsObject, "ObjectiveStar").AddComponent<Image>();
+			ui.ObjectiveText[i] = Child(ui.starsObject, "Objective").AddComponent<TMPro.TextMeshProUGUI>();
+		}
+	}
+
 	// An animator's graph as data: its layers, states (the first of a layer is its default) and trigger -> state pairs.
 	static RuntimeAnimatorController Controller(string[] layers, string[] states, params string[] triggers)
 	{
@@ -163,6 +183,7 @@ public static partial class Example
 			entry.Banner = Child(game.CardUI.gameObject, "Banner").AddComponent<Image>();
 			entry.Title = Child(game.CardUI.gameObject, "Title").AddComponent<TMPro.TextMeshProUGUI>();
 			entry.Container = Child(game.CardUI.gameObject, "Hero").transform;
+			game.completionUI = Build("CompletionUI", null, CompletionParts, typeof(DungeonCompletionUI)).GetComponent<DungeonCompletionUI>();
 			game.CameraPrefab = Prefab(prefabs, "Camera", typeof(Camera), typeof(Animator), typeof(GameCamera));
 			GameCamera view = game.CameraPrefab.GetComponent<GameCamera>();
 			view.PlayCardStaticTime = view.PreActionStaticTime = -1f;
