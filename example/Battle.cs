@@ -110,6 +110,7 @@ public static partial class Example
 		rewards.AddComponent<RectTransform>();
 		ui.rewardCollection.RewardContainers = new RewardCollection.RewardContainerDictionary();
 		ui.rewardCollection.RewardContainers.Add(6, new RewardCollection.RewardContainer { Container = rewards, Layout = rewards.AddComponent<HorizontalLayoutGroup>() });
+		ui.HeroPrefab = HeroItem("ResultsHero").gameObject;
 		ui.TopStars = new Image[3];
 		ui.ObjectiveStars = new Image[3];
 		ui.ObjectiveText = new TMPro.TextMeshProUGUI[3];
