@@ -24,6 +24,10 @@ public static partial class Example
 		resources.Add(hero.combatantPrefab);
 		Combatant monster = Fighter(prefabs, "Monster", Attack(prefabs, "monster_attack", 5));
 		monster.gameObject.AddComponent<HealthData>().baseValueOffset = 30;
+		Reward loot = monster.gameObject.AddComponent<Reward>(); // the kill's loot
+		SetConfigId(loot, "monster_gems");
+		loot.rewardType = Reward.RewardType.Gems;
+		loot.baseAmountOffset = 5;
 
 		Dungeon dungeon = Child(prefabs, "Dungeon").AddComponent<Dungeon>();
 		SetConfigId(dungeon, "first_dungeon");
@@ -152,7 +156,7 @@ public static partial class Example
 		}, typeof(DungeonsUI));
 		frontEnd.dungeons = screen.GetComponent<StateMachine>();
 		frontEnd.dungeonsUI = screen.GetComponent<DungeonsUI>();
-		var pin = Build("SequencePin", null, go => go.GetComponent<DungeonSequenceLocation>().dungeonSequence = sequence, typeof(DungeonSequenceLocation));
+		var pin = Build("SequencePin", null, go => go.GetComponent<DungeonSequenceLocation>().dungeonSequence = sequence, typeof(Animator), typeof(DungeonSequenceLocation));
 		WorldMap.Instance.dungeonSequenceLocations.Add(pin.GetComponent<DungeonSequenceLocation>());
 	}
 
