@@ -123,11 +123,11 @@ public class CombatTeam
 	}
 
 	/// <summary>
-	/// The team is beaten once every member has died.
+	/// The team is beaten once every member has fallen (dying counts: Game.Update waits for the death animations of a beaten side).
 	/// </summary>
 	public bool IsDead()
 	{
-		return Members.TrueForAll( x => x.CurrentState == CombatTeamMember.State.Dead );
+		return Members.TrueForAll( x => x.CurrentState == CombatTeamMember.State.Dead || x.CurrentState == CombatTeamMember.State.Dying );
 	}
 
 	public bool IsWaitingForDeathAnimation( Performer performer )
