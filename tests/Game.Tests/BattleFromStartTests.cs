@@ -1,20 +1,18 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
+using System.Linq;
 using GameServer;
 using Newtonsoft.Json.Linq;
+using UnityEngine;
 using Xunit;
 using static StartHelpers;
 
-// The core loop from the program's start: from the front end's map into the first dungeon, its battle won, back to the front end.
+// The core loop from the program's start: from the front end's map into the first dungeon, its fight won or lost, the results
+// screen, back to the front end.
 [Collection("Engine")]
 public class BattleFromStartTests : IDisposable
 {
 	readonly string prefs = NewPrefs("BattleFromStartTests");
-
-	public BattleFromStartTests()
-	{
-		Boot(prefs, () => Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 });
-	}
 
 	public void Dispose()
 	{
@@ -23,44 +21,96 @@ public class BattleFromStartTests : IDisposable
 
 	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }
 
-	[Fact]
-	public void ADungeonEnteredFromTheFrontEndIsWonAndItsStarsRecorded()
+	// Boots (the hero's health set first) and enters the first dungeon from its map pin, as the taps do; returns the two sides.
+	void Enter(int heroHealth, out Combatant hero, out Combatant monster)
 	{
+		Boot(prefs, () =>
+		{
+			Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
+			ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth;
+		});
 		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
 		Assert.Equal("first_dungeon", screen.Dungeon.Id);
 		screen.Battle();
-		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
 		screen.Battle();
 		Assert.Equal("first_sequence", (string)Sent("enter_dungeon_sequence")["dungeon_sequence"]);
 		Until(() => Flow == "Room" && Game.Instance != null);
+		hero = Game.Instance.Combatants.Single(c => c.Faction == 0);
+		monster = Game.Instance.Combatants.Single(c => c.Faction == 1);
+	}
 
-		// The intro's animation event starts the round; the hero plays its card on the monster when its turn comes (as a drop on
-		// the monster's HUD sends it). The chain stops after this exchange: the hand is refilled only by CombatantCardUI.LateUpdate,
-		// which needs its card slots and an Animator in its "Showing" state (see the report), so the fight can't yet be won.
-		Combatant hero = Game.Instance.Combatants.Find(c => c.Faction == 0), monster = Game.Instance.Combatants.Find(c => c.Faction == 1);
-		HealthComponent monsterHealth = monster.GetComponent<HealthComponent>();
-		bool introPlayed = false, played = false;
-		var clock = Stopwatch.StartNew();
-		Example.Run(0, () =>
+	// Runs the fight until the dungeon's flow leaves the room: the intro's animation event starts the round; the hero plays the
+	// first card of its hand on the foe whenever its turn comes (as a drop on the foe's HUD sends it); a death clip's event
+	// starts the winners' celebration.
+	static void Fight(Combatant hero, Combatant foe)
+	{
+		bool introPlayed = false;
+		var dying = new HashSet<Performer>();
+		Until(() =>
 		{
 			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
 			{
 				introPlayed = true;
-				Game.Instance.IntroUI.StartGame(); // the intro animation's event
+				Game.Instance.IntroUI.StartGame();
 			}
-			Card card = hero.GetComponentInChildren<Card>();
-			if (!played && card && Game.Instance.GameManager.GetCombatantReadyToPlayCard() == hero)
+			var slot = hero && hero.CardUI ? hero.CardUI.CardSlots.Find(s => s.CardUI) : null;
+			if (slot != null && Game.Instance.GameManager.GetCombatantReadyToPlayCard() == hero)
 			{
-				played = true;
-				hero.TargetCombatant = monster;
-				hero.SendMessage("UseCard", card);
+				hero.TargetCombatant = foe;
+				hero.SendMessage("UseCard", slot.CardUI.Card);
 			}
-			return monsterHealth.CurrentHealth < 30 || clock.Elapsed.TotalSeconds > 20;
-		});
-		Assert.Equal(10, monsterHealth.CurrentHealth);
-		Assert.Equal(1, DungeonFlow.Instance.CurrentTurn);
-		Assert.Equal("Room", Flow);
+			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
+				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
+					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
+			return Flow != "Room";
+		}, 30);
 	}
+
+	// The results screen's OK, tapped until it closes and the front end is back.
+	static void CloseResults()
+	{
+		DungeonCompletionUI results = Game.Instance.completionUI;
+		Until(() => results && results.gameObject.activeSelf);
+		Until(() =>
+		{
+			if (results && results.gameObject.activeSelf) results.OnClickedOk();
+			return Flow == "Idle" && FrontEnd.Instance;
+		});
+	}
+
+	[Fact]
+	public void AWonDungeonGivesItsKillLootAndStarsAndReturnsToTheFrontEnd()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		int gems = Session.Instance.Player.Gems;
+		Fight(hero, monster);
+
+		Assert.True(DungeonFlow.Instance.Success);
+		Assert.Equal("monster_gems", (string)Sent("kill_enemy")["rewards"].Single());
+		Assert.Equal(gems + 5, Session.Instance.Player.Gems);
+		Assert.Equal("first_sequence", (string)Sent("leave_dungeon_sequence")["dungeon_sequence"]);
+		Assert.Equal("first_dungeon", (string)Sent("set_dungeon_stars")["dungeon"]);
+		CloseResults();
+		Assert.True(DungeonManager.Instance.GetDungeonStars(sequence().dungeons[0]) > 0);
+	}
+
+	[Fact]
+	public void ALostDungeonGivesNoStarsAndReturnsToTheFrontEnd()
+	{
+		Combatant hero, monster;
+		Enter(5, out hero, out monster);
+		Fight(hero, monster);
+
+		Assert.False(DungeonFlow.Instance.Success);
+		Assert.True(monster.GetComponent<HealthComponent>().CurrentHealth > 0);
+		Assert.Equal("first_sequence", (string)Sent("leave_dungeon_sequence")["dungeon_sequence"]);
+		CloseResults();
+		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "set_dungeon_stars");
+		Assert.Equal(0, DungeonManager.Instance.GetDungeonStars(sequence().dungeons[0]));
+	}
+
+	static DungeonSequence sequence() { return DungeonManager.Instance.dungeonSequences.Single(s => s.Id == "first_sequence"); }
 }
