@@ -24,6 +24,10 @@ public static partial class Example
 		resources.Add(hero.combatantPrefab);
 		Combatant monster = Fighter(prefabs, "Monster", Attack(prefabs, "monster_attack", 5));
 		monster.gameObject.AddComponent<HealthData>().baseValueOffset = 30;
+		Reward loot = monster.gameObject.AddComponent<Reward>(); // the kill's loot
+		SetConfigId(loot, "monster_gems");
+		loot.rewardType = Reward.RewardType.Gems;
+		loot.baseAmountOffset = 5;
 
 		Dungeon dungeon = Child(prefabs, "Dungeon").AddComponent<Dungeon>();
 		SetConfigId(dungeon, "first_dungeon");
@@ -92,9 +96,41 @@ public static partial class Example
 		foreach (Card card in deck) c.CardPrefabs.Add(card.gameObject);
 		c.CardsInHand = deck.Length;
 		GameObject performer = Child(Child(prefabs, id + "Placement"), "Performer");
-		performer.AddComponent<Animator>();
+		Animator animator = performer.AddComponent<Animator>();
+		animator.avatar = new Avatar();
+		animator.runtimeAnimatorController = Controller(new[] { "Base Layer", "Combat", "HitReact" },
+			new[] { "Combat.Idle", "HitReact.Idle", "HitReact.Death", "HitReact.Celebrate" }, "Death", "HitReact.Death", "Celebrate", "HitReact.Celebrate");
 		performer.AddComponent<Performer>();
 		c.performerParent.SetReference(performer.transform.parent.gameObject);
+		return c;
+	}
+
+	// The results screen's star rows (three stars, each with its objective's text).
+	static void CompletionParts(GameObject go)
+	{
+		var ui = go.GetComponent<DungeonCompletionUI>();
+		ui.moreLootUntil.transform.SetParent(Child(go, "MoreLootTimer").transform, false); // shown and hidden as a whole
+		GameObject rewards = Child(ui.rewardCollection.gameObject, "Rewards");
+		rewards.AddComponent<RectTransform>();
+		ui.rewardCollection.RewardContainers = new RewardCollection.RewardContainerDictionary();
+		ui.rewardCollection.RewardContainers.Add(6, new RewardCollection.RewardContainer { Container = rewards, Layout = rewards.AddComponent<HorizontalLayoutGroup>() });
+		ui.HeroPrefab = HeroItem("ResultsHero").gameObject;
+		ui.TopStars = new Image[3];
+		ui.ObjectiveStars = new Image[3];
+		ui.ObjectiveText = new TMPro.TextMeshProUGUI[3];
+		for (int i = 0; i < 3; i++)
+		{
+			ui.TopStars[i] = Child(ui.starsObject, "Star").AddComponent<Image>();
+			ui.ObjectiveStars[i] = Child(ui.starsObject, "ObjectiveStar").AddComponent<Image>();
+			ui.ObjectiveText[i] = Child(ui.starsObject, "Objective").AddComponent<TMPro.TextMeshProUGUI>();
+		}
+	}
+
+	// An animator's graph as data: its layers, states (the first of a layer is its default) and trigger -> state pairs.
+	static RuntimeAnimatorController Controller(string[] layers, string[] states, params string[] triggers)
+	{
+		var c = new RuntimeAnimatorController { layers = new List<string>(layers), states = new List<string>(states) };
+		for (int i = 0; i < triggers.Length; i += 2) c.triggerStates[triggers[i]] = triggers[i + 1];
 		return c;
 	}
 
@@ -120,7 +156,7 @@ public static partial class Example
 		}, typeof(DungeonsUI));
 		frontEnd.dungeons = screen.GetComponent<StateMachine>();
 		frontEnd.dungeonsUI = screen.GetComponent<DungeonsUI>();
-		var pin = Build("SequencePin", null, go => go.GetComponent<DungeonSequenceLocation>().dungeonSequence = sequence, typeof(DungeonSequenceLocation));
+		var pin = Build("SequencePin", null, go => go.GetComponent<DungeonSequenceLocation>().dungeonSequence = sequence, typeof(Animator), typeof(DungeonSequenceLocation));
 		WorldMap.Instance.dungeonSequenceLocations.Add(pin.GetComponent<DungeonSequenceLocation>());
 	}
 
@@ -142,11 +178,17 @@ public static partial class Example
 			var hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
 			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();
 			hand.BoardBG.AddComponent<Image>();
+			game.PlayerCardUI.GetComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" },
+				new[] { "Base Layer.Hidden", "Base Layer.Idle" }, "Show", "Base Layer.Idle", "Hide", "Base Layer.Hidden");
+			hand.CardSlotPrefab = Child(prefabs, "CardSlot");
+			Child(hand.CardSlotPrefab, "Empty").AddComponent<Image>();
+			hand.CardPrefab = CardButtonPrefab();
 			CardUI.HeroEntry entry = game.CardUI.SingleHeroUI;
 			entry.Icon = Child(game.CardUI.gameObject, "Icon").AddComponent<Image>();
 			entry.Banner = Child(game.CardUI.gameObject, "Banner").AddComponent<Image>();
 			entry.Title = Child(game.CardUI.gameObject, "Title").AddComponent<TMPro.TextMeshProUGUI>();
 			entry.Container = Child(game.CardUI.gameObject, "Hero").transform;
+			game.completionUI = Build("CompletionUI", null, CompletionParts, typeof(DungeonCompletionUI)).GetComponent<DungeonCompletionUI>();
 			game.CameraPrefab = Prefab(prefabs, "Camera", typeof(Camera), typeof(Animator), typeof(GameCamera));
 			GameCamera view = game.CameraPrefab.GetComponent<GameCamera>();
 			view.PlayCardStaticTime = view.PreActionStaticTime = -1f;
