@@ -26,12 +26,19 @@ public static partial class Example
 
 		// One booster (feeder card) to give and get in the guild, and the reward row that shows one.
 		c.giftPointsPerRarity = new List<int> { 1, 2, 4, 8, 16 };
+		c.giftPointsRequiredForReward = 20;
 		FeederCard booster = Content<FeederCard>("FireBooster");
 		booster.Element = Card.ECardElement.Fire;
 		SetConfigId(booster, "fire_booster");
 		ConfigResourceManager.Instance.resources.Add(booster);
 		Globals.Instance.feederCardRewardUIPrefab = Part<FeederCardButton>(ContentRoot, "FeederCardReward").gameObject;
 		Globals.Instance.feederCardRewardUIPrefab.AddComponent<Button>();
+
+		// The gift box: the Reward components on the controller's own object (100 gold).
+		Reward gift = c.gameObject.AddComponent<Reward>();
+		gift.rewardType = Reward.RewardType.Gold;
+		gift.baseAmountOffset = 100;
+		SetConfigId(gift, "guild_gift_gold");
 	}
 
 	// Called by FrontEndScene: GuildUI and its GuildInfoUI.
@@ -54,6 +61,10 @@ public static partial class Example
 		ui.crestBackgroundColours = new List<Color> { Color.white };
 		ui.guildCrestPrefab = Part<GuildCrest>(prefabs, "GuildCrest").gameObject;
 		ui.guildButtonPrefab = Part<GuildButton>(prefabs, "GuildButton").gameObject;
+		RewardsReceivedUI received = Part<RewardsReceivedUI>(prefabs, "RewardsReceived");
+		GameObject row = Child(received.gameObject, "Rewards");
+		received.ownRewardCollection.RewardContainers.Add(6, new RewardCollection.RewardContainer { Container = row, Layout = row.AddComponent<HorizontalLayoutGroup>() });
+		ui.rewardsReceivedPrefab = received.gameObject;
 
 		var info = Child(go, "GuildInfo");
 		Machine(info, Graph("GuildInfo", "Inactive", new[] { "OpenGuild", "Chat", "InvitePlayers", "JoinGuild", "CreateGuild", "SearchGuild" },

@@ -149,6 +149,23 @@ public class GuildScreenTests
 			() => World.ConfigPatches["guild_controller"] = new JArray { new JObject { ["op"] = "replace", ["path"] = "/maximumSize", ["value"] = 12 } });
 	}
 
+	// G17: the gift box button gives the controller's rewards (100 gold), shows them received, and tells the server their ids.
+	[Fact]
+	public void GiftBoxGivesTheGuildRewards()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			GuildInfoUI info = OpenChat();
+			int gold = Session.Instance.Player.Gold;
+			info.CollectBonusGift();
+			Assert.Equal(gold + 100, Session.Instance.Player.Gold);
+			Assert.NotNull(UI.ui.GetComponentInChildren<RewardsReceivedUI>());
+			JObject args = Sent("guild_collect_bonus_gift");
+			Assert.Equal("guild_gift_gold", (string)args["rewards"].Single());
+		});
+	}
+
 	/// <summary>Taps the guild on the map and then the chat tab.</summary>
 	static GuildInfoUI OpenChat()
 	{
