@@ -21,6 +21,9 @@ namespace GameServer
 		public JObject Contents = new JObject();
 		/// <summary>The bounty ids the server offers (from its config); a player's available bounties start as these.</summary>
 		public JArray BountyIds = new JArray();
+		/// <summary>The guild war event the server runs, as v1/guildwars/get sends it (activeGuildWarEvent, secondsToEventEnd, currentWar,
+		/// guilds, members, scores, rank, leaderboardEntries, ...); a test or the start fills it. Sent with every war answer.</summary>
+		public JObject War = new JObject();
 
 		static readonly string[] currencies = { "gold", "gems", "fragments" }; // Globals.ECurrency, sent as its number
 
@@ -77,11 +80,17 @@ namespace GameServer
 		JObject WarData(PlayerRecord p)
 		{
 			var g = GuildById(p, null);
-			return new JObject
-			{
-				["battleKeys"] = p.Data["battleKeys"], ["signedUp"] = g != null && (bool)(g["signedUp"] ?? false),
-				["archetype_requests"] = g == null ? new JArray() : List(g, "archetypeRequests"), ["seconds_to_archetype_request"] = 0,
-			};
+			var data = (JObject)War.DeepClone();
+			data["battleKeys"] = p.Data["battleKeys"]; data["signedUp"] = g != null && (bool)(g["signedUp"] ?? false);
+			data["archetype_requests"] = g == null ? new JArray() : List(g, "archetypeRequests"); data["seconds_to_archetype_request"] = 0;
+			return data;
+		}
+
+		/// <summary>The war's rankings (v1/guildwars/get*range, getwinners): these keys, from War where it holds them.</summary>
+		JObject FromWar(JObject defaults)
+		{
+			foreach (var d in defaults.Properties()) if (War[d.Name] != null) d.Value = War[d.Name].DeepClone();
+			return defaults;
 		}
 
 		/// <summary>The commands added after the boot's: true when cmd is one of them.</summary>

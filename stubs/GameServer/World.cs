@@ -107,9 +107,9 @@ namespace GameServer
 				case "v1/guildwars/get":
 				case "v1/guildwars/geteventdata": return new Reply(WarData(p));
 				case "v1/guildwars/getmyguildmembersrange":
-				case "v1/guildwars/getguildmembersrange": return new Reply(new JObject { ["rankWithinGuild"] = -1, ["ranks"] = new JArray() });
-				case "v1/guildwars/getrange": return new Reply(new JObject { ["rank"] = -1, ["leaderboardEntries"] = new JArray() });
-				case "v1/guildwars/getwinners": return new Reply(new JObject { ["rank"] = -1, ["eventWinners"] = new JArray(), ["rankWithinGuild"] = -1, ["ranks"] = new JArray() });
+				case "v1/guildwars/getguildmembersrange": return new Reply(FromWar(new JObject { ["rankWithinGuild"] = -1, ["ranks"] = new JArray() }));
+				case "v1/guildwars/getrange": return new Reply(FromWar(new JObject { ["rank"] = -1, ["leaderboardEntries"] = new JArray() }));
+				case "v1/guildwars/getwinners": return new Reply(FromWar(new JObject { ["rank"] = -1, ["eventWinners"] = new JArray(), ["rankWithinGuild"] = -1, ["ranks"] = new JArray() }));
 				case "v1/packet/execute": return Execute(p, r.Json);
 			}
 			Server.Log("no handler for " + r.Method + " " + r.Path);
