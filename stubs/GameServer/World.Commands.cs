@@ -83,6 +83,13 @@ namespace GameServer
 			var data = (JObject)War.DeepClone();
 			data["battleKeys"] = p.Data["battleKeys"]; data["signedUp"] = g != null && (bool)(g["signedUp"] ?? false);
 			data["archetype_requests"] = g == null ? new JArray() : List(g, "archetypeRequests"); data["seconds_to_archetype_request"] = 0;
+			if (data["currentWar"] is JObject war) // the warring guilds and their members as the server keeps them
+			{
+				var ids = war["participants"].Select(x => (string)x["guildId"]).Where(Guilds.ContainsKey).ToList();
+				data["guilds"] = new JArray(ids.Select(i => Summary(Guilds[i])));
+				data["members"] = new JObject(ids.Select(i => new JProperty(i, new JArray(Members(i).Select(m => Member(m))))));
+				data["scores"] = data["scores"] ?? new JObject();
+			}
 			return data;
 		}
 
