@@ -39,6 +39,35 @@ public static partial class Example
 		gift.rewardType = Reward.RewardType.Gold;
 		gift.baseAmountOffset = 100;
 		SetConfigId(gift, "guild_gift_gold");
+		GuildWarContent(c);
+	}
+
+	// The guild war: the controller's values and one war event, a config resource loaded on demand by the id the server names.
+	static void GuildWarContent(GuildController guilds)
+	{
+		GuildWarController c = GuildWarController.Instance;
+		c.dungeon = guilds.dungeon;
+		c.partySize = 1;
+		c.battleKeyCost = 1;
+		c.maxBattleLogEntries = 20;
+		c.maxDonationLogEntries = 5;
+		c.maxArchetypeDonationsPerWar = 2;
+		c.showAnnouncementEveryNSessions = 1;
+		Shop.Instance.showGachaEveryNSessions = 1000;
+		GuildWarEvent war = Child(ContentRoot, "GuildWarEvent").AddComponent<GuildWarEvent>();
+		SetConfigId(war, "war_event");
+		war.eventName = "Fire War";
+		war.minPlayersGuild = 2;
+		war.maximumPurchasableBattleKeys = 5;
+		war.battleKeyRefillCount = 3;
+		war.bragCard = MetaCards[0];
+		WithinTurnsBrag brag = Child(war.gameObject, "Brag").AddComponent<WithinTurnsBrag>();
+		brag.NumberOfTurns = 5;
+		war.eventBrag = brag;
+		Engine.AddResource("GuildWarEvent", war.gameObject);
+		var onDemand = new OnDemandConfigResource();
+		onDemand.Initialise("GuildWarEvent", "guildwars", "war_event", "war_event", typeof(GuildWarEvent));
+		ConfigResourceManager.Instance.onDemandResources.Add(onDemand);
 	}
 
 	// Called by FrontEndScene: GuildUI and its GuildInfoUI.
@@ -94,6 +123,34 @@ public static partial class Example
 		Blank(infoUI, 0);
 		ui.guildInfo = infoUI;
 		Blank(ui, 0);
+		go.SetActive(true);
+		GuildWarScreen(prefabs, duel);
+	}
+
+	// GuildWarUI with its tabs' states (GuildWarUI.cs), its log rows, and the duel screen as its battle screen.
+	static void GuildWarScreen(GameObject prefabs, GameObject duel)
+	{
+		GameObject reward = Prefab(prefabs, "CardReward", typeof(RectTransform), typeof(RewardUI));
+		Object.Instantiate(CardButtonPrefab(), reward.transform);
+		Globals.Instance.cardRewardUIPrefab = reward;
+
+		var go = new GameObject("GuildWarUI");
+		go.SetActive(false);
+		Machine(go, Graph("GuildWar", new[] { "Inactive", "Battlelog", "Guild", "Leaderboard", "Rewards" }.Select(n => new FsmState(n)).ToArray(),
+			T("Activate", "Battlelog"), T("ShowBattlelog", "Battlelog"), T("ShowGuild", "Guild"), T("ShowLeaderboard", "Leaderboard"), T("ShowRewards", "Rewards"),
+			T("Back", "Inactive"), T("Deactivate", "Inactive")));
+		go.AddComponent<StateLog>();
+		GuildWarUI ui = go.AddComponent<GuildWarUI>();
+		ui.battleUIPrefab = duel;
+		foreach (string row in new[] { "logMessagePrefab", "endBattleMessagePrefab", "myGuildMessagePrefab", "opponentMessagePrefab" })
+		{
+			var info = Prefab(prefabs, row, typeof(RectTransform), typeof(GuildWarBattleInfoUI)).GetComponent<GuildWarBattleInfoUI>();
+			Child(info.button.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+			typeof(GuildWarUI).GetField(row).SetValue(ui, info.gameObject);
+		}
+		ui.archetypeDonationPrefab = Prefab(prefabs, "ArchetypeDonation", typeof(HeroCollectionItem), typeof(Button), typeof(UIDesaturate));
+		Blank(ui, 0);
+		ui.warBoxButton.gameObject.AddComponent<UIDesaturate>();
 		go.SetActive(true);
 	}
 

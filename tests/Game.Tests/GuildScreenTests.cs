@@ -166,6 +166,50 @@ public class GuildScreenTests
 		});
 	}
 
+	// W4: during a war, the guild screen's war button opens the battle log: the two guilds, the war's start, the keys, the attack.
+	[Fact]
+	public void WarButtonOpensTheBattleLog()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			Assert.Equal("Wolves", war.guild2Name.text);
+			Assert.Equal("3", war.BattleKeysText.text);
+			var rows = war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>().Select(r => r.Message.messageType).ToList();
+			Assert.Equal(new[] { GuildWarController.LogItemMessage.MessageType.WarStart, GuildWarController.LogItemMessage.MessageType.BattleKeys }, rows);
+			Assert.True(war.attackButton.gameObject.activeSelf);
+		}, RunningWar);
+	}
+
+	/// <summary>Before the boot: the server runs the war event, a war between g1 and g2 in it.</summary>
+	static void RunningWar()
+	{
+		lock (World) World.War = new JObject { ["activeGuildWarEvent"] = "war_event", ["secondsToEventEnd"] = 86400, ["secondsToEndOfWar"] = 3600, ["numSignedUpGuilds"] = 2,
+			["currentWar"] = new JObject { ["id"] = "w1", ["guildWarEventId"] = "war_event", ["startTime"] = 1, ["endTime"] = 0, ["battles"] = new JArray(),
+				["participants"] = new JArray { new JObject { ["guildId"] = "g1", ["score"] = 10 }, new JObject { ["guildId"] = "g2", ["score"] = 5 } } } };
+	}
+
+	/// <summary>In the running war: the device's guild g1 (with p2), signed up, against g2 (p3); 3 battle keys; the guild screen's war
+	/// button tapped, the battle log shown.</summary>
+	static GuildWarUI OpenBattleLog()
+	{
+		OtherGuild("g1", "Ravens", Me, "p2");
+		OtherGuild("g2", "Wolves", "p3");
+		lock (World)
+		{
+			World.Guilds["g1"]["signedUp"] = true;
+			World.Players[Me].Data["battleKeys"] = 3;
+		}
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+		GuildWarController.Instance.PullEventData(); // as after joining the guild
+		Until(() => GuildWarController.Instance.SignedUp);
+		Until(() => UI.guildInfo.SM.CurrentState == "GuildHub" && UI.toGuildWarsButton.gameObject.activeSelf);
+		UI.toGuildWarsButton.onClick.Invoke();
+		Until(() => GuildWarUI.Instance.ui.activeSelf);
+		Assert.Equal("Battlelog", GuildWarUI.Instance.SM.CurrentState);
+		return GuildWarUI.Instance;
+	}
+
 	/// <summary>Taps the guild on the map and then the chat tab.</summary>
 	static GuildInfoUI OpenChat()
 	{
