@@ -181,6 +181,29 @@ public class GuildScreenTests
 		}, RunningWar);
 	}
 
+	// W7: the battle log's request button asks the guild for a hero (a row for it); a guildmate's request row donates one of the player's.
+	[Fact]
+	public void RequestAndDonateAHeroInTheWar()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			war.requestHeroButton.onClick.Invoke();
+			Sent("guild_war_request_archetype");
+			Until(() => Rows(war).Any(r => r.Message.request != null && r.Message.request.requesterId == Me));
+			lock (World) ((JArray)World.Guilds["g1"]["archetypeRequests"]).Add(new JObject { ["timeStamp"] = 5, ["requesterId"] = "p2", ["guildId"] = "g1" });
+			GuildWarController.Instance.Pull(null);
+			Until(() => Rows(war).Any(r => r.Message.request != null && r.Message.request.requesterId == "p2"));
+			Rows(war).Single(r => r.Message.request != null && r.Message.request.requesterId == "p2").button.onClick.Invoke();
+			war.archetypeDonationList.GetComponentInChildren<Button>().onClick.Invoke();
+			JObject args = Sent("guild_war_donate_archetype");
+			Assert.Equal("p2", (string)args["requester"]);
+			Assert.Equal(Session.Instance.Player.Archetypes[0].Id, (string)args["archetype"]);
+		}, RunningWar);
+	}
+
+	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
+
 	/// <summary>Before the boot: the server runs the war event, a war between g1 and g2 in it.</summary>
 	static void RunningWar()
 	{
