@@ -53,6 +53,8 @@ public static partial class Example
 		c.maxDonationLogEntries = 5;
 		c.maxArchetypeDonationsPerWar = 2;
 		c.showAnnouncementEveryNSessions = 1;
+		c.battleKeyGemsCost = 10;
+		c.battleKeysPopupPrefab = Part<MessageBoxBattleKeys>(ContentRoot, "BattleKeysPopup").gameObject;
 		Shop.Instance.showGachaEveryNSessions = 1000;
 		GuildWarEvent war = Child(ContentRoot, "GuildWarEvent").AddComponent<GuildWarEvent>();
 		SetConfigId(war, "war_event");

@@ -202,6 +202,25 @@ public class GuildScreenTests
 		}, RunningWar);
 	}
 
+	// W6: the battle log's buy-keys button opens the keys popup; its one-key button buys a key for the server's gem price.
+	[Fact]
+	public void BuyABattleKey()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			lock (World) World.Players[Me].Data["gems"] = 50;
+			Session.Instance.Player.Gems = 50;
+			war.purchaseMoreKeysButton.onClick.Invoke();
+			Example.Run(1);
+			GuildWarController.Instance.BattleKeysPopupInstance.GetComponent<MessageBoxBattleKeys>().SingleKeyBuyButton.onClick.Invoke();
+			Assert.Equal(1, (int)Sent("purchase_battle_keys")["count"]);
+			Until(() => war.BattleKeysText.text == "4");
+			Assert.Equal(40, Session.Instance.Player.Gems);
+			lock (World) Assert.Equal(4, (int)World.Players[Me].Data["battleKeys"]);
+		}, () => { RunningWar(); lock (World) World.Costs["purchase_battle_keys"] = 10; });
+	}
+
 	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
 
 	/// <summary>Before the boot: the server runs the war event, a war between g1 and g2 in it.</summary>
