@@ -150,6 +150,8 @@ public static partial class Example
 			Child(info.button.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
 			typeof(GuildWarUI).GetField(row).SetValue(ui, info.gameObject);
 		}
+		ui.guildStanding = Part<GuildWarGuildStanding>(go, "GuildStanding");
+		ui.guildStanding.playersListEntryPrefab = Part<GuildWarMemberButton>(prefabs, "WarMemberButton").gameObject;
 		ui.archetypeDonationPrefab = Prefab(prefabs, "ArchetypeDonation", typeof(HeroCollectionItem), typeof(Button), typeof(UIDesaturate));
 		Blank(ui, 0);
 		ui.warBoxButton.gameObject.AddComponent<UIDesaturate>();

@@ -221,6 +221,23 @@ public class GuildScreenTests
 		}, () => { RunningWar(); lock (World) World.Costs["purchase_battle_keys"] = 10; });
 	}
 
+	// W8: the battle log's guild tab lists the guild's members by their war rank, as the server ranks them.
+	[Fact]
+	public void GuildTabShowsTheMembersWarRanks()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			lock (World) World.War["ranks"] = new JArray { new JObject { ["id"] = "p2", ["rank"] = 0, ["name"] = "Bree", ["score"] = 30, ["wins"] = 3 },
+				new JObject { ["id"] = Me, ["rank"] = 1, ["name"] = "Me", ["score"] = 10, ["wins"] = 1 } };
+			war.SM.SendEvent("ShowGuild");
+			Until(() => war.guildStanding.playersList.GetComponentsInChildren<GuildWarMemberButton>().Length == 2);
+			GuildWarMemberButton first = war.guildStanding.playersList.GetComponentsInChildren<GuildWarMemberButton>()[0];
+			Assert.Equal("p2", first.GuildMember.playerId);
+			Assert.Equal("30", first.scoreText.text);
+		}, RunningWar);
+	}
+
 	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
 
 	/// <summary>Before the boot: the server runs the war event, a war between g1 and g2 in it.</summary>
