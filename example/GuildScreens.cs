@@ -55,6 +55,15 @@ public static partial class Example
 		c.showAnnouncementEveryNSessions = 1;
 		c.battleKeyGemsCost = 10;
 		c.battleKeysPopupPrefab = Part<MessageBoxBattleKeys>(ContentRoot, "BattleKeysPopup").gameObject;
+		// The event popup, with the states and events of GuildWarEventPopup.cs; the controller makes it on the front end canvas.
+		GameObject popup = Child(ContentRoot, "GuildWarEventPopUp");
+		Machine(popup, Graph("GuildWarEventPopUp", new[] { "Inactive", "MainScreen", "InfoPopUp", "WarningPopUp", "DeclaredPopUp", "EndOfEvent", "WinnersAnnounced" }
+			.Select(n => new FsmState(n)).ToArray(), T("ShowMainScreen", "MainScreen"), T("ShowEndOfEvent", "EndOfEvent"), T("ShowWinnersAnnounced", "WinnersAnnounced"),
+			T("ShowInfoPopUp", "InfoPopUp"), T("ShowDeclaredPopUp", "DeclaredPopUp"), T("ShowWarningPopUp", "WarningPopUp"), T("Back", "Inactive")));
+		popup.AddComponent<StateLog>();
+		Blank(popup.AddComponent<GuildWarEventPopUp>(), 0);
+		popup.GetComponent<GuildWarEventPopUp>().helpButton.gameObject.AddComponent<UIDesaturate>();
+		c.eventPopUpPrefab = popup;
 		Shop.Instance.showGachaEveryNSessions = 1000;
 		GuildWarEvent war = Child(ContentRoot, "GuildWarEvent").AddComponent<GuildWarEvent>();
 		SetConfigId(war, "war_event");
@@ -66,6 +75,18 @@ public static partial class Example
 		WithinTurnsBrag brag = Child(war.gameObject, "Brag").AddComponent<WithinTurnsBrag>();
 		brag.NumberOfTurns = 5;
 		war.eventBrag = brag;
+		// One reward tier (ranks 1-10): 500 gold.
+		GuildWarEventRewardsTier tier = Child(ContentRoot, "WarTier").AddComponent<GuildWarEventRewardsTier>();
+		SetConfigId(tier, "war_tier_1");
+		tier.tierName = "GW_TIER_1";
+		tier.minRank = 1;
+		tier.maxRank = 10;
+		RewardContainer prize = Child(tier.gameObject, "Prize").AddComponent<RewardContainer>();
+		prize.type = RewardContainerType.Reward;
+		prize.basicReward = prize.gameObject.AddComponent<Reward>();
+		prize.basicReward.baseAmountOffset = 500;
+		tier.rewards.Add(prize);
+		typeof(GuildWarEvent).GetField("rewardTiers", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(war, new List<GuildWarEventRewardsTier> { tier });
 		Engine.AddResource("GuildWarEvent", war.gameObject);
 		var onDemand = new OnDemandConfigResource();
 		onDemand.Initialise("GuildWarEvent", "guildwars", "war_event", "war_event", typeof(GuildWarEvent));

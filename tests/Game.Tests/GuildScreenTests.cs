@@ -238,6 +238,24 @@ public class GuildScreenTests
 		}, RunningWar);
 	}
 
+	// W2: a war event to announce shows the event popup on the front end: its name, the top prize, and (guildless) the join-guild button.
+	[Fact]
+	public void AnnouncedWarShowsTheEventPopup()
+	{
+		Boot(() =>
+		{
+			Until(() => Popup != null && Popup.SM.CurrentState == "MainScreen");
+			Example.Run(1);
+			Assert.True(Popup.ui.activeSelf);
+			Assert.Contains("Fire War", Popup.eventNameText.text);
+			Assert.True(Popup.joinGuildButton.gameObject.activeSelf);
+			Assert.False(Popup.signUpButton.gameObject.activeSelf);
+			Assert.Equal(1, Popup.bestRewardPosition.transform.childCount);
+		}, () => { lock (World) World.War = new JObject { ["guildWarEventToAnnounce"] = "war_event", ["secondsToEventStart"] = 3600 }; });
+	}
+
+	static GuildWarEventPopUp Popup { get { return UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>(); } }
+
 	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
 
 	/// <summary>Before the boot: the server runs the war event, a war between g1 and g2 in it.</summary>
