@@ -254,6 +254,28 @@ public class GuildScreenTests
 		}, () => { lock (World) World.War = new JObject { ["guildWarEventToAnnounce"] = "war_event", ["secondsToEventStart"] = 3600 }; });
 	}
 
+	// W3: the guild's leader, from the war side button's popup, signs the guild up for the running event; the battle log opens.
+	[Fact]
+	public void LeaderSignsTheGuildUpForTheWar()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			OtherGuild("g2", "Wolves", "p3");
+			lock (World) World.Players[Me].Data["guildPosition"] = "Leader";
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+			UI.SM.SendEvent("Back");
+			GuildWarController.Instance.ShowBattlelog(); // the front end's war side button
+			Until(() => Popup.SM.CurrentState == "MainScreen" && Popup.signUpButton.gameObject.activeSelf);
+			Popup.signUpButton.onClick.Invoke();
+			Assert.Equal("g1", (string)Sent("guild_war_event_sign_up")["guildId"]);
+			Until(() => GuildWarUI.Instance.ui.activeSelf);
+			Assert.Equal("Wolves", GuildWarUI.Instance.guild2Name.text);
+			Assert.Equal("Inactive", Popup.SM.CurrentState);
+		}, RunningWar);
+	}
+
 	static GuildWarEventPopUp Popup { get { return UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>(); } }
 
 	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
