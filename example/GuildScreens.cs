@@ -64,6 +64,10 @@ public static partial class Example
 		Blank(popup.AddComponent<GuildWarEventPopUp>(), 0);
 		popup.GetComponent<GuildWarEventPopUp>().helpButton.gameObject.AddComponent<UIDesaturate>();
 		c.eventPopUpPrefab = popup;
+		// The reward tiers list, a row per tier.
+		GuildWarRewardsUI tiers = Part<GuildWarRewardsUI>(ContentRoot, "GuildWarRewards");
+		tiers.rewardPrefab = Prefab(ContentRoot, "GuildWarReward", typeof(RectTransform), typeof(GuildWarRewardUI));
+		c.rewardsUIPrefab = tiers.gameObject;
 		Shop.Instance.showGachaEveryNSessions = 1000;
 		GuildWarEvent war = Child(ContentRoot, "GuildWarEvent").AddComponent<GuildWarEvent>();
 		SetConfigId(war, "war_event");

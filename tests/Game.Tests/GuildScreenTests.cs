@@ -276,6 +276,21 @@ public class GuildScreenTests
 		}, RunningWar);
 	}
 
+	// W10: the event popup's rewards button lists the event's reward tiers, each with its name, ranks and top prize.
+	[Fact]
+	public void PopupRewardsButtonListsTheTiers()
+	{
+		Boot(() =>
+		{
+			Until(() => Popup != null && Popup.SM.CurrentState == "MainScreen");
+			Popup.rewardsButton.onClick.Invoke();
+			Example.Run(2);
+			GuildWarRewardUI tier = GuildWarController.Instance.RewardsUIInstance.GetComponentsInChildren<GuildWarRewardUI>().Single();
+			Assert.Contains("1", tier.tierSize.text);
+			Assert.Equal(1, tier.topPrizePosition.transform.childCount);
+		}, () => { lock (World) World.War = new JObject { ["guildWarEventToAnnounce"] = "war_event", ["secondsToEventStart"] = 3600 }; });
+	}
+
 	static GuildWarEventPopUp Popup { get { return UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>(); } }
 
 	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
