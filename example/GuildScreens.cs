@@ -175,8 +175,15 @@ public static partial class Example
 			Child(info.button.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
 			typeof(GuildWarUI).GetField(row).SetValue(ui, info.gameObject);
 		}
-		ui.guildStanding = Part<GuildWarGuildStanding>(go, "GuildStanding");
+		ui.guildStandingElements = Inactive("GuildStandingElements");
+		ui.guildStandingElements.transform.SetParent(go.transform, false);
+		ui.guildStanding = Part<GuildWarGuildStanding>(ui.guildStandingElements, "GuildStanding");
 		ui.guildStanding.playersListEntryPrefab = Part<GuildWarMemberButton>(prefabs, "WarMemberButton").gameObject;
+		ui.leaderboardElements = Inactive("LeaderboardElements"); // shown in the Leaderboard state
+		ui.leaderboardElements.transform.SetParent(go.transform, false);
+		ui.leaderboard = Part<GuildWarLeaderboard>(ui.leaderboardElements, "Leaderboard");
+		ui.leaderboard.numLeaderboardEntries = 10;
+		ui.leaderboard.leaderboardEntryPrefab = Prefab(prefabs, "LeaderboardEntry", typeof(RectTransform), typeof(GuildWarLeaderboardEntryUI));
 		ui.archetypeDonationPrefab = Prefab(prefabs, "ArchetypeDonation", typeof(HeroCollectionItem), typeof(Button), typeof(UIDesaturate));
 		Blank(ui, 0);
 		ui.warBoxButton.gameObject.AddComponent<UIDesaturate>();

@@ -293,6 +293,27 @@ public class GuildScreenTests
 
 	static GuildWarEventPopUp Popup { get { return UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>(); } }
 
+	// W9: the war screen's leaderboard tab shows the event's guild ranking around the player's guild.
+	[Fact]
+	public void LeaderboardTabShowsTheGuildRanking()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			lock (World)
+			{
+				World.War["rank"] = 1;
+				World.War["leaderboardEntries"] = new JArray { new JObject { ["id"] = "g2", ["name"] = "Wolves", ["rank"] = 0, ["score"] = 50, ["wins"] = 5, ["losses"] = 1 },
+					new JObject { ["id"] = "g1", ["name"] = "Ravens", ["rank"] = 1, ["score"] = 40, ["wins"] = 4, ["losses"] = 2 } };
+			}
+			war.SM.SendEvent("ShowLeaderboard");
+			Until(() => war.leaderboard.leaderboardEntries.GetComponentsInChildren<GuildWarLeaderboardEntryUI>().Length == 2);
+			GuildWarLeaderboardEntryUI[] rows = war.leaderboard.leaderboardEntries.GetComponentsInChildren<GuildWarLeaderboardEntryUI>();
+			Assert.Equal("50", rows[0].scoreText.text);
+			Assert.Equal("4/2", rows[1].winsLossesText.text);
+		}, RunningWar);
+	}
+
 	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
 
 	/// <summary>Before the boot: the server runs the war event, a war between g1 and g2 in it.</summary>
