@@ -40,6 +40,12 @@ public static partial class Example
 		gift.baseAmountOffset = 100;
 		SetConfigId(gift, "guild_gift_gold");
 		GuildWarContent(c);
+		// The arena's points and tints per match difficulty (Easy, Normal, Hard), which the opponent card of a duel shows too.
+		Pit.Instance.winPoints = new List<int> { 10, 20, 30 };
+		Pit.Instance.opponentPrefab.difficultyTint = new List<Color> { Color.green, Color.yellow, Color.red };
+		Pit.Instance.opponentPrefab.refreshButton.AddComponent<Button>();
+		// The duel opponent is loaded into a copy of the session's player prefab.
+		Build("Matchmaking", null, go => go.GetComponent<Matchmaking>().playerPrefab = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>(), typeof(Matchmaking));
 	}
 
 	// The guild war: the controller's values and one war event, a config resource loaded on demand by the id the server names.
@@ -145,9 +151,13 @@ public static partial class Example
 			S("ChooseOpponent", "ChooseTeam", "ChooseTeam", "Back", "Inactive"), S("ChooseTeam", "Back", "ChooseOpponent")));
 		GuildDuelUI duelUI = duel.AddComponent<GuildDuelUI>();
 		duelUI.guildDuelMemberButtonPrefab = Part<GuildDuelMemberButton>(prefabs, "GuildDuelMemberButton").gameObject;
+		duelUI.guildWarBattleMemberButtonPrefab = Part<GuildWarBattleMemberButton>(prefabs, "GuildWarBattleMemberButton").gameObject;
 		Blank(duelUI, 0);
 		infoUI.guildDuelPrefab = duel;
 		Blank(infoUI, 0);
+		infoUI.duelButton.AddComponent<Button>();
+		Object.DestroyImmediate(infoUI.guildDuel.gameObject); // made from guildDuelPrefab when the chat opens
+		infoUI.guildDuel = null;
 		ui.guildInfo = infoUI;
 		Blank(ui, 0);
 		go.SetActive(true);

@@ -345,6 +345,34 @@ public class GuildScreenTests
 		return GuildWarUI.Instance;
 	}
 
+	// G18: the hub's duel button lists the guildmates; tapping one loads that player as the opponent and opens the team choice.
+	[Fact]
+	public void DuelAGuildmate()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			lock (World) // the opponent's two heroes
+			{
+				var heroes = (JArray)World.Players[Me].Data["archetypes"].DeepClone();
+				var second = (JObject)heroes[0].DeepClone();
+				second["id"] = "second_archetype";
+				heroes.Add(second);
+				World.Players["p2"].Data["archetypes"] = heroes;
+				World.Players["p2"].Data["cards"] = World.Players[Me].Data["cards"].DeepClone();
+			}
+			OpenChat();
+			UI.guildInfo.duelButton.GetComponent<Button>().onClick.Invoke();
+			GuildDuelUI duel = UI.guildInfo.guildDuel;
+			Assert.Equal("ChooseOpponent", duel.SM.CurrentState);
+			duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().OnTapMember();
+			Until(() => duel.SM.CurrentState == "ChooseTeam");
+			Assert.Equal("Bree", Guilds.opponentPlayer.player.PlayerName);
+			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
+			Assert.NotEqual(Guilds.opponentArchetype1, Guilds.opponentArchetype2);
+		});
+	}
+
 	/// <summary>Taps the guild on the map and then the chat tab.</summary>
 	static GuildInfoUI OpenChat()
 	{
