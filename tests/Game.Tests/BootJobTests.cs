@@ -227,7 +227,7 @@ public class BootJobTests : IDisposable
 			((JArray)rival.Data["archetypes"]).Add(rival.Data["archetypes"][0].DeepClone());
 			Server.World.Players["rival"] = rival;
 		}
-		var matchmaking = Example.Build("Matchmaking", null, go => go.GetComponent<Matchmaking>().playerPrefab = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>(), typeof(Matchmaking)).GetComponent<Matchmaking>();
+		Matchmaking matchmaking = Matchmaking.Instance; // the start's (GuildScreens.cs)
 		bool found = false;
 		matchmaking.FindMatches(() => found = true);
 		Until(() => found);
