@@ -352,15 +352,7 @@ public class GuildScreenTests
 		Boot(() =>
 		{
 			OtherGuild("g1", "Ravens", Me, "p2");
-			lock (World) // the opponent's two heroes
-			{
-				var heroes = (JArray)World.Players[Me].Data["archetypes"].DeepClone();
-				var second = (JObject)heroes[0].DeepClone();
-				second["id"] = "second_archetype";
-				heroes.Add(second);
-				World.Players["p2"].Data["archetypes"] = heroes;
-				World.Players["p2"].Data["cards"] = World.Players[Me].Data["cards"].DeepClone();
-			}
+			Heroes("p2");
 			OpenChat();
 			UI.guildInfo.duelButton.GetComponent<Button>().onClick.Invoke();
 			GuildDuelUI duel = UI.guildInfo.guildDuel;
@@ -371,6 +363,45 @@ public class GuildScreenTests
 			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
 			Assert.NotEqual(Guilds.opponentArchetype1, Guilds.opponentArchetype2);
 		});
+	}
+
+	// W5: the battle log's attack button lists the enemy guild; tapping a member loads them and opens the team choice; the battle
+	// button starts a war battle against their heroes.
+	[Fact]
+	public void AttackAnEnemyGuildMember()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			Heroes("p3");
+			Example.Run(2);
+			war.attackButton.onClick.Invoke();
+			GuildDuelUI battle = war.battleUI;
+			Until(() => battle.SM.CurrentState == "ChooseOpponent");
+			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().OnTapMember();
+			Until(() => battle.SM.CurrentState == "ChooseTeam");
+			Assert.Equal("p3", Guilds.opponentPlayer.playerId);
+			Example.Run(3);
+			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null); // the hero tapped
+			battle.battleButton.onClick.Invoke();
+			Assert.Equal(DungeonFlow.EGameMode.GuildWarBattle, DungeonFlow.Instance.GameMode);
+			Assert.Equal(2, DungeonFlow.Instance.OpponentTeam.Members.Count());
+			Assert.Equal(Session.Instance.Player.Archetypes[0], DungeonFlow.Instance.PlayerTeam.Members.Single().Archetype);
+		}, RunningWar);
+	}
+
+	/// <summary>Gives that server player two heroes (the device player's first and the second hero) with the device player's cards.</summary>
+	static void Heroes(string id)
+	{
+		lock (World)
+		{
+			var heroes = (JArray)World.Players[Me].Data["archetypes"].DeepClone();
+			var second = (JObject)heroes[0].DeepClone();
+			second["id"] = "second_archetype";
+			heroes.Add(second);
+			World.Players[id].Data["archetypes"] = heroes;
+			World.Players[id].Data["cards"] = World.Players[Me].Data["cards"].DeepClone();
+		}
 	}
 
 	/// <summary>Taps the guild on the map and then the chat tab.</summary>
