@@ -26,12 +26,81 @@ public static partial class Example
 
 		// One booster (feeder card) to give and get in the guild, and the reward row that shows one.
 		c.giftPointsPerRarity = new List<int> { 1, 2, 4, 8, 16 };
+		c.giftPointsRequiredForReward = 20;
 		FeederCard booster = Content<FeederCard>("FireBooster");
 		booster.Element = Card.ECardElement.Fire;
 		SetConfigId(booster, "fire_booster");
 		ConfigResourceManager.Instance.resources.Add(booster);
 		Globals.Instance.feederCardRewardUIPrefab = Part<FeederCardButton>(ContentRoot, "FeederCardReward").gameObject;
 		Globals.Instance.feederCardRewardUIPrefab.AddComponent<Button>();
+
+		// The gift box: the Reward components on the controller's own object (100 gold).
+		Reward gift = c.gameObject.AddComponent<Reward>();
+		gift.rewardType = Reward.RewardType.Gold;
+		gift.baseAmountOffset = 100;
+		SetConfigId(gift, "guild_gift_gold");
+		GuildWarContent(c);
+		// The arena's points and tints per match difficulty (Easy, Normal, Hard), which the opponent card of a duel shows too.
+		Pit.Instance.winPoints = new List<int> { 10, 20, 30 };
+		Pit.Instance.opponentPrefab.difficultyTint = new List<Color> { Color.green, Color.yellow, Color.red };
+		Pit.Instance.opponentPrefab.refreshButton.AddComponent<Button>();
+		// The duel opponent is loaded into a copy of the session's player prefab.
+		Build("Matchmaking", null, go => go.GetComponent<Matchmaking>().playerPrefab = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>(), typeof(Matchmaking));
+	}
+
+	// The guild war: the controller's values and one war event, a config resource loaded on demand by the id the server names.
+	static void GuildWarContent(GuildController guilds)
+	{
+		GuildWarController c = GuildWarController.Instance;
+		c.dungeon = guilds.dungeon;
+		c.partySize = 1;
+		c.battleKeyCost = 1;
+		c.maxBattleLogEntries = 20;
+		c.maxDonationLogEntries = 5;
+		c.maxArchetypeDonationsPerWar = 2;
+		c.showAnnouncementEveryNSessions = 1;
+		c.battleKeyGemsCost = 10;
+		c.battleKeysPopupPrefab = Part<MessageBoxBattleKeys>(ContentRoot, "BattleKeysPopup").gameObject;
+		// The event popup, with the states and events of GuildWarEventPopup.cs; the controller makes it on the front end canvas.
+		GameObject popup = Child(ContentRoot, "GuildWarEventPopUp");
+		Machine(popup, Graph("GuildWarEventPopUp", new[] { "Inactive", "MainScreen", "InfoPopUp", "WarningPopUp", "DeclaredPopUp", "EndOfEvent", "WinnersAnnounced" }
+			.Select(n => new FsmState(n)).ToArray(), T("ShowMainScreen", "MainScreen"), T("ShowEndOfEvent", "EndOfEvent"), T("ShowWinnersAnnounced", "WinnersAnnounced"),
+			T("ShowInfoPopUp", "InfoPopUp"), T("ShowDeclaredPopUp", "DeclaredPopUp"), T("ShowWarningPopUp", "WarningPopUp"), T("Back", "Inactive")));
+		popup.AddComponent<StateLog>();
+		Blank(popup.AddComponent<GuildWarEventPopUp>(), 0);
+		popup.GetComponent<GuildWarEventPopUp>().helpButton.gameObject.AddComponent<UIDesaturate>();
+		c.eventPopUpPrefab = popup;
+		// The reward tiers list, a row per tier.
+		GuildWarRewardsUI tiers = Part<GuildWarRewardsUI>(ContentRoot, "GuildWarRewards");
+		tiers.rewardPrefab = Prefab(ContentRoot, "GuildWarReward", typeof(RectTransform), typeof(GuildWarRewardUI));
+		c.rewardsUIPrefab = tiers.gameObject;
+		Shop.Instance.showGachaEveryNSessions = 1000;
+		GuildWarEvent war = Child(ContentRoot, "GuildWarEvent").AddComponent<GuildWarEvent>();
+		SetConfigId(war, "war_event");
+		war.eventName = "Fire War";
+		war.minPlayersGuild = 2;
+		war.maximumPurchasableBattleKeys = 5;
+		war.battleKeyRefillCount = 3;
+		war.bragCard = MetaCards[0];
+		WithinTurnsBrag brag = Child(war.gameObject, "Brag").AddComponent<WithinTurnsBrag>();
+		brag.NumberOfTurns = 5;
+		war.eventBrag = brag;
+		// One reward tier (ranks 1-10): 500 gold.
+		GuildWarEventRewardsTier tier = Child(ContentRoot, "WarTier").AddComponent<GuildWarEventRewardsTier>();
+		SetConfigId(tier, "war_tier_1");
+		tier.tierName = "GW_TIER_1";
+		tier.minRank = 1;
+		tier.maxRank = 10;
+		RewardContainer prize = Child(tier.gameObject, "Prize").AddComponent<RewardContainer>();
+		prize.type = RewardContainerType.Reward;
+		prize.basicReward = prize.gameObject.AddComponent<Reward>();
+		prize.basicReward.baseAmountOffset = 500;
+		tier.rewards.Add(prize);
+		typeof(GuildWarEvent).GetField("rewardTiers", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(war, new List<GuildWarEventRewardsTier> { tier });
+		Engine.AddResource("GuildWarEvent", war.gameObject);
+		var onDemand = new OnDemandConfigResource();
+		onDemand.Initialise("GuildWarEvent", "guildwars", "war_event", "war_event", typeof(GuildWarEvent));
+		ConfigResourceManager.Instance.onDemandResources.Add(onDemand);
 	}
 
 	// Called by FrontEndScene: GuildUI and its GuildInfoUI.
@@ -54,6 +123,10 @@ public static partial class Example
 		ui.crestBackgroundColours = new List<Color> { Color.white };
 		ui.guildCrestPrefab = Part<GuildCrest>(prefabs, "GuildCrest").gameObject;
 		ui.guildButtonPrefab = Part<GuildButton>(prefabs, "GuildButton").gameObject;
+		RewardsReceivedUI received = Part<RewardsReceivedUI>(prefabs, "RewardsReceived");
+		GameObject row = Child(received.gameObject, "Rewards");
+		received.ownRewardCollection.RewardContainers.Add(6, new RewardCollection.RewardContainer { Container = row, Layout = row.AddComponent<HorizontalLayoutGroup>() });
+		ui.rewardsReceivedPrefab = received.gameObject;
 
 		var info = Child(go, "GuildInfo");
 		Machine(info, Graph("GuildInfo", "Inactive", new[] { "OpenGuild", "Chat", "InvitePlayers", "JoinGuild", "CreateGuild", "SearchGuild" },
@@ -78,11 +151,52 @@ public static partial class Example
 			S("ChooseOpponent", "ChooseTeam", "ChooseTeam", "Back", "Inactive"), S("ChooseTeam", "Back", "ChooseOpponent")));
 		GuildDuelUI duelUI = duel.AddComponent<GuildDuelUI>();
 		duelUI.guildDuelMemberButtonPrefab = Part<GuildDuelMemberButton>(prefabs, "GuildDuelMemberButton").gameObject;
+		duelUI.guildWarBattleMemberButtonPrefab = Part<GuildWarBattleMemberButton>(prefabs, "GuildWarBattleMemberButton").gameObject;
 		Blank(duelUI, 0);
 		infoUI.guildDuelPrefab = duel;
 		Blank(infoUI, 0);
+		infoUI.duelButton.AddComponent<Button>();
+		Object.DestroyImmediate(infoUI.guildDuel.gameObject); // made from guildDuelPrefab when the chat opens
+		infoUI.guildDuel = null;
 		ui.guildInfo = infoUI;
 		Blank(ui, 0);
+		go.SetActive(true);
+		GuildWarScreen(prefabs, duel);
+	}
+
+	// GuildWarUI with its tabs' states (GuildWarUI.cs), its log rows, and the duel screen as its battle screen.
+	static void GuildWarScreen(GameObject prefabs, GameObject duel)
+	{
+		GameObject reward = Prefab(prefabs, "CardReward", typeof(RectTransform), typeof(RewardUI));
+		Object.Instantiate(CardButtonPrefab(), reward.transform);
+		Globals.Instance.cardRewardUIPrefab = reward;
+
+		var go = new GameObject("GuildWarUI");
+		go.SetActive(false);
+		Machine(go, Graph("GuildWar", new[] { "Inactive", "Battlelog", "Guild", "Leaderboard", "Rewards" }.Select(n => new FsmState(n)).ToArray(),
+			T("Activate", "Battlelog"), T("ShowBattlelog", "Battlelog"), T("ShowGuild", "Guild"), T("ShowLeaderboard", "Leaderboard"), T("ShowRewards", "Rewards"),
+			T("Back", "Inactive"), T("Deactivate", "Inactive")));
+		go.AddComponent<StateLog>();
+		GuildWarUI ui = go.AddComponent<GuildWarUI>();
+		ui.battleUIPrefab = duel;
+		foreach (string row in new[] { "logMessagePrefab", "endBattleMessagePrefab", "myGuildMessagePrefab", "opponentMessagePrefab" })
+		{
+			var info = Prefab(prefabs, row, typeof(RectTransform), typeof(GuildWarBattleInfoUI)).GetComponent<GuildWarBattleInfoUI>();
+			Child(info.button.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+			typeof(GuildWarUI).GetField(row).SetValue(ui, info.gameObject);
+		}
+		ui.guildStandingElements = Inactive("GuildStandingElements");
+		ui.guildStandingElements.transform.SetParent(go.transform, false);
+		ui.guildStanding = Part<GuildWarGuildStanding>(ui.guildStandingElements, "GuildStanding");
+		ui.guildStanding.playersListEntryPrefab = Part<GuildWarMemberButton>(prefabs, "WarMemberButton").gameObject;
+		ui.leaderboardElements = Inactive("LeaderboardElements"); // shown in the Leaderboard state
+		ui.leaderboardElements.transform.SetParent(go.transform, false);
+		ui.leaderboard = Part<GuildWarLeaderboard>(ui.leaderboardElements, "Leaderboard");
+		ui.leaderboard.numLeaderboardEntries = 10;
+		ui.leaderboard.leaderboardEntryPrefab = Prefab(prefabs, "LeaderboardEntry", typeof(RectTransform), typeof(GuildWarLeaderboardEntryUI));
+		ui.archetypeDonationPrefab = Prefab(prefabs, "ArchetypeDonation", typeof(HeroCollectionItem), typeof(Button), typeof(UIDesaturate));
+		Blank(ui, 0);
+		ui.warBoxButton.gameObject.AddComponent<UIDesaturate>();
 		go.SetActive(true);
 	}
 

@@ -149,6 +149,261 @@ public class GuildScreenTests
 			() => World.ConfigPatches["guild_controller"] = new JArray { new JObject { ["op"] = "replace", ["path"] = "/maximumSize", ["value"] = 12 } });
 	}
 
+	// G17: the gift box button gives the controller's rewards (100 gold), shows them received, and tells the server their ids.
+	[Fact]
+	public void GiftBoxGivesTheGuildRewards()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			GuildInfoUI info = OpenChat();
+			int gold = Session.Instance.Player.Gold;
+			info.CollectBonusGift();
+			Assert.Equal(gold + 100, Session.Instance.Player.Gold);
+			Assert.NotNull(UI.ui.GetComponentInChildren<RewardsReceivedUI>());
+			JObject args = Sent("guild_collect_bonus_gift");
+			Assert.Equal("guild_gift_gold", (string)args["rewards"].Single());
+		});
+	}
+
+	// W4: during a war, the guild screen's war button opens the battle log: the two guilds, the war's start, the keys, the attack.
+	[Fact]
+	public void WarButtonOpensTheBattleLog()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			Assert.Equal("Wolves", war.guild2Name.text);
+			Assert.Equal("3", war.BattleKeysText.text);
+			var rows = war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>().Select(r => r.Message.messageType).ToList();
+			Assert.Equal(new[] { GuildWarController.LogItemMessage.MessageType.WarStart, GuildWarController.LogItemMessage.MessageType.BattleKeys }, rows);
+			Assert.True(war.attackButton.gameObject.activeSelf);
+		}, RunningWar);
+	}
+
+	// W7: the battle log's request button asks the guild for a hero (a row for it); a guildmate's request row donates one of the player's.
+	[Fact]
+	public void RequestAndDonateAHeroInTheWar()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			war.requestHeroButton.onClick.Invoke();
+			Sent("guild_war_request_archetype");
+			Until(() => Rows(war).Any(r => r.Message.request != null && r.Message.request.requesterId == Me));
+			lock (World) ((JArray)World.Guilds["g1"]["archetypeRequests"]).Add(new JObject { ["timeStamp"] = 5, ["requesterId"] = "p2", ["guildId"] = "g1" });
+			GuildWarController.Instance.Pull(null);
+			Until(() => Rows(war).Any(r => r.Message.request != null && r.Message.request.requesterId == "p2"));
+			Rows(war).Single(r => r.Message.request != null && r.Message.request.requesterId == "p2").button.onClick.Invoke();
+			war.archetypeDonationList.GetComponentInChildren<Button>().onClick.Invoke();
+			JObject args = Sent("guild_war_donate_archetype");
+			Assert.Equal("p2", (string)args["requester"]);
+			Assert.Equal(Session.Instance.Player.Archetypes[0].Id, (string)args["archetype"]);
+		}, RunningWar);
+	}
+
+	// W6: the battle log's buy-keys button opens the keys popup; its one-key button buys a key for the server's gem price.
+	[Fact]
+	public void BuyABattleKey()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			lock (World) World.Players[Me].Data["gems"] = 50;
+			Session.Instance.Player.Gems = 50;
+			war.purchaseMoreKeysButton.onClick.Invoke();
+			Example.Run(1);
+			GuildWarController.Instance.BattleKeysPopupInstance.GetComponent<MessageBoxBattleKeys>().SingleKeyBuyButton.onClick.Invoke();
+			Assert.Equal(1, (int)Sent("purchase_battle_keys")["count"]);
+			Until(() => war.BattleKeysText.text == "4");
+			Assert.Equal(40, Session.Instance.Player.Gems);
+			lock (World) Assert.Equal(4, (int)World.Players[Me].Data["battleKeys"]);
+		}, () => { RunningWar(); lock (World) World.Costs["purchase_battle_keys"] = 10; });
+	}
+
+	// W8: the battle log's guild tab lists the guild's members by their war rank, as the server ranks them.
+	[Fact]
+	public void GuildTabShowsTheMembersWarRanks()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			lock (World) World.War["ranks"] = new JArray { new JObject { ["id"] = "p2", ["rank"] = 0, ["name"] = "Bree", ["score"] = 30, ["wins"] = 3 },
+				new JObject { ["id"] = Me, ["rank"] = 1, ["name"] = "Me", ["score"] = 10, ["wins"] = 1 } };
+			war.SM.SendEvent("ShowGuild");
+			Until(() => war.guildStanding.playersList.GetComponentsInChildren<GuildWarMemberButton>().Length == 2);
+			GuildWarMemberButton first = war.guildStanding.playersList.GetComponentsInChildren<GuildWarMemberButton>()[0];
+			Assert.Equal("p2", first.GuildMember.playerId);
+			Assert.Equal("30", first.scoreText.text);
+		}, RunningWar);
+	}
+
+	// W2: a war event to announce shows the event popup on the front end: its name, the top prize, and (guildless) the join-guild button.
+	[Fact]
+	public void AnnouncedWarShowsTheEventPopup()
+	{
+		Boot(() =>
+		{
+			Until(() => Popup != null && Popup.SM.CurrentState == "MainScreen");
+			Example.Run(1);
+			Assert.True(Popup.ui.activeSelf);
+			Assert.Contains("Fire War", Popup.eventNameText.text);
+			Assert.True(Popup.joinGuildButton.gameObject.activeSelf);
+			Assert.False(Popup.signUpButton.gameObject.activeSelf);
+			Assert.Equal(1, Popup.bestRewardPosition.transform.childCount);
+		}, () => { lock (World) World.War = new JObject { ["guildWarEventToAnnounce"] = "war_event", ["secondsToEventStart"] = 3600 }; });
+	}
+
+	// W3: the guild's leader, from the war side button's popup, signs the guild up for the running event; the battle log opens.
+	[Fact]
+	public void LeaderSignsTheGuildUpForTheWar()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			OtherGuild("g2", "Wolves", "p3");
+			lock (World) World.Players[Me].Data["guildPosition"] = "Leader";
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
+			UI.SM.SendEvent("Back");
+			GuildWarController.Instance.ShowBattlelog(); // the front end's war side button
+			Until(() => Popup.SM.CurrentState == "MainScreen" && Popup.signUpButton.gameObject.activeSelf);
+			Popup.signUpButton.onClick.Invoke();
+			Assert.Equal("g1", (string)Sent("guild_war_event_sign_up")["guildId"]);
+			Until(() => GuildWarUI.Instance.ui.activeSelf);
+			Assert.Equal("Wolves", GuildWarUI.Instance.guild2Name.text);
+			Assert.Equal("Inactive", Popup.SM.CurrentState);
+		}, RunningWar);
+	}
+
+	// W10: the event popup's rewards button lists the event's reward tiers, each with its name, ranks and top prize.
+	[Fact]
+	public void PopupRewardsButtonListsTheTiers()
+	{
+		Boot(() =>
+		{
+			Until(() => Popup != null && Popup.SM.CurrentState == "MainScreen");
+			Popup.rewardsButton.onClick.Invoke();
+			Example.Run(2);
+			GuildWarRewardUI tier = GuildWarController.Instance.RewardsUIInstance.GetComponentsInChildren<GuildWarRewardUI>().Single();
+			Assert.Contains("1", tier.tierSize.text);
+			Assert.Equal(1, tier.topPrizePosition.transform.childCount);
+		}, () => { lock (World) World.War = new JObject { ["guildWarEventToAnnounce"] = "war_event", ["secondsToEventStart"] = 3600 }; });
+	}
+
+	static GuildWarEventPopUp Popup { get { return UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>(); } }
+
+	// W9: the war screen's leaderboard tab shows the event's guild ranking around the player's guild.
+	[Fact]
+	public void LeaderboardTabShowsTheGuildRanking()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			lock (World)
+			{
+				World.War["rank"] = 1;
+				World.War["leaderboardEntries"] = new JArray { new JObject { ["id"] = "g2", ["name"] = "Wolves", ["rank"] = 0, ["score"] = 50, ["wins"] = 5, ["losses"] = 1 },
+					new JObject { ["id"] = "g1", ["name"] = "Ravens", ["rank"] = 1, ["score"] = 40, ["wins"] = 4, ["losses"] = 2 } };
+			}
+			war.SM.SendEvent("ShowLeaderboard");
+			Until(() => war.leaderboard.leaderboardEntries.GetComponentsInChildren<GuildWarLeaderboardEntryUI>().Length == 2);
+			GuildWarLeaderboardEntryUI[] rows = war.leaderboard.leaderboardEntries.GetComponentsInChildren<GuildWarLeaderboardEntryUI>();
+			Assert.Equal("50", rows[0].scoreText.text);
+			Assert.Equal("4/2", rows[1].winsLossesText.text);
+		}, RunningWar);
+	}
+
+	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
+
+	/// <summary>Before the boot: the server runs the war event, a war between g1 and g2 in it.</summary>
+	static void RunningWar()
+	{
+		lock (World) World.War = new JObject { ["activeGuildWarEvent"] = "war_event", ["secondsToEventEnd"] = 86400, ["secondsToEndOfWar"] = 3600, ["numSignedUpGuilds"] = 2,
+			["currentWar"] = new JObject { ["id"] = "w1", ["guildWarEventId"] = "war_event", ["startTime"] = 1, ["endTime"] = 0, ["battles"] = new JArray(),
+				["participants"] = new JArray { new JObject { ["guildId"] = "g1", ["score"] = 10 }, new JObject { ["guildId"] = "g2", ["score"] = 5 } } } };
+	}
+
+	/// <summary>In the running war: the device's guild g1 (with p2), signed up, against g2 (p3); 3 battle keys; the guild screen's war
+	/// button tapped, the battle log shown.</summary>
+	static GuildWarUI OpenBattleLog()
+	{
+		OtherGuild("g1", "Ravens", Me, "p2");
+		OtherGuild("g2", "Wolves", "p3");
+		lock (World)
+		{
+			World.Guilds["g1"]["signedUp"] = true;
+			World.Players[Me].Data["battleKeys"] = 3;
+		}
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+		GuildWarController.Instance.PullEventData(); // as after joining the guild
+		Until(() => GuildWarController.Instance.SignedUp);
+		Until(() => UI.guildInfo.SM.CurrentState == "GuildHub" && UI.toGuildWarsButton.gameObject.activeSelf);
+		UI.toGuildWarsButton.onClick.Invoke();
+		Until(() => GuildWarUI.Instance.ui.activeSelf);
+		Assert.Equal("Battlelog", GuildWarUI.Instance.SM.CurrentState);
+		return GuildWarUI.Instance;
+	}
+
+	// G18: the hub's duel button lists the guildmates; tapping one loads that player as the opponent and opens the team choice.
+	[Fact]
+	public void DuelAGuildmate()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			Heroes("p2");
+			OpenChat();
+			UI.guildInfo.duelButton.GetComponent<Button>().onClick.Invoke();
+			GuildDuelUI duel = UI.guildInfo.guildDuel;
+			Assert.Equal("ChooseOpponent", duel.SM.CurrentState);
+			duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().OnTapMember();
+			Until(() => duel.SM.CurrentState == "ChooseTeam");
+			Assert.Equal("Bree", Guilds.opponentPlayer.player.PlayerName);
+			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
+			Assert.NotEqual(Guilds.opponentArchetype1, Guilds.opponentArchetype2);
+		});
+	}
+
+	// W5: the battle log's attack button lists the enemy guild; tapping a member loads them and opens the team choice; the battle
+	// button starts a war battle against their heroes.
+	[Fact]
+	public void AttackAnEnemyGuildMember()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			Heroes("p3");
+			Example.Run(2);
+			war.attackButton.onClick.Invoke();
+			GuildDuelUI battle = war.battleUI;
+			Until(() => battle.SM.CurrentState == "ChooseOpponent");
+			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().OnTapMember();
+			Until(() => battle.SM.CurrentState == "ChooseTeam");
+			Assert.Equal("p3", Guilds.opponentPlayer.playerId);
+			Example.Run(3);
+			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null); // the hero tapped
+			battle.battleButton.onClick.Invoke();
+			Assert.Equal(DungeonFlow.EGameMode.GuildWarBattle, DungeonFlow.Instance.GameMode);
+			Assert.Equal(2, DungeonFlow.Instance.OpponentTeam.Members.Count());
+			Assert.Equal(Session.Instance.Player.Archetypes[0], DungeonFlow.Instance.PlayerTeam.Members.Single().Archetype);
+		}, RunningWar);
+	}
+
+	/// <summary>Gives that server player two heroes (the device player's first and the second hero) with the device player's cards.</summary>
+	static void Heroes(string id)
+	{
+		lock (World)
+		{
+			var heroes = (JArray)World.Players[Me].Data["archetypes"].DeepClone();
+			var second = (JObject)heroes[0].DeepClone();
+			second["id"] = "second_archetype";
+			heroes.Add(second);
+			World.Players[id].Data["archetypes"] = heroes;
+			World.Players[id].Data["cards"] = World.Players[Me].Data["cards"].DeepClone();
+		}
+	}
+
 	/// <summary>Taps the guild on the map and then the chat tab.</summary>
 	static GuildInfoUI OpenChat()
 	{
