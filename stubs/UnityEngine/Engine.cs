@@ -484,6 +484,7 @@ namespace UnityEngine
 			Resources.ClearCache();
 			PlayerPrefs.Forget();
 			QuitRequested = false;
+			Touch();
 		}
 	}
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Ray, RaycastHit, LayerMask and Physics (Unity engine): there is no physics scene, so no ray hits anything.
+// Stand-in for UnityEngine.Ray, RaycastHit, LayerMask and Physics (Unity engine): no physics scene; a ray hits the box colliders of active objects.
 namespace UnityEngine
 {
 	public struct Ray
@@ -52,8 +52,29 @@ namespace UnityEngine
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { return Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers); }
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
 		{
+			// The nearest box of an active object on the mask's layers that the ray enters (slab test on its world bounds).
 			hitInfo = default(RaycastHit);
-			return false;
+			bool hit = false;
+			foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
+			{
+				if (!box.enabled || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
+				Bounds b = box.bounds;
+				float near = 0f, far = maxDistance;
+				for (int i = 0; i < 3 && near <= far; i++)
+				{
+					float o = ray.origin[i], d = ray.direction[i], min = b.min[i], max = b.max[i];
+					if (Mathf.Abs(d) < 1e-8f) { if (o < min || o > max) far = -1f; continue; }
+					float t1 = (min - o) / d, t2 = (max - o) / d;
+					near = Mathf.Max(near, Mathf.Min(t1, t2));
+					far = Mathf.Min(far, Mathf.Max(t1, t2));
+				}
+				if (near <= far && (!hit || near < hitInfo.distance))
+				{
+					hit = true;
+					hitInfo = new RaycastHit { point = ray.GetPoint(near), distance = near, collider = box };
+				}
+			}
+			return hit;
 		}
 		public static bool Raycast(Ray ray, float maxDistance) { return false; }
 	}

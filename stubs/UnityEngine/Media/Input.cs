@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Input, Touch, TouchPhase, KeyCode and TouchScreenKeyboard (Unity engine): a device with no
-// touches, no keys or buttons pressed but the keys the host taps (Engine.TapKey), and an on-screen keyboard that holds its text until someone sets it done.
+// touches but those the host holds (Engine.Touch), no keys or buttons pressed but the keys the host taps (Engine.TapKey), and an on-screen keyboard that holds its text until someone sets it done.
 using System;
 
 namespace UnityEngine
@@ -42,11 +42,16 @@ namespace UnityEngine
 	public static class Input
 	{
 		public static bool multiTouchEnabled { get; set; } = true;
-		public static int touchCount { get { return 0; } }
+		internal static Touch[] touches = new Touch[0];
+		public static int touchCount { get { return touches.Length; } }
 		public static Vector3 mousePosition { get { return Vector3.zero; } }
 
-		/// <summary>There are no touches, so every index is out of range (as in Unity).</summary>
-		public static Touch GetTouch(int index) { throw new ArgumentException("Index out of bounds."); }
+		/// <summary>The touches the host holds down (Engine.Touch); another index is out of range (as in Unity).</summary>
+		public static Touch GetTouch(int index)
+		{
+			if (index < 0 || index >= touches.Length) throw new ArgumentException("Index out of bounds.");
+			return touches[index];
+		}
 
 		internal static KeyCode tapped;
 		internal static int tappedAt = -10;
@@ -63,6 +68,16 @@ namespace UnityEngine
 	{
 		/// <summary>Host: a tap of the key (e.g. the Android back key, Escape): down on the next frame, up on the frame after.</summary>
 		public static void TapKey(KeyCode key) { Input.tapped = key; Input.tappedAt = Time.frameCount + 1; }
+
+		/// <summary>Host: the fingers on the screen from now on, at these screen positions (none: all lifted).</summary>
+		public static void Touch(params Vector2[] positions)
+		{
+			var touches = new Touch[positions.Length];
+			for (int i = 0; i < positions.Length; i++)
+				touches[i] = new Touch { fingerId = i, position = positions[i], phase = i < Input.touches.Length ? TouchPhase.Moved : TouchPhase.Began,
+					deltaPosition = i < Input.touches.Length ? positions[i] - Input.touches[i].position : Vector2.zero, tapCount = 1 };
+			Input.touches = touches;
+		}
 	}
 
 	public enum TouchScreenKeyboardType
