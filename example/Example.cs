@@ -56,7 +56,7 @@ public static partial class Example
 		Engine.RegisterScene("startup", null);
 		Engine.RegisterScene("empty", null);
 		Engine.RegisterScene("eventsystem", null);
-		Engine.RegisterScene("WorldMap_01", () => MapLocations(Build("WorldMap", Panel("WorldMap"), null, typeof(WorldMap))));
+		Engine.RegisterScene("WorldMap_01", () => MapLocations(Build("WorldMap", Panel("WorldMap"), MapCamera, typeof(WorldMap))));
 		Engine.RegisterScene("frontend", FrontEndScene);
 
 		// Prefabs sit under an inactive root: they never wake, their copies do.
@@ -126,6 +126,7 @@ public static partial class Example
 		ProgressScreens();
 		DungeonScreens();
 		GuildScreens();
+		VisualScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.
