@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static StartHelpers;
+
+// The visual jobs of shared/survey/visual.md section 1 that run on the start's screens (example/VisualScreens.cs), from the
+// handler a tap calls; those wired only in prefabs, through the game's code that joins them.
+[Collection("Engine")]
+public class VisualScreenTests : IDisposable
+{
+	readonly string prefs = NewPrefs("VisualScreenTests");
+	readonly StringWriter errors = new StringWriter();
+	readonly TextWriter stderr = Console.Error;
+
+	public VisualScreenTests()
+	{
+		Console.SetError(errors);
+	}
+
+	public void Dispose()
+	{
+		Console.SetError(stderr);
+		Stop(prefs);
+	}
+
+	// J1: a gift in the mail box opens as a scroll on the front end with its text and gold row; Back closes it and collects the gold.
+	[Fact]
+	public void AMailGiftOpensAsAScrollAndBackCollectsIt()
+	{
+		Boot(prefs);
+		Player player = Session.Instance.Player;
+		int gold = player.Gold;
+		lock (Server.World) Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "A gift", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
+		MailBoxUI.Instance.Open();
+		Until(() => MailBoxUI.Instance.GetComponentInChildren<MailButton>() != null);
+
+		MailBoxUI.Instance.GetComponentInChildren<MailButton>().GetComponent<Button>().onClick.Invoke();
+		MessageScroll scroll = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>();
+		Assert.Equal("A gift", scroll.GetComponentInChildren<Text>().text);
+		Image row = scroll.GetComponentInChildren<VerticalLayoutGroup>().GetComponentInChildren<Image>();
+		Assert.Same(Globals.Instance.rewardUISprites[0], row.sprite);
+		Assert.Equal(1f, scroll.CG.alpha);
+
+		Engine.TapKey(KeyCode.Escape);
+		Until(() => player.Gold == gold + 50);
+		Assert.True(scroll == null);
+		Until(() => { lock (Server.World) return Record().Inbox.Count == 0; });
+	}
+
+	// J2: a finger dragged over the map pans the camera, the flick glides on and is held within the bounds; the map flies it back.
+	[Fact]
+	public void DraggingTheMapPansTheCameraWithinItsBounds()
+	{
+		Boot(prefs);
+		TouchCamera camera = WorldMap.Instance.TouchCamera;
+		Engine.Touch(new Vector2(960f, 540f));
+		Example.Run(1);
+		Engine.Touch(new Vector2(1068f, 540f)); // a world unit to the right: the ground follows the finger
+		Example.Run(1);
+		Assert.Equal(-1f, camera.transform.position.x, 2);
+		Assert.True(camera.PreventSelection);
+
+		for (int i = 2; i < 15; i++)
+		{
+			Engine.Touch(new Vector2(960f + 108f * i, 540f));
+			Example.Run(1);
+		}
+		Assert.InRange(camera.transform.position.x, -10.5f, -10f);
+		Engine.Touch();
+		Example.Run(30);
+		Assert.InRange(camera.transform.position.x, -10.01f, -9.99f);
+		Assert.Equal(10f, camera.transform.position.y, 3);
+
+		WorldMap.Instance.StartCoroutine(WorldMap.Instance.CloseTavern());
+		Example.Run(1);
+		Assert.True(camera.Zooming);
+		Assert.Equal(new Vector3(0f, 10f, 0f), camera.transform.position);
+		Run(1);
+		Assert.False(camera.Zooming);
+	}
+}
