@@ -83,4 +83,44 @@ public class VisualScreenTests : IDisposable
 		Run(1);
 		Assert.False(camera.Zooming);
 	}
+
+	// J10: in the deck screen, a card slot scrolled far out of its list gives its button back to the pool; scrolled back, it takes
+	// that button again and shows its card on it.
+	[Fact]
+	public void ACardSlotScrolledOutOfViewPoolsItsButton()
+	{
+		Boot(prefs);
+		Session.Instance.Player.AddCardToCollection(Example.MetaCards[0], true);
+		CardManagement screen = CardManagement.Instance;
+		screen.Open();
+		Example.Run(3);
+		screen.editDeckButton.onClick.Invoke();
+		Example.Run(3);
+		CardButtonProxy slot = screen.deckScreenCollectionList.GetComponentsInChildren<CardButtonProxy>()[0];
+		CardButton button = slot.GetComponentInChildren<CardButton>();
+		Vector3 shown = slot.transform.localPosition;
+
+		slot.transform.localPosition = shown + new Vector3(10000f, 0f, 0f);
+		Example.Run(2);
+		Assert.Equal(0, slot.transform.childCount);
+		Assert.False(button.gameObject.activeSelf);
+
+		slot.transform.localPosition = shown;
+		Example.Run(2);
+		Assert.Same(button, slot.GetComponentInChildren<CardButton>());
+		Assert.Same(slot.Content, button.Card);
+	}
+
+	// J16: the world map fogs its camera's view: linear fog from 10 to 25 units once the map has started.
+	[Fact]
+	public void TheWorldMapFogsItsCameraView()
+	{
+		Boot(prefs);
+		FastFog fog = WorldMap.Instance.TouchCamera.GetComponent<FastFog>();
+		Assert.True(fog.enabled);
+		Assert.True(RenderSettings.fog);
+		Assert.Equal(FogMode.Linear, RenderSettings.fogMode);
+		Assert.Equal(10f, RenderSettings.fogStartDistance);
+		Assert.Equal(25f, RenderSettings.fogEndDistance);
+	}
 }
