@@ -1,5 +1,5 @@
 // The start's visual parts: the back-key manager, the message scroll and the mail box's message button (prefabs), the reward
-// sprites, and the world map's touch camera with its bounds, its ground (layer 11) and the flights the map asks for.
+// sprites, the card button's pick-up effect, and the world map's touch camera with its bounds, its ground (layer 11) and the flights the map asks for.
 using System;
 using UnityEngine;
 using UnityEngine.UI;
@@ -39,6 +39,11 @@ public static partial class Example
 			mailButton.GetComponent<MailButton>().TitleText.gameObject.AddComponent<TextTag>();
 		}
 		MailBoxUI.Instance.mailButtonPrefab = mailButton;
+		// The card button's effect when a card is picked up: one particle system.
+		CardButton card = CardManagement.Instance.cardProxyPrefab.GetComponent<CardButtonProxy>().prefab.GetComponent<CardButton>();
+		GameObject tap = Child(ContentRoot, "TapEffect");
+		tap.AddComponent<ParticleSystem>();
+		card.Particles["Tap"] = new CardParticleItem { ParticlePrefab = tap };
 	}
 
 	// The world map's camera (set before the map wakes): a top-down camera over a ground on layer 11, kept within a box above

@@ -123,4 +123,29 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(10f, RenderSettings.fogStartDistance);
 		Assert.Equal(25f, RenderSettings.fogEndDistance);
 	}
+
+	// J9: a card picked up in the deck screen carries its tap effect, whose particles grow with the card.
+	[Fact]
+	public void APickedUpCardsEffectGrowsWithTheCard()
+	{
+		Boot(prefs);
+		Session.Instance.Player.AddCardToCollection(Example.MetaCards[0], true);
+		CardManagement screen = CardManagement.Instance;
+		screen.Open();
+		Example.Run(3);
+		screen.editDeckButton.onClick.Invoke();
+		Example.Run(3);
+		CardButtonDragAndDrop card = screen.deckScreenCollectionList.GetComponentInChildren<CardButtonDragAndDrop>();
+		var drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { delta = new Vector2(0f, 20f) };
+		card.OnBeginDrag(drag);
+		card.OnDrag(drag);
+		CardButton clone = screen.transform.GetChild(screen.transform.childCount - 1).GetComponent<CardButton>();
+		ParticleSystem effect = clone.Particles["Tap"].Instance.GetComponent<ParticleSystem>();
+		float size = effect.startSize;
+
+		clone.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
+		Example.Run(1);
+		Assert.Equal(size * 1.5f, effect.startSize, 3);
+		Assert.Equal(1f, card.GetComponent<CardButton>().Particles["Tap"].ParticlePrefab.GetComponent<ParticleSystem>().startSize);
+	}
 }
