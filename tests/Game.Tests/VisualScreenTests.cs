@@ -148,4 +148,48 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(size * 1.5f, effect.startSize, 3);
 		Assert.Equal(1f, card.GetComponent<CardButton>().Particles["Tap"].ParticlePrefab.GetComponent<ParticleSystem>().startSize);
 	}
+
+	// J15: the dungeon screen's battle button pulses while the team window holds a full team; a hero taken out fades the pulse out.
+	[Fact]
+	public void TheBattleButtonPulsesForAFullTeam()
+	{
+		Boot(prefs);
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
+		screen.Battle();
+		Example.Run(6);
+		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
+		Assert.NotNull(screen.battleButton.GetComponent<UIPulse>());
+		Assert.True(screen.battleButton.transform.localScale.x > 1.01f);
+
+		FrontEnd.Instance.teamOrderWindow.RemoveArchetypeFromTeam(Session.Instance.Player.Archetypes[0]); // as a tap on the hero does
+		Example.Run(6);
+		Assert.False(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
+		Assert.True(screen.battleButton.GetComponent<UIPulse>() == null);
+		Assert.Equal(Vector3.one, screen.battleButton.transform.localScale);
+	}
+
+	// J14: a quick swipe over a scroll list flings it on along its main axis (at the swipe's speed).
+	[Fact]
+	public void AQuickSwipeFlingsAScrollList()
+	{
+		Engine.Reset();
+		var go = new GameObject("List");
+		go.SetActive(false);
+		go.AddComponent<RectTransform>();
+		ScrollRect list = go.AddComponent<ScrollRect>();
+		list.content = new GameObject("Content").AddComponent<RectTransform>();
+		list.content.SetParent(go.transform, false);
+		ScrollRectSwipe swipe = go.AddComponent<ScrollRectSwipe>();
+		go.SetActive(true);
+
+		Engine.Touch(new Vector2(100f, 100f));
+		swipe.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(100f, 100f) });
+		Engine.Run(2, 0.1f);
+		Engine.Touch(new Vector2(300f, 120f));
+		swipe.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(300f, 120f) });
+		Assert.Equal(new Vector2(1000f, 0f), list.velocity);
+		Assert.NotEqual(Vector2.zero, list.content.anchoredPosition);
+	}
 }
