@@ -18,7 +18,7 @@ public enum AttachmentPoint
 	SecondaryWeapon,
 	SecondaryWeaponTip,
 	Projectile,
-	ProjectileTarget,
+	ProjectileTarget = Projectile, // Performer fills Projectile from ProjectileTargetBoneName; every other caller asks ProjectileTarget
 	TextRoot,
 	ArenaCentre,
 	FriendlyTeamCentre,
