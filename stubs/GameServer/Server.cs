@@ -133,6 +133,7 @@ namespace GameServer
 			}
 			catch (HttpListenerException) { }
 			catch (ObjectDisposedException) { } // the server was stopped while this request was answered
+			catch (InvalidOperationException) { } // (or its response was already sent off)
 		}
 
 		static Request Parse(HttpListenerRequest http, string raw)
