@@ -1,12 +1,16 @@
 // The start's visual parts: the back-key manager, the message scroll and the mail box's message button (prefabs), the reward
-// sprites, the card button's pick-up effect, and the world map's touch camera with its bounds, its ground (layer 11) and the flights the map asks for.
+// sprites, the card button's pick-up effect, two projectiles (arrow, lightning), and the world map's touch camera with its bounds, its ground (layer 11) and the flights the map asks for.
 using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
 public static partial class Example
 {
 	static GameObject mailButton;
+
+	/// <summary>Projectiles as an attack's action launches them: an arrow that flies an arc trailing particles, and a lightning bolt.</summary>
+	public static ParticleProjectile Arrow, Bolt;
 
 	// Added to the frontend scene (the managers and prefabs once: they outlive it).
 	static void VisualScreens()
@@ -37,6 +41,14 @@ public static partial class Example
 			Globals.Instance.rewardUISprites = new System.Collections.Generic.List<Sprite> { new Sprite(), new Sprite() }; // gold, gems
 			mailButton = Prefab(ContentRoot, "MailButton", typeof(RectTransform), typeof(Button), typeof(MailButton));
 			mailButton.GetComponent<MailButton>().TitleText.gameObject.AddComponent<TextTag>();
+			GameObject lightning = Child(ContentRoot, "Lightning");
+			lightning.AddComponent<LineRenderer>().positionCount = 5;
+			lightning.AddComponent<DrawLightning>();
+			// The monster's chest bone, where projectiles aim.
+			Performer monster = ContentRoot.GetComponentsInChildren<Performer>(true).First(p => p.transform.parent.name == "MonsterPlacement");
+			Child(monster.gameObject, monster.ProjectileTargetBoneName).transform.localPosition = new Vector3(0f, 1f, 0f);
+			Arrow = Projectile("Arrow", Effect("Trail"));
+			Bolt = Projectile("Bolt", lightning);
 		}
 		MailBoxUI.Instance.mailButtonPrefab = mailButton;
 		// The card button's effect when a card is picked up: one particle system.
@@ -44,6 +56,26 @@ public static partial class Example
 		GameObject tap = Child(ContentRoot, "TapEffect");
 		tap.AddComponent<ParticleSystem>();
 		card.Particles["Tap"] = new CardParticleItem { ParticlePrefab = tap };
+	}
+
+	// A projectile prefab: the travel effect given, an impact effect at the target's projectile point; no charge effect or sounds.
+	static ParticleProjectile Projectile(string name, GameObject travel)
+	{
+		ParticleProjectile p = Child(ContentRoot, name).AddComponent<ParticleProjectile>();
+		p.Effects = new[] { new ParticleProjectile.ParticlesData { TravelEffectPrefab = travel, ImpactEffectPrefab = Effect(name + "Impact") },
+			new ParticleProjectile.ParticlesData(), new ParticleProjectile.ParticlesData() };
+		p.RiseAmount = 1f;
+		p.AttachImpactEffectTo = AttachmentPoint.ProjectileTarget;
+		return p;
+	}
+
+	// A particle effect prefab that destroys itself once played out.
+	static GameObject Effect(string name)
+	{
+		GameObject go = Child(ContentRoot, name);
+		go.AddComponent<ParticleSystem>();
+		go.AddComponent<ParticleSystemAutoDestroy>();
+		return go;
 	}
 
 	// The world map's camera (set before the map wakes): a top-down camera over a ground on layer 11, kept within a box above

@@ -192,4 +192,68 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(new Vector2(1000f, 0f), list.velocity);
 		Assert.NotEqual(Vector2.zero, list.content.anchoredPosition);
 	}
+
+	// The first dungeon's battle, entered from the map as in BattleFromStartTests; gives the hero's and the monster's performers.
+	static Performer[] ToBattle()
+	{
+		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		FrontEnd.Instance.dungeonsUI.Battle();
+		FrontEnd.Instance.dungeonsUI.Battle();
+		Until(() => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room" && Game.Instance != null);
+		Performer[] fighters = new[] { 0, 1 }.Select(f => Game.Instance.Combatants.Find(c => c.Faction == f).Performer).ToArray();
+		fighters[1].transform.position = fighters[0].transform.position + new Vector3(0f, 0f, 6f); // the start's arena has one spot for all
+		return fighters;
+	}
+
+	// A projectile copy set up and launched at the monster as an action launches one (ActionBase.LaunchProjectile).
+	static ParticleProjectile Launch(ParticleProjectile prefab, Performer[] fighters, Action onImpact)
+	{
+		ParticleProjectile p = UnityEngine.Object.Instantiate(prefab);
+		p.transform.position = fighters[0].transform.position;
+		p.Target = fighters[1].GetAttachment(AttachmentPoint.ProjectileTarget).gameObject;
+		p.Owner = fighters[0];
+		p.TargetPerformers = new System.Collections.Generic.List<Performer> { fighters[1] };
+		p.Equip();
+		p.Launch(false, onImpact);
+		return p;
+	}
+
+	// J7: an arrow shot at the monster flies an arc from the hero to it, then plays its impact there and calls the impact back.
+	[Fact]
+	public void AnArrowFliesToTheMonsterAndImpacts()
+	{
+		Boot(prefs);
+		Performer[] fighters = ToBattle();
+		Vector3 from = fighters[0].transform.position, to = fighters[1].GetAttachment(AttachmentPoint.ProjectileTarget).position;
+		Assert.True(Vector3.Distance(from, to) > 1f);
+		bool hit = false;
+		ParticleProjectile arrow = Launch(Example.Arrow, fighters, () => hit = true);
+		Example.Run(2);
+		Assert.False(hit);
+		Vector3 at = arrow.transform.position;
+		Assert.True(at.y > Mathf.Lerp(from.y, to.y, 0.5f) - 1f && Vector3.Distance(at, to) < Vector3.Distance(from, to));
+		Assert.Equal("Trail(Clone)", arrow.AttachedParticleEffect.name);
+
+		Until(() => hit, 5);
+		Assert.Contains(UnityEngine.Object.FindObjectsOfType<ParticleSystem>(), ps => ps.name == "ArrowImpact(Clone)" && ps.transform.position == to);
+	}
+
+	// J12: a lightning bolt draws its line from the hero to the monster while it flies.
+	[Fact]
+	public void ALightningBoltDrawsItsLineToTheMonster()
+	{
+		Boot(prefs);
+		Performer[] fighters = ToBattle();
+		Vector3 from = fighters[0].transform.position, to = fighters[1].GetAttachment(AttachmentPoint.ProjectileTarget).position;
+		bool hit = false;
+		ParticleProjectile bolt = Launch(Example.Bolt, fighters, () => hit = true);
+		Example.Run(2);
+		LineRenderer line = bolt.AttachedParticleEffect.GetComponent<LineRenderer>();
+		Assert.Equal(5, line.positionCount);
+		Assert.Equal(from, line.GetPosition(0));
+		Assert.Equal(to, line.GetPosition(4));
+		Until(() => hit, 5);
+	}
 }
