@@ -25,6 +25,7 @@ public class VisualScreenTests : IDisposable
 	public void Dispose()
 	{
 		Console.SetError(stderr);
+		if (Game.Instance) Analytics.OnQuitBattle(); // a battle left running is quit (its play ended), as the settings' quit does
 		Stop(prefs);
 	}
 
