@@ -257,4 +257,36 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(to, line.GetPosition(4));
 		Until(() => hit, 5);
 	}
+
+	// J13: in battle, a card button dragged (a copy follows the pointer on the main canvas) and dropped on another swaps their cards.
+	[Fact]
+	public void ACardDroppedOnAnotherSwapsThem()
+	{
+		Boot(prefs);
+		Player player = Session.Instance.Player;
+		Card[] cards = { player.Archetypes[0].Deck[0], player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>() };
+		GameObject prefab = CardManagement.Instance.cardProxyPrefab.GetComponent<CardButtonProxy>().prefab;
+		ToBattle();
+		CardButton[] buttons = cards.Select(card =>
+		{
+			GameObject go = UnityEngine.Object.Instantiate(prefab, Game.Instance.MainCanvas.transform);
+			go.AddComponent<DragMe>();
+			go.AddComponent<DropMe>();
+			go.GetComponent<CardButton>().SetCard(card);
+			return go.GetComponent<CardButton>();
+		}).ToArray();
+		var drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { pointerDrag = buttons[0].gameObject, position = new Vector2(50f, 60f) };
+
+		buttons[0].GetComponent<DragMe>().OnBeginDrag(drag);
+		Transform copy = Game.Instance.MainCanvas.transform.GetChild(0);
+		Assert.Same(cards[0], copy.GetComponent<CardButton>().Card);
+		Assert.Equal(new Vector2(200f, 200f), ((RectTransform)copy).sizeDelta);
+		buttons[0].GetComponent<DragMe>().OnDrag(drag);
+		buttons[1].GetComponent<DropMe>().OnDrop(drag);
+		buttons[0].GetComponent<DragMe>().OnEndDrag(drag);
+		Example.Run(1);
+		Assert.True(copy == null);
+		Assert.Same(cards[1], buttons[0].Card);
+		Assert.Same(cards[0], buttons[1].Card);
+	}
 }
