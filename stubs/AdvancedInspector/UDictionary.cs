@@ -1,4 +1,5 @@
-// Stand-in for AdvancedInspector.UDictionary<TKey, TValue>: the plug-in's serializable dictionary, a Dictionary whose pairs are kept in serialized lists.
+// Stand-in for AdvancedInspector.UDictionary<TKey, TValue>: the plug-in's serializable dictionary, a Dictionary whose entries are
+// kept as key and value lists when it is serialized (so a copied object keeps them).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,12 +13,17 @@ namespace AdvancedInspector
 		[SerializeField] List<TKey> keys = new List<TKey>();
 		[SerializeField] List<TValue> values = new List<TValue>();
 
-		public void OnBeforeSerialize() { keys = Keys.ToList(); values = Values.ToList(); }
+		public void OnBeforeSerialize()
+		{
+			keys = Keys.ToList();
+			values = Values.ToList();
+		}
 
 		public void OnAfterDeserialize()
 		{
 			Clear();
-			for (int i = 0; i < keys.Count && i < values.Count; i++) this[keys[i]] = values[i];
+			for (int i = 0; i < keys.Count && i < values.Count; i++)
+				this[keys[i]] = values[i];
 		}
 	}
 }

@@ -1,0 +1,292 @@
+using System;
+using System.IO;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static StartHelpers;
+
+// The visual jobs of shared/survey/visual.md section 1 that run on the start's screens (example/VisualScreens.cs), from the
+// handler a tap calls; those wired only in prefabs, through the game's code that joins them.
+[Collection("Engine")]
+public class VisualScreenTests : IDisposable
+{
+	readonly string prefs = NewPrefs("VisualScreenTests");
+	readonly StringWriter errors = new StringWriter();
+	readonly TextWriter stderr = Console.Error;
+
+	public VisualScreenTests()
+	{
+		Console.SetError(errors);
+	}
+
+	public void Dispose()
+	{
+		Console.SetError(stderr);
+		if (Game.Instance) Analytics.OnQuitBattle(); // a battle left running is quit (its play ended), as the settings' quit does
+		Stop(prefs);
+	}
+
+	// J1: a gift in the mail box opens as a scroll on the front end with its text and gold row; Back closes it and collects the gold.
+	[Fact]
+	public void AMailGiftOpensAsAScrollAndBackCollectsIt()
+	{
+		Boot(prefs);
+		Player player = Session.Instance.Player;
+		int gold = player.Gold;
+		lock (Server.World) Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "A gift", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
+		MailBoxUI.Instance.Open();
+		Until(() => MailBoxUI.Instance.GetComponentInChildren<MailButton>() != null);
+
+		MailBoxUI.Instance.GetComponentInChildren<MailButton>().GetComponent<Button>().onClick.Invoke();
+		MessageScroll scroll = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>();
+		Assert.Equal("A gift", scroll.GetComponentInChildren<Text>().text);
+		Image row = scroll.GetComponentInChildren<VerticalLayoutGroup>().GetComponentInChildren<Image>();
+		Assert.Same(Globals.Instance.rewardUISprites[0], row.sprite);
+		Assert.Equal(1f, scroll.CG.alpha);
+
+		Engine.TapKey(KeyCode.Escape);
+		Until(() => player.Gold == gold + 50);
+		Assert.True(scroll == null);
+		Until(() => { lock (Server.World) return Record().Inbox.Count == 0; });
+	}
+
+	// J2: a finger dragged over the map pans the camera, the flick glides on and is held within the bounds; the map flies it back.
+	[Fact]
+	public void DraggingTheMapPansTheCameraWithinItsBounds()
+	{
+		Boot(prefs);
+		TouchCamera camera = WorldMap.Instance.TouchCamera;
+		Engine.Touch(new Vector2(960f, 540f));
+		Example.Run(1);
+		Engine.Touch(new Vector2(1068f, 540f)); // a world unit to the right: the ground follows the finger
+		Example.Run(1);
+		Assert.Equal(-1f, camera.transform.position.x, 2);
+		Assert.True(camera.PreventSelection);
+
+		for (int i = 2; i < 15; i++)
+		{
+			Engine.Touch(new Vector2(960f + 108f * i, 540f));
+			Example.Run(1);
+		}
+		Assert.InRange(camera.transform.position.x, -10.5f, -10f);
+		Engine.Touch();
+		Example.Run(30);
+		Assert.InRange(camera.transform.position.x, -10.01f, -9.99f);
+		Assert.Equal(10f, camera.transform.position.y, 3);
+
+		WorldMap.Instance.StartCoroutine(WorldMap.Instance.CloseTavern());
+		Example.Run(1);
+		Assert.True(camera.Zooming);
+		Assert.Equal(new Vector3(0f, 10f, 0f), camera.transform.position);
+		Run(1);
+		Assert.False(camera.Zooming);
+	}
+
+	// J10: in the deck screen, a card slot scrolled far out of its list gives its button back to the pool; scrolled back, it takes
+	// that button again and shows its card on it.
+	[Fact]
+	public void ACardSlotScrolledOutOfViewPoolsItsButton()
+	{
+		Boot(prefs);
+		Session.Instance.Player.AddCardToCollection(Example.MetaCards[0], true);
+		CardManagement screen = CardManagement.Instance;
+		screen.Open();
+		Example.Run(3);
+		screen.editDeckButton.onClick.Invoke();
+		Example.Run(3);
+		CardButtonProxy slot = screen.deckScreenCollectionList.GetComponentsInChildren<CardButtonProxy>()[0];
+		CardButton button = slot.GetComponentInChildren<CardButton>();
+		Vector3 shown = slot.transform.localPosition;
+
+		slot.transform.localPosition = shown + new Vector3(10000f, 0f, 0f);
+		Example.Run(2);
+		Assert.Equal(0, slot.transform.childCount);
+		Assert.False(button.gameObject.activeSelf);
+
+		slot.transform.localPosition = shown;
+		Example.Run(2);
+		Assert.Same(button, slot.GetComponentInChildren<CardButton>());
+		Assert.Same(slot.Content, button.Card);
+	}
+
+	// J16: the world map fogs its camera's view: linear fog from 10 to 25 units once the map has started.
+	[Fact]
+	public void TheWorldMapFogsItsCameraView()
+	{
+		Boot(prefs);
+		FastFog fog = WorldMap.Instance.TouchCamera.GetComponent<FastFog>();
+		Assert.True(fog.enabled);
+		Assert.True(RenderSettings.fog);
+		Assert.Equal(FogMode.Linear, RenderSettings.fogMode);
+		Assert.Equal(10f, RenderSettings.fogStartDistance);
+		Assert.Equal(25f, RenderSettings.fogEndDistance);
+	}
+
+	// J9: a card picked up in the deck screen carries its tap effect, whose particles grow with the card.
+	[Fact]
+	public void APickedUpCardsEffectGrowsWithTheCard()
+	{
+		Boot(prefs);
+		Session.Instance.Player.AddCardToCollection(Example.MetaCards[0], true);
+		CardManagement screen = CardManagement.Instance;
+		screen.Open();
+		Example.Run(3);
+		screen.editDeckButton.onClick.Invoke();
+		Example.Run(3);
+		CardButtonDragAndDrop card = screen.deckScreenCollectionList.GetComponentInChildren<CardButtonDragAndDrop>();
+		var drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { delta = new Vector2(0f, 20f) };
+		card.OnBeginDrag(drag);
+		card.OnDrag(drag);
+		CardButton clone = screen.transform.GetChild(screen.transform.childCount - 1).GetComponent<CardButton>();
+		ParticleSystem effect = clone.Particles["Tap"].Instance.GetComponent<ParticleSystem>();
+		float size = effect.startSize;
+
+		clone.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
+		Example.Run(1);
+		Assert.Equal(size * 1.5f, effect.startSize, 3);
+		Assert.Equal(1f, card.GetComponent<CardButton>().Particles["Tap"].ParticlePrefab.GetComponent<ParticleSystem>().startSize);
+	}
+
+	// J15: the dungeon screen's battle button pulses while the team window holds a full team; a hero taken out fades the pulse out.
+	[Fact]
+	public void TheBattleButtonPulsesForAFullTeam()
+	{
+		Boot(prefs);
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
+		screen.Battle();
+		Example.Run(6);
+		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
+		Assert.NotNull(screen.battleButton.GetComponent<UIPulse>());
+		Assert.True(screen.battleButton.transform.localScale.x > 1.01f);
+
+		FrontEnd.Instance.teamOrderWindow.RemoveArchetypeFromTeam(Session.Instance.Player.Archetypes[0]); // as a tap on the hero does
+		Example.Run(6);
+		Assert.False(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
+		Assert.True(screen.battleButton.GetComponent<UIPulse>() == null);
+		Assert.Equal(Vector3.one, screen.battleButton.transform.localScale);
+	}
+
+	// J14: a quick swipe over a scroll list flings it on along its main axis (at the swipe's speed).
+	[Fact]
+	public void AQuickSwipeFlingsAScrollList()
+	{
+		Engine.Reset();
+		var go = new GameObject("List");
+		go.SetActive(false);
+		go.AddComponent<RectTransform>();
+		ScrollRect list = go.AddComponent<ScrollRect>();
+		list.content = new GameObject("Content").AddComponent<RectTransform>();
+		list.content.SetParent(go.transform, false);
+		ScrollRectSwipe swipe = go.AddComponent<ScrollRectSwipe>();
+		go.SetActive(true);
+
+		Engine.Touch(new Vector2(100f, 100f));
+		swipe.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(100f, 100f) });
+		Engine.Run(2, 0.1f);
+		Engine.Touch(new Vector2(300f, 120f));
+		swipe.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(300f, 120f) });
+		Assert.Equal(new Vector2(1000f, 0f), list.velocity);
+		Assert.NotEqual(Vector2.zero, list.content.anchoredPosition);
+	}
+
+	// The first dungeon's battle, entered from the map as in BattleFromStartTests; gives the hero's and the monster's performers.
+	static Performer[] ToBattle()
+	{
+		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		FrontEnd.Instance.dungeonsUI.Battle();
+		FrontEnd.Instance.dungeonsUI.Battle();
+		Until(() => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room" && Game.Instance != null);
+		Performer[] fighters = new[] { 0, 1 }.Select(f => Game.Instance.Combatants.Find(c => c.Faction == f).Performer).ToArray();
+		fighters[1].transform.position = fighters[0].transform.position + new Vector3(0f, 0f, 6f); // the start's arena has one spot for all
+		return fighters;
+	}
+
+	// A projectile copy set up and launched at the monster as an action launches one (ActionBase.LaunchProjectile).
+	static ParticleProjectile Launch(ParticleProjectile prefab, Performer[] fighters, Action onImpact)
+	{
+		ParticleProjectile p = UnityEngine.Object.Instantiate(prefab);
+		p.transform.position = fighters[0].transform.position;
+		p.Target = fighters[1].GetAttachment(AttachmentPoint.ProjectileTarget).gameObject;
+		p.Owner = fighters[0];
+		p.TargetPerformers = new System.Collections.Generic.List<Performer> { fighters[1] };
+		p.Equip();
+		p.Launch(false, onImpact);
+		return p;
+	}
+
+	// J7: an arrow shot at the monster flies an arc from the hero to it, then plays its impact there and calls the impact back.
+	[Fact]
+	public void AnArrowFliesToTheMonsterAndImpacts()
+	{
+		Boot(prefs);
+		Performer[] fighters = ToBattle();
+		Vector3 from = fighters[0].transform.position, to = fighters[1].GetAttachment(AttachmentPoint.ProjectileTarget).position;
+		Assert.True(Vector3.Distance(from, to) > 1f);
+		bool hit = false;
+		ParticleProjectile arrow = Launch(Example.Arrow, fighters, () => hit = true);
+		Example.Run(2);
+		Assert.False(hit);
+		Vector3 at = arrow.transform.position;
+		Assert.True(at.y > Mathf.Lerp(from.y, to.y, 0.5f) - 1f && Vector3.Distance(at, to) < Vector3.Distance(from, to));
+		Assert.Equal("Trail(Clone)", arrow.AttachedParticleEffect.name);
+
+		Until(() => hit, 5);
+		Assert.Contains(UnityEngine.Object.FindObjectsOfType<ParticleSystem>(), ps => ps.name == "ArrowImpact(Clone)" && ps.transform.position == to);
+	}
+
+	// J12: a lightning bolt draws its line from the hero to the monster while it flies.
+	[Fact]
+	public void ALightningBoltDrawsItsLineToTheMonster()
+	{
+		Boot(prefs);
+		Performer[] fighters = ToBattle();
+		Vector3 from = fighters[0].transform.position, to = fighters[1].GetAttachment(AttachmentPoint.ProjectileTarget).position;
+		bool hit = false;
+		ParticleProjectile bolt = Launch(Example.Bolt, fighters, () => hit = true);
+		Example.Run(2);
+		LineRenderer line = bolt.AttachedParticleEffect.GetComponent<LineRenderer>();
+		Assert.Equal(5, line.positionCount);
+		Assert.Equal(from, line.GetPosition(0));
+		Assert.Equal(to, line.GetPosition(4));
+		Until(() => hit, 5);
+	}
+
+	// J13: in battle, a card button dragged (a copy follows the pointer on the main canvas) and dropped on another swaps their cards.
+	[Fact]
+	public void ACardDroppedOnAnotherSwapsThem()
+	{
+		Boot(prefs);
+		Player player = Session.Instance.Player;
+		Card[] cards = { player.Archetypes[0].Deck[0], player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>() };
+		GameObject prefab = CardManagement.Instance.cardProxyPrefab.GetComponent<CardButtonProxy>().prefab;
+		ToBattle();
+		CardButton[] buttons = cards.Select(card =>
+		{
+			GameObject go = UnityEngine.Object.Instantiate(prefab, Game.Instance.MainCanvas.transform);
+			go.AddComponent<DragMe>();
+			go.AddComponent<DropMe>();
+			go.GetComponent<CardButton>().SetCard(card);
+			return go.GetComponent<CardButton>();
+		}).ToArray();
+		var drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { pointerDrag = buttons[0].gameObject, position = new Vector2(50f, 60f) };
+
+		buttons[0].GetComponent<DragMe>().OnBeginDrag(drag);
+		Transform copy = Game.Instance.MainCanvas.transform.GetChild(0);
+		Assert.Same(cards[0], copy.GetComponent<CardButton>().Card);
+		Assert.Equal(new Vector2(200f, 200f), ((RectTransform)copy).sizeDelta);
+		buttons[0].GetComponent<DragMe>().OnDrag(drag);
+		buttons[1].GetComponent<DropMe>().OnDrop(drag);
+		buttons[0].GetComponent<DragMe>().OnEndDrag(drag);
+		Example.Run(1);
+		Assert.True(copy == null);
+		Assert.Same(cards[1], buttons[0].Card);
+		Assert.Same(cards[0], buttons[1].Card);
+	}
+}
