@@ -110,6 +110,7 @@ public static partial class Example
 		MetaContent(prefabs, archetype);
 		ProgressContent();
 		GuildContent();
+		MapContent();
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
