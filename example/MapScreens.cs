@@ -1,0 +1,74 @@
+// The start's map content and screens for the progress jobs reached from the map: one bounty (its reward and the board's
+// cards and reward popups), ... (see each method).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HutongGames.PlayMaker;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static partial class Example
+{
+	/// <summary>The bounty the board offers: one hero for an hour, 10 gold guaranteed.</summary>
+	public static Bounty FirstBounty;
+
+	// Added to the first scene: the map's content; the frontend scene gets the map's screens too.
+	static void MapContent()
+	{
+		var resources = ConfigResourceManager.Instance.resources;
+		FirstBounty = Child(ContentRoot, "Bounty").AddComponent<Bounty>();
+		SetConfigId(FirstBounty, "first_bounty");
+		FirstBounty.Title = "BOUNTY_FIRST";
+		FirstBounty.NumberOfHeroesRequired = FirstBounty.Rarity = 1;
+		FirstBounty.Elements = new List<Card.ECardElement>();
+		FirstBounty.Duration = new Duration { Timeframe = TimeSpan.FromHours(1) };
+		FirstBounty.Cooldown = new Duration();
+		FirstBounty.GuaranteedReward = Gold(FirstBounty.gameObject, "bounty_gold", 10);
+		resources.Add(FirstBounty);
+		resources.Add(FirstBounty.GuaranteedReward);
+		Globals.Instance.rewardSmallIcons = new List<Sprite>(new Sprite[Enum.GetValues(typeof(Reward.RewardType)).Length]);
+		Globals.Instance.rewardRarityIcons = new List<Sprite>(new Sprite[5]);
+		Engine.RegisterScene("frontend", () => { FrontEndScene(); MapScreens(); });
+	}
+
+	// A reward container of that much gold, with its id.
+	static RewardContainer Gold(GameObject parent, string id, int amount)
+	{
+		GameObject go = Child(parent, id);
+		Reward gold = go.AddComponent<Reward>();
+		gold.rewardType = Reward.RewardType.Gold;
+		gold.baseAmountOffset = amount;
+		SetConfigId(gold, id + "_reward");
+		RewardContainer container = go.AddComponent<RewardContainer>();
+		container.type = RewardContainerType.Reward;
+		container.basicReward = gold;
+		SetConfigId(container, id);
+		return container;
+	}
+
+	// Added to the frontend scene: the bounty board's cards and reward popups.
+	static void MapScreens()
+	{
+		GameObject prefabs = Inactive("MapPrefabs");
+		BountiesUI board = BountiesUI.Instance;
+		board.BountyButtonPrefab = BountyCard(Child(prefabs, "BountyCard"));
+		BountyCard(board.ChosenBounty);
+		board.ClearedBountiesButtonPrefab = Prefab(prefabs, "ClearedBounties", typeof(ClearedBountiesButton));
+		board.GuaranteedRewardsReceivedUIPrefab = Prefab(prefabs, "BountyRewards", typeof(RewardsReceivedUI));
+		board.BonusRewardsReceivedUIPrefab = Prefab(prefabs, "BountyBonus", typeof(RewardsReceivedUI));
+		board.EmptyBonusRewardsReceivedUIPrefab = Prefab(prefabs, "BountyNoBonus", typeof(RewardsReceivedUI));
+	}
+
+	// A bounty's card: a button with its parts, one hero slot.
+	static GameObject BountyCard(GameObject go)
+	{
+		go.AddComponent<Button>();
+		BountyButton card = go.AddComponent<BountyButton>();
+		card.Elements = new List<GameObject>();
+		card.HeroesRequired = new List<GameObject> { Child(go, "Hero") };
+		card.HeroesRequired[0].AddComponent<RectTransform>();
+		Blank(card, 0);
+		return go;
+	}
+}
