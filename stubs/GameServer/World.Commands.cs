@@ -122,6 +122,7 @@ namespace GameServer
 					break;
 				case "refresh_bounties":
 					resp["gemsDeducted"] = Price(cmd, "cost", null, "");
+					if (!(bool)(resp["success"] = (int)d["gems"] >= (int)resp["gemsDeducted"])) break;
 					Add(d, "gems", -(int)resp["gemsDeducted"]);
 					var active = List(Bounties(p), "activeBounties").Select(x => (string)x["bountyId"]).ToList();
 					Bounties(p)["availableBounties"] = new JArray(BountyIds.Where(x => !active.Contains((string)x)));
