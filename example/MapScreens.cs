@@ -29,6 +29,9 @@ public static partial class Example
 		resources.Add(FirstBounty.GuaranteedReward);
 		Globals.Instance.rewardSmallIcons = new List<Sprite>(new Sprite[Enum.GetValues(typeof(Reward.RewardType)).Length]);
 		Globals.Instance.rewardRarityIcons = new List<Sprite>(new Sprite[5]);
+		Globals.Instance.rewardUISprites = new List<Sprite>(Globals.Instance.rewardSmallIcons);
+		Globals.Instance.smallMaterialRewardUIPrefab = Globals.Instance.smallGenericRewardUIPrefab = Globals.Instance.largeGenericRewardUIPrefab =
+			Prefab(ContentRoot, "RewardTile", typeof(RectTransform), typeof(RewardUI));
 		Engine.RegisterScene("frontend", () => { FrontEndScene(); MapScreens(); });
 	}
 
@@ -55,9 +58,9 @@ public static partial class Example
 		board.BountyButtonPrefab = BountyCard(Child(prefabs, "BountyCard"));
 		BountyCard(board.ChosenBounty);
 		board.ClearedBountiesButtonPrefab = Prefab(prefabs, "ClearedBounties", typeof(ClearedBountiesButton));
-		board.GuaranteedRewardsReceivedUIPrefab = Prefab(prefabs, "BountyRewards", typeof(RewardsReceivedUI));
-		board.BonusRewardsReceivedUIPrefab = Prefab(prefabs, "BountyBonus", typeof(RewardsReceivedUI));
-		board.EmptyBonusRewardsReceivedUIPrefab = Prefab(prefabs, "BountyNoBonus", typeof(RewardsReceivedUI));
+		board.GuaranteedRewardsReceivedUIPrefab = RewardPopup(prefabs, "BountyRewards");
+		board.BonusRewardsReceivedUIPrefab = RewardPopup(prefabs, "BountyBonus");
+		board.EmptyBonusRewardsReceivedUIPrefab = RewardPopup(prefabs, "BountyNoBonus");
 	}
 
 	// A bounty's card: a button with its parts, one hero slot.
@@ -69,6 +72,19 @@ public static partial class Example
 		card.HeroesRequired = new List<GameObject> { Child(go, "Hero") };
 		card.HeroesRequired[0].AddComponent<RectTransform>();
 		Blank(card, 0);
+		return go;
+	}
+
+	// A popup of received rewards: its tiles go in one row (a layout container of up to 8).
+	static GameObject RewardPopup(GameObject prefabs, string name)
+	{
+		GameObject go = Prefab(prefabs, name, typeof(RectTransform), typeof(RewardsReceivedUI));
+		RewardCollection rewards = go.GetComponent<RewardsReceivedUI>().ownRewardCollection;
+		rewards.enabled = true;
+		var row = new RewardCollection.RewardContainer { Type = RewardCollection.RewardContainer.EType.Layout, Container = Child(rewards.gameObject, "Row") };
+		row.Layout = row.Container.AddComponent<HorizontalLayoutGroup>();
+		rewards.RewardContainers = new RewardCollection.RewardContainerDictionary();
+		rewards.RewardContainers.Add(8, row);
 		return go;
 	}
 }

@@ -41,4 +41,45 @@ public class MapScreenTests : IDisposable
 		Until(() => BountyManager.Instance.ActiveBounties.Count == 1 && Cards().Length == 1);
 		Assert.Contains(Session.Instance.Player.Archetypes[0].Id, BountyManager.Instance.UnavailableArchetypes);
 	}
+
+	// J16: a finished bounty's card offers its collect button; collecting sends complete_bounty, gives the guaranteed gold the
+	// server picked and shows it, then (dismissed) the empty bonus panel.
+	[Fact]
+	public void AFinishedBountyIsCollected()
+	{
+		Boot(prefs, () => Server.World.Rewards["complete_bounty"] = new JObject { ["first_bounty"] = new JObject { ["guaranteedRewardContainerId"] = "bounty_gold" } });
+		lock (Server.World) Record().Bounties = JObject.FromObject(new
+		{
+			availableBounties = new string[0], bountyArchetypeCooldowns = new object[0], bountyIdsWithBonusVideoWatched = new string[0],
+			activeBounties = new[] { new { bountyId = "first_bounty", startTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 7200, archetypeIds = new[] { Session.Instance.Player.Archetypes[0].Id }, bonusLootPercentage = 0 } },
+		});
+		int gold = Session.Instance.Player.Gold;
+		BountiesUI.Instance.ShowUI();
+		Until(() => Cards().Length == 1 && Cards()[0].CollectButton.gameObject.activeSelf);
+		Cards()[0].CollectButton.onClick.Invoke();
+		Assert.Equal("first_bounty", (string)Sent("complete_bounty")["bountyId"]);
+		Until(() => Session.Instance.Player.Gold == gold + 10);
+		RewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RewardsReceivedUI>();
+		Assert.Equal("BountyRewards(Clone)", shown.name);
+		shown.tapToContinue.onClick.Invoke();
+		Example.Run(2);
+		Assert.Equal(new[] { "BountyNoBonus(Clone)" }, FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Select(x => x.name));
+	}
+
+	// J17: with every bounty taken the board shows its cleared card; its refresh button buys new bounties for gems (refresh_bounties)
+	// and the board is rebuilt with them.
+	[Fact]
+	public void ClearedBountiesAreRefreshedForGems()
+	{
+		Boot(prefs, () => Server.World.Costs["refresh_bounties"] = 20);
+		BountiesUI.Instance.ShowUI();
+		Until(() => BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>() != null);
+		Session.Instance.Player.Gems = 50;
+		lock (Server.World) { Server.World.BountyIds.Add("first_bounty"); Record().Data["gems"] = 50; }
+		BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>().RefreshBountiesButton.onClick.Invoke();
+		Sent("refresh_bounties");
+		Until(() => Cards().Length == 1);
+		Assert.Equal(30, Session.Instance.Player.Gems);
+		Assert.Equal("first_bounty", Cards()[0].BountyId);
+	}
 }
