@@ -13,6 +13,9 @@ public static partial class Example
 	/// <summary>The bounty the board offers: one hero for an hour, 10 gold guaranteed.</summary>
 	public static Bounty FirstBounty;
 
+	/// <summary>The map's second dungeon sequence, locked behind the first dungeon.</summary>
+	public static DungeonSequence LockedSequence;
+
 	// Added to the first scene: the map's content; the frontend scene gets the map's screens too.
 	static void MapContent()
 	{
@@ -32,6 +35,13 @@ public static partial class Example
 		Globals.Instance.rewardUISprites = new List<Sprite>(Globals.Instance.rewardSmallIcons);
 		Globals.Instance.smallMaterialRewardUIPrefab = Globals.Instance.smallGenericRewardUIPrefab = Globals.Instance.largeGenericRewardUIPrefab =
 			Prefab(ContentRoot, "RewardTile", typeof(RectTransform), typeof(RewardUI));
+		// A second sequence, locked until the first dungeon is won.
+		LockedSequence = Child(ContentRoot, "Sequence2").AddComponent<DungeonSequence>();
+		SetConfigId(LockedSequence, "second_sequence");
+		LockedSequence.dungeonSequenceName = "SEQUENCE_SECOND";
+		LockedSequence.dungeons = new List<DungeonBase>();
+		LockedSequence.dungeonLock = sequence.dungeons[0];
+		DungeonManager.Instance.dungeonSequences.Add(LockedSequence);
 		Engine.RegisterScene("frontend", () => { FrontEndScene(); MapScreens(); });
 	}
 
@@ -54,6 +64,20 @@ public static partial class Example
 	static void MapScreens()
 	{
 		GameObject prefabs = Inactive("MapPrefabs");
+		// The sequences' pins, each under its own animated holder (the zoom selects it; a locked pin's own animated parts are hidden);
+		// their paths' dashes get a blank material.
+		DungeonSequenceLocation first = WorldMap.Instance.dungeonSequenceLocations[0];
+		first.transform.SetParent(Build("SequencePinHolder", null, null, typeof(Animator)).transform, false);
+		MeshRenderer path = first.PathTo.GetComponent<MeshRenderer>();
+		path.sharedMaterial = first.PathTo.material = new Material((Shader)null);
+		GameObject pin = Child(Build("LockedPinHolder", null, null, typeof(Animator)), "LockedPin");
+		pin.SetActive(false);
+		DungeonSequenceLocation locked = pin.AddComponent<DungeonSequenceLocation>();
+		Blank(locked, 0);
+		locked.dungeonSequence = LockedSequence;
+		locked.PathTo.material = path.sharedMaterial;
+		pin.SetActive(true);
+		WorldMap.Instance.dungeonSequenceLocations.Add(locked);
 		BountiesUI board = BountiesUI.Instance;
 		board.BountyButtonPrefab = BountyCard(Child(prefabs, "BountyCard"));
 		BountyCard(board.ChosenBounty);

@@ -82,4 +82,38 @@ public class MapScreenTests : IDisposable
 		Assert.Equal(30, Session.Instance.Player.Gems);
 		Assert.Equal("first_bounty", Cards()[0].BountyId);
 	}
+
+	// J3: a tap on the campaign building opens the campaign view (the building selected, the others leave); a second tap closes it.
+	[Fact]
+	public void TheCampaignViewOpensAndClosesFromItsBuilding()
+	{
+		Boot(prefs);
+		Func<FrontEnd.MapLocation, Animator> building = l => WorldMap.Instance.mapLocations.Single(x => x.location == l).GetComponent<Animator>();
+		building(FrontEnd.MapLocation.Campaign).SendMessage("OnMouseUp");
+		Example.Run(5);
+		Assert.True(WorldMap.Instance.Campaign);
+		Assert.True(building(FrontEnd.MapLocation.Campaign).GetBool("Select"));
+		Assert.True(building(FrontEnd.MapLocation.Tavern).GetBool("Dissapear"));
+		building(FrontEnd.MapLocation.Campaign).SendMessage("OnMouseUp");
+		Example.Run(5);
+		Assert.False(WorldMap.Instance.Campaign);
+		Assert.True(building(FrontEnd.MapLocation.Campaign).GetBool("Unselect"));
+	}
+
+	// J4: a tap on a locked sequence's pin says what unlocks it; one on an open sequence's pin opens the dungeon screen on it in
+	// campaign mode.
+	[Fact]
+	public void ASequencePinSaysWhatUnlocksItOrOpensItsDungeons()
+	{
+		Boot(prefs);
+		DungeonSequenceLocation open = WorldMap.Instance.dungeonSequenceLocations[0], locked = WorldMap.Instance.dungeonSequenceLocations[1];
+		locked.SendMessage("OnMouseUp");
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Assert.Equal("Inactive", State(FrontEnd.Instance.dungeons));
+		open.SendMessage("OnMouseUp");
+		Example.Run(2);
+		Assert.Equal("Active", State(FrontEnd.Instance.dungeons));
+		Assert.Equal("first_sequence", FrontEnd.Instance.DungeonSequence.Id);
+		Assert.Equal(DungeonFlow.EGameMode.Campaign, DungeonFlow.Instance.GameMode);
+	}
 }
