@@ -78,6 +78,18 @@ public static partial class Example
 		locked.PathTo.material = path.sharedMaterial;
 		pin.SetActive(true);
 		WorldMap.Instance.dungeonSequenceLocations.Add(locked);
+		// The dungeon screen's objectives popup: three stars at the top and three objectives, with a reward row; its back
+		// button is the device's.
+		if (ButtonInputManager.Instance == null) Build("ButtonInputManager", null, null, typeof(ButtonInputManager));
+		GameObject objectives = RewardPopup(prefabs, "Objectives");
+		CampaignObjectivesPopUp popup = objectives.AddComponent<CampaignObjectivesPopUp>();
+		popup.rewardCollection = objectives.GetComponent<RewardsReceivedUI>().ownRewardCollection;
+		popup.contentCanvas = objectives.AddComponent<CanvasGroup>();
+		popup.TopStars = Enumerable.Range(0, 3).Select(i => Child(objectives, "TopStar").AddComponent<Image>()).ToArray();
+		popup.ObjectiveStars = Enumerable.Range(0, 3).Select(i => Child(objectives, "Star").AddComponent<Image>()).ToArray();
+		popup.ObjectiveText = Enumerable.Range(0, 3).Select(i => Child(objectives, "Objective").AddComponent<TMPro.TextMeshProUGUI>()).ToArray();
+		Object.DestroyImmediate(objectives.GetComponent<RewardsReceivedUI>());
+		FrontEnd.Instance.dungeonsUI.objectivesScreenPrefab = objectives;
 		BountiesUI board = BountiesUI.Instance;
 		board.BountyButtonPrefab = BountyCard(Child(prefabs, "BountyCard"));
 		BountyCard(board.ChosenBounty);

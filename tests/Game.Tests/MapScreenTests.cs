@@ -116,4 +116,21 @@ public class MapScreenTests : IDisposable
 		Assert.Equal("first_sequence", FrontEnd.Instance.DungeonSequence.Id);
 		Assert.Equal(DungeonFlow.EGameMode.Campaign, DungeonFlow.Instance.GameMode);
 	}
+
+	// J6: the dungeon screen's info button shows the dungeon's objectives with the stars already won lit, closable by the back button.
+	[Fact]
+	public void TheObjectivesPopupShowsTheStarsWon()
+	{
+		Boot(prefs);
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		Session.Instance.Player.AddDungeonStars(FrontEnd.Instance.dungeonsUI.Dungeon, 0x3);
+		FrontEnd.Instance.dungeonsUI.OnTapInfo();
+		var popup = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<CampaignObjectivesPopUp>();
+		Assert.Equal(new[] { true, true, false }, popup.ObjectiveStars.Select(x => x.gameObject.activeSelf));
+		Assert.Equal(new[] { true, true, false }, popup.TopStars.Select(x => x.gameObject.activeSelf));
+		Engine.TapKey(KeyCode.Escape);
+		Example.Run(4);
+		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<CampaignObjectivesPopUp>());
+	}
 }
