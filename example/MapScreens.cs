@@ -42,6 +42,11 @@ public static partial class Example
 		LockedSequence.dungeons = new List<DungeonBase>();
 		LockedSequence.dungeonLock = sequence.dungeons[0];
 		DungeonManager.Instance.dungeonSequences.Add(LockedSequence);
+		// The Gauntlet's one floor: the first dungeon for one hero, no milestones, a blank consolation reward.
+		Blank(Catacombs.Instance.gameObject.AddComponent<MilestoneRewardsController>(), 0);
+		Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_1",
+			dungeons = new List<DungeonBase> { sequence.dungeons[0] }, milestones = new List<MilestoneReward>(), partySize = 1, sceneName = sequence.sceneName,
+			failureReward = Child(ContentRoot, "GauntletFailure").AddComponent<CatacombsFailureReward>() } };
 		Engine.RegisterScene("frontend", () => { FrontEndScene(); MapScreens(); });
 	}
 
@@ -90,9 +95,21 @@ public static partial class Example
 		popup.ObjectiveText = Enumerable.Range(0, 3).Select(i => Child(objectives, "Objective").AddComponent<TMPro.TextMeshProUGUI>()).ToArray();
 		Object.DestroyImmediate(objectives.GetComponent<RewardsReceivedUI>());
 		FrontEnd.Instance.dungeonsUI.objectivesScreenPrefab = objectives;
+		// The Gauntlet's screen: its graph (floors, party, the results) and its floor card.
+		CatacombsUI gauntlet = CatacombsUI.Instance;
+		Machine(gauntlet.gameObject, Graph("Gauntlet", new[] { new FsmState("Inactive", T("Activate", "ChooseLevel")),
+			new FsmState("ChooseLevel", T("ChooseLevel", "SetupParty"), T("Back", "Inactive")), new FsmState("SetupParty", T("Back", "ChooseLevel")),
+			new FsmState("NotEnoughKeys", T("Back", "SetupParty")), new FsmState("Victory", T("Back", "Inactive")), new FsmState("Defeat", T("Back", "Inactive")) },
+			T("NotEnoughKeys", "NotEnoughKeys"), T("Victory", "Victory"), T("Defeat", "Defeat"), T("Deactivate", "Inactive")));
+		gauntlet.battleButton.gameObject.AddComponent<Image>(); // greyed until the team is complete
+		gauntlet.floorPrefab = Part<CatacombsFloorUI>(prefabs, "Floor");
+		gauntlet.floorPrefab.gameObject.AddComponent<Button>();
+		Child(gauntlet.floorPrefab.gameObject, "Look").AddComponent<UIDesaturate>();
+		gauntlet.floorPrefab.elementPrefab = gauntlet.currentFloor.elementPrefab;
 		BountiesUI board = BountiesUI.Instance;
 		board.BountyButtonPrefab = BountyCard(Child(prefabs, "BountyCard"));
 		BountyCard(board.ChosenBounty);
+		board.DispatchButton.gameObject.AddComponent<Image>();
 		board.ClearedBountiesButtonPrefab = Prefab(prefabs, "ClearedBounties", typeof(ClearedBountiesButton));
 		board.GuaranteedRewardsReceivedUIPrefab = RewardPopup(prefabs, "BountyRewards");
 		board.BonusRewardsReceivedUIPrefab = RewardPopup(prefabs, "BountyBonus");
