@@ -1,5 +1,7 @@
-// The start's map content and screens for the progress jobs reached from the map: one bounty (its reward and the board's
-// cards and reward popups), ... (see each method).
+// The start's map content and screens for the progress jobs reached from the map: one bounty (its reward, the board's cards and
+// reward popups), a second dungeon sequence locked behind the first dungeon (its pin; the pins under animated holders), the
+// Gauntlet's floor and screen graph, the dungeon objectives popup with the device back button, the ads manager, and the first
+// monster's family (a goblin).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,6 +49,11 @@ public static partial class Example
 		Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_1",
 			dungeons = new List<DungeonBase> { sequence.dungeons[0] }, milestones = new List<MilestoneReward>(), partySize = 1, sceneName = sequence.sceneName,
 			failureReward = Child(ContentRoot, "GauntletFailure").AddComponent<CatacombsFailureReward>() } };
+		// The first dungeon's monster is a goblin (what "where do I get this?" looks for).
+		Combatant monster = ContentRoot.GetComponentsInChildren<Combatant>(true).First(c => c.name == "Monster");
+		Content<MonsterInfo>(monster.gameObject).Data = new MonsterInfo.MonsterInfoData { Family = "Goblin", Type = "Any" };
+		// The ads manager the loot buttons' rewarded videos report to.
+		Build("FuseIntegration", null, null, typeof(FuseIntegration));
 		Engine.RegisterScene("frontend", () => { FrontEndScene(); MapScreens(); });
 	}
 

@@ -154,4 +154,37 @@ public class MapScreenTests : IDisposable
 		Assert.Equal(DungeonFlow.EGameMode.Catacombs, DungeonFlow.Instance.GameMode);
 		Until(() => Record().Catacombs["attemptsLeft"].Value<int>() == 1 && DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room");
 	}
+
+	// J11: the dungeon screen's more-loot button mutes the game for its rewarded video; the ad SDK's stand-in shows none and closes it,
+	// so the player's sound comes back and no reward is claimed.
+	[Fact]
+	public void AMoreLootAdThatDoesNotPlayRestoresTheSound()
+	{
+		Boot(prefs);
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		Session.Instance.Player.MasterVolume = 0.5f;
+		Session.Instance.Player.SaveAudioPreferences();
+		FrontEnd.Instance.dungeonsUI.MoreLoot();
+		Assert.Equal(0.5f, Session.Instance.Player.MasterVolume);
+		Example.Run(10);
+		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "watch_incentivised_video");
+	}
+
+	// J12: "where do I get this?" for a monster no open dungeon holds says so; for the goblin it opens the dungeon screen on the
+	// first dungeon, which holds one, and runs the caller's action.
+	[Fact]
+	public void WhereToFindAMonsterOpensTheDungeonThatHasIt()
+	{
+		Boot(prefs);
+		bool went = false;
+		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Dragon", Type = "Any" });
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Assert.False(went);
+		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Goblin", Type = "Any" });
+		Example.Run(2);
+		Assert.True(went);
+		Assert.Equal("Active", State(FrontEnd.Instance.dungeons));
+		Assert.Equal("first_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
+	}
 }
