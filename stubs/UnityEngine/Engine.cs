@@ -484,6 +484,7 @@ namespace UnityEngine
 			Resources.ClearCache();
 			PlayerPrefs.Forget();
 			QuitRequested = false;
+			Input.tapped = default(KeyCode); // a key tapped before the reset is not pressed again when the new run reaches its frame
 		}
 	}
 }
