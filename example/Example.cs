@@ -110,6 +110,7 @@ public static partial class Example
 		MetaContent(prefabs, archetype);
 		ProgressContent();
 		GuildContent();
+		MapContent();
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
@@ -127,6 +128,7 @@ public static partial class Example
 		DungeonScreens();
 		GuildScreens();
 		VisualScreens();
+		MapScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.

@@ -485,6 +485,7 @@ namespace UnityEngine
 			PlayerPrefs.Forget();
 			QuitRequested = false;
 			Touch();
+			Input.tapped = default(KeyCode); // a key tapped before the reset is not pressed again when the new run reaches its frame
 		}
 	}
 }

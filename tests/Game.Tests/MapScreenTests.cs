@@ -1,0 +1,190 @@
+using System;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static StartHelpers;
+
+// progressB jobs reached from the map that need the start's map content and screens (example/MapScreens.cs), each from the
+// handler the front end calls.
+[Collection("Engine")]
+public class MapScreenTests : IDisposable
+{
+	readonly string prefs = NewPrefs("MapScreenTests");
+
+	public void Dispose()
+	{
+		Stop(prefs);
+	}
+
+	static string State(Component c) { return c.GetComponent<StateMachine>().CurrentState; }
+
+	static BountyButton[] Cards() { return BountiesUI.Instance.BountyList.GetComponentsInChildren<BountyButton>(); }
+
+	// J15: the board shows the offered bounty; a tap on its card opens the team window, and dispatching the hero sends
+	// begin_bounty and shows the bounty running.
+	[Fact]
+	public void AHeroIsDispatchedOnABounty()
+	{
+		Boot(prefs, () => Server.World.BountyIds.Add("first_bounty"));
+		BountiesUI.Instance.ShowUI();
+		Until(() => Cards().Length == 1);
+		Cards()[0].GetComponent<Button>().onClick.Invoke();
+		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
+		Assert.Equal("first_bounty", BountiesUI.Instance.ChosenBounty.GetComponent<BountyButton>().BountyId);
+		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		BountiesUI.Instance.DispatchButton.onClick.Invoke();
+		JObject data = (JObject)Sent("begin_bounty")["begin_bounty_data"];
+		Assert.Equal("first_bounty", (string)data["bountyId"]);
+		Until(() => BountyManager.Instance.ActiveBounties.Count == 1 && Cards().Length == 1);
+		Assert.Contains(Session.Instance.Player.Archetypes[0].Id, BountyManager.Instance.UnavailableArchetypes);
+	}
+
+	// J16: a finished bounty's card offers its collect button; collecting sends complete_bounty, gives the guaranteed gold the
+	// server picked and shows it, then (dismissed) the empty bonus panel.
+	[Fact]
+	public void AFinishedBountyIsCollected()
+	{
+		Boot(prefs, () => Server.World.Rewards["complete_bounty"] = new JObject { ["first_bounty"] = new JObject { ["guaranteedRewardContainerId"] = "bounty_gold" } });
+		lock (Server.World) Record().Bounties = JObject.FromObject(new
+		{
+			availableBounties = new string[0], bountyArchetypeCooldowns = new object[0], bountyIdsWithBonusVideoWatched = new string[0],
+			activeBounties = new[] { new { bountyId = "first_bounty", startTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 7200, archetypeIds = new[] { Session.Instance.Player.Archetypes[0].Id }, bonusLootPercentage = 0 } },
+		});
+		int gold = Session.Instance.Player.Gold;
+		BountiesUI.Instance.ShowUI();
+		Until(() => Cards().Length == 1 && Cards()[0].CollectButton.gameObject.activeSelf);
+		Cards()[0].CollectButton.onClick.Invoke();
+		Assert.Equal("first_bounty", (string)Sent("complete_bounty")["bountyId"]);
+		Until(() => Session.Instance.Player.Gold == gold + 10);
+		RewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RewardsReceivedUI>();
+		Assert.Equal("BountyRewards(Clone)", shown.name);
+		shown.tapToContinue.onClick.Invoke();
+		Example.Run(2);
+		Assert.Equal(new[] { "BountyNoBonus(Clone)" }, FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Select(x => x.name));
+	}
+
+	// J17: with every bounty taken the board shows its cleared card; its refresh button buys new bounties for gems (refresh_bounties)
+	// and the board is rebuilt with them.
+	[Fact]
+	public void ClearedBountiesAreRefreshedForGems()
+	{
+		Boot(prefs, () => Server.World.Costs["refresh_bounties"] = 20);
+		BountiesUI.Instance.ShowUI();
+		Until(() => BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>() != null);
+		Session.Instance.Player.Gems = 50;
+		lock (Server.World) { Server.World.BountyIds.Add("first_bounty"); Record().Data["gems"] = 50; }
+		BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>().RefreshBountiesButton.onClick.Invoke();
+		Sent("refresh_bounties");
+		Until(() => Cards().Length == 1);
+		Assert.Equal(30, Session.Instance.Player.Gems);
+		Assert.Equal("first_bounty", Cards()[0].BountyId);
+	}
+
+	// J3: a tap on the campaign building opens the campaign view (the building selected, the others leave); a second tap closes it.
+	[Fact]
+	public void TheCampaignViewOpensAndClosesFromItsBuilding()
+	{
+		Boot(prefs);
+		Func<FrontEnd.MapLocation, Animator> building = l => WorldMap.Instance.mapLocations.Single(x => x.location == l).GetComponent<Animator>();
+		building(FrontEnd.MapLocation.Campaign).SendMessage("OnMouseUp");
+		Example.Run(5);
+		Assert.True(WorldMap.Instance.Campaign);
+		Assert.True(building(FrontEnd.MapLocation.Campaign).GetBool("Select"));
+		Assert.True(building(FrontEnd.MapLocation.Tavern).GetBool("Dissapear"));
+		building(FrontEnd.MapLocation.Campaign).SendMessage("OnMouseUp");
+		Example.Run(5);
+		Assert.False(WorldMap.Instance.Campaign);
+		Assert.True(building(FrontEnd.MapLocation.Campaign).GetBool("Unselect"));
+	}
+
+	// J4: a tap on a locked sequence's pin says what unlocks it; one on an open sequence's pin opens the dungeon screen on it in
+	// campaign mode.
+	[Fact]
+	public void ASequencePinSaysWhatUnlocksItOrOpensItsDungeons()
+	{
+		Boot(prefs);
+		DungeonSequenceLocation open = WorldMap.Instance.dungeonSequenceLocations[0], locked = WorldMap.Instance.dungeonSequenceLocations[1];
+		locked.SendMessage("OnMouseUp");
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Assert.Equal("Inactive", State(FrontEnd.Instance.dungeons));
+		open.SendMessage("OnMouseUp");
+		Example.Run(2);
+		Assert.Equal("Active", State(FrontEnd.Instance.dungeons));
+		Assert.Equal("first_sequence", FrontEnd.Instance.DungeonSequence.Id);
+		Assert.Equal(DungeonFlow.EGameMode.Campaign, DungeonFlow.Instance.GameMode);
+	}
+
+	// J6: the dungeon screen's info button shows the dungeon's objectives with the stars already won lit, closable by the back button.
+	[Fact]
+	public void TheObjectivesPopupShowsTheStarsWon()
+	{
+		Boot(prefs);
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		Session.Instance.Player.AddDungeonStars(FrontEnd.Instance.dungeonsUI.Dungeon, 0x3);
+		FrontEnd.Instance.dungeonsUI.OnTapInfo();
+		var popup = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<CampaignObjectivesPopUp>();
+		Assert.Equal(new[] { true, true, false }, popup.ObjectiveStars.Select(x => x.gameObject.activeSelf));
+		Assert.Equal(new[] { true, true, false }, popup.TopStars.Select(x => x.gameObject.activeSelf));
+		Engine.TapKey(KeyCode.Escape);
+		Example.Run(4);
+		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<CampaignObjectivesPopUp>());
+	}
+
+	// J19: the Gauntlet lists its floor; choosing it sets up the party, and its battle button spends a key on the run (catacombs_enter)
+	// and starts the floor's first dungeon in Gauntlet mode.
+	[Fact]
+	public void AGauntletRunStartsOnItsFloor()
+	{
+		Boot(prefs);
+		lock (Server.World) Record().Catacombs["attemptsLeft"] = 2;
+		Catacombs.Instance.ActivateUI();
+		Until(() => CatacombsUI.Instance.floorContainer.childCount == 1);
+		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
+		Assert.Equal("SetupParty", State(CatacombsUI.Instance));
+		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
+		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		CatacombsUI.Instance.Battle();
+		JObject attempt = (JObject)Sent("catacombs_enter")["attempt_data"];
+		Assert.Equal(0, (int)attempt["level"]);
+		Assert.Equal("first_dungeon", (string)attempt["dungeon"]);
+		Assert.Equal(DungeonFlow.EGameMode.Catacombs, DungeonFlow.Instance.GameMode);
+		Until(() => Record().Catacombs["attemptsLeft"].Value<int>() == 1 && DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room");
+	}
+
+	// J11: the dungeon screen's more-loot button mutes the game for its rewarded video; the ad SDK's stand-in shows none and closes it,
+	// so the player's sound comes back and no reward is claimed.
+	[Fact]
+	public void AMoreLootAdThatDoesNotPlayRestoresTheSound()
+	{
+		Boot(prefs);
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		Session.Instance.Player.MasterVolume = 0.5f;
+		Session.Instance.Player.SaveAudioPreferences();
+		FrontEnd.Instance.dungeonsUI.MoreLoot();
+		Assert.Equal(0.5f, Session.Instance.Player.MasterVolume);
+		Example.Run(10);
+		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "watch_incentivised_video");
+	}
+
+	// J12: "where do I get this?" for a monster no open dungeon holds says so; for the goblin it opens the dungeon screen on the
+	// first dungeon, which holds one, and runs the caller's action.
+	[Fact]
+	public void WhereToFindAMonsterOpensTheDungeonThatHasIt()
+	{
+		Boot(prefs);
+		bool went = false;
+		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Dragon", Type = "Any" });
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Assert.False(went);
+		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Goblin", Type = "Any" });
+		Example.Run(2);
+		Assert.True(went);
+		Assert.Equal("Active", State(FrontEnd.Instance.dungeons));
+		Assert.Equal("first_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
+	}
+}
