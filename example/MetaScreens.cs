@@ -32,6 +32,9 @@ public static partial class Example
 			card.Title = id;
 			card.CardSpeed = "Custom";
 			card.ChargeTurns = 1;
+			card.experienceLevels.baseValue = 100;
+			card.experienceFeedLevels.baseValue = 40;
+			card.goldFeedingCostLevels.baseValue = 50;
 			MetaCards.Add(card);
 		}
 		Player player = prefabs.GetComponentInChildren<Player>(true);
@@ -60,8 +63,9 @@ public static partial class Example
 		{
 			cards.totalLevels.Add(5);
 			cards.CardRarityGraphics.Add(new CardManager.CardBorderComponents());
-			cards.rarityIcons.Add(new CardManager.RarityIcons { filledIcons = new List<Sprite>() });
+			cards.rarityIcons.Add(new CardManager.RarityIcons { filledIcons = Enum.GetValues(typeof(Card.ECardRarity)).Cast<object>().Select(r => new Sprite()).ToList() });
 		}
+		cards.RarityTextColors = new Color[cards.totalLevels.Count];
 		cards.CardTypeGraphics = new Sprite[Enum.GetValues(typeof(Card.ECardTypeIcon)).Length];
 		cards.PerkIcons = new Sprite[Enum.GetValues(typeof(Card.ECardEffect)).Length];
 		cards.ElementSprites = Enum.GetValues(typeof(Card.ECardElement)).Cast<object>().Select(e => new CardManager.ElementalSprites
@@ -86,6 +90,8 @@ public static partial class Example
 		deck.storeButton.gameObject.AddComponent<UIDesaturate>();
 		deck.cardProxyPrefab = Proxy(CardButtonPrefab());
 		deck.heroPrefab = HeroItem("HeroItem");
+		UpgradeScreen(deck.upgradeUI);
+		DetailsScreen(deck.cardDetails);
 
 		TavernUI tavern = TavernUI.Instance;
 		Machine(tavern.gameObject, Graph("Tavern", new[] { new FsmState("Inactive"), new FsmState("HireScreen"), new FsmState("UpgradeScreen") },
@@ -107,6 +113,43 @@ public static partial class Example
 		}, typeof(TeamOrderWindow)).GetComponent<TeamOrderWindow>();
 	}
 
+	// The card upgrade screen (a part of the deck screen): the card's details and its feed list.
+	static void UpgradeScreen(CardUpgradeUI upgrade)
+	{
+		upgrade.enabled = true;
+		upgrade.feederCardProxyPrefab = MetaPrefab("FeederProxy");
+		upgrade.confirmButton.gameObject.AddComponent<UIDesaturate>();
+		upgrade.cancelButton.gameObject.AddComponent<UIDesaturate>();
+		Child(upgrade.elementalToggle.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		Child(upgrade.sortButton.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		CardManagement.Instance.lockedCardPrefab.AddComponent<Button>();
+		upgrade.detailsElements = DetailsParts(upgrade.detailsElements, upgrade.gameObject);
+	}
+
+	// The card details window of the deck screen: its buttons with their labels and the shared details parts.
+	static void DetailsScreen(GameObject holder)
+	{
+		CardDetails details = Prefab(holder, "CardDetails", typeof(CanvasGroup), typeof(CardDetails)).GetComponent<CardDetails>();
+		foreach (Button b in new[] { details.upgradeButton, details.sellButton, details.sellDupesButton, details.mergeButton, details.confirmSellButton })
+		{
+			Child(b.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+			b.gameObject.AddComponent<UIDesaturate>();
+		}
+		details.detailsElements = DetailsParts(details.detailsElements, details.gameObject);
+	}
+
+	// The parts of a card's details (a plain inspector object): a card button and blank widgets.
+	static CardDetailsSharedElements DetailsParts(CardDetailsSharedElements details, GameObject holder)
+	{
+		details = details ?? new CardDetailsSharedElements();
+		details.cardButton = Object.Instantiate(CardButtonPrefab()).GetComponent<CardButton>();
+		details.cardButton.transform.SetParent(holder.transform, false);
+		foreach (FieldInfo f in typeof(CardDetailsSharedElements).GetFields())
+			if (f.GetValue(details) == null && f.FieldType == typeof(GameObject)) f.SetValue(details, Child(holder, f.Name));
+			else if (f.GetValue(details) == null && typeof(Component).IsAssignableFrom(f.FieldType)) f.SetValue(details, Child(holder, f.Name).AddComponent(f.FieldType));
+		return details;
+	}
+
 	// A screen's graph: starts in its first state; the global transitions lead from any state.
 	static Fsm Graph(string name, FsmState[] states, params FsmTransition[] global)
 	{
@@ -123,6 +166,7 @@ public static partial class Example
 	{
 		GameObject go = MetaPrefab("CardButton", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
 		go.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
+		Child(go.GetComponent<CardButton>().quantity, "Count").AddComponent<TMPro.TextMeshProUGUI>();
 		return go;
 	}
 

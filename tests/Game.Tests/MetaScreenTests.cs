@@ -82,6 +82,33 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(player.Archetypes[0].Id, (string)Record().Data["teamOrders"]["Challenge"][0]);
 	}
 
+	// J15: in the upgrade screen, feeding a duplicate to a card and confirming spends its gold, adds its experience and sends upgrade_card.
+	[Fact]
+	public void FeedingADuplicateUpgradesTheCard()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["upgrade_card"] = new JObject { ["lunge"] = 50 };
+		player.Gold = 1000;
+		Card card = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		Card duplicate = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		CardManagement screen = CardManagement.Instance;
+
+		screen.Open();
+		Frames(3);
+		screen.SelectCard(card);
+		Frames(3);
+		screen.cardDetails.GetComponentInChildren<CardDetails>().upgradeButton.onClick.Invoke();
+		Frames(3);
+		screen.upgradeUI.collection.GetComponentsInChildren<CardButton>().Single(b => b.Card == duplicate).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+		screen.upgradeUI.confirmButton.onClick.Invoke();
+		Frames(45);
+
+		Assert.Equal(950, player.Gold);
+		Assert.Equal(40, card.Experience);
+		Assert.DoesNotContain(duplicate, player.Collection);
+		Assert.Equal(duplicate.PersistenceId, (string)Sent("upgrade_card")["input_cards"][0]["id"]);
+	}
+
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
