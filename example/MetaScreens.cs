@@ -17,6 +17,10 @@ public static partial class Example
 	/// <summary>The cards the meta jobs use: the spare one and the hired hero's one (both Melee, neutral).</summary>
 	public static readonly List<Card> MetaCards = new List<Card>();
 
+	/// <summary>The shop's wares: an hour of premium time for gems, the gem subscription.</summary>
+	public static PremiumTimeItem PremiumHour;
+	public static GemSubscriptionOffer Subscription;
+
 	/// <summary>The hero the tavern offers for hire.</summary>
 	public static Archetype HireHero;
 
@@ -54,6 +58,22 @@ public static partial class Example
 		ArchetypeManager.Instance.archetypes.Add(HireHero);
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
 		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;
+
+		// The shop's wares, held by the shop and premium time as their children.
+		PremiumHour = Child(PremiumTime.Instance.gameObject, "PremiumHour").AddComponent<PremiumTimeItem>();
+		SetConfigId(PremiumHour, "premium_hour");
+		PremiumHour.unit = PremiumTimeItem.EDurationUnit.Hours;
+		PremiumHour.duration = 1;
+		PremiumHour.price = 20;
+		PremiumHour.currency = Globals.ECurrency.Gems;
+		PremiumTime.Instance.premiumTimeItems = new List<PremiumTimeItem> { PremiumHour };
+		Subscription = Child(Shop.Instance.gameObject, "GemSubscription").AddComponent<GemSubscriptionOffer>();
+		SetConfigId(Subscription, "gem_subscription");
+		Subscription.iap = "gem_subscription_30d";
+		Subscription.quantity = 50;
+		Subscription.durationInSeconds = 30 * 86400;
+		Subscription.collectionIntervalInSeconds = 86400;
+		Shop.Instance.iapOffers.Add(Subscription);
 
 		// Desaturated UI gets a blank material.
 		typeof(Globals).GetField("uiDesaturationMaterial", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Material((Shader)null));
@@ -98,6 +118,9 @@ public static partial class Example
 			T("HireScreen", "HireScreen"), T("UpgradeScreen", "UpgradeScreen"), T("Back", "Inactive"), T("HireHero", "Inactive")));
 		tavern.archetypeItemPrefab = HeroItem("TavernHero").gameObject;
 		tavern.hireHeroPrefab = tavern.trainHeroPrefab = TrainDialog();
+
+		Build("SubscriptionUI", Graph("SubscriptionUI", new[] { new FsmState("Inactive"), new FsmState("Purchase"), new FsmState("Collection") },
+			T("Purchase", "Purchase"), T("Collect", "Collection"), T("Deactivate", "Inactive")), null, typeof(SubscriptionUI));
 
 		// The team window, as a dungeon and the team choice show it.
 		FrontEnd.Instance.teamOrderWindow = Build("TeamOrderWindow", null, go =>

@@ -109,6 +109,39 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(duplicate.PersistenceId, (string)Sent("upgrade_card")["input_cards"][0]["id"]);
 	}
 
+	// J9: an hour of premium time bought for gems is charged at the server's price and starts the premium time.
+	[Fact]
+	public void PremiumTimeIsBoughtForGems()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["buy_premium_time"] = new JObject { ["premium_hour"] = new JObject { ["cost"] = 20, ["seconds"] = 3600 } };
+		player.Gems = 100;
+
+		PremiumTime.Instance.BuyPremiumTime(Example.PremiumHour); // the premium time tile's button
+		Until(() => player.Gems == 80);
+
+		Assert.True(PremiumTime.Instance.IsPremiumTimeEnabled());
+		Assert.InRange(player.PremiumTimeRemaining, 3500, 3600);
+	}
+
+	// J2: the subscription bought in its purchase window (paid by this test) is collected at once: its gems go to the player.
+	[Fact]
+	public void ABoughtSubscriptionIsCollected()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.GemOffers[Example.Subscription.Id] = 50;
+		int gems = player.Gems;
+		Prime31.GoogleIAB.PurchasesSucceedForTest = true;
+
+		SubscriptionUI.Instance.ShowPurchaseUI(Example.Subscription); // the subscription tile
+		SubscriptionUI.Instance.buyButton.onClick.Invoke();
+		Until(() => player.Gems == gems + 50);
+
+		Assert.True(player.HasPurchasedOffer(Example.Subscription.Id));
+		Assert.False(SubscriptionsManager.Instance.Collect);
+		Assert.Equal("Inactive", SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState);
+	}
+
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
@@ -120,6 +153,7 @@ public class MetaScreenTests : IDisposable
 
 	public void Dispose()
 	{
+		Prime31.GoogleIAB.PurchasesSucceedForTest = false;
 		Stop(prefs);
 	}
 }
