@@ -75,6 +75,12 @@ public static partial class Example
 		Subscription.collectionIntervalInSeconds = 86400;
 		Shop.Instance.iapOffers.Add(Subscription);
 
+		// Rewards show as generic tiles, one blank icon per reward type.
+		GameObject tile = MetaPrefab("RewardTile", typeof(RewardUI));
+		Globals.Instance.largeGenericRewardUIPrefab = Globals.Instance.smallGenericRewardUIPrefab = Globals.Instance.smallMaterialRewardUIPrefab = tile;
+		Globals.Instance.rewardUISprites = Enum.GetValues(typeof(Reward.RewardType)).Cast<object>().Select(t => new Sprite()).ToList();
+		Globals.Instance.rewardSmallIcons = Globals.Instance.rewardUISprites;
+
 		// Desaturated UI gets a blank material.
 		typeof(Globals).GetField("uiDesaturationMaterial", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Material((Shader)null));
 		Build("SoundManager", null, go => go.GetComponent<SoundManager>().Sounds = new AudioClip[Enum.GetValues(typeof(SoundManager.ESound)).Length], typeof(SoundManager));
@@ -86,6 +92,8 @@ public static partial class Example
 			cards.rarityIcons.Add(new CardManager.RarityIcons { filledIcons = Enum.GetValues(typeof(Card.ECardRarity)).Cast<object>().Select(r => new Sprite()).ToList() });
 		}
 		cards.RarityTextColors = new Color[cards.totalLevels.Count];
+		cards.resaleGemAmount = cards.totalLevels.Select(l => 5).ToList();
+		cards.resaleFragmentAmount = cards.totalLevels.Select(l => 10).ToList();
 		cards.CardTypeGraphics = new Sprite[Enum.GetValues(typeof(Card.ECardTypeIcon)).Length];
 		cards.PerkIcons = new Sprite[Enum.GetValues(typeof(Card.ECardEffect)).Length];
 		cards.ElementSprites = Enum.GetValues(typeof(Card.ECardElement)).Cast<object>().Select(e => new CardManager.ElementalSprites
@@ -159,6 +167,20 @@ public static partial class Example
 			b.gameObject.AddComponent<UIDesaturate>();
 		}
 		details.detailsElements = DetailsParts(details.detailsElements, details.gameObject);
+		RewardParts(details.rewardCollection);
+		details.rewardsPrefab = MetaPrefab("SaleRewards", typeof(RewardsReceivedUI));
+		RewardParts(details.rewardsPrefab.GetComponent<RewardsReceivedUI>().ownRewardCollection);
+	}
+
+	// A reward list: working, with one container laid out for up to ten rewards.
+	static void RewardParts(RewardCollection rewards)
+	{
+		rewards.enabled = true;
+		if (!rewards.GetComponent<RectTransform>()) rewards.gameObject.AddComponent<RectTransform>();
+		GameObject container = Child(rewards.gameObject, "Container");
+		container.AddComponent<RectTransform>();
+		rewards.RewardContainers = new RewardCollection.RewardContainerDictionary();
+		rewards.RewardContainers[10] = new RewardCollection.RewardContainer { Container = container, Layout = container.AddComponent<HorizontalLayoutGroup>() };
 	}
 
 	// The parts of a card's details (a plain inspector object): a card button and blank widgets.

@@ -142,6 +142,31 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal("Inactive", SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState);
 	}
 
+	// J16: a spare card sold from its details, once the sale is confirmed, leaves the collection and pays its gems and fragments.
+	[Fact]
+	public void ASoldCardPaysItsResale()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["sell_card"] = new JObject { ["lunge"] = new JObject { ["gems"] = 5, ["fragments"] = 10 } };
+		Card spare = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		int gems = player.Gems, fragments = player.Fragments;
+		CardManagement screen = CardManagement.Instance;
+
+		screen.Open();
+		Frames(3);
+		screen.SelectCard(spare);
+		Frames(3);
+		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>();
+		details.Sell(); // the sell button
+		Frames(3);
+		details.confirmSellButton.onClick.Invoke();
+		Until(() => player.Gems == gems + 5);
+
+		Assert.Equal(fragments + 10, player.Fragments);
+		Assert.DoesNotContain(spare, player.Collection);
+		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["id"] == spare.PersistenceId);
+	}
+
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
