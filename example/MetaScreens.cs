@@ -20,6 +20,7 @@ public static partial class Example
 	/// <summary>The shop's wares: an hour of premium time for gems, the gem subscription.</summary>
 	public static PremiumTimeItem PremiumHour;
 	public static GemSubscriptionOffer Subscription;
+	public static SpecialOffer Bundle;
 
 	/// <summary>The hero the tavern offers for hire.</summary>
 	public static Archetype HireHero;
@@ -74,6 +75,14 @@ public static partial class Example
 		Subscription.durationInSeconds = 30 * 86400;
 		Subscription.collectionIntervalInSeconds = 86400;
 		Shop.Instance.iapOffers.Add(Subscription);
+		Bundle = Child(Shop.Instance.gameObject, "StarterBundle").AddComponent<SpecialOffer>();
+		SetConfigId(Bundle, "starter_bundle");
+		Bundle.iap = "starter_bundle";
+		Reward bundleGold = Bundle.gameObject.AddComponent<Reward>();
+		SetConfigId(bundleGold, "starter_bundle_gold");
+		bundleGold.rewardType = Reward.RewardType.Gold;
+		bundleGold.baseAmountOffset = 300;
+		Shop.Instance.iapOffers.Add(Bundle);
 
 		// Rewards show as generic tiles, one blank icon per reward type.
 		GameObject tile = MetaPrefab("RewardTile", typeof(RewardUI));
@@ -170,6 +179,7 @@ public static partial class Example
 		RewardParts(details.rewardCollection);
 		details.rewardsPrefab = MetaPrefab("SaleRewards", typeof(RewardsReceivedUI));
 		RewardParts(details.rewardsPrefab.GetComponent<RewardsReceivedUI>().ownRewardCollection);
+		Globals.Instance.specialOfferRewardsUIPrefab = details.rewardsPrefab;
 	}
 
 	// A reward list: working, with one container laid out for up to ten rewards.

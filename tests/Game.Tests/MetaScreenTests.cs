@@ -167,6 +167,21 @@ public class MetaScreenTests : IDisposable
 		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["id"] == spare.PersistenceId);
 	}
 
+	// J3: the special offer bought (paid by this test) gives its bundle: its gold, told to the server as given rewards.
+	[Fact]
+	public void ABoughtSpecialOfferGivesItsBundle()
+	{
+		Player player = Boot();
+		int gold = player.Gold;
+		Prime31.GoogleIAB.PurchasesSucceedForTest = true;
+
+		Shop.Instance.BuyIAP(Example.Bundle); // the offer window's buy button
+		Until(() => player.Gold == gold + 300);
+
+		Assert.True(player.HasPurchasedOffer(Example.Bundle.Id));
+		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
+	}
+
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
