@@ -182,7 +182,7 @@ namespace GameServer
 					Add(d, "gems", -(int)resp["gems"]);
 					resp["added_cards"] = NewCards(d, Contents, (string)a["box"]);
 					resp["activeGachaBoxes"] = p.GachaBoxes.DeepClone();
-					resp["items"] = new JArray();
+					Pick(resp, cmd, new JObject { ["items"] = new JArray() }, (string)a["box"]); // Rewards["open_gacha_box"][box] { items: [box item ids pulled] }
 					break;
 				case "buy_shop_pack":
 					string currency = Currency(a["currency"]);
