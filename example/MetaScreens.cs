@@ -21,6 +21,7 @@ public static partial class Example
 	public static PremiumTimeItem PremiumHour;
 	public static GemSubscriptionOffer Subscription;
 	public static SpecialOffer Bundle;
+	public static GachaBox Well;
 
 	/// <summary>The hero the tavern offers for hire.</summary>
 	public static Archetype HireHero;
@@ -60,7 +61,7 @@ public static partial class Example
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
 		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;
 
-		// The shop's wares, held by the shop and premium time as their children.
+		// The shop's wares: offers held by the shop, premium time by its manager, the wishing well with the content.
 		PremiumHour = Child(PremiumTime.Instance.gameObject, "PremiumHour").AddComponent<PremiumTimeItem>();
 		SetConfigId(PremiumHour, "premium_hour");
 		PremiumHour.unit = PremiumTimeItem.EDurationUnit.Hours;
@@ -83,12 +84,19 @@ public static partial class Example
 		bundleGold.rewardType = Reward.RewardType.Gold;
 		bundleGold.baseAmountOffset = 300;
 		Shop.Instance.iapOffers.Add(Bundle);
+		Well = Child(prefabs, "WishingWell").AddComponent<GachaBox>();
+		SetConfigId(Well, "wishing_well");
+		Well.dipPrice = 30;
+		Well.cardItems = new List<GachaBox.BoxCardItem> { new GachaBox.BoxCardItem { Id = "well_lunge", card = MetaCards[0], quantityInBox = 5, packSize = 1 } };
 
 		// Rewards show as generic tiles, one blank icon per reward type.
 		GameObject tile = MetaPrefab("RewardTile", typeof(RewardUI));
 		Globals.Instance.largeGenericRewardUIPrefab = Globals.Instance.smallGenericRewardUIPrefab = Globals.Instance.smallMaterialRewardUIPrefab = tile;
 		Globals.Instance.rewardUISprites = Enum.GetValues(typeof(Reward.RewardType)).Cast<object>().Select(t => new Sprite()).ToList();
 		Globals.Instance.rewardSmallIcons = Globals.Instance.rewardUISprites;
+		GameObject cardTile = MetaPrefab("CardRewardTile", typeof(Button), typeof(RewardUI));
+		CardButtonPrefab().transform.SetParent(cardTile.transform, false);
+		Globals.Instance.cardRewardUIPrefab = Globals.Instance.smallCardRewardUIPrefab = cardTile;
 
 		// Desaturated UI gets a blank material.
 		typeof(Globals).GetField("uiDesaturationMaterial", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Material((Shader)null));
