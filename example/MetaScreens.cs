@@ -23,6 +23,9 @@ public static partial class Example
 	public static SpecialOffer Bundle;
 	public static GachaBox Well;
 
+	/// <summary>The wildcard the crafting screen makes (common: two cards and 100 gold).</summary>
+	public static Wildcard CommonWildcard;
+
 	/// <summary>The hero the tavern offers for hire.</summary>
 	public static Archetype HireHero;
 
@@ -88,6 +91,15 @@ public static partial class Example
 		SetConfigId(Well, "wishing_well");
 		Well.dipPrice = 30;
 		Well.cardItems = new List<GachaBox.BoxCardItem> { new GachaBox.BoxCardItem { Id = "well_lunge", card = MetaCards[0], quantityInBox = 5, packSize = 1 } };
+
+		// Crafting: a common wildcard from two cards and gold.
+		CommonWildcard = Child(prefabs, "CommonWildcard").AddComponent<Wildcard>();
+		SetConfigId(CommonWildcard, "common_wildcard");
+		ConfigResourceManager.Instance.resources.Add(CommonWildcard);
+		Build("Crafting", null, go => go.GetComponent<Crafting>().craftingRequirements = new List<Crafting.RarityRequirement>
+		{
+			new Crafting.RarityRequirement { rarity = Card.ECardRarity.Common, numCardsRequired = 2, baseCurrency = Globals.ECurrency.Gold, baseCost = 100 },
+		}, typeof(Crafting));
 
 		// Rewards show as generic tiles, one blank icon per reward type.
 		GameObject tile = MetaPrefab("RewardTile", typeof(RewardUI));

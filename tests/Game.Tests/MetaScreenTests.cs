@@ -205,6 +205,26 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
 	}
 
+	// J17: crafting a common wildcard from two cards uses them up, charges its gold and adds the wildcard, here and on the server.
+	[Fact]
+	public void TwoCardsAreCraftedIntoAWildcard()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["craft_wildcard"] = new JObject { ["common_wildcard"] = new JObject { ["gold"] = 100 } };
+		player.Gold = 500;
+		var used = new System.Collections.Generic.List<Card> { player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>(), player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>() };
+		Frames(30);
+
+		Crafting.Instance.CraftWildcard(Example.CommonWildcard, used, new System.Collections.Generic.List<Wildcard>()); // the crafting screen's craft button
+		Until(() => player.Wildcards.Any(w => w.Id == "common_wildcard"));
+
+		Assert.Equal(400, player.Gold);
+		Assert.DoesNotContain(used[0], player.Collection);
+		Assert.DoesNotContain(used[1], player.Collection);
+		Assert.Equal(1, (int)Record().Data["wildcards"]["common_wildcard"]);
+		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
+	}
+
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
