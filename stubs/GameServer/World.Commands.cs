@@ -21,6 +21,8 @@ namespace GameServer
 		public JObject Contents = new JObject();
 		/// <summary>The bounty ids the server offers (from its config); a player's available bounties start as these.</summary>
 		public JArray BountyIds = new JArray();
+		/// <summary>The daily rewards of a login month (the config's numDaysPerMonth less the SR card day): a new player's unclaimed days.</summary>
+		public int DailyRewardDays = 29;
 
 		static readonly string[] currencies = { "gold", "gems", "fragments" }; // Globals.ECurrency, sent as its number
 

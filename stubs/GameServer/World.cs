@@ -150,7 +150,7 @@ namespace GameServer
 				["dungeonStars"] = new JObject(), ["completedDungeons"] = new JArray(), ["introducedLocations"] = new JArray(), ["visitedLocations"] = new JArray(),
 				["completedOnboardingSteps"] = new JArray(), ["purchasedOffers"] = new JArray(), ["completedSpecialOffers"] = new JArray(),
 				["storedIds"] = new JArray(), ["missions"] = new JArray(), ["quests"] = new JObject(), ["completedQuests"] = new JArray(),
-				["dailyLogin"] = new JObject { ["loginPreviousReward"] = 0L, ["currentMonth"] = 0, ["currentDay"] = 0, ["dailyRewards"] = new JArray(), ["claimedSRCards"] = new JArray(), ["claimedDailyRewards"] = new JArray(), ["canCollectReward"] = false, ["secondsToNextDailyBonus"] = (long)SecondsToMidnight },
+				["dailyLogin"] = new JObject { ["loginPreviousReward"] = 0L, ["currentMonth"] = 0, ["currentDay"] = 0, ["dailyRewards"] = new JArray(Enumerable.Repeat(false, DailyRewardDays)), ["claimedSRCards"] = new JArray(), ["claimedDailyRewards"] = new JArray(), ["canCollectReward"] = false, ["secondsToNextDailyBonus"] = (long)SecondsToMidnight },
 			};
 			p.Pit = new JObject
 			{
