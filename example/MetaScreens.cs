@@ -23,6 +23,9 @@ public static partial class Example
 	public static SpecialOffer Bundle;
 	public static GachaBox Well;
 
+	/// <summary>The daily login's reward for every day: 100 gold.</summary>
+	public static RewardContainer LoginGold;
+
 	/// <summary>The wildcard the crafting screen makes (common: two cards and 100 gold).</summary>
 	public static Wildcard CommonWildcard;
 
@@ -101,6 +104,18 @@ public static partial class Example
 			new Crafting.RarityRequirement { rarity = Card.ECardRarity.Common, numCardsRequired = 2, baseCurrency = Globals.ECurrency.Gold, baseCost = 100 },
 		}, typeof(Crafting));
 
+		// The daily login calendar: 30 days, each a reward of 100 gold.
+		Reward gold = Child(prefabs, "LoginGold").AddComponent<Reward>();
+		gold.rewardType = Reward.RewardType.Gold;
+		gold.baseAmountOffset = 100;
+		LoginGold = gold.gameObject.AddComponent<RewardContainer>();
+		SetConfigId(LoginGold, "login_gold");
+		LoginGold.basicReward = gold;
+		DailyLogin login = DailyLogin.Instance;
+		login.dailyLoginActive = true;
+		login.numDaysPerMonth = 30;
+		login.loginRewards = new List<RewardContainer> { LoginGold };
+
 		// Rewards show as generic tiles, one blank icon per reward type.
 		GameObject tile = MetaPrefab("RewardTile", typeof(RewardUI));
 		Globals.Instance.largeGenericRewardUIPrefab = Globals.Instance.smallGenericRewardUIPrefab = Globals.Instance.smallMaterialRewardUIPrefab = tile;
@@ -156,6 +171,9 @@ public static partial class Example
 		tavern.archetypeItemPrefab = HeroItem("TavernHero").gameObject;
 		tavern.hireHeroPrefab = tavern.trainHeroPrefab = TrainDialog();
 
+		Build("DailyLoginUI", Graph("DailyLoginUI", new[] { new FsmState("Inactive"), new FsmState("Active"), new FsmState("Onboarding"), new FsmState("RewardPopUp") },
+			T("Activate", "Active"), T("ShowRewardPopUp", "RewardPopUp"), T("Deactivate", "Inactive")),
+			go => RewardParts(go.GetComponent<DailyLoginUI>().rewardPopUp.ownRewardCollection), typeof(DailyLoginUI));
 		Build("SubscriptionUI", Graph("SubscriptionUI", new[] { new FsmState("Inactive"), new FsmState("Purchase"), new FsmState("Collection") },
 			T("Purchase", "Purchase"), T("Collect", "Collection"), T("Deactivate", "Inactive")), null, typeof(SubscriptionUI));
 
