@@ -62,7 +62,15 @@ public static partial class Example
 		}
 		HireHero.combatantPrefab = Child(prefabs, "Hero2Combatant").AddComponent<Combatant>();
 		HireHero.initialCards.Add(MetaCards[1]);
-		ConfigResourceManager.Instance.resources.AddRange(MetaCards.Cast<MonoBehaviour>().Concat(new[] { HireHero }));
+		// The starting hero's one ability, locked: unlocked for 150 gold and no material.
+		ArchetypeAbility ability = Child(prefabs, "ShieldWall").AddComponent<ArchetypeAbility>();
+		SetConfigId(ability, "shield_wall");
+		ability.abilityName = "shield_wall";
+		ability.unlockGoldCost = 150;
+		ability.craftingMaterial = Child(prefabs, "Iron").AddComponent<CraftingMaterial>();
+		SetConfigId(ability.craftingMaterial, "iron");
+		initial.abilities = new List<ArchetypeAbility> { ability };
+		ConfigResourceManager.Instance.resources.AddRange(MetaCards.Cast<MonoBehaviour>().Concat(new MonoBehaviour[] { HireHero, ability, ability.craftingMaterial }));
 		ArchetypeManager.Instance.archetypes.Add(HireHero);
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
 		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;
@@ -170,6 +178,10 @@ public static partial class Example
 			T("HireScreen", "HireScreen"), T("UpgradeScreen", "UpgradeScreen"), T("Back", "Inactive"), T("HireHero", "Inactive")));
 		tavern.archetypeItemPrefab = HeroItem("TavernHero").gameObject;
 		tavern.hireHeroPrefab = tavern.trainHeroPrefab = TrainDialog();
+		AbilityUIElement tile = MetaPrefab("AbilityTile", typeof(AbilityUIElement)).GetComponent<AbilityUIElement>();
+		Child(tile.action.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		tile.BG.gameObject.AddComponent<UIDesaturate>();
+		tavern.abilityElementPrefab = tile.gameObject;
 
 		Build("DailyLoginUI", Graph("DailyLoginUI", new[] { new FsmState("Inactive"), new FsmState("Active"), new FsmState("Onboarding"), new FsmState("RewardPopUp") },
 			T("Activate", "Active"), T("ShowRewardPopUp", "RewardPopUp"), T("Deactivate", "Inactive")),

@@ -242,6 +242,25 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(1, (int)Record().Data["dailyLogin"]["currentDay"]);
 	}
 
+	// J14: in the tavern's hero screen, the locked ability's unlock button spends its gold and unlocks it, here and on the server.
+	[Fact]
+	public void AnAbilityIsUnlockedForGold()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["unlock_ability"] = new JObject { ["shield_wall"] = new JObject { ["gold_cost"] = 150 } };
+		player.Gold = 1000;
+		Archetype hero = player.Archetypes[0];
+
+		TavernUI.Instance.OpenUpgradeScreen(hero);
+		Frames(3);
+		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
+		Frames(45);
+
+		Assert.Equal(850, player.Gold);
+		Assert.Equal(0, hero.Abilities.Single(a => a.Id == "shield_wall").Level);
+		Assert.Equal(0, (int)Record().Data["archetypes"][0]["abilityLevels"]["shield_wall"]);
+	}
+
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
