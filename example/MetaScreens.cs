@@ -17,6 +17,18 @@ public static partial class Example
 	/// <summary>The cards the meta jobs use: the spare one and the hired hero's one (both Melee, neutral).</summary>
 	public static readonly List<Card> MetaCards = new List<Card>();
 
+	/// <summary>The shop's wares: an hour of premium time for gems, the gem subscription.</summary>
+	public static PremiumTimeItem PremiumHour;
+	public static GemSubscriptionOffer Subscription;
+	public static SpecialOffer Bundle;
+	public static GachaBox Well;
+
+	/// <summary>The daily login's reward for every day: 100 gold.</summary>
+	public static RewardContainer LoginGold;
+
+	/// <summary>The wildcard the crafting screen makes (common: two cards and 100 gold).</summary>
+	public static Wildcard CommonWildcard;
+
 	/// <summary>The hero the tavern offers for hire.</summary>
 	public static Archetype HireHero;
 
@@ -32,6 +44,9 @@ public static partial class Example
 			card.Title = id;
 			card.CardSpeed = "Custom";
 			card.ChargeTurns = 1;
+			card.experienceLevels.baseValue = 100;
+			card.experienceFeedLevels.baseValue = 40;
+			card.goldFeedingCostLevels.baseValue = 50;
 			MetaCards.Add(card);
 		}
 		Player player = prefabs.GetComponentInChildren<Player>(true);
@@ -47,10 +62,76 @@ public static partial class Example
 		}
 		HireHero.combatantPrefab = Child(prefabs, "Hero2Combatant").AddComponent<Combatant>();
 		HireHero.initialCards.Add(MetaCards[1]);
-		ConfigResourceManager.Instance.resources.AddRange(MetaCards.Cast<MonoBehaviour>().Concat(new[] { HireHero }));
+		// The starting hero's one ability, locked: unlocked for 150 gold and no material.
+		ArchetypeAbility ability = Child(prefabs, "ShieldWall").AddComponent<ArchetypeAbility>();
+		SetConfigId(ability, "shield_wall");
+		ability.abilityName = "shield_wall";
+		ability.unlockGoldCost = 150;
+		ability.craftingMaterial = Child(prefabs, "Iron").AddComponent<CraftingMaterial>();
+		SetConfigId(ability.craftingMaterial, "iron");
+		initial.abilities = new List<ArchetypeAbility> { ability };
+		ConfigResourceManager.Instance.resources.AddRange(MetaCards.Cast<MonoBehaviour>().Concat(new MonoBehaviour[] { HireHero, ability, ability.craftingMaterial }));
 		ArchetypeManager.Instance.archetypes.Add(HireHero);
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
 		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;
+
+		// The shop's wares: offers held by the shop, premium time by its manager, the wishing well with the content.
+		PremiumHour = Child(PremiumTime.Instance.gameObject, "PremiumHour").AddComponent<PremiumTimeItem>();
+		SetConfigId(PremiumHour, "premium_hour");
+		PremiumHour.unit = PremiumTimeItem.EDurationUnit.Hours;
+		PremiumHour.duration = 1;
+		PremiumHour.price = 20;
+		PremiumHour.currency = Globals.ECurrency.Gems;
+		PremiumTime.Instance.premiumTimeItems = new List<PremiumTimeItem> { PremiumHour };
+		Subscription = Child(Shop.Instance.gameObject, "GemSubscription").AddComponent<GemSubscriptionOffer>();
+		SetConfigId(Subscription, "gem_subscription");
+		Subscription.iap = "gem_subscription_30d";
+		Subscription.quantity = 50;
+		Subscription.durationInSeconds = 30 * 86400;
+		Subscription.collectionIntervalInSeconds = 86400;
+		Shop.Instance.iapOffers.Add(Subscription);
+		Bundle = Child(Shop.Instance.gameObject, "StarterBundle").AddComponent<SpecialOffer>();
+		SetConfigId(Bundle, "starter_bundle");
+		Bundle.iap = "starter_bundle";
+		Reward bundleGold = Bundle.gameObject.AddComponent<Reward>();
+		SetConfigId(bundleGold, "starter_bundle_gold");
+		bundleGold.rewardType = Reward.RewardType.Gold;
+		bundleGold.baseAmountOffset = 300;
+		Shop.Instance.iapOffers.Add(Bundle);
+		Well = Child(prefabs, "WishingWell").AddComponent<GachaBox>();
+		SetConfigId(Well, "wishing_well");
+		Well.dipPrice = 30;
+		Well.cardItems = new List<GachaBox.BoxCardItem> { new GachaBox.BoxCardItem { Id = "well_lunge", card = MetaCards[0], quantityInBox = 5, packSize = 1 } };
+
+		// Crafting: a common wildcard from two cards and gold.
+		CommonWildcard = Child(prefabs, "CommonWildcard").AddComponent<Wildcard>();
+		SetConfigId(CommonWildcard, "common_wildcard");
+		ConfigResourceManager.Instance.resources.Add(CommonWildcard);
+		Build("Crafting", null, go => go.GetComponent<Crafting>().craftingRequirements = new List<Crafting.RarityRequirement>
+		{
+			new Crafting.RarityRequirement { rarity = Card.ECardRarity.Common, numCardsRequired = 2, baseCurrency = Globals.ECurrency.Gold, baseCost = 100 },
+		}, typeof(Crafting));
+
+		// The daily login calendar: 30 days, each a reward of 100 gold.
+		Reward gold = Child(prefabs, "LoginGold").AddComponent<Reward>();
+		gold.rewardType = Reward.RewardType.Gold;
+		gold.baseAmountOffset = 100;
+		LoginGold = gold.gameObject.AddComponent<RewardContainer>();
+		SetConfigId(LoginGold, "login_gold");
+		LoginGold.basicReward = gold;
+		DailyLogin login = DailyLogin.Instance;
+		login.dailyLoginActive = true;
+		login.numDaysPerMonth = 30;
+		login.loginRewards = new List<RewardContainer> { LoginGold };
+
+		// Rewards show as generic tiles, one blank icon per reward type.
+		GameObject tile = MetaPrefab("RewardTile", typeof(RewardUI));
+		Globals.Instance.largeGenericRewardUIPrefab = Globals.Instance.smallGenericRewardUIPrefab = Globals.Instance.smallMaterialRewardUIPrefab = tile;
+		Globals.Instance.rewardUISprites = Enum.GetValues(typeof(Reward.RewardType)).Cast<object>().Select(t => new Sprite()).ToList();
+		Globals.Instance.rewardSmallIcons = Globals.Instance.rewardUISprites;
+		GameObject cardTile = MetaPrefab("CardRewardTile", typeof(Button), typeof(RewardUI));
+		CardButtonPrefab().transform.SetParent(cardTile.transform, false);
+		Globals.Instance.cardRewardUIPrefab = Globals.Instance.smallCardRewardUIPrefab = cardTile;
 
 		// Desaturated UI gets a blank material.
 		typeof(Globals).GetField("uiDesaturationMaterial", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Material((Shader)null));
@@ -60,8 +141,11 @@ public static partial class Example
 		{
 			cards.totalLevels.Add(5);
 			cards.CardRarityGraphics.Add(new CardManager.CardBorderComponents());
-			cards.rarityIcons.Add(new CardManager.RarityIcons { filledIcons = new List<Sprite>() });
+			cards.rarityIcons.Add(new CardManager.RarityIcons { filledIcons = Enum.GetValues(typeof(Card.ECardRarity)).Cast<object>().Select(r => new Sprite()).ToList() });
 		}
+		cards.RarityTextColors = new Color[cards.totalLevels.Count];
+		cards.resaleGemAmount = cards.totalLevels.Select(l => 5).ToList();
+		cards.resaleFragmentAmount = cards.totalLevels.Select(l => 10).ToList();
 		cards.CardTypeGraphics = new Sprite[Enum.GetValues(typeof(Card.ECardTypeIcon)).Length];
 		cards.PerkIcons = new Sprite[Enum.GetValues(typeof(Card.ECardEffect)).Length];
 		cards.ElementSprites = Enum.GetValues(typeof(Card.ECardElement)).Cast<object>().Select(e => new CardManager.ElementalSprites
@@ -86,12 +170,24 @@ public static partial class Example
 		deck.storeButton.gameObject.AddComponent<UIDesaturate>();
 		deck.cardProxyPrefab = Proxy(CardButtonPrefab());
 		deck.heroPrefab = HeroItem("HeroItem");
+		UpgradeScreen(deck.upgradeUI);
+		DetailsScreen(deck.cardDetails);
 
 		TavernUI tavern = TavernUI.Instance;
 		Machine(tavern.gameObject, Graph("Tavern", new[] { new FsmState("Inactive"), new FsmState("HireScreen"), new FsmState("UpgradeScreen") },
 			T("HireScreen", "HireScreen"), T("UpgradeScreen", "UpgradeScreen"), T("Back", "Inactive"), T("HireHero", "Inactive")));
 		tavern.archetypeItemPrefab = HeroItem("TavernHero").gameObject;
 		tavern.hireHeroPrefab = tavern.trainHeroPrefab = TrainDialog();
+		AbilityUIElement tile = MetaPrefab("AbilityTile", typeof(AbilityUIElement)).GetComponent<AbilityUIElement>();
+		Child(tile.action.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		tile.BG.gameObject.AddComponent<UIDesaturate>();
+		tavern.abilityElementPrefab = tile.gameObject;
+
+		Build("DailyLoginUI", Graph("DailyLoginUI", new[] { new FsmState("Inactive"), new FsmState("Active"), new FsmState("Onboarding"), new FsmState("RewardPopUp") },
+			T("Activate", "Active"), T("ShowRewardPopUp", "RewardPopUp"), T("Deactivate", "Inactive")),
+			go => RewardParts(go.GetComponent<DailyLoginUI>().rewardPopUp.ownRewardCollection), typeof(DailyLoginUI));
+		Build("SubscriptionUI", Graph("SubscriptionUI", new[] { new FsmState("Inactive"), new FsmState("Purchase"), new FsmState("Collection") },
+			T("Purchase", "Purchase"), T("Collect", "Collection"), T("Deactivate", "Inactive")), null, typeof(SubscriptionUI));
 
 		// The team window, as a dungeon and the team choice show it.
 		FrontEnd.Instance.teamOrderWindow = Build("TeamOrderWindow", null, go =>
@@ -105,6 +201,58 @@ public static partial class Example
 				panel.AddComponent<UIShowHide>();
 			}
 		}, typeof(TeamOrderWindow)).GetComponent<TeamOrderWindow>();
+	}
+
+	// The card upgrade screen (a part of the deck screen): the card's details and its feed list.
+	static void UpgradeScreen(CardUpgradeUI upgrade)
+	{
+		upgrade.enabled = true;
+		upgrade.feederCardProxyPrefab = MetaPrefab("FeederProxy");
+		upgrade.confirmButton.gameObject.AddComponent<UIDesaturate>();
+		upgrade.cancelButton.gameObject.AddComponent<UIDesaturate>();
+		Child(upgrade.elementalToggle.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		Child(upgrade.sortButton.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+		CardManagement.Instance.lockedCardPrefab.AddComponent<Button>();
+		upgrade.detailsElements = DetailsParts(upgrade.detailsElements, upgrade.gameObject);
+	}
+
+	// The card details window of the deck screen: its buttons with their labels and the shared details parts.
+	static void DetailsScreen(GameObject holder)
+	{
+		CardDetails details = Prefab(holder, "CardDetails", typeof(CanvasGroup), typeof(CardDetails)).GetComponent<CardDetails>();
+		foreach (Button b in new[] { details.upgradeButton, details.sellButton, details.sellDupesButton, details.mergeButton, details.confirmSellButton })
+		{
+			Child(b.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+			b.gameObject.AddComponent<UIDesaturate>();
+		}
+		details.detailsElements = DetailsParts(details.detailsElements, details.gameObject);
+		RewardParts(details.rewardCollection);
+		details.rewardsPrefab = MetaPrefab("SaleRewards", typeof(RewardsReceivedUI));
+		RewardParts(details.rewardsPrefab.GetComponent<RewardsReceivedUI>().ownRewardCollection);
+		Globals.Instance.specialOfferRewardsUIPrefab = details.rewardsPrefab;
+	}
+
+	// A reward list: working, with one container laid out for up to ten rewards.
+	static void RewardParts(RewardCollection rewards)
+	{
+		rewards.enabled = true;
+		if (!rewards.GetComponent<RectTransform>()) rewards.gameObject.AddComponent<RectTransform>();
+		GameObject container = Child(rewards.gameObject, "Container");
+		container.AddComponent<RectTransform>();
+		rewards.RewardContainers = new RewardCollection.RewardContainerDictionary();
+		rewards.RewardContainers[10] = new RewardCollection.RewardContainer { Container = container, Layout = container.AddComponent<HorizontalLayoutGroup>() };
+	}
+
+	// The parts of a card's details (a plain inspector object): a card button and blank widgets.
+	static CardDetailsSharedElements DetailsParts(CardDetailsSharedElements details, GameObject holder)
+	{
+		details = details ?? new CardDetailsSharedElements();
+		details.cardButton = Object.Instantiate(CardButtonPrefab()).GetComponent<CardButton>();
+		details.cardButton.transform.SetParent(holder.transform, false);
+		foreach (FieldInfo f in typeof(CardDetailsSharedElements).GetFields())
+			if (f.GetValue(details) == null && f.FieldType == typeof(GameObject)) f.SetValue(details, Child(holder, f.Name));
+			else if (f.GetValue(details) == null && typeof(Component).IsAssignableFrom(f.FieldType)) f.SetValue(details, Child(holder, f.Name).AddComponent(f.FieldType));
+		return details;
 	}
 
 	// A screen's graph: starts in its first state; the global transitions lead from any state.
@@ -123,6 +271,7 @@ public static partial class Example
 	{
 		GameObject go = MetaPrefab("CardButton", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
 		go.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
+		Child(go.GetComponent<CardButton>().quantity, "Count").AddComponent<TMPro.TextMeshProUGUI>();
 		return go;
 	}
 

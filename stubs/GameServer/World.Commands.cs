@@ -24,6 +24,8 @@ namespace GameServer
 		/// <summary>The guild war event the server runs, as v1/guildwars/get sends it (activeGuildWarEvent, secondsToEventEnd, currentWar,
 		/// guilds, members, scores, rank, leaderboardEntries, ...); a test or the start fills it. Sent with every war answer.</summary>
 		public JObject War = new JObject();
+		/// <summary>The daily rewards of a login month (the config's numDaysPerMonth less the SR card day): a new player's unclaimed days.</summary>
+		public int DailyRewardDays = 29;
 
 		static readonly string[] currencies = { "gold", "gems", "fragments" }; // Globals.ECurrency, sent as its number
 
@@ -199,7 +201,7 @@ namespace GameServer
 					Add(d, "gems", -(int)resp["gems"]);
 					resp["added_cards"] = NewCards(d, Contents, (string)a["box"]);
 					resp["activeGachaBoxes"] = p.GachaBoxes.DeepClone();
-					resp["items"] = new JArray();
+					Pick(resp, cmd, new JObject { ["items"] = new JArray() }, (string)a["box"]); // Rewards["open_gacha_box"][box] { items: [box item ids pulled] }
 					break;
 				case "buy_shop_pack":
 					string currency = Currency(a["currency"]);

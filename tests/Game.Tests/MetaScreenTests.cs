@@ -82,6 +82,185 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(player.Archetypes[0].Id, (string)Record().Data["teamOrders"]["Challenge"][0]);
 	}
 
+	// J15: in the upgrade screen, feeding a duplicate to a card and confirming spends its gold, adds its experience and sends upgrade_card.
+	[Fact]
+	public void FeedingADuplicateUpgradesTheCard()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["upgrade_card"] = new JObject { ["lunge"] = 50 };
+		player.Gold = 1000;
+		Card card = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		Card duplicate = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		CardManagement screen = CardManagement.Instance;
+
+		screen.Open();
+		Frames(3);
+		screen.SelectCard(card);
+		Frames(3);
+		screen.cardDetails.GetComponentInChildren<CardDetails>().upgradeButton.onClick.Invoke();
+		Frames(3);
+		screen.upgradeUI.collection.GetComponentsInChildren<CardButton>().Single(b => b.Card == duplicate).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+		screen.upgradeUI.confirmButton.onClick.Invoke();
+		Frames(45);
+
+		Assert.Equal(950, player.Gold);
+		Assert.Equal(40, card.Experience);
+		Assert.DoesNotContain(duplicate, player.Collection);
+		Assert.Equal(duplicate.PersistenceId, (string)Sent("upgrade_card")["input_cards"][0]["id"]);
+	}
+
+	// J9: an hour of premium time bought for gems is charged at the server's price and starts the premium time.
+	[Fact]
+	public void PremiumTimeIsBoughtForGems()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["buy_premium_time"] = new JObject { ["premium_hour"] = new JObject { ["cost"] = 20, ["seconds"] = 3600 } };
+		player.Gems = 100;
+
+		PremiumTime.Instance.BuyPremiumTime(Example.PremiumHour); // the premium time tile's button
+		Until(() => player.Gems == 80);
+
+		Assert.True(PremiumTime.Instance.IsPremiumTimeEnabled());
+		Assert.InRange(player.PremiumTimeRemaining, 3500, 3600);
+	}
+
+	// J2: the subscription bought in its purchase window (paid by this test) is collected at once: its gems go to the player.
+	[Fact]
+	public void ABoughtSubscriptionIsCollected()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.GemOffers[Example.Subscription.Id] = 50;
+		int gems = player.Gems;
+		Prime31.GoogleIAB.PurchasesSucceedForTest = true;
+
+		SubscriptionUI.Instance.ShowPurchaseUI(Example.Subscription); // the subscription tile
+		SubscriptionUI.Instance.buyButton.onClick.Invoke();
+		Until(() => player.Gems == gems + 50);
+
+		Assert.True(player.HasPurchasedOffer(Example.Subscription.Id));
+		Assert.False(SubscriptionsManager.Instance.Collect);
+		Assert.Equal("Inactive", SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState);
+	}
+
+	// J16: a spare card sold from its details, once the sale is confirmed, leaves the collection and pays its gems and fragments.
+	[Fact]
+	public void ASoldCardPaysItsResale()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["sell_card"] = new JObject { ["lunge"] = new JObject { ["gems"] = 5, ["fragments"] = 10 } };
+		Card spare = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		int gems = player.Gems, fragments = player.Fragments;
+		CardManagement screen = CardManagement.Instance;
+
+		screen.Open();
+		Frames(3);
+		screen.SelectCard(spare);
+		Frames(3);
+		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>();
+		details.Sell(); // the sell button
+		Frames(3);
+		details.confirmSellButton.onClick.Invoke();
+		Until(() => player.Gems == gems + 5);
+
+		Assert.Equal(fragments + 10, player.Fragments);
+		Assert.DoesNotContain(spare, player.Collection);
+		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["id"] == spare.PersistenceId);
+	}
+
+	// J3: the special offer bought (paid by this test) gives its bundle: its gold, told to the server as given rewards.
+	[Fact]
+	public void ABoughtSpecialOfferGivesItsBundle()
+	{
+		Player player = Boot();
+		int gold = player.Gold;
+		Prime31.GoogleIAB.PurchasesSucceedForTest = true;
+
+		Shop.Instance.BuyIAP(Example.Bundle); // the offer window's buy button
+		Until(() => player.Gold == gold + 300);
+
+		Assert.True(player.HasPurchasedOffer(Example.Bundle.Id));
+		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
+	}
+
+	// J7: a dip into the wishing well costs its gem price; the pulled card, made by the server, joins the collection.
+	[Fact]
+	public void ADipIntoTheWellGivesThePulledCard()
+	{
+		Player player = Boot();
+		lock (Server.World)
+		{
+			Server.World.Costs["open_gacha_box"] = new JObject { ["wishing_well"] = 30 };
+			Server.World.Rewards["open_gacha_box"] = new JObject { ["wishing_well"] = new JObject { ["items"] = new JArray("well_lunge") } };
+			Server.World.Contents["wishing_well"] = new JArray("lunge");
+		}
+		player.Gems = 100;
+		GameObject prize = null;
+
+		// As the well's window pulls: its prize is made from the pulled item.
+		Shop.Instance.OpenGachaBox(Example.Well, (items, cards) => prize = Example.Well.CreateItem(new GameObject("Prize").transform, items[0], cards), () => { });
+		Until(() => prize != null);
+
+		Assert.Equal(70, player.Gems);
+		Card card = player.Collection.Single(c => c.Id == "lunge");
+		Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
+	}
+
+	// J17: crafting a common wildcard from two cards uses them up, charges its gold and adds the wildcard, here and on the server.
+	[Fact]
+	public void TwoCardsAreCraftedIntoAWildcard()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["craft_wildcard"] = new JObject { ["common_wildcard"] = new JObject { ["gold"] = 100 } };
+		player.Gold = 500;
+		var used = new System.Collections.Generic.List<Card> { player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>(), player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>() };
+		Frames(30);
+
+		Crafting.Instance.CraftWildcard(Example.CommonWildcard, used, new System.Collections.Generic.List<Wildcard>()); // the crafting screen's craft button
+		Until(() => player.Wildcards.Any(w => w.Id == "common_wildcard"));
+
+		Assert.Equal(400, player.Gold);
+		Assert.DoesNotContain(used[0], player.Collection);
+		Assert.DoesNotContain(used[1], player.Collection);
+		Assert.Equal(1, (int)Record().Data["wildcards"]["common_wildcard"]);
+		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
+	}
+
+	// J11: today's daily login reward, claimed from the calendar, gives its gold and shows the rewards popup; the day is claimed on the server.
+	[Fact]
+	public void TodaysLoginRewardIsClaimed()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Rewards["claim_daily_reward"] = new JObject { ["0"] = new JObject { ["reward_container_id"] = "login_gold" } };
+		int gold = player.Gold;
+
+		DailyLogin.Instance.ClaimTodaysReward(); // the calendar's tap on today
+		Until(() => player.Gold == gold + 100);
+		Frames(3);
+
+		Assert.True(DailyLogin.Instance.CurrentDayAlreadyClaimed());
+		Assert.Equal("RewardPopUp", DailyLoginUI.Instance.SM.CurrentState);
+		Assert.Equal(1, (int)Record().Data["dailyLogin"]["currentDay"]);
+	}
+
+	// J14: in the tavern's hero screen, the locked ability's unlock button spends its gold and unlocks it, here and on the server.
+	[Fact]
+	public void AnAbilityIsUnlockedForGold()
+	{
+		Player player = Boot();
+		lock (Server.World) Server.World.Costs["unlock_ability"] = new JObject { ["shield_wall"] = new JObject { ["gold_cost"] = 150 } };
+		player.Gold = 1000;
+		Archetype hero = player.Archetypes[0];
+
+		TavernUI.Instance.OpenUpgradeScreen(hero);
+		Frames(3);
+		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
+		Frames(45);
+
+		Assert.Equal(850, player.Gold);
+		Assert.Equal(0, hero.Abilities.Single(a => a.Id == "shield_wall").Level);
+		Assert.Equal(0, (int)Record().Data["archetypes"][0]["abilityLevels"]["shield_wall"]);
+	}
+
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
@@ -93,6 +272,7 @@ public class MetaScreenTests : IDisposable
 
 	public void Dispose()
 	{
+		Prime31.GoogleIAB.PurchasesSucceedForTest = false;
 		Stop(prefs);
 	}
 }
