@@ -251,7 +251,7 @@ public class GuildScreenTests
 			Assert.True(Popup.joinGuildButton.gameObject.activeSelf);
 			Assert.False(Popup.signUpButton.gameObject.activeSelf);
 			Assert.Equal(1, Popup.bestRewardPosition.transform.childCount);
-		}, () => { lock (World) World.War = new JObject { ["guildWarEventToAnnounce"] = "war_event", ["secondsToEventStart"] = 3600 }; });
+		}, AnnouncedWar);
 	}
 
 	// W3: the guild's leader, from the war side button's popup, signs the guild up for the running event; the battle log opens.
@@ -288,7 +288,7 @@ public class GuildScreenTests
 			GuildWarRewardUI tier = GuildWarController.Instance.RewardsUIInstance.GetComponentsInChildren<GuildWarRewardUI>().Single();
 			Assert.Contains("1", tier.tierSize.text);
 			Assert.Equal(1, tier.topPrizePosition.transform.childCount);
-		}, () => { lock (World) World.War = new JObject { ["guildWarEventToAnnounce"] = "war_event", ["secondsToEventStart"] = 3600 }; });
+		}, AnnouncedWar);
 	}
 
 	static GuildWarEventPopUp Popup { get { return UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>(); } }
@@ -315,6 +315,14 @@ public class GuildScreenTests
 	}
 
 	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
+
+	/// <summary>Before the boot: the server announces the war event; the evolution artisan isn't open yet (its tutorial, pending for a
+	/// player who reached it, holds the announcement back).</summary>
+	static void AnnouncedWar()
+	{
+		lock (World) World.War = new JObject { ["guildWarEventToAnnounce"] = "war_event", ["secondsToEventStart"] = 3600 };
+		Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>().evolutionArtisanLevels[0].fameLevelRequirement = 2;
+	}
 
 	/// <summary>Before the boot: the server runs the war event, a war between g1 and g2 in it.</summary>
 	static void RunningWar()
