@@ -38,7 +38,6 @@ public static partial class Example
 			s.ShowOverlapAmount = s.HideOverlapAmount = 0.5f;
 			Blank(s, 0);
 			Globals.Instance.messageScrollPrefab = s;
-			Globals.Instance.rewardUISprites = new System.Collections.Generic.List<Sprite> { new Sprite(), new Sprite() }; // gold, gems
 			mailButton = Prefab(ContentRoot, "MailButton", typeof(RectTransform), typeof(Button), typeof(MailButton));
 			mailButton.GetComponent<MailButton>().TitleText.gameObject.AddComponent<TextTag>();
 			GameObject lightning = Child(ContentRoot, "Lightning");
