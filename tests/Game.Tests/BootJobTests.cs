@@ -275,15 +275,13 @@ public class BootJobTests : IDisposable
 		DismissPopups(); // the new player's map intro
 		Example.Build("ButtonInputManager", null, null, typeof(ButtonInputManager));
 		GameObject box = MessageBoxManager.Instance.Enqueue("box", true, new List<MessageBox.ButtonData> { new MessageBox.ButtonData("OK") });
-		Run(0.2);
+		Until(() => box.activeInHierarchy);
 		Engine.TapKey(KeyCode.Escape);
-		Run(0.2);
-		Assert.False(box);
+		Until(() => !box);
 		Assert.False(Engine.QuitRequested);
 
 		Engine.TapKey(KeyCode.Escape);
-		Run(0.2);
-		Assert.True(Engine.QuitRequested);
+		Until(() => Engine.QuitRequested);
 	}
 
 	// J19: new music crossfades: the old track fades out and goes, the new one plays at the player's music volume.
