@@ -280,7 +280,7 @@ public static partial class Example
 	}
 
 	// A config resource's id is set in the editor; here a fixed one, so a second start finds the same hero.
-	static void SetConfigId(Component c, string id)
+	public static T SetConfigId<T>(T c, string id) where T : Component
 	{
 		FieldInfo field = null;
 		for (Type t = c.GetType(); field == null && t != null; t = t.BaseType)
@@ -288,6 +288,7 @@ public static partial class Example
 		var configId = new ConfigId();
 		typeof(ConfigId).GetField("value", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(configId, id);
 		field.SetValue(c, configId);
+		return c;
 	}
 }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using GameServer;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -22,17 +21,6 @@ public class ProgressBJobTests : IDisposable
 	public void Dispose()
 	{
 		Stop(prefs);
-	}
-
-	// A config resource's id, as the editor sets it.
-	static T SetId<T>(T c, string value) where T : Component
-	{
-		var id = new ConfigId();
-		typeof(ConfigId).GetField("value", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(id, value);
-		Type t = c.GetType();
-		while (t.GetField("configId", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly) == null) t = t.BaseType;
-		t.GetField("configId", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly).SetValue(c, id);
-		return c;
 	}
 
 	static string State(Component c) { return c.GetComponent<StateMachine>().CurrentState; }
@@ -107,7 +95,7 @@ public class ProgressBJobTests : IDisposable
 		Reward gems = chapter.gameObject.AddComponent<Reward>();
 		gems.rewardType = Reward.RewardType.Gems;
 		gems.baseAmountOffset = 7;
-		SetId(gems, "chapter_gems");
+		Example.SetConfigId(gems, "chapter_gems");
 		int before = Session.Instance.Player.Gems;
 		chapter.OnComplete();
 		Assert.Equal(before + 7, Session.Instance.Player.Gems);
@@ -118,9 +106,9 @@ public class ProgressBJobTests : IDisposable
 	[Fact]
 	public void WinningADungeonOpensTheNextAndTheLastOpensElite()
 	{
-		var sequence = SetId(new GameObject("Sequence").AddComponent<DungeonSequence>(), "sequence");
+		var sequence = Example.SetConfigId(new GameObject("Sequence").AddComponent<DungeonSequence>(), "sequence");
 		sequence.transform.SetParent(DungeonManager.Instance.transform, false);
-		sequence.dungeons = new[] { "first", "second" }.Select(x => (DungeonBase)SetId(new GameObject(x).AddComponent<Dungeon>(), x)).ToList();
+		sequence.dungeons = new[] { "first", "second" }.Select(x => (DungeonBase)Example.SetConfigId(new GameObject(x).AddComponent<Dungeon>(), x)).ToList();
 		DungeonManager.Instance.CachedOpenDungeonSequences = null;
 		Func<DungeonBase.EDungeonDifficulty, string[]> open = d => DungeonManager.Instance.GetOpenDungeons(sequence, d).Select(x => x.Id).ToArray();
 		Assert.Equal(new[] { "first" }, open(DungeonBase.EDungeonDifficulty.NORMAL));
