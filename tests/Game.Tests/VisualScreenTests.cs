@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using GameServer;
 using Newtonsoft.Json.Linq;
@@ -14,19 +13,24 @@ using static StartHelpers;
 public class VisualScreenTests : IDisposable
 {
 	readonly string prefs = NewPrefs("VisualScreenTests");
-	readonly StringWriter errors = new StringWriter();
-	readonly TextWriter stderr = Console.Error;
-
-	public VisualScreenTests()
-	{
-		Console.SetError(errors);
-	}
 
 	public void Dispose()
 	{
-		Console.SetError(stderr);
 		if (Game.Instance) Analytics.OnQuitBattle(); // a battle left running is quit (its play ended), as the settings' quit does
 		Stop(prefs);
+	}
+
+	// Boots, gives the player a spare card and opens the card screen's deck editor, as its button does.
+	CardManagement OpenDeckEditorWithASpareCard()
+	{
+		Boot(prefs);
+		Session.Instance.Player.AddCardToCollection(Example.MetaCards[0], true);
+		CardManagement screen = CardManagement.Instance;
+		screen.Open();
+		Example.Run(3);
+		screen.editDeckButton.onClick.Invoke();
+		Example.Run(3);
+		return screen;
 	}
 
 	// J1: a gift in the mail box opens as a scroll on the front end with its text and gold row; Back closes it and collects the gold.
@@ -90,13 +94,7 @@ public class VisualScreenTests : IDisposable
 	[Fact]
 	public void ACardSlotScrolledOutOfViewPoolsItsButton()
 	{
-		Boot(prefs);
-		Session.Instance.Player.AddCardToCollection(Example.MetaCards[0], true);
-		CardManagement screen = CardManagement.Instance;
-		screen.Open();
-		Example.Run(3);
-		screen.editDeckButton.onClick.Invoke();
-		Example.Run(3);
+		CardManagement screen = OpenDeckEditorWithASpareCard();
 		CardButtonProxy slot = screen.deckScreenCollectionList.GetComponentsInChildren<CardButtonProxy>()[0];
 		CardButton button = slot.GetComponentInChildren<CardButton>();
 		Vector3 shown = slot.transform.localPosition;
@@ -129,13 +127,7 @@ public class VisualScreenTests : IDisposable
 	[Fact]
 	public void APickedUpCardsEffectGrowsWithTheCard()
 	{
-		Boot(prefs);
-		Session.Instance.Player.AddCardToCollection(Example.MetaCards[0], true);
-		CardManagement screen = CardManagement.Instance;
-		screen.Open();
-		Example.Run(3);
-		screen.editDeckButton.onClick.Invoke();
-		Example.Run(3);
+		CardManagement screen = OpenDeckEditorWithASpareCard();
 		CardButtonDragAndDrop card = screen.deckScreenCollectionList.GetComponentInChildren<CardButtonDragAndDrop>();
 		var drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { delta = new Vector2(0f, 20f) };
 		card.OnBeginDrag(drag);
