@@ -89,6 +89,7 @@ public static partial class Example
 		Build("ConnectingUI", null, go => go.GetComponent<ConnectingUI>().uiPrefab = widget.gameObject, typeof(ConnectingUI));
 		Build("MessageBoxManager", null, go => go.GetComponent<MessageBoxManager>().ui = messageBox, typeof(MessageBoxManager));
 		Build("Kongregate", null, null, typeof(KongregateGameObject));
+		Build("TouchScreenKeyboardWrapper", null, null, typeof(TouchScreenKeyboardWrapper));
 		Build("SubscriptionsManager", null, null, typeof(SubscriptionsManager));
 		Build("OnboardingManager", null, null, typeof(Onboarding.OnboardingManager));
 		Build("ArchetypeManager", null, go =>

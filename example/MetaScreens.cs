@@ -52,6 +52,9 @@ public static partial class Example
 		Player player = prefabs.GetComponentInChildren<Player>(true);
 		player.maxSameCardsInDeck = 2;
 		player.archetypeLevelCaps.baseValue = 10;
+		player.fameLevelCap = 10; // fame to the next level: 100 at level 0, 200 at level 1, ...
+		player.fameLevels.baseValue = 100;
+		player.fameLevels.levelUpData.b = 100;
 		HireHero = Child(prefabs, "Hero2").AddComponent<Archetype>();
 		SetConfigId(HireHero, "second_archetype");
 		foreach (Archetype a in new[] { initial, HireHero })

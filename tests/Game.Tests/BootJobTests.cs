@@ -203,7 +203,7 @@ public class BootJobTests : IDisposable
 	public void ANameChangeIsShownAndSentToTheServer()
 	{
 		Boot();
-		var wrapper = Example.Build("Keyboard", null, null, typeof(TouchScreenKeyboardWrapper)).GetComponent<TouchScreenKeyboardWrapper>();
+		var wrapper = TouchScreenKeyboardWrapper.Instance; // the start's
 		PlayerProfileUI.Instance.ChangeName();
 		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wrapper);
 		keyboard.text = "Aldric";
