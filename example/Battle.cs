@@ -101,7 +101,9 @@ public static partial class Example
 		animator.runtimeAnimatorController = Controller(new[] { "Base Layer", "Combat", "HitReact" },
 			new[] { "Combat.Idle", "HitReact.Idle", "HitReact.Death", "HitReact.Celebrate" }, "Death", "HitReact.Death", "Celebrate", "HitReact.Celebrate");
 		performer.AddComponent<Performer>();
-		c.performerParent.SetReference(performer.transform.parent.gameObject);
+		// The placement is loaded on demand with the battle, from the start's Resources (its bundle's folder).
+		c.performerParent = OnDemand<OnDemandGameObject>(id + "Placement", id + "-performer", "performers");
+		Engine.AddResource("performers/" + id + "Placement", performer.transform.parent.gameObject);
 		return c;
 	}
 
@@ -168,6 +170,7 @@ public static partial class Example
 		{
 			Game game = go.GetComponent<Game>();
 			game.TimeLineUI = null; // optional: this scene shows no turn order
+			game.IntroUI.gameObject.SetActive(false); // Game shows it (and its music) once the fighters stand in place
 			foreach (string type in Enum.GetNames(typeof(Game.FloatyTextType))) game.FloatyTextPrefabs.Add(Child(prefabs, type));
 			game.MainCamera = null; // made from CameraPrefab in place of the scene's "Main Camera"
 			new GameObject("Main Camera").AddComponent<Camera>();

@@ -112,6 +112,7 @@ public static partial class Example
 		ProgressContent();
 		GuildContent();
 		MapContent();
+		BootContent();
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
@@ -130,6 +131,7 @@ public static partial class Example
 		GuildScreens();
 		VisualScreens();
 		MapScreens();
+		BootScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.
@@ -272,11 +274,13 @@ public static partial class Example
 		return go;
 	}
 
-	/// <summary>An on-demand reference to the asset of that name (the start's Resources hold it).</summary>
-	static T OnDemand<T>(string name) where T : new()
+	/// <summary>An on-demand reference to the asset of that name (the start's Resources hold it), with the guid and bundle given.</summary>
+	static T OnDemand<T>(string name, string guid = null, string bundle = null) where T : new()
 	{
 		var r = new T();
 		typeof(T).BaseType.GetField("name", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(r, name);
+		typeof(T).BaseType.GetField("guid", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(r, guid);
+		typeof(T).BaseType.GetField("assetBundleName", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(r, bundle);
 		return r;
 	}
 

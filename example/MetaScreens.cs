@@ -138,7 +138,7 @@ public static partial class Example
 
 		// Desaturated UI gets a blank material.
 		typeof(Globals).GetField("uiDesaturationMaterial", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Material((Shader)null));
-		Build("SoundManager", null, go => go.GetComponent<SoundManager>().Sounds = new AudioClip[Enum.GetValues(typeof(SoundManager.ESound)).Length], typeof(SoundManager));
+		Build("SoundManager", null, go => go.GetComponent<SoundManager>().Sounds = Enum.GetNames(typeof(SoundManager.ESound)).Select(n => new AudioClip { name = n }).ToArray(), typeof(SoundManager));
 		CardManager cards = Build("CardManager", null, null, typeof(CardManager)).GetComponent<CardManager>();
 		foreach (object rarity in Enum.GetValues(typeof(Card.ECardRarity)))
 		{

@@ -45,7 +45,7 @@ public static partial class Example
 	{
 		WorldMap worldMap = map.GetComponent<WorldMap>();
 		foreach (FrontEnd.MapLocation l in new[] { FrontEnd.MapLocation.Campaign, FrontEnd.MapLocation.Tavern, FrontEnd.MapLocation.KingsArena,
-			FrontEnd.MapLocation.DoomTower, FrontEnd.MapLocation.Guild, FrontEnd.MapLocation.Gauntlet })
+			FrontEnd.MapLocation.DoomTower, FrontEnd.MapLocation.Guild, FrontEnd.MapLocation.Gauntlet, FrontEnd.MapLocation.Apothecary })
 		{
 			GameObject building = Child(map, l.ToString());
 			building.SetActive(false);

@@ -58,6 +58,7 @@ public partial class PlayerProfileUI : Singleton<PlayerProfileUI> {
 	}
 	
 	public void ResetProgress() {
+		Singleton<Session>.Instance.ResetProgress();
     }
 
     public void UnlockAllArchetypes() {

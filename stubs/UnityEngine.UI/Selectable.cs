@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Selectable, ColorBlock, Button, Toggle, Slider, Scrollbar and InputField (Unity UI): they hold values and call their listeners.
+// Stand-in for UnityEngine.UI.Selectable, ColorBlock, Button, Toggle, ToggleGroup, Slider, Scrollbar and InputField (Unity UI): they hold values and call their listeners.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -45,10 +45,18 @@ namespace UnityEngine.UI
 		public class ToggleEvent : UnityEvent<bool> { }
 
 		[SerializeField] bool m_IsOn;
+		[SerializeField] ToggleGroup m_Group;
 
 		public ToggleEvent onValueChanged = new ToggleEvent();
 
-		/// <summary>Setting a different value calls the onValueChanged listeners with it.</summary>
+		/// <summary>The group this toggle is one of (set, it joins the group).</summary>
+		public ToggleGroup group
+		{
+			get { return m_Group; }
+			set { m_Group = value; if (value != null) value.toggles.Add(this); }
+		}
+
+		/// <summary>Setting a different value calls the onValueChanged listeners with it; turned on, the group's other toggles are turned off first.</summary>
 		public bool isOn
 		{
 			get { return m_IsOn; }
@@ -57,8 +65,22 @@ namespace UnityEngine.UI
 				if (m_IsOn == value)
 					return;
 				m_IsOn = value;
+				if (value && m_Group != null)
+					m_Group.NotifyToggleOn(this);
 				onValueChanged.Invoke(value);
 			}
+		}
+	}
+
+	/// <summary>Toggles of which one at a time is on.</summary>
+	public class ToggleGroup : UIBehaviour
+	{
+		internal readonly System.Collections.Generic.List<Toggle> toggles = new System.Collections.Generic.List<Toggle>();
+
+		public void NotifyToggleOn(Toggle toggle)
+		{
+			foreach (Toggle t in toggles)
+				if (t != toggle) t.isOn = false;
 		}
 	}
 

@@ -37,18 +37,19 @@ public class BootJobTests : IDisposable
 		Assert.Equal(new[] { "Paused", "Reconnect", "LoggedIn" }, States("Session").Skip(States("Session").Length - 3));
 	}
 
-	// J3: resetting progress deletes the device on the server and reboots into a brand new player.
+	// J3: the profile's reset button deletes the device on the server, says so, and reboots into a brand new player.
 	[Fact]
 	public void ResetProgressRebootsIntoANewPlayer()
 	{
 		Boot();
 		string first = Session.Instance.PlayerId;
-		Session.Instance.ResetProgress();
+		PlayerProfileUI.Instance.DebugButtons.GetComponentsInChildren<Button>(true).Single(b => b.name == "ResetProgress").onClick.Invoke();
 		Until(() => MessageBoxManager.Instance.IsShowingMessage());
 		Run(0.2);
 		MessageBoxManager.Instance.DismissActiveMessageBox();
 		Until(() => States("Session").Count(s => s == "LoggedIn") == 2);
 
+		Assert.NotNull(Requested("v1/auth/devicedelete"));
 		Assert.Contains("Resetting", States("Session"));
 		Assert.Contains("New", States("Session").SkipWhile(s => s != "Resetting"));
 		Assert.NotEqual(first, Session.Instance.PlayerId);
@@ -62,7 +63,7 @@ public class BootJobTests : IDisposable
 	{
 		Boot();
 		Session.ShouldCheckSocialAccountProgress = true; // as a resume sets it
-		SettingsPanel().OpenKongregateWindow();
+		OpenSettings().kongButton.onClick.Invoke();
 		Run(0.2);
 		Session.Instance.BindSocialAccountIfNeeded();
 		Run(0.5);
@@ -71,8 +72,8 @@ public class BootJobTests : IDisposable
 		Assert.DoesNotContain(Server.Requests, r => r.Path.StartsWith("v1/auth/socialaccount") || r.Path == "v1/player/kongplayerid");
 	}
 
-	// J5: the boot initialises the downloader from the content host; Download All (yes) fetches the remote bundles and
-	// Clear Cache (yes) has the cache cleaned at the next start.
+	// J5: the boot initialises the downloader from the content host; the settings' Download All (yes) fetches the remote
+	// bundles and Clear Cache (yes) has the cache cleaned at the next start.
 	[Fact]
 	public void ContentIsDownloadedAndTheCacheCleanedAtTheNextStart()
 	{
@@ -81,11 +82,13 @@ public class BootJobTests : IDisposable
 		Assert.NotNull(Requested("bundle_sizes.json"));
 		ContentDownloader.Instance.remoteBundles.Add("j5_heroes");
 		Assert.False(ContentDownloader.Instance.AllDownloaded);
-		ContentDownloader.Instance.DownloadAll();
+		Settings settings = OpenSettings();
+		Assert.True(settings.downloadAllButton.transform.parent.gameObject.activeSelf);
+		settings.downloadAllButton.onClick.Invoke();
 		PressYes();
 		Assert.True(ContentDownloader.Instance.AllDownloaded);
 
-		ContentDownloader.Instance.CleanCache();
+		settings.clearCacheButton.onClick.Invoke();
 		PressYes();
 		Assert.Equal(1, PlayerPrefs.GetInt("clean_cache", 0));
 		Start(); // the next start's ContentDownloader.Awake cleans the cache and clears the flag
@@ -116,27 +119,20 @@ public class BootJobTests : IDisposable
 		Until(() => Globals.Instance.gemToGoldConversionRate == 7, 5);
 	}
 
-	// J7: loading the battle scene first loads the on-demand assets of the teams (a hero's performer, from the Resources
-	// folder), then the scene; the loaded references are kept by GUID.
+	// J7: loading the battle scene first loads the on-demand assets of the teams (the hero's and the monster's performers,
+	// from the Resources folder), then the scene; the loaded references are kept by GUID and the fighters stand in them.
 	[Fact]
 	public void TheBattleSceneLoadsWithItsOnDemandAssets()
 	{
 		Boot();
-		var performer = new GameObject("KnightPerformer");
-		Engine.AddResource("heroes/knight", performer);
-		Engine.RegisterScene("gff_hybrid_double_trouble", () => new GameObject("Arena"));
-		var combatant = new GameObject("KnightCombatant");
-		combatant.SetActive(false);
-		var hero = new GameObject("Knight").AddComponent<Archetype>();
-		hero.combatantPrefab = combatant.AddComponent<Combatant>();
-		foreach (var (field, value) in new[] { ("guid", "knight-guid"), ("name", "knight"), ("assetBundleName", "heroes") }) // as the inspector sets them
-			typeof(OnDemandReference<GameObject, GameObject>).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(hero.combatantPrefab.performerParent, value);
-		DungeonFlow.Instance.Dungeon = new GameObject("Dungeon").AddComponent<Dungeon>();
-		DungeonFlow.Instance.PlayerTeam.AddTeamMember(hero);
-		AsyncLevelLoader.Instance.LoadLevels(new List<string> { "gff_hybrid_double_trouble" });
-		Until(() => GameObject.Find("Arena") != null);
+		EnterBattle();
 
-		Assert.Same(performer, ((OnDemandGameObject)AsyncLevelLoader.Instance.OnDemandReferences["knight-guid"]).GetReference());
+		foreach (string id in new[] { "HeroCombatant", "Monster" })
+		{
+			var performer = (OnDemandGameObject)AsyncLevelLoader.Instance.OnDemandReferences[id + "-performer"];
+			Assert.Same(Resources.Load("performers/" + id + "Placement"), performer.GetReference());
+		}
+		Assert.All(Game.Instance.Combatants, c => Assert.NotNull(c.Performer));
 	}
 
 	// J8: the front end pulls the modes' state when it is ready, and a tap on a map location opens it.
@@ -166,18 +162,21 @@ public class BootJobTests : IDisposable
 		Assert.True((bool)Server.World.Players[Session.Instance.PlayerId].Data["blockInvites"]);
 	}
 
-	// J11: picking a language in the settings switches the localisation, keeps it in PlayerPrefs and tells the server.
+	// J11: French picked among the settings' languages switches the localisation, is kept in PlayerPrefs and told the server.
 	[Fact]
 	public void ALanguagePickedInSettingsIsSetKeptAndSentToTheServer()
 	{
 		Boot();
-		Settings settings = SettingsPanel();
+		Settings settings = OpenSettings();
+		settings.languagesButton.onClick.Invoke();
+		Run(0.1);
+		Assert.True(settings.english.isOn);
 		settings.french.isOn = true;
-		settings.OnLanguageChanged();
 		Until(() => (string)Server.World.Players[Session.Instance.PlayerId].Data["language"] == "French");
 
-		Assert.Equal("French", LocalisationManager.Instance.ActiveLanguage);
+		Until(() => LocalisationManager.Instance.ActiveLanguage == "French");
 		Assert.Equal("French", PlayerPrefs.GetString("language"));
+		Assert.False(settings.english.isOn);
 	}
 
 	// J12: volumes set in the settings panel are saved when it closes and the master volume reaches the listener.
@@ -185,33 +184,41 @@ public class BootJobTests : IDisposable
 	public void SettingsVolumesAreSavedOnClosingAndReachTheListener()
 	{
 		Boot();
-		Settings settings = SettingsPanel();
-		var sm = settings.GetComponent<StateMachine>();
-		sm.SendEvent("Activate");
-		Run(0.1);
+		Settings settings = OpenSettings();
 		settings.masterVolume.value = 0.25f;
-		settings.OnMasterVolumeChanged();
-		sm.SendEvent("Deactivate");
+		settings.musicVolume.value = 0.5f;
+		Assert.Equal(1f, PlayerPrefs.GetFloat("MasterVolume", 1f));
+		settings.ui.GetComponentsInChildren<Button>(true).Single(b => b.name == "Close").onClick.Invoke();
 		Run(0.1);
 
+		Assert.Equal("Inactive", settings.SM.CurrentState);
 		Assert.Equal(0.25f, PlayerPrefs.GetFloat("MasterVolume", 1f));
+		Assert.Equal(0.5f, PlayerPrefs.GetFloat("MusicVolume", 1f));
 		Assert.Equal(0.25f, AudioListener.volume);
 	}
 
-	// J13: a name typed after ChangeName is shown and sent to the server (name_update).
+	// J13: in the profile, a blank name typed after the change-name button is refused; a good one is shown and sent to the
+	// server (name_update).
 	[Fact]
 	public void ANameChangeIsShownAndSentToTheServer()
 	{
 		Boot();
-		var wrapper = TouchScreenKeyboardWrapper.Instance; // the start's
-		PlayerProfileUI.Instance.ChangeName();
-		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wrapper);
-		keyboard.text = "Aldric";
-		keyboard.active = false;
-		keyboard.done = true;
+		PlayerProfileUI profile = PlayerProfileUI.Instance;
+		profile.activationButton.onClick.Invoke();
+		Run(0.1);
+		string before = profile.nickname.text;
+		Button changeName = profile.changeNameButton.GetComponent<Button>();
+		changeName.onClick.Invoke();
+		Type("   ");
+		Run(0.5);
+		Assert.Equal(before, profile.nickname.text);
+		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "name_update");
+
+		changeName.onClick.Invoke();
+		Type("Aldric");
 		Until(() => (string)Server.World.Players[Session.Instance.PlayerId].Data["name"] == "Aldric");
 
-		Assert.Equal("Aldric", PlayerProfileUI.Instance.nickname.text);
+		Assert.Equal("Aldric", profile.nickname.text);
 	}
 
 	// J15: the arena asks the server for matches and keeps the opponents that field at least two heroes.
@@ -284,22 +291,19 @@ public class BootJobTests : IDisposable
 		Until(() => Engine.QuitRequested);
 	}
 
-	// J19: new music crossfades: the old track fades out and goes, the new one plays at the player's music volume.
+	// J19: the front end plays the map's music; entering a battle crossfades to the battle's (the old track fades out and
+	// goes), played at the player's music volume.
 	[Fact]
-	public void MusicCrossfadesToTheNewTrackAtThePlayersVolume()
+	public void MusicCrossfadesFromTheMapToTheBattleAtThePlayersVolume()
 	{
 		Boot();
-		Session.Instance.Player.MusicVolume = 0.5f;
-		var music = Example.Build("MusicManager", null, go => go.GetComponent<MusicManager>().Music = Enum.GetNames(typeof(MusicManager.MusicType))
-			.Select(n => new MusicManager.MusicList { clips = new List<AudioClip> { new AudioClip { name = n, length = 60 } }, fadeOutSpeed = 2 }).ToList(), typeof(MusicManager)).GetComponent<MusicManager>();
-		music.PlayMusic(MusicManager.MusicType.Map);
-		Run(0.2);
-		music.PlayMusic(MusicManager.MusicType.Battle);
-		Run(1);
+		MusicManager music = MusicManager.Instance;
+		Assert.Equal("Map", music.GetComponents<AudioSource>().Single().clip.name);
+		OpenSettings().musicVolume.value = 0.5f;
+		EnterBattle();
+		Until(() => music.GetComponents<AudioSource>().Select(a => a.clip.name).SequenceEqual(new[] { "Battle" }));
 
-		AudioSource playing = music.GetComponents<AudioSource>().Single();
-		Assert.Equal("Battle", playing.clip.name);
-		Assert.Equal(0.4f, playing.volume, 3);
+		Assert.Equal(0.4f, music.GetComponents<AudioSource>().Single().volume, 3);
 	}
 
 	// J20: local notifications are scheduled with the OS when the app goes to the background and cancelled on return.
@@ -313,6 +317,34 @@ public class BootJobTests : IDisposable
 
 		Engine.SendToAll("OnApplicationPause", false);
 		Assert.DoesNotContain(EtceteraAndroid.ScheduledNotifications, n => n.subtitle == "Your stamina is full");
+	}
+
+	// J21: a front-end side button opens what FrontEnd wires to it: with daily quests on, their side button shows and opens them.
+	[Fact]
+	public void TheDailyQuestsSideButtonOpensThem()
+	{
+		StartHelpers.Boot(prefs, () => DailyQuests.Instance.dailyQuestsActive = true);
+		DismissPopups();
+		GameObject side = FrontEnd.Instance.dailyQuestsSideButton;
+		Until(() => side.activeInHierarchy);
+		side.GetComponent<Button>().onClick.Invoke();
+		Until(() => DailyQuestsUI.Instance.IsActive());
+	}
+
+	// J22: a tap on the Apothecary opens the evolution screen's card list; its back button closes it.
+	[Fact]
+	public void TheApothecaryOpensOnItsCardList()
+	{
+		Boot();
+		DismissPopups();
+		EvolutionUI evolution = EvolutionUI.Instance;
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Apothecary).SendMessage("OnMouseUp");
+		Until(() => evolution.SM.CurrentState == "CardList");
+		Run(0.1);
+		Assert.True(evolution.cardList.activeSelf);
+
+		evolution.backButton.onClick.Invoke();
+		Assert.Equal("Inactive", evolution.SM.CurrentState);
 	}
 
 	// ---- helpers ----
@@ -329,16 +361,33 @@ public class BootJobTests : IDisposable
 		Setup(prefs);
 	}
 
-	// The settings panel as its scene holds it (Inactive/Active machine, blank widgets, each in its own row: Start hides rows).
-	static Settings SettingsPanel()
+	// The start's settings panel, opened with its button.
+	static Settings OpenSettings()
 	{
-		var go = Example.Build("Settings", Example.Panel("Settings"), panel =>
-		{
-			foreach (Component c in typeof(Settings).GetFields().Select(f => f.GetValue(panel.GetComponent<Settings>())).OfType<Component>())
-				if (c.transform.parent == panel.transform) c.transform.SetParent(new GameObject("Row") { transform = { parent = panel.transform } }.transform, false);
-		}, typeof(Settings));
+		Settings.Instance.pauseButton.onClick.Invoke();
 		Run(0.1);
-		return go.GetComponent<Settings>();
+		Assert.Equal("Active", Settings.Instance.SM.CurrentState);
+		return Settings.Instance;
+	}
+
+	// Types the text on the keyboard the start's wrapper opened, and closes it with done.
+	static void Type(string text)
+	{
+		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TouchScreenKeyboardWrapper.Instance);
+		keyboard.text = text;
+		keyboard.active = false;
+		keyboard.done = true;
+	}
+
+	// From the front end into the first dungeon's battle: its map pin, then the dungeon screen's battle button (team, then go).
+	static void EnterBattle()
+	{
+		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		FrontEnd.Instance.dungeonsUI.Battle();
+		FrontEnd.Instance.dungeonsUI.Battle();
+		Until(() => Game.Instance != null && Game.Instance.Combatants.Count == 2);
 	}
 
 	// Presses Yes (the last button: cancel buttons come first) on the message box being shown.
