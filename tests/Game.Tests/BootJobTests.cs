@@ -331,7 +331,7 @@ public class BootJobTests : IDisposable
 		Until(() => DailyQuestsUI.Instance.IsActive());
 	}
 
-	// J22: a tap on the Apothecary opens the evolution screen's card list; its back button closes it.
+	// J22: a tap on the Apothecary plays the button sound and opens the evolution screen's card list; its back button closes it.
 	[Fact]
 	public void TheApothecaryOpensOnItsCardList()
 	{
@@ -339,6 +339,7 @@ public class BootJobTests : IDisposable
 		DismissPopups();
 		EvolutionUI evolution = EvolutionUI.Instance;
 		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Apothecary).SendMessage("OnMouseUp");
+		Assert.True(SoundManager.Instance.GetComponentsInChildren<AudioSource>().Single(a => a.clip.name == "BUTTON_GENERIC").isPlaying);
 		Until(() => evolution.SM.CurrentState == "CardList");
 		Run(0.1);
 		Assert.True(evolution.cardList.activeSelf);
@@ -379,11 +380,11 @@ public class BootJobTests : IDisposable
 		keyboard.done = true;
 	}
 
-	// From the front end into the first dungeon's battle: its map pin, then the dungeon screen's battle button (team, then go).
+	// From the front end into the first dungeon's battle: a tap on its map pin, then the dungeon screen's battle button (team, then go).
 	static void EnterBattle()
 	{
 		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		FrontEnd.Instance.dungeonsUI.Battle();
 		FrontEnd.Instance.dungeonsUI.Battle();
