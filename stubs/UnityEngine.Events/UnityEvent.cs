@@ -1,6 +1,8 @@
-// Stand-in for UnityEngine.Events (Unity engine): UnityAction delegates and UnityEvent, which keeps its listeners and calls them on Invoke.
+// Stand-in for UnityEngine.Events (Unity engine): UnityAction delegates and UnityEvent, which keeps its listeners and calls them on Invoke;
+// persistent listeners (a method of a scene object, as the inspector wires one) are serialized, so a copy calls the copied object.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -13,6 +15,15 @@ namespace UnityEngine.Events
 		// Listeners added from code are never serialized, so a copied event starts without them.
 		[NonSerialized] List<Delegate> calls;
 
+		[Serializable]
+		class PersistentCall
+		{
+			public Object target;
+			public string methodName;
+		}
+
+		[SerializeField] List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
 		List<Delegate> Calls { get { return calls ?? (calls = new List<Delegate>()); } }
 
 		protected void AddCall(Delegate call) { if (call != null) Calls.Add(call); }
@@ -22,6 +33,19 @@ namespace UnityEngine.Events
 		protected Delegate[] PrepareInvoke() { return Calls.ToArray(); }
 
 		public void RemoveAllListeners() { Calls.Clear(); }
+
+		/// <summary>As the editor's UnityEventTools.AddPersistentListener: the call's object (an engine object) and method are kept by name.</summary>
+		protected void AddPersistentCall(Delegate call)
+		{
+			m_PersistentCalls.Add(new PersistentCall { target = (Object)call.Target, methodName = call.Method.Name });
+		}
+
+		protected void InvokePersistent(object[] args)
+		{
+			foreach (PersistentCall call in m_PersistentCalls.ToArray())
+				if (call.target != null)
+					call.target.GetType().GetMethod(call.methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Invoke(call.target, args);
+		}
 	}
 
 	[Serializable]
@@ -29,9 +53,11 @@ namespace UnityEngine.Events
 	{
 		public void AddListener(UnityAction call) { AddCall(call); }
 		public void RemoveListener(UnityAction call) { RemoveCall(call); }
+		public void AddPersistentListener(UnityAction call) { AddPersistentCall(call); }
 
 		public void Invoke()
 		{
+			InvokePersistent(new object[0]);
 			foreach (Delegate call in PrepareInvoke())
 				((UnityAction)call)();
 		}
@@ -42,9 +68,11 @@ namespace UnityEngine.Events
 	{
 		public void AddListener(UnityAction<T0> call) { AddCall(call); }
 		public void RemoveListener(UnityAction<T0> call) { RemoveCall(call); }
+		public void AddPersistentListener(UnityAction<T0> call) { AddPersistentCall(call); }
 
 		public void Invoke(T0 arg0)
 		{
+			InvokePersistent(new object[] { arg0 });
 			foreach (Delegate call in PrepareInvoke())
 				((UnityAction<T0>)call)(arg0);
 		}
