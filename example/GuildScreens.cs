@@ -26,7 +26,7 @@ public static partial class Example
 
 		// One booster (feeder card) to give and get in the guild, and the reward row that shows one.
 		c.giftPointsPerRarity = new List<int> { 1, 2, 4, 8, 16 };
-		c.giftPointsRequiredForReward = 20;
+		c.giftPointsRequiredForReward = 2;
 		FeederCard booster = Content<FeederCard>("FireBooster");
 		booster.Element = Card.ECardElement.Fire;
 		SetConfigId(booster, "fire_booster");
@@ -39,6 +39,11 @@ public static partial class Example
 		gift.rewardType = Reward.RewardType.Gold;
 		gift.baseAmountOffset = 100;
 		SetConfigId(gift, "guild_gift_gold");
+		c.createGuildCost = 500;
+		c.secondsBetweenMessageAll = 3600;
+		c.secondsBetweenBoosterCardRequests = 3600;
+		c.maxBoosterDonationsPerInterval = 5;
+		GuildServerTables(c);
 		GuildWarContent(c);
 		// The arena's points and tints per match difficulty (Easy, Normal, Hard), which the opponent card of a duel shows too.
 		Pit.Instance.winPoints = new List<int> { 10, 20, 30 };
@@ -46,6 +51,24 @@ public static partial class Example
 		Pit.Instance.opponentPrefab.refreshButton.AddComponent<Button>();
 		// The duel opponent is loaded into a copy of the session's player prefab.
 		Build("Matchmaking", null, go => go.GetComponent<Matchmaking>().playerPrefab = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>(), typeof(Matchmaking));
+	}
+
+	// The server keeps no game config: the start gives it the guild's as the controller holds them (the price of a guild, the cooldowns
+	// of a message to all and of a booster request, the boosters a member gives a day and the gift points each booster earns).
+	static void GuildServerTables(GuildController c)
+	{
+		GameServer.World world = GameServer.Server.World;
+		if (world == null) return;
+		lock (world)
+		{
+			world.Costs["guild_create"] = c.createGuildCost;
+			world.Costs["guild_message_all"] = c.secondsBetweenMessageAll;
+			world.Costs["guild_request_booster_card"] = c.secondsBetweenBoosterCardRequests;
+			var donations = new Newtonsoft.Json.Linq.JObject { ["donations"] = c.maxBoosterDonationsPerInterval };
+			foreach (FeederCard booster in ConfigResourceManager.Instance.GetResources<FeederCard>())
+				donations[booster.Id] = c.giftPointsPerRarity[(int)booster.rarity];
+			world.Costs["guild_donate_booster_card"] = donations;
+		}
 	}
 
 	// The guild war: the controller's values and one war event, a config resource loaded on demand by the id the server names.
@@ -154,12 +177,31 @@ public static partial class Example
 		duelUI.guildWarBattleMemberButtonPrefab = Part<GuildWarBattleMemberButton>(prefabs, "GuildWarBattleMemberButton").gameObject;
 		Blank(duelUI, 0);
 		infoUI.guildDuelPrefab = duel;
+		// The member panel of Manage: a member's details with the promote, demote and kick buttons.
+		infoUI.memberInfoElements = Child(info, "MemberInfoElements");
+		GuildMemberInfo member = Part<GuildMemberInfo>(infoUI.memberInfoElements, "MemberInfo");
+		Clicks(member.PromoteButton.gameObject, member.PromoteMember);
+		Clicks(member.demoteButton.gameObject, member.DemoteMember);
+		Clicks(member.kickButton.gameObject, member.KickMember);
+		infoUI.memberInfo = member;
+		// The pencils and arrows of the guild's fields, shown while it is made or managed.
+		infoUI.editIcons = new List<GameObject> { Clicks(Child(info, "EditMotto"), ui.EditGuildMotto), Clicks(Child(info, "NextAccessType"), ui.NextMembershipType),
+			Clicks(Child(info, "NextMinFame"), ui.NextMinFameLevel) };
 		Blank(infoUI, 0);
 		infoUI.duelButton.AddComponent<Button>();
+		Clicks(infoUI.editNameIcon, ui.EditGuildName);
+		Clicks(Child(infoUI.createGuildElements, "CreateButton"), ui.CreateGuild);
+		Clicks(Child(infoUI.guildHubElements, "ManageButton"), () => infoUI.SM.SendEvent("Manage"));
+		Clicks(infoUI.saveButton, () => infoUI.SM.SendEvent("Save"));
+		Clicks(infoUI.chatButton.gameObject, () => infoUI.SM.SendEvent("Chat"));
+		Clicks(infoUI.messageAllButton, ui.MessageAll);
+		Clicks(infoUI.saySomethingButton.gameObject, infoUI.SaySomething);
+		Clicks(infoUI.giftCollectButton.gameObject, infoUI.CollectBonusGift);
 		Object.DestroyImmediate(infoUI.guildDuel.gameObject); // made from guildDuelPrefab when the chat opens
 		infoUI.guildDuel = null;
 		ui.guildInfo = infoUI;
 		Blank(ui, 0);
+		Clicks(Child(ui.joinGuildTabs, "CreateGuildTab"), () => ui.SM.SendEvent("CreateGuild"));
 		go.SetActive(true);
 		GuildWarScreen(prefabs, duel);
 	}
@@ -217,6 +259,13 @@ public static partial class Example
 			if (s.Name != "Inactive" || name == "GuildInfo")
 				s.Transitions = s.Transitions.Concat(shared.Select(e => T(e, e == "OpenGuild" && name == "GuildInfo" ? "GuildHub" : e))).ToArray();
 		return new Fsm { Name = name, StartState = "Inactive", States = states.ToArray(), GlobalTransitions = new[] { T("Quit", "Inactive"), T("Deactivate", "Inactive") } };
+	}
+
+	// A button on that part with the listener the prefab gave it.
+	static GameObject Clicks(GameObject part, UnityEngine.Events.UnityAction call)
+	{
+		(part.GetComponent<Button>() ?? part.AddComponent<Button>()).onClick.AddListener(call);
+		return part;
 	}
 
 	static FsmState S(string name, params string[] edges)

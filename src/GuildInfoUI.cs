@@ -607,8 +607,8 @@ public class GuildInfoUI : GuildInfoBase
 			
 			// Activation doing what it's meant to!
 			activation.Update();
-			RebuildChatHistory();
 			AwardBoosterDonations();
+			RebuildChatHistory();
 		}
 		else if (change.To == "Manage" && this.Guild.CanEdit(Singleton<Session>.Instance.PlayerId))
 		{
@@ -1042,7 +1042,7 @@ public class GuildInfoUI : GuildInfoBase
 				
 				go = (GameObject) Instantiate(boosterDonorPrefab);
 				go.transform.SetParent(boosterDonorList, false);
-				Text donorname = go.GetComponentInChildren<Text>();
+				Text donorname = go.GetComponentInChildren<Text>(true);
 				if(donorname)
 				{
 					donorname.text = this.Guild.PlayerIdToName(request.donations[i].playerId);

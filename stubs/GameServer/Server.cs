@@ -1,9 +1,12 @@
-// Stands in for the game's server: HTTP on 127.0.0.1 (the client's Local server), answering from World's in-memory state.
+// Stands in for the game's server: HTTP on 127.0.0.1 (the client's Local server), answering from World's in-memory state, and the
+// guild chat's websocket (ws://127.0.0.1:8081/chat), relaying each channel's messages to everyone on it.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -31,7 +34,7 @@ namespace GameServer
 		public Reply(string body, int status) { Body = body; Status = status; }
 	}
 
-	/// <summary>Hosts the stand-in: the game server on one port (9000) and the content host (bundle_sizes.json) on another (7888).</summary>
+	/// <summary>Hosts the stand-in: the game server on one port (9000), the content host (bundle_sizes.json) on another (7888), the chat on 8081.</summary>
 	public static class Server
 	{
 		// The key src/HTTPRequestManager.cs signs with (a plain placeholder there); responses are signed the same way.
@@ -44,7 +47,7 @@ namespace GameServer
 		/// <summary>Every request served since Start, in order (tests read what the client sent).</summary>
 		public static readonly ConcurrentQueue<Request> Requests = new ConcurrentQueue<Request>();
 
-		public static void Start(int port = 9000, int contentPort = 7888)
+		public static void Start(int port = 9000, int contentPort = 7888, int chatPort = 8081)
 		{
 			Stop();
 			World = new World();
@@ -52,6 +55,8 @@ namespace GameServer
 			Listen(port, World.Handle);
 			if (contentPort > 0)
 				Listen(contentPort, r => r.Path.EndsWith("bundle_sizes.json") ? new Reply(new JObject()) : new Reply("", 404));
+			if (chatPort > 0)
+				Listen(chatPort, null);
 		}
 
 		public static void Stop()
@@ -61,14 +66,20 @@ namespace GameServer
 				try { l.Stop(); l.Close(); } catch (ObjectDisposedException) { }
 			}
 			listeners.Clear();
+			lock (chatters)
+			{
+				foreach (var c in chatters) c.Item2.Abort();
+				chatters.Clear();
+			}
 		}
 
 		public static void Main(string[] args)
 		{
 			int port = args.Length > 0 ? int.Parse(args[0]) : 9000;
 			int contentPort = args.Length > 1 ? int.Parse(args[1]) : 7888;
-			Start(port, contentPort);
-			Console.WriteLine("GameServer listening on http://127.0.0.1:" + port + "/ and http://127.0.0.1:" + contentPort + "/");
+			int chatPort = args.Length > 2 ? int.Parse(args[2]) : 8081;
+			Start(port, contentPort, chatPort);
+			Console.WriteLine("GameServer listening on http://127.0.0.1:" + port + "/, http://127.0.0.1:" + contentPort + "/ and ws://127.0.0.1:" + chatPort + "/chat");
 			var done = new ManualResetEvent(false);
 			Console.CancelKeyPress += (s, e) => { e.Cancel = true; done.Set(); };
 			AppDomain.CurrentDomain.ProcessExit += (s, e) => done.Set();
@@ -95,7 +106,7 @@ namespace GameServer
 				catch (HttpListenerException) { return; }
 				catch (ObjectDisposedException) { return; }
 				catch (InvalidOperationException) { return; }
-				ThreadPool.QueueUserWorkItem(_ => Serve(ctx, handler));
+				ThreadPool.QueueUserWorkItem(_ => { if (handler != null) Serve(ctx, handler); else Chat(ctx); });
 			}
 		}
 
@@ -134,6 +145,53 @@ namespace GameServer
 			catch (HttpListenerException) { }
 			catch (ObjectDisposedException) { } // the server was stopped while this request was answered
 			catch (InvalidOperationException) { } // (or its response was already sent off)
+		}
+
+		static readonly List<Tuple<string, WebSocket>> chatters = new List<Tuple<string, WebSocket>>(); // channel (guild id), socket
+
+		/// <summary>/chat?channel&player_id&session_key: a logged-in player's socket on that channel; each text message it sends goes to
+		/// every socket on the channel, the sender's too, with its id, guildId and timestamp set.</summary>
+		static void Chat(HttpListenerContext ctx)
+		{
+			string channel = ctx.Request.QueryString["channel"], player = ctx.Request.QueryString["player_id"] ?? "";
+			PlayerRecord p;
+			bool known;
+			lock (World) known = World.Players.TryGetValue(player, out p) && p.SessionKey == ctx.Request.QueryString["session_key"];
+			if (ctx.Request.Url.AbsolutePath != "/chat" || !ctx.Request.IsWebSocketRequest || !known || string.IsNullOrEmpty(channel))
+			{
+				ctx.Response.StatusCode = 403;
+				ctx.Response.Close();
+				return;
+			}
+			WebSocket socket = ctx.AcceptWebSocketAsync(null).Result.WebSocket;
+			var me = Tuple.Create(channel, socket);
+			lock (chatters) chatters.Add(me);
+			var buffer = new byte[8192];
+			var text = new MemoryStream();
+			try
+			{
+				while (socket.State == WebSocketState.Open)
+				{
+					WebSocketReceiveResult got = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).Result;
+					if (got.MessageType == WebSocketMessageType.Close) break;
+					text.Write(buffer, 0, got.Count);
+					if (!got.EndOfMessage) continue;
+					JObject message = JObject.Parse(Encoding.UTF8.GetString(text.ToArray()));
+					text.SetLength(0);
+					message["id"] = Guid.NewGuid().ToString("N");
+					message["guildId"] = channel;
+					message["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); // as the client's chat stamps are
+					var bytes = new ArraySegment<byte>(Encoding.UTF8.GetBytes(message.ToString(Newtonsoft.Json.Formatting.None)));
+					List<WebSocket> on;
+					lock (chatters) on = chatters.Where(c => c.Item1 == channel).Select(c => c.Item2).ToList();
+					foreach (WebSocket to in on)
+						lock (to)
+							try { to.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None).Wait(); }
+							catch (Exception) { } // that one is gone
+				}
+			}
+			catch (Exception e) { Log("chat: " + e.GetBaseException().Message); }
+			finally { lock (chatters) chatters.Remove(me); }
 		}
 
 		static Request Parse(HttpListenerRequest http, string raw)

@@ -312,9 +312,11 @@ namespace GameServer
 					asker.JoinRequests.Remove((string)g["id"]);
 					if (cmd == "guild_accept_join_request" && asker.GuildId == null) { asker.GuildId = (string)g["id"]; asker.Data["guildId"] = asker.GuildId; asker.Data["guildPosition"] = "Member"; }
 					break;
-				case "guild_message_all":
-					resp["success"] = (g = GuildById(p, a["guildId"])) != null;
-					if (g != null) List(g, "messages").Add(new JObject { ["timeStamp"] = Now, ["content"] = a["message"], ["id"] = NewId(), ["playerId"] = p.Id });
+				case "guild_message_all": // Costs: the seconds between two messages to all
+					resp["success"] = (g = GuildById(p, a["guildId"])) != null && p.NextMessageAll <= Now;
+					if (!(bool)resp["success"]) break;
+					List(g, "messages").Add(new JObject { ["timeStamp"] = Now, ["content"] = a["message"], ["id"] = NewId(), ["playerId"] = p.Id });
+					p.NextMessageAll = Now + Price(cmd, "seconds", null);
 					break;
 				case "guild_edit":
 					if ((g = GuildById(p, a["guildId"])) == null) break;
@@ -335,7 +337,10 @@ namespace GameServer
 					if (request == null) break;
 					List((JObject)request, "donations").Add(new JObject { ["boosterId"] = a["booster_id"], ["playerId"] = p.Id, ["collected"] = false });
 					Add((JObject)d["feederCards"], (string)a["booster_id"], -1);
+					Today(p).Donations++;
+					p.GiftPoints += Price(cmd, "points", null, (string)a["booster_id"]); // Costs: { boosterId: gift points, "donations": boosters a day }
 					break;
+				case "guild_collect_bonus_gift": Today(p).GiftCollections++; break; // the rewards' contents are in the client's config
 				case "guild_collect_booster_card_donation": // the donations to this player's requests become its boosters
 					foreach (var r in (GuildById(p, a["guildId"])?["boosterCardRequests"] as JArray ?? new JArray()).Where(x => (string)x["playerId"] == p.Id))
 						foreach (var given in r["donations"] ?? new JArray())
@@ -384,7 +389,6 @@ namespace GameServer
 					resp["added_cards"] = NewCards(d, Contents, (string)resp["reward_container_id"]);
 					break;
 				case "kill_enemy":               // the rewards' contents are in the client's config; the client tells the rest with its own commands
-				case "guild_collect_bonus_gift": // the same: reward ids only
 				case "report_cheat":             // kept in Commands only
 					break;
 				default: return false;

@@ -24,6 +24,9 @@ namespace GameServer
 		public List<string> Invites = new List<string>();         // guild ids that invited this player
 		public List<string> JoinRequests = new List<string>();    // guild ids this player asked to join
 		public string KickedBy;                                   // name of who kicked this player, until guild_reset
+		public long GuildDay;                                     // the day (World.Today) that these guild counts are of:
+		public int GiftPoints, GiftCollections, Donations;        // gift points from donations, gift boxes collected, boosters given
+		public long NextBoosterRequest, NextMessageAll;           // when the guild cooldowns end (unix seconds)
 		public string Subscription;                               // gem subscription offer id, if bought
 		public bool SubscriptionCollect;
 		public long SubscriptionEnd;
@@ -102,7 +105,9 @@ namespace GameServer
 				case "v1/guild/get": return GuildOf(p);
 				case "v1/guild/getmembers": return new Reply(new JArray(Members(r.Get("guild")).Select(m => Member(m))));
 				case "v1/guild/getguilds": return new Reply(new JArray(Guilds.Values.Where(g => string.IsNullOrEmpty(r.Get("name")) || ((string)g["name"]).Contains(r.Get("name"))).Select(Summary)));
-				case "v1/guild/getinvitableplayers": return new Reply(new JArray(Players.Values.Where(o => o.GuildId == null && o != p && !(bool)o.Data["blockInvites"]).Select(o => Member(o, false))));
+				case "v1/guild/getinvitableplayers": return new Reply(new JArray(Players.Values.Where(o => o.GuildId == null && o != p && !(bool)o.Data["blockInvites"]
+					&& ((string)o.Data["name"] ?? "").IndexOf(r.Get("name") ?? "", StringComparison.OrdinalIgnoreCase) >= 0 && (int)o.Data["fameLevel"] >= int.Parse(r.Get("famelevel") ?? "0")
+					&& (string.IsNullOrEmpty(r.Get("language")) || (string)o.Data["language"] == r.Get("language"))).Select(o => Member(o, false))));
 				case "v1/guild/getmessagesguild": return new Reply(p.GuildId != null && GuildChat.ContainsKey(p.GuildId) ? GuildChat[p.GuildId] : new JArray());
 				case "v1/guildwars/get":
 				case "v1/guildwars/geteventdata": return new Reply(WarData(p));
@@ -237,7 +242,7 @@ namespace GameServer
 
 		JObject Member(PlayerRecord o, bool withPosition = true)
 		{
-			var m = new JObject { ["playerId"] = o.Id, ["name"] = o.Data["name"], ["fameLevel"] = o.Data["fameLevel"], ["arenaScore"] = o.Pit["score"], ["language"] = o.Data["language"], ["giftPoints"] = 0 };
+			var m = new JObject { ["playerId"] = o.Id, ["name"] = o.Data["name"], ["fameLevel"] = o.Data["fameLevel"], ["arenaScore"] = o.Pit["score"], ["language"] = o.Data["language"], ["giftPoints"] = Today(o).GiftPoints };
 			if (withPosition) m["position"] = o.Data["guildPosition"] ?? "Member";
 			return m;
 		}
@@ -247,6 +252,14 @@ namespace GameServer
 			var s = (JObject)g.DeepClone();
 			s["membersCount"] = Members((string)g["id"]).Count();
 			return s;
+		}
+
+		/// <summary>The player's guild counts of today: a new day (at the intervals' end, midnight) starts them at 0.</summary>
+		static PlayerRecord Today(PlayerRecord p)
+		{
+			long day = (long)(DateTime.UtcNow - DateTime.UnixEpoch).TotalDays;
+			if (p.GuildDay != day) { p.GuildDay = day; p.GiftPoints = p.GiftCollections = p.Donations = 0; }
+			return p;
 		}
 
 		Reply GuildOf(PlayerRecord p)
@@ -260,8 +273,9 @@ namespace GameServer
 			return new Reply(new JObject
 			{
 				["playerGuild"] = Summary(Guilds[p.GuildId]), ["booster_requests"] = Guilds[p.GuildId]["boosterCardRequests"] ?? new JArray(), ["members"] = members, ["arenaScore"] = members.Sum(m => (int)m["arenaScore"]),
-				["active_guild_members"] = members.Count, ["seconds_to_next_booster_card_request"] = 0, ["seconds_to_next_donations_interval"] = SecondsToMidnight,
-				["remaining_donations"] = 5, ["seconds_to_next_message_all"] = 0, ["seconds_to_next_gift_points_interval"] = SecondsToMidnight, ["gift_collections"] = 0,
+				["active_guild_members"] = members.Count, ["seconds_to_next_booster_card_request"] = Math.Max(0, p.NextBoosterRequest - Now), ["seconds_to_next_donations_interval"] = SecondsToMidnight,
+				["remaining_donations"] = Math.Max(0, Price("guild_donate_booster_card", "donations", null, "donations") - Today(p).Donations), ["seconds_to_next_message_all"] = Math.Max(0, p.NextMessageAll - Now),
+				["seconds_to_next_gift_points_interval"] = SecondsToMidnight, ["gift_collections"] = Today(p).GiftCollections,
 			});
 		}
 
@@ -410,6 +424,7 @@ namespace GameServer
 						["accessType"] = a["accessType"] ?? "Open", ["arenaScore"] = 0, ["members"] = new JArray(), ["messages"] = new JArray(), ["joinRequests"] = new JArray(), ["lateDeclarer"] = false,
 					};
 					Guilds[(string)guild["id"]] = guild;
+					Add(d, "gold", -Price(cmd, "gold", null)); // Costs: the gold a guild costs
 					p.GuildId = (string)guild["id"];
 					d["guildId"] = p.GuildId;
 					d["guildPosition"] = "Leader";
@@ -424,10 +439,11 @@ namespace GameServer
 				case "guild_send_chat_message":
 					if (p.GuildId == null) break;
 					if (!GuildChat.ContainsKey(p.GuildId)) GuildChat[p.GuildId] = new JArray();
-					GuildChat[p.GuildId].Add(new JObject { ["id"] = NewId(), ["timestamp"] = Now, ["guildId"] = p.GuildId, ["message"] = a["message"], ["data"] = a["data"], ["playerName"] = d["name"], ["playerId"] = p.Id });
+					GuildChat[p.GuildId].Add(new JObject { ["id"] = NewId(), ["timestamp"] = Now * 1000, ["guildId"] = p.GuildId, ["message"] = a["message"], ["data"] = a["data"], ["playerName"] = d["name"], ["playerId"] = p.Id });
 					break;
 				case "guild_request_booster_card":
 					resp["id"] = NewId();
+					p.NextBoosterRequest = Now + Price(cmd, "seconds", null); // Costs: the seconds between requests
 					if (p.GuildId != null && Guilds.ContainsKey(p.GuildId))
 						List(Guilds[p.GuildId], "boosterCardRequests").Add(new JObject { ["id"] = resp["id"], ["chatTimeStamp"] = a["chat_time_stamp"], ["timeStamp"] = Now, ["element"] = a["element"], ["playerId"] = p.Id, ["donations"] = new JArray() });
 					break;

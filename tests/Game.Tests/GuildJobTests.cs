@@ -196,6 +196,8 @@ public class GuildJobTests
 
 	static Guild Create(string name)
 	{
+		lock (World) World.Players[Session.Instance.PlayerId].Data["gold"] = Guilds.createGuildCost; // its price, here and on the server
+		Session.Instance.Player.Gold = Guilds.createGuildCost;
 		bool created = false;
 		Guilds.CreateGuild(new Guild(name) { motto = "Howl" }, () => created = true);
 		Until(() => created);

@@ -1,0 +1,292 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static StartHelpers;
+using static GuildJobTests;
+
+// The guild jobs of issue 20 from the start's own buttons: making and managing a guild, its members, the live chat, message all,
+// and the gift box.
+[Collection("Engine")]
+public class GuildStartTests
+{
+	static GuildController Guilds { get { return GuildController.Instance; } }
+	static GuildUI UI { get { return GuildUI.Instance; } }
+	static GuildInfoUI Info { get { return GuildUI.Instance.guildInfo; } }
+	static World World { get { return Server.World; } }
+	static string Me { get { return Session.Instance.PlayerId; } }
+
+	// G6: on the join screen the create tab opens a blank guild; create is refused without a name (a blank one typed too); with
+	// one the guild is made on the server, its price spent there and here, and the new guild asks for players to invite.
+	[Fact]
+	public void CreateAGuild()
+	{
+		Boot(() =>
+		{
+			int cost = Guilds.createGuildCost;
+			lock (World) World.Players[Me].Data["gold"] = cost + 100;
+			Session.Instance.Player.Gold = cost + 100;
+			OpenGuild("JoinGuild");
+			Click(UI.joinGuildTabs, "CreateGuildTab");
+			Until(() => Info.SM.CurrentState == "CreateGuild");
+			Click(Info.editNameIcon);
+			Type("   ");
+			Click(Info.createGuildElements, "CreateButton");
+			Assert.Equal("GUILD_GIVE_YOUR_GUILD_A_NAME".Localise(), Box());
+			Click(Info.editNameIcon);
+			Type("Wolves");
+			Assert.Equal("Wolves", Info.title.text);
+			Click(Info.createGuildElements, "CreateButton");
+			Until(() => Info.SM.CurrentState == "InvitePlayers");
+			Assert.Equal("OpenGuild", UI.SM.CurrentState);
+			Assert.Equal(100, Session.Instance.Player.Gold);
+			lock (World)
+			{
+				Assert.Equal(1, World.Commands.Count(c => (string)c["cmd"] == "guild_create"));
+				Assert.Equal(100, (int)World.Players[Me].Data["gold"]);
+				Assert.Equal("Wolves", (string)World.Guilds[World.Players[Me].GuildId]["name"]);
+				Assert.Equal("Leader", (string)World.Players[Me].Data["guildPosition"]);
+			}
+		});
+	}
+
+	// G7: the leader's manage button, the motto pencil (typed), the access and minimum fame arrows, then save: the server's guild
+	// has them, and the next opening shows them.
+	[Fact]
+	public void EditTheGuild()
+	{
+		Boot(() =>
+		{
+			Leader();
+			OpenGuild("GuildHub");
+			Click(Info.guildHubElements, "ManageButton");
+			Until(() => Info.SM.CurrentState == "Manage");
+			Click(Info.gameObject, "EditMotto");
+			Type("Howl");
+			Click(Info.gameObject, "NextAccessType");
+			Click(Info.gameObject, "NextMinFame");
+			Click(Info.gameObject, "NextMinFame");
+			Assert.Equal("3+", Info.minFameLevel.text);
+			Click(Info.saveButton);
+			Until(() => Info.SM.CurrentState == "GuildHub");
+			Sent("guild_edit");
+			lock (World)
+			{
+				Assert.Equal("Howl", (string)World.Guilds["g1"]["motto"]);
+				Assert.Equal("Approval", (string)World.Guilds["g1"]["accessType"]);
+				Assert.Equal(2, (int)World.Guilds["g1"]["minFameLevel"]);
+			}
+			Reopen("GuildHub");
+			Assert.Equal("Howl", Info.motto.text);
+			Assert.Equal(EGuildAccess.Approval, Guilds.PlayerGuild.accessType);
+		});
+	}
+
+	// G10: in Manage, a member's row opens the member panel; its promote button makes them an elder, demote a member again, and
+	// kick takes them out of the guild, on the server and in the list.
+	[Fact]
+	public void PromoteDemoteAndKickAMember()
+	{
+		Boot(() =>
+		{
+			Leader();
+			OpenGuild("GuildHub");
+			Click(Info.guildHubElements, "ManageButton");
+			Until(() => Info.SM.CurrentState == "Manage");
+			Row("p2").OnTapMember();
+			GuildMemberInfo panel = Info.memberInfo;
+			Until(() => Info.memberInfoElements.activeSelf && panel.PromoteButton.gameObject.activeSelf);
+			Assert.False(panel.demoteButton.gameObject.activeSelf);
+			Click(panel.PromoteButton.gameObject);
+			Until(() => Position("p2") == "Elder" && panel.demoteButton.gameObject.activeSelf);
+			Click(panel.demoteButton.gameObject);
+			Until(() => Position("p2") == "Member" && !panel.demoteButton.gameObject.activeSelf);
+			Click(panel.kickButton.gameObject);
+			Until(() => Info.guildMemberList.GetComponentsInChildren<GuildMemberButton>().Length == 1);
+			lock (World) Assert.Null(World.Players["p2"].GuildId);
+			Assert.False(Info.memberInfoElements.activeSelf);
+		});
+	}
+
+	// G12: the chat tab's say button, a line typed: it shows at once on the sayer's chat through the chat server; a second one too;
+	// opened again, the chat's history holds both.
+	[Fact]
+	public void TwoChatLinesSaidAndSeen()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			OpenGuild("GuildHub");
+			Click(Info.chatButton.gameObject);
+			foreach (string line in new[] { "hello guild", "raid at nine" })
+			{
+				Click(Info.saySomethingButton.gameObject);
+				Type(line);
+				Until(() => Lines().Contains(line));
+			}
+			Assert.Equal(new[] { "hello guild", "raid at nine" }, Lines());
+			Until(() => { lock (World) return World.GuildChat.ContainsKey("g1") && World.GuildChat["g1"].Count == 2; });
+			Reopen("GuildHub");
+			Click(Info.chatButton.gameObject);
+			Until(() => Lines().Length == 2);
+			Assert.Equal(new[] { "hello guild", "raid at nine" }, Lines());
+		});
+	}
+
+	// G13: the leader's message-all button, a message typed: the server keeps it and starts the cooldown; after the pull that the
+	// chat's signal brings, a second tap is refused with the time left.
+	[Fact]
+	public void MessageAllThenRefusedWhileCoolingDown()
+	{
+		Boot(() =>
+		{
+			Leader();
+			OpenGuild("GuildHub");
+			Click(Info.chatButton.gameObject); // joined to the chat, as a pull signal needs
+			Click(Info.messageAllButton);
+			int pulls = Server.Requests.Count(r => r.Path == "v1/guild/get");
+			Type("Raid at nine");
+			Assert.Equal("Raid at nine", (string)Sent("guild_message_all")["message"]);
+			Until(() => Server.Requests.Count(r => r.Path == "v1/guild/get") > pulls && !ConnectingUI.Instance.IsShowing());
+			Example.Run(2);
+			Assert.Equal("GUILD_MESSAGE_ALL_SENT_CONFIRMATION".Localise(), Box());
+			Assert.True(Guilds.SecondsToNextMessageAll > 3000);
+			Click(Info.messageAllButton);
+			Assert.StartsWith(string.Format("GUILD_MESSAGE_ALL_COOLDOWN".Localise(), TimeSpan.Zero).Substring(0, 5), Box());
+			lock (World)
+			{
+				Assert.Equal("Raid at nine", (string)((JArray)World.Guilds["g1"]["messages"]).Single()["content"]);
+				Assert.True(World.Players[Me].NextMessageAll > DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3000);
+			}
+		});
+	}
+
+	// G15-G17: opening the chat collects the two boosters given to the player's request (the donors named), and its rows' donate
+	// buttons then give them to two guildmates; their gift points fill the gift box, which the next opening shows ready; a tap
+	// gives its 100 gold.
+	[Fact]
+	public void GiftBoxCollectedOnceDonationsFillIt()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2", "p3");
+			Func<string, JObject> given = id => new JObject { ["boosterId"] = "fire_booster", ["playerId"] = id, ["collected"] = false };
+			var requests = new JArray(Request("r0", Me, given("p2"), given("p3")), Request("r2", "p2"), Request("r3", "p3"));
+			lock (World) World.Guilds["g1"]["boosterCardRequests"] = requests;
+			OpenGuild("GuildHub");
+			int boosters = Session.Instance.Player.FeederCards.Count;
+			Click(Info.chatButton.gameObject);
+
+			Until(() => Session.Instance.Player.FeederCards.Count == boosters + 2);
+			Assert.Equal(new[] { "Bree", "Bree" }, Info.boosterDonorList.GetComponentsInChildren<Text>(true).Select(t => t.text));
+			Info.CloseDonateBoosterWindow(); // its close button
+			Example.Run(1);
+			Assert.False(Info.giftCollectButton.interactable);
+			foreach (string asker in new[] { "p2", "p3" })
+			{
+				Until(() => Info.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().Any(r => r.BoosterRequest.Request.playerId == asker && r.CanDonateTo()));
+				Click(Info.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().Single(r => r.BoosterRequest.Request.playerId == asker).donateButton.gameObject);
+				Assert.False(MessageBoxManager.Instance.IsShowingMessage());
+				Info.donateBoosterList.GetComponentInChildren<Button>().onClick.Invoke();
+				Until(() => World.Commands.Count(c => (string)c["cmd"] == "guild_donate_booster_card") == (asker == "p2" ? 1 : 2));
+			}
+			lock (World) Assert.Equal(2, World.Players[Me].GiftPoints);
+			Reopen("GuildHub");
+			Click(Info.chatButton.gameObject);
+			Until(() => Info.giftCollectButton.interactable);
+			Assert.Equal(3, Guilds.BoosterDonationsLeft);
+			int gold = Session.Instance.Player.Gold;
+			Click(Info.giftCollectButton.gameObject);
+			Assert.Equal(gold + 100, Session.Instance.Player.Gold);
+			Sent("guild_collect_bonus_gift");
+			Reopen("GuildHub");
+			Click(Info.chatButton.gameObject);
+			Example.Run(2);
+			Assert.False(Info.giftCollectButton.interactable);
+			Assert.Equal(1, Guilds.GiftCollections);
+		});
+	}
+
+	static JObject Request(string id, string asker, params JObject[] donations)
+	{
+		return new JObject { ["id"] = id, ["playerId"] = asker, ["element"] = "Fire", ["donations"] = new JArray(donations), ["timeStamp"] = 0, ["chatTimeStamp"] = 0 };
+	}
+
+	/// <summary>The device's player leads g1, with p2 a member.</summary>
+	static void Leader()
+	{
+		OtherGuild("g1", "Ravens", Me, "p2");
+		lock (World) World.Players[Me].Data["guildPosition"] = "Leader";
+	}
+
+	/// <summary>Taps the guild on the map and waits for that state of the guild screen (GuildUI's, else its GuildInfoUI's).</summary>
+	static void OpenGuild(string state)
+	{
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+		Until(() => (UI.SM.CurrentState == state || Info.SM.CurrentState == state) && !ConnectingUI.Instance.IsShowing());
+		Example.Run(2);
+	}
+
+	/// <summary>Closes the guild screen with its back button and opens it again.</summary>
+	static void Reopen(string state)
+	{
+		UI.SM.SendEvent("Quit");
+		Until(() => UI.SM.CurrentState == "Inactive");
+		Example.Run(2);
+		OpenGuild(state);
+	}
+
+	/// <summary>Taps the button on that part (or on its child of that name).</summary>
+	static void Click(GameObject part, string child = null)
+	{
+		part.GetComponentsInChildren<Button>(true).Single(b => child == null ? b.gameObject == part : b.gameObject.name == child).onClick.Invoke();
+		Example.Run(1);
+	}
+
+	/// <summary>Types into the keyboard the last tap opened and closes it with done.</summary>
+	static void Type(string text)
+	{
+		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TouchScreenKeyboardWrapper.Instance);
+		keyboard.text = text;
+		keyboard.active = false;
+		keyboard.done = true;
+		Example.Run(1);
+	}
+
+	/// <summary>The text of the message box shown (waiting for one), which is then closed with its button.</summary>
+	static string Box()
+	{
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Example.Run(1); // its buttons are made on its first frame
+		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>();
+		string text = box.BoxData.message();
+		box.GetComponentsInChildren<Button>().Last().onClick.Invoke();
+		Until(() => !MessageBoxManager.Instance.IsShowingMessage());
+		return text;
+	}
+
+	static GuildMemberButton Row(string id)
+	{
+		return Info.guildMemberList.GetComponentsInChildren<GuildMemberButton>().Single(r => r.GuildMember.playerId == id);
+	}
+
+	static string Position(string id)
+	{
+		lock (World) return (string)World.Players[id].Data["guildPosition"];
+	}
+
+	/// <summary>The lines of the chat tab, in order.</summary>
+	static string[] Lines()
+	{
+		return Info.chatHistoryItems.GetComponentsInChildren<GuildChatElement>().Select(e => e.message.text).ToArray();
+	}
+
+	static void Boot(Action job)
+	{
+		Play("GuildStartTests", job);
+	}
+}
