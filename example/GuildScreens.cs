@@ -201,6 +201,7 @@ public static partial class Example
 		infoUI.guildDuel = null;
 		ui.guildInfo = infoUI;
 		Blank(ui, 0);
+		Clicks(ui.backButton.gameObject, ui.Back);
 		Clicks(Child(ui.joinGuildTabs, "CreateGuildTab"), () => ui.SM.SendEvent("CreateGuild"));
 		go.SetActive(true);
 		GuildWarScreen(prefabs, duel);

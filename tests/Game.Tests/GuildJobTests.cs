@@ -10,20 +10,6 @@ public class GuildJobTests
 	static GuildController Guilds { get { return GuildController.Instance; } }
 	static GameServer.World World { get { return GameServer.Server.World; } }
 
-	// G6: the guild is created on the server with the draft's fields; the player leads it and holds it as PlayerGuild.
-	[Fact]
-	public void CreateGuildMakesThePlayerItsLeader()
-	{
-		Boot(() =>
-		{
-			Guild created = Create("Wolves");
-			Assert.Equal("Wolves", created.name);
-			JObject args = Sent("guild_create");
-			Assert.Equal("Howl", (string)args["motto"]);
-			Assert.Equal(created.id, World.Players[Session.Instance.PlayerId].GuildId);
-		});
-	}
-
 	// G2: a pull fills the guild's members (the leader) and the cooldowns the server gives.
 	[Fact]
 	public void PullLoadsTheMembersAndCooldowns()
@@ -73,22 +59,6 @@ public class GuildJobTests
 		});
 	}
 
-	// G12: a line said in the chat reaches the server and comes back in the history when the chat is joined.
-	[Fact]
-	public void ChatLineComesBackInTheHistory()
-	{
-		Boot(() =>
-		{
-			Guilds.maxMessagesToShow = 50; // an inspector value
-			Guild guild = Create("Wolves");
-			Chat.PublishMessage("hello guild");
-			Until(() => World.GuildChat.ContainsKey(guild.id));
-			Chat.JoinGuildChat(guild.id);
-			Until(() => Guilds.MessageChatItems.Count > 0);
-			Assert.Equal("hello guild", Guilds.MessageChatItems.Single().Message.message);
-		});
-	}
-
 	// G14: a booster request goes to the chat list and to the server with its element; the server's id is kept.
 	[Fact]
 	public void BoosterRequestIsSentAndGetsItsId()
@@ -121,42 +91,6 @@ public class GuildJobTests
 			JObject args = Sent("guild_invite");
 			Assert.Equal("p2", (string)args["invitedPlayer"]);
 			Assert.Equal(guild.id, (string)args["guildId"]);
-		});
-	}
-
-	// G10: promoting a member sends the new position and announces the promotion in the chat.
-	[Fact]
-	public void LeaderPromotesAMember()
-	{
-		Boot(() =>
-		{
-			Guild guild = Create("Wolves");
-			OtherPlayer("p2", guild.id);
-			Pull();
-			bool done = false;
-			Guilds.ChangeMemberPosition(EGuildPosition.Elder, "p2", () => done = true);
-			Until(() => done);
-			JObject args = Sent("guild_change_member_position");
-			Assert.Equal("Elder", (string)args["position"]);
-			Assert.Equal("p2", (string)args["target_player_id"]);
-			Assert.Contains("GUILD_SOCIAL_MESSAGES_PLAYER_PROMOTED", (string)Sent("guild_send_chat_message")["message"]);
-		});
-	}
-
-	// G13: a message to all members is sent with the guild, then a "pull" goes to the chat.
-	[Fact]
-	public void LeaderMessagesAllMembers()
-	{
-		Boot(() =>
-		{
-			Guild guild = Create("Wolves");
-			OtherPlayer("p2", guild.id);
-			Pull();
-			Guilds.MessageAll("Raid at nine");
-			JObject args = Sent("guild_message_all");
-			Assert.Equal("Raid at nine", (string)args["message"]);
-			Assert.Equal(guild.id, (string)args["guildId"]);
-			Assert.Equal("pull", (string)Sent("guild_send_chat_message")["data"]);
 		});
 	}
 

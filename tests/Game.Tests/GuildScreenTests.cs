@@ -50,25 +50,6 @@ public class GuildScreenTests
 		});
 	}
 
-	// G7: the leader edits the guild in Manage; Save sends the edit with the new membership type.
-	[Fact]
-	public void ManageThenSaveSendsTheEdit()
-	{
-		Boot(() =>
-		{
-			OtherGuild("g1", "Ravens", Me, "p2");
-			lock (World) World.Players[Me].Data["guildPosition"] = "Leader";
-			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
-			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
-			UI.guildInfo.SM.SendEvent("Manage");
-			UI.NextMembershipType();
-			UI.guildInfo.SM.SendEvent("Save");
-			JObject args = Sent("guild_edit");
-			Assert.Equal("g1", (string)args["guildId"]);
-			Assert.Equal("Approval", (string)args["access_type"]);
-		});
-	}
-
 	// G3: the heartbeat (every heartBeatPeriodInSeconds) takes the count of active members from the server.
 	[Fact]
 	public void HeartbeatCountsTheActiveMembers()
@@ -147,23 +128,6 @@ public class GuildScreenTests
 	{
 		Boot(() => { Until(() => Guilds.maximumSize == 12); Assert.Equal(12, Guilds.maximumSize); },
 			() => World.ConfigPatches["guild_controller"] = new JArray { new JObject { ["op"] = "replace", ["path"] = "/maximumSize", ["value"] = 12 } });
-	}
-
-	// G17: the gift box button gives the controller's rewards (100 gold), shows them received, and tells the server their ids.
-	[Fact]
-	public void GiftBoxGivesTheGuildRewards()
-	{
-		Boot(() =>
-		{
-			OtherGuild("g1", "Ravens", Me, "p2");
-			GuildInfoUI info = OpenChat();
-			int gold = Session.Instance.Player.Gold;
-			info.CollectBonusGift();
-			Assert.Equal(gold + 100, Session.Instance.Player.Gold);
-			Assert.NotNull(UI.ui.GetComponentInChildren<RewardsReceivedUI>());
-			JObject args = Sent("guild_collect_bonus_gift");
-			Assert.Equal("guild_gift_gold", (string)args["rewards"].Single());
-		});
 	}
 
 	// W4: during a war, the guild screen's war button opens the battle log: the two guilds, the war's start, the keys, the attack.

@@ -146,7 +146,6 @@ public class GuildStartTests
 		{
 			Leader();
 			OpenGuild("GuildHub");
-			Click(Info.chatButton.gameObject); // joined to the chat, as a pull signal needs
 			Click(Info.messageAllButton);
 			int pulls = Server.Requests.Count(r => r.Path == "v1/guild/get");
 			Type("Raid at nine");
@@ -156,9 +155,10 @@ public class GuildStartTests
 			Assert.Equal("GUILD_MESSAGE_ALL_SENT_CONFIRMATION".Localise(), Box());
 			Assert.True(Guilds.SecondsToNextMessageAll > 3000);
 			Click(Info.messageAllButton);
-			Assert.StartsWith(string.Format("GUILD_MESSAGE_ALL_COOLDOWN".Localise(), TimeSpan.Zero).Substring(0, 5), Box());
+			Assert.Equal("GUILD_MESSAGE_ALL_COOLDOWN".Localise(), Box()); // the start's text has no place for the time left
 			lock (World)
 			{
+				Assert.Equal(1, World.Commands.Count(c => (string)c["cmd"] == "guild_message_all"));
 				Assert.Equal("Raid at nine", (string)((JArray)World.Guilds["g1"]["messages"]).Single()["content"]);
 				Assert.True(World.Players[Me].NextMessageAll > DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3000);
 			}
@@ -180,7 +180,6 @@ public class GuildStartTests
 			OpenGuild("GuildHub");
 			int boosters = Session.Instance.Player.FeederCards.Count;
 			Click(Info.chatButton.gameObject);
-
 			Until(() => Session.Instance.Player.FeederCards.Count == boosters + 2);
 			Assert.Equal(new[] { "Bree", "Bree" }, Info.boosterDonorList.GetComponentsInChildren<Text>(true).Select(t => t.text));
 			Info.CloseDonateBoosterWindow(); // its close button
@@ -192,7 +191,7 @@ public class GuildStartTests
 				Click(Info.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().Single(r => r.BoosterRequest.Request.playerId == asker).donateButton.gameObject);
 				Assert.False(MessageBoxManager.Instance.IsShowingMessage());
 				Info.donateBoosterList.GetComponentInChildren<Button>().onClick.Invoke();
-				Until(() => World.Commands.Count(c => (string)c["cmd"] == "guild_donate_booster_card") == (asker == "p2" ? 1 : 2));
+				Until(() => { lock (World) return World.Commands.Count(c => (string)c["cmd"] == "guild_donate_booster_card") == (asker == "p2" ? 1 : 2); });
 			}
 			lock (World) Assert.Equal(2, World.Players[Me].GiftPoints);
 			Reopen("GuildHub");
@@ -202,7 +201,8 @@ public class GuildStartTests
 			int gold = Session.Instance.Player.Gold;
 			Click(Info.giftCollectButton.gameObject);
 			Assert.Equal(gold + 100, Session.Instance.Player.Gold);
-			Sent("guild_collect_bonus_gift");
+			Assert.NotNull(UI.ui.GetComponentInChildren<RewardsReceivedUI>());
+			Assert.Equal("guild_gift_gold", (string)Sent("guild_collect_bonus_gift")["rewards"].Single());
 			Reopen("GuildHub");
 			Click(Info.chatButton.gameObject);
 			Example.Run(2);
@@ -234,7 +234,7 @@ public class GuildStartTests
 	/// <summary>Closes the guild screen with its back button and opens it again.</summary>
 	static void Reopen(string state)
 	{
-		UI.SM.SendEvent("Quit");
+		Click(UI.backButton.gameObject);
 		Until(() => UI.SM.CurrentState == "Inactive");
 		Example.Run(2);
 		OpenGuild(state);
