@@ -159,7 +159,9 @@ public static partial class Example
 		info.AddComponent<StateLog>();
 		GuildInfoUI infoUI = info.AddComponent<GuildInfoUI>();
 		infoUI.guildUI = ui;
-		infoUI.guildMemberButtonPrefab = Part<GuildMemberButton>(prefabs, "GuildMemberButton").gameObject;
+		GuildMemberButton memberButton = Part<GuildMemberButton>(prefabs, "GuildMemberButton");
+		memberButton.button.onClick.AddPersistentListener(memberButton.OnTapMember); // wired in the prefab: each row's tap opens that member
+		infoUI.guildMemberButtonPrefab = memberButton.gameObject;
 		infoUI.guildInviteButtonPrefab = Part<GuildInviteButton>(prefabs, "GuildInviteButton").gameObject;
 		infoUI.requestBoosterButtonPrefab = Part<GuildBoosterButton>(prefabs, "GuildBoosterButton").gameObject;
 		infoUI.requestBoosterButtonPrefab.AddComponent<Button>();

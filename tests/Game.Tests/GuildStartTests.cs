@@ -97,7 +97,7 @@ public class GuildStartTests
 			OpenGuild("GuildHub");
 			Click(Info.guildHubElements, "ManageButton");
 			Until(() => Info.SM.CurrentState == "Manage");
-			Row("p2").OnTapMember();
+			Click(Row("p2").button.gameObject);
 			GuildMemberInfo panel = Info.memberInfo;
 			Until(() => Info.memberInfoElements.activeSelf && panel.PromoteButton.gameObject.activeSelf);
 			Assert.False(panel.demoteButton.gameObject.activeSelf);
