@@ -192,6 +192,13 @@ public static partial class Example
 			game.CameraPrefab = Prefab(prefabs, "Camera", typeof(Camera), typeof(Animator), typeof(GameCamera));
 			GameCamera view = game.CameraPrefab.GetComponent<GameCamera>();
 			view.PlayCardStaticTime = view.PreActionStaticTime = -1f;
+			CoinTossParts(game.CoinTossSequence);
 		}, typeof(Game), typeof(SynchronizedGame));
+	}
+
+	// A PvP battle's coin toss: its backdrop is the button that dismisses the shown result and starts the round.
+	static void CoinTossParts(CoinTossSequence toss)
+	{
+		toss.BG.gameObject.AddComponent<Button>().onClick.AddListener(toss.Dismiss);
 	}
 }

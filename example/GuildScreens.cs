@@ -22,6 +22,7 @@ public static partial class Example
 		// The guild duel's arena (a config resource of its own, as the dungeons are).
 		c.dungeon = Content<PVPDungeon>("GuildDuelDungeon");
 		SetConfigId(c.dungeon, "guild_duel");
+		DuelContent(c);
 		c.memberStars = new[] { new Sprite(), new Sprite(), new Sprite(), new Sprite() };
 
 		// One booster (feeder card) to give and get in the guild, and the reward row that shows one.
@@ -153,6 +154,7 @@ public static partial class Example
 		duelUI.guildDuelMemberButtonPrefab = Part<GuildDuelMemberButton>(prefabs, "GuildDuelMemberButton").gameObject;
 		duelUI.guildWarBattleMemberButtonPrefab = Part<GuildWarBattleMemberButton>(prefabs, "GuildWarBattleMemberButton").gameObject;
 		Blank(duelUI, 0);
+		DonatedHeroPanel(duelUI.donatedArchetypeUI);
 		infoUI.guildDuelPrefab = duel;
 		Blank(infoUI, 0);
 		infoUI.duelButton.AddComponent<Button>();
@@ -224,5 +226,25 @@ public static partial class Example
 		var t = new List<FsmTransition>();
 		for (int i = 0; i < edges.Length; i += 2) t.Add(T(edges[i], edges[i + 1]));
 		return new FsmState(name, t.ToArray());
+	}
+
+	// The duel's arena: one difficulty's level and reward offsets (as a dungeon's), its scene and the duel's team of one.
+	static void DuelContent(GuildController guilds)
+	{
+		guilds.dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
+		guilds.dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
+		guilds.sceneName = "dungeon_01";
+		guilds.partySize = 1;
+		// A guildmate's team holds the second hero too: its combatant fights with the starting hero's attack.
+		HireHero.combatantPrefab = Fighter(ContentRoot, "Hero2Fighter", ArchetypeManager.Instance.initialArchetype.combatantPrefab.CardPrefabs[0].GetComponent<Card>());
+	}
+
+	// The borrowed-hero panel of the team choice: the lent hero's team item with its hero tile.
+	static void DonatedHeroPanel(DonatedArchetypeUI panel)
+	{
+		NewHeroTeamItem item = panel.teamItem;
+		item.HeroDetails = HeroItem("DonatedHero");
+		item.HeroDetails.transform.SetParent(item.transform, false);
+		Blank(item, 0);
 	}
 }

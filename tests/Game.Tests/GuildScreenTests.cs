@@ -432,4 +432,81 @@ public class GuildScreenTests
 	{
 		Play("GuildScreenTests", job, before);
 	}
+
+	// G18: a duel with a guildmate (two heroes against the player's one) fought to its result from the team choice's battle button; the duel's line goes to the guild chat.
+	[Fact]
+	public void DuelFoughtToItsResultSaysSoInTheChat()
+	{
+		Boot(() =>
+		{
+			GuildDuelUI duel = DuelTeamChoice();
+			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null); // the hero tapped
+			duel.battleButton.onClick.Invoke();
+			Assert.Equal(DungeonFlow.EGameMode.GuildDuel, DungeonFlow.Instance.GameMode);
+			Fight();
+			JObject line = Sent("guild_send_chat_message");
+			string[] said = JArray.Parse((string)line["message"]).Select(x => (string)x).ToArray();
+			Assert.False(DungeonFlow.Instance.Success); // one hero (100 health, 20 a hit) against two
+			Assert.Equal("GUILD_SOCIAL_MESSAGE_DUEL_FAIL", said[0]);
+			Assert.Equal("Bree", said[2]);
+		});
+	}
+
+	// G18: the duel's battle button with no hero chosen is refused: the team-incomplete box, no battle.
+	[Fact]
+	public void DuelWithNoHeroChosenIsRefused()
+	{
+		Boot(() =>
+		{
+			GuildDuelUI duel = DuelTeamChoice();
+			duel.battleButton.onClick.Invoke();
+			Until(() => MessageBoxManager.Instance.IsShowingMessage());
+			Assert.Equal(DungeonFlow.EGameMode.Invalid, DungeonFlow.Instance.GameMode);
+		});
+	}
+
+	/// <summary>The duel with Bree (p2, two heroes) from the guild chat's duel button to the team choice.</summary>
+	static GuildDuelUI DuelTeamChoice()
+	{
+		OtherGuild("g1", "Ravens", Me, "p2");
+		Heroes("p2");
+		OpenChat();
+		UI.guildInfo.duelButton.GetComponent<Button>().onClick.Invoke();
+		GuildDuelUI duel = UI.guildInfo.guildDuel;
+		duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().OnTapMember();
+		Until(() => duel.SM.CurrentState == "ChooseTeam");
+		Example.Run(3);
+		return duel;
+	}
+
+	/// <summary>Runs the battle until its flow leaves the room: the intro starts the round; each hero whose turn comes plays the first card of
+	/// its hand on the first living foe; a death clip's event starts the celebration.</summary>
+	static void Fight()
+	{
+		Func<string> flow = () => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState;
+		Until(() => flow() == "Room" && Game.Instance != null);
+		bool introPlayed = false;
+		var dying = new System.Collections.Generic.HashSet<Performer>();
+		Until(() =>
+		{
+			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
+			{
+				introPlayed = true;
+				Game.Instance.IntroUI.StartGame();
+			}
+			CoinTossSequence toss = Game.Instance.CoinTossSequence;
+			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<Button>().onClick.Invoke(); // the shown toss tapped
+			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
+			var slot = hero && hero.Faction == 0 && hero.CardUI ? hero.CardUI.CardSlots.Find(s => s.CardUI) : null;
+			if (slot != null)
+			{
+				hero.TargetCombatant = Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0);
+				hero.SendMessage("UseCard", slot.CardUI.Card);
+			}
+			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
+				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
+					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
+			return flow() != "Room";
+		}, 60);
+	}
 }
