@@ -46,6 +46,7 @@ public static partial class Example
 
 		Build("CardSpeeds", null, go => go.GetComponent<CardSpeeds>().SecondsPerNotch = 1f, typeof(CardSpeeds));
 		Build("BattleCrescendoManager", null, null, typeof(BattleCrescendoManager));
+		CrescendoContent(prefabs);
 		Machine(DungeonFlow.Instance.gameObject, new Fsm
 		{
 			Name = "DungeonFlow",
@@ -200,5 +201,36 @@ public static partial class Example
 	static void CoinTossParts(CoinTossSequence toss)
 	{
 		toss.BG.gameObject.AddComponent<Button>().onClick.AddListener(toss.Dismiss);
+	}
+
+	// The crescendo of arena and war battles: an attack-up buff on every fighter, its level rising with the battle's turns (10% a level;
+	// level 1 from turn 2, level 2 from turn 4).
+	static void CrescendoContent(GameObject prefabs)
+	{
+		BattleCrescendoManager crescendo = BattleCrescendoManager.Instance;
+		crescendo.CrescendoBuff = AttackUpAbility(prefabs, "crescendo", "Crescendo", 10);
+		crescendo.AbilityLevelsAtTurns = new List<BattleCrescendoManager.AbilityLevelAtTurn>
+		{
+			new BattleCrescendoManager.AbilityLevelAtTurn { GameTurn = 2, AbilityLevel = 1 },
+			new BattleCrescendoManager.AbilityLevelAtTurn { GameTurn = 4, AbilityLevel = 2 },
+		};
+	}
+
+	// A passive ability whose performer gives its holder an attack-up effect, step percent more a level (the level-up data of that category).
+	static ArchetypeAbility AttackUpAbility(GameObject prefabs, string id, string category, float step)
+	{
+		ArchetypeAbility ability = SetConfigId(Child(prefabs, id).AddComponent<ArchetypeAbility>(), id);
+		ability.abilityName = id;
+		ability.abilityType = ArchetypeAbility.AbilityType.Passive;
+		ArchetypeAbilityPassiveBuff buff = SetConfigId(Child(prefabs, id + "_performer").AddComponent<ArchetypeAbilityPassiveBuff>(), id + "_performer");
+		GameObject effect = Child(buff.gameObject, "AttackUp");
+		effect.AddComponent<CombatantTargeting>().TargetMode = Targeting.ETargetMode.Self;
+		CombatantAttackUp up = effect.AddComponent<CombatantAttackUp>();
+		up.permanent = true;
+		up.levelUpData = new LevelUpData { category = category, b = step };
+		up.BuffTypes = new List<BuffType>();
+		up.ModifierTypes = new List<string>();
+		ability.performerPrefab = buff;
+		return ability;
 	}
 }

@@ -86,6 +86,7 @@ public static partial class Example
 		WithinTurnsBrag brag = Child(war.gameObject, "Brag").AddComponent<WithinTurnsBrag>();
 		brag.NumberOfTurns = 5;
 		war.eventBrag = brag;
+		WarBattleContent(c, war);
 		// One reward tier (ranks 1-10): 500 gold.
 		GuildWarEventRewardsTier tier = Child(ContentRoot, "WarTier").AddComponent<GuildWarEventRewardsTier>();
 		SetConfigId(tier, "war_tier_1");
@@ -246,5 +247,18 @@ public static partial class Example
 		item.HeroDetails = HeroItem("DonatedHero");
 		item.HeroDetails.transform.SetParent(item.transform, false);
 		Blank(item, 0);
+	}
+
+	// The war battle: its scene, and the battleground of the event's element: fire, a buff of 20 (two steps of the PassiveBuff level-up
+	// data), each fighter's attack up 10% a step.
+	static void WarBattleContent(GuildWarController c, GuildWarEvent war)
+	{
+		c.sceneName = "dungeon_01";
+		war.eventElement = Card.ECardElement.Fire;
+		war.elementBuff = 20;
+		c.elementalBuffs = new GuildWarController.ElementalAbilityDictionary();
+		c.elementalBuffs.Add(Card.ECardElement.Fire, AttackUpAbility(ContentRoot, "fire_battleground", "Battleground", 10));
+		Globals.Instance.levelUpData.Add(new LevelUpData { category = "PassiveBuff", b = 10 });
+		CardManager.Instance.BuffDirectionIcons = new[] { new Sprite(), new Sprite(), new Sprite() }; // a buffed card's arrow, up or down
 	}
 }

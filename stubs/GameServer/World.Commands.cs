@@ -85,6 +85,15 @@ namespace GameServer
 			var data = (JObject)War.DeepClone();
 			data["battleKeys"] = p.Data["battleKeys"]; data["signedUp"] = g != null && (bool)(g["signedUp"] ?? false);
 			data["archetype_requests"] = g == null ? new JArray() : List(g, "archetypeRequests"); data["seconds_to_archetype_request"] = 0;
+			// The player's filled loan, not yet used in a battle: the donor, holding only the lent hero.
+			var loan = g == null ? null : List(g, "archetypeRequests").FirstOrDefault(r => (string)r["requesterId"] == p.Id && !string.IsNullOrEmpty((string)r["archetypeId"]) && !(bool)(r["used"] ?? false));
+			PlayerRecord donor;
+			if (loan != null && Players.TryGetValue((string)loan["donorId"] ?? "", out donor))
+			{
+				var lent = (JObject)donor.Data.DeepClone();
+				lent["archetypes"] = new JArray(lent["archetypes"].Where(x => (string)x["id"] == (string)loan["archetypeId"]).ToList());
+				data["donor"] = lent; data["donor_id"] = donor.Id;
+			}
 			if (data["currentWar"] is JObject war) // the warring guilds and their members as the server keeps them
 			{
 				var ids = war["participants"].Select(x => (string)x["guildId"]).Where(Guilds.ContainsKey).ToList();

@@ -479,9 +479,9 @@ public class GuildScreenTests
 		return duel;
 	}
 
-	/// <summary>Runs the battle until its flow leaves the room: the intro starts the round; each hero whose turn comes plays the first card of
+	/// <summary>Runs the battle until its flow leaves the room: the intro starts the round and goes; each hero whose turn comes plays the first card of
 	/// its hand on the first living foe; a death clip's event starts the celebration.</summary>
-	static void Fight()
+	static void Fight(Action eachFrame = null)
 	{
 		Func<string> flow = () => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState;
 		Until(() => flow() == "Room" && Game.Instance != null);
@@ -492,10 +492,12 @@ public class GuildScreenTests
 			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
 			{
 				introPlayed = true;
-				Game.Instance.IntroUI.StartGame();
+				Game.Instance.IntroUI.StartGame(); // the intro clip's events: the round starts, the intro goes
+				Game.Instance.IntroUI.Disable();
 			}
 			CoinTossSequence toss = Game.Instance.CoinTossSequence;
 			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<Button>().onClick.Invoke(); // the shown toss tapped
+			if (eachFrame != null) eachFrame();
 			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
 			var slot = hero && hero.Faction == 0 && hero.CardUI ? hero.CardUI.CardSlots.Find(s => s.CardUI) : null;
 			if (slot != null)
@@ -508,5 +510,58 @@ public class GuildScreenTests
 					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
 			return flow() != "Room";
 		}, 60);
+	}
+
+	// W5: an attack on Cole (g2) with Bree's lent hero: every fighter has the fire battleground's 20% attack up and the crescendo's, 10% from
+	// turn 2 and 20% from turn 4; the lent hero takes the fallen hero's place; guild_war_battle_end tells the turns, the lent hero and no brag
+	// (failed: not within 5 turns) and the server's score for the result comes back.
+	[Fact]
+	public void WarBattleWithItsBuffsAndABorrowedHero()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			Heroes("p3");
+			Heroes("p2");
+			lock (World) ((JArray)World.Guilds["g1"]["archetypeRequests"]).Add(new JObject { ["timeStamp"] = 5, ["requesterId"] = Me, ["guildId"] = "g1",
+				["donorId"] = "p2", ["archetypeId"] = "second_archetype", ["used"] = false }); // Bree's answer to the player's request
+			GuildWarController.Instance.Pull(null);
+			Until(() => GuildWarController.Instance.Donor != null);
+			Example.Run(2); // the rebuilt battle log's screens start
+			war.attackButton.onClick.Invoke();
+			GuildDuelUI battle = war.battleUI;
+			Until(() => battle.SM.CurrentState == "ChooseOpponent");
+			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().OnTapMember();
+			Until(() => battle.SM.CurrentState == "ChooseTeam");
+			Example.Run(3);
+			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null);
+			battle.donatedArchetypeUI.button.onClick.Invoke();
+			battle.battleButton.onClick.Invoke();
+
+			var crescendo = new System.Collections.Generic.Dictionary<int, float>();
+			float battleground = -1;
+			Archetype lent = GuildWarController.Instance.Donor.Archetypes[0];
+			bool lentFought = false;
+			Fight(() =>
+			{
+				foreach (Combatant c in Game.Instance.Combatants.Where(c => c.CrescendoBuff != null))
+					crescendo[DungeonFlow.Instance.CurrentTurn] = c.CrescendoBuff.PercentageValue;
+				CombatantAttackUp up = Game.Instance.Combatants.SelectMany(c => c.GetActiveEffectsOfType<CombatantAttackUp>(false))
+					.FirstOrDefault(e => e.Ability && e.Ability.Id == "fire_battleground");
+				if (up) battleground = up.PercentageValue;
+				lentFought |= Game.Instance.Combatants.Any(c => c.Faction == 0 && c.Archetype == lent);
+			});
+			Assert.Equal(20, battleground);
+			Assert.Equal(10, crescendo[2]);
+			Assert.Equal(20, crescendo[4]);
+			Assert.True(lentFought);
+			JObject args = Sent("guild_war_battle_end");
+			Assert.Equal("p3", (string)args["opponentId"]);
+			Assert.Equal("second_archetype", (string)args["donated_archetype"]);
+			Assert.Equal(DungeonFlow.Instance.CurrentTurn, (int)args["turns"]);
+			Assert.True((int)args["turns"] >= 5); // two heroes one after the other against two: past the brag's 5 turns
+			Assert.Null(args["bragId"]);
+			Until(() => GuildWarController.Instance.currentBattlePlayerScore == ((bool)args["win"] ? 30 : 5));
+		}, () => { RunningWar(); lock (World) World.Costs["guild_war_battle_end"] = new JObject { ["win"] = new JObject { ["score"] = 30 }, ["lose"] = new JObject { ["score"] = 5 } }; });
 	}
 }
