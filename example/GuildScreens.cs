@@ -99,6 +99,7 @@ public static partial class Example
 		prize.basicReward.baseAmountOffset = 500;
 		tier.rewards.Add(prize);
 		typeof(GuildWarEvent).GetField("rewardTiers", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(war, new List<GuildWarEventRewardsTier> { tier });
+		RewardWheelContent(c, prize);
 		Engine.AddResource("GuildWarEvent", war.gameObject);
 		var onDemand = new OnDemandConfigResource();
 		onDemand.Initialise("GuildWarEvent", "guildwars", "war_event", "war_event", typeof(GuildWarEvent));
@@ -260,5 +261,37 @@ public static partial class Example
 		c.elementalBuffs.Add(Card.ECardElement.Fire, AttackUpAbility(ContentRoot, "fire_battleground", "Battleground", 10));
 		Globals.Instance.levelUpData.Add(new LevelUpData { category = "PassiveBuff", b = 10 });
 		CardManager.Instance.BuffDirectionIcons = new[] { new Sprite(), new Sprite(), new Sprite() }; // a buffed card's arrow, up or down
+	}
+
+	// The end-of-event reward wheel (GuildWarRewardWheelUI with its states), a slice per tier prize, the received-rewards popup and a
+	// description row per prize; the winners popup's top-guild rows and rewards button; the tier's prize id (500 gold).
+	static void RewardWheelContent(GuildWarController c, RewardContainer prize)
+	{
+		SetConfigId(prize, "war_tier_1_gold");
+		GuildWarEventPopUp popup = c.eventPopUpPrefab.GetComponent<GuildWarEventPopUp>();
+		popup.topWinnersPrefab = Part<GuildWarTopGuild>(ContentRoot, "TopGuild").gameObject;
+		popup.winnersRewardsButton.gameObject.AddComponent<UIDesaturate>();
+
+		GameObject go = Child(ContentRoot, "GuildWarRewardWheel");
+		go.AddComponent<RectTransform>();
+		Machine(go, Graph("GuildWarRewardWheel", new[] { new FsmState("Wheel", T("ShowRewardPopUp", "RewardPopUp")), new FsmState("RewardPopUp", T("Back", "Wheel")) }));
+		go.AddComponent<StateLog>();
+		GuildWarRewardWheelUI ui = go.AddComponent<GuildWarRewardWheelUI>();
+		ui.ui = Child(go, "Dimmer");
+		ui.ui.AddComponent<Button>(); // tapped: the wheel closes
+		ui.wheel = Child(go, "Wheel").AddComponent<SpinningWheel>();
+		for (int i = 0; i < 4; i++) ui.wheel.slices.Add(Child(ui.wheel.gameObject, "Slice"));
+		ui.wheel.animationCurveStarting = ui.wheel.animationCurveKeepSpinning = ui.wheel.animationCurveStopping = AnimationCurve.Linear(0, 0, 1, 1);
+		ui.wheel.startNumSpins = ui.wheel.continueNumSpins = ui.wheel.stopNumSpins = 1;
+		ui.wheel.startTotalTime = ui.wheel.continueTotalTime = ui.wheel.stopTotalTime = 1;
+		ui.spinButton = Child(go, "Spin").AddComponent<Button>();
+		ui.spinButton.gameObject.AddComponent<UIDesaturate>();
+		RewardsReceivedUI received = Part<RewardsReceivedUI>(go, "RewardPopUp");
+		GameObject row = Child(received.gameObject, "Rewards");
+		received.ownRewardCollection.RewardContainers.Add(6, new RewardCollection.RewardContainer { Container = row, Layout = row.AddComponent<HorizontalLayoutGroup>() });
+		ui.rewardPopUp = received;
+		ui.rewardDescriptionPrefab = Prefab(ContentRoot, "GuildWarRewardDescription", typeof(RectTransform), typeof(GuildWarRewardDescription));
+		Blank(ui, 0);
+		c.rewardWheelUIPrefab = go;
 	}
 }

@@ -389,6 +389,10 @@ namespace GameServer
 					resp["request_timestamp"] = ask["timeStamp"];
 					break;
 				case "guild_war_event_spin_wheel":
+					// The player's spins left (War's playerScore): one fewer a spin; none left, no spin.
+					var spins = War["playerScore"] as JObject;
+					if (spins != null && !(bool)(resp["success"] = (int)spins["numSpinsRemaining"] > 0)) break;
+					if (spins != null) spins["numSpinsRemaining"] = (int)spins["numSpinsRemaining"] - 1;
 					Pick(resp, cmd, new JObject { ["reward_container_id"] = null }, "");
 					resp["added_cards"] = NewCards(d, Contents, (string)resp["reward_container_id"]);
 					break;

@@ -564,4 +564,37 @@ public class GuildScreenTests
 			Until(() => GuildWarController.Instance.currentBattlePlayerScore == ((bool)args["win"] ? 30 : 5));
 		}, () => { RunningWar(); lock (World) World.Costs["guild_war_battle_end"] = new JObject { ["win"] = new JObject { ["score"] = 30 }, ["lose"] = new JObject { ["score"] = 5 } }; });
 	}
+
+	// W11: after the event, its winners popup shows at the start; its rewards button opens the wheel of the guild's tier (a row per prize);
+	// the spin button spins it, the server picks the tier's 500 gold and counts the spin, the wheel stops and the gold is given and shown.
+	[Fact]
+	public void WinnersPopupSpinsTheRewardWheel()
+	{
+		Boot(() =>
+		{
+			Until(() => Popup != null && Popup.SM.CurrentState == "WinnersAnnounced" && Popup.winnersAnnouncedPopUp.activeSelf);
+			Popup.winnersRewardsButton.onClick.Invoke();
+			GuildWarRewardWheelUI wheel = GuildWarController.Instance.RewardWheelUIInstance.GetComponent<GuildWarRewardWheelUI>();
+			Example.Run(2);
+			Assert.Equal(1, wheel.rewardDescriptions.childCount);
+			int gold = Session.Instance.Player.Gold;
+			wheel.spinButton.onClick.Invoke();
+			Sent("guild_war_event_spin_wheel");
+			Until(() => wheel.SM.CurrentState == "RewardPopUp");
+			Assert.False(wheel.wheel.IsSpinning());
+			Assert.Equal(gold + 500, Session.Instance.Player.Gold);
+			Assert.Equal(1, wheel.rewardPopUp.ownRewardCollection.RewardContainers[6].Container.transform.childCount);
+			lock (World) Assert.Equal(0, (int)World.War["playerScore"]["numSpinsRemaining"]);
+		}, () =>
+		{
+			AnnouncedWar();
+			lock (World)
+			{
+				World.War = new JObject { ["previousGuildWarEvent"] = "war_event", ["secondsToAnnounceWinners"] = -1, ["rank"] = 0, ["rankWithinGuild"] = 0,
+					["eventWinners"] = new JArray { new JObject { ["id"] = "g1", ["name"] = "Ravens", ["rank"] = 0, ["score"] = 50 } },
+					["ranks"] = new JArray { new JObject { ["id"] = "me", ["rank"] = 0, ["remainingSpins"] = 1, ["totalSpins"] = 1 } }, ["playerScore"] = new JObject { ["numSpinsRemaining"] = 1 } };
+				World.Rewards["guild_war_event_spin_wheel"] = new JObject { [""] = new JObject { ["reward_container_id"] = "war_tier_1_gold" } };
+			}
+		});
+	}
 }
