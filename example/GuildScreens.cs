@@ -230,7 +230,7 @@ public static partial class Example
 		return new FsmState(name, t.ToArray());
 	}
 
-	// The duel's arena: one difficulty's level and reward offsets (as a dungeon's), its scene and the duel's team of one.
+	// The duel's arena: its level and reward offsets per difficulty (none, as a dungeon's), its scene and the duel's team of one.
 	static void DuelContent(GuildController guilds)
 	{
 		guilds.dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
@@ -263,7 +263,7 @@ public static partial class Example
 		CardManager.Instance.BuffDirectionIcons = new[] { new Sprite(), new Sprite(), new Sprite() }; // a buffed card's arrow, up or down
 	}
 
-	// The end-of-event reward wheel (GuildWarRewardWheelUI with its states), a slice per tier prize, the received-rewards popup and a
+	// The end-of-event reward wheel (GuildWarRewardWheelUI with its states), four slices the tier's prizes fill, the received-rewards popup and a
 	// description row per prize; the winners popup's top-guild rows and rewards button; the tier's prize id (500 gold).
 	static void RewardWheelContent(GuildWarController c, RewardContainer prize)
 	{

@@ -433,7 +433,8 @@ public class GuildScreenTests
 		Play("GuildScreenTests", job, before);
 	}
 
-	// G18: a duel with a guildmate (two heroes against the player's one) fought to its result from the team choice's battle button; the duel's line goes to the guild chat.
+	// G18: a duel with a guildmate (two heroes against the player's one) fought to its result from the team choice's battle button; the
+	// duel's line goes to the guild chat.
 	[Fact]
 	public void DuelFoughtToItsResultSaysSoInTheChat()
 	{
@@ -512,7 +513,7 @@ public class GuildScreenTests
 		}, 60);
 	}
 
-	// W5: an attack on Cole (g2) with Bree's lent hero: every fighter has the fire battleground's 20% attack up and the crescendo's, 10% from
+	// W5: an attack on p3 (g2) with the hero Bree (p2) lent: every fighter has the fire battleground's 20% attack up and the crescendo's, 10% from
 	// turn 2 and 20% from turn 4; the lent hero takes the fallen hero's place; guild_war_battle_end tells the turns, the lent hero and no brag
 	// (failed: not within 5 turns) and the server's score for the result comes back.
 	[Fact]
@@ -561,7 +562,8 @@ public class GuildScreenTests
 			Assert.Equal(DungeonFlow.Instance.CurrentTurn, (int)args["turns"]);
 			Assert.True((int)args["turns"] >= 5); // two heroes one after the other against two: past the brag's 5 turns
 			Assert.Null(args["bragId"]);
-			Until(() => GuildWarController.Instance.currentBattlePlayerScore == ((bool)args["win"] ? 30 : 5));
+			Assert.False((bool)args["win"]);
+			Until(() => GuildWarController.Instance.currentBattlePlayerScore == 5); // the server's score for a lost battle
 		}, () => { RunningWar(); lock (World) World.Costs["guild_war_battle_end"] = new JObject { ["win"] = new JObject { ["score"] = 30 }, ["lose"] = new JObject { ["score"] = 5 } }; });
 	}
 
