@@ -22,6 +22,7 @@ public static partial class Example
 		// The guild duel's arena (a config resource of its own, as the dungeons are).
 		c.dungeon = Content<PVPDungeon>("GuildDuelDungeon");
 		SetConfigId(c.dungeon, "guild_duel");
+		DuelContent(c);
 		c.memberStars = new[] { new Sprite(), new Sprite(), new Sprite(), new Sprite() };
 
 		// One booster (feeder card) to give and get in the guild, and the reward row that shows one.
@@ -108,6 +109,7 @@ public static partial class Example
 		WithinTurnsBrag brag = Child(war.gameObject, "Brag").AddComponent<WithinTurnsBrag>();
 		brag.NumberOfTurns = 5;
 		war.eventBrag = brag;
+		WarBattleContent(c, war);
 		// One reward tier (ranks 1-10): 500 gold.
 		GuildWarEventRewardsTier tier = Child(ContentRoot, "WarTier").AddComponent<GuildWarEventRewardsTier>();
 		SetConfigId(tier, "war_tier_1");
@@ -120,6 +122,7 @@ public static partial class Example
 		prize.basicReward.baseAmountOffset = 500;
 		tier.rewards.Add(prize);
 		typeof(GuildWarEvent).GetField("rewardTiers", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(war, new List<GuildWarEventRewardsTier> { tier });
+		RewardWheelContent(c, prize);
 		Engine.AddResource("GuildWarEvent", war.gameObject);
 		var onDemand = new OnDemandConfigResource();
 		onDemand.Initialise("GuildWarEvent", "guildwars", "war_event", "war_event", typeof(GuildWarEvent));
@@ -178,6 +181,7 @@ public static partial class Example
 		duelUI.guildDuelMemberButtonPrefab = Part<GuildDuelMemberButton>(prefabs, "GuildDuelMemberButton").gameObject;
 		duelUI.guildWarBattleMemberButtonPrefab = Part<GuildWarBattleMemberButton>(prefabs, "GuildWarBattleMemberButton").gameObject;
 		Blank(duelUI, 0);
+		DonatedHeroPanel(duelUI.donatedArchetypeUI);
 		infoUI.guildDuelPrefab = duel;
 		// The member panel of Manage: a member's details with the promote, demote and kick buttons.
 		infoUI.memberInfoElements = Child(info, "MemberInfoElements");
@@ -276,5 +280,70 @@ public static partial class Example
 		var t = new List<FsmTransition>();
 		for (int i = 0; i < edges.Length; i += 2) t.Add(T(edges[i], edges[i + 1]));
 		return new FsmState(name, t.ToArray());
+	}
+
+	// The duel's arena: its level and reward offsets per difficulty (none, as a dungeon's), its scene and the duel's team of one.
+	static void DuelContent(GuildController guilds)
+	{
+		guilds.dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
+		guilds.dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
+		guilds.sceneName = "dungeon_01";
+		guilds.partySize = 1;
+		// A guildmate's team holds the second hero too: its combatant fights with the starting hero's attack.
+		HireHero.combatantPrefab = Fighter(ContentRoot, "Hero2Fighter", ArchetypeManager.Instance.initialArchetype.combatantPrefab.CardPrefabs[0].GetComponent<Card>());
+	}
+
+	// The borrowed-hero panel of the team choice: the lent hero's team item with its hero tile.
+	static void DonatedHeroPanel(DonatedArchetypeUI panel)
+	{
+		NewHeroTeamItem item = panel.teamItem;
+		item.HeroDetails = HeroItem("DonatedHero");
+		item.HeroDetails.transform.SetParent(item.transform, false);
+		Blank(item, 0);
+	}
+
+	// The war battle: its scene, and the battleground of the event's element: fire, a buff of 20 (two steps of the PassiveBuff level-up
+	// data), each fighter's attack up 10% a step.
+	static void WarBattleContent(GuildWarController c, GuildWarEvent war)
+	{
+		c.sceneName = "dungeon_01";
+		war.eventElement = Card.ECardElement.Fire;
+		war.elementBuff = 20;
+		c.elementalBuffs = new GuildWarController.ElementalAbilityDictionary();
+		c.elementalBuffs.Add(Card.ECardElement.Fire, AttackUpAbility(ContentRoot, "fire_battleground", "Battleground", 10));
+		Globals.Instance.levelUpData.Add(new LevelUpData { category = "PassiveBuff", b = 10 });
+		CardManager.Instance.BuffDirectionIcons = new[] { new Sprite(), new Sprite(), new Sprite() }; // a buffed card's arrow, up or down
+	}
+
+	// The end-of-event reward wheel (GuildWarRewardWheelUI with its states), four slices the tier's prizes fill, the received-rewards popup and a
+	// description row per prize; the winners popup's top-guild rows and rewards button; the tier's prize id (500 gold).
+	static void RewardWheelContent(GuildWarController c, RewardContainer prize)
+	{
+		SetConfigId(prize, "war_tier_1_gold");
+		GuildWarEventPopUp popup = c.eventPopUpPrefab.GetComponent<GuildWarEventPopUp>();
+		popup.topWinnersPrefab = Part<GuildWarTopGuild>(ContentRoot, "TopGuild").gameObject;
+		popup.winnersRewardsButton.gameObject.AddComponent<UIDesaturate>();
+
+		GameObject go = Child(ContentRoot, "GuildWarRewardWheel");
+		go.AddComponent<RectTransform>();
+		Machine(go, Graph("GuildWarRewardWheel", new[] { new FsmState("Wheel", T("ShowRewardPopUp", "RewardPopUp")), new FsmState("RewardPopUp", T("Back", "Wheel")) }));
+		go.AddComponent<StateLog>();
+		GuildWarRewardWheelUI ui = go.AddComponent<GuildWarRewardWheelUI>();
+		ui.ui = Child(go, "Dimmer");
+		ui.ui.AddComponent<Button>(); // tapped: the wheel closes
+		ui.wheel = Child(go, "Wheel").AddComponent<SpinningWheel>();
+		for (int i = 0; i < 4; i++) ui.wheel.slices.Add(Child(ui.wheel.gameObject, "Slice"));
+		ui.wheel.animationCurveStarting = ui.wheel.animationCurveKeepSpinning = ui.wheel.animationCurveStopping = AnimationCurve.Linear(0, 0, 1, 1);
+		ui.wheel.startNumSpins = ui.wheel.continueNumSpins = ui.wheel.stopNumSpins = 1;
+		ui.wheel.startTotalTime = ui.wheel.continueTotalTime = ui.wheel.stopTotalTime = 1;
+		ui.spinButton = Child(go, "Spin").AddComponent<Button>();
+		ui.spinButton.gameObject.AddComponent<UIDesaturate>();
+		RewardsReceivedUI received = Part<RewardsReceivedUI>(go, "RewardPopUp");
+		GameObject row = Child(received.gameObject, "Rewards");
+		received.ownRewardCollection.RewardContainers.Add(6, new RewardCollection.RewardContainer { Container = row, Layout = row.AddComponent<HorizontalLayoutGroup>() });
+		ui.rewardPopUp = received;
+		ui.rewardDescriptionPrefab = Prefab(ContentRoot, "GuildWarRewardDescription", typeof(RectTransform), typeof(GuildWarRewardDescription));
+		Blank(ui, 0);
+		c.rewardWheelUIPrefab = go;
 	}
 }

@@ -396,4 +396,171 @@ public class GuildScreenTests
 	{
 		Play("GuildScreenTests", job, before);
 	}
+
+	// G18: a duel with a guildmate (two heroes against the player's one) fought to its result from the team choice's battle button; the
+	// duel's line goes to the guild chat.
+	[Fact]
+	public void DuelFoughtToItsResultSaysSoInTheChat()
+	{
+		Boot(() =>
+		{
+			GuildDuelUI duel = DuelTeamChoice();
+			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null); // the hero tapped
+			duel.battleButton.onClick.Invoke();
+			Assert.Equal(DungeonFlow.EGameMode.GuildDuel, DungeonFlow.Instance.GameMode);
+			Fight();
+			JObject line = Sent("guild_send_chat_message");
+			string[] said = JArray.Parse((string)line["message"]).Select(x => (string)x).ToArray();
+			Assert.False(DungeonFlow.Instance.Success); // one hero (100 health, 20 a hit) against two
+			Assert.Equal("GUILD_SOCIAL_MESSAGE_DUEL_FAIL", said[0]);
+			Assert.Equal("Bree", said[2]);
+		});
+	}
+
+	// G18: the duel's battle button with no hero chosen is refused: the team-incomplete box, no battle.
+	[Fact]
+	public void DuelWithNoHeroChosenIsRefused()
+	{
+		Boot(() =>
+		{
+			GuildDuelUI duel = DuelTeamChoice();
+			duel.battleButton.onClick.Invoke();
+			Until(() => MessageBoxManager.Instance.IsShowingMessage());
+			Assert.Equal(DungeonFlow.EGameMode.Invalid, DungeonFlow.Instance.GameMode);
+		});
+	}
+
+	/// <summary>The duel with Bree (p2, two heroes) from the guild chat's duel button to the team choice.</summary>
+	static GuildDuelUI DuelTeamChoice()
+	{
+		OtherGuild("g1", "Ravens", Me, "p2");
+		Heroes("p2");
+		OpenChat();
+		UI.guildInfo.duelButton.GetComponent<Button>().onClick.Invoke();
+		GuildDuelUI duel = UI.guildInfo.guildDuel;
+		duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().OnTapMember();
+		Until(() => duel.SM.CurrentState == "ChooseTeam");
+		Example.Run(3);
+		return duel;
+	}
+
+	/// <summary>Runs the battle until its flow leaves the room: the intro starts the round and goes; each hero whose turn comes plays the first card of
+	/// its hand on the first living foe; a death clip's event starts the celebration.</summary>
+	static void Fight(Action eachFrame = null)
+	{
+		Func<string> flow = () => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState;
+		Until(() => flow() == "Room" && Game.Instance != null);
+		bool introPlayed = false;
+		var dying = new System.Collections.Generic.HashSet<Performer>();
+		Until(() =>
+		{
+			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
+			{
+				introPlayed = true;
+				Game.Instance.IntroUI.StartGame(); // the intro clip's events: the round starts, the intro goes
+				Game.Instance.IntroUI.Disable();
+			}
+			CoinTossSequence toss = Game.Instance.CoinTossSequence;
+			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<Button>().onClick.Invoke(); // the shown toss tapped
+			if (eachFrame != null) eachFrame();
+			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
+			var slot = hero && hero.Faction == 0 && hero.CardUI ? hero.CardUI.CardSlots.Find(s => s.CardUI) : null;
+			if (slot != null)
+			{
+				hero.TargetCombatant = Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0);
+				hero.SendMessage("UseCard", slot.CardUI.Card);
+			}
+			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
+				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
+					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
+			return flow() != "Room";
+		}, 60);
+	}
+
+	// W5: an attack on p3 (g2) with the hero Bree (p2) lent: every fighter has the fire battleground's 20% attack up and the crescendo's, 10% from
+	// turn 2 and 20% from turn 4; the lent hero takes the fallen hero's place; guild_war_battle_end tells the turns, the lent hero and no brag
+	// (failed: not within 5 turns) and the server's score for the result comes back.
+	[Fact]
+	public void WarBattleWithItsBuffsAndABorrowedHero()
+	{
+		Boot(() =>
+		{
+			GuildWarUI war = OpenBattleLog();
+			Heroes("p3");
+			Heroes("p2");
+			lock (World) ((JArray)World.Guilds["g1"]["archetypeRequests"]).Add(new JObject { ["timeStamp"] = 5, ["requesterId"] = Me, ["guildId"] = "g1",
+				["donorId"] = "p2", ["archetypeId"] = "second_archetype", ["used"] = false }); // Bree's answer to the player's request
+			GuildWarController.Instance.Pull(null);
+			Until(() => GuildWarController.Instance.Donor != null);
+			Example.Run(2); // the rebuilt battle log's screens start
+			war.attackButton.onClick.Invoke();
+			GuildDuelUI battle = war.battleUI;
+			Until(() => battle.SM.CurrentState == "ChooseOpponent");
+			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().OnTapMember();
+			Until(() => battle.SM.CurrentState == "ChooseTeam");
+			Example.Run(3);
+			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null);
+			battle.donatedArchetypeUI.button.onClick.Invoke();
+			battle.battleButton.onClick.Invoke();
+
+			var crescendo = new System.Collections.Generic.Dictionary<int, float>();
+			float battleground = -1;
+			Archetype lent = GuildWarController.Instance.Donor.Archetypes[0];
+			bool lentFought = false;
+			Fight(() =>
+			{
+				foreach (Combatant c in Game.Instance.Combatants.Where(c => c.CrescendoBuff != null))
+					crescendo[DungeonFlow.Instance.CurrentTurn] = c.CrescendoBuff.PercentageValue;
+				CombatantAttackUp up = Game.Instance.Combatants.SelectMany(c => c.GetActiveEffectsOfType<CombatantAttackUp>(false))
+					.FirstOrDefault(e => e.Ability && e.Ability.Id == "fire_battleground");
+				if (up) battleground = up.PercentageValue;
+				lentFought |= Game.Instance.Combatants.Any(c => c.Faction == 0 && c.Archetype == lent);
+			});
+			Assert.Equal(20, battleground);
+			Assert.Equal(10, crescendo[2]);
+			Assert.Equal(20, crescendo[4]);
+			Assert.True(lentFought);
+			JObject args = Sent("guild_war_battle_end");
+			Assert.Equal("p3", (string)args["opponentId"]);
+			Assert.Equal("second_archetype", (string)args["donated_archetype"]);
+			Assert.Equal(DungeonFlow.Instance.CurrentTurn, (int)args["turns"]);
+			Assert.True((int)args["turns"] >= 5); // two heroes one after the other against two: past the brag's 5 turns
+			Assert.Null(args["bragId"]);
+			Assert.False((bool)args["win"]);
+			Until(() => GuildWarController.Instance.currentBattlePlayerScore == 5); // the server's score for a lost battle
+		}, () => { RunningWar(); lock (World) World.Costs["guild_war_battle_end"] = new JObject { ["win"] = new JObject { ["score"] = 30 }, ["lose"] = new JObject { ["score"] = 5 } }; });
+	}
+
+	// W11: after the event, its winners popup shows at the start; its rewards button opens the wheel of the guild's tier (a row per prize);
+	// the spin button spins it, the server picks the tier's 500 gold and counts the spin, the wheel stops and the gold is given and shown.
+	[Fact]
+	public void WinnersPopupSpinsTheRewardWheel()
+	{
+		Boot(() =>
+		{
+			Until(() => Popup != null && Popup.SM.CurrentState == "WinnersAnnounced" && Popup.winnersAnnouncedPopUp.activeSelf);
+			Popup.winnersRewardsButton.onClick.Invoke();
+			GuildWarRewardWheelUI wheel = GuildWarController.Instance.RewardWheelUIInstance.GetComponent<GuildWarRewardWheelUI>();
+			Example.Run(2);
+			Assert.Equal(1, wheel.rewardDescriptions.childCount);
+			int gold = Session.Instance.Player.Gold;
+			wheel.spinButton.onClick.Invoke();
+			Sent("guild_war_event_spin_wheel");
+			Until(() => wheel.SM.CurrentState == "RewardPopUp");
+			Assert.False(wheel.wheel.IsSpinning());
+			Assert.Equal(gold + 500, Session.Instance.Player.Gold);
+			Assert.Equal(1, wheel.rewardPopUp.ownRewardCollection.RewardContainers[6].Container.transform.childCount);
+			lock (World) Assert.Equal(0, (int)World.War["playerScore"]["numSpinsRemaining"]);
+		}, () =>
+		{
+			AnnouncedWar();
+			lock (World)
+			{
+				World.War = new JObject { ["previousGuildWarEvent"] = "war_event", ["secondsToAnnounceWinners"] = -1, ["rank"] = 0, ["rankWithinGuild"] = 0,
+					["eventWinners"] = new JArray { new JObject { ["id"] = "g1", ["name"] = "Ravens", ["rank"] = 0, ["score"] = 50 } },
+					["ranks"] = new JArray { new JObject { ["id"] = "me", ["rank"] = 0, ["remainingSpins"] = 1, ["totalSpins"] = 1 } }, ["playerScore"] = new JObject { ["numSpinsRemaining"] = 1 } };
+				World.Rewards["guild_war_event_spin_wheel"] = new JObject { [""] = new JObject { ["reward_container_id"] = "war_tier_1_gold" } };
+			}
+		});
+	}
 }
