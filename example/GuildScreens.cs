@@ -178,8 +178,13 @@ public static partial class Example
 		Machine(duel, Graph("GuildDuel", "ChooseOpponent", new string[0],
 			S("ChooseOpponent", "ChooseTeam", "ChooseTeam", "Back", "Inactive"), S("ChooseTeam", "Back", "ChooseOpponent")));
 		GuildDuelUI duelUI = duel.AddComponent<GuildDuelUI>();
-		duelUI.guildDuelMemberButtonPrefab = Part<GuildDuelMemberButton>(prefabs, "GuildDuelMemberButton").gameObject;
-		duelUI.guildWarBattleMemberButtonPrefab = Part<GuildWarBattleMemberButton>(prefabs, "GuildWarBattleMemberButton").gameObject;
+		// Member rows wired in the prefab: a row's tap picks that member.
+		GuildDuelMemberButton duelMember = Part<GuildDuelMemberButton>(prefabs, "GuildDuelMemberButton");
+		duelMember.button.onClick.AddPersistentListener(duelMember.OnTapMember);
+		duelUI.guildDuelMemberButtonPrefab = duelMember.gameObject;
+		GuildWarBattleMemberButton warMember = Part<GuildWarBattleMemberButton>(prefabs, "GuildWarBattleMemberButton");
+		warMember.gameObject.AddComponent<Button>().onClick.AddPersistentListener(warMember.OnTapMember);
+		duelUI.guildWarBattleMemberButtonPrefab = warMember.gameObject;
 		Blank(duelUI, 0);
 		DonatedHeroPanel(duelUI.donatedArchetypeUI);
 		infoUI.guildDuelPrefab = duel;

@@ -329,7 +329,7 @@ public class GuildScreenTests
 			UI.guildInfo.duelButton.GetComponent<Button>().onClick.Invoke();
 			GuildDuelUI duel = UI.guildInfo.guildDuel;
 			Assert.Equal("ChooseOpponent", duel.SM.CurrentState);
-			duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().OnTapMember();
+			duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().button.onClick.Invoke();
 			Until(() => duel.SM.CurrentState == "ChooseTeam");
 			Assert.Equal("Bree", Guilds.opponentPlayer.player.PlayerName);
 			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
@@ -350,7 +350,7 @@ public class GuildScreenTests
 			war.attackButton.onClick.Invoke();
 			GuildDuelUI battle = war.battleUI;
 			Until(() => battle.SM.CurrentState == "ChooseOpponent");
-			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().OnTapMember();
+			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().GetComponent<Button>().onClick.Invoke();
 			Until(() => battle.SM.CurrentState == "ChooseTeam");
 			Assert.Equal("p3", Guilds.opponentPlayer.playerId);
 			Example.Run(3);
@@ -438,7 +438,7 @@ public class GuildScreenTests
 		OpenChat();
 		UI.guildInfo.duelButton.GetComponent<Button>().onClick.Invoke();
 		GuildDuelUI duel = UI.guildInfo.guildDuel;
-		duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().OnTapMember();
+		duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().button.onClick.Invoke();
 		Until(() => duel.SM.CurrentState == "ChooseTeam");
 		Example.Run(3);
 		return duel;
@@ -496,7 +496,7 @@ public class GuildScreenTests
 			war.attackButton.onClick.Invoke();
 			GuildDuelUI battle = war.battleUI;
 			Until(() => battle.SM.CurrentState == "ChooseOpponent");
-			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().OnTapMember();
+			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().GetComponent<Button>().onClick.Invoke();
 			Until(() => battle.SM.CurrentState == "ChooseTeam");
 			Example.Run(3);
 			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null);
