@@ -434,10 +434,9 @@ public class CardManagement : Singleton<CardManagement> {
         }
         
 
-        // Player.SwapCards receives the cards in drop-target, dragged order, not deck, collection
-        // order. The buttons are rewired only when it returns true, so a refused swap leaves the
-        // UI untouched.
-        if (Singleton<Session>.Instance.Player.SwapCards(Archetype, dropped_on.GetComponent<CardButton>().Card, dragged.GetComponent<CardButton>().Card)) {
+        // The buttons are rewired only when Player.SwapCards returns true, so a refused swap leaves
+        // the UI untouched.
+        if (Singleton<Session>.Instance.Player.SwapCards(Archetype, deck_card, collection_card)) {
             APPDebug.Log("Swapping " + dragged + " and " + dropped_on);
 
             deck_button.SetCard(collection_card);

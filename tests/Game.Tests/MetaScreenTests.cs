@@ -11,13 +11,15 @@ public class MetaScreenTests : IDisposable
 {
 	readonly string prefs = NewPrefs("MetaScreenTests");
 
-	// J19: in the deck screen, dropping a spare card on a deck card puts it in the hero's deck and sends the deck to the server.
+	// J19: in the deck screen, a spare card dropped on a deck card takes its place, and the deck card dragged back onto the spare one
+	// takes it back; each deck is sent to the server.
 	[Fact]
-	public void DroppingASpareCardOnTheDeckEquipsIt()
+	public void ADeckCardIsSwappedWithASpareOneBothWays()
 	{
 		Player player = Boot();
 		Card spare = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
 		CardManagement screen = CardManagement.Instance;
+		Func<string[]> serverDeck = () => { lock (Server.World) return Record().Data["archetypes"][0]["deck"].Select(x => (string)x).ToArray(); };
 
 		screen.Open();
 		Frames(3);
@@ -27,12 +29,18 @@ public class MetaScreenTests : IDisposable
 		Card replaced = deckButton.Card;
 		CardButton spareButton = screen.deckScreenCollectionList.GetComponentsInChildren<CardButton>().First(b => b.Card == spare);
 		spareButton.GetComponent<CardButtonDragAndDrop>().DropAction(spareButton.gameObject, deckButton.gameObject);
-		Frames(45);
+		Until(() => serverDeck().Contains(spare.PersistenceId));
 
 		Assert.Equal("Deck", screen.SM.CurrentState);
-		Assert.Contains(spare, player.Archetypes[0].Deck);
-		Assert.DoesNotContain(replaced, player.Archetypes[0].Deck);
-		Assert.Contains(spare.PersistenceId, Record().Data["archetypes"][0]["deck"].Select(x => (string)x));
+		Assert.Equal(new[] { spare }, player.Archetypes[0].Deck);
+		Assert.Equal(replaced, spareButton.Card);
+
+		deckButton.GetComponent<CardButtonDragAndDrop>().DropAction(deckButton.gameObject, spareButton.gameObject);
+		Until(() => serverDeck().Contains(replaced.PersistenceId));
+
+		Assert.Equal(new[] { replaced }, player.Archetypes[0].Deck);
+		Assert.Equal(spare, spareButton.Card);
+		Assert.Equal(new[] { replaced.PersistenceId }, serverDeck());
 	}
 
 	// J13: the tavern hires the hero on offer for its price once confirmed, then trains it a level for gold.
