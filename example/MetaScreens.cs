@@ -228,6 +228,8 @@ public static partial class Example
 			Child(b.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
 			b.gameObject.AddComponent<UIDesaturate>();
 		}
+		details.sellButton.onClick.AddListener(details.Sell); // the prefab's listeners
+		details.sellDupesButton.onClick.AddListener(details.SellDupes);
 		details.detailsElements = DetailsParts(details.detailsElements, details.gameObject);
 		RewardParts(details.rewardCollection);
 		details.rewardsPrefab = MetaPrefab("SaleRewards", typeof(RewardsReceivedUI));

@@ -150,29 +150,52 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal("Inactive", SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState);
 	}
 
-	// J16: a spare card sold from its details, once the sale is confirmed, leaves the collection and pays its gems and fragments.
+	// J16: of four spare copies, one sold from its details' sell button, and then the two duplicates of the three left (from the
+	// collection's duplicates, with the sell-duplicates button), each once the sale is confirmed, leave the collection and pay their
+	// gems and fragments.
 	[Fact]
-	public void ASoldCardPaysItsResale()
+	public void ACardAndItsDuplicatesAreSoldFromTheirDetails()
 	{
 		Player player = Boot();
 		lock (Server.World) Server.World.Costs["sell_card"] = new JObject { ["lunge"] = new JObject { ["gems"] = 5, ["fragments"] = 10 } };
-		Card spare = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		for (int i = 0; i < 4; i++) player.AddCardToCollection(Example.MetaCards[0], true);
 		int gems = player.Gems, fragments = player.Fragments;
 		CardManagement screen = CardManagement.Instance;
+		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>(true);
+		Action<Transform, Func<Card, bool>> tap = (list, which) => list.GetComponentsInChildren<CardButton>().First(b => which(b.Card)).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 
 		screen.Open();
 		Frames(3);
-		screen.SelectCard(spare);
+		screen.editDeckButton.onClick.Invoke();
 		Frames(3);
-		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>();
-		details.Sell(); // the sell button
+		tap(screen.deckScreenCollectionList, c => c.Id == "lunge"); // the one spare shown: the others are its duplicates
+		Frames(3);
+		Card sold = details.Card;
+		details.sellButton.onClick.Invoke();
 		Frames(3);
 		details.confirmSellButton.onClick.Invoke();
 		Until(() => player.Gems == gems + 5);
 
 		Assert.Equal(fragments + 10, player.Fragments);
-		Assert.DoesNotContain(spare, player.Collection);
-		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["id"] == spare.PersistenceId);
+		Assert.DoesNotContain(sold, player.Collection);
+
+		FrontEnd.Instance.activeRewardsReceivedUI.GetComponent<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
+		Frames(3);
+		Assert.Equal("Deck", screen.SM.CurrentState);
+		screen.backButton.onClick.Invoke();
+		screen.collectionButton.onClick.Invoke();
+		screen.duplicatesToggle.isOn = true;
+		Frames(3);
+		tap(screen.collectionScreenCollectionList, c => c.Id == "lunge" && c != sold);
+		Frames(3);
+		details.sellDupesButton.onClick.Invoke();
+		Frames(3);
+		details.confirmSellButton.onClick.Invoke();
+		Until(() => player.Gems == gems + 15);
+
+		Assert.Equal(fragments + 30, player.Fragments);
+		Assert.Single(player.Collection, c => c.Id == "lunge");
+		Assert.Single(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
 	// J3: the special offer bought (paid by this test) gives its bundle: its gold, told to the server as given rewards.
