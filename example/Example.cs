@@ -130,6 +130,7 @@ public static partial class Example
 		GuildScreens();
 		VisualScreens();
 		MapScreens();
+		TeamScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.

@@ -149,6 +149,7 @@ public static partial class Example
 		cards.RarityTextColors = new Color[cards.totalLevels.Count];
 		cards.resaleGemAmount = cards.totalLevels.Select(l => 5).ToList();
 		cards.resaleFragmentAmount = cards.totalLevels.Select(l => 10).ToList();
+		TeamContent(prefabs);
 		cards.CardTypeGraphics = new Sprite[Enum.GetValues(typeof(Card.ECardTypeIcon)).Length];
 		cards.PerkIcons = new Sprite[Enum.GetValues(typeof(Card.ECardEffect)).Length];
 		cards.ElementSprites = Enum.GetValues(typeof(Card.ECardElement)).Cast<object>().Select(e => new CardManager.ElementalSprites
@@ -298,5 +299,44 @@ public static partial class Example
 		HeroItem("Hero").transform.SetParent(go.transform, false);
 		go.GetComponent<TrainArchetypeDialog>().trainButton.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
 		return go;
+	}
+
+	/// <summary>A dungeon sequence after the first (whose team is fixed) for two heroes: its team window offers two places.</summary>
+	public static DungeonSequence TeamSequence;
+
+	// Its own dungeon of one room with the first dungeon's monster; open from the start.
+	static void TeamContent(GameObject prefabs)
+	{
+		Dungeon dungeon = Child(prefabs, "TeamDungeon").AddComponent<Dungeon>();
+		SetConfigId(dungeon, "team_dungeon");
+		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = prefabs.GetComponentsInChildren<Combatant>(true).First(c => c.name == "Monster") } } };
+		typeof(Dungeon).GetField("rooms", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dungeon, new List<DungeonBase.Room> { room });
+		dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
+		dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
+		dungeon.challengeValues = new[] { new DungeonBase.ChallengeValues(20, 50), new DungeonBase.ChallengeValues(20, 50), new DungeonBase.ChallengeValues(20, 50) };
+		TeamSequence = Child(prefabs, "TeamSequence").AddComponent<DungeonSequence>();
+		SetConfigId(TeamSequence, "team_sequence");
+		TeamSequence.dungeonSequenceName = "SEQUENCE_TEAM";
+		TeamSequence.dungeons = new List<DungeonBase> { dungeon };
+		TeamSequence.sceneName = sequence.sceneName;
+		TeamSequence.staminaCost = 1;
+		TeamSequence.singlePlayer = false; // two places
+		DungeonManager.Instance.dungeonSequences.Add(TeamSequence);
+	}
+
+	// Added to the frontend scene after the map's own pins: the team sequence's pin under its animated holder, and the dungeon
+	// screen's battle button (shown with the team window) wired to Battle as the prefab did.
+	static void TeamScreens()
+	{
+		GameObject pin = Child(Build("TeamPinHolder", null, null, typeof(Animator)), "TeamPin");
+		pin.SetActive(false);
+		DungeonSequenceLocation location = pin.AddComponent<DungeonSequenceLocation>();
+		Blank(location, 0);
+		location.dungeonSequence = TeamSequence;
+		location.PathTo.material = new Material((Shader)null);
+		pin.SetActive(true);
+		WorldMap.Instance.dungeonSequenceLocations.Add(location);
+		DungeonsUI dungeons = FrontEnd.Instance.dungeonsUI;
+		dungeons.battleButton.onClick.AddListener(dungeons.Battle);
 	}
 }

@@ -79,11 +79,11 @@ public class MetaScreenTests : IDisposable
 		Player player = Boot();
 		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
 
-		team.Show(DungeonFlow.EGameMode.Challenge, 1, player.Archetypes, null, new GameObject("Layout").AddComponent<RectTransform>());
+		team.Show(DungeonFlow.EGameMode.Challenge, 1, player.Archetypes, null, FrontEnd.Instance.dungeonsUI.TeamOrderLayout);
 		Frames(3);
 		team.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null);
 		team.SaveTeamOrder();
-		Frames(45);
+		Until(() => { lock (Server.World) return Record().Data["teamOrders"]["Challenge"] != null; });
 
 		Assert.Equal(player.Archetypes[0], team.SelectedTeam[0].Archetype);
 		Assert.Equal(player.Archetypes[0], player.TeamOrders[DungeonFlow.EGameMode.Challenge][0]);
@@ -290,6 +290,51 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(850, player.Gold);
 		Assert.Equal(0, hero.Abilities.Single(a => a.Id == "shield_wall").Level);
 		Assert.Equal(0, (int)Record().Data["archetypes"][0]["abilityLevels"]["shield_wall"]);
+	}
+
+	// J20: the team sequence's window offers two places; with the tavern's second hero hired, both heroes fill them, taps take them
+	// out and put them back in the other order, the battle button saves the order, and a second start shows it again.
+	[Fact]
+	public void ATeamOfTwoIsReorderedSavedAndShownOnASecondStart()
+	{
+		Player player = Boot();
+		player.Gold = 1000;
+		TavernUI.Instance.OpenHireScreen();
+		Frames(3);
+		TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
+		Frames(3);
+		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "hire this hero?": yes
+		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		Until(() => player.Archetypes.Count == 2);
+		string[] heroes = player.Archetypes.Select(a => a.Id).ToArray();
+		TeamOrderWindow team = OpenTeamWindow();
+
+		Assert.Equal(heroes, Team(team));
+		foreach (int i in new[] { 0, 1, 1, 0 })
+			team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>().Single(d => d.GetComponent<HeroCollectionItem>().Archetype.Id == heroes[i]).OnPointerClick(null);
+		Assert.Equal(heroes.Reverse(), Team(team));
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		Until(() => { lock (Server.World) return Record().Data["teamOrders"]["Campaign"]?.Select(x => (string)x).SequenceEqual(heroes.Reverse()) == true; });
+
+		Setup(prefs);
+		ToFrontEnd();
+		Assert.Equal(heroes.Reverse(), Team(OpenTeamWindow()));
+	}
+
+	// The team sequence's pin tapped on the map, and its dungeon's battle (the dungeon's tap): the team window.
+	static TeamOrderWindow OpenTeamWindow()
+	{
+		WorldMap.Instance.dungeonSequenceLocations.Single(l => l.dungeonSequence == Example.TeamSequence).OnClick(false);
+		Frames(2);
+		FrontEnd.Instance.dungeonsUI.Battle();
+		Frames(3);
+		return FrontEnd.Instance.teamOrderWindow;
+	}
+
+	// The heroes the team window's places show, in order.
+	static string[] Team(TeamOrderWindow team)
+	{
+		return team.TeamList.GetComponentsInChildren<NewHeroTeamItem>().Select(t => t.Archetype?.Id).ToArray();
 	}
 
 	// The new device's boot to the front end; gives the loaded player.
