@@ -29,6 +29,9 @@ public static partial class Example
 	/// <summary>The wildcard the crafting screen makes (common: two cards and 100 gold).</summary>
 	public static Wildcard CommonWildcard;
 
+	/// <summary>The wildcard the crafting screen makes from two common cards and 100 gold.</summary>
+	public static Wildcard UncommonWildcard;
+
 	/// <summary>The hero the tavern offers for hire.</summary>
 	public static Archetype HireHero;
 
@@ -114,6 +117,12 @@ public static partial class Example
 		{
 			new Crafting.RarityRequirement { rarity = Card.ECardRarity.Common, numCardsRequired = 2, baseCurrency = Globals.ECurrency.Gold, baseCost = 100 },
 		}, typeof(Crafting));
+		// The crafting screen crafts from one rarity lower: an uncommon wildcard from two common cards and gold.
+		UncommonWildcard = Child(prefabs, "UncommonWildcard").AddComponent<Wildcard>();
+		SetConfigId(UncommonWildcard, "uncommon_wildcard");
+		UncommonWildcard.rarity = Card.ECardRarity.Uncommon;
+		ConfigResourceManager.Instance.resources.Add(UncommonWildcard);
+		Crafting.Instance.craftingRequirements.Add(new Crafting.RarityRequirement { rarity = Card.ECardRarity.Uncommon, numCardsRequired = 2, baseCurrency = Globals.ECurrency.Gold, baseCost = 100 });
 
 		// The daily login calendar: 30 days, each a reward of 100 gold.
 		Reward gold = Child(prefabs, "LoginGold").AddComponent<Reward>();
@@ -176,6 +185,7 @@ public static partial class Example
 		deck.heroPrefab = HeroItem("HeroItem");
 		UpgradeScreen(deck.upgradeUI);
 		DetailsScreen(deck.cardDetails);
+		CraftingScreens(deck.cardDetails.GetComponentInChildren<CardDetails>(true));
 
 		TavernUI tavern = TavernUI.Instance;
 		Machine(tavern.gameObject, Graph("Tavern", new[] { new FsmState("Inactive"), new FsmState("HireScreen"), new FsmState("UpgradeScreen") },
@@ -338,5 +348,47 @@ public static partial class Example
 		WorldMap.Instance.dungeonSequenceLocations.Add(location);
 		DungeonsUI dungeons = FrontEnd.Instance.dungeonsUI;
 		dungeons.battleButton.onClick.AddListener(dungeons.Battle);
+	}
+
+	// The crafting screen with its steps' graph, and the duplicates panel that opens it (from the card details' "evolve more" button).
+	static void CraftingScreens(CardDetails details)
+	{
+		GameObject wildcard = MetaPrefab("WildcardTile", typeof(Button), typeof(UIDesaturate), typeof(RewardUI), typeof(WildcardButton));
+		Child(wildcard.GetComponent<WildcardButton>().amountLeft, "Count").AddComponent<TMPro.TextMeshProUGUI>();
+		Globals.Instance.wildcardRewardUIPrefab = wildcard;
+		CraftingUI crafting = Build("CraftingUI", Graph("CraftingUI", new[] { new FsmState("Inactive", T("Activate", "WCSelection")),
+			new FsmState("WCSelection", T("WCSelected", "CraftingOverview")), new FsmState("CraftingOverview", T("SelectCards", "CardsSelection"), T("Back", "WCSelection")),
+			new FsmState("CardsSelection", T("Back", "CraftingOverview")) }, T("Deactivate", "Inactive")), go =>
+		{
+			var ui = go.GetComponent<CraftingUI>();
+			ui.OwnedWCPrefab = MetaPrefab("OwnedWildcard", typeof(Button), typeof(OwnedWC));
+			foreach (GameObject layout in new[] { ui.UncommonOverviewLayout, ui.RareOverviewLayout, ui.SuperRareOverviewLayout })
+				for (int i = 0; i < 2; i++) Child(layout, "Slot");
+			ui.CraftingButton.gameObject.AddComponent<UIDesaturate>();
+			ui.ReadyButton.gameObject.AddComponent<UIDesaturate>();
+			ui.cardProxyPrefab = CardManagement.Instance.cardProxyPrefab;
+			ui.rewardsPopUpPrefab = details.rewardsPrefab;
+		}, typeof(CraftingUI)).GetComponent<CraftingUI>();
+
+		DuplicateEvolutionUI dupes = Build("DuplicateEvolutionUI", Panel("DuplicateEvolutionUI"), go =>
+		{
+			var ui = go.GetComponent<DuplicateEvolutionUI>();
+			ui.WildcardButtonPrefab = MetaPrefab("WaysButton", typeof(Button));
+			Tagged(ui.WildcardButtonPrefab, "Label");
+			DuplicateAvailabilityTabUI tab = MetaPrefab("AvailabilityTab", typeof(DuplicateAvailabilityTabUI)).GetComponent<DuplicateAvailabilityTabUI>();
+			tab.AvailabilityText = Tagged(tab.gameObject, "Text");
+			tab.ButtonText = Tagged(tab.AvailabilityButton.gameObject, "Label");
+			ui.AvailabilityTabPrefab = tab.gameObject;
+		}, typeof(DuplicateEvolutionUI)).GetComponent<DuplicateEvolutionUI>();
+		details.evolveMoreButton.onClick.AddListener(() => dupes.Open(details.detailsElements.cardButton));
+	}
+
+	// A text with its localisation tag.
+	static GameObject Tagged(GameObject parent, string name)
+	{
+		GameObject go = Child(parent, name);
+		go.AddComponent<TMPro.TextMeshProUGUI>();
+		go.AddComponent<TextTag>();
+		return go;
 	}
 }

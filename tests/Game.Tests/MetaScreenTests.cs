@@ -236,23 +236,55 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
 	}
 
-	// J17: crafting a common wildcard from two cards uses them up, charges its gold and adds the wildcard, here and on the server.
+	// J17: from a card's details, "evolve more" opens the duplicates panel, whose wildcards button opens the crafting screen: the
+	// uncommon wildcard needs two common cards, so with one the ready and craft buttons refuse; with two, crafting uses them up,
+	// charges its gold and adds the wildcard, here and on the server.
 	[Fact]
-	public void TwoCardsAreCraftedIntoAWildcard()
+	public void TwoCardsAreCraftedIntoAWildcardFromTheScreen()
 	{
 		Player player = Boot();
-		lock (Server.World) Server.World.Costs["craft_wildcard"] = new JObject { ["common_wildcard"] = new JObject { ["gold"] = 100 } };
+		lock (Server.World) Server.World.Costs["craft_wildcard"] = new JObject { ["uncommon_wildcard"] = new JObject { ["gold"] = 100 } };
 		player.Gold = 500;
-		var used = new System.Collections.Generic.List<Card> { player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>(), player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>() };
-		Frames(30);
+		player.AddCardToCollection(Example.MetaCards[0], true);
+		CardManagement screen = CardManagement.Instance;
+		CraftingUI crafting = CraftingUI.Instance;
+		Action chooseCards = () =>
+		{
+			Frames(3);
+			Tap(crafting.OwnedWCList.GetComponentsInChildren<OwnedWC>().Single(w => w.GetComponentInChildren<WildcardButton>().Card == Example.UncommonWildcard));
+			Tap(crafting.SelectCardsButton);
+			Frames(3);
+			foreach (CardButton card in crafting.CardsList.GetComponentsInChildren<CardButton>()) { Tap(card); Tap(card); }
+			Tap(crafting.ReadyButton);
+		};
 
-		Crafting.Instance.CraftWildcard(Example.CommonWildcard, used, new System.Collections.Generic.List<Wildcard>()); // the crafting screen's craft button
-		Until(() => player.Wildcards.Any(w => w.Id == "common_wildcard"));
+		screen.Open();
+		Frames(3);
+		screen.editDeckButton.onClick.Invoke();
+		Frames(3);
+		Tap(screen.deckScreenCollectionList.GetComponentsInChildren<CardButton>().Single());
+		Frames(3);
+		Tap(screen.cardDetails.GetComponentInChildren<CardDetails>().evolveMoreButton);
+		Frames(3);
+		Tap(UnityEngine.Object.FindObjectOfType<DuplicateEvolutionUI>().ButtonContainer.GetComponentsInChildren<UnityEngine.UI.Button>()[0]); // wildcards
+		chooseCards();
+		Assert.Equal("CardsSelection", crafting.SM.CurrentState);
+		Tap(crafting.backButton);
+		Tap(crafting.CraftingButton);
+		Frames(10);
+
+		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "craft_wildcard");
+		Assert.Single(player.Collection, c => c.Id == "lunge");
+
+		player.AddCardToCollection(Example.MetaCards[0], true);
+		Tap(crafting.backButton);
+		chooseCards();
+		Tap(crafting.CraftingButton);
+		Until(() => player.Wildcards.Any(w => w.Id == "uncommon_wildcard"));
 
 		Assert.Equal(400, player.Gold);
-		Assert.DoesNotContain(used[0], player.Collection);
-		Assert.DoesNotContain(used[1], player.Collection);
-		Assert.Equal(1, (int)Record().Data["wildcards"]["common_wildcard"]);
+		Assert.DoesNotContain(player.Collection, c => c.Id == "lunge");
+		Assert.Equal(1, (int)Record().Data["wildcards"]["uncommon_wildcard"]);
 		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
@@ -345,6 +377,12 @@ public class MetaScreenTests : IDisposable
 	}
 
 	static void Frames(int n) { Example.Run(n); }
+
+	// A tap on the object's button: a click event, which a hidden, disabled or greyed button ignores.
+	static void Tap(Component c)
+	{
+		UnityEngine.EventSystems.ExecuteEvents.Execute(c.gameObject, new UnityEngine.EventSystems.PointerEventData(null), UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+	}
 
 	public void Dispose()
 	{
