@@ -52,6 +52,11 @@ public static partial class Example
 			card.goldFeedingCostLevels.baseValue = 50;
 			MetaCards.Add(card);
 		}
+		// A legendary card and the super rare it merges from (an evolved one raises the legendary's evolution).
+		Card legend = MergeCard(prefabs, "legend", Card.ECardRarity.SSRare);
+		legend.RelevantSRConfigId = "legend_sr";
+		legend.evolutionLevels = new List<EvolutionLevel> { new EvolutionLevel() };
+		MergeCard(prefabs, "legend_sr", Card.ECardRarity.SuperRare).RelevantSSRConfigId = "legend";
 		Player player = prefabs.GetComponentInChildren<Player>(true);
 		player.maxSameCardsInDeck = 2;
 		player.archetypeLevelCaps.baseValue = 10;
@@ -186,6 +191,7 @@ public static partial class Example
 		UpgradeScreen(deck.upgradeUI);
 		DetailsScreen(deck.cardDetails);
 		CraftingScreens(deck.cardDetails.GetComponentInChildren<CardDetails>(true));
+		MergeScreen();
 
 		TavernUI tavern = TavernUI.Instance;
 		Machine(tavern.gameObject, Graph("Tavern", new[] { new FsmState("Inactive"), new FsmState("HireScreen"), new FsmState("UpgradeScreen") },
@@ -390,5 +396,34 @@ public static partial class Example
 		go.AddComponent<TMPro.TextMeshProUGUI>();
 		go.AddComponent<TextTag>();
 		return go;
+	}
+
+	// A card of that rarity (the game's config resource) for the legendary merge.
+	static Card MergeCard(GameObject prefabs, string id, Card.ECardRarity rarity)
+	{
+		Card card = Child(prefabs, id).AddComponent<Card>();
+		SetConfigId(card, id);
+		card.Title = id;
+		card.CardRarity = rarity;
+		card.CardSpeed = "Custom";
+		card.ChargeTurns = 1;
+		card.experienceLevels.baseValue = 100;
+		ConfigResourceManager.Instance.resources.Add(card);
+		return card;
+	}
+
+	// The legendary merge screen (opened by the card details' merge button) with its graph, and the card prefab it shows cards with.
+	static void MergeScreen()
+	{
+		Globals.Instance.cardPrefab = CardButtonPrefab();
+		Build("MergeLegendaryUI", Graph("MergeLegendaryUI", new[] { new FsmState("Inactive", T("Activate", "MergeOverview")),
+			new FsmState("MergeOverview", T("OpenCardsSelection", "CardsSelection"), T("ShowResult", "Result")), new FsmState("CardsSelection", T("Back", "MergeOverview")),
+			new FsmState("Result") }, T("Deactivate", "Inactive")), go =>
+		{
+			var ui = go.GetComponent<MergeLegendaryUI>();
+			ui.mergeButton.gameObject.AddComponent<UIDesaturate>();
+			ui.rewardPopUp.enabled = true;
+			RewardParts(ui.rewardPopUp.ownRewardCollection);
+		}, typeof(MergeLegendaryUI));
 	}
 }

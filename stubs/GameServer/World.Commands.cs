@@ -161,9 +161,14 @@ namespace GameServer
 					var stored = d["cards"].FirstOrDefault(c => (string)c["id"] == (string)upgraded["id"]);
 					if (stored != null) stored.Replace(upgraded); // the client sends the card as its preview left it
 					break;
-				case "merge_legendary_card":
-					resp["success"] = d["cards"].Any(c => (string)c["id"] == (string)a["legendary_id"]) && d["cards"].Any(c => (string)c["id"] == (string)a["sr_id"]);
-					if ((bool)resp["success"]) RemoveCards(d, new[] { (string)a["sr_id"] });
+				case "merge_legendary_card": // the legendary takes the evolution one below the super rare's, from level 0
+					var legendary = d["cards"].FirstOrDefault(c => (string)c["id"] == (string)a["legendary_id"]);
+					var sr = d["cards"].FirstOrDefault(c => (string)c["id"] == (string)a["sr_id"]);
+					resp["success"] = legendary != null && sr != null;
+					if (!(bool)resp["success"]) break;
+					legendary["evolutionLevel"] = Math.Max((int)legendary["evolutionLevel"], (int)sr["evolutionLevel"] - 1);
+					legendary["level"] = legendary["experience"] = 0;
+					RemoveCards(d, new[] { (string)a["sr_id"] });
 					break;
 				case "craft_wildcard":
 					RemoveCards(d, (a["used_cards"] ?? new JArray()).Select(c => (string)c["id"]));

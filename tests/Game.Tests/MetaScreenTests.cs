@@ -369,6 +369,42 @@ public class MetaScreenTests : IDisposable
 		return team.TeamList.GetComponentsInChildren<NewHeroTeamItem>().Select(t => t.Archetype?.Id).ToArray();
 	}
 
+	// J18: a player holding the legendary card and its super rare evolved twice: the legendary's details' merge button opens the
+	// merge screen with that super rare, and its merge button gives the legendary the evolution one below it and uses the super rare
+	// up, here and on the server.
+	[Fact]
+	public void ALegendaryIsMergedFromItsDetails()
+	{
+		Boot();
+		lock (Server.World)
+			foreach (var (id, evolution) in new[] { ("legend", 0), ("legend_sr", 2) })
+				((JArray)Record().Data["cards"]).Add(new JObject { ["configId"] = id, ["id"] = id + "-1", ["level"] = 0, ["experience"] = 0, ["evolutionLevel"] = evolution, ["evolutionResults"] = new JObject() });
+		Setup(prefs); // a second start loads them
+		ToFrontEnd();
+		Player player = Session.Instance.Player;
+		Card legend = player.Collection.Single(c => c.Id == "legend");
+		CardManagement screen = CardManagement.Instance;
+
+		screen.Open();
+		Frames(3);
+		Tap(screen.collectionButton);
+		Frames(3);
+		Tap(screen.collectionScreenCollectionList.GetComponentsInChildren<CardButton>().Single(b => b.Card == legend));
+		Frames(3);
+		Tap(screen.cardDetails.GetComponentInChildren<CardDetails>().mergeButton);
+		Frames(3);
+		Tap(MergeLegendaryUI.Instance.mergeButton);
+		Until(() => MergeLegendaryUI.Instance.SM.CurrentState == "Result");
+
+		Assert.Equal(1, legend.EvolutionLevel);
+		Assert.DoesNotContain(player.Collection, c => c.Id == "legend_sr");
+		lock (Server.World)
+		{
+			Assert.Equal(1, (int)Record().Data["cards"].Single(c => (string)c["id"] == "legend-1")["evolutionLevel"]);
+			Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "legend_sr");
+		}
+	}
+
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
