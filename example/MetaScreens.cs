@@ -320,12 +320,14 @@ public static partial class Example
 	/// <summary>A dungeon sequence after the first (whose team is fixed) for two heroes: its team window offers two places.</summary>
 	public static DungeonSequence TeamSequence;
 
-	// Its own dungeon of one room with the first dungeon's monster; open from the start.
+	// Its own dungeon of one room with its own monster (as the first dungeon's, of no family); open from the start.
 	static void TeamContent(GameObject prefabs)
 	{
 		Dungeon dungeon = Child(prefabs, "TeamDungeon").AddComponent<Dungeon>();
 		SetConfigId(dungeon, "team_dungeon");
-		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = prefabs.GetComponentsInChildren<Combatant>(true).First(c => c.name == "Monster") } } };
+		Combatant monster = Fighter(prefabs, "TeamMonster", Attack(prefabs, "team_monster_attack", 5));
+		monster.gameObject.AddComponent<HealthData>().baseValueOffset = 30;
+		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = monster } } };
 		typeof(Dungeon).GetField("rooms", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dungeon, new List<DungeonBase.Room> { room });
 		dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
 		dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
