@@ -1,6 +1,8 @@
-// The start's meta content and screens: the heroes' levels and health, a hero for hire with one card, a spare card, the card
-// manager (graphics table and element art) and sound slots, and the deck (CardManagement), tavern (TavernUI) and team
-// (TeamOrderWindow) screens with their parts and graphs. The starting hero's combatant and card come from Battle.cs.
+// The start's meta content and screens: the heroes' levels and health, a hero for hire with one card, a spare card, a legendary
+// card and its super rare, wildcards, the card manager (graphics table and element art) and sound slots, a dungeon sequence for
+// two heroes with its map pin, and the deck (CardManagement), tavern (TavernUI), team (TeamOrderWindow), crafting (CraftingUI,
+// opened from DuplicateEvolutionUI) and legendary merge (MergeLegendaryUI) screens with their parts and graphs. The starting
+// hero's combatant and card come from Battle.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +28,7 @@ public static partial class Example
 	/// <summary>The daily login's reward for every day: 100 gold.</summary>
 	public static RewardContainer LoginGold;
 
-	/// <summary>The wildcard the crafting screen makes (common: two cards and 100 gold).</summary>
+	/// <summary>The common wildcard (two cards and 100 gold); the crafting screen lists it but makes only higher rarities.</summary>
 	public static Wildcard CommonWildcard;
 
 	/// <summary>The wildcard the crafting screen makes from two common cards and 100 gold.</summary>
@@ -85,6 +87,7 @@ public static partial class Example
 		ArchetypeManager.Instance.archetypes.Add(HireHero);
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
 		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;
+		TeamContent(prefabs);
 
 		// The shop's wares: offers held by the shop, premium time by its manager, the wishing well with the content.
 		PremiumHour = Child(PremiumTime.Instance.gameObject, "PremiumHour").AddComponent<PremiumTimeItem>();
@@ -163,7 +166,6 @@ public static partial class Example
 		cards.RarityTextColors = new Color[cards.totalLevels.Count];
 		cards.resaleGemAmount = cards.totalLevels.Select(l => 5).ToList();
 		cards.resaleFragmentAmount = cards.totalLevels.Select(l => 10).ToList();
-		TeamContent(prefabs);
 		cards.CardTypeGraphics = new Sprite[Enum.GetValues(typeof(Card.ECardTypeIcon)).Length];
 		cards.PerkIcons = new Sprite[Enum.GetValues(typeof(Card.ECardEffect)).Length];
 		cards.ElementSprites = Enum.GetValues(typeof(Card.ECardElement)).Cast<object>().Select(e => new CardManager.ElementalSprites

@@ -283,6 +283,7 @@ public class MetaScreenTests : IDisposable
 		Until(() => player.Wildcards.Any(w => w.Id == "uncommon_wildcard"));
 
 		Assert.Equal(400, player.Gold);
+		Assert.NotNull(crafting.ui.GetComponentInChildren<RewardsReceivedUI>()); // the rewards popup
 		Assert.DoesNotContain(player.Collection, c => c.Id == "lunge");
 		Assert.Equal(1, (int)Record().Data["wildcards"]["uncommon_wildcard"]);
 		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
