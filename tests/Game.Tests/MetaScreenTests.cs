@@ -162,35 +162,35 @@ public class MetaScreenTests : IDisposable
 		int gems = player.Gems, fragments = player.Fragments;
 		CardManagement screen = CardManagement.Instance;
 		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>(true);
-		Action<Transform, Func<Card, bool>> tap = (list, which) => list.GetComponentsInChildren<CardButton>().First(b => which(b.Card)).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+		Action<Transform, Func<Card, bool>> tap = (list, which) => Tap(list.GetComponentsInChildren<CardButton>().First(b => which(b.Card)));
 
 		screen.Open();
 		Frames(3);
-		screen.editDeckButton.onClick.Invoke();
+		Tap(screen.editDeckButton);
 		Frames(3);
 		tap(screen.deckScreenCollectionList, c => c.Id == "lunge"); // the one spare shown: the others are its duplicates
 		Frames(3);
 		Card sold = details.Card;
-		details.sellButton.onClick.Invoke();
+		Tap(details.sellButton);
 		Frames(3);
-		details.confirmSellButton.onClick.Invoke();
+		Tap(details.confirmSellButton);
 		Until(() => player.Gems == gems + 5);
 
 		Assert.Equal(fragments + 10, player.Fragments);
 		Assert.DoesNotContain(sold, player.Collection);
 
-		FrontEnd.Instance.activeRewardsReceivedUI.GetComponent<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
+		Tap(FrontEnd.Instance.activeRewardsReceivedUI.GetComponent<RewardsReceivedUI>().tapToContinue);
 		Frames(3);
 		Assert.Equal("Deck", screen.SM.CurrentState);
-		screen.backButton.onClick.Invoke();
-		screen.collectionButton.onClick.Invoke();
+		Tap(screen.backButton);
+		Tap(screen.collectionButton);
 		screen.duplicatesToggle.isOn = true;
 		Frames(3);
 		tap(screen.collectionScreenCollectionList, c => c.Id == "lunge" && c != sold);
 		Frames(3);
-		details.sellDupesButton.onClick.Invoke();
+		Tap(details.sellDupesButton);
 		Frames(3);
-		details.confirmSellButton.onClick.Invoke();
+		Tap(details.confirmSellButton);
 		Until(() => player.Gems == gems + 15);
 
 		Assert.Equal(fragments + 30, player.Fragments);
@@ -260,7 +260,7 @@ public class MetaScreenTests : IDisposable
 
 		screen.Open();
 		Frames(3);
-		screen.editDeckButton.onClick.Invoke();
+		Tap(screen.editDeckButton);
 		Frames(3);
 		Tap(screen.deckScreenCollectionList.GetComponentsInChildren<CardButton>().Single());
 		Frames(3);
@@ -334,7 +334,7 @@ public class MetaScreenTests : IDisposable
 		player.Gold = 1000;
 		TavernUI.Instance.OpenHireScreen();
 		Frames(3);
-		TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
+		Tap(TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton);
 		Frames(3);
 		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "hire this hero?": yes
 		box.OnAction(box.BoxData.buttonsAndMessages[0]);
@@ -344,9 +344,9 @@ public class MetaScreenTests : IDisposable
 
 		Assert.Equal(heroes, Team(team));
 		foreach (int i in new[] { 0, 1, 1, 0 })
-			team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>().Single(d => d.GetComponent<HeroCollectionItem>().Archetype.Id == heroes[i]).OnPointerClick(null);
+			Tap(team.CollectionList.GetComponentsInChildren<HeroCollectionItem>().Single(h => h.Archetype.Id == heroes[i]));
 		Assert.Equal(heroes.Reverse(), Team(team));
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		Tap(FrontEnd.Instance.dungeonsUI.battleButton);
 		Until(() => { lock (Server.World) return Record().Data["teamOrders"]["Campaign"]?.Select(x => (string)x).SequenceEqual(heroes.Reverse()) == true; });
 
 		Setup(prefs);
