@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HutongGames.PlayMaker;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -177,6 +178,26 @@ public static partial class Example
 				RarityGraphics = Enum.GetValues(typeof(Card.ECardRarity)).Cast<object>().Select(r => new CardManager.CardRarityStuff()).ToList(),
 			},
 		}).ToArray();
+		MetaServerTables(cards);
+	}
+
+	// The server's side of this content (the game's config, which the server stand-in lacks), where the server runs in this process:
+	// each card's resale (the card manager's gems and fragments by rarity) and each wildcard's crafting price.
+	static void MetaServerTables(CardManager cards)
+	{
+		GameServer.World world = GameServer.Server.World;
+		if (world == null) return;
+		lock (world)
+		{
+			world.Costs["sell_card"] = new JObject(ConfigResourceManager.Instance.resources.OfType<Card>().Select(c => new JProperty(c.Id,
+				new JObject { ["gems"] = cards.resaleGemAmount[(int)c.CardRarity], ["fragments"] = cards.resaleFragmentAmount[(int)c.CardRarity] })));
+			var craft = (JObject)(world.Costs["craft_wildcard"] = new JObject());
+			foreach (Wildcard w in ConfigResourceManager.Instance.resources.OfType<Wildcard>())
+			{
+				Crafting.RarityRequirement r = Crafting.Instance.GetRequirement(w.rarity);
+				if (r != null) craft[w.Id] = new JObject { [r.baseCurrency.ToString().ToLowerInvariant()] = r.baseCost };
+			}
+		}
 	}
 
 	// The frontend scene's meta screens get their graphs and the prefabs their lists are built from.

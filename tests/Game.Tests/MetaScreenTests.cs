@@ -157,7 +157,6 @@ public class MetaScreenTests : IDisposable
 	public void ACardAndItsDuplicatesAreSoldFromTheirDetails()
 	{
 		Player player = Boot();
-		lock (Server.World) Server.World.Costs["sell_card"] = new JObject { ["lunge"] = new JObject { ["gems"] = 5, ["fragments"] = 10 } };
 		for (int i = 0; i < 4; i++) player.AddCardToCollection(Example.MetaCards[0], true);
 		int gems = player.Gems, fragments = player.Fragments;
 		CardManagement screen = CardManagement.Instance;
@@ -243,7 +242,6 @@ public class MetaScreenTests : IDisposable
 	public void TwoCardsAreCraftedIntoAWildcardFromTheScreen()
 	{
 		Player player = Boot();
-		lock (Server.World) Server.World.Costs["craft_wildcard"] = new JObject { ["uncommon_wildcard"] = new JObject { ["gold"] = 100 } };
 		player.Gold = 500;
 		player.AddCardToCollection(Example.MetaCards[0], true);
 		CardManagement screen = CardManagement.Instance;
