@@ -132,6 +132,7 @@ public static partial class Example
 		VisualScreens();
 		MapScreens();
 		BootScreens();
+		TeamScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.

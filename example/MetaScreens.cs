@@ -1,11 +1,14 @@
-// The start's meta content and screens: the heroes' levels and health, a hero for hire with one card, a spare card, the card
-// manager (graphics table and element art) and sound slots, and the deck (CardManagement), tavern (TavernUI) and team
-// (TeamOrderWindow) screens with their parts and graphs. The starting hero's combatant and card come from Battle.cs.
+// The start's meta content and screens: the heroes' levels and health, a hero for hire with one card, a spare card, a legendary
+// card and its super rare, wildcards, the card manager (graphics table and element art) and sound slots, a dungeon sequence for
+// two heroes with its map pin, and the deck (CardManagement), tavern (TavernUI), team (TeamOrderWindow), crafting (CraftingUI,
+// opened from DuplicateEvolutionUI) and legendary merge (MergeLegendaryUI) screens with their parts and graphs. The starting
+// hero's combatant and card come from Battle.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HutongGames.PlayMaker;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -26,8 +29,11 @@ public static partial class Example
 	/// <summary>The daily login's reward for every day: 100 gold.</summary>
 	public static RewardContainer LoginGold;
 
-	/// <summary>The wildcard the crafting screen makes (common: two cards and 100 gold).</summary>
+	/// <summary>The common wildcard (two cards and 100 gold); the crafting screen lists it but makes only higher rarities.</summary>
 	public static Wildcard CommonWildcard;
+
+	/// <summary>The wildcard the crafting screen makes from two common cards and 100 gold.</summary>
+	public static Wildcard UncommonWildcard;
 
 	/// <summary>The hero the tavern offers for hire.</summary>
 	public static Archetype HireHero;
@@ -49,6 +55,11 @@ public static partial class Example
 			card.goldFeedingCostLevels.baseValue = 50;
 			MetaCards.Add(card);
 		}
+		// A legendary card and the super rare it merges from (an evolved one raises the legendary's evolution).
+		Card legend = MergeCard(prefabs, "legend", Card.ECardRarity.SSRare);
+		legend.RelevantSRConfigId = "legend_sr";
+		legend.evolutionLevels = new List<EvolutionLevel> { new EvolutionLevel() };
+		MergeCard(prefabs, "legend_sr", Card.ECardRarity.SuperRare).RelevantSSRConfigId = "legend";
 		Player player = prefabs.GetComponentInChildren<Player>(true);
 		player.maxSameCardsInDeck = 2;
 		player.archetypeLevelCaps.baseValue = 10;
@@ -77,6 +88,7 @@ public static partial class Example
 		ArchetypeManager.Instance.archetypes.Add(HireHero);
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
 		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;
+		TeamContent(prefabs);
 
 		// The shop's wares: offers held by the shop, premium time by its manager, the wishing well with the content.
 		PremiumHour = Child(PremiumTime.Instance.gameObject, "PremiumHour").AddComponent<PremiumTimeItem>();
@@ -114,6 +126,12 @@ public static partial class Example
 		{
 			new Crafting.RarityRequirement { rarity = Card.ECardRarity.Common, numCardsRequired = 2, baseCurrency = Globals.ECurrency.Gold, baseCost = 100 },
 		}, typeof(Crafting));
+		// The crafting screen crafts from one rarity lower: an uncommon wildcard from two common cards and gold.
+		UncommonWildcard = Child(prefabs, "UncommonWildcard").AddComponent<Wildcard>();
+		SetConfigId(UncommonWildcard, "uncommon_wildcard");
+		UncommonWildcard.rarity = Card.ECardRarity.Uncommon;
+		ConfigResourceManager.Instance.resources.Add(UncommonWildcard);
+		Crafting.Instance.craftingRequirements.Add(new Crafting.RarityRequirement { rarity = Card.ECardRarity.Uncommon, numCardsRequired = 2, baseCurrency = Globals.ECurrency.Gold, baseCost = 100 });
 
 		// The daily login calendar: 30 days, each a reward of 100 gold.
 		Reward gold = Child(prefabs, "LoginGold").AddComponent<Reward>();
@@ -160,6 +178,26 @@ public static partial class Example
 				RarityGraphics = Enum.GetValues(typeof(Card.ECardRarity)).Cast<object>().Select(r => new CardManager.CardRarityStuff()).ToList(),
 			},
 		}).ToArray();
+		MetaServerTables(cards);
+	}
+
+	// The server's side of this content (the game's config, which the server stand-in lacks), where the server runs in this process:
+	// each card's resale (the card manager's gems and fragments by rarity) and each wildcard's crafting price.
+	static void MetaServerTables(CardManager cards)
+	{
+		GameServer.World world = GameServer.Server.World;
+		if (world == null) return;
+		lock (world)
+		{
+			world.Costs["sell_card"] = new JObject(ConfigResourceManager.Instance.resources.OfType<Card>().Select(c => new JProperty(c.Id,
+				new JObject { ["gems"] = cards.resaleGemAmount[(int)c.CardRarity], ["fragments"] = cards.resaleFragmentAmount[(int)c.CardRarity] })));
+			var craft = (JObject)(world.Costs["craft_wildcard"] = new JObject());
+			foreach (Wildcard w in ConfigResourceManager.Instance.resources.OfType<Wildcard>())
+			{
+				Crafting.RarityRequirement r = Crafting.Instance.GetRequirement(w.rarity);
+				if (r != null) craft[w.Id] = new JObject { [r.baseCurrency.ToString().ToLowerInvariant()] = r.baseCost };
+			}
+		}
 	}
 
 	// The frontend scene's meta screens get their graphs and the prefabs their lists are built from.
@@ -175,6 +213,8 @@ public static partial class Example
 		deck.heroPrefab = HeroItem("HeroItem");
 		UpgradeScreen(deck.upgradeUI);
 		DetailsScreen(deck.cardDetails);
+		CraftingScreens(deck.cardDetails.GetComponentInChildren<CardDetails>(true));
+		MergeScreen();
 
 		TavernUI tavern = TavernUI.Instance;
 		Machine(tavern.gameObject, Graph("Tavern", new[] { new FsmState("Inactive"), new FsmState("HireScreen"), new FsmState("UpgradeScreen") },
@@ -228,6 +268,8 @@ public static partial class Example
 			Child(b.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
 			b.gameObject.AddComponent<UIDesaturate>();
 		}
+		details.sellButton.onClick.AddListener(details.Sell); // the prefab's listeners
+		details.sellDupesButton.onClick.AddListener(details.SellDupes);
 		details.detailsElements = DetailsParts(details.detailsElements, details.gameObject);
 		RewardParts(details.rewardCollection);
 		details.rewardsPrefab = MetaPrefab("SaleRewards", typeof(RewardsReceivedUI));
@@ -296,5 +338,117 @@ public static partial class Example
 		HeroItem("Hero").transform.SetParent(go.transform, false);
 		go.GetComponent<TrainArchetypeDialog>().trainButton.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
 		return go;
+	}
+
+	/// <summary>A dungeon sequence after the first (whose team is fixed) for two heroes: its team window offers two places.</summary>
+	public static DungeonSequence TeamSequence;
+
+	// Its own dungeon of one room with its own monster (as the first dungeon's, of no family); open from the start.
+	static void TeamContent(GameObject prefabs)
+	{
+		Dungeon dungeon = Child(prefabs, "TeamDungeon").AddComponent<Dungeon>();
+		SetConfigId(dungeon, "team_dungeon");
+		Combatant monster = Fighter(prefabs, "TeamMonster", Attack(prefabs, "team_monster_attack", 5));
+		monster.gameObject.AddComponent<HealthData>().baseValueOffset = 30;
+		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = monster } } };
+		typeof(Dungeon).GetField("rooms", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dungeon, new List<DungeonBase.Room> { room });
+		dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
+		dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
+		dungeon.challengeValues = new[] { new DungeonBase.ChallengeValues(20, 50), new DungeonBase.ChallengeValues(20, 50), new DungeonBase.ChallengeValues(20, 50) };
+		TeamSequence = Child(prefabs, "TeamSequence").AddComponent<DungeonSequence>();
+		SetConfigId(TeamSequence, "team_sequence");
+		TeamSequence.dungeonSequenceName = "SEQUENCE_TEAM";
+		TeamSequence.dungeons = new List<DungeonBase> { dungeon };
+		TeamSequence.sceneName = sequence.sceneName;
+		TeamSequence.staminaCost = 1;
+		TeamSequence.singlePlayer = false; // two places
+		DungeonManager.Instance.dungeonSequences.Add(TeamSequence);
+	}
+
+	// Added to the frontend scene after the map's own pins: the team sequence's pin under its animated holder, and the dungeon
+	// screen's battle button (shown with the team window) wired to Battle as the prefab did.
+	static void TeamScreens()
+	{
+		GameObject pin = Child(Build("TeamPinHolder", null, null, typeof(Animator)), "TeamPin");
+		pin.SetActive(false);
+		DungeonSequenceLocation location = pin.AddComponent<DungeonSequenceLocation>();
+		Blank(location, 0);
+		location.dungeonSequence = TeamSequence;
+		location.PathTo.material = new Material((Shader)null);
+		pin.SetActive(true);
+		WorldMap.Instance.dungeonSequenceLocations.Add(location);
+		DungeonsUI dungeons = FrontEnd.Instance.dungeonsUI;
+		dungeons.battleButton.onClick.AddListener(dungeons.Battle);
+	}
+
+	// The crafting screen with its steps' graph, and the duplicates panel that opens it (from the card details' "evolve more" button).
+	static void CraftingScreens(CardDetails details)
+	{
+		GameObject wildcard = MetaPrefab("WildcardTile", typeof(Button), typeof(UIDesaturate), typeof(RewardUI), typeof(WildcardButton));
+		Child(wildcard.GetComponent<WildcardButton>().amountLeft, "Count").AddComponent<TMPro.TextMeshProUGUI>();
+		Globals.Instance.wildcardRewardUIPrefab = wildcard;
+		CraftingUI crafting = Build("CraftingUI", Graph("CraftingUI", new[] { new FsmState("Inactive", T("Activate", "WCSelection")),
+			new FsmState("WCSelection", T("WCSelected", "CraftingOverview")), new FsmState("CraftingOverview", T("SelectCards", "CardsSelection"), T("Back", "WCSelection")),
+			new FsmState("CardsSelection", T("Back", "CraftingOverview")) }, T("Deactivate", "Inactive")), go =>
+		{
+			var ui = go.GetComponent<CraftingUI>();
+			ui.OwnedWCPrefab = MetaPrefab("OwnedWildcard", typeof(Button), typeof(OwnedWC));
+			foreach (GameObject layout in new[] { ui.UncommonOverviewLayout, ui.RareOverviewLayout, ui.SuperRareOverviewLayout })
+				for (int i = 0; i < 2; i++) Child(layout, "Slot");
+			ui.CraftingButton.gameObject.AddComponent<UIDesaturate>();
+			ui.ReadyButton.gameObject.AddComponent<UIDesaturate>();
+			ui.cardProxyPrefab = CardManagement.Instance.cardProxyPrefab;
+			ui.rewardsPopUpPrefab = details.rewardsPrefab;
+		}, typeof(CraftingUI)).GetComponent<CraftingUI>();
+
+		DuplicateEvolutionUI dupes = Build("DuplicateEvolutionUI", Panel("DuplicateEvolutionUI"), go =>
+		{
+			var ui = go.GetComponent<DuplicateEvolutionUI>();
+			ui.WildcardButtonPrefab = MetaPrefab("WaysButton", typeof(Button));
+			Tagged(ui.WildcardButtonPrefab, "Label");
+			DuplicateAvailabilityTabUI tab = MetaPrefab("AvailabilityTab", typeof(DuplicateAvailabilityTabUI)).GetComponent<DuplicateAvailabilityTabUI>();
+			tab.AvailabilityText = Tagged(tab.gameObject, "Text");
+			tab.ButtonText = Tagged(tab.AvailabilityButton.gameObject, "Label");
+			ui.AvailabilityTabPrefab = tab.gameObject;
+		}, typeof(DuplicateEvolutionUI)).GetComponent<DuplicateEvolutionUI>();
+		details.evolveMoreButton.onClick.AddListener(() => dupes.Open(details.detailsElements.cardButton));
+	}
+
+	// A text with its localisation tag.
+	static GameObject Tagged(GameObject parent, string name)
+	{
+		GameObject go = Child(parent, name);
+		go.AddComponent<TMPro.TextMeshProUGUI>();
+		go.AddComponent<TextTag>();
+		return go;
+	}
+
+	// A card of that rarity (the game's config resource) for the legendary merge.
+	static Card MergeCard(GameObject prefabs, string id, Card.ECardRarity rarity)
+	{
+		Card card = Child(prefabs, id).AddComponent<Card>();
+		SetConfigId(card, id);
+		card.Title = id;
+		card.CardRarity = rarity;
+		card.CardSpeed = "Custom";
+		card.ChargeTurns = 1;
+		card.experienceLevels.baseValue = 100;
+		ConfigResourceManager.Instance.resources.Add(card);
+		return card;
+	}
+
+	// The legendary merge screen (opened by the card details' merge button) with its graph, and the card prefab it shows cards with.
+	static void MergeScreen()
+	{
+		Globals.Instance.cardPrefab = CardButtonPrefab();
+		Build("MergeLegendaryUI", Graph("MergeLegendaryUI", new[] { new FsmState("Inactive", T("Activate", "MergeOverview")),
+			new FsmState("MergeOverview", T("OpenCardsSelection", "CardsSelection"), T("ShowResult", "Result")), new FsmState("CardsSelection", T("Back", "MergeOverview")),
+			new FsmState("Result") }, T("Deactivate", "Inactive")), go =>
+		{
+			var ui = go.GetComponent<MergeLegendaryUI>();
+			ui.mergeButton.gameObject.AddComponent<UIDesaturate>();
+			ui.rewardPopUp.enabled = true;
+			RewardParts(ui.rewardPopUp.ownRewardCollection);
+		}, typeof(MergeLegendaryUI));
 	}
 }

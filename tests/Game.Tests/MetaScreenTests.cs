@@ -11,13 +11,15 @@ public class MetaScreenTests : IDisposable
 {
 	readonly string prefs = NewPrefs("MetaScreenTests");
 
-	// J19: in the deck screen, dropping a spare card on a deck card puts it in the hero's deck and sends the deck to the server.
+	// J19: in the deck screen, a spare card dropped on a deck card takes its place, and the deck card dragged back onto the spare one
+	// takes it back; each deck is sent to the server.
 	[Fact]
-	public void DroppingASpareCardOnTheDeckEquipsIt()
+	public void ADeckCardIsSwappedWithASpareOneBothWays()
 	{
 		Player player = Boot();
 		Card spare = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
 		CardManagement screen = CardManagement.Instance;
+		Func<string[]> serverDeck = () => { lock (Server.World) return Record().Data["archetypes"][0]["deck"].Select(x => (string)x).ToArray(); };
 
 		screen.Open();
 		Frames(3);
@@ -27,12 +29,18 @@ public class MetaScreenTests : IDisposable
 		Card replaced = deckButton.Card;
 		CardButton spareButton = screen.deckScreenCollectionList.GetComponentsInChildren<CardButton>().First(b => b.Card == spare);
 		spareButton.GetComponent<CardButtonDragAndDrop>().DropAction(spareButton.gameObject, deckButton.gameObject);
-		Frames(45);
+		Until(() => serverDeck().Contains(spare.PersistenceId));
 
 		Assert.Equal("Deck", screen.SM.CurrentState);
-		Assert.Contains(spare, player.Archetypes[0].Deck);
-		Assert.DoesNotContain(replaced, player.Archetypes[0].Deck);
-		Assert.Contains(spare.PersistenceId, Record().Data["archetypes"][0]["deck"].Select(x => (string)x));
+		Assert.Equal(new[] { spare }, player.Archetypes[0].Deck);
+		Assert.Equal(replaced, spareButton.Card);
+
+		deckButton.GetComponent<CardButtonDragAndDrop>().DropAction(deckButton.gameObject, spareButton.gameObject);
+		Until(() => serverDeck().Contains(replaced.PersistenceId));
+
+		Assert.Equal(new[] { replaced }, player.Archetypes[0].Deck);
+		Assert.Equal(spare, spareButton.Card);
+		Assert.Equal(new[] { replaced.PersistenceId }, serverDeck());
 	}
 
 	// J13: the tavern hires the hero on offer for its price once confirmed, then trains it a level for gold.
@@ -71,11 +79,11 @@ public class MetaScreenTests : IDisposable
 		Player player = Boot();
 		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
 
-		team.Show(DungeonFlow.EGameMode.Challenge, 1, player.Archetypes, null, new GameObject("Layout").AddComponent<RectTransform>());
+		team.Show(DungeonFlow.EGameMode.Challenge, 1, player.Archetypes, null, FrontEnd.Instance.dungeonsUI.TeamOrderLayout);
 		Frames(3);
 		team.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null);
 		team.SaveTeamOrder();
-		Frames(45);
+		Until(() => { lock (Server.World) return Record().Data["teamOrders"]["Challenge"] != null; });
 
 		Assert.Equal(player.Archetypes[0], team.SelectedTeam[0].Archetype);
 		Assert.Equal(player.Archetypes[0], player.TeamOrders[DungeonFlow.EGameMode.Challenge][0]);
@@ -142,29 +150,51 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal("Inactive", SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState);
 	}
 
-	// J16: a spare card sold from its details, once the sale is confirmed, leaves the collection and pays its gems and fragments.
+	// J16: of four spare copies, one sold from its details' sell button, and then the two duplicates of the three left (from the
+	// collection's duplicates, with the sell-duplicates button), each once the sale is confirmed, leave the collection and pay their
+	// gems and fragments.
 	[Fact]
-	public void ASoldCardPaysItsResale()
+	public void ACardAndItsDuplicatesAreSoldFromTheirDetails()
 	{
 		Player player = Boot();
-		lock (Server.World) Server.World.Costs["sell_card"] = new JObject { ["lunge"] = new JObject { ["gems"] = 5, ["fragments"] = 10 } };
-		Card spare = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		for (int i = 0; i < 4; i++) player.AddCardToCollection(Example.MetaCards[0], true);
 		int gems = player.Gems, fragments = player.Fragments;
 		CardManagement screen = CardManagement.Instance;
+		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>(true);
+		Action<Transform, Func<Card, bool>> tap = (list, which) => Tap(list.GetComponentsInChildren<CardButton>().First(b => which(b.Card)));
 
 		screen.Open();
 		Frames(3);
-		screen.SelectCard(spare);
+		Tap(screen.editDeckButton);
 		Frames(3);
-		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>();
-		details.Sell(); // the sell button
+		tap(screen.deckScreenCollectionList, c => c.Id == "lunge"); // the one spare shown: the others are its duplicates
 		Frames(3);
-		details.confirmSellButton.onClick.Invoke();
+		Card sold = details.Card;
+		Tap(details.sellButton);
+		Frames(3);
+		Tap(details.confirmSellButton);
 		Until(() => player.Gems == gems + 5);
 
 		Assert.Equal(fragments + 10, player.Fragments);
-		Assert.DoesNotContain(spare, player.Collection);
-		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["id"] == spare.PersistenceId);
+		Assert.DoesNotContain(sold, player.Collection);
+
+		Tap(FrontEnd.Instance.activeRewardsReceivedUI.GetComponent<RewardsReceivedUI>().tapToContinue);
+		Frames(3);
+		Assert.Equal("Deck", screen.SM.CurrentState);
+		Tap(screen.backButton);
+		Tap(screen.collectionButton);
+		screen.duplicatesToggle.isOn = true;
+		Frames(3);
+		tap(screen.collectionScreenCollectionList, c => c.Id == "lunge" && c != sold);
+		Frames(3);
+		Tap(details.sellDupesButton);
+		Frames(3);
+		Tap(details.confirmSellButton);
+		Until(() => player.Gems == gems + 15);
+
+		Assert.Equal(fragments + 30, player.Fragments);
+		Assert.Single(player.Collection, c => c.Id == "lunge");
+		Assert.Single(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
 	// J3: the special offer bought (paid by this test) gives its bundle: its gold, told to the server as given rewards.
@@ -205,23 +235,55 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
 	}
 
-	// J17: crafting a common wildcard from two cards uses them up, charges its gold and adds the wildcard, here and on the server.
+	// J17: from a card's details, "evolve more" opens the duplicates panel, whose wildcards button opens the crafting screen: the
+	// uncommon wildcard needs two common cards, so with one the ready and craft buttons refuse; with two, crafting uses them up,
+	// charges its gold and adds the wildcard, here and on the server.
 	[Fact]
-	public void TwoCardsAreCraftedIntoAWildcard()
+	public void TwoCardsAreCraftedIntoAWildcardFromTheScreen()
 	{
 		Player player = Boot();
-		lock (Server.World) Server.World.Costs["craft_wildcard"] = new JObject { ["common_wildcard"] = new JObject { ["gold"] = 100 } };
 		player.Gold = 500;
-		var used = new System.Collections.Generic.List<Card> { player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>(), player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>() };
-		Frames(30);
+		player.AddCardToCollection(Example.MetaCards[0], true);
+		CardManagement screen = CardManagement.Instance;
+		CraftingUI crafting = CraftingUI.Instance;
+		Action chooseCards = () =>
+		{
+			Frames(3);
+			Tap(crafting.OwnedWCList.GetComponentsInChildren<OwnedWC>().Single(w => w.GetComponentInChildren<WildcardButton>().Card == Example.UncommonWildcard));
+			Tap(crafting.SelectCardsButton);
+			Frames(3);
+			foreach (CardButton card in crafting.CardsList.GetComponentsInChildren<CardButton>()) { Tap(card); Tap(card); }
+			Tap(crafting.ReadyButton);
+		};
 
-		Crafting.Instance.CraftWildcard(Example.CommonWildcard, used, new System.Collections.Generic.List<Wildcard>()); // the crafting screen's craft button
-		Until(() => player.Wildcards.Any(w => w.Id == "common_wildcard"));
+		screen.Open();
+		Frames(3);
+		Tap(screen.editDeckButton);
+		Frames(3);
+		Tap(screen.deckScreenCollectionList.GetComponentsInChildren<CardButton>().Single());
+		Frames(3);
+		Tap(screen.cardDetails.GetComponentInChildren<CardDetails>().evolveMoreButton);
+		Frames(3);
+		Tap(UnityEngine.Object.FindObjectOfType<DuplicateEvolutionUI>().ButtonContainer.GetComponentsInChildren<UnityEngine.UI.Button>()[0]); // wildcards
+		chooseCards();
+		Assert.Equal("CardsSelection", crafting.SM.CurrentState);
+		Tap(crafting.backButton);
+		Tap(crafting.CraftingButton);
+		Frames(10);
+
+		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "craft_wildcard");
+		Assert.Single(player.Collection, c => c.Id == "lunge");
+
+		player.AddCardToCollection(Example.MetaCards[0], true);
+		Tap(crafting.backButton);
+		chooseCards();
+		Tap(crafting.CraftingButton);
+		Until(() => player.Wildcards.Any(w => w.Id == "uncommon_wildcard"));
 
 		Assert.Equal(400, player.Gold);
-		Assert.DoesNotContain(used[0], player.Collection);
-		Assert.DoesNotContain(used[1], player.Collection);
-		Assert.Equal(1, (int)Record().Data["wildcards"]["common_wildcard"]);
+		Assert.NotNull(crafting.ui.GetComponentInChildren<RewardsReceivedUI>()); // the rewards popup
+		Assert.DoesNotContain(player.Collection, c => c.Id == "lunge");
+		Assert.Equal(1, (int)Record().Data["wildcards"]["uncommon_wildcard"]);
 		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
@@ -261,6 +323,87 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(0, (int)Record().Data["archetypes"][0]["abilityLevels"]["shield_wall"]);
 	}
 
+	// J20: the team sequence's window offers two places; with the tavern's second hero hired, both heroes fill them, taps take them
+	// out and put them back in the other order, the battle button saves the order, and a second start shows it again.
+	[Fact]
+	public void ATeamOfTwoIsReorderedSavedAndShownOnASecondStart()
+	{
+		Player player = Boot();
+		player.Gold = 1000;
+		TavernUI.Instance.OpenHireScreen();
+		Frames(3);
+		Tap(TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton);
+		Frames(3);
+		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "hire this hero?": yes
+		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		Until(() => player.Archetypes.Count == 2);
+		string[] heroes = player.Archetypes.Select(a => a.Id).ToArray();
+		TeamOrderWindow team = OpenTeamWindow();
+
+		Assert.Equal(heroes, Team(team));
+		foreach (int i in new[] { 0, 1, 1, 0 })
+			Tap(team.CollectionList.GetComponentsInChildren<HeroCollectionItem>().Single(h => h.Archetype.Id == heroes[i]));
+		Assert.Equal(heroes.Reverse(), Team(team));
+		Tap(FrontEnd.Instance.dungeonsUI.battleButton);
+		Until(() => { lock (Server.World) return Record().Data["teamOrders"]["Campaign"]?.Select(x => (string)x).SequenceEqual(heroes.Reverse()) == true; });
+
+		Setup(prefs);
+		ToFrontEnd();
+		Assert.Equal(heroes.Reverse(), Team(OpenTeamWindow()));
+	}
+
+	// The team sequence's pin tapped on the map, and its dungeon's battle (the dungeon's tap): the team window.
+	static TeamOrderWindow OpenTeamWindow()
+	{
+		WorldMap.Instance.dungeonSequenceLocations.Single(l => l.dungeonSequence == Example.TeamSequence).OnClick(false);
+		Frames(2);
+		FrontEnd.Instance.dungeonsUI.Battle();
+		Frames(3);
+		return FrontEnd.Instance.teamOrderWindow;
+	}
+
+	// The heroes the team window's places show, in order.
+	static string[] Team(TeamOrderWindow team)
+	{
+		return team.TeamList.GetComponentsInChildren<NewHeroTeamItem>().Select(t => t.Archetype?.Id).ToArray();
+	}
+
+	// J18: a player holding the legendary card and its super rare evolved twice: the legendary's details' merge button opens the
+	// merge screen with that super rare, and its merge button gives the legendary the evolution one below it and uses the super rare
+	// up, here and on the server.
+	[Fact]
+	public void ALegendaryIsMergedFromItsDetails()
+	{
+		Boot();
+		lock (Server.World)
+			foreach (var (id, evolution) in new[] { ("legend", 0), ("legend_sr", 2) })
+				((JArray)Record().Data["cards"]).Add(new JObject { ["configId"] = id, ["id"] = id + "-1", ["level"] = 0, ["experience"] = 0, ["evolutionLevel"] = evolution, ["evolutionResults"] = new JObject() });
+		Setup(prefs); // a second start loads them
+		ToFrontEnd();
+		Player player = Session.Instance.Player;
+		Card legend = player.Collection.Single(c => c.Id == "legend");
+		CardManagement screen = CardManagement.Instance;
+
+		screen.Open();
+		Frames(3);
+		Tap(screen.collectionButton);
+		Frames(3);
+		Tap(screen.collectionScreenCollectionList.GetComponentsInChildren<CardButton>().Single(b => b.Card == legend));
+		Frames(3);
+		Tap(screen.cardDetails.GetComponentInChildren<CardDetails>().mergeButton);
+		Frames(3);
+		Tap(MergeLegendaryUI.Instance.mergeButton);
+		Until(() => MergeLegendaryUI.Instance.SM.CurrentState == "Result");
+
+		Assert.Equal(1, legend.EvolutionLevel);
+		Assert.DoesNotContain(player.Collection, c => c.Id == "legend_sr");
+		lock (Server.World)
+		{
+			Assert.Equal(1, (int)Record().Data["cards"].Single(c => (string)c["id"] == "legend-1")["evolutionLevel"]);
+			Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "legend_sr");
+		}
+	}
+
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
 	{
@@ -269,6 +412,12 @@ public class MetaScreenTests : IDisposable
 	}
 
 	static void Frames(int n) { Example.Run(n); }
+
+	// A tap on the object's button: a click event, which a hidden, disabled or greyed button ignores.
+	static void Tap(Component c)
+	{
+		UnityEngine.EventSystems.ExecuteEvents.Execute(c.gameObject, new UnityEngine.EventSystems.PointerEventData(null), UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+	}
 
 	public void Dispose()
 	{
