@@ -192,6 +192,7 @@ public static partial class Example
 			game.CameraPrefab = Prefab(prefabs, "Camera", typeof(Camera), typeof(Animator), typeof(GameCamera));
 			GameCamera view = game.CameraPrefab.GetComponent<GameCamera>();
 			view.PlayCardStaticTime = view.PreActionStaticTime = -1f;
+			view.LookAtCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)); // the look eases from the old point to the new
 		}, typeof(Game), typeof(SynchronizedGame));
 	}
 }
