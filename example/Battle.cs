@@ -173,7 +173,31 @@ public static partial class Example
 			new GameObject("Main Camera").AddComponent<Camera>();
 			Transform arrows = Child(game.SpeedButton, "Arrows").transform;
 			for (int i = 0; i < 4; i++) Child(arrows.gameObject, "Arrow").AddComponent<Image>();
-			game.CharacterHUD = Prefab(prefabs, "CharacterHUD", typeof(Animator), typeof(CombatantUI));
+			// The main canvas covers the screen (an overlay: its points are screen pixels); the HUD layer's origin is its lower-left
+			// corner, where Game.WorldPosToUI measures from. A HUD's image is what a dragged card is dropped on.
+			var canvas = (RectTransform)game.MainCanvas.transform;
+			canvas.sizeDelta = new Vector2(1920f, 1080f);
+			canvas.position = new Vector3(960f, 540f, 0f);
+			var layer = (RectTransform)game.GameUILayer;
+			layer.SetParent(canvas, false);
+			layer.anchorMin = layer.anchorMax = layer.pivot = Vector2.zero;
+			layer.anchoredPosition = Vector2.zero;
+			// A dragged card marks its possible targets with its type's group effect, and its owner draws a targeting line
+			// (sections, a head and a reticule at each target) to the target it is over.
+			foreach (string type in Enum.GetNames(typeof(Card.ECardType)))
+			{
+				GameObject marker = Child(prefabs, "TargetGroup" + type);
+				marker.AddComponent<ParticleSystem>();
+				marker.AddComponent<ParticleSystemAutoDestroy>();
+				game.TargetGroupPrefabs.Add(marker);
+			}
+			game.TargetingLinePrefab = Prefab(prefabs, "TargetingLine", typeof(TargetingLine));
+			TargetingLine line = game.TargetingLinePrefab.GetComponent<TargetingLine>();
+			foreach (GameObject part in new[] { line.SectionPrefab, line.HeadPrefab, line.ReticulePrefab, line.SplashReticulePrefab })
+				part.AddComponent<MeshRenderer>();
+			game.AlliesMarker.position = new Vector3(-3f, 0f, 10f); // the sides face each other across the camera's view
+			game.EnemiesMarker.position = new Vector3(3f, 0f, 10f);
+			game.CharacterHUD = Prefab(prefabs, "CharacterHUD", typeof(Image), typeof(Animator), typeof(CombatantUI));
 			game.PlayerCardUI = Prefab(prefabs, "PlayerCardUI", typeof(Animator), typeof(CombatantCardUI));
 			var hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
 			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();
@@ -183,6 +207,9 @@ public static partial class Example
 			hand.CardSlotPrefab = Child(prefabs, "CardSlot");
 			Child(hand.CardSlotPrefab, "Empty").AddComponent<Image>();
 			hand.CardPrefab = CardButtonPrefab();
+			GameObject tap = Child(prefabs, "TapEffect"); // a hand card picked up carries it
+			tap.AddComponent<ParticleSystem>();
+			hand.CardPrefab.GetComponent<CardButton>().Particles["Tap"] = new CardParticleItem { ParticlePrefab = tap };
 			CardUI.HeroEntry entry = game.CardUI.SingleHeroUI;
 			entry.Icon = Child(game.CardUI.gameObject, "Icon").AddComponent<Image>();
 			entry.Banner = Child(game.CardUI.gameObject, "Banner").AddComponent<Image>();

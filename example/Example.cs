@@ -55,7 +55,8 @@ public static partial class Example
 		Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
 		Engine.RegisterScene("startup", null);
 		Engine.RegisterScene("empty", null);
-		Engine.RegisterScene("eventsystem", null);
+		Engine.RegisterScene("eventsystem", EventSystemScene);
+		EventSystemScene();
 		Engine.RegisterScene("WorldMap_01", () => MapLocations(Build("WorldMap", Panel("WorldMap"), MapCamera, typeof(WorldMap))));
 		Engine.RegisterScene("frontend", FrontEndScene);
 
@@ -112,6 +113,13 @@ public static partial class Example
 		ProgressContent();
 		GuildContent();
 		MapContent();
+	}
+
+	// The event system the UI's drags and raycasts go through: the first scene's, kept across loads (as the loader's own UI is).
+	static void EventSystemScene()
+	{
+		if (!UnityEngine.EventSystems.EventSystem.current)
+			Object.DontDestroyOnLoad(Build("EventSystem", null, null, typeof(UnityEngine.EventSystems.EventSystem)));
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.

@@ -1,6 +1,9 @@
 // Stand-in for UnityEngine.EventSystems.EventSystem, EventTrigger, BaseEventData, PointerEventData and RaycastResult (Unity UI).
-// Nothing is drawn, so a raycast hits nothing; selection is held.
+// Selection is held; a raycast hits the raycast-target graphics whose rectangle holds the pointer (screen points are world
+// points of an overlay canvas, or taken through the press camera), front-most (last in the hierarchy) first.
 using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
@@ -28,6 +31,14 @@ namespace UnityEngine.EventSystems
 		public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
 		{
 			raycastResults.Clear();
+			foreach (Graphic g in Object.FindObjectsOfType<Graphic>().Reverse())
+			{
+				Vector2 local;
+				if (g.raycastTarget && g.enabled && g.rectTransform != null
+					&& RectTransformUtility.ScreenPointToLocalPointInRectangle(g.rectTransform, eventData.position, eventData.pressEventCamera, out local)
+					&& g.rectTransform.rect.Contains(local))
+					raycastResults.Add(new RaycastResult { gameObject = g.gameObject });
+			}
 		}
 
 		protected override void OnEnable()

@@ -20,10 +20,14 @@ namespace UnityEngine.UI
 	{
 		[SerializeField] protected Material m_Material;
 		[SerializeField] Color m_Color = Color.white;
+		[SerializeField] bool m_RaycastTarget = true;
 
 		public virtual Color color { get { return m_Color; } set { m_Color = value; } }
 
 		public virtual Material material { get { return m_Material; } set { m_Material = value; } }
+
+		/// <summary>Whether the event system's raycast hits it.</summary>
+		public virtual bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
 
 		public RectTransform rectTransform { get { return transform as RectTransform; } }
 

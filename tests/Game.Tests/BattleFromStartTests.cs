@@ -4,6 +4,7 @@ using System.Linq;
 using GameServer;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using static StartHelpers;
 
@@ -41,9 +42,21 @@ public class BattleFromStartTests : IDisposable
 		monster = Game.Instance.Combatants.Single(c => c.Faction == 1);
 	}
 
-	// Runs the fight until the dungeon's flow leaves the room: the intro's animation event starts the round; the hero plays the
-	// first card of its hand on the foe whenever its turn comes (as a drop on the foe's HUD sends it); a death clip's event
-	// starts the winners' celebration.
+	// A hand card dragged from its place and dropped at the target's HUD: true when the card was played.
+	internal static bool Drag(CardButton card, Combatant target)
+	{
+		var movement = card.GetComponent<CardButtonMovement>();
+		Card played = card.Card;
+		var data = new PointerEventData(EventSystem.current) { position = card.transform.position };
+		movement.OnBeginDrag(data);
+		data.position = target.UI.transform.position;
+		movement.OnDrag(data);
+		movement.OnEndDrag(data);
+		return played.Owner.CardInPlay == played;
+	}
+
+	// Runs the fight until the dungeon's flow leaves the room: the intro's animation event starts the round; the hero drags the
+	// first card of its hand onto the foe's HUD whenever its turn comes; a death clip's event starts the winners' celebration.
 	static void Fight(Combatant hero, Combatant foe)
 	{
 		bool introPlayed = false;
@@ -55,11 +68,10 @@ public class BattleFromStartTests : IDisposable
 				introPlayed = true;
 				Game.Instance.IntroUI.StartGame();
 			}
-			var slot = hero && hero.CardUI ? hero.CardUI.CardSlots.Find(s => s.CardUI) : null;
+			var slot = hero && hero.CardUI ? hero.CardUI.CardSlots.Find(s => s.CardUI && s.CardUI.Button.interactable) : null;
 			if (slot != null && Game.Instance.GameManager.GetCombatantReadyToPlayCard() == hero)
 			{
-				hero.TargetCombatant = foe;
-				hero.SendMessage("UseCard", slot.CardUI.Card);
+				Assert.True(Drag(slot.CardUI, foe));
 			}
 			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
 				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
