@@ -18,9 +18,14 @@ public static partial class Example
 		var resources = ConfigResourceManager.Instance.resources;
 		Card attack = Attack(prefabs, "battle_attack", 20);
 		resources.Add(attack);
+		// The hero's second card heals one ally (itself or a teammate); the hand holds both cards.
+		Card heal = CardOf<Heal>(prefabs, "battle_heal", Card.ECardType.Defense, Targeting.ETargetFaction.Ally).transform.parent.GetComponent<Card>();
+		heal.transform.GetChild(0).GetComponent<Heal>().Amount = 15;
+		resources.Add(heal);
+		ArchetypeManager.Instance.numberOfCardsInHand = 1;
 		Archetype hero = ArchetypeManager.Instance.initialArchetype;
-		hero.initialCards = new List<Card> { attack };
-		hero.combatantPrefab = Fighter(prefabs, "HeroCombatant", attack);
+		hero.initialCards = new List<Card> { attack, heal };
+		hero.combatantPrefab = Fighter(prefabs, "HeroCombatant", attack, heal);
 		resources.Add(hero.combatantPrefab);
 		Combatant monster = Fighter(prefabs, "Monster", Attack(prefabs, "monster_attack", 5));
 		monster.gameObject.AddComponent<HealthData>().baseValueOffset = 30;
@@ -29,9 +34,16 @@ public static partial class Example
 		loot.rewardType = Reward.RewardType.Gems;
 		loot.baseAmountOffset = 5;
 
+		// The room's second monster weakens its foe (a defence-down debuff: the hero takes half again of the damage it is dealt).
+		DefenseDown weaken = CardOf<DefenseDown>(prefabs, "monster_weaken", Card.ECardType.DeBuff, Targeting.ETargetFaction.Enemy);
+		weaken.PercentageValue = 50f;
+		weaken.BuffTypes = new List<BuffType>();
+		Combatant imp = Fighter(prefabs, "Imp", weaken.transform.parent.GetComponent<Card>());
+		imp.gameObject.AddComponent<HealthData>().baseValueOffset = 20;
+
 		Dungeon dungeon = Child(prefabs, "Dungeon").AddComponent<Dungeon>();
 		SetConfigId(dungeon, "first_dungeon");
-		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = monster } } };
+		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = monster }, new DungeonBase.CombatantData { combatant = imp } } };
 		typeof(Dungeon).GetField("rooms", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dungeon, new List<DungeonBase.Room> { room });
 		dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
 		dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
@@ -67,13 +79,21 @@ public static partial class Example
 	// An attack card: the sequencer applies its child's damage to one enemy when the card is charged.
 	static Card Attack(GameObject prefabs, string id, int damage)
 	{
+		DealDamage effect = CardOf<DealDamage>(prefabs, id, Card.ECardType.Attack, Targeting.ETargetFaction.Enemy);
+		effect.Damage = damage;
+		return effect.transform.parent.GetComponent<Card>();
+	}
+
+	// A card whose child applies the effect T to one combatant of that side when the card is charged; gives the effect.
+	static T CardOf<T>(GameObject prefabs, string id, Card.ECardType type, Targeting.ETargetFaction side) where T : Component
+	{
 		GameObject root = Child(prefabs, id);
 		GameObject effect = Child(root, "Effect");
 		effect.SetActive(false);
 		CombatantTargeting targeting = effect.AddComponent<CombatantTargeting>();
 		targeting.TargetMode = Targeting.ETargetMode.Single;
-		targeting.TargetFaction = Targeting.ETargetFaction.Enemy;
-		effect.AddComponent<DealDamage>().Damage = damage;
+		targeting.TargetFaction = side;
+		T applied = effect.AddComponent<T>();
 		CardSequencer sequencer = root.AddComponent<CardSequencer>();
 		var element = new CardSequenceElement { Engine = sequencer, WhenToTrigger = CardSequencer.TriggerType.OnCharged };
 		element.targetEffects.Add(targeting);
@@ -82,8 +102,8 @@ public static partial class Example
 		SetConfigId(card, id);
 		card.CardSpeed = "Custom";
 		card.ChargeTurns = 1;
-		card.CardType = Card.ECardType.Attack;
-		return card;
+		card.CardType = type;
+		return applied;
 	}
 
 	// A combatant prefab and its performer under a placement parent (the on-demand reference Game.SetUpCombatant copies into the slot).

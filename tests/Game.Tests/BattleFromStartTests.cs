@@ -39,7 +39,7 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal("first_sequence", (string)Sent("enter_dungeon_sequence")["dungeon_sequence"]);
 		Until(() => Flow == "Room" && Game.Instance != null);
 		hero = Game.Instance.Combatants.Single(c => c.Faction == 0);
-		monster = Game.Instance.Combatants.Single(c => c.Faction == 1);
+		monster = Game.Instance.Combatants.Single(c => c.name == "Monster(Clone)");
 	}
 
 	// A hand card dragged from its place and dropped at the target's HUD: true when the card was played.
@@ -55,9 +55,9 @@ public class BattleFromStartTests : IDisposable
 		return played.Owner.CardInPlay == played;
 	}
 
-	// Runs the fight until the dungeon's flow leaves the room: the intro's animation event starts the round; the hero drags the
-	// first card of its hand onto the foe's HUD whenever its turn comes; a death clip's event starts the winners' celebration.
-	static void Fight(Combatant hero, Combatant foe)
+	// Runs frames until done(): the intro's animation event starts the round; whenever the hero's turn comes, turn() gets the
+	// playable cards of its hand; a death clip's event starts the winners' celebration.
+	static void Battle(Combatant hero, Action<List<CardButton>> turn, Func<bool> done)
 	{
 		bool introPlayed = false;
 		var dying = new HashSet<Performer>();
@@ -68,16 +68,23 @@ public class BattleFromStartTests : IDisposable
 				introPlayed = true;
 				Game.Instance.IntroUI.StartGame();
 			}
-			var slot = hero && hero.CardUI ? hero.CardUI.CardSlots.Find(s => s.CardUI && s.CardUI.Button.interactable) : null;
-			if (slot != null && Game.Instance.GameManager.GetCombatantReadyToPlayCard() == hero)
-			{
-				Assert.True(Drag(slot.CardUI, foe));
-			}
+			var hand = hero && hero.CardUI ? hero.CardUI.CardSlots.Where(s => s.CardUI && s.CardUI.Button.interactable).Select(s => s.CardUI).ToList() : null;
+			if (hand != null && hand.Count > 0 && Game.Instance.GameManager.GetCombatantReadyToPlayCard() == hero)
+				turn(hand);
 			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
 				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
 					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
-			return Flow != "Room";
+			return done();
 		}, 30);
+	}
+
+	static int Health(Combatant c) { return c ? c.GetComponent<HealthComponent>().CurrentHealth : 0; } // a dead foe is gone
+
+	// Runs the fight until the dungeon's flow leaves the room, the hero dragging its attack onto the first living foe each turn.
+	static void Fight(Combatant hero)
+	{
+		Battle(hero, hand => Assert.True(Drag(hand.First(c => c.Card.CardType == Card.ECardType.Attack),
+			Game.Instance.Combatants.First(c => c.Faction == 1 && Health(c) > 0))), () => Flow != "Room");
 	}
 
 	// The results screen's OK, tapped until it closes and the front end is back.
@@ -98,10 +105,10 @@ public class BattleFromStartTests : IDisposable
 		Combatant hero, monster;
 		Enter(100, out hero, out monster);
 		int gems = Session.Instance.Player.Gems;
-		Fight(hero, monster);
+		Fight(hero);
 
 		Assert.True(DungeonFlow.Instance.Success);
-		Assert.Equal("monster_gems", (string)Sent("kill_enemy")["rewards"].Single());
+		lock (Server.World) Assert.Contains(Server.World.Commands, c => (string)c["cmd"] == "kill_enemy" && (string)c["args"]["rewards"].Single() == "monster_gems");
 		Assert.Equal(gems + 5, Session.Instance.Player.Gems);
 		Assert.Equal("first_sequence", (string)Sent("leave_dungeon_sequence")["dungeon_sequence"]);
 		Assert.Equal("first_dungeon", (string)Sent("set_dungeon_stars")["dungeon"]);
@@ -114,7 +121,7 @@ public class BattleFromStartTests : IDisposable
 	{
 		Combatant hero, monster;
 		Enter(5, out hero, out monster);
-		Fight(hero, monster);
+		Fight(hero);
 
 		Assert.False(DungeonFlow.Instance.Success);
 		Assert.True(monster.GetComponent<HealthComponent>().CurrentHealth > 0);
@@ -122,6 +129,31 @@ public class BattleFromStartTests : IDisposable
 		CloseResults();
 		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "set_dungeon_stars");
 		Assert.Equal(0, DungeonManager.Instance.GetDungeonStars(sequence().dungeons[0]));
+	}
+
+	// The hero's two cards on two targets: its attack dragged onto the second monster kills it; hurt by the first monster (its AI
+	// plays its card), it drags its heal onto itself.
+	[Fact]
+	public void TwoCardsOnTwoTargets()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		Combatant imp = Game.Instance.Combatants.Single(c => c.name == "Imp(Clone)");
+		int hurt = 0;
+		Battle(hero, hand =>
+		{
+			CardButton attack = hand.Find(c => c.Card.CardType == Card.ECardType.Attack), heal = hand.Find(c => c.Card.CardType == Card.ECardType.Defense);
+			if (Health(imp) > 0 && attack) Assert.True(Drag(attack, imp));
+			else if (!imp && Health(hero) < 100 && heal)
+			{
+				hurt = Health(hero);
+				Assert.True(Drag(heal, hero));
+			}
+		}, () => hurt > 0 && Health(hero) > hurt);
+
+		Assert.True(imp == null);
+		Assert.Equal(30, Health(monster));
+		Assert.Equal(Math.Min(100, hurt + 15), Health(hero));
 	}
 
 	static DungeonSequence sequence() { return DungeonManager.Instance.dungeonSequences.Single(s => s.Id == "first_sequence"); }
