@@ -84,6 +84,29 @@ public static partial class Example
 		return effect.transform.parent.GetComponent<Card>();
 	}
 
+	// The starting hero's limit break (its trait, unlocked in the tavern for no gold): a card that strikes every foe, charged by
+	// two cards played. Added after the hero's other abilities.
+	static void LimitBreak(GameObject prefabs, Archetype hero)
+	{
+		DealDamage strike = CardOf<DealDamage>(prefabs, "battle_limit_break", Card.ECardType.Attack, Targeting.ETargetFaction.Enemy);
+		strike.Damage = 40;
+		strike.GetComponent<CombatantTargeting>().TargetMode = Targeting.ETargetMode.Multi;
+		Card card = strike.transform.parent.GetComponent<Card>();
+		card.LimitBreak = true;
+		card.gameObject.AddComponent<CardUsageCharge>().EndValue = 2;
+		var performer = Child(prefabs, "LimitBreakPerformer").AddComponent<ArchetypeAbilityLimitBreak>();
+		SetConfigId(performer, "limit_break_performer");
+		performer.Card = card;
+		ArchetypeAbility ability = Child(prefabs, "LimitBreak").AddComponent<ArchetypeAbility>();
+		SetConfigId(ability, "limit_break");
+		ability.abilityName = "limit_break";
+		ability.abilityType = ArchetypeAbility.AbilityType.Trait;
+		ability.performerPrefab = performer;
+		ability.craftingMaterial = hero.abilities[0].craftingMaterial;
+		hero.abilities.Add(ability);
+		ConfigResourceManager.Instance.resources.AddRange(new MonoBehaviour[] { card, performer, ability });
+	}
+
 	// A card whose child applies the effect T to one combatant of that side when the card is charged; gives the effect.
 	static T CardOf<T>(GameObject prefabs, string id, Card.ECardType type, Targeting.ETargetFaction side) where T : Component
 	{
@@ -222,6 +245,9 @@ public static partial class Example
 			var hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
 			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();
 			hand.BoardBG.AddComponent<Image>();
+			hand.LimitBreakButton.gameObject.AddComponent<Image>(); // the limit break's border
+			game.LimitBreakAnnounce.Item.AddComponent<RectTransform>(); // a fired limit break's banner slides in its title and card
+			game.LimitBreakAnnounce.enabled = true;
 			game.PlayerCardUI.GetComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" },
 				new[] { "Base Layer.Hidden", "Base Layer.Idle" }, "Show", "Base Layer.Idle", "Hide", "Base Layer.Hidden");
 			hand.CardSlotPrefab = Child(prefabs, "CardSlot");

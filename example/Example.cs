@@ -110,6 +110,7 @@ public static partial class Example
 		Build("AsyncLevelLoader", null, null, typeof(AsyncLevelLoader));
 		BattleSetup(prefabs);
 		MetaContent(prefabs, archetype);
+		LimitBreak(prefabs, archetype);
 		ProgressContent();
 		GuildContent();
 		MapContent();

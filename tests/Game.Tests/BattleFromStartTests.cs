@@ -23,13 +23,14 @@ public class BattleFromStartTests : IDisposable
 	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }
 
 	// Boots (the hero's health set first) and enters the first dungeon from its map pin, as the taps do; returns the two sides.
-	void Enter(int heroHealth, out Combatant hero, out Combatant monster)
+	void Enter(int heroHealth, out Combatant hero, out Combatant monster, Action atFrontEnd = null)
 	{
 		Boot(prefs, () =>
 		{
 			Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
 			ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth;
 		});
+		if (atFrontEnd != null) atFrontEnd();
 		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
@@ -154,6 +155,45 @@ public class BattleFromStartTests : IDisposable
 		Assert.True(imp == null);
 		Assert.Equal(30, Health(monster));
 		Assert.Equal(Math.Min(100, hurt + 15), Health(hero));
+	}
+
+	// The limit break, unlocked in the tavern: its button refuses it while it is uncharged; two cards played charge it, and the
+	// button then fires it on every foe.
+	[Fact]
+	public void TheLimitBreakFiresFromItsButtonOnlyWhenCharged()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster, () =>
+		{
+			lock (Server.World) Server.World.Costs["unlock_ability"] = new JObject { ["limit_break"] = new JObject { ["gold_cost"] = 0 } };
+			Archetype trained = Session.Instance.Player.Archetypes[0];
+			TavernUI.Instance.OpenUpgradeScreen(trained);
+			Example.Run(3);
+			TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Single(t => t.Ability.Id == "limit_break").action.onClick.Invoke();
+			Until(() => trained.Abilities.Single(a => a.Id == "limit_break").Level == 0);
+		});
+		Card limitBreak = hero.LimitBreakCard;
+		Charge charge = limitBreak.GetComponent<Charge>();
+		bool refused = false, fired = false;
+		Battle(hero, hand =>
+		{
+			if (charge.Value < 1f && !refused)
+			{
+				hero.CardUI.DoLimitBreak();
+				refused = hero.CardInPlay != limitBreak;
+			}
+			else if (charge.Value < 1f)
+				Assert.True(Drag(hand.First(c => c.Card.CardType == Card.ECardType.Attack), Game.Instance.Combatants.First(c => c.Faction == 1 && Health(c) > 0)));
+			else
+			{
+				hero.CardUI.DoLimitBreak();
+				fired = hero.CardInPlay == limitBreak;
+			}
+		}, () => Flow != "Room");
+
+		Assert.True(refused);
+		Assert.True(fired);
+		Assert.True(DungeonFlow.Instance.Success);
 	}
 
 	static DungeonSequence sequence() { return DungeonManager.Instance.dungeonSequences.Single(s => s.Id == "first_sequence"); }
