@@ -195,7 +195,11 @@ public static partial class Example
 			ui.moreLootUntil.transform.SetParent(Child(go, "MoreLootTimer").transform, false); // shown and hidden as a whole
 			ui.dungeonInfoPrefab = Prefab(Inactive("FrontEndPrefabs"), "CampaignNode", typeof(CampaignNodeUI));
 			foreach (CampaignNodeUI node in new[] { ui.dungeonInfoPrefab.GetComponent<CampaignNodeUI>(), ui.selectedDungeonInfo })
+			{
 				node.LootIcons = new[] { Child(Child(node.gameObject, "Loot"), "Icon").AddComponent<Image>() };
+				node.EliteFlourish.AddComponent<Image>(); // tinted with the sequence's colour on the harder tabs
+				node.EpicFlourish.AddComponent<Image>();
+			}
 		}, typeof(DungeonsUI));
 		frontEnd.dungeons = screen.GetComponent<StateMachine>();
 		frontEnd.dungeonsUI = screen.GetComponent<DungeonsUI>();
@@ -203,7 +207,8 @@ public static partial class Example
 		WorldMap.Instance.dungeonSequenceLocations.Add(pin.GetComponent<DungeonSequenceLocation>());
 	}
 
-	// The battle scene: Game and SynchronizedGame on one object, its markers, speed button, camera and HUD prefabs.
+	// The battle scene: Game and SynchronizedGame on one object, its markers, speed button, camera and HUD prefabs; the pause
+	// controller.
 	static void BattleScene()
 	{
 		GameObject prefabs = Inactive("BattlePrefabs");
@@ -216,6 +221,7 @@ public static partial class Example
 			new GameObject("Main Camera").AddComponent<Camera>();
 			Transform arrows = Child(game.SpeedButton, "Arrows").transform;
 			for (int i = 0; i < 4; i++) Child(arrows.gameObject, "Arrow").AddComponent<Image>();
+			game.SpeedButton.AddComponent<Button>().onClick.AddListener(game.ToggleGameSpeed);
 			// The main canvas covers the screen (an overlay: its points are screen pixels); the HUD layer's origin is its lower-left
 			// corner, where Game.WorldPosToUI measures from. A HUD's image is what a dragged card is dropped on.
 			var canvas = (RectTransform)game.MainCanvas.transform;
@@ -267,5 +273,6 @@ public static partial class Example
 			view.PlayCardStaticTime = view.PreActionStaticTime = -1f;
 			view.LookAtCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)); // the look eases from the old point to the new
 		}, typeof(Game), typeof(SynchronizedGame));
+		Build("PauseController", Panel("PauseController"), null, typeof(PauseController)); // takes the game's speed to the time scale
 	}
 }

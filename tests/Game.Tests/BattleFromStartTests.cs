@@ -31,6 +31,12 @@ public class BattleFromStartTests : IDisposable
 			ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth;
 		});
 		if (atFrontEnd != null) atFrontEnd();
+		EnterFromThePin(out hero, out monster);
+	}
+
+	// The first dungeon entered from its map pin, as the taps do; returns the hero and the first monster.
+	static void EnterFromThePin(out Combatant hero, out Combatant monster)
+	{
 		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
@@ -194,6 +200,23 @@ public class BattleFromStartTests : IDisposable
 		Assert.True(refused);
 		Assert.True(fired);
 		Assert.True(DungeonFlow.Instance.Success);
+	}
+
+	// The battle's speed button: a tap doubles the time scale while the round plays; the next battle keeps the speed.
+	[Fact]
+	public void TheSpeedToggleSpeedsTheBattleAndIsRemembered()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		Battle(hero, hand => { }, () => Game.Instance.GameManager.IsPlayingRound() && Game.Instance.SpeedButton.activeInHierarchy);
+		Assert.Equal(1f, Time.timeScale, 2);
+		Game.Instance.SpeedButton.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
+		Until(() => Time.timeScale > 1.99f);
+		Fight(hero);
+		CloseResults();
+
+		EnterFromThePin(out hero, out monster);
+		Assert.Equal(2f, Game.Instance.GameSpeed);
 	}
 
 	static DungeonSequence sequence() { return DungeonManager.Instance.dungeonSequences.Single(s => s.Id == "first_sequence"); }
