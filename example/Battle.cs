@@ -34,10 +34,10 @@ public static partial class Example
 		loot.rewardType = Reward.RewardType.Gems;
 		loot.baseAmountOffset = 5;
 
-		// The room's second monster weakens its foe (a defence-down debuff: the hero takes half again of the damage it is dealt).
+		// The room's second monster weakens its foe (a defence-down debuff: the hero takes half again of the damage it is dealt, and is weak to fire).
 		DefenseDown weaken = CardOf<DefenseDown>(prefabs, "monster_weaken", Card.ECardType.DeBuff, Targeting.ETargetFaction.Enemy);
 		weaken.PercentageValue = 50f;
-		weaken.BuffTypes = new List<BuffType>();
+		weaken.BuffTypes = new List<BuffType> { new BuffType { TargetType = BuffType.EBuffType.Element, Element = Card.ECardElement.Fire } };
 		Combatant imp = Fighter(prefabs, "Imp", weaken.transform.parent.GetComponent<Card>());
 		imp.gameObject.AddComponent<HealthData>().baseValueOffset = 20;
 
@@ -247,6 +247,9 @@ public static partial class Example
 			game.AlliesMarker.position = new Vector3(-3f, 0f, 10f); // the sides face each other across the camera's view
 			game.EnemiesMarker.position = new Vector3(3f, 0f, 10f);
 			game.CharacterHUD = Prefab(prefabs, "CharacterHUD", typeof(Image), typeof(Animator), typeof(CombatantUI));
+			UIFader weaknesses = game.CharacterHUD.GetComponent<CombatantUI>().StrengthsAndWeaknessesFader; // shows a new weakness
+			weaknesses.gameObject.AddComponent<CanvasGroup>().alpha = 0f;
+			weaknesses.enabled = true;
 			game.PlayerCardUI = Prefab(prefabs, "PlayerCardUI", typeof(Animator), typeof(CombatantCardUI));
 			var hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
 			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();

@@ -87,11 +87,16 @@ public class BattleFromStartTests : IDisposable
 
 	static int Health(Combatant c) { return c ? c.GetComponent<HealthComponent>().CurrentHealth : 0; } // a dead foe is gone
 
-	// Runs the fight until the dungeon's flow leaves the room, the hero dragging its attack onto the first living foe each turn.
+	// A turn of the hero's: its attack dragged onto the first living foe.
+	static void AttackTheFirstFoe(List<CardButton> hand)
+	{
+		Assert.True(Drag(hand.First(c => c.Card.CardType == Card.ECardType.Attack), Game.Instance.Combatants.First(c => c.Faction == 1 && Health(c) > 0)));
+	}
+
+	// Runs the fight until the dungeon's flow leaves the room, the hero attacking the first living foe each turn.
 	static void Fight(Combatant hero)
 	{
-		Battle(hero, hand => Assert.True(Drag(hand.First(c => c.Card.CardType == Card.ECardType.Attack),
-			Game.Instance.Combatants.First(c => c.Faction == 1 && Health(c) > 0))), () => Flow != "Room");
+		Battle(hero, AttackTheFirstFoe, () => Flow != "Room");
 	}
 
 	// The results screen's OK, tapped until it closes and the front end is back.
@@ -189,7 +194,7 @@ public class BattleFromStartTests : IDisposable
 				refused = hero.CardInPlay != limitBreak;
 			}
 			else if (charge.Value < 1f)
-				Assert.True(Drag(hand.First(c => c.Card.CardType == Card.ECardType.Attack), Game.Instance.Combatants.First(c => c.Faction == 1 && Health(c) > 0)));
+				AttackTheFirstFoe(hand);
 			else
 			{
 				hero.CardUI.DoLimitBreak();
@@ -217,6 +222,19 @@ public class BattleFromStartTests : IDisposable
 
 		EnterFromThePin(out hero, out monster);
 		Assert.Equal(2f, Game.Instance.GameSpeed);
+	}
+
+	// The second monster's defence-down card played on the hero fades in the hero's weakness panel with a fire icon (a card
+	// dragged fades it out again).
+	[Fact]
+	public void AWeakeningShowsTheWeaknessPanel()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		UIFader panel = hero.UI.StrengthsAndWeaknessesFader;
+		Assert.Equal(0f, panel.GetComponent<CanvasGroup>().alpha);
+		Battle(hero, AttackTheFirstFoe, () => panel.GetComponent<CanvasGroup>().alpha > 0f);
+		Assert.Equal(1, hero.UI.WeaknessIcons.transform.childCount);
 	}
 
 	static DungeonSequence sequence() { return DungeonManager.Instance.dungeonSequences.Single(s => s.Id == "first_sequence"); }
