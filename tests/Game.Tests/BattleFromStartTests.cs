@@ -237,5 +237,34 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal(1, hero.UI.WeaknessIcons.transform.childCount);
 	}
 
+	// A card dragged over a foe's HUD draws the hero's targeting trail to it: sections and a head from the hero, a reticule at the
+	// foe's feet; the drop plays the card there.
+	[Fact]
+	public void ADraggedCardDrawsItsTargetingTrailToTheFoe()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		CardButtonMovement dragged = null;
+		var data = new PointerEventData(EventSystem.current);
+		Battle(hero, hand =>
+		{
+			CardButton card = hand.First(c => c.Card.CardType == Card.ECardType.Attack);
+			dragged = card.GetComponent<CardButtonMovement>();
+			data.position = card.transform.position;
+			dragged.OnBeginDrag(data);
+			data.position = monster.UI.transform.position;
+			dragged.OnDrag(data);
+		}, () => dragged);
+		Example.Run(2);
+
+		TargetingLine trail = UnityEngine.Object.FindObjectsOfType<TargetingLine>().Single();
+		Assert.Equal(hero.Performer.transform.position, trail.transform.position);
+		Assert.True(trail.transform.childCount >= 6); // four sections at least, the head, the reticule
+		Assert.Equal(monster.Performer.transform.position, trail.transform.GetChild(trail.transform.childCount - 1).position);
+		dragged.OnEndDrag(data);
+		Assert.Same(monster, hero.TargetCombatant);
+		Assert.Equal(Card.ECardType.Attack, hero.CardInPlay.CardType);
+	}
+
 	static DungeonSequence sequence() { return DungeonManager.Instance.dungeonSequences.Single(s => s.Id == "first_sequence"); }
 }
