@@ -189,7 +189,9 @@ public static partial class Example
 			ui.ui.AddComponent<RectTransform>(); // hidden while a popup shows
 			ui.ui.AddComponent<CanvasGroup>();
 			ui.ui.AddComponent<UIShowHide>();
-			ui.dungeonScrollRect.AddComponent<ScrollRect>();
+			ScrollRect list = ui.dungeonScrollRect.AddComponent<ScrollRect>(); // the dungeon nodes' list, flung on by a quick swipe
+			list.content = ui.dungeonList.AddComponent<RectTransform>();
+			ui.dungeonScrollRect.AddComponent<ScrollRectSwipe>();
 			foreach (GameObject b in new[] { ui.normalButton, ui.eliteButton, ui.epicButton }) b.AddComponent<UIDesaturate>();
 			ui.battleButton.gameObject.AddComponent<Image>();
 			ui.moreLootUntil.transform.SetParent(Child(go, "MoreLootTimer").transform, false); // shown and hidden as a whole

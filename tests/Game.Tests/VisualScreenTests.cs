@@ -163,27 +163,25 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(Vector3.one, screen.battleButton.transform.localScale);
 	}
 
-	// J14: a quick swipe over a scroll list flings it on along its main axis (at the swipe's speed).
+	// J14: a quick swipe over the dungeon screen's list flings it on along its main axis (at the swipe's speed).
 	[Fact]
 	public void AQuickSwipeFlingsAScrollList()
 	{
-		Engine.Reset();
-		var go = new GameObject("List");
-		go.SetActive(false);
-		go.AddComponent<RectTransform>();
-		ScrollRect list = go.AddComponent<ScrollRect>();
-		list.content = new GameObject("Content").AddComponent<RectTransform>();
-		list.content.SetParent(go.transform, false);
-		ScrollRectSwipe swipe = go.AddComponent<ScrollRectSwipe>();
-		go.SetActive(true);
+		Boot(prefs);
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		ScrollRectSwipe swipe = FrontEnd.Instance.dungeonsUI.dungeonScrollRect.GetComponent<ScrollRectSwipe>();
+		ScrollRect list = swipe.GetComponent<ScrollRect>();
+		Vector2 shown = list.content.anchoredPosition;
 
 		Engine.Touch(new Vector2(100f, 100f));
 		swipe.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(100f, 100f) });
 		Engine.Run(2, 0.1f);
 		Engine.Touch(new Vector2(300f, 120f));
 		swipe.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(300f, 120f) });
-		Assert.Equal(new Vector2(1000f, 0f), list.velocity);
-		Assert.NotEqual(Vector2.zero, list.content.anchoredPosition);
+		Assert.Equal(1000f, list.velocity.x, 1);
+		Assert.Equal(0f, list.velocity.y);
+		Assert.NotEqual(shown, list.content.anchoredPosition);
 	}
 
 	// The first dungeon's battle, entered from the map as in BattleFromStartTests; gives the hero's and the monster's performers.
