@@ -84,6 +84,46 @@ public static partial class Example
 		return effect.transform.parent.GetComponent<Card>();
 	}
 
+	/// <summary>Two squires, heroes the player may take on: with the starting hero they make the party of three of the Gauntlet's
+	/// second floor.</summary>
+	public static List<Archetype> Squires;
+
+	// The Gauntlet's second floor: an ogre's lair for a party of three, fought two at a time, so a fallen hero's place goes to
+	// the third (Game.DestroyCombatant takes the team's queue). Added after the Gauntlet's first floor; its squires are heroes
+	// with the hero's attack.
+	static void GauntletParty(GameObject prefabs)
+	{
+		Card attack = ArchetypeManager.Instance.initialArchetype.initialCards[0];
+		Squires = new List<Archetype>();
+		for (int i = 1; i <= 2; i++)
+		{
+			Archetype squire = Child(prefabs, "Squire" + i).AddComponent<Archetype>();
+			SetConfigId(squire, "squire_" + i);
+			squire.elements.Add(Card.ECardElement.Neutral);
+			squire.experienceLevels.baseValue = 100;
+			squire.gameObject.AddComponent<HealthData>().baseValueOffset = 100;
+			squire.initialCards = new List<Card> { attack };
+			squire.combatantPrefab = Fighter(prefabs, "Squire" + i + "Combatant", attack);
+			ConfigResourceManager.Instance.resources.AddRange(new MonoBehaviour[] { squire, squire.combatantPrefab });
+			ArchetypeManager.Instance.archetypes.Add(squire);
+			Squires.Add(squire);
+		}
+		// Its dungeon: an ogre's lair, one room with a strong ogre.
+		Combatant ogre = Fighter(prefabs, "Ogre", Attack(prefabs, "ogre_attack", 10));
+		ogre.gameObject.AddComponent<HealthData>().baseValueOffset = 200;
+		Dungeon lair = Child(prefabs, "OgreLair").AddComponent<Dungeon>();
+		SetConfigId(lair, "ogre_lair");
+		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = ogre } } };
+		typeof(Dungeon).GetField("rooms", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lair, new List<DungeonBase.Room> { room });
+		var first_dungeon = (Dungeon)sequence.dungeons[0];
+		lair.difficultyOffsets = first_dungeon.difficultyOffsets;
+		lair.rewardOffsets = first_dungeon.rewardOffsets;
+		lair.challengeValues = first_dungeon.challengeValues;
+		Catacombs.CatacombsLevel first = Catacombs.Instance.levels[0];
+		Catacombs.Instance.levels.Add(new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_2", dungeons = new List<DungeonBase> { lair }, milestones = new List<MilestoneReward>(),
+			partySize = 3, sceneName = first.sceneName, failureReward = first.failureReward });
+	}
+
 	// The starting hero's limit break (its trait, unlocked in the tavern for no gold): a card that strikes every foe, charged by
 	// two cards played. Added after the hero's other abilities.
 	static void LimitBreak(GameObject prefabs, Archetype hero)
@@ -272,6 +312,13 @@ public static partial class Example
 			entry.Banner = Child(game.CardUI.gameObject, "Banner").AddComponent<Image>();
 			entry.Title = Child(game.CardUI.gameObject, "Title").AddComponent<TMPro.TextMeshProUGUI>();
 			entry.Container = Child(game.CardUI.gameObject, "Hero").transform;
+			game.CardUI.TwoHeroUI = new CardUI.HeroEntry[2]; // the panel for a team of two in play
+			for (int i = 0; i < 2; i++)
+			{
+				GameObject part = Child(game.CardUI.TwoHeroElemets, "Hero" + i);
+				game.CardUI.TwoHeroUI[i] = new CardUI.HeroEntry { Icon = Child(part, "Icon").AddComponent<Image>(), Banner = Child(part, "Banner").AddComponent<Image>(),
+					Title = Child(part, "Title").AddComponent<TMPro.TextMeshProUGUI>(), Container = Child(part, "Hero").transform };
+			}
 			game.completionUI = Build("CompletionUI", null, CompletionParts, typeof(DungeonCompletionUI)).GetComponent<DungeonCompletionUI>();
 			game.CameraPrefab = Prefab(prefabs, "Camera", typeof(Camera), typeof(Animator), typeof(GameCamera));
 			GameCamera view = game.CameraPrefab.GetComponent<GameCamera>();

@@ -114,6 +114,7 @@ public static partial class Example
 		ProgressContent();
 		GuildContent();
 		MapContent();
+		GauntletParty(prefabs);
 	}
 
 	// The event system the UI's drags and raycasts go through: the first scene's, kept across loads (as the loader's own UI is).

@@ -266,5 +266,33 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal(Card.ECardType.Attack, hero.CardInPlay.CardType);
 	}
 
+	// The Gauntlet's second floor with the starting hero and two squires taken on: two fight (auto battle), the third waits; the
+	// starting hero falls and the waiting squire takes its place.
+	[Fact]
+	public void AFallenHeroIsReplacedFromTheQueue()
+	{
+		Boot(prefs, () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = 5);
+		Player player = Session.Instance.Player;
+		foreach (Archetype squire in Example.Squires) player.AddArchetype(squire, true);
+		lock (Server.World) Record().Catacombs["completedLevels"] = new JArray(0);
+		Catacombs.Instance.ActivateUI();
+		CatacombsUI gauntlet = CatacombsUI.Instance;
+		Until(() => gauntlet.floorContainer.childCount == 2);
+		gauntlet.floorContainer.GetChild(1).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+		Until(() => FrontEnd.Instance.teamOrderWindow.IsOpen());
+		foreach (Archetype hero in player.Archetypes) FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(hero); // as a tap on each hero does
+		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
+		gauntlet.autoBattleToggle.isOn = true;
+		gauntlet.Battle();
+		Assert.Equal(1, (int)Sent("catacombs_enter")["attempt_data"]["level"]);
+		Until(() => Flow == "Room" && Game.Instance != null);
+		Assert.Equal(2, Game.Instance.Combatants.Count(c => c.Faction == 0));
+		Archetype waiting = DungeonFlow.Instance.PlayerTeam.GetNextInQueue().Archetype;
+
+		Battle(null, hand => { }, () => Game.Instance.Combatants.Exists(c => c.Faction == 0 && c.Archetype == waiting));
+		Assert.DoesNotContain(Game.Instance.Combatants, c => c.Faction == 0 && c.Archetype.Id == "initial_archetype" && Health(c) > 0);
+		Assert.Equal(2, Game.Instance.Combatants.Count(c => c.Faction == 0 && Health(c) > 0));
+	}
+
 	static DungeonSequence sequence() { return DungeonManager.Instance.dungeonSequences.Single(s => s.Id == "first_sequence"); }
 }
