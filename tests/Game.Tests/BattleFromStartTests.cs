@@ -277,7 +277,7 @@ public class BattleFromStartTests : IDisposable
 		lock (Server.World) Record().Catacombs["completedLevels"] = new JArray(0);
 		Catacombs.Instance.ActivateUI();
 		CatacombsUI gauntlet = CatacombsUI.Instance;
-		Until(() => gauntlet.floorContainer.childCount == 2);
+		Until(() => gauntlet.floorContainer.childCount == Catacombs.Instance.levels.Count);
 		gauntlet.floorContainer.GetChild(1).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 		Until(() => FrontEnd.Instance.teamOrderWindow.IsOpen());
 		foreach (Archetype hero in player.Archetypes) FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(hero); // as a tap on each hero does

@@ -142,7 +142,7 @@ public class MapScreenTests : IDisposable
 		Boot(prefs);
 		lock (Server.World) Record().Catacombs["attemptsLeft"] = 2;
 		Catacombs.Instance.ActivateUI();
-		Until(() => CatacombsUI.Instance.floorContainer.childCount == 1);
+		Until(() => CatacombsUI.Instance.floorContainer.childCount == Catacombs.Instance.levels.Count);
 		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
 		Assert.Equal("SetupParty", State(CatacombsUI.Instance));
 		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
