@@ -18,9 +18,14 @@ public static partial class Example
 		var resources = ConfigResourceManager.Instance.resources;
 		Card attack = Attack(prefabs, "battle_attack", 20);
 		resources.Add(attack);
+		// The hero's second card heals one ally (itself or a teammate); the hand holds both cards.
+		Card heal = CardOf<Heal>(prefabs, "battle_heal", Card.ECardType.Defense, Targeting.ETargetFaction.Ally).transform.parent.GetComponent<Card>();
+		heal.transform.GetChild(0).GetComponent<Heal>().Amount = 15;
+		resources.Add(heal);
+		ArchetypeManager.Instance.numberOfCardsInHand = 1;
 		Archetype hero = ArchetypeManager.Instance.initialArchetype;
-		hero.initialCards = new List<Card> { attack };
-		hero.combatantPrefab = Fighter(prefabs, "HeroCombatant", attack);
+		hero.initialCards = new List<Card> { attack, heal };
+		hero.combatantPrefab = Fighter(prefabs, "HeroCombatant", attack, heal);
 		resources.Add(hero.combatantPrefab);
 		Combatant monster = Fighter(prefabs, "Monster", Attack(prefabs, "monster_attack", 5));
 		monster.gameObject.AddComponent<HealthData>().baseValueOffset = 30;
@@ -29,9 +34,16 @@ public static partial class Example
 		loot.rewardType = Reward.RewardType.Gems;
 		loot.baseAmountOffset = 5;
 
+		// The room's second monster weakens its foe (a defence-down debuff: the hero takes half again of the damage it is dealt, and is weak to fire).
+		DefenseDown weaken = CardOf<DefenseDown>(prefabs, "monster_weaken", Card.ECardType.DeBuff, Targeting.ETargetFaction.Enemy);
+		weaken.PercentageValue = 50f;
+		weaken.BuffTypes = new List<BuffType> { new BuffType { TargetType = BuffType.EBuffType.Element, Element = Card.ECardElement.Fire } };
+		Combatant imp = Fighter(prefabs, "Imp", weaken.transform.parent.GetComponent<Card>());
+		imp.gameObject.AddComponent<HealthData>().baseValueOffset = 20;
+
 		Dungeon dungeon = Child(prefabs, "Dungeon").AddComponent<Dungeon>();
 		SetConfigId(dungeon, "first_dungeon");
-		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = monster } } };
+		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = monster }, new DungeonBase.CombatantData { combatant = imp } } };
 		typeof(Dungeon).GetField("rooms", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dungeon, new List<DungeonBase.Room> { room });
 		dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
 		dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
@@ -68,13 +80,84 @@ public static partial class Example
 	// An attack card: the sequencer applies its child's damage to one enemy when the card is charged.
 	static Card Attack(GameObject prefabs, string id, int damage)
 	{
+		DealDamage effect = CardOf<DealDamage>(prefabs, id, Card.ECardType.Attack, Targeting.ETargetFaction.Enemy);
+		effect.Damage = damage;
+		return effect.transform.parent.GetComponent<Card>();
+	}
+
+	/// <summary>Two squires, heroes the player may take on: with the starting hero they make the party of three of the Gauntlet's
+	/// second floor.</summary>
+	public static List<Archetype> Squires;
+
+	// The Gauntlet's second floor: an ogre's lair for a party of three, fought two at a time, so a fallen hero's place goes to
+	// the third (Game.DestroyCombatant takes the team's queue). Added after the Gauntlet's first floor; its squires are heroes
+	// with the hero's attack.
+	static void GauntletParty(GameObject prefabs)
+	{
+		Card attack = ArchetypeManager.Instance.initialArchetype.initialCards[0];
+		Squires = new List<Archetype>();
+		for (int i = 1; i <= 2; i++)
+		{
+			Archetype squire = Child(prefabs, "Squire" + i).AddComponent<Archetype>();
+			SetConfigId(squire, "squire_" + i);
+			squire.elements.Add(Card.ECardElement.Neutral);
+			squire.experienceLevels.baseValue = 100;
+			squire.gameObject.AddComponent<HealthData>().baseValueOffset = 100;
+			squire.initialCards = new List<Card> { attack };
+			squire.combatantPrefab = Fighter(prefabs, "Squire" + i + "Combatant", attack);
+			ConfigResourceManager.Instance.resources.AddRange(new MonoBehaviour[] { squire, squire.combatantPrefab });
+			ArchetypeManager.Instance.archetypes.Add(squire);
+			Squires.Add(squire);
+		}
+		// Its dungeon: an ogre's lair, one room with a strong ogre.
+		Combatant ogre = Fighter(prefabs, "Ogre", Attack(prefabs, "ogre_attack", 10));
+		ogre.gameObject.AddComponent<HealthData>().baseValueOffset = 200;
+		Dungeon lair = Child(prefabs, "OgreLair").AddComponent<Dungeon>();
+		SetConfigId(lair, "ogre_lair");
+		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = ogre } } };
+		typeof(Dungeon).GetField("rooms", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lair, new List<DungeonBase.Room> { room });
+		var first_dungeon = (Dungeon)sequence.dungeons[0];
+		lair.difficultyOffsets = first_dungeon.difficultyOffsets;
+		lair.rewardOffsets = first_dungeon.rewardOffsets;
+		lair.challengeValues = first_dungeon.challengeValues;
+		Catacombs.CatacombsLevel first = Catacombs.Instance.levels[0];
+		Catacombs.Instance.levels.Add(new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_2", dungeons = new List<DungeonBase> { lair }, milestones = new List<MilestoneReward>(),
+			partySize = 3, sceneName = first.sceneName, failureReward = first.failureReward });
+	}
+
+	// The starting hero's limit break (its trait, unlocked in the tavern for no gold): a card that strikes every foe, charged by
+	// two cards played. Added after the hero's other abilities.
+	static void LimitBreak(GameObject prefabs, Archetype hero)
+	{
+		DealDamage strike = CardOf<DealDamage>(prefabs, "battle_limit_break", Card.ECardType.Attack, Targeting.ETargetFaction.Enemy);
+		strike.Damage = 40;
+		strike.GetComponent<CombatantTargeting>().TargetMode = Targeting.ETargetMode.Multi;
+		Card card = strike.transform.parent.GetComponent<Card>();
+		card.LimitBreak = true;
+		card.gameObject.AddComponent<CardUsageCharge>().EndValue = 2;
+		var performer = Child(prefabs, "LimitBreakPerformer").AddComponent<ArchetypeAbilityLimitBreak>();
+		SetConfigId(performer, "limit_break_performer");
+		performer.Card = card;
+		ArchetypeAbility ability = Child(prefabs, "LimitBreak").AddComponent<ArchetypeAbility>();
+		SetConfigId(ability, "limit_break");
+		ability.abilityName = "limit_break";
+		ability.abilityType = ArchetypeAbility.AbilityType.Trait;
+		ability.performerPrefab = performer;
+		ability.craftingMaterial = hero.abilities[0].craftingMaterial;
+		hero.abilities.Add(ability);
+		ConfigResourceManager.Instance.resources.AddRange(new MonoBehaviour[] { card, performer, ability });
+	}
+
+	// A card whose child applies the effect T to one combatant of that side when the card is charged; gives the effect.
+	static T CardOf<T>(GameObject prefabs, string id, Card.ECardType type, Targeting.ETargetFaction side) where T : Component
+	{
 		GameObject root = Child(prefabs, id);
 		GameObject effect = Child(root, "Effect");
 		effect.SetActive(false);
 		CombatantTargeting targeting = effect.AddComponent<CombatantTargeting>();
 		targeting.TargetMode = Targeting.ETargetMode.Single;
-		targeting.TargetFaction = Targeting.ETargetFaction.Enemy;
-		effect.AddComponent<DealDamage>().Damage = damage;
+		targeting.TargetFaction = side;
+		T applied = effect.AddComponent<T>();
 		CardSequencer sequencer = root.AddComponent<CardSequencer>();
 		var element = new CardSequenceElement { Engine = sequencer, WhenToTrigger = CardSequencer.TriggerType.OnCharged };
 		element.targetEffects.Add(targeting);
@@ -83,8 +166,8 @@ public static partial class Example
 		SetConfigId(card, id);
 		card.CardSpeed = "Custom";
 		card.ChargeTurns = 1;
-		card.CardType = Card.ECardType.Attack;
-		return card;
+		card.CardType = type;
+		return applied;
 	}
 
 	// A combatant prefab and its performer under a placement parent (the on-demand reference Game.SetUpCombatant copies into the slot).
@@ -149,13 +232,19 @@ public static partial class Example
 			ui.ui.AddComponent<RectTransform>(); // hidden while a popup shows
 			ui.ui.AddComponent<CanvasGroup>();
 			ui.ui.AddComponent<UIShowHide>();
-			ui.dungeonScrollRect.AddComponent<ScrollRect>();
+			ScrollRect list = ui.dungeonScrollRect.AddComponent<ScrollRect>(); // the dungeon nodes' list, flung on by a quick swipe
+			list.content = ui.dungeonList.AddComponent<RectTransform>();
+			ui.dungeonScrollRect.AddComponent<ScrollRectSwipe>();
 			foreach (GameObject b in new[] { ui.normalButton, ui.eliteButton, ui.epicButton }) b.AddComponent<UIDesaturate>();
 			ui.battleButton.gameObject.AddComponent<Image>();
 			ui.moreLootUntil.transform.SetParent(Child(go, "MoreLootTimer").transform, false); // shown and hidden as a whole
 			ui.dungeonInfoPrefab = Prefab(Inactive("FrontEndPrefabs"), "CampaignNode", typeof(CampaignNodeUI));
 			foreach (CampaignNodeUI node in new[] { ui.dungeonInfoPrefab.GetComponent<CampaignNodeUI>(), ui.selectedDungeonInfo })
+			{
 				node.LootIcons = new[] { Child(Child(node.gameObject, "Loot"), "Icon").AddComponent<Image>() };
+				node.EliteFlourish.AddComponent<Image>(); // tinted with the sequence's colour on the harder tabs
+				node.EpicFlourish.AddComponent<Image>();
+			}
 		}, typeof(DungeonsUI));
 		frontEnd.dungeons = screen.GetComponent<StateMachine>();
 		frontEnd.dungeonsUI = screen.GetComponent<DungeonsUI>();
@@ -163,7 +252,8 @@ public static partial class Example
 		WorldMap.Instance.dungeonSequenceLocations.Add(pin.GetComponent<DungeonSequenceLocation>());
 	}
 
-	// The battle scene: Game and SynchronizedGame on one object, its markers, speed button, camera and HUD prefabs.
+	// The battle scene: Game and SynchronizedGame on one object, its markers, speed button, camera and HUD prefabs; the pause
+	// controller.
 	static void BattleScene()
 	{
 		GameObject prefabs = Inactive("BattlePrefabs");
@@ -177,27 +267,70 @@ public static partial class Example
 			new GameObject("Main Camera").AddComponent<Camera>();
 			Transform arrows = Child(game.SpeedButton, "Arrows").transform;
 			for (int i = 0; i < 4; i++) Child(arrows.gameObject, "Arrow").AddComponent<Image>();
-			game.CharacterHUD = Prefab(prefabs, "CharacterHUD", typeof(Animator), typeof(CombatantUI));
+			game.SpeedButton.AddComponent<Button>().onClick.AddListener(game.ToggleGameSpeed);
+			// The main canvas covers the screen (an overlay: its points are screen pixels); the HUD layer's origin is its lower-left
+			// corner, where Game.WorldPosToUI measures from. A HUD's image is what a dragged card is dropped on.
+			var canvas = (RectTransform)game.MainCanvas.transform;
+			canvas.sizeDelta = new Vector2(1920f, 1080f);
+			canvas.position = new Vector3(960f, 540f, 0f);
+			var layer = (RectTransform)game.GameUILayer;
+			layer.SetParent(canvas, false);
+			layer.anchorMin = layer.anchorMax = layer.pivot = Vector2.zero;
+			layer.anchoredPosition = Vector2.zero;
+			// A dragged card marks its possible targets with its type's group effect, and its owner draws a targeting line
+			// (sections, a head and a reticule at each target) to the target it is over.
+			foreach (string type in Enum.GetNames(typeof(Card.ECardType)))
+			{
+				GameObject marker = Child(prefabs, "TargetGroup" + type);
+				marker.AddComponent<ParticleSystem>();
+				marker.AddComponent<ParticleSystemAutoDestroy>();
+				game.TargetGroupPrefabs.Add(marker);
+			}
+			game.TargetingLinePrefab = Prefab(prefabs, "TargetingLine", typeof(TargetingLine));
+			TargetingLine line = game.TargetingLinePrefab.GetComponent<TargetingLine>();
+			foreach (GameObject part in new[] { line.SectionPrefab, line.HeadPrefab, line.ReticulePrefab, line.SplashReticulePrefab })
+				part.AddComponent<MeshRenderer>();
+			game.AlliesMarker.position = new Vector3(-3f, 0f, 10f); // the sides face each other across the camera's view
+			game.EnemiesMarker.position = new Vector3(3f, 0f, 10f);
+			game.CharacterHUD = Prefab(prefabs, "CharacterHUD", typeof(Image), typeof(Animator), typeof(CombatantUI));
+			UIFader weaknesses = game.CharacterHUD.GetComponent<CombatantUI>().StrengthsAndWeaknessesFader; // shows a new weakness
+			weaknesses.gameObject.AddComponent<CanvasGroup>().alpha = 0f;
+			weaknesses.enabled = true;
 			game.PlayerCardUI = Prefab(prefabs, "PlayerCardUI", typeof(Animator), typeof(CombatantCardUI));
 			var hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
 			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();
 			hand.BoardBG.AddComponent<Image>();
+			hand.LimitBreakButton.gameObject.AddComponent<Image>(); // the limit break's border
+			game.LimitBreakAnnounce.Item.AddComponent<RectTransform>(); // a fired limit break's banner slides in its title and card
+			game.LimitBreakAnnounce.enabled = true;
 			game.PlayerCardUI.GetComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" },
 				new[] { "Base Layer.Hidden", "Base Layer.Idle" }, "Show", "Base Layer.Idle", "Hide", "Base Layer.Hidden");
 			hand.CardSlotPrefab = Child(prefabs, "CardSlot");
 			Child(hand.CardSlotPrefab, "Empty").AddComponent<Image>();
 			hand.CardPrefab = CardButtonPrefab();
+			GameObject tap = Child(prefabs, "TapEffect"); // a hand card picked up carries it
+			tap.AddComponent<ParticleSystem>();
+			hand.CardPrefab.GetComponent<CardButton>().Particles["Tap"] = new CardParticleItem { ParticlePrefab = tap };
 			CardUI.HeroEntry entry = game.CardUI.SingleHeroUI;
 			entry.Icon = Child(game.CardUI.gameObject, "Icon").AddComponent<Image>();
 			entry.Banner = Child(game.CardUI.gameObject, "Banner").AddComponent<Image>();
 			entry.Title = Child(game.CardUI.gameObject, "Title").AddComponent<TMPro.TextMeshProUGUI>();
 			entry.Container = Child(game.CardUI.gameObject, "Hero").transform;
+			game.CardUI.TwoHeroUI = new CardUI.HeroEntry[2]; // the panel for a team of two in play
+			for (int i = 0; i < 2; i++)
+			{
+				GameObject part = Child(game.CardUI.TwoHeroElemets, "Hero" + i);
+				game.CardUI.TwoHeroUI[i] = new CardUI.HeroEntry { Icon = Child(part, "Icon").AddComponent<Image>(), Banner = Child(part, "Banner").AddComponent<Image>(),
+					Title = Child(part, "Title").AddComponent<TMPro.TextMeshProUGUI>(), Container = Child(part, "Hero").transform };
+			}
 			game.completionUI = Build("CompletionUI", null, CompletionParts, typeof(DungeonCompletionUI)).GetComponent<DungeonCompletionUI>();
 			game.CameraPrefab = Prefab(prefabs, "Camera", typeof(Camera), typeof(Animator), typeof(GameCamera));
 			GameCamera view = game.CameraPrefab.GetComponent<GameCamera>();
 			view.PlayCardStaticTime = view.PreActionStaticTime = -1f;
 			CoinTossParts(game.CoinTossSequence);
+			view.LookAtCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)); // the look eases from the old point to the new
 		}, typeof(Game), typeof(SynchronizedGame));
+		Build("PauseController", Panel("PauseController"), null, typeof(PauseController)); // takes the game's speed to the time scale
 	}
 
 	// A PvP battle's coin toss: its backdrop is the button that dismisses the shown result and starts the round.

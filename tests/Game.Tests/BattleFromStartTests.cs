@@ -4,6 +4,7 @@ using System.Linq;
 using GameServer;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using static StartHelpers;
 
@@ -22,13 +23,20 @@ public class BattleFromStartTests : IDisposable
 	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }
 
 	// Boots (the hero's health set first) and enters the first dungeon from its map pin, as the taps do; returns the two sides.
-	void Enter(int heroHealth, out Combatant hero, out Combatant monster)
+	void Enter(int heroHealth, out Combatant hero, out Combatant monster, Action atFrontEnd = null)
 	{
 		Boot(prefs, () =>
 		{
 			Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
 			ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth;
 		});
+		if (atFrontEnd != null) atFrontEnd();
+		EnterFromThePin(out hero, out monster);
+	}
+
+	// The first dungeon entered from its map pin, as the taps do; returns the hero and the first monster.
+	static void EnterFromThePin(out Combatant hero, out Combatant monster)
+	{
 		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
@@ -38,13 +46,25 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal("first_sequence", (string)Sent("enter_dungeon_sequence")["dungeon_sequence"]);
 		Until(() => Flow == "Room" && Game.Instance != null);
 		hero = Game.Instance.Combatants.Single(c => c.Faction == 0);
-		monster = Game.Instance.Combatants.Single(c => c.Faction == 1);
+		monster = Game.Instance.Combatants.Single(c => c.name == "Monster(Clone)");
 	}
 
-	// Runs the fight until the dungeon's flow leaves the room: the intro's animation event starts the round; the hero plays the
-	// first card of its hand on the foe whenever its turn comes (as a drop on the foe's HUD sends it); a death clip's event
-	// starts the winners' celebration.
-	static void Fight(Combatant hero, Combatant foe)
+	// A hand card dragged from its place and dropped at the target's HUD: true when the card was played.
+	internal static bool Drag(CardButton card, Combatant target)
+	{
+		var movement = card.GetComponent<CardButtonMovement>();
+		Card played = card.Card;
+		var data = new PointerEventData(EventSystem.current) { position = card.transform.position };
+		movement.OnBeginDrag(data);
+		data.position = target.UI.transform.position;
+		movement.OnDrag(data);
+		movement.OnEndDrag(data);
+		return played.Owner.CardInPlay == played;
+	}
+
+	// Runs frames until done(): the intro's animation event starts the round; whenever the hero's turn comes, turn() gets the
+	// playable cards of its hand; a death clip's event starts the winners' celebration.
+	static void Battle(Combatant hero, Action<List<CardButton>> turn, Func<bool> done)
 	{
 		bool introPlayed = false;
 		var dying = new HashSet<Performer>();
@@ -55,17 +75,28 @@ public class BattleFromStartTests : IDisposable
 				introPlayed = true;
 				Game.Instance.IntroUI.StartGame();
 			}
-			var slot = hero && hero.CardUI ? hero.CardUI.CardSlots.Find(s => s.CardUI) : null;
-			if (slot != null && Game.Instance.GameManager.GetCombatantReadyToPlayCard() == hero)
-			{
-				hero.TargetCombatant = foe;
-				hero.SendMessage("UseCard", slot.CardUI.Card);
-			}
+			var hand = hero && hero.CardUI ? hero.CardUI.CardSlots.Where(s => s.CardUI && s.CardUI.Button.interactable).Select(s => s.CardUI).ToList() : null;
+			if (hand != null && hand.Count > 0 && Game.Instance.GameManager.GetCombatantReadyToPlayCard() == hero)
+				turn(hand);
 			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
 				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
 					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
-			return Flow != "Room";
+			return done();
 		}, 30);
+	}
+
+	static int Health(Combatant c) { return c ? c.GetComponent<HealthComponent>().CurrentHealth : 0; } // a dead foe is gone
+
+	// A turn of the hero's: its attack dragged onto the first living foe.
+	static void AttackTheFirstFoe(List<CardButton> hand)
+	{
+		Assert.True(Drag(hand.First(c => c.Card.CardType == Card.ECardType.Attack), Game.Instance.Combatants.First(c => c.Faction == 1 && Health(c) > 0)));
+	}
+
+	// Runs the fight until the dungeon's flow leaves the room, the hero attacking the first living foe each turn.
+	static void Fight(Combatant hero)
+	{
+		Battle(hero, AttackTheFirstFoe, () => Flow != "Room");
 	}
 
 	// The results screen's OK, tapped until it closes and the front end is back.
@@ -86,10 +117,10 @@ public class BattleFromStartTests : IDisposable
 		Combatant hero, monster;
 		Enter(100, out hero, out monster);
 		int gems = Session.Instance.Player.Gems;
-		Fight(hero, monster);
+		Fight(hero);
 
 		Assert.True(DungeonFlow.Instance.Success);
-		Assert.Equal("monster_gems", (string)Sent("kill_enemy")["rewards"].Single());
+		lock (Server.World) Assert.Contains(Server.World.Commands, c => (string)c["cmd"] == "kill_enemy" && (string)c["args"]["rewards"].Single() == "monster_gems");
 		Assert.Equal(gems + 5, Session.Instance.Player.Gems);
 		Assert.Equal("first_sequence", (string)Sent("leave_dungeon_sequence")["dungeon_sequence"]);
 		Assert.Equal("first_dungeon", (string)Sent("set_dungeon_stars")["dungeon"]);
@@ -102,7 +133,7 @@ public class BattleFromStartTests : IDisposable
 	{
 		Combatant hero, monster;
 		Enter(5, out hero, out monster);
-		Fight(hero, monster);
+		Fight(hero);
 
 		Assert.False(DungeonFlow.Instance.Success);
 		Assert.True(monster.GetComponent<HealthComponent>().CurrentHealth > 0);
@@ -110,6 +141,157 @@ public class BattleFromStartTests : IDisposable
 		CloseResults();
 		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "set_dungeon_stars");
 		Assert.Equal(0, DungeonManager.Instance.GetDungeonStars(sequence().dungeons[0]));
+	}
+
+	// The hero's two cards on two targets: its attack dragged onto the second monster kills it; hurt by the first monster (its AI
+	// plays its card), it drags its heal onto itself.
+	[Fact]
+	public void TwoCardsOnTwoTargets()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		Combatant imp = Game.Instance.Combatants.Single(c => c.name == "Imp(Clone)");
+		int hurt = 0;
+		Battle(hero, hand =>
+		{
+			CardButton attack = hand.Find(c => c.Card.CardType == Card.ECardType.Attack), heal = hand.Find(c => c.Card.CardType == Card.ECardType.Defense);
+			if (Health(imp) > 0 && attack) Assert.True(Drag(attack, imp));
+			else if (!imp && Health(hero) < 100 && heal)
+			{
+				hurt = Health(hero);
+				Assert.True(Drag(heal, hero));
+			}
+		}, () => hurt > 0 && Health(hero) > hurt);
+
+		Assert.True(imp == null);
+		Assert.Equal(30, Health(monster));
+		Assert.Equal(Math.Min(100, hurt + 15), Health(hero));
+	}
+
+	// The limit break, unlocked in the tavern: its button refuses it while it is uncharged; two cards played charge it, and the
+	// button then fires it on every foe.
+	[Fact]
+	public void TheLimitBreakFiresFromItsButtonOnlyWhenCharged()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster, () =>
+		{
+			lock (Server.World) Server.World.Costs["unlock_ability"] = new JObject { ["limit_break"] = new JObject { ["gold_cost"] = 0 } };
+			Archetype trained = Session.Instance.Player.Archetypes[0];
+			TavernUI.Instance.OpenUpgradeScreen(trained);
+			Example.Run(3);
+			TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Single(t => t.Ability.Id == "limit_break").action.onClick.Invoke();
+			Until(() => trained.Abilities.Single(a => a.Id == "limit_break").Level == 0);
+		});
+		Card limitBreak = hero.LimitBreakCard;
+		Charge charge = limitBreak.GetComponent<Charge>();
+		bool refused = false, fired = false;
+		Battle(hero, hand =>
+		{
+			if (charge.Value < 1f && !refused)
+			{
+				hero.CardUI.DoLimitBreak();
+				refused = hero.CardInPlay != limitBreak;
+			}
+			else if (charge.Value < 1f)
+				AttackTheFirstFoe(hand);
+			else
+			{
+				hero.CardUI.DoLimitBreak();
+				fired = hero.CardInPlay == limitBreak;
+			}
+		}, () => Flow != "Room");
+
+		Assert.True(refused);
+		Assert.True(fired);
+		Assert.True(DungeonFlow.Instance.Success);
+	}
+
+	// The battle's speed button: a tap doubles the time scale while the round plays; the next battle keeps the speed.
+	[Fact]
+	public void TheSpeedToggleSpeedsTheBattleAndIsRemembered()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		Battle(hero, hand => { }, () => Game.Instance.GameManager.IsPlayingRound() && Game.Instance.SpeedButton.activeInHierarchy);
+		Assert.Equal(1f, Time.timeScale, 2);
+		Game.Instance.SpeedButton.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
+		Until(() => Time.timeScale > 1.99f);
+		Fight(hero);
+		CloseResults();
+
+		EnterFromThePin(out hero, out monster);
+		Assert.Equal(2f, Game.Instance.GameSpeed);
+	}
+
+	// The second monster's defence-down card played on the hero fades in the hero's weakness panel with a fire icon (a card
+	// dragged fades it out again).
+	[Fact]
+	public void AWeakeningShowsTheWeaknessPanel()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		UIFader panel = hero.UI.StrengthsAndWeaknessesFader;
+		Assert.Equal(0f, panel.GetComponent<CanvasGroup>().alpha);
+		Battle(hero, AttackTheFirstFoe, () => panel.GetComponent<CanvasGroup>().alpha > 0f);
+		Assert.Equal(1, hero.UI.WeaknessIcons.transform.childCount);
+	}
+
+	// A card dragged over a foe's HUD draws the hero's targeting trail to it: sections and a head from the hero, a reticule at the
+	// foe's feet; the drop plays the card there.
+	[Fact]
+	public void ADraggedCardDrawsItsTargetingTrailToTheFoe()
+	{
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		CardButtonMovement dragged = null;
+		var data = new PointerEventData(EventSystem.current);
+		Battle(hero, hand =>
+		{
+			CardButton card = hand.First(c => c.Card.CardType == Card.ECardType.Attack);
+			dragged = card.GetComponent<CardButtonMovement>();
+			data.position = card.transform.position;
+			dragged.OnBeginDrag(data);
+			data.position = monster.UI.transform.position;
+			dragged.OnDrag(data);
+		}, () => dragged);
+		Example.Run(2);
+
+		TargetingLine trail = UnityEngine.Object.FindObjectsOfType<TargetingLine>().Single();
+		Assert.Equal(hero.Performer.transform.position, trail.transform.position);
+		Assert.True(trail.transform.childCount >= 6); // four sections at least, the head, the reticule
+		Assert.Equal(monster.Performer.transform.position, trail.transform.GetChild(trail.transform.childCount - 1).position);
+		dragged.OnEndDrag(data);
+		Assert.Same(monster, hero.TargetCombatant);
+		Assert.Equal(Card.ECardType.Attack, hero.CardInPlay.CardType);
+	}
+
+	// The Gauntlet's second floor with the starting hero and two squires taken on: two fight (auto battle), the third waits; the
+	// starting hero falls and the waiting squire takes its place.
+	[Fact]
+	public void AFallenHeroIsReplacedFromTheQueue()
+	{
+		Boot(prefs, () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = 5);
+		Player player = Session.Instance.Player;
+		foreach (Archetype squire in Example.Squires) player.AddArchetype(squire, true);
+		lock (Server.World) Record().Catacombs["completedLevels"] = new JArray(0);
+		Catacombs.Instance.ActivateUI();
+		CatacombsUI gauntlet = CatacombsUI.Instance;
+		Until(() => gauntlet.floorContainer.childCount == Catacombs.Instance.levels.Count);
+		gauntlet.floorContainer.GetChild(1).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+		Until(() => FrontEnd.Instance.teamOrderWindow.IsOpen());
+		foreach (Archetype hero in player.Archetypes) FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(hero); // as a tap on each hero does
+		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
+		gauntlet.autoBattleToggle.isOn = true;
+		gauntlet.Battle();
+		Assert.Equal(1, (int)Sent("catacombs_enter")["attempt_data"]["level"]);
+		Until(() => Flow == "Room" && Game.Instance != null);
+		Assert.Equal(2, Game.Instance.Combatants.Count(c => c.Faction == 0));
+		Archetype waiting = DungeonFlow.Instance.PlayerTeam.GetNextInQueue().Archetype;
+
+		Battle(null, hand => { }, () => Game.Instance.Combatants.Exists(c => c.Faction == 0 && c.Archetype == waiting));
+		Assert.DoesNotContain(Game.Instance.Combatants, c => c.Faction == 0 && c.Archetype.Id == "initial_archetype" && Health(c) > 0);
+		Assert.Equal(2, Game.Instance.Combatants.Count(c => c.Faction == 0 && Health(c) > 0));
 	}
 
 	static DungeonSequence sequence() { return DungeonManager.Instance.dungeonSequences.Single(s => s.Id == "first_sequence"); }
