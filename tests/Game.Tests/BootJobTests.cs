@@ -386,9 +386,9 @@ public class BootJobTests : IDisposable
 		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
 		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
-		FrontEnd.Instance.dungeonsUI.Battle();
-		FrontEnd.Instance.dungeonsUI.Battle();
-		Until(() => Game.Instance != null && Game.Instance.Combatants.Count == 2);
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		Until(() => Game.Instance != null && Game.Instance.Combatants.Count == 3); // the hero and the room's two monsters
 	}
 
 	// Presses Yes (the last button: cancel buttons come first) on the message box being shown.

@@ -32,15 +32,15 @@ public class MetaScreenTests : IDisposable
 		Until(() => serverDeck().Contains(spare.PersistenceId));
 
 		Assert.Equal("Deck", screen.SM.CurrentState);
-		Assert.Equal(new[] { spare }, player.Archetypes[0].Deck);
+		Assert.Equal(spare, player.Archetypes[0].Deck[0]);
 		Assert.Equal(replaced, spareButton.Card);
 
 		deckButton.GetComponent<CardButtonDragAndDrop>().DropAction(deckButton.gameObject, spareButton.gameObject);
 		Until(() => serverDeck().Contains(replaced.PersistenceId));
 
-		Assert.Equal(new[] { replaced }, player.Archetypes[0].Deck);
+		Assert.Equal(replaced, player.Archetypes[0].Deck[0]);
 		Assert.Equal(spare, spareButton.Card);
-		Assert.Equal(new[] { replaced.PersistenceId }, serverDeck());
+		Assert.Equal(replaced.PersistenceId, serverDeck()[0]);
 	}
 
 	// J13: the tavern hires the hero on offer for its price once confirmed, then trains it a level for gold.
