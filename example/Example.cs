@@ -109,6 +109,7 @@ public static partial class Example
 		Build("AsyncLevelLoader", null, null, typeof(AsyncLevelLoader));
 		BattleSetup(prefabs);
 		MetaContent(prefabs, archetype);
+		ShopContent();
 		ProgressContent();
 		GuildContent();
 		MapContent();
@@ -130,6 +131,7 @@ public static partial class Example
 		GuildScreens();
 		VisualScreens();
 		MapScreens();
+		ShopScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.

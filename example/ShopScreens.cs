@@ -1,0 +1,154 @@
+// The start's shop: the shop's graph and wares (a gem pack, a card pack over the start's cards), the shop screen (ShopUI with its
+// tabs, tiles and well window) and the card opening screen as on-demand prefabs of the start's Resources, the tiles' buttons
+// with their listeners, and the prices the server stand-in charges for them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HutongGames.PlayMaker;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static partial class Example
+{
+	/// <summary>A pack of 100 gems, held by the shop.</summary>
+	public static GemOffer GemPack;
+
+	/// <summary>A card pack of one common melee card, for 50 gems or 200 fragments.</summary>
+	public static ShopHeroCardPack CardPack;
+
+	// Called by Setup after MetaContent: the shop's graph, its wares and its screens' prefabs.
+	static void ShopContent()
+	{
+		Shop shop = Shop.Instance;
+		Machine(shop.gameObject, Graph("Shop", new[] { new FsmState("ShopClosed", T("Open", "ShopOpen")), new FsmState("ShopOpen", T("Close", "ShopClosed")) }));
+		shop.cards = MetaCards.Select(c => c.Id).ToList();
+		shop.showGachaEveryNSessions = Math.Max(1, shop.showGachaEveryNSessions);
+
+		GemPack = Child(shop.gameObject, "GemPack").AddComponent<GemOffer>();
+		SetConfigId(GemPack, "gem_pack_100");
+		GemPack.iap = "gems_100";
+		GemPack.quantity = 100;
+		shop.iapOffers.Add(GemPack);
+
+		// The card packs sit in a holder of their own (not a config resource, so the shop's offer pruning leaves it).
+		CardPack = Child(Child(shop.gameObject, "CardPacks"), "CardPack").AddComponent<ShopHeroCardPack>();
+		SetConfigId(CardPack, "card_pack");
+		CardPack.PackName = "CARD_PACK";
+		CardPack.Price = 50;
+		CardPack.FragmentsPrice = 200;
+		HeroCardLootTable table = Child(CardPack.gameObject, "LootTable").AddComponent<HeroCardLootTable>();
+		HeroCardLootTableItem common = table.gameObject.AddComponent<HeroCardLootTableItem>();
+		common.Rarity = MetaCards[0].CardRarity;
+		common.CardType = MetaCards[0].CardType;
+		common.Weight = 1;
+		table.LootTableItems = new List<HeroCardLootTableItem> { common };
+		table.WildcardTableItems = new List<WildcardLootTableItem>();
+		CardPack.LootTables = new List<HeroCardLootTable> { table };
+
+		shop.fragmentsOnboardingStep = SetConfigId(Child(ContentRoot, "FragmentsIntro").AddComponent<Onboarding.InstantCompleteStep>(), "fragments_intro");
+		Globals.Instance.cardPrefab = CardButtonPrefab();
+		Globals.Instance.cardFlipEffect = MetaPrefab("CardFlipEffect");
+		shop.shopUIPrefab = ShopPrefab("ShopUI", ShopUIPrefab());
+		shop.cardOpeningUIPrefab = ShopPrefab("CardOpeningUI", CardOpeningPrefab());
+		shop.cardOpeningUIBGPrefab = ShopPrefab("CardOpeningUIBG", Child(ContentRoot, "CardOpeningUIBG"));
+		ShopPrices();
+	}
+
+	// Called by FrontEndScene: the card shop side button.
+	static void ShopScreens()
+	{
+		FrontEnd.Instance.cardShopSideButton.AddComponent<Button>();
+	}
+
+	// The prices and amounts the server stand-in charges and gives for the start's wares (when it runs in this process).
+	static void ShopPrices()
+	{
+		GameServer.World world = GameServer.Server.World;
+		if (world == null) return;
+		lock (world)
+		{
+			world.GemOffers[GemPack.Id] = GemPack.quantity;
+			world.Costs["buy_shop_pack"] = new Newtonsoft.Json.Linq.JObject { [CardPack.Id] = new Newtonsoft.Json.Linq.JObject { ["gems"] = CardPack.Price, ["fragments"] = CardPack.FragmentsPrice } };
+		}
+	}
+
+	static OnDemandGameObject ShopPrefab(string name, GameObject prefab)
+	{
+		Engine.AddResource(name, prefab);
+		return OnDemand<OnDemandGameObject>(name);
+	}
+
+	// The shop screen: its tabs, the list the tiles go in, the tiles, the currency toggles and the well's window.
+	static GameObject ShopUIPrefab()
+	{
+		GameObject go = Child(ContentRoot, "ShopUI");
+		go.AddComponent<RectTransform>();
+		ShopUI ui = go.AddComponent<ShopUI>();
+		ui.cardPackPrefab = MetaPrefab("CardPackTile", typeof(Button), typeof(UIDesaturate), typeof(ShopPackButton));
+		ui.gemPackPrefab = MetaPrefab("GemPackTile", typeof(Button), typeof(GemOfferButton));
+		ui.subscriptionPackPrefab = MetaPrefab("SubscriptionTile", typeof(Button), typeof(GemOfferButton));
+		ui.specialOfferPackPrefab = MetaPrefab("SpecialOfferTile", typeof(Button), typeof(SpecialOfferButton));
+		ui.gachaBoxOfferPrefab = MetaPrefab("GachaBoxTile", typeof(Button), typeof(GachaBoxButton));
+		ui.premiumTimeItemPrefab = MetaPrefab("PremiumTimeTile", typeof(PremiumTimeItemUI));
+		GameObject well = Child(go, "GachaBoxUI");
+		Machine(well, Graph("GachaBoxUI", new[] { new FsmState("Inactive"), new FsmState("GachaBoxIntro", T("Dip", "GachaBoxOpen"), T("Preview", "GachaBoxContent")),
+			new FsmState("GachaBoxContent", T("Back", "GachaBoxIntro"), T("Dip", "GachaBoxOpen")), new FsmState("GachaBoxOpen", T("Reveal", "GachaBoxReveal"), T("NotEnoughGems", "GachaBoxIntro")),
+			new FsmState("GachaBoxReveal", T("Dip", "GachaBoxOpen"), T("Back", "GachaBoxIntro")) },
+			T("GachaBoxIntro", "GachaBoxIntro"), T("Close", "Inactive"), T("Deactivate", "Inactive")));
+		well.AddComponent<RectTransform>();
+		ui.gachaBoxUI = well.AddComponent<GachaBoxUI>();
+		ui.gachaBoxUI.dipButtons = new List<Button> { ShopButton(well, "DipButton", well, "Dip") };
+		Blank(ui.gachaBoxUI, 0);
+		ui.gachaBoxUI.gachaBoxPrice = new List<TMPro.TextMeshProUGUI>();
+		ui.gachaBoxUI.gachaBoxEndTime = new List<TMPro.TextMeshProUGUI>();
+		Blank(ui, 0);
+		foreach (Button b in new[] { ui.fragmentsPricesButton, ui.gemsPricesButton }) b.gameObject.AddComponent<Image>();
+		ui.PackSprites = Enum.GetValues(typeof(BaseShopPack.EPackType)).Cast<object>().Select(t => new Sprite()).ToList();
+		ui.GemOfferSprites = Enum.GetValues(typeof(IAPOffer.EOfferType)).Cast<object>().Select(t => new Sprite()).ToList();
+		return go;
+	}
+
+	// The card opening screen: the pack (its tap opens it), the cards' spread and the reveal helper.
+	static GameObject CardOpeningPrefab()
+	{
+		GameObject go = Child(ContentRoot, "CardOpeningUI");
+		go.AddComponent<RectTransform>();
+		Machine(go, Graph("CardOpeningUI", new[] { new FsmState("Inactive", T("Activate", "OpenPack")), new FsmState("OpenPack", T("Open", "ShowCards")),
+			new FsmState("ShowCards", T("Details", "CardDetails")), new FsmState("CardDetails", T("CloseDetails", "ShowCards")) }, T("Deactivate", "Inactive")));
+		go.AddComponent<StateLog>();
+		CardOpeningUI ui = go.AddComponent<CardOpeningUI>();
+		ui.PackScreen = Child(go, "PackScreen");
+		ShopButton(ui.PackScreen, "OpenPackButton", go, "Open");
+		ui.CardLayout = Child(go, "CardLayout");
+		ui.CardLayout.AddComponent<RectTransform>();
+		ui.RevealHelper = ui.CardLayout.AddComponent<CardRevealHelper>();
+		ui.RarityGlowPrefabs = Enum.GetValues(typeof(Card.ECardRarity)).Cast<object>().Select(r => (GameObject)null).ToList();
+		Blank(ui, 0);
+		RewardParts(ui.rewardCollection);
+		return go;
+	}
+
+	// A prefab's button whose listener (as the prefab carried it) sends its event to the state machine on target.
+	static Button ShopButton(GameObject parent, string name, GameObject target, string e)
+	{
+		GameObject go = Child(parent, name);
+		Button b = go.AddComponent<Button>();
+		ShopButtonEvent send = go.AddComponent<ShopButtonEvent>();
+		send.target = target;
+		send.eventName = e;
+		return b;
+	}
+}
+
+/// <summary>A prefab button's listener: a tap sends its event to the state machine on target.</summary>
+public class ShopButtonEvent : MonoBehaviour
+{
+	public GameObject target;
+	public string eventName;
+
+	void Awake()
+	{
+		GetComponent<Button>().onClick.AddListener(() => target.GetComponent<StateMachine>().SendEvent(eventName));
+	}
+}

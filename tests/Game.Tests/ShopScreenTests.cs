@@ -1,0 +1,121 @@
+using System;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using Prime31;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static StartHelpers;
+
+// The shop's jobs run from the start's screens: its side button, tabs and tiles, and its windows.
+public class ShopScreenTests : IDisposable
+{
+	readonly string prefs = NewPrefs("ShopScreenTests");
+
+	// The card shop side button opens the shop on its card packs; the gems tab shows the gem pack and the subscription; its back
+	// button closes it; the deck screen's store button opens it again.
+	[Fact]
+	public void TheShopOpensFromItsSideButtonAndTheDeckScreen()
+	{
+		Boot();
+
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Assert.Equal(Example.CardPack.Id, Tiles<ShopPackButton>(ui).Single().Pack.Id);
+
+		ui.gemOffersButton.onClick.Invoke();
+		Assert.Equal(new[] { "GemPackTile(Clone)", "SubscriptionTile(Clone)" }, Tiles<GemOfferButton>(ui).Select(t => t.name).OrderBy(n => n));
+		ui.backButton.onClick.Invoke();
+		Until(() => Shop.Instance.SM.CurrentState == "ShopClosed" && ShopUI.Instance == null);
+
+		CardManagement.Instance.Open();
+		Frames(3);
+		CardManagement.Instance.storeButton.onClick.Invoke();
+		Assert.Equal(Example.CardPack.Id, Tiles<ShopPackButton>(OpenedShop()).Single().Pack.Id);
+	}
+
+	// The card pack's tile, with 100 gems, buys the pack for its 50 gems; the opening screen shows the pack, whose tap reveals its
+	// card, which is in the collection here and on the server. With 20 gems left, the tile asks for more gems and sends nothing.
+	[Fact]
+	public void ACardPackIsBoughtWithGemsAndRevealed()
+	{
+		Player player = Boot(gems: 100);
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+
+		Tiles<ShopPackButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "OpenPack");
+		CardOpeningUI.Instance.PackScreen.GetComponentInChildren<Button>().onClick.Invoke();
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "ShowCards");
+
+		Card shown = CardOpeningUI.Instance.CardLayout.GetComponentsInChildren<CardButton>(true).Single().Card;
+		Card added = player.Collection.Single(c => c.Id == shown.Id);
+		Assert.Equal(50, player.Gems);
+		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 50 && Record().Data["cards"].Any(c => (string)c["id"] == added.PersistenceId); });
+
+		player.Gems = 20;
+		int commands = Commands();
+		Tiles<ShopPackButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() != null);
+		Frames(30);
+		Assert.Equal(commands, Commands());
+		Assert.Equal(20, player.Gems);
+	}
+
+	// Once the fragments step is done, the shop's fragments prices show; with them chosen, the card pack is bought for its 200
+	// fragments, here and on the server, and its card is in the collection.
+	[Fact]
+	public void ACardPackIsBoughtWithFragments()
+	{
+		Player player = Boot();
+		player.Fragments = 300;
+		lock (Server.World) Record().Data["fragments"] = 300;
+		player.SetOnboardingStepAsComplete(Shop.Instance.fragmentsOnboardingStep);
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+
+		Assert.True(ui.fragmentsPricesContainer.activeSelf);
+		ui.fragmentsPricesButton.onClick.Invoke();
+		Tiles<ShopPackButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "OpenPack");
+
+		Assert.Equal(100, player.Fragments);
+		Assert.Single(player.Collection, c => c.Id == Example.MetaCards[0].Id);
+		Until(() => { lock (Server.World) return (int)Record().Data["fragments"] == 100; });
+	}
+
+	// Waits for the shop screen to be open; gives it.
+	static ShopUI OpenedShop()
+	{
+		Until(() => Shop.Instance.SM.CurrentState == "ShopOpen" && !ConnectingUI.Instance.IsShowing());
+		Frames(2);
+		return ShopUI.Instance;
+	}
+
+	// The tiles of that kind in the shop's list.
+	static T[] Tiles<T>(ShopUI ui) where T : Component
+	{
+		return ui.itemsList.transform.Cast<Transform>().Select(t => t.GetComponent<T>()).Where(t => t != null).ToArray();
+	}
+
+	// The new device's boot to the front end, with that many gems (here and on the server); gives the loaded player.
+	Player Boot(int gems = 0)
+	{
+		StartHelpers.Boot(prefs);
+		Player player = Session.Instance.Player;
+		player.Gems = gems;
+		lock (Server.World) Record().Data["gems"] = gems;
+		return player;
+	}
+
+	static int Commands() { lock (Server.World) return Server.World.Commands.Count; }
+
+	static void Frames(int n) { Example.Run(n); }
+
+	public void Dispose()
+	{
+		GoogleIAB.PurchasesSucceedForTest = false;
+		Stop(prefs);
+	}
+}
