@@ -25,6 +25,13 @@ public static partial class Example
 		shop.cards = MetaCards.Select(c => c.Id).ToList();
 		shop.showGachaEveryNSessions = Math.Max(1, shop.showGachaEveryNSessions);
 
+		shop.specialOfferClassBadges = Enum.GetValues(typeof(Archetype.Class)).Cast<object>().Select(c => new Sprite()).ToList();
+		Bundle.hasDuration = true; // the starter bundle runs for a day from its activation
+		Bundle.durationInSeconds = 86400;
+		PreviewableCardReward bundleCard = Bundle.gameObject.AddComponent<PreviewableCardReward>(); // and a lunge card, shown in its window
+		bundleCard.giveSpecificCard = true;
+		bundleCard.card = MetaCards[0];
+		bundleCard.quantity = 1;
 		GemPack = Child(shop.gameObject, "GemPack").AddComponent<GemOffer>();
 		SetConfigId(GemPack, "gem_pack_100");
 		GemPack.iap = "gems_100";
@@ -55,10 +62,27 @@ public static partial class Example
 		ShopPrices();
 	}
 
-	// Called by FrontEndScene: the card shop side button.
+	// Called by FrontEndScene: the card shop and special offer side buttons, and the special offer window's controller.
 	static void ShopScreens()
 	{
 		FrontEnd.Instance.cardShopSideButton.AddComponent<Button>();
+		FrontEnd.Instance.specialOfferSideButton.AddComponent<Button>();
+		Build("SpecialOfferController", null, go =>
+		{
+			var c = go.GetComponent<SpecialOfferController>();
+			c.NormalSpecialOfferPrefab = c.OneWildcardSpecialOfferPrefab = c.TwoWildcardsSpecialOfferPrefab = SpecialOfferPrefab();
+		}, typeof(SpecialOfferController));
+	}
+
+	// The special offer window: shown on Activate, gone on Deactivate; its buy button gets its listener from the window.
+	static GameObject SpecialOfferPrefab()
+	{
+		GameObject go = Child(ContentRoot, "SpecialOfferUI");
+		go.AddComponent<RectTransform>();
+		Machine(go, Panel("SpecialOfferUI"));
+		go.AddComponent<StateLog>();
+		Blank(go.AddComponent<SpecialOfferUI>(), 0);
+		return go;
 	}
 
 	// The prices and amounts the server stand-in charges and gives for the start's wares (when it runs in this process).
@@ -69,6 +93,7 @@ public static partial class Example
 		lock (world)
 		{
 			world.GemOffers[GemPack.Id] = GemPack.quantity;
+			world.GemOffers[Subscription.Id] = Subscription.quantity;
 			world.Costs["buy_shop_pack"] = new Newtonsoft.Json.Linq.JObject { [CardPack.Id] = new Newtonsoft.Json.Linq.JObject { ["gems"] = CardPack.Price, ["fragments"] = CardPack.FragmentsPrice } };
 		}
 	}

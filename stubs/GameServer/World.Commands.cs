@@ -200,8 +200,9 @@ namespace GameServer
 					resp["gems"] = Price(cmd, "gems", a["cost"], (string)a["box"]);
 					Add(d, "gems", -(int)resp["gems"]);
 					resp["added_cards"] = NewCards(d, Contents, (string)a["box"]);
-					resp["activeGachaBoxes"] = p.GachaBoxes.DeepClone();
 					Pick(resp, cmd, new JObject { ["items"] = new JArray() }, (string)a["box"]); // Rewards["open_gacha_box"][box] { items: [box item ids pulled] }
+					Pulled(p, (string)a["box"], resp["items"]);
+					resp["activeGachaBoxes"] = p.GachaBoxes.DeepClone();
 					break;
 				case "buy_shop_pack":
 					string currency = Currency(a["currency"]);

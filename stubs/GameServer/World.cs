@@ -20,7 +20,8 @@ namespace GameServer
 		public string GuildId;
 		public int GoldTransactions;
 		public JObject Bounties;                                  // v1/player/bounties, begun in World.Bounties
-		public JObject GachaBoxes = new JObject();                // { boxId: GachaBoxData } of the shop's active boxes
+		public JObject GachaBoxes = new JObject();                // { boxId: GachaBoxData } of the shop's active boxes, with its "expires" time
+		public JObject ActivatedOffers = new JObject();           // { specialOfferId: time activated } (World.Shop.cs)
 		public List<string> Invites = new List<string>();         // guild ids that invited this player
 		public List<string> JoinRequests = new List<string>();    // guild ids this player asked to join
 		public string KickedBy;                                   // name of who kicked this player, until guild_reset
@@ -199,16 +200,6 @@ namespace GameServer
 			return id != null && Players.TryGetValue(id, out o) ? new Reply(o.Data) : new Reply("", 404);
 		}
 
-		Reply Shop(PlayerRecord p)
-		{
-			return new Reply(new JObject
-			{
-				["serverTimeSeconds"] = Now, ["activeGachaBoxes"] = p.GachaBoxes.DeepClone(), ["active_gacha_boxes"] = new JArray(), ["expiration"] = new JObject(),
-				["activatedSpecialOffers"] = new JObject(), ["activeSpecialOffers"] = new JObject(), ["store"] = new JArray(), ["timestamps"] = new JObject(),
-				["premiumTimeEnd"] = p.Data["premiumTimeEnd"], ["premiumTimeRemaining"] = p.Data["premiumTimeRemaining"],
-			});
-		}
-
 		/// <summary>Arena opponents: the other players with at least two heroes, keyed Easy/Normal/Hard by score.</summary>
 		Reply Matches(PlayerRecord p)
 		{
@@ -371,7 +362,8 @@ namespace GameServer
 					resp["secondsToNextDailyQuests"] = SecondsToMidnight;
 					break;
 				case "activate_special_offer":
-					resp["timeActivatedSeconds"] = Now;
+					if (p.ActivatedOffers[(string)a["offer"] ?? ""] == null) p.ActivatedOffers[(string)a["offer"] ?? ""] = Now;
+					resp["timeActivatedSeconds"] = p.ActivatedOffers[(string)a["offer"] ?? ""];
 					resp["serverTimeSeconds"] = Now;
 					break;
 				case "catacombs_enter":

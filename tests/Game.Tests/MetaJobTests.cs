@@ -12,33 +12,6 @@ public class MetaJobTests : IDisposable
 {
 	readonly string prefs = NewPrefs("MetaJobTests");
 
-	// J1: a gem pack bought through the shop goes to the store; unpaid, nothing is granted and the shop is ready again.
-	[Fact]
-	public void AGemPackGrantsItsGemsOnlyWhenPaid()
-	{
-		Player player = Boot();
-		GemOffer offer = new GameObject("Gems").AddComponent<GemOffer>();
-		offer.ResetId();
-		offer.iap = "gems_100";
-		Shop.Instance.iapOffers.Add(offer);
-		offer.transform.SetParent(Shop.Instance.transform); // as the shop holds its offers
-		int gems = player.Gems;
-
-		Shop.Instance.BuyIAP(offer);
-		Frames(30);
-
-		Assert.True(Shop.Ready);
-		Assert.Equal(gems, player.Gems);
-		Assert.False(player.HasPurchasedOffer(offer.Id));
-
-		// Paid (only this test's own call makes it so): the server's buy_gem_offer answer gives the pack's gems.
-		lock (Server.World) Server.World.GemOffers[offer.Id] = 100;
-		GoogleIAB.PurchasesSucceedForTest = true;
-		Shop.Instance.BuyIAP(offer);
-		Until(() => player.Gems == gems + 100);
-		Assert.True(player.HasPurchasedOffer(offer.Id));
-	}
-
 	// J12: the mail box pulls the server's inbox; collecting a gift takes it off the server and gives its gold.
 	[Fact]
 	public void CollectingAMailGiftGivesItsGold()

@@ -124,24 +124,6 @@ public class MetaScreenTests : IDisposable
 		Assert.InRange(player.PremiumTimeRemaining, 3500, 3600);
 	}
 
-	// J2: the subscription bought in its purchase window (paid by this test) is collected at once: its gems go to the player.
-	[Fact]
-	public void ABoughtSubscriptionIsCollected()
-	{
-		Player player = Boot();
-		lock (Server.World) Server.World.GemOffers[Example.Subscription.Id] = 50;
-		int gems = player.Gems;
-		Prime31.GoogleIAB.PurchasesSucceedForTest = true;
-
-		SubscriptionUI.Instance.ShowPurchaseUI(Example.Subscription); // the subscription tile
-		SubscriptionUI.Instance.buyButton.onClick.Invoke();
-		Until(() => player.Gems == gems + 50);
-
-		Assert.True(player.HasPurchasedOffer(Example.Subscription.Id));
-		Assert.False(SubscriptionsManager.Instance.Collect);
-		Assert.Equal("Inactive", SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState);
-	}
-
 	// J16: a spare card sold from its details, once the sale is confirmed, leaves the collection and pays its gems and fragments.
 	[Fact]
 	public void ASoldCardPaysItsResale()
@@ -165,21 +147,6 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(fragments + 10, player.Fragments);
 		Assert.DoesNotContain(spare, player.Collection);
 		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["id"] == spare.PersistenceId);
-	}
-
-	// J3: the special offer bought (paid by this test) gives its bundle: its gold, told to the server as given rewards.
-	[Fact]
-	public void ABoughtSpecialOfferGivesItsBundle()
-	{
-		Player player = Boot();
-		int gold = player.Gold;
-		Prime31.GoogleIAB.PurchasesSucceedForTest = true;
-
-		Shop.Instance.BuyIAP(Example.Bundle); // the offer window's buy button
-		Until(() => player.Gold == gold + 300);
-
-		Assert.True(player.HasPurchasedOffer(Example.Bundle.Id));
-		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
 	}
 
 	// J7: a dip into the wishing well costs its gem price; the pulled card, made by the server, joins the collection.

@@ -72,6 +72,7 @@ public class ShopScreenTests : IDisposable
 		player.Fragments = 300;
 		lock (Server.World) Record().Data["fragments"] = 300;
 		player.SetOnboardingStepAsComplete(Shop.Instance.fragmentsOnboardingStep);
+		int cards = player.Collection.Count;
 		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
 
@@ -81,9 +82,90 @@ public class ShopScreenTests : IDisposable
 		Until(() => CardOpeningUI.Instance.SM.CurrentState == "OpenPack");
 
 		Assert.Equal(100, player.Fragments);
-		Assert.Single(player.Collection, c => c.Id == Example.MetaCards[0].Id);
+		Assert.Equal(cards + 1, player.Collection.Count);
 		Until(() => { lock (Server.World) return (int)Record().Data["fragments"] == 100; });
 	}
+
+	// The gems tab's gem pack tile: unpaid, the purchase is cancelled and nothing is given or sent; paid (only by this test's own
+	// call), its 100 gems are given and its receipt goes to the server.
+	[Fact]
+	public void AGemPackIsBoughtFromItsTileOnlyWhenPaid()
+	{
+		Player player = Boot();
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		ui.gemOffersButton.onClick.Invoke();
+		Button tile = Tiles<GemOfferButton>(ui).Single(t => t.name == "GemPackTile(Clone)").GetComponent<Button>();
+
+		tile.onClick.Invoke();
+		Until(() => Shop.Ready);
+		Frames(15);
+		Assert.Equal(0, player.Gems);
+		Assert.DoesNotContain(Server.World.Commands.ToArray(), c => (string)c["cmd"] == "buy_gem_offer");
+
+		GoogleIAB.PurchasesSucceedForTest = true;
+		tile.onClick.Invoke();
+		Until(() => player.Gems == 100);
+		Assert.True(player.HasPurchasedOffer(Example.GemPack.Id));
+		Assert.Contains("gems_100", (string)Sent("buy_gem_offer")["receipt"]);
+		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 100; });
+	}
+
+	// The subscription tile opens its purchase window; its buy button, paid by this test, buys it and its first 50 gems are collected.
+	[Fact]
+	public void TheSubscriptionIsBoughtFromItsTile()
+	{
+		Player player = Boot();
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		ui.gemOffersButton.onClick.Invoke();
+		Tiles<GemOfferButton>(ui).Single(t => t.name == "SubscriptionTile(Clone)").GetComponent<Button>().onClick.Invoke();
+		Until(() => SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState == "Purchase");
+
+		GoogleIAB.PurchasesSucceedForTest = true;
+		SubscriptionUI.Instance.buyButton.onClick.Invoke();
+		Until(() => player.Gems == 50);
+
+		Assert.True(player.HasPurchasedOffer(Example.Subscription.Id));
+		Assert.Contains("gem_subscription_30d", (string)Sent("buy_subscription_offer")["receipt"]);
+		Until(() => { lock (Server.World) return Record().Subscription == Example.Subscription.Id && (int)Record().Data["gems"] == 50; });
+	}
+
+	// The server runs the starter bundle: the boot's shop pull presents it in its window; its buy button, unpaid, gives nothing. The
+	// special offer side button opens the shop's offers tab with its tile, whose window, paid by this test, gives its 300 gold.
+	[Fact]
+	public void TheSpecialOfferIsPresentedAndBoughtFromItsTile()
+	{
+		StartHelpers.Boot(prefs, () =>
+		{
+			lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id);
+			// This player hasn't reached the evolution artisan, whose pending tutorial would hold offers back.
+			Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>().evolutionArtisanLevels[0].fameLevelRequirement = 2;
+		});
+		Player player = Session.Instance.Player;
+		int gold = player.Gold;
+		Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
+
+		OfferWindow().buyButton.onClick.Invoke();
+		Until(() => Shop.Ready && !ConnectingUI.Instance.IsShowing());
+		Assert.Equal(gold, player.Gold);
+		OfferWindow().Deactivate();
+		Until(() => !SpecialOfferController.Instance.IsActive());
+
+		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
+		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Tiles<SpecialOfferButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
+		GoogleIAB.PurchasesSucceedForTest = true;
+		OfferWindow().buyButton.onClick.Invoke();
+		Until(() => player.Gold == gold + 300);
+
+		Assert.Contains("starter_bundle", (string)Sent("buy_iap_offer")["receipt"]);
+		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
+	}
+
+	static SpecialOfferUI OfferWindow() { return UnityEngine.Object.FindObjectOfType<SpecialOfferUI>(); }
 
 	// Waits for the shop screen to be open; gives it.
 	static ShopUI OpenedShop()
