@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HutongGames.PlayMaker;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -54,6 +55,11 @@ public static partial class Example
 		CardPack.LootTables = new List<HeroCardLootTable> { table };
 
 		shop.fragmentsOnboardingStep = SetConfigId(Child(ContentRoot, "FragmentsIntro").AddComponent<Onboarding.InstantCompleteStep>(), "fragments_intro");
+		// The wishing well (held by the content root) is loaded on demand when the server runs it.
+		Engine.AddResource("WishingWell", Well.gameObject);
+		var wellReference = new OnDemandConfigResource();
+		wellReference.Initialise("WishingWell", "shop", Well.Id, Well.Id, typeof(GachaBox));
+		ConfigResourceManager.Instance.onDemandResources.Add(wellReference);
 		Globals.Instance.cardPrefab = CardButtonPrefab();
 		Globals.Instance.cardFlipEffect = MetaPrefab("CardFlipEffect");
 		shop.shopUIPrefab = ShopPrefab("ShopUI", ShopUIPrefab());
@@ -94,7 +100,11 @@ public static partial class Example
 		{
 			world.GemOffers[GemPack.Id] = GemPack.quantity;
 			world.GemOffers[Subscription.Id] = Subscription.quantity;
-			world.Costs["buy_shop_pack"] = new Newtonsoft.Json.Linq.JObject { [CardPack.Id] = new Newtonsoft.Json.Linq.JObject { ["gems"] = CardPack.Price, ["fragments"] = CardPack.FragmentsPrice } };
+			world.Boxes[Well.Id] = new JObject { ["items"] = new JObject { ["cards"] = new JObject(Well.cardItems.Select(i => new JProperty(i.Id, i.quantityInBox))) }, ["seconds"] = 86400 };
+			world.Costs["open_gacha_box"] = new JObject { [Well.Id] = Well.dipPrice };
+			world.Rewards["open_gacha_box"] = new JObject { [Well.Id] = new JObject { ["items"] = new JArray(Well.cardItems[0].Id) } }; // the server's draw: the well's first item
+			world.Contents[Well.Id] = new JArray(Well.cardItems[0].card.Id);
+			world.Costs["buy_shop_pack"] = new JObject { [CardPack.Id] = new JObject { ["gems"] = CardPack.Price, ["fragments"] = CardPack.FragmentsPrice } };
 		}
 	}
 
@@ -122,6 +132,7 @@ public static partial class Example
 			new FsmState("GachaBoxReveal", T("Dip", "GachaBoxOpen"), T("Back", "GachaBoxIntro")) },
 			T("GachaBoxIntro", "GachaBoxIntro"), T("Close", "Inactive"), T("Deactivate", "Inactive")));
 		well.AddComponent<RectTransform>();
+		well.AddComponent<StateLog>();
 		ui.gachaBoxUI = well.AddComponent<GachaBoxUI>();
 		ui.gachaBoxUI.dipButtons = new List<Button> { ShopButton(well, "DipButton", well, "Dip") };
 		Blank(ui.gachaBoxUI, 0);

@@ -149,29 +149,6 @@ public class MetaScreenTests : IDisposable
 		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["id"] == spare.PersistenceId);
 	}
 
-	// J7: a dip into the wishing well costs its gem price; the pulled card, made by the server, joins the collection.
-	[Fact]
-	public void ADipIntoTheWellGivesThePulledCard()
-	{
-		Player player = Boot();
-		lock (Server.World)
-		{
-			Server.World.Costs["open_gacha_box"] = new JObject { ["wishing_well"] = 30 };
-			Server.World.Rewards["open_gacha_box"] = new JObject { ["wishing_well"] = new JObject { ["items"] = new JArray("well_lunge") } };
-			Server.World.Contents["wishing_well"] = new JArray("lunge");
-		}
-		player.Gems = 100;
-		GameObject prize = null;
-
-		// As the well's window pulls: its prize is made from the pulled item.
-		Shop.Instance.OpenGachaBox(Example.Well, (items, cards) => prize = Example.Well.CreateItem(new GameObject("Prize").transform, items[0], cards), () => { });
-		Until(() => prize != null);
-
-		Assert.Equal(70, player.Gems);
-		Card card = player.Collection.Single(c => c.Id == "lunge");
-		Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
-	}
-
 	// J17: crafting a common wildcard from two cards uses them up, charges its gold and adds the wildcard, here and on the server.
 	[Fact]
 	public void TwoCardsAreCraftedIntoAWildcard()

@@ -165,6 +165,31 @@ public class ShopScreenTests : IDisposable
 		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
 	}
 
+	// The special offer side button opens the shop's offers, where the well's tile opens its window; its dip button, with 100 gems,
+	// pays the well's 30 gems and the pulled card joins the collection, made by the server, whose well has one fewer of it.
+	[Fact]
+	public void ADipIntoTheWellFromItsWindowGivesThePulledCard()
+	{
+		Player player = Boot(gems: 100);
+		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
+		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Tiles<GachaBoxButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => ui.gachaBoxUI.SM.CurrentState == "GachaBoxIntro" && ui.gachaBoxUI.dipButtons[0].gameObject.activeInHierarchy);
+
+		ui.gachaBoxUI.dipButtons[0].onClick.Invoke();
+		Until(() => player.Collection.Any(c => c.Id == "lunge"));
+
+		Assert.Equal(70, player.Gems);
+		Card card = player.Collection.Single(c => c.Id == "lunge");
+		lock (Server.World)
+		{
+			Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
+			Assert.Equal(4, (int)Record().GachaBoxes[Example.Well.Id]["items"]["cards"]["well_lunge"]);
+			Assert.Equal(70, (int)Record().Data["gems"]);
+		}
+	}
+
 	static SpecialOfferUI OfferWindow() { return UnityEngine.Object.FindObjectOfType<SpecialOfferUI>(); }
 
 	// Waits for the shop screen to be open; gives it.
