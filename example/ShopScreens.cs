@@ -15,6 +15,9 @@ public static partial class Example
 	/// <summary>A pack of 100 gems, held by the shop.</summary>
 	public static GemOffer GemPack;
 
+	/// <summary>A store item: a lunge card for 40 gems, loaded on demand when the server offers it.</summary>
+	public static StoreItem StoreLunge;
+
 	/// <summary>A card pack of one common melee card, for 50 gems or 200 fragments.</summary>
 	public static ShopHeroCardPack CardPack;
 
@@ -60,6 +63,25 @@ public static partial class Example
 		var wellReference = new OnDemandConfigResource();
 		wellReference.Initialise("WishingWell", "shop", Well.Id, Well.Id, typeof(GachaBox));
 		ConfigResourceManager.Instance.onDemandResources.Add(wellReference);
+		StoreLunge = Child(ContentRoot, "StoreLunge").AddComponent<StoreItem>();
+		SetConfigId(StoreLunge, "store_lunge");
+		StoreLunge.itemName = "STORE_LUNGE";
+		SetConfigId(StoreLunge.gameObject.AddComponent<GemPurchase>(), "store_lunge_price").cost = 40;
+		RewardContainer lunge = SetConfigId(StoreLunge.gameObject.AddComponent<RewardContainer>(), "store_lunge_card");
+		lunge.type = RewardContainerType.Card;
+		lunge.card = MetaCards[0];
+		lunge.quantity = 1;
+		GameObject tile = MetaPrefab("StoreItemTile", typeof(Button), typeof(StoreItemUI));
+		tile.AddComponent<StoreItemButtons>().open = tile.GetComponent<Button>();
+		StoreLunge.listItemPrefab = ShopPrefab("StoreItemTile", tile);
+		GameObject window = MetaPrefab("StoreItemWindow", typeof(StoreItemUI));
+		window.AddComponent<StoreItemButtons>().buy = Child(window, "BuyButton").AddComponent<Button>();
+		StoreLunge.contentUIPrefab = ShopPrefab("StoreItemWindow", window);
+		Engine.AddResource("StoreLunge", StoreLunge.gameObject);
+		var storeReference = new OnDemandConfigResource();
+		storeReference.Initialise("StoreLunge", "shop", StoreLunge.Id, StoreLunge.Id, typeof(StoreItem));
+		ConfigResourceManager.Instance.onDemandResources.Add(storeReference);
+
 		Globals.Instance.cardPrefab = CardButtonPrefab();
 		Globals.Instance.cardFlipEffect = MetaPrefab("CardFlipEffect");
 		shop.shopUIPrefab = ShopPrefab("ShopUI", ShopUIPrefab());
@@ -104,6 +126,10 @@ public static partial class Example
 			world.Costs["open_gacha_box"] = new JObject { [Well.Id] = Well.dipPrice };
 			world.Rewards["open_gacha_box"] = new JObject { [Well.Id] = new JObject { ["items"] = new JArray(Well.cardItems[0].Id) } }; // the server's draw: the well's first item
 			world.Contents[Well.Id] = new JArray(Well.cardItems[0].card.Id);
+			world.Costs["gem_purchase"] = new JObject { [StoreLunge.Id] = StoreLunge.GetComponent<GemPurchase>().cost };
+			world.Contents[StoreLunge.Id] = new JArray(MetaCards[0].Id);
+			world.Costs["buy_premium_time"] = new JObject { [PremiumHour.Id] = new JObject { ["cost"] = PremiumHour.price, ["seconds"] = 3600 } };
+			world.Rewards["give_rewards"] = new JObject { [Bundle.GetComponent<Reward>().Id] = new JObject { ["gold"] = Bundle.GetComponent<Reward>().baseAmountOffset } };
 			world.Costs["buy_shop_pack"] = new JObject { [CardPack.Id] = new JObject { ["gems"] = CardPack.Price, ["fragments"] = CardPack.FragmentsPrice } };
 		}
 	}
@@ -174,6 +200,19 @@ public static partial class Example
 		send.target = target;
 		send.eventName = e;
 		return b;
+	}
+}
+
+/// <summary>A store item's tile and window buttons, as their prefabs carried them: the tile's opens the item's window, the window's buys it.</summary>
+public class StoreItemButtons : StoreItemUIBase
+{
+	public Button open;
+	public Button buy;
+
+	void Awake()
+	{
+		if (open) open.onClick.AddListener(() => Shop.Instance.StartCoroutine(storeItem.InstantiateContentUI()));
+		if (buy) buy.onClick.AddListener(() => storeItem.Purchase());
 	}
 }
 

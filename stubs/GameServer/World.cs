@@ -310,8 +310,10 @@ namespace GameServer
 				case "add_card": ((JArray)d["cards"]).Add(a["card"]); break;
 				case "add_feeder_cards": Add((JObject)d["feederCards"], (string)a["feeder_card"], (int)(a["quantity"] ?? 1)); break;
 				case "add_wildcards": Add((JObject)d["wildcards"], (string)a["wildcard"], (int)(a["quantity"] ?? 1)); break;
-				case "give_rewards": // the reward ids' contents are in the client's config; only the wildcards of a special offer are plain
+				case "give_rewards": // the reward ids' contents are in the client's config: Rewards["give_rewards"][rewardId] { gold, gems, fragments } says them; a special offer's wildcards are plain
 					foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1);
+					foreach (var id in a["rewards"] ?? new JArray())
+						foreach (string c in currencies) Add(d, c, (int)((Rewards["give_rewards"] as JObject)?[(string)id ?? ""]?[c] ?? 0));
 					break;
 				case "set_dungeon_stars": d["dungeonStars"][(string)a["dungeon"]] = a["stars"]; break;
 				case "complete_dungeon": AddOnce(d["completedDungeons"], a["dungeon"]); break;

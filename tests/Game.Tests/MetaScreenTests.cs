@@ -109,21 +109,6 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(duplicate.PersistenceId, (string)Sent("upgrade_card")["input_cards"][0]["id"]);
 	}
 
-	// J9: an hour of premium time bought for gems is charged at the server's price and starts the premium time.
-	[Fact]
-	public void PremiumTimeIsBoughtForGems()
-	{
-		Player player = Boot();
-		lock (Server.World) Server.World.Costs["buy_premium_time"] = new JObject { ["premium_hour"] = new JObject { ["cost"] = 20, ["seconds"] = 3600 } };
-		player.Gems = 100;
-
-		PremiumTime.Instance.BuyPremiumTime(Example.PremiumHour); // the premium time tile's button
-		Until(() => player.Gems == 80);
-
-		Assert.True(PremiumTime.Instance.IsPremiumTimeEnabled());
-		Assert.InRange(player.PremiumTimeRemaining, 3500, 3600);
-	}
-
 	// J16: a spare card sold from its details, once the sale is confirmed, leaves the collection and pays its gems and fragments.
 	[Fact]
 	public void ASoldCardPaysItsResale()

@@ -163,6 +163,7 @@ public class ShopScreenTests : IDisposable
 
 		Assert.Contains("starter_bundle", (string)Sent("buy_iap_offer")["receipt"]);
 		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
+		Until(() => { lock (Server.World) return (int)Record().Data["gold"] == gold + 300; });
 	}
 
 	// The special offer side button opens the shop's offers, where the well's tile opens its window; its dip button, with 100 gems,
@@ -190,7 +191,53 @@ public class ShopScreenTests : IDisposable
 		}
 	}
 
-	static SpecialOfferUI OfferWindow() { return UnityEngine.Object.FindObjectOfType<SpecialOfferUI>(); }
+	// The server offers the lunge store item: the shop's offers list its tile, which opens its window; its buy button, with 100
+	// gems, pays its 40 gems and gives the lunge card the server made.
+	[Fact]
+	public void AStoreItemIsBoughtFromItsWindow()
+	{
+		StartHelpers.Boot(prefs, () => { lock (Server.World) Server.World.StoreItems.Add(Example.StoreLunge.Id); });
+		Player player = Session.Instance.Player;
+		player.Gems = 100;
+		lock (Server.World) Record().Data["gems"] = 100;
+		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Until(() => Tiles<StoreItemButtons>(ui).Length == 1);
+
+		Tiles<StoreItemButtons>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Func<StoreItemButtons> window = () => FrontEnd.Instance.ShopUILayer.GetComponentsInChildren<StoreItemButtons>().SingleOrDefault(b => b.buy != null);
+		Until(() => window() != null);
+		window().buy.onClick.Invoke();
+		Until(() => player.Collection.Any(c => c.Id == "lunge"));
+
+		Assert.Equal(60, player.Gems);
+		lock (Server.World)
+		{
+			Assert.Equal(60, (int)Record().Data["gems"]);
+			Assert.Equal(player.Collection.Single(c => c.Id == "lunge").PersistenceId, (string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"]);
+		}
+	}
+
+	// The premium time tab's tile, with 100 gems, buys an hour of premium time for its 20 gems, here and on the server.
+	[Fact]
+	public void PremiumTimeIsBoughtFromItsTile()
+	{
+		Player player = Boot(gems: 100);
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Assert.True(ui.premiumTimeButton.gameObject.activeSelf);
+		ui.premiumTimeButton.onClick.Invoke();
+		Frames(2);
+
+		Tiles<PremiumTimeItemUI>(ui).Single().button.onClick.Invoke();
+		Until(() => player.Gems == 80);
+
+		Assert.True(PremiumTime.Instance.IsPremiumTimeEnabled());
+		Assert.InRange(player.PremiumTimeRemaining, 3500, 3600);
+		lock (Server.World) Assert.Equal(80, (int)Record().Data["gems"]);
+	}
+
+	static SpecialOfferUI OfferWindow() { return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<SpecialOfferUI>(); }
 
 	// Waits for the shop screen to be open; gives it.
 	static ShopUI OpenedShop()
