@@ -82,6 +82,20 @@ public static partial class Example
 		storeReference.Initialise("StoreLunge", "shop", StoreLunge.Id, StoreLunge.Id, typeof(StoreItem));
 		ConfigResourceManager.Instance.onDemandResources.Add(storeReference);
 
+		// Gems to gold: five exchanges a day, each 500 gold for 10 gems, in the conversion window.
+		GoldConversion conversion = GoldConversion.Instance;
+		conversion.maxTransactions = 5;
+		conversion.maxExchanges.baseValue = 1;
+		conversion.gemCostPerExchange.baseValue = 10;
+		conversion.gold.baseValue = 500;
+		conversion.multiplierProbabilities = new GoldConversion.MultiplierProbabilities();
+		conversion.multiplierProbabilities[1] = 1f;
+		GameObject conversionUI = MetaPrefab("GoldConversionUI");
+		Machine(conversionUI, Graph("GoldConversionUI", new[] { new FsmState("Active", T("MultiUse", "MultiUse")), new FsmState("MultiUse", T("Back", "Active")) }));
+		conversion.uiPrefab = conversionUI.AddComponent<GoldConversionUI>();
+		conversion.uiPrefab.resultPrefab = Part<GoldConversionResult>(conversionUI, "Result");
+		Blank(conversion.uiPrefab, 0);
+
 		Globals.Instance.cardPrefab = CardButtonPrefab();
 		Globals.Instance.cardFlipEffect = MetaPrefab("CardFlipEffect");
 		shop.shopUIPrefab = ShopPrefab("ShopUI", ShopUIPrefab());
@@ -116,6 +130,7 @@ public static partial class Example
 	// The prices and amounts the server stand-in charges and gives for the start's wares (when it runs in this process).
 	static void ShopPrices()
 	{
+		GoldConversion conversion = GoldConversion.Instance;
 		GameServer.World world = GameServer.Server.World;
 		if (world == null) return;
 		lock (world)
@@ -130,6 +145,7 @@ public static partial class Example
 			world.Contents[StoreLunge.Id] = new JArray(MetaCards[0].Id);
 			world.Costs["buy_premium_time"] = new JObject { [PremiumHour.Id] = new JObject { ["cost"] = PremiumHour.price, ["seconds"] = 3600 } };
 			world.Rewards["give_rewards"] = new JObject { [Bundle.GetComponent<Reward>().Id] = new JObject { ["gold"] = Bundle.GetComponent<Reward>().baseAmountOffset } };
+			world.Costs["convert_gems_to_gold"] = new JObject { ["single"] = new JObject { ["gems"] = conversion.GemCostSingleUse, ["gold"] = conversion.GoldReturnSingleUse.Key } };
 			world.Costs["buy_shop_pack"] = new JObject { [CardPack.Id] = new JObject { ["gems"] = CardPack.Price, ["fragments"] = CardPack.FragmentsPrice } };
 		}
 	}

@@ -27,19 +27,6 @@ public class MetaJobTests : IDisposable
 		Until(() => { lock (Server.World) return Record().Inbox.Count == 0; });
 	}
 
-	// J10: a single gem-to-gold exchange is sent as convert_gems_to_gold; once the server answers, the next exchange is priced one on.
-	[Fact]
-	public void AGoldConversionIsSentAndCounted()
-	{
-		Boot();
-		GoldConversion.Instance.Pull();
-		Frames(15);
-
-		GoldConversion.Instance.SingleConvert();
-		Until(() => GoldConversion.Instance.Transactions == 1);
-		Assert.Equal(1, Record().GoldTransactions);
-	}
-
 	// J4: a shop pull takes the server's clock as the shop's baseline and hands back to its caller.
 	[Fact]
 	public void AShopPullSyncsTheServerClock()

@@ -237,6 +237,38 @@ public class ShopScreenTests : IDisposable
 		lock (Server.World) Assert.Equal(80, (int)Record().Data["gems"]);
 	}
 
+	// With no gold, the locked ability's unlock button (150 gold) offers the gold conversion; its yes opens the conversion window,
+	// whose exchange turns 10 of the 100 gems into 500 gold, here and on the server; one of the five exchanges is used.
+	[Fact]
+	public void GemsBecomeGoldInTheWindowTheNotEnoughGoldBoxOpens()
+	{
+		Player player = Boot(gems: 100);
+		TavernUI.Instance.OpenUpgradeScreen(player.Archetypes[0]);
+		Frames(3);
+		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() != null);
+		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "not enough gold, convert gems?": yes
+		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		Until(() => GoldConversion.Instance.IsOpen());
+		GoldConversionUI window = FrontEnd.Instance.ShopUILayer.GetComponentInChildren<GoldConversionUI>();
+		Frames(2);
+		Assert.Equal("10", window.gemsCost.text);
+		Assert.Equal("500", window.goldResult.text);
+
+		window.useButton.onClick.Invoke();
+		Until(() => player.Gold == 500);
+
+		Frames(2);
+		Assert.Equal(90, player.Gems);
+		Assert.Equal("4/5", window.transactionsLeft.text);
+		lock (Server.World)
+		{
+			Assert.Equal(500, (int)Record().Data["gold"]);
+			Assert.Equal(90, (int)Record().Data["gems"]);
+			Assert.Equal(1, Record().GoldTransactions);
+		}
+	}
+
 	static SpecialOfferUI OfferWindow() { return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<SpecialOfferUI>(); }
 
 	// Waits for the shop screen to be open; gives it.
