@@ -96,6 +96,13 @@ public static partial class Example
 		conversion.uiPrefab.resultPrefab = Part<GoldConversionResult>(conversionUI, "Result");
 		Blank(conversion.uiPrefab, 0);
 
+		// The daily login: its month's card (the bash card, loaded on demand) and the tutorial step that first shows the calendar.
+		Engine.AddResource("LoginCard", MetaCards[1].gameObject);
+		var loginCard = new OnDemandCard();
+		loginCard.Initialise("LoginCard", "cards", MetaCards[1].Id, MetaCards[1].Id, typeof(Card));
+		DailyLogin.Instance.cards = new List<OnDemandCard> { loginCard };
+		DailyLogin.Instance.onboardingStepRequirement = SetConfigId(Child(ContentRoot, "DailyLoginIntro").AddComponent<Onboarding.InstantCompleteStep>(), "daily_login_intro");
+
 		Globals.Instance.cardPrefab = CardButtonPrefab();
 		Globals.Instance.cardFlipEffect = MetaPrefab("CardFlipEffect");
 		shop.shopUIPrefab = ShopPrefab("ShopUI", ShopUIPrefab());
@@ -104,9 +111,14 @@ public static partial class Example
 		ShopPrices();
 	}
 
-	// Called by FrontEndScene: the card shop and special offer side buttons, and the special offer window's controller.
+	// Called by FrontEndScene: the card shop and special offer side buttons, the special offer window's controller, and the daily
+	// login calendar's rows (a day with its button) and parts.
 	static void ShopScreens()
 	{
+		DailyLoginUI calendar = DailyLoginUI.Instance;
+		calendar.rewardPrefab = MetaPrefab("DailyLoginRow", typeof(DailyLoginItem));
+		calendar.claimButton.gameObject.AddComponent<UIDesaturate>();
+		foreach (GameObject part in new[] { calendar.rewardsList, calendar.rewardsScrollRect }) part.AddComponent<RectTransform>();
 		FrontEnd.Instance.cardShopSideButton.AddComponent<Button>();
 		FrontEnd.Instance.specialOfferSideButton.AddComponent<Button>();
 		Build("SpecialOfferController", null, go =>
@@ -144,7 +156,9 @@ public static partial class Example
 			world.Costs["gem_purchase"] = new JObject { [StoreLunge.Id] = StoreLunge.GetComponent<GemPurchase>().cost };
 			world.Contents[StoreLunge.Id] = new JArray(MetaCards[0].Id);
 			world.Costs["buy_premium_time"] = new JObject { [PremiumHour.Id] = new JObject { ["cost"] = PremiumHour.price, ["seconds"] = 3600 } };
-			world.Rewards["give_rewards"] = new JObject { [Bundle.GetComponent<Reward>().Id] = new JObject { ["gold"] = Bundle.GetComponent<Reward>().baseAmountOffset } };
+			world.Gives[Bundle.GetComponent<Reward>().Id] = new JObject { ["gold"] = Bundle.GetComponent<Reward>().baseAmountOffset };
+			world.Gives[LoginGold.Id] = new JObject { ["gold"] = LoginGold.basicReward.baseAmountOffset };
+			world.Rewards["claim_daily_reward"] = new JObject(Enumerable.Range(0, world.DailyRewardDays).Select(day => new JProperty(day.ToString(), new JObject { ["reward_container_id"] = LoginGold.Id })));
 			world.Costs["convert_gems_to_gold"] = new JObject { ["single"] = new JObject { ["gems"] = conversion.GemCostSingleUse, ["gold"] = conversion.GoldReturnSingleUse.Key } };
 			world.Costs["buy_shop_pack"] = new JObject { [CardPack.Id] = new JObject { ["gems"] = CardPack.Price, ["fragments"] = CardPack.FragmentsPrice } };
 		}

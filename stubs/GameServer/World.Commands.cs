@@ -239,13 +239,14 @@ namespace GameServer
 					break;
 				case "admin_reset_gacha": p.GachaBoxes = new JObject(); break;
 
-				// Daily login. Rewards["claim_daily_reward"][day] picks { reward_container_id, is_gems_reward, is_wildcard_reward };
+				// Daily login. Rewards["claim_daily_reward"][day] picks { reward_container_id, is_gems_reward, is_wildcard_reward }, which gives its Gives;
 				// Rewards["claim_srcard"][month] picks { card_id }.
 				case "claim_daily_reward":
 					var login = (JObject)d["dailyLogin"];
 					int day = (int)login["currentDay"];
 					Pick(resp, cmd, new JObject { ["reward_container_id"] = null, ["is_gems_reward"] = false, ["is_wildcard_reward"] = false }, day.ToString());
 					resp["added_cards"] = NewCards(d, Contents, (string)resp["reward_container_id"]);
+					Give(d, resp["reward_container_id"]);
 					var days = List(login, "dailyRewards");
 					while (days.Count <= day) days.Add(false);
 					days[day] = true;

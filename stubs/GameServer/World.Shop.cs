@@ -10,6 +10,8 @@ namespace GameServer
 		public JArray SpecialOffers = new JArray();
 		/// <summary>The boxes the server runs: { boxId: { items: { kind: { boxItemId: count } }, seconds: lifetime } }; a player's box starts full at its first shop pull.</summary>
 		public JObject Boxes = new JObject();
+		/// <summary>What a reward of the client's config gives in currencies, for the commands that name one (give_rewards, claim_daily_reward): { rewardId: { gold, gems, fragments } }.</summary>
+		public JObject Gives = new JObject();
 		/// <summary>The store items the server offers: [ storeItemId ], each shown until bought.</summary>
 		public JArray StoreItems = new JArray();
 
@@ -35,6 +37,18 @@ namespace GameServer
 				["store"] = new JArray(store), ["timestamps"] = new JObject(store.Select(i => new JProperty(i, Now))),
 				["premiumTimeEnd"] = d["premiumTimeEnd"], ["premiumTimeRemaining"] = d["premiumTimeRemaining"],
 			});
+		}
+
+		/// <summary>Adds to the player what Gives says the reward gives.</summary>
+		void Give(JObject d, JToken rewardId)
+		{
+			foreach (string c in currencies) Add(d, c, (int)((Gives[(string)rewardId ?? ""] as JObject)?[c] ?? 0));
+		}
+
+		/// <summary>Today's daily login reward is collectable when none was claimed since midnight (UTC).</summary>
+		static void DailyLoginToday(JObject d)
+		{
+			d["dailyLogin"]["canCollectReward"] = (long)d["dailyLogin"]["loginPreviousReward"] < new System.DateTimeOffset(System.DateTime.UtcNow.Date).ToUnixTimeSeconds();
 		}
 
 		/// <summary>A pull from the player's box: one fewer of each pulled item, of whatever kind it is.</summary>

@@ -76,7 +76,7 @@ namespace GameServer
 				case "v1/inbox/markasread":
 					return new Reply(new JObject { ["success"] = true });
 				case "v1/player/heartbeat": return new Reply(new JObject { ["active_guild_members"] = p.GuildId == null ? 0 : Members(p.GuildId).Count() });
-				case "v1/player/get": return new Reply(d);
+				case "v1/player/get": DailyLoginToday(d); return new Reply(d);
 				case "v1/player/getplayerinfo": return Other(r.Get("id_requested_player"));
 				case "v1/player/stamina": return new Reply(new JObject { ["stamina"] = d["stamina"], ["secondsToMoreStamina"] = d["secondsToMoreStamina"] });
 				case "v1/player/missions": return new Reply(new JObject { ["missions"] = d["missions"], ["secondsToMoreMissions"] = SecondsToMidnight });
@@ -310,10 +310,9 @@ namespace GameServer
 				case "add_card": ((JArray)d["cards"]).Add(a["card"]); break;
 				case "add_feeder_cards": Add((JObject)d["feederCards"], (string)a["feeder_card"], (int)(a["quantity"] ?? 1)); break;
 				case "add_wildcards": Add((JObject)d["wildcards"], (string)a["wildcard"], (int)(a["quantity"] ?? 1)); break;
-				case "give_rewards": // the reward ids' contents are in the client's config: Rewards["give_rewards"][rewardId] { gold, gems, fragments } says them; a special offer's wildcards are plain
+				case "give_rewards": // the reward ids' contents are in the client's config: Gives says their currencies; a special offer's wildcards are plain
 					foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1);
-					foreach (var id in a["rewards"] ?? new JArray())
-						foreach (string c in currencies) Add(d, c, (int)((Rewards["give_rewards"] as JObject)?[(string)id ?? ""]?[c] ?? 0));
+					foreach (var id in a["rewards"] ?? new JArray()) Give(d, id);
 					break;
 				case "set_dungeon_stars": d["dungeonStars"][(string)a["dungeon"]] = a["stars"]; break;
 				case "complete_dungeon": AddOnce(d["completedDungeons"], a["dungeon"]); break;
@@ -355,7 +354,7 @@ namespace GameServer
 					resp["activatedQuests"] = new JArray();
 					break;
 				case "start_daily_login": // today's reward is collectable until claimed
-					d["dailyLogin"]["canCollectReward"] = (long)d["dailyLogin"]["loginPreviousReward"] < new DateTimeOffset(DateTime.UtcNow.Date).ToUnixTimeSeconds();
+					DailyLoginToday(d);
 					resp["can_collect"] = d["dailyLogin"]["canCollectReward"];
 					break;
 				case "daily_quests_start":

@@ -154,23 +154,6 @@ public class MetaScreenTests : IDisposable
 		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
-	// J11: today's daily login reward, claimed from the calendar, gives its gold and shows the rewards popup; the day is claimed on the server.
-	[Fact]
-	public void TodaysLoginRewardIsClaimed()
-	{
-		Player player = Boot();
-		lock (Server.World) Server.World.Rewards["claim_daily_reward"] = new JObject { ["0"] = new JObject { ["reward_container_id"] = "login_gold" } };
-		int gold = player.Gold;
-
-		DailyLogin.Instance.ClaimTodaysReward(); // the calendar's tap on today
-		Until(() => player.Gold == gold + 100);
-		Frames(3);
-
-		Assert.True(DailyLogin.Instance.CurrentDayAlreadyClaimed());
-		Assert.Equal("RewardPopUp", DailyLoginUI.Instance.SM.CurrentState);
-		Assert.Equal(1, (int)Record().Data["dailyLogin"]["currentDay"]);
-	}
-
 	// J14: in the tavern's hero screen, the locked ability's unlock button spends its gold and unlocks it, here and on the server.
 	[Fact]
 	public void AnAbilityIsUnlockedForGold()

@@ -269,6 +269,33 @@ public class ShopScreenTests : IDisposable
 		}
 	}
 
+	// A new player, before the calendar's tutorial step, isn't offered it. Once the step is done, the next start offers the calendar
+	// at the boot; tapping today's row claims its 100 gold, shows the rewards popup, and the server keeps the gold and the claimed day.
+	[Fact]
+	public void TodaysLoginRewardIsClaimedFromTheCalendarOfferedAtTheBoot()
+	{
+		Boot();
+		Assert.Equal("Inactive", DailyLoginUI.Instance.SM.CurrentState);
+		Onboarding.OnboardingManager.Instance.CompleteStep(DailyLogin.Instance.onboardingStepRequirement);
+		Until(() => { lock (Server.World) return Record().Data["completedOnboardingSteps"].Any(s => (string)s == "daily_login_intro"); });
+
+		Setup(prefs); // the second start of this device
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
+		Until(() => DailyLoginUI.Instance != null && DailyLoginUI.Instance.SM.CurrentState == "Active");
+		Player player = Session.Instance.Player;
+		DailyLoginUI.Instance.rewardsList.transform.GetChild(0).GetComponent<DailyLoginItem>().button.onClick.Invoke();
+		Until(() => DailyLoginUI.Instance.SM.CurrentState == "RewardPopUp");
+
+		Assert.Equal(100, player.Gold);
+		Assert.True(DailyLogin.Instance.CurrentDayAlreadyClaimed());
+		lock (Server.World)
+		{
+			Assert.Equal(100, (int)Record().Data["gold"]);
+			Assert.Equal(1, (int)Record().Data["dailyLogin"]["currentDay"]);
+			Assert.False((bool)Record().Data["dailyLogin"]["canCollectReward"]);
+		}
+	}
+
 	static SpecialOfferUI OfferWindow() { return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<SpecialOfferUI>(); }
 
 	// Waits for the shop screen to be open; gives it.
