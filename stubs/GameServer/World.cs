@@ -73,7 +73,11 @@ namespace GameServer
 				case "v1/player/regeneratesession":
 				case "v1/player/kongplayerid":
 				case "v1/player/configpatch":
-				case "v1/inbox/markasread":
+					return new Reply(new JObject { ["success"] = true });
+				case "v1/inbox/markasread": // the mail stays read for the next inbox/get
+					var read = p.Inbox.FirstOrDefault(m => (string)m["id"] == r.Get("message"));
+					if (read == null) return new Reply("", 404);
+					read["read"] = true;
 					return new Reply(new JObject { ["success"] = true });
 				case "v1/player/heartbeat": return new Reply(new JObject { ["active_guild_members"] = p.GuildId == null ? 0 : Members(p.GuildId).Count() });
 				case "v1/player/get": DailyLoginToday(d); return new Reply(d);
@@ -97,6 +101,8 @@ namespace GameServer
 				case "v1/inbox/collect":
 					var mail = p.Inbox.FirstOrDefault(m => (string)m["id"] == r.Get("message"));
 					if (mail == null) return new Reply("", 404);
+					foreach (var reward in (mail["rewards"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>()) // gold and gems, as the client gives them
+						if (reward.Name == "gold" || reward.Name == "gems") Add(d, reward.Name, (int)reward.Value);
 					mail.Remove();
 					return new Reply(new JObject { ["success"] = true });
 				case "v1/matchmaking/getmatches": return Matches(p);

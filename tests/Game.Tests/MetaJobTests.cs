@@ -12,21 +12,6 @@ public class MetaJobTests : IDisposable
 {
 	readonly string prefs = NewPrefs("MetaJobTests");
 
-	// J12: the mail box pulls the server's inbox; collecting a gift takes it off the server and gives its gold.
-	[Fact]
-	public void CollectingAMailGiftGivesItsGold()
-	{
-		Player player = Boot();
-		lock (Server.World) Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
-		int gold = player.Gold;
-
-		MailBoxUI.Instance.Open();
-		Frames(30);
-		MailBoxUI.Instance.Collect("m1");
-		Until(() => player.Gold == gold + 50);
-		Until(() => { lock (Server.World) return Record().Inbox.Count == 0; });
-	}
-
 	// J4: a shop pull takes the server's clock as the shop's baseline and hands back to its caller.
 	[Fact]
 	public void AShopPullSyncsTheServerClock()

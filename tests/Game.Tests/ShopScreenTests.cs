@@ -296,6 +296,47 @@ public class ShopScreenTests : IDisposable
 		}
 	}
 
+	// A news mail opened and closed is read, and a gift opened and closed is collected (its 50 gold); on the device's second start
+	// the server still has the news read and the gold, and the mail box shows the news read and the gift gone.
+	[Fact]
+	public void AReadMailAndACollectedGiftAreKeptOnASecondStart()
+	{
+		Player player = Boot();
+		lock (Server.World)
+		{
+			Record().Inbox.Add(new JObject { ["id"] = "news", ["title"] = "News", ["text"] = "Hello", ["messageType"] = "Generic" });
+			Record().Inbox.Add(new JObject { ["id"] = "gift", ["title"] = "Gift", ["text"] = "A gift", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
+		}
+		OpenMail("News");
+		Until(() => { lock (Server.World) return (bool?)Record().Inbox.Single(m => (string)m["id"] == "news")["read"] == true; });
+		OpenMail("Gift");
+		Until(() => player.Gold == 50);
+		Until(() => { lock (Server.World) return Record().Inbox.Count == 1 && (int)Record().Data["gold"] == 50; });
+
+		Setup(prefs); // the second start of this device
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd") && MailBoxUI.Instance != null);
+		Assert.Equal(50, Session.Instance.Player.Gold);
+		MailBoxUI.Instance.Open();
+		Until(() => MailBoxUI.Instance.GetComponentInChildren<MailButton>() != null);
+		Frames(2);
+		MailButton news = MailBoxUI.Instance.GetComponentsInChildren<MailButton>().Single();
+		Assert.Equal("News", news.TitleText.text);
+		Assert.False(news.alert.gameObject.activeSelf);
+	}
+
+	// Opens the mail box, taps the mail of that title, and closes its scroll with the back key.
+	static void OpenMail(string title)
+	{
+		MailBoxUI.Instance.Open();
+		Func<MailButton> mail = () => MailBoxUI.Instance.GetComponentsInChildren<MailButton>().FirstOrDefault(b => b.TitleText.text == title);
+		Until(() => mail() != null);
+		mail().GetComponent<Button>().onClick.Invoke();
+		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>() != null);
+		Frames(30);
+		Engine.TapKey(KeyCode.Escape);
+		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>() == null);
+	}
+
 	static SpecialOfferUI OfferWindow() { return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<SpecialOfferUI>(); }
 
 	// Waits for the shop screen to be open; gives it.
