@@ -169,6 +169,8 @@ public class ProgressScreenTests : IDisposable
 		});
 		Onboarding.OnboardingManager.Instance.SendEvent("CalendarSeen");
 		Example.Run(2);
+		DailyLogin.Instance.ClaimTodaysReward(); // the calendar's today, which the evolution tutorial waits for
+		Until(() => DailyLogin.Instance.CurrentDayAlreadyClaimed());
 		Onboarding.OnboardingManager.Instance.SendEventToAll("Map"); // as the front end does when the map shows
 		Until(() => State(EvoOnboardingUI.Instance) == "Onboarding" && EvoOnboardingUI.Instance.ui.activeSelf);
 		Assert.Single(EvoOnboardingUI.Instance.rewardsPreview.transform.Cast<Transform>());
