@@ -27,7 +27,6 @@ public static partial class Example
 		Shop shop = Shop.Instance;
 		Machine(shop.gameObject, Graph("Shop", new[] { new FsmState("ShopClosed", T("Open", "ShopOpen")), new FsmState("ShopOpen", T("Close", "ShopClosed")) }));
 		shop.cards = MetaCards.Select(c => c.Id).ToList();
-		shop.showGachaEveryNSessions = Math.Max(1, shop.showGachaEveryNSessions);
 
 		shop.specialOfferClassBadges = Enum.GetValues(typeof(Archetype.Class)).Cast<object>().Select(c => new Sprite()).ToList();
 		Bundle.hasDuration = true; // the starter bundle runs for a day from its activation
@@ -192,8 +191,6 @@ public static partial class Example
 		ui.gachaBoxUI = well.AddComponent<GachaBoxUI>();
 		ui.gachaBoxUI.dipButtons = new List<Button> { ShopButton(well, "DipButton", well, "Dip") };
 		Blank(ui.gachaBoxUI, 0);
-		ui.gachaBoxUI.gachaBoxPrice = new List<TMPro.TextMeshProUGUI>();
-		ui.gachaBoxUI.gachaBoxEndTime = new List<TMPro.TextMeshProUGUI>();
 		Blank(ui, 0);
 		foreach (Button b in new[] { ui.fragmentsPricesButton, ui.gemsPricesButton }) b.gameObject.AddComponent<Image>();
 		ui.PackSprites = Enum.GetValues(typeof(BaseShopPack.EPackType)).Cast<object>().Select(t => new Sprite()).ToList();
