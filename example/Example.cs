@@ -111,6 +111,7 @@ public static partial class Example
 		BattleSetup(prefabs);
 		MetaContent(prefabs, archetype);
 		LimitBreak(prefabs, archetype);
+		ShopContent();
 		ProgressContent();
 		GuildContent();
 		MapContent();
@@ -143,6 +144,7 @@ public static partial class Example
 		MapScreens();
 		BootScreens();
 		TeamScreens();
+		ShopScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.

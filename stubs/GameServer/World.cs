@@ -20,7 +20,8 @@ namespace GameServer
 		public string GuildId;
 		public int GoldTransactions;
 		public JObject Bounties;                                  // v1/player/bounties, begun in World.Bounties
-		public JObject GachaBoxes = new JObject();                // { boxId: GachaBoxData } of the shop's active boxes
+		public JObject GachaBoxes = new JObject();                // { boxId: GachaBoxData } of the shop's active boxes, with its "expires" time
+		public JObject ActivatedOffers = new JObject();           // { specialOfferId: time activated } (World.Shop.cs)
 		public List<string> Invites = new List<string>();         // guild ids that invited this player
 		public List<string> JoinRequests = new List<string>();    // guild ids this player asked to join
 		public string KickedBy;                                   // name of who kicked this player, until guild_reset
@@ -75,10 +76,14 @@ namespace GameServer
 				case "v1/player/regeneratesession":
 				case "v1/player/kongplayerid":
 				case "v1/player/configpatch":
-				case "v1/inbox/markasread":
+					return new Reply(new JObject { ["success"] = true });
+				case "v1/inbox/markasread": // the mail stays read for the next inbox/get
+					var read = p.Inbox.FirstOrDefault(m => (string)m["id"] == r.Get("message"));
+					if (read == null) return new Reply("", 404);
+					read["read"] = true;
 					return new Reply(new JObject { ["success"] = true });
 				case "v1/player/heartbeat": return new Reply(new JObject { ["active_guild_members"] = p.GuildId == null ? 0 : Members(p.GuildId).Count() });
-				case "v1/player/get": return new Reply(d);
+				case "v1/player/get": DailyLoginToday(d); return new Reply(d);
 				case "v1/player/getplayerinfo": return Other(r.Get("id_requested_player"));
 				case "v1/player/stamina": return new Reply(new JObject { ["stamina"] = d["stamina"], ["secondsToMoreStamina"] = d["secondsToMoreStamina"] });
 				case "v1/player/missions": return new Reply(new JObject { ["missions"] = d["missions"], ["secondsToMoreMissions"] = SecondsToMidnight });
@@ -99,6 +104,8 @@ namespace GameServer
 				case "v1/inbox/collect":
 					var mail = p.Inbox.FirstOrDefault(m => (string)m["id"] == r.Get("message"));
 					if (mail == null) return new Reply("", 404);
+					foreach (var reward in (mail["rewards"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>()) // gold and gems, as the client gives them
+						if (reward.Name == "gold" || reward.Name == "gems") Add(d, reward.Name, (int)reward.Value);
 					mail.Remove();
 					return new Reply(new JObject { ["success"] = true });
 				case "v1/matchmaking/getmatches": return Matches(p);
@@ -202,16 +209,6 @@ namespace GameServer
 		{
 			PlayerRecord o;
 			return id != null && Players.TryGetValue(id, out o) ? new Reply(o.Data) : new Reply("", 404);
-		}
-
-		Reply Shop(PlayerRecord p)
-		{
-			return new Reply(new JObject
-			{
-				["serverTimeSeconds"] = Now, ["activeGachaBoxes"] = p.GachaBoxes.DeepClone(), ["active_gacha_boxes"] = new JArray(), ["expiration"] = new JObject(),
-				["activatedSpecialOffers"] = new JObject(), ["activeSpecialOffers"] = new JObject(), ["store"] = new JArray(), ["timestamps"] = new JObject(),
-				["premiumTimeEnd"] = p.Data["premiumTimeEnd"], ["premiumTimeRemaining"] = p.Data["premiumTimeRemaining"],
-			});
 		}
 
 		/// <summary>Arena opponents: the other players with at least two heroes, keyed Easy/Normal/Hard by score.</summary>
@@ -333,8 +330,9 @@ namespace GameServer
 				case "add_card": ((JArray)d["cards"]).Add(a["card"]); break;
 				case "add_feeder_cards": Add((JObject)d["feederCards"], (string)a["feeder_card"], (int)(a["quantity"] ?? 1)); break;
 				case "add_wildcards": Add((JObject)d["wildcards"], (string)a["wildcard"], (int)(a["quantity"] ?? 1)); break;
-				case "give_rewards": // the reward ids' contents are in the client's config; only the wildcards of a special offer are plain
+				case "give_rewards": // the reward ids' contents are in the client's config: Gives says their currencies; a special offer's wildcards are plain
 					foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1);
+					foreach (var id in a["rewards"] ?? new JArray()) Give(d, id);
 					break;
 				case "set_dungeon_stars": d["dungeonStars"][(string)a["dungeon"]] = a["stars"]; break;
 				case "complete_dungeon": AddOnce(d["completedDungeons"], a["dungeon"]); break;
@@ -376,7 +374,7 @@ namespace GameServer
 					resp["activatedQuests"] = new JArray();
 					break;
 				case "start_daily_login": // today's reward is collectable until claimed
-					d["dailyLogin"]["canCollectReward"] = (long)d["dailyLogin"]["loginPreviousReward"] < new DateTimeOffset(DateTime.UtcNow.Date).ToUnixTimeSeconds();
+					DailyLoginToday(d);
 					resp["can_collect"] = d["dailyLogin"]["canCollectReward"];
 					break;
 				case "daily_quests_start":
@@ -385,7 +383,8 @@ namespace GameServer
 					resp["secondsToNextDailyQuests"] = SecondsToMidnight;
 					break;
 				case "activate_special_offer":
-					resp["timeActivatedSeconds"] = Now;
+					if (p.ActivatedOffers[(string)a["offer"] ?? ""] == null) p.ActivatedOffers[(string)a["offer"] ?? ""] = Now;
+					resp["timeActivatedSeconds"] = p.ActivatedOffers[(string)a["offer"] ?? ""];
 					resp["serverTimeSeconds"] = Now;
 					break;
 				case "catacombs_enter":

@@ -12,61 +12,6 @@ public class MetaJobTests : IDisposable
 {
 	readonly string prefs = NewPrefs("MetaJobTests");
 
-	// J1: a gem pack bought through the shop goes to the store; unpaid, nothing is granted and the shop is ready again.
-	[Fact]
-	public void AGemPackGrantsItsGemsOnlyWhenPaid()
-	{
-		Player player = Boot();
-		GemOffer offer = new GameObject("Gems").AddComponent<GemOffer>();
-		offer.ResetId();
-		offer.iap = "gems_100";
-		Shop.Instance.iapOffers.Add(offer);
-		offer.transform.SetParent(Shop.Instance.transform); // as the shop holds its offers
-		int gems = player.Gems;
-
-		Shop.Instance.BuyIAP(offer);
-		Frames(30);
-
-		Assert.True(Shop.Ready);
-		Assert.Equal(gems, player.Gems);
-		Assert.False(player.HasPurchasedOffer(offer.Id));
-
-		// Paid (only this test's own call makes it so): the server's buy_gem_offer answer gives the pack's gems.
-		lock (Server.World) Server.World.GemOffers[offer.Id] = 100;
-		GoogleIAB.PurchasesSucceedForTest = true;
-		Shop.Instance.BuyIAP(offer);
-		Until(() => player.Gems == gems + 100);
-		Assert.True(player.HasPurchasedOffer(offer.Id));
-	}
-
-	// J12: the mail box pulls the server's inbox; collecting a gift takes it off the server and gives its gold.
-	[Fact]
-	public void CollectingAMailGiftGivesItsGold()
-	{
-		Player player = Boot();
-		lock (Server.World) Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
-		int gold = player.Gold;
-
-		MailBoxUI.Instance.Open();
-		Frames(30);
-		MailBoxUI.Instance.Collect("m1");
-		Until(() => player.Gold == gold + 50);
-		Until(() => { lock (Server.World) return Record().Inbox.Count == 0; });
-	}
-
-	// J10: a single gem-to-gold exchange is sent as convert_gems_to_gold; once the server answers, the next exchange is priced one on.
-	[Fact]
-	public void AGoldConversionIsSentAndCounted()
-	{
-		Boot();
-		GoldConversion.Instance.Pull();
-		Frames(15);
-
-		GoldConversion.Instance.SingleConvert();
-		Until(() => GoldConversion.Instance.Transactions == 1);
-		Assert.Equal(1, Record().GoldTransactions);
-	}
-
 	// J4: a shop pull takes the server's clock as the shop's baseline and hands back to its caller.
 	[Fact]
 	public void AShopPullSyncsTheServerClock()

@@ -117,39 +117,6 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(duplicate.PersistenceId, (string)Sent("upgrade_card")["input_cards"][0]["id"]);
 	}
 
-	// J9: an hour of premium time bought for gems is charged at the server's price and starts the premium time.
-	[Fact]
-	public void PremiumTimeIsBoughtForGems()
-	{
-		Player player = Boot();
-		lock (Server.World) Server.World.Costs["buy_premium_time"] = new JObject { ["premium_hour"] = new JObject { ["cost"] = 20, ["seconds"] = 3600 } };
-		player.Gems = 100;
-
-		PremiumTime.Instance.BuyPremiumTime(Example.PremiumHour); // the premium time tile's button
-		Until(() => player.Gems == 80);
-
-		Assert.True(PremiumTime.Instance.IsPremiumTimeEnabled());
-		Assert.InRange(player.PremiumTimeRemaining, 3500, 3600);
-	}
-
-	// J2: the subscription bought in its purchase window (paid by this test) is collected at once: its gems go to the player.
-	[Fact]
-	public void ABoughtSubscriptionIsCollected()
-	{
-		Player player = Boot();
-		lock (Server.World) Server.World.GemOffers[Example.Subscription.Id] = 50;
-		int gems = player.Gems;
-		Prime31.GoogleIAB.PurchasesSucceedForTest = true;
-
-		SubscriptionUI.Instance.ShowPurchaseUI(Example.Subscription); // the subscription tile
-		SubscriptionUI.Instance.buyButton.onClick.Invoke();
-		Until(() => player.Gems == gems + 50);
-
-		Assert.True(player.HasPurchasedOffer(Example.Subscription.Id));
-		Assert.False(SubscriptionsManager.Instance.Collect);
-		Assert.Equal("Inactive", SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState);
-	}
-
 	// J16: of four spare copies, one sold from its details' sell button, and then the two duplicates of the three left (from the
 	// collection's duplicates, with the sell-duplicates button), each once the sale is confirmed, leave the collection and pay their
 	// gems and fragments.
@@ -195,44 +162,6 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(fragments + 30, player.Fragments);
 		Assert.Single(player.Collection, c => c.Id == "lunge");
 		Assert.Single(Record().Data["cards"], c => (string)c["configId"] == "lunge");
-	}
-
-	// J3: the special offer bought (paid by this test) gives its bundle: its gold, told to the server as given rewards.
-	[Fact]
-	public void ABoughtSpecialOfferGivesItsBundle()
-	{
-		Player player = Boot();
-		int gold = player.Gold;
-		Prime31.GoogleIAB.PurchasesSucceedForTest = true;
-
-		Shop.Instance.BuyIAP(Example.Bundle); // the offer window's buy button
-		Until(() => player.Gold == gold + 300);
-
-		Assert.True(player.HasPurchasedOffer(Example.Bundle.Id));
-		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
-	}
-
-	// J7: a dip into the wishing well costs its gem price; the pulled card, made by the server, joins the collection.
-	[Fact]
-	public void ADipIntoTheWellGivesThePulledCard()
-	{
-		Player player = Boot();
-		lock (Server.World)
-		{
-			Server.World.Costs["open_gacha_box"] = new JObject { ["wishing_well"] = 30 };
-			Server.World.Rewards["open_gacha_box"] = new JObject { ["wishing_well"] = new JObject { ["items"] = new JArray("well_lunge") } };
-			Server.World.Contents["wishing_well"] = new JArray("lunge");
-		}
-		player.Gems = 100;
-		GameObject prize = null;
-
-		// As the well's window pulls: its prize is made from the pulled item.
-		Shop.Instance.OpenGachaBox(Example.Well, (items, cards) => prize = Example.Well.CreateItem(new GameObject("Prize").transform, items[0], cards), () => { });
-		Until(() => prize != null);
-
-		Assert.Equal(70, player.Gems);
-		Card card = player.Collection.Single(c => c.Id == "lunge");
-		Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
 	}
 
 	// J17: from a card's details, "evolve more" opens the duplicates panel, whose wildcards button opens the crafting screen: the
@@ -285,23 +214,6 @@ public class MetaScreenTests : IDisposable
 		Assert.DoesNotContain(player.Collection, c => c.Id == "lunge");
 		Assert.Equal(1, (int)Record().Data["wildcards"]["uncommon_wildcard"]);
 		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
-	}
-
-	// J11: today's daily login reward, claimed from the calendar, gives its gold and shows the rewards popup; the day is claimed on the server.
-	[Fact]
-	public void TodaysLoginRewardIsClaimed()
-	{
-		Player player = Boot();
-		lock (Server.World) Server.World.Rewards["claim_daily_reward"] = new JObject { ["0"] = new JObject { ["reward_container_id"] = "login_gold" } };
-		int gold = player.Gold;
-
-		DailyLogin.Instance.ClaimTodaysReward(); // the calendar's tap on today
-		Until(() => player.Gold == gold + 100);
-		Frames(3);
-
-		Assert.True(DailyLogin.Instance.CurrentDayAlreadyClaimed());
-		Assert.Equal("RewardPopUp", DailyLoginUI.Instance.SM.CurrentState);
-		Assert.Equal(1, (int)Record().Data["dailyLogin"]["currentDay"]);
 	}
 
 	// J14: in the tavern's hero screen, the locked ability's unlock button spends its gold and unlocks it, here and on the server.

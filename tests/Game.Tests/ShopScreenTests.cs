@@ -1,0 +1,375 @@
+using System;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using Prime31;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static StartHelpers;
+
+// The shop's jobs run from the start's screens: its side button, tabs and tiles, and its windows.
+public class ShopScreenTests : IDisposable
+{
+	readonly string prefs = NewPrefs("ShopScreenTests");
+
+	// The card shop side button opens the shop on its card packs; the gems tab shows the gem pack and the subscription; its back
+	// button closes it; the deck screen's store button opens it again.
+	[Fact]
+	public void TheShopOpensFromItsSideButtonAndTheDeckScreen()
+	{
+		Boot();
+
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Assert.Equal(Example.CardPack.Id, Tiles<ShopPackButton>(ui).Single().Pack.Id);
+
+		ui.gemOffersButton.onClick.Invoke();
+		Assert.Equal(new[] { "GemPackTile(Clone)", "SubscriptionTile(Clone)" }, Tiles<GemOfferButton>(ui).Select(t => t.name).OrderBy(n => n));
+		ui.backButton.onClick.Invoke();
+		Until(() => Shop.Instance.SM.CurrentState == "ShopClosed" && ShopUI.Instance == null);
+
+		CardManagement.Instance.Open();
+		Frames(3);
+		CardManagement.Instance.storeButton.onClick.Invoke();
+		Assert.Equal(Example.CardPack.Id, Tiles<ShopPackButton>(OpenedShop()).Single().Pack.Id);
+	}
+
+	// The card pack's tile, with 100 gems, buys the pack for its 50 gems; the opening screen shows the pack, whose tap reveals its
+	// card, which is in the collection here and on the server. With 20 gems left, the tile asks for more gems and sends nothing.
+	[Fact]
+	public void ACardPackIsBoughtWithGemsAndRevealed()
+	{
+		Player player = Boot(gems: 100);
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+
+		Tiles<ShopPackButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "OpenPack");
+		CardOpeningUI.Instance.PackScreen.GetComponentInChildren<Button>().onClick.Invoke();
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "ShowCards");
+
+		Card shown = CardOpeningUI.Instance.CardLayout.GetComponentsInChildren<CardButton>(true).Single().Card;
+		Card added = player.Collection.Single(c => c.Id == shown.Id);
+		Assert.Equal(50, player.Gems);
+		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 50 && Record().Data["cards"].Any(c => (string)c["id"] == added.PersistenceId); });
+
+		player.Gems = 20;
+		int commands = Commands();
+		Tiles<ShopPackButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() != null);
+		Frames(30);
+		Assert.Equal(commands, Commands());
+		Assert.Equal(20, player.Gems);
+	}
+
+	// Once the fragments step is done, the shop's fragments prices show; with them chosen, the card pack is bought for its 200
+	// fragments, here and on the server, and its card is in the collection.
+	[Fact]
+	public void ACardPackIsBoughtWithFragments()
+	{
+		Player player = Boot();
+		player.Fragments = 300;
+		lock (Server.World) Record().Data["fragments"] = 300;
+		player.SetOnboardingStepAsComplete(Shop.Instance.fragmentsOnboardingStep);
+		int cards = player.Collection.Count;
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+
+		Assert.True(ui.fragmentsPricesContainer.activeSelf);
+		ui.fragmentsPricesButton.onClick.Invoke();
+		Tiles<ShopPackButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "OpenPack");
+
+		Assert.Equal(100, player.Fragments);
+		Assert.Equal(cards + 1, player.Collection.Count);
+		Until(() => { lock (Server.World) return (int)Record().Data["fragments"] == 100; });
+	}
+
+	// The gems tab's gem pack tile: unpaid, the purchase is cancelled and nothing is given or sent; paid (only by this test's own
+	// call), its 100 gems are given and its receipt goes to the server.
+	[Fact]
+	public void AGemPackIsBoughtFromItsTileOnlyWhenPaid()
+	{
+		Player player = Boot();
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		ui.gemOffersButton.onClick.Invoke();
+		Button tile = Tiles<GemOfferButton>(ui).Single(t => t.name == "GemPackTile(Clone)").GetComponent<Button>();
+
+		tile.onClick.Invoke();
+		Until(() => Shop.Ready);
+		Frames(15);
+		Assert.Equal(0, player.Gems);
+		Assert.DoesNotContain(Server.World.Commands.ToArray(), c => (string)c["cmd"] == "buy_gem_offer");
+
+		GoogleIAB.PurchasesSucceedForTest = true;
+		tile.onClick.Invoke();
+		Until(() => player.Gems == 100);
+		Assert.True(player.HasPurchasedOffer(Example.GemPack.Id));
+		Assert.Contains("gems_100", (string)Sent("buy_gem_offer")["receipt"]);
+		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 100; });
+	}
+
+	// The subscription tile opens its purchase window; its buy button, paid by this test, buys it and its first 50 gems are collected.
+	[Fact]
+	public void TheSubscriptionIsBoughtFromItsTile()
+	{
+		Player player = Boot();
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		ui.gemOffersButton.onClick.Invoke();
+		Tiles<GemOfferButton>(ui).Single(t => t.name == "SubscriptionTile(Clone)").GetComponent<Button>().onClick.Invoke();
+		Until(() => SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState == "Purchase");
+
+		GoogleIAB.PurchasesSucceedForTest = true;
+		SubscriptionUI.Instance.buyButton.onClick.Invoke();
+		Until(() => player.Gems == 50);
+
+		Assert.True(player.HasPurchasedOffer(Example.Subscription.Id));
+		Assert.Contains("gem_subscription_30d", (string)Sent("buy_subscription_offer")["receipt"]);
+		Until(() => { lock (Server.World) return Record().Subscription == Example.Subscription.Id && (int)Record().Data["gems"] == 50; });
+	}
+
+	// The server runs the starter bundle: the boot's shop pull presents it in its window; its buy button, unpaid, gives nothing. The
+	// special offer side button opens the shop's offers tab with its tile, whose window, paid by this test, gives its 300 gold.
+	[Fact]
+	public void TheSpecialOfferIsPresentedAndBoughtFromItsTile()
+	{
+		StartHelpers.Boot(prefs, () =>
+		{
+			lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id);
+			// This player hasn't reached the evolution artisan, whose pending tutorial would hold offers back.
+			Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>().evolutionArtisanLevels[0].fameLevelRequirement = 2;
+		});
+		Player player = Session.Instance.Player;
+		int gold = player.Gold;
+		Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
+
+		OfferWindow().buyButton.onClick.Invoke();
+		Until(() => Shop.Ready && !ConnectingUI.Instance.IsShowing());
+		Assert.Equal(gold, player.Gold);
+		OfferWindow().Deactivate();
+		Until(() => !SpecialOfferController.Instance.IsActive());
+
+		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
+		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Tiles<SpecialOfferButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
+		GoogleIAB.PurchasesSucceedForTest = true;
+		OfferWindow().buyButton.onClick.Invoke();
+		Until(() => player.Gold == gold + 300);
+
+		Assert.Contains("starter_bundle", (string)Sent("buy_iap_offer")["receipt"]);
+		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
+		Until(() => { lock (Server.World) return (int)Record().Data["gold"] == gold + 300; });
+	}
+
+	// The special offer side button opens the shop's offers, where the well's tile opens its window; its dip button, with 100 gems,
+	// pays the well's 30 gems and the pulled card joins the collection, made by the server, whose well has one fewer of it.
+	[Fact]
+	public void ADipIntoTheWellFromItsWindowGivesThePulledCard()
+	{
+		Player player = Boot(gems: 100);
+		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
+		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Tiles<GachaBoxButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Until(() => ui.gachaBoxUI.SM.CurrentState == "GachaBoxIntro" && ui.gachaBoxUI.dipButtons[0].gameObject.activeInHierarchy);
+
+		ui.gachaBoxUI.dipButtons[0].onClick.Invoke();
+		Until(() => player.Collection.Any(c => c.Id == "lunge"));
+
+		Assert.Equal(70, player.Gems);
+		Card card = player.Collection.Single(c => c.Id == "lunge");
+		lock (Server.World)
+		{
+			Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
+			Assert.Equal(4, (int)Record().GachaBoxes[Example.Well.Id]["items"]["cards"]["well_lunge"]);
+			Assert.Equal(70, (int)Record().Data["gems"]);
+		}
+	}
+
+	// The server offers the lunge store item: the shop's offers list its tile, which opens its window; its buy button, with 100
+	// gems, pays its 40 gems and gives the lunge card the server made.
+	[Fact]
+	public void AStoreItemIsBoughtFromItsWindow()
+	{
+		StartHelpers.Boot(prefs, () => { lock (Server.World) Server.World.StoreItems.Add(Example.StoreLunge.Id); });
+		Player player = Session.Instance.Player;
+		player.Gems = 100;
+		lock (Server.World) Record().Data["gems"] = 100;
+		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Until(() => Tiles<StoreItemButtons>(ui).Length == 1);
+
+		Tiles<StoreItemButtons>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Func<StoreItemButtons> window = () => FrontEnd.Instance.ShopUILayer.GetComponentsInChildren<StoreItemButtons>().SingleOrDefault(b => b.buy != null);
+		Until(() => window() != null);
+		window().buy.onClick.Invoke();
+		Until(() => player.Collection.Any(c => c.Id == "lunge"));
+
+		Assert.Equal(60, player.Gems);
+		lock (Server.World)
+		{
+			Assert.Equal(60, (int)Record().Data["gems"]);
+			Assert.Equal(player.Collection.Single(c => c.Id == "lunge").PersistenceId, (string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"]);
+		}
+	}
+
+	// The premium time tab's tile, with 100 gems, buys an hour of premium time for its 20 gems, here and on the server.
+	[Fact]
+	public void PremiumTimeIsBoughtFromItsTile()
+	{
+		Player player = Boot(gems: 100);
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		ShopUI ui = OpenedShop();
+		Assert.True(ui.premiumTimeButton.gameObject.activeSelf);
+		ui.premiumTimeButton.onClick.Invoke();
+		Frames(2);
+
+		Tiles<PremiumTimeItemUI>(ui).Single().button.onClick.Invoke();
+		Until(() => player.Gems == 80);
+
+		Assert.True(PremiumTime.Instance.IsPremiumTimeEnabled());
+		Assert.InRange(player.PremiumTimeRemaining, 3500, 3600);
+		lock (Server.World) Assert.Equal(80, (int)Record().Data["gems"]);
+	}
+
+	// With no gold, the locked ability's unlock button (150 gold) offers the gold conversion; its yes opens the conversion window,
+	// whose exchange turns 10 of the 100 gems into 500 gold, here and on the server; one of the five exchanges is used.
+	[Fact]
+	public void GemsBecomeGoldInTheWindowTheNotEnoughGoldBoxOpens()
+	{
+		Player player = Boot(gems: 100);
+		TavernUI.Instance.OpenUpgradeScreen(player.Archetypes[0]);
+		Frames(3);
+		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() != null);
+		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "not enough gold, convert gems?": yes
+		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		Until(() => GoldConversion.Instance.IsOpen());
+		GoldConversionUI window = FrontEnd.Instance.ShopUILayer.GetComponentInChildren<GoldConversionUI>();
+		Frames(2);
+		Assert.Equal("10", window.gemsCost.text);
+		Assert.Equal("500", window.goldResult.text);
+
+		window.useButton.onClick.Invoke();
+		Until(() => player.Gold == 500);
+
+		Frames(2);
+		Assert.Equal(90, player.Gems);
+		Assert.Equal("4/5", window.transactionsLeft.text);
+		lock (Server.World)
+		{
+			Assert.Equal(500, (int)Record().Data["gold"]);
+			Assert.Equal(90, (int)Record().Data["gems"]);
+			Assert.Equal(1, Record().GoldTransactions);
+		}
+	}
+
+	// A new player, before the calendar's tutorial step, isn't offered it. Once the step is done, the next start offers the calendar
+	// at the boot; tapping today's row claims its 100 gold, shows the rewards popup, and the server keeps the gold and the claimed day.
+	[Fact]
+	public void TodaysLoginRewardIsClaimedFromTheCalendarOfferedAtTheBoot()
+	{
+		Boot();
+		Assert.Equal("Inactive", DailyLoginUI.Instance.SM.CurrentState);
+		Onboarding.OnboardingManager.Instance.CompleteStep(DailyLogin.Instance.onboardingStepRequirement);
+		Until(() => { lock (Server.World) return Record().Data["completedOnboardingSteps"].Any(s => (string)s == "daily_login_intro"); });
+
+		Setup(prefs); // the second start of this device
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
+		Until(() => DailyLoginUI.Instance != null && DailyLoginUI.Instance.SM.CurrentState == "Active");
+		Player player = Session.Instance.Player;
+		DailyLoginUI.Instance.rewardsList.transform.GetChild(0).GetComponent<DailyLoginItem>().button.onClick.Invoke();
+		Until(() => DailyLoginUI.Instance.SM.CurrentState == "RewardPopUp");
+
+		Assert.Equal(100, player.Gold);
+		Assert.True(DailyLogin.Instance.CurrentDayAlreadyClaimed());
+		lock (Server.World)
+		{
+			Assert.Equal(100, (int)Record().Data["gold"]);
+			Assert.Equal(1, (int)Record().Data["dailyLogin"]["currentDay"]);
+			Assert.False((bool)Record().Data["dailyLogin"]["canCollectReward"]);
+		}
+	}
+
+	// A news mail opened and closed is read, and a gift opened and closed is collected (its 50 gold); on the device's second start
+	// the server still has the news read and the gold, and the mail box shows the news read and the gift gone.
+	[Fact]
+	public void AReadMailAndACollectedGiftAreKeptOnASecondStart()
+	{
+		Player player = Boot();
+		lock (Server.World)
+		{
+			Record().Inbox.Add(new JObject { ["id"] = "news", ["title"] = "News", ["text"] = "Hello", ["messageType"] = "Generic" });
+			Record().Inbox.Add(new JObject { ["id"] = "gift", ["title"] = "Gift", ["text"] = "A gift", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
+		}
+		OpenMail("News");
+		Until(() => { lock (Server.World) return (bool?)Record().Inbox.Single(m => (string)m["id"] == "news")["read"] == true; });
+		OpenMail("Gift");
+		Until(() => player.Gold == 50);
+		Until(() => { lock (Server.World) return Record().Inbox.Count == 1 && (int)Record().Data["gold"] == 50; });
+
+		Setup(prefs); // the second start of this device
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd") && MailBoxUI.Instance != null);
+		Assert.Equal(50, Session.Instance.Player.Gold);
+		MailBoxUI.Instance.Open();
+		Until(() => MailBoxUI.Instance.GetComponentInChildren<MailButton>() != null);
+		Frames(2);
+		MailButton news = MailBoxUI.Instance.GetComponentsInChildren<MailButton>().Single();
+		Assert.Equal("News", news.TitleText.text);
+		Assert.False(news.alert.gameObject.activeSelf);
+	}
+
+	// Opens the mail box, taps the mail of that title, and closes its scroll with the back key.
+	static void OpenMail(string title)
+	{
+		MailBoxUI.Instance.Open();
+		Func<MailButton> mail = () => MailBoxUI.Instance.GetComponentsInChildren<MailButton>().FirstOrDefault(b => b.TitleText.text == title);
+		Until(() => mail() != null);
+		mail().GetComponent<Button>().onClick.Invoke();
+		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>() != null);
+		Frames(30);
+		Engine.TapKey(KeyCode.Escape);
+		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>() == null);
+	}
+
+	static SpecialOfferUI OfferWindow() { return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<SpecialOfferUI>(); }
+
+	// Waits for the shop screen to be open; gives it.
+	static ShopUI OpenedShop()
+	{
+		Until(() => Shop.Instance.SM.CurrentState == "ShopOpen" && !ConnectingUI.Instance.IsShowing());
+		Frames(2);
+		return ShopUI.Instance;
+	}
+
+	// The tiles of that kind in the shop's list.
+	static T[] Tiles<T>(ShopUI ui) where T : Component
+	{
+		return ui.itemsList.transform.Cast<Transform>().Select(t => t.GetComponent<T>()).Where(t => t != null).ToArray();
+	}
+
+	// The new device's boot to the front end, with that many gems (here and on the server); gives the loaded player.
+	Player Boot(int gems = 0)
+	{
+		StartHelpers.Boot(prefs);
+		Player player = Session.Instance.Player;
+		player.Gems = gems;
+		lock (Server.World) Record().Data["gems"] = gems;
+		return player;
+	}
+
+	static int Commands() { lock (Server.World) return Server.World.Commands.Count; }
+
+	static void Frames(int n) { Example.Run(n); }
+
+	public void Dispose()
+	{
+		GoogleIAB.PurchasesSucceedForTest = false;
+		Stop(prefs);
+	}
+}
