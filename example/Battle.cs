@@ -51,7 +51,7 @@ public static partial class Example
 			Name = "DungeonFlow",
 			StartState = "Idle",
 			States = new[] { new FsmState("Idle", T("Start", "Initialise")), new FsmState("Initialise", T("Initialised", "Room")),
-				new FsmState("Room", T("Win", "FightFinished"), T("Lose", "FightFinished")), new FsmState("FightFinished", T("NextRoom", "Room")) },
+				new FsmState("Room", T("Win", "FightFinished"), T("Lose", "FightFinished")), new FsmState("FightFinished", T("NextRoom", "Room"), T("Start", "Initialise")) },
 			GlobalTransitions = new[] { T("Quit", "Idle") },
 		});
 		Build("DungeonCompletion", new Fsm
@@ -124,6 +124,7 @@ public static partial class Example
 			ui.ObjectiveStars[i] = Child(ui.starsObject, "ObjectiveStar").AddComponent<Image>();
 			ui.ObjectiveText[i] = Child(ui.starsObject, "Objective").AddComponent<TMPro.TextMeshProUGUI>();
 		}
+		ResultsButtons(ui);
 	}
 
 	// An animator's graph as data: its layers, states (the first of a layer is its default) and trigger -> state pairs.

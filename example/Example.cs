@@ -112,6 +112,7 @@ public static partial class Example
 		ProgressContent();
 		GuildContent();
 		MapContent();
+		ModeContent();
 	}
 
 	// The frontend scene: FrontEnd with its canvases and side buttons, and the screens it reaches without a check.
@@ -130,6 +131,7 @@ public static partial class Example
 		GuildScreens();
 		VisualScreens();
 		MapScreens();
+		ModeScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.

@@ -1,0 +1,33 @@
+// The start's game modes beyond the first fight: a won dungeon played again from its results screen and the dungeon screen's back
+// from the team window (the inventory screen and map header it reads), quick raids, where to find a monster, the Gauntlet's victory
+// and milestones, a running challenge and the arena.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HutongGames.PlayMaker;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static partial class Example
+{
+	// Added to the first scene: the modes' content.
+	static void ModeContent()
+	{
+	}
+
+	// Added to the frontend scene: the modes' screens and their buttons.
+	static void ModeScreens()
+	{
+		Build("InventoryUI", Panel("InventoryUI"), null, typeof(InventoryUI));
+		Build("MapHeaderUI", null, null, typeof(MapHeaderUI));
+		DungeonsUI dungeons = FrontEnd.Instance.dungeonsUI;
+		dungeons.battleButton.onClick.AddListener(dungeons.Battle);
+	}
+
+	// Added to the battle scene: the results screen's buttons.
+	static void ResultsButtons(DungeonCompletionUI results)
+	{
+		results.PlayAgainButton.onClick.AddListener(results.PlayAgain);
+	}
+}

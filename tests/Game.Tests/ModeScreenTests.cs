@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static StartHelpers;
+
+// The game modes beyond the first fight, from the start's buttons (example/ModeScreens.cs): a dungeon played again and left,
+// quick raids, where to find a monster, the Gauntlet's victory, a running challenge and the arena.
+[Collection("Engine")]
+public class ModeScreenTests : IDisposable
+{
+	readonly string prefs = NewPrefs("ModeScreenTests");
+
+	public void Dispose()
+	{
+		Stop(prefs);
+	}
+
+	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }
+
+	static int CommandCount(string cmd) { lock (Server.World) return Server.World.Commands.Count(c => (string)c["cmd"] == cmd); }
+
+	// The first dungeon's screen from its map pin, its battle button tapped once (the team window opens with the hero in).
+	static DungeonsUI OpenTeamWindow()
+	{
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
+		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Active");
+		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
+		screen.battleButton.onClick.Invoke();
+		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
+		return screen;
+	}
+
+	// The fight entered from the battle button, won (the hero's first card on the monster each turn).
+	static void Win()
+	{
+		Until(() => Flow == "Room" && Game.Instance != null && Game.Instance.Combatants.Count == 2);
+		BattleFromStartTests.Fight(Game.Instance.Combatants.Single(c => c.Faction == 0), Game.Instance.Combatants.Single(c => c.Faction == 1));
+		Assert.True(DungeonFlow.Instance.Success);
+	}
+
+	// A won dungeon's results screen, tapped through to its end, offers Play Again, which pays and fights the dungeon again; then
+	// the dungeon screen's back, with the team window open, closes the team window first.
+	[Fact]
+	public void AWonDungeonIsPlayedAgainFromItsResults()
+	{
+		Boot(prefs, () => Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 });
+		OpenTeamWindow().battleButton.onClick.Invoke();
+		Win();
+		DungeonCompletionUI results = Game.Instance.completionUI;
+		Until(() =>
+		{
+			if (results.gameObject.activeSelf && !results.PlayAgainButton.gameObject.activeSelf) results.OnClickedOk();
+			return results.PlayAgainButton.gameObject.activeInHierarchy;
+		});
+		Until(() => results.PlayAgainKeys.text == "1");
+		results.PlayAgainButton.onClick.Invoke();
+		Until(() => CommandCount("enter_dungeon_sequence") == 2 && Flow == "Room");
+		Win();
+		Until(() => CommandCount("leave_dungeon_sequence") == 2);
+		Until(() => (int)Record().Data["stamina"] == 8);
+	}
+
+	// With the team window open, the dungeon screen's back button closes it; a second back closes the screen.
+	[Fact]
+	public void BackFromTheTeamWindowClosesItThenTheScreen()
+	{
+		Boot(prefs);
+		DungeonsUI screen = OpenTeamWindow();
+		screen.backButton.onClick.Invoke();
+		Assert.False(FrontEnd.Instance.teamOrderWindow.IsOpen());
+		Assert.Equal("Active", FrontEnd.Instance.dungeons.CurrentState);
+		screen.backButton.onClick.Invoke();
+		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Inactive");
+	}
+}
