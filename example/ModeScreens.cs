@@ -23,6 +23,18 @@ public static partial class Example
 		Build("MapHeaderUI", null, null, typeof(MapHeaderUI));
 		DungeonsUI dungeons = FrontEnd.Instance.dungeonsUI;
 		dungeons.battleButton.onClick.AddListener(dungeons.Battle);
+		// The quick raid button (its look greys while a raid can't be done) and the raid's rewards: a row of reward tiles and one of
+		// the heroes who went.
+		dungeons.raidDesaturate.gameObject.AddComponent<Button>().onClick.AddListener(dungeons.OnTapQuickRaid);
+		GameObject raid = Prefab(Inactive("ModePrefabs"), "RaidRewards", typeof(RectTransform), typeof(RaidRewardsReceivedUI));
+		RewardCollection tiles = raid.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection;
+		tiles.enabled = true;
+		var row = new RewardCollection.RewardContainer { Type = RewardCollection.RewardContainer.EType.Layout, Container = Child(tiles.gameObject, "Row") };
+		row.Layout = row.Container.AddComponent<HorizontalLayoutGroup>();
+		tiles.RewardContainers = new RewardCollection.RewardContainerDictionary();
+		tiles.RewardContainers.Add(8, row);
+		dungeons.rewardsReceivedPrefab = raid;
+		dungeons.rewardsHeroPrefab = HeroItem("RaidHero").gameObject;
 	}
 
 	// Added to the battle scene: the results screen's buttons.

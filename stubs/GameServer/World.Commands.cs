@@ -118,9 +118,9 @@ namespace GameServer
 					resp["stamina"] = d["stamina"];
 					resp["secondsToMoreStamina"] = d["secondsToMoreStamina"];
 					break;
-				case "raid_dungeon": // one raid key per raid
-					d["raidKeys"] = Math.Max(0, (int)d["raidKeys"] - 1);
-					resp["raidkeys"] = 1;
+				case "raid_dungeon": // one raid key per raid, if the player has one
+					resp["raidkeys"] = Math.Min(1, (int)d["raidKeys"]);
+					Add(d, "raidKeys", -(int)resp["raidkeys"]);
 					break;
 				case "give_dungeon_key_reward": Add(d, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break; // Costs: stamina given by reward id
 				case "give_pit_key_reward": Add(p.Pit, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break;

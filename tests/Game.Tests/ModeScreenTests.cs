@@ -76,4 +76,30 @@ public class ModeScreenTests : IDisposable
 		screen.backButton.onClick.Invoke();
 		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Inactive");
 	}
+
+	// A three-starred dungeon is raided from the team window for a raid key: the server takes the key from the record, and the raid's
+	// rewards screen shows the monster's gems and the hero who went; its tap to continue closes it.
+	[Fact]
+	public void AQuickRaidShowsItsRewards()
+	{
+		Boot(prefs, () => Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 });
+		Player player = Session.Instance.Player;
+		player.AddDungeonStars(DungeonManager.Instance.dungeonSequences[0].dungeons[0], 7);
+		player.RaidKeys = 2;
+		lock (Server.World) Record().Data["raidKeys"] = 2;
+		int gems = player.Gems;
+		DungeonsUI screen = OpenTeamWindow();
+		screen.raidDesaturate.GetComponent<Button>().onClick.Invoke();
+		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>() != null);
+		RaidRewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>();
+		Assert.Equal(player.Archetypes[0], shown.heroLayout.GetComponentInChildren<HeroCollectionItem>().Archetype);
+		Assert.Single(shown.ownRewardCollection.GetComponentsInChildren<RewardUI>());
+		Assert.Equal(gems + 5, player.Gems);
+		Sent("raid_dungeon");
+		Until(() => (int)Record().Data["raidKeys"] == 1);
+		Assert.Equal(1, player.RaidKeys);
+		shown.tapToContinue.onClick.Invoke();
+		Example.Run(2);
+		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>());
+	}
 }
