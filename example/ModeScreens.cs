@@ -14,6 +14,20 @@ public static partial class Example
 	// Added to the first scene: the modes' content.
 	static void ModeContent()
 	{
+		sequence.dungeonSequenceName = "SEQUENCE_FIRST";
+		// The first sequence's second dungeon: the first one's room again (a goblin), so where to find a goblin lists both once it opens.
+		Dungeon second = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
+		SetConfigId(second, "second_dungeon");
+		second.dungeonName = "DUNGEON_SECOND";
+		sequence.dungeons.Add(second);
+		// The where-to-find list: a button a place, which takes the player there.
+		GoToRelevantDungeonUI places = Prefab(ContentRoot, "GoToRelevantDungeonUI", typeof(RectTransform), typeof(GoToRelevantDungeonUI)).GetComponent<GoToRelevantDungeonUI>();
+		GoToDungeonButton place = Prefab(ContentRoot, "GoToDungeonButton", typeof(Button), typeof(GoToDungeonButton)).GetComponent<GoToDungeonButton>();
+		place.elementIcons = new Image[0];
+		place.starIcons = Enumerable.Range(0, 3).Select(i => Child(place.stars, "Star").AddComponent<Image>()).ToArray();
+		place.gameObject.AddComponent<ClickSends>().message = "Go";
+		places.dungeonButtonPrefab = place.gameObject;
+		Globals.Instance.goToRelevantDungeonUIPrefab = places.gameObject;
 	}
 
 	// Added to the frontend scene: the modes' screens and their buttons.
@@ -41,5 +55,16 @@ public static partial class Example
 	static void ResultsButtons(DungeonCompletionUI results)
 	{
 		results.PlayAgainButton.onClick.AddListener(results.PlayAgain);
+	}
+}
+
+/// <summary>A prefab button's listener as the inspector keeps it: a tap sends that message to the button's own object.</summary>
+public class ClickSends : MonoBehaviour
+{
+	public string message;
+
+	void Awake()
+	{
+		GetComponent<Button>().onClick.AddListener(() => SendMessage(message));
 	}
 }

@@ -69,7 +69,7 @@ public class BattleFromStartTests : IDisposable
 	}
 
 	// The results screen's OK, tapped until it closes and the front end is back.
-	static void CloseResults()
+	internal static void CloseResults()
 	{
 		DungeonCompletionUI results = Game.Instance.completionUI;
 		Until(() => results && results.gameObject.activeSelf);

@@ -102,4 +102,29 @@ public class ModeScreenTests : IDisposable
 		Example.Run(2);
 		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>());
 	}
+
+	// Once the first dungeon is won the second opens, and where to find a goblin lists the places of both (with the sequence's title);
+	// a tap on the second dungeon's opens the dungeon screen on it.
+	[Fact]
+	public void WhereToFindAMonsterListsBothDungeonsAndATapOpensOne()
+	{
+		Boot(prefs);
+		OpenTeamWindow().battleButton.onClick.Invoke();
+		Win();
+		BattleFromStartTests.CloseResults();
+		DismissPopups();
+		bool went = false;
+		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Goblin", Type = "Any" });
+		GoToDungeonButton[] places = GoToRelevantDungeonUI.Instance.dungeonList.GetComponentsInChildren<GoToDungeonButton>();
+		string[] titles = places.Select(p => p.title.text).ToArray();
+		Assert.Contains(titles, t => t.StartsWith("SEQUENCE_FIRST I - "));
+		Assert.Contains("SEQUENCE_FIRST II - DUNGEON_SECOND", titles);
+		GoToDungeonButton second = places[Array.IndexOf(titles, "SEQUENCE_FIRST II - DUNGEON_SECOND")];
+		second.GetComponent<Button>().onClick.Invoke();
+		Example.Run(2);
+		Assert.True(went);
+		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<GoToRelevantDungeonUI>());
+		Assert.Equal("Active", FrontEnd.Instance.dungeons.CurrentState);
+		Assert.Equal("second_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
+	}
 }
