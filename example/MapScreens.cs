@@ -45,7 +45,6 @@ public static partial class Example
 		LockedSequence.dungeonLock = sequence.dungeons[0];
 		DungeonManager.Instance.dungeonSequences.Add(LockedSequence);
 		// The Gauntlet's one floor: the first dungeon for one hero, no milestones, a blank consolation reward.
-		Blank(Catacombs.Instance.gameObject.AddComponent<MilestoneRewardsController>(), 0);
 		Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_1",
 			dungeons = new List<DungeonBase> { sequence.dungeons[0] }, milestones = new List<MilestoneReward>(), partySize = 1, sceneName = sequence.sceneName,
 			failureReward = Child(ContentRoot, "GauntletFailure").AddComponent<CatacombsFailureReward>() } };

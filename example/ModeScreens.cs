@@ -28,6 +28,34 @@ public static partial class Example
 		place.gameObject.AddComponent<ClickSends>().message = "Go";
 		places.dungeonButtonPrefab = place.gameObject;
 		Globals.Instance.goToRelevantDungeonUIPrefab = places.gameObject;
+		// The Gauntlet floor's milestone: its one dungeon won gives 25 gold.
+		MilestoneReward milestone = Content<MilestoneReward>("GauntletMilestone");
+		SetConfigId(milestone, "gauntlet_milestone_1");
+		milestone.score = 1;
+		Reward gold = milestone.gameObject.AddComponent<Reward>();
+		SetConfigId(gold, "gauntlet_milestone_gold");
+		gold.rewardType = Reward.RewardType.Gold;
+		gold.baseAmountOffset = 25;
+		Catacombs.Instance.levels[0].milestones.Add(milestone);
+		// The milestone screens of the arena and the Gauntlet (UI, its bar under it): each milestone's row shows its rewards in a row of
+		// tiles, and the rewards collected show in a popup.
+		foreach (MilestoneRewardsController controller in new[] { Pit.Instance.milestoneRewardsController, Catacombs.Instance.GetComponent<MilestoneRewardsController>() })
+		{
+			controller.uiPrefab.AddComponent<RectTransform>();
+			controller.uiPrefab.GetComponent<MilestoneRewardsUI>().milestonePrefab.AddComponent<UIDesaturate>();
+			TileRow(controller.uiPrefab.GetComponent<MilestoneRewardsUI>().milestonePrefab.GetComponent<MilestoneRewardUI>().rewardCollection);
+			controller.rewardsReceivedPrefab = RewardPopup(ContentRoot, controller.rewardCategory + "MilestoneRewards");
+		}
+	}
+
+	// A reward collection's tiles in one row (a layout container of up to 8).
+	static void TileRow(RewardCollection tiles)
+	{
+		tiles.enabled = true;
+		var row = new RewardCollection.RewardContainer { Type = RewardCollection.RewardContainer.EType.Layout, Container = Child(tiles.gameObject, "Row") };
+		row.Layout = row.Container.AddComponent<HorizontalLayoutGroup>();
+		tiles.RewardContainers = new RewardCollection.RewardContainerDictionary();
+		tiles.RewardContainers.Add(8, row);
 	}
 
 	// Added to the frontend scene: the modes' screens and their buttons.
@@ -41,14 +69,13 @@ public static partial class Example
 		// the heroes who went.
 		dungeons.raidDesaturate.gameObject.AddComponent<Button>().onClick.AddListener(dungeons.OnTapQuickRaid);
 		GameObject raid = Prefab(Inactive("ModePrefabs"), "RaidRewards", typeof(RectTransform), typeof(RaidRewardsReceivedUI));
-		RewardCollection tiles = raid.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection;
-		tiles.enabled = true;
-		var row = new RewardCollection.RewardContainer { Type = RewardCollection.RewardContainer.EType.Layout, Container = Child(tiles.gameObject, "Row") };
-		row.Layout = row.Container.AddComponent<HorizontalLayoutGroup>();
-		tiles.RewardContainers = new RewardCollection.RewardContainerDictionary();
-		tiles.RewardContainers.Add(8, row);
+		TileRow(raid.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection);
 		dungeons.rewardsReceivedPrefab = raid;
 		dungeons.rewardsHeroPrefab = HeroItem("RaidHero").gameObject;
+		// The Gauntlet's victory popup: the results screen.
+		CatacombsUI.Instance.dungeonCompletionUI = Prefab(Inactive("ModePrefabs"), "GauntletResults", typeof(RectTransform), typeof(DungeonCompletionUI));
+		CompletionParts(CatacombsUI.Instance.dungeonCompletionUI);
+		CatacombsUI.Instance.dungeonCompletionUI.GetComponent<DungeonCompletionUI>().textPrefab.AddComponent<TMPro.TextMeshProUGUI>();
 	}
 
 	// Added to the battle scene: the results screen's buttons.

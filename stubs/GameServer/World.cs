@@ -84,7 +84,9 @@ namespace GameServer
 					return new Reply(new JObject { ["showRatingPrompt"] = d["showRatingPrompt"] });
 				case "v1/player/shop": return Shop(p);
 				case "v1/player/pit": return new Reply(p.Pit);
-				case "v1/player/catacombs": return new Reply(p.Catacombs);
+				case "v1/player/catacombs": // the keys come back with the day
+					p.Catacombs["secondsToMoreAttempts"] = SecondsToMidnight;
+					return new Reply(p.Catacombs);
 				case "v1/player/challenges": return new Reply(new JObject { ["seconds_left"] = SecondsToMidnight });
 				case "v1/player/goldconversion": return new Reply(new JObject { ["transactions"] = p.GoldTransactions, ["seconds_to_refresh"] = SecondsToMidnight });
 				case "v1/player/bounties":
@@ -381,9 +383,14 @@ namespace GameServer
 					resp["time_stamp"] = Now;
 					break;
 				case "catacombs_update": p.Catacombs["currentAttempt"] = a["attempt_data"]; break;
-				case "catacombs_win":
+				case "catacombs_win": // the floor's last dungeon won: the attempt held is won, one dungeon more, kept until catacombs_reset
 					p.Catacombs["totalCatacombsDungeonsWon"] = (int)p.Catacombs["totalCatacombsDungeonsWon"] + 1;
-					p.Catacombs["currentAttempt"] = a["attempt_data"] ?? p.Catacombs["currentAttempt"];
+					if (!(p.Catacombs["currentAttempt"] is JObject won)) break;
+					won["state"] = "Won";
+					won["score"] = (int)won["score"] + 1;
+					string floor = (string)won["level"];
+					p.Catacombs["maxScores"][floor] = Math.Max((int)(p.Catacombs["maxScores"][floor] ?? 0), (int)won["score"]);
+					AddOnce(p.Catacombs["completedLevels"], won["level"]);
 					break;
 				case "catacombs_lose":
 				case "catacombs_reset": p.Catacombs["currentAttempt"] = null; break;

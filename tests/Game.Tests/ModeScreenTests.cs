@@ -127,4 +127,42 @@ public class ModeScreenTests : IDisposable
 		Assert.Equal("Active", FrontEnd.Instance.dungeons.CurrentState);
 		Assert.Equal("second_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
 	}
+
+	// The Gauntlet's floor, entered from its building and won, comes back to the Victory screen (the server marks the attempt won);
+	// its OK shows the floor's milestone rewards (the dungeon won: 25 gold), whose continue closes them, and the building opens the
+	// floors again.
+	[Fact]
+	public void AGauntletFloorWonShowsVictoryAndItsMilestones()
+	{
+		Boot(prefs);
+		Func<GameObject> gauntlet = () => WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).gameObject;
+		gauntlet().SendMessage("OnMouseUp");
+		Until(() => CatacombsUI.Instance.floorContainer.childCount == 1);
+		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
+		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		CatacombsUI.Instance.battleButton.onClick.Invoke();
+		Win();
+		Until(() => CatacombsUI.Instance && CatacombsUI.Instance.SM.CurrentState == "Victory");
+		Assert.Equal("Won", (string)Record().Catacombs["currentAttempt"]["state"]);
+		DungeonCompletionUI victory = CatacombsUI.Instance.ui.GetComponentInChildren<DungeonCompletionUI>();
+		Assert.Equal("GAUNTLET_FLOOR_COMPLETE", victory.textList.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+		int gold = Session.Instance.Player.Gold;
+		Until(() =>
+		{
+			if (victory) victory.OnClickedOk();
+			return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() != null;
+		});
+		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
+		Until(() => milestones.score.text == "1");
+		Assert.Single(milestones.milestoneContainer.GetComponentsInChildren<MilestoneRewardUI>());
+		Until(() => Session.Instance.Player.Gold == gold + 25);
+		Assert.Equal("gauntlet_milestone_gold", (string)Sent("give_milestone_rewards")["rewards"].Single());
+		RewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Single();
+		shown.tapToContinue.onClick.Invoke();
+		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() == null && CatacombsUI.Instance.SM.CurrentState == "Inactive");
+		Until(() => Record().Catacombs["currentAttempt"].Type == JTokenType.Null);
+		gauntlet().SendMessage("OnMouseUp");
+		Until(() => CatacombsUI.Instance.SM.CurrentState == "ChooseLevel" && CatacombsUI.Instance.floorContainer.childCount == 1);
+		Assert.Contains(0, Catacombs.Instance.CompletedLevels);
+	}
 }
