@@ -14,6 +14,7 @@ public static partial class Example
 	// Added to the first scene: the modes' content.
 	static void ModeContent()
 	{
+		Build("InventoryUI", Panel("InventoryUI"), null, typeof(InventoryUI));
 		sequence.dungeonSequenceName = "SEQUENCE_FIRST";
 		// The first sequence's second dungeon: the first one's room again (a goblin), so where to find a goblin lists both once it opens.
 		Dungeon second = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
@@ -37,13 +38,36 @@ public static partial class Example
 		gold.rewardType = Reward.RewardType.Gold;
 		gold.baseAmountOffset = 25;
 		Catacombs.Instance.levels[0].milestones.Add(milestone);
+		// A challenge the server may run: its own sequence of one dungeon (the first one's room again), with its screen; an asset of the
+		// start's Resources, loaded when the server names it.
+		Dungeon challengeDungeon = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
+		SetConfigId(challengeDungeon, "challenge_dungeon");
+		challengeDungeon.dungeonName = "DUNGEON_CHALLENGE";
+		DungeonSequence challengeSequence = Child(ContentRoot, "ChallengeSequence").AddComponent<DungeonSequence>();
+		SetConfigId(challengeSequence, "challenge_sequence");
+		challengeSequence.dungeonSequenceName = "SEQUENCE_CHALLENGE";
+		challengeSequence.dungeons = new List<DungeonBase> { challengeDungeon };
+		challengeSequence.sceneName = sequence.sceneName;
+		challengeSequence.staminaCost = 1;
+		challengeSequence.singlePlayer = true;
+		Challenge challenge = Child(ContentRoot, "Challenge").AddComponent<Challenge>();
+		SetConfigId(challenge, "first_challenge");
+		challenge.dungeonSequence = challengeSequence;
+		challenge.onboardingEvent = string.Empty;
+		challenge.uiPrefab = Prefab(ContentRoot, "ChallengeScreen", typeof(RectTransform));
+		Engine.AddResource("Challenge", challenge.gameObject);
+		var loadable = new OnDemandConfigResource();
+		loadable.Initialise("Challenge", "challenges", "first_challenge", "first_challenge", typeof(Challenge));
+		ConfigResourceManager.Instance.onDemandResources.Add(loadable);
 		// The milestone screens of the arena and the Gauntlet (UI, its bar under it): each milestone's row shows its rewards in a row of
 		// tiles, and the rewards collected show in a popup.
 		foreach (MilestoneRewardsController controller in new[] { Pit.Instance.milestoneRewardsController, Catacombs.Instance.GetComponent<MilestoneRewardsController>() })
 		{
 			controller.uiPrefab.AddComponent<RectTransform>();
 			controller.uiPrefab.GetComponent<MilestoneRewardsUI>().milestonePrefab.AddComponent<UIDesaturate>();
-			TileRow(controller.uiPrefab.GetComponent<MilestoneRewardsUI>().milestonePrefab.GetComponent<MilestoneRewardUI>().rewardCollection);
+			MilestoneRewardUI row = controller.uiPrefab.GetComponent<MilestoneRewardsUI>().milestonePrefab.GetComponent<MilestoneRewardUI>();
+			TileRow(row.rewardCollection);
+			TileRow(row.cardRewardCollection);
 			controller.rewardsReceivedPrefab = RewardPopup(ContentRoot, controller.rewardCategory + "MilestoneRewards");
 		}
 	}
@@ -61,7 +85,6 @@ public static partial class Example
 	// Added to the frontend scene: the modes' screens and their buttons.
 	static void ModeScreens()
 	{
-		Build("InventoryUI", Panel("InventoryUI"), null, typeof(InventoryUI));
 		Build("MapHeaderUI", null, null, typeof(MapHeaderUI));
 		DungeonsUI dungeons = FrontEnd.Instance.dungeonsUI;
 		dungeons.battleButton.onClick.AddListener(dungeons.Battle);
@@ -72,6 +95,9 @@ public static partial class Example
 		TileRow(raid.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection);
 		dungeons.rewardsReceivedPrefab = raid;
 		dungeons.rewardsHeroPrefab = HeroItem("RaidHero").gameObject;
+		// The running challenge's screen, over the dungeon screen: on the front end's canvas, so it goes with the scene.
+		Build("ChallengesUI", null, go => go.GetComponent<ChallengesUI>().ui.AddComponent<RectTransform>(), typeof(ChallengesUI))
+			.transform.SetParent(FrontEnd.Instance.FrontEndCanvas.transform, false);
 		// The Gauntlet's victory popup: the results screen.
 		CatacombsUI.Instance.dungeonCompletionUI = Prefab(Inactive("ModePrefabs"), "GauntletResults", typeof(RectTransform), typeof(DungeonCompletionUI));
 		CompletionParts(CatacombsUI.Instance.dungeonCompletionUI);

@@ -24,6 +24,8 @@ namespace GameServer
 		/// <summary>The guild war event the server runs, as v1/guildwars/get sends it (activeGuildWarEvent, secondsToEventEnd, currentWar,
 		/// guilds, members, scores, rank, leaderboardEntries, ...); a test or the start fills it. Sent with every war answer.</summary>
 		public JObject War = new JObject();
+		/// <summary>The challenge the server runs today (a Challenge's config id; v1/player/challenges names it until midnight), or null.</summary>
+		public string Challenge;
 		/// <summary>The daily rewards of a login month (the config's numDaysPerMonth less the SR card day): a new player's unclaimed days.</summary>
 		public int DailyRewardDays = 29;
 

@@ -87,7 +87,10 @@ namespace GameServer
 				case "v1/player/catacombs": // the keys come back with the day
 					p.Catacombs["secondsToMoreAttempts"] = SecondsToMidnight;
 					return new Reply(p.Catacombs);
-				case "v1/player/challenges": return new Reply(new JObject { ["seconds_left"] = SecondsToMidnight });
+				case "v1/player/challenges":
+					var running = new JObject { ["seconds_left"] = SecondsToMidnight };
+					if (Challenge != null) running["active_challenge"] = Challenge;
+					return new Reply(running);
 				case "v1/player/goldconversion": return new Reply(new JObject { ["transactions"] = p.GoldTransactions, ["seconds_to_refresh"] = SecondsToMidnight });
 				case "v1/player/bounties":
 					var bounties = (JObject)Bounties(p).DeepClone();

@@ -21,6 +21,16 @@ public class ModeScreenTests : IDisposable
 
 	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }
 
+	// Boots a new device to the front end; the server charges the start's sequences 1 stamina a dungeon.
+	void Boot(Action configure = null)
+	{
+		StartHelpers.Boot(prefs, () =>
+		{
+			Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1, ["challenge_sequence"] = 1 };
+			if (configure != null) configure();
+		});
+	}
+
 	static int CommandCount(string cmd) { lock (Server.World) return Server.World.Commands.Count(c => (string)c["cmd"] == cmd); }
 
 	// The first dungeon's screen from its map pin, its battle button tapped once (the team window opens with the hero in).
@@ -47,7 +57,7 @@ public class ModeScreenTests : IDisposable
 	[Fact]
 	public void AWonDungeonIsPlayedAgainFromItsResults()
 	{
-		Boot(prefs, () => Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 });
+		Boot();
 		OpenTeamWindow().battleButton.onClick.Invoke();
 		Win();
 		DungeonCompletionUI results = Game.Instance.completionUI;
@@ -68,7 +78,7 @@ public class ModeScreenTests : IDisposable
 	[Fact]
 	public void BackFromTheTeamWindowClosesItThenTheScreen()
 	{
-		Boot(prefs);
+		Boot();
 		DungeonsUI screen = OpenTeamWindow();
 		screen.backButton.onClick.Invoke();
 		Assert.False(FrontEnd.Instance.teamOrderWindow.IsOpen());
@@ -82,7 +92,7 @@ public class ModeScreenTests : IDisposable
 	[Fact]
 	public void AQuickRaidShowsItsRewards()
 	{
-		Boot(prefs, () => Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 });
+		Boot();
 		Player player = Session.Instance.Player;
 		player.AddDungeonStars(DungeonManager.Instance.dungeonSequences[0].dungeons[0], 7);
 		player.RaidKeys = 2;
@@ -108,7 +118,7 @@ public class ModeScreenTests : IDisposable
 	[Fact]
 	public void WhereToFindAMonsterListsBothDungeonsAndATapOpensOne()
 	{
-		Boot(prefs);
+		Boot();
 		OpenTeamWindow().battleButton.onClick.Invoke();
 		Win();
 		BattleFromStartTests.CloseResults();
@@ -134,7 +144,7 @@ public class ModeScreenTests : IDisposable
 	[Fact]
 	public void AGauntletFloorWonShowsVictoryAndItsMilestones()
 	{
-		Boot(prefs);
+		Boot();
 		Func<GameObject> gauntlet = () => WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).gameObject;
 		gauntlet().SendMessage("OnMouseUp");
 		Until(() => CatacombsUI.Instance.floorContainer.childCount == 1);
@@ -164,5 +174,27 @@ public class ModeScreenTests : IDisposable
 		gauntlet().SendMessage("OnMouseUp");
 		Until(() => CatacombsUI.Instance.SM.CurrentState == "ChooseLevel" && CatacombsUI.Instance.floorContainer.childCount == 1);
 		Assert.Contains(0, Catacombs.Instance.CompletedLevels);
+	}
+
+	// With a challenge running on the server, its building opens the dungeon screen on the challenge's sequence with its screen over
+	// it; the battle button enters its dungeon in challenge mode (the server charges the stamina), and the fight is won.
+	[Fact]
+	public void ARunningChallengeIsEnteredAndFought()
+	{
+		Boot(() => Server.World.Challenge = "first_challenge");
+		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.Gauntlet).SendMessage("OnMouseUp");
+		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Active");
+		Assert.Equal("challenge_sequence", FrontEnd.Instance.DungeonSequence.Id);
+		Assert.Equal("challenge_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
+		Until(() => ChallengesUI.Instance.ui.activeSelf && ChallengesUI.Instance.ui.transform.childCount == 1);
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		JObject entered = Sent("enter_dungeon_sequence");
+		Assert.Equal("challenge_sequence", (string)entered["dungeon_sequence"]);
+		Assert.Equal(DungeonFlow.EGameMode.Challenge, DungeonFlow.Instance.GameMode);
+		Win();
+		Assert.Equal("challenge_dungeon", (string)Sent("set_dungeon_stars")["dungeon"]);
+		Until(() => (int)Record().Data["stamina"] == 9);
 	}
 }
