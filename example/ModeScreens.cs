@@ -16,6 +16,7 @@ public static partial class Example
 	{
 		Build("InventoryUI", Panel("InventoryUI"), null, typeof(InventoryUI));
 		sequence.dungeonSequenceName = "SEQUENCE_FIRST";
+		BountyLoot.Instance.RefreshBountiesCost = 20; // gems, as the server's own price
 		// The first sequence's second dungeon: the first one's room again (a goblin), so where to find a goblin lists both once it opens.
 		Dungeon second = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
 		SetConfigId(second, "second_dungeon");

@@ -197,4 +197,20 @@ public class ModeScreenTests : IDisposable
 		Assert.Equal("challenge_dungeon", (string)Sent("set_dungeon_stars")["dungeon"]);
 		Until(() => (int)Record().Data["stamina"] == 9);
 	}
+
+	// The bounty board with every bounty taken shows the price of new ones, the gems the server takes for them.
+	[Fact]
+	public void TheClearedBoardShowsTheRefreshPriceTheServerTakes()
+	{
+		Boot(() => Server.World.Costs["refresh_bounties"] = 20);
+		lock (Server.World) Record().Data["gems"] = 50;
+		Session.Instance.Player.Gems = 50;
+		BountiesUI.Instance.ShowUI();
+		Until(() => BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>() != null);
+		ClearedBountiesButton cleared = BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>();
+		Assert.Equal("20", cleared.RefreshBountiesCost.text);
+		cleared.RefreshBountiesButton.onClick.Invoke();
+		Sent("refresh_bounties");
+		Until(() => (int)Record().Data["gems"] == 30);
+	}
 }
