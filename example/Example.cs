@@ -119,7 +119,7 @@ public static partial class Example
 	static void FrontEndScene()
 	{
 		foreach (Type t in new[] { typeof(FrontEnd), typeof(MailBoxUI), typeof(CardManagement), typeof(TavernUI), typeof(CatacombsUI),
-			typeof(BountiesUI), typeof(PitUI), typeof(QuestUI), typeof(EvolutionUI) })
+			typeof(BountiesUI), typeof(QuestUI), typeof(EvolutionUI) })
 		{
 			Component c = Build(t.Name, Panel(t.Name), null, t).GetComponent(t);
 			FieldInfo step = t.GetField("authenticationPrerequisiteStep");

@@ -60,6 +60,28 @@ public static partial class Example
 		var loadable = new OnDemandConfigResource();
 		loadable.Initialise("Challenge", "challenges", "first_challenge", "first_challenge", typeof(Challenge));
 		ConfigResourceManager.Instance.onDemandResources.Add(loadable);
+		// The arena's event the server may run: one milestone (3 points: 30 gold); an asset of the start's Resources, loaded when the
+		// server names it; the arena's screens, loaded when it opens.
+		PitEvent arenaEvent = Content<PitEvent>("PitEvent");
+		SetConfigId(arenaEvent, "first_arena_event");
+		arenaEvent.eventName = "ARENA_EVENT_FIRST";
+		MilestoneReward arenaMilestone = Child(arenaEvent.gameObject, "Milestone").AddComponent<MilestoneReward>();
+		SetConfigId(arenaMilestone, "arena_milestone_3");
+		arenaMilestone.score = 3;
+		Reward arenaGold = arenaMilestone.gameObject.AddComponent<Reward>();
+		SetConfigId(arenaGold, "arena_milestone_gold");
+		arenaGold.rewardType = Reward.RewardType.Gold;
+		arenaGold.baseAmountOffset = 30;
+		arenaEvent.milestones = new List<MilestoneReward> { arenaMilestone };
+		Engine.AddResource("PitEvent", arenaEvent.gameObject);
+		var arenaLoadable = new OnDemandConfigResource();
+		arenaLoadable.Initialise("PitEvent", "arena", "first_arena_event", "first_arena_event", typeof(PitEvent));
+		ConfigResourceManager.Instance.onDemandResources.Add(arenaLoadable);
+		Pit.Instance.lossPoints = new List<int> { 0, 0, 0 };
+		Engine.AddResource("PitUI", ArenaScreen());
+		Pit.Instance.mainUI = OnDemand<OnDemandGameObject>("PitUI");
+		Engine.AddResource("PitEventUI", ArenaEventScreen());
+		Pit.Instance.eventDetailUI = OnDemand<OnDemandGameObject>("PitEventUI");
 		// The milestone screens of the arena and the Gauntlet (UI, its bar under it): each milestone's row shows its rewards in a row of
 		// tiles, and the rewards collected show in a popup.
 		foreach (MilestoneRewardsController controller in new[] { Pit.Instance.milestoneRewardsController, Catacombs.Instance.GetComponent<MilestoneRewardsController>() })
@@ -71,6 +93,45 @@ public static partial class Example
 			TileRow(row.cardRewardCollection);
 			controller.rewardsReceivedPrefab = RewardPopup(ContentRoot, controller.rewardCategory + "MilestoneRewards");
 		}
+	}
+
+	// The arena's screen and its machine: the opponents found (MatchMaking, ChooseOpponent), the team (Entry), out of keys
+	// (GetExtraKey), the fight (VS) and its results (Victory, Defeat).
+	static GameObject ArenaScreen()
+	{
+		GameObject go = Child(ContentRoot, "PitUI");
+		go.AddComponent<RectTransform>();
+		Machine(go, Graph("PitUI", new[] { new FsmState("Inactive", T("Activate", "MatchMaking"), T("Victory", "Victory"), T("Defeat", "Defeat")),
+			new FsmState("MatchMaking", T("ChooseOpponent", "ChooseOpponent")),
+			new FsmState("ChooseOpponent", T("ChooseTeam", "Entry"), T("Refresh", "MatchMaking"), T("Back", "Inactive")),
+			new FsmState("Entry", T("VS", "VS"), T("GetExtraKey", "GetExtraKey"), T("Back", "ChooseOpponent")),
+			new FsmState("GetExtraKey", T("Back", "Entry")), new FsmState("VS", T("Back", "Entry")),
+			new FsmState("Victory", T("Matchmaking", "MatchMaking"), T("Again", "MatchMaking")),
+			new FsmState("Defeat", T("Matchmaking", "MatchMaking"), T("Again", "MatchMaking")) }, T("Close", "Inactive")));
+		PitUI ui = go.AddComponent<PitUI>();
+		Blank(ui, 0);
+		ui.milestone.gameObject.AddComponent<UIDesaturate>();
+		ui.milestone.enabled = true;
+		return go;
+	}
+
+	// The arena event's details and its results, with its machine; its tap to continue closes it.
+	static GameObject ArenaEventScreen()
+	{
+		GameObject go = Child(ContentRoot, "PitEventUI");
+		go.AddComponent<RectTransform>();
+		Machine(go, Graph("PitEventUI", new[] { new FsmState("Inactive"), new FsmState("Active"), new FsmState("ShowResults") },
+			T("Activate", "Active"), T("ShowResults", "ShowResults"), T("Deactivate", "Inactive")));
+		PitEventUI ui = go.AddComponent<PitEventUI>();
+		Blank(ui, 0);
+		ui.cardPrefabPositions2Cards = new List<Transform>();
+		ui.cardPrefabPositions3Cards = new List<Transform>();
+		ui.eventWinnerEntries = new ArenaLeaderboardEntryUI[0];
+		ClickSends close = ui.tapToContinueButton.gameObject.AddComponent<ClickSends>();
+		close.target = go;
+		close.message = "SendEvent";
+		close.argument = "Deactivate";
+		return go;
 	}
 
 	// A reward collection's tiles in one row (a layout container of up to 8).
@@ -96,6 +157,8 @@ public static partial class Example
 		TileRow(raid.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection);
 		dungeons.rewardsReceivedPrefab = raid;
 		dungeons.rewardsHeroPrefab = HeroItem("RaidHero").gameObject;
+		// The arena's out-of-keys window, among the game mode windows.
+		Blank(Child(FrontEnd.Instance.gameModeWindows, "NoMoreKeysPit").AddComponent<BuyMoreKeysUI>(), 0);
 		// The running challenge's screen, over the dungeon screen: on the front end's canvas, so it goes with the scene.
 		Build("ChallengesUI", null, go => go.GetComponent<ChallengesUI>().ui.AddComponent<RectTransform>(), typeof(ChallengesUI))
 			.transform.SetParent(FrontEnd.Instance.FrontEndCanvas.transform, false);
@@ -112,13 +175,16 @@ public static partial class Example
 	}
 }
 
-/// <summary>A prefab button's listener as the inspector keeps it: a tap sends that message to the button's own object.</summary>
+/// <summary>A prefab button's listener as the inspector keeps it: a tap sends that message (with its argument, if any) to the target
+/// object of the prefab (none: the button's own).</summary>
 public class ClickSends : MonoBehaviour
 {
+	public GameObject target;
 	public string message;
+	public string argument;
 
 	void Awake()
 	{
-		GetComponent<Button>().onClick.AddListener(() => SendMessage(message));
+		GetComponent<Button>().onClick.AddListener(() => (target ? target : gameObject).SendMessage(message, argument));
 	}
 }

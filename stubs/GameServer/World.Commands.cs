@@ -26,6 +26,8 @@ namespace GameServer
 		public JObject War = new JObject();
 		/// <summary>The challenge the server runs today (a Challenge's config id; v1/player/challenges names it until midnight), or null.</summary>
 		public string Challenge;
+		/// <summary>The arena event the server runs today (a PitEvent's config id; v1/player/pit names it until midnight), or null.</summary>
+		public string PitEvent;
 		/// <summary>The daily rewards of a login month (the config's numDaysPerMonth less the SR card day): a new player's unclaimed days.</summary>
 		public int DailyRewardDays = 29;
 
@@ -268,7 +270,10 @@ namespace GameServer
 					break;
 
 				// Arena and gauntlet. Costs: pit_buy_attempt gems by the number of refills bought before; catacombs_buy_attempt gems by level.
-				case "pit_enter": p.Pit["stamina"] = Math.Max(0, (int)p.Pit["stamina"] - 1); break;
+				case "pit_enter": // the player takes part in the running event
+					p.Pit["stamina"] = Math.Max(0, (int)p.Pit["stamina"] - 1);
+					p.Pit["playerEvent"] = p.Pit["currentEvent"];
+					break;
 				case "pit_buy_attempt":
 					Add(d, "gems", -Price(cmd, "cost", null, (string)p.Pit["purchasedStamina"]));
 					p.Pit["stamina"] = Math.Max((int)p.Pit["stamina"], 5); // the full count NewPlayer starts with

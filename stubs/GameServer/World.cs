@@ -83,7 +83,10 @@ namespace GameServer
 					if (r.Method == "POST") { d["showRatingPrompt"] = false; d["rateGameStatus"] = r.Get("status"); }
 					return new Reply(new JObject { ["showRatingPrompt"] = d["showRatingPrompt"] });
 				case "v1/player/shop": return Shop(p);
-				case "v1/player/pit": return new Reply(p.Pit);
+				case "v1/player/pit":
+					p.Pit["currentEvent"] = PitEvent;
+					p.Pit["secondsToCurrentEventEnd"] = PitEvent == null ? 0 : SecondsToMidnight;
+					return new Reply(p.Pit);
 				case "v1/player/catacombs": // the keys come back with the day
 					p.Catacombs["secondsToMoreAttempts"] = SecondsToMidnight;
 					return new Reply(p.Catacombs);

@@ -213,4 +213,35 @@ public class ModeScreenTests : IDisposable
 		Sent("refresh_bounties");
 		Until(() => (int)Record().Data["gems"] == 30);
 	}
+
+	// With an arena event running on the server and a rival of two heroes, the arena's building opens the event's details, whose tap to
+	// continue shows the arena with the rival found.
+	[Fact]
+	public void TheArenaOpensOnItsEventAndFindsAnOpponent()
+	{
+		OpenArena();
+		Assert.Equal("first_arena_event", Pit.Instance.CurrentEvent.Id);
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
+		Assert.Equal("Rival", PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).playerName.text);
+	}
+
+	// Boots with the arena event running and a rival of two heroes on the server, opens the arena from its building and closes the
+	// event's details.
+	void OpenArena()
+	{
+		Boot(() => Server.World.PitEvent = "first_arena_event");
+		lock (Server.World)
+		{
+			var rival = new PlayerRecord { Id = "rival", Data = (JObject)Record().Data.DeepClone(), Pit = (JObject)Record().Pit.DeepClone() };
+			rival.Data["id"] = "rival";
+			rival.Data["name"] = "Rival";
+			((JArray)rival.Data["archetypes"]).Add(rival.Data["archetypes"][0].DeepClone());
+			Server.World.Players["rival"] = rival;
+		}
+		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp");
+		Until(() => PitEventUI.Instance != null && PitEventUI.Instance.SM.CurrentState == "Active");
+		Assert.Equal("ARENA_EVENT_FIRST", PitEventUI.Instance.eventTitle.text);
+		PitEventUI.Instance.tapToContinueButton.onClick.Invoke();
+		Assert.Equal("Inactive", PitEventUI.Instance.SM.CurrentState);
+	}
 }
