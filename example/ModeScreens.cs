@@ -78,6 +78,16 @@ public static partial class Example
 		arenaLoadable.Initialise("PitEvent", "arena", "first_arena_event", "first_arena_event", typeof(PitEvent));
 		ConfigResourceManager.Instance.onDemandResources.Add(arenaLoadable);
 		Pit.Instance.lossPoints = new List<int> { 0, 0, 0 };
+		// Five keys (as the server's full count); a refill costs 30 gems, 10 more for each bought before.
+		Pit.Instance.staminaLevels = new LevelUpDataWithBaseIntValue { baseValue = 5, levelUpData = new LevelUpData() };
+		Pit.Instance.staminaCost = new LevelUpDataWithBaseIntValue { baseValue = 30, levelUpData = new LevelUpData { b = 10 } };
+		Pit.Instance.sceneName = sequence.sceneName;
+		PVPDungeon arena = Child(ContentRoot, "ArenaDungeon").AddComponent<PVPDungeon>(); // its room: the opponent's team
+		SetConfigId(arena, "arena_dungeon");
+		arena.difficultyOffsets = arena.rewardOffsets = new List<int> { 0, 0, 0 };
+		arena.challengeValues = sequence.dungeons[0].challengeValues;
+		Pit.Instance.dungeon = arena;
+		Pit.Instance.dungeonCompletionUI = Results("ArenaResults");
 		Engine.AddResource("PitUI", ArenaScreen());
 		Pit.Instance.mainUI = OnDemand<OnDemandGameObject>("PitUI");
 		Engine.AddResource("PitEventUI", ArenaEventScreen());
@@ -134,6 +144,15 @@ public static partial class Example
 		return go;
 	}
 
+	// A results screen as a prefab (the battle's, with its message lines).
+	static GameObject Results(string name)
+	{
+		GameObject go = Prefab(ContentRoot, name, typeof(RectTransform), typeof(DungeonCompletionUI));
+		CompletionParts(go);
+		go.GetComponent<DungeonCompletionUI>().textPrefab.AddComponent<TMPro.TextMeshProUGUI>();
+		return go;
+	}
+
 	// A reward collection's tiles in one row (a layout container of up to 8).
 	static void TileRow(RewardCollection tiles)
 	{
@@ -163,9 +182,7 @@ public static partial class Example
 		Build("ChallengesUI", null, go => go.GetComponent<ChallengesUI>().ui.AddComponent<RectTransform>(), typeof(ChallengesUI))
 			.transform.SetParent(FrontEnd.Instance.FrontEndCanvas.transform, false);
 		// The Gauntlet's victory popup: the results screen.
-		CatacombsUI.Instance.dungeonCompletionUI = Prefab(Inactive("ModePrefabs"), "GauntletResults", typeof(RectTransform), typeof(DungeonCompletionUI));
-		CompletionParts(CatacombsUI.Instance.dungeonCompletionUI);
-		CatacombsUI.Instance.dungeonCompletionUI.GetComponent<DungeonCompletionUI>().textPrefab.AddComponent<TMPro.TextMeshProUGUI>();
+		CatacombsUI.Instance.dungeonCompletionUI = Results("GauntletResults");
 	}
 
 	// Added to the battle scene: the results screen's buttons.

@@ -225,13 +225,42 @@ public class ModeScreenTests : IDisposable
 		Assert.Equal("Rival", PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).playerName.text);
 	}
 
+	// Out of keys, the arena's extra key button (with the rival picked) opens the out-of-keys window at the first refill's price; its
+	// buy button pays the server's price in gems and refills the keys.
+	[Fact]
+	public void ArenaKeysAreBoughtFromTheOutOfKeysWindow()
+	{
+		OpenArena(() =>
+		{
+			Server.World.Costs["pit_buy_attempt"] = new JObject { ["0"] = 30, ["1"] = 40 };
+			Record().Pit["stamina"] = 0;
+			Record().Data["gems"] = 50;
+			Session.Instance.Player.Gems = 50;
+		});
+		Assert.Equal(0, Pit.Instance.Stamina);
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
+		PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).battleButton.onClick.Invoke();
+		Assert.Equal("Entry", PitUI.Instance.SM.CurrentState);
+		PitUI.Instance.getExtraKey.onClick.Invoke();
+		BuyMoreKeysUI window = FrontEnd.Instance.gameModeWindows.GetComponentInChildren<BuyMoreKeysUI>(true);
+		Until(() => window.gameObject.activeSelf && window.keyPriceText.text == "30");
+		window.buyKeyButton.onClick.Invoke();
+		Sent("pit_buy_attempt");
+		Until(() => PitUI.Instance.SM.CurrentState == "Entry" && Pit.Instance.Stamina == 5);
+		Assert.Equal(20, Session.Instance.Player.Gems);
+		Until(() => (int)Me().Data["gems"] == 20 && (int)Me().Pit["stamina"] == 5);
+	}
+
+	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
+
 	// Boots with the arena event running and a rival of two heroes on the server, opens the arena from its building and closes the
 	// event's details.
-	void OpenArena()
+	void OpenArena(Action prepare = null)
 	{
 		Boot(() => Server.World.PitEvent = "first_arena_event");
 		lock (Server.World)
 		{
+			if (prepare != null) prepare();
 			var rival = new PlayerRecord { Id = "rival", Data = (JObject)Record().Data.DeepClone(), Pit = (JObject)Record().Pit.DeepClone() };
 			rival.Data["id"] = "rival";
 			rival.Data["name"] = "Rival";
