@@ -122,6 +122,12 @@ public static partial class Example
 		Blank(ui, 0);
 		ui.milestone.gameObject.AddComponent<UIDesaturate>();
 		ui.milestone.enabled = true;
+		foreach (var pair in new[] { (ui.arenaRewardsButton, "ShowRewards"), (ui.eventDetailsButton, "ShowDetails"), (ui.tournamentRewardsButton, "ShowRankedRewards") })
+		{
+			ClickSends tap = pair.Item1.gameObject.AddComponent<ClickSends>();
+			tap.target = go;
+			tap.message = pair.Item2;
+		}
 		return go;
 	}
 

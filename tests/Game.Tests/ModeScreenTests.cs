@@ -251,6 +251,27 @@ public class ModeScreenTests : IDisposable
 		Until(() => (int)Me().Data["gems"] == 20 && (int)Me().Pit["stamina"] == 5);
 	}
 
+	// With the event's top score reached (3 points), the arena's rewards button shows the milestones with the score and collects them:
+	// 30 gold, told to the server; the popup and the milestones close.
+	[Fact]
+	public void TheArenaMilestoneRewardsAreCollected()
+	{
+		OpenArena(() => Record().Pit["score"] = 3);
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.arenaRewardsButton.gameObject.activeSelf);
+		int gold = Session.Instance.Player.Gold;
+		PitUI.Instance.arenaRewardsButton.onClick.Invoke();
+		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
+		Until(() => milestones.score.text == "3");
+		Assert.True(milestones.milestoneContainer.GetComponentInChildren<MilestoneRewardUI>().tick.gameObject.activeSelf); // reached
+		Until(() => Session.Instance.Player.Gold == gold + 30);
+		Assert.Equal("arena_milestone_gold", (string)Sent("give_milestone_rewards")["rewards"].Single());
+		FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Single().tapToContinue.onClick.Invoke();
+		milestones.continueButton.onClick.Invoke();
+		Example.Run(2);
+		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>());
+		Assert.Empty(FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>());
+	}
+
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
 
 	// Boots with the arena event running and a rival of two heroes on the server, opens the arena from its building and closes the
