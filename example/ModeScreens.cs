@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using HutongGames.PlayMaker;
 using UnityEngine;
 using UnityEngine.UI;
@@ -73,6 +74,19 @@ public static partial class Example
 		arenaGold.rewardType = Reward.RewardType.Gold;
 		arenaGold.baseAmountOffset = 30;
 		arenaEvent.milestones = new List<MilestoneReward> { arenaMilestone };
+		// Its ranked rewards: one tier, the top 10 (100 gold).
+		PitRankedRewards ranked = Child(arenaEvent.gameObject, "RankedRewards").AddComponent<PitRankedRewards>();
+		SetConfigId(ranked, "arena_ranked_rewards");
+		RankedReward top = Child(ranked.gameObject, "Top10").AddComponent<RankedReward>();
+		SetConfigId(top, "arena_top_10");
+		top.title = "ARENA_TIER_TOP";
+		top.tierSize = 10;
+		Reward topGold = top.gameObject.AddComponent<Reward>();
+		SetConfigId(topGold, "arena_top_gold");
+		topGold.rewardType = Reward.RewardType.Gold;
+		topGold.baseAmountOffset = 100;
+		typeof(PitRankedRewards).GetField("rankedRewards", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ranked, new List<RankedReward> { top });
+		typeof(PitEvent).GetField("rankedRewards", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(arenaEvent, ranked);
 		Engine.AddResource("PitEvent", arenaEvent.gameObject);
 		var arenaLoadable = new OnDemandConfigResource();
 		arenaLoadable.Initialise("PitEvent", "arena", "first_arena_event", "first_arena_event", typeof(PitEvent));
@@ -122,6 +136,14 @@ public static partial class Example
 		Blank(ui, 0);
 		ui.milestone.gameObject.AddComponent<UIDesaturate>();
 		ui.milestone.enabled = true;
+		// The leaderboard: ten rows a page, a row's parts, the page buttons and the shown tier's rewards.
+		ui.NumLeaderboardEntries = 10;
+		ui.leaderboardEntryPrefab = Prefab(ContentRoot, "LeaderboardEntry", typeof(ArenaLeaderboardEntryUI));
+		ui.leaderboardUpButtonPrefab = Prefab(ContentRoot, "LeaderboardUp", typeof(Button));
+		ui.leaderboardDownButtonPrefab = Prefab(ContentRoot, "LeaderboardDown", typeof(Button));
+		ui.currentRankedReward.onlyVisibleWhenCurrent = new List<GameObject>();
+		TileRow(ui.currentRankedReward.rewardCollection);
+		TileRow(ui.currentRankedReward.cardRewardCollection);
 		foreach (var pair in new[] { (ui.arenaRewardsButton, "ShowRewards"), (ui.eventDetailsButton, "ShowDetails"), (ui.tournamentRewardsButton, "ShowRankedRewards") })
 		{
 			ClickSends tap = pair.Item1.gameObject.AddComponent<ClickSends>();

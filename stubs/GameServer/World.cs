@@ -227,17 +227,17 @@ namespace GameServer
 
 		Reply Ranking(Request r)
 		{
-			var ranked = Players.Values.OrderByDescending(o => (int)o.Pit["score"]).ToList();
+			var ranked = Players.Values.OrderByDescending(o => (int)o.Pit["score"]).ToList(); // ranks are zero-based: the client shows rank + 1
 			int start = int.Parse(r.Get("start") ?? "0"), count = int.Parse(r.Get("count") ?? "10");
 			int root = ranked.FindIndex(o => o.Id == r.Get("rootPlayer"));
 			start = Math.Max(0, root >= 0 ? root + start : start); // with rootPlayer, start is relative to that player's place
 			var entries = ranked.Skip(start).Take(count).Select((o, i) => new JObject
 			{
-				["score"] = o.Pit["score"], ["rank"] = start + i + 1, ["fameLevel"] = o.Data["fameLevel"], ["name"] = o.Data["name"], ["id"] = o.Id, ["premiumTime"] = (long)o.Data["premiumTimeRemaining"] > 0,
+				["score"] = o.Pit["score"], ["rank"] = start + i, ["fameLevel"] = o.Data["fameLevel"], ["name"] = o.Data["name"], ["id"] = o.Id, ["premiumTime"] = (long)o.Data["premiumTimeRemaining"] > 0,
 			});
 			return new Reply(new JObject
 			{
-				["totalPlayers"] = ranked.Count, ["rootPlayerRank"] = root + 1, ["rootPlayerScore"] = root >= 0 ? ranked[root].Pit["score"] : 0, ["players"] = new JArray(entries),
+				["totalPlayers"] = ranked.Count, ["rootPlayerRank"] = root, ["rootPlayerScore"] = root >= 0 ? ranked[root].Pit["score"] : 0, ["players"] = new JArray(entries),
 			});
 		}
 

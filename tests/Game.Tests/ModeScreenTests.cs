@@ -257,7 +257,9 @@ public class ModeScreenTests : IDisposable
 	public void TheArenaMilestoneRewardsAreCollected()
 	{
 		OpenArena(() => Record().Pit["score"] = 3);
-		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.arenaRewardsButton.gameObject.activeSelf);
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.leaderboardButton.gameObject.activeSelf);
+		PitUI.Instance.leaderboardButton.onClick.Invoke();
+		Until(() => PitUI.Instance.arenaRewardsButton.gameObject.activeSelf);
 		int gold = Session.Instance.Player.Gold;
 		PitUI.Instance.arenaRewardsButton.onClick.Invoke();
 		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
@@ -270,6 +272,25 @@ public class ModeScreenTests : IDisposable
 		Example.Run(2);
 		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>());
 		Assert.Empty(FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>());
+	}
+
+	// The arena's leaderboard button shows the ranking around the player (the rival above with 10 points) and the rewards of the
+	// player's tier.
+	[Fact]
+	public void TheArenaLeaderboardShowsTheRankingAndTheTier()
+	{
+		OpenArena();
+		lock (Server.World) Server.World.Players["rival"].Pit["score"] = 10;
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.leaderboardButton.gameObject.activeSelf);
+		PitUI.Instance.leaderboardButton.onClick.Invoke();
+		Until(() => PitUI.Instance.leaderboardWindow.activeSelf && PitUI.Instance.leaderboardEntries.GetComponentsInChildren<ArenaLeaderboardEntryUI>().Length == 2);
+		ArenaLeaderboardEntryUI[] rows = PitUI.Instance.leaderboardEntries.GetComponentsInChildren<ArenaLeaderboardEntryUI>();
+		Assert.Equal(new[] { "#1 :", "#2 :" }, rows.Select(r => r.playerRank.text));
+		Assert.Equal(new[] { "Rival", Session.Instance.Player.PlayerName }, rows.Select(r => r.playerName.text));
+		Assert.Equal(new[] { "10", "0" }, rows.Select(r => r.score.text));
+		Assert.Equal(1, Pit.Instance.Rank);
+		Assert.Equal("ARENA_TIER_TOP", PitUI.Instance.currentRankedReward.title.text);
+		Assert.True(PitUI.Instance.currentRankedReward.isCurrent);
 	}
 
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
