@@ -74,17 +74,31 @@ public class ModeScreenTests : IDisposable
 		Until(() => (int)Record().Data["stamina"] == 8);
 	}
 
-	// With the team window open, the dungeon screen's back button closes it; a second back closes the screen.
+	// The dungeon screen shows its sequence's title. With the team window open, the screen's back button closes it; a second back
+	// closes the screen.
 	[Fact]
 	public void BackFromTheTeamWindowClosesItThenTheScreen()
 	{
 		Boot();
 		DungeonsUI screen = OpenTeamWindow();
+		Assert.Equal("SEQUENCE_FIRST", screen.dungeonSequenceTitle.text);
 		screen.backButton.onClick.Invoke();
 		Assert.False(FrontEnd.Instance.teamOrderWindow.IsOpen());
 		Assert.Equal("Active", FrontEnd.Instance.dungeons.CurrentState);
 		screen.backButton.onClick.Invoke();
 		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Inactive");
+	}
+
+	// Without the stamina the dungeon costs (the server's count), the battle button says so (the map header's message) and enters nothing.
+	[Fact]
+	public void WithoutStaminaTheBattleButtonSaysSo()
+	{
+		Boot();
+		lock (Server.World) Record().Data["stamina"] = 0;
+		OpenTeamWindow().battleButton.onClick.Invoke();
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Assert.Equal(0, Session.Instance.Player.Stamina);
+		Assert.Equal(0, CommandCount("enter_dungeon_sequence"));
 	}
 
 	// A three-starred dungeon is raided from the team window for a raid key: the server takes the key from the record, and the raid's
