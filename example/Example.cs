@@ -117,6 +117,7 @@ public static partial class Example
 		MapContent();
 		BootContent();
 		GauntletParty(prefabs);
+		ModeContent();
 	}
 
 	// The event system the UI's drags and raycasts go through: the first scene's, kept across loads (as the loader's own UI is).
@@ -130,7 +131,7 @@ public static partial class Example
 	static void FrontEndScene()
 	{
 		foreach (Type t in new[] { typeof(FrontEnd), typeof(MailBoxUI), typeof(CardManagement), typeof(TavernUI), typeof(CatacombsUI),
-			typeof(BountiesUI), typeof(PitUI), typeof(QuestUI), typeof(EvolutionUI) })
+			typeof(BountiesUI), typeof(QuestUI), typeof(EvolutionUI) })
 		{
 			Component c = Build(t.Name, Panel(t.Name), null, t).GetComponent(t);
 			FieldInfo step = t.GetField("authenticationPrerequisiteStep");
@@ -145,6 +146,7 @@ public static partial class Example
 		BootScreens();
 		TeamScreens();
 		ShopScreens();
+		ModeScreens();
 	}
 
 	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.

@@ -24,6 +24,10 @@ namespace GameServer
 		/// <summary>The guild war event the server runs, as v1/guildwars/get sends it (activeGuildWarEvent, secondsToEventEnd, currentWar,
 		/// guilds, members, scores, rank, leaderboardEntries, ...); a test or the start fills it. Sent with every war answer.</summary>
 		public JObject War = new JObject();
+		/// <summary>The challenge the server runs today (a Challenge's config id; v1/player/challenges names it until midnight), or null.</summary>
+		public string Challenge;
+		/// <summary>The arena event the server runs today (a PitEvent's config id; v1/player/pit names it until midnight), or null.</summary>
+		public string PitEvent;
 		/// <summary>The daily rewards of a login month (the config's numDaysPerMonth less the SR card day): a new player's unclaimed days.</summary>
 		public int DailyRewardDays = 29;
 
@@ -127,9 +131,9 @@ namespace GameServer
 					resp["stamina"] = d["stamina"];
 					resp["secondsToMoreStamina"] = d["secondsToMoreStamina"];
 					break;
-				case "raid_dungeon": // one raid key per raid
-					d["raidKeys"] = Math.Max(0, (int)d["raidKeys"] - 1);
-					resp["raidkeys"] = 1;
+				case "raid_dungeon": // one raid key per raid, if the player has one
+					resp["raidkeys"] = Math.Min(1, (int)d["raidKeys"]);
+					Add(d, "raidKeys", -(int)resp["raidkeys"]);
 					break;
 				case "give_dungeon_key_reward": Add(d, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break; // Costs: stamina given by reward id
 				case "give_pit_key_reward": Add(p.Pit, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break;
@@ -282,7 +286,10 @@ namespace GameServer
 					break;
 
 				// Arena and gauntlet. Costs: pit_buy_attempt gems by the number of refills bought before; catacombs_buy_attempt gems by level.
-				case "pit_enter": p.Pit["stamina"] = Math.Max(0, (int)p.Pit["stamina"] - 1); break;
+				case "pit_enter": // the player takes part in the running event
+					p.Pit["stamina"] = Math.Max(0, (int)p.Pit["stamina"] - 1);
+					p.Pit["playerEvent"] = p.Pit["currentEvent"];
+					break;
 				case "pit_buy_attempt":
 					Add(d, "gems", -Price(cmd, "cost", null, (string)p.Pit["purchasedStamina"]));
 					p.Pit["stamina"] = Math.Max((int)p.Pit["stamina"], 5); // the full count NewPlayer starts with

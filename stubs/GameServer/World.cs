@@ -91,9 +91,17 @@ namespace GameServer
 					if (r.Method == "POST") { d["showRatingPrompt"] = false; d["rateGameStatus"] = r.Get("status"); }
 					return new Reply(new JObject { ["showRatingPrompt"] = d["showRatingPrompt"] });
 				case "v1/player/shop": return Shop(p);
-				case "v1/player/pit": return new Reply(p.Pit);
-				case "v1/player/catacombs": return new Reply(p.Catacombs);
-				case "v1/player/challenges": return new Reply(new JObject { ["seconds_left"] = SecondsToMidnight });
+				case "v1/player/pit":
+					p.Pit["currentEvent"] = PitEvent;
+					p.Pit["secondsToCurrentEventEnd"] = PitEvent == null ? 0 : SecondsToMidnight;
+					return new Reply(p.Pit);
+				case "v1/player/catacombs": // the keys come back with the day
+					p.Catacombs["secondsToMoreAttempts"] = SecondsToMidnight;
+					return new Reply(p.Catacombs);
+				case "v1/player/challenges":
+					var running = new JObject { ["seconds_left"] = SecondsToMidnight };
+					if (Challenge != null) running["active_challenge"] = Challenge;
+					return new Reply(running);
 				case "v1/player/goldconversion": return new Reply(new JObject { ["transactions"] = p.GoldTransactions, ["seconds_to_refresh"] = SecondsToMidnight });
 				case "v1/player/bounties":
 					var bounties = (JObject)Bounties(p).DeepClone();
@@ -221,17 +229,17 @@ namespace GameServer
 
 		Reply Ranking(Request r)
 		{
-			var ranked = Players.Values.OrderByDescending(o => (int)o.Pit["score"]).ToList();
+			var ranked = Players.Values.OrderByDescending(o => (int)o.Pit["score"]).ToList(); // ranks are zero-based: the client shows rank + 1
 			int start = int.Parse(r.Get("start") ?? "0"), count = int.Parse(r.Get("count") ?? "10");
 			int root = ranked.FindIndex(o => o.Id == r.Get("rootPlayer"));
 			start = Math.Max(0, root >= 0 ? root + start : start); // with rootPlayer, start is relative to that player's place
 			var entries = ranked.Skip(start).Take(count).Select((o, i) => new JObject
 			{
-				["score"] = o.Pit["score"], ["rank"] = start + i + 1, ["fameLevel"] = o.Data["fameLevel"], ["name"] = o.Data["name"], ["id"] = o.Id, ["premiumTime"] = (long)o.Data["premiumTimeRemaining"] > 0,
+				["score"] = o.Pit["score"], ["rank"] = start + i, ["fameLevel"] = o.Data["fameLevel"], ["name"] = o.Data["name"], ["id"] = o.Id, ["premiumTime"] = (long)o.Data["premiumTimeRemaining"] > 0,
 			});
 			return new Reply(new JObject
 			{
-				["totalPlayers"] = ranked.Count, ["rootPlayerRank"] = root + 1, ["rootPlayerScore"] = root >= 0 ? ranked[root].Pit["score"] : 0, ["players"] = new JArray(entries),
+				["totalPlayers"] = ranked.Count, ["rootPlayerRank"] = root, ["rootPlayerScore"] = root >= 0 ? ranked[root].Pit["score"] : 0, ["players"] = new JArray(entries),
 			});
 		}
 
@@ -394,9 +402,14 @@ namespace GameServer
 					resp["time_stamp"] = Now;
 					break;
 				case "catacombs_update": p.Catacombs["currentAttempt"] = a["attempt_data"]; break;
-				case "catacombs_win":
+				case "catacombs_win": // the floor's last dungeon won: the attempt held is won, one dungeon more, kept until catacombs_reset
 					p.Catacombs["totalCatacombsDungeonsWon"] = (int)p.Catacombs["totalCatacombsDungeonsWon"] + 1;
-					p.Catacombs["currentAttempt"] = a["attempt_data"] ?? p.Catacombs["currentAttempt"];
+					if (!(p.Catacombs["currentAttempt"] is JObject won)) break;
+					won["state"] = "Won";
+					won["score"] = (int)won["score"] + 1;
+					string floor = (string)won["level"];
+					p.Catacombs["maxScores"][floor] = Math.Max((int)(p.Catacombs["maxScores"][floor] ?? 0), (int)won["score"]);
+					AddOnce(p.Catacombs["completedLevels"], won["level"]);
 					break;
 				case "catacombs_lose":
 				case "catacombs_reset": p.Catacombs["currentAttempt"] = null; break;

@@ -94,13 +94,13 @@ public class BattleFromStartTests : IDisposable
 	}
 
 	// Runs the fight until the dungeon's flow leaves the room, the hero attacking the first living foe each turn.
-	static void Fight(Combatant hero)
+	internal static void Fight(Combatant hero)
 	{
 		Battle(hero, AttackTheFirstFoe, () => Flow != "Room");
 	}
 
 	// The results screen's OK, tapped until it closes and the front end is back.
-	static void CloseResults()
+	internal static void CloseResults()
 	{
 		DungeonCompletionUI results = Game.Instance.completionUI;
 		Until(() => results && results.gameObject.activeSelf);

@@ -1,0 +1,235 @@
+// The start's game modes beyond the first fight: a won dungeon played again from its results screen and the dungeon screen's back
+// from the team window (the inventory screen and map header it reads), quick raids, where to find a monster, the Gauntlet's victory
+// and milestones, a running challenge and the arena.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using HutongGames.PlayMaker;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static partial class Example
+{
+	// Added to the first scene: the modes' content.
+	static void ModeContent()
+	{
+		Build("InventoryUI", Panel("InventoryUI"), null, typeof(InventoryUI));
+		sequence.dungeonSequenceName = "SEQUENCE_FIRST";
+		BountyLoot.Instance.RefreshBountiesCost = 20; // gems, as the server's own price
+		// The first sequence's second dungeon: the first one's room again (a goblin), so where to find a goblin lists both once it opens.
+		Dungeon second = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
+		SetConfigId(second, "second_dungeon");
+		second.dungeonName = "DUNGEON_SECOND";
+		sequence.dungeons.Add(second);
+		// The where-to-find list: a button a place, which takes the player there.
+		GoToRelevantDungeonUI places = Prefab(ContentRoot, "GoToRelevantDungeonUI", typeof(RectTransform), typeof(GoToRelevantDungeonUI)).GetComponent<GoToRelevantDungeonUI>();
+		GoToDungeonButton place = Prefab(ContentRoot, "GoToDungeonButton", typeof(Button), typeof(GoToDungeonButton)).GetComponent<GoToDungeonButton>();
+		place.elementIcons = new Image[0];
+		place.starIcons = Enumerable.Range(0, 3).Select(i => Child(place.stars, "Star").AddComponent<Image>()).ToArray();
+		place.gameObject.AddComponent<ClickSends>().message = "Go";
+		places.dungeonButtonPrefab = place.gameObject;
+		Globals.Instance.goToRelevantDungeonUIPrefab = places.gameObject;
+		// The Gauntlet floor's milestone: its one dungeon won gives 25 gold.
+		MilestoneReward milestone = Content<MilestoneReward>("GauntletMilestone");
+		SetConfigId(milestone, "gauntlet_milestone_1");
+		milestone.score = 1;
+		Reward gold = milestone.gameObject.AddComponent<Reward>();
+		SetConfigId(gold, "gauntlet_milestone_gold");
+		gold.rewardType = Reward.RewardType.Gold;
+		gold.baseAmountOffset = 25;
+		Catacombs.Instance.levels[0].milestones.Add(milestone);
+		// A challenge the server may run: its own sequence of one dungeon (the first one's room again), with its screen; an asset of the
+		// start's Resources, loaded when the server names it.
+		Dungeon challengeDungeon = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
+		SetConfigId(challengeDungeon, "challenge_dungeon");
+		challengeDungeon.dungeonName = "DUNGEON_CHALLENGE";
+		DungeonSequence challengeSequence = Child(ContentRoot, "ChallengeSequence").AddComponent<DungeonSequence>();
+		SetConfigId(challengeSequence, "challenge_sequence");
+		challengeSequence.dungeonSequenceName = "SEQUENCE_CHALLENGE";
+		challengeSequence.dungeons = new List<DungeonBase> { challengeDungeon };
+		challengeSequence.sceneName = sequence.sceneName;
+		challengeSequence.staminaCost = 1;
+		challengeSequence.singlePlayer = true;
+		Challenge challenge = Child(ContentRoot, "Challenge").AddComponent<Challenge>();
+		SetConfigId(challenge, "first_challenge");
+		challenge.dungeonSequence = challengeSequence;
+		challenge.onboardingEvent = string.Empty;
+		challenge.uiPrefab = Prefab(ContentRoot, "ChallengeScreen", typeof(RectTransform));
+		Engine.AddResource("Challenge", challenge.gameObject);
+		var loadable = new OnDemandConfigResource();
+		loadable.Initialise("Challenge", "challenges", "first_challenge", "first_challenge", typeof(Challenge));
+		ConfigResourceManager.Instance.onDemandResources.Add(loadable);
+		// The arena's event the server may run: one milestone (3 points: 30 gold); an asset of the start's Resources, loaded when the
+		// server names it; the arena's screens, loaded when it opens.
+		PitEvent arenaEvent = Content<PitEvent>("PitEvent");
+		SetConfigId(arenaEvent, "first_arena_event");
+		arenaEvent.eventName = "ARENA_EVENT_FIRST";
+		MilestoneReward arenaMilestone = Child(arenaEvent.gameObject, "Milestone").AddComponent<MilestoneReward>();
+		SetConfigId(arenaMilestone, "arena_milestone_3");
+		arenaMilestone.score = 3;
+		Reward arenaGold = arenaMilestone.gameObject.AddComponent<Reward>();
+		SetConfigId(arenaGold, "arena_milestone_gold");
+		arenaGold.rewardType = Reward.RewardType.Gold;
+		arenaGold.baseAmountOffset = 30;
+		arenaEvent.milestones = new List<MilestoneReward> { arenaMilestone };
+		// Its ranked rewards: one tier, the top 10 (100 gold).
+		PitRankedRewards ranked = Child(arenaEvent.gameObject, "RankedRewards").AddComponent<PitRankedRewards>();
+		SetConfigId(ranked, "arena_ranked_rewards");
+		RankedReward top = Child(ranked.gameObject, "Top10").AddComponent<RankedReward>();
+		SetConfigId(top, "arena_top_10");
+		top.title = "ARENA_TIER_TOP";
+		top.tierSize = 10;
+		Reward topGold = top.gameObject.AddComponent<Reward>();
+		SetConfigId(topGold, "arena_top_gold");
+		topGold.rewardType = Reward.RewardType.Gold;
+		topGold.baseAmountOffset = 100;
+		typeof(PitRankedRewards).GetField("rankedRewards", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ranked, new List<RankedReward> { top });
+		typeof(PitEvent).GetField("rankedRewards", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(arenaEvent, ranked);
+		Engine.AddResource("PitEvent", arenaEvent.gameObject);
+		var arenaLoadable = new OnDemandConfigResource();
+		arenaLoadable.Initialise("PitEvent", "arena", "first_arena_event", "first_arena_event", typeof(PitEvent));
+		ConfigResourceManager.Instance.onDemandResources.Add(arenaLoadable);
+		Pit.Instance.lossPoints = new List<int> { 0, 0, 0 };
+		// Five keys (as the server's full count); a refill costs 30 gems, 10 more for each bought before.
+		Pit.Instance.staminaLevels = new LevelUpDataWithBaseIntValue { baseValue = 5, levelUpData = new LevelUpData() };
+		Pit.Instance.staminaCost = new LevelUpDataWithBaseIntValue { baseValue = 30, levelUpData = new LevelUpData { b = 10 } };
+		Pit.Instance.sceneName = sequence.sceneName;
+		PVPDungeon arena = Child(ContentRoot, "ArenaDungeon").AddComponent<PVPDungeon>(); // its room: the opponent's team
+		SetConfigId(arena, "arena_dungeon");
+		arena.difficultyOffsets = arena.rewardOffsets = new List<int> { 0, 0, 0 };
+		arena.challengeValues = sequence.dungeons[0].challengeValues;
+		Pit.Instance.dungeon = arena;
+		Pit.Instance.dungeonCompletionUI = Results("ArenaResults");
+		Engine.AddResource("PitUI", ArenaScreen());
+		Pit.Instance.mainUI = OnDemand<OnDemandGameObject>("PitUI");
+		Engine.AddResource("PitEventUI", ArenaEventScreen());
+		Pit.Instance.eventDetailUI = OnDemand<OnDemandGameObject>("PitEventUI");
+		// The milestone screens of the arena and the Gauntlet (UI, its bar under it): each milestone's row shows its rewards in a row of
+		// tiles, and the rewards collected show in a popup.
+		foreach (MilestoneRewardsController controller in new[] { Pit.Instance.milestoneRewardsController, Catacombs.Instance.GetComponent<MilestoneRewardsController>() })
+		{
+			controller.uiPrefab.AddComponent<RectTransform>();
+			controller.uiPrefab.GetComponent<MilestoneRewardsUI>().milestonePrefab.AddComponent<UIDesaturate>();
+			MilestoneRewardUI row = controller.uiPrefab.GetComponent<MilestoneRewardsUI>().milestonePrefab.GetComponent<MilestoneRewardUI>();
+			TileRow(row.rewardCollection);
+			TileRow(row.cardRewardCollection);
+			controller.rewardsReceivedPrefab = RewardPopup(ContentRoot, controller.rewardCategory + "MilestoneRewards");
+		}
+	}
+
+	// The arena's screen and its machine: the opponents found (MatchMaking, ChooseOpponent), the team (Entry), out of keys
+	// (GetExtraKey), the fight (VS) and its results (Victory, Defeat).
+	static GameObject ArenaScreen()
+	{
+		GameObject go = Child(ContentRoot, "PitUI");
+		go.AddComponent<RectTransform>();
+		Machine(go, Graph("PitUI", new[] { new FsmState("Inactive", T("Activate", "MatchMaking"), T("Victory", "Victory"), T("Defeat", "Defeat")),
+			new FsmState("MatchMaking", T("ChooseOpponent", "ChooseOpponent")),
+			new FsmState("ChooseOpponent", T("ChooseTeam", "Entry"), T("Refresh", "MatchMaking"), T("Back", "Inactive")),
+			new FsmState("Entry", T("VS", "VS"), T("GetExtraKey", "GetExtraKey"), T("Back", "ChooseOpponent")),
+			new FsmState("GetExtraKey", T("Back", "Entry")), new FsmState("VS", T("Back", "Entry")),
+			new FsmState("Victory", T("Matchmaking", "MatchMaking"), T("Again", "MatchMaking")),
+			new FsmState("Defeat", T("Matchmaking", "MatchMaking"), T("Again", "MatchMaking")) }, T("Close", "Inactive")));
+		PitUI ui = go.AddComponent<PitUI>();
+		Blank(ui, 0);
+		ui.milestone.gameObject.AddComponent<UIDesaturate>();
+		ui.milestone.enabled = true;
+		// The leaderboard: ten rows a page, a row's parts, the page buttons and the shown tier's rewards.
+		ui.NumLeaderboardEntries = 10;
+		ui.leaderboardEntryPrefab = Prefab(ContentRoot, "LeaderboardEntry", typeof(ArenaLeaderboardEntryUI));
+		ui.leaderboardUpButtonPrefab = Prefab(ContentRoot, "LeaderboardUp", typeof(Button));
+		ui.leaderboardDownButtonPrefab = Prefab(ContentRoot, "LeaderboardDown", typeof(Button));
+		ui.currentRankedReward.onlyVisibleWhenCurrent = new List<GameObject>();
+		TileRow(ui.currentRankedReward.rewardCollection);
+		TileRow(ui.currentRankedReward.cardRewardCollection);
+		foreach (var pair in new[] { (ui.arenaRewardsButton, "ShowRewards"), (ui.eventDetailsButton, "ShowDetails"), (ui.tournamentRewardsButton, "ShowRankedRewards") })
+		{
+			ClickSends tap = pair.Item1.gameObject.AddComponent<ClickSends>();
+			tap.target = go;
+			tap.message = pair.Item2;
+		}
+		return go;
+	}
+
+	// The arena event's details and its results, with its machine; its tap to continue closes it.
+	static GameObject ArenaEventScreen()
+	{
+		GameObject go = Child(ContentRoot, "PitEventUI");
+		go.AddComponent<RectTransform>();
+		Machine(go, Graph("PitEventUI", new[] { new FsmState("Inactive"), new FsmState("Active"), new FsmState("ShowResults") },
+			T("Activate", "Active"), T("ShowResults", "ShowResults"), T("Deactivate", "Inactive")));
+		PitEventUI ui = go.AddComponent<PitEventUI>();
+		Blank(ui, 0);
+		ui.cardPrefabPositions2Cards = new List<Transform>();
+		ui.cardPrefabPositions3Cards = new List<Transform>();
+		ui.eventWinnerEntries = new ArenaLeaderboardEntryUI[0];
+		ClickSends close = ui.tapToContinueButton.gameObject.AddComponent<ClickSends>();
+		close.target = go;
+		close.message = "SendEvent";
+		close.argument = "Deactivate";
+		return go;
+	}
+
+	// A results screen as a prefab (the battle's, with its message lines).
+	static GameObject Results(string name)
+	{
+		GameObject go = Prefab(ContentRoot, name, typeof(RectTransform), typeof(DungeonCompletionUI));
+		CompletionParts(go);
+		go.GetComponent<DungeonCompletionUI>().textPrefab.AddComponent<TMPro.TextMeshProUGUI>();
+		return go;
+	}
+
+	// A reward collection's tiles in one row (a layout container of up to 8).
+	static void TileRow(RewardCollection tiles)
+	{
+		tiles.enabled = true;
+		var row = new RewardCollection.RewardContainer { Type = RewardCollection.RewardContainer.EType.Layout, Container = Child(tiles.gameObject, "Row") };
+		row.Layout = row.Container.AddComponent<HorizontalLayoutGroup>();
+		tiles.RewardContainers = new RewardCollection.RewardContainerDictionary();
+		tiles.RewardContainers.Add(8, row);
+	}
+
+	// Added to the frontend scene: the modes' screens and their buttons.
+	static void ModeScreens()
+	{
+		Build("MapHeaderUI", null, null, typeof(MapHeaderUI));
+		DungeonsUI dungeons = FrontEnd.Instance.dungeonsUI;
+		dungeons.battleButton.onClick.AddListener(dungeons.Battle);
+		// The quick raid button (its look greys while a raid can't be done) and the raid's rewards: a row of reward tiles and one of
+		// the heroes who went.
+		dungeons.raidDesaturate.gameObject.AddComponent<Button>().onClick.AddListener(dungeons.OnTapQuickRaid);
+		GameObject raid = Prefab(Inactive("ModePrefabs"), "RaidRewards", typeof(RectTransform), typeof(RaidRewardsReceivedUI));
+		TileRow(raid.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection);
+		dungeons.rewardsReceivedPrefab = raid;
+		dungeons.rewardsHeroPrefab = HeroItem("RaidHero").gameObject;
+		// The arena's out-of-keys window, among the game mode windows.
+		Blank(Child(FrontEnd.Instance.gameModeWindows, "NoMoreKeysPit").AddComponent<BuyMoreKeysUI>(), 0);
+		// The running challenge's screen, over the dungeon screen: on the front end's canvas, so it goes with the scene.
+		Build("ChallengesUI", null, go => go.GetComponent<ChallengesUI>().ui.AddComponent<RectTransform>(), typeof(ChallengesUI))
+			.transform.SetParent(FrontEnd.Instance.FrontEndCanvas.transform, false);
+		// The Gauntlet's victory popup: the results screen.
+		CatacombsUI.Instance.dungeonCompletionUI = Results("GauntletResults");
+	}
+
+	// Added to the battle scene: the results screen's buttons.
+	static void ResultsButtons(DungeonCompletionUI results)
+	{
+		results.PlayAgainButton.onClick.AddListener(results.PlayAgain);
+	}
+}
+
+/// <summary>A prefab button's listener as the inspector keeps it: a tap sends that message (with its argument, if any) to the target
+/// object of the prefab (none: the button's own).</summary>
+public class ClickSends : MonoBehaviour
+{
+	public GameObject target;
+	public string message;
+	public string argument;
+
+	void Awake()
+	{
+		GetComponent<Button>().onClick.AddListener(() => (target ? target : gameObject).SendMessage(message, argument));
+	}
+}

@@ -1,0 +1,332 @@
+using System;
+using System.Linq;
+using GameServer;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static StartHelpers;
+
+// The game modes beyond the first fight, from the start's buttons (example/ModeScreens.cs): a dungeon played again and left,
+// quick raids, where to find a monster, the Gauntlet's victory, a running challenge and the arena.
+[Collection("Engine")]
+public class ModeScreenTests : IDisposable
+{
+	readonly string prefs = NewPrefs("ModeScreenTests");
+
+	public void Dispose()
+	{
+		Stop(prefs);
+	}
+
+	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }
+
+	// Boots a new device to the front end; the server charges the start's sequences 1 stamina a dungeon.
+	void Boot(Action configure = null)
+	{
+		StartHelpers.Boot(prefs, () =>
+		{
+			Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1, ["challenge_sequence"] = 1 };
+			if (configure != null) configure();
+		});
+	}
+
+	static int CommandCount(string cmd) { lock (Server.World) return Server.World.Commands.Count(c => (string)c["cmd"] == cmd); }
+
+	// The first dungeon's screen from its map pin, its battle button tapped once (the team window opens with the hero in).
+	static DungeonsUI OpenTeamWindow()
+	{
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
+		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Active");
+		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
+		screen.battleButton.onClick.Invoke();
+		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
+		return screen;
+	}
+
+	// The fight entered from the battle button, won (the hero's attack dragged onto the first living foe each turn).
+	static void Win()
+	{
+		Until(() => Flow == "Room" && Game.Instance != null && Game.Instance.Combatants.Any(c => c.Faction == 0));
+		BattleFromStartTests.Fight(Game.Instance.Combatants.Single(c => c.Faction == 0));
+		Assert.True(DungeonFlow.Instance.Success);
+	}
+
+	// A won dungeon's results screen, tapped through to its end, offers Play Again, which pays and fights the dungeon again; then
+	// the dungeon screen's back, with the team window open, closes the team window first.
+	[Fact]
+	public void AWonDungeonIsPlayedAgainFromItsResults()
+	{
+		Boot();
+		OpenTeamWindow().battleButton.onClick.Invoke();
+		Win();
+		DungeonCompletionUI results = Game.Instance.completionUI;
+		Until(() =>
+		{
+			if (results.gameObject.activeSelf && !results.PlayAgainButton.gameObject.activeSelf) results.OnClickedOk();
+			return results.PlayAgainButton.gameObject.activeInHierarchy;
+		});
+		Until(() => results.PlayAgainKeys.text == "1");
+		results.PlayAgainButton.onClick.Invoke();
+		Until(() => CommandCount("enter_dungeon_sequence") == 2 && Flow == "Room");
+		Win();
+		Until(() => CommandCount("leave_dungeon_sequence") == 2);
+		Until(() => (int)Record().Data["stamina"] == 8);
+	}
+
+	// The dungeon screen shows its sequence's title. With the team window open, the screen's back button closes it; a second back
+	// closes the screen.
+	[Fact]
+	public void BackFromTheTeamWindowClosesItThenTheScreen()
+	{
+		Boot();
+		DungeonsUI screen = OpenTeamWindow();
+		Assert.Equal("SEQUENCE_FIRST", screen.dungeonSequenceTitle.text);
+		screen.backButton.onClick.Invoke();
+		Assert.False(FrontEnd.Instance.teamOrderWindow.IsOpen());
+		Assert.Equal("Active", FrontEnd.Instance.dungeons.CurrentState);
+		screen.backButton.onClick.Invoke();
+		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Inactive");
+	}
+
+	// Without the stamina the dungeon costs (the server's count), the battle button says so (the map header's message) and enters nothing.
+	[Fact]
+	public void WithoutStaminaTheBattleButtonSaysSo()
+	{
+		Boot();
+		lock (Server.World) Record().Data["stamina"] = 0;
+		OpenTeamWindow().battleButton.onClick.Invoke();
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Assert.Equal(0, Session.Instance.Player.Stamina);
+		Assert.Equal(0, CommandCount("enter_dungeon_sequence"));
+	}
+
+	// A three-starred dungeon is raided from the team window for a raid key: the server takes the key from the record, and the raid's
+	// rewards screen shows the monster's gems and the hero who went; its tap to continue closes it.
+	[Fact]
+	public void AQuickRaidShowsItsRewards()
+	{
+		Boot();
+		Player player = Session.Instance.Player;
+		player.AddDungeonStars(DungeonManager.Instance.dungeonSequences[0].dungeons[0], 7);
+		player.RaidKeys = 2;
+		lock (Server.World) Record().Data["raidKeys"] = 2;
+		int gems = player.Gems;
+		DungeonsUI screen = OpenTeamWindow();
+		screen.raidDesaturate.GetComponent<Button>().onClick.Invoke();
+		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>() != null);
+		RaidRewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>();
+		Assert.Equal(player.Archetypes[0], shown.heroLayout.GetComponentInChildren<HeroCollectionItem>().Archetype);
+		Assert.Single(shown.ownRewardCollection.GetComponentsInChildren<RewardUI>());
+		Assert.Equal(gems + 5, player.Gems);
+		Sent("raid_dungeon");
+		Until(() => (int)Record().Data["raidKeys"] == 1);
+		Assert.Equal(1, player.RaidKeys);
+		shown.tapToContinue.onClick.Invoke();
+		Example.Run(2);
+		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>());
+	}
+
+	// Once the first dungeon is won the second opens, and where to find a goblin lists the places of both (with the sequence's title);
+	// a tap on the second dungeon's opens the dungeon screen on it.
+	[Fact]
+	public void WhereToFindAMonsterListsBothDungeonsAndATapOpensOne()
+	{
+		Boot();
+		OpenTeamWindow().battleButton.onClick.Invoke();
+		Win();
+		BattleFromStartTests.CloseResults();
+		DismissPopups();
+		bool went = false;
+		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Goblin", Type = "Any" });
+		GoToDungeonButton[] places = GoToRelevantDungeonUI.Instance.dungeonList.GetComponentsInChildren<GoToDungeonButton>();
+		string[] titles = places.Select(p => p.title.text).ToArray();
+		Assert.Contains(titles, t => t.StartsWith("SEQUENCE_FIRST I - "));
+		Assert.Contains("SEQUENCE_FIRST II - DUNGEON_SECOND", titles);
+		GoToDungeonButton second = places[Array.IndexOf(titles, "SEQUENCE_FIRST II - DUNGEON_SECOND")];
+		second.GetComponent<Button>().onClick.Invoke();
+		Example.Run(2);
+		Assert.True(went);
+		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<GoToRelevantDungeonUI>());
+		Assert.Equal("Active", FrontEnd.Instance.dungeons.CurrentState);
+		Assert.Equal("second_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
+	}
+
+	// The Gauntlet's floor, entered from its building and won, comes back to the Victory screen (the server marks the attempt won);
+	// its OK shows the floor's milestone rewards (the dungeon won: 25 gold), whose continue closes them, and the building opens the
+	// floors again.
+	[Fact]
+	public void AGauntletFloorWonShowsVictoryAndItsMilestones()
+	{
+		Boot();
+		Func<GameObject> gauntlet = () => WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).gameObject;
+		gauntlet().SendMessage("OnMouseUp");
+		Until(() => CatacombsUI.Instance.floorContainer.childCount == 1);
+		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
+		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		CatacombsUI.Instance.battleButton.onClick.Invoke();
+		Win();
+		Until(() => CatacombsUI.Instance && CatacombsUI.Instance.SM.CurrentState == "Victory");
+		Assert.Equal("Won", (string)Record().Catacombs["currentAttempt"]["state"]);
+		DungeonCompletionUI victory = CatacombsUI.Instance.ui.GetComponentInChildren<DungeonCompletionUI>();
+		Assert.Equal("GAUNTLET_FLOOR_COMPLETE", victory.textList.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+		int gold = Session.Instance.Player.Gold;
+		Until(() =>
+		{
+			if (victory) victory.OnClickedOk();
+			return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() != null;
+		});
+		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
+		Until(() => milestones.score.text == "1");
+		Assert.Single(milestones.milestoneContainer.GetComponentsInChildren<MilestoneRewardUI>());
+		Until(() => Session.Instance.Player.Gold == gold + 25);
+		Assert.Equal("gauntlet_milestone_gold", (string)Sent("give_milestone_rewards")["rewards"].Single());
+		RewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Single();
+		shown.tapToContinue.onClick.Invoke();
+		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() == null && CatacombsUI.Instance.SM.CurrentState == "Inactive");
+		Until(() => Record().Catacombs["currentAttempt"].Type == JTokenType.Null);
+		gauntlet().SendMessage("OnMouseUp");
+		Until(() => CatacombsUI.Instance.SM.CurrentState == "ChooseLevel" && CatacombsUI.Instance.floorContainer.childCount == 1);
+		Assert.Contains(0, Catacombs.Instance.CompletedLevels);
+	}
+
+	// With a challenge running on the server, its building opens the dungeon screen on the challenge's sequence with its screen over
+	// it; the battle button enters its dungeon in challenge mode (the server charges the stamina), and the fight is won.
+	[Fact]
+	public void ARunningChallengeIsEnteredAndFought()
+	{
+		Boot(() => Server.World.Challenge = "first_challenge");
+		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.Gauntlet).SendMessage("OnMouseUp");
+		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Active");
+		Assert.Equal("challenge_sequence", FrontEnd.Instance.DungeonSequence.Id);
+		Assert.Equal("challenge_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
+		Until(() => ChallengesUI.Instance.ui.activeSelf && ChallengesUI.Instance.ui.transform.childCount == 1);
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		JObject entered = Sent("enter_dungeon_sequence");
+		Assert.Equal("challenge_sequence", (string)entered["dungeon_sequence"]);
+		Assert.Equal(DungeonFlow.EGameMode.Challenge, DungeonFlow.Instance.GameMode);
+		Win();
+		Assert.Equal("challenge_dungeon", (string)Sent("set_dungeon_stars")["dungeon"]);
+		Until(() => (int)Record().Data["stamina"] == 9);
+	}
+
+	// The bounty board with every bounty taken shows the price of new ones, the gems the server takes for them.
+	[Fact]
+	public void TheClearedBoardShowsTheRefreshPriceTheServerTakes()
+	{
+		Boot(() => Server.World.Costs["refresh_bounties"] = 20);
+		lock (Server.World) Record().Data["gems"] = 50;
+		Session.Instance.Player.Gems = 50;
+		BountiesUI.Instance.ShowUI();
+		Until(() => BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>() != null);
+		ClearedBountiesButton cleared = BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>();
+		Assert.Equal("20", cleared.RefreshBountiesCost.text);
+		cleared.RefreshBountiesButton.onClick.Invoke();
+		Sent("refresh_bounties");
+		Until(() => (int)Record().Data["gems"] == 30);
+	}
+
+	// With an arena event running on the server and a rival of two heroes, the arena's building opens the event's details, whose tap to
+	// continue shows the arena with the rival found.
+	[Fact]
+	public void TheArenaOpensOnItsEventAndFindsAnOpponent()
+	{
+		OpenArena();
+		Assert.Equal("first_arena_event", Pit.Instance.CurrentEvent.Id);
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
+		Assert.Equal("Rival", PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).playerName.text);
+	}
+
+	// Out of keys, the arena's extra key button (with the rival picked) opens the out-of-keys window at the first refill's price; its
+	// buy button pays the server's price in gems and refills the keys.
+	[Fact]
+	public void ArenaKeysAreBoughtFromTheOutOfKeysWindow()
+	{
+		OpenArena(() =>
+		{
+			Server.World.Costs["pit_buy_attempt"] = new JObject { ["0"] = 30, ["1"] = 40 };
+			Record().Pit["stamina"] = 0;
+			Record().Data["gems"] = 50;
+			Session.Instance.Player.Gems = 50;
+		});
+		Assert.Equal(0, Pit.Instance.Stamina);
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
+		PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).battleButton.onClick.Invoke();
+		Assert.Equal("Entry", PitUI.Instance.SM.CurrentState);
+		PitUI.Instance.getExtraKey.onClick.Invoke();
+		BuyMoreKeysUI window = FrontEnd.Instance.gameModeWindows.GetComponentInChildren<BuyMoreKeysUI>(true);
+		Until(() => window.gameObject.activeSelf && window.keyPriceText.text == "30");
+		window.buyKeyButton.onClick.Invoke();
+		Sent("pit_buy_attempt");
+		Until(() => PitUI.Instance.SM.CurrentState == "Entry" && Pit.Instance.Stamina == 5);
+		Assert.Equal(20, Session.Instance.Player.Gems);
+		Until(() => (int)Me().Data["gems"] == 20 && (int)Me().Pit["stamina"] == 5);
+	}
+
+	// With the event's top score reached (3 points), the arena's rewards button shows the milestones with the score and collects them:
+	// 30 gold, told to the server; the popup and the milestones close.
+	[Fact]
+	public void TheArenaMilestoneRewardsAreCollected()
+	{
+		OpenArena(() => Record().Pit["score"] = 3);
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.leaderboardButton.gameObject.activeSelf);
+		PitUI.Instance.leaderboardButton.onClick.Invoke();
+		Until(() => PitUI.Instance.arenaRewardsButton.gameObject.activeSelf);
+		int gold = Session.Instance.Player.Gold;
+		PitUI.Instance.arenaRewardsButton.onClick.Invoke();
+		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
+		Until(() => milestones.score.text == "3");
+		Assert.True(milestones.milestoneContainer.GetComponentInChildren<MilestoneRewardUI>().tick.gameObject.activeSelf); // reached
+		Until(() => Session.Instance.Player.Gold == gold + 30);
+		Assert.Equal("arena_milestone_gold", (string)Sent("give_milestone_rewards")["rewards"].Single());
+		FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Single().tapToContinue.onClick.Invoke();
+		milestones.continueButton.onClick.Invoke();
+		Example.Run(2);
+		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>());
+		Assert.Empty(FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>());
+	}
+
+	// The arena's leaderboard button shows the ranking around the player (the rival above with 10 points) and the rewards of the
+	// player's tier.
+	[Fact]
+	public void TheArenaLeaderboardShowsTheRankingAndTheTier()
+	{
+		OpenArena();
+		lock (Server.World) Server.World.Players["rival"].Pit["score"] = 10;
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.leaderboardButton.gameObject.activeSelf);
+		PitUI.Instance.leaderboardButton.onClick.Invoke();
+		Until(() => PitUI.Instance.leaderboardWindow.activeSelf && PitUI.Instance.leaderboardEntries.GetComponentsInChildren<ArenaLeaderboardEntryUI>().Length == 2);
+		ArenaLeaderboardEntryUI[] rows = PitUI.Instance.leaderboardEntries.GetComponentsInChildren<ArenaLeaderboardEntryUI>();
+		Assert.Equal(new[] { "#1 :", "#2 :" }, rows.Select(r => r.playerRank.text));
+		Assert.Equal(new[] { "Rival", Session.Instance.Player.PlayerName }, rows.Select(r => r.playerName.text));
+		Assert.Equal(new[] { "10", "0" }, rows.Select(r => r.score.text));
+		Assert.Equal(1, Pit.Instance.Rank);
+		Assert.Equal("ARENA_TIER_TOP", PitUI.Instance.currentRankedReward.title.text);
+		Assert.True(PitUI.Instance.currentRankedReward.isCurrent);
+	}
+
+	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
+
+	// Boots with the arena event running and a rival of two heroes on the server, opens the arena from its building and closes the
+	// event's details.
+	void OpenArena(Action prepare = null)
+	{
+		Boot(() => Server.World.PitEvent = "first_arena_event");
+		lock (Server.World)
+		{
+			if (prepare != null) prepare();
+			var rival = new PlayerRecord { Id = "rival", Data = (JObject)Record().Data.DeepClone(), Pit = (JObject)Record().Pit.DeepClone() };
+			rival.Data["id"] = "rival";
+			rival.Data["name"] = "Rival";
+			((JArray)rival.Data["archetypes"]).Add(rival.Data["archetypes"][0].DeepClone());
+			Server.World.Players["rival"] = rival;
+		}
+		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp");
+		Until(() => PitEventUI.Instance != null && PitEventUI.Instance.SM.CurrentState == "Active");
+		Assert.Equal("ARENA_EVENT_FIRST", PitEventUI.Instance.eventTitle.text);
+		PitEventUI.Instance.tapToContinueButton.onClick.Invoke();
+		Assert.Equal("Inactive", PitEventUI.Instance.SM.CurrentState);
+	}
+}
