@@ -110,6 +110,7 @@ public static partial class Example
 		BattleSetup(prefabs);
 		MetaContent(prefabs, archetype);
 		ProgressContent();
+		QuestContent();
 		GuildContent();
 		MapContent();
 	}
@@ -126,6 +127,7 @@ public static partial class Example
 		}
 		MetaScreens();
 		ProgressScreens();
+		QuestScreens();
 		DungeonScreens();
 		GuildScreens();
 		VisualScreens();

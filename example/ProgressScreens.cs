@@ -23,21 +23,9 @@ public static partial class Example
 			new FsmState("QuestDetails", T("Back", "QuestList")), new FsmState("ShowRewards", T("Back", "QuestList")),
 			new FsmState("AchievementList", T("Details", "AchievementDetails"), T("ToggleAchievements", "QuestList")),
 			new FsmState("AchievementDetails", T("Back", "AchievementList")) },
-			GlobalTransitions = new[] { T("Refresh", "QuestList"), T("Deactivate", "Inactive") } });
+			GlobalTransitions = new[] { T("Refresh", "QuestList"), T("Deactivate", "Inactive"), T("Quit", "Inactive") } });
 		quests.questButton = Prefab(ContentRoot, "QuestButton", typeof(Button), typeof(QuestButton));
 		quests.achievementButtonPrefab = Prefab(ContentRoot, "AchievementButton", typeof(Button), typeof(AchievementButton));
-		// The evolution tutorial's panel: its intro, then the rewards popup.
-		Build("EvoOnboardingUI", new Fsm { Name = "EvoOnboardingUI", StartState = "Inactive", States = new[] { new FsmState("Inactive",
-			T("Activate", "Onboarding")), new FsmState("Onboarding", T("ShowRewardPopUp", "RewardPopUp")), new FsmState("RewardPopUp") },
-			GlobalTransitions = new[] { T("Deactivate", "Inactive") } }, go =>
-		{
-			var ui = go.GetComponent<EvoOnboardingUI>();
-			ui.evoStep1Prefab = EvoIntro.gameObject;
-			ui.rewardsPreview.AddComponent<RectTransform>();
-			ui.rewardsPreview.AddComponent<RewardCollection>();
-			ui.rewardsPopUpPrefab = Prefab(ContentRoot, "RewardsReceivedUI", typeof(RewardsReceivedUI));
-			ui.evoSteps = new System.Collections.Generic.List<Onboarding.OnboardingStep> { EvoIntro };
-		}, typeof(EvoOnboardingUI));
 	}
 
 	// The world map's buildings: one per front-end location a tap or an intro reaches, each with its lock look's parts, under the map.
@@ -117,6 +105,18 @@ public static partial class Example
 		EvoReward.basicReward.rewardType = Reward.RewardType.Gold;
 		EvoReward.basicReward.baseAmountOffset = 40;
 		EvoReward.quantity = 1;
+		// The evolution tutorial's panel (kept across scenes, so built with the first scene): its intro, then the rewards popup.
+		Build("EvoOnboardingUI", new Fsm { Name = "EvoOnboardingUI", StartState = "Inactive", States = new[] { new FsmState("Inactive",
+			T("Activate", "Onboarding")), new FsmState("Onboarding", T("ShowRewardPopUp", "RewardPopUp")), new FsmState("RewardPopUp") },
+			GlobalTransitions = new[] { T("Deactivate", "Inactive") } }, go =>
+		{
+			var ui = go.GetComponent<EvoOnboardingUI>();
+			ui.evoStep1Prefab = EvoIntro.gameObject;
+			ui.rewardsPreview.AddComponent<RectTransform>();
+			ui.rewardsPreview.AddComponent<RewardCollection>();
+			ui.rewardsPopUpPrefab = Prefab(ContentRoot, "RewardsReceivedUI", typeof(RewardsReceivedUI));
+			ui.evoSteps = new System.Collections.Generic.List<Onboarding.OnboardingStep> { EvoIntro };
+		}, typeof(EvoOnboardingUI));
 		// The reward tiles are UI.
 		foreach (GameObject tile in new[] { Globals.Instance.largeGenericRewardUIPrefab, Globals.Instance.smallGenericRewardUIPrefab, Globals.Instance.smallMaterialRewardUIPrefab })
 			if (!tile.GetComponent<RectTransform>()) tile.AddComponent<RectTransform>();

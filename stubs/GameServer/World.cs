@@ -75,10 +75,10 @@ namespace GameServer
 				case "v1/inbox/markasread":
 					return new Reply(new JObject { ["success"] = true });
 				case "v1/player/heartbeat": return new Reply(new JObject { ["active_guild_members"] = p.GuildId == null ? 0 : Members(p.GuildId).Count() });
-				case "v1/player/get": return new Reply(d);
+				case "v1/player/get": return new Reply(PlayerData(d));
 				case "v1/player/getplayerinfo": return Other(r.Get("id_requested_player"));
 				case "v1/player/stamina": return new Reply(new JObject { ["stamina"] = d["stamina"], ["secondsToMoreStamina"] = d["secondsToMoreStamina"] });
-				case "v1/player/missions": return new Reply(new JObject { ["missions"] = d["missions"], ["secondsToMoreMissions"] = SecondsToMidnight });
+				case "v1/player/missions": return Missions(d);
 				case "v1/player/rategame":
 					if (r.Method == "POST") { d["showRatingPrompt"] = false; d["rateGameStatus"] = r.Get("status"); }
 					return new Reply(new JObject { ["showRatingPrompt"] = d["showRatingPrompt"] });
@@ -300,8 +300,8 @@ namespace GameServer
 				case "set_block_invites": d["blockInvites"] = a["block"]; break;
 				case "complete_onboarding_step":
 					AddOnce(d["completedOnboardingSteps"], a["onboarding_step"]);
-					resp["addedcards"] = new JArray();
 					resp["completeonboardingrewardcontainers"] = a["reward_containers"] ?? new JArray();
+					resp["addedcards"] = NewCards(d, Contents, resp["completeonboardingrewardcontainers"].Select(x => (string)x).ToArray()); // Contents: the cards a step's reward containers give
 					break;
 				case "add_archetype":
 				case "hire_archetype":
@@ -323,7 +323,10 @@ namespace GameServer
 					foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1);
 					break;
 				case "set_dungeon_stars": d["dungeonStars"][(string)a["dungeon"]] = a["stars"]; break;
-				case "complete_dungeon": AddOnce(d["completedDungeons"], a["dungeon"]); break;
+				case "complete_dungeon":
+					AddOnce(d["completedDungeons"], a["dungeon"]);
+					if (d["rateGameStatus"] == null) d["showRatingPrompt"] = true; // a player who won a dungeon and never answered is asked to rate
+					break;
 				case "introduce_location": AddOnce(d["introducedLocations"], a["location"]); break;
 				case "visit_location": AddOnce(d["visitedLocations"], a["location"]); break;
 				case "store_id": AddOnce(d["storedIds"], a["id"]); break;
@@ -348,7 +351,10 @@ namespace GameServer
 					if (mission == null) ((JArray)d["missions"]).Add(mission = new JObject { ["configId"] = a["mission"], ["progress"] = 0 });
 					mission["progress"] = (int)mission["progress"] + (int)(a["progress"] ?? 0);
 					break;
-				case "collect_mission_rewards": ((JArray)d["missions"]).Where(x => (string)x["configId"] == (string)a["mission"]).ToList().ForEach(x => x.Remove()); break;
+				case "collect_mission_rewards":
+					((JArray)d["missions"]).Where(x => (string)x["configId"] == (string)a["mission"]).ToList().ForEach(x => x.Remove());
+					AddOnce(d["collectedMissions"] ?? (d["collectedMissions"] = new JArray()), a["mission"]);
+					break;
 				case "activate_quest": Quest(d, (string)a["quest"]); break;
 				case "see_quest": Quest(d, (string)a["quest"])["Seen"] = true; break;
 				case "add_quest_progress":
@@ -359,16 +365,15 @@ namespace GameServer
 				case "complete_quest":
 					((JObject)d["quests"]).Remove((string)a["quest"] ?? "");
 					AddOnce(d["completedQuests"], a["quest"]);
-					resp["activatedQuests"] = new JArray();
+					Pick(resp, cmd, new JObject { ["activatedQuests"] = new JArray(), ["dailyQuestRewards"] = new JArray(), ["randomRewardIds"] = new JArray() }, (string)a["quest"]); // Rewards["complete_quest"][questId]
+					foreach (var q in resp["activatedQuests"]) Quest(d, (string)q);
 					break;
 				case "start_daily_login": // today's reward is collectable until claimed
 					d["dailyLogin"]["canCollectReward"] = (long)d["dailyLogin"]["loginPreviousReward"] < new DateTimeOffset(DateTime.UtcNow.Date).ToUnixTimeSeconds();
 					resp["can_collect"] = d["dailyLogin"]["canCollectReward"];
 					break;
 				case "daily_quests_start":
-					resp["todayEasyQuests"] = new JArray();
-					resp["todayHardQuests"] = new JArray();
-					resp["secondsToNextDailyQuests"] = SecondsToMidnight;
+					StartDailyQuests(d, resp);
 					break;
 				case "activate_special_offer":
 					resp["timeActivatedSeconds"] = Now;

@@ -1,0 +1,213 @@
+// The start's tutorial and quest content: the tutorial steps as the onboarding manager lists them, two quests in two chapters,
+// the daily quests and missions the server hands out (with the server's tables of them), and the screens they show on: the
+// quest screen's objective rows and chapter popups, the daily quest board, the missions window and their side buttons.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HutongGames.PlayMaker;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static partial class Example
+{
+	/// <summary>The tutorial's first step: a welcome message at the first front end of a session; its OK gives 50 gold and
+	/// unlocks the evolution tutorial (EvoIntro), and the daily login calendar waits on it.</summary>
+	public static Onboarding.OnboardingModal Welcome;
+	/// <summary>The quests, in order: set your name (chapter 1), then unlock the first hero's ability (chapter 2, whose intro is a conversation).</summary>
+	public static Quest NameQuest, AbilityQuest;
+	/// <summary>The front end's button to the missions window.</summary>
+	public static Button MissionsButton;
+	public static Chapter[] Chapters;
+	/// <summary>Today's daily quest pool (the server picks from it) and the missions it hands out.</summary>
+	public static Quest[] Dailies;
+	public static Mission[] Missions;
+
+	// Added to the first scene (after ProgressContent): the tutorial's steps, the quests, daily quests and missions, and the server's tables of them.
+	static void QuestContent()
+	{
+		var tutorial = Onboarding.OnboardingManager.Instance;
+		Welcome = SetConfigId(Content<Onboarding.OnboardingModal>("Welcome"), "welcome");
+		Welcome.ActivateEvent = "SessionStart";
+		Machine(Welcome.gameObject, new Fsm { Name = "Welcome", StartState = "Inactive", States = new[] { new FsmState("Inactive",
+			T("Activate", "Active")), new FsmState("Active", T("OK", "Finished"), T("Deactivate", "Finished")), new FsmState("Finished") } });
+		Welcome.Messages.Add(new Onboarding.OnboardingStep.OnboardingMessage { UIPrefab = Part<OnboardingMessageUI>(ContentRoot, "WelcomeMessage"),
+			BodyText = "ONBOARDING_WELCOME", OkButton = true, ExtraUIElements = new List<GameObject>() });
+		Amount(Welcome.gameObject, Reward.RewardType.Gold, 50);
+		Welcome.FollowOnSteps.Add(EvoIntro);
+		tutorial.steps = new List<Onboarding.OnboardingStep> { Welcome, FameModal };
+		tutorial.unlockedSteps = new List<Onboarding.OnboardingStep> { EvoIntro };
+		DailyLogin.Instance.onboardingStepRequirement = Welcome;
+
+		// The quests: one regular quest at a time; each of the two chapters is one quest long.
+		QuestManager quests = QuestManager.Instance;
+		quests.maxQuestsOfCategory = new int[(int)Quest.ECategory.Num];
+		quests.maxQuestsOfCategory[(int)Quest.ECategory.Explore] = 1;
+		NameQuest = NewQuest("name_yourself", "QS_NAME_YOURSELF", Quest.ECategory.Explore);
+		Content<ObjectiveSetPlayerName>(NameQuest.gameObject).quantity = 1;
+		Amount(NameQuest.gameObject, Reward.RewardType.Fame, 100);
+		Amount(NameQuest.gameObject, Reward.RewardType.Gold, 30);
+		AbilityQuest = NewQuest("unlock_ability", "QS_UNLOCK_ABILITY", Quest.ECategory.Explore);
+		AbilityQuest.prerequisiteQuests.Add(NameQuest);
+		AbilityQuest.archetype = ArchetypeManager.Instance.initialArchetype;
+		Content<ObjectiveUnlockAbility>(AbilityQuest.gameObject).quantity = 1;
+		Amount(AbilityQuest.gameObject, Reward.RewardType.Fame, 100);
+		quests.quests.AddRange(new[] { NameQuest, AbilityQuest });
+		Chapters = new[] { NewChapter(0, "CHAPTER_1"), NewChapter(1, "CHAPTER_2") };
+		Amount(Chapters[0].gameObject, Reward.RewardType.Gold, 100);
+		Chapters[1].conversationItems.Add(new ConversationUI.Item { Type = ConversationUI.Item.EType.Dialogue, BodyText = "CHAPTER_2_INTRO", Side = ConversationUI.ESide.Left });
+		quests.chapters.AddRange(Chapters);
+
+		// Daily quests, open from fame level 1: two easy ones a day, each paying its subcategory's container.
+		DailyQuests daily = DailyQuests.Instance;
+		daily.dailyQuestsActive = true;
+		daily.fameLevelRequired = 1;
+		daily.numDailyEasyQuests = 2;
+		Dailies = new[] { NewQuest("daily_win_dungeon", "QS_DAILY_WIN", Quest.ECategory.DailyQuestEasy), NewQuest("daily_have_gold", "QS_DAILY_GOLD", Quest.ECategory.DailyQuestEasy) };
+		var win = Content<ObjectiveCompleteDungeon>(Dailies[0].gameObject);
+		win.quantity = 1;
+		Content<ObjectiveHaveGold>(Dailies[1].gameObject).quantity = 1000;
+		Dailies[0].questSubcategory = Quest.ESubcategory.CompleteDungeons;
+		Dailies[1].questSubcategory = Quest.ESubcategory.UseGoldHouse;
+		daily.easyQuests.AddRange(Dailies);
+		daily.dailyQuestRewards = Enumerable.Range(0, (int)Quest.ECategory.Num).Select(i => new DailyQuests.DailyQuestRewards()).ToList();
+		foreach (Quest q in Dailies)
+		{
+			RewardContainer pay = SetConfigId(Content<RewardContainer>(q.name + "_reward"), q.Id + "_reward");
+			pay.basicReward = Amount(pay.gameObject, Reward.RewardType.Gold, 40);
+			pay.quantity = 1;
+			daily.dailyQuestRewards[(int)q.questSubcategory].rewards.Add(pay);
+		}
+
+		// Missions: two at a time, as the server hands them out.
+		MissionManager missions = MissionManager.Instance;
+		missions.maxActiveMissions = 2;
+		Missions = new[] { NewMission("collect_gold", Mission.Type.CollectGold, 100, 25), NewMission("deal_damage", Mission.Type.DealDamage, 50, 25) };
+		missions.missions.AddRange(Missions);
+
+		// The server's tables of this content (when it runs in this process).
+		GameServer.World world = GameServer.Server.World;
+		if (world == null) return;
+		lock (world)
+		{
+			world.DailyQuests = new JObject { ["easy"] = new JArray(Dailies.Select(q => q.Id)), ["hard"] = new JArray(), ["easyPerDay"] = daily.numDailyEasyQuests, ["hardPerDay"] = 0 };
+			var paid = (JObject)(world.Rewards["complete_quest"] ?? (world.Rewards["complete_quest"] = new JObject()));
+			foreach (Quest q in Dailies) paid[q.Id] = new JObject { ["dailyQuestRewards"] = new JArray(q.Id + "_reward") };
+			world.MissionIds = new JArray(Missions.Select(m => m.Id));
+			world.MissionsPerPlayer = missions.maxActiveMissions;
+		}
+	}
+
+	static Quest NewQuest(string id, string name, Quest.ECategory category)
+	{
+		Quest q = SetConfigId(Content<Quest>(id), id);
+		q.questName = name;
+		q.questCategory = category;
+		return q;
+	}
+
+	static Chapter NewChapter(int index, string name)
+	{
+		Chapter c = SetConfigId(Content<Chapter>(name), name.ToLowerInvariant());
+		c.index = index;
+		c.quests = 1;
+		c.chapterName = name;
+		return c;
+	}
+
+	static Mission NewMission(string id, Mission.Type type, int quantity, int gold)
+	{
+		Mission m = SetConfigId(Content<Mission>(id), id);
+		m.missionName = id;
+		m.missionType = type;
+		m.quantity = quantity;
+		Amount(m.gameObject, Reward.RewardType.Gold, gold);
+		return m;
+	}
+
+	/// <summary>A reward of that amount of a type on a piece of content.</summary>
+	static Reward Amount(GameObject go, Reward.RewardType type, int amount)
+	{
+		Reward r = Content<Reward>(go);
+		r.rewardType = type;
+		r.baseAmountOffset = amount;
+		return r;
+	}
+
+	// Added to the frontend scene (after ProgressScreens): the parts of the quest screen, the daily quest board, the missions
+	// window, the side buttons that open the last two, and the conversation a chapter's intro shows.
+	static void QuestScreens()
+	{
+		QuestUI quests = QuestUI.Instance;
+		quests.backButton.onClick.AddListener(() => quests.SM.SendEvent(quests.SM.CurrentState == "QuestList" ? "Deactivate" : "Back"));
+		quests.rewardsReceivedUI.tapToContinue.onClick.AddListener(() => quests.SM.SendEvent("Back"));
+		GameObject objective = Prefab(ContentRoot, "ObjectiveButton", typeof(RectTransform), typeof(Button), typeof(ObjectiveButton));
+		quests.objectiveButton = objective;
+		RewardsReceivedUI chapterRewards = Prefab(ContentRoot, "ChapterRewardsUI", typeof(RectTransform), typeof(RewardsReceivedUI)).GetComponent<RewardsReceivedUI>();
+		RewardParts(chapterRewards.ownRewardCollection);
+		quests.chapterRewardsPrefab = chapterRewards.gameObject;
+		Onboarding.OnboardingManager.Instance.ConversationUIPrefab = ConversationPrefab();
+
+		// The daily quest board: its rows, the selected row's rewards, and the rewards popup of a collected quest.
+		DailyQuestsUI board = DailyQuestsUI.Instance;
+		Machine(board.gameObject, new Fsm { Name = "DailyQuestsUI", StartState = "Inactive", States = new[] { new FsmState("Inactive", T("Activate", "Active")),
+			new FsmState("Active", T("ShowRewards", "ShowRewards"), T("Back", "Inactive")), new FsmState("ShowRewards", T("Back", "Active")) },
+			GlobalTransitions = new[] { T("Deactivate", "Inactive") } });
+		board.questButtonPrefab = Prefab(ContentRoot, "DailyQuestButton", typeof(RectTransform), typeof(DailyQuestButton));
+		board.rewardsReceived.tapToContinue.onClick.AddListener(() => board.SM.SendEvent("Back"));
+		board.rewardsLayout.gameObject.AddComponent<RectTransform>();
+
+		// The missions window on the front end's missions machine, opened by the missions side button.
+		FrontEnd frontEnd = FrontEnd.Instance;
+		MissionsUI window = frontEnd.missions.gameObject.AddComponent<MissionsUI>();
+		Blank(window, 0);
+		window.missionContent = Prefab(ContentRoot, "MissionButton", typeof(RectTransform), typeof(MissionButton));
+		window.noMissions.AddComponent<TMPro.TextMeshProUGUI>();
+		// The missions side button opens the quest screen (its badge is the quests' reward alert, and the quest tutorial pulses it
+		// until the quest screen opens); the missions window has a button of its own on the front end.
+		frontEnd.missionsSideButton.AddComponent<Button>().onClick.AddListener(() => quests.SM.SendEvent("Activate"));
+		MissionsButton = Child(frontEnd.FrontEndCanvas.gameObject, "MissionsButton").AddComponent<Button>();
+		MissionsButton.onClick.AddListener(() => frontEnd.missions.SendEvent("Activate"));
+		frontEnd.dailyQuestsSideButton.AddComponent<Button>(); // FrontEnd wires its tap to the board
+	}
+
+	// The conversation a chapter intro shows: a speaker on each side (portrait, name, banner, speech bubble) and a next button.
+	static GameObject ConversationPrefab()
+	{
+		GameObject root = Child(ContentRoot, "ConversationUI");
+		root.AddComponent<RectTransform>();
+		var actors = new List<ConversationUI.Actor>();
+		foreach (string side in new[] { "Left", "Right" })
+		{
+			GameObject container = Child(root, side);
+			GameObject character = Child(container, "Character");
+			character.AddComponent<RectTransform>();
+			character.AddComponent<HorizontalLayoutGroup>();
+			character.AddComponent<UIShowHide>();
+			GameObject bubble = Child(container, "Bubble");
+			bubble.AddComponent<RectTransform>();
+			var actor = new ConversationUI.Actor { Container = container.AddComponent<RectTransform>(), NarratorIcon = Child(character, "Icon").AddComponent<Image>(),
+				Bubble = bubble.AddComponent<UIShowHide>(), NarratorName = Child(container, "Name").AddComponent<TMPro.TextMeshProUGUI>(),
+				NarratorBanner = Child(container, "Banner").AddComponent<Image>(), MessageBody = Child(bubble, "Body").AddComponent<TMPro.TextMeshProUGUI>() };
+			Child(bubble, "Image").AddComponent<Image>();
+			actor.NarratorIcon.gameObject.AddComponent<UIDesaturate>();
+			actors.Add(actor);
+		}
+		GameObject next = Child(root, "Next");
+		next.AddComponent<RectTransform>();
+		next.AddComponent<UIShowHide>();
+		next.AddComponent<Button>();
+		ConversationUI ui = root.AddComponent<ConversationUI>();
+		ui.ActorUI = actors.ToArray();
+		ui.NextButton = next;
+		var tutorial = Onboarding.OnboardingManager.Instance;
+		int narrators = tutorial.NarratorName.Length;
+		ui.NarratorName = tutorial.NarratorName;
+		ui.NarratorTextColor = tutorial.NarratorTextColor;
+		ui.NarratorIconSmall = ui.NarratorIcon = ui.NarratorBanner = new Sprite[narrators];
+		ui.NarratorBubbleTint = ui.NarratorBodyTextColor = Enumerable.Repeat(Color.white, narrators).ToArray();
+		ui.CharacterHorizontalOffset = new int[narrators];
+		return root;
+	}
+}

@@ -1,0 +1,54 @@
+// Stands in for the game's server: the quest, daily quest, mission and tutorial tables of its config, and how it hands them to a player.
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServer
+{
+	public partial class World
+	{
+		/// <summary>The daily quest pools of the server's config and how many of each a day: { "easy": [questId, ...], "hard": [...],
+		/// "easyPerDay": n, "hardPerDay": n }; a day's set is taken in turn from each pool, starting one further each day.</summary>
+		public JObject DailyQuests = new JObject { ["easy"] = new JArray(), ["hard"] = new JArray(), ["easyPerDay"] = 0, ["hardPerDay"] = 0 };
+		/// <summary>The missions of the server's config (mission config ids), handed out in this order, at most MissionsPerPlayer at a time,
+		/// a collected one not again that day.</summary>
+		public JArray MissionIds = new JArray();
+		public int MissionsPerPlayer;
+
+		static long Today { get { return (long)(DateTime.UtcNow.Date - DateTime.UnixEpoch).TotalDays; } }
+
+		static JArray TodaysPick(JArray pool, int count)
+		{
+			return new JArray(Enumerable.Range(0, Math.Min(count, pool.Count)).Select(i => pool[(int)((Today + i) % pool.Count)].DeepClone()));
+		}
+
+		/// <summary>daily_quests_start: today's set from the pools, kept with the day it was picked (v1/player/get sends it back).</summary>
+		void StartDailyQuests(JObject d, JObject resp)
+		{
+			d["todayEasyQuests"] = TodaysPick((JArray)DailyQuests["easy"], (int)DailyQuests["easyPerDay"]);
+			d["todayHardQuests"] = TodaysPick((JArray)DailyQuests["hard"], (int)DailyQuests["hardPerDay"]);
+			d["dailyQuestsDay"] = Today;
+			foreach (var q in d["todayEasyQuests"]) Quest(d, (string)q);
+			resp["todayEasyQuests"] = d["todayEasyQuests"].DeepClone();
+			resp["todayHardQuests"] = d["todayHardQuests"].DeepClone();
+			resp["secondsToNextDailyQuests"] = SecondsToMidnight;
+		}
+
+		/// <summary>v1/player/get: the countdown to the next daily set (none left once the day of the kept set is over).</summary>
+		JObject PlayerData(JObject d)
+		{
+			d["secondsToNextDailyQuests"] = d["dailyQuestsDay"] != null && (long)d["dailyQuestsDay"] == Today ? SecondsToMidnight : 0;
+			return d;
+		}
+
+		/// <summary>v1/player/missions: the player's missions, topped up from MissionIds (leaving out those it has or collected today).</summary>
+		Reply Missions(JObject d)
+		{
+			if (d["missionsDay"] == null || (long)d["missionsDay"] != Today) { d["missionsDay"] = Today; d["collectedMissions"] = new JArray(); }
+			var missions = (JArray)d["missions"];
+			foreach (var id in MissionIds.Where(i => !missions.Any(m => (string)m["configId"] == (string)i) && !d["collectedMissions"].Any(c => (string)c == (string)i)).ToList())
+				if (missions.Count < MissionsPerPlayer) missions.Add(new JObject { ["configId"] = id, ["progress"] = 0 });
+			return new Reply(new JObject { ["missions"] = missions, ["secondsToMoreMissions"] = SecondsToMidnight });
+		}
+	}
+}
