@@ -64,12 +64,11 @@ public static partial class Example
 		daily.dailyQuestsActive = true;
 		daily.fameLevelRequired = 1;
 		daily.numDailyEasyQuests = 2;
-		Dailies = new[] { NewQuest("daily_win_dungeon", "QS_DAILY_WIN", Quest.ECategory.DailyQuestEasy), NewQuest("daily_have_gold", "QS_DAILY_GOLD", Quest.ECategory.DailyQuestEasy) };
-		var win = Content<ObjectiveCompleteDungeon>(Dailies[0].gameObject);
-		win.quantity = 1;
-		Content<ObjectiveHaveGold>(Dailies[1].gameObject).quantity = 1000;
+		Dailies = new[] { NewQuest("daily_win_dungeon", "QS_DAILY_WIN", Quest.ECategory.DailyQuestEasy), NewQuest("daily_unlock_ability", "QS_DAILY_ABILITY", Quest.ECategory.DailyQuestEasy) };
+		Content<ObjectiveCompleteDungeon>(Dailies[0].gameObject).quantity = 1;
+		Content<ObjectiveUnlockAbility>(Dailies[1].gameObject).quantity = 1;
 		Dailies[0].questSubcategory = Quest.ESubcategory.CompleteDungeons;
-		Dailies[1].questSubcategory = Quest.ESubcategory.UseGoldHouse;
+		Dailies[1].questSubcategory = Quest.ESubcategory.LevelUpCards;
 		daily.easyQuests.AddRange(Dailies);
 		daily.dailyQuestRewards = Enumerable.Range(0, (int)Quest.ECategory.Num).Select(i => new DailyQuests.DailyQuestRewards()).ToList();
 		foreach (Quest q in Dailies)
@@ -157,9 +156,17 @@ public static partial class Example
 		board.questButtonPrefab = Prefab(ContentRoot, "DailyQuestButton", typeof(RectTransform), typeof(DailyQuestButton));
 		board.rewardsReceived.tapToContinue.onClick.AddListener(() => board.SM.SendEvent("Back"));
 		board.rewardsLayout.gameObject.AddComponent<RectTransform>();
+		// The rewards screens of a collected quest (the quest screen's and the board's), with their reward rows.
+		foreach (QuestRewardsReceivedUI received in new[] { quests.rewardsReceivedUI, board.rewardsReceived })
+		{
+			received.enabled = true;
+			RewardParts(received.rewardCollection);
+		}
 
 		// The missions window on the front end's missions machine, opened by the missions side button.
 		FrontEnd frontEnd = FrontEnd.Instance;
+		Machine(frontEnd.missions.gameObject, new Fsm { Name = "Missions", StartState = "Inactive", States = new[] { new FsmState("Inactive", T("Activate", "Active")),
+			new FsmState("Active", T("Reload", "Active")) }, GlobalTransitions = new[] { T("Deactivate", "Inactive") } });
 		MissionsUI window = frontEnd.missions.gameObject.AddComponent<MissionsUI>();
 		Blank(window, 0);
 		window.missionContent = Prefab(ContentRoot, "MissionButton", typeof(RectTransform), typeof(MissionButton));
@@ -170,6 +177,7 @@ public static partial class Example
 		MissionsButton = Child(frontEnd.FrontEndCanvas.gameObject, "MissionsButton").AddComponent<Button>();
 		MissionsButton.onClick.AddListener(() => frontEnd.missions.SendEvent("Activate"));
 		frontEnd.dailyQuestsSideButton.AddComponent<Button>(); // FrontEnd wires its tap to the board
+		TavernUI.Instance.backButton.onClick.AddListener(() => TavernUI.Instance.SM.SendEvent("Back"));
 	}
 
 	// The conversation a chapter intro shows: a speaker on each side (portrait, name, banner, speech bubble) and a next button.
@@ -201,13 +209,12 @@ public static partial class Example
 		ConversationUI ui = root.AddComponent<ConversationUI>();
 		ui.ActorUI = actors.ToArray();
 		ui.NextButton = next;
+		// Its speakers' look comes from the tutorial's narrators.
 		var tutorial = Onboarding.OnboardingManager.Instance;
 		int narrators = tutorial.NarratorName.Length;
-		ui.NarratorName = tutorial.NarratorName;
-		ui.NarratorTextColor = tutorial.NarratorTextColor;
-		ui.NarratorIconSmall = ui.NarratorIcon = ui.NarratorBanner = new Sprite[narrators];
-		ui.NarratorBubbleTint = ui.NarratorBodyTextColor = Enumerable.Repeat(Color.white, narrators).ToArray();
-		ui.CharacterHorizontalOffset = new int[narrators];
+		tutorial.NarratorIcon = new Sprite[narrators];
+		tutorial.NarratorBubbleTint = tutorial.NarratorBodyTextColor = Enumerable.Repeat(Color.white, narrators).ToArray();
+		tutorial.CharacterHorizontalOffset = new int[narrators];
 		return root;
 	}
 }

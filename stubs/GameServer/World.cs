@@ -322,11 +322,11 @@ namespace GameServer
 				case "give_rewards": // the reward ids' contents are in the client's config; only the wildcards of a special offer are plain
 					foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1);
 					break;
-				case "set_dungeon_stars": d["dungeonStars"][(string)a["dungeon"]] = a["stars"]; break;
-				case "complete_dungeon":
-					AddOnce(d["completedDungeons"], a["dungeon"]);
+				case "set_dungeon_stars":
+					d["dungeonStars"][(string)a["dungeon"]] = a["stars"];
 					if (d["rateGameStatus"] == null) d["showRatingPrompt"] = true; // a player who won a dungeon and never answered is asked to rate
 					break;
+				case "complete_dungeon": AddOnce(d["completedDungeons"], a["dungeon"]); break;
 				case "introduce_location": AddOnce(d["introducedLocations"], a["location"]); break;
 				case "visit_location": AddOnce(d["visitedLocations"], a["location"]); break;
 				case "store_id": AddOnce(d["storedIds"], a["id"]); break;

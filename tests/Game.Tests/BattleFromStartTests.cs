@@ -44,7 +44,7 @@ public class BattleFromStartTests : IDisposable
 	// Runs the fight until the dungeon's flow leaves the room: the intro's animation event starts the round; the hero plays the
 	// first card of its hand on the foe whenever its turn comes (as a drop on the foe's HUD sends it); a death clip's event
 	// starts the winners' celebration.
-	static void Fight(Combatant hero, Combatant foe)
+	internal static void Fight(Combatant hero, Combatant foe)
 	{
 		bool introPlayed = false;
 		var dying = new HashSet<Performer>();
@@ -69,7 +69,7 @@ public class BattleFromStartTests : IDisposable
 	}
 
 	// The results screen's OK, tapped until it closes and the front end is back.
-	static void CloseResults()
+	internal static void CloseResults()
 	{
 		DungeonCompletionUI results = Game.Instance.completionUI;
 		Until(() => results && results.gameObject.activeSelf);

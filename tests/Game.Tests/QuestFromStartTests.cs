@@ -53,6 +53,40 @@ public class QuestFromStartTests : IDisposable
 		return FrontEnd.Instance.OnboardingUILayer.GetComponentsInChildren<OnboardingMessageUI>().FirstOrDefault(m => m.MessageBody.text == body);
 	}
 
+	// The welcome's OK (50 gold).
+	static void Welcome()
+	{
+		Until(() => Message("ONBOARDING_WELCOME") != null);
+		Message("ONBOARDING_WELCOME").OkButton.onClick.Invoke();
+	}
+
+	// The tavern's unlock of the first hero's ability (150 gold), from its upgrade screen.
+	static void UnlockAbility()
+	{
+		TavernUI.Instance.OpenUpgradeScreen(Player.Archetypes[0]);
+		Until(() => TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>() != null);
+		Example.Run(3); // its tile wires its button when it starts
+		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
+		Until(() => Player.Archetypes[0].Abilities[0].Level == 0);
+		TavernUI.Instance.backButton.onClick.Invoke();
+	}
+
+	// The first dungeon entered from its map pin and won, back to the front end.
+	static void WinFirstDungeon()
+	{
+		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		Example.Run(2);
+		FrontEnd.Instance.dungeonsUI.Battle();
+		FrontEnd.Instance.dungeonsUI.Battle();
+		Until(() => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room" && Game.Instance != null);
+		BattleFromStartTests.Fight(Game.Instance.Combatants.Single(c => c.Faction == 0), Game.Instance.Combatants.Single(c => c.Faction == 1));
+		Assert.True(DungeonFlow.Instance.Success);
+		Sent("set_dungeon_stars"); // while the results screen is read
+		BattleFromStartTests.CloseResults();
+		Until(() => FrontEnd.Instance && WorldMap.Instance);
+		Example.Run(10);
+	}
+
 	// The tutorial: a new player's front end shows the welcome; its OK gives 50 gold, completes the step on the server and
 	// unlocks the evolution tutorial, whose panel opens at the map of the next start and gives its 40 gold.
 	[Fact]
@@ -117,5 +151,96 @@ public class QuestFromStartTests : IDisposable
 		Assert.True(objective.goButton.activeSelf);
 		objective.GetComponent<Button>().onClick.Invoke();
 		Until(() => PlayerProfileUI.Instance.GetComponent<StateMachine>().CurrentState == "Active");
+	}
+
+	// Daily quests, open from fame level 1 (the first quest's fame): the server picks today's two from its table, the board
+	// (its side button) shows them; unlocking the hero's ability in the tavern finishes one, whose collect gives the container
+	// the server names for it.
+	[Fact]
+	public void ADailyQuestIsFinishedByPlayAndCollected()
+	{
+		Boot(prefs);
+		Welcome();
+		CollectNameQuest();
+		Until(() => DailyQuests.Instance.todayEasyQuests.Count == 2);
+		Assert.Equal(ServerList("todayEasyQuests").Select(x => (string)x), DailyQuests.Instance.todayEasyQuests);
+		Quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
+		Quests.backButton.onClick.Invoke();
+		UnlockAbility();
+		FrontEnd.Instance.dailyQuestsSideButton.GetComponent<Button>().onClick.Invoke();
+		DailyQuestsUI board = DailyQuestsUI.Instance;
+		Until(() => board.SM.CurrentState == "Active" && board.easyQuestsList.GetComponentsInChildren<DailyQuestButton>().Length == 2);
+		var done = board.easyQuestsList.GetComponentsInChildren<DailyQuestButton>().Single(b => b.Quest.Id == "daily_unlock_ability");
+		Assert.True(done.Quest.Complete);
+		int gold = Player.Gold;
+		done.collectButton.onClick.Invoke();
+		Until(() => board.SM.CurrentState == "ShowRewards");
+		Assert.Equal(gold + 40, Player.Gold);
+		Assert.Contains("daily_unlock_ability", ServerList("completedQuests").Select(x => (string)x));
+	}
+
+	// Missions: the server hands a new player two; the missions window lists them; the gold of the first quest and its
+	// chapter (130) finishes "collect 100 gold", whose row's collect gives 25 gold and ends it on the server.
+	[Fact]
+	public void AMissionProgressesFromPlayAndIsCollectedFromItsRow()
+	{
+		Boot(prefs);
+		Example.MissionsButton.onClick.Invoke();
+		MissionsUI window = FrontEnd.Instance.missions.GetComponent<MissionsUI>();
+		Until(() => window.list.GetComponentsInChildren<MissionButton>().Length == 2);
+		Assert.Equal(new[] { "collect_gold", "deal_damage" }, ServerList("missions").Select(m => (string)m["configId"]));
+		window.closeButton.onClick.Invoke();
+		CollectNameQuest();
+		Until(() => MissionManager.Instance.ActiveMissions.Single(m => m.Id == "collect_gold").Complete);
+		Until(() => (int)ServerList("missions").Single(m => (string)m["configId"] == "collect_gold")["progress"] == 100);
+		Quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
+		Quests.backButton.onClick.Invoke();
+		Example.MissionsButton.onClick.Invoke();
+		Until(() => window.list.GetComponentsInChildren<MissionButton>().Any(b => b.collectButton.gameObject.activeSelf));
+		int gold = Player.Gold;
+		window.list.GetComponentsInChildren<MissionButton>().Single(b => b.collectButton.gameObject.activeSelf).collectButton.onClick.Invoke();
+		Assert.Equal("collect_gold", (string)Sent("collect_mission_rewards")["mission"]);
+		Until(() => Player.Gold == gold + 25);
+		Assert.Equal(new[] { "deal_damage" }, ServerList("missions").Select(m => (string)m["configId"]));
+	}
+
+	// Fame: the first quest's 100 fame is level 1, which the fame introduction takes (its OK ends it on the server); the
+	// second quest (unlock the hero's ability) brings level 2, whose level-up popup shows.
+	[Fact]
+	public void FameLevelsUpToItsIntroductionThenItsPopup()
+	{
+		Boot(prefs);
+		Welcome();
+		CollectNameQuest();
+		Assert.Equal(1, Player.FameLevel);
+		Until(() => Message("ONBOARDING_FAME_INTRO") != null);
+		Message("ONBOARDING_FAME_INTRO").OkButton.onClick.Invoke();
+		Assert.Equal(Example.FameModal.Id, (string)Sent("complete_onboarding_step")["onboarding_step"]);
+		Quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
+		Quests.backButton.onClick.Invoke();
+		UnlockAbility();
+		Until(() => Quests.SM.CurrentState == "QuestList" && Quests.questList.GetComponentsInChildren<QuestButton>().Any(b => b.Quest.Id == "unlock_ability"));
+		Quests.questList.GetComponentsInChildren<QuestButton>().Single(b => b.Quest.Id == "unlock_ability").button.onClick.Invoke();
+		Assert.Equal(2, Player.FameLevel);
+		Until(() => ProgressEvents.Instance.CurrentEventUI != null);
+		Assert.Equal(ProgressEvents.EventType.FameLevel, ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventUI>().ProgressEvent.type);
+	}
+
+	// The rating prompt: once a dungeon is won the server asks for a rating (its rule), and the next ability unlocked in the
+	// tavern brings the prompt up on the front end.
+	[Fact]
+	public void TheRatingPromptComesAfterAWonDungeon()
+	{
+		Boot(prefs);
+		Welcome();
+		CollectNameQuest();
+		Quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
+		Quests.backButton.onClick.Invoke();
+		Assert.False(Player.ShowRatingPrompt);
+		WinFirstDungeon();
+		Until(() => Player.ShowRatingPrompt);
+		UnlockAbility();
+		Until(() => RatingPrompt.Instance != null);
+		Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, RatingPrompt.Instance.transform.parent);
 	}
 }
