@@ -52,7 +52,7 @@ public static partial class Example
 		AbilityQuest.prerequisiteQuests.Add(NameQuest);
 		AbilityQuest.archetype = ArchetypeManager.Instance.initialArchetype;
 		Content<ObjectiveUnlockAbility>(AbilityQuest.gameObject).quantity = 1;
-		Amount(AbilityQuest.gameObject, Reward.RewardType.Fame, 100);
+		Amount(AbilityQuest.gameObject, Reward.RewardType.Fame, 200);
 		quests.quests.AddRange(new[] { NameQuest, AbilityQuest });
 		Chapters = new[] { NewChapter(0, "CHAPTER_1"), NewChapter(1, "CHAPTER_2") };
 		Amount(Chapters[0].gameObject, Reward.RewardType.Gold, 100);
@@ -95,6 +95,9 @@ public static partial class Example
 			foreach (Quest q in Dailies) paid[q.Id] = new JObject { ["dailyQuestRewards"] = new JArray(q.Id + "_reward") };
 			world.MissionIds = new JArray(Missions.Select(m => m.Id));
 			world.MissionsPerPlayer = missions.maxActiveMissions;
+			// The first hero's ability (the ability quests' object) costs the server what its tavern tile charges.
+			ArchetypeAbility ability = ArchetypeManager.Instance.initialArchetype.abilities[0];
+			world.Costs["unlock_ability"] = new JObject { [ability.Id] = new JObject { ["gold_cost"] = ability.unlockGoldCost } };
 		}
 	}
 

@@ -210,6 +210,7 @@ public class QuestFromStartTests : IDisposable
 	public void FameLevelsUpToItsIntroductionThenItsPopup()
 	{
 		Boot(prefs);
+		DismissPopups(); // the map's introductions of its buildings
 		Welcome();
 		CollectNameQuest();
 		Assert.Equal(1, Player.FameLevel);
