@@ -32,8 +32,10 @@ public static partial class Example
 		Welcome.ActivateEvent = "SessionStart";
 		Machine(Welcome.gameObject, new Fsm { Name = "Welcome", StartState = "Inactive", States = new[] { new FsmState("Inactive",
 			T("Activate", "Active")), new FsmState("Active", T("OK", "Finished"), T("Deactivate", "Finished")), new FsmState("Finished") } });
-		Welcome.Messages.Add(new Onboarding.OnboardingStep.OnboardingMessage { UIPrefab = Part<OnboardingMessageUI>(ContentRoot, "WelcomeMessage"),
-			BodyText = "ONBOARDING_WELCOME", OkButton = true, ExtraUIElements = new List<GameObject>() });
+		OnboardingMessageUI welcome = Part<OnboardingMessageUI>(ContentRoot, "WelcomeMessage");
+		welcome.TapAnywhere.SetActive(false); // a message closed by its OK button
+		Welcome.Messages.Add(new Onboarding.OnboardingStep.OnboardingMessage { UIPrefab = welcome, BodyText = "ONBOARDING_WELCOME", OkButton = true,
+			ExtraUIElements = new List<GameObject>() });
 		Amount(Welcome.gameObject, Reward.RewardType.Gold, 50);
 		Welcome.FollowOnSteps.Add(EvoIntro);
 		tutorial.steps = new List<Onboarding.OnboardingStep> { Welcome, FameModal };

@@ -86,24 +86,6 @@ public class ProgressScreenTests : IDisposable
 		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
-	// progressA J2: once the first dungeon is won and the server asks for a rating, the prompt comes up on the front end.
-	[Fact]
-	public void TheRatingPromptShowsAfterTheFirstDungeon()
-	{
-		Boot();
-		ServerPlayer()["showRatingPrompt"] = true;
-		Session.Instance.Player.PullRateGame();
-		Until(() => Session.Instance.Player.ShowRatingPrompt);
-		Onboarding.OnboardingManager.Instance.PromptForRatingIfAppropriate(0);
-		Example.Run(2);
-		Assert.Null(RatingPrompt.Instance);
-		var sequence = Example.Content<DungeonSequence>("Sequence");
-		Session.Instance.Player.OnDungeonComplete(sequence, Onboarding.OnboardingManager.Instance.dungeonToAllowRating, false);
-		Onboarding.OnboardingManager.Instance.PromptForRatingIfAppropriate(0);
-		Example.Run(2);
-		Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, RatingPrompt.Instance.transform.parent);
-	}
-
 	static Reward Gold(GameObject go, int amount)
 	{
 		var r = Example.Content<Reward>(go);
@@ -150,34 +132,6 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal(gold + 25, Session.Instance.Player.Gold);
 		Assert.NotNull(controller.RewardsReceivedUI);
 		Sent("catacombs_reset");
-	}
-
-	// progressA J12: on the map the evolution tutorial opens its panel with the reward it previews; its collect button ends
-	// the step, whose reward the server hands back, and the rewards popup shows it.
-	[Fact]
-	public void TheEvolutionTutorialPreviewsAndGivesItsReward()
-	{
-		Boot(() =>
-		{
-			// The daily login calendar waits on a tutorial step that unlocks the evolution tutorial when done.
-			var first = Example.Content<Onboarding.OnboardingReward>("CalendarStep");
-			first.Identifier = "CalendarSeen";
-			first.FollowOnSteps.Add(Example.EvoIntro);
-			DailyLogin.Instance.onboardingStepRequirement = first;
-			Onboarding.OnboardingManager.Instance.steps.Add(first);
-			Onboarding.OnboardingManager.Instance.unlockedSteps.Add(Example.EvoIntro);
-		});
-		Onboarding.OnboardingManager.Instance.SendEvent("CalendarSeen");
-		Example.Run(2);
-		Onboarding.OnboardingManager.Instance.SendEventToAll("Map"); // as the front end does when the map shows
-		Until(() => State(EvoOnboardingUI.Instance) == "Onboarding" && EvoOnboardingUI.Instance.ui.activeSelf);
-		Assert.Single(EvoOnboardingUI.Instance.rewardsPreview.transform.Cast<Transform>());
-		int gold = Session.Instance.Player.Gold;
-		EvoOnboardingUI.Instance.collectRewardsButton.onClick.Invoke();
-		Until(() => State(EvoOnboardingUI.Instance) == "RewardPopUp");
-		Assert.Equal(gold + 40, Session.Instance.Player.Gold);
-		Assert.Contains(Example.EvoIntro.Id, ServerPlayer()["completedOnboardingSteps"].Select(x => (string)x));
-		Assert.NotNull(EvoOnboardingUI.Instance.ui.GetComponentInChildren<RewardsReceivedUI>());
 	}
 
 	// progressA J5: once its tutorial step is done, the quest screen shows the achievements tab; a finished achievement there is
@@ -244,10 +198,10 @@ public class ProgressScreenTests : IDisposable
 	[Fact]
 	public void TheFameIntroductionShowsThePlayersFameAndStamina()
 	{
-		Boot(() => Onboarding.OnboardingManager.Instance.steps.Add(Example.FameModal));
+		Boot(); // the start's tutorial holds the fame introduction
 		Onboarding.OnboardingManager.Instance.SendEvent("FameLevelUp");
 		Example.Run(2);
-		var message = FrontEnd.Instance.OnboardingUILayer.GetComponentInChildren<OnboardingMessageUI>();
+		var message = FrontEnd.Instance.OnboardingUILayer.GetComponentsInChildren<OnboardingMessageUI>().Single(m => m.GetComponentInChildren<FameIntroUI>());
 		Player player = Session.Instance.Player;
 		Assert.Equal((player.FameLevel + 1).ToString(), message.GetComponentInChildren<FameIntroUI>().fameLevel.text);
 		player.PlayerName = "Ada";

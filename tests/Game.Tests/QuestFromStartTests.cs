@@ -105,7 +105,8 @@ public class QuestFromStartTests : IDisposable
 		Setup(prefs); // the next start of this device
 		ToFrontEnd();
 		Assert.Null(Message("ONBOARDING_WELCOME"));
-		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "Onboarding");
+		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "Onboarding" && EvoOnboardingUI.Instance.ui.activeSelf);
+		Assert.Single(EvoOnboardingUI.Instance.rewardsPreview.transform.Cast<Transform>()); // the gold it gives
 		gold = Player.Gold;
 		EvoOnboardingUI.Instance.collectRewardsButton.onClick.Invoke();
 		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "RewardPopUp");
@@ -123,6 +124,8 @@ public class QuestFromStartTests : IDisposable
 		CollectNameQuest();
 		Assert.Equal(gold + 130, Player.Gold);
 		Assert.Equal("name_yourself", (string)Sent("complete_quest")["quest"]);
+		Assert.Equal(new[] { "unlock_ability" }, QuestManager.Instance.ActiveQuests.Where(q => q.IsRegularQuest()).Select(q => q.Id)); // the quest that waited on it
+		Until(() => ServerPlayer()["quests"]["unlock_ability"] != null);
 		Quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
 		Until(() => FrontEnd.Instance.activeRewardsReceivedUI != null);
 		var popup = FrontEnd.Instance.activeRewardsReceivedUI.GetComponent<RewardsReceivedUI>();
@@ -216,7 +219,7 @@ public class QuestFromStartTests : IDisposable
 		Assert.Equal(1, Player.FameLevel);
 		Until(() => Message("ONBOARDING_FAME_INTRO") != null);
 		Message("ONBOARDING_FAME_INTRO").OkButton.onClick.Invoke();
-		Assert.Equal(Example.FameModal.Id, (string)Sent("complete_onboarding_step")["onboarding_step"]);
+		Until(() => ServerList("completedOnboardingSteps").Any(x => (string)x == Example.FameModal.Id));
 		Quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
 		Quests.backButton.onClick.Invoke();
 		UnlockAbility();
