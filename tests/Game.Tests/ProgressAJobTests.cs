@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -85,15 +84,6 @@ public class ProgressAJobTests
 		o.ResetId();
 		o.quantity = quantity;
 		return q;
-	}
-
-	static Reward Gold(GameObject go, int amount)
-	{
-		var r = go.AddComponent<Reward>();
-		r.ResetId();
-		r.rewardType = Reward.RewardType.Gold;
-		r.baseAmountOffset = amount;
-		return r;
 	}
 
 	// Boots a new device to the front end (configure() sets the scene's managers before the boot), then runs job().
