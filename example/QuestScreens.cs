@@ -15,14 +15,8 @@ public static partial class Example
 	/// <summary>The tutorial's first step: a welcome message at the first front end of a session; its OK gives 50 gold and
 	/// unlocks the evolution tutorial (EvoIntro), and the daily login calendar waits on it.</summary>
 	public static Onboarding.OnboardingModal Welcome;
-	/// <summary>The quests, in order: set your name (chapter 1), then unlock the first hero's ability (chapter 2, whose intro is a conversation).</summary>
-	public static Quest NameQuest, AbilityQuest;
 	/// <summary>The front end's button to the missions window.</summary>
 	public static Button MissionsButton;
-	public static Chapter[] Chapters;
-	/// <summary>Today's daily quest pool (the server picks from it) and the missions it hands out.</summary>
-	public static Quest[] Dailies;
-	public static Mission[] Missions;
 
 	// Added to the first scene (after ProgressContent): the tutorial's steps, the quests, daily quests and missions, and the server's tables of them.
 	static void QuestContent()
@@ -42,38 +36,39 @@ public static partial class Example
 		tutorial.unlockedSteps = new List<Onboarding.OnboardingStep> { EvoIntro };
 		DailyLogin.Instance.onboardingStepRequirement = Welcome;
 
-		// The quests: one regular quest at a time; each of the two chapters is one quest long.
+		// The quests, one regular quest at a time: set your name (chapter 1), then unlock the first hero's ability (chapter 2,
+		// whose intro is a conversation); each chapter is one quest long.
 		QuestManager quests = QuestManager.Instance;
 		quests.maxQuestsOfCategory = new int[(int)Quest.ECategory.Num];
 		quests.maxQuestsOfCategory[(int)Quest.ECategory.Explore] = 1;
-		NameQuest = NewQuest("name_yourself", "QS_NAME_YOURSELF", Quest.ECategory.Explore);
-		Content<ObjectiveSetPlayerName>(NameQuest.gameObject).quantity = 1;
-		Amount(NameQuest.gameObject, Reward.RewardType.Fame, 100);
-		Amount(NameQuest.gameObject, Reward.RewardType.Gold, 30);
-		AbilityQuest = NewQuest("unlock_ability", "QS_UNLOCK_ABILITY", Quest.ECategory.Explore);
-		AbilityQuest.prerequisiteQuests.Add(NameQuest);
-		AbilityQuest.archetype = ArchetypeManager.Instance.initialArchetype;
-		Content<ObjectiveUnlockAbility>(AbilityQuest.gameObject).quantity = 1;
-		Amount(AbilityQuest.gameObject, Reward.RewardType.Fame, 200);
-		quests.quests.AddRange(new[] { NameQuest, AbilityQuest });
-		Chapters = new[] { NewChapter(0, "CHAPTER_1"), NewChapter(1, "CHAPTER_2") };
-		Amount(Chapters[0].gameObject, Reward.RewardType.Gold, 100);
-		Chapters[1].conversationItems.Add(new ConversationUI.Item { Type = ConversationUI.Item.EType.Dialogue, BodyText = "CHAPTER_2_INTRO", Side = ConversationUI.ESide.Left });
-		quests.chapters.AddRange(Chapters);
+		Quest nameQuest = NewQuest("name_yourself", "QS_NAME_YOURSELF", Quest.ECategory.Explore);
+		Content<ObjectiveSetPlayerName>(nameQuest.gameObject).quantity = 1;
+		Amount(nameQuest.gameObject, Reward.RewardType.Fame, 100);
+		Amount(nameQuest.gameObject, Reward.RewardType.Gold, 30);
+		Quest abilityQuest = NewQuest("unlock_ability", "QS_UNLOCK_ABILITY", Quest.ECategory.Explore);
+		abilityQuest.prerequisiteQuests.Add(nameQuest);
+		abilityQuest.archetype = ArchetypeManager.Instance.initialArchetype;
+		Content<ObjectiveUnlockAbility>(abilityQuest.gameObject).quantity = 1;
+		Amount(abilityQuest.gameObject, Reward.RewardType.Fame, 200);
+		quests.quests.AddRange(new[] { nameQuest, abilityQuest });
+		Chapter[] chapters = new[] { NewChapter(0, "CHAPTER_1"), NewChapter(1, "CHAPTER_2") };
+		Amount(chapters[0].gameObject, Reward.RewardType.Gold, 100);
+		chapters[1].conversationItems.Add(new ConversationUI.Item { Type = ConversationUI.Item.EType.Dialogue, BodyText = "CHAPTER_2_INTRO", Side = ConversationUI.ESide.Left });
+		quests.chapters.AddRange(chapters);
 
 		// Daily quests, open from fame level 1: two easy ones a day, each paying its subcategory's container.
 		DailyQuests daily = DailyQuests.Instance;
 		daily.dailyQuestsActive = true;
 		daily.fameLevelRequired = 1;
 		daily.numDailyEasyQuests = 2;
-		Dailies = new[] { NewQuest("daily_win_dungeon", "QS_DAILY_WIN", Quest.ECategory.DailyQuestEasy), NewQuest("daily_unlock_ability", "QS_DAILY_ABILITY", Quest.ECategory.DailyQuestEasy) };
-		Content<ObjectiveCompleteDungeon>(Dailies[0].gameObject).quantity = 1;
-		Content<ObjectiveUnlockAbility>(Dailies[1].gameObject).quantity = 1;
-		Dailies[0].questSubcategory = Quest.ESubcategory.CompleteDungeons;
-		Dailies[1].questSubcategory = Quest.ESubcategory.LevelUpCards;
-		daily.easyQuests.AddRange(Dailies);
+		Quest[] dailies = new[] { NewQuest("daily_win_dungeon", "QS_DAILY_WIN", Quest.ECategory.DailyQuestEasy), NewQuest("daily_unlock_ability", "QS_DAILY_ABILITY", Quest.ECategory.DailyQuestEasy) };
+		Content<ObjectiveCompleteDungeon>(dailies[0].gameObject).quantity = 1;
+		Content<ObjectiveUnlockAbility>(dailies[1].gameObject).quantity = 1;
+		dailies[0].questSubcategory = Quest.ESubcategory.CompleteDungeons;
+		dailies[1].questSubcategory = Quest.ESubcategory.LevelUpCards;
+		daily.easyQuests.AddRange(dailies);
 		daily.dailyQuestRewards = Enumerable.Range(0, (int)Quest.ECategory.Num).Select(i => new DailyQuests.DailyQuestRewards()).ToList();
-		foreach (Quest q in Dailies)
+		foreach (Quest q in dailies)
 		{
 			RewardContainer pay = SetConfigId(Content<RewardContainer>(q.name + "_reward"), q.Id + "_reward");
 			pay.basicReward = Amount(pay.gameObject, Reward.RewardType.Gold, 40);
@@ -84,18 +79,18 @@ public static partial class Example
 		// Missions: two at a time, as the server hands them out.
 		MissionManager missions = MissionManager.Instance;
 		missions.maxActiveMissions = 2;
-		Missions = new[] { NewMission("collect_gold", Mission.Type.CollectGold, 100, 25), NewMission("deal_damage", Mission.Type.DealDamage, 50, 25) };
-		missions.missions.AddRange(Missions);
+		Mission[] given = new[] { NewMission("collect_gold", Mission.Type.CollectGold, 100, 25), NewMission("deal_damage", Mission.Type.DealDamage, 50, 25) };
+		missions.missions.AddRange(given);
 
 		// The server's tables of this content (when it runs in this process).
 		GameServer.World world = GameServer.Server.World;
 		if (world == null) return;
 		lock (world)
 		{
-			world.DailyQuests = new JObject { ["easy"] = new JArray(Dailies.Select(q => q.Id)), ["hard"] = new JArray(), ["easyPerDay"] = daily.numDailyEasyQuests, ["hardPerDay"] = 0 };
+			world.DailyQuests = new JObject { ["easy"] = new JArray(dailies.Select(q => q.Id)), ["hard"] = new JArray(), ["easyPerDay"] = daily.numDailyEasyQuests, ["hardPerDay"] = 0 };
 			var paid = (JObject)(world.Rewards["complete_quest"] ?? (world.Rewards["complete_quest"] = new JObject()));
-			foreach (Quest q in Dailies) paid[q.Id] = new JObject { ["dailyQuestRewards"] = new JArray(q.Id + "_reward") };
-			world.MissionIds = new JArray(Missions.Select(m => m.Id));
+			foreach (Quest q in dailies) paid[q.Id] = new JObject { ["dailyQuestRewards"] = new JArray(q.Id + "_reward") };
+			world.MissionIds = new JArray(given.Select(m => m.Id));
 			world.MissionsPerPlayer = missions.maxActiveMissions;
 			// The first hero's ability (the ability quests' object) costs the server what its tavern tile charges.
 			ArchetypeAbility ability = ArchetypeManager.Instance.initialArchetype.abilities[0];
