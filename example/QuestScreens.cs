@@ -92,6 +92,16 @@ public static partial class Example
 			foreach (Quest q in dailies) paid[q.Id] = new JObject { ["dailyQuestRewards"] = new JArray(q.Id + "_reward") };
 			world.MissionIds = new JArray(given.Select(m => m.Id));
 			world.MissionsPerPlayer = missions.maxActiveMissions;
+			// What the content's rewards give, so the server keeps it: by the ids the commands name (the tutorial's rewards and
+			// containers, a quest, a chapter's rewards, a daily quest's container, a mission), and the fame of each fame level.
+			Action<string, IEnumerable<Reward>> grant = (id, rewards) => world.Grants[id] = new JObject(rewards.GroupBy(r => r.rewardType)
+				.Select(g => new JProperty(g.Key.ToString().ToLowerInvariant(), g.Sum(r => r.baseAmountOffset))));
+			foreach (Reward r in Welcome.GetComponents<Reward>().Concat(chapters.SelectMany(c => c.GetComponents<Reward>()))) grant(r.Id, new[] { r });
+			grant(EvoReward.Id, new[] { EvoReward.basicReward });
+			foreach (Component c in new Component[] { nameQuest, abilityQuest }.Concat(given).Concat(dailies.SelectMany(q => daily.GetRewards(q.questSubcategory))))
+				grant(((IConfigResource)c).Id, c is RewardContainer ? new[] { ((RewardContainer)c).basicReward } : c.GetComponents<Reward>());
+			Player player = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>();
+			world.FameLevels = new JArray(Enumerable.Range(0, player.fameLevelCap).Select(l => player.fameLevels.ComputeLevelValue(l)));
 			// The first hero's ability (the ability quests' object) costs the server what its tavern tile charges.
 			ArchetypeAbility ability = ArchetypeManager.Instance.initialArchetype.abilities[0];
 			world.Costs["unlock_ability"] = new JObject { [ability.Id] = new JObject { ["gold_cost"] = ability.unlockGoldCost } };

@@ -15,6 +15,21 @@ namespace GameServer
 		public JArray MissionIds = new JArray();
 		public int MissionsPerPlayer;
 
+		/// <summary>What the config's rewards give, by the id a command names (a reward, quest, mission or reward container):
+		/// { id: { "gold": n, "gems": n, "fame": n } }; the command adds it to the player's record.</summary>
+		public JObject Grants = new JObject();
+		/// <summary>The fame each fame level needs to reach the next, from level 0 (the client's fame levels, up to its cap).</summary>
+		public JArray FameLevels = new JArray();
+
+		/// <summary>Adds what Grants holds for each id to the player, fame raising the fame level as the client's does.</summary>
+		void Grant(JObject d, params JToken[] ids)
+		{
+			foreach (var g in ids.Where(i => i != null && i.Type == JTokenType.String).Select(i => Grants[(string)i] as JObject).Where(g => g != null))
+				foreach (var amount in g.Properties()) Add(d, amount.Name, (int)amount.Value);
+			for (int level; (level = (int)d["fameLevel"]) < FameLevels.Count && (int)d["fame"] >= (int)FameLevels[level]; d["fameLevel"] = level + 1)
+				d["fame"] = (int)d["fame"] - (int)FameLevels[level];
+		}
+
 		static long Today { get { return (long)(DateTime.UtcNow.Date - DateTime.UnixEpoch).TotalDays; } }
 
 		static JArray TodaysPick(JArray pool, int count)

@@ -302,6 +302,7 @@ namespace GameServer
 					AddOnce(d["completedOnboardingSteps"], a["onboarding_step"]);
 					resp["completeonboardingrewardcontainers"] = a["reward_containers"] ?? new JArray();
 					resp["addedcards"] = NewCards(d, Contents, resp["completeonboardingrewardcontainers"].Select(x => (string)x).ToArray()); // Contents: the cards a step's reward containers give
+					Grant(d, (a["rewards"] ?? new JArray()).Children().Concat(resp["completeonboardingrewardcontainers"].Children()).ToArray());
 					break;
 				case "add_archetype":
 				case "hire_archetype":
@@ -319,8 +320,9 @@ namespace GameServer
 				case "add_card": ((JArray)d["cards"]).Add(a["card"]); break;
 				case "add_feeder_cards": Add((JObject)d["feederCards"], (string)a["feeder_card"], (int)(a["quantity"] ?? 1)); break;
 				case "add_wildcards": Add((JObject)d["wildcards"], (string)a["wildcard"], (int)(a["quantity"] ?? 1)); break;
-				case "give_rewards": // the reward ids' contents are in the client's config; only the wildcards of a special offer are plain
+				case "give_rewards": // the reward ids' contents are in the client's config (Grants holds those the start gives); the wildcards of a special offer are plain
 					foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1);
+					Grant(d, (a["rewards"] ?? new JArray()).Children().ToArray());
 					break;
 				case "set_dungeon_stars":
 					d["dungeonStars"][(string)a["dungeon"]] = a["stars"];
@@ -354,6 +356,7 @@ namespace GameServer
 				case "collect_mission_rewards":
 					((JArray)d["missions"]).Where(x => (string)x["configId"] == (string)a["mission"]).ToList().ForEach(x => x.Remove());
 					AddOnce(d["collectedMissions"] ?? (d["collectedMissions"] = new JArray()), a["mission"]);
+					Grant(d, a["mission"]);
 					break;
 				case "activate_quest": Quest(d, (string)a["quest"]); break;
 				case "see_quest": Quest(d, (string)a["quest"])["Seen"] = true; break;
@@ -367,6 +370,7 @@ namespace GameServer
 					AddOnce(d["completedQuests"], a["quest"]);
 					Pick(resp, cmd, new JObject { ["activatedQuests"] = new JArray(), ["dailyQuestRewards"] = new JArray(), ["randomRewardIds"] = new JArray() }, (string)a["quest"]); // Rewards["complete_quest"][questId]
 					foreach (var q in resp["activatedQuests"]) Quest(d, (string)q);
+					Grant(d, new[] { a["quest"] }.Concat(resp["dailyQuestRewards"].Children()).ToArray());
 					break;
 				case "start_daily_login": // today's reward is collectable until claimed
 					d["dailyLogin"]["canCollectReward"] = (long)d["dailyLogin"]["loginPreviousReward"] < new DateTimeOffset(DateTime.UtcNow.Date).ToUnixTimeSeconds();

@@ -105,6 +105,7 @@ public class QuestFromStartTests : IDisposable
 		Setup(prefs); // the next start of this device
 		ToFrontEnd();
 		Assert.Null(Message("ONBOARDING_WELCOME"));
+		Assert.Equal(50, Player.Gold); // kept by the server
 		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "Onboarding" && EvoOnboardingUI.Instance.ui.activeSelf);
 		Assert.Single(EvoOnboardingUI.Instance.rewardsPreview.transform.Cast<Transform>()); // the gold it gives
 		gold = Player.Gold;
@@ -123,6 +124,7 @@ public class QuestFromStartTests : IDisposable
 		int gold = Player.Gold;
 		CollectNameQuest();
 		Assert.Equal(gold + 130, Player.Gold);
+		Until(() => { lock (Server.World) return (int)ServerPlayer()["gold"] == gold + 130 && (int)ServerPlayer()["fameLevel"] == 1; });
 		Assert.Equal("name_yourself", (string)Sent("complete_quest")["quest"]);
 		Assert.Equal(new[] { "unlock_ability" }, QuestManager.Instance.ActiveQuests.Where(q => q.IsRegularQuest()).Select(q => q.Id)); // the quest that waited on it
 		Until(() => ServerPlayer()["quests"]["unlock_ability"] != null);
@@ -226,6 +228,7 @@ public class QuestFromStartTests : IDisposable
 		Until(() => Quests.SM.CurrentState == "QuestList" && Quests.questList.GetComponentsInChildren<QuestButton>().Any(b => b.Quest.Id == "unlock_ability"));
 		Quests.questList.GetComponentsInChildren<QuestButton>().Single(b => b.Quest.Id == "unlock_ability").button.onClick.Invoke();
 		Assert.Equal(2, Player.FameLevel);
+		Until(() => { lock (Server.World) return (int)ServerPlayer()["fameLevel"] == 2; }); // kept by the server
 		Until(() => ProgressEvents.Instance.CurrentEventUI != null);
 		Assert.Equal(ProgressEvents.EventType.FameLevel, ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventUI>().ProgressEvent.type);
 	}
