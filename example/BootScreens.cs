@@ -29,12 +29,11 @@ public static partial class Example
 		profile.changeNameButton.gameObject.AddComponent<Button>().onClick.AddListener(profile.ChangeName);
 		Child(profile.DebugButtons, "ResetProgress").AddComponent<Button>().onClick.AddListener(profile.ResetProgress);
 
-		// The side buttons FrontEnd wires its clicks to; the missions one opens the missions window.
+		// The side buttons FrontEnd wires its clicks to (the missions one: QuestScreens.cs).
 		FrontEnd frontEnd = FrontEnd.Instance;
 		foreach (GameObject side in new[] { frontEnd.cardShopSideButton, frontEnd.specialOfferSideButton, frontEnd.calendarLoginSideButton,
 			frontEnd.guildWarsSideButton, frontEnd.dailyQuestsSideButton })
 			if (!side.GetComponent<Button>()) side.AddComponent<Button>();
-		frontEnd.missionsSideButton.AddComponent<Button>().onClick.AddListener(() => frontEnd.missions.SendEvent("Activate"));
 
 		// The Apothecary: the card list, a card's details, back from each.
 		EvolutionUI evolution = EvolutionUI.Instance;

@@ -113,6 +113,7 @@ public static partial class Example
 		LimitBreak(prefabs, archetype);
 		ShopContent();
 		ProgressContent();
+		QuestContent();
 		GuildContent();
 		MapContent();
 		BootContent();
@@ -139,6 +140,7 @@ public static partial class Example
 		}
 		MetaScreens();
 		ProgressScreens();
+		QuestScreens();
 		DungeonScreens();
 		GuildScreens();
 		VisualScreens();

@@ -95,12 +95,11 @@ public static partial class Example
 		conversion.uiPrefab.resultPrefab = Part<GoldConversionResult>(conversionUI, "Result");
 		Blank(conversion.uiPrefab, 0);
 
-		// The daily login: its month's card (the bash card, loaded on demand) and the tutorial step that first shows the calendar.
+		// The daily login: its month's card (the bash card, loaded on demand); the calendar waits on the tutorial's welcome (QuestScreens.cs).
 		Engine.AddResource("LoginCard", MetaCards[1].gameObject);
 		var loginCard = new OnDemandCard();
 		loginCard.Initialise("LoginCard", "cards", MetaCards[1].Id, MetaCards[1].Id, typeof(Card));
 		DailyLogin.Instance.cards = new List<OnDemandCard> { loginCard };
-		DailyLogin.Instance.onboardingStepRequirement = SetConfigId(Child(ContentRoot, "DailyLoginIntro").AddComponent<Onboarding.InstantCompleteStep>(), "daily_login_intro");
 
 		Globals.Instance.cardPrefab = CardButtonPrefab();
 		Globals.Instance.cardFlipEffect = MetaPrefab("CardFlipEffect");
@@ -110,7 +109,7 @@ public static partial class Example
 		ShopPrices();
 	}
 
-	// Called by FrontEndScene: the card shop and special offer side buttons, the special offer window's controller, and the daily
+	// Called by FrontEndScene: the special offer window's controller, and the daily
 	// login calendar's rows (a day with its button) and parts.
 	static void ShopScreens()
 	{
@@ -118,8 +117,6 @@ public static partial class Example
 		calendar.rewardPrefab = MetaPrefab("DailyLoginRow", typeof(DailyLoginItem));
 		calendar.claimButton.gameObject.AddComponent<UIDesaturate>();
 		foreach (GameObject part in new[] { calendar.rewardsList, calendar.rewardsScrollRect }) part.AddComponent<RectTransform>();
-		FrontEnd.Instance.cardShopSideButton.AddComponent<Button>();
-		FrontEnd.Instance.specialOfferSideButton.AddComponent<Button>();
 		Build("SpecialOfferController", null, go =>
 		{
 			var c = go.GetComponent<SpecialOfferController>();
@@ -155,8 +152,8 @@ public static partial class Example
 			world.Costs["gem_purchase"] = new JObject { [StoreLunge.Id] = StoreLunge.GetComponent<GemPurchase>().cost };
 			world.Contents[StoreLunge.Id] = new JArray(MetaCards[0].Id);
 			world.Costs["buy_premium_time"] = new JObject { [PremiumHour.Id] = new JObject { ["cost"] = PremiumHour.price, ["seconds"] = 3600 } };
-			world.Gives[Bundle.GetComponent<Reward>().Id] = new JObject { ["gold"] = Bundle.GetComponent<Reward>().baseAmountOffset };
-			world.Gives[LoginGold.Id] = new JObject { ["gold"] = LoginGold.basicReward.baseAmountOffset };
+			world.Grants[Bundle.GetComponent<Reward>().Id] = new JObject { ["gold"] = Bundle.GetComponent<Reward>().baseAmountOffset };
+			world.Grants[LoginGold.Id] = new JObject { ["gold"] = LoginGold.basicReward.baseAmountOffset };
 			world.Rewards["claim_daily_reward"] = new JObject(Enumerable.Range(0, world.DailyRewardDays).Select(day => new JProperty(day.ToString(), new JObject { ["reward_container_id"] = LoginGold.Id })));
 			world.Costs["convert_gems_to_gold"] = new JObject { ["single"] = new JObject { ["gems"] = conversion.GemCostSingleUse, ["gold"] = conversion.GoldReturnSingleUse.Key } };
 			world.Costs["buy_shop_pack"] = new JObject { [CardPack.Id] = new JObject { ["gems"] = CardPack.Price, ["fragments"] = CardPack.FragmentsPrice } };

@@ -264,7 +264,7 @@ namespace GameServer
 					int day = (int)login["currentDay"];
 					Pick(resp, cmd, new JObject { ["reward_container_id"] = null, ["is_gems_reward"] = false, ["is_wildcard_reward"] = false }, day.ToString());
 					resp["added_cards"] = NewCards(d, Contents, (string)resp["reward_container_id"]);
-					Give(d, resp["reward_container_id"]);
+					Grant(d, resp["reward_container_id"]);
 					var days = List(login, "dailyRewards");
 					while (days.Count <= day) days.Add(false);
 					days[day] = true;

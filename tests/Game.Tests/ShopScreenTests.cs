@@ -276,21 +276,23 @@ public class ShopScreenTests : IDisposable
 	{
 		Boot();
 		Assert.Equal("Inactive", DailyLoginUI.Instance.SM.CurrentState);
+		string step = DailyLogin.Instance.onboardingStepRequirement.Id;
 		Onboarding.OnboardingManager.Instance.CompleteStep(DailyLogin.Instance.onboardingStepRequirement);
-		Until(() => { lock (Server.World) return Record().Data["completedOnboardingSteps"].Any(s => (string)s == "daily_login_intro"); });
+		Until(() => { lock (Server.World) return Record().Data["completedOnboardingSteps"].Any(s => (string)s == step); });
 
 		Setup(prefs); // the second start of this device
 		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
 		Until(() => DailyLoginUI.Instance != null && DailyLoginUI.Instance.SM.CurrentState == "Active");
 		Player player = Session.Instance.Player;
+		int gold = player.Gold;
 		DailyLoginUI.Instance.rewardsList.transform.GetChild(0).GetComponent<DailyLoginItem>().button.onClick.Invoke();
 		Until(() => DailyLoginUI.Instance.SM.CurrentState == "RewardPopUp");
 
-		Assert.Equal(100, player.Gold);
+		Assert.Equal(gold + 100, player.Gold);
 		Assert.True(DailyLogin.Instance.CurrentDayAlreadyClaimed());
 		lock (Server.World)
 		{
-			Assert.Equal(100, (int)Record().Data["gold"]);
+			Assert.Equal(gold + 100, (int)Record().Data["gold"]);
 			Assert.Equal(1, (int)Record().Data["dailyLogin"]["currentDay"]);
 			Assert.False((bool)Record().Data["dailyLogin"]["canCollectReward"]);
 		}
