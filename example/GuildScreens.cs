@@ -294,8 +294,6 @@ public static partial class Example
 		guilds.dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
 		guilds.sceneName = "dungeon_01";
 		guilds.partySize = 1;
-		// A guildmate's team holds the second hero too: its combatant fights with the starting hero's attack.
-		HireHero.combatantPrefab = Fighter(ContentRoot, "Hero2Fighter", ArchetypeManager.Instance.initialArchetype.combatantPrefab.CardPrefabs[0].GetComponent<Card>());
 	}
 
 	// The borrowed-hero panel of the team choice: the lent hero's team item with its hero tile.

@@ -74,7 +74,8 @@ public static partial class Example
 			a.experienceLevels.baseValue = 100;
 			(a.GetComponent<HealthData>() ?? a.gameObject.AddComponent<HealthData>()).baseValueOffset = 100;
 		}
-		HireHero.combatantPrefab = Child(prefabs, "Hero2Combatant").AddComponent<Combatant>();
+		// Its combatant fights with the starting hero's attack (a guildmate's team holds the second hero too).
+		HireHero.combatantPrefab = Fighter(prefabs, "Hero2Fighter", initial.combatantPrefab.CardPrefabs[0].GetComponent<Card>());
 		HireHero.initialCards.Add(MetaCards[1]);
 		// The starting hero's one ability, locked: unlocked for 150 gold and no material.
 		ArchetypeAbility ability = Child(prefabs, "ShieldWall").AddComponent<ArchetypeAbility>();
@@ -377,8 +378,6 @@ public static partial class Example
 		location.PathTo.material = new Material((Shader)null);
 		pin.SetActive(true);
 		WorldMap.Instance.dungeonSequenceLocations.Add(location);
-		DungeonsUI dungeons = FrontEnd.Instance.dungeonsUI;
-		dungeons.battleButton.onClick.AddListener(dungeons.Battle);
 	}
 
 	// The crafting screen with its steps' graph, and the duplicates panel that opens it (from the card details' "evolve more" button).
@@ -437,10 +436,9 @@ public static partial class Example
 		return card;
 	}
 
-	// The legendary merge screen (opened by the card details' merge button) with its graph, and the card prefab it shows cards with.
+	// The legendary merge screen (opened by the card details' merge button) with its graph (its cards are Globals' card prefab: ShopScreens.cs).
 	static void MergeScreen()
 	{
-		Globals.Instance.cardPrefab = CardButtonPrefab();
 		Build("MergeLegendaryUI", Graph("MergeLegendaryUI", new[] { new FsmState("Inactive", T("Activate", "MergeOverview")),
 			new FsmState("MergeOverview", T("OpenCardsSelection", "CardsSelection"), T("ShowResult", "Result")), new FsmState("CardsSelection", T("Back", "MergeOverview")),
 			new FsmState("Result") }, T("Deactivate", "Inactive")), go =>

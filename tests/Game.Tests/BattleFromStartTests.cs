@@ -34,15 +34,16 @@ public class BattleFromStartTests : IDisposable
 		EnterFromThePin(out hero, out monster);
 	}
 
-	// The first dungeon entered from its map pin, as the taps do; returns the hero and the first monster.
-	static void EnterFromThePin(out Combatant hero, out Combatant monster)
+	// The first sequence's next dungeon (the first one, until it is won) entered from its map pin, as the taps do; returns the
+	// hero and the first monster.
+	static void EnterFromThePin(out Combatant hero, out Combatant monster, string dungeon = "first_dungeon")
 	{
 		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
-		Assert.Equal("first_dungeon", screen.Dungeon.Id);
-		screen.Battle();
-		screen.Battle();
+		Assert.Equal(dungeon, screen.Dungeon.Id);
+		screen.battleButton.onClick.Invoke(); // the team window, then the battle
+		screen.battleButton.onClick.Invoke();
 		Assert.Equal("first_sequence", (string)Sent("enter_dungeon_sequence")["dungeon_sequence"]);
 		Until(() => Flow == "Room" && Game.Instance != null);
 		hero = Game.Instance.Combatants.Single(c => c.Faction == 0);
@@ -220,7 +221,7 @@ public class BattleFromStartTests : IDisposable
 		Fight(hero);
 		CloseResults();
 
-		EnterFromThePin(out hero, out monster);
+		EnterFromThePin(out hero, out monster, "second_dungeon");
 		Assert.Equal(2f, Game.Instance.GameSpeed);
 	}
 

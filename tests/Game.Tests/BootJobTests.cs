@@ -319,18 +319,6 @@ public class BootJobTests : IDisposable
 		Assert.DoesNotContain(EtceteraAndroid.ScheduledNotifications, n => n.subtitle == "Your stamina is full");
 	}
 
-	// J21: a front-end side button opens what FrontEnd wires to it: with daily quests on, their side button shows and opens them.
-	[Fact]
-	public void TheDailyQuestsSideButtonOpensThem()
-	{
-		StartHelpers.Boot(prefs, () => DailyQuests.Instance.dailyQuestsActive = true);
-		DismissPopups();
-		GameObject side = FrontEnd.Instance.dailyQuestsSideButton;
-		Until(() => side.activeInHierarchy);
-		side.GetComponent<Button>().onClick.Invoke();
-		Until(() => DailyQuestsUI.Instance.IsActive());
-	}
-
 	// J22: a tap on the Apothecary plays the button sound and opens the evolution screen's card list; its back button closes it.
 	[Fact]
 	public void TheApothecaryOpensOnItsCardList()

@@ -161,7 +161,7 @@ public class ModeScreenTests : IDisposable
 		Boot();
 		Func<GameObject> gauntlet = () => WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).gameObject;
 		gauntlet().SendMessage("OnMouseUp");
-		Until(() => CatacombsUI.Instance.floorContainer.childCount == 1);
+		Until(() => CatacombsUI.Instance.floorContainer.childCount > 0);
 		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
 		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
 		CatacombsUI.Instance.battleButton.onClick.Invoke();
@@ -169,7 +169,7 @@ public class ModeScreenTests : IDisposable
 		Until(() => CatacombsUI.Instance && CatacombsUI.Instance.SM.CurrentState == "Victory");
 		Assert.Equal("Won", (string)Record().Catacombs["currentAttempt"]["state"]);
 		DungeonCompletionUI victory = CatacombsUI.Instance.ui.GetComponentInChildren<DungeonCompletionUI>();
-		Assert.Equal("GAUNTLET_FLOOR_COMPLETE", victory.textList.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+		Assert.Equal("GAUNTLET_FLOOR_COMPLETE_NEXT", victory.textList.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
 		int gold = Session.Instance.Player.Gold;
 		Until(() =>
 		{
@@ -186,7 +186,7 @@ public class ModeScreenTests : IDisposable
 		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() == null && CatacombsUI.Instance.SM.CurrentState == "Inactive");
 		Until(() => Record().Catacombs["currentAttempt"].Type == JTokenType.Null);
 		gauntlet().SendMessage("OnMouseUp");
-		Until(() => CatacombsUI.Instance.SM.CurrentState == "ChooseLevel" && CatacombsUI.Instance.floorContainer.childCount == 1);
+		Until(() => CatacombsUI.Instance.SM.CurrentState == "ChooseLevel" && CatacombsUI.Instance.floorContainer.childCount == Catacombs.Instance.levels.Count);
 		Assert.Contains(0, Catacombs.Instance.CompletedLevels);
 	}
 

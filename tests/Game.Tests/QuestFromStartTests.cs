@@ -106,6 +106,11 @@ public class QuestFromStartTests : IDisposable
 		ToFrontEnd();
 		Assert.Null(Message("ONBOARDING_WELCOME"));
 		Assert.Equal(50, Player.Gold); // kept by the server
+		// The calendar, offered once the welcome is done, comes first: today's row claimed, its rewards popup dismissed.
+		Until(() => DailyLoginUI.Instance != null && DailyLoginUI.Instance.SM.CurrentState == "Active");
+		DailyLoginUI.Instance.rewardsList.transform.GetChild(0).GetComponent<DailyLoginItem>().button.onClick.Invoke();
+		Until(() => DailyLoginUI.Instance.SM.CurrentState == "RewardPopUp");
+		DailyLoginUI.Instance.GetComponentInChildren<RewardsReceivedUI>().tapToContinue.onClick.Invoke();
 		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "Onboarding" && EvoOnboardingUI.Instance.ui.activeSelf);
 		Assert.Single(EvoOnboardingUI.Instance.rewardsPreview.transform.Cast<Transform>()); // the gold it gives
 		gold = Player.Gold;
