@@ -302,6 +302,7 @@ public static partial class Example
 			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();
 			hand.BoardBG.AddComponent<Image>();
 			hand.LimitBreakButton.gameObject.AddComponent<Image>(); // the limit break's border
+			hand.LimitBreakButton.onClick.AddPersistentListener(hand.DoLimitBreak); // wired in the prefab: a tap fires the charged limit break
 			game.LimitBreakAnnounce.Item.AddComponent<RectTransform>(); // a fired limit break's banner slides in its title and card
 			game.LimitBreakAnnounce.enabled = true;
 			game.PlayerCardUI.GetComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" },

@@ -191,14 +191,14 @@ public class BattleFromStartTests : IDisposable
 		{
 			if (charge.Value < 1f && !refused)
 			{
-				hero.CardUI.DoLimitBreak();
+				hero.CardUI.LimitBreakButton.OnPointerClick(null);
 				refused = hero.CardInPlay != limitBreak;
 			}
 			else if (charge.Value < 1f)
 				AttackTheFirstFoe(hand);
 			else
 			{
-				hero.CardUI.DoLimitBreak();
+				hero.CardUI.LimitBreakButton.OnPointerClick(null);
 				fired = hero.CardInPlay == limitBreak;
 			}
 		}, () => Flow != "Room");
