@@ -92,6 +92,7 @@ public static partial class Example
 		arenaLoadable.Initialise("PitEvent", "arena", "first_arena_event", "first_arena_event", typeof(PitEvent));
 		ConfigResourceManager.Instance.onDemandResources.Add(arenaLoadable);
 		Pit.Instance.lossPoints = new List<int> { 0, 0, 0 };
+		ArenaServerTables();
 		// Five keys (as the server's full count); a refill costs 30 gems, 10 more for each bought before.
 		Pit.Instance.staminaLevels = new LevelUpDataWithBaseIntValue { baseValue = 5, levelUpData = new LevelUpData() };
 		Pit.Instance.staminaCost = new LevelUpDataWithBaseIntValue { baseValue = 30, levelUpData = new LevelUpData { b = 10 } };
@@ -119,6 +120,17 @@ public static partial class Example
 		}
 	}
 
+	// The server keeps no game config: the start gives it the arena's points for a match won or lost, by the opponent's difficulty (the
+	// client sends its number).
+	static void ArenaServerTables()
+	{
+		GameServer.World world = GameServer.Server.World;
+		if (world == null) return;
+		lock (world)
+			foreach (var pair in new[] { ("pit_win", Pit.Instance.winPoints), ("pit_lose", Pit.Instance.lossPoints) })
+				world.Costs[pair.Item1] = new Newtonsoft.Json.Linq.JObject(pair.Item2.Select((points, difficulty) => new Newtonsoft.Json.Linq.JProperty(difficulty.ToString(), points)));
+	}
+
 	// The arena's screen and its machine: the opponents found (MatchMaking, ChooseOpponent), the team (Entry), out of keys
 	// (GetExtraKey), the fight (VS) and its results (Victory, Defeat).
 	static GameObject ArenaScreen()
@@ -139,6 +151,7 @@ public static partial class Example
 		// The leaderboard: ten rows a page, a row's parts, the page buttons and the shown tier's rewards.
 		ui.NumLeaderboardEntries = 10;
 		ui.leaderboardEntryPrefab = Prefab(ContentRoot, "LeaderboardEntry", typeof(ArenaLeaderboardEntryUI));
+		Pit.Instance.dungeonCompletionUI.GetComponent<DungeonCompletionUI>().leaderboardEntryPrefab = ui.leaderboardEntryPrefab; // the results' ranking too
 		ui.leaderboardUpButtonPrefab = Prefab(ContentRoot, "LeaderboardUp", typeof(Button));
 		ui.leaderboardDownButtonPrefab = Prefab(ContentRoot, "LeaderboardDown", typeof(Button));
 		ui.currentRankedReward.onlyVisibleWhenCurrent = new List<GameObject>();

@@ -446,7 +446,7 @@ public class GuildScreenTests
 
 	/// <summary>Runs the battle until its flow leaves the room: the intro starts the round and goes; each hero whose turn comes plays the first card of
 	/// its hand on the first living foe; a death clip's event starts the celebration.</summary>
-	static void Fight(Action eachFrame = null)
+	internal static void Fight(Action eachFrame = null)
 	{
 		Func<string> flow = () => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState;
 		Until(() => flow() == "Room" && Game.Instance != null);

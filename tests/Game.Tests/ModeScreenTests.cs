@@ -307,6 +307,40 @@ public class ModeScreenTests : IDisposable
 		Assert.True(PitUI.Instance.currentRankedReward.isCurrent);
 	}
 
+	// With the second hero taken on and a rival whose heroes have 20 health found, the rival's battle button and the team window's
+	// taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter);
+	// pit_win tells the server, which keeps the points of a win over an easy rival, and the results screen shows them.
+	[Fact]
+	public void AnArenaMatchIsFoughtAndReported()
+	{
+		OpenArena(() =>
+		{
+			Session.Instance.Player.AddArchetype(Example.HireHero, true);
+			ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = 20; // the rival's heroes, made later
+		});
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
+		PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).battleButton.onClick.Invoke();
+		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+		Until(() => team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>().Length == 2);
+		foreach (HeroTeamMemberDragDrop hero in team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>()) hero.OnPointerClick(null);
+		Assert.True(team.HasCompleteTeam());
+		PitUI.Instance.battleButton.onClick.Invoke();
+		Assert.Equal(2, ((JArray)Sent("pit_enter")["archetypes"]).Count);
+		bool crescendo = false;
+		GuildScreenTests.Fight(() => crescendo |= Game.Instance.Combatants.Count == 4 && Game.Instance.Combatants.All(c => c.CrescendoBuff != null));
+		Assert.True(crescendo);
+		Assert.True(DungeonFlow.Instance.Success);
+		Assert.Equal("rival", (string)Sent("pit_win")["opponent"]);
+		Until(() => (int)Me().Pit["score"] == 10);
+		Until(() => PitUI.Instance && PitUI.Instance.SM.CurrentState == "Victory" && PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>() != null);
+		DungeonCompletionUI results = PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>();
+		Assert.Equal("+10", results.basePointsEarned.text);
+		Assert.Equal(10, Pit.Instance.Score);
+		ArenaLeaderboardEntryUI[] rows = results.leaderboardContainer.GetComponentsInChildren<ArenaLeaderboardEntryUI>();
+		Assert.Equal(new[] { "1", "10" }, new[] { rows[0].playerRank.text, rows[0].score.text });
+		Assert.Equal(Session.Instance.Player.PlayerName, rows[0].playerName.text);
+	}
+
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
 
 	// Boots with the arena event running and a rival of two heroes on the server, opens the arena from its building and closes the
