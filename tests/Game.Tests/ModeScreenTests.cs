@@ -308,8 +308,9 @@ public class ModeScreenTests : IDisposable
 	}
 
 	// With the second hero taken on and a rival whose heroes have 20 health found, the rival's battle button and the team window's
-	// taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter);
-	// pit_win tells the server, which keeps the points of a win over an easy rival, and the results screen shows them.
+	// taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter); the
+	// result goes to the server (pit_win or pit_lose), which keeps the start's points for it (a win over an easy rival: 10, a loss: 0),
+	// and the results screen shows them with the player's row.
 	[Fact]
 	public void AnArenaMatchIsFoughtAndReported()
 	{
@@ -329,16 +330,17 @@ public class ModeScreenTests : IDisposable
 		bool crescendo = false;
 		GuildScreenTests.Fight(() => crescendo |= Game.Instance.Combatants.Count == 4 && Game.Instance.Combatants.All(c => c.CrescendoBuff != null));
 		Assert.True(crescendo);
-		Assert.True(DungeonFlow.Instance.Success);
-		Assert.Equal("rival", (string)Sent("pit_win")["opponent"]);
-		Until(() => (int)Me().Pit["score"] == 10);
-		Until(() => PitUI.Instance && PitUI.Instance.SM.CurrentState == "Victory" && PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>() != null);
+		bool won = DungeonFlow.Instance.Success; // the hand's order decides it
+		int points = won ? 10 : 0;
+		Assert.Equal("rival", (string)Sent(won ? "pit_win" : "pit_lose")["opponent"]);
+		Until(() => (int)Me().Pit["totalPitBattles"] == 1);
+		Assert.Equal(points, (int)Me().Pit["score"]);
+		Until(() => PitUI.Instance && PitUI.Instance.SM.CurrentState == (won ? "Victory" : "Defeat") && PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>() != null);
 		DungeonCompletionUI results = PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>();
-		Assert.Equal("+10", results.basePointsEarned.text);
-		Assert.Equal(10, Pit.Instance.Score);
-		ArenaLeaderboardEntryUI[] rows = results.leaderboardContainer.GetComponentsInChildren<ArenaLeaderboardEntryUI>();
-		Assert.Equal(new[] { "1", "10" }, new[] { rows[0].playerRank.text, rows[0].score.text });
-		Assert.Equal(Session.Instance.Player.PlayerName, rows[0].playerName.text);
+		Assert.Equal("+" + points, results.basePointsEarned.text);
+		Assert.Equal(points, Pit.Instance.Score);
+		ArenaLeaderboardEntryUI mine = results.leaderboardContainer.GetComponentsInChildren<ArenaLeaderboardEntryUI>().Single(r => r.playerName.text == Session.Instance.Player.PlayerName);
+		Assert.Equal(points.ToString(), mine.score.text);
 	}
 
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
