@@ -307,6 +307,42 @@ public class ModeScreenTests : IDisposable
 		Assert.True(PitUI.Instance.currentRankedReward.isCurrent);
 	}
 
+	// With the second hero taken on and a rival whose heroes have 20 health found, the rival's battle button and the team window's
+	// taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter); the
+	// result goes to the server (pit_win or pit_lose), which keeps the start's points for it (a win over an easy rival: 10, a loss: 0),
+	// and the results screen shows them with the player's row.
+	[Fact]
+	public void AnArenaMatchIsFoughtAndReported()
+	{
+		OpenArena(() =>
+		{
+			Session.Instance.Player.AddArchetype(Example.HireHero, true);
+			ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = 20; // the rival's heroes, made later
+		});
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
+		PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).battleButton.onClick.Invoke();
+		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+		Until(() => team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>().Length == 2);
+		foreach (HeroTeamMemberDragDrop hero in team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>()) hero.OnPointerClick(null);
+		Assert.True(team.HasCompleteTeam());
+		PitUI.Instance.battleButton.onClick.Invoke();
+		Assert.Equal(2, ((JArray)Sent("pit_enter")["archetypes"]).Count);
+		bool crescendo = false;
+		GuildScreenTests.Fight(() => crescendo |= Game.Instance.Combatants.Count == 4 && Game.Instance.Combatants.All(c => c.CrescendoBuff != null));
+		Assert.True(crescendo);
+		bool won = DungeonFlow.Instance.Success; // the hand's order decides it
+		int points = won ? 10 : 0;
+		Assert.Equal("rival", (string)Sent(won ? "pit_win" : "pit_lose")["opponent"]);
+		Until(() => (int)Me().Pit["totalPitBattles"] == 1);
+		Assert.Equal(points, (int)Me().Pit["score"]);
+		Until(() => PitUI.Instance && PitUI.Instance.SM.CurrentState == (won ? "Victory" : "Defeat") && PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>() != null);
+		DungeonCompletionUI results = PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>();
+		Assert.Equal("+" + points, results.basePointsEarned.text);
+		Assert.Equal(points, Pit.Instance.Score);
+		ArenaLeaderboardEntryUI mine = results.leaderboardContainer.GetComponentsInChildren<ArenaLeaderboardEntryUI>().Single(r => r.playerName.text == Session.Instance.Player.PlayerName);
+		Assert.Equal(points.ToString(), mine.score.text);
+	}
+
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
 
 	// Boots with the arena event running and a rival of two heroes on the server, opens the arena from its building and closes the
