@@ -173,6 +173,8 @@ public static partial class Example
 		infoUI.infoChatPrefab = Part<GuildInfoMessageUI>(prefabs, "InfoChat").gameObject;
 		infoUI.requestJoinPrefab = Part<GuildJoinRequestMessageUI>(prefabs, "JoinRequest").gameObject;
 		infoUI.boosterDonorPrefab = Part<Text>(prefabs, "BoosterDonor").gameObject;
+		infoUI.donateBoostersWindow = Child(info, "donateBoostersWindow");
+		Clicks(Child(infoUI.donateBoostersWindow, "Close"), infoUI.CloseDonateBoosterWindow); // the donate window's close button
 		infoUI.requestBoosterPrefab = Part<GuildBoosterRequestMessageUI>(prefabs, "BoosterRequest").gameObject;
 		var duel = Child(prefabs, "GuildDuel");
 		Machine(duel, Graph("GuildDuel", "ChooseOpponent", new string[0],

@@ -196,7 +196,9 @@ public static partial class Example
 	{
 		Build("MapHeaderUI", null, null, typeof(MapHeaderUI));
 		DungeonsUI dungeons = FrontEnd.Instance.dungeonsUI;
-		dungeons.battleButton.onClick.AddListener(dungeons.Battle);
+		dungeons.battleButton.onClick.AddPersistentListener(dungeons.Battle); // as the inspector's, it outlasts the screen's RemoveAllListeners
+		dungeons.infoButton.onClick.AddListener(dungeons.OnTapInfo);
+		dungeons.moreLootButton.onClick.AddListener(dungeons.MoreLoot);
 		// The quick raid button (its look greys while a raid can't be done) and the raid's rewards: a row of reward tiles and one of
 		// the heroes who went.
 		dungeons.raidDesaturate.gameObject.AddComponent<Button>().onClick.AddListener(dungeons.OnTapQuickRaid);

@@ -214,10 +214,13 @@ public static partial class Example
 		GameObject next = Child(root, "Next");
 		next.AddComponent<RectTransform>();
 		next.AddComponent<UIShowHide>();
-		next.AddComponent<Button>();
+		Button close = next.AddComponent<Button>();
 		ConversationUI ui = root.AddComponent<ConversationUI>();
 		ui.ActorUI = actors.ToArray();
 		ui.NextButton = next;
+		// Wired in the prefab: a tap anywhere advances the conversation, its next button closes it.
+		root.AddComponent<Button>().onClick.AddPersistentListener(ui.ShowNextItem);
+		close.onClick.AddPersistentListener(ui.Close);
 		// Its speakers' look comes from the tutorial's narrators.
 		var tutorial = Onboarding.OnboardingManager.Instance;
 		int narrators = tutorial.NarratorName.Length;

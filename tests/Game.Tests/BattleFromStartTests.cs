@@ -107,7 +107,7 @@ public class BattleFromStartTests : IDisposable
 		Until(() => results && results.gameObject.activeSelf);
 		Until(() =>
 		{
-			if (results && results.gameObject.activeSelf) results.OnClickedOk();
+			if (results && results.gameObject.activeSelf) results.ok.onClick.Invoke();
 			return Flow == "Idle" && FrontEnd.Instance;
 		});
 	}
@@ -284,7 +284,7 @@ public class BattleFromStartTests : IDisposable
 		foreach (Archetype hero in player.Archetypes) FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(hero); // as a tap on each hero does
 		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
 		gauntlet.autoBattleToggle.isOn = true;
-		gauntlet.Battle();
+		gauntlet.battleButton.onClick.Invoke();
 		Assert.Equal(1, (int)Sent("catacombs_enter")["attempt_data"]["level"]);
 		Until(() => Flow == "Room" && Game.Instance != null);
 		Assert.Equal(2, Game.Instance.Combatants.Count(c => c.Faction == 0));

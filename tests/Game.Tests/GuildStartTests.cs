@@ -182,8 +182,7 @@ public class GuildStartTests
 			Click(Info.chatButton.gameObject);
 			Until(() => Session.Instance.Player.FeederCards.Count == boosters + 2);
 			Assert.Equal(new[] { "Bree", "Bree" }, Info.boosterDonorList.GetComponentsInChildren<Text>(true).Select(t => t.text));
-			Info.CloseDonateBoosterWindow(); // its close button
-			Example.Run(1);
+			Click(Info.donateBoostersWindow, "Close");
 			Assert.False(Info.giftCollectButton.interactable);
 			foreach (string asker in new[] { "p2", "p3" })
 			{

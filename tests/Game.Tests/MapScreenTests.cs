@@ -125,7 +125,7 @@ public class MapScreenTests : IDisposable
 		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
 		Example.Run(2);
 		Session.Instance.Player.AddDungeonStars(FrontEnd.Instance.dungeonsUI.Dungeon, 0x3);
-		FrontEnd.Instance.dungeonsUI.OnTapInfo();
+		FrontEnd.Instance.dungeonsUI.infoButton.onClick.Invoke();
 		var popup = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<CampaignObjectivesPopUp>();
 		Assert.Equal(new[] { true, true, false }, popup.ObjectiveStars.Select(x => x.gameObject.activeSelf));
 		Assert.Equal(new[] { true, true, false }, popup.TopStars.Select(x => x.gameObject.activeSelf));
@@ -147,7 +147,7 @@ public class MapScreenTests : IDisposable
 		Assert.Equal("SetupParty", State(CatacombsUI.Instance));
 		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
 		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
-		CatacombsUI.Instance.Battle();
+		CatacombsUI.Instance.battleButton.onClick.Invoke();
 		JObject attempt = (JObject)Sent("catacombs_enter")["attempt_data"];
 		Assert.Equal(0, (int)attempt["level"]);
 		Assert.Equal("first_dungeon", (string)attempt["dungeon"]);
@@ -165,7 +165,7 @@ public class MapScreenTests : IDisposable
 		Example.Run(2);
 		Session.Instance.Player.MasterVolume = 0.5f;
 		Session.Instance.Player.SaveAudioPreferences();
-		FrontEnd.Instance.dungeonsUI.MoreLoot();
+		FrontEnd.Instance.dungeonsUI.moreLootButton.onClick.Invoke();
 		Assert.Equal(0.5f, Session.Instance.Player.MasterVolume);
 		Example.Run(10);
 		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "watch_incentivised_video");

@@ -264,12 +264,12 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(heroes.Reverse(), Team(OpenTeamWindow()));
 	}
 
-	// The team sequence's pin tapped on the map, and its dungeon's battle (the dungeon's tap): the team window.
+	// The team sequence's pin tapped on the map, and its dungeon's battle button: the team window.
 	static TeamOrderWindow OpenTeamWindow()
 	{
 		WorldMap.Instance.dungeonSequenceLocations.Single(l => l.dungeonSequence == Example.TeamSequence).OnClick(false);
 		Frames(2);
-		FrontEnd.Instance.dungeonsUI.Battle();
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
 		Frames(3);
 		return FrontEnd.Instance.teamOrderWindow;
 	}

@@ -63,7 +63,7 @@ public class ModeScreenTests : IDisposable
 		DungeonCompletionUI results = Game.Instance.completionUI;
 		Until(() =>
 		{
-			if (results.gameObject.activeSelf && !results.PlayAgainButton.gameObject.activeSelf) results.OnClickedOk();
+			if (results.gameObject.activeSelf && !results.PlayAgainButton.gameObject.activeSelf) results.ok.onClick.Invoke();
 			return results.PlayAgainButton.gameObject.activeInHierarchy;
 		});
 		Until(() => results.PlayAgainKeys.text == "1");
@@ -173,7 +173,7 @@ public class ModeScreenTests : IDisposable
 		int gold = Session.Instance.Player.Gold;
 		Until(() =>
 		{
-			if (victory) victory.OnClickedOk();
+			if (victory) victory.ok.onClick.Invoke();
 			return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() != null;
 		});
 		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();

@@ -121,7 +121,7 @@ public class QuestFromStartTests : IDisposable
 	}
 
 	// A chapter's rewards and the next chapter's intro: collecting the first quest ends chapter 1, whose popup shows its
-	// 100 gold; its dismissal shows chapter 2's intro conversation.
+	// 100 gold; its dismissal shows chapter 2's intro conversation, which is tapped through to its end.
 	[Fact]
 	public void TheFirstChapterPaysAndTheNextOneIsIntroduced()
 	{
@@ -143,6 +143,12 @@ public class QuestFromStartTests : IDisposable
 		Assert.NotNull(conversation);
 		Assert.Equal("Inactive", Quests.SM.CurrentState);
 		Until(() => conversation.ActorUI[0].MessageBody.text == "CHAPTER_2_INTRO");
+		Until(() =>
+		{
+			if (Onboarding.OnboardingManager.Instance.ActiveConversation) conversation.GetComponent<Button>().onClick.Invoke(); // tapped through
+			return Onboarding.OnboardingManager.Instance.ActiveConversation == null;
+		});
+		Assert.False(conversation.gameObject.activeInHierarchy);
 	}
 
 	// A quest objective's Go: the quest screen (the missions side button) lists the next quest, its details show the

@@ -150,7 +150,7 @@ public class VisualScreenTests : IDisposable
 		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
-		screen.Battle();
+		screen.battleButton.onClick.Invoke();
 		Example.Run(6);
 		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
 		Assert.NotNull(screen.battleButton.GetComponent<UIPulse>());
@@ -190,8 +190,8 @@ public class VisualScreenTests : IDisposable
 		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
 		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
 		Example.Run(2);
-		FrontEnd.Instance.dungeonsUI.Battle();
-		FrontEnd.Instance.dungeonsUI.Battle();
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
 		Until(() => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room" && Game.Instance != null);
 		Performer[] fighters = new[] { 0, 1 }.Select(f => Game.Instance.Combatants.Find(c => c.Faction == f).Performer).ToArray();
 		fighters[1].transform.position = fighters[0].transform.position + new Vector3(0f, 0f, 6f); // the start's arena has one spot for all
