@@ -230,7 +230,7 @@ public class GuildScreenTests
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
 			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
 			UI.SM.SendEvent("Back");
-			GuildWarController.Instance.ShowBattlelog(); // the front end's war side button
+			FrontEnd.Instance.guildWarsSideButton.GetComponent<Button>().onClick.Invoke();
 			Until(() => Popup.SM.CurrentState == "MainScreen" && Popup.signUpButton.gameObject.activeSelf);
 			Popup.signUpButton.onClick.Invoke();
 			Assert.Equal("g1", (string)Sent("guild_war_event_sign_up")["guildId"]);

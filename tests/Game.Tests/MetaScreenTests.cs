@@ -56,7 +56,7 @@ public class MetaScreenTests : IDisposable
 		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
 		Frames(3);
 		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "hire this hero?": yes
-		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		box.buttons.GetComponentsInChildren<UnityEngine.UI.Button>().Last().onClick.Invoke(); // after the cancel
 		Frames(45);
 
 		Archetype hired = player.Archetypes.Single(a => a.Id == Example.HireHero.Id);
@@ -247,7 +247,7 @@ public class MetaScreenTests : IDisposable
 		Tap(TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton);
 		Frames(3);
 		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "hire this hero?": yes
-		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		box.buttons.GetComponentsInChildren<UnityEngine.UI.Button>().Last().onClick.Invoke(); // after the cancel
 		Until(() => player.Archetypes.Count == 2);
 		string[] heroes = player.Archetypes.Select(a => a.Id).ToArray();
 		TeamOrderWindow team = OpenTeamWindow();

@@ -248,7 +248,8 @@ public class ShopScreenTests : IDisposable
 		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
 		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() != null);
 		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "not enough gold, convert gems?": yes
-		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		Until(() => box.buttons.GetComponentInChildren<Button>() != null);
+		box.buttons.GetComponentsInChildren<Button>().Last().onClick.Invoke(); // after the cancel
 		Until(() => GoldConversion.Instance.IsOpen());
 		GoldConversionUI window = FrontEnd.Instance.ShopUILayer.GetComponentInChildren<GoldConversionUI>();
 		Frames(2);
