@@ -143,7 +143,7 @@ public class BootJobTests : IDisposable
 		foreach (string pull in new[] { "v1/player/stamina", "v1/player/missions", "v1/player/shop", "v1/player/pit", "v1/player/catacombs", "v1/inbox/get", "v1/player/bounties" })
 			Assert.NotNull(Requested(pull));
 
-		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Tavern);
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Tavern).SendMessage("OnMouseUp");
 		Assert.True(WorldMap.Instance.Tavern);
 	}
 

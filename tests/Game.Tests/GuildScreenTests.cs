@@ -23,7 +23,7 @@ public class GuildScreenTests
 		Boot(() =>
 		{
 			OtherGuild("g1", "Ravens", Me, "p2");
-			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
 			Assert.Equal("OpenGuild", UI.SM.CurrentState);
 			Assert.Equal("Ravens", UI.guildInfo.Guild.name);
@@ -39,7 +39,7 @@ public class GuildScreenTests
 		Boot(() =>
 		{
 			OtherGuild("g1", "Ravens", "p2");
-			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 			Until(() => UI.SM.CurrentState == "JoinGuild");
 			GuildButton row = UI.guildList.GetComponentsInChildren<GuildButton>().Single();
 			Assert.Equal("Ravens", row.title.text);
@@ -57,7 +57,7 @@ public class GuildScreenTests
 		Boot(() =>
 		{
 			OtherGuild("g1", "Ravens", Me, "p2");
-			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 			Until(() => Guilds.ActiveMembers == 2);
 			OtherPlayer("p3", "g1"); // no pull comes: only a heartbeat tells of the third
 			Until(() => Guilds.ActiveMembers == 3, 60);
@@ -227,7 +227,7 @@ public class GuildScreenTests
 			OtherGuild("g1", "Ravens", Me, "p2");
 			OtherGuild("g2", "Wolves", "p3");
 			lock (World) World.Players[Me].Data["guildPosition"] = "Leader";
-			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+			WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
 			UI.SM.SendEvent("Back");
 			FrontEnd.Instance.guildWarsSideButton.GetComponent<Button>().onClick.Invoke();
@@ -307,7 +307,7 @@ public class GuildScreenTests
 			World.Guilds["g1"]["signedUp"] = true;
 			World.Players[Me].Data["battleKeys"] = 3;
 		}
-		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 		GuildWarController.Instance.PullEventData(); // as after joining the guild
 		Until(() => GuildWarController.Instance.SignedUp);
 		Until(() => UI.guildInfo.SM.CurrentState == "GuildHub" && UI.toGuildWarsButton.gameObject.activeSelf);
@@ -379,7 +379,7 @@ public class GuildScreenTests
 	/// <summary>Taps the guild on the map and then the chat tab.</summary>
 	static GuildInfoUI OpenChat()
 	{
-		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 		Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
 		UI.guildInfo.SM.SendEvent("Chat");
 		Example.Run(2);

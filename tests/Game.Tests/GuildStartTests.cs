@@ -225,7 +225,7 @@ public class GuildStartTests
 	/// <summary>Taps the guild on the map and waits for that state of the guild screen (GuildUI's, else its GuildInfoUI's).</summary>
 	static void OpenGuild(string state)
 	{
-		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 		Until(() => (UI.SM.CurrentState == state || Info.SM.CurrentState == state) && !ConnectingUI.Instance.IsShowing());
 		Example.Run(2);
 	}
