@@ -38,7 +38,7 @@ public class BattleFromStartTests : IDisposable
 	// hero and the first monster.
 	static void EnterFromThePin(out Combatant hero, out Combatant monster, string dungeon = "first_dungeon")
 	{
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
 		Assert.Equal(dungeon, screen.Dungeon.Id);

@@ -122,7 +122,7 @@ public class MapScreenTests : IDisposable
 	public void TheObjectivesPopupShowsTheStarsWon()
 	{
 		Boot(prefs);
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		Session.Instance.Player.AddDungeonStars(FrontEnd.Instance.dungeonsUI.Dungeon, 0x3);
 		FrontEnd.Instance.dungeonsUI.infoButton.onClick.Invoke();
@@ -161,7 +161,7 @@ public class MapScreenTests : IDisposable
 	public void AMoreLootAdThatDoesNotPlayRestoresTheSound()
 	{
 		Boot(prefs);
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		Session.Instance.Player.MasterVolume = 0.5f;
 		Session.Instance.Player.SaveAudioPreferences();

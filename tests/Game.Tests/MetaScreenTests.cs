@@ -267,7 +267,7 @@ public class MetaScreenTests : IDisposable
 	// The team sequence's pin tapped on the map, and its dungeon's battle button: the team window.
 	static TeamOrderWindow OpenTeamWindow()
 	{
-		WorldMap.Instance.dungeonSequenceLocations.Single(l => l.dungeonSequence == Example.TeamSequence).OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations.Single(l => l.dungeonSequence == Example.TeamSequence).SendMessage("OnMouseUp");
 		Frames(2);
 		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
 		Frames(3);

@@ -74,7 +74,7 @@ public class QuestFromStartTests : IDisposable
 	// The first dungeon entered from its map pin and won, back to the front end.
 	static void WinFirstDungeon()
 	{
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke(); // the team window, then the battle
 		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();

@@ -147,7 +147,7 @@ public class VisualScreenTests : IDisposable
 	public void TheBattleButtonPulsesForAFullTeam()
 	{
 		Boot(prefs);
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
 		screen.battleButton.onClick.Invoke();
@@ -168,7 +168,7 @@ public class VisualScreenTests : IDisposable
 	public void AQuickSwipeFlingsAScrollList()
 	{
 		Boot(prefs);
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		ScrollRectSwipe swipe = FrontEnd.Instance.dungeonsUI.dungeonScrollRect.GetComponent<ScrollRectSwipe>();
 		ScrollRect list = swipe.GetComponent<ScrollRect>();
@@ -188,7 +188,7 @@ public class VisualScreenTests : IDisposable
 	static Performer[] ToBattle()
 	{
 		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
 		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
