@@ -34,6 +34,10 @@ public static partial class Example
 		foreach (GameObject side in new[] { frontEnd.cardShopSideButton, frontEnd.specialOfferSideButton, frontEnd.calendarLoginSideButton,
 			frontEnd.guildWarsSideButton, frontEnd.dailyQuestsSideButton })
 			if (!side.GetComponent<Button>()) side.AddComponent<Button>();
+		// The side buttons wired in the scene: the card management, the mail box, the heroes' upgrade screen.
+		frontEnd.cardManagementButton.AddComponent<Button>().onClick.AddListener(() => CardManagement.Instance.Open());
+		frontEnd.mailBoxSideButton.AddComponent<Button>().onClick.AddListener(() => MailBoxUI.Instance.Open());
+		frontEnd.heroesSideButton.AddComponent<Button>().onClick.AddListener(() => TavernUI.Instance.OpenUpgradeScreen());
 
 		// The Apothecary: the card list, a card's details, back from each.
 		EvolutionUI evolution = EvolutionUI.Instance;

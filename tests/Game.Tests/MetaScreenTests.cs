@@ -101,7 +101,7 @@ public class MetaScreenTests : IDisposable
 		Card duplicate = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
 		CardManagement screen = CardManagement.Instance;
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
 		screen.SelectCard(card);
 		Frames(3);
@@ -130,7 +130,7 @@ public class MetaScreenTests : IDisposable
 		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>(true);
 		Action<Transform, Func<Card, bool>> tap = (list, which) => Tap(list.GetComponentsInChildren<CardButton>().First(b => which(b.Card)));
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
 		Tap(screen.editDeckButton);
 		Frames(3);
@@ -185,7 +185,7 @@ public class MetaScreenTests : IDisposable
 			Tap(crafting.ReadyButton);
 		};
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
 		Tap(screen.editDeckButton);
 		Frames(3);
@@ -225,7 +225,7 @@ public class MetaScreenTests : IDisposable
 		player.Gold = 1000;
 		Archetype hero = player.Archetypes[0];
 
-		TavernUI.Instance.OpenUpgradeScreen(hero);
+		Tap(FrontEnd.Instance.heroesSideButton.GetComponent<UnityEngine.UI.Button>()); // the first hero's
 		Frames(3);
 		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
 		Frames(45);
@@ -296,7 +296,7 @@ public class MetaScreenTests : IDisposable
 		Card legend = player.Collection.Single(c => c.Id == "legend");
 		CardManagement screen = CardManagement.Instance;
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
 		Tap(screen.collectionButton);
 		Frames(3);

@@ -63,7 +63,7 @@ public class QuestFromStartTests : IDisposable
 	// The tavern's unlock of the first hero's ability (150 gold), from its upgrade screen.
 	static void UnlockAbility()
 	{
-		TavernUI.Instance.OpenUpgradeScreen(Player.Archetypes[0]);
+		FrontEnd.Instance.heroesSideButton.GetComponent<Button>().onClick.Invoke(); // the first hero's
 		Until(() => TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>() != null);
 		Example.Run(3); // its tile wires its button when it starts
 		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();

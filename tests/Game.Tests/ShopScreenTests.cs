@@ -29,7 +29,7 @@ public class ShopScreenTests : IDisposable
 		ui.backButton.onClick.Invoke();
 		Until(() => Shop.Instance.SM.CurrentState == "ShopClosed" && ShopUI.Instance == null);
 
-		CardManagement.Instance.Open();
+		FrontEnd.Instance.cardManagementButton.GetComponent<Button>().onClick.Invoke();
 		Frames(3);
 		CardManagement.Instance.storeButton.onClick.Invoke();
 		Assert.Equal(Example.CardPack.Id, Tiles<ShopPackButton>(OpenedShop()).Single().Pack.Id);
@@ -243,7 +243,7 @@ public class ShopScreenTests : IDisposable
 	public void GemsBecomeGoldInTheWindowTheNotEnoughGoldBoxOpens()
 	{
 		Player player = Boot(gems: 100);
-		TavernUI.Instance.OpenUpgradeScreen(player.Archetypes[0]);
+		FrontEnd.Instance.heroesSideButton.GetComponent<Button>().onClick.Invoke(); // the first hero's upgrade screen
 		Frames(3);
 		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
 		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() != null);
@@ -319,7 +319,7 @@ public class ShopScreenTests : IDisposable
 		Setup(prefs); // the second start of this device
 		Until(() => Example.Log.Contains("GameFlow: FrontEnd") && MailBoxUI.Instance != null);
 		Assert.Equal(50, Session.Instance.Player.Gold);
-		MailBoxUI.Instance.Open();
+		FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
 		Until(() => MailBoxUI.Instance.GetComponentInChildren<MailButton>() != null);
 		Frames(2);
 		MailButton news = MailBoxUI.Instance.GetComponentsInChildren<MailButton>().Single();
@@ -330,7 +330,7 @@ public class ShopScreenTests : IDisposable
 	// Opens the mail box, taps the mail of that title, and closes its scroll with the back key.
 	static void OpenMail(string title)
 	{
-		MailBoxUI.Instance.Open();
+		FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
 		Func<MailButton> mail = () => MailBoxUI.Instance.GetComponentsInChildren<MailButton>().FirstOrDefault(b => b.TitleText.text == title);
 		Until(() => mail() != null);
 		mail().GetComponent<Button>().onClick.Invoke();

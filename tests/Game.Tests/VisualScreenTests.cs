@@ -26,7 +26,7 @@ public class VisualScreenTests : IDisposable
 		Boot(prefs);
 		Session.Instance.Player.AddCardToCollection(Example.MetaCards[0], true);
 		CardManagement screen = CardManagement.Instance;
-		screen.Open();
+		FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 		Example.Run(3);
 		screen.editDeckButton.onClick.Invoke();
 		Example.Run(3);
@@ -41,7 +41,7 @@ public class VisualScreenTests : IDisposable
 		Player player = Session.Instance.Player;
 		int gold = player.Gold;
 		lock (Server.World) Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "A gift", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
-		MailBoxUI.Instance.Open();
+		FrontEnd.Instance.mailBoxSideButton.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 		Until(() => MailBoxUI.Instance.GetComponentInChildren<MailButton>() != null);
 
 		MailBoxUI.Instance.GetComponentInChildren<MailButton>().GetComponent<Button>().onClick.Invoke();
