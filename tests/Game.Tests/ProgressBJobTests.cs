@@ -60,7 +60,7 @@ public class ProgressBJobTests : IDisposable
 	public void AnArenaWinIsReportedAndTheStreakTaken()
 	{
 		lock (Server.World) Record().Pit["score"] = 40;
-		Pit.Instance.ShowUI();
+		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp"); // the arena's building
 		Until(() => Pit.Instance.Score == 40);
 		Pit.Instance.Opponent = new Matchmaking.Opponent { playerId = "rival", difficulty = Pit.MatchDifficulty.Hard };
 		bool done = false;
@@ -77,7 +77,7 @@ public class ProgressBJobTests : IDisposable
 	public void BuyingArenaKeysTakesGemsAndRefills()
 	{
 		lock (Server.World) Record().Pit["stamina"] = 0;
-		Pit.Instance.ShowUI();
+		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp"); // the arena's building
 		Until(() => Pit.Instance.Stamina == 0);
 		Pit.Instance.staminaCost = new LevelUpDataWithBaseIntValue { baseValue = 30, levelUpData = new LevelUpData() };
 		Session.Instance.Player.Gems = 50;
