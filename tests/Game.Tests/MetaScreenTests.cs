@@ -103,7 +103,9 @@ public class MetaScreenTests : IDisposable
 
 		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
-		screen.SelectCard(card);
+		Tap(screen.collectionButton);
+		Frames(3);
+		Tap(screen.collectionScreenCollectionList.GetComponentsInChildren<CardButton>().First(b => b.Card == card));
 		Frames(3);
 		screen.cardDetails.GetComponentInChildren<CardDetails>().upgradeButton.onClick.Invoke();
 		Frames(3);
