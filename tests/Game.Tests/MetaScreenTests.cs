@@ -63,7 +63,7 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(500, player.Gold);
 		Assert.Equal(2, Record().Data["archetypes"].Count());
 
-		tavern.OpenUpgradeScreen(hired);
+		tavern.archetypesList.GetComponentsInChildren<HeroCollectionItem>().Single(h => h.Archetype.Id == hired.Id).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 		Frames(3);
 		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
 		Frames(45);
