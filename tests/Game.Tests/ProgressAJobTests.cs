@@ -23,7 +23,7 @@ public class ProgressAJobTests
 		}, () =>
 		{
 			Quest quest = QuestManager.Instance.ActiveQuests.Single();
-			QuestManager.Instance.OnSetPlayerName();
+			QuestFromStartTests.Name("Ada"); // the profile's change-name button and the keyboard
 			Frames(45);
 			Assert.True(quest.Complete);
 			var record = (JObject)ServerPlayer()["quests"];

@@ -53,7 +53,7 @@ public class ProgressScreenTests : IDisposable
 			Example.Content<ObjectiveSetPlayerName>(q.gameObject).quantity = 1;
 			QuestManager.Instance.quests.Add(q);
 		});
-		QuestManager.Instance.OnSetPlayerName();
+		QuestFromStartTests.Name("Ada"); // the profile's change-name button and the keyboard
 		Example.Run(30);
 		Assert.Equal("QuestList", State(QuestUI.Instance));
 		Assert.DoesNotContain("Exception", errors.ToString());

@@ -30,9 +30,9 @@ public class QuestFromStartTests : IDisposable
 	}
 
 	// The profile's name entry, typed on the start's keyboard.
-	static void Name(string name)
+	internal static void Name(string name)
 	{
-		PlayerProfileUI.Instance.ChangeName();
+		PlayerProfileUI.Instance.changeNameButton.GetComponent<Button>().onClick.Invoke();
 		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TouchScreenKeyboardWrapper.Instance);
 		keyboard.text = name;
 		keyboard.active = false;
