@@ -182,8 +182,7 @@ public class GuildStartTests
 			Click(Info.chatButton.gameObject);
 			Until(() => Session.Instance.Player.FeederCards.Count == boosters + 2);
 			Assert.Equal(new[] { "Bree", "Bree" }, Info.boosterDonorList.GetComponentsInChildren<Text>(true).Select(t => t.text));
-			Info.CloseDonateBoosterWindow(); // its close button
-			Example.Run(1);
+			Click(Info.donateBoostersWindow, "Close");
 			Assert.False(Info.giftCollectButton.interactable);
 			foreach (string asker in new[] { "p2", "p3" })
 			{
@@ -226,7 +225,7 @@ public class GuildStartTests
 	/// <summary>Taps the guild on the map and waits for that state of the guild screen (GuildUI's, else its GuildInfoUI's).</summary>
 	static void OpenGuild(string state)
 	{
-		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 		Until(() => (UI.SM.CurrentState == state || Info.SM.CurrentState == state) && !ConnectingUI.Instance.IsShowing());
 		Example.Run(2);
 	}

@@ -56,14 +56,14 @@ public class MetaScreenTests : IDisposable
 		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
 		Frames(3);
 		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "hire this hero?": yes
-		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		box.buttons.GetComponentsInChildren<UnityEngine.UI.Button>().Last().onClick.Invoke(); // after the cancel
 		Frames(45);
 
 		Archetype hired = player.Archetypes.Single(a => a.Id == Example.HireHero.Id);
 		Assert.Equal(500, player.Gold);
 		Assert.Equal(2, Record().Data["archetypes"].Count());
 
-		tavern.OpenUpgradeScreen(hired);
+		tavern.archetypesList.GetComponentsInChildren<HeroCollectionItem>().Single(h => h.Archetype.Id == hired.Id).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 		Frames(3);
 		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
 		Frames(45);
@@ -101,9 +101,11 @@ public class MetaScreenTests : IDisposable
 		Card duplicate = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
 		CardManagement screen = CardManagement.Instance;
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
-		screen.SelectCard(card);
+		Tap(screen.collectionButton);
+		Frames(3);
+		Tap(screen.collectionScreenCollectionList.GetComponentsInChildren<CardButton>().First(b => b.Card == card));
 		Frames(3);
 		screen.cardDetails.GetComponentInChildren<CardDetails>().upgradeButton.onClick.Invoke();
 		Frames(3);
@@ -130,7 +132,7 @@ public class MetaScreenTests : IDisposable
 		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>(true);
 		Action<Transform, Func<Card, bool>> tap = (list, which) => Tap(list.GetComponentsInChildren<CardButton>().First(b => which(b.Card)));
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
 		Tap(screen.editDeckButton);
 		Frames(3);
@@ -185,7 +187,7 @@ public class MetaScreenTests : IDisposable
 			Tap(crafting.ReadyButton);
 		};
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
 		Tap(screen.editDeckButton);
 		Frames(3);
@@ -225,7 +227,7 @@ public class MetaScreenTests : IDisposable
 		player.Gold = 1000;
 		Archetype hero = player.Archetypes[0];
 
-		TavernUI.Instance.OpenUpgradeScreen(hero);
+		Tap(FrontEnd.Instance.heroesSideButton.GetComponent<UnityEngine.UI.Button>()); // the first hero's
 		Frames(3);
 		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
 		Frames(45);
@@ -247,7 +249,7 @@ public class MetaScreenTests : IDisposable
 		Tap(TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton);
 		Frames(3);
 		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "hire this hero?": yes
-		box.OnAction(box.BoxData.buttonsAndMessages[0]);
+		box.buttons.GetComponentsInChildren<UnityEngine.UI.Button>().Last().onClick.Invoke(); // after the cancel
 		Until(() => player.Archetypes.Count == 2);
 		string[] heroes = player.Archetypes.Select(a => a.Id).ToArray();
 		TeamOrderWindow team = OpenTeamWindow();
@@ -264,12 +266,12 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(heroes.Reverse(), Team(OpenTeamWindow()));
 	}
 
-	// The team sequence's pin tapped on the map, and its dungeon's battle (the dungeon's tap): the team window.
+	// The team sequence's pin tapped on the map, and its dungeon's battle button: the team window.
 	static TeamOrderWindow OpenTeamWindow()
 	{
-		WorldMap.Instance.dungeonSequenceLocations.Single(l => l.dungeonSequence == Example.TeamSequence).OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations.Single(l => l.dungeonSequence == Example.TeamSequence).SendMessage("OnMouseUp");
 		Frames(2);
-		FrontEnd.Instance.dungeonsUI.Battle();
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
 		Frames(3);
 		return FrontEnd.Instance.teamOrderWindow;
 	}
@@ -296,7 +298,7 @@ public class MetaScreenTests : IDisposable
 		Card legend = player.Collection.Single(c => c.Id == "legend");
 		CardManagement screen = CardManagement.Instance;
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
 		Tap(screen.collectionButton);
 		Frames(3);

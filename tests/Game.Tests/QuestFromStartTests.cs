@@ -30,9 +30,9 @@ public class QuestFromStartTests : IDisposable
 	}
 
 	// The profile's name entry, typed on the start's keyboard.
-	static void Name(string name)
+	internal static void Name(string name)
 	{
-		PlayerProfileUI.Instance.ChangeName();
+		PlayerProfileUI.Instance.changeNameButton.GetComponent<Button>().onClick.Invoke();
 		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TouchScreenKeyboardWrapper.Instance);
 		keyboard.text = name;
 		keyboard.active = false;
@@ -63,7 +63,7 @@ public class QuestFromStartTests : IDisposable
 	// The tavern's unlock of the first hero's ability (150 gold), from its upgrade screen.
 	static void UnlockAbility()
 	{
-		TavernUI.Instance.OpenUpgradeScreen(Player.Archetypes[0]);
+		FrontEnd.Instance.heroesSideButton.GetComponent<Button>().onClick.Invoke(); // the first hero's
 		Until(() => TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>() != null);
 		Example.Run(3); // its tile wires its button when it starts
 		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
@@ -74,7 +74,7 @@ public class QuestFromStartTests : IDisposable
 	// The first dungeon entered from its map pin and won, back to the front end.
 	static void WinFirstDungeon()
 	{
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke(); // the team window, then the battle
 		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
@@ -121,7 +121,7 @@ public class QuestFromStartTests : IDisposable
 	}
 
 	// A chapter's rewards and the next chapter's intro: collecting the first quest ends chapter 1, whose popup shows its
-	// 100 gold; its dismissal shows chapter 2's intro conversation.
+	// 100 gold; its dismissal shows chapter 2's intro conversation, which is tapped through to its end.
 	[Fact]
 	public void TheFirstChapterPaysAndTheNextOneIsIntroduced()
 	{
@@ -143,6 +143,12 @@ public class QuestFromStartTests : IDisposable
 		Assert.NotNull(conversation);
 		Assert.Equal("Inactive", Quests.SM.CurrentState);
 		Until(() => conversation.ActorUI[0].MessageBody.text == "CHAPTER_2_INTRO");
+		Until(() =>
+		{
+			if (Onboarding.OnboardingManager.Instance.ActiveConversation) conversation.GetComponent<Button>().onClick.Invoke(); // tapped through
+			return Onboarding.OnboardingManager.Instance.ActiveConversation == null;
+		});
+		Assert.False(conversation.gameObject.activeInHierarchy);
 	}
 
 	// A quest objective's Go: the quest screen (the missions side button) lists the next quest, its details show the

@@ -26,7 +26,7 @@ public class VisualScreenTests : IDisposable
 		Boot(prefs);
 		Session.Instance.Player.AddCardToCollection(Example.MetaCards[0], true);
 		CardManagement screen = CardManagement.Instance;
-		screen.Open();
+		FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 		Example.Run(3);
 		screen.editDeckButton.onClick.Invoke();
 		Example.Run(3);
@@ -41,7 +41,7 @@ public class VisualScreenTests : IDisposable
 		Player player = Session.Instance.Player;
 		int gold = player.Gold;
 		lock (Server.World) Record().Inbox.Add(new JObject { ["id"] = "m1", ["title"] = "Gift", ["text"] = "A gift", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
-		MailBoxUI.Instance.Open();
+		FrontEnd.Instance.mailBoxSideButton.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 		Until(() => MailBoxUI.Instance.GetComponentInChildren<MailButton>() != null);
 
 		MailBoxUI.Instance.GetComponentInChildren<MailButton>().GetComponent<Button>().onClick.Invoke();
@@ -147,10 +147,10 @@ public class VisualScreenTests : IDisposable
 	public void TheBattleButtonPulsesForAFullTeam()
 	{
 		Boot(prefs);
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
-		screen.Battle();
+		screen.battleButton.onClick.Invoke();
 		Example.Run(6);
 		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
 		Assert.NotNull(screen.battleButton.GetComponent<UIPulse>());
@@ -168,7 +168,7 @@ public class VisualScreenTests : IDisposable
 	public void AQuickSwipeFlingsAScrollList()
 	{
 		Boot(prefs);
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		ScrollRectSwipe swipe = FrontEnd.Instance.dungeonsUI.dungeonScrollRect.GetComponent<ScrollRectSwipe>();
 		ScrollRect list = swipe.GetComponent<ScrollRect>();
@@ -188,10 +188,10 @@ public class VisualScreenTests : IDisposable
 	static Performer[] ToBattle()
 	{
 		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
-		WorldMap.Instance.dungeonSequenceLocations[0].OnClick(false);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
-		FrontEnd.Instance.dungeonsUI.Battle();
-		FrontEnd.Instance.dungeonsUI.Battle();
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
 		Until(() => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room" && Game.Instance != null);
 		Performer[] fighters = new[] { 0, 1 }.Select(f => Game.Instance.Combatants.Find(c => c.Faction == f).Performer).ToArray();
 		fighters[1].transform.position = fighters[0].transform.position + new Vector3(0f, 0f, 6f); // the start's arena has one spot for all
