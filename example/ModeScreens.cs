@@ -28,18 +28,11 @@ public static partial class Example
 		GoToDungeonButton place = Prefab(ContentRoot, "GoToDungeonButton", typeof(Button), typeof(GoToDungeonButton)).GetComponent<GoToDungeonButton>();
 		place.elementIcons = new Image[0];
 		place.starIcons = Enumerable.Range(0, 3).Select(i => Child(place.stars, "Star").AddComponent<Image>()).ToArray();
-		place.gameObject.AddComponent<ClickSends>().message = "Go";
+		place.GetComponent<Button>().onClick.AddPersistentListener(place.Go);
 		places.dungeonButtonPrefab = place.gameObject;
 		Globals.Instance.goToRelevantDungeonUIPrefab = places.gameObject;
 		// The Gauntlet floor's milestone: its one dungeon won gives 25 gold.
-		MilestoneReward milestone = Content<MilestoneReward>("GauntletMilestone");
-		SetConfigId(milestone, "gauntlet_milestone_1");
-		milestone.score = 1;
-		Reward gold = milestone.gameObject.AddComponent<Reward>();
-		SetConfigId(gold, "gauntlet_milestone_gold");
-		gold.rewardType = Reward.RewardType.Gold;
-		gold.baseAmountOffset = 25;
-		Catacombs.Instance.levels[0].milestones.Add(milestone);
+		Catacombs.Instance.levels[0].milestones.Add(GoldMilestone(Content<MilestoneReward>("GauntletMilestone"), "gauntlet_milestone_1", 1, "gauntlet_milestone_gold", 25));
 		// A challenge the server may run: its own sequence of one dungeon (the first one's room again), with its screen; an asset of the
 		// start's Resources, loaded when the server names it.
 		Dungeon challengeDungeon = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
@@ -66,14 +59,8 @@ public static partial class Example
 		PitEvent arenaEvent = Content<PitEvent>("PitEvent");
 		SetConfigId(arenaEvent, "first_arena_event");
 		arenaEvent.eventName = "ARENA_EVENT_FIRST";
-		MilestoneReward arenaMilestone = Child(arenaEvent.gameObject, "Milestone").AddComponent<MilestoneReward>();
-		SetConfigId(arenaMilestone, "arena_milestone_3");
-		arenaMilestone.score = 3;
-		Reward arenaGold = arenaMilestone.gameObject.AddComponent<Reward>();
-		SetConfigId(arenaGold, "arena_milestone_gold");
-		arenaGold.rewardType = Reward.RewardType.Gold;
-		arenaGold.baseAmountOffset = 30;
-		arenaEvent.milestones = new List<MilestoneReward> { arenaMilestone };
+		arenaEvent.milestones = new List<MilestoneReward>
+			{ GoldMilestone(Child(arenaEvent.gameObject, "Milestone").AddComponent<MilestoneReward>(), "arena_milestone_3", 3, "arena_milestone_gold", 30) };
 		// Its ranked rewards: one tier, the top 10 (100 gold).
 		PitRankedRewards ranked = Child(arenaEvent.gameObject, "RankedRewards").AddComponent<PitRankedRewards>();
 		SetConfigId(ranked, "arena_ranked_rewards");
@@ -157,12 +144,9 @@ public static partial class Example
 		ui.currentRankedReward.onlyVisibleWhenCurrent = new List<GameObject>();
 		TileRow(ui.currentRankedReward.rewardCollection);
 		TileRow(ui.currentRankedReward.cardRewardCollection);
-		foreach (var pair in new[] { (ui.arenaRewardsButton, "ShowRewards"), (ui.eventDetailsButton, "ShowDetails"), (ui.tournamentRewardsButton, "ShowRankedRewards") })
-		{
-			ClickSends tap = pair.Item1.gameObject.AddComponent<ClickSends>();
-			tap.target = go;
-			tap.message = pair.Item2;
-		}
+		ui.arenaRewardsButton.onClick.AddPersistentListener(ui.ShowRewards);
+		ui.eventDetailsButton.onClick.AddPersistentListener(ui.ShowDetails);
+		ui.tournamentRewardsButton.onClick.AddPersistentListener(ui.ShowRankedRewards);
 		return go;
 	}
 
@@ -178,10 +162,7 @@ public static partial class Example
 		ui.cardPrefabPositions2Cards = new List<Transform>();
 		ui.cardPrefabPositions3Cards = new List<Transform>();
 		ui.eventWinnerEntries = new ArenaLeaderboardEntryUI[0];
-		ClickSends close = ui.tapToContinueButton.gameObject.AddComponent<ClickSends>();
-		close.target = go;
-		close.message = "SendEvent";
-		close.argument = "Deactivate";
+		ui.tapToContinueButton.onClick.AddStringPersistentListener(go.GetComponent<StateMachine>().SendEvent, "Deactivate");
 		return go;
 	}
 
@@ -233,18 +214,15 @@ public static partial class Example
 	{
 		results.PlayAgainButton.onClick.AddListener(results.PlayAgain);
 	}
-}
 
-/// <summary>A prefab button's listener as the inspector keeps it: a tap sends that message (with its argument, if any) to the target
-/// object of the prefab (none: the button's own).</summary>
-public class ClickSends : MonoBehaviour
-{
-	public GameObject target;
-	public string message;
-	public string argument;
-
-	void Awake()
+	// A milestone of that score whose one reward is that much gold.
+	static MilestoneReward GoldMilestone(MilestoneReward milestone, string id, int score, string rewardId, int gold)
 	{
-		GetComponent<Button>().onClick.AddListener(() => (target ? target : gameObject).SendMessage(message, argument));
+		SetConfigId(milestone, id);
+		milestone.score = score;
+		Reward reward = SetConfigId(milestone.gameObject.AddComponent<Reward>(), rewardId);
+		reward.rewardType = Reward.RewardType.Gold;
+		reward.baseAmountOffset = gold;
+		return milestone;
 	}
 }

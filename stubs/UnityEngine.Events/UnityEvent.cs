@@ -2,6 +2,7 @@
 // persistent listeners (a method of a scene object, as the inspector wires one) are serialized, so a copy calls the copied object.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine.Events
@@ -20,6 +21,7 @@ namespace UnityEngine.Events
 		{
 			public Object target;
 			public string methodName;
+			public string stringArgument; // a call given a fixed string in the inspector, else empty
 		}
 
 		[SerializeField] List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
@@ -35,16 +37,20 @@ namespace UnityEngine.Events
 		public void RemoveAllListeners() { Calls.Clear(); }
 
 		/// <summary>As the editor's UnityEventTools.AddPersistentListener: the call's object (an engine object) and method are kept by name.</summary>
-		protected void AddPersistentCall(Delegate call)
+		protected void AddPersistentCall(Delegate call, string argument = null)
 		{
-			m_PersistentCalls.Add(new PersistentCall { target = (Object)call.Target, methodName = call.Method.Name });
+			m_PersistentCalls.Add(new PersistentCall { target = (Object)call.Target, methodName = call.Method.Name, stringArgument = argument });
 		}
 
 		protected void InvokePersistent(object[] args)
 		{
 			foreach (PersistentCall call in m_PersistentCalls.ToArray())
 				if (call.target != null)
-					call.target.GetType().GetMethod(call.methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Invoke(call.target, args);
+				{
+					object[] a = string.IsNullOrEmpty(call.stringArgument) ? args : new object[] { call.stringArgument };
+					call.target.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+						.First(m => m.Name == call.methodName && m.GetParameters().Length == a.Length).Invoke(call.target, a);
+				}
 		}
 	}
 
@@ -54,6 +60,8 @@ namespace UnityEngine.Events
 		public void AddListener(UnityAction call) { AddCall(call); }
 		public void RemoveListener(UnityAction call) { RemoveCall(call); }
 		public void AddPersistentListener(UnityAction call) { AddPersistentCall(call); }
+		/// <summary>As the editor's UnityEventTools.AddStringPersistentListener: the call is made with that string.</summary>
+		public void AddStringPersistentListener(UnityAction<string> call, string argument) { AddPersistentCall(call, argument); }
 
 		public void Invoke()
 		{
