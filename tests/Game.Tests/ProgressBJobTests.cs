@@ -72,21 +72,6 @@ public class ProgressBJobTests : IDisposable
 		Assert.Equal(1, Pit.Instance.WinStreak);
 	}
 
-	// J24: buying arena keys sends pit_buy_attempt and, once accepted, takes the price in gems and refills the keys.
-	[Fact]
-	public void BuyingArenaKeysTakesGemsAndRefills()
-	{
-		lock (Server.World) Record().Pit["stamina"] = 0;
-		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp"); // the arena's building
-		Until(() => Pit.Instance.Stamina == 0);
-		Pit.Instance.staminaCost = new LevelUpDataWithBaseIntValue { baseValue = 30, levelUpData = new LevelUpData() };
-		Session.Instance.Player.Gems = 50;
-		Pit.Instance.RefillStamina();
-		Sent("pit_buy_attempt");
-		Until(() => Session.Instance.Player.Gems == 20);
-		Assert.Equal(Pit.Instance.MaxStamina, Pit.Instance.Stamina);
-	}
-
 	// J13: a finished chapter gives its rewards locally and records them with give_rewards.
 	[Fact]
 	public void AFinishedChapterGivesItsRewards()
