@@ -68,10 +68,7 @@ public static partial class Example
 		SetConfigId(top, "arena_top_10");
 		top.title = "ARENA_TIER_TOP";
 		top.tierSize = 10;
-		Reward topGold = top.gameObject.AddComponent<Reward>();
-		SetConfigId(topGold, "arena_top_gold");
-		topGold.rewardType = Reward.RewardType.Gold;
-		topGold.baseAmountOffset = 100;
+		SetConfigId(Amount(top.gameObject, Reward.RewardType.Gold, 100), "arena_top_gold");
 		typeof(PitRankedRewards).GetField("rankedRewards", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ranked, new List<RankedReward> { top });
 		typeof(PitEvent).GetField("rankedRewards", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(arenaEvent, ranked);
 		Engine.AddResource("PitEvent", arenaEvent.gameObject);
@@ -220,9 +217,7 @@ public static partial class Example
 	{
 		SetConfigId(milestone, id);
 		milestone.score = score;
-		Reward reward = SetConfigId(milestone.gameObject.AddComponent<Reward>(), rewardId);
-		reward.rewardType = Reward.RewardType.Gold;
-		reward.baseAmountOffset = gold;
+		SetConfigId(Amount(milestone.gameObject, Reward.RewardType.Gold, gold), rewardId);
 		return milestone;
 	}
 }

@@ -30,8 +30,6 @@ namespace GameServer
 				d["fame"] = (int)d["fame"] - (int)FameLevels[level];
 		}
 
-		static long Day { get { return (long)(DateTime.UtcNow.Date - DateTime.UnixEpoch).TotalDays; } }
-
 		static JArray TodaysPick(JArray pool, int count)
 		{
 			return new JArray(Enumerable.Range(0, Math.Min(count, pool.Count)).Select(i => pool[(int)((Day + i) % pool.Count)].DeepClone()));

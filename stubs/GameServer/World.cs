@@ -25,7 +25,7 @@ namespace GameServer
 		public List<string> Invites = new List<string>();         // guild ids that invited this player
 		public List<string> JoinRequests = new List<string>();    // guild ids this player asked to join
 		public string KickedBy;                                   // name of who kicked this player, until guild_reset
-		public long GuildDay;                                     // the day (World.Today) that these guild counts are of:
+		public long GuildDay;                                     // the day (World.Day) that these guild counts are of:
 		public int GiftPoints, GiftCollections, Donations;        // gift points from donations, gift boxes collected, boosters given
 		public long NextBoosterRequest, NextMessageAll;           // when the guild cooldowns end (unix seconds)
 		public string Subscription;                               // gem subscription offer id, if bought
@@ -48,6 +48,7 @@ namespace GameServer
 		public JObject GemOffers = new JObject();
 
 		static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
+		static long Day { get { return (long)(DateTime.UtcNow.Date - DateTime.UnixEpoch).TotalDays; } } // days since 1970 (UTC)
 		static int SecondsToMidnight { get { return (int)(DateTime.UtcNow.Date.AddDays(1) - DateTime.UtcNow).TotalSeconds; } }
 		static string NewId() { return Guid.NewGuid().ToString("N"); } // word characters only: the client swaps keys with "sessionKey=(\w+)?"
 
@@ -262,8 +263,7 @@ namespace GameServer
 		/// <summary>The player's guild counts of today: a new day (at the intervals' end, midnight) starts them at 0.</summary>
 		static PlayerRecord Today(PlayerRecord p)
 		{
-			long day = (long)(DateTime.UtcNow - DateTime.UnixEpoch).TotalDays;
-			if (p.GuildDay != day) { p.GuildDay = day; p.GiftPoints = p.GiftCollections = p.Donations = 0; }
+			if (p.GuildDay != Day) { p.GuildDay = Day; p.GiftPoints = p.GiftCollections = p.Donations = 0; }
 			return p;
 		}
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 using GameServer;
 using Prime31;
@@ -357,15 +356,6 @@ public class BootJobTests : IDisposable
 		Run(0.1);
 		Assert.Equal("Active", Settings.Instance.SM.CurrentState);
 		return Settings.Instance;
-	}
-
-	// Types the text on the keyboard the start's wrapper opened, and closes it with done.
-	static void Type(string text)
-	{
-		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TouchScreenKeyboardWrapper.Instance);
-		keyboard.text = text;
-		keyboard.active = false;
-		keyboard.done = true;
 	}
 
 	// From the front end into the first dungeon's battle: a tap on its map pin, then the dungeon screen's battle button (team, then go).

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using GameServer;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -243,16 +242,6 @@ public class GuildStartTests
 	static void Click(GameObject part, string child = null)
 	{
 		part.GetComponentsInChildren<Button>(true).Single(b => child == null ? b.gameObject == part : b.gameObject.name == child).onClick.Invoke();
-		Example.Run(1);
-	}
-
-	/// <summary>Types into the keyboard the last tap opened and closes it with done.</summary>
-	static void Type(string text)
-	{
-		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TouchScreenKeyboardWrapper.Instance);
-		keyboard.text = text;
-		keyboard.active = false;
-		keyboard.done = true;
 		Example.Run(1);
 	}
 

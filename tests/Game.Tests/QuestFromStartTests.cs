@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using GameServer;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -33,10 +32,7 @@ public class QuestFromStartTests : IDisposable
 	internal static void Name(string name)
 	{
 		PlayerProfileUI.Instance.changeNameButton.GetComponent<Button>().onClick.Invoke();
-		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TouchScreenKeyboardWrapper.Instance);
-		keyboard.text = name;
-		keyboard.active = false;
-		keyboard.done = true;
+		Type(name);
 	}
 
 	// Sets a name, which finishes the first quest and opens the quest screen; its row's collect button is tapped.

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using GameServer;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -106,6 +107,16 @@ public static class StartHelpers
 	public static string[] States(string machine)
 	{
 		return Example.Log.Where(x => x.StartsWith(machine + ": ")).Select(x => x.Substring(machine.Length + 2)).ToArray();
+	}
+
+	/// <summary>Types into the keyboard the start's wrapper opened, closes it with done, and runs a frame.</summary>
+	public static void Type(string text)
+	{
+		var keyboard = (TouchScreenKeyboard)typeof(TouchScreenKeyboardWrapper).GetField("keyboard", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TouchScreenKeyboardWrapper.Instance);
+		keyboard.text = text;
+		keyboard.active = false;
+		keyboard.done = true;
+		Example.Run(1);
 	}
 
 	/// <summary>The one player on the server (the booted device's).</summary>
