@@ -49,12 +49,8 @@ namespace UnityEngine.UI
 
 		public ToggleEvent onValueChanged = new ToggleEvent();
 
-		/// <summary>The group this toggle is one of (set, it joins the group).</summary>
-		public ToggleGroup group
-		{
-			get { return m_Group; }
-			set { m_Group = value; if (value != null) value.toggles.Add(this); }
-		}
+		/// <summary>The group this toggle is one of.</summary>
+		public ToggleGroup group { get { return m_Group; } set { m_Group = value; } }
 
 		/// <summary>Setting a different value calls the onValueChanged listeners with it; turned on, the group's other toggles are turned off first.</summary>
 		public bool isOn
@@ -72,15 +68,13 @@ namespace UnityEngine.UI
 		}
 	}
 
-	/// <summary>Toggles of which one at a time is on.</summary>
+	/// <summary>Toggles of which one at a time is on: the active toggles whose group it is.</summary>
 	public class ToggleGroup : UIBehaviour
 	{
-		internal readonly System.Collections.Generic.List<Toggle> toggles = new System.Collections.Generic.List<Toggle>();
-
 		public void NotifyToggleOn(Toggle toggle)
 		{
-			foreach (Toggle t in toggles)
-				if (t != toggle) t.isOn = false;
+			foreach (Toggle t in FindObjectsOfType<Toggle>())
+				if (t != toggle && t.group == this) t.isOn = false;
 		}
 	}
 
