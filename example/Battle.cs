@@ -89,12 +89,20 @@ public static partial class Example
 	/// second floor.</summary>
 	public static List<Archetype> Squires;
 
+	/// <summary>The projectiles the squires' shots launch: an arrow that flies an arc trailing particles, and a lightning bolt.</summary>
+	public static ParticleProjectile Arrow, Bolt;
+
 	// The Gauntlet's second floor: an ogre's lair for a party of three, fought two at a time, so a fallen hero's place goes to
-	// the third (Game.DestroyCombatant takes the team's queue). Added after the Gauntlet's first floor; its squires are heroes
-	// with the hero's attack.
+	// the third (Game.DestroyCombatant takes the team's queue). Added after the Gauntlet's first floor; the first squire shoots
+	// arrows, the second lightning bolts.
 	static void GauntletParty(GameObject prefabs)
 	{
-		Card attack = ArchetypeManager.Instance.initialArchetype.initialCards[0];
+		GameObject lightning = Child(prefabs, "Lightning");
+		lightning.AddComponent<LineRenderer>().positionCount = 5;
+		lightning.AddComponent<DrawLightning>();
+		Arrow = Projectile("Arrow", Effect("Trail"));
+		Bolt = Projectile("Bolt", lightning);
+		Card[] shots = { Shot(prefabs, "squire_arrow", Arrow), Shot(prefabs, "squire_bolt", Bolt) };
 		Squires = new List<Archetype>();
 		for (int i = 1; i <= 2; i++)
 		{
@@ -103,9 +111,10 @@ public static partial class Example
 			squire.elements.Add(Card.ECardElement.Neutral);
 			squire.experienceLevels.baseValue = 100;
 			squire.gameObject.AddComponent<HealthData>().baseValueOffset = 100;
+			Card attack = shots[i - 1];
 			squire.initialCards = new List<Card> { attack };
 			squire.combatantPrefab = Fighter(prefabs, "Squire" + i + "Combatant", attack);
-			ConfigResourceManager.Instance.resources.AddRange(new MonoBehaviour[] { squire, squire.combatantPrefab });
+			ConfigResourceManager.Instance.resources.AddRange(new MonoBehaviour[] { squire, squire.combatantPrefab, attack });
 			ArchetypeManager.Instance.archetypes.Add(squire);
 			Squires.Add(squire);
 		}
@@ -123,6 +132,22 @@ public static partial class Example
 		Catacombs.CatacombsLevel first = Catacombs.Instance.levels[0];
 		Catacombs.Instance.levels.Add(new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_2", dungeons = new List<DungeonBase> { lair }, milestones = new List<MilestoneReward>(),
 			partySize = 3, sceneName = first.sceneName, failureReward = first.failureReward });
+	}
+
+	// A shot: an attack whose action launches the projectile at the foe as it begins (the attack clip's event), and deals its
+	// damage when the projectile hits.
+	static Card Shot(GameObject prefabs, string id, ParticleProjectile projectile)
+	{
+		Card card = Attack(prefabs, id, 20);
+		CardSequenceElement element = card.GetComponent<CardSequencer>().Sequencer[0];
+		element.WhenToTrigger = CardSequencer.TriggerType.ActionEvent;
+		element.SourceActionEvent = "Impact";
+		HeroAction action = card.gameObject.AddComponent<HeroAction>();
+		action.AddProjectile();
+		action.Props["Projectile"].PropPrefab = projectile.gameObject;
+		action.EventRouting.Add(new EventRouteItem { InEvent = "Begin", OutEvent = "PerformAction" });
+		action.CustomEvents.Add("HitReact", "Impact");
+		return card;
 	}
 
 	// The starting hero's limit break (its trait, unlocked in the tavern for no gold): a card that strikes every foe, charged by
@@ -184,7 +209,8 @@ public static partial class Example
 		animator.avatar = new Avatar();
 		animator.runtimeAnimatorController = Controller(new[] { "Base Layer", "Combat", "HitReact" },
 			new[] { "Combat.Idle", "HitReact.Idle", "HitReact.Death", "HitReact.Celebrate" }, "Death", "HitReact.Death", "Celebrate", "HitReact.Celebrate");
-		performer.AddComponent<Performer>();
+		// Its chest bone, where projectiles aim.
+		Child(performer, performer.AddComponent<Performer>().ProjectileTargetBoneName).transform.localPosition = new Vector3(0f, 1f, 0f);
 		// The placement is loaded on demand with the battle, from the start's Resources (its bundle's folder).
 		c.performerParent = OnDemand<OnDemandGameObject>(id + "Placement", id + "-performer", "performers");
 		Engine.AddResource("performers/" + id + "Placement", performer.transform.parent.gameObject);
@@ -294,6 +320,8 @@ public static partial class Example
 			game.AlliesMarker.position = new Vector3(-3f, 0f, 10f); // the sides face each other across the camera's view
 			game.EnemiesMarker.position = new Vector3(3f, 0f, 10f);
 			game.CharacterHUD = Prefab(prefabs, "CharacterHUD", typeof(Image), typeof(Animator), typeof(CombatantUI));
+			// Its graph rests in Hidden (a shown HUD's pop returns there as its clip ends), so an action's participants are ready.
+			game.CharacterHUD.GetComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" }, new[] { "Base Layer.Hidden" });
 			UIFader weaknesses = game.CharacterHUD.GetComponent<CombatantUI>().StrengthsAndWeaknessesFader; // shows a new weakness
 			weaknesses.gameObject.AddComponent<CanvasGroup>().alpha = 0f;
 			weaknesses.enabled = true;
@@ -310,6 +338,9 @@ public static partial class Example
 			hand.CardSlotPrefab = Child(prefabs, "CardSlot");
 			Child(hand.CardSlotPrefab, "Empty").AddComponent<Image>();
 			hand.CardPrefab = CardButtonPrefab();
+			// A hand card dragged shows a copy on the main canvas; dropped on another hand card, the two swap their cards.
+			hand.CardPrefab.AddComponent<DragMe>();
+			hand.CardPrefab.AddComponent<DropMe>();
 			GameObject tap = Child(prefabs, "TapEffect"); // a hand card picked up carries it
 			tap.AddComponent<ParticleSystem>();
 			hand.CardPrefab.GetComponent<CardButton>().Particles["Tap"] = new CardParticleItem { ParticlePrefab = tap };

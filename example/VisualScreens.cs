@@ -1,16 +1,12 @@
 // The start's visual parts: the back-key manager, the message scroll and the mail box's message button (prefabs), the reward
-// sprites, the card button's pick-up effect, two projectiles (arrow, lightning), and the world map's touch camera with its bounds, its ground (layer 11) and the flights the map asks for.
+// sprites, the card button's pick-up effect, the projectiles' prefab parts, and the world map's touch camera with its bounds, its ground (layer 11) and the flights the map asks for.
 using System;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
 public static partial class Example
 {
 	static GameObject mailButton;
-
-	/// <summary>Projectiles as an attack's action launches them: an arrow that flies an arc trailing particles, and a lightning bolt.</summary>
-	public static ParticleProjectile Arrow, Bolt;
 
 	// Added to the frontend scene (the managers and prefabs once: they outlive it).
 	static void VisualScreens()
@@ -40,14 +36,6 @@ public static partial class Example
 			Globals.Instance.messageScrollPrefab = s;
 			mailButton = Prefab(ContentRoot, "MailButton", typeof(RectTransform), typeof(Button), typeof(MailButton));
 			mailButton.GetComponent<MailButton>().TitleText.gameObject.AddComponent<TextTag>();
-			GameObject lightning = Child(ContentRoot, "Lightning");
-			lightning.AddComponent<LineRenderer>().positionCount = 5;
-			lightning.AddComponent<DrawLightning>();
-			// The monster's chest bone, where projectiles aim.
-			Performer monster = ContentRoot.GetComponentsInChildren<Performer>(true).First(p => p.transform.parent.name == "MonsterPlacement");
-			Child(monster.gameObject, monster.ProjectileTargetBoneName).transform.localPosition = new Vector3(0f, 1f, 0f);
-			Arrow = Projectile("Arrow", Effect("Trail"));
-			Bolt = Projectile("Bolt", lightning);
 		}
 		MailBoxUI.Instance.mailButtonPrefab = mailButton;
 		// The card button's effect when a card is picked up: one particle system.

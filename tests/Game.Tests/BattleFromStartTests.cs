@@ -267,12 +267,36 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal(Card.ECardType.Attack, hero.CardInPlay.CardType);
 	}
 
-	// The Gauntlet's second floor with the starting hero and two squires taken on: two fight (auto battle), the third waits; the
-	// starting hero falls and the waiting squire takes its place.
+	// J13: a hand card dragged (a copy follows the pointer on the main canvas) and dropped on the other hand card swaps their cards.
 	[Fact]
-	public void AFallenHeroIsReplacedFromTheQueue()
+	public void AHandCardDroppedOnAnotherSwapsThem()
 	{
-		Boot(prefs, () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = 5);
+		Combatant hero, monster;
+		Enter(100, out hero, out monster);
+		Battle(hero, hand => { }, () => hero.CardUI && hero.CardUI.CardSlots.Count(s => s.CardUI && s.CardUI.Card) == 2);
+		CardButton[] buttons = hero.CardUI.CardSlots.Where(s => s.CardUI).Select(s => s.CardUI).ToArray();
+		Card[] cards = buttons.Select(b => b.Card).ToArray();
+		var drag = new PointerEventData(EventSystem.current) { pointerDrag = buttons[0].gameObject, position = buttons[1].transform.position };
+		DragMe dragged = buttons[0].GetComponent<DragMe>();
+
+		dragged.OnBeginDrag(drag);
+		Transform copy = Game.Instance.MainCanvas.transform.GetChild(0);
+		Assert.Same(cards[0], copy.GetComponent<CardButton>().Card);
+		Assert.Equal(new Vector2(200f, 200f), ((RectTransform)copy).sizeDelta);
+		dragged.OnDrag(drag);
+		buttons[1].GetComponent<DropMe>().OnDrop(drag);
+		dragged.OnEndDrag(drag);
+		Example.Run(1);
+		Assert.True(copy == null);
+		Assert.Same(cards[1], buttons[0].Card);
+		Assert.Same(cards[0], buttons[1].Card);
+	}
+
+	// Boots (the starting hero's health set first), takes on the two squires and enters the Gauntlet's second floor with all three
+	// (auto battle), tapped in the order given, as the taps do: the first two fight, the third waits.
+	void ToTheOgresLair(int heroHealth, Func<List<Archetype>, IEnumerable<Archetype>> order)
+	{
+		Boot(prefs, () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth);
 		Player player = Session.Instance.Player;
 		foreach (Archetype squire in Example.Squires) player.AddArchetype(squire, true);
 		lock (Server.World) Record().Catacombs["completedLevels"] = new JArray(0);
@@ -281,18 +305,84 @@ public class BattleFromStartTests : IDisposable
 		Until(() => gauntlet.floorContainer.childCount == Catacombs.Instance.levels.Count);
 		gauntlet.floorContainer.GetChild(1).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 		Until(() => FrontEnd.Instance.teamOrderWindow.IsOpen());
-		foreach (Archetype hero in player.Archetypes) FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(hero); // as a tap on each hero does
+		foreach (Archetype hero in order(player.Archetypes)) FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(hero); // as a tap on each hero does
 		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
 		gauntlet.autoBattleToggle.isOn = true;
 		gauntlet.battleButton.onClick.Invoke();
 		Assert.Equal(1, (int)Sent("catacombs_enter")["attempt_data"]["level"]);
 		Until(() => Flow == "Room" && Game.Instance != null);
 		Assert.Equal(2, Game.Instance.Combatants.Count(c => c.Faction == 0));
+	}
+
+	// The Gauntlet's second floor with the starting hero and two squires taken on: two fight (auto battle), the third waits; the
+	// starting hero falls and the waiting squire takes its place.
+	[Fact]
+	public void AFallenHeroIsReplacedFromTheQueue()
+	{
+		ToTheOgresLair(5, team => team);
 		Archetype waiting = DungeonFlow.Instance.PlayerTeam.GetNextInQueue().Archetype;
 
 		Battle(null, hand => { }, () => Game.Instance.Combatants.Exists(c => c.Faction == 0 && c.Archetype == waiting));
 		Assert.DoesNotContain(Game.Instance.Combatants, c => c.Faction == 0 && c.Archetype.Id == "initial_archetype" && Health(c) > 0);
 		Assert.Equal(2, Game.Instance.Combatants.Count(c => c.Faction == 0 && Health(c) > 0));
+	}
+
+	// The two squires in play (auto battle) against the ogre; runs the fight until a squire's shot has launched the named
+	// projectile, then gives it, the squire and the ogre with its health then.
+	ParticleProjectile Shot(string projectile, out Combatant squire, out Combatant ogre, out int health)
+	{
+		ToTheOgresLair(100, team => team.Skip(1).Concat(team.Take(1)));
+		Combatant foe = ogre = Game.Instance.Combatants.Single(c => c.Faction == 1);
+		ParticleProjectile shot = null;
+		int before = 0;
+		Battle(null, hand => { }, () =>
+		{
+			before = Health(foe);
+			shot = UnityEngine.Object.FindObjectsOfType<ParticleProjectile>().FirstOrDefault(p => p.name == projectile + "(Clone)" && p.IsActive());
+			return shot != null;
+		});
+		squire = shot.Owner.Combatant;
+		health = before;
+		return shot;
+	}
+
+	// J7: the first squire's shot launches an arrow from the squire: it flies an arc to the ogre's chest trailing its particles,
+	// its impact there deals the shot's damage, and the squire's action ends.
+	[Fact]
+	public void ASquiresShotFliesAnArrowThatHitsTheOgre()
+	{
+		Combatant squire, ogre;
+		int health;
+		ParticleProjectile arrow = Shot("Arrow", out squire, out ogre, out health);
+		Vector3 from = squire.Performer.transform.position, to = ogre.Performer.GetAttachment(AttachmentPoint.ProjectileTarget).position;
+		Assert.Equal("squire_1", squire.Archetype.Id);
+		Assert.Same(ogre.Performer.GetAttachment(AttachmentPoint.ProjectileTarget).gameObject, arrow.Target);
+		Example.Run(1);
+		Assert.Equal("Trail(Clone)", arrow.AttachedParticleEffect.name);
+		Assert.True(arrow.transform.position.y > Mathf.Lerp(from.y, to.y, 0.5f) - 1f && Vector3.Distance(arrow.transform.position, to) < Vector3.Distance(from, to));
+		Assert.Equal(health, Health(ogre));
+
+		Until(() => !arrow);
+		Assert.Equal(health - 20, Health(ogre));
+		Assert.Contains(UnityEngine.Object.FindObjectsOfType<ParticleSystem>(), ps => ps.name == "ArrowImpact(Clone)" && ps.transform.position == to);
+		Until(() => !squire.Performer.IsPerformingAction()); // the action ends, the battle goes on
+	}
+
+	// J12: the second squire's shot launches a lightning bolt that draws its line from the squire to the ogre's chest.
+	[Fact]
+	public void ASquiresShotDrawsALightningBoltToTheOgre()
+	{
+		Combatant squire, ogre;
+		int health;
+		ParticleProjectile bolt = Shot("Bolt", out squire, out ogre, out health);
+		Assert.Equal("squire_2", squire.Archetype.Id);
+		Example.Run(2);
+		LineRenderer line = bolt.AttachedParticleEffect.GetComponent<LineRenderer>();
+		Assert.Equal(5, line.positionCount);
+		Assert.Equal(squire.Performer.transform.position, line.GetPosition(0));
+		Assert.Equal(ogre.Performer.GetAttachment(AttachmentPoint.ProjectileTarget).position, line.GetPosition(4));
+		Until(() => !bolt);
+		Assert.Equal(health - 20, Health(ogre));
 	}
 
 	static DungeonSequence sequence() { return DungeonManager.Instance.dungeonSequences.Single(s => s.Id == "first_sequence"); }
