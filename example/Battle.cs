@@ -89,9 +89,6 @@ public static partial class Example
 	/// second floor.</summary>
 	public static List<Archetype> Squires;
 
-	/// <summary>The projectiles the squires' shots launch: an arrow that flies an arc trailing particles, and a lightning bolt.</summary>
-	public static ParticleProjectile Arrow, Bolt;
-
 	// The Gauntlet's second floor: an ogre's lair for a party of three, fought two at a time, so a fallen hero's place goes to
 	// the third (Game.DestroyCombatant takes the team's queue). Added after the Gauntlet's first floor; the first squire shoots
 	// arrows, the second lightning bolts.
@@ -100,9 +97,8 @@ public static partial class Example
 		GameObject lightning = Child(prefabs, "Lightning");
 		lightning.AddComponent<LineRenderer>().positionCount = 5;
 		lightning.AddComponent<DrawLightning>();
-		Arrow = Projectile("Arrow", Effect("Trail"));
-		Bolt = Projectile("Bolt", lightning);
-		Card[] shots = { Shot(prefabs, "squire_arrow", Arrow), Shot(prefabs, "squire_bolt", Bolt) };
+		// The first squire's arrow flies an arc trailing particles; the second's lightning bolt draws its line.
+		Card[] shots = { Shot(prefabs, "squire_arrow", Projectile("Arrow", Effect("Trail"))), Shot(prefabs, "squire_bolt", Projectile("Bolt", lightning)) };
 		Squires = new List<Archetype>();
 		for (int i = 1; i <= 2; i++)
 		{
@@ -148,6 +144,26 @@ public static partial class Example
 		action.EventRouting.Add(new EventRouteItem { InEvent = "Begin", OutEvent = "PerformAction" });
 		action.CustomEvents.Add("HitReact", "Impact");
 		return card;
+	}
+
+	// A projectile prefab: the travel effect given, an impact effect at the target's projectile point; no charge effect or sounds.
+	static ParticleProjectile Projectile(string name, GameObject travel)
+	{
+		ParticleProjectile p = Child(ContentRoot, name).AddComponent<ParticleProjectile>();
+		p.Effects = new[] { new ParticleProjectile.ParticlesData { TravelEffectPrefab = travel, ImpactEffectPrefab = Effect(name + "Impact") },
+			new ParticleProjectile.ParticlesData(), new ParticleProjectile.ParticlesData() };
+		p.RiseAmount = 1f;
+		p.AttachImpactEffectTo = AttachmentPoint.ProjectileTarget;
+		return p;
+	}
+
+	// A particle effect prefab that destroys itself once played out.
+	static GameObject Effect(string name)
+	{
+		GameObject go = Child(ContentRoot, name);
+		go.AddComponent<ParticleSystem>();
+		go.AddComponent<ParticleSystemAutoDestroy>();
+		return go;
 	}
 
 	// The starting hero's limit break (its trait, unlocked in the tavern for no gold): a card that strikes every foe, charged by

@@ -1,5 +1,5 @@
 // The start's visual parts: the back-key manager, the message scroll and the mail box's message button (prefabs), the reward
-// sprites, the card button's pick-up effect, the projectiles' prefab parts, and the world map's touch camera with its bounds, its ground (layer 11) and the flights the map asks for.
+// sprites, the card button's pick-up effect, and the world map's touch camera with its bounds, its ground (layer 11) and the flights the map asks for.
 using System;
 using UnityEngine;
 using UnityEngine.UI;
@@ -43,26 +43,6 @@ public static partial class Example
 		GameObject tap = Child(ContentRoot, "TapEffect");
 		tap.AddComponent<ParticleSystem>();
 		card.Particles["Tap"] = new CardParticleItem { ParticlePrefab = tap };
-	}
-
-	// A projectile prefab: the travel effect given, an impact effect at the target's projectile point; no charge effect or sounds.
-	static ParticleProjectile Projectile(string name, GameObject travel)
-	{
-		ParticleProjectile p = Child(ContentRoot, name).AddComponent<ParticleProjectile>();
-		p.Effects = new[] { new ParticleProjectile.ParticlesData { TravelEffectPrefab = travel, ImpactEffectPrefab = Effect(name + "Impact") },
-			new ParticleProjectile.ParticlesData(), new ParticleProjectile.ParticlesData() };
-		p.RiseAmount = 1f;
-		p.AttachImpactEffectTo = AttachmentPoint.ProjectileTarget;
-		return p;
-	}
-
-	// A particle effect prefab that destroys itself once played out.
-	static GameObject Effect(string name)
-	{
-		GameObject go = Child(ContentRoot, name);
-		go.AddComponent<ParticleSystem>();
-		go.AddComponent<ParticleSystemAutoDestroy>();
-		return go;
 	}
 
 	// The world map's camera (set before the map wakes): a top-down camera over a ground on layer 11, kept within a box above
