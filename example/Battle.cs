@@ -43,6 +43,7 @@ public static partial class Example
 
 		Dungeon dungeon = Child(prefabs, "Dungeon").AddComponent<Dungeon>();
 		SetConfigId(dungeon, "first_dungeon");
+		resources.Add(dungeon); // a config resource, as the sequence's config names it: a patched sequence finds its dungeons again
 		var room = new DungeonBase.Room { combatants = new List<DungeonBase.CombatantData> { new DungeonBase.CombatantData { combatant = monster }, new DungeonBase.CombatantData { combatant = imp } } };
 		typeof(Dungeon).GetField("rooms", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dungeon, new List<DungeonBase.Room> { room });
 		dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
@@ -127,7 +128,7 @@ public static partial class Example
 		lair.challengeValues = first_dungeon.challengeValues;
 		Catacombs.CatacombsLevel first = Catacombs.Instance.levels[0];
 		Catacombs.Instance.levels.Add(new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_2", dungeons = new List<DungeonBase> { lair }, milestones = new List<MilestoneReward>(),
-			partySize = 3, sceneName = first.sceneName, failureReward = first.failureReward });
+			partySize = 3, sceneName = first.sceneName, failureReward = first.failureReward, gemCost = first.gemCost });
 	}
 
 	// A shot: an attack whose action launches the projectile at the foe as it begins (the attack clip's event), and deals its

@@ -44,8 +44,8 @@ public static partial class Example
 		LockedSequence.dungeons = new List<DungeonBase>();
 		LockedSequence.dungeonLock = sequence.dungeons[0];
 		DungeonManager.Instance.dungeonSequences.Add(LockedSequence);
-		// The Gauntlet's one floor: the first dungeon for one hero, no milestones, a blank consolation reward.
-		Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_1",
+		// The Gauntlet's one floor: the first dungeon for one hero, no milestones, a blank consolation reward; a key bought costs 10 gems.
+		Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_1", gemCost = 10,
 			dungeons = new List<DungeonBase> { sequence.dungeons[0] }, milestones = new List<MilestoneReward>(), partySize = 1, sceneName = sequence.sceneName,
 			failureReward = Child(ContentRoot, "GauntletFailure").AddComponent<CatacombsFailureReward>() } };
 		// The first dungeon's monster is a goblin (what "where do I get this?" looks for).

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HutongGames.PlayMaker;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -17,12 +18,13 @@ public static partial class Example
 	{
 		Build("InventoryUI", Panel("InventoryUI"), null, typeof(InventoryUI));
 		sequence.dungeonSequenceName = "SEQUENCE_FIRST";
-		BountyLoot.Instance.RefreshBountiesCost = 20; // gems, as the server's own price
+		BountyLoot.Instance.RefreshBountiesCost = 20; // gems, the server's price too (ModeServerTables)
 		// The first sequence's second dungeon: the first one's room again (a goblin), so where to find a goblin lists both once it opens.
 		Dungeon second = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
 		SetConfigId(second, "second_dungeon");
 		second.dungeonName = "DUNGEON_SECOND";
 		sequence.dungeons.Add(second);
+		ConfigResourceManager.Instance.resources.Add(second);
 		// The where-to-find list: a button a place, which takes the player there.
 		GoToRelevantDungeonUI places = Prefab(ContentRoot, "GoToRelevantDungeonUI", typeof(RectTransform), typeof(GoToRelevantDungeonUI)).GetComponent<GoToRelevantDungeonUI>();
 		GoToDungeonButton place = Prefab(ContentRoot, "GoToDungeonButton", typeof(Button), typeof(GoToDungeonButton)).GetComponent<GoToDungeonButton>();
@@ -101,6 +103,33 @@ public static partial class Example
 			TileRow(row.rewardCollection);
 			TileRow(row.cardRewardCollection);
 			controller.rewardsReceivedPrefab = RewardPopup(ContentRoot, controller.rewardCategory + "MilestoneRewards");
+		}
+		ModeServerTables(challengeSequence, arenaEvent);
+	}
+
+	// The server's tables of the modes' content: each sequence's stamina cost by difficulty, the prices of new bounties, of an arena
+	// key (by the keys bought before: the first ten) and of a Gauntlet key (by floor), and what the monsters' loot, the bounty's rewards and the
+	// milestones give.
+	static void ModeServerTables(DungeonSequence challengeSequence, PitEvent arenaEvent)
+	{
+		GameServer.World world = GameServer.Server.World;
+		if (world == null) return;
+		var difficulties = (DungeonBase.EDungeonDifficulty[])Enum.GetValues(typeof(DungeonBase.EDungeonDifficulty));
+		// What each id that the commands name gives: a monster's loot and a milestone's rewards by the reward's id, the bounty's by its container's.
+		var given = ContentRoot.GetComponentsInChildren<Combatant>(true).SelectMany(c => c.GetComponents<Reward>())
+			.Concat(Catacombs.Instance.levels.SelectMany(l => l.milestones).Concat(arenaEvent.milestones).SelectMany(m => m.GetComponents<Reward>()))
+			.Select(r => new KeyValuePair<string, Reward>(r.Id, r))
+			.Concat(new[] { new KeyValuePair<string, Reward>(FirstBounty.GuaranteedReward.Id, FirstBounty.GuaranteedReward.basicReward) });
+		lock (world)
+		{
+			world.Costs["enter_dungeon_sequence"] = new JObject(DungeonManager.Instance.dungeonSequences.Concat(new[] { challengeSequence })
+				.SelectMany(s => difficulties.Select(d => new JProperty(s.Id + ":" + (int)d, s.GetStaminaCost(d)))));
+			world.Costs["refresh_bounties"] = BountyLoot.Instance.RefreshBountiesCost;
+			world.Costs["pit_buy_attempt"] = new JObject(Enumerable.Range(0, 10).Select(i => new JProperty(i.ToString(), Pit.Instance.staminaCost.ComputeLevelValue(i))));
+			world.Costs["catacombs_buy_attempt"] = new JObject(Catacombs.Instance.levels.Select((l, i) => new JProperty(i.ToString(), l.gemCost)));
+			world.Rewards["complete_bounty"] = new JObject { [FirstBounty.Id] = new JObject { ["guaranteedRewardContainerId"] = FirstBounty.GuaranteedReward.Id } };
+			foreach (var g in given)
+				world.Grants[g.Key] = new JObject { [g.Value.rewardType.ToString().ToLowerInvariant()] = g.Value.baseAmountOffset };
 		}
 	}
 

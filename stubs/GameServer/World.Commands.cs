@@ -121,12 +121,15 @@ namespace GameServer
 			JObject d = p.Data, g;
 			switch (cmd)
 			{
-				// Dungeons. Stamina cost: Costs["enter_dungeon_sequence"] by "dungeon:difficulty", dungeon, "sequence:difficulty" or sequence
+				// Dungeons. Stamina cost: Costs["enter_dungeon_sequence"] by "dungeon:difficulty", dungeon, "sequence:difficulty" or sequence;
+				// a served config patch of the sequence's cost of that difficulty (ConfigPatches) is charged instead
 				// (leaving reports the same cost, as the client checks both against one rule, and spends nothing more).
 				case "enter_dungeon_sequence":
 				case "leave_dungeon_sequence":
 					string seq = (string)a["dungeon_sequence"], dun = (string)a["dungeon"], diff = (string)a["difficulty"];
-					resp["cost"] = Price("enter_dungeon_sequence", "cost", a["cost"], dun + ":" + diff, dun, seq + ":" + diff, seq);
+					string field = "/" + new[] { "staminaCost", "eliteStaminaCost", "epicStaminaCost" }[Math.Min(2, int.Parse(diff ?? "0"))];
+					var patched = (ConfigPatches[seq ?? ""] as JArray)?.LastOrDefault(op => (string)op["op"] == "replace" && (string)op["path"] == field);
+					resp["cost"] = patched != null ? (int)patched["value"] : Price("enter_dungeon_sequence", "cost", a["cost"], dun + ":" + diff, dun, seq + ":" + diff, seq);
 					if (cmd == "enter_dungeon_sequence") d["stamina"] = Math.Max(0, (int)d["stamina"] - (int)resp["cost"]);
 					resp["stamina"] = d["stamina"];
 					resp["secondsToMoreStamina"] = d["secondsToMoreStamina"];
@@ -137,7 +140,10 @@ namespace GameServer
 					break;
 				case "give_dungeon_key_reward": Add(d, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break; // Costs: stamina given by reward id
 				case "give_pit_key_reward": Add(p.Pit, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break;
-				case "give_milestone_rewards": foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1); break;
+				case "give_milestone_rewards": // Grants: what each reward gives
+					foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1);
+					Grant(d, (a["rewards"] ?? new JArray()).Children().ToArray());
+					break;
 				case "collect_mission_rewards": foreach (var m in d["missions"].Where(m => (string)m["configId"] == (string)a["mission"]).ToList()) m.Remove(); break;
 
 				// Bounties. Rewards["complete_bounty"][bountyId] picks the containers; Costs["refresh_bounties"] is the gem price.
@@ -150,6 +156,7 @@ namespace GameServer
 					List(Bounties(p), "activeBounties").Where(x => (string)x["bountyId"] == (string)a["bountyId"]).ToList().ForEach(x => x.Remove());
 					Pick(resp, cmd, new JObject { ["guaranteedRewardContainerId"] = null, ["bonusRewardContainerId"] = null, ["isBonusRandom"] = false, ["bonusRandomRewardId"] = null }, (string)a["bountyId"]);
 					resp["cardsGiven"] = NewCards(d, Contents, (string)resp["guaranteedRewardContainerId"], (string)resp["bonusRewardContainerId"]);
+					Grant(d, resp["guaranteedRewardContainerId"], resp["bonusRewardContainerId"]); // Grants: what the containers give
 					break;
 				case "refresh_bounties":
 					resp["gemsDeducted"] = Price(cmd, "cost", null, "");
@@ -415,7 +422,7 @@ namespace GameServer
 					Pick(resp, cmd, new JObject { ["reward_container_id"] = null }, "");
 					resp["added_cards"] = NewCards(d, Contents, (string)resp["reward_container_id"]);
 					break;
-				case "kill_enemy":               // the rewards' contents are in the client's config; the client tells the rest with its own commands
+				case "kill_enemy": Grant(d, (a["rewards"] ?? new JArray()).Children().ToArray()); break; // Grants: what the monster's loot gives
 				case "report_cheat":             // kept in Commands only
 					break;
 				default: return false;

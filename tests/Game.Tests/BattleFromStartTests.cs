@@ -25,11 +25,7 @@ public class BattleFromStartTests : IDisposable
 	// Boots (the hero's health set first) and enters the first dungeon from its map pin, as the taps do; returns the two sides.
 	void Enter(int heroHealth, out Combatant hero, out Combatant monster, Action atFrontEnd = null)
 	{
-		Boot(prefs, () =>
-		{
-			Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
-			ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth;
-		});
+		Boot(prefs, () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth);
 		if (atFrontEnd != null) atFrontEnd();
 		EnterFromThePin(out hero, out monster);
 	}
@@ -112,11 +108,13 @@ public class BattleFromStartTests : IDisposable
 		});
 	}
 
+	// A plain start: the first dungeon costs its 1 stamina and its monster's loot gives 5 gems, here, on the server and on a second start.
 	[Fact]
 	public void AWonDungeonGivesItsKillLootAndStarsAndReturnsToTheFrontEnd()
 	{
 		Combatant hero, monster;
-		Enter(100, out hero, out monster);
+		int stamina = 0;
+		Enter(100, out hero, out monster, () => stamina = Session.Instance.Player.Stamina);
 		int gems = Session.Instance.Player.Gems;
 		Fight(hero);
 
@@ -127,6 +125,31 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal("first_dungeon", (string)Sent("set_dungeon_stars")["dungeon"]);
 		CloseResults();
 		Assert.True(DungeonManager.Instance.GetDungeonStars(sequence().dungeons[0]) > 0);
+		Assert.Equal(stamina - 1, Session.Instance.Player.Stamina);
+		lock (Server.World) Assert.Equal(gems + 5, (int)Record().Data["gems"]);
+		Assert.DoesNotContain("Session: KickedOut", Example.Log);
+
+		Setup(prefs); // the device's second start
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
+		Assert.Equal(gems + 5, Session.Instance.Player.Gems);
+		Assert.Equal(stamina - 1, Session.Instance.Player.Stamina);
+	}
+
+	// A server patch of the first sequence's stamina cost (3) is the cost charged, here and on the server, entering and leaving.
+	[Fact]
+	public void APatchedStaminaCostIsCharged()
+	{
+		Boot(prefs, () => Server.World.ConfigPatches["first_sequence"] = JArray.Parse("[{\"op\":\"replace\",\"path\":\"/staminaCost\",\"value\":3}]"));
+		int stamina = Session.Instance.Player.Stamina;
+		Combatant hero, monster;
+		EnterFromThePin(out hero, out monster);
+		Assert.Equal(stamina - 3, Session.Instance.Player.Stamina);
+		Fight(hero);
+		Sent("leave_dungeon_sequence");
+		CloseResults();
+		Assert.Equal(stamina - 3, Session.Instance.Player.Stamina);
+		lock (Server.World) Assert.Equal(stamina - 3, (int)Record().Data["stamina"]);
+		Assert.DoesNotContain("Session: KickedOut", Example.Log);
 	}
 
 	[Fact]

@@ -361,7 +361,6 @@ public class BootJobTests : IDisposable
 	// From the front end into the first dungeon's battle: a tap on its map pin, then the dungeon screen's battle button (team, then go).
 	static void EnterBattle()
 	{
-		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
 		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2);
 		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();

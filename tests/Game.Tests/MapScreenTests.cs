@@ -47,7 +47,7 @@ public class MapScreenTests : IDisposable
 	[Fact]
 	public void AFinishedBountyIsCollected()
 	{
-		Boot(prefs, () => Server.World.Rewards["complete_bounty"] = new JObject { ["first_bounty"] = new JObject { ["guaranteedRewardContainerId"] = "bounty_gold" } });
+		Boot(prefs);
 		lock (Server.World) Record().Bounties = JObject.FromObject(new
 		{
 			availableBounties = new string[0], bountyArchetypeCooldowns = new object[0], bountyIdsWithBonusVideoWatched = new string[0],
@@ -59,6 +59,7 @@ public class MapScreenTests : IDisposable
 		Cards()[0].CollectButton.onClick.Invoke();
 		Assert.Equal("first_bounty", (string)Sent("complete_bounty")["bountyId"]);
 		Until(() => Session.Instance.Player.Gold == gold + 10);
+		lock (Server.World) Assert.Equal(gold + 10, (int)Record().Data["gold"]);
 		RewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RewardsReceivedUI>();
 		Assert.Equal("BountyRewards(Clone)", shown.name);
 		shown.tapToContinue.onClick.Invoke();
@@ -66,20 +67,23 @@ public class MapScreenTests : IDisposable
 		Assert.Equal(new[] { "BountyNoBonus(Clone)" }, FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Select(x => x.name));
 	}
 
-	// J17: with every bounty taken the board shows its cleared card; its refresh button buys new bounties for gems (refresh_bounties)
-	// and the board is rebuilt with them.
+	// J17: with every bounty taken the board shows its cleared card with the start's price of new bounties; its refresh button buys
+	// them for that many gems (refresh_bounties), here and on the server, and the board is rebuilt with them.
 	[Fact]
 	public void ClearedBountiesAreRefreshedForGems()
 	{
-		Boot(prefs, () => Server.World.Costs["refresh_bounties"] = 20);
+		Boot(prefs);
 		BountiesUI.Instance.ShowUI();
 		Until(() => BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>() != null);
 		Session.Instance.Player.Gems = 50;
 		lock (Server.World) { Server.World.BountyIds.Add("first_bounty"); Record().Data["gems"] = 50; }
-		BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>().RefreshBountiesButton.onClick.Invoke();
+		ClearedBountiesButton cleared = BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>();
+		Assert.Equal("20", cleared.RefreshBountiesCost.text);
+		cleared.RefreshBountiesButton.onClick.Invoke();
 		Sent("refresh_bounties");
 		Until(() => Cards().Length == 1);
 		Assert.Equal(30, Session.Instance.Player.Gems);
+		lock (Server.World) Assert.Equal(30, (int)Record().Data["gems"]);
 		Assert.Equal("first_bounty", Cards()[0].BountyId);
 	}
 

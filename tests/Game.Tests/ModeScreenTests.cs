@@ -21,14 +21,10 @@ public class ModeScreenTests : IDisposable
 
 	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }
 
-	// Boots a new device to the front end; the server charges the start's sequences 1 stamina a dungeon.
+	// Boots a new device to the front end.
 	void Boot(Action configure = null)
 	{
-		StartHelpers.Boot(prefs, () =>
-		{
-			Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1, ["challenge_sequence"] = 1 };
-			if (configure != null) configure();
-		});
+		StartHelpers.Boot(prefs, configure);
 	}
 
 	static int CommandCount(string cmd) { lock (Server.World) return Server.World.Commands.Count(c => (string)c["cmd"] == cmd); }
@@ -170,7 +166,7 @@ public class ModeScreenTests : IDisposable
 		Assert.Equal("Won", (string)Record().Catacombs["currentAttempt"]["state"]);
 		DungeonCompletionUI victory = CatacombsUI.Instance.ui.GetComponentInChildren<DungeonCompletionUI>();
 		Assert.Equal("GAUNTLET_FLOOR_COMPLETE_NEXT", victory.textList.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
-		int gold = Session.Instance.Player.Gold;
+		int gold = Session.Instance.Player.Gold, kept = (int)Record().Data["gold"];
 		Until(() =>
 		{
 			if (victory) victory.ok.onClick.Invoke();
@@ -181,6 +177,7 @@ public class ModeScreenTests : IDisposable
 		Assert.Single(milestones.milestoneContainer.GetComponentsInChildren<MilestoneRewardUI>());
 		Until(() => Session.Instance.Player.Gold == gold + 25);
 		Assert.Equal("gauntlet_milestone_gold", (string)Sent("give_milestone_rewards")["rewards"].Single());
+		Until(() => (int)Record().Data["gold"] == kept + 25);
 		RewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Single();
 		shown.tapToContinue.onClick.Invoke();
 		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() == null && CatacombsUI.Instance.SM.CurrentState == "Inactive");
@@ -188,6 +185,26 @@ public class ModeScreenTests : IDisposable
 		gauntlet().SendMessage("OnMouseUp");
 		Until(() => CatacombsUI.Instance.SM.CurrentState == "ChooseLevel" && CatacombsUI.Instance.floorContainer.childCount == Catacombs.Instance.levels.Count);
 		Assert.Contains(0, Catacombs.Instance.CompletedLevels);
+	}
+
+	// Out of keys, the Gauntlet floor's battle button shows the floor's key price (10 gems); its buy button pays it, here and on the
+	// server, and enters the floor.
+	[Fact]
+	public void AGauntletKeyIsBoughtForGems()
+	{
+		Boot();
+		lock (Server.World) { Record().Catacombs["attemptsLeft"] = 0; Record().Data["gems"] = 50; }
+		Session.Instance.Player.Gems = 50;
+		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).SendMessage("OnMouseUp");
+		Until(() => CatacombsUI.Instance.floorContainer.childCount > 0);
+		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
+		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		CatacombsUI.Instance.battleButton.onClick.Invoke();
+		Until(() => CatacombsUI.Instance.SM.CurrentState == "NotEnoughKeys" && CatacombsUI.Instance.keyPrice.text == "10");
+		CatacombsUI.Instance.buyKeyButton.onClick.Invoke();
+		Assert.Equal(0, (int)Sent("catacombs_buy_attempt")["level"]);
+		Assert.Equal(40, Session.Instance.Player.Gems);
+		Until(() => (int)Record().Data["gems"] == 40 && (int)Record().Catacombs["totalCatacombsDungeonsEntered"] == 1);
 	}
 
 	// With a challenge running on the server, its building opens the dungeon screen on the challenge's sequence with its screen over
@@ -212,22 +229,6 @@ public class ModeScreenTests : IDisposable
 		Until(() => (int)Record().Data["stamina"] == 9);
 	}
 
-	// The bounty board with every bounty taken shows the price of new ones, the gems the server takes for them.
-	[Fact]
-	public void TheClearedBoardShowsTheRefreshPriceTheServerTakes()
-	{
-		Boot(() => Server.World.Costs["refresh_bounties"] = 20);
-		lock (Server.World) Record().Data["gems"] = 50;
-		Session.Instance.Player.Gems = 50;
-		BountiesUI.Instance.ShowUI();
-		Until(() => BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>() != null);
-		ClearedBountiesButton cleared = BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>();
-		Assert.Equal("20", cleared.RefreshBountiesCost.text);
-		cleared.RefreshBountiesButton.onClick.Invoke();
-		Sent("refresh_bounties");
-		Until(() => (int)Record().Data["gems"] == 30);
-	}
-
 	// With an arena event running on the server and a rival of two heroes, the arena's building opens the event's details, whose tap to
 	// continue shows the arena with the rival found.
 	[Fact]
@@ -246,7 +247,6 @@ public class ModeScreenTests : IDisposable
 	{
 		OpenArena(() =>
 		{
-			Server.World.Costs["pit_buy_attempt"] = new JObject { ["0"] = 30, ["1"] = 40 };
 			Record().Pit["stamina"] = 0;
 			Record().Data["gems"] = 50;
 			Session.Instance.Player.Gems = 50;
