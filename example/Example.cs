@@ -119,6 +119,7 @@ public static partial class Example
 		BootContent();
 		GauntletParty(prefabs);
 		ModeContent();
+		HeroServerTables();
 	}
 
 	// The event system the UI's drags and raycasts go through: the first scene's, kept across loads (as the loader's own UI is).

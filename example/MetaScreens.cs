@@ -89,6 +89,7 @@ public static partial class Example
 		ArchetypeManager.Instance.archetypes.Add(HireHero);
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
 		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;
+		ability.upgradeGoldCosts.baseValue = 200; // an upgrade: 200 gold and no material
 		TeamContent(prefabs);
 
 		// The shop's wares: offers held by the shop, premium time by its manager, the wishing well with the content.
@@ -198,6 +199,40 @@ public static partial class Example
 				Crafting.RarityRequirement r = Crafting.Instance.GetRequirement(w.rarity);
 				if (r != null) craft[w.Id] = new JObject { [r.baseCurrency.ToString().ToLowerInvariant()] = r.baseCost };
 			}
+		}
+	}
+
+	// The server's prices of the heroes and of feeding cards, once all the content is made: a hire by the number of heroes owned,
+	// training by the hero's level, each ability's unlock and its upgrades by level (with its material), and each card or
+	// feeder card fed (a card is fed as an untouched copy).
+	static void HeroServerTables()
+	{
+		GameServer.World world = GameServer.Server.World;
+		if (world == null) return;
+		ArchetypeManager heroes = ArchetypeManager.Instance;
+		Player player = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>();
+		int levels = player.archetypeLevelCaps.ComputeLevelValue(player.fameLevelCap); // a hero's highest level
+		lock (world)
+		{
+			world.Costs["hire_archetype"] = new JObject(Enumerable.Range(0, heroes.archetypes.Count).Select(n => new JProperty(n.ToString(), heroes.archetypeHireCost.ComputeLevelValue(n))));
+			var train = (JObject)(world.Costs["train_archetype"] = new JObject());
+			var unlock = (JObject)(world.Costs["unlock_ability"] = new JObject());
+			var upgrade = (JObject)(world.Costs["upgrade_ability"] = new JObject());
+			foreach (Archetype hero in heroes.archetypes)
+			{
+				for (int level = 0; level < levels; level++) train[hero.Id + ":" + level] = heroes.archetypeTrainCost.ComputeLevelValue(level);
+				foreach (ArchetypeAbility ability in hero.abilities)
+				{
+					string material = ability.craftingMaterial ? ability.craftingMaterial.Id : null;
+					unlock[ability.Id] = new JObject { ["gold_cost"] = ability.unlockGoldCost, ["material_cost"] = ability.unlockMaterialCost, ["material"] = material };
+					upgrade[ability.Id] = new JObject { ["material"] = material };
+					for (int level = 0; level < levels; level++)
+						upgrade[ability.Id + ":" + level] = new JObject { ["gold_cost"] = ability.upgradeGoldCosts.ComputeLevelValue(level), ["material_cost"] = ability.upgradeMaterialCosts.ComputeLevelValue(level) };
+				}
+			}
+			var feed = (JObject)(world.Costs["upgrade_card"] = new JObject());
+			foreach (Card card in ConfigResourceManager.Instance.GetResources<Card>()) feed[card.Id] = card.goldFeedingCostLevels.ComputeLevelValue(0);
+			foreach (FeederCard feeder in ConfigResourceManager.Instance.GetResources<FeederCard>()) feed[feeder.Id] = feeder.GetFeedingCost();
 		}
 	}
 

@@ -102,9 +102,6 @@ public static partial class Example
 				grant(((IConfigResource)c).Id, c is RewardContainer ? new[] { ((RewardContainer)c).basicReward } : c.GetComponents<Reward>());
 			Player player = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>();
 			world.FameLevels = new JArray(Enumerable.Range(0, player.fameLevelCap).Select(l => player.fameLevels.ComputeLevelValue(l)));
-			// The first hero's ability (the ability quests' object) costs the server what its tavern tile charges.
-			ArchetypeAbility ability = ArchetypeManager.Instance.initialArchetype.abilities[0];
-			world.Costs["unlock_ability"] = new JObject { [ability.Id] = new JObject { ["gold_cost"] = ability.unlockGoldCost } };
 		}
 	}
 

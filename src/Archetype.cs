@@ -73,7 +73,7 @@ public class Archetype : TimedResource, IConfigResource
 		persistence.level = level;
 		persistence.deck = new List<string>();
 
-		foreach( ArchetypeAbility ability in abilities )
+		foreach( ArchetypeAbility ability in Abilities )
 		{
 			// Levels below zero, such as the -1 set in Awake, are not saved.
 			if( ability.Level >= 0 )

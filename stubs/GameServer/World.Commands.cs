@@ -162,12 +162,12 @@ namespace GameServer
 					if (a["bountyId"] != null) AddOnce(List(Bounties(p), "bountyIdsWithBonusVideoWatched"), a["bountyId"]);
 					break;
 
-				// Cards, heroes and crafting. Costs: upgrade_card "cost" (gold) by card configId; craft_wildcard { gold, gems } by wildcard id;
+				// Cards, heroes and crafting. Costs: upgrade_card "cost" (gold) per fed card's configId or feeder id; craft_wildcard { gold, gems } by wildcard id;
 				// sell_card { gems, fragments } per sold card's configId; unlock_ability/upgrade_ability { gold_cost, material_cost, material }
 				// by "ability:level" or ability; train_archetype gold by "archetype:level" or archetype.
 				case "upgrade_card":
 					var upgraded = (JObject)a["card"];
-					resp["cost"] = Price(cmd, "cost", a["cost"], (string)upgraded["configId"]);
+					resp["cost"] = (a["input_cards"] ?? new JArray()).Select(c => (string)c["configId"]).Concat((a["feeder_cards"] ?? new JArray()).Select(f => (string)f)).Sum(i => Price(cmd, "cost", null, i));
 					Add(d, "gold", -(int)resp["cost"]);
 					RemoveCards(d, (a["input_cards"] ?? new JArray()).Select(c => (string)c["id"]));
 					foreach (var f in a["feeder_cards"] ?? new JArray()) Add((JObject)d["feederCards"], (string)f, -1);

@@ -328,6 +328,7 @@ namespace GameServer
 					// Player.AddArchetype sends the hero's persistence (id, experience, level, deck, abilityLevels) and its deck's cards.
 					var added = (JObject)a["archetype"];
 					if (d["archetypes"].Any(x => (string)x["id"] == (string)added["id"])) break;
+					if (cmd == "hire_archetype") Add(d, "gold", -Price(cmd, "cost", null, d["archetypes"].Count().ToString())); // Costs: gold by the number of heroes owned
 					((JArray)d["archetypes"]).Add(added);
 					foreach (var c in a["cards"] ?? new JArray()) ((JArray)d["cards"]).Add(c);
 					break;

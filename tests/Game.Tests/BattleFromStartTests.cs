@@ -177,11 +177,11 @@ public class BattleFromStartTests : IDisposable
 		Combatant hero, monster;
 		Enter(100, out hero, out monster, () =>
 		{
-			lock (Server.World) Server.World.Costs["unlock_ability"] = new JObject { ["limit_break"] = new JObject { ["gold_cost"] = 0 } };
 			Archetype trained = Session.Instance.Player.Archetypes[0];
-			TavernUI.Instance.OpenUpgradeScreen(trained);
+			ExecuteEvents.Execute(FrontEnd.Instance.heroesSideButton, new PointerEventData(null), ExecuteEvents.pointerClickHandler); // the first hero's
 			Example.Run(3);
-			TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Single(t => t.Ability.Id == "limit_break").action.onClick.Invoke();
+			GameObject unlock = TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Single(t => t.Ability.Id == "limit_break").action.gameObject;
+			ExecuteEvents.Execute(unlock, new PointerEventData(null), ExecuteEvents.pointerClickHandler);
 			Until(() => trained.Abilities.Single(a => a.Id == "limit_break").Level == 0);
 		});
 		Card limitBreak = hero.LimitBreakCard;

@@ -43,33 +43,40 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(replaced.PersistenceId, serverDeck()[0]);
 	}
 
-	// J13: the tavern hires the hero on offer for its price once confirmed, then trains it a level for gold.
+	// J13: with 1000 gold on the server, the tavern hires the hero on offer for its price once confirmed, then trains it a level;
+	// each is charged the same here and on the server, and a second start shows them.
 	[Fact]
 	public void TheTavernHiresAndTrainsAHero()
 	{
-		Player player = Boot();
-		player.Gold = 1000;
+		Boot();
+		Player player = Start(d => d["gold"] = 1000);
 		TavernUI tavern = TavernUI.Instance;
 
-		tavern.OpenHireScreen();
+		tavern.OpenHireScreen(); // as the other tests reach it
 		Frames(3);
-		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
+		Tap(tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton);
 		Frames(3);
-		MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>(); // "hire this hero?": yes
-		box.buttons.GetComponentsInChildren<UnityEngine.UI.Button>().Last().onClick.Invoke(); // after the cancel
-		Frames(45);
+		Tap(UnityEngine.Object.FindObjectOfType<MessageBox>().buttons.GetComponentsInChildren<UnityEngine.UI.Button>().Last()); // "hire this hero?": yes, after the cancel
+		Until(() => player.Archetypes.Count == 2 && ServerHero(Example.HireHero.Id) != null);
 
 		Archetype hired = player.Archetypes.Single(a => a.Id == Example.HireHero.Id);
 		Assert.Equal(500, player.Gold);
-		Assert.Equal(2, Record().Data["archetypes"].Count());
+		Assert.Equal(500, ServerGold());
 
-		tavern.archetypesList.GetComponentsInChildren<HeroCollectionItem>().Single(h => h.Archetype.Id == hired.Id).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+		Tap(FrontEnd.Instance.heroesSideButton.GetComponent<UnityEngine.UI.Button>()); // the heroes, and the hired one in their list
 		Frames(3);
-		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
-		Frames(45);
+		Tap(tavern.archetypesList.GetComponentsInChildren<HeroCollectionItem>().Single(h => h.Archetype.Id == hired.Id));
+		Frames(3);
+		Tap(tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton);
+		Until(() => hired.Level == 1 && (int)ServerHero(hired.Id)["level"] == 1);
 
 		Assert.Equal(1, hired.Level);
 		Assert.Equal(400, player.Gold);
+		Assert.Equal(400, ServerGold());
+
+		player = Start(d => { });
+		Assert.Equal(400, player.Gold);
+		Assert.Equal(1, player.Archetypes.Single(a => a.Id == Example.HireHero.Id).Level);
 	}
 
 	// J20: the team window, shown as a dungeon shows it, takes the tapped hero into the team and saves the order to the server.
@@ -90,15 +97,20 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(player.Archetypes[0].Id, (string)Record().Data["teamOrders"]["Challenge"][0]);
 	}
 
-	// J15: in the upgrade screen, feeding a duplicate to a card and confirming spends its gold, adds its experience and sends upgrade_card.
+	// J15: with 1000 gold and three copies of a card on the server, in the upgrade screen, feeding two copies (its duplicates'
+	// button tapped twice) to the first and confirming spends their gold and adds their experience, the same here and on the
+	// server, and a second start shows it.
 	[Fact]
 	public void FeedingADuplicateUpgradesTheCard()
 	{
-		Player player = Boot();
-		lock (Server.World) Server.World.Costs["upgrade_card"] = new JObject { ["lunge"] = 50 };
-		player.Gold = 1000;
-		Card card = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
-		Card duplicate = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		Boot();
+		Player player = Start(d =>
+		{
+			d["gold"] = 1000;
+			foreach (string id in new[] { "lunge-1", "lunge-2", "lunge-3" })
+				((JArray)d["cards"]).Add(new JObject { ["configId"] = "lunge", ["id"] = id, ["level"] = 0, ["experience"] = 0, ["evolutionLevel"] = 0, ["evolutionResults"] = new JObject() });
+		});
+		Card card = player.Collection.Single(c => c.PersistenceId == "lunge-1");
 		CardManagement screen = CardManagement.Instance;
 
 		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
@@ -107,16 +119,24 @@ public class MetaScreenTests : IDisposable
 		Frames(3);
 		Tap(screen.collectionScreenCollectionList.GetComponentsInChildren<CardButton>().First(b => b.Card == card));
 		Frames(3);
-		screen.cardDetails.GetComponentInChildren<CardDetails>().upgradeButton.onClick.Invoke();
+		Tap(screen.cardDetails.GetComponentInChildren<CardDetails>().upgradeButton);
 		Frames(3);
-		screen.upgradeUI.collection.GetComponentsInChildren<CardButton>().Single(b => b.Card == duplicate).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-		screen.upgradeUI.confirmButton.onClick.Invoke();
-		Frames(45);
+		CardButton duplicates = screen.upgradeUI.collection.GetComponentsInChildren<CardButton>().Single();
+		Tap(duplicates);
+		Tap(duplicates);
+		Frames(1);
+		Tap(screen.upgradeUI.confirmButton);
+		Until(() => ServerGold() != 1000);
 
-		Assert.Equal(950, player.Gold);
-		Assert.Equal(40, card.Experience);
-		Assert.DoesNotContain(duplicate, player.Collection);
-		Assert.Equal(duplicate.PersistenceId, (string)Sent("upgrade_card")["input_cards"][0]["id"]);
+		Assert.Equal(900, player.Gold);
+		Assert.Equal(900, ServerGold());
+		Assert.Equal(80, card.Experience);
+		Assert.Equal(new[] { card }, player.Collection.Where(c => c.Id == "lunge"));
+		lock (Server.World) Assert.Equal(80, (int)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["experience"]);
+
+		player = Start(d => { });
+		Assert.Equal(900, player.Gold);
+		Assert.Equal(80, player.Collection.Single(c => c.Id == "lunge").Experience);
 	}
 
 	// J16: of four spare copies, one sold from its details' sell button, and then the two duplicates of the three left (from the
@@ -218,23 +238,40 @@ public class MetaScreenTests : IDisposable
 		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
-	// J14: in the tavern's hero screen, the locked ability's unlock button spends its gold and unlocks it, here and on the server.
+	// J14: with 1000 gold and the first hero at level 1 on the server, in its hero screen, the locked ability's button unlocks it
+	// for its gold, and then upgrades it for more; each is charged the same here and on the server, and a second start shows it
+	// upgraded and the limit break still locked.
 	[Fact]
-	public void AnAbilityIsUnlockedForGold()
+	public void AnAbilityIsUnlockedAndUpgradedForGold()
 	{
-		Player player = Boot();
-		lock (Server.World) Server.World.Costs["unlock_ability"] = new JObject { ["shield_wall"] = new JObject { ["gold_cost"] = 150 } };
-		player.Gold = 1000;
-		Archetype hero = player.Archetypes[0];
+		Boot();
+		Player player = Start(d => { d["gold"] = 1000; d["archetypes"][0]["level"] = 1; });
+		Func<ArchetypeAbility> shieldWall = () => player.Archetypes[0].Abilities.Single(a => a.Id == "shield_wall");
+		Func<JToken> serverLevel = () => { lock (Server.World) return Record().Data["archetypes"][0]["abilityLevels"]?["shield_wall"]; };
+		Action tap = () => Tap(TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Single(t => t.Ability.Id == "shield_wall").action);
 
+		Assert.Equal(-1, shieldWall().Level);
 		Tap(FrontEnd.Instance.heroesSideButton.GetComponent<UnityEngine.UI.Button>()); // the first hero's
 		Frames(3);
-		TavernUI.Instance.content.GetComponentInChildren<AbilityUIElement>().action.onClick.Invoke();
-		Frames(45);
+		tap();
+		Until(() => shieldWall().Level == 0 && serverLevel() != null);
 
+		Assert.Equal(0, shieldWall().Level);
+		Assert.Equal(0, (int)serverLevel());
 		Assert.Equal(850, player.Gold);
-		Assert.Equal(0, hero.Abilities.Single(a => a.Id == "shield_wall").Level);
-		Assert.Equal(0, (int)Record().Data["archetypes"][0]["abilityLevels"]["shield_wall"]);
+		Assert.Equal(850, ServerGold());
+
+		tap();
+		Until(() => shieldWall().Level == 1 && (int)serverLevel() == 1);
+
+		Assert.Equal(1, shieldWall().Level);
+		Assert.Equal(650, player.Gold);
+		Assert.Equal(650, ServerGold());
+
+		player = Start(d => { });
+		Assert.Equal(1, shieldWall().Level);
+		Assert.Equal(-1, player.Archetypes[0].Abilities.Single(a => a.Id == "limit_break").Level);
+		Assert.Equal(650, player.Gold);
 	}
 
 	// J20: the team sequence's window offers two places; with the tavern's second hero hired, both heroes fill them, taps take them
@@ -317,6 +354,19 @@ public class MetaScreenTests : IDisposable
 			Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "legend_sr");
 		}
 	}
+
+	// The player's state set on the server's record, and a next start of the device, which loads it; gives the loaded player.
+	Player Start(Action<JObject> state)
+	{
+		lock (Server.World) state(Record().Data);
+		Setup(prefs);
+		ToFrontEnd();
+		return Session.Instance.Player;
+	}
+
+	static int ServerGold() { lock (Server.World) return (int)Record().Data["gold"]; }
+
+	static JToken ServerHero(string id) { lock (Server.World) return Record().Data["archetypes"].FirstOrDefault(a => (string)a["id"] == id); }
 
 	// The new device's boot to the front end; gives the loaded player.
 	Player Boot()
