@@ -56,6 +56,7 @@ public static partial class Example
 		sequence.singlePlayer = true;
 		DungeonManager.Instance.dungeonSequences.Add(sequence);
 
+		InfoBox(prefabs);
 		Build("CardSpeeds", null, go => go.GetComponent<CardSpeeds>().SecondsPerNotch = 1f, typeof(CardSpeeds));
 		Build("BattleCrescendoManager", null, null, typeof(BattleCrescendoManager));
 		CrescendoContent(prefabs);
@@ -189,6 +190,18 @@ public static partial class Example
 		ConfigResourceManager.Instance.resources.AddRange(new MonoBehaviour[] { card, performer, ability });
 	}
 
+	// The battle's info box (a card's or a fighter's, as a tap on it asks): a title over rows, one a line of the card's details.
+	static void InfoBox(GameObject prefabs)
+	{
+		InfoBoxUI box = Prefab(prefabs, "CharacterInfo", typeof(RectTransform), typeof(InfoBoxUI)).GetComponent<InfoBoxUI>();
+		box.boxContainer.AddComponent<RectTransform>();
+		box.boxContainer.AddComponent<CanvasGroup>();
+		box.InfoBoxStatusItemPrefab = Child(prefabs, "InfoRow");
+		Child(box.InfoBoxStatusItemPrefab, "Icon").AddComponent<Image>();
+		Child(box.InfoBoxStatusItemPrefab, "Text").AddComponent<TMPro.TextMeshProUGUI>();
+		Globals.Instance.characterInfoUIPrefab = box.gameObject;
+	}
+
 	// A card whose child applies the effect T to one combatant of that side when the card is charged; gives the effect.
 	static T CardOf<T>(GameObject prefabs, string id, Card.ECardType type, Targeting.ETargetFaction side) where T : Component
 	{
@@ -274,7 +287,7 @@ public static partial class Example
 			ui.chooseTeamItems.AddComponent<CanvasGroup>();
 			ui.ui.AddComponent<RectTransform>(); // hidden while a popup shows
 			ui.ui.AddComponent<CanvasGroup>();
-			ui.ui.AddComponent<UIShowHide>();
+			ui.ui.AddComponent<UIShowHide>().FadeWhenHidden = true; // faded in as it shows, out as it hides
 			ScrollRect list = ui.dungeonScrollRect.AddComponent<ScrollRect>(); // the dungeon nodes' list, flung on by a quick swipe
 			list.content = ui.dungeonList.AddComponent<RectTransform>();
 			ui.dungeonScrollRect.AddComponent<ScrollRectSwipe>();
@@ -344,6 +357,9 @@ public static partial class Example
 			game.PlayerCardUI = Prefab(prefabs, "PlayerCardUI", typeof(Animator), typeof(CombatantCardUI));
 			var hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
 			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();
+			hand.LimitBreakChargedPrefab = Child(prefabs, "LimitBreakCharged"); // the charged glow (looping) until the limit break is fired
+			hand.LimitBreakChargedPrefab.AddComponent<ParticleSystem>();
+			hand.LimitBreakChargedPrefab.AddComponent<ParticleSystemAutoDestroy>();
 			hand.BoardBG.AddComponent<Image>();
 			hand.LimitBreakButton.gameObject.AddComponent<Image>(); // the limit break's border
 			hand.LimitBreakButton.onClick.AddPersistentListener(hand.DoLimitBreak); // wired in the prefab: a tap fires the charged limit break
@@ -376,6 +392,8 @@ public static partial class Example
 			game.CameraPrefab = Prefab(prefabs, "Camera", typeof(Camera), typeof(Animator), typeof(GameCamera));
 			GameCamera view = game.CameraPrefab.GetComponent<GameCamera>();
 			view.PlayCardStaticTime = view.PreActionStaticTime = -1f;
+			view.MinHeight = 2f; // the foes' text heights the camera rises over (theirs stand at 3): a taller foe lifts it toward MaxHeight
+			view.MaxHeight = 5f;
 			CoinTossParts(game.CoinTossSequence);
 			view.LookAtCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)); // the look eases from the old point to the new
 		}, typeof(Game), typeof(SynchronizedGame));

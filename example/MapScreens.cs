@@ -107,6 +107,8 @@ public static partial class Example
 			new FsmState("NotEnoughKeys", T("Back", "SetupParty")), new FsmState("Victory", T("Back", "Inactive")), new FsmState("Defeat", T("Back", "Inactive")) },
 			T("NotEnoughKeys", "NotEnoughKeys"), T("Victory", "Victory"), T("Defeat", "Defeat"), T("Deactivate", "Inactive")));
 		gauntlet.battleButton.gameObject.AddComponent<Image>(); // greyed until the team is complete
+		gauntlet.autoBattleToggle.transform.SetParent(gauntlet.autoBattleGO.transform, false); // the auto-battle toggle, greyed and off until a full team may auto battle
+		gauntlet.autoBattleGO.AddComponent<UIDesaturate>();
 		gauntlet.floorPrefab = Part<CatacombsFloorUI>(prefabs, "Floor");
 		gauntlet.floorPrefab.gameObject.AddComponent<Button>();
 		Child(gauntlet.floorPrefab.gameObject, "Look").AddComponent<UIDesaturate>();

@@ -45,11 +45,8 @@ public static partial class Example
 		MetaCards.Clear();
 		foreach (string id in new[] { "lunge", "bash" })
 		{
-			Card card = Child(prefabs, id).AddComponent<Card>();
-			SetConfigId(card, id);
+			Card card = Attack(prefabs, id, 10); // played in battle on a foe, as a hero that holds it drags it there
 			card.Title = id;
-			card.CardSpeed = "Custom";
-			card.ChargeTurns = 1;
 			card.experienceLevels.baseValue = 100;
 			card.experienceFeedLevels.baseValue = 40;
 			card.goldFeedingCostLevels.baseValue = 50;
@@ -211,6 +208,10 @@ public static partial class Example
 			T("Details", "CardDetails"), T("CloseDetails", "Deck"), T("Upgrade", "Upgrade"), T("Quit", "Inactive"), T("Deactivate", "Inactive")));
 		deck.storeButton.gameObject.AddComponent<UIDesaturate>();
 		deck.cardProxyPrefab = Proxy(CardButtonPrefab());
+		// The deck screen's collection list is the content of its scroll rect (the view it shows through): a card dragged sideways scrolls it.
+		deck.deckScreenCollectionList.SetParent(deck.deckScreenCollectionScrollRect.transform, false);
+		deck.deckScreenCollectionScrollRect.content = (RectTransform)deck.deckScreenCollectionList;
+		((RectTransform)deck.deckScreenCollectionScrollRect.transform).sizeDelta = new Vector2(800f, 300f);
 		deck.heroPrefab = HeroItem("HeroItem");
 		UpgradeScreen(deck.upgradeUI);
 		DetailsScreen(deck.cardDetails);

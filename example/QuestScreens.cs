@@ -102,9 +102,8 @@ public static partial class Example
 				grant(((IConfigResource)c).Id, c is RewardContainer ? new[] { ((RewardContainer)c).basicReward } : c.GetComponents<Reward>());
 			Player player = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>();
 			world.FameLevels = new JArray(Enumerable.Range(0, player.fameLevelCap).Select(l => player.fameLevels.ComputeLevelValue(l)));
-			// The first hero's ability (the ability quests' object) costs the server what its tavern tile charges.
-			ArchetypeAbility ability = ArchetypeManager.Instance.initialArchetype.abilities[0];
-			world.Costs["unlock_ability"] = new JObject { [ability.Id] = new JObject { ["gold_cost"] = ability.unlockGoldCost } };
+			// The first hero's abilities (the first is the ability quests' object) cost the server what their tavern tiles charge.
+			world.Costs["unlock_ability"] = new JObject(ArchetypeManager.Instance.initialArchetype.abilities.Select(a => new JProperty(a.Id, new JObject { ["gold_cost"] = a.unlockGoldCost })));
 		}
 	}
 

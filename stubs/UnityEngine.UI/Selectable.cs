@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Selectable, ColorBlock, Button, Toggle, ToggleGroup, Slider, Scrollbar and InputField (Unity UI): they hold values and call their listeners.
+// Stand-in for UnityEngine.UI.Selectable, ColorBlock, Button, Toggle, ToggleGroup, Slider, Scrollbar and InputField (Unity UI): they hold values and call their listeners; a click presses a button or turns a toggle over.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -39,7 +39,7 @@ namespace UnityEngine.UI
 		}
 	}
 
-	public class Toggle : Selectable
+	public class Toggle : Selectable, IPointerClickHandler
 	{
 		[Serializable]
 		public class ToggleEvent : UnityEvent<bool> { }
@@ -65,6 +65,13 @@ namespace UnityEngine.UI
 					m_Group.NotifyToggleOn(this);
 				onValueChanged.Invoke(value);
 			}
+		}
+
+		/// <summary>A click on an active, interactable toggle turns it over.</summary>
+		public virtual void OnPointerClick(PointerEventData eventData)
+		{
+			if (IsActive() && interactable)
+				isOn = !isOn;
 		}
 	}
 

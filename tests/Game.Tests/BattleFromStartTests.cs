@@ -63,9 +63,10 @@ public class BattleFromStartTests : IDisposable
 		return played.Owner.CardInPlay == played;
 	}
 
-	// Runs frames until done(): the intro's animation event starts the round; whenever the hero's turn comes, turn() gets the
-	// playable cards of its hand; a death clip's event starts the winners' celebration.
-	static void Battle(Combatant hero, Action<List<CardButton>> turn, Func<bool> done)
+	// Runs frames until done(): the intro's animation event starts the round (a PvP battle's shown coin toss is tapped away);
+	// whenever the hero's turn comes (no hero given: any of the player's heroes'), turn() gets the playable cards of its hand; a
+	// death clip's event starts the winners' celebration.
+	internal static void Battle(Combatant hero, Action<List<CardButton>> turn, Func<bool> done)
 	{
 		bool introPlayed = false;
 		var dying = new HashSet<Performer>();
@@ -76,8 +77,12 @@ public class BattleFromStartTests : IDisposable
 				introPlayed = true;
 				Game.Instance.IntroUI.StartGame();
 			}
-			var hand = hero && hero.CardUI ? hero.CardUI.CardSlots.Where(s => s.CardUI && s.CardUI.Button.interactable).Select(s => s.CardUI).ToList() : null;
-			if (hand != null && hand.Count > 0 && Game.Instance.GameManager.GetCombatantReadyToPlayCard() == hero)
+			CoinTossSequence toss = Game.Instance.CoinTossSequence;
+			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
+			Combatant ready = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
+			Combatant player = hero ?? (ready && ready.Faction == 0 ? ready : null);
+			var hand = player && player.CardUI ? player.CardUI.CardSlots.Where(s => s.CardUI && s.CardUI.Button.interactable).Select(s => s.CardUI).ToList() : null;
+			if (hand != null && hand.Count > 0 && ready == player)
 				turn(hand);
 			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
 				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
@@ -92,6 +97,14 @@ public class BattleFromStartTests : IDisposable
 	static void AttackTheFirstFoe(List<CardButton> hand)
 	{
 		Assert.True(Drag(hand.First(c => c.Card.CardType == Card.ECardType.Attack), Game.Instance.Combatants.First(c => c.Faction == 1 && Health(c) > 0)));
+	}
+
+	// A turn of whichever hero's it is: the first card of its hand dragged onto the first living foe (a heal onto the hero itself);
+	// the drag plays it.
+	internal static void DragTheFirstCard(List<CardButton> hand)
+	{
+		Card card = hand[0].Card;
+		Assert.True(Drag(hand[0], card.CardType == Card.ECardType.Defense ? card.Owner : Game.Instance.Combatants.First(c => c.Faction == 1 && Health(c) > 0)));
 	}
 
 	// Runs the fight until the dungeon's flow leaves the room, the hero attacking the first living foe each turn.
@@ -169,17 +182,17 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal(Math.Min(100, hurt + 15), Health(hero));
 	}
 
-	// The limit break, unlocked in the tavern: its button refuses it while it is uncharged; two cards played charge it, and the
-	// button then fires it on every foe.
+	// The limit break, unlocked in the tavern (the heroes' side button opens the first hero's): its button refuses it while it is
+	// uncharged and shows its info box instead; two cards played charge it (its charged glow logs no error), and the button then
+	// fires it on every foe.
 	[Fact]
 	public void TheLimitBreakFiresFromItsButtonOnlyWhenCharged()
 	{
 		Combatant hero, monster;
 		Enter(100, out hero, out monster, () =>
 		{
-			lock (Server.World) Server.World.Costs["unlock_ability"] = new JObject { ["limit_break"] = new JObject { ["gold_cost"] = 0 } };
 			Archetype trained = Session.Instance.Player.Archetypes[0];
-			TavernUI.Instance.OpenUpgradeScreen(trained);
+			FrontEnd.Instance.heroesSideButton.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
 			Example.Run(3);
 			TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Single(t => t.Ability.Id == "limit_break").action.onClick.Invoke();
 			Until(() => trained.Abilities.Single(a => a.Id == "limit_break").Level == 0);
@@ -187,24 +200,40 @@ public class BattleFromStartTests : IDisposable
 		Card limitBreak = hero.LimitBreakCard;
 		Charge charge = limitBreak.GetComponent<Charge>();
 		bool refused = false, fired = false;
-		Battle(hero, hand =>
+		var errors = new System.IO.StringWriter();
+		System.IO.TextWriter stderr = Console.Error;
+		try
 		{
-			if (charge.Value < 1f && !refused)
+			Battle(hero, hand =>
 			{
-				hero.CardUI.LimitBreakButton.OnPointerClick(null);
-				refused = hero.CardInPlay != limitBreak;
-			}
-			else if (charge.Value < 1f)
-				AttackTheFirstFoe(hand);
-			else
+				if (charge.Value < 1f && !refused)
+				{
+					hero.CardUI.LimitBreakButton.OnPointerClick(null);
+					refused = hero.CardInPlay != limitBreak;
+					Assert.Same(limitBreak, InfoBoxUI.Instance.InfoCard);
+					Assert.Same(Game.Instance.MainCanvas.transform, InfoBoxUI.Instance.transform.parent);
+				}
+				else if (charge.Value < 1f)
+					AttackTheFirstFoe(hand);
+				else
+				{
+					hero.CardUI.LimitBreakButton.OnPointerClick(null);
+					fired = hero.CardInPlay == limitBreak;
+				}
+			}, () =>
 			{
-				hero.CardUI.LimitBreakButton.OnPointerClick(null);
-				fired = hero.CardInPlay == limitBreak;
-			}
-		}, () => Flow != "Room");
+				Console.SetError(charge.Value >= 1f && !fired ? errors : stderr); // the frames while charged, until fired
+				return Flow != "Room";
+			});
+		}
+		finally
+		{
+			Console.SetError(stderr);
+		}
 
 		Assert.True(refused);
 		Assert.True(fired);
+		Assert.Equal("", errors.ToString());
 		Assert.True(DungeonFlow.Instance.Success);
 	}
 
@@ -292,9 +321,10 @@ public class BattleFromStartTests : IDisposable
 		Assert.Same(cards[0], buttons[1].Card);
 	}
 
-	// Boots (the starting hero's health set first), takes on the two squires and enters the Gauntlet's second floor with all three
-	// (auto battle), tapped in the order given, as the taps do: the first two fight, the third waits.
-	void ToTheOgresLair(int heroHealth, Func<List<Archetype>, IEnumerable<Archetype>> order)
+	// Boots (the starting hero's health set first), takes on the two squires and enters the Gauntlet's second floor with all three,
+	// tapped in the order given, as the taps do (the first two fight, the third waits), the auto-battle toggle tapped that many
+	// times: an odd number turns auto battle on (and the choice is kept), an even one leaves it off.
+	void ToTheOgresLair(int heroHealth, Func<List<Archetype>, IEnumerable<Archetype>> order, int autoBattleTaps = 1)
 	{
 		Boot(prefs, () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth);
 		Player player = Session.Instance.Player;
@@ -307,7 +337,10 @@ public class BattleFromStartTests : IDisposable
 		Until(() => FrontEnd.Instance.teamOrderWindow.IsOpen());
 		foreach (Archetype hero in order(player.Archetypes)) FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(hero); // as a tap on each hero does
 		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
-		gauntlet.autoBattleToggle.isOn = true;
+		Example.Run(1); // a full team may auto battle: the toggle is live
+		for (int i = 0; i < autoBattleTaps; i++) gauntlet.autoBattleToggle.OnPointerClick(null);
+		Assert.Equal(autoBattleTaps % 2 == 1, gauntlet.autoBattleToggle.isOn);
+		Assert.Equal(autoBattleTaps % 2, PlayerPrefs.GetInt("GAUNTLET_AUTO_BATTLE"));
 		gauntlet.battleButton.onClick.Invoke();
 		Assert.Equal(1, (int)Sent("catacombs_enter")["attempt_data"]["level"]);
 		Until(() => Flow == "Room" && Game.Instance != null);
@@ -325,6 +358,23 @@ public class BattleFromStartTests : IDisposable
 		Battle(null, hand => { }, () => Game.Instance.Combatants.Exists(c => c.Faction == 0 && c.Archetype == waiting));
 		Assert.DoesNotContain(Game.Instance.Combatants, c => c.Faction == 0 && c.Archetype.Id == "initial_archetype" && Health(c) > 0);
 		Assert.Equal(2, Game.Instance.Combatants.Count(c => c.Faction == 0 && Health(c) > 0));
+	}
+
+	// The Gauntlet's second floor with auto battle tapped on and off again: every turn of the heroes' is the player's, each card
+	// dragged onto its target (the ogre, or the dragging hero for a heal) is played, and the ogre falls.
+	[Fact]
+	public void TheOgresLairIsWonByDraggingEveryCard()
+	{
+		ToTheOgresLair(100, team => team, 2);
+		var played = new HashSet<Archetype>();
+		Battle(null, hand =>
+		{
+			played.Add(hand[0].Card.Owner.Archetype);
+			DragTheFirstCard(hand);
+		}, () => Flow != "Room");
+
+		Assert.True(DungeonFlow.Instance.Success);
+		Assert.Equal(2, played.Count);
 	}
 
 	// The two squires in play (auto battle) against the ogre; runs the fight until a squire's shot has launched the named

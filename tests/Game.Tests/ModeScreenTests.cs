@@ -308,8 +308,8 @@ public class ModeScreenTests : IDisposable
 	}
 
 	// With the second hero taken on and a rival whose heroes have 20 health found, the rival's battle button and the team window's
-	// taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter); the
-	// result goes to the server (pit_win or pit_lose), which keeps the start's points for it (a win over an easy rival: 10, a loss: 0),
+	// taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter),
+	// every card dragged onto its target; the result goes to the server (pit_win or pit_lose), which keeps the start's points for it (a win over an easy rival: 10, a loss: 0),
 	// and the results screen shows them with the player's row.
 	[Fact]
 	public void AnArenaMatchIsFoughtAndReported()
@@ -328,7 +328,12 @@ public class ModeScreenTests : IDisposable
 		PitUI.Instance.battleButton.onClick.Invoke();
 		Assert.Equal(2, ((JArray)Sent("pit_enter")["archetypes"]).Count);
 		bool crescendo = false;
-		GuildScreenTests.Fight(() => crescendo |= Game.Instance.Combatants.Count == 4 && Game.Instance.Combatants.All(c => c.CrescendoBuff != null));
+		Until(() => Flow == "Room" && Game.Instance != null);
+		BattleFromStartTests.Battle(null, BattleFromStartTests.DragTheFirstCard, () => // every card dragged onto its target
+		{
+			crescendo |= Game.Instance.Combatants.Count == 4 && Game.Instance.Combatants.All(c => c.CrescendoBuff != null);
+			return Flow != "Room";
+		});
 		Assert.True(crescendo);
 		bool won = DungeonFlow.Instance.Success; // the hand's order decides it
 		int points = won ? 10 : 0;
