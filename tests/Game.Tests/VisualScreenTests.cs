@@ -89,25 +89,33 @@ public class VisualScreenTests : IDisposable
 		Assert.False(camera.Zooming);
 	}
 
-	// J10: in the deck screen, a card slot scrolled far out of its list gives its button back to the pool; scrolled back, it takes
-	// that button again and shows its card on it.
+	// J10: in the deck screen, the collection list dragged sideways (a card dragged across scrolls it) far out of view gives its
+	// card slots' buttons back to the pool; dragged back over the list, the slots take those buttons again and show their cards.
 	[Fact]
-	public void ACardSlotScrolledOutOfViewPoolsItsButton()
+	public void TheDeckListScrolledByADragPoolsItsButtons()
 	{
 		CardManagement screen = OpenDeckEditorWithASpareCard();
-		CardButtonProxy slot = screen.deckScreenCollectionList.GetComponentsInChildren<CardButtonProxy>()[0];
-		CardButton button = slot.GetComponentInChildren<CardButton>();
-		Vector3 shown = slot.transform.localPosition;
-
-		slot.transform.localPosition = shown + new Vector3(10000f, 0f, 0f);
+		CardButtonProxy[] slots = screen.deckScreenCollectionList.GetComponentsInChildren<CardButtonProxy>();
+		CardButton[] buttons = slots.Select(s => s.GetComponentInChildren<CardButton>()).ToArray();
+		var card = buttons[0].GetComponent<CardButtonDragAndDrop>();
+		var drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = card.transform.position };
+		card.OnBeginDrag(drag);
+		drag.delta = new Vector2(-5000f, 0f);
+		drag.position += drag.delta;
+		card.OnDrag(drag);
+		card.OnEndDrag(drag);
 		Example.Run(2);
-		Assert.Equal(0, slot.transform.childCount);
-		Assert.False(button.gameObject.activeSelf);
+		Assert.All(slots, s => Assert.Equal(0, s.transform.childCount));
+		Assert.All(buttons, b => Assert.False(b.gameObject.activeSelf));
 
-		slot.transform.localPosition = shown;
+		ScrollRect list = screen.deckScreenCollectionScrollRect;
+		list.OnBeginDrag(drag);
+		drag.position -= drag.delta;
+		list.OnDrag(drag);
+		list.OnEndDrag(drag);
 		Example.Run(2);
-		Assert.Same(button, slot.GetComponentInChildren<CardButton>());
-		Assert.Same(slot.Content, button.Card);
+		Assert.Equal(buttons.OrderBy(b => b.GetInstanceID()), slots.Select(s => s.GetComponentInChildren<CardButton>()).OrderBy(b => b.GetInstanceID()));
+		Assert.All(slots, s => Assert.Same(s.Content, s.GetComponentInChildren<CardButton>().Card));
 	}
 
 	// J16: the world map fogs its camera's view: linear fog from 10 to 25 units once the map has started.
@@ -163,7 +171,24 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(Vector3.one, screen.battleButton.transform.localScale);
 	}
 
-	// J14: a quick swipe over the dungeon screen's list flings it on along its main axis (at the swipe's speed).
+	// The dungeon screen opened from its map pin, the map's intro popups closed, shows its panel (alpha 1); its back closes it and
+	// the panel fades out and goes.
+	[Fact]
+	public void TheDungeonScreenShowsWhenOpenedAndHidesWhenClosed()
+	{
+		Boot(prefs);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
+		DismissPopups();
+		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
+		CanvasGroup panel = screen.ui.GetComponent<CanvasGroup>();
+		Until(() => screen.ui.activeInHierarchy && panel.alpha == 1f);
+
+		screen.backButton.OnPointerClick(null);
+		Until(() => !screen.ui.activeSelf && FrontEnd.Instance.dungeons.CurrentState == "Inactive");
+		Assert.Equal(0f, panel.alpha);
+	}
+
+	// J14: a quick swipe over the dungeon screen's list flings it on along its main axis (at the swipe's speed): the list moves on.
 	[Fact]
 	public void AQuickSwipeFlingsAScrollList()
 	{
@@ -181,6 +206,8 @@ public class VisualScreenTests : IDisposable
 		swipe.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(300f, 120f) });
 		Assert.Equal(1000f, list.velocity.x, 1);
 		Assert.Equal(0f, list.velocity.y);
-		Assert.NotEqual(shown, list.content.anchoredPosition);
+		Example.Run(5);
+		Assert.True(list.content.anchoredPosition.x - shown.x > 100f);
+		Assert.Equal(shown.y, list.content.anchoredPosition.y, 3);
 	}
 }
