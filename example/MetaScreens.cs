@@ -45,8 +45,11 @@ public static partial class Example
 		MetaCards.Clear();
 		foreach (string id in new[] { "lunge", "bash" })
 		{
-			Card card = Attack(prefabs, id, 10); // played in battle on a foe, as a hero that holds it drags it there
+			// The second hero's card (bash) is an attack: played in battle on a foe, as the hero that holds it drags it there.
+			Card card = id == "bash" ? Attack(prefabs, id, 10) : SetConfigId(Child(prefabs, id).AddComponent<Card>(), id);
 			card.Title = id;
+			card.CardSpeed = "Custom";
+			card.ChargeTurns = 1;
 			card.experienceLevels.baseValue = 100;
 			card.experienceFeedLevels.baseValue = 40;
 			card.goldFeedingCostLevels.baseValue = 50;

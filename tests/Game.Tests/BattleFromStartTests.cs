@@ -237,7 +237,8 @@ public class BattleFromStartTests : IDisposable
 		Assert.True(DungeonFlow.Instance.Success);
 	}
 
-	// The battle's speed button: a tap doubles the time scale while the round plays; the next battle keeps the speed.
+	// The battle's speed button: a tap doubles the time scale while the round plays and lights its third arrow; the next battle
+	// keeps the speed.
 	[Fact]
 	public void TheSpeedToggleSpeedsTheBattleAndIsRemembered()
 	{
@@ -247,6 +248,8 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal(1f, Time.timeScale, 2);
 		Game.Instance.SpeedButton.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
 		Until(() => Time.timeScale > 1.99f);
+		Transform arrows = Game.Instance.SpeedButton.transform.GetChild(0);
+		Assert.Equal(new[] { true, true, true, false }, Enumerable.Range(0, 4).Select(i => arrows.GetChild(i).gameObject.activeSelf));
 		Fight(hero);
 		CloseResults();
 

@@ -252,17 +252,4 @@ public class CombatJobTests
 		hero.PerformCardAction();
 		Assert.False(brag.Completed);
 	}
-
-	// J11: the speed button cycles 1x -> 2x and remembers the choice per game mode.
-	[Fact]
-	public void SpeedButtonCyclesAndIsRemembered()
-	{
-		PlayerPrefs.SetInt("InvalidSpeed", 1);
-		Game game = Battle();
-		game.ToggleGameSpeed();
-		Assert.Equal(2f, game.GameSpeed);
-		Assert.Equal(2, PlayerPrefs.GetInt("InvalidSpeed"));
-		Assert.True(game.SpeedButton.GetComponentsInChildren<UnityEngine.UI.Image>()[2].gameObject.activeSelf);
-		PlayerPrefs.SetInt("InvalidSpeed", 1);
-	}
 }

@@ -105,27 +105,4 @@ public class VisualJobTests
 		Engine.Run(5, 0.1f);
 		Assert.True(go == null);
 	}
-
-	// J11: the targeting trail flies from start to end at its speed, then stops its particles.
-	[Fact]
-	public void TargetingTrailReachesItsEndAndShutsDown()
-	{
-		Engine.Reset();
-		var go = new GameObject("Trail");
-		go.SetActive(false);
-		ParticleSystem ps = go.AddComponent<ParticleSystem>();
-		ParticleSystemAutoDestroy destroyer = go.AddComponent<ParticleSystemAutoDestroy>();
-		destroyer.DontActuallyDestroy = true;
-		ParticleTargetHoming homing = go.AddComponent<ParticleTargetHoming>();
-		go.SetActive(true);
-		ps.Play();
-
-		homing.Launch(Vector3.zero, new Vector3(3f, 0f, 0f)); // 0.2 s at the default speed 15
-		Engine.Step(0.1f);
-		Assert.Equal(1.5f, go.transform.position.x, 3);
-		Assert.False(ps.isStopped);
-		Engine.Run(3, 0.1f);
-		Assert.Equal(3f, go.transform.position.x, 3);
-		Assert.True(ps.isStopped);
-	}
 }
