@@ -333,13 +333,17 @@ public class BattleFromStartTests : IDisposable
 		Player player = Session.Instance.Player;
 		foreach (Archetype squire in Example.Squires) player.AddArchetype(squire, true);
 		lock (Server.World) Record().Catacombs["completedLevels"] = new JArray(0);
-		Catacombs.Instance.ActivateUI();
+		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).SendMessage("OnMouseUp");
 		CatacombsUI gauntlet = CatacombsUI.Instance;
 		Until(() => gauntlet.floorContainer.childCount == Catacombs.Instance.levels.Count);
 		gauntlet.floorContainer.GetChild(1).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-		Until(() => FrontEnd.Instance.teamOrderWindow.IsOpen());
-		foreach (Archetype hero in order(player.Archetypes)) FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(hero); // as a tap on each hero does
-		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
+		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+		Func<HeroTeamMemberDragDrop[]> items = () => team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>();
+		Until(() => team.IsOpen() && items().Length == 3);
+		Func<Archetype, HeroTeamMemberDragDrop> item = a => items().Single(d => d.GetComponent<HeroCollectionItem>().Archetype == a);
+		foreach (Archetype hero in player.Archetypes.Where(team.IsInTeam).ToList()) item(hero).OnPointerClick(null); // tapped out
+		foreach (Archetype hero in order(player.Archetypes)) item(hero).OnPointerClick(null); // tapped in, in order
+		Assert.True(team.HasCompleteTeam());
 		Example.Run(1); // a full team may auto battle: the toggle is live
 		for (int i = 0; i < autoBattleTaps; i++) gauntlet.autoBattleToggle.OnPointerClick(null);
 		Assert.Equal(autoBattleTaps % 2 == 1, gauntlet.autoBattleToggle.isOn);
