@@ -28,7 +28,7 @@ namespace UnityEngine.UI
 				return;
 			m_Velocity = Vector2.zero;
 			RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)transform, eventData.position, eventData.pressEventCamera, out m_PointerStart);
-			m_ContentStart = m_Content.anchoredPosition;
+			m_PrevPosition = m_ContentStart = m_Content.anchoredPosition;
 			m_Dragging = true;
 		}
 
