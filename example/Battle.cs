@@ -253,6 +253,7 @@ public static partial class Example
 			ui.ObjectiveText[i] = Child(ui.starsObject, "Objective").AddComponent<TMPro.TextMeshProUGUI>();
 		}
 		ResultsButtons(ui);
+		ui.wellOfWarButton.gameObject.AddComponent<UIDesaturate>(); // a war battle's results grey it below the fame it needs
 	}
 
 	// An animator's graph as data: its layers, states (the first of a layer is its default) and trigger -> state pairs.

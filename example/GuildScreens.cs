@@ -84,6 +84,8 @@ public static partial class Example
 		c.maxArchetypeDonationsPerWar = 2;
 		c.showAnnouncementEveryNSessions = 1;
 		c.battleKeyGemsCost = 10;
+		c.pointsForWinning = 30;
+		c.pointsForLosing = 5;
 		c.battleKeysPopupPrefab = Part<MessageBoxBattleKeys>(ContentRoot, "BattleKeysPopup").gameObject;
 		// The event popup, with the states and events of GuildWarEventPopup.cs; the controller makes it on the front end canvas.
 		GameObject popup = Child(ContentRoot, "GuildWarEventPopUp");
@@ -99,6 +101,10 @@ public static partial class Example
 		tiers.rewardPrefab = Prefab(ContentRoot, "GuildWarReward", typeof(RectTransform), typeof(GuildWarRewardUI));
 		c.rewardsUIPrefab = tiers.gameObject;
 		Shop.Instance.showGachaEveryNSessions = 1000;
+		// The card reward row (the war log's brag card), a prefab that outlives the front end, as the battle's end rebuilds the log.
+		GameObject reward = Prefab(ContentRoot, "CardReward", typeof(RectTransform), typeof(RewardUI));
+		Object.Instantiate(CardButtonPrefab(), reward.transform);
+		Globals.Instance.cardRewardUIPrefab = reward;
 		GuildWarEvent war = Child(ContentRoot, "GuildWarEvent").AddComponent<GuildWarEvent>();
 		SetConfigId(war, "war_event");
 		war.eventName = "Fire War";
@@ -110,7 +116,7 @@ public static partial class Example
 		brag.NumberOfTurns = 5;
 		war.eventBrag = brag;
 		WarBattleContent(c, war);
-		// One reward tier (ranks 1-10): 500 gold.
+		// One reward tier (ranks 1-10): 500 gold or 200 gold.
 		GuildWarEventRewardsTier tier = Child(ContentRoot, "WarTier").AddComponent<GuildWarEventRewardsTier>();
 		SetConfigId(tier, "war_tier_1");
 		tier.tierName = "GW_TIER_1";
@@ -121,12 +127,38 @@ public static partial class Example
 		prize.basicReward = prize.gameObject.AddComponent<Reward>();
 		prize.basicReward.baseAmountOffset = 500;
 		tier.rewards.Add(prize);
+		RewardContainer second = Child(tier.gameObject, "SecondPrize").AddComponent<RewardContainer>(); // and 200 gold: the wheel draws one
+		second.type = RewardContainerType.Reward;
+		second.basicReward = second.gameObject.AddComponent<Reward>();
+		second.basicReward.baseAmountOffset = 200;
+		SetConfigId(second, "war_tier_1_gold_200");
+		tier.rewards.Add(second);
 		typeof(GuildWarEvent).GetField("rewardTiers", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(war, new List<GuildWarEventRewardsTier> { tier });
 		RewardWheelContent(c, prize);
+		WarServerTables(c, tier);
 		Engine.AddResource("GuildWarEvent", war.gameObject);
 		var onDemand = new OnDemandConfigResource();
 		onDemand.Initialise("GuildWarEvent", "guildwars", "war_event", "war_event", typeof(GuildWarEvent));
 		ConfigResourceManager.Instance.onDemandResources.Add(onDemand);
+	}
+
+	// The war's prices and scores as the controller holds them: a battle key's gems, a battle's points won or lost; the gift box's and the
+	// wheel's prizes (what their rewards give), the gift points a box needs, and the prizes the wheel draws from.
+	static void WarServerTables(GuildWarController c, GuildWarEventRewardsTier tier)
+	{
+		GameServer.World world = GameServer.Server.World;
+		if (world == null) return;
+		lock (world)
+		{
+			world.Costs["purchase_battle_keys"] = c.battleKeyGemsCost;
+			world.Costs["guild_war_battle_end"] = new Newtonsoft.Json.Linq.JObject { ["win"] = c.pointsForWinning, ["lose"] = c.pointsForLosing };
+			world.Costs["guild_collect_bonus_gift"] = GuildController.Instance.giftPointsRequiredForReward;
+			foreach (Reward gift in GuildController.Instance.GetComponents<Reward>())
+				world.Grants[gift.Id] = new Newtonsoft.Json.Linq.JObject { [gift.rewardType.ToString().ToLowerInvariant()] = gift.baseAmountOffset };
+			foreach (RewardContainer prize in tier.rewards)
+				world.Grants[prize.Id] = new Newtonsoft.Json.Linq.JObject { [prize.basicReward.rewardType.ToString().ToLowerInvariant()] = prize.basicReward.baseAmountOffset };
+			world.Rewards["guild_war_event_spin_wheel"] = new Newtonsoft.Json.Linq.JObject { [""] = new Newtonsoft.Json.Linq.JObject { ["prizes"] = new Newtonsoft.Json.Linq.JArray(tier.rewards.Select(r => r.Id)) } };
+		}
 	}
 
 	// Called by FrontEndScene: GuildUI and its GuildInfoUI.
@@ -146,7 +178,7 @@ public static partial class Example
 		ui.crestIcons = new List<OnDemandSprite> { crestIcon };
 		ui.crestBackgrounds = new List<Sprite> { new Sprite() };
 		ui.crestBackgroundBorders = new List<Sprite> { new Sprite() };
-		ui.crestBackgroundColours = new List<Color> { Color.white };
+		ui.crestBackgroundColours = new List<Color> { Color.white, Color.red };
 		ui.guildCrestPrefab = Part<GuildCrest>(prefabs, "GuildCrest").gameObject;
 		ui.guildButtonPrefab = Part<GuildButton>(prefabs, "GuildButton").gameObject;
 		RewardsReceivedUI received = Part<RewardsReceivedUI>(prefabs, "RewardsReceived");
@@ -188,6 +220,7 @@ public static partial class Example
 		warMember.gameObject.AddComponent<Button>().onClick.AddPersistentListener(warMember.OnTapMember);
 		duelUI.guildWarBattleMemberButtonPrefab = warMember.gameObject;
 		Blank(duelUI, 0);
+		duelUI.battleButton.gameObject.AddComponent<Image>();
 		DonatedHeroPanel(duelUI.donatedArchetypeUI);
 		infoUI.guildDuelPrefab = duel;
 		// The member panel of Manage: a member's details with the promote, demote and kick buttons.
@@ -199,7 +232,7 @@ public static partial class Example
 		infoUI.memberInfo = member;
 		// The pencils and arrows of the guild's fields, shown while it is made or managed.
 		infoUI.editIcons = new List<GameObject> { Clicks(Child(info, "EditMotto"), ui.EditGuildMotto), Clicks(Child(info, "NextAccessType"), ui.NextMembershipType),
-			Clicks(Child(info, "NextMinFame"), ui.NextMinFameLevel) };
+			Clicks(Child(info, "NextMinFame"), ui.NextMinFameLevel), Clicks(Child(info, "EditCrest"), ui.EditCrest) };
 		Blank(infoUI, 0);
 		infoUI.duelButton.AddComponent<Button>();
 		Clicks(infoUI.editNameIcon, ui.EditGuildName);
@@ -210,12 +243,19 @@ public static partial class Example
 		Clicks(infoUI.messageAllButton, ui.MessageAll);
 		Clicks(infoUI.saySomethingButton.gameObject, infoUI.SaySomething);
 		Clicks(infoUI.giftCollectButton.gameObject, infoUI.CollectBonusGift);
+		Clicks(infoUI.joinButton.gameObject, infoUI.JoinGuild);
+		Clicks(infoUI.searchButton.gameObject, infoUI.DoSearch);
+		Clicks(infoUI.requestButton.gameObject, () => infoUI.requestingBoosters = true);
+		Clicks(Child(infoUI.guildHubElements, "LeaveButton"), ui.LeaveGuild);
 		Object.DestroyImmediate(infoUI.guildDuel.gameObject); // made from guildDuelPrefab when the chat opens
 		infoUI.guildDuel = null;
 		ui.guildInfo = infoUI;
 		Blank(ui, 0);
 		Clicks(ui.backButton.gameObject, ui.Back);
 		Clicks(Child(ui.joinGuildTabs, "CreateGuildTab"), () => ui.SM.SendEvent("CreateGuild"));
+		Clicks(Child(ui.joinGuildTabs, "SearchGuildTab"), () => ui.SM.SendEvent("SearchGuild"));
+		Clicks(ui.searchButton.gameObject, () => ui.SM.SendEvent("SearchGuild")); // a search re-enters SearchGuild
+		Clicks(Child(ui.searchGuild, "NextMinFame"), ui.NextMinFameLevel);
 		go.SetActive(true);
 		GuildWarScreen(prefabs, duel);
 	}
@@ -223,12 +263,9 @@ public static partial class Example
 	// GuildWarUI with its tabs' states (GuildWarUI.cs), its log rows, and the duel screen as its battle screen.
 	static void GuildWarScreen(GameObject prefabs, GameObject duel)
 	{
-		GameObject reward = Prefab(prefabs, "CardReward", typeof(RectTransform), typeof(RewardUI));
-		Object.Instantiate(CardButtonPrefab(), reward.transform);
-		Globals.Instance.cardRewardUIPrefab = reward;
-
 		var go = new GameObject("GuildWarUI");
 		go.SetActive(false);
+		go.transform.SetParent(new GameObject("GuildWarCanvas").transform, false); // on the front end's canvas: it goes with the scene
 		Machine(go, Graph("GuildWar", new[] { "Inactive", "Battlelog", "Guild", "Leaderboard", "Rewards" }.Select(n => new FsmState(n)).ToArray(),
 			T("Activate", "Battlelog"), T("ShowBattlelog", "Battlelog"), T("ShowGuild", "Guild"), T("ShowLeaderboard", "Leaderboard"), T("ShowRewards", "Rewards"),
 			T("Back", "Inactive"), T("Deactivate", "Inactive")));
@@ -253,6 +290,9 @@ public static partial class Example
 		ui.archetypeDonationPrefab = Prefab(prefabs, "ArchetypeDonation", typeof(HeroCollectionItem), typeof(Button), typeof(UIDesaturate));
 		Blank(ui, 0);
 		ui.warBoxButton.gameObject.AddComponent<UIDesaturate>();
+		Clicks(ui.battleTab.gameObject, () => ui.SM.SendEvent("ShowBattlelog"));
+		Clicks(ui.guildTab.gameObject, () => ui.SM.SendEvent("ShowGuild"));
+		Clicks(ui.leaderboardTab.gameObject, () => ui.SM.SendEvent("ShowLeaderboard"));
 		go.SetActive(true);
 	}
 

@@ -96,7 +96,7 @@ public static partial class Example
 		}
 		// The evolution tutorial's first step, which the map's arrival starts: it opens the evolution panel, whose preview
 		// shows the gold the step gives (a reward container the server hands back on its completion).
-		EvoIntro = Content<Onboarding.NewEvoOnboarding1>("NewEvoOnboarding1");
+		EvoIntro = SetConfigId(Content<Onboarding.NewEvoOnboarding1>("NewEvoOnboarding1"), "new_evo_onboarding_1"); // a fixed id: a second start knows it done
 		Machine(EvoIntro.gameObject, new Fsm { Name = "NewEvoOnboarding1", StartState = "Waiting", States = new[] { new FsmState("Waiting",
 			T("Map", "Intro")), new FsmState("Intro", T("Deactivate", "Finished")), new FsmState("Finished") } });
 		EvoReward = Content<RewardContainer>(EvoIntro.gameObject);

@@ -115,6 +115,62 @@ namespace GameServer
 			return defaults;
 		}
 
+		/// <summary>v1/guild/getguilds: by name (any case), language (none: any), the guild's minimum fame within the bounds, and, joinable only, not closed.</summary>
+		static bool Found(JObject g, Request r)
+		{
+			int fame = (int)g["minFameLevel"];
+			return ((string)g["name"] ?? "").IndexOf(r.Get("name") ?? "", StringComparison.OrdinalIgnoreCase) >= 0
+				&& (string.IsNullOrEmpty(r.Get("language")) || (string)g["language"] == r.Get("language"))
+				&& fame >= int.Parse(r.Get("minfamelevel") ?? "0") && fame <= int.Parse(r.Get("maxfamelevel") ?? int.MaxValue.ToString())
+				&& ((r.Get("joinableonly") ?? "").ToLowerInvariant() != "true" || (string)g["accessType"] != "Closed");
+		}
+
+		/// <summary>guild_join: an open guild, or one that invited the player, of a fame the player has.</summary>
+		static bool MayJoin(PlayerRecord p, JObject g)
+		{
+			return ((string)g["accessType"] == "Open" || p.Invites.Contains((string)g["id"])) && (int)(p.Data["fameLevel"] ?? 0) >= (int)g["minFameLevel"];
+		}
+
+		/// <summary>A member's rank (EGuildPosition): 0 the leader ... 3 a member.</summary>
+		static int Rank(PlayerRecord o) { return Array.IndexOf(new[] { "Leader", "CoLeader", "Elder", "Member" }, (string)o.Data["guildPosition"] ?? "Member"); }
+
+		/// <summary>A member's standing in the running war (War["scores"][guildId][playerId]), as battles moved it.</summary>
+		JObject Standing(string guildId, string playerId, bool keep = false)
+		{
+			var scores = War["scores"] as JObject ?? new JObject();
+			if (keep) War["scores"] = scores;
+			var guild = scores[guildId ?? ""] as JObject ?? new JObject();
+			if (keep) scores[guildId] = guild;
+			var s = guild[playerId] as JObject ?? new JObject { ["playerId"] = playerId, ["score"] = 0, ["wins"] = 0, ["losses"] = 0 };
+			if (keep) guild[playerId] = s;
+			return s;
+		}
+
+		/// <summary>v1/guildwars/get(my)guildmembersrange: the guild's members ranked by their war score.</summary>
+		JObject MemberStandings(PlayerRecord p, string guildId)
+		{
+			var ranks = Members(guildId).Select(m => new { m, s = Standing(guildId, m.Id) }).OrderByDescending(x => (int)x.s["score"]).Select((x, i) => new JObject
+			{
+				["id"] = x.m.Id, ["rank"] = i, ["name"] = x.m.Data["name"], ["fameLevel"] = x.m.Data["fameLevel"], ["position"] = x.m.Data["guildPosition"] ?? "Member",
+				["score"] = x.s["score"], ["wins"] = x.s["wins"], ["losses"] = x.s["losses"],
+			}).ToList();
+			return new JObject { ["rankWithinGuild"] = ranks.FindIndex(e => (string)e["id"] == p.Id), ["ranks"] = new JArray(ranks) };
+		}
+
+		/// <summary>v1/guildwars/getrange: the warring guilds ranked by their war score, with their members' wins and losses.</summary>
+		JObject GuildStandings(PlayerRecord p)
+		{
+			var sides = ((War["currentWar"] as JObject)?["participants"] ?? new JArray()).Where(x => Guilds.ContainsKey((string)x["guildId"]));
+			var rows = sides.OrderByDescending(x => (int)x["score"]).Select((x, i) =>
+			{
+				var g = Guilds[(string)x["guildId"]];
+				var members = ((War["scores"] as JObject)?[(string)g["id"]] as JObject)?.Properties().Select(m => m.Value).ToList() ?? new List<JToken>();
+				return new JObject { ["id"] = g["id"], ["name"] = g["name"], ["rank"] = i, ["score"] = x["score"], ["wins"] = members.Sum(m => (int)m["wins"]),
+					["losses"] = members.Sum(m => (int)m["losses"]), ["crest_bg"] = g["crestBG"], ["crest_icon"] = g["crestIcon"] };
+			}).ToList();
+			return new JObject { ["rank"] = rows.FindIndex(e => (string)e["id"] == p.GuildId), ["leaderboardEntries"] = new JArray(rows) };
+		}
+
 		/// <summary>The commands added after the boot's: true when cmd is one of them.</summary>
 		bool MoreCommand(PlayerRecord p, string cmd, JObject a, JObject resp)
 		{
@@ -321,8 +377,8 @@ namespace GameServer
 					if ((bool)resp["success"] && !invited.Invites.Contains((string)a["guildId"])) invited.Invites.Add((string)a["guildId"]);
 					break;
 				case "guild_request_join":
-					resp["success"] = (g = GuildById(p, a["guildId"])) != null;
-					if (g == null) break;
+					resp["success"] = (g = GuildById(p, a["guildId"])) != null && (string)g["accessType"] != "Closed";
+					if (!(bool)resp["success"]) break;
 					List(g, "joinRequests").Add(new JObject { ["playerId"] = p.Id, ["playerName"] = d["name"], ["chatTimeStamp"] = a["chat_timestamp"] });
 					if (!p.JoinRequests.Contains((string)g["id"])) p.JoinRequests.Add((string)g["id"]);
 					break;
@@ -349,21 +405,26 @@ namespace GameServer
 				case "guild_kick":
 				case "guild_change_member_position":
 					PlayerRecord target = null;
-					resp["success"] = Players.TryGetValue((string)(a["kicked_id"] ?? a["target_player_id"]) ?? "", out target) && target.GuildId != null && target.GuildId == (string)a["guildId"];
+					resp["success"] = Players.TryGetValue((string)(a["kicked_id"] ?? a["target_player_id"]) ?? "", out target) && target.GuildId != null && target.GuildId == (string)a["guildId"]
+						&& p.GuildId == target.GuildId && Rank(p) <= 1 && Rank(p) < Rank(target); // a leader or co-leader, over a lower rank
 					if (!(bool)resp["success"]) break;
 					if (cmd == "guild_change_member_position") { target.Data["guildPosition"] = a["position"]; break; }
 					target.GuildId = null; target.Data["guildId"] = null; target.Data["guildPosition"] = null; target.KickedBy = (string)d["name"];
 					break;
 				case "guild_donate_booster_card":
 					var request = (GuildById(p, a["guildId"])?["boosterCardRequests"] as JArray)?.FirstOrDefault(r => (string)r["id"] == (string)a["request_id"]);
-					resp["success"] = request != null;
-					if (request == null) break;
+					resp["success"] = request != null && Today(p).Donations < Price(cmd, "donations", null, "donations"); // the boosters a member gives a day
+					if (!(bool)resp["success"]) break;
 					List((JObject)request, "donations").Add(new JObject { ["boosterId"] = a["booster_id"], ["playerId"] = p.Id, ["collected"] = false });
 					Add((JObject)d["feederCards"], (string)a["booster_id"], -1);
 					Today(p).Donations++;
 					p.GiftPoints += Price(cmd, "points", null, (string)a["booster_id"]); // Costs: { boosterId: gift points, "donations": boosters a day }
 					break;
-				case "guild_collect_bonus_gift": Today(p).GiftCollections++; break; // the rewards' contents are in the client's config
+				case "guild_collect_bonus_gift": // Costs: the gift points a box needs; Grants: what its rewards give
+					if (!(bool)(resp["success"] = Today(p).GiftPoints >= Price(cmd, "points", null) * (p.GiftCollections + 1))) break;
+					p.GiftCollections++;
+					Grant(d, (a["rewards"] ?? new JArray()).Children().ToArray());
+					break;
 				case "guild_collect_booster_card_donation": // the donations to this player's requests become its boosters
 					foreach (var r in (GuildById(p, a["guildId"])?["boosterCardRequests"] as JArray ?? new JArray()).Where(x => (string)x["playerId"] == p.Id))
 						foreach (var given in r["donations"] ?? new JArray())
@@ -371,7 +432,6 @@ namespace GameServer
 					break;
 
 				// Guild wars. Costs: purchase_battle_keys gems per key; guild_war_battle_end "score" by "win" or "lose".
-				// Rewards["guild_war_event_spin_wheel"][""] picks { reward_container_id }.
 				case "purchase_battle_keys":
 					int count = (int)(a["count"] ?? 1);
 					resp["cost"] = Price(cmd, "cost", null, "") * count;
@@ -389,7 +449,16 @@ namespace GameServer
 					if (loan != null) loan["used"] = true;
 					if (cmd == "guid_war_battle_quit") break;
 					d["battleKeys"] = Math.Max(0, (int)d["battleKeys"] - 1);
-					resp["score"] = Price(cmd, "score", null, (bool)(a["win"] ?? false) ? "win" : "lose");
+					bool won = (bool)(a["win"] ?? false);
+					resp["score"] = Price(cmd, "score", null, won ? "win" : "lose");
+					var side = (War["currentWar"] as JObject)?["participants"]?.FirstOrDefault(x => (string)x["guildId"] == p.GuildId);
+					if (side != null) // the battle moves its guild's and player's standing in the running war
+					{
+						side["score"] = (int)side["score"] + (int)resp["score"];
+						var standing = Standing(p.GuildId, p.Id, true);
+						standing["score"] = (int)standing["score"] + (int)resp["score"];
+						Add(standing, won ? "wins" : "losses", 1);
+					}
 					resp["battleKeys"] = d["battleKeys"];
 					resp["guildPointsBalance"] = d["guildPointsBalance"];
 					if (a["bragId"] != null) resp["totalAwarded"] = d["battleKeysAwarded"] ?? 0;
@@ -412,8 +481,10 @@ namespace GameServer
 					var spins = War["playerScore"] as JObject;
 					if (spins != null && !(bool)(resp["success"] = (int)spins["numSpinsRemaining"] > 0)) break;
 					if (spins != null) spins["numSpinsRemaining"] = (int)spins["numSpinsRemaining"] - 1;
-					Pick(resp, cmd, new JObject { ["reward_container_id"] = null }, "");
+					var prizes = Rewards[cmd]?[""]?["prizes"] as JArray ?? new JArray(); // Rewards["guild_war_event_spin_wheel"][""] { prizes: [reward container ids] }: one drawn by chance
+					resp["reward_container_id"] = prizes.Count == 0 ? null : prizes[new Random().Next(prizes.Count)];
 					resp["added_cards"] = NewCards(d, Contents, (string)resp["reward_container_id"]);
+					Grant(d, resp["reward_container_id"]);
 					break;
 				case "kill_enemy":               // the rewards' contents are in the client's config; the client tells the rest with its own commands
 				case "report_cheat":             // kept in Commands only

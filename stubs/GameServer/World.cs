@@ -120,7 +120,7 @@ namespace GameServer
 				case "v1/matchmaking/getmatches": return Matches(p);
 				case "v1/guild/get": return GuildOf(p);
 				case "v1/guild/getmembers": return new Reply(new JArray(Members(r.Get("guild")).Select(m => Member(m))));
-				case "v1/guild/getguilds": return new Reply(new JArray(Guilds.Values.Where(g => string.IsNullOrEmpty(r.Get("name")) || ((string)g["name"]).Contains(r.Get("name"))).Select(Summary)));
+				case "v1/guild/getguilds": return new Reply(new JArray(Guilds.Values.Where(g => Found(g, r)).Select(Summary)));
 				case "v1/guild/getinvitableplayers": return new Reply(new JArray(Players.Values.Where(o => o.GuildId == null && o != p && !(bool)o.Data["blockInvites"]
 					&& ((string)o.Data["name"] ?? "").IndexOf(r.Get("name") ?? "", StringComparison.OrdinalIgnoreCase) >= 0 && (int)o.Data["fameLevel"] >= int.Parse(r.Get("famelevel") ?? "0")
 					&& (string.IsNullOrEmpty(r.Get("language")) || (string)o.Data["language"] == r.Get("language"))).Select(o => Member(o, false))));
@@ -128,8 +128,8 @@ namespace GameServer
 				case "v1/guildwars/get":
 				case "v1/guildwars/geteventdata": return new Reply(WarData(p));
 				case "v1/guildwars/getmyguildmembersrange":
-				case "v1/guildwars/getguildmembersrange": return new Reply(FromWar(new JObject { ["rankWithinGuild"] = -1, ["ranks"] = new JArray() }));
-				case "v1/guildwars/getrange": return new Reply(FromWar(new JObject { ["rank"] = -1, ["leaderboardEntries"] = new JArray() }));
+				case "v1/guildwars/getguildmembersrange": return new Reply(MemberStandings(p, r.Get("guildId") ?? p.GuildId));
+				case "v1/guildwars/getrange": return new Reply(GuildStandings(p));
 				case "v1/guildwars/getwinners": return new Reply(FromWar(new JObject { ["rank"] = -1, ["eventWinners"] = new JArray(), ["rankWithinGuild"] = -1, ["ranks"] = new JArray() }));
 				case "v1/packet/execute": return Execute(p, r.Json);
 			}
@@ -449,9 +449,10 @@ namespace GameServer
 					d["guildId"] = p.GuildId;
 					d["guildPosition"] = "Leader";
 					resp["playerGuild"] = Summary(guild);
+					resp["playerGuild"]["members"] = new JArray(Member(p)); // its leader
 					break;
 				case "guild_join":
-					resp["success"] = a["guildId"] != null && Guilds.ContainsKey((string)a["guildId"]);
+					resp["success"] = a["guildId"] != null && Guilds.ContainsKey((string)a["guildId"]) && MayJoin(p, Guilds[(string)a["guildId"]]);
 					if ((bool)resp["success"]) { p.GuildId = (string)a["guildId"]; d["guildId"] = p.GuildId; d["guildPosition"] = "Member"; }
 					break;
 				case "guild_leave":
@@ -462,6 +463,7 @@ namespace GameServer
 					GuildChat[p.GuildId].Add(new JObject { ["id"] = NewId(), ["timestamp"] = Now * 1000, ["guildId"] = p.GuildId, ["message"] = a["message"], ["data"] = a["data"], ["playerName"] = d["name"], ["playerId"] = p.Id });
 					break;
 				case "guild_request_booster_card":
+					if (!(bool)(resp["success"] = p.NextBoosterRequest <= Now)) break; // refused within the cooldown
 					resp["id"] = NewId();
 					p.NextBoosterRequest = Now + Price(cmd, "seconds", null); // Costs: the seconds between requests
 					if (p.GuildId != null && Guilds.ContainsKey(p.GuildId))

@@ -284,8 +284,8 @@ namespace UnityEngine
 		{
 			var go = obj as GameObject;
 			if (go == null && obj is Component) go = ((Component)obj).owner;
-			if (go == null) return;
-			go.transform.root.owner.sceneId = -1;
+			if (go == null || go.transform.parent != null) return; // as Unity: only a root object is kept across loads
+			go.sceneId = -1;
 		}
 
 		// ---- finding ----

@@ -156,7 +156,7 @@ public class GuildScreenTests
 			Sent("guild_war_request_archetype");
 			Until(() => Rows(war).Any(r => r.Message.request != null && r.Message.request.requesterId == Me));
 			lock (World) ((JArray)World.Guilds["g1"]["archetypeRequests"]).Add(new JObject { ["timeStamp"] = 5, ["requesterId"] = "p2", ["guildId"] = "g1" });
-			GuildWarController.Instance.Pull(null);
+			Tap(war.battleTab.gameObject); // the battle tab pulls the war again
 			Until(() => Rows(war).Any(r => r.Message.request != null && r.Message.request.requesterId == "p2"));
 			Rows(war).Single(r => r.Message.request != null && r.Message.request.requesterId == "p2").button.onClick.Invoke();
 			war.archetypeDonationList.GetComponentInChildren<Button>().onClick.Invoke();
@@ -166,12 +166,15 @@ public class GuildScreenTests
 		}, RunningWar);
 	}
 
-	// W6: the battle log's buy-keys button opens the keys popup; its one-key button buys a key for the server's gem price.
+	// W6: the battle log's buy-keys button opens the keys popup; its one-key button buys a key for the start's 10 gems, charged the same on the
+	// server; a second start shows the key and the gems left.
 	[Fact]
 	public void BuyABattleKey()
 	{
-		Boot(() =>
+		string prefs = NewPrefs("GuildScreenTests");
+		try
 		{
+			StartHelpers.Boot(prefs, RunningWar);
 			GuildWarUI war = OpenBattleLog();
 			lock (World) World.Players[Me].Data["gems"] = 50;
 			Session.Instance.Player.Gems = 50;
@@ -179,34 +182,66 @@ public class GuildScreenTests
 			Example.Run(1);
 			GuildWarController.Instance.BattleKeysPopupInstance.GetComponent<MessageBoxBattleKeys>().SingleKeyBuyButton.onClick.Invoke();
 			Assert.Equal(1, (int)Sent("purchase_battle_keys")["count"]);
-			Until(() => war.BattleKeysText.text == "4");
+			Until(() => war.BattleKeysText.text == "4" && !ConnectingUI.Instance.IsShowing());
 			Assert.Equal(40, Session.Instance.Player.Gems);
+			Assert.Equal("LoggedIn", Session.Instance.GetComponent<StateMachine>().CurrentState);
+			lock (World) Assert.Equal(40, (int)World.Players[Me].Data["gems"]);
 			lock (World) Assert.Equal(4, (int)World.Players[Me].Data["battleKeys"]);
-		}, () => { RunningWar(); lock (World) World.Costs["purchase_battle_keys"] = 10; });
+
+			Setup(prefs); // the device's second start
+			ToFrontEnd();
+			Assert.Equal(40, Session.Instance.Player.Gems);
+			Assert.Equal("4", ToBattleLog().BattleKeysText.text);
+		}
+		finally
+		{
+			Stop(prefs);
+		}
 	}
 
-	// W8: the battle log's guild tab lists the guild's members by their war rank, as the server ranks them.
+	// W8, W9: the war screen's guild tab lists the guild's members by their scores in the running war (Bree's 30 over the player's 10);
+	// the leaderboard tab ranks the warring guilds (Wolves' 50 over Ravens' 40, whose members won 4 and lost 2); the battle tab goes back.
 	[Fact]
-	public void GuildTabShowsTheMembersWarRanks()
+	public void WarTabsShowTheStandings()
 	{
 		Boot(() =>
 		{
 			GuildWarUI war = OpenBattleLog();
-			lock (World) World.War["ranks"] = new JArray { new JObject { ["id"] = "p2", ["rank"] = 0, ["name"] = "Bree", ["score"] = 30, ["wins"] = 3 },
-				new JObject { ["id"] = Me, ["rank"] = 1, ["name"] = "Me", ["score"] = 10, ["wins"] = 1 } };
-			war.SM.SendEvent("ShowGuild");
-			Until(() => war.guildStanding.playersList.GetComponentsInChildren<GuildWarMemberButton>().Length == 2);
-			GuildWarMemberButton first = war.guildStanding.playersList.GetComponentsInChildren<GuildWarMemberButton>()[0];
-			Assert.Equal("p2", first.GuildMember.playerId);
-			Assert.Equal("30", first.scoreText.text);
+			lock (World)
+			{
+				World.War["currentWar"]["participants"][0]["score"] = 40;
+				World.War["currentWar"]["participants"][1]["score"] = 50;
+				World.War["scores"] = new JObject { ["g1"] = new JObject { ["p2"] = new JObject { ["playerId"] = "p2", ["score"] = 30, ["wins"] = 3, ["losses"] = 0 },
+					[Me] = new JObject { ["playerId"] = Me, ["score"] = 10, ["wins"] = 1, ["losses"] = 2 } } };
+			}
+			Tap(war.guildTab.gameObject);
+			Until(() => war.SM.CurrentState == "Guild" && war.guildStanding.playersList.GetComponentsInChildren<GuildWarMemberButton>().Length == 2);
+			GuildWarMemberButton[] members = war.guildStanding.playersList.GetComponentsInChildren<GuildWarMemberButton>();
+			Assert.Equal(new[] { "p2", Me }, members.Select(m => m.GuildMember.playerId));
+			Assert.Equal("30", members[0].scoreText.text);
+			Tap(war.leaderboardTab.gameObject);
+			Until(() => war.SM.CurrentState == "Leaderboard" && war.leaderboard.leaderboardEntries.GetComponentsInChildren<GuildWarLeaderboardEntryUI>().Length == 2);
+			GuildWarLeaderboardEntryUI[] rows = war.leaderboard.leaderboardEntries.GetComponentsInChildren<GuildWarLeaderboardEntryUI>();
+			Assert.Equal("50", rows[0].scoreText.text);
+			Assert.Equal("4/2", rows[1].winsLossesText.text);
+			Tap(war.battleTab.gameObject);
+			Assert.Equal("Battlelog", war.SM.CurrentState);
 		}, RunningWar);
+	}
+
+	/// <summary>Taps the button on that part (a visible one) and runs a frame.</summary>
+	static void Tap(GameObject part)
+	{
+		Assert.True(part.activeInHierarchy);
+		part.GetComponent<Button>().onClick.Invoke();
+		Example.Run(1);
 	}
 
 	// W2: a war event to announce shows the event popup on the front end: its name, the top prize, and (guildless) the join-guild button.
 	[Fact]
 	public void AnnouncedWarShowsTheEventPopup()
 	{
-		Boot(() =>
+		Returning(() =>
 		{
 			Until(() => Popup != null && Popup.SM.CurrentState == "MainScreen");
 			Example.Run(1);
@@ -229,7 +264,7 @@ public class GuildScreenTests
 			lock (World) World.Players[Me].Data["guildPosition"] = "Leader";
 			WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
-			UI.SM.SendEvent("Back");
+			UI.backButton.onClick.Invoke();
 			FrontEnd.Instance.guildWarsSideButton.GetComponent<Button>().onClick.Invoke();
 			Until(() => Popup.SM.CurrentState == "MainScreen" && Popup.signUpButton.gameObject.activeSelf);
 			Popup.signUpButton.onClick.Invoke();
@@ -244,7 +279,7 @@ public class GuildScreenTests
 	[Fact]
 	public void PopupRewardsButtonListsTheTiers()
 	{
-		Boot(() =>
+		Returning(() =>
 		{
 			Until(() => Popup != null && Popup.SM.CurrentState == "MainScreen");
 			Popup.rewardsButton.onClick.Invoke();
@@ -257,35 +292,32 @@ public class GuildScreenTests
 
 	static GuildWarEventPopUp Popup { get { return UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>(); } }
 
-	// W9: the war screen's leaderboard tab shows the event's guild ranking around the player's guild.
-	[Fact]
-	public void LeaderboardTabShowsTheGuildRanking()
-	{
-		Boot(() =>
-		{
-			GuildWarUI war = OpenBattleLog();
-			lock (World)
-			{
-				World.War["rank"] = 1;
-				World.War["leaderboardEntries"] = new JArray { new JObject { ["id"] = "g2", ["name"] = "Wolves", ["rank"] = 0, ["score"] = 50, ["wins"] = 5, ["losses"] = 1 },
-					new JObject { ["id"] = "g1", ["name"] = "Ravens", ["rank"] = 1, ["score"] = 40, ["wins"] = 4, ["losses"] = 2 } };
-			}
-			war.SM.SendEvent("ShowLeaderboard");
-			Until(() => war.leaderboard.leaderboardEntries.GetComponentsInChildren<GuildWarLeaderboardEntryUI>().Length == 2);
-			GuildWarLeaderboardEntryUI[] rows = war.leaderboard.leaderboardEntries.GetComponentsInChildren<GuildWarLeaderboardEntryUI>();
-			Assert.Equal("50", rows[0].scoreText.text);
-			Assert.Equal("4/2", rows[1].winsLossesText.text);
-		}, RunningWar);
-	}
-
 	static GuildWarBattleInfoUI[] Rows(GuildWarUI war) { return war.logHistoryItems.GetComponentsInChildren<GuildWarBattleInfoUI>(); }
 
-	/// <summary>Before the boot: the server announces the war event; the evolution artisan isn't open yet (its tutorial, pending for a
-	/// player who reached it, holds the announcement back).</summary>
+	/// <summary>The server announces the war event.</summary>
 	static void AnnouncedWar()
 	{
 		lock (World) World.War = new JObject { ["guildWarEventToAnnounce"] = "war_event", ["secondsToEventStart"] = 3600 };
-		Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>().evolutionArtisanLevels[0].fameLevelRequirement = 2;
+	}
+
+	/// <summary>A player who has done the evolution tutorial (whose pending steps hold the war's announcement back) starts the device a
+	/// second time, the server's war state set by war(), and runs the job.</summary>
+	static void Returning(Action job, Action war)
+	{
+		string prefs = NewPrefs("GuildScreenTests");
+		try
+		{
+			StartHelpers.Boot(prefs);
+			lock (World) foreach (Onboarding.OnboardingStep step in EvoOnboardingUI.Instance.evoSteps) ((JArray)Record().Data["completedOnboardingSteps"]).Add(step.Id);
+			war();
+			Setup(prefs);
+			ToFrontEnd();
+			job();
+		}
+		finally
+		{
+			Stop(prefs);
+		}
 	}
 
 	/// <summary>Before the boot: the server runs the war event, a war between g1 and g2 in it.</summary>
@@ -296,11 +328,11 @@ public class GuildScreenTests
 				["participants"] = new JArray { new JObject { ["guildId"] = "g1", ["score"] = 10 }, new JObject { ["guildId"] = "g2", ["score"] = 5 } } } };
 	}
 
-	/// <summary>In the running war: the device's guild g1 (with p2), signed up, against g2 (p3); 3 battle keys; the guild screen's war
-	/// button tapped, the battle log shown.</summary>
+	/// <summary>In the running war: g1 (with p2), signed up, against g2 (p3); the player, with 3 battle keys, taps the guild on the map and
+	/// joins g1 from its row; the guild screen's war button tapped, the battle log shown.</summary>
 	static GuildWarUI OpenBattleLog()
 	{
-		OtherGuild("g1", "Ravens", Me, "p2");
+		OtherGuild("g1", "Ravens", "p2");
 		OtherGuild("g2", "Wolves", "p3");
 		lock (World)
 		{
@@ -308,58 +340,25 @@ public class GuildScreenTests
 			World.Players[Me].Data["battleKeys"] = 3;
 		}
 		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
-		GuildWarController.Instance.PullEventData(); // as after joining the guild
-		Until(() => GuildWarController.Instance.SignedUp);
-		Until(() => UI.guildInfo.SM.CurrentState == "GuildHub" && UI.toGuildWarsButton.gameObject.activeSelf);
+		Until(() => UI.SM.CurrentState == "JoinGuild" && UI.guildList.GetComponentsInChildren<GuildButton>().Any(r => r.Guild.id == "g1"));
+		UI.guildList.GetComponentsInChildren<GuildButton>().Single(r => r.Guild.id == "g1").joinButton.onClick.Invoke();
+		return WarButton();
+	}
+
+	/// <summary>The guild tapped on the map, its war button tapped once it shows: the battle log.</summary>
+	static GuildWarUI ToBattleLog()
+	{
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
+		return WarButton();
+	}
+
+	static GuildWarUI WarButton()
+	{
+		Until(() => UI.guildInfo.SM.CurrentState == "GuildHub" && UI.toGuildWarsButton.gameObject.activeSelf && GuildWarController.Instance.SignedUp);
 		UI.toGuildWarsButton.onClick.Invoke();
 		Until(() => GuildWarUI.Instance.ui.activeSelf);
 		Assert.Equal("Battlelog", GuildWarUI.Instance.SM.CurrentState);
 		return GuildWarUI.Instance;
-	}
-
-	// G18: the hub's duel button lists the guildmates; tapping one loads that player as the opponent and opens the team choice.
-	[Fact]
-	public void DuelAGuildmate()
-	{
-		Boot(() =>
-		{
-			OtherGuild("g1", "Ravens", Me, "p2");
-			Heroes("p2");
-			OpenChat();
-			UI.guildInfo.duelButton.GetComponent<Button>().onClick.Invoke();
-			GuildDuelUI duel = UI.guildInfo.guildDuel;
-			Assert.Equal("ChooseOpponent", duel.SM.CurrentState);
-			duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().button.onClick.Invoke();
-			Until(() => duel.SM.CurrentState == "ChooseTeam");
-			Assert.Equal("Bree", Guilds.opponentPlayer.player.PlayerName);
-			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
-			Assert.NotEqual(Guilds.opponentArchetype1, Guilds.opponentArchetype2);
-		});
-	}
-
-	// W5: the battle log's attack button lists the enemy guild; tapping a member loads them and opens the team choice; the battle
-	// button starts a war battle against their heroes.
-	[Fact]
-	public void AttackAnEnemyGuildMember()
-	{
-		Boot(() =>
-		{
-			GuildWarUI war = OpenBattleLog();
-			Heroes("p3");
-			Example.Run(2);
-			war.attackButton.onClick.Invoke();
-			GuildDuelUI battle = war.battleUI;
-			Until(() => battle.SM.CurrentState == "ChooseOpponent");
-			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().GetComponent<Button>().onClick.Invoke();
-			Until(() => battle.SM.CurrentState == "ChooseTeam");
-			Assert.Equal("p3", Guilds.opponentPlayer.playerId);
-			Example.Run(3);
-			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null); // the hero tapped
-			battle.battleButton.onClick.Invoke();
-			Assert.Equal(DungeonFlow.EGameMode.GuildWarBattle, DungeonFlow.Instance.GameMode);
-			Assert.Equal(2, DungeonFlow.Instance.OpponentTeam.Members.Count());
-			Assert.Equal(Session.Instance.Player.Archetypes[0], DungeonFlow.Instance.PlayerTeam.Members.Single().Archetype);
-		}, RunningWar);
 	}
 
 	/// <summary>Gives that server player two heroes (the device player's first and the second hero) with the device player's cards.</summary>
@@ -381,7 +380,7 @@ public class GuildScreenTests
 	{
 		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 		Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
-		UI.guildInfo.SM.SendEvent("Chat");
+		UI.guildInfo.chatButton.onClick.Invoke();
 		Example.Run(2);
 		return UI.guildInfo;
 	}
@@ -397,14 +396,18 @@ public class GuildScreenTests
 		Play("GuildScreenTests", job, before);
 	}
 
-	// G18: a duel with a guildmate (two heroes against the player's one) fought to its result from the team choice's battle button; the
-	// duel's line goes to the guild chat.
+	// G18: the chat's duel button lists the guildmates; tapping one loads that player as the opponent (two heroes) and opens the team
+	// choice; the duel fought to its result from the team choice's battle button (the player's one hero against two); the duel's line
+	// goes to the guild chat.
 	[Fact]
 	public void DuelFoughtToItsResultSaysSoInTheChat()
 	{
 		Boot(() =>
 		{
 			GuildDuelUI duel = DuelTeamChoice();
+			Assert.Equal("Bree", Guilds.opponentPlayer.player.PlayerName);
+			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
+			Assert.NotEqual(Guilds.opponentArchetype1, Guilds.opponentArchetype2);
 			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null); // the hero tapped
 			duel.battleButton.onClick.Invoke();
 			Assert.Equal(DungeonFlow.EGameMode.GuildDuel, DungeonFlow.Instance.GameMode);
@@ -438,6 +441,7 @@ public class GuildScreenTests
 		OpenChat();
 		UI.guildInfo.duelButton.GetComponent<Button>().onClick.Invoke();
 		GuildDuelUI duel = UI.guildInfo.guildDuel;
+		Assert.Equal("ChooseOpponent", duel.SM.CurrentState);
 		duel.guildMembersList.GetComponentsInChildren<GuildDuelMemberButton>(true).Single().button.onClick.Invoke();
 		Until(() => duel.SM.CurrentState == "ChooseTeam");
 		Example.Run(3);
@@ -477,9 +481,11 @@ public class GuildScreenTests
 		}, 60);
 	}
 
-	// W5: an attack on p3 (g2) with the hero Bree (p2) lent: every fighter has the fire battleground's 20% attack up and the crescendo's, 10% from
-	// turn 2 and 20% from turn 4; the lent hero takes the fallen hero's place; guild_war_battle_end tells the turns, the lent hero and no brag
-	// (failed: not within 5 turns) and the server's score for the result comes back.
+	// W5: the battle log's attack button lists the enemy guild; tapping p3 (g2) loads them and opens the team choice; with the hero Bree (p2)
+	// lent, the battle button starts a war battle against p3's two heroes: every fighter has the fire battleground's 20% attack up and the
+	// crescendo's, 10% from turn 2 and 20% from turn 4; the lent hero takes the fallen hero's place; guild_war_battle_end tells the turns, the
+	// lent hero and no brag (failed: not within 5 turns). The results show the start's 5 points for a loss; a key is spent here and on the
+	// server; the player's and the guild's standing move by 5; the results' OK returns to the war screen, whose guild tab shows the 5.
 	[Fact]
 	public void WarBattleWithItsBuffsAndABorrowedHero()
 	{
@@ -490,7 +496,7 @@ public class GuildScreenTests
 			Heroes("p2");
 			lock (World) ((JArray)World.Guilds["g1"]["archetypeRequests"]).Add(new JObject { ["timeStamp"] = 5, ["requesterId"] = Me, ["guildId"] = "g1",
 				["donorId"] = "p2", ["archetypeId"] = "second_archetype", ["used"] = false }); // Bree's answer to the player's request
-			GuildWarController.Instance.Pull(null);
+			Tap(war.battleTab.gameObject); // the battle tab pulls the war again
 			Until(() => GuildWarController.Instance.Donor != null);
 			Example.Run(2); // the rebuilt battle log's screens start
 			war.attackButton.onClick.Invoke();
@@ -498,10 +504,13 @@ public class GuildScreenTests
 			Until(() => battle.SM.CurrentState == "ChooseOpponent");
 			battle.guildMembersList.GetComponentsInChildren<GuildWarBattleMemberButton>(true).Single().GetComponent<Button>().onClick.Invoke();
 			Until(() => battle.SM.CurrentState == "ChooseTeam");
+			Assert.Equal("p3", Guilds.opponentPlayer.playerId);
 			Example.Run(3);
 			FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null);
 			battle.donatedArchetypeUI.button.onClick.Invoke();
 			battle.battleButton.onClick.Invoke();
+			Assert.Equal(DungeonFlow.EGameMode.GuildWarBattle, DungeonFlow.Instance.GameMode);
+			Assert.Equal(2, DungeonFlow.Instance.OpponentTeam.Members.Count());
 
 			var crescendo = new System.Collections.Generic.Dictionary<int, float>();
 			float battleground = -1;
@@ -527,39 +536,60 @@ public class GuildScreenTests
 			Assert.True((int)args["turns"] >= 5); // two heroes one after the other against two: past the brag's 5 turns
 			Assert.Null(args["bragId"]);
 			Assert.False((bool)args["win"]);
-			Until(() => GuildWarController.Instance.currentBattlePlayerScore == 5); // the server's score for a lost battle
-		}, () => { RunningWar(); lock (World) World.Costs["guild_war_battle_end"] = new JObject { ["win"] = new JObject { ["score"] = 30 }, ["lose"] = new JObject { ["score"] = 5 } }; });
+			Until(() => GuildWarController.Instance.currentBattlePlayerScore == 5); // the start's points for a lost battle
+			Assert.Equal(2, Session.Instance.Player.BattleKeys);
+			lock (World)
+			{
+				Assert.Equal(2, (int)World.Players[Me].Data["battleKeys"]);
+				Assert.Equal(15, (int)World.War["currentWar"]["participants"][0]["score"]);
+				Assert.Equal(1, (int)World.War["scores"]["g1"][Me]["losses"]);
+			}
+			DungeonCompletionUI results = Game.Instance.completionUI;
+			Until(() => results && results.guildWarsLayout.activeInHierarchy);
+			Assert.Equal("5", results.totalBattleScore.text);
+			Assert.Equal("15", results.totalGuildScore.text);
+			BattleFromStartTests.CloseResults();
+			Until(() => GuildWarUI.Instance && GuildWarUI.Instance.ui.activeSelf && GuildWarUI.Instance.SM.CurrentState == "Battlelog");
+			war = GuildWarUI.Instance;
+			Until(() => war.BattleKeysText.text == "2" && war.guild1Score.text == "15");
+			Tap(war.guildTab.gameObject);
+			Until(() => war.guildStanding.playersList.GetComponentsInChildren<GuildWarMemberButton>().Any(m => m.GuildMember.playerId == Me && m.scoreText.text == "5"));
+		}, RunningWar);
 	}
 
-	// W11: after the event, its winners popup shows at the start; its rewards button opens the wheel of the guild's tier (a row per prize);
-	// the spin button spins it, the server picks the tier's 500 gold and counts the spin, the wheel stops and the gold is given and shown.
+	// W11: after the event, its winners popup shows at the start; its rewards button opens the wheel of the guild's tier (a row per prize:
+	// 500 gold, 200 gold); the spin button spins it, the server draws one of the prizes, gives it and counts the spin; the wheel stops and
+	// the same gold is given and shown.
 	[Fact]
 	public void WinnersPopupSpinsTheRewardWheel()
 	{
-		Boot(() =>
+		Returning(() =>
 		{
 			Until(() => Popup != null && Popup.SM.CurrentState == "WinnersAnnounced" && Popup.winnersAnnouncedPopUp.activeSelf);
 			Popup.winnersRewardsButton.onClick.Invoke();
 			GuildWarRewardWheelUI wheel = GuildWarController.Instance.RewardWheelUIInstance.GetComponent<GuildWarRewardWheelUI>();
 			Example.Run(2);
-			Assert.Equal(1, wheel.rewardDescriptions.childCount);
+			Assert.Equal(2, wheel.rewardDescriptions.childCount);
 			int gold = Session.Instance.Player.Gold;
 			wheel.spinButton.onClick.Invoke();
 			Sent("guild_war_event_spin_wheel");
 			Until(() => wheel.SM.CurrentState == "RewardPopUp");
 			Assert.False(wheel.wheel.IsSpinning());
-			Assert.Equal(gold + 500, Session.Instance.Player.Gold);
+			int prize = Session.Instance.Player.Gold - gold;
+			Assert.Contains(prize, new[] { 500, 200 });
 			Assert.Equal(1, wheel.rewardPopUp.ownRewardCollection.RewardContainers[6].Container.transform.childCount);
-			lock (World) Assert.Equal(0, (int)World.War["playerScore"]["numSpinsRemaining"]);
+			lock (World)
+			{
+				Assert.Equal(gold + prize, (int)Record().Data["gold"]);
+				Assert.Equal(0, (int)World.War["playerScore"]["numSpinsRemaining"]);
+			}
 		}, () =>
 		{
-			AnnouncedWar();
 			lock (World)
 			{
 				World.War = new JObject { ["previousGuildWarEvent"] = "war_event", ["secondsToAnnounceWinners"] = -1, ["rank"] = 0, ["rankWithinGuild"] = 0,
 					["eventWinners"] = new JArray { new JObject { ["id"] = "g1", ["name"] = "Ravens", ["rank"] = 0, ["score"] = 50 } },
 					["ranks"] = new JArray { new JObject { ["id"] = "me", ["rank"] = 0, ["remainingSpins"] = 1, ["totalSpins"] = 1 } }, ["playerScore"] = new JObject { ["numSpinsRemaining"] = 1 } };
-				World.Rewards["guild_war_event_spin_wheel"] = new JObject { [""] = new JObject { ["reward_container_id"] = "war_tier_1_gold" } };
 			}
 		});
 	}

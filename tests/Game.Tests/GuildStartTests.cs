@@ -20,7 +20,8 @@ public class GuildStartTests
 	static string Me { get { return Session.Instance.PlayerId; } }
 
 	// G6: on the join screen the create tab opens a blank guild; create is refused without a name (a blank one typed too); with
-	// one the guild is made on the server, its price spent there and here, and the new guild asks for players to invite.
+	// one the guild is made on the server, its price spent there and here, and the new guild, its leader its one member, asks for
+	// players to invite.
 	[Fact]
 	public void CreateAGuild()
 	{
@@ -43,6 +44,8 @@ public class GuildStartTests
 			Until(() => Info.SM.CurrentState == "InvitePlayers");
 			Assert.Equal("OpenGuild", UI.SM.CurrentState);
 			Assert.Equal(100, Session.Instance.Player.Gold);
+			Assert.Equal(EGuildPosition.Leader, Guilds.PlayerGuild.GetMember(Me).position);
+			Assert.True(Info.inviteButton.activeSelf); // the leader may invite
 			lock (World)
 			{
 				Assert.Equal(1, World.Commands.Count(c => (string)c["cmd"] == "guild_create"));
@@ -201,11 +204,143 @@ public class GuildStartTests
 			Assert.Equal(gold + 100, Session.Instance.Player.Gold);
 			Assert.NotNull(UI.ui.GetComponentInChildren<RewardsReceivedUI>());
 			Assert.Equal("guild_gift_gold", (string)Sent("guild_collect_bonus_gift")["rewards"].Single());
+			Until(() => { lock (World) return (int)World.Players[Me].Data["gold"] == gold + 100; }); // the server's gift gives its gold too
 			Reopen("GuildHub");
 			Click(Info.chatButton.gameObject);
 			Example.Run(2);
 			Assert.False(Info.giftCollectButton.interactable);
 			Assert.Equal(1, Guilds.GiftCollections);
+		});
+	}
+
+	// G4: the join screen's search tab, the minimum fame raised once with its arrow, a name typed in the search field and the search
+	// button: of Ravens (fame 1+), Ravenloft (fame 2+) and Wolves (fame 2+), only Ravenloft is listed.
+	[Fact]
+	public void SearchByNameWithAFameFilter()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens");
+			OtherGuild("g2", "Ravenloft");
+			OtherGuild("g3", "Wolves");
+			lock (World) foreach (string g in new[] { "g2", "g3" }) World.Guilds[g]["minFameLevel"] = 1;
+			OpenGuild("JoinGuild");
+			Click(UI.joinGuildTabs, "SearchGuildTab");
+			Until(() => UI.SM.CurrentState == "SearchGuild");
+			Click(UI.searchGuild, "NextMinFame");
+			Assert.Equal("2", UI.searchMinFameText.text);
+			UI.searchInput.text = "rav"; // typed into the search field
+			Click(UI.searchButton.gameObject);
+			Until(() => UI.guildList.GetComponentsInChildren<GuildButton>().Length == 1 && UI.searchButton.gameObject.activeSelf);
+			Assert.Equal("Ravenloft", UI.guildList.GetComponentInChildren<GuildButton>().title.text);
+		});
+	}
+
+	// G5: a guild that takes approval: its row's join button opens its details, whose join button asks to join; the server keeps the
+	// request, the box says it is sent, and the button goes.
+	[Fact]
+	public void AskToJoinAnApprovalGuild()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", "p2");
+			lock (World) World.Guilds["g1"]["accessType"] = "Approval";
+			OpenGuild("JoinGuild");
+			Click(UI.guildList.GetComponentInChildren<GuildButton>().joinButton.gameObject);
+			Until(() => Info.SM.CurrentState == "JoinGuild" && Info.joinButton.gameObject.activeSelf);
+			Assert.Equal("GUILD_BUTTON_REQUEST_TO_JOIN".Localise(), Info.joinButtonText.text);
+			Click(Info.joinButton.gameObject);
+			Assert.Equal("GUILD_SOCIAL_REQUEST_TO_JOIN_SENT".Localise(), Box());
+			lock (World)
+			{
+				Assert.Equal(Me, (string)((JArray)World.Guilds["g1"]["joinRequests"]).Single()["playerId"]);
+				Assert.Null(World.Players[Me].GuildId);
+			}
+			Assert.False(Info.joinButton.gameObject.activeSelf);
+		});
+	}
+
+	// G5: a guild listed open that its leader has closed since: the row's join button is refused by the server; the player stays out.
+	[Fact]
+	public void AClosedGuildRefusesToBeJoined()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", "p2");
+			OpenGuild("JoinGuild");
+			lock (World) World.Guilds["g1"]["accessType"] = "Closed";
+			Click(UI.guildList.GetComponentInChildren<GuildButton>().joinButton.gameObject);
+			Assert.Equal("g1", (string)Sent("guild_join")["guildId"]);
+			Until(() => !ConnectingUI.Instance.IsShowing());
+			lock (World) Assert.Null(World.Players[Me].GuildId);
+			Assert.Null(Guilds.PlayerGuild);
+			Assert.Equal("JoinGuild", UI.SM.CurrentState);
+		});
+	}
+
+	// G11: the hub's leave button and the box's yes: the player is out of the guild here and on the server, and the screen closes.
+	[Fact]
+	public void LeaveTheGuild()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			OpenGuild("GuildHub");
+			Click(Info.guildHubElements, "LeaveButton");
+			Assert.Equal("GUILD_LEAVE_TEXT".Localise(), Box());
+			Assert.Equal("g1", (string)Sent("guild_leave")["guildId"]);
+			Until(() => UI.SM.CurrentState == "Inactive");
+			Assert.Null(Guilds.PlayerGuild);
+			lock (World) Assert.Null(World.Players[Me].GuildId);
+		});
+	}
+
+	// G7: in Manage, the crest pencil opens the crests; the red one tapped and saved: the server's guild has its colour, and the next
+	// opening shows it.
+	[Fact]
+	public void TheCrestChangedAndKept()
+	{
+		Boot(() =>
+		{
+			Leader();
+			OpenGuild("GuildHub");
+			Click(Info.guildHubElements, "ManageButton");
+			Until(() => Info.SM.CurrentState == "Manage");
+			Click(Info.gameObject, "EditCrest");
+			Assert.Equal(2, UI.crestList.childCount); // white and red
+			Click(UI.crestList.GetChild(1).gameObject);
+			Assert.Equal(Color.red, Info.crest.bg.color);
+			Click(Info.saveButton);
+			Until(() => Info.SM.CurrentState == "GuildHub");
+			Sent("guild_edit");
+			lock (World) Assert.Equal(1, (int)World.Guilds["g1"]["crestBGColor"]);
+			Reopen("GuildHub");
+			Assert.Equal(1, Guilds.PlayerGuild.crestBGColor);
+			Assert.Equal(Color.red, Info.crest.bg.color);
+		});
+	}
+
+	// G14: the chat's request button opens the elements; the fire one asks the guild for boosters: the server keeps the request and starts
+	// the cooldown, the chat shows it, and the button waits.
+	[Fact]
+	public void RequestBoostersFromTheGuildsDetails()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens", Me, "p2");
+			OpenGuild("GuildHub");
+			Click(Info.chatButton.gameObject);
+			Click(Info.requestButton.gameObject);
+			Assert.True(Info.requestBoostersWindow.activeSelf);
+			Click(Info.requestBoosterList.GetComponentsInChildren<GuildBoosterButton>().Single(b => b.title.text == Card.GetElementString(Card.ECardElement.Fire)).gameObject);
+			Assert.Equal("Fire", (string)Sent("guild_request_booster_card")["element"]);
+			Until(() => Info.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().Any(r => r.BoosterRequest.Request.playerId == Me));
+			Assert.False(Info.requestButton.interactable);
+			lock (World)
+			{
+				Assert.Equal("Fire", (string)World.Guilds["g1"]["boosterCardRequests"].Single()["element"]);
+				Assert.True(World.Players[Me].NextBoosterRequest > DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3000);
+			}
 		});
 	}
 
