@@ -43,10 +43,12 @@ public static partial class Example
 	{
 		metaPrefabs = prefabs;
 		MetaCards.Clear();
+		Engine.AddResource("CardIcon", new Sprite());
 		foreach (string id in new[] { "lunge", "bash" })
 		{
 			Card card = Child(prefabs, id).AddComponent<Card>();
 			SetConfigId(card, id);
+			card.OnDemandIconImage = OnDemand<OnDemandSprite>("CardIcon", "card_icon"); // its art, which a card button shows once loaded
 			card.Title = id;
 			card.CardSpeed = "Custom";
 			card.ChargeTurns = 1;
@@ -106,6 +108,7 @@ public static partial class Example
 		Subscription.durationInSeconds = 30 * 86400;
 		Subscription.collectionIntervalInSeconds = 86400;
 		Shop.Instance.iapOffers.Add(Subscription);
+		ConfigResourceManager.Instance.resources.Add(Subscription); // the login names it by id
 		Bundle = Child(Shop.Instance.gameObject, "StarterBundle").AddComponent<SpecialOffer>();
 		SetConfigId(Bundle, "starter_bundle");
 		Bundle.iap = "starter_bundle";
@@ -117,7 +120,8 @@ public static partial class Example
 		Well = Child(prefabs, "WishingWell").AddComponent<GachaBox>();
 		SetConfigId(Well, "wishing_well");
 		Well.dipPrice = 30;
-		Well.cardItems = new List<GachaBox.BoxCardItem> { new GachaBox.BoxCardItem { Id = "well_lunge", card = MetaCards[0], quantityInBox = 5, packSize = 1 } };
+		Well.cardItems = new List<GachaBox.BoxCardItem> { new GachaBox.BoxCardItem { Id = "well_lunge", card = MetaCards[0], quantityInBox = 5, packSize = 1 },
+			new GachaBox.BoxCardItem { Id = "well_bash", card = MetaCards[1], quantityInBox = 5, packSize = 1 } };
 
 		// Crafting: a common wildcard from two cards and gold.
 		CommonWildcard = Child(prefabs, "CommonWildcard").AddComponent<Wildcard>();

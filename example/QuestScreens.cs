@@ -32,8 +32,9 @@ public static partial class Example
 			ExtraUIElements = new List<GameObject>() });
 		Amount(Welcome.gameObject, Reward.RewardType.Gold, 50);
 		Welcome.FollowOnSteps.Add(EvoIntro);
+		Welcome.FollowOnSteps.Add(Shop.Instance.fragmentsOnboardingStep); // the shop's fragments prices, once the welcome is done
 		tutorial.steps = new List<Onboarding.OnboardingStep> { Welcome, FameModal };
-		tutorial.unlockedSteps = new List<Onboarding.OnboardingStep> { EvoIntro };
+		tutorial.unlockedSteps = new List<Onboarding.OnboardingStep> { EvoIntro, Shop.Instance.fragmentsOnboardingStep };
 		DailyLogin.Instance.onboardingStepRequirement = Welcome;
 
 		// The quests, one regular quest at a time: set your name (chapter 1), then unlock the first hero's ability (chapter 2,

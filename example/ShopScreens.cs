@@ -147,8 +147,9 @@ public static partial class Example
 			world.GemOffers[Subscription.Id] = Subscription.quantity;
 			world.Boxes[Well.Id] = new JObject { ["items"] = new JObject { ["cards"] = new JObject(Well.cardItems.Select(i => new JProperty(i.Id, i.quantityInBox))) }, ["seconds"] = 86400 };
 			world.Costs["open_gacha_box"] = new JObject { [Well.Id] = Well.dipPrice };
-			world.Rewards["open_gacha_box"] = new JObject { [Well.Id] = new JObject { ["items"] = new JArray(Well.cardItems[0].Id) } }; // the server's draw: the well's first item
-			world.Contents[Well.Id] = new JArray(Well.cardItems[0].card.Id);
+			foreach (GachaBox.BoxCardItem i in Well.cardItems) world.Contents[i.Id] = new JArray(i.card.Id); // a drawn item's card
+			world.Costs["buy_subscription_offer"] = new JObject { [Subscription.Id] = new JObject { ["seconds"] = Subscription.durationInSeconds, ["interval"] = Subscription.collectionIntervalInSeconds } };
+			world.Contents[Bundle.Id] = new JArray(Bundle.GetComponent<PreviewableCardReward>().card.Id);
 			world.Costs["gem_purchase"] = new JObject { [StoreLunge.Id] = StoreLunge.GetComponent<GemPurchase>().cost };
 			world.Contents[StoreLunge.Id] = new JArray(MetaCards[0].Id);
 			world.Costs["buy_premium_time"] = new JObject { [PremiumHour.Id] = new JObject { ["cost"] = PremiumHour.price, ["seconds"] = 3600 } };
@@ -187,6 +188,7 @@ public static partial class Example
 		well.AddComponent<StateLog>();
 		ui.gachaBoxUI = well.AddComponent<GachaBoxUI>();
 		ui.gachaBoxUI.dipButtons = new List<Button> { ShopButton(well, "DipButton", well, "Dip") };
+		ui.gachaBoxUI.gachaBoxPrice = new List<TMPro.TextMeshProUGUI> { Child(ui.gachaBoxUI.dipButtons[0].gameObject, "Price").AddComponent<TMPro.TextMeshProUGUI>() };
 		Blank(ui.gachaBoxUI, 0);
 		Blank(ui, 0);
 		foreach (Button b in new[] { ui.fragmentsPricesButton, ui.gemsPricesButton }) b.gameObject.AddComponent<Image>();

@@ -65,6 +65,16 @@ namespace GameServer
 			return added;
 		}
 
+		/// <summary>One of the items left in the player's box, each left one as likely; null when none is left.</summary>
+		static string Draw(PlayerRecord p, string box)
+		{
+			var left = (((p.GachaBoxes[box ?? ""] as JObject)?["items"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+				.SelectMany(kind => ((JObject)kind.Value).Properties()).SelectMany(i => Enumerable.Repeat(i.Name, Math.Max(0, (int)i.Value))).ToList();
+			return left.Count == 0 ? null : left[random.Next(left.Count)];
+		}
+
+		static readonly Random random = new Random();
+
 		static void RemoveCards(JObject d, IEnumerable<string> ids)
 		{
 			var gone = new HashSet<string>(ids.Where(i => i != null));
@@ -214,11 +224,13 @@ namespace GameServer
 
 				// Shop. Costs: open_gacha_box gems by box id; buy_shop_pack { gems, fragments } (or one number) by pack id; gem_purchase gems by
 				// purchase id or store item id; buy_premium_time { cost, currency (name, default gems), seconds } by item id; Contents give the cards.
-				case "open_gacha_box":
+				case "open_gacha_box": // refused (no price, nothing drawn) without the gems; draws one of the box's items left, by chance (Contents give its cards)
 					resp["gems"] = Price(cmd, "gems", a["cost"], (string)a["box"]);
+					string drawn = (int)resp["gems"] <= (int)d["gems"] ? Draw(p, (string)a["box"]) : null;
+					if (drawn == null) resp["gems"] = 0;
 					Add(d, "gems", -(int)resp["gems"]);
-					resp["added_cards"] = NewCards(d, Contents, (string)a["box"]);
-					Pick(resp, cmd, new JObject { ["items"] = new JArray() }, (string)a["box"]); // Rewards["open_gacha_box"][box] { items: [box item ids pulled] }
+					resp["added_cards"] = NewCards(d, Contents, drawn);
+					resp["items"] = drawn == null ? new JArray() : new JArray(drawn);
 					Pulled(p, (string)a["box"], resp["items"]);
 					resp["activeGachaBoxes"] = p.GachaBoxes.DeepClone();
 					break;
@@ -243,8 +255,11 @@ namespace GameServer
 					d["premiumTimeRemaining"] = (long)d["premiumTimeEnd"] - Now;
 					resp["premiumTimeEnd"] = d["premiumTimeEnd"]; resp["premiumTimeRemaining"] = d["premiumTimeRemaining"];
 					break;
-				case "buy_iap_offer": AddOnce(d["purchasedOffers"], a["offer"]); break;
-				case "buy_subscription_offer": // GemOffers[offer] is the gems of each collection; Costs["buy_subscription_offer"] its "seconds" by offer id
+				case "buy_iap_offer": // Contents give the offer's cards
+					AddOnce(d["purchasedOffers"], a["offer"]);
+					NewCards(d, Contents, (string)a["offer"]);
+					break;
+				case "buy_subscription_offer": // GemOffers[offer] is the gems of each collection; Costs["buy_subscription_offer"] its "seconds" and "interval" by offer id
 					AddOnce(d["purchasedOffers"], a["offer"]);
 					p.Subscription = (string)a["offer"];
 					p.SubscriptionCollect = true;
@@ -253,6 +268,7 @@ namespace GameServer
 				case "collect_subscription":
 					resp["gems"] = p.SubscriptionCollect && p.Subscription != null ? (int)(GemOffers[p.Subscription] ?? 0) : 0;
 					Add(d, "gems", (int)resp["gems"]);
+					if (p.SubscriptionCollect) p.SubscriptionNextCollection = Now + Price("buy_subscription_offer", "interval", null, p.Subscription);
 					p.SubscriptionCollect = false;
 					break;
 				case "admin_reset_gacha": p.GachaBoxes = new JObject(); break;

@@ -31,6 +31,7 @@ namespace GameServer
 		public string Subscription;                               // gem subscription offer id, if bought
 		public bool SubscriptionCollect;
 		public long SubscriptionEnd;
+		public long SubscriptionNextCollection;                   // when its next gems can be collected (unix seconds)
 	}
 
 	public partial class World
@@ -197,10 +198,11 @@ namespace GameServer
 			if (r.Get("deviceId") == null || !Devices.TryGetValue(r.Get("deviceId"), out owner) || owner != p.Id) return new Reply("", 401);
 			p.SessionKey = NewId();
 			p.Sessions++;
+			if (p.Subscription != null && Now >= p.SubscriptionNextCollection && Now < p.SubscriptionEnd) p.SubscriptionCollect = true;
 			return new Reply(new JObject
 			{
 				["sessionKey"] = p.SessionKey, ["numSessions"] = p.Sessions,
-				["subscription"] = p.Subscription, ["collect"] = p.SubscriptionCollect, ["secondsToSubscriptionEnd"] = Math.Max(0L, p.SubscriptionEnd - Now), ["secondsToNextCollection"] = 0L,
+				["subscription"] = p.Subscription, ["collect"] = p.SubscriptionCollect, ["secondsToSubscriptionEnd"] = Math.Max(0L, p.SubscriptionEnd - Now), ["secondsToNextCollection"] = Math.Max(0L, p.SubscriptionNextCollection - Now),
 			});
 		}
 
@@ -470,6 +472,7 @@ namespace GameServer
 				case "buy_gem_offer":
 					resp["gems"] = GemOffers[(string)a["offer"] ?? ""] ?? 0;
 					Add(d, "gems", (int)resp["gems"]);
+					AddOnce(d["purchasedOffers"], a["offer"]);
 					resp["premiumTimeEnd"] = d["premiumTimeEnd"]; resp["premiumTimeRemaining"] = d["premiumTimeRemaining"];
 					break;
 				case "convert_gems_to_gold":

@@ -63,15 +63,18 @@ public class ShopScreenTests : IDisposable
 		Assert.Equal(20, player.Gems);
 	}
 
-	// Once the fragments step is done, the shop's fragments prices show; with them chosen, the card pack is bought for its 200
-	// fragments, here and on the server, and its card is in the collection.
+	// The tutorial's welcome, once its OK is tapped, brings the fragments step in play: the shop's fragments prices show; with them
+	// chosen, the card pack is bought for its 200 fragments, here and on the server, and its card is in the collection.
 	[Fact]
 	public void ACardPackIsBoughtWithFragments()
 	{
 		Player player = Boot();
 		player.Fragments = 300;
 		lock (Server.World) Record().Data["fragments"] = 300;
-		player.SetOnboardingStepAsComplete(Shop.Instance.fragmentsOnboardingStep);
+		Func<OnboardingMessageUI> welcome = () => FrontEnd.Instance.OnboardingUILayer.GetComponentsInChildren<OnboardingMessageUI>().FirstOrDefault(m => m.MessageBody.text == "ONBOARDING_WELCOME");
+		Until(() => welcome() != null);
+		welcome().OkButton.onClick.Invoke();
+		Until(() => { lock (Server.World) return Record().Data["completedOnboardingSteps"].Any(x => (string)x == "fragments_intro"); });
 		int cards = player.Collection.Count;
 		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
@@ -112,8 +115,10 @@ public class ShopScreenTests : IDisposable
 	}
 
 	// The subscription tile opens its purchase window; its buy button, paid by this test, buys it and its first 50 gems are collected.
+	// A day later (the server's next collection due), the device's second start shows it running its 30 days and offers the day's
+	// gems, which its collect button takes.
 	[Fact]
-	public void TheSubscriptionIsBoughtFromItsTile()
+	public void TheSubscriptionIsBoughtFromItsTileAndCollectedOnASecondStart()
 	{
 		Player player = Boot();
 		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
@@ -129,6 +134,15 @@ public class ShopScreenTests : IDisposable
 		Assert.True(player.HasPurchasedOffer(Example.Subscription.Id));
 		Assert.Contains("gem_subscription_30d", (string)Sent("buy_subscription_offer")["receipt"]);
 		Until(() => { lock (Server.World) return Record().Subscription == Example.Subscription.Id && (int)Record().Data["gems"] == 50; });
+		lock (Server.World) Record().SubscriptionNextCollection -= 86400; // a day on
+
+		Setup(prefs); // the second start of this device
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd") && SubscriptionUI.Instance != null && SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState == "Collection");
+		Assert.Same(Example.Subscription, SubscriptionsManager.Instance.Subscription);
+		Assert.InRange(SubscriptionsManager.Instance.SecondsToSubscriptionEnd, 30 * 86400 - 120, 30 * 86400);
+		SubscriptionUI.Instance.collectButton.onClick.Invoke();
+		Until(() => Session.Instance.Player.Gems == 100);
+		lock (Server.World) Assert.Equal(100, (int)Record().Data["gems"]);
 	}
 
 	// The server runs the starter bundle: the boot's shop pull presents it in its window; its buy button, unpaid, gives nothing. The
@@ -166,29 +180,43 @@ public class ShopScreenTests : IDisposable
 		Until(() => { lock (Server.World) return (int)Record().Data["gold"] == gold + 300; });
 	}
 
-	// The special offer side button opens the shop's offers, where the well's tile opens its window; its dip button, with 100 gems,
-	// pays the well's 30 gems and the pulled card joins the collection, made by the server, whose well has one fewer of it.
+	// The special offer side button opens the shop's offers, where the well's tile opens its window, which shows its price. With 70
+	// gems, each of two dips pays the well's 30 gems and reveals the card the server drew, which joins the collection; the server's
+	// well has two fewer. A third dip, with 10 gems left, is refused: nothing is sent and the window goes back to its intro.
 	[Fact]
-	public void ADipIntoTheWellFromItsWindowGivesThePulledCard()
+	public void TwoDipsIntoTheWellRevealTheirCardsAndAThirdIsRefused()
 	{
-		Player player = Boot(gems: 100);
+		Player player = Boot(gems: 70);
 		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
 		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
 		Tiles<GachaBoxButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
-		Until(() => ui.gachaBoxUI.SM.CurrentState == "GachaBoxIntro" && ui.gachaBoxUI.dipButtons[0].gameObject.activeInHierarchy);
+		GachaBoxUI well = ui.gachaBoxUI;
+		Until(() => well.SM.CurrentState == "GachaBoxIntro" && well.dipButtons[0].gameObject.activeInHierarchy);
+		Assert.Equal("30", well.gachaBoxPrice[0].text);
 
-		ui.gachaBoxUI.dipButtons[0].onClick.Invoke();
-		Until(() => player.Collection.Any(c => c.Id == "lunge"));
-
-		Assert.Equal(70, player.Gems);
-		Card card = player.Collection.Single(c => c.Id == "lunge");
-		lock (Server.World)
+		for (int dip = 1; dip <= 2; dip++)
 		{
-			Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
-			Assert.Equal(4, (int)Record().GachaBoxes[Example.Well.Id]["items"]["cards"]["well_lunge"]);
-			Assert.Equal(70, (int)Record().Data["gems"]);
+			Card[] had = player.Collection.ToArray();
+			well.dipButtons[0].onClick.Invoke();
+			Until(() => well.SM.CurrentState == "GachaBoxReveal");
+			Card added = player.Collection.Except(had).Single();
+			Assert.Equal(added.Id, well.gachaBoxRevealedItemHolder.GetComponentInChildren<CardButton>().Card.Id);
+			Assert.Equal(70 - 30 * dip, player.Gems);
+			lock (Server.World)
+			{
+				Assert.Contains(Record().Data["cards"], c => (string)c["id"] == added.PersistenceId && (string)c["configId"] == added.Id);
+				Assert.Equal(10 - dip, Record().GachaBoxes[Example.Well.Id]["items"]["cards"].Values().Sum(n => (int)n));
+				Assert.Equal(70 - 30 * dip, (int)Record().Data["gems"]);
+			}
 		}
+
+		int commands = Commands();
+		well.dipButtons[0].onClick.Invoke();
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() != null && well.SM.CurrentState == "GachaBoxIntro");
+		Frames(30);
+		Assert.Equal(commands, Commands());
+		Assert.Equal(10, player.Gems);
 	}
 
 	// The server offers the lunge store item: the shop's offers list its tile, which opens its window; its buy button, with 100
