@@ -264,22 +264,34 @@ public static partial class Example
 		upgrade.detailsElements = DetailsParts(upgrade.detailsElements, upgrade.gameObject);
 	}
 
-	// The card details window of the deck screen: its buttons with their labels and the shared details parts.
+	// The card details window of the deck screen: its buttons with their labels and the shared details parts; and the same window
+	// as Globals' prefab (a tap on its back closes it), which the pack opening and the offers show, with the info rows' prefab.
 	static void DetailsScreen(GameObject holder)
 	{
-		CardDetails details = Prefab(holder, "CardDetails", typeof(CanvasGroup), typeof(CardDetails)).GetComponent<CardDetails>();
+		CardDetails details = DetailsParts(Prefab(holder, "CardDetails", typeof(CanvasGroup), typeof(CardDetails)));
+		details.dupesSlider.onValueChanged.AddListener(v => details.OnSliderValueChanged());
+		details.rewardsPrefab = MetaPrefab("SaleRewards", typeof(RewardsReceivedUI));
+		RewardParts(details.rewardsPrefab.GetComponent<RewardsReceivedUI>().ownRewardCollection);
+		Globals.Instance.specialOfferRewardsUIPrefab = details.rewardsPrefab;
+		Globals.Instance.cardDetailsWindow = DetailsParts(MetaPrefab("CardDetailsWindow", typeof(Button), typeof(CanvasGroup), typeof(CardDetails))).gameObject;
+		GameObject info = MetaPrefab("CardInfoElement", typeof(Image));
+		Child(info, "Text").AddComponent<TMPro.TextMeshProUGUI>();
+		Globals.Instance.cardInfoElementPrefab = info;
+	}
+
+	static CardDetails DetailsParts(GameObject go)
+	{
+		CardDetails details = go.GetComponent<CardDetails>();
 		foreach (Button b in new[] { details.upgradeButton, details.sellButton, details.sellDupesButton, details.mergeButton, details.confirmSellButton })
 		{
 			Child(b.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
 			b.gameObject.AddComponent<UIDesaturate>();
 		}
-		details.sellButton.onClick.AddListener(details.Sell); // the prefab's listeners
-		details.sellDupesButton.onClick.AddListener(details.SellDupes);
+		details.sellButton.onClick.AddPersistentListener(details.Sell); // the prefab's listeners
+		details.sellDupesButton.onClick.AddPersistentListener(details.SellDupes);
 		details.detailsElements = DetailsParts(details.detailsElements, details.gameObject);
 		RewardParts(details.rewardCollection);
-		details.rewardsPrefab = MetaPrefab("SaleRewards", typeof(RewardsReceivedUI));
-		RewardParts(details.rewardsPrefab.GetComponent<RewardsReceivedUI>().ownRewardCollection);
-		Globals.Instance.specialOfferRewardsUIPrefab = details.rewardsPrefab;
+		return details;
 	}
 
 	// A reward list: working, with one container laid out for up to ten rewards.

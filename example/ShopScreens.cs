@@ -40,6 +40,9 @@ public static partial class Example
 		GemPack.iap = "gems_100";
 		GemPack.quantity = 100;
 		shop.iapOffers.Add(GemPack);
+		Prime31.GoogleIAB.Prices[GemPack.iap] = "$0.99"; // the store's prices of the start's wares
+		Prime31.GoogleIAB.Prices[Subscription.iap] = "$4.99";
+		Prime31.GoogleIAB.Prices[Bundle.iap] = "$2.99";
 
 		// The card packs sit in a holder of their own (not a config resource, so the shop's offer pruning leaves it).
 		CardPack = Child(Child(shop.gameObject, "CardPacks"), "CardPack").AddComponent<ShopHeroCardPack>();
@@ -124,14 +127,20 @@ public static partial class Example
 		}, typeof(SpecialOfferController));
 	}
 
-	// The special offer window: shown on Activate, gone on Deactivate; its buy button gets its listener from the window.
+	// The special offer window: shown on Activate, gone on Deactivate; its buy button gets its listener from the window, its close
+	// button deactivates it; its card shows in its one card container (a tap opens its details).
 	static GameObject SpecialOfferPrefab()
 	{
 		GameObject go = Child(ContentRoot, "SpecialOfferUI");
 		go.AddComponent<RectTransform>();
 		Machine(go, Panel("SpecialOfferUI"));
 		go.AddComponent<StateLog>();
-		Blank(go.AddComponent<SpecialOfferUI>(), 0);
+		SpecialOfferUI ui = go.AddComponent<SpecialOfferUI>();
+		ui.cardPrefab = Globals.Instance.cardPrefab;
+		ui.detailsWindow = Globals.Instance.cardDetailsWindow;
+		Blank(ui, 0);
+		ui.cardContainers = new List<GameObject> { Child(ui.ui, "CardContainer") };
+		Child(ui.ui, "CloseButton").AddComponent<Button>().onClick.AddPersistentListener(ui.Deactivate);
 		return go;
 	}
 

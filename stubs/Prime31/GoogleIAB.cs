@@ -1,7 +1,8 @@
 // Stand-in for Prime31's Google in-app billing plug-in (GoogleIAB, GoogleIABManager, GooglePurchase, GoogleSkuInfo): the
-// store connects but sells nothing; every purchase is cancelled unpaid unless a test itself sets PurchasesSucceedForTest.
+// store lists the products it was given prices for; every purchase is cancelled unpaid unless a test itself sets PurchasesSucceedForTest.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace Prime31
@@ -53,10 +54,13 @@ namespace Prime31
 			GoogleIABManager.BillingSupported();
 		}
 
-		/// <summary>The store lists no products; only purchases made and not yet consumed come back.</summary>
+		/// <summary>The store's listing, as its console holds it: the price of each product it sells (the start fills it for its wares).</summary>
+		public static readonly Dictionary<string, string> Prices = new Dictionary<string, string>();
+
+		/// <summary>The listed products asked for, with their prices; the purchases made and not yet consumed.</summary>
 		public static void queryInventory(string[] skus)
 		{
-			GoogleIABManager.InventoryQueried(new List<GooglePurchase>(owned), new List<GoogleSkuInfo>());
+			GoogleIABManager.InventoryQueried(new List<GooglePurchase>(owned), skus.Where(Prices.ContainsKey).Select(s => new GoogleSkuInfo { productId = s, price = Prices[s] }).ToList());
 		}
 
 		public static void purchaseProduct(string sku)

@@ -145,39 +145,44 @@ public class ShopScreenTests : IDisposable
 		lock (Server.World) Assert.Equal(100, (int)Record().Data["gems"]);
 	}
 
-	// The server runs the starter bundle: the boot's shop pull presents it in its window; its buy button, unpaid, gives nothing. The
-	// special offer side button opens the shop's offers tab with its tile, whose window, paid by this test, gives its 300 gold.
+	// The server runs the starter bundle: the special offer side button opens the shop's offers tab with its tile, whose window shows
+	// the store's price and the bundle's lunge card, and closes from its close button. Opened again, its buy button, unpaid, gives
+	// nothing; paid (by this test), it gives its 300 gold and its card, here and on the server.
 	[Fact]
-	public void TheSpecialOfferIsPresentedAndBoughtFromItsTile()
+	public void TheSpecialOfferWindowShowsItsPriceAndCardAndIsBought()
 	{
-		StartHelpers.Boot(prefs, () =>
-		{
-			lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id);
-			// This player hasn't reached the evolution artisan, whose pending tutorial would hold offers back.
-			Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>().evolutionArtisanLevels[0].fameLevelRequirement = 2;
-		});
+		StartHelpers.Boot(prefs, () => { lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id); });
 		Player player = Session.Instance.Player;
 		int gold = player.Gold;
-		Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
-
-		OfferWindow().buyButton.onClick.Invoke();
-		Until(() => Shop.Ready && !ConnectingUI.Instance.IsShowing());
-		Assert.Equal(gold, player.Gold);
-		OfferWindow().Deactivate();
-		Until(() => !SpecialOfferController.Instance.IsActive());
-
 		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
 		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
-		Tiles<SpecialOfferButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
-		Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
+		Action open = () =>
+		{
+			Tiles<SpecialOfferButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+			Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
+		};
+		open();
+
+		SpecialOfferUI window = OfferWindow();
+		Assert.Equal("$2.99", window.price.text);
+		Assert.Equal("lunge", window.cardContainers[0].GetComponentInChildren<CardButton>().Card.Id);
+		window.ui.GetComponentsInChildren<Button>().Single(b => b.name == "CloseButton").onClick.Invoke();
+		Until(() => !SpecialOfferController.Instance.IsActive());
+
+		open();
+		OfferWindow().buyButton.onClick.Invoke();
+		Until(() => Shop.Ready && !ConnectingUI.Instance.IsShowing());
+		Assert.Equal(gold, player.Gold);
 		GoogleIAB.PurchasesSucceedForTest = true;
 		OfferWindow().buyButton.onClick.Invoke();
 		Until(() => player.Gold == gold + 300);
 
 		Assert.Contains("starter_bundle", (string)Sent("buy_iap_offer")["receipt"]);
+		Assert.Contains(player.Collection, c => c.Id == "lunge");
 		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
 		Until(() => { lock (Server.World) return (int)Record().Data["gold"] == gold + 300; });
+		lock (Server.World) Assert.Contains(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
 	// The special offer side button opens the shop's offers, where the well's tile opens its window, which shows its price. With 70
