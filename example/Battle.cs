@@ -352,6 +352,9 @@ public static partial class Example
 			game.PlayerCardUI.GetComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" },
 				new[] { "Base Layer.Hidden", "Base Layer.Idle" }, "Show", "Base Layer.Idle", "Hide", "Base Layer.Hidden");
 			hand.CardSlotPrefab = Child(prefabs, "CardSlot");
+			hand.CardSlotPrefab.AddComponent<RectTransform>();
+			hand.CardList.AddComponent<RectTransform>();
+			hand.CardList.AddComponent<HorizontalLayoutGroup>().spacing = 10f; // the hand's slots in a row
 			Child(hand.CardSlotPrefab, "Empty").AddComponent<Image>();
 			hand.CardPrefab = CardButtonPrefab();
 			// A hand card dragged shows a copy on the main canvas; dropped on another hand card, the two swap their cards.

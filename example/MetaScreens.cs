@@ -214,6 +214,14 @@ public static partial class Example
 			new FsmState("CardDetails"), new FsmState("Upgrade") }, T("Deck", "Deck"), T("ChooseHero", "ChooseHero"), T("Collection", "Collection"),
 			T("Details", "CardDetails"), T("CloseDetails", "Deck"), T("Upgrade", "Upgrade"), T("Quit", "Inactive"), T("Deactivate", "Inactive")));
 		deck.storeButton.gameObject.AddComponent<UIDesaturate>();
+		// The deck's row above the collection's: each lays its cards out in a row.
+		foreach (Transform list in new[] { deck.deckList, deck.deckScreenCollectionList, deck.collectionScreenCollectionList })
+		{
+			list.localPosition = new Vector3(0f, list == deck.deckList ? 300f : -300f, 0f);
+			list.gameObject.AddComponent<HorizontalLayoutGroup>().spacing = 10f;
+		}
+		foreach (ScrollRect view in new[] { deck.deckScreenCollectionScrollRect, deck.collectionScreenCollectionScrollRect })
+			((RectTransform)view.transform).sizeDelta = new Vector2(1200f, 150f); // the screen's width: its cards show
 		deck.cardProxyPrefab = Proxy(CardButtonPrefab());
 		deck.heroPrefab = HeroItem("HeroItem");
 		UpgradeScreen(deck.upgradeUI);
@@ -332,8 +340,10 @@ public static partial class Example
 	static GameObject CardButtonPrefab()
 	{
 		GameObject go = MetaPrefab("CardButton", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
+		go.GetComponent<VerticalLayoutGroup>().enabled = false; // it sized the card's front; the blank parts have no size to lay out
 		go.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
 		Child(go.GetComponent<CardButton>().quantity, "Count").AddComponent<TMPro.TextMeshProUGUI>();
+		Child(Child(go.GetComponent<CardButton>().Front, "Art"), "Frame").AddComponent<Image>(); // its frame, three levels down (a drop finds the card from it)
 		return go;
 	}
 

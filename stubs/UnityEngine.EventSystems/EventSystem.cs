@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.EventSystems.EventSystem, EventTrigger, BaseEventData, PointerEventData and RaycastResult (Unity UI).
 // Selection is held; a raycast hits the raycast-target graphics whose rectangle holds the pointer (screen points are world
-// points of an overlay canvas, or taken through the press camera), front-most (last in the hierarchy) first.
+// points of an overlay canvas, or taken through the press camera), topmost first: as drawn, roots in the order made, then down each
+// hierarchy, a later sibling (with its children) over an earlier one and a child over its parent.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.UI;
@@ -31,7 +32,9 @@ namespace UnityEngine.EventSystems
 		public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
 		{
 			raycastResults.Clear();
-			foreach (Graphic g in Object.FindObjectsOfType<Graphic>().Reverse())
+			var graphics = Object.FindObjectsOfType<Graphic>().ToList();
+			graphics.Sort((a, b) => Drawn(b.transform, a.transform));
+			foreach (Graphic g in graphics)
 			{
 				Vector2 local;
 				if (g.raycastTarget && g.enabled && g.rectTransform != null
@@ -39,6 +42,32 @@ namespace UnityEngine.EventSystems
 					&& g.rectTransform.rect.Contains(local))
 					raycastResults.Add(new RaycastResult { gameObject = g.gameObject });
 			}
+		}
+
+		// Negative when a is drawn before (under) b.
+		static int Drawn(Transform a, Transform b)
+		{
+			List<Transform> pa = Path(a), pb = Path(b);
+			if (pa[0] != pb[0]) return pa[0].gameObject.GetInstanceID().CompareTo(pb[0].gameObject.GetInstanceID());
+			for (int i = 1; ; i++)
+			{
+				if (i == pa.Count || i == pb.Count) return pa.Count.CompareTo(pb.Count);
+				if (pa[i] != pb[i]) return Index(pa[i]).CompareTo(Index(pb[i]));
+			}
+		}
+
+		static int Index(Transform t)
+		{
+			int i = 0;
+			while (t.parent.GetChild(i) != t) i++;
+			return i;
+		}
+
+		static List<Transform> Path(Transform t)
+		{
+			var path = new List<Transform>();
+			for (; t != null; t = t.parent) path.Insert(0, t);
+			return path;
 		}
 
 		protected override void OnEnable()

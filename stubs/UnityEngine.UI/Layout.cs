@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine.UI's layout components, LayoutRebuilder and LayoutUtility (Unity UI): values are held; no layout is computed headless.
+// Stand-in for UnityEngine.UI's layout components, LayoutRebuilder and LayoutUtility (Unity UI): values are held; a horizontal or
+// vertical group places its active children one after another at their sizes whenever they change (those added, removed, shown or hidden).
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -18,10 +21,32 @@ namespace UnityEngine.UI
 
 		public float spacing { get { return m_Spacing; } set { m_Spacing = value; } }
 		public bool childForceExpandWidth { get { return m_ChildForceExpandWidth; } set { m_ChildForceExpandWidth = value; } }
+
+		string placed;
+
+		// From the rectangle's left (or top) edge, the spacing apart, centred across.
+		protected void Place(bool vertical)
+		{
+			var rect = transform as RectTransform;
+			var children = new List<RectTransform>();
+			foreach (Transform child in transform)
+				if (child is RectTransform && child.gameObject.activeSelf) children.Add((RectTransform)child);
+			string now = string.Join(",", children.Select(c => c.GetInstanceID()));
+			if (rect == null || now == placed) return;
+			placed = now;
+			Rect r = rect.rect;
+			float at = vertical ? r.yMax - padding.top : r.xMin + padding.left;
+			foreach (RectTransform c in children)
+			{
+				Rect cr = c.rect;
+				c.localPosition = vertical ? new Vector3(r.center.x - cr.center.x, at - cr.yMax, c.localPosition.z) : new Vector3(at - cr.xMin, r.center.y - cr.center.y, c.localPosition.z);
+				at += vertical ? -(cr.height + spacing) : cr.width + spacing;
+			}
+		}
 	}
 
-	public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+	public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { void LateUpdate() { Place(false); } }
+	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { void LateUpdate() { Place(true); } }
 	public class GridLayoutGroup : LayoutGroup { }
 
 	public class LayoutElement : UIBehaviour

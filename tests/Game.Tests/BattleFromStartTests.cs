@@ -267,7 +267,8 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal(Card.ECardType.Attack, hero.CardInPlay.CardType);
 	}
 
-	// J13: a hand card dragged (a copy follows the pointer on the main canvas) and dropped on the other hand card swaps their cards.
+	// J13: a hand card dragged through the EventSystem (a copy follows the pointer on the main canvas, under the hand) and dropped on
+	// the other hand card swaps their cards.
 	[Fact]
 	public void AHandCardDroppedOnAnotherSwapsThem()
 	{
@@ -276,18 +277,10 @@ public class BattleFromStartTests : IDisposable
 		Battle(hero, hand => { }, () => hero.CardUI && hero.CardUI.CardSlots.Count(s => s.CardUI && s.CardUI.Card) == 2);
 		CardButton[] buttons = hero.CardUI.CardSlots.Where(s => s.CardUI).Select(s => s.CardUI).ToArray();
 		Card[] cards = buttons.Select(b => b.Card).ToArray();
-		var drag = new PointerEventData(EventSystem.current) { pointerDrag = buttons[0].gameObject, position = buttons[1].transform.position };
-		DragMe dragged = buttons[0].GetComponent<DragMe>();
 
-		dragged.OnBeginDrag(drag);
-		Transform copy = Game.Instance.MainCanvas.transform.GetChild(0);
-		Assert.Same(cards[0], copy.GetComponent<CardButton>().Card);
-		Assert.Equal(new Vector2(200f, 200f), ((RectTransform)copy).sizeDelta);
-		dragged.OnDrag(drag);
-		buttons[1].GetComponent<DropMe>().OnDrop(drag);
-		dragged.OnEndDrag(drag);
-		Example.Run(1);
-		Assert.True(copy == null);
+		StartHelpers.Drag(buttons[0].Front.transform.position, buttons[1].Front.transform.position);
+
+		Assert.Equal(0, Game.Instance.MainCanvas.GetComponentsInChildren<DragMe>().Count(d => d.transform.parent == Game.Instance.MainCanvas.transform)); // the copy gone
 		Assert.Same(cards[1], buttons[0].Card);
 		Assert.Same(cards[0], buttons[1].Card);
 	}

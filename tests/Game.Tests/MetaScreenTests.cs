@@ -11,8 +11,8 @@ public class MetaScreenTests : IDisposable
 {
 	readonly string prefs = NewPrefs("MetaScreenTests");
 
-	// J19: in the deck screen, a spare card dropped on a deck card takes its place, and the deck card dragged back onto the spare one
-	// takes it back; each deck is sent to the server.
+	// J19: in the deck screen (its button, then edit deck), a spare card dragged through the EventSystem and dropped on a deck card
+	// takes its place, and the deck card dragged back onto the spare one takes it back; each deck is sent to the server.
 	[Fact]
 	public void ADeckCardIsSwappedWithASpareOneBothWays()
 	{
@@ -21,21 +21,22 @@ public class MetaScreenTests : IDisposable
 		CardManagement screen = CardManagement.Instance;
 		Func<string[]> serverDeck = () => { lock (Server.World) return Record().Data["archetypes"][0]["deck"].Select(x => (string)x).ToArray(); };
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
-		screen.editDeckButton.onClick.Invoke();
+		Tap(screen.editDeckButton);
 		Frames(3);
 		CardButton deckButton = screen.deckList.GetComponentsInChildren<CardButton>()[0];
 		Card replaced = deckButton.Card;
 		CardButton spareButton = screen.deckScreenCollectionList.GetComponentsInChildren<CardButton>().First(b => b.Card == spare);
-		spareButton.GetComponent<CardButtonDragAndDrop>().DropAction(spareButton.gameObject, deckButton.gameObject);
+		Func<CardButton, Vector2> at = b => b.Front.transform.position;
+		Drag(at(spareButton), at(deckButton));
 		Until(() => serverDeck().Contains(spare.PersistenceId));
 
 		Assert.Equal("Deck", screen.SM.CurrentState);
 		Assert.Equal(spare, player.Archetypes[0].Deck[0]);
 		Assert.Equal(replaced, spareButton.Card);
 
-		deckButton.GetComponent<CardButtonDragAndDrop>().DropAction(deckButton.gameObject, spareButton.gameObject);
+		Drag(at(deckButton), at(spareButton));
 		Until(() => serverDeck().Contains(replaced.PersistenceId));
 
 		Assert.Equal(replaced, player.Archetypes[0].Deck[0]);

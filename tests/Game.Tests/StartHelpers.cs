@@ -125,6 +125,38 @@ public static class StartHelpers
 		lock (Server.World) return Server.World.Players.Values.Single();
 	}
 
+	/// <summary>A finger dragged in steps from one screen point to another through the start's EventSystem, as its input module does:
+	/// the drag handler above the topmost graphic under the finger begins the drag and follows it; at the end the drop handler above
+	/// the topmost graphic then under it gets the drop, and the drag ends.</summary>
+	public static void Drag(Vector2 from, Vector2 to, int steps = 5)
+	{
+		var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = from };
+		data.pointerDrag = Under<UnityEngine.EventSystems.IBeginDragHandler>(data);
+		Assert.NotNull(data.pointerDrag);
+		foreach (var h in data.pointerDrag.GetComponents<UnityEngine.EventSystems.IBeginDragHandler>()) h.OnBeginDrag(data);
+		for (int i = 0; i < steps; i++)
+		{
+			data.delta = (to - from) / steps;
+			data.position += data.delta;
+			foreach (var h in data.pointerDrag.GetComponents<UnityEngine.EventSystems.IDragHandler>()) h.OnDrag(data);
+			Example.Run(1);
+		}
+		GameObject drop = Under<UnityEngine.EventSystems.IDropHandler>(data);
+		if (drop) foreach (var h in drop.GetComponents<UnityEngine.EventSystems.IDropHandler>()) h.OnDrop(data);
+		foreach (var h in data.pointerDrag.GetComponents<UnityEngine.EventSystems.IEndDragHandler>()) h.OnEndDrag(data);
+		Example.Run(1);
+	}
+
+	// The nearest object at or above the topmost graphic under the pointer that handles T.
+	static GameObject Under<T>(UnityEngine.EventSystems.PointerEventData data)
+	{
+		var hits = new System.Collections.Generic.List<UnityEngine.EventSystems.RaycastResult>();
+		UnityEngine.EventSystems.EventSystem.current.RaycastAll(data, hits);
+		for (Transform t = hits.Count > 0 ? hits[0].gameObject.transform : null; t != null; t = t.parent)
+			if (t.GetComponent<T>() != null) return t.gameObject;
+		return null;
+	}
+
 	/// <summary>Closes the popups the new player's map shows on the front end (the location intros), as their close does.</summary>
 	public static void DismissPopups()
 	{
