@@ -33,6 +33,7 @@ public static partial class Example
 			s.FadeTime = s.ScrollPopUpTime = s.ScrollOpenTime = 0.2f;
 			s.ShowOverlapAmount = s.HideOverlapAmount = 0.5f;
 			Blank(s, 0);
+			s.button.onClick.AddPersistentListener(s.Close); // its MB_CLOSE / MB_COLLECT button closes it (a gift's close collects it)
 			Globals.Instance.messageScrollPrefab = s;
 			mailButton = Prefab(ContentRoot, "MailButton", typeof(RectTransform), typeof(Button), typeof(MailButton));
 			mailButton.GetComponent<MailButton>().TitleText.gameObject.AddComponent<TextTag>();

@@ -167,6 +167,38 @@ public class MetaScreenTests : IDisposable
 		Assert.Single(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
+	// J16: a deck card's details (tapped in the deck screen) show its info rows and its sell button; its tap is refused with "this card is in a
+	// deck" and nothing is sold.
+	[Fact]
+	public void SellingADeckCardIsRefused()
+	{
+		Player player = Boot();
+		CardManagement screen = CardManagement.Instance;
+		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>(true);
+		Card card = player.Archetypes[0].Deck[0];
+
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
+		Frames(3);
+		Tap(screen.editDeckButton);
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>()?.body.text.Length > 0);
+		MessageBox noSpares = UnityEngine.Object.FindObjectOfType<MessageBox>(); // a new player has no spare cards: its OK
+		Assert.Equal("CM_NO_SPARE_ACTION_CARDS_EDIT_DECK", noSpares.body.text);
+		Tap(noSpares.buttons.GetComponentInChildren<UnityEngine.UI.Button>());
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() == null);
+		Tap(screen.deckList.GetComponentsInChildren<CardButton>().First(b => b.Card == card));
+		Frames(3);
+		Assert.Same(card, details.Card);
+		Assert.NotEmpty(details.detailsElements.infoContainer.GetComponentsInChildren<TMPro.TextMeshProUGUI>()); // its info rows
+		Assert.True(details.sellButton.gameObject.activeInHierarchy);
+		Tap(details.sellButton);
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>()?.body.text.Length > 0);
+
+		Assert.Equal("CM_CARD_IN_DECK", UnityEngine.Object.FindObjectOfType<MessageBox>().body.text);
+		Frames(10);
+		Assert.Contains(card, player.Collection);
+		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "sell_card");
+	}
+
 	// J17: from a card's details, "evolve more" opens the duplicates panel, whose wildcards button opens the crafting screen: the
 	// uncommon wildcard needs two common cards, so with one the ready and craft buttons refuse; with two, crafting uses them up,
 	// charges its gold and adds the wildcard, here and on the server.

@@ -35,8 +35,9 @@ public class ShopScreenTests : IDisposable
 		Assert.Equal(Example.CardPack.Id, Tiles<ShopPackButton>(OpenedShop()).Single().Pack.Id);
 	}
 
-	// The card pack's tile, with 100 gems, buys the pack for its 50 gems; the opening screen shows the pack, whose tap reveals its
-	// card, which is in the collection here and on the server. With 20 gems left, the tile asks for more gems and sends nothing.
+	// The card pack's tile, with 100 gems, buys the pack for its 50 gems; the opening screen shows the pack, whose tap shows its
+	// card, which is in the collection here and on the server; tapped, the card turns over, tapped again, its details open, and their
+	// back closes them. With 20 gems left, the tile asks for more gems and sends nothing.
 	[Fact]
 	public void ACardPackIsBoughtWithGemsAndRevealed()
 	{
@@ -49,8 +50,18 @@ public class ShopScreenTests : IDisposable
 		CardOpeningUI.Instance.PackScreen.GetComponentInChildren<Button>().onClick.Invoke();
 		Until(() => CardOpeningUI.Instance.SM.CurrentState == "ShowCards");
 
-		Card shown = CardOpeningUI.Instance.CardLayout.GetComponentsInChildren<CardButton>(true).Single().Card;
+		CardButton shownButton = CardOpeningUI.Instance.CardLayout.GetComponentsInChildren<CardButton>(true).Single();
+		Card shown = shownButton.Card;
 		Card added = player.Collection.Single(c => c.Id == shown.Id);
+		Action tapCard = () => UnityEngine.EventSystems.ExecuteEvents.Execute(CardOpeningUI.Instance.CardLayout, new UnityEngine.EventSystems.PointerEventData(null) { position = shownButton.transform.position }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+		tapCard(); // turns it over
+		Frames(5);
+		tapCard(); // its details, on the overlay
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "CardDetails");
+		CardDetails details = FrontEnd.Instance.OverlayCanvas.GetComponentInChildren<CardDetails>();
+		Assert.Equal(shown.Id, details.Card.Id);
+		details.GetComponent<Button>().onClick.Invoke(); // its back
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "ShowCards" && FrontEnd.Instance.OverlayCanvas.GetComponentInChildren<CardDetails>() == null);
 		Assert.Equal(50, player.Gems);
 		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 50 && Record().Data["cards"].Any(c => (string)c["id"] == added.PersistenceId); });
 
@@ -332,7 +343,8 @@ public class ShopScreenTests : IDisposable
 		}
 	}
 
-	// A news mail opened and closed is read, and a gift opened and closed is collected (its 50 gold); on the device's second start
+	// A news mail opened and closed (its scroll's close button) is read, and a gift opened and closed (its collect button) is
+	// collected (its 50 gold); on the device's second start
 	// the server still has the news read and the gold, and the mail box shows the news read and the gift gone.
 	[Fact]
 	public void AReadMailAndACollectedGiftAreKeptOnASecondStart()
@@ -343,9 +355,9 @@ public class ShopScreenTests : IDisposable
 			Record().Inbox.Add(new JObject { ["id"] = "news", ["title"] = "News", ["text"] = "Hello", ["messageType"] = "Generic" });
 			Record().Inbox.Add(new JObject { ["id"] = "gift", ["title"] = "Gift", ["text"] = "A gift", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
 		}
-		OpenMail("News");
+		OpenMail("News", "MB_CLOSE");
 		Until(() => { lock (Server.World) return (bool?)Record().Inbox.Single(m => (string)m["id"] == "news")["read"] == true; });
-		OpenMail("Gift");
+		OpenMail("Gift", "MB_COLLECT");
 		Until(() => player.Gold == 50);
 		Until(() => { lock (Server.World) return Record().Inbox.Count == 1 && (int)Record().Data["gold"] == 50; });
 
@@ -360,8 +372,8 @@ public class ShopScreenTests : IDisposable
 		Assert.False(news.alert.gameObject.activeSelf);
 	}
 
-	// Opens the mail box, taps the mail of that title, and closes its scroll with the back key.
-	static void OpenMail(string title)
+	// Opens the mail box, taps the mail of that title, and closes its scroll with its own button (whose label it reads).
+	static void OpenMail(string title, string label)
 	{
 		FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
 		Func<MailButton> mail = () => MailBoxUI.Instance.GetComponentsInChildren<MailButton>().FirstOrDefault(b => b.TitleText.text == title);
@@ -369,7 +381,10 @@ public class ShopScreenTests : IDisposable
 		mail().GetComponent<Button>().onClick.Invoke();
 		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>() != null);
 		Frames(30);
-		Engine.TapKey(KeyCode.Escape);
+		MessageScroll scroll = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>();
+		Assert.Equal(label, scroll.buttonText.text);
+		Assert.True(scroll.button.gameObject.activeInHierarchy);
+		scroll.button.onClick.Invoke();
 		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>() == null);
 	}
 
