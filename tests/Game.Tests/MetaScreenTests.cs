@@ -157,6 +157,9 @@ public class MetaScreenTests : IDisposable
 		Frames(3);
 		tap(screen.collectionScreenCollectionList, c => c.Id == "lunge" && c != sold);
 		Frames(3);
+		details.dupesSlider.value = 1; // the slider moved to one and back: the button's label follows it
+		Assert.Equal("CM_SELL_DUPE", details.sellDupesButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+		details.dupesSlider.value = 2;
 		Tap(details.sellDupesButton);
 		Frames(3);
 		Tap(details.confirmSellButton);

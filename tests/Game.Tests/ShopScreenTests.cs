@@ -101,7 +101,7 @@ public class ShopScreenTests : IDisposable
 	}
 
 	// The gems tab's gem pack tile: unpaid, the purchase is cancelled and nothing is given or sent; paid (only by this test's own
-	// call), its 100 gems are given and its receipt goes to the server.
+	// call), its 100 gems are given and its receipt goes to the server, which keeps the offer bought.
 	[Fact]
 	public void AGemPackIsBoughtFromItsTileOnlyWhenPaid()
 	{
@@ -122,7 +122,7 @@ public class ShopScreenTests : IDisposable
 		Until(() => player.Gems == 100);
 		Assert.True(player.HasPurchasedOffer(Example.GemPack.Id));
 		Assert.Contains("gems_100", (string)Sent("buy_gem_offer")["receipt"]);
-		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 100; });
+		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 100 && Record().Data["purchasedOffers"].Any(o => (string)o == Example.GemPack.Id); });
 	}
 
 	// The subscription tile opens its purchase window; its buy button, paid by this test, buys it and its first 50 gems are collected.
