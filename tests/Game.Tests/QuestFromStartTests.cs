@@ -93,7 +93,7 @@ public class QuestFromStartTests : IDisposable
 		Assert.Equal("Inactive", EvoOnboardingUI.Instance.SM.CurrentState);
 		int gold = Player.Gold;
 		Message("ONBOARDING_WELCOME").OkButton.onClick.Invoke();
-		Assert.Equal("welcome", (string)Sent("complete_onboarding_step")["onboarding_step"]);
+		Until(() => { lock (Server.World) return Server.World.Commands.Any(c => (string)c["cmd"] == "complete_onboarding_step" && (string)c["args"]["onboarding_step"] == "welcome"); });
 		Assert.Equal(gold + 50, Player.Gold);
 		Assert.Contains("welcome", ServerList("completedOnboardingSteps").Select(x => (string)x));
 		Assert.NotNull(Onboarding.OnboardingManager.Instance.GetStep<Onboarding.NewEvoOnboarding1>());
