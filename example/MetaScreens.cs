@@ -43,10 +43,12 @@ public static partial class Example
 	{
 		metaPrefabs = prefabs;
 		MetaCards.Clear();
+		Engine.AddResource("CardIcon", new Sprite());
 		foreach (string id in new[] { "lunge", "bash" })
 		{
 			// The second hero's card (bash) is an attack: played in battle on a foe, as the hero that holds it drags it there.
 			Card card = id == "bash" ? Attack(prefabs, id, 10) : SetConfigId(Child(prefabs, id).AddComponent<Card>(), id);
+			card.OnDemandIconImage = OnDemand<OnDemandSprite>("CardIcon", "card_icon"); // its art, which a card button shows once loaded
 			card.Title = id;
 			card.CardSpeed = "Custom";
 			card.ChargeTurns = 1;
@@ -107,6 +109,7 @@ public static partial class Example
 		Subscription.durationInSeconds = 30 * 86400;
 		Subscription.collectionIntervalInSeconds = 86400;
 		Shop.Instance.iapOffers.Add(Subscription);
+		ConfigResourceManager.Instance.resources.Add(Subscription); // the login names it by id
 		Bundle = Child(Shop.Instance.gameObject, "StarterBundle").AddComponent<SpecialOffer>();
 		SetConfigId(Bundle, "starter_bundle");
 		Bundle.iap = "starter_bundle";
@@ -118,7 +121,8 @@ public static partial class Example
 		Well = Child(prefabs, "WishingWell").AddComponent<GachaBox>();
 		SetConfigId(Well, "wishing_well");
 		Well.dipPrice = 30;
-		Well.cardItems = new List<GachaBox.BoxCardItem> { new GachaBox.BoxCardItem { Id = "well_lunge", card = MetaCards[0], quantityInBox = 5, packSize = 1 } };
+		Well.cardItems = new List<GachaBox.BoxCardItem> { new GachaBox.BoxCardItem { Id = "well_lunge", card = MetaCards[0], quantityInBox = 5, packSize = 1 },
+			new GachaBox.BoxCardItem { Id = "well_bash", card = MetaCards[1], quantityInBox = 5, packSize = 1 } };
 
 		// Crafting: a common wildcard from two cards and gold.
 		CommonWildcard = Child(prefabs, "CommonWildcard").AddComponent<Wildcard>();
@@ -245,6 +249,14 @@ public static partial class Example
 			new FsmState("CardDetails"), new FsmState("Upgrade") }, T("Deck", "Deck"), T("ChooseHero", "ChooseHero"), T("Collection", "Collection"),
 			T("Details", "CardDetails"), T("CloseDetails", "Deck"), T("Upgrade", "Upgrade"), T("Quit", "Inactive"), T("Deactivate", "Inactive")));
 		deck.storeButton.gameObject.AddComponent<UIDesaturate>();
+		// The deck's row above the collection's: each lays its cards out in a row.
+		foreach (Transform list in new[] { deck.deckList, deck.deckScreenCollectionList, deck.collectionScreenCollectionList })
+		{
+			list.localPosition = new Vector3(0f, list == deck.deckList ? 300f : -300f, 0f);
+			list.gameObject.AddComponent<HorizontalLayoutGroup>().spacing = 10f;
+		}
+		foreach (ScrollRect view in new[] { deck.deckScreenCollectionScrollRect, deck.collectionScreenCollectionScrollRect })
+			((RectTransform)view.transform).sizeDelta = new Vector2(1200f, 150f); // the screen's width: its cards show
 		deck.cardProxyPrefab = Proxy(CardButtonPrefab());
 		// The deck screen's collection list is the content of its scroll rect (the view it shows through): a card dragged sideways scrolls it.
 		deck.deckScreenCollectionList.SetParent(deck.deckScreenCollectionScrollRect.transform, false);
@@ -299,22 +311,34 @@ public static partial class Example
 		upgrade.detailsElements = DetailsParts(upgrade.detailsElements, upgrade.gameObject);
 	}
 
-	// The card details window of the deck screen: its buttons with their labels and the shared details parts.
+	// The card details window of the deck screen: its buttons with their labels and the shared details parts; and the same window
+	// as Globals' prefab (a tap on its back closes it), which the pack opening and the offers show, with the info rows' prefab.
 	static void DetailsScreen(GameObject holder)
 	{
-		CardDetails details = Prefab(holder, "CardDetails", typeof(CanvasGroup), typeof(CardDetails)).GetComponent<CardDetails>();
+		CardDetails details = DetailsParts(Prefab(holder, "CardDetails", typeof(CanvasGroup), typeof(CardDetails)));
+		details.dupesSlider.onValueChanged.AddListener(v => details.OnSliderValueChanged());
+		details.rewardsPrefab = MetaPrefab("SaleRewards", typeof(RewardsReceivedUI));
+		RewardParts(details.rewardsPrefab.GetComponent<RewardsReceivedUI>().ownRewardCollection);
+		Globals.Instance.specialOfferRewardsUIPrefab = details.rewardsPrefab;
+		Globals.Instance.cardDetailsWindow = DetailsParts(MetaPrefab("CardDetailsWindow", typeof(Button), typeof(CanvasGroup), typeof(CardDetails))).gameObject;
+		GameObject info = MetaPrefab("CardInfoElement", typeof(Image));
+		Child(info, "Text").AddComponent<TMPro.TextMeshProUGUI>();
+		Globals.Instance.cardInfoElementPrefab = info;
+	}
+
+	static CardDetails DetailsParts(GameObject go)
+	{
+		CardDetails details = go.GetComponent<CardDetails>();
 		foreach (Button b in new[] { details.upgradeButton, details.sellButton, details.sellDupesButton, details.mergeButton, details.confirmSellButton })
 		{
 			Child(b.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
 			b.gameObject.AddComponent<UIDesaturate>();
 		}
-		details.sellButton.onClick.AddListener(details.Sell); // the prefab's listeners
-		details.sellDupesButton.onClick.AddListener(details.SellDupes);
+		details.sellButton.onClick.AddPersistentListener(details.Sell); // the prefab's listeners
+		details.sellDupesButton.onClick.AddPersistentListener(details.SellDupes);
 		details.detailsElements = DetailsParts(details.detailsElements, details.gameObject);
 		RewardParts(details.rewardCollection);
-		details.rewardsPrefab = MetaPrefab("SaleRewards", typeof(RewardsReceivedUI));
-		RewardParts(details.rewardsPrefab.GetComponent<RewardsReceivedUI>().ownRewardCollection);
-		Globals.Instance.specialOfferRewardsUIPrefab = details.rewardsPrefab;
+		return details;
 	}
 
 	// A reward list: working, with one container laid out for up to ten rewards.
@@ -355,8 +379,10 @@ public static partial class Example
 	static GameObject CardButtonPrefab()
 	{
 		GameObject go = MetaPrefab("CardButton", typeof(Button), typeof(VerticalLayoutGroup), typeof(CardButton));
+		go.GetComponent<VerticalLayoutGroup>().enabled = false; // it sized the card's front; the blank parts have no size to lay out
 		go.GetComponent<CardButton>().Front.AddComponent<LayoutElement>();
 		Child(go.GetComponent<CardButton>().quantity, "Count").AddComponent<TMPro.TextMeshProUGUI>();
+		Child(Child(go.GetComponent<CardButton>().Front, "Art"), "Frame").AddComponent<Image>(); // its frame, three levels down (a drop finds the card from it)
 		return go;
 	}
 

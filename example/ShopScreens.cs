@@ -40,6 +40,9 @@ public static partial class Example
 		GemPack.iap = "gems_100";
 		GemPack.quantity = 100;
 		shop.iapOffers.Add(GemPack);
+		Prime31.GoogleIAB.Prices[GemPack.iap] = "$0.99"; // the store's prices of the start's wares
+		Prime31.GoogleIAB.Prices[Subscription.iap] = "$4.99";
+		Prime31.GoogleIAB.Prices[Bundle.iap] = "$2.99";
 
 		// The card packs sit in a holder of their own (not a config resource, so the shop's offer pruning leaves it).
 		CardPack = Child(Child(shop.gameObject, "CardPacks"), "CardPack").AddComponent<ShopHeroCardPack>();
@@ -124,14 +127,20 @@ public static partial class Example
 		}, typeof(SpecialOfferController));
 	}
 
-	// The special offer window: shown on Activate, gone on Deactivate; its buy button gets its listener from the window.
+	// The special offer window: shown on Activate, gone on Deactivate; its buy button gets its listener from the window, its close
+	// button deactivates it; its card shows in its one card container (a tap opens its details).
 	static GameObject SpecialOfferPrefab()
 	{
 		GameObject go = Child(ContentRoot, "SpecialOfferUI");
 		go.AddComponent<RectTransform>();
 		Machine(go, Panel("SpecialOfferUI"));
 		go.AddComponent<StateLog>();
-		Blank(go.AddComponent<SpecialOfferUI>(), 0);
+		SpecialOfferUI ui = go.AddComponent<SpecialOfferUI>();
+		ui.cardPrefab = Globals.Instance.cardPrefab;
+		ui.detailsWindow = Globals.Instance.cardDetailsWindow;
+		Blank(ui, 0);
+		ui.cardContainers = new List<GameObject> { Child(ui.ui, "CardContainer") };
+		Child(ui.ui, "CloseButton").AddComponent<Button>().onClick.AddPersistentListener(ui.Deactivate);
 		return go;
 	}
 
@@ -147,8 +156,9 @@ public static partial class Example
 			world.GemOffers[Subscription.Id] = Subscription.quantity;
 			world.Boxes[Well.Id] = new JObject { ["items"] = new JObject { ["cards"] = new JObject(Well.cardItems.Select(i => new JProperty(i.Id, i.quantityInBox))) }, ["seconds"] = 86400 };
 			world.Costs["open_gacha_box"] = new JObject { [Well.Id] = Well.dipPrice };
-			world.Rewards["open_gacha_box"] = new JObject { [Well.Id] = new JObject { ["items"] = new JArray(Well.cardItems[0].Id) } }; // the server's draw: the well's first item
-			world.Contents[Well.Id] = new JArray(Well.cardItems[0].card.Id);
+			foreach (GachaBox.BoxCardItem i in Well.cardItems) world.Contents[i.Id] = new JArray(i.card.Id); // a drawn item's card
+			world.Costs["buy_subscription_offer"] = new JObject { [Subscription.Id] = new JObject { ["seconds"] = Subscription.durationInSeconds, ["interval"] = Subscription.collectionIntervalInSeconds } };
+			world.Contents[Bundle.Id] = new JArray(Bundle.GetComponent<PreviewableCardReward>().card.Id);
 			world.Costs["gem_purchase"] = new JObject { [StoreLunge.Id] = StoreLunge.GetComponent<GemPurchase>().cost };
 			world.Contents[StoreLunge.Id] = new JArray(MetaCards[0].Id);
 			world.Costs["buy_premium_time"] = new JObject { [PremiumHour.Id] = new JObject { ["cost"] = PremiumHour.price, ["seconds"] = 3600 } };
@@ -187,6 +197,7 @@ public static partial class Example
 		well.AddComponent<StateLog>();
 		ui.gachaBoxUI = well.AddComponent<GachaBoxUI>();
 		ui.gachaBoxUI.dipButtons = new List<Button> { ShopButton(well, "DipButton", well, "Dip") };
+		ui.gachaBoxUI.gachaBoxPrice = new List<TMPro.TextMeshProUGUI> { Child(ui.gachaBoxUI.dipButtons[0].gameObject, "Price").AddComponent<TMPro.TextMeshProUGUI>() };
 		Blank(ui.gachaBoxUI, 0);
 		Blank(ui, 0);
 		foreach (Button b in new[] { ui.fragmentsPricesButton, ui.gemsPricesButton }) b.gameObject.AddComponent<Image>();

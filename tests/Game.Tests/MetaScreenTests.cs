@@ -11,8 +11,8 @@ public class MetaScreenTests : IDisposable
 {
 	readonly string prefs = NewPrefs("MetaScreenTests");
 
-	// J19: in the deck screen, a spare card dropped on a deck card takes its place, and the deck card dragged back onto the spare one
-	// takes it back; each deck is sent to the server.
+	// J19: in the deck screen (its button, then edit deck), a spare card dragged through the EventSystem and dropped on a deck card
+	// takes its place, and the deck card dragged back onto the spare one takes it back; each deck is sent to the server.
 	[Fact]
 	public void ADeckCardIsSwappedWithASpareOneBothWays()
 	{
@@ -21,21 +21,22 @@ public class MetaScreenTests : IDisposable
 		CardManagement screen = CardManagement.Instance;
 		Func<string[]> serverDeck = () => { lock (Server.World) return Record().Data["archetypes"][0]["deck"].Select(x => (string)x).ToArray(); };
 
-		screen.Open();
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
 		Frames(3);
-		screen.editDeckButton.onClick.Invoke();
+		Tap(screen.editDeckButton);
 		Frames(3);
 		CardButton deckButton = screen.deckList.GetComponentsInChildren<CardButton>()[0];
 		Card replaced = deckButton.Card;
 		CardButton spareButton = screen.deckScreenCollectionList.GetComponentsInChildren<CardButton>().First(b => b.Card == spare);
-		spareButton.GetComponent<CardButtonDragAndDrop>().DropAction(spareButton.gameObject, deckButton.gameObject);
+		Func<CardButton, Vector2> at = b => b.Front.transform.position;
+		Drag(at(spareButton), at(deckButton));
 		Until(() => serverDeck().Contains(spare.PersistenceId));
 
 		Assert.Equal("Deck", screen.SM.CurrentState);
 		Assert.Equal(spare, player.Archetypes[0].Deck[0]);
 		Assert.Equal(replaced, spareButton.Card);
 
-		deckButton.GetComponent<CardButtonDragAndDrop>().DropAction(deckButton.gameObject, spareButton.gameObject);
+		Drag(at(deckButton), at(spareButton));
 		Until(() => serverDeck().Contains(replaced.PersistenceId));
 
 		Assert.Equal(replaced, player.Archetypes[0].Deck[0]);
@@ -176,6 +177,9 @@ public class MetaScreenTests : IDisposable
 		Frames(3);
 		tap(screen.collectionScreenCollectionList, c => c.Id == "lunge" && c != sold);
 		Frames(3);
+		details.dupesSlider.value = 1; // the slider moved to one and back: the button's label follows it
+		Assert.Equal("CM_SELL_DUPE", details.sellDupesButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+		details.dupesSlider.value = 2;
 		Tap(details.sellDupesButton);
 		Frames(3);
 		Tap(details.confirmSellButton);
@@ -184,6 +188,38 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(fragments + 30, player.Fragments);
 		Assert.Single(player.Collection, c => c.Id == "lunge");
 		Assert.Single(Record().Data["cards"], c => (string)c["configId"] == "lunge");
+	}
+
+	// J16: a deck card's details (tapped in the deck screen) show its info rows and its sell button; its tap is refused with "this card is in a
+	// deck" and nothing is sold.
+	[Fact]
+	public void SellingADeckCardIsRefused()
+	{
+		Player player = Boot();
+		CardManagement screen = CardManagement.Instance;
+		CardDetails details = screen.cardDetails.GetComponentInChildren<CardDetails>(true);
+		Card card = player.Archetypes[0].Deck[0];
+
+		Tap(FrontEnd.Instance.cardManagementButton.GetComponent<UnityEngine.UI.Button>());
+		Frames(3);
+		Tap(screen.editDeckButton);
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>()?.body.text.Length > 0);
+		MessageBox noSpares = UnityEngine.Object.FindObjectOfType<MessageBox>(); // a new player has no spare cards: its OK
+		Assert.Equal("CM_NO_SPARE_ACTION_CARDS_EDIT_DECK", noSpares.body.text);
+		Tap(noSpares.buttons.GetComponentInChildren<UnityEngine.UI.Button>());
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() == null);
+		Tap(screen.deckList.GetComponentsInChildren<CardButton>().First(b => b.Card == card));
+		Frames(3);
+		Assert.Same(card, details.Card);
+		Assert.NotEmpty(details.detailsElements.infoContainer.GetComponentsInChildren<TMPro.TextMeshProUGUI>()); // its info rows
+		Assert.True(details.sellButton.gameObject.activeInHierarchy);
+		Tap(details.sellButton);
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>()?.body.text.Length > 0);
+
+		Assert.Equal("CM_CARD_IN_DECK", UnityEngine.Object.FindObjectOfType<MessageBox>().body.text);
+		Frames(10);
+		Assert.Contains(card, player.Collection);
+		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "sell_card");
 	}
 
 	// J17: from a card's details, "evolve more" opens the duplicates panel, whose wildcards button opens the crafting screen: the

@@ -35,8 +35,9 @@ public class ShopScreenTests : IDisposable
 		Assert.Equal(Example.CardPack.Id, Tiles<ShopPackButton>(OpenedShop()).Single().Pack.Id);
 	}
 
-	// The card pack's tile, with 100 gems, buys the pack for its 50 gems; the opening screen shows the pack, whose tap reveals its
-	// card, which is in the collection here and on the server. With 20 gems left, the tile asks for more gems and sends nothing.
+	// The card pack's tile, with 100 gems, buys the pack for its 50 gems; the opening screen shows the pack, whose tap shows its
+	// card, which is in the collection here and on the server; tapped, the card turns over, tapped again, its details open, and their
+	// back closes them. With 20 gems left, the tile asks for more gems and sends nothing.
 	[Fact]
 	public void ACardPackIsBoughtWithGemsAndRevealed()
 	{
@@ -49,8 +50,18 @@ public class ShopScreenTests : IDisposable
 		CardOpeningUI.Instance.PackScreen.GetComponentInChildren<Button>().onClick.Invoke();
 		Until(() => CardOpeningUI.Instance.SM.CurrentState == "ShowCards");
 
-		Card shown = CardOpeningUI.Instance.CardLayout.GetComponentsInChildren<CardButton>(true).Single().Card;
+		CardButton shownButton = CardOpeningUI.Instance.CardLayout.GetComponentsInChildren<CardButton>(true).Single();
+		Card shown = shownButton.Card;
 		Card added = player.Collection.Single(c => c.Id == shown.Id);
+		Action tapCard = () => UnityEngine.EventSystems.ExecuteEvents.Execute(CardOpeningUI.Instance.CardLayout, new UnityEngine.EventSystems.PointerEventData(null) { position = shownButton.transform.position }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+		tapCard(); // turns it over
+		Frames(5);
+		tapCard(); // its details, on the overlay
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "CardDetails");
+		CardDetails details = FrontEnd.Instance.OverlayCanvas.GetComponentInChildren<CardDetails>();
+		Assert.Equal(shown.Id, details.Card.Id);
+		details.GetComponent<Button>().onClick.Invoke(); // its back
+		Until(() => CardOpeningUI.Instance.SM.CurrentState == "ShowCards" && FrontEnd.Instance.OverlayCanvas.GetComponentInChildren<CardDetails>() == null);
 		Assert.Equal(50, player.Gems);
 		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 50 && Record().Data["cards"].Any(c => (string)c["id"] == added.PersistenceId); });
 
@@ -63,15 +74,18 @@ public class ShopScreenTests : IDisposable
 		Assert.Equal(20, player.Gems);
 	}
 
-	// Once the fragments step is done, the shop's fragments prices show; with them chosen, the card pack is bought for its 200
-	// fragments, here and on the server, and its card is in the collection.
+	// The tutorial's welcome, once its OK is tapped, brings the fragments step in play: the shop's fragments prices show; with them
+	// chosen, the card pack is bought for its 200 fragments, here and on the server, and its card is in the collection.
 	[Fact]
 	public void ACardPackIsBoughtWithFragments()
 	{
 		Player player = Boot();
 		player.Fragments = 300;
 		lock (Server.World) Record().Data["fragments"] = 300;
-		player.SetOnboardingStepAsComplete(Shop.Instance.fragmentsOnboardingStep);
+		Func<OnboardingMessageUI> welcome = () => FrontEnd.Instance.OnboardingUILayer.GetComponentsInChildren<OnboardingMessageUI>().FirstOrDefault(m => m.MessageBody.text == "ONBOARDING_WELCOME");
+		Until(() => welcome() != null);
+		welcome().OkButton.onClick.Invoke();
+		Until(() => { lock (Server.World) return Record().Data["completedOnboardingSteps"].Any(x => (string)x == "fragments_intro"); });
 		int cards = player.Collection.Count;
 		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
@@ -87,7 +101,7 @@ public class ShopScreenTests : IDisposable
 	}
 
 	// The gems tab's gem pack tile: unpaid, the purchase is cancelled and nothing is given or sent; paid (only by this test's own
-	// call), its 100 gems are given and its receipt goes to the server.
+	// call), its 100 gems are given and its receipt goes to the server, which keeps the offer bought.
 	[Fact]
 	public void AGemPackIsBoughtFromItsTileOnlyWhenPaid()
 	{
@@ -108,12 +122,14 @@ public class ShopScreenTests : IDisposable
 		Until(() => player.Gems == 100);
 		Assert.True(player.HasPurchasedOffer(Example.GemPack.Id));
 		Assert.Contains("gems_100", (string)Sent("buy_gem_offer")["receipt"]);
-		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 100; });
+		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 100 && Record().Data["purchasedOffers"].Any(o => (string)o == Example.GemPack.Id); });
 	}
 
 	// The subscription tile opens its purchase window; its buy button, paid by this test, buys it and its first 50 gems are collected.
+	// A day later (the server's next collection due), the device's second start shows it running its 30 days and offers the day's
+	// gems, which its collect button takes.
 	[Fact]
-	public void TheSubscriptionIsBoughtFromItsTile()
+	public void TheSubscriptionIsBoughtFromItsTileAndCollectedOnASecondStart()
 	{
 		Player player = Boot();
 		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
@@ -129,66 +145,94 @@ public class ShopScreenTests : IDisposable
 		Assert.True(player.HasPurchasedOffer(Example.Subscription.Id));
 		Assert.Contains("gem_subscription_30d", (string)Sent("buy_subscription_offer")["receipt"]);
 		Until(() => { lock (Server.World) return Record().Subscription == Example.Subscription.Id && (int)Record().Data["gems"] == 50; });
+		lock (Server.World) Record().SubscriptionNextCollection -= 86400; // a day on
+
+		Setup(prefs); // the second start of this device
+		Until(() => Example.Log.Contains("GameFlow: FrontEnd") && SubscriptionUI.Instance != null && SubscriptionUI.Instance.GetComponent<StateMachine>().CurrentState == "Collection");
+		Assert.Same(Example.Subscription, SubscriptionsManager.Instance.Subscription);
+		Assert.InRange(SubscriptionsManager.Instance.SecondsToSubscriptionEnd, 30 * 86400 - 120, 30 * 86400);
+		SubscriptionUI.Instance.collectButton.onClick.Invoke();
+		Until(() => Session.Instance.Player.Gems == 100);
+		lock (Server.World) Assert.Equal(100, (int)Record().Data["gems"]);
 	}
 
-	// The server runs the starter bundle: the boot's shop pull presents it in its window; its buy button, unpaid, gives nothing. The
-	// special offer side button opens the shop's offers tab with its tile, whose window, paid by this test, gives its 300 gold.
+	// The server runs the starter bundle: the special offer side button opens the shop's offers tab with its tile, whose window shows
+	// the store's price and the bundle's lunge card, and closes from its close button. Opened again, its buy button, unpaid, gives
+	// nothing; paid (by this test), it gives its 300 gold and its card, here and on the server.
 	[Fact]
-	public void TheSpecialOfferIsPresentedAndBoughtFromItsTile()
+	public void TheSpecialOfferWindowShowsItsPriceAndCardAndIsBought()
 	{
-		StartHelpers.Boot(prefs, () =>
-		{
-			lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id);
-			// This player hasn't reached the evolution artisan, whose pending tutorial would hold offers back.
-			Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>().evolutionArtisanLevels[0].fameLevelRequirement = 2;
-		});
+		StartHelpers.Boot(prefs, () => { lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id); });
 		Player player = Session.Instance.Player;
 		int gold = player.Gold;
-		Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
-
-		OfferWindow().buyButton.onClick.Invoke();
-		Until(() => Shop.Ready && !ConnectingUI.Instance.IsShowing());
-		Assert.Equal(gold, player.Gold);
-		OfferWindow().Deactivate();
-		Until(() => !SpecialOfferController.Instance.IsActive());
-
 		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
 		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
-		Tiles<SpecialOfferButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
-		Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
+		Action open = () =>
+		{
+			Tiles<SpecialOfferButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+			Until(() => SpecialOfferController.Instance.IsActive() && OfferWindow().GetComponent<StateMachine>().CurrentState == "Active");
+		};
+		open();
+
+		SpecialOfferUI window = OfferWindow();
+		Assert.Equal("$2.99", window.price.text);
+		Assert.Equal("lunge", window.cardContainers[0].GetComponentInChildren<CardButton>().Card.Id);
+		window.ui.GetComponentsInChildren<Button>().Single(b => b.name == "CloseButton").onClick.Invoke();
+		Until(() => !SpecialOfferController.Instance.IsActive());
+
+		open();
+		OfferWindow().buyButton.onClick.Invoke();
+		Until(() => Shop.Ready && !ConnectingUI.Instance.IsShowing());
+		Assert.Equal(gold, player.Gold);
 		GoogleIAB.PurchasesSucceedForTest = true;
 		OfferWindow().buyButton.onClick.Invoke();
 		Until(() => player.Gold == gold + 300);
 
 		Assert.Contains("starter_bundle", (string)Sent("buy_iap_offer")["receipt"]);
+		Assert.Contains(player.Collection, c => c.Id == "lunge");
 		Assert.Equal("starter_bundle_gold", (string)Sent("give_rewards")["rewards"][0]);
 		Until(() => { lock (Server.World) return (int)Record().Data["gold"] == gold + 300; });
+		lock (Server.World) Assert.Contains(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
-	// The special offer side button opens the shop's offers, where the well's tile opens its window; its dip button, with 100 gems,
-	// pays the well's 30 gems and the pulled card joins the collection, made by the server, whose well has one fewer of it.
+	// The special offer side button opens the shop's offers, where the well's tile opens its window, which shows its price. With 70
+	// gems, each of two dips pays the well's 30 gems and reveals the card the server drew, which joins the collection; the server's
+	// well has two fewer. A third dip, with 10 gems left, is refused: nothing is sent and the window goes back to its intro.
 	[Fact]
-	public void ADipIntoTheWellFromItsWindowGivesThePulledCard()
+	public void TwoDipsIntoTheWellRevealTheirCardsAndAThirdIsRefused()
 	{
-		Player player = Boot(gems: 100);
+		Player player = Boot(gems: 70);
 		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
 		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
 		Tiles<GachaBoxButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
-		Until(() => ui.gachaBoxUI.SM.CurrentState == "GachaBoxIntro" && ui.gachaBoxUI.dipButtons[0].gameObject.activeInHierarchy);
+		GachaBoxUI well = ui.gachaBoxUI;
+		Until(() => well.SM.CurrentState == "GachaBoxIntro" && well.dipButtons[0].gameObject.activeInHierarchy);
+		Assert.Equal("30", well.gachaBoxPrice[0].text);
 
-		ui.gachaBoxUI.dipButtons[0].onClick.Invoke();
-		Until(() => player.Collection.Any(c => c.Id == "lunge"));
-
-		Assert.Equal(70, player.Gems);
-		Card card = player.Collection.Single(c => c.Id == "lunge");
-		lock (Server.World)
+		for (int dip = 1; dip <= 2; dip++)
 		{
-			Assert.Equal((string)Record().Data["cards"].Single(c => (string)c["configId"] == "lunge")["id"], card.PersistenceId);
-			Assert.Equal(4, (int)Record().GachaBoxes[Example.Well.Id]["items"]["cards"]["well_lunge"]);
-			Assert.Equal(70, (int)Record().Data["gems"]);
+			Card[] had = player.Collection.ToArray();
+			well.dipButtons[0].onClick.Invoke();
+			Until(() => well.SM.CurrentState == "GachaBoxReveal");
+			Card added = player.Collection.Except(had).Single();
+			Assert.Equal(added.Id, well.gachaBoxRevealedItemHolder.GetComponentInChildren<CardButton>().Card.Id);
+			Assert.Equal(70 - 30 * dip, player.Gems);
+			lock (Server.World)
+			{
+				Assert.Contains(Record().Data["cards"], c => (string)c["id"] == added.PersistenceId && (string)c["configId"] == added.Id);
+				Assert.Equal(10 - dip, Record().GachaBoxes[Example.Well.Id]["items"]["cards"].Values().Sum(n => (int)n));
+				Assert.Equal(70 - 30 * dip, (int)Record().Data["gems"]);
+			}
 		}
+
+		int commands = Commands();
+		well.dipButtons[0].onClick.Invoke();
+		Until(() => UnityEngine.Object.FindObjectOfType<MessageBox>() != null && well.SM.CurrentState == "GachaBoxIntro");
+		Frames(30);
+		Assert.Equal(commands, Commands());
+		Assert.Equal(10, player.Gems);
 	}
 
 	// The server offers the lunge store item: the shop's offers list its tile, which opens its window; its buy button, with 100
@@ -299,7 +343,8 @@ public class ShopScreenTests : IDisposable
 		}
 	}
 
-	// A news mail opened and closed is read, and a gift opened and closed is collected (its 50 gold); on the device's second start
+	// A news mail opened and closed (its scroll's close button) is read, and a gift opened and closed (its collect button) is
+	// collected (its 50 gold); on the device's second start
 	// the server still has the news read and the gold, and the mail box shows the news read and the gift gone.
 	[Fact]
 	public void AReadMailAndACollectedGiftAreKeptOnASecondStart()
@@ -310,9 +355,9 @@ public class ShopScreenTests : IDisposable
 			Record().Inbox.Add(new JObject { ["id"] = "news", ["title"] = "News", ["text"] = "Hello", ["messageType"] = "Generic" });
 			Record().Inbox.Add(new JObject { ["id"] = "gift", ["title"] = "Gift", ["text"] = "A gift", ["messageType"] = "Generic", ["rewards"] = new JObject { ["gold"] = 50 } });
 		}
-		OpenMail("News");
+		OpenMail("News", "MB_CLOSE");
 		Until(() => { lock (Server.World) return (bool?)Record().Inbox.Single(m => (string)m["id"] == "news")["read"] == true; });
-		OpenMail("Gift");
+		OpenMail("Gift", "MB_COLLECT");
 		Until(() => player.Gold == 50);
 		Until(() => { lock (Server.World) return Record().Inbox.Count == 1 && (int)Record().Data["gold"] == 50; });
 
@@ -327,8 +372,8 @@ public class ShopScreenTests : IDisposable
 		Assert.False(news.alert.gameObject.activeSelf);
 	}
 
-	// Opens the mail box, taps the mail of that title, and closes its scroll with the back key.
-	static void OpenMail(string title)
+	// Opens the mail box, taps the mail of that title, and closes its scroll with its own button (whose label it reads).
+	static void OpenMail(string title, string label)
 	{
 		FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>().onClick.Invoke();
 		Func<MailButton> mail = () => MailBoxUI.Instance.GetComponentsInChildren<MailButton>().FirstOrDefault(b => b.TitleText.text == title);
@@ -336,7 +381,10 @@ public class ShopScreenTests : IDisposable
 		mail().GetComponent<Button>().onClick.Invoke();
 		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>() != null);
 		Frames(30);
-		Engine.TapKey(KeyCode.Escape);
+		MessageScroll scroll = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>();
+		Assert.Equal(label, scroll.buttonText.text);
+		Assert.True(scroll.button.gameObject.activeInHierarchy);
+		scroll.button.onClick.Invoke();
 		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MessageScroll>() == null);
 	}
 
