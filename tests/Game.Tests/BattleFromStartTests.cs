@@ -38,16 +38,30 @@ public class BattleFromStartTests : IDisposable
 	// hero and the first monster.
 	static void EnterFromThePin(out Combatant hero, out Combatant monster, string dungeon = "first_dungeon")
 	{
-		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
-		Example.Run(2);
-		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
-		Assert.Equal(dungeon, screen.Dungeon.Id);
-		screen.battleButton.onClick.Invoke(); // the team window, then the battle
-		screen.battleButton.onClick.Invoke();
+		Tap(OpenDungeon(dungeon).battleButton);
 		Assert.Equal("first_sequence", (string)Sent("enter_dungeon_sequence")["dungeon_sequence"]);
 		Until(() => Flow == "Room" && Game.Instance != null);
 		hero = Game.Instance.Combatants.Single(c => c.Faction == 0);
 		monster = Game.Instance.Combatants.Single(c => c.name == "Monster(Clone)");
+	}
+
+	// The dungeon screen's nodes: the second dungeon, closed until the first is won, is greyed and its tap does nothing; a tap on the
+	// first opens its team window with the battle button shown, whose tap enters the battle.
+	[Fact]
+	public void ADungeonNodeOpensItsTeamWindowAndAClosedOneDoesNothing()
+	{
+		Boot(prefs, () => Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 });
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
+		Example.Run(2);
+		CampaignNodeUI closed = FrontEnd.Instance.dungeonsUI.dungeonList.GetComponentsInChildren<CampaignNodeUI>().Single(n => n.Dungeon.Id == "second_dungeon");
+		Assert.Equal(1f, closed.GetComponent<UIDesaturate>().CurrentDesaturation);
+		Tap(closed);
+		Example.Run(3);
+		Assert.False(FrontEnd.Instance.teamOrderWindow.IsOpen());
+		Assert.False(FrontEnd.Instance.dungeonsUI.battleButton.gameObject.activeInHierarchy);
+		Tap(OpenDungeon().battleButton);
+		Assert.Equal("first_dungeon", (string)Sent("enter_dungeon_sequence")["dungeon"]);
+		Until(() => Flow == "Room" && Game.Instance != null);
 	}
 
 	// A hand card dragged from its place and dropped at the target's HUD: true when the card was played.

@@ -362,10 +362,7 @@ public class BootJobTests : IDisposable
 	static void EnterBattle()
 	{
 		lock (Server.World) Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 };
-		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
-		Example.Run(2);
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		Tap(OpenDungeon().battleButton);
 		Until(() => Game.Instance != null && Game.Instance.Combatants.Count == 3); // the hero and the room's two monsters
 	}
 

@@ -33,13 +33,10 @@ public class ModeScreenTests : IDisposable
 
 	static int CommandCount(string cmd) { lock (Server.World) return Server.World.Commands.Count(c => (string)c["cmd"] == cmd); }
 
-	// The first dungeon's screen from its map pin, its battle button tapped once (the team window opens with the hero in).
+	// The first dungeon's screen from its map pin, its node tapped (the team window opens with the hero in).
 	static DungeonsUI OpenTeamWindow()
 	{
-		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
-		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Active");
-		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
-		screen.battleButton.onClick.Invoke();
+		DungeonsUI screen = OpenDungeon();
 		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
 		return screen;
 	}

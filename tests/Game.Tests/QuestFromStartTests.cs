@@ -70,10 +70,7 @@ public class QuestFromStartTests : IDisposable
 	// The first dungeon entered from its map pin and won, back to the front end.
 	static void WinFirstDungeon()
 	{
-		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
-		Example.Run(2);
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke(); // the team window, then the battle
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		Tap(OpenDungeon().battleButton);
 		Until(() => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room" && Game.Instance != null);
 		BattleFromStartTests.Fight(Game.Instance.Combatants.Single(c => c.Faction == 0));
 		Assert.True(DungeonFlow.Instance.Success);

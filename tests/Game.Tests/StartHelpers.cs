@@ -119,6 +119,25 @@ public static class StartHelpers
 		Example.Run(1);
 	}
 
+	/// <summary>A tap on the object's button: a click event, which a hidden, disabled or greyed button ignores.</summary>
+	public static void Tap(Component c)
+	{
+		UnityEngine.EventSystems.ExecuteEvents.Execute(c.gameObject, new UnityEngine.EventSystems.PointerEventData(null), UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+	}
+
+	/// <summary>The first sequence's map pin tapped, then that dungeon's node on its screen: the team window opens, its battle button shown.</summary>
+	public static DungeonsUI OpenDungeon(string dungeon = "first_dungeon")
+	{
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
+		Example.Run(2); // the screen opens and lists its nodes
+		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
+		Func<CampaignNodeUI> node = () => screen.dungeonList.GetComponentsInChildren<CampaignNodeUI>().FirstOrDefault(n => n.Dungeon.Id == dungeon);
+		Until(() => node() != null);
+		Tap(node());
+		Until(() => screen.battleButton.gameObject.activeInHierarchy);
+		return screen;
+	}
+
 	/// <summary>The one player on the server (the booted device's).</summary>
 	public static PlayerRecord Record()
 	{
