@@ -22,6 +22,7 @@ namespace UnityEngine.Events
 			public Object target;
 			public string methodName;
 			public string stringArgument; // a call given a fixed string in the inspector, else empty
+			public bool intMode; public int intArgument; // a call given a fixed int in the inspector
 		}
 
 		[SerializeField] List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
@@ -37,9 +38,9 @@ namespace UnityEngine.Events
 		public void RemoveAllListeners() { Calls.Clear(); }
 
 		/// <summary>As the editor's UnityEventTools.AddPersistentListener: the call's object (an engine object) and method are kept by name.</summary>
-		protected void AddPersistentCall(Delegate call, string argument = null)
+		protected void AddPersistentCall(Delegate call, string argument = null, int? number = null)
 		{
-			m_PersistentCalls.Add(new PersistentCall { target = (Object)call.Target, methodName = call.Method.Name, stringArgument = argument });
+			m_PersistentCalls.Add(new PersistentCall { target = (Object)call.Target, methodName = call.Method.Name, stringArgument = argument, intMode = number.HasValue, intArgument = number ?? 0 });
 		}
 
 		protected void InvokePersistent(object[] args)
@@ -47,7 +48,7 @@ namespace UnityEngine.Events
 			foreach (PersistentCall call in m_PersistentCalls.ToArray())
 				if (call.target != null)
 				{
-					object[] a = string.IsNullOrEmpty(call.stringArgument) ? args : new object[] { call.stringArgument };
+					object[] a = call.intMode ? new object[] { call.intArgument } : string.IsNullOrEmpty(call.stringArgument) ? args : new object[] { call.stringArgument };
 					call.target.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
 						.First(m => m.Name == call.methodName && m.GetParameters().Length == a.Length).Invoke(call.target, a);
 				}
@@ -62,6 +63,8 @@ namespace UnityEngine.Events
 		public void AddPersistentListener(UnityAction call) { AddPersistentCall(call); }
 		/// <summary>As the editor's UnityEventTools.AddStringPersistentListener: the call is made with that string.</summary>
 		public void AddStringPersistentListener(UnityAction<string> call, string argument) { AddPersistentCall(call, argument); }
+		/// <summary>As the editor's UnityEventTools.AddIntPersistentListener: the call is made with that int.</summary>
+		public void AddIntPersistentListener(UnityAction<int> call, int argument) { AddPersistentCall(call, null, argument); }
 
 		public void Invoke()
 		{

@@ -238,11 +238,12 @@ public class QuestFromStartTests : IDisposable
 	}
 
 	// The rating prompt: once a dungeon is won the server asks for a rating (its rule), and the next ability unlocked in the
-	// tavern brings the prompt up on the front end.
+	// tavern brings the prompt up on the front end; its fifth star rates the game (rategame: done) and closes it. The session
+	// stays logged in throughout.
 	[Fact]
 	public void TheRatingPromptComesAfterAWonDungeon()
 	{
-		Boot(prefs);
+		Boot(prefs, () => Server.World.Costs["enter_dungeon_sequence"] = new JObject { ["first_sequence"] = 1 });
 		Welcome();
 		CollectNameQuest();
 		Quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
@@ -253,5 +254,10 @@ public class QuestFromStartTests : IDisposable
 		UnlockAbility();
 		Until(() => RatingPrompt.Instance != null);
 		Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, RatingPrompt.Instance.transform.parent);
+		Tap(RatingPrompt.Instance.RatingBanner.transform.GetChild(4).GetComponent<Button>());
+		Until(() => { lock (Server.World) return (string)ServerPlayer()["rateGameStatus"] == "done"; });
+		Assert.True(RatingPrompt.Instance == null);
+		Assert.False(Player.ShowRatingPrompt);
+		Assert.Equal("LoggedIn", States("Session").Last());
 	}
 }
