@@ -238,6 +238,7 @@ public static partial class Example
 	{
 		var ui = go.GetComponent<DungeonCompletionUI>();
 		ui.moreLootUntil.transform.SetParent(Child(go, "MoreLootTimer").transform, false); // shown and hidden as a whole
+		ui.ok.transform.SetParent(ui.OKButtonHolder.transform, false); // hidden while Play Again and Back to map show
 		GameObject rewards = Child(ui.rewardCollection.gameObject, "Rewards");
 		rewards.AddComponent<RectTransform>();
 		ui.rewardCollection.RewardContainers = new RewardCollection.RewardContainerDictionary();

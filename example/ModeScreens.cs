@@ -210,6 +210,7 @@ public static partial class Example
 	static void ResultsButtons(DungeonCompletionUI results)
 	{
 		results.PlayAgainButton.onClick.AddListener(results.PlayAgain);
+		results.BackToMapButton.onClick.AddPersistentListener(results.OnClickedOk); // the finished screen's way out, as its OK
 	}
 
 	// A milestone of that score whose one reward is that much gold.

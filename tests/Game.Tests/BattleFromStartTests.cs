@@ -121,7 +121,7 @@ public class BattleFromStartTests : IDisposable
 		Until(() => results && results.gameObject.activeSelf);
 		Until(() =>
 		{
-			if (results && results.gameObject.activeSelf) results.ok.onClick.Invoke();
+			if (results && results.gameObject.activeSelf) Tap(results.BackToMapButton.gameObject.activeInHierarchy ? results.BackToMapButton : results.ok);
 			return Flow == "Idle" && FrontEnd.Instance;
 		});
 	}
@@ -139,6 +139,8 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal(gems + 5, Session.Instance.Player.Gems);
 		Assert.Equal("first_sequence", (string)Sent("leave_dungeon_sequence")["dungeon_sequence"]);
 		Assert.Equal("first_dungeon", (string)Sent("set_dungeon_stars")["dungeon"]);
+		DungeonCompletionUI results = Game.Instance.completionUI; // tapped through to its end, which offers Back to map
+		Until(() => { if (results.ok.gameObject.activeInHierarchy) Tap(results.ok); return results.BackToMapButton.gameObject.activeInHierarchy; });
 		CloseResults();
 		Assert.True(DungeonManager.Instance.GetDungeonStars(sequence().dungeons[0]) > 0);
 	}
