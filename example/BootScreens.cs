@@ -1,6 +1,6 @@
 // The start's boot-area content and screens: the music (a blank track of each kind), and in the front end the settings panel
 // (its rows, volume and quality sliders, power save, the language toggles in one group, its buttons), the profile's open,
-// change-name and reset-progress buttons, the side buttons' Buttons and the Apothecary's evolution screen graph.
+// change-name, reset-progress and close buttons, the side buttons' Buttons and their show/hide, and the Apothecary's evolution screen graph.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,6 +28,7 @@ public static partial class Example
 		profile.activationButton.onClick.AddListener(() => profile.GetComponent<StateMachine>().SendEvent("Activate"));
 		profile.changeNameButton.gameObject.AddComponent<Button>().onClick.AddListener(profile.ChangeName);
 		Child(profile.DebugButtons, "ResetProgress").AddComponent<Button>().onClick.AddListener(profile.ResetProgress);
+		Child(profile.ui, "Close").AddComponent<Button>().onClick.AddListener(() => profile.GetComponent<StateMachine>().SendEvent("Deactivate"));
 
 		// The side buttons FrontEnd wires its clicks to (the missions one: QuestScreens.cs).
 		FrontEnd frontEnd = FrontEnd.Instance;
@@ -38,6 +39,14 @@ public static partial class Example
 		frontEnd.cardManagementButton.AddComponent<Button>().onClick.AddListener(() => CardManagement.Instance.Open());
 		frontEnd.mailBoxSideButton.AddComponent<Button>().onClick.AddListener(() => MailBoxUI.Instance.Open());
 		frontEnd.heroesSideButton.AddComponent<Button>().onClick.AddListener(() => TavernUI.Instance.OpenUpgradeScreen());
+		frontEnd.inventorySideButton.AddComponent<Button>().onClick.AddListener(() => InventoryUI.Instance.GetComponent<StateMachine>().SendEvent("Activate"));
+		// The side buttons FrontEnd shows and hides slide in and out by their UIShowHide (UI parts: a RectTransform each).
+		foreach (GameObject side in new[] { frontEnd.mailBoxSideButton, frontEnd.inventorySideButton, frontEnd.heroesSideButton, frontEnd.cardManagementButton,
+			frontEnd.missionsSideButton, frontEnd.cardShopSideButton, frontEnd.specialOfferSideButton, frontEnd.guildWarsSideButton })
+		{
+			if (!side.GetComponent<RectTransform>()) side.AddComponent<RectTransform>();
+			side.AddComponent<UIShowHide>();
+		}
 
 		// The Apothecary: the card list, a card's details, back from each.
 		EvolutionUI evolution = EvolutionUI.Instance;

@@ -218,6 +218,36 @@ public class BootJobTests : IDisposable
 		Until(() => (string)Server.World.Players[Session.Instance.PlayerId].Data["name"] == "Aldric");
 
 		Assert.Equal("Aldric", profile.nickname.text);
+		Tap(profile.ui.GetComponentsInChildren<Button>().Single(b => b.name == "Close"));
+		Run(0.1);
+		Assert.False(profile.ui.activeSelf);
+	}
+
+	// The front end's side buttons: with no guild war the war's button is hidden; the inventory's opens the inventory; an open
+	// screen (the dungeon screen) hides them. At the next start, with a war running on the server, the war's button shows and its
+	// tap opens the war's event popup.
+	[Fact]
+	public void SideButtonsHideWithoutTheirContentAndOpenTheirScreens()
+	{
+		Boot();
+		FrontEnd frontEnd = FrontEnd.Instance;
+		DismissPopups(); // the map's introductions, while which they hide
+		Until(() => frontEnd.inventorySideButton.activeInHierarchy);
+		Assert.False(frontEnd.guildWarsSideButton.activeInHierarchy);
+		Tap(frontEnd.inventorySideButton.GetComponent<Button>());
+		Assert.Equal("Active", InventoryUI.Instance.GetComponent<StateMachine>().CurrentState);
+		InventoryUI.Instance.GetComponent<StateMachine>().SendEvent("Deactivate");
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
+		Until(() => !frontEnd.inventorySideButton.activeInHierarchy && !frontEnd.heroesSideButton.activeInHierarchy);
+
+		lock (Server.World) Server.World.War = new JObject { ["activeGuildWarEvent"] = "war_event", ["secondsToEventEnd"] = 86400 };
+		Setup(prefs);
+		ToFrontEnd();
+		Func<GuildWarEventPopUp> popup = () => UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>();
+		Until(() => FrontEnd.Instance.guildWarsSideButton.activeInHierarchy);
+		Assert.True(popup() == null || popup().SM.CurrentState == "Inactive");
+		Tap(FrontEnd.Instance.guildWarsSideButton.GetComponent<Button>());
+		Until(() => popup() != null && popup().SM.CurrentState == "MainScreen");
 	}
 
 	// J15: the arena asks the server for matches and keeps the opponents that field at least two heroes.
