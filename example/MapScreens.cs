@@ -112,6 +112,9 @@ public static partial class Example
 		Child(gauntlet.floorPrefab.gameObject, "Look").AddComponent<UIDesaturate>();
 		gauntlet.floorPrefab.elementPrefab = gauntlet.currentFloor.elementPrefab;
 		BountiesUI board = BountiesUI.Instance;
+		Machine(board.gameObject, Graph("BountiesUI", new[] { new FsmState("Inactive"), new FsmState("Active", T("Back", "Inactive")) },
+			T("Activate", "Active"), T("Deactivate", "Inactive")));
+		board.BackButton.onClick.AddListener(board.Back);
 		board.BountyButtonPrefab = BountyCard(Child(prefabs, "BountyCard"));
 		BountyCard(board.ChosenBounty);
 		board.DispatchButton.gameObject.AddComponent<Image>();

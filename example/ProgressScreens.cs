@@ -28,21 +28,26 @@ public static partial class Example
 		quests.achievementButtonPrefab = Prefab(ContentRoot, "AchievementButton", typeof(Button), typeof(AchievementButton));
 	}
 
-	// The world map's buildings: one per front-end location a tap or an intro reaches, each with its lock look's parts, under the map.
+	// The world map's buildings: one per front-end location a tap or an intro reaches, each with its lock look's parts, under the map;
+	// the tavern's places (the hero hire, the bounty board), which come in while the tavern is open.
 	static void MapLocations(GameObject map)
 	{
 		WorldMap worldMap = map.GetComponent<WorldMap>();
 		foreach (FrontEnd.MapLocation l in new[] { FrontEnd.MapLocation.Campaign, FrontEnd.MapLocation.Tavern, FrontEnd.MapLocation.KingsArena,
-			FrontEnd.MapLocation.DoomTower, FrontEnd.MapLocation.Guild, FrontEnd.MapLocation.Gauntlet, FrontEnd.MapLocation.Apothecary })
+			FrontEnd.MapLocation.DoomTower, FrontEnd.MapLocation.Guild, FrontEnd.MapLocation.Gauntlet, FrontEnd.MapLocation.Apothecary,
+			FrontEnd.MapLocation.HeroHire, FrontEnd.MapLocation.Bounty })
 		{
 			GameObject building = Child(map, l.ToString());
 			building.SetActive(false);
-			MapLocation location = building.AddComponent<MapLocation>();
+			bool place = l == FrontEnd.MapLocation.HeroHire || l == FrontEnd.MapLocation.Bounty;
+			MapLocation location = place ? building.AddComponent<PathedMapLocation>() : building.AddComponent<MapLocation>();
 			location.location = l;
 			location.LocationTag = "MS_" + l.ToString().ToUpperInvariant();
 			building.AddComponent<Animator>();
 			Blank(location, 0);
-			worldMap.mapLocations.Add(location);
+			if (place) ((PathedMapLocation)location).PathTo.material = new Material((Shader)null); // its path's dashes: a blank material
+			if (place) worldMap.tavernSubLocations.Add((PathedMapLocation)location);
+			else worldMap.mapLocations.Add(location);
 			building.SetActive(true);
 		}
 	}

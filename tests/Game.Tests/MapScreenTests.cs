@@ -29,7 +29,7 @@ public class MapScreenTests : IDisposable
 	public void AHeroIsDispatchedOnABounty()
 	{
 		Boot(prefs, () => Server.World.BountyIds.Add("first_bounty"));
-		BountiesUI.Instance.ShowUI();
+		OpenTavernPlace(FrontEnd.MapLocation.Bounty);
 		Until(() => Cards().Length == 1);
 		Cards()[0].GetComponent<Button>().onClick.Invoke();
 		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
@@ -54,7 +54,7 @@ public class MapScreenTests : IDisposable
 			activeBounties = new[] { new { bountyId = "first_bounty", startTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 7200, archetypeIds = new[] { Session.Instance.Player.Archetypes[0].Id }, bonusLootPercentage = 0 } },
 		});
 		int gold = Session.Instance.Player.Gold;
-		BountiesUI.Instance.ShowUI();
+		OpenTavernPlace(FrontEnd.MapLocation.Bounty);
 		Until(() => Cards().Length == 1 && Cards()[0].CollectButton.gameObject.activeSelf);
 		Cards()[0].CollectButton.onClick.Invoke();
 		Assert.Equal("first_bounty", (string)Sent("complete_bounty")["bountyId"]);
@@ -72,7 +72,7 @@ public class MapScreenTests : IDisposable
 	public void ClearedBountiesAreRefreshedForGems()
 	{
 		Boot(prefs, () => Server.World.Costs["refresh_bounties"] = 20);
-		BountiesUI.Instance.ShowUI();
+		OpenTavernPlace(FrontEnd.MapLocation.Bounty);
 		Until(() => BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>() != null);
 		Session.Instance.Player.Gems = 50;
 		lock (Server.World) { Server.World.BountyIds.Add("first_bounty"); Record().Data["gems"] = 50; }

@@ -51,7 +51,7 @@ public class MetaScreenTests : IDisposable
 		player.Gold = 1000;
 		TavernUI tavern = TavernUI.Instance;
 
-		tavern.OpenHireScreen();
+		OpenTavernPlace(FrontEnd.MapLocation.HeroHire);
 		Frames(3);
 		tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton.onClick.Invoke();
 		Frames(3);

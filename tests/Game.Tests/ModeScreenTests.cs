@@ -216,7 +216,7 @@ public class ModeScreenTests : IDisposable
 		Boot(() => Server.World.Costs["refresh_bounties"] = 20);
 		lock (Server.World) Record().Data["gems"] = 50;
 		Session.Instance.Player.Gems = 50;
-		BountiesUI.Instance.ShowUI();
+		OpenTavernPlace(FrontEnd.MapLocation.Bounty);
 		Until(() => BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>() != null);
 		ClearedBountiesButton cleared = BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>();
 		Assert.Equal("20", cleared.RefreshBountiesCost.text);

@@ -25,15 +25,19 @@ public class ProgressBJobTests : IDisposable
 
 	static string State(Component c) { return c.GetComponent<StateMachine>().CurrentState; }
 
-	// J14: the board pulls v1/player/bounties, keeps the server's timers and opens its screen (with the cleared card when nothing is offered).
+	// J14: the board, from its place in the tavern, pulls v1/player/bounties, keeps the server's timers and opens its screen (with the
+	// cleared card when nothing is offered); its back button closes it and the tavern.
 	[Fact]
 	public void TheBountyBoardOpensWithTheServersTimers()
 	{
-		BountiesUI.Instance.ShowUI();
+		OpenTavernPlace(FrontEnd.MapLocation.Bounty);
 		Until(() => BountiesUI.Instance.IsOpen);
 		Assert.Equal("Active", State(BountiesUI.Instance));
 		Assert.True(BountyManager.Instance.TimeUntilNewBounties > 0);
 		Assert.Equal(1, BountiesUI.Instance.BountyList.transform.childCount);
+		Tap(BountiesUI.Instance.BackButton);
+		Until(() => !BountiesUI.Instance.IsOpen && !WorldMap.Instance.Tavern);
+		Assert.Equal("Inactive", State(BountiesUI.Instance));
 	}
 
 	// J18: the Gauntlet pulls v1/player/catacombs, takes the attempts left and opens on its first floor.

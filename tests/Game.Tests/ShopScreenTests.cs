@@ -152,7 +152,8 @@ public class ShopScreenTests : IDisposable
 		OfferWindow().Deactivate();
 		Until(() => !SpecialOfferController.Instance.IsActive());
 
-		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
+		DismissPopups(); // the map's introductions, which hide the side buttons
+		Until(() => FrontEnd.Instance.specialOfferSideButton.activeSelf);
 		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
 		Tiles<SpecialOfferButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
@@ -172,7 +173,8 @@ public class ShopScreenTests : IDisposable
 	public void ADipIntoTheWellFromItsWindowGivesThePulledCard()
 	{
 		Player player = Boot(gems: 100);
-		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
+		DismissPopups(); // the map's introductions, which hide the side buttons
+		Until(() => FrontEnd.Instance.specialOfferSideButton.activeSelf);
 		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
 		Tiles<GachaBoxButton>(ui).Single().GetComponent<Button>().onClick.Invoke();

@@ -138,6 +138,14 @@ public static class StartHelpers
 		return screen;
 	}
 
+	/// <summary>The tavern's building tapped on the map, then that place of the tavern (the hero hire or the bounty board).</summary>
+	public static void OpenTavernPlace(FrontEnd.MapLocation place)
+	{
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Tavern).SendMessage("OnMouseUp");
+		Until(() => WorldMap.Instance.Tavern && !WorldMap.Instance.TouchCamera.Zooming);
+		WorldMap.Instance.tavernSubLocations.Single(l => l.location == place).SendMessage("OnMouseUp");
+	}
+
 	/// <summary>The one player on the server (the booted device's).</summary>
 	public static PlayerRecord Record()
 	{
