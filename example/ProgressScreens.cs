@@ -125,7 +125,7 @@ public static partial class Example
 			ui.evoStep1Prefab = EvoIntro.gameObject;
 			ui.rewardsPreview.AddComponent<RectTransform>();
 			ui.rewardsPreview.AddComponent<RewardCollection>();
-			ui.rewardsPopUpPrefab = Prefab(ContentRoot, "RewardsReceivedUI", typeof(RewardsReceivedUI));
+			ui.rewardsPopUpPrefab = RewardPopup(ContentRoot, "EvoRewards"); // a row of reward tiles
 			ui.evoSteps = new System.Collections.Generic.List<Onboarding.OnboardingStep> { EvoIntro };
 		}, typeof(EvoOnboardingUI));
 		// The reward tiles are UI.

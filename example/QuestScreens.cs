@@ -156,6 +156,7 @@ public static partial class Example
 		RewardsReceivedUI chapterRewards = Prefab(ContentRoot, "ChapterRewardsUI", typeof(RectTransform), typeof(RewardsReceivedUI)).GetComponent<RewardsReceivedUI>();
 		RewardParts(chapterRewards.ownRewardCollection);
 		quests.chapterRewardsPrefab = chapterRewards.gameObject;
+		RewardParts(quests.rewardCollection); // a quest's details preview its rewards
 		Onboarding.OnboardingManager.Instance.ConversationUIPrefab = ConversationPrefab();
 
 		// The daily quest board: its rows, the selected row's rewards, and the rewards popup of a collected quest.

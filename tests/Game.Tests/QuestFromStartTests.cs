@@ -111,6 +111,10 @@ public class QuestFromStartTests : IDisposable
 		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "RewardPopUp");
 		Assert.Equal(gold + 40, Player.Gold);
 		Assert.Contains(Example.EvoIntro.Id, ServerList("completedOnboardingSteps").Select(x => (string)x));
+		var popup = EvoOnboardingUI.Instance.ui.GetComponentInChildren<RewardsReceivedUI>(); // the gold as its tile, dismissed by a tap
+		Assert.Single(popup.GetComponentsInChildren<RewardUI>());
+		Tap(popup.tapToContinue);
+		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "Inactive");
 	}
 
 	// A chapter's rewards and the next chapter's intro: collecting the first quest ends chapter 1, whose popup shows its
@@ -156,6 +160,7 @@ public class QuestFromStartTests : IDisposable
 		Assert.Equal("name_yourself", row.Quest.Id);
 		row.GetComponent<Button>().onClick.Invoke();
 		Until(() => Quests.SM.CurrentState == "QuestDetails" && Quests.objectiveList.GetComponentInChildren<ObjectiveButton>() != null);
+		Assert.Equal(2, Quests.rewardCollection.GetComponentsInChildren<RewardUI>().Length); // its fame and gold
 		var objective = Quests.objectiveList.GetComponentInChildren<ObjectiveButton>();
 		Assert.True(objective.goButton.activeSelf);
 		objective.GetComponent<Button>().onClick.Invoke();
