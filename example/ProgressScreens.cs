@@ -107,12 +107,12 @@ public static partial class Example
 		}
 		// The evolution tutorial's first step, which the map's arrival starts: it opens the evolution panel, whose preview
 		// shows the gold the step gives (a reward container the server hands back on its completion).
-		EvoIntro = Content<Onboarding.NewEvoOnboarding1>("NewEvoOnboarding1");
+		EvoIntro = SetConfigId(Content<Onboarding.NewEvoOnboarding1>("NewEvoOnboarding1"), "evo_intro"); // ids as the editor gave them: the same at every start
 		Machine(EvoIntro.gameObject, new Fsm { Name = "NewEvoOnboarding1", StartState = "Waiting", States = new[] { new FsmState("Waiting",
 			T("Map", "Intro")), new FsmState("Intro", T("Deactivate", "Finished")), new FsmState("Finished") } });
-		EvoReward = Content<RewardContainer>(EvoIntro.gameObject);
+		EvoReward = SetConfigId(Content<RewardContainer>(EvoIntro.gameObject), "evo_intro_reward");
 		ConfigResourceManager.Instance.resources.Add(EvoReward);
-		EvoReward.basicReward = Content<Reward>(EvoReward.gameObject);
+		EvoReward.basicReward = SetConfigId(Content<Reward>(EvoReward.gameObject), "evo_intro_gold");
 		EvoReward.basicReward.rewardType = Reward.RewardType.Gold;
 		EvoReward.basicReward.baseAmountOffset = 40;
 		EvoReward.quantity = 1;
@@ -135,7 +135,7 @@ public static partial class Example
 		QuestManager.Instance.questCategoryIcons = new Sprite[(int)Quest.ECategory.Num];
 		Globals.Instance.rewardUISprites = Enumerable.Repeat<Sprite>(null, Enum.GetValues(typeof(Reward.RewardType)).Length).ToList();
 		// The tutorial step that opens the quest screen's achievements tab.
-		QuestManager.Instance.unlockAchievementTabOnboardingStep = Content<Onboarding.InstantCompleteStep>("AchievementsIntro");
+		QuestManager.Instance.unlockAchievementTabOnboardingStep = SetConfigId(Content<Onboarding.InstantCompleteStep>("AchievementsIntro"), "achievements_intro");
 		// The tutorial's narrators (names read as their tags, blank icons, white text).
 		var tutorial = Onboarding.OnboardingManager.Instance;
 		int narrators = Enum.GetValues(typeof(Onboarding.OnboardingStep.ENarrator)).Length;
@@ -145,7 +145,7 @@ public static partial class Example
 		tutorial.NarratorBanner = new Sprite[narrators];
 		// The fame introduction: a tutorial modal whose message shows the player's fame, name and stamina (its widgets) with
 		// the narrator above the message box.
-		FameModal = Content<Onboarding.OnboardingModal>("FameIntroModal");
+		FameModal = SetConfigId(Content<Onboarding.OnboardingModal>("FameIntroModal"), "fame_intro");
 		FameModal.ActivateEvent = "FameLevelUp";
 		Machine(FameModal.gameObject, new Fsm { Name = "FameIntroModal", StartState = "Inactive", States = new[] { new FsmState("Inactive",
 			T("Activate", "Active")), new FsmState("Active", T("OK", "Finished"), T("Deactivate", "Finished")), new FsmState("Finished") } });
@@ -156,7 +156,7 @@ public static partial class Example
 			OkButton = true, ExtraUIElements = new System.Collections.Generic.List<GameObject>() });
 		// The hero whose ownership unlocks bounties: the first one.
 		BountyManager.Instance.BountyOnboardingArchetype = ArchetypeManager.Instance.initialArchetype;
-		BountyLoot.Instance.BountyOnboardingStep = Content<Onboarding.InstantCompleteStep>("BountyIntro");
+		BountyLoot.Instance.BountyOnboardingStep = SetConfigId(Content<Onboarding.InstantCompleteStep>("BountyIntro"), "bounty_intro");
 	}
 
 	/// <summary>The evolution tutorial's first step (a tutorial step to activate) and the reward it gives and its panel previews.</summary>

@@ -81,7 +81,8 @@ public class QuestFromStartTests : IDisposable
 	}
 
 	// The tutorial: a new player's front end shows the welcome; its OK gives 50 gold, completes the step on the server and
-	// unlocks the evolution tutorial, whose panel opens at the map of the next start and gives its 40 gold.
+	// unlocks the evolution tutorial, whose panel opens at the map of the next start and gives its 40 gold, shown as its tile; the
+	// step done, the third start shows the periodic offer the server runs.
 	[Fact]
 	public void TheWelcomeStepRewardsAndUnlocksTheEvolutionPanel()
 	{
@@ -115,6 +116,12 @@ public class QuestFromStartTests : IDisposable
 		Assert.Single(popup.GetComponentsInChildren<RewardUI>());
 		Tap(popup.tapToContinue);
 		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "Inactive");
+
+		lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id); // the third start, with an offer running: the step stays done
+		Setup(prefs);
+		ToFrontEnd();
+		Until(() => SpecialOfferController.Instance != null && SpecialOfferController.Instance.IsActive());
+		Assert.Equal("Inactive", EvoOnboardingUI.Instance.SM.CurrentState);
 	}
 
 	// A chapter's rewards and the next chapter's intro: collecting the first quest ends chapter 1, whose popup shows its
