@@ -19,11 +19,11 @@ public static partial class Example
 		QuestUI quests = QuestUI.Instance;
 		Machine(quests.gameObject, new Fsm { Name = "QuestUI", StartState = "Inactive", States = new[] {
 			new FsmState("Inactive", T("Activate", "QuestList")),
-			new FsmState("QuestList", T("Details", "QuestDetails"), T("ShowRewards", "ShowRewards"), T("ToggleAchievements", "AchievementList")),
-			new FsmState("QuestDetails", T("Back", "QuestList")), new FsmState("ShowRewards", T("Back", "QuestList")),
-			new FsmState("AchievementList", T("Details", "AchievementDetails"), T("ToggleAchievements", "QuestList")),
-			new FsmState("AchievementDetails", T("Back", "AchievementList")) },
-			GlobalTransitions = new[] { T("Refresh", "QuestList"), T("Deactivate", "Inactive"), T("Quit", "Inactive") } });
+			new FsmState("QuestList", T("Details", "QuestDetails"), T("ShowRewards", "ShowRewards"), T("ToggleAchievements", "AchievementList"), T("Refresh", "QuestList")),
+			new FsmState("QuestDetails", T("Back", "QuestList"), T("Refresh", "QuestList")), new FsmState("ShowRewards", T("Back", "QuestList"), T("Refresh", "QuestList")),
+			new FsmState("AchievementList", T("Details", "AchievementDetails"), T("ToggleAchievements", "QuestList"), T("Refresh", "AchievementList")), // collected in place
+			new FsmState("AchievementDetails", T("Back", "AchievementList"), T("Refresh", "AchievementList")) },
+			GlobalTransitions = new[] { T("Deactivate", "Inactive"), T("Quit", "Inactive") } });
 		quests.questButton = Prefab(ContentRoot, "QuestButton", typeof(Button), typeof(QuestButton));
 		quests.achievementButtonPrefab = Prefab(ContentRoot, "AchievementButton", typeof(Button), typeof(AchievementButton));
 	}

@@ -1,6 +1,6 @@
-// The start's tutorial and quest content: the tutorial steps as the onboarding manager lists them, two quests in two chapters,
+// The start's tutorial and quest content: the tutorial steps as the onboarding manager lists them, two quests in two chapters, an achievement,
 // the daily quests and missions the server hands out (with the server's tables of them), and the screens they show on: the
-// quest screen's objective rows and chapter popups, the daily quest board, the missions window and their side buttons.
+// quest screen's objective rows, achievements tab and chapter popups, the daily quest board, the missions window and their side buttons.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +32,7 @@ public static partial class Example
 			ExtraUIElements = new List<GameObject>() });
 		Amount(Welcome.gameObject, Reward.RewardType.Gold, 50);
 		Welcome.FollowOnSteps.Add(EvoIntro);
-		tutorial.steps = new List<Onboarding.OnboardingStep> { Welcome, FameModal };
+		tutorial.steps = new List<Onboarding.OnboardingStep> { Welcome, FameModal, QuestManager.Instance.unlockAchievementTabOnboardingStep };
 		tutorial.unlockedSteps = new List<Onboarding.OnboardingStep> { EvoIntro };
 		DailyLogin.Instance.onboardingStepRequirement = Welcome;
 
@@ -50,7 +50,12 @@ public static partial class Example
 		abilityQuest.archetype = ArchetypeManager.Instance.initialArchetype;
 		Content<ObjectiveUnlockAbility>(abilityQuest.gameObject).quantity = 1;
 		Amount(abilityQuest.gameObject, Reward.RewardType.Fame, 200);
-		quests.quests.AddRange(new[] { nameQuest, abilityQuest });
+		// An achievement (in its tab, open once its tutorial step is done at the first front end): name yourself, 15 gold.
+		quests.maxQuestsOfCategory[(int)Quest.ECategory.Achievement] = 1;
+		Quest achievement = NewQuest("first_steps", "QS_FIRST_STEPS", Quest.ECategory.Achievement);
+		Content<ObjectiveSetPlayerName>(achievement.gameObject).quantity = 1;
+		Amount(achievement.gameObject, Reward.RewardType.Gold, 15);
+		quests.quests.AddRange(new[] { nameQuest, abilityQuest, achievement });
 		Chapter[] chapters = new[] { NewChapter(0, "CHAPTER_1"), NewChapter(1, "CHAPTER_2") };
 		Amount(chapters[0].gameObject, Reward.RewardType.Gold, 100);
 		chapters[1].conversationItems.Add(new ConversationUI.Item { Type = ConversationUI.Item.EType.Dialogue, BodyText = "CHAPTER_2_INTRO", Side = ConversationUI.ESide.Left });
@@ -98,7 +103,7 @@ public static partial class Example
 				.Select(g => new JProperty(g.Key.ToString().ToLowerInvariant(), g.Sum(r => r.baseAmountOffset))));
 			foreach (Reward r in Welcome.GetComponents<Reward>().Concat(chapters.SelectMany(c => c.GetComponents<Reward>()))) grant(r.Id, new[] { r });
 			grant(EvoReward.Id, new[] { EvoReward.basicReward });
-			foreach (Component c in new Component[] { nameQuest, abilityQuest }.Concat(given).Concat(dailies.SelectMany(q => daily.GetRewards(q.questSubcategory))))
+			foreach (Component c in new Component[] { nameQuest, abilityQuest, achievement }.Concat(given).Concat(dailies.SelectMany(q => daily.GetRewards(q.questSubcategory))))
 				grant(((IConfigResource)c).Id, c is RewardContainer ? new[] { ((RewardContainer)c).basicReward } : c.GetComponents<Reward>());
 			Player player = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>();
 			world.FameLevels = new JArray(Enumerable.Range(0, player.fameLevelCap).Select(l => player.fameLevels.ComputeLevelValue(l)));
@@ -156,6 +161,7 @@ public static partial class Example
 		RewardsReceivedUI chapterRewards = Prefab(ContentRoot, "ChapterRewardsUI", typeof(RectTransform), typeof(RewardsReceivedUI)).GetComponent<RewardsReceivedUI>();
 		RewardParts(chapterRewards.ownRewardCollection);
 		quests.chapterRewardsPrefab = chapterRewards.gameObject;
+		quests.AchievementTab.AddComponent<Button>().onClick.AddListener(() => quests.SM.SendEvent("ToggleAchievements"));
 		RewardParts(quests.rewardCollection); // a quest's details preview its rewards
 		Onboarding.OnboardingManager.Instance.ConversationUIPrefab = ConversationPrefab();
 

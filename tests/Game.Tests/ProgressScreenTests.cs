@@ -134,63 +134,48 @@ public class ProgressScreenTests : IDisposable
 		Sent("catacombs_reset");
 	}
 
-	// progressA J5: once its tutorial step is done, the quest screen shows the achievements tab; a finished achievement there is
-	// collected in place: its gold is given, the server completes it, and the list no longer holds it.
+	// progressA J5: the start's achievement (name yourself) is finished by play, a name typed through the profile's change-name
+	// button; the quest screen shows the achievements tab (its tutorial step done at the first front end), where the achievement's
+	// row collects it in place: its gold is given, the server completes it, and the list no longer holds it.
 	[Fact]
 	public void AnAchievementIsCollectedInItsTab()
 	{
-		Quest achievement = null;
-		Boot(() =>
-		{
-			QuestManager.Instance.maxQuestsOfCategory[(int)Quest.ECategory.Achievement] = 1;
-			achievement = Example.Content<Quest>("First steps");
-			achievement.questCategory = Quest.ECategory.Achievement;
-			Example.Content<ObjectiveSetPlayerName>(achievement.gameObject).quantity = 0;
-			Gold(achievement.gameObject, 15);
-			QuestManager.Instance.quests.Add(achievement);
-			Onboarding.OnboardingManager.Instance.steps.Add(QuestManager.Instance.unlockAchievementTabOnboardingStep);
-		});
-		QuestUI.Instance.GetComponent<StateMachine>().SendEvent("Activate");
-		Example.Run(2);
-		Assert.True(QuestUI.Instance.AchievementTab.activeSelf);
-		QuestUI.Instance.GetComponent<StateMachine>().SendEvent("ToggleAchievements"); // the tab's tap
-		Example.Run(2);
-		var row = QuestUI.Instance.achievementsList.GetComponentInChildren<AchievementButton>();
-		Assert.Equal(achievement.Id, row.Quest.Id);
+		StartHelpers.Boot(prefs);
+		QuestFromStartTests.Name("Ada");
+		QuestUI quests = QuestUI.Instance;
+		Until(() => State(quests) == "QuestList" && quests.AchievementTab.activeInHierarchy);
+		Tap(quests.AchievementTab.GetComponent<Button>());
+		Until(() => State(quests) == "AchievementList" && quests.achievementsList.GetComponentInChildren<AchievementButton>() != null);
+		var row = quests.achievementsList.GetComponentInChildren<AchievementButton>();
+		Assert.Equal("first_steps", row.Quest.Id);
 		int gold = Session.Instance.Player.Gold;
-		row.collectButton.onClick.Invoke();
-		Assert.Equal(achievement.Id, (string)Sent("complete_quest")["quest"]);
+		Tap(row.collectButton);
+		Assert.Equal("first_steps", (string)Sent("complete_quest")["quest"]);
 		Assert.Equal(gold + 15, Session.Instance.Player.Gold);
-		Assert.Equal("AchievementList", State(QuestUI.Instance));
-		Assert.Null(QuestUI.Instance.achievementsList.GetComponentInChildren<AchievementButton>());
+		Until(() => { lock (GameServer.Server.World) return ServerPlayer()["completedQuests"].Any(q => (string)q == "first_steps"); });
+		Assert.Equal("AchievementList", State(quests));
+		Assert.Null(quests.achievementsList.GetComponentInChildren<AchievementButton>());
 		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
-	// progressA J7: an unfinished achievement's details offer "Go", which takes the player to its place: for arena fights, the
-	// arena is opened from the map (here it says it is closed) and keeps the quest.
+	// progressA J7: an unfinished achievement's details (a tap on its row in the tab) show its progress and offer "Go", which takes
+	// the player to its place: for a name, the profile.
 	[Fact]
-	public void AnAchievementsGoButtonOpensTheArena()
+	public void AnAchievementsGoButtonOpensItsPlace()
 	{
-		Quest achievement = null;
-		Boot(() =>
-		{
-			QuestManager.Instance.maxQuestsOfCategory[(int)Quest.ECategory.Achievement] = 1;
-			achievement = Example.Content<Quest>("Arena fighter");
-			achievement.questCategory = Quest.ECategory.Achievement;
-			Example.Content<ObjectivePitFights>(achievement.gameObject).quantity = 3;
-			QuestManager.Instance.quests.Add(achievement);
-			Onboarding.OnboardingManager.Instance.steps.Add(QuestManager.Instance.unlockAchievementTabOnboardingStep);
-		});
-		QuestUI.Instance.GetComponent<StateMachine>().SendEvent("Activate");
-		QuestUI.Instance.GetComponent<StateMachine>().SendEvent("ToggleAchievements");
-		Example.Run(2);
-		QuestUI.Instance.achievementsList.GetComponentInChildren<AchievementButton>().GetComponent<Button>().onClick.Invoke();
-		Assert.Equal("AchievementDetails", State(QuestUI.Instance));
-		Assert.Equal("0/3", QuestUI.Instance.AchievementProgress.text);
-		QuestUI.Instance.AchievementGoButton.onClick.Invoke();
-		Until(() => MessageBoxManager.Instance.IsShowingMessage());
-		Assert.Equal(achievement.Id, Pit.Instance.PitQuest.Id);
-		Assert.NotNull(Requested("v1/player/pit"));
+		StartHelpers.Boot(prefs);
+		DismissPopups(); // the map's introductions, which hide the side buttons
+		QuestUI quests = QuestUI.Instance;
+		Until(() => FrontEnd.Instance.missionsSideButton.activeInHierarchy);
+		Tap(FrontEnd.Instance.missionsSideButton.GetComponent<Button>());
+		Until(() => State(quests) == "QuestList" && quests.AchievementTab.activeInHierarchy);
+		Tap(quests.AchievementTab.GetComponent<Button>());
+		Until(() => State(quests) == "AchievementList" && quests.achievementsList.GetComponentInChildren<AchievementButton>() != null);
+		Tap(quests.achievementsList.GetComponentInChildren<AchievementButton>().GetComponent<Button>());
+		Assert.Equal("AchievementDetails", State(quests));
+		Assert.Equal("0/1", quests.AchievementProgress.text);
+		Tap(quests.AchievementGoButton);
+		Until(() => State(PlayerProfileUI.Instance) == "Active");
 	}
 
 	// progressA J13: the fame introduction's message comes up on the front end's tutorial layer and its widgets show the
@@ -212,7 +197,7 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal(player.Stamina + "/" + player.MaxStamina, message.GetComponentInChildren<StaminaIntroUI>().staminaText.text);
 		Assert.Equal(170, message.Character.localPosition.y);
 		message.OkButton.onClick.Invoke();
-		Assert.Equal(Example.FameModal.Id, (string)Sent("complete_onboarding_step")["onboarding_step"]);
+		Until(() => { lock (GameServer.Server.World) return ServerPlayer()["completedOnboardingSteps"].Any(x => (string)x == Example.FameModal.Id); });
 		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 }

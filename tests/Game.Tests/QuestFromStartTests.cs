@@ -91,9 +91,8 @@ public class QuestFromStartTests : IDisposable
 		Assert.Equal("Inactive", EvoOnboardingUI.Instance.SM.CurrentState);
 		int gold = Player.Gold;
 		Message("ONBOARDING_WELCOME").OkButton.onClick.Invoke();
-		Assert.Equal("welcome", (string)Sent("complete_onboarding_step")["onboarding_step"]);
+		Until(() => ServerList("completedOnboardingSteps").Any(x => (string)x == "welcome")); // complete_onboarding_step
 		Assert.Equal(gold + 50, Player.Gold);
-		Assert.Contains("welcome", ServerList("completedOnboardingSteps").Select(x => (string)x));
 		Assert.NotNull(Onboarding.OnboardingManager.Instance.GetStep<Onboarding.NewEvoOnboarding1>());
 
 		Setup(prefs); // the next start of this device
