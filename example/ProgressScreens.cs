@@ -45,8 +45,11 @@ public static partial class Example
 			location.LocationTag = "MS_" + l.ToString().ToUpperInvariant();
 			building.AddComponent<Animator>();
 			Blank(location, 0);
-			if (place) ((PathedMapLocation)location).PathTo.material = new Material((Shader)null); // its path's dashes: a blank material
-			if (place) worldMap.tavernSubLocations.Add((PathedMapLocation)location);
+			if (place)
+			{
+				((PathedMapLocation)location).PathTo.material = new Material((Shader)null); // its path's dashes: a blank material
+				worldMap.tavernSubLocations.Add((PathedMapLocation)location);
+			}
 			else worldMap.mapLocations.Add(location);
 			building.SetActive(true);
 		}

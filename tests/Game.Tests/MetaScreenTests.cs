@@ -215,7 +215,7 @@ public class MetaScreenTests : IDisposable
 		Assert.NotNull(crafting.ui.GetComponentInChildren<RewardsReceivedUI>()); // the rewards popup
 		Assert.DoesNotContain(player.Collection, c => c.Id == "lunge");
 		Assert.Equal(1, (int)Record().Data["wildcards"]["uncommon_wildcard"]);
-		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
+		Until(() => { lock (Server.World) return !Record().Data["cards"].Any(c => (string)c["configId"] == "lunge"); });
 	}
 
 	// J14: in the tavern's hero screen, the locked ability's unlock button spends its gold and unlocks it, here and on the server.
@@ -322,6 +322,8 @@ public class MetaScreenTests : IDisposable
 	Player Boot()
 	{
 		StartHelpers.Boot(prefs);
+		DismissPopups(); // the map's introductions, which hide the side buttons
+		Until(() => FrontEnd.Instance.cardManagementButton.activeInHierarchy);
 		return Session.Instance.Player;
 	}
 
