@@ -19,30 +19,38 @@ public static partial class Example
 		QuestUI quests = QuestUI.Instance;
 		Machine(quests.gameObject, new Fsm { Name = "QuestUI", StartState = "Inactive", States = new[] {
 			new FsmState("Inactive", T("Activate", "QuestList")),
-			new FsmState("QuestList", T("Details", "QuestDetails"), T("ShowRewards", "ShowRewards"), T("ToggleAchievements", "AchievementList")),
-			new FsmState("QuestDetails", T("Back", "QuestList")), new FsmState("ShowRewards", T("Back", "QuestList")),
-			new FsmState("AchievementList", T("Details", "AchievementDetails"), T("ToggleAchievements", "QuestList")),
-			new FsmState("AchievementDetails", T("Back", "AchievementList")) },
-			GlobalTransitions = new[] { T("Refresh", "QuestList"), T("Deactivate", "Inactive"), T("Quit", "Inactive") } });
+			new FsmState("QuestList", T("Details", "QuestDetails"), T("ShowRewards", "ShowRewards"), T("ToggleAchievements", "AchievementList"), T("Refresh", "QuestList")),
+			new FsmState("QuestDetails", T("Back", "QuestList"), T("Refresh", "QuestList")), new FsmState("ShowRewards", T("Back", "QuestList"), T("Refresh", "QuestList")),
+			new FsmState("AchievementList", T("Details", "AchievementDetails"), T("ToggleAchievements", "QuestList"), T("Refresh", "AchievementList")), // collected in place
+			new FsmState("AchievementDetails", T("Back", "AchievementList"), T("Refresh", "AchievementList")) },
+			GlobalTransitions = new[] { T("Deactivate", "Inactive"), T("Quit", "Inactive") } });
 		quests.questButton = Prefab(ContentRoot, "QuestButton", typeof(Button), typeof(QuestButton));
 		quests.achievementButtonPrefab = Prefab(ContentRoot, "AchievementButton", typeof(Button), typeof(AchievementButton));
 	}
 
-	// The world map's buildings: one per front-end location a tap or an intro reaches, each with its lock look's parts, under the map.
+	// The world map's buildings: one per front-end location a tap or an intro reaches, each with its lock look's parts, under the map;
+	// the tavern's places (the hero hire, the bounty board), which come in while the tavern is open.
 	static void MapLocations(GameObject map)
 	{
 		WorldMap worldMap = map.GetComponent<WorldMap>();
 		foreach (FrontEnd.MapLocation l in new[] { FrontEnd.MapLocation.Campaign, FrontEnd.MapLocation.Tavern, FrontEnd.MapLocation.KingsArena,
-			FrontEnd.MapLocation.DoomTower, FrontEnd.MapLocation.Guild, FrontEnd.MapLocation.Gauntlet, FrontEnd.MapLocation.Apothecary })
+			FrontEnd.MapLocation.DoomTower, FrontEnd.MapLocation.Guild, FrontEnd.MapLocation.Gauntlet, FrontEnd.MapLocation.Apothecary,
+			FrontEnd.MapLocation.HeroHire, FrontEnd.MapLocation.Bounty })
 		{
 			GameObject building = Child(map, l.ToString());
 			building.SetActive(false);
-			MapLocation location = building.AddComponent<MapLocation>();
+			bool place = l == FrontEnd.MapLocation.HeroHire || l == FrontEnd.MapLocation.Bounty;
+			MapLocation location = place ? building.AddComponent<PathedMapLocation>() : building.AddComponent<MapLocation>();
 			location.location = l;
 			location.LocationTag = "MS_" + l.ToString().ToUpperInvariant();
 			building.AddComponent<Animator>();
 			Blank(location, 0);
-			worldMap.mapLocations.Add(location);
+			if (place)
+			{
+				((PathedMapLocation)location).PathTo.material = new Material((Shader)null); // its path's dashes: a blank material
+				worldMap.tavernSubLocations.Add((PathedMapLocation)location);
+			}
+			else worldMap.mapLocations.Add(location);
 			building.SetActive(true);
 		}
 	}
@@ -78,6 +86,12 @@ public static partial class Example
 		RatingPrompt prompt = Content<RatingPrompt>("RatingPrompt");
 		Blank(prompt, 0);
 		Globals.Instance.ratingPromptPrefab = prompt.gameObject;
+		// Its banner's five stars (four and five rate the game in the store, fewer ask for feedback), the feedback's send and its close.
+		for (int stars = 1; stars <= 5; stars++)
+			if (stars > 3) Child(prompt.RatingBanner, "Star" + stars).AddComponent<Button>().onClick.AddIntPersistentListener(prompt.GoodRating, stars);
+			else Child(prompt.RatingBanner, "Star" + stars).AddComponent<Button>().onClick.AddIntPersistentListener(prompt.BadRating, stars);
+		prompt.ProvideFeedbackButton.AddComponent<Button>().onClick.AddPersistentListener(prompt.ProvideFeedback);
+		Child(prompt.DialogBox, "Close").AddComponent<Button>().onClick.AddPersistentListener(prompt.Close);
 		// The evolution artisan's first level, open from the start (the Apothecary and the evolution tutorial read it).
 		Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>().evolutionArtisanLevels = new System.Collections.Generic.List<Player.ArtisanLevel>
 			{ new Player.ArtisanLevel() };
@@ -96,12 +110,12 @@ public static partial class Example
 		}
 		// The evolution tutorial's first step, which the map's arrival starts: it opens the evolution panel, whose preview
 		// shows the gold the step gives (a reward container the server hands back on its completion).
-		EvoIntro = SetConfigId(Content<Onboarding.NewEvoOnboarding1>("NewEvoOnboarding1"), "new_evo_onboarding_1"); // a fixed id: a second start knows it done
+		EvoIntro = SetConfigId(Content<Onboarding.NewEvoOnboarding1>("NewEvoOnboarding1"), "evo_intro"); // ids as the editor gave them: the same at every start
 		Machine(EvoIntro.gameObject, new Fsm { Name = "NewEvoOnboarding1", StartState = "Waiting", States = new[] { new FsmState("Waiting",
 			T("Map", "Intro")), new FsmState("Intro", T("Deactivate", "Finished")), new FsmState("Finished") } });
-		EvoReward = Content<RewardContainer>(EvoIntro.gameObject);
+		EvoReward = SetConfigId(Content<RewardContainer>(EvoIntro.gameObject), "evo_intro_reward");
 		ConfigResourceManager.Instance.resources.Add(EvoReward);
-		EvoReward.basicReward = Content<Reward>(EvoReward.gameObject);
+		EvoReward.basicReward = SetConfigId(Content<Reward>(EvoReward.gameObject), "evo_intro_gold");
 		EvoReward.basicReward.rewardType = Reward.RewardType.Gold;
 		EvoReward.basicReward.baseAmountOffset = 40;
 		EvoReward.quantity = 1;
@@ -114,7 +128,7 @@ public static partial class Example
 			ui.evoStep1Prefab = EvoIntro.gameObject;
 			ui.rewardsPreview.AddComponent<RectTransform>();
 			ui.rewardsPreview.AddComponent<RewardCollection>();
-			ui.rewardsPopUpPrefab = Prefab(ContentRoot, "RewardsReceivedUI", typeof(RewardsReceivedUI));
+			ui.rewardsPopUpPrefab = RewardPopup(ContentRoot, "EvoRewards"); // a row of reward tiles
 			ui.evoSteps = new System.Collections.Generic.List<Onboarding.OnboardingStep> { EvoIntro };
 		}, typeof(EvoOnboardingUI));
 		// The reward tiles are UI.
@@ -124,7 +138,7 @@ public static partial class Example
 		QuestManager.Instance.questCategoryIcons = new Sprite[(int)Quest.ECategory.Num];
 		Globals.Instance.rewardUISprites = Enumerable.Repeat<Sprite>(null, Enum.GetValues(typeof(Reward.RewardType)).Length).ToList();
 		// The tutorial step that opens the quest screen's achievements tab.
-		QuestManager.Instance.unlockAchievementTabOnboardingStep = Content<Onboarding.InstantCompleteStep>("AchievementsIntro");
+		QuestManager.Instance.unlockAchievementTabOnboardingStep = SetConfigId(Content<Onboarding.InstantCompleteStep>("AchievementsIntro"), "achievements_intro");
 		// The tutorial's narrators (names read as their tags, blank icons, white text).
 		var tutorial = Onboarding.OnboardingManager.Instance;
 		int narrators = Enum.GetValues(typeof(Onboarding.OnboardingStep.ENarrator)).Length;
@@ -134,7 +148,7 @@ public static partial class Example
 		tutorial.NarratorBanner = new Sprite[narrators];
 		// The fame introduction: a tutorial modal whose message shows the player's fame, name and stamina (its widgets) with
 		// the narrator above the message box.
-		FameModal = Content<Onboarding.OnboardingModal>("FameIntroModal");
+		FameModal = SetConfigId(Content<Onboarding.OnboardingModal>("FameIntroModal"), "fame_intro");
 		FameModal.ActivateEvent = "FameLevelUp";
 		Machine(FameModal.gameObject, new Fsm { Name = "FameIntroModal", StartState = "Inactive", States = new[] { new FsmState("Inactive",
 			T("Activate", "Active")), new FsmState("Active", T("OK", "Finished"), T("Deactivate", "Finished")), new FsmState("Finished") } });
@@ -145,7 +159,7 @@ public static partial class Example
 			OkButton = true, ExtraUIElements = new System.Collections.Generic.List<GameObject>() });
 		// The hero whose ownership unlocks bounties: the first one.
 		BountyManager.Instance.BountyOnboardingArchetype = ArchetypeManager.Instance.initialArchetype;
-		BountyLoot.Instance.BountyOnboardingStep = Content<Onboarding.InstantCompleteStep>("BountyIntro");
+		BountyLoot.Instance.BountyOnboardingStep = SetConfigId(Content<Onboarding.InstantCompleteStep>("BountyIntro"), "bounty_intro");
 	}
 
 	/// <summary>The evolution tutorial's first step (a tutorial step to activate) and the reward it gives and its panel previews.</summary>

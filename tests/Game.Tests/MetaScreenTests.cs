@@ -53,7 +53,7 @@ public class MetaScreenTests : IDisposable
 		Player player = Start(d => d["gold"] = 1000);
 		TavernUI tavern = TavernUI.Instance;
 
-		tavern.OpenHireScreen(); // as the other tests reach it
+		OpenTavernPlace(FrontEnd.MapLocation.HeroHire);
 		Frames(3);
 		Tap(tavern.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton);
 		Frames(3);
@@ -271,7 +271,7 @@ public class MetaScreenTests : IDisposable
 		Assert.NotNull(crafting.ui.GetComponentInChildren<RewardsReceivedUI>()); // the rewards popup
 		Assert.DoesNotContain(player.Collection, c => c.Id == "lunge");
 		Assert.Equal(1, (int)Record().Data["wildcards"]["uncommon_wildcard"]);
-		Assert.DoesNotContain(Record().Data["cards"], c => (string)c["configId"] == "lunge");
+		Until(() => { lock (Server.World) return !Record().Data["cards"].Any(c => (string)c["configId"] == "lunge"); });
 	}
 
 	// J14: with 1000 gold and the first hero at level 1 on the server, in its hero screen, the locked ability's button unlocks it
@@ -408,6 +408,8 @@ public class MetaScreenTests : IDisposable
 	Player Boot()
 	{
 		StartHelpers.Boot(prefs);
+		DismissPopups(); // the map's introductions, which hide the side buttons
+		Until(() => FrontEnd.Instance.cardManagementButton.activeInHierarchy);
 		return Session.Instance.Player;
 	}
 

@@ -70,10 +70,7 @@ public class QuestFromStartTests : IDisposable
 	// The first dungeon entered from its map pin and won, back to the front end.
 	static void WinFirstDungeon()
 	{
-		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
-		Example.Run(2);
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke(); // the team window, then the battle
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		Tap(OpenDungeon().battleButton);
 		Until(() => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room" && Game.Instance != null);
 		BattleFromStartTests.Fight(Game.Instance.Combatants.Single(c => c.Faction == 0));
 		Assert.True(DungeonFlow.Instance.Success);
@@ -84,7 +81,8 @@ public class QuestFromStartTests : IDisposable
 	}
 
 	// The tutorial: a new player's front end shows the welcome; its OK gives 50 gold, completes the step on the server and
-	// unlocks the evolution tutorial, whose panel opens at the map of the next start and gives its 40 gold.
+	// unlocks the evolution tutorial, whose panel opens at the map of the next start and gives its 40 gold, shown as its tile; the
+	// step done, the third start shows the periodic offer the server runs.
 	[Fact]
 	public void TheWelcomeStepRewardsAndUnlocksTheEvolutionPanel()
 	{
@@ -93,9 +91,8 @@ public class QuestFromStartTests : IDisposable
 		Assert.Equal("Inactive", EvoOnboardingUI.Instance.SM.CurrentState);
 		int gold = Player.Gold;
 		Message("ONBOARDING_WELCOME").OkButton.onClick.Invoke();
-		Until(() => { lock (Server.World) return Server.World.Commands.Any(c => (string)c["cmd"] == "complete_onboarding_step" && (string)c["args"]["onboarding_step"] == "welcome"); });
+		Until(() => ServerList("completedOnboardingSteps").Any(x => (string)x == "welcome")); // complete_onboarding_step
 		Assert.Equal(gold + 50, Player.Gold);
-		Assert.Contains("welcome", ServerList("completedOnboardingSteps").Select(x => (string)x));
 		Assert.NotNull(Onboarding.OnboardingManager.Instance.GetStep<Onboarding.NewEvoOnboarding1>());
 
 		Setup(prefs); // the next start of this device
@@ -114,6 +111,16 @@ public class QuestFromStartTests : IDisposable
 		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "RewardPopUp");
 		Assert.Equal(gold + 40, Player.Gold);
 		Assert.Contains(Example.EvoIntro.Id, ServerList("completedOnboardingSteps").Select(x => (string)x));
+		var popup = EvoOnboardingUI.Instance.ui.GetComponentInChildren<RewardsReceivedUI>(); // the gold as its tile, dismissed by a tap
+		Assert.Single(popup.GetComponentsInChildren<RewardUI>());
+		Tap(popup.tapToContinue);
+		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "Inactive");
+
+		lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id); // the third start, with an offer running: the step stays done
+		Setup(prefs);
+		ToFrontEnd();
+		Until(() => SpecialOfferController.Instance != null && SpecialOfferController.Instance.IsActive());
+		Assert.Equal("Inactive", EvoOnboardingUI.Instance.SM.CurrentState);
 	}
 
 	// A chapter's rewards and the next chapter's intro: collecting the first quest ends chapter 1, whose popup shows its
@@ -159,6 +166,7 @@ public class QuestFromStartTests : IDisposable
 		Assert.Equal("name_yourself", row.Quest.Id);
 		row.GetComponent<Button>().onClick.Invoke();
 		Until(() => Quests.SM.CurrentState == "QuestDetails" && Quests.objectiveList.GetComponentInChildren<ObjectiveButton>() != null);
+		Assert.Equal(2, Quests.rewardCollection.GetComponentsInChildren<RewardUI>().Length); // its fame and gold
 		var objective = Quests.objectiveList.GetComponentInChildren<ObjectiveButton>();
 		Assert.True(objective.goButton.activeSelf);
 		objective.GetComponent<Button>().onClick.Invoke();
@@ -241,7 +249,8 @@ public class QuestFromStartTests : IDisposable
 	}
 
 	// The rating prompt: once a dungeon is won the server asks for a rating (its rule), and the next ability unlocked in the
-	// tavern brings the prompt up on the front end.
+	// tavern brings the prompt up on the front end; its fifth star rates the game (rategame: done) and closes it. The session
+	// stays logged in throughout.
 	[Fact]
 	public void TheRatingPromptComesAfterAWonDungeon()
 	{
@@ -256,5 +265,10 @@ public class QuestFromStartTests : IDisposable
 		UnlockAbility();
 		Until(() => RatingPrompt.Instance != null);
 		Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, RatingPrompt.Instance.transform.parent);
+		Tap(RatingPrompt.Instance.RatingBanner.transform.GetChild(4).GetComponent<Button>());
+		Until(() => { lock (Server.World) return (string)ServerPlayer()["rateGameStatus"] == "done"; });
+		Assert.True(RatingPrompt.Instance == null);
+		Assert.False(Player.ShowRatingPrompt);
+		Assert.Equal("LoggedIn", States("Session").Last());
 	}
 }

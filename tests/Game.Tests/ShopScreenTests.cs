@@ -165,7 +165,8 @@ public class ShopScreenTests : IDisposable
 		StartHelpers.Boot(prefs, () => { lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id); });
 		Player player = Session.Instance.Player;
 		int gold = player.Gold;
-		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
+		DismissPopups(); // the map's introductions, which hide the side buttons
+		Until(() => FrontEnd.Instance.specialOfferSideButton.activeSelf);
 		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
 		Action open = () =>
@@ -203,7 +204,8 @@ public class ShopScreenTests : IDisposable
 	public void TwoDipsIntoTheWellRevealTheirCardsAndAThirdIsRefused()
 	{
 		Player player = Boot(gems: 70);
-		Assert.True(FrontEnd.Instance.specialOfferSideButton.activeSelf);
+		DismissPopups(); // the map's introductions, which hide the side buttons
+		Until(() => FrontEnd.Instance.specialOfferSideButton.activeSelf);
 		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
 		Tiles<GachaBoxButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
