@@ -231,6 +231,8 @@ public class BattleFromStartTests : IDisposable
 		Enter(100, out hero, out monster, () =>
 		{
 			Archetype trained = Session.Instance.Player.Archetypes[0];
+			DismissPopups(); // the map's introductions, which hide the side buttons
+			Until(() => FrontEnd.Instance.heroesSideButton.activeInHierarchy);
 			ExecuteEvents.Execute(FrontEnd.Instance.heroesSideButton, new PointerEventData(null), ExecuteEvents.pointerClickHandler); // the first hero's
 			Example.Run(3);
 			GameObject unlock = TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Single(t => t.Ability.Id == "limit_break").action.gameObject;
