@@ -76,10 +76,11 @@ public static partial class Example
 			daily.dailyQuestRewards[(int)q.questSubcategory].rewards.Add(pay);
 		}
 
-		// Missions: two at a time, as the server hands them out.
+		// Missions: two at a time, as the server hands them out (winning a dungeon when a place is free).
 		MissionManager missions = MissionManager.Instance;
 		missions.maxActiveMissions = 2;
-		Mission[] given = new[] { NewMission("collect_gold", Mission.Type.CollectGold, 100, 25), NewMission("deal_damage", Mission.Type.DealDamage, 50, 25) };
+		Mission[] given = new[] { NewMission("collect_gold", Mission.Type.CollectGold, 100, 25), NewMission("deal_damage", Mission.Type.DealDamage, 50, 25),
+			NewMission("win_dungeon", Mission.Type.CompleteDungeon, 1, 25) };
 		missions.missions.AddRange(given);
 
 		// The server's tables of this content (when it runs in this process).

@@ -245,6 +245,7 @@ public class Player : MonoBehaviour
 				data.fame -= FameToNextLevel;
 				data.fameLevel++;
 				Singleton<ProgressEvents>.Instance.Add( new ProgressEvents.ProgressEventFameLevel( data.fameLevel ) );
+				Analytics.OnFameLevelUp();
 			}
 		}
 	}
@@ -691,8 +692,9 @@ public class Player : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Records the dungeon as completed. notify_server is set where the server has not already
-	/// been told by leaving the dungeon sequence (skipped onboarding, cheats).
+	/// Records the dungeon as completed and tells the quests and missions. notify_server is set
+	/// where the server has not already been told by leaving the dungeon sequence (skipped
+	/// onboarding, cheats).
 	/// </summary>
 	public void OnDungeonComplete( DungeonSequence sequence, DungeonBase dungeon, bool notify_server )
 	{
@@ -700,6 +702,8 @@ public class Player : MonoBehaviour
 		{
 			data.completedDungeons.Add( dungeon.Id );
 		}
+		Singleton<QuestManager>.Instance.OnDungeonComplete( dungeon );
+		Singleton<MissionManager>.Instance.OnDungeonComplete( dungeon );
 
 		if ( notify_server )
 		{

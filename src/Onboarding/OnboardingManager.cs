@@ -270,7 +270,6 @@ namespace Onboarding
                         Session.Instance.Player.AddDungeonStars(d, stars);
                         QuestManager.Instance.OnCollectStars(d, stars);
                         Session.Instance.Player.OnDungeonComplete(sequence, d, true);
-                        QuestManager.Instance.OnDungeonComplete(d);
                     }
                 }
             }
@@ -310,7 +309,6 @@ namespace Onboarding
                         Session.Instance.Player.AddDungeonStars(d, stars);
                         QuestManager.Instance.OnCollectStars(d, stars);
                         Session.Instance.Player.OnDungeonComplete(sequence, d, true);
-                        QuestManager.Instance.OnDungeonComplete(d);
                     }
                 }
             }

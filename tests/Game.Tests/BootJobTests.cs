@@ -242,16 +242,16 @@ public class BootJobTests : IDisposable
 		Assert.Equal(2, matchmaking.Opponents.Single().player.Archetypes.Count);
 	}
 
-	// J16: an analytics hook sends its event with the common properties of the player.
+	// J16: an analytics hook sends its event with the common properties of the player: the first quest's fame (a name set and
+	// the quest collected) is a fame level up, sent with the new level (shown from 1: the second).
 	[Fact]
 	public void AnAnalyticsEventCarriesTheCommonProperties()
 	{
 		Boot();
-		Analytics.OnFameLevelUp();
+		QuestFromStartTests.CollectNameQuest();
 
-		var e = KongregateAPI.GetAPI().Analytics.Events.Last();
-		Assert.Equal("player_level_ups", e.Name);
-		Assert.Equal(1, Convert.ToInt32(e.Properties["new_level"]));
+		var e = KongregateAPI.GetAPI().Analytics.Events.Last(x => x.Name == "player_level_ups");
+		Assert.Equal(2, Convert.ToInt32(e.Properties["new_level"]));
 		Assert.Equal(Session.Instance.PlayerId, e.Properties["server_player_id"]);
 	}
 

@@ -36,7 +36,7 @@ public class QuestFromStartTests : IDisposable
 	}
 
 	// Sets a name, which finishes the first quest and opens the quest screen; its row's collect button is tapped.
-	static void CollectNameQuest()
+	internal static void CollectNameQuest()
 	{
 		Name("Ada");
 		Until(() => Quests.SM.CurrentState == "QuestList" && Quests.questList.GetComponentInChildren<QuestButton>() != null);
@@ -213,7 +213,7 @@ public class QuestFromStartTests : IDisposable
 		window.list.GetComponentsInChildren<MissionButton>().Single(b => b.collectButton.gameObject.activeSelf).collectButton.onClick.Invoke();
 		Assert.Equal("collect_gold", (string)Sent("collect_mission_rewards")["mission"]);
 		Until(() => Player.Gold == gold + 25);
-		Assert.Equal(new[] { "deal_damage" }, ServerList("missions").Select(m => (string)m["configId"]));
+		Assert.Equal(new[] { "deal_damage", "win_dungeon" }, ServerList("missions").Select(m => (string)m["configId"])); // the next one in its place
 	}
 
 	// Fame: the first quest's 100 fame is level 1, which the fame introduction takes (its OK ends it on the server); the
@@ -238,6 +238,27 @@ public class QuestFromStartTests : IDisposable
 		Until(() => { lock (Server.World) return (int)ServerPlayer()["fameLevel"] == 2; }); // kept by the server
 		Until(() => ProgressEvents.Instance.CurrentEventUI != null);
 		Assert.Equal(ProgressEvents.EventType.FameLevel, ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventUI>().ProgressEvent.type);
+	}
+
+	// A won dungeon moves what counts one: with fame level 1 and the win-a-dungeon mission on the player's record, the next
+	// start's daily quest "win a dungeon" and the mission are done by the first dungeon won, here and on the server.
+	[Fact]
+	public void AWonDungeonMovesItsDailyQuestAndMission()
+	{
+		Boot(prefs);
+		lock (Server.World)
+		{
+			ServerPlayer()["fameLevel"] = 1;
+			ServerPlayer()["missions"] = new JArray(new JObject { ["configId"] = "win_dungeon", ["progress"] = 0 });
+		}
+		Setup(prefs); // the next start of this device
+		ToFrontEnd();
+		Until(() => DailyQuests.Instance.todayEasyQuests.Contains("daily_win_dungeon") && MissionManager.Instance.ActiveMissions.Any(m => m.Id == "win_dungeon"));
+		WinFirstDungeon();
+		Assert.True(MissionManager.Instance.ActiveMissions.Single(m => m.Id == "win_dungeon").Complete);
+		Assert.True(QuestManager.Instance.ActiveQuests.Single(q => q.Id == "daily_win_dungeon").Complete);
+		Assert.Equal("daily_win_dungeon", (string)Sent("add_quest_progress")["quest"]);
+		Until(() => (int)ServerList("missions").Single(m => (string)m["configId"] == "win_dungeon")["progress"] == 1);
 	}
 
 	// The rating prompt: once a dungeon is won the server asks for a rating (its rule), and the next ability unlocked in the
