@@ -85,7 +85,13 @@ public static partial class Example
 		Build("ConfigResourceManager", null, go => go.GetComponent<ConfigResourceManager>().resources.Add(archetype), typeof(ConfigResourceManager));
 		Build("HTTPRequestManager", null, null, typeof(HTTPRequestManager));
 		Build("CommandManager", null, null, typeof(CommandManager));
-		Build("ContentDownloader", null, null, typeof(ContentDownloader));
+		Build("ContentDownloader", null, go =>
+		{
+			// The fighters' performers are a remote bundle (loaded with a battle, or all at once by the settings' Download All), which the
+			// content host holds.
+			SetConfigId(go.GetComponent<ContentDownloader>(), "content_downloader").remoteBundles.Add("performers");
+			if (GameServer.Server.World != null) lock (GameServer.Server.World) GameServer.Server.World.Bundles["performers"] = 2400000;
+		}, typeof(ContentDownloader));
 		Build("LocalisationManager", null, null, typeof(LocalisationManager));
 		Build("ConnectingUI", null, go => go.GetComponent<ConnectingUI>().uiPrefab = widget.gameObject, typeof(ConnectingUI));
 		Build("MessageBoxManager", null, go => go.GetComponent<MessageBoxManager>().ui = messageBox, typeof(MessageBoxManager));

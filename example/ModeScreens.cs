@@ -54,8 +54,8 @@ public static partial class Example
 		var loadable = new OnDemandConfigResource();
 		loadable.Initialise("Challenge", "challenges", "first_challenge", "first_challenge", typeof(Challenge));
 		ConfigResourceManager.Instance.onDemandResources.Add(loadable);
-		// The arena's event the server may run: one milestone (3 points: 30 gold); an asset of the start's Resources, loaded when the
-		// server names it; the arena's screens, loaded when it opens.
+		// The arena's event the server may run: one milestone (3 points: 30 gold), given as a win's points pass it; an asset of the start's
+		// Resources, loaded when the server names it; the arena's screens, loaded when it opens.
 		PitEvent arenaEvent = Content<PitEvent>("PitEvent");
 		SetConfigId(arenaEvent, "first_arena_event");
 		arenaEvent.eventName = "ARENA_EVENT_FIRST";
@@ -76,6 +76,7 @@ public static partial class Example
 		arenaLoadable.Initialise("PitEvent", "arena", "first_arena_event", "first_arena_event", typeof(PitEvent));
 		ConfigResourceManager.Instance.onDemandResources.Add(arenaLoadable);
 		Pit.Instance.lossPoints = new List<int> { 0, 0, 0 };
+		Pit.Instance.milestoneRewardsController.giveRewardsAutomatically = true; // a win's points (10 and more) pass the milestones
 		ArenaServerTables();
 		// Five keys (as the server's full count); a refill costs 30 gems, 10 more for each bought before.
 		Pit.Instance.staminaLevels = new LevelUpDataWithBaseIntValue { baseValue = 5, levelUpData = new LevelUpData() };
@@ -212,12 +213,14 @@ public static partial class Example
 		results.PlayAgainButton.onClick.AddListener(results.PlayAgain);
 	}
 
-	// A milestone of that score whose one reward is that much gold.
+	// A milestone of that score whose one reward is that much gold (which the server gives too).
 	static MilestoneReward GoldMilestone(MilestoneReward milestone, string id, int score, string rewardId, int gold)
 	{
 		SetConfigId(milestone, id);
 		milestone.score = score;
 		SetConfigId(Amount(milestone.gameObject, Reward.RewardType.Gold, gold), rewardId);
+		if (GameServer.Server.World != null)
+			lock (GameServer.Server.World) GameServer.Server.World.Grants[rewardId] = new Newtonsoft.Json.Linq.JObject { ["gold"] = gold };
 		return milestone;
 	}
 }

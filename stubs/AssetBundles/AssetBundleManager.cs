@@ -56,6 +56,13 @@ namespace AssetBundles
 		/// <summary>Whether the bundle still has to be downloaded: until it is first loaded in this run (no cache is kept between runs).</summary>
 		public static bool IsDownload(string assetBundleName) { return !fetched.Contains(assetBundleName); }
 
+		/// <summary>A new run (Engine.Reset): no bundle is loaded or downloaded yet.</summary>
+		public static void Forget()
+		{
+			loaded.Clear();
+			fetched.Clear();
+		}
+
 		public static AssetBundleLoadOperation LoadAssetBundle(string assetBundleName, bool isLoadingAssetBundleManifest)
 		{
 			Load(assetBundleName);

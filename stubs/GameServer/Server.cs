@@ -54,7 +54,7 @@ namespace GameServer
 			Requests.Clear();
 			Listen(port, World.Handle);
 			if (contentPort > 0)
-				Listen(contentPort, r => r.Path.EndsWith("bundle_sizes.json") ? new Reply(new JObject()) : new Reply("", 404));
+				Listen(contentPort, r => r.Path.EndsWith("bundle_sizes.json") ? new Reply(World.Bundles) : new Reply("", 404));
 			if (chatPort > 0)
 				Listen(chatPort, null);
 		}

@@ -137,7 +137,10 @@ namespace GameServer
 					break;
 				case "give_dungeon_key_reward": Add(d, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break; // Costs: stamina given by reward id
 				case "give_pit_key_reward": Add(p.Pit, "stamina", Price(cmd, "amount", null, (string)a["reward"])); break;
-				case "give_milestone_rewards": foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1); break;
+				case "give_milestone_rewards": // the rewards' contents are in the client's config (Grants holds those the start gives)
+					Grant(d, (a["rewards"] ?? new JArray()).Children().ToArray());
+					foreach (var w in a["wildcards"] ?? new JArray()) Add((JObject)d["wildcards"], (string)w, 1);
+					break;
 				case "collect_mission_rewards": foreach (var m in d["missions"].Where(m => (string)m["configId"] == (string)a["mission"]).ToList()) m.Remove(); break;
 
 				// Bounties. Rewards["complete_bounty"][bountyId] picks the containers; Costs["refresh_bounties"] is the gem price.

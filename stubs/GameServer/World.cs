@@ -46,6 +46,8 @@ namespace GameServer
 		public readonly List<JObject> Commands = new List<JObject>();
 		/// <summary>The server's gem pack catalogue: { offerId: gems granted }; a paid buy_gem_offer adds them.</summary>
 		public JObject GemOffers = new JObject();
+		/// <summary>The bundles the content host holds: { bundle name: size in bytes } (its bundle_sizes.json).</summary>
+		public JObject Bundles = new JObject();
 
 		static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
 		static long Day { get { return (long)(DateTime.UtcNow.Date - DateTime.UnixEpoch).TotalDays; } } // days since 1970 (UTC)

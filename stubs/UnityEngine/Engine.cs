@@ -483,6 +483,7 @@ namespace UnityEngine
 			Time.Reset();
 			Resources.ClearCache();
 			PlayerPrefs.Forget();
+			AssetBundles.AssetBundleManager.Forget();
 			QuitRequested = false;
 			Touch();
 			Input.tapped = default(KeyCode); // a key tapped before the reset is not pressed again when the new run reaches its frame

@@ -71,16 +71,15 @@ public class BootJobTests : IDisposable
 		Assert.DoesNotContain(Server.Requests, r => r.Path.StartsWith("v1/auth/socialaccount") || r.Path == "v1/player/kongplayerid");
 	}
 
-	// J5: the boot initialises the downloader from the content host; the settings' Download All (yes) fetches the remote
-	// bundles and Clear Cache (yes) has the cache cleaned at the next start.
+	// J5: the boot initialises the downloader from the content host, which gives the size of the start's remote bundle (the
+	// performers); the settings show Download All, whose yes fetches it, and Clear Cache (yes) has the cache cleaned at the next start.
 	[Fact]
 	public void ContentIsDownloadedAndTheCacheCleanedAtTheNextStart()
 	{
 		Boot();
 		Assert.True(ContentDownloader.Instance.Initialised);
 		Assert.NotNull(Requested("bundle_sizes.json"));
-		ContentDownloader.Instance.remoteBundles.Add("j5_heroes");
-		Assert.False(ContentDownloader.Instance.AllDownloaded);
+		Assert.Equal((long)Server.World.Bundles["performers"], ContentDownloader.Instance.GetBundleSize("performers"));
 		Settings settings = OpenSettings();
 		Assert.True(settings.downloadAllButton.transform.parent.gameObject.activeSelf);
 		settings.downloadAllButton.onClick.Invoke();

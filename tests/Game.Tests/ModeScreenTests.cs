@@ -265,22 +265,41 @@ public class ModeScreenTests : IDisposable
 		Until(() => (int)Me().Data["gems"] == 20 && (int)Me().Pit["stamina"] == 5);
 	}
 
-	// With the event's top score reached (3 points), the arena's rewards button shows the milestones with the score and collects them:
-	// 30 gold, told to the server; the popup and the milestones close.
+	// With the second hero taken on, an arena win (10 points, over a rival of two second heroes, whose card does no harm) passes the
+	// event's milestone (3 points): after the results, the milestones count up to it and give its 30 gold, here and on the server;
+	// the popup and the milestones close.
 	[Fact]
-	public void TheArenaMilestoneRewardsAreCollected()
+	public void AnArenaWinReachesAMilestoneAndItsGoldIsCollected()
 	{
-		OpenArena(() => Record().Pit["score"] = 3);
-		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.leaderboardButton.gameObject.activeSelf);
-		PitUI.Instance.leaderboardButton.onClick.Invoke();
-		Until(() => PitUI.Instance.arenaRewardsButton.gameObject.activeSelf);
-		int gold = Session.Instance.Player.Gold;
-		PitUI.Instance.arenaRewardsButton.onClick.Invoke();
-		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
-		Until(() => milestones.score.text == "3");
-		Assert.True(milestones.milestoneContainer.GetComponentInChildren<MilestoneRewardUI>().tick.gameObject.activeSelf); // reached
-		Until(() => Session.Instance.Player.Gold == gold + 30);
+		OpenArena(() => Session.Instance.Player.AddArchetype(Example.HireHero, true),
+			rival => rival.Data["archetypes"] = new JArray(Enumerable.Repeat(new JObject { ["id"] = "second_archetype", ["level"] = 0, ["experience"] = 0, ["deck"] = new JArray() }, 2)));
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
+		PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).battleButton.onClick.Invoke();
+		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+		Until(() => team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>().Length == 2);
+		foreach (HeroTeamMemberDragDrop hero in team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>()) hero.OnPointerClick(null);
+		int gold = Session.Instance.Player.Gold, kept = (int)Me().Data["gold"];
+		PitUI.Instance.battleButton.onClick.Invoke();
+		GuildScreenTests.Fight(() => // each turn of the first hero's, its attack dragged onto the first living foe
+		{
+			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
+			CardButton attack = hero && hero.Faction == 0 && hero.CardUI ? hero.CardUI.CardSlots.Select(c => c.CardUI).FirstOrDefault(c => c && c.Button.interactable && c.Card.CardType == Card.ECardType.Attack) : null;
+			if (attack) BattleFromStartTests.Drag(attack, Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0));
+		});
+		Assert.True(DungeonFlow.Instance.Success);
 		Assert.Equal("arena_milestone_gold", (string)Sent("give_milestone_rewards")["rewards"].Single());
+		Until(() => PitUI.Instance && PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>() != null);
+		DungeonCompletionUI results = PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>();
+		Until(() => // the results' OK, tapped through to the milestones
+		{
+			if (results && results.gameObject.activeInHierarchy) results.ok.onClick.Invoke();
+			return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() != null;
+		});
+		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
+		Until(() => milestones.score.text == "3" && FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RewardsReceivedUI>() != null);
+		Assert.True(milestones.milestoneContainer.GetComponentInChildren<MilestoneRewardUI>().tick.gameObject.activeSelf); // reached
+		Assert.Equal(gold + 30, Session.Instance.Player.Gold);
+		Until(() => (int)Me().Data["gold"] == kept + 30);
 		FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Single().tapToContinue.onClick.Invoke();
 		milestones.continueButton.onClick.Invoke();
 		Example.Run(2);
@@ -345,9 +364,9 @@ public class ModeScreenTests : IDisposable
 
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
 
-	// Boots with the arena event running and a rival of two heroes on the server, opens the arena from its building and closes the
-	// event's details.
-	void OpenArena(Action prepare = null)
+	// Boots with the arena event running and a rival of two heroes on the server (its record as rivalState leaves it), opens the arena
+	// from its building and closes the event's details.
+	void OpenArena(Action prepare = null, Action<PlayerRecord> rivalState = null)
 	{
 		Boot(() => Server.World.PitEvent = "first_arena_event");
 		lock (Server.World)
@@ -357,6 +376,7 @@ public class ModeScreenTests : IDisposable
 			rival.Data["id"] = "rival";
 			rival.Data["name"] = "Rival";
 			((JArray)rival.Data["archetypes"]).Add(rival.Data["archetypes"][0].DeepClone());
+			if (rivalState != null) rivalState(rival);
 			Server.World.Players["rival"] = rival;
 		}
 		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp");
