@@ -86,6 +86,15 @@ public static partial class Example
 		SetConfigId(ability.craftingMaterial, "iron");
 		initial.abilities = new List<ArchetypeAbility> { ability };
 		ConfigResourceManager.Instance.resources.AddRange(MetaCards.Cast<MonoBehaviour>().Concat(new MonoBehaviour[] { HireHero, ability, ability.craftingMaterial }));
+		// Its second ability, locked: 100 gold and 2 iron (which the first sequence's dungeons drop, ModeScreens.cs).
+		ArchetypeAbility warCry = SetConfigId(Child(prefabs, "WarCry").AddComponent<ArchetypeAbility>(), "war_cry");
+		warCry.abilityName = "war_cry";
+		warCry.unlockGoldCost = 100;
+		warCry.unlockMaterialCost = 2;
+		warCry.craftingMaterial = ability.craftingMaterial;
+		ability.craftingMaterial.materialName = "iron";
+		initial.abilities.Add(warCry);
+		ConfigResourceManager.Instance.resources.Add(warCry);
 		ArchetypeManager.Instance.archetypes.Add(HireHero);
 		ArchetypeManager.Instance.archetypeHireCost.baseValue = 500;
 		ArchetypeManager.Instance.archetypeTrainCost.baseValue = 100;

@@ -18,7 +18,11 @@ public static partial class Example
 		Build("InventoryUI", Panel("InventoryUI"), null, typeof(InventoryUI));
 		sequence.dungeonSequenceName = "SEQUENCE_FIRST";
 		BountyLoot.Instance.RefreshBountiesCost = 20; // gems, as the server's own price
-		// The first sequence's second dungeon: the first one's room again (a goblin), so where to find a goblin lists both once it opens.
+		// The first dungeon drops iron (the material of the hero's war cry), as its copies do.
+		SetConfigId(Amount(sequence.dungeons[0].gameObject, Reward.RewardType.CraftingMaterial, 1), "dungeon_iron").craftingMaterial =
+			ArchetypeManager.Instance.initialArchetype.abilities[0].craftingMaterial;
+		// The first sequence's second dungeon: the first one's room again (a goblin, and iron), so where to find either lists both once it
+		// opens.
 		Dungeon second = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
 		SetConfigId(second, "second_dungeon");
 		second.dungeonName = "DUNGEON_SECOND";

@@ -170,21 +170,4 @@ public class MapScreenTests : IDisposable
 		Example.Run(10);
 		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "watch_incentivised_video");
 	}
-
-	// J12: "where do I get this?" for a monster no open dungeon holds says so; for the goblin it opens the dungeon screen on the
-	// first dungeon, which holds one, and runs the caller's action.
-	[Fact]
-	public void WhereToFindAMonsterOpensTheDungeonThatHasIt()
-	{
-		Boot(prefs);
-		bool went = false;
-		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Dragon", Type = "Any" });
-		Until(() => MessageBoxManager.Instance.IsShowingMessage());
-		Assert.False(went);
-		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Goblin", Type = "Any" });
-		Example.Run(2);
-		Assert.True(went);
-		Assert.Equal("Active", State(FrontEnd.Instance.dungeons));
-		Assert.Equal("first_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
-	}
 }

@@ -8,7 +8,7 @@ using Xunit;
 using static StartHelpers;
 
 // The game modes beyond the first fight, from the start's buttons (example/ModeScreens.cs): a dungeon played again and left,
-// quick raids, where to find a monster, the Gauntlet's victory, a running challenge and the arena.
+// quick raids, where to find an ability's material, the Gauntlet's victory, a running challenge and the arena.
 [Collection("Engine")]
 public class ModeScreenTests : IDisposable
 {
@@ -102,7 +102,7 @@ public class ModeScreenTests : IDisposable
 	}
 
 	// A three-starred dungeon is raided from the team window for a raid key: the server takes the key from the record, and the raid's
-	// rewards screen shows the monster's gems and the hero who went; its tap to continue closes it.
+	// rewards screen shows the monster's gems and the dungeon's iron and the hero who went; its tap to continue closes it.
 	[Fact]
 	public void AQuickRaidShowsItsRewards()
 	{
@@ -117,7 +117,7 @@ public class ModeScreenTests : IDisposable
 		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>() != null);
 		RaidRewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>();
 		Assert.Equal(player.Archetypes[0], shown.heroLayout.GetComponentInChildren<HeroCollectionItem>().Archetype);
-		Assert.Single(shown.ownRewardCollection.GetComponentsInChildren<RewardUI>());
+		Assert.Equal(2, shown.ownRewardCollection.GetComponentsInChildren<RewardUI>().Length); // and the dungeon's iron
 		Assert.Equal(gems + 5, player.Gems);
 		Sent("raid_dungeon");
 		Until(() => (int)Record().Data["raidKeys"] == 1);
@@ -127,29 +127,36 @@ public class ModeScreenTests : IDisposable
 		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>());
 	}
 
-	// Once the first dungeon is won the second opens, and where to find a goblin lists the places of both (with the sequence's title);
-	// a tap on the second dungeon's opens the dungeon screen on it.
+	// Where to find from an ability short of its material: once the first dungeon is won (the second opens), the hero's war cry (2 iron)
+	// in the tavern says so, and its Yes lists both dungeons, which drop iron (with the sequence's title); a tap on the second's opens
+	// the dungeon screen on it and closes the tavern.
 	[Fact]
-	public void WhereToFindAMonsterListsBothDungeonsAndATapOpensOne()
+	public void AnAbilityShortOfItsMaterialFindsTheDungeonsThatDropIt()
 	{
 		Boot();
 		OpenTeamWindow().battleButton.onClick.Invoke();
 		Win();
 		BattleFromStartTests.CloseResults();
 		DismissPopups();
-		bool went = false;
-		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Goblin", Type = "Any" });
+		FrontEnd.Instance.heroesSideButton.GetComponent<Button>().onClick.Invoke(); // the first hero's
+		Until(() => TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Any(t => t.Ability.Id == "war_cry"));
+		Example.Run(3); // its tile wires its button when it starts
+		TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Single(t => t.Ability.Id == "war_cry").action.onClick.Invoke();
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Run(0.2);
+		UnityEngine.Object.FindObjectOfType<MessageBox>().GetComponentsInChildren<Button>().Last().onClick.Invoke(); // Yes (cancel comes first)
+		Until(() => GoToRelevantDungeonUI.Instance != null);
 		GoToDungeonButton[] places = GoToRelevantDungeonUI.Instance.dungeonList.GetComponentsInChildren<GoToDungeonButton>();
 		string[] titles = places.Select(p => p.title.text).ToArray();
+		Assert.Equal(2, titles.Length);
 		Assert.Contains(titles, t => t.StartsWith("SEQUENCE_FIRST I - "));
 		Assert.Contains("SEQUENCE_FIRST II - DUNGEON_SECOND", titles);
-		GoToDungeonButton second = places[Array.IndexOf(titles, "SEQUENCE_FIRST II - DUNGEON_SECOND")];
-		second.GetComponent<Button>().onClick.Invoke();
+		places[Array.IndexOf(titles, "SEQUENCE_FIRST II - DUNGEON_SECOND")].GetComponent<Button>().onClick.Invoke();
 		Example.Run(2);
-		Assert.True(went);
 		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<GoToRelevantDungeonUI>());
 		Assert.Equal("Active", FrontEnd.Instance.dungeons.CurrentState);
 		Assert.Equal("second_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
+		Assert.Equal("Inactive", TavernUI.Instance.GetComponent<StateMachine>().CurrentState);
 	}
 
 	// The Gauntlet's floor, entered from its building and won, comes back to the Victory screen (the server marks the attempt won);
