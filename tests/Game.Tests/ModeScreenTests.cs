@@ -272,9 +272,9 @@ public class ModeScreenTests : IDisposable
 		Until(() => (int)Me().Data["gems"] == 20 && (int)Me().Pit["stamina"] == 5);
 	}
 
-	// With the second hero taken on, an arena win (10 points, over a rival of two second heroes, whose card does no harm) passes the
-	// event's milestone (3 points): after the results, the milestones count up to it and give its 30 gold, here and on the server;
-	// the popup and the milestones close.
+	// With the second hero taken on, an arena win (10 points, over a rival of two second heroes, whose card does no harm) is reported
+	// (the streak taken) and passes the event's milestone (3 points): after the results, the milestones count up to it and give its
+	// 30 gold, here and on the server; the popup and the milestones close.
 	[Fact]
 	public void AnArenaWinReachesAMilestoneAndItsGoldIsCollected()
 	{
@@ -287,13 +287,9 @@ public class ModeScreenTests : IDisposable
 		foreach (HeroTeamMemberDragDrop hero in team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>()) hero.OnPointerClick(null);
 		int gold = Session.Instance.Player.Gold, kept = (int)Me().Data["gold"];
 		PitUI.Instance.battleButton.onClick.Invoke();
-		GuildScreenTests.Fight(() => // each turn of the first hero's, its attack dragged onto the first living foe
-		{
-			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
-			CardButton attack = hero && hero.Faction == 0 && hero.CardUI ? hero.CardUI.CardSlots.Select(c => c.CardUI).FirstOrDefault(c => c && c.Button.interactable && c.Card.CardType == Card.ECardType.Attack) : null;
-			if (attack) BattleFromStartTests.Drag(attack, Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0));
-		});
+		ArenaFight();
 		Assert.True(DungeonFlow.Instance.Success);
+		Assert.Equal("rival", (string)Sent("pit_win")["opponent"]);
 		Assert.Equal("arena_milestone_gold", (string)Sent("give_milestone_rewards")["rewards"].Single());
 		Until(() => PitUI.Instance && PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>() != null);
 		DungeonCompletionUI results = PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>();
@@ -306,6 +302,7 @@ public class ModeScreenTests : IDisposable
 		Until(() => milestones.score.text == "3" && FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RewardsReceivedUI>() != null);
 		Assert.True(milestones.milestoneContainer.GetComponentInChildren<MilestoneRewardUI>().tick.gameObject.activeSelf); // reached
 		Assert.Equal(gold + 30, Session.Instance.Player.Gold);
+		Assert.Equal(1, Pit.Instance.WinStreak);
 		Until(() => (int)Me().Data["gold"] == kept + 30);
 		FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Single().tapToContinue.onClick.Invoke();
 		milestones.continueButton.onClick.Invoke();
@@ -367,6 +364,37 @@ public class ModeScreenTests : IDisposable
 		Assert.Equal(points, Pit.Instance.Score);
 		ArenaLeaderboardEntryUI mine = results.leaderboardContainer.GetComponentsInChildren<ArenaLeaderboardEntryUI>().Single(r => r.playerName.text == Session.Instance.Player.PlayerName);
 		Assert.Equal(points.ToString(), mine.score.text);
+	}
+
+	// The arena's fight played as a player does: the intro and the coin toss tapped through; whenever one of the player's heroes is to
+	// play, its attack (else its first playable card) dragged onto the first living foe, else onto the hero; the deaths' celebrations
+	// run.
+	static void ArenaFight()
+	{
+		Until(() => Flow == "Room" && Game.Instance != null);
+		bool introPlayed = false;
+		var dying = new System.Collections.Generic.HashSet<Performer>();
+		Until(() =>
+		{
+			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
+			{
+				introPlayed = true; // the intro clip's events: the round starts, the intro goes
+				Game.Instance.IntroUI.StartGame();
+				Game.Instance.IntroUI.Disable();
+			}
+			CoinTossSequence toss = Game.Instance.CoinTossSequence;
+			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<Button>().onClick.Invoke();
+			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
+			CardButton[] hand = hero && hero.Faction == 0 && hero.CardUI ? hero.CardUI.CardSlots.Select(c => c.CardUI).Where(c => c && c.Button.interactable).ToArray() : new CardButton[0];
+			CardButton card = hand.FirstOrDefault(c => c.Card.CardType == Card.ECardType.Attack) ?? hand.FirstOrDefault();
+			if (card && !BattleFromStartTests.Drag(card, Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0))
+				&& !BattleFromStartTests.Drag(card, hero))
+				hero.SendMessage("UseCard", card.Card); // a card with no target (the second hero's bash), as GuildScreenTests.Fight plays it
+			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
+				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
+					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
+			return Flow != "Room";
+		}, 60);
 	}
 
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }

@@ -55,23 +55,6 @@ public class ProgressBJobTests : IDisposable
 		Assert.Null(Challenges.Instance.ActiveChallenge);
 	}
 
-	// J21/J23: the arena pulls its state (score); a won match reports the team, opponent and difficulty, and takes the server's points and streak.
-	[Fact]
-	public void AnArenaWinIsReportedAndTheStreakTaken()
-	{
-		lock (Server.World) Record().Pit["score"] = 40;
-		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp"); // the arena's building
-		Until(() => Pit.Instance.Score == 40);
-		Pit.Instance.Opponent = new Matchmaking.Opponent { playerId = "rival", difficulty = Pit.MatchDifficulty.Hard };
-		bool done = false;
-		Pit.Instance.OnWin(() => done = true);
-		Until(() => done);
-		JObject args = Sent("pit_win");
-		Assert.Equal("rival", (string)args["opponent"]);
-		Assert.Equal((int)Pit.MatchDifficulty.Hard, (int)args["difficulty"]);
-		Assert.Equal(1, Pit.Instance.WinStreak);
-	}
-
 	// J13: a finished chapter gives its rewards locally and records them with give_rewards.
 	[Fact]
 	public void AFinishedChapterGivesItsRewards()
