@@ -19,7 +19,11 @@ public static partial class Example
 		Build("InventoryUI", Panel("InventoryUI"), null, typeof(InventoryUI));
 		sequence.dungeonSequenceName = "SEQUENCE_FIRST";
 		BountyLoot.Instance.RefreshBountiesCost = 20; // gems, the server's price too (ModeServerTables)
-		// The first sequence's second dungeon: the first one's room again (a goblin), so where to find a goblin lists both once it opens.
+		// The first dungeon drops iron (the material of the hero's war cry), as its copies do.
+		SetConfigId(Amount(sequence.dungeons[0].gameObject, Reward.RewardType.CraftingMaterial, 1), "dungeon_iron").craftingMaterial =
+			ArchetypeManager.Instance.initialArchetype.abilities[0].craftingMaterial;
+		// The first sequence's second dungeon: the first one's room again (a goblin, and iron), so where to find either lists both once it
+		// opens.
 		Dungeon second = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
 		SetConfigId(second, "second_dungeon");
 		second.dungeonName = "DUNGEON_SECOND";
@@ -56,8 +60,8 @@ public static partial class Example
 		var loadable = new OnDemandConfigResource();
 		loadable.Initialise("Challenge", "challenges", "first_challenge", "first_challenge", typeof(Challenge));
 		ConfigResourceManager.Instance.onDemandResources.Add(loadable);
-		// The arena's event the server may run: one milestone (3 points: 30 gold); an asset of the start's Resources, loaded when the
-		// server names it; the arena's screens, loaded when it opens.
+		// The arena's event the server may run: one milestone (3 points: 30 gold), given as a win's points pass it; an asset of the start's
+		// Resources, loaded when the server names it; the arena's screens, loaded when it opens.
 		PitEvent arenaEvent = Content<PitEvent>("PitEvent");
 		SetConfigId(arenaEvent, "first_arena_event");
 		arenaEvent.eventName = "ARENA_EVENT_FIRST";
@@ -78,6 +82,7 @@ public static partial class Example
 		arenaLoadable.Initialise("PitEvent", "arena", "first_arena_event", "first_arena_event", typeof(PitEvent));
 		ConfigResourceManager.Instance.onDemandResources.Add(arenaLoadable);
 		Pit.Instance.lossPoints = new List<int> { 0, 0, 0 };
+		Pit.Instance.milestoneRewardsController.giveRewardsAutomatically = true; // a win's points (10 and more) pass the milestones
 		ArenaServerTables();
 		// Five keys (as the server's full count); a refill costs 30 gems, 10 more for each bought before.
 		Pit.Instance.staminaLevels = new LevelUpDataWithBaseIntValue { baseValue = 5, levelUpData = new LevelUpData() };

@@ -71,16 +71,15 @@ public class BootJobTests : IDisposable
 		Assert.DoesNotContain(Server.Requests, r => r.Path.StartsWith("v1/auth/socialaccount") || r.Path == "v1/player/kongplayerid");
 	}
 
-	// J5: the boot initialises the downloader from the content host; the settings' Download All (yes) fetches the remote
-	// bundles and Clear Cache (yes) has the cache cleaned at the next start.
+	// J5: the boot initialises the downloader from the content host, which gives the size of the start's remote bundle (the
+	// performers); the settings show Download All, whose yes fetches it, and Clear Cache (yes) has the cache cleaned at the next start.
 	[Fact]
 	public void ContentIsDownloadedAndTheCacheCleanedAtTheNextStart()
 	{
 		Boot();
 		Assert.True(ContentDownloader.Instance.Initialised);
 		Assert.NotNull(Requested("bundle_sizes.json"));
-		ContentDownloader.Instance.remoteBundles.Add("j5_heroes");
-		Assert.False(ContentDownloader.Instance.AllDownloaded);
+		Assert.Equal((long)Server.World.Bundles["performers"], ContentDownloader.Instance.GetBundleSize("performers"));
 		Settings settings = OpenSettings();
 		Assert.True(settings.downloadAllButton.transform.parent.gameObject.activeSelf);
 		settings.downloadAllButton.onClick.Invoke();
@@ -272,16 +271,16 @@ public class BootJobTests : IDisposable
 		Assert.Equal(2, matchmaking.Opponents.Single().player.Archetypes.Count);
 	}
 
-	// J16: an analytics hook sends its event with the common properties of the player.
+	// J16: an analytics hook sends its event with the common properties of the player: the first quest's fame (a name set and
+	// the quest collected) is a fame level up, sent with the new level (shown from 1: the second).
 	[Fact]
 	public void AnAnalyticsEventCarriesTheCommonProperties()
 	{
 		Boot();
-		Analytics.OnFameLevelUp();
+		QuestFromStartTests.CollectNameQuest();
 
-		var e = KongregateAPI.GetAPI().Analytics.Events.Last();
-		Assert.Equal("player_level_ups", e.Name);
-		Assert.Equal(1, Convert.ToInt32(e.Properties["new_level"]));
+		var e = KongregateAPI.GetAPI().Analytics.Events.Last(x => x.Name == "player_level_ups");
+		Assert.Equal(2, Convert.ToInt32(e.Properties["new_level"]));
 		Assert.Equal(Session.Instance.PlayerId, e.Properties["server_player_id"]);
 	}
 

@@ -8,7 +8,7 @@ using Xunit;
 using static StartHelpers;
 
 // The game modes beyond the first fight, from the start's buttons (example/ModeScreens.cs): a dungeon played again and left,
-// quick raids, where to find a monster, the Gauntlet's victory, a running challenge and the arena.
+// quick raids, where to find an ability's material, the Gauntlet's victory, a running challenge and the arena.
 [Collection("Engine")]
 public class ModeScreenTests : IDisposable
 {
@@ -95,7 +95,7 @@ public class ModeScreenTests : IDisposable
 	}
 
 	// A three-starred dungeon is raided from the team window for a raid key: the server takes the key from the record, and the raid's
-	// rewards screen shows the monster's gems and the hero who went; its tap to continue closes it.
+	// rewards screen shows the monster's gems and the dungeon's iron and the hero who went; its tap to continue closes it.
 	[Fact]
 	public void AQuickRaidShowsItsRewards()
 	{
@@ -110,7 +110,7 @@ public class ModeScreenTests : IDisposable
 		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>() != null);
 		RaidRewardsReceivedUI shown = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>();
 		Assert.Equal(player.Archetypes[0], shown.heroLayout.GetComponentInChildren<HeroCollectionItem>().Archetype);
-		Assert.Single(shown.ownRewardCollection.GetComponentsInChildren<RewardUI>());
+		Assert.Equal(2, shown.ownRewardCollection.GetComponentsInChildren<RewardUI>().Length); // and the dungeon's iron
 		Assert.Equal(gems + 5, player.Gems);
 		Sent("raid_dungeon");
 		Until(() => (int)Record().Data["raidKeys"] == 1);
@@ -120,29 +120,36 @@ public class ModeScreenTests : IDisposable
 		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RaidRewardsReceivedUI>());
 	}
 
-	// Once the first dungeon is won the second opens, and where to find a goblin lists the places of both (with the sequence's title);
-	// a tap on the second dungeon's opens the dungeon screen on it.
+	// Where to find from an ability short of its material: once the first dungeon is won (the second opens), the hero's war cry (2 iron)
+	// in the tavern says so, and its Yes lists both dungeons, which drop iron (with the sequence's title); a tap on the second's opens
+	// the dungeon screen on it and closes the tavern.
 	[Fact]
-	public void WhereToFindAMonsterListsBothDungeonsAndATapOpensOne()
+	public void AnAbilityShortOfItsMaterialFindsTheDungeonsThatDropIt()
 	{
 		Boot();
 		OpenTeamWindow().battleButton.onClick.Invoke();
 		Win();
 		BattleFromStartTests.CloseResults();
 		DismissPopups();
-		bool went = false;
-		GoToRelevantDungeonUI.Open(() => went = true, new MonsterInfo.MonsterInfoData { Family = "Goblin", Type = "Any" });
+		FrontEnd.Instance.heroesSideButton.GetComponent<Button>().onClick.Invoke(); // the first hero's
+		Until(() => TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Any(t => t.Ability.Id == "war_cry"));
+		Example.Run(3); // its tile wires its button when it starts
+		TavernUI.Instance.content.GetComponentsInChildren<AbilityUIElement>().Single(t => t.Ability.Id == "war_cry").action.onClick.Invoke();
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Run(0.2);
+		UnityEngine.Object.FindObjectOfType<MessageBox>().GetComponentsInChildren<Button>().Last().onClick.Invoke(); // Yes (cancel comes first)
+		Until(() => GoToRelevantDungeonUI.Instance != null);
 		GoToDungeonButton[] places = GoToRelevantDungeonUI.Instance.dungeonList.GetComponentsInChildren<GoToDungeonButton>();
 		string[] titles = places.Select(p => p.title.text).ToArray();
+		Assert.Equal(2, titles.Length);
 		Assert.Contains(titles, t => t.StartsWith("SEQUENCE_FIRST I - "));
 		Assert.Contains("SEQUENCE_FIRST II - DUNGEON_SECOND", titles);
-		GoToDungeonButton second = places[Array.IndexOf(titles, "SEQUENCE_FIRST II - DUNGEON_SECOND")];
-		second.GetComponent<Button>().onClick.Invoke();
+		places[Array.IndexOf(titles, "SEQUENCE_FIRST II - DUNGEON_SECOND")].GetComponent<Button>().onClick.Invoke();
 		Example.Run(2);
-		Assert.True(went);
 		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<GoToRelevantDungeonUI>());
 		Assert.Equal("Active", FrontEnd.Instance.dungeons.CurrentState);
 		Assert.Equal("second_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
+		Assert.Equal("Inactive", TavernUI.Instance.GetComponent<StateMachine>().CurrentState);
 	}
 
 	// The Gauntlet's floor, entered from its building and won, comes back to the Victory screen (the server marks the attempt won);
@@ -262,22 +269,38 @@ public class ModeScreenTests : IDisposable
 		Until(() => (int)Me().Data["gems"] == 20 && (int)Me().Pit["stamina"] == 5);
 	}
 
-	// With the event's top score reached (3 points), the arena's rewards button shows the milestones with the score and collects them:
-	// 30 gold, told to the server; the popup and the milestones close.
+	// With the second hero taken on, an arena win (10 points, over a rival of two second heroes, whose card does no harm) is reported
+	// (the streak taken) and passes the event's milestone (3 points): after the results, the milestones count up to it and give its
+	// 30 gold, here and on the server; the popup and the milestones close.
 	[Fact]
-	public void TheArenaMilestoneRewardsAreCollected()
+	public void AnArenaWinReachesAMilestoneAndItsGoldIsCollected()
 	{
-		OpenArena(() => Record().Pit["score"] = 3);
-		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.leaderboardButton.gameObject.activeSelf);
-		PitUI.Instance.leaderboardButton.onClick.Invoke();
-		Until(() => PitUI.Instance.arenaRewardsButton.gameObject.activeSelf);
-		int gold = Session.Instance.Player.Gold;
-		PitUI.Instance.arenaRewardsButton.onClick.Invoke();
-		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
-		Until(() => milestones.score.text == "3");
-		Assert.True(milestones.milestoneContainer.GetComponentInChildren<MilestoneRewardUI>().tick.gameObject.activeSelf); // reached
-		Until(() => Session.Instance.Player.Gold == gold + 30);
+		OpenArena(() => Session.Instance.Player.AddArchetype(Example.HireHero, true),
+			rival => rival.Data["archetypes"] = new JArray(Enumerable.Repeat(new JObject { ["id"] = "second_archetype", ["level"] = 0, ["experience"] = 0, ["deck"] = new JArray() }, 2)));
+		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
+		PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).battleButton.onClick.Invoke();
+		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+		Until(() => team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>().Length == 2);
+		foreach (HeroTeamMemberDragDrop hero in team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>()) hero.OnPointerClick(null);
+		int gold = Session.Instance.Player.Gold, kept = (int)Me().Data["gold"];
+		PitUI.Instance.battleButton.onClick.Invoke();
+		ArenaFight();
+		Assert.True(DungeonFlow.Instance.Success);
+		Assert.Equal("rival", (string)Sent("pit_win")["opponent"]);
 		Assert.Equal("arena_milestone_gold", (string)Sent("give_milestone_rewards")["rewards"].Single());
+		Until(() => PitUI.Instance && PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>() != null);
+		DungeonCompletionUI results = PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>();
+		Until(() => // the results' OK, tapped through to the milestones
+		{
+			if (results && results.gameObject.activeInHierarchy) results.ok.onClick.Invoke();
+			return FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() != null;
+		});
+		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
+		Until(() => milestones.score.text == "3" && FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<RewardsReceivedUI>() != null);
+		Assert.True(milestones.milestoneContainer.GetComponentInChildren<MilestoneRewardUI>().tick.gameObject.activeSelf); // reached
+		Assert.Equal(gold + 30, Session.Instance.Player.Gold);
+		Assert.Equal(1, Pit.Instance.WinStreak);
+		Until(() => (int)Me().Data["gold"] == kept + 30);
 		FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Single().tapToContinue.onClick.Invoke();
 		milestones.continueButton.onClick.Invoke();
 		Example.Run(2);
@@ -345,11 +368,42 @@ public class ModeScreenTests : IDisposable
 		Assert.Equal(points.ToString(), mine.score.text);
 	}
 
+	// The arena's fight played as a player does: the intro and the coin toss tapped through; whenever one of the player's heroes is to
+	// play, its attack (else its first playable card) dragged onto the first living foe, else onto the hero; the deaths' celebrations
+	// run.
+	static void ArenaFight()
+	{
+		Until(() => Flow == "Room" && Game.Instance != null);
+		bool introPlayed = false;
+		var dying = new System.Collections.Generic.HashSet<Performer>();
+		Until(() =>
+		{
+			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
+			{
+				introPlayed = true; // the intro clip's events: the round starts, the intro goes
+				Game.Instance.IntroUI.StartGame();
+				Game.Instance.IntroUI.Disable();
+			}
+			CoinTossSequence toss = Game.Instance.CoinTossSequence;
+			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<Button>().onClick.Invoke();
+			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
+			CardButton[] hand = hero && hero.Faction == 0 && hero.CardUI ? hero.CardUI.CardSlots.Select(c => c.CardUI).Where(c => c && c.Button.interactable).ToArray() : new CardButton[0];
+			CardButton card = hand.FirstOrDefault(c => c.Card.CardType == Card.ECardType.Attack) ?? hand.FirstOrDefault();
+			if (card && !BattleFromStartTests.Drag(card, Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0))
+				&& !BattleFromStartTests.Drag(card, hero))
+				hero.SendMessage("UseCard", card.Card); // a card with no target (the second hero's bash), as GuildScreenTests.Fight plays it
+			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
+				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
+					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
+			return Flow != "Room";
+		}, 60);
+	}
+
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
 
-	// Boots with the arena event running and a rival of two heroes on the server, opens the arena from its building and closes the
-	// event's details.
-	void OpenArena(Action prepare = null)
+	// Boots with the arena event running and a rival of two heroes on the server (its record as rivalState leaves it), opens the arena
+	// from its building and closes the event's details.
+	void OpenArena(Action prepare = null, Action<PlayerRecord> rivalState = null)
 	{
 		Boot(() => Server.World.PitEvent = "first_arena_event");
 		lock (Server.World)
@@ -359,6 +413,7 @@ public class ModeScreenTests : IDisposable
 			rival.Data["id"] = "rival";
 			rival.Data["name"] = "Rival";
 			((JArray)rival.Data["archetypes"]).Add(rival.Data["archetypes"][0].DeepClone());
+			if (rivalState != null) rivalState(rival);
 			Server.World.Players["rival"] = rival;
 		}
 		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp");
