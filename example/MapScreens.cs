@@ -113,6 +113,7 @@ public static partial class Example
 		gauntlet.floorPrefab.gameObject.AddComponent<Button>();
 		Child(gauntlet.floorPrefab.gameObject, "Look").AddComponent<UIDesaturate>();
 		gauntlet.floorPrefab.elementPrefab = gauntlet.currentFloor.elementPrefab;
+		gauntlet.currentFloor.enabled = true; // the chosen floor's card: its rewards button shows the floor's milestones
 		BountiesUI board = BountiesUI.Instance;
 		Machine(board.gameObject, Graph("BountiesUI", new[] { new FsmState("Inactive"), new FsmState("Active", T("Back", "Inactive")) },
 			T("Activate", "Active"), T("Deactivate", "Inactive")));

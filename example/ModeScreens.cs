@@ -35,6 +35,11 @@ public static partial class Example
 		Globals.Instance.goToRelevantDungeonUIPrefab = places.gameObject;
 		// The Gauntlet floor's milestone: its one dungeon won gives 25 gold.
 		Catacombs.Instance.levels[0].milestones.Add(GoldMilestone(Content<MilestoneReward>("GauntletMilestone"), "gauntlet_milestone_1", 1, "gauntlet_milestone_gold", 25));
+		// A third floor of the first sequence's two dungeons, whose first won reaches its milestone (25 gold): one to collect before the floor's end.
+		Catacombs.CatacombsLevel floor = Catacombs.Instance.levels[0];
+		Catacombs.Instance.levels.Add(new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_3", gemCost = floor.gemCost, dungeons = new List<DungeonBase>(sequence.dungeons),
+			milestones = new List<MilestoneReward> { GoldMilestone(Content<MilestoneReward>("Floor3Milestone"), "gauntlet_floor3_milestone_1", 1, "gauntlet_floor3_gold", 25) },
+			partySize = 1, sceneName = floor.sceneName, failureReward = floor.failureReward });
 		// A challenge the server may run: its own sequence of one dungeon (the first one's room again), with its screen; an asset of the
 		// start's Resources, loaded when the server names it.
 		Dungeon challengeDungeon = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();

@@ -138,27 +138,6 @@ public class MapScreenTests : IDisposable
 		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<CampaignObjectivesPopUp>());
 	}
 
-	// J19: the Gauntlet lists its floor; choosing it sets up the party, and its battle button spends a key on the run (catacombs_enter)
-	// and starts the floor's first dungeon in Gauntlet mode.
-	[Fact]
-	public void AGauntletRunStartsOnItsFloor()
-	{
-		Boot(prefs);
-		lock (Server.World) Record().Catacombs["attemptsLeft"] = 2;
-		Catacombs.Instance.ActivateUI();
-		Until(() => CatacombsUI.Instance.floorContainer.childCount == Catacombs.Instance.levels.Count);
-		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
-		Assert.Equal("SetupParty", State(CatacombsUI.Instance));
-		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
-		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
-		CatacombsUI.Instance.battleButton.onClick.Invoke();
-		JObject attempt = (JObject)Sent("catacombs_enter")["attempt_data"];
-		Assert.Equal(0, (int)attempt["level"]);
-		Assert.Equal("first_dungeon", (string)attempt["dungeon"]);
-		Assert.Equal(DungeonFlow.EGameMode.Catacombs, DungeonFlow.Instance.GameMode);
-		Until(() => Record().Catacombs["attemptsLeft"].Value<int>() == 1 && DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState == "Room");
-	}
-
 	// J11: the dungeon screen's more-loot button mutes the game for its rewarded video; the ad SDK's stand-in shows none and closes it,
 	// so the player's sound comes back and no reward is claimed.
 	[Fact]

@@ -145,19 +145,29 @@ public class ModeScreenTests : IDisposable
 		Assert.Equal("second_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
 	}
 
-	// The Gauntlet's floor, entered from its building and won, comes back to the Victory screen (the server marks the attempt won);
-	// its OK shows the floor's milestone rewards (the dungeon won: 25 gold), whose continue closes them, and the building opens the
-	// floors again.
+	// With two Gauntlet keys on the server, the Gauntlet's building lists its floors; the first floor's party set up, the battle button
+	// spends a key on the run (catacombs_enter), here and on the server, and its dungeon is fought in Gauntlet mode and won. It comes
+	// back to the Victory screen (the server marks the attempt won); its OK shows the floor's milestone rewards (the dungeon won: 25
+	// gold), whose continue closes them, and the building opens the floors again.
 	[Fact]
 	public void AGauntletFloorWonShowsVictoryAndItsMilestones()
 	{
 		Boot();
-		Func<GameObject> gauntlet = () => WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).gameObject;
-		gauntlet().SendMessage("OnMouseUp");
-		Until(() => CatacombsUI.Instance.floorContainer.childCount > 0);
+		lock (Server.World) Record().Catacombs["attemptsLeft"] = 2;
+		Gauntlet().SendMessage("OnMouseUp");
+		Until(() => CatacombsUI.Instance.floorContainer.childCount == Catacombs.Instance.levels.Count);
+		Assert.Equal(2, Catacombs.Instance.AttemptsLeft);
 		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
+		Assert.Equal("SetupParty", CatacombsUI.Instance.SM.CurrentState);
+		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
 		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
 		CatacombsUI.Instance.battleButton.onClick.Invoke();
+		JObject attempt = (JObject)Sent("catacombs_enter")["attempt_data"];
+		Assert.Equal(0, (int)attempt["level"]);
+		Assert.Equal("first_dungeon", (string)attempt["dungeon"]);
+		Assert.Equal(DungeonFlow.EGameMode.Catacombs, DungeonFlow.Instance.GameMode);
+		Assert.Equal(1, Catacombs.Instance.AttemptsLeft);
+		Until(() => (int)Record().Catacombs["attemptsLeft"] == 1);
 		Win();
 		Until(() => CatacombsUI.Instance && CatacombsUI.Instance.SM.CurrentState == "Victory");
 		Assert.Equal("Won", (string)Record().Catacombs["currentAttempt"]["state"]);
@@ -179,9 +189,36 @@ public class ModeScreenTests : IDisposable
 		shown.tapToContinue.onClick.Invoke();
 		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() == null && CatacombsUI.Instance.SM.CurrentState == "Inactive");
 		Until(() => Record().Catacombs["currentAttempt"].Type == JTokenType.Null);
-		gauntlet().SendMessage("OnMouseUp");
+		Gauntlet().SendMessage("OnMouseUp");
 		Until(() => CatacombsUI.Instance.SM.CurrentState == "ChooseLevel" && CatacombsUI.Instance.floorContainer.childCount == Catacombs.Instance.levels.Count);
 		Assert.Contains(0, Catacombs.Instance.CompletedLevels);
+	}
+
+	// A Gauntlet run held on the server, one dungeon of its floor's two won: the building resumes it, and the floor's rewards button
+	// shows its milestone reached with the offer to collect it early; collecting (confirmed) gives its 25 gold, here and on the
+	// server, and ends the run.
+	[Fact]
+	public void AGauntletMilestoneIsCollectedBeforeTheFloorsEnd()
+	{
+		Boot();
+		lock (Server.World) Record().Catacombs["currentAttempt"] = JObject.FromObject(new { level = 2, score = 1, dungeon = "second_dungeon",
+			archetypes = new[] { Session.Instance.Player.Archetypes[0].Id }, archetypeHealthValues = new[] { 10 } });
+		Gauntlet().SendMessage("OnMouseUp");
+		Until(() => CatacombsUI.Instance.SM.CurrentState == "SetupParty" && Catacombs.Instance.CurrentAttempt != null);
+		Example.Run(2); // the floor's card starts
+		int gold = Session.Instance.Player.Gold, kept = (int)Record().Data["gold"];
+		CatacombsUI.Instance.currentFloor.rewards.onClick.Invoke();
+		Until(() => FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>() != null);
+		MilestoneRewardsUI milestones = FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<MilestoneRewardsUI>();
+		Until(() => milestones.bankRewards.gameObject.activeSelf);
+		milestones.bankRewards.onClick.Invoke();
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		Example.Run(2);
+		UnityEngine.Object.FindObjectOfType<MessageBox>().GetComponentsInChildren<Button>().Last().onClick.Invoke(); // yes, after the cancel
+		Assert.Equal("gauntlet_floor3_gold", (string)Sent("give_milestone_rewards")["rewards"].Single());
+		Assert.Equal(gold + 25, Session.Instance.Player.Gold);
+		Sent("catacombs_reset");
+		Until(() => (int)Record().Data["gold"] == kept + 25 && Record().Catacombs["currentAttempt"].Type == JTokenType.Null);
 	}
 
 	// Out of keys, the Gauntlet floor's battle button shows the floor's key price (10 gems); its buy button pays it, here and on the
@@ -192,7 +229,7 @@ public class ModeScreenTests : IDisposable
 		Boot();
 		lock (Server.World) { Record().Catacombs["attemptsLeft"] = 0; Record().Data["gems"] = 50; }
 		Session.Instance.Player.Gems = 50;
-		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).SendMessage("OnMouseUp");
+		Gauntlet().SendMessage("OnMouseUp");
 		Until(() => CatacombsUI.Instance.floorContainer.childCount > 0);
 		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
 		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
@@ -344,6 +381,8 @@ public class ModeScreenTests : IDisposable
 		ArenaLeaderboardEntryUI mine = results.leaderboardContainer.GetComponentsInChildren<ArenaLeaderboardEntryUI>().Single(r => r.playerName.text == Session.Instance.Player.PlayerName);
 		Assert.Equal(points.ToString(), mine.score.text);
 	}
+
+	static GameObject Gauntlet() { return WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).gameObject; }
 
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
 

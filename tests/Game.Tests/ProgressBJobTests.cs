@@ -40,55 +40,13 @@ public class ProgressBJobTests : IDisposable
 		Assert.Equal("Inactive", State(BountiesUI.Instance));
 	}
 
-	// J18: the Gauntlet pulls v1/player/catacombs, takes the attempts left and opens on its first floor.
-	[Fact]
-	public void TheGauntletOpensWithTheServersKeys()
-	{
-		lock (Server.World) Record().Catacombs["attemptsLeft"] = 2;
-		Catacombs.Instance.ActivateUI();
-		Until(() => State(CatacombsUI.Instance) != "Inactive");
-		Assert.Equal(2, Catacombs.Instance.AttemptsLeft);
-	}
-
 	// J20: the challenge pull names no running challenge, so the map says "coming soon".
 	[Fact]
 	public void WithNoChallengeRunningTheMapSaysComingSoon()
 	{
-		Challenges.Instance.ActivateUI();
+		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.Gauntlet).SendMessage("OnMouseUp"); // the challenge's building
 		Until(() => MessageBoxManager.Instance.IsShowingMessage());
 		Assert.Null(Challenges.Instance.ActiveChallenge);
-	}
-
-	// J21/J23: the arena pulls its state (score); a won match reports the team, opponent and difficulty, and takes the server's points and streak.
-	[Fact]
-	public void AnArenaWinIsReportedAndTheStreakTaken()
-	{
-		lock (Server.World) Record().Pit["score"] = 40;
-		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp"); // the arena's building
-		Until(() => Pit.Instance.Score == 40);
-		Pit.Instance.Opponent = new Matchmaking.Opponent { playerId = "rival", difficulty = Pit.MatchDifficulty.Hard };
-		bool done = false;
-		Pit.Instance.OnWin(() => done = true);
-		Until(() => done);
-		JObject args = Sent("pit_win");
-		Assert.Equal("rival", (string)args["opponent"]);
-		Assert.Equal((int)Pit.MatchDifficulty.Hard, (int)args["difficulty"]);
-		Assert.Equal(1, Pit.Instance.WinStreak);
-	}
-
-	// J13: a finished chapter gives its rewards locally and records them with give_rewards.
-	[Fact]
-	public void AFinishedChapterGivesItsRewards()
-	{
-		var chapter = new GameObject("Chapter").AddComponent<Chapter>();
-		Reward gems = chapter.gameObject.AddComponent<Reward>();
-		gems.rewardType = Reward.RewardType.Gems;
-		gems.baseAmountOffset = 7;
-		Example.SetConfigId(gems, "chapter_gems");
-		int before = Session.Instance.Player.Gems;
-		chapter.OnComplete();
-		Assert.Equal(before + 7, Session.Instance.Player.Gems);
-		Assert.Equal(new[] { "chapter_gems" }, Sent("give_rewards")["rewards"].Select(x => (string)x));
 	}
 
 	// J5/J8: in an open sequence NORMAL dungeons open one by one as the fights before them are won; ELITE opens once the last is done.

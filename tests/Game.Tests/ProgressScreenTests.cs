@@ -94,46 +94,6 @@ public class ProgressScreenTests : IDisposable
 		return r;
 	}
 
-	// progressA J10: one dungeon into a two-dungeon gauntlet run, its rewards screen counts to the first milestone and offers
-	// to collect; collecting (confirmed) resets the run on the server, gives the milestone's gold, tells the server and shows it.
-	[Fact]
-	public void GauntletMilestoneRewardsAreCollectedEarly()
-	{
-		MilestoneReward milestone = null;
-		Reward gold25 = null;
-		DungeonBase dungeon = null;
-		Boot(() =>
-		{
-			milestone = Example.Content<MilestoneReward>("Floor1Milestone1");
-			milestone.score = 1;
-			gold25 = Gold(milestone.gameObject, 25);
-			dungeon = Onboarding.OnboardingManager.Instance.dungeonToAllowRating;
-			Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "Floor1",
-				milestones = new List<MilestoneReward> { milestone }, dungeons = new List<DungeonBase> { dungeon, dungeon },
-				failureReward = Example.Content<CatacombsFailureReward>("Floor1Failure") } };
-		});
-		lock (GameServer.Server.World) Record().Catacombs["currentAttempt"] = JObject.FromObject(new { level = 0, score = 1, dungeon = dungeon.Id,
-			archetypes = new[] { Session.Instance.Player.Archetypes[0].Id }, archetypeHealthValues = new[] { 10 } });
-		Catacombs.Instance.Pull(null);
-		Until(() => Catacombs.Instance.CurrentAttempt != null);
-		Example.Run(3);
-		int gold = Session.Instance.Player.Gold;
-		CatacombsUI.Instance.ShowRewards();
-		var controller = Catacombs.Instance.GetComponent<MilestoneRewardsController>();
-		Until(() => State(controller) == "Finished");
-		var ui = controller.UI.GetComponent<MilestoneRewardsUI>();
-		Assert.True(ui.bankRewards.gameObject.activeSelf);
-		ui.bankRewards.onClick.Invoke();
-		Until(() => MessageBoxManager.Instance.IsShowingMessage());
-		Example.Run(2);
-		UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>() != null
-			&& b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == "FE_YES").onClick.Invoke();
-		Assert.Equal(new[] { gold25.Id }, Sent("give_milestone_rewards")["rewards"].Select(x => (string)x));
-		Assert.Equal(gold + 25, Session.Instance.Player.Gold);
-		Assert.NotNull(controller.RewardsReceivedUI);
-		Sent("catacombs_reset");
-	}
-
 	// progressA J5: the start's achievement (name yourself) is finished by play, a name typed through the profile's change-name
 	// button; the quest screen shows the achievements tab (its tutorial step done at the first front end), where the achievement's
 	// row collects it in place: its gold is given, the server completes it, and the list no longer holds it.
