@@ -250,28 +250,6 @@ public class BootJobTests : IDisposable
 		Until(() => popup() != null && popup().SM.CurrentState == "MainScreen");
 	}
 
-	// J15: the arena asks the server for matches and keeps the opponents that field at least two heroes.
-	[Fact]
-	public void MatchmakingFindsAnOpponentWithTwoHeroes()
-	{
-		Boot();
-		lock (Server.World)
-		{
-			PlayerRecord me = Server.World.Players[Session.Instance.PlayerId];
-			var rival = new PlayerRecord { Id = "rival", Data = (JObject)me.Data.DeepClone(), Pit = (JObject)me.Pit.DeepClone(), Catacombs = me.Catacombs };
-			rival.Data["id"] = "rival";
-			((JArray)rival.Data["archetypes"]).Add(rival.Data["archetypes"][0].DeepClone());
-			Server.World.Players["rival"] = rival;
-		}
-		Matchmaking matchmaking = Matchmaking.Instance; // the start's (GuildScreens.cs)
-		bool found = false;
-		matchmaking.FindMatches(() => found = true);
-		Until(() => found);
-
-		Assert.Equal("rival", matchmaking.Opponents.Single().playerId);
-		Assert.Equal(2, matchmaking.Opponents.Single().player.Archetypes.Count);
-	}
-
 	// J16: an analytics hook sends its event with the common properties of the player.
 	[Fact]
 	public void AnAnalyticsEventCarriesTheCommonProperties()

@@ -19,14 +19,15 @@ public class GuildStartTests
 	static World World { get { return Server.World; } }
 	static string Me { get { return Session.Instance.PlayerId; } }
 
-	// G6: on the join screen the create tab opens a blank guild; create is refused without a name (a blank one typed too); with
+	// G6, G8: on the join screen the create tab opens a blank guild; create is refused without a name (a blank one typed too); with
 	// one the guild is made on the server, its price spent there and here, and the new guild, its leader its one member, asks for
-	// players to invite.
+	// players to invite: it lists the guildless player the server finds, whose invite button invites them to it.
 	[Fact]
 	public void CreateAGuild()
 	{
 		Boot(() =>
 		{
+			OtherPlayer("p2", null);
 			int cost = Guilds.createGuildCost;
 			lock (World) World.Players[Me].Data["gold"] = cost + 100;
 			Session.Instance.Player.Gold = cost + 100;
@@ -53,10 +54,17 @@ public class GuildStartTests
 				Assert.Equal("Wolves", (string)World.Guilds[World.Players[Me].GuildId]["name"]);
 				Assert.Equal("Leader", (string)World.Players[Me].Data["guildPosition"]);
 			}
+			Until(() => Info.searchResultsList.childCount == 1);
+			GuildInviteButton invite = Info.searchResultsList.GetChild(0).GetComponent<GuildInviteButton>();
+			Assert.Equal("Bree", invite.playerName.text);
+			Click(invite.inviteButton.gameObject);
+			JObject args = Sent("guild_invite");
+			Assert.Equal("p2", (string)args["invitedPlayer"]);
+			lock (World) Assert.Equal(World.Players[Me].GuildId, (string)args["guildId"]);
 		});
 	}
 
-	// G7: the leader's manage button, the motto pencil (typed), the access and minimum fame arrows, then save: the server's guild
+	// G7: the leader's manage button, the motto pencil (typed), the access (round its three to the second) and minimum fame arrows, then save: the server's guild
 	// has them, and the next opening shows them.
 	[Fact]
 	public void EditTheGuild()
@@ -69,7 +77,7 @@ public class GuildStartTests
 			Until(() => Info.SM.CurrentState == "Manage");
 			Click(Info.gameObject, "EditMotto");
 			Type("Howl");
-			Click(Info.gameObject, "NextAccessType");
+			foreach (int i in Enumerable.Range(0, 4)) Click(Info.gameObject, "NextAccessType"); // through Closed, round to Open and on
 			Click(Info.gameObject, "NextMinFame");
 			Click(Info.gameObject, "NextMinFame");
 			Assert.Equal("3+", Info.minFameLevel.text);

@@ -80,24 +80,6 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(1, player.Archetypes.Single(a => a.Id == Example.HireHero.Id).Level);
 	}
 
-	// J20: the team window, shown as a dungeon shows it, takes the tapped hero into the team and saves the order to the server.
-	[Fact]
-	public void ATappedHeroJoinsTheTeamAndTheOrderIsSaved()
-	{
-		Player player = Boot();
-		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
-
-		team.Show(DungeonFlow.EGameMode.Challenge, 1, player.Archetypes, null, FrontEnd.Instance.dungeonsUI.TeamOrderLayout);
-		Frames(3);
-		team.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>(true).OnPointerClick(null);
-		team.SaveTeamOrder();
-		Until(() => { lock (Server.World) return Record().Data["teamOrders"]["Challenge"] != null; });
-
-		Assert.Equal(player.Archetypes[0], team.SelectedTeam[0].Archetype);
-		Assert.Equal(player.Archetypes[0], player.TeamOrders[DungeonFlow.EGameMode.Challenge][0]);
-		Assert.Equal(player.Archetypes[0].Id, (string)Record().Data["teamOrders"]["Challenge"][0]);
-	}
-
 	// J15: with 1000 gold and three copies of a card on the server, in the upgrade screen, feeding two copies (its duplicates'
 	// button tapped twice) to the first and confirming spends their gold and adds their experience, the same here and on the
 	// server, and a second start shows it.

@@ -343,8 +343,8 @@ public class ModeScreenTests : IDisposable
 
 	// With the second hero taken on and a rival whose heroes have 20 health found, the rival's battle button and the team window's
 	// taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter),
-	// every card dragged onto its target; the result goes to the server (pit_win or pit_lose), which keeps the start's points for it (a win over an easy rival: 10, a loss: 0),
-	// and the results screen shows them with the player's row.
+	// every card dragged onto its target; the result goes to the server (pit_win or pit_lose), which keeps the start's points for it (a win over an easy rival: 10, a loss: 0)
+	// and the streak, and the results screen shows them with the player's row.
 	[Fact]
 	public void AnArenaMatchIsFoughtAndReported()
 	{
@@ -378,6 +378,7 @@ public class ModeScreenTests : IDisposable
 		DungeonCompletionUI results = PitUI.Instance.GetComponentInChildren<DungeonCompletionUI>();
 		Assert.Equal("+" + points, results.basePointsEarned.text);
 		Assert.Equal(points, Pit.Instance.Score);
+		Assert.Equal(won ? 1 : 0, Pit.Instance.WinStreak); // the server's streak
 		ArenaLeaderboardEntryUI mine = results.leaderboardContainer.GetComponentsInChildren<ArenaLeaderboardEntryUI>().Single(r => r.playerName.text == Session.Instance.Player.PlayerName);
 		Assert.Equal(points.ToString(), mine.score.text);
 	}

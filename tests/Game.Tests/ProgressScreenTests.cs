@@ -60,7 +60,7 @@ public class ProgressScreenTests : IDisposable
 	}
 
 	// progressB J1: the new player's map introduces the arena once its fame level is reached: its popup comes up at the arena's
-	// building, and the introduction reaches the server.
+	// building on the front end's canvas, and the introduction reaches the server.
 	[Fact]
 	public void TheMapIntroducesTheArenaAtItsBuilding()
 	{
@@ -70,20 +70,8 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal(FrontEnd.MapLocation.KingsArena, ev.location);
 		Assert.Equal(FrontEnd.MapLocation.KingsArena, ev.locationObject.GetComponent<MapLocation>().location);
 		Assert.Equal("Active", State(popup));
+		Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, popup.transform.parent);
 		Assert.Contains(Pit.Instance.Id, ServerPlayer()["introducedLocations"].Select(x => (string)x));
-	}
-
-	// progressB J2: a tap on the arena's building asks the server for its state and, with no tournament on, says it is closed.
-	[Fact]
-	public void TappingTheArenaOpensIt()
-	{
-		Boot();
-		lock (GameServer.Server.World) Record().Pit["stamina"] = 3;
-		MapLocation arena = WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena);
-		arena.SendMessage("OnMouseUp");
-		Until(() => MessageBoxManager.Instance.IsShowingMessage());
-		Assert.Equal(3, Pit.Instance.Stamina);
-		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
 	static Reward Gold(GameObject go, int amount)

@@ -154,8 +154,8 @@ public class QuestFromStartTests : IDisposable
 		Assert.False(conversation.gameObject.activeInHierarchy);
 	}
 
-	// A quest objective's Go: the quest screen (the missions side button) lists the next quest, its details show the
-	// objective's row, and Go opens the hero's upgrade screen in the tavern.
+	// A quest objective's Go: the quest screen (the missions side button) lists the next quest, its details (the quest marked as
+	// seen on the server) show the objective's row, and Go opens the hero's upgrade screen in the tavern.
 	[Fact]
 	public void AnObjectivesGoOpensItsPlace()
 	{
@@ -167,6 +167,7 @@ public class QuestFromStartTests : IDisposable
 		row.GetComponent<Button>().onClick.Invoke();
 		Until(() => Quests.SM.CurrentState == "QuestDetails" && Quests.objectiveList.GetComponentInChildren<ObjectiveButton>() != null);
 		Assert.Equal(2, Quests.rewardCollection.GetComponentsInChildren<RewardUI>().Length); // its fame and gold
+		Until(() => { lock (Server.World) return (bool)ServerPlayer()["quests"]["name_yourself"]["Seen"]; }); // seen, on the server
 		var objective = Quests.objectiveList.GetComponentInChildren<ObjectiveButton>();
 		Assert.True(objective.goButton.activeSelf);
 		objective.GetComponent<Button>().onClick.Invoke();
