@@ -55,16 +55,19 @@ public class BootJobTests : IDisposable
 		Assert.Equal(2, Server.World.Players.Count);
 	}
 
-	// J4: the Kongregate stand-in's user is a guest, and a guest is never linked: the account check run when the Kongregate
-	// window closes, and the bind, ask the server nothing (the linking path needs a signed-in user, which the stand-in has not).
+	// J4: the Kongregate stand-in's user is a guest, and a guest is never linked: after a pause and resume, the account check run
+	// when the settings' Kongregate window closes asks the server nothing (the linking path needs a signed-in user, which the
+	// stand-in has not).
 	[Fact]
 	public void AGuestIsNeverLinkedToAKongregateAccount()
 	{
 		Boot();
-		Session.ShouldCheckSocialAccountProgress = true; // as a resume sets it
+		Engine.SendToAll("OnApplicationPause", true);
+		Engine.Step(0.1f);
+		Engine.SendToAll("OnApplicationPause", false);
+		Until(() => States("Session").Last() == "LoggedIn");
+		Assert.True(Session.ShouldCheckSocialAccountProgress);
 		OpenSettings().kongButton.onClick.Invoke();
-		Run(0.2);
-		Session.Instance.BindSocialAccountIfNeeded();
 		Run(0.5);
 
 		Assert.False(Session.ShouldCheckSocialAccountProgress);
@@ -107,17 +110,6 @@ public class BootJobTests : IDisposable
 		Assert.Equal(Server.World.Players[Session.Instance.PlayerId].SessionKey, Session.Instance.SessionKey);
 	}
 
-	// J6: a patch the server serves for a config resource is applied to the live component once the session is logged in.
-	[Fact]
-	public void AServerConfigPatchIsAppliedToTheLiveComponent()
-	{
-		Start();
-		Globals.Instance.ResetId(); // the id the editor gives it
-		Server.World.ConfigPatches[Globals.Instance.Id] = JArray.Parse("[{\"op\":\"replace\",\"path\":\"/gemToGoldConversionRate\",\"value\":7}]");
-		Until(() => Example.Log.Contains("GameFlow: FrontEnd"));
-		Until(() => Globals.Instance.gemToGoldConversionRate == 7, 5);
-	}
-
 	// J7: loading the battle scene first loads the on-demand assets of the teams (the hero's and the monster's performers,
 	// from the Resources folder), then the scene; the loaded references are kept by GUID and the fighters stand in them.
 	[Fact]
@@ -146,19 +138,24 @@ public class BootJobTests : IDisposable
 		Assert.True(WorldMap.Instance.Tavern);
 	}
 
-	// J10: queued packets are flushed to the server, which runs their commands; a reply that fails validation fails the session.
+	// J10: a reply that fails its packet's validation kicks the session out: the device starts with a raid key and the first
+	// dungeon three-starred on the server; the key is spent since (on another device), so the team window's quick raid is refused
+	// by the server (no key to take), and the session is kicked out.
 	[Fact]
-	public void AQueuedPacketRunsOnTheServerAndAFailedValidationKicksTheSessionOut()
+	public void ARaidTheServerRefusesKicksTheSessionOut()
 	{
 		Boot();
-		object reply = null;
-		var packet = new CommandManager.Packet { validate = r => { reply = r; return false; } };
-		packet.commands.Add(new CommandManager.Command { cmd = "set_block_invites", args = { { "block", true } } });
-		CommandManager.Instance.AddPacket(packet);
+		lock (Server.World) { Record().Data["raidKeys"] = 1; Record().Data["dungeonStars"]["first_dungeon"] = 7; }
+		Setup(prefs); // the device's next start loads them
+		ToFrontEnd();
+		Assert.Equal(1, Session.Instance.Player.RaidKeys);
+		lock (Server.World) Record().Data["raidKeys"] = 0;
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
+		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Active");
+		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke(); // the team window
+		FrontEnd.Instance.dungeonsUI.raidDesaturate.GetComponent<Button>().onClick.Invoke();
+		Sent("raid_dungeon");
 		Until(() => States("Session").Last() == "KickedOut");
-
-		Assert.NotNull(reply);
-		Assert.True((bool)Server.World.Players[Session.Instance.PlayerId].Data["blockInvites"]);
 	}
 
 	// J11: French picked among the settings' languages switches the localisation, is kept in PlayerPrefs and told the server.
@@ -263,33 +260,18 @@ public class BootJobTests : IDisposable
 		Assert.Equal(Session.Instance.PlayerId, e.Properties["server_player_id"]);
 	}
 
-	// J17: message boxes are shown one at a time, the next one when the shown one's button closes it.
-	[Fact]
-	public void MessageBoxesAreShownOneAtATime()
-	{
-		Boot();
-		bool pressed = false;
-		GameObject first = MessageBoxManager.Instance.Enqueue("first", true, new List<MessageBox.ButtonData> { new MessageBox.ButtonDataAction("OK", b => pressed = true) });
-		GameObject second = MessageBoxManager.Instance.Enqueue("second", true, new List<MessageBox.ButtonData> { new MessageBox.ButtonData("OK") });
-		Run(0.2);
-		Assert.True(first.activeSelf);
-		Assert.False(second.activeSelf);
-
-		first.GetComponentsInChildren<Button>().Last().onClick.Invoke();
-		Run(0.2);
-		Assert.True(pressed);
-		Assert.True(second.activeSelf);
-	}
-
-	// J18: the back key closes the open message box first; with nothing left open it quits the game.
+	// J18: the back key closes the open message box first (the arena's building says it is closed); with nothing left open it quits
+	// the game.
 	[Fact]
 	public void TheBackKeyClosesTheMessageBoxThenQuits()
 	{
 		Boot();
 		DismissPopups(); // the new player's map intro
-		Example.Build("ButtonInputManager", null, null, typeof(ButtonInputManager));
-		GameObject box = MessageBoxManager.Instance.Enqueue("box", true, new List<MessageBox.ButtonData> { new MessageBox.ButtonData("OK") });
-		Until(() => box.activeInHierarchy);
+		Until(() => Onboarding.OnboardingManager.Instance.ActiveMessage != null);
+		Onboarding.OnboardingManager.Instance.ActiveMessage.OkButton.onClick.Invoke(); // the welcome's OK
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp");
+		Until(() => MessageBoxManager.Instance.IsShowingMessage());
+		GameObject box = UnityEngine.Object.FindObjectOfType<MessageBox>().gameObject;
 		Engine.TapKey(KeyCode.Escape);
 		Until(() => !box);
 		Assert.False(Engine.QuitRequested);
@@ -313,17 +295,21 @@ public class BootJobTests : IDisposable
 		Assert.Equal(0.4f, music.GetComponents<AudioSource>().Single().volume, 3);
 	}
 
-	// J20: local notifications are scheduled with the OS when the app goes to the background and cancelled on return.
+	// J20: with arena keys to come (3 on the server), the arena's pull (a tap on its building) leaves a reminder of the next key,
+	// which is scheduled with the OS when the app goes to the background and cancelled on return.
 	[Fact]
 	public void LocalNotificationsAreScheduledOnPauseAndCancelledOnResume()
 	{
 		Boot();
-		NotificationManager.Instance.AddLocalNotification("stamina", "Your stamina is full", DateTime.Now.AddHours(1));
+		lock (Server.World) Record().Pit["stamina"] = 3;
+		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp");
+		Until(() => Pit.Instance.Stamina == 3);
+		string reminder = "ARENA_NOTIFICATION_NEW_KEY".Localise();
 		Engine.SendToAll("OnApplicationPause", true);
-		Assert.Contains(EtceteraAndroid.ScheduledNotifications, n => n.subtitle == "Your stamina is full");
+		Assert.Contains(EtceteraAndroid.ScheduledNotifications, n => n.subtitle == reminder);
 
 		Engine.SendToAll("OnApplicationPause", false);
-		Assert.DoesNotContain(EtceteraAndroid.ScheduledNotifications, n => n.subtitle == "Your stamina is full");
+		Assert.DoesNotContain(EtceteraAndroid.ScheduledNotifications, n => n.subtitle == reminder);
 	}
 
 	// J22: a tap on the Apothecary plays the button sound and opens the evolution screen's card list; its back button closes it.

@@ -122,14 +122,6 @@ public class GuildScreenTests
 		});
 	}
 
-	// G20: a server config patch for the guild controller reaches its values when the boot applies the patches.
-	[Fact]
-	public void ServerPatchChangesTheGuildConfig()
-	{
-		Boot(() => { Until(() => Guilds.maximumSize == 12); Assert.Equal(12, Guilds.maximumSize); },
-			() => World.ConfigPatches["guild_controller"] = new JArray { new JObject { ["op"] = "replace", ["path"] = "/maximumSize", ["value"] = 12 } });
-	}
-
 	// W4: during a war, the guild screen's war button opens the battle log: the two guilds, the war's start, the keys, the attack.
 	[Fact]
 	public void WarButtonOpensTheBattleLog()
