@@ -126,13 +126,15 @@ public class BootJobTests : IDisposable
 		Assert.All(Game.Instance.Combatants, c => Assert.NotNull(c.Performer));
 	}
 
-	// J8: the front end pulls the modes' state when it is ready, and a tap on a map location opens it.
+	// J8: the front end pulls the modes' state when it is ready (the shop's pull sets its clock to the server's), and a tap on a map
+	// location opens it.
 	[Fact]
 	public void TheFrontEndPullsTheModesAndATapOpensTheTavern()
 	{
 		Boot();
 		foreach (string pull in new[] { "v1/player/stamina", "v1/player/missions", "v1/player/shop", "v1/player/pit", "v1/player/catacombs", "v1/inbox/get", "v1/player/bounties" })
 			Assert.NotNull(Requested(pull));
+		Assert.InRange(Shop.Instance.ServerTimeSeconds, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds()); // the shop's clock, the server's
 
 		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Tavern).SendMessage("OnMouseUp");
 		Assert.True(WorldMap.Instance.Tavern);
@@ -150,10 +152,7 @@ public class BootJobTests : IDisposable
 		ToFrontEnd();
 		Assert.Equal(1, Session.Instance.Player.RaidKeys);
 		lock (Server.World) Record().Data["raidKeys"] = 0;
-		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
-		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Active");
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke(); // the team window
-		FrontEnd.Instance.dungeonsUI.raidDesaturate.GetComponent<Button>().onClick.Invoke();
+		OpenDungeon().raidDesaturate.GetComponent<Button>().onClick.Invoke(); // from the first dungeon's team window
 		Sent("raid_dungeon");
 		Until(() => States("Session").Last() == "KickedOut");
 	}

@@ -11,13 +11,15 @@ public class MetaScreenTests : IDisposable
 {
 	readonly string prefs = NewPrefs("MetaScreenTests");
 
-	// J19: in the deck screen (its button, then edit deck), a spare card dragged through the EventSystem and dropped on a deck card
-	// takes its place, and the deck card dragged back onto the spare one takes it back; each deck is sent to the server.
+	// J19: in the deck screen (its button, then edit deck; a spare card on the server), the spare card dragged through the
+	// EventSystem and dropped on a deck card takes its place, and the deck card dragged back onto the spare one takes it back; each
+	// deck is sent to the server.
 	[Fact]
 	public void ADeckCardIsSwappedWithASpareOneBothWays()
 	{
-		Player player = Boot();
-		Card spare = player.AddCardToCollection(Example.MetaCards[0], true).GetComponent<Card>();
+		Boot();
+		Player player = Start(d => ((JArray)d["cards"]).Add(new JObject { ["configId"] = "lunge", ["id"] = "lunge-1", ["level"] = 0, ["experience"] = 0, ["evolutionLevel"] = 0, ["evolutionResults"] = new JObject() }));
+		Card spare = player.Collection.Single(c => c.PersistenceId == "lunge-1");
 		CardManagement screen = CardManagement.Instance;
 		Func<string[]> serverDeck = () => { lock (Server.World) return Record().Data["archetypes"][0]["deck"].Select(x => (string)x).ToArray(); };
 
@@ -292,14 +294,15 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(650, player.Gold);
 	}
 
-	// J20: the team sequence's window offers two places; with the tavern's second hero hired, both heroes fill them, taps take them
-	// out and put them back in the other order, the battle button saves the order, and a second start shows it again.
+	// J20: the team sequence's window offers two places; with the tavern's second hero hired (1000 gold on the server), both heroes
+	// fill them, taps take them out and put them back in the other order, the battle button saves the order, and a second start
+	// shows it again.
 	[Fact]
 	public void ATeamOfTwoIsReorderedSavedAndShownOnASecondStart()
 	{
-		Player player = Boot();
-		player.Gold = 1000;
-		TavernUI.Instance.OpenHireScreen();
+		Boot();
+		Player player = Start(d => d["gold"] = 1000);
+		OpenTavernPlace(FrontEnd.MapLocation.HeroHire);
 		Frames(3);
 		Tap(TavernUI.Instance.content.GetComponentInChildren<TrainArchetypeDialog>().trainButton);
 		Frames(3);

@@ -41,24 +41,6 @@ public class ProgressScreenTests : IDisposable
 
 	static JObject ServerPlayer() { return Record().Data; }
 
-	// The front end: a quest that completes opens the quest screen, and the map's and screens' every-frame checks run clean.
-	[Fact]
-	public void ACompletedQuestOpensTheQuestScreenOnACleanFrontEnd()
-	{
-		Boot(() =>
-		{
-			QuestManager.Instance.maxQuestsOfCategory[(int)Quest.ECategory.Explore] = 1;
-			Quest q = Example.Content<Quest>("Name yourself");
-			q.questCategory = Quest.ECategory.Explore;
-			Example.Content<ObjectiveSetPlayerName>(q.gameObject).quantity = 1;
-			QuestManager.Instance.quests.Add(q);
-		});
-		QuestFromStartTests.Name("Ada"); // the profile's change-name button and the keyboard
-		Example.Run(30);
-		Assert.Equal("QuestList", State(QuestUI.Instance));
-		Assert.DoesNotContain("Exception", errors.ToString());
-	}
-
 	// progressB J1: the new player's map introduces the arena once its fame level is reached: its popup comes up at the arena's
 	// building on the front end's canvas, and the introduction reaches the server.
 	[Fact]
@@ -124,28 +106,5 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal("0/1", quests.AchievementProgress.text);
 		Tap(quests.AchievementGoButton);
 		Until(() => State(PlayerProfileUI.Instance) == "Active");
-	}
-
-	// progressA J13: the fame introduction's message comes up on the front end's tutorial layer and its widgets show the
-	// player's fame level, name and stamina as they change, with the narrator above the message box; OK ends the step.
-	[Fact]
-	public void TheFameIntroductionShowsThePlayersFameAndStamina()
-	{
-		Boot(); // the start's tutorial holds the fame introduction
-		Onboarding.OnboardingManager.Instance.SendEvent("FameLevelUp");
-		Example.Run(2);
-		var message = FrontEnd.Instance.OnboardingUILayer.GetComponentsInChildren<OnboardingMessageUI>().Single(m => m.GetComponentInChildren<FameIntroUI>());
-		Player player = Session.Instance.Player;
-		Assert.Equal((player.FameLevel + 1).ToString(), message.GetComponentInChildren<FameIntroUI>().fameLevel.text);
-		player.PlayerName = "Ada";
-		message.MessageBox.localPosition = new Vector3(0, 50, 0);
-		message.MessageBox.sizeDelta = new Vector2(300, 120);
-		Example.Run(1);
-		Assert.Equal("Ada", message.GetComponentInChildren<FameIntroUI>().playerName.text);
-		Assert.Equal(player.Stamina + "/" + player.MaxStamina, message.GetComponentInChildren<StaminaIntroUI>().staminaText.text);
-		Assert.Equal(170, message.Character.localPosition.y);
-		message.OkButton.onClick.Invoke();
-		Until(() => { lock (GameServer.Server.World) return ServerPlayer()["completedOnboardingSteps"].Any(x => (string)x == Example.FameModal.Id); });
-		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 }

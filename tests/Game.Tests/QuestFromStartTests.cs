@@ -225,7 +225,8 @@ public class QuestFromStartTests : IDisposable
 		Assert.Equal(new[] { "deal_damage" }, ServerList("missions").Select(m => (string)m["configId"]));
 	}
 
-	// Fame: the first quest's 100 fame is level 1, which the fame introduction takes (its OK ends it on the server); the
+	// Fame: the first quest's 100 fame is level 1, which the fame introduction takes (its widgets show the player's fame level,
+	// name and stamina; its OK ends it on the server); the
 	// second quest (unlock the hero's ability) brings level 2, whose level-up popup shows.
 	[Fact]
 	public void FameLevelsUpToItsIntroductionThenItsPopup()
@@ -236,7 +237,12 @@ public class QuestFromStartTests : IDisposable
 		CollectNameQuest();
 		Assert.Equal(1, Player.FameLevel);
 		Until(() => Message("ONBOARDING_FAME_INTRO") != null);
-		Message("ONBOARDING_FAME_INTRO").OkButton.onClick.Invoke();
+		OnboardingMessageUI intro = Message("ONBOARDING_FAME_INTRO");
+		Example.Run(1);
+		Assert.Equal((Player.FameLevel + 1).ToString(), intro.GetComponentInChildren<FameIntroUI>().fameLevel.text); // shown one-based
+		Assert.Equal("Ada", intro.GetComponentInChildren<FameIntroUI>().playerName.text);
+		Assert.Equal(Player.Stamina + "/" + Player.MaxStamina, intro.GetComponentInChildren<StaminaIntroUI>().staminaText.text);
+		intro.OkButton.onClick.Invoke();
 		Until(() => ServerList("completedOnboardingSteps").Any(x => (string)x == Example.FameModal.Id));
 		Quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
 		Quests.backButton.onClick.Invoke();
