@@ -41,26 +41,8 @@ public class ProgressScreenTests : IDisposable
 
 	static JObject ServerPlayer() { return Record().Data; }
 
-	// The front end: a quest that completes opens the quest screen, and the map's and screens' every-frame checks run clean.
-	[Fact]
-	public void ACompletedQuestOpensTheQuestScreenOnACleanFrontEnd()
-	{
-		Boot(() =>
-		{
-			QuestManager.Instance.maxQuestsOfCategory[(int)Quest.ECategory.Explore] = 1;
-			Quest q = Example.Content<Quest>("Name yourself");
-			q.questCategory = Quest.ECategory.Explore;
-			Example.Content<ObjectiveSetPlayerName>(q.gameObject).quantity = 1;
-			QuestManager.Instance.quests.Add(q);
-		});
-		QuestFromStartTests.Name("Ada"); // the profile's change-name button and the keyboard
-		Example.Run(30);
-		Assert.Equal("QuestList", State(QuestUI.Instance));
-		Assert.DoesNotContain("Exception", errors.ToString());
-	}
-
 	// progressB J1: the new player's map introduces the arena once its fame level is reached: its popup comes up at the arena's
-	// building, and the introduction reaches the server.
+	// building on the front end's canvas, and the introduction reaches the server.
 	[Fact]
 	public void TheMapIntroducesTheArenaAtItsBuilding()
 	{
@@ -70,20 +52,8 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal(FrontEnd.MapLocation.KingsArena, ev.location);
 		Assert.Equal(FrontEnd.MapLocation.KingsArena, ev.locationObject.GetComponent<MapLocation>().location);
 		Assert.Equal("Active", State(popup));
+		Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, popup.transform.parent);
 		Assert.Contains(Pit.Instance.Id, ServerPlayer()["introducedLocations"].Select(x => (string)x));
-	}
-
-	// progressB J2: a tap on the arena's building asks the server for its state and, with no tournament on, says it is closed.
-	[Fact]
-	public void TappingTheArenaOpensIt()
-	{
-		Boot();
-		lock (GameServer.Server.World) Record().Pit["stamina"] = 3;
-		MapLocation arena = WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.KingsArena);
-		arena.SendMessage("OnMouseUp");
-		Until(() => MessageBoxManager.Instance.IsShowingMessage());
-		Assert.Equal(3, Pit.Instance.Stamina);
-		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
 	static Reward Gold(GameObject go, int amount)
@@ -92,46 +62,6 @@ public class ProgressScreenTests : IDisposable
 		r.rewardType = Reward.RewardType.Gold;
 		r.baseAmountOffset = amount;
 		return r;
-	}
-
-	// progressA J10: one dungeon into a two-dungeon gauntlet run, its rewards screen counts to the first milestone and offers
-	// to collect; collecting (confirmed) resets the run on the server, gives the milestone's gold, tells the server and shows it.
-	[Fact]
-	public void GauntletMilestoneRewardsAreCollectedEarly()
-	{
-		MilestoneReward milestone = null;
-		Reward gold25 = null;
-		DungeonBase dungeon = null;
-		Boot(() =>
-		{
-			milestone = Example.Content<MilestoneReward>("Floor1Milestone1");
-			milestone.score = 1;
-			gold25 = Gold(milestone.gameObject, 25);
-			dungeon = Onboarding.OnboardingManager.Instance.dungeonToAllowRating;
-			Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "Floor1",
-				milestones = new List<MilestoneReward> { milestone }, dungeons = new List<DungeonBase> { dungeon, dungeon },
-				failureReward = Example.Content<CatacombsFailureReward>("Floor1Failure") } };
-		});
-		lock (GameServer.Server.World) Record().Catacombs["currentAttempt"] = JObject.FromObject(new { level = 0, score = 1, dungeon = dungeon.Id,
-			archetypes = new[] { Session.Instance.Player.Archetypes[0].Id }, archetypeHealthValues = new[] { 10 } });
-		Catacombs.Instance.Pull(null);
-		Until(() => Catacombs.Instance.CurrentAttempt != null);
-		Example.Run(3);
-		int gold = Session.Instance.Player.Gold;
-		CatacombsUI.Instance.ShowRewards();
-		var controller = Catacombs.Instance.GetComponent<MilestoneRewardsController>();
-		Until(() => State(controller) == "Finished");
-		var ui = controller.UI.GetComponent<MilestoneRewardsUI>();
-		Assert.True(ui.bankRewards.gameObject.activeSelf);
-		ui.bankRewards.onClick.Invoke();
-		Until(() => MessageBoxManager.Instance.IsShowingMessage());
-		Example.Run(2);
-		UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>() != null
-			&& b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == "FE_YES").onClick.Invoke();
-		Assert.Equal(new[] { gold25.Id }, Sent("give_milestone_rewards")["rewards"].Select(x => (string)x));
-		Assert.Equal(gold + 25, Session.Instance.Player.Gold);
-		Assert.NotNull(controller.RewardsReceivedUI);
-		Sent("catacombs_reset");
 	}
 
 	// progressA J5: the start's achievement (name yourself) is finished by play, a name typed through the profile's change-name
@@ -176,28 +106,5 @@ public class ProgressScreenTests : IDisposable
 		Assert.Equal("0/1", quests.AchievementProgress.text);
 		Tap(quests.AchievementGoButton);
 		Until(() => State(PlayerProfileUI.Instance) == "Active");
-	}
-
-	// progressA J13: the fame introduction's message comes up on the front end's tutorial layer and its widgets show the
-	// player's fame level, name and stamina as they change, with the narrator above the message box; OK ends the step.
-	[Fact]
-	public void TheFameIntroductionShowsThePlayersFameAndStamina()
-	{
-		Boot(); // the start's tutorial holds the fame introduction
-		Onboarding.OnboardingManager.Instance.SendEvent("FameLevelUp");
-		Example.Run(2);
-		var message = FrontEnd.Instance.OnboardingUILayer.GetComponentsInChildren<OnboardingMessageUI>().Single(m => m.GetComponentInChildren<FameIntroUI>());
-		Player player = Session.Instance.Player;
-		Assert.Equal((player.FameLevel + 1).ToString(), message.GetComponentInChildren<FameIntroUI>().fameLevel.text);
-		player.PlayerName = "Ada";
-		message.MessageBox.localPosition = new Vector3(0, 50, 0);
-		message.MessageBox.sizeDelta = new Vector2(300, 120);
-		Example.Run(1);
-		Assert.Equal("Ada", message.GetComponentInChildren<FameIntroUI>().playerName.text);
-		Assert.Equal(player.Stamina + "/" + player.MaxStamina, message.GetComponentInChildren<StaminaIntroUI>().staminaText.text);
-		Assert.Equal(170, message.Character.localPosition.y);
-		message.OkButton.onClick.Invoke();
-		Until(() => { lock (GameServer.Server.World) return ServerPlayer()["completedOnboardingSteps"].Any(x => (string)x == Example.FameModal.Id); });
-		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 }

@@ -154,8 +154,8 @@ public class QuestFromStartTests : IDisposable
 		Assert.False(conversation.gameObject.activeInHierarchy);
 	}
 
-	// A quest objective's Go: the quest screen (the missions side button) lists the next quest, its details show the
-	// objective's row, and Go opens the hero's upgrade screen in the tavern.
+	// A quest objective's Go: the quest screen (the missions side button) lists the next quest, its details (the quest marked as
+	// seen on the server) show the objective's row, and Go opens the hero's upgrade screen in the tavern.
 	[Fact]
 	public void AnObjectivesGoOpensItsPlace()
 	{
@@ -167,6 +167,7 @@ public class QuestFromStartTests : IDisposable
 		row.GetComponent<Button>().onClick.Invoke();
 		Until(() => Quests.SM.CurrentState == "QuestDetails" && Quests.objectiveList.GetComponentInChildren<ObjectiveButton>() != null);
 		Assert.Equal(2, Quests.rewardCollection.GetComponentsInChildren<RewardUI>().Length); // its fame and gold
+		Until(() => { lock (Server.World) return (bool)ServerPlayer()["quests"]["name_yourself"]["Seen"]; }); // seen, on the server
 		var objective = Quests.objectiveList.GetComponentInChildren<ObjectiveButton>();
 		Assert.True(objective.goButton.activeSelf);
 		objective.GetComponent<Button>().onClick.Invoke();
@@ -224,7 +225,8 @@ public class QuestFromStartTests : IDisposable
 		Assert.Equal(new[] { "deal_damage", "win_dungeon" }, ServerList("missions").Select(m => (string)m["configId"])); // the next one in its place
 	}
 
-	// Fame: the first quest's 100 fame is level 1, which the fame introduction takes (its OK ends it on the server); the
+	// Fame: the first quest's 100 fame is level 1, which the fame introduction takes (its widgets show the player's fame level,
+	// name and stamina; its OK ends it on the server); the
 	// second quest (unlock the hero's ability) brings level 2, whose level-up popup shows.
 	[Fact]
 	public void FameLevelsUpToItsIntroductionThenItsPopup()
@@ -235,7 +237,12 @@ public class QuestFromStartTests : IDisposable
 		CollectNameQuest();
 		Assert.Equal(1, Player.FameLevel);
 		Until(() => Message("ONBOARDING_FAME_INTRO") != null);
-		Message("ONBOARDING_FAME_INTRO").OkButton.onClick.Invoke();
+		OnboardingMessageUI intro = Message("ONBOARDING_FAME_INTRO");
+		Example.Run(1);
+		Assert.Equal((Player.FameLevel + 1).ToString(), intro.GetComponentInChildren<FameIntroUI>().fameLevel.text); // shown one-based
+		Assert.Equal("Ada", intro.GetComponentInChildren<FameIntroUI>().playerName.text);
+		Assert.Equal(Player.Stamina + "/" + Player.MaxStamina, intro.GetComponentInChildren<StaminaIntroUI>().staminaText.text);
+		intro.OkButton.onClick.Invoke();
 		Until(() => ServerList("completedOnboardingSteps").Any(x => (string)x == Example.FameModal.Id));
 		Quests.rewardsReceivedUI.tapToContinue.onClick.Invoke();
 		Quests.backButton.onClick.Invoke();
