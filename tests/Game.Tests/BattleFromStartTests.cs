@@ -359,15 +359,24 @@ public class BattleFromStartTests : IDisposable
 		Assert.Same(cards[0], buttons[1].Card);
 	}
 
-	// Boots (the starting hero's health set first), takes on the two squires and enters the Gauntlet's second floor with all three,
-	// tapped in the order given, as the taps do (the first two fight, the third waits), the auto-battle toggle tapped that many
-	// times: an odd number turns auto battle on (and the choice is kept), an even one leaves it off.
+	// Boots (the starting hero's health set first), the two squires given on the server's record and loaded by a second start,
+	// and enters the Gauntlet's second floor with all three, tapped in the order given, as the taps do (the first two fight, the
+	// third waits), the auto-battle toggle tapped that many times: an odd number turns auto battle on (and the choice is kept), an
+	// even one leaves it off.
 	void ToTheOgresLair(int heroHealth, Func<List<Archetype>, IEnumerable<Archetype>> order, int autoBattleTaps = 1)
 	{
-		Boot(prefs, () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth);
+		Action health = () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth;
+		Boot(prefs, health);
+		lock (Server.World)
+		{
+			GiveHero(Record().Data, "squire_1", "squire_arrow");
+			GiveHero(Record().Data, "squire_2", "squire_bolt");
+			Record().Catacombs["completedLevels"] = new JArray(0);
+		}
+		Setup(prefs); // a second start loads them
+		health();
+		ToFrontEnd();
 		Player player = Session.Instance.Player;
-		foreach (Archetype squire in Example.Squires) player.AddArchetype(squire, true);
-		lock (Server.World) Record().Catacombs["completedLevels"] = new JArray(0);
 		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).SendMessage("OnMouseUp");
 		CatacombsUI gauntlet = CatacombsUI.Instance;
 		Until(() => gauntlet.floorContainer.childCount == Catacombs.Instance.levels.Count);

@@ -194,4 +194,33 @@ public static class StartHelpers
 			return !ProgressEvents.Instance.IsShowing();
 		});
 	}
+
+	/// <summary>A hero the player holds, as the server's record keeps one (Player.AddArchetype's persistence, its deck's cards among
+	/// the cards): given on the record, loaded by the next start.</summary>
+	public static void GiveHero(JObject data, string hero, params string[] deck)
+	{
+		var cards = deck.Select((c, i) => new JObject { ["configId"] = c, ["id"] = hero + "-" + c + "-" + i, ["level"] = 0, ["experience"] = 0, ["evolutionLevel"] = 0, ["evolutionResults"] = new JObject() }).ToList();
+		((JArray)data["archetypes"]).Add(new JObject { ["id"] = hero, ["experience"] = 0, ["level"] = 0, ["deck"] = new JArray(cards.Select(c => c["id"])), ["abilityLevels"] = new JObject() });
+		foreach (JObject c in cards) ((JArray)data["cards"]).Add(c);
+	}
+
+	/// <summary>That dungeon's node tapped on the open dungeon screen: the team window opens, its battle button shown.</summary>
+	public static DungeonsUI TapNode(string dungeon)
+	{
+		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
+		Func<CampaignNodeUI> node = () => screen.dungeonList.GetComponentsInChildren<CampaignNodeUI>().FirstOrDefault(n => n.Dungeon.Id == dungeon);
+		Until(() => node() != null);
+		Tap(node());
+		Until(() => screen.battleButton.gameObject.activeInHierarchy);
+		return screen;
+	}
+
+	/// <summary>The hero's item tapped in the open team window's collection list: a hero in the team is taken out, another put in.</summary>
+	public static void TapHero(Archetype hero)
+	{
+		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
+		Func<HeroCollectionItem> item = () => team.CollectionList.GetComponentsInChildren<HeroCollectionItem>().FirstOrDefault(h => h.Archetype == hero);
+		Until(() => item() != null);
+		Tap(item());
+	}
 }
