@@ -167,7 +167,7 @@ public class ModeScreenTests : IDisposable
 		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
 		Assert.Equal("SetupParty", CatacombsUI.Instance.SM.CurrentState);
 		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
-		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		TapHero(Session.Instance.Player.Archetypes[0]);
 		CatacombsUI.Instance.battleButton.onClick.Invoke();
 		JObject attempt = (JObject)Sent("catacombs_enter")["attempt_data"];
 		Assert.Equal(0, (int)attempt["level"]);
@@ -239,7 +239,7 @@ public class ModeScreenTests : IDisposable
 		Gauntlet().SendMessage("OnMouseUp");
 		Until(() => CatacombsUI.Instance.floorContainer.childCount > 0);
 		CatacombsUI.Instance.floorContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
-		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		TapHero(Session.Instance.Player.Archetypes[0]);
 		CatacombsUI.Instance.battleButton.onClick.Invoke();
 		Until(() => CatacombsUI.Instance.SM.CurrentState == "NotEnoughKeys" && CatacombsUI.Instance.keyPrice.text == "10");
 		CatacombsUI.Instance.buyKeyButton.onClick.Invoke();
@@ -259,9 +259,9 @@ public class ModeScreenTests : IDisposable
 		Assert.Equal("challenge_sequence", FrontEnd.Instance.DungeonSequence.Id);
 		Assert.Equal("challenge_dungeon", FrontEnd.Instance.dungeonsUI.Dungeon.Id);
 		Until(() => ChallengesUI.Instance.ui.activeSelf && ChallengesUI.Instance.ui.transform.childCount == 1);
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
-		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		TapNode("challenge_dungeon");
+		TapHero(Session.Instance.Player.Archetypes[0]);
+		Tap(FrontEnd.Instance.dungeonsUI.battleButton);
 		JObject entered = Sent("enter_dungeon_sequence");
 		Assert.Equal("challenge_sequence", (string)entered["dungeon_sequence"]);
 		Assert.Equal(DungeonFlow.EGameMode.Challenge, DungeonFlow.Instance.GameMode);
@@ -306,14 +306,15 @@ public class ModeScreenTests : IDisposable
 		Until(() => (int)Me().Data["gems"] == 20 && (int)Me().Pit["stamina"] == 5);
 	}
 
-	// With the second hero taken on, an arena win (10 points, over a rival of two second heroes, whose card does no harm) is reported
-	// (the streak taken) and passes the event's milestone (3 points): after the results, the milestones count up to it and give its
+	// With the second hero on the server's record, an arena win (10 points, over a rival of two second heroes, whose card does no
+	// harm) is reported (the streak taken) and passes the event's milestone (3 points): after the results, the milestones count up to it and give its
 	// 30 gold, here and on the server; the popup and the milestones close.
 	[Fact]
 	public void AnArenaWinReachesAMilestoneAndItsGoldIsCollected()
 	{
-		OpenArena(() => Session.Instance.Player.AddArchetype(Example.HireHero, true),
-			rival => rival.Data["archetypes"] = new JArray(Enumerable.Repeat(new JObject { ["id"] = "second_archetype", ["level"] = 0, ["experience"] = 0, ["deck"] = new JArray() }, 2)));
+		OpenArena(null,
+			rival => rival.Data["archetypes"] = new JArray(Enumerable.Repeat(new JObject { ["id"] = "second_archetype", ["level"] = 0, ["experience"] = 0, ["deck"] = new JArray() }, 2)),
+			d => GiveHero(d, "second_archetype", "bash"));
 		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
 		PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).battleButton.onClick.Invoke();
 		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
@@ -364,18 +365,15 @@ public class ModeScreenTests : IDisposable
 		Assert.True(PitUI.Instance.currentRankedReward.isCurrent);
 	}
 
-	// With the second hero taken on and a rival whose heroes have 20 health found, the rival's battle button and the team window's
-	// taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter),
+	// With the second hero on the server's record and a rival whose heroes have 20 health found, the rival's battle button and the
+	// team window's taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter),
 	// every card dragged onto its target; the result goes to the server (pit_win or pit_lose), which keeps the start's points for it (a win over an easy rival: 10, a loss: 0)
 	// and the streak, and the results screen shows them with the player's row.
 	[Fact]
 	public void AnArenaMatchIsFoughtAndReported()
 	{
-		OpenArena(() =>
-		{
-			Session.Instance.Player.AddArchetype(Example.HireHero, true);
-			ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = 20; // the rival's heroes, made later
-		});
+		OpenArena(() => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = 20, // the rival's heroes, made later
+			null, d => GiveHero(d, "second_archetype", "bash"));
 		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
 		PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).battleButton.onClick.Invoke();
 		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
@@ -441,18 +439,24 @@ public class ModeScreenTests : IDisposable
 
 	static PlayerRecord Me() { lock (Server.World) return Server.World.Players[Session.Instance.PlayerId]; }
 
-	// Boots with the arena event running and a rival of two heroes on the server (its record as rivalState leaves it), opens the arena
-	// from its building and closes the event's details.
-	void OpenArena(Action prepare = null, Action<PlayerRecord> rivalState = null)
+	// Boots with the arena event running (the player's record as state leaves it, loaded by a second start) and a rival of two heroes
+	// on the server (its record as rivalState leaves it), opens the arena from its building and closes the event's details.
+	void OpenArena(Action prepare = null, Action<PlayerRecord> rivalState = null, Action<JObject> state = null)
 	{
 		Boot(() => Server.World.PitEvent = "first_arena_event");
+		if (state != null)
+		{
+			lock (Server.World) state(Record().Data);
+			Setup(prefs); // a second start loads it
+			ToFrontEnd();
+		}
 		lock (Server.World)
 		{
 			if (prepare != null) prepare();
 			var rival = new PlayerRecord { Id = "rival", Data = (JObject)Record().Data.DeepClone(), Pit = (JObject)Record().Pit.DeepClone() };
 			rival.Data["id"] = "rival";
 			rival.Data["name"] = "Rival";
-			((JArray)rival.Data["archetypes"]).Add(rival.Data["archetypes"][0].DeepClone());
+			rival.Data["archetypes"] = new JArray(rival.Data["archetypes"][0], rival.Data["archetypes"][0]); // two starting heroes
 			if (rivalState != null) rivalState(rival);
 			Server.World.Players["rival"] = rival;
 		}
