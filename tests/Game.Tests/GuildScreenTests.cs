@@ -257,7 +257,9 @@ public class GuildScreenTests
 			WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Guild).SendMessage("OnMouseUp");
 			Until(() => UI.guildInfo.SM.CurrentState == "GuildHub");
 			UI.backButton.onClick.Invoke();
-			FrontEnd.Instance.guildWarsSideButton.GetComponent<Button>().onClick.Invoke();
+			DismissPopups(); // the map's introductions, which hide the side buttons
+			Until(() => FrontEnd.Instance.guildWarsSideButton.activeInHierarchy);
+			Tap(FrontEnd.Instance.guildWarsSideButton);
 			Until(() => Popup.SM.CurrentState == "MainScreen" && Popup.signUpButton.gameObject.activeSelf);
 			Popup.signUpButton.onClick.Invoke();
 			Assert.Equal("g1", (string)Sent("guild_war_event_sign_up")["guildId"]);

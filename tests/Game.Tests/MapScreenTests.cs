@@ -34,7 +34,7 @@ public class MapScreenTests : IDisposable
 		Cards()[0].GetComponent<Button>().onClick.Invoke();
 		Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
 		Assert.Equal("first_bounty", BountiesUI.Instance.ChosenBounty.GetComponent<BountyButton>().BountyId);
-		FrontEnd.Instance.teamOrderWindow.AddArchetypeToTeam(Session.Instance.Player.Archetypes[0]);
+		TapHero(Session.Instance.Player.Archetypes[0]);
 		BountiesUI.Instance.DispatchButton.onClick.Invoke();
 		JObject data = (JObject)Sent("begin_bounty")["begin_bounty_data"];
 		Assert.Equal("first_bounty", (string)data["bountyId"]);

@@ -324,12 +324,12 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(heroes.Reverse(), Team(OpenTeamWindow()));
 	}
 
-	// The team sequence's pin tapped on the map, and its dungeon's battle button: the team window.
+	// The team sequence's pin tapped on the map, and its dungeon's node: the team window.
 	static TeamOrderWindow OpenTeamWindow()
 	{
 		WorldMap.Instance.dungeonSequenceLocations.Single(l => l.dungeonSequence == Example.TeamSequence).SendMessage("OnMouseUp");
 		Frames(2);
-		FrontEnd.Instance.dungeonsUI.battleButton.onClick.Invoke();
+		StartHelpers.TapNode("team_dungeon");
 		Frames(3);
 		return FrontEnd.Instance.teamOrderWindow;
 	}

@@ -155,10 +155,7 @@ public class VisualScreenTests : IDisposable
 	public void TheBattleButtonPulsesForAFullTeam()
 	{
 		Boot(prefs);
-		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
-		Example.Run(2);
-		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
-		screen.battleButton.onClick.Invoke();
+		DungeonsUI screen = OpenDungeon();
 		Example.Run(6);
 		Assert.True(FrontEnd.Instance.teamOrderWindow.HasCompleteTeam());
 		Assert.NotNull(screen.battleButton.GetComponent<UIPulse>());
