@@ -130,12 +130,7 @@ public static class StartHelpers
 	{
 		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Example.Run(2); // the screen opens and lists its nodes
-		DungeonsUI screen = FrontEnd.Instance.dungeonsUI;
-		Func<CampaignNodeUI> node = () => screen.dungeonList.GetComponentsInChildren<CampaignNodeUI>().FirstOrDefault(n => n.Dungeon.Id == dungeon);
-		Until(() => node() != null);
-		Tap(node());
-		Until(() => screen.battleButton.gameObject.activeInHierarchy);
-		return screen;
+		return TapNode(dungeon);
 	}
 
 	/// <summary>The tavern's building tapped on the map, then that place of the tavern (the hero hire or the bounty board).</summary>
