@@ -133,7 +133,7 @@ public class BootJobTests : IDisposable
 		Boot();
 		foreach (string pull in new[] { "v1/player/stamina", "v1/player/missions", "v1/player/shop", "v1/player/pit", "v1/player/catacombs", "v1/inbox/get", "v1/player/bounties" })
 			Assert.NotNull(Requested(pull));
-		Assert.InRange(Shop.Instance.ServerTimeSeconds, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds()); // the shop's clock, the server's
+		Assert.InRange(Shop.Instance.ServerTimeSeconds, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60); // the shop's clock, the server's, advanced since by the frames' game time
 
 		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.Tavern).SendMessage("OnMouseUp");
 		Assert.True(WorldMap.Instance.Tavern);
