@@ -360,9 +360,7 @@ public static partial class Example
 			game.PlayerCardUI = Prefab(prefabs, "PlayerCardUI", typeof(Animator), typeof(CombatantCardUI));
 			var hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
 			hand.LimitBreakChargingPrefab.AddComponent<ParticleSystemAutoDestroy>();
-			hand.LimitBreakChargedPrefab = Child(prefabs, "LimitBreakCharged"); // the charged glow (looping) until the limit break is fired
-			hand.LimitBreakChargedPrefab.AddComponent<ParticleSystem>();
-			hand.LimitBreakChargedPrefab.AddComponent<ParticleSystemAutoDestroy>();
+			hand.LimitBreakChargedPrefab = Effect("LimitBreakCharged"); // the charged glow until the limit break is fired
 			hand.BoardBG.AddComponent<Image>();
 			hand.LimitBreakButton.gameObject.AddComponent<Image>(); // the limit break's border
 			hand.LimitBreakButton.onClick.AddPersistentListener(hand.DoLimitBreak); // wired in the prefab: a tap fires the charged limit break

@@ -154,9 +154,9 @@ public static partial class Example
 			world.Costs["guild_war_battle_end"] = new Newtonsoft.Json.Linq.JObject { ["win"] = c.pointsForWinning, ["lose"] = c.pointsForLosing };
 			world.Costs["guild_collect_bonus_gift"] = GuildController.Instance.giftPointsRequiredForReward;
 			foreach (Reward gift in GuildController.Instance.GetComponents<Reward>())
-				world.Grants[gift.Id] = new Newtonsoft.Json.Linq.JObject { [gift.rewardType.ToString().ToLowerInvariant()] = gift.baseAmountOffset };
+				Grant(world, gift.Id, gift);
 			foreach (RewardContainer prize in tier.rewards)
-				world.Grants[prize.Id] = new Newtonsoft.Json.Linq.JObject { [prize.basicReward.rewardType.ToString().ToLowerInvariant()] = prize.basicReward.baseAmountOffset };
+				Grant(world, prize.Id, prize.basicReward);
 			world.Rewards["guild_war_event_spin_wheel"] = new Newtonsoft.Json.Linq.JObject { [""] = new Newtonsoft.Json.Linq.JObject { ["prizes"] = new Newtonsoft.Json.Linq.JArray(tier.rewards.Select(r => r.Id)) } };
 		}
 	}

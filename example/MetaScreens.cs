@@ -264,8 +264,7 @@ public static partial class Example
 			list.localPosition = new Vector3(0f, list == deck.deckList ? 300f : -300f, 0f);
 			list.gameObject.AddComponent<HorizontalLayoutGroup>().spacing = 10f;
 		}
-		foreach (ScrollRect view in new[] { deck.deckScreenCollectionScrollRect, deck.collectionScreenCollectionScrollRect })
-			((RectTransform)view.transform).sizeDelta = new Vector2(1200f, 150f); // the screen's width: its cards show
+		((RectTransform)deck.collectionScreenCollectionScrollRect.transform).sizeDelta = new Vector2(1200f, 150f); // the screen's width: its cards show
 		deck.cardProxyPrefab = Proxy(CardButtonPrefab());
 		// The deck screen's collection list is the content of its scroll rect (the view it shows through): a card dragged sideways scrolls it.
 		deck.deckScreenCollectionList.SetParent(deck.deckScreenCollectionScrollRect.transform, false);

@@ -139,7 +139,7 @@ public static partial class Example
 			world.Costs["catacombs_buy_attempt"] = new JObject(Catacombs.Instance.levels.Select((l, i) => new JProperty(i.ToString(), l.gemCost)));
 			world.Rewards["complete_bounty"] = new JObject { [FirstBounty.Id] = new JObject { ["guaranteedRewardContainerId"] = FirstBounty.GuaranteedReward.Id } };
 			foreach (var g in given)
-				world.Grants[g.Key] = new JObject { [g.Value.rewardType.ToString().ToLowerInvariant()] = g.Value.baseAmountOffset };
+				Grant(world, g.Key, g.Value);
 		}
 	}
 

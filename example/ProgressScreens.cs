@@ -88,8 +88,7 @@ public static partial class Example
 		Globals.Instance.ratingPromptPrefab = prompt.gameObject;
 		// Its banner's five stars (four and five rate the game in the store, fewer ask for feedback), the feedback's send and its close.
 		for (int stars = 1; stars <= 5; stars++)
-			if (stars > 3) Child(prompt.RatingBanner, "Star" + stars).AddComponent<Button>().onClick.AddIntPersistentListener(prompt.GoodRating, stars);
-			else Child(prompt.RatingBanner, "Star" + stars).AddComponent<Button>().onClick.AddIntPersistentListener(prompt.BadRating, stars);
+			Child(prompt.RatingBanner, "Star" + stars).AddComponent<Button>().onClick.AddIntPersistentListener(stars > 3 ? (UnityEngine.Events.UnityAction<int>)prompt.GoodRating : prompt.BadRating, stars);
 		prompt.ProvideFeedbackButton.AddComponent<Button>().onClick.AddPersistentListener(prompt.ProvideFeedback);
 		Child(prompt.DialogBox, "Close").AddComponent<Button>().onClick.AddPersistentListener(prompt.Close);
 		// The evolution artisan's first level, open from the start (the Apothecary and the evolution tutorial read it).

@@ -101,12 +101,10 @@ public static partial class Example
 			world.MissionsPerPlayer = missions.maxActiveMissions;
 			// What the content's rewards give, so the server keeps it: by the ids the commands name (the tutorial's rewards and
 			// containers, a quest, a chapter's rewards, a daily quest's container, a mission), and the fame of each fame level.
-			Action<string, IEnumerable<Reward>> grant = (id, rewards) => world.Grants[id] = new JObject(rewards.GroupBy(r => r.rewardType)
-				.Select(g => new JProperty(g.Key.ToString().ToLowerInvariant(), g.Sum(r => r.baseAmountOffset))));
-			foreach (Reward r in Welcome.GetComponents<Reward>().Concat(chapters.SelectMany(c => c.GetComponents<Reward>()))) grant(r.Id, new[] { r });
-			grant(EvoReward.Id, new[] { EvoReward.basicReward });
+			foreach (Reward r in Welcome.GetComponents<Reward>().Concat(chapters.SelectMany(c => c.GetComponents<Reward>()))) Grant(world, r.Id, r);
+			Grant(world, EvoReward.Id, EvoReward.basicReward);
 			foreach (Component c in new Component[] { nameQuest, abilityQuest, achievement }.Concat(given).Concat(dailies.SelectMany(q => daily.GetRewards(q.questSubcategory))))
-				grant(((IConfigResource)c).Id, c is RewardContainer ? new[] { ((RewardContainer)c).basicReward } : c.GetComponents<Reward>());
+				Grant(world, ((IConfigResource)c).Id, c is RewardContainer ? new[] { ((RewardContainer)c).basicReward } : c.GetComponents<Reward>());
 			Player player = Session.Instance.sessionObjectPrefabs[0].GetComponent<Player>();
 			world.FameLevels = new JArray(Enumerable.Range(0, player.fameLevelCap).Select(l => player.fameLevels.ComputeLevelValue(l)));
 		}
@@ -146,6 +144,12 @@ public static partial class Example
 		r.rewardType = type;
 		r.baseAmountOffset = amount;
 		return r;
+	}
+
+	/// <summary>What those rewards give (each kind's amounts summed), kept in the server's Grants under the id a command names.</summary>
+	static void Grant(GameServer.World world, string id, params Reward[] rewards)
+	{
+		world.Grants[id] = new JObject(rewards.GroupBy(r => r.rewardType).Select(g => new JProperty(g.Key.ToString().ToLowerInvariant(), g.Sum(r => r.baseAmountOffset))));
 	}
 
 	// Added to the frontend scene (after ProgressScreens): the parts of the quest screen, the daily quest board, the missions

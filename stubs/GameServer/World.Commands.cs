@@ -505,7 +505,7 @@ namespace GameServer
 					if (spins != null && !(bool)(resp["success"] = (int)spins["numSpinsRemaining"] > 0)) break;
 					if (spins != null) spins["numSpinsRemaining"] = (int)spins["numSpinsRemaining"] - 1;
 					var prizes = Rewards[cmd]?[""]?["prizes"] as JArray ?? new JArray(); // Rewards["guild_war_event_spin_wheel"][""] { prizes: [reward container ids] }: one drawn by chance
-					resp["reward_container_id"] = prizes.Count == 0 ? null : prizes[new Random().Next(prizes.Count)];
+					resp["reward_container_id"] = prizes.Count == 0 ? null : prizes[random.Next(prizes.Count)];
 					resp["added_cards"] = NewCards(d, Contents, (string)resp["reward_container_id"]);
 					Grant(d, resp["reward_container_id"]);
 					break;
