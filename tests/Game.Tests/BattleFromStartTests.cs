@@ -384,9 +384,8 @@ public class BattleFromStartTests : IDisposable
 		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
 		Func<HeroTeamMemberDragDrop[]> items = () => team.CollectionList.GetComponentsInChildren<HeroTeamMemberDragDrop>();
 		Until(() => team.IsOpen() && items().Length == 3);
-		Func<Archetype, HeroTeamMemberDragDrop> item = a => items().Single(d => d.GetComponent<HeroCollectionItem>().Archetype == a);
-		foreach (Archetype hero in player.Archetypes.Where(team.IsInTeam).ToList()) item(hero).OnPointerClick(null); // tapped out
-		foreach (Archetype hero in order(player.Archetypes)) item(hero).OnPointerClick(null); // tapped in, in order
+		foreach (Archetype hero in player.Archetypes.Where(team.IsInTeam).ToList()) TapHero(hero); // tapped out
+		foreach (Archetype hero in order(player.Archetypes)) TapHero(hero); // tapped in, in order
 		Assert.True(team.HasCompleteTeam());
 		Example.Run(1); // a full team may auto battle: the toggle is live
 		for (int i = 0; i < autoBattleTaps; i++) gauntlet.autoBattleToggle.OnPointerClick(null);
