@@ -16,7 +16,10 @@ public static partial class Example
 	// Added to the first scene: the modes' content.
 	static void ModeContent()
 	{
-		Build("InventoryUI", Panel("InventoryUI"), null, typeof(InventoryUI));
+		// The inventory: back (the back key) closes it, as does its close button.
+		Build("InventoryUI", Graph("InventoryUI", new[] { new FsmState("Inactive"), new FsmState("Active", T("Back", "Inactive")) }, T("Activate", "Active"),
+			T("Deactivate", "Inactive")), go => Child(go, "Close").AddComponent<Button>().onClick.AddListener(() => go.GetComponent<StateMachine>().SendEvent("Deactivate")),
+			typeof(InventoryUI));
 		sequence.dungeonSequenceName = "SEQUENCE_FIRST";
 		BountyLoot.Instance.RefreshBountiesCost = 20; // gems, the server's price too (ModeServerTables)
 		// The first dungeon drops iron (the material of the hero's war cry), as its copies do.

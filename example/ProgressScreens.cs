@@ -21,7 +21,7 @@ public static partial class Example
 			new FsmState("Inactive", T("Activate", "QuestList")),
 			new FsmState("QuestList", T("Details", "QuestDetails"), T("ShowRewards", "ShowRewards"), T("ToggleAchievements", "AchievementList"), T("Refresh", "QuestList")),
 			new FsmState("QuestDetails", T("Back", "QuestList"), T("Refresh", "QuestList")), new FsmState("ShowRewards", T("Back", "QuestList"), T("Refresh", "QuestList")),
-			new FsmState("AchievementList", T("Details", "AchievementDetails"), T("ToggleAchievements", "QuestList"), T("Refresh", "AchievementList")), // collected in place
+			new FsmState("AchievementList", T("Details", "AchievementDetails"), T("ToggleAchievements", "QuestList"), T("Refresh", "AchievementList"), T("Back", "Inactive")), // collected in place
 			new FsmState("AchievementDetails", T("Back", "AchievementList"), T("Refresh", "AchievementList")) },
 			GlobalTransitions = new[] { T("Deactivate", "Inactive"), T("Quit", "Inactive") } });
 		quests.questButton = Prefab(ContentRoot, "QuestButton", typeof(Button), typeof(QuestButton));
@@ -70,13 +70,14 @@ public static partial class Example
 				{ language = language, languageString = language, package = OnDemand<OnDemandGameObject>(language) });
 		}
 		// The progress popups, one per event type (ProgressEvents.EventType order), each with its machine first, so it has started
-		// when the popup's Start sends Activate.
+		// when the popup's Start sends Activate, and a close button that deactivates it.
 		foreach (Type t in new[] { typeof(ProgressEventUI), typeof(ProgressEventUI), typeof(ProgressEventLocationUI), typeof(ProgressEventHeroLevelUpUI),
 			typeof(NewClassEventUI), typeof(NewArchetypesEventUI), typeof(ProgressEventHireHero) })
 		{
 			GameObject popup = Content<Transform>(t.Name).gameObject;
 			Machine(popup, Panel(t.Name));
 			Blank(popup.AddComponent(t), 0);
+			Child(popup, "Close").AddComponent<Button>().onClick.AddStringPersistentListener(popup.GetComponent<StateMachine>().SendEvent, "Deactivate");
 			ProgressEvents.Instance.ui.Add(popup);
 			ProgressEvents.Instance.eventSprites.Add(null);
 		}

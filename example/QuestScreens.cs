@@ -164,7 +164,8 @@ public static partial class Example
 		RewardsReceivedUI chapterRewards = Prefab(ContentRoot, "ChapterRewardsUI", typeof(RectTransform), typeof(RewardsReceivedUI)).GetComponent<RewardsReceivedUI>();
 		RewardParts(chapterRewards.ownRewardCollection);
 		quests.chapterRewardsPrefab = chapterRewards.gameObject;
-		quests.AchievementTab.AddComponent<Button>().onClick.AddListener(() => quests.SM.SendEvent("ToggleAchievements"));
+		foreach (GameObject tab in new[] { quests.AchievementTab, quests.QuestsTab }) // the tabs of the quest list and of the achievements
+			tab.AddComponent<Button>().onClick.AddListener(() => quests.SM.SendEvent("ToggleAchievements"));
 		RewardParts(quests.rewardCollection); // a quest's details preview its rewards
 		Onboarding.OnboardingManager.Instance.ConversationUIPrefab = ConversationPrefab();
 

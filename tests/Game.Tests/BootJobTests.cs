@@ -231,7 +231,7 @@ public class BootJobTests : IDisposable
 		Assert.False(frontEnd.guildWarsSideButton.activeInHierarchy);
 		Tap(frontEnd.inventorySideButton.GetComponent<Button>());
 		Assert.Equal("Active", InventoryUI.Instance.GetComponent<StateMachine>().CurrentState);
-		InventoryUI.Instance.GetComponent<StateMachine>().SendEvent("Deactivate");
+		Tap(InventoryUI.Instance.GetComponentsInChildren<Button>().Single(b => b.name == "Close"));
 		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
 		Until(() => !frontEnd.inventorySideButton.activeInHierarchy && !frontEnd.heroesSideButton.activeInHierarchy);
 
@@ -243,6 +243,31 @@ public class BootJobTests : IDisposable
 		Assert.True(popup() == null || popup().SM.CurrentState == "Inactive");
 		Tap(FrontEnd.Instance.guildWarsSideButton.GetComponent<Button>());
 		Until(() => popup() != null && popup().SM.CurrentState == "MainScreen");
+	}
+
+	// The inventory opens from its side button and closes from its close button; opened again, the back key closes it, and the next
+	// back key, with nothing left open, goes on to quit the game.
+	[Fact]
+	public void TheInventoryClosesFromItsButtonAndTheBackKey()
+	{
+		Boot();
+		DismissPopups(); // the map's introductions, while which the side buttons hide
+		Until(() => Onboarding.OnboardingManager.Instance.ActiveMessage != null);
+		Tap(Onboarding.OnboardingManager.Instance.ActiveMessage.OkButton); // the welcome's OK
+		StateMachine inventory = InventoryUI.Instance.GetComponent<StateMachine>();
+		Until(() => FrontEnd.Instance.inventorySideButton.activeInHierarchy);
+		Tap(FrontEnd.Instance.inventorySideButton.GetComponent<Button>());
+		Assert.Equal("Active", inventory.CurrentState);
+		Tap(InventoryUI.Instance.GetComponentsInChildren<Button>().Single(b => b.name == "Close"));
+		Assert.Equal("Inactive", inventory.CurrentState);
+
+		Tap(FrontEnd.Instance.inventorySideButton.GetComponent<Button>());
+		Assert.Equal("Active", inventory.CurrentState);
+		Engine.TapKey(KeyCode.Escape);
+		Until(() => inventory.CurrentState == "Inactive");
+		Assert.False(Engine.QuitRequested);
+		Engine.TapKey(KeyCode.Escape);
+		Until(() => Engine.QuitRequested);
 	}
 
 	// J16: an analytics hook sends its event with the common properties of the player: the first quest's fame (a name set and

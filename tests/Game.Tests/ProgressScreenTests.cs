@@ -56,6 +56,50 @@ public class ProgressScreenTests : IDisposable
 		Assert.Contains(Pit.Instance.Id, ServerPlayer()["introducedLocations"].Select(x => (string)x));
 	}
 
+	// The new player's first start: each popup the front end shows (the map's introductions) closes from its own button, and with the
+	// last one closed the side buttons, which hide while one shows, come back.
+	[Fact]
+	public void EachPopupOfTheFirstStartClosesFromItsButton()
+	{
+		StartHelpers.Boot(prefs);
+		var shown = new List<string>();
+		while (ProgressEvents.Instance.IsShowing())
+		{
+			Until(() => ProgressEvents.Instance.CurrentEventUI != null && State(ProgressEvents.Instance.CurrentEventUI.transform) == "Active");
+			GameObject popup = ProgressEvents.Instance.CurrentEventUI;
+			Assert.False(FrontEnd.Instance.inventorySideButton.activeInHierarchy);
+			var location = popup.GetComponent<ProgressEventUI>().ProgressEvent as ProgressEvents.ProgressEventLocation;
+			shown.Add(location != null ? location.locationObject.name : popup.name);
+			Tap(popup.GetComponentsInChildren<Button>().Single(b => b.name == "Close"));
+			Until(() => popup == null);
+		}
+		Assert.Contains("KingsArena", shown);
+		Assert.Contains("Guild", shown);
+		Until(() => FrontEnd.Instance.inventorySideButton.activeInHierarchy);
+	}
+
+	// From the quest screen's achievements list, its quests tab goes back to the quests; the back button then closes the screen from
+	// the achievements list.
+	[Fact]
+	public void TheAchievementsListGoesBackByItsTabAndClosesByItsBackButton()
+	{
+		StartHelpers.Boot(prefs);
+		DismissPopups(); // the map's introductions, which hide the side buttons
+		QuestUI quests = QuestUI.Instance;
+		Until(() => FrontEnd.Instance.missionsSideButton.activeInHierarchy);
+		Tap(FrontEnd.Instance.missionsSideButton.GetComponent<Button>());
+		Until(() => State(quests) == "QuestList" && quests.AchievementTab.activeInHierarchy);
+		Tap(quests.AchievementTab.GetComponent<Button>());
+		Until(() => State(quests) == "AchievementList" && quests.QuestsTab.activeInHierarchy);
+		Tap(quests.QuestsTab.GetComponent<Button>());
+		Until(() => State(quests) == "QuestList" && quests.questList.activeInHierarchy && !quests.achievementsList.activeInHierarchy);
+
+		Tap(quests.AchievementTab.GetComponent<Button>());
+		Until(() => State(quests) == "AchievementList" && quests.backButton.gameObject.activeInHierarchy);
+		Tap(quests.backButton);
+		Until(() => State(quests) == "Inactive" && !quests.ui.activeInHierarchy);
+	}
+
 	static Reward Gold(GameObject go, int amount)
 	{
 		var r = Example.Content<Reward>(go);

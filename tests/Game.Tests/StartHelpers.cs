@@ -179,13 +179,13 @@ public static class StartHelpers
 		return null;
 	}
 
-	/// <summary>Closes the popups the new player's map shows on the front end (the location intros), as their close does.</summary>
+	/// <summary>Closes the popups the new player's map shows on the front end (the location intros), each by a tap on its close button.</summary>
 	public static void DismissPopups()
 	{
 		Until(() =>
 		{
 			GameObject popup = ProgressEvents.Instance.CurrentEventUI;
-			if (popup) popup.GetComponent<StateMachine>().SendEvent("Deactivate");
+			if (popup) Tap(popup.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == "Close"));
 			return !ProgressEvents.Instance.IsShowing();
 		});
 	}
