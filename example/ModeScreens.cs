@@ -114,13 +114,13 @@ public static partial class Example
 			TileRow(row.cardRewardCollection);
 			controller.rewardsReceivedPrefab = RewardPopup(ContentRoot, controller.rewardCategory + "MilestoneRewards");
 		}
-		ModeServerTables(challengeSequence, arenaEvent);
+		ModeServerTables(challenge, arenaEvent);
 	}
 
 	// The server's tables of the modes' content: each sequence's stamina cost by difficulty, the prices of new bounties, of an arena
 	// key (by the keys bought before: the first ten) and of a Gauntlet key (by floor), and what the monsters' loot, the bounty's rewards and the
-	// milestones give.
-	static void ModeServerTables(DungeonSequence challengeSequence, PitEvent arenaEvent)
+	// milestones give; the bounty it offers, the challenge and the arena event it runs.
+	static void ModeServerTables(Challenge challenge, PitEvent arenaEvent)
 	{
 		GameServer.World world = GameServer.Server.World;
 		if (world == null) return;
@@ -132,12 +132,15 @@ public static partial class Example
 			.Concat(new[] { new KeyValuePair<string, Reward>(FirstBounty.GuaranteedReward.Id, FirstBounty.GuaranteedReward.basicReward) });
 		lock (world)
 		{
-			world.Costs["enter_dungeon_sequence"] = new JObject(DungeonManager.Instance.dungeonSequences.Concat(new[] { challengeSequence })
+			world.Costs["enter_dungeon_sequence"] = new JObject(DungeonManager.Instance.dungeonSequences.Concat(new[] { challenge.dungeonSequence })
 				.SelectMany(s => difficulties.Select(d => new JProperty(s.Id + ":" + (int)d, s.GetStaminaCost(d)))));
 			world.Costs["refresh_bounties"] = BountyLoot.Instance.RefreshBountiesCost;
 			world.Costs["pit_buy_attempt"] = new JObject(Enumerable.Range(0, 10).Select(i => new JProperty(i.ToString(), Pit.Instance.staminaCost.ComputeLevelValue(i))));
 			world.Costs["catacombs_buy_attempt"] = new JObject(Catacombs.Instance.levels.Select((l, i) => new JProperty(i.ToString(), l.gemCost)));
 			world.Rewards["complete_bounty"] = new JObject { [FirstBounty.Id] = new JObject { ["guaranteedRewardContainerId"] = FirstBounty.GuaranteedReward.Id } };
+			world.BountyIds = new JArray(FirstBounty.Id);
+			world.Challenge = challenge.Id;
+			world.PitEvent = arenaEvent.Id;
 			foreach (var g in given)
 				Grant(world, g.Key, g.Value);
 		}

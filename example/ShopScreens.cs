@@ -144,7 +144,7 @@ public static partial class Example
 		return go;
 	}
 
-	// The prices and amounts the server stand-in charges and gives for the start's wares (when it runs in this process).
+	// The prices and amounts the server stand-in charges and gives for the start's wares, and the wares it offers (when it runs in this process).
 	static void ShopPrices()
 	{
 		GoldConversion conversion = GoldConversion.Instance;
@@ -167,6 +167,9 @@ public static partial class Example
 			world.Rewards["claim_daily_reward"] = new JObject(Enumerable.Range(0, world.DailyRewardDays).Select(day => new JProperty(day.ToString(), new JObject { ["reward_container_id"] = LoginGold.Id })));
 			world.Costs["convert_gems_to_gold"] = new JObject { ["single"] = new JObject { ["gems"] = conversion.GemCostSingleUse, ["gold"] = conversion.GoldReturnSingleUse.Key } };
 			world.Costs["buy_shop_pack"] = new JObject { [CardPack.Id] = new JObject { ["gems"] = CardPack.Price, ["fragments"] = CardPack.FragmentsPrice } };
+			// The starter bundle (it asks nothing of a player, so every new one has it) for its day, and the store item.
+			world.SpecialOffers[Bundle.Id] = Bundle.hasDuration ? Bundle.durationInSeconds : 0;
+			world.StoreItems = new JArray(StoreLunge.Id);
 		}
 	}
 

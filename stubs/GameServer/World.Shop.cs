@@ -6,8 +6,9 @@ namespace GameServer
 {
 	public partial class World
 	{
-		/// <summary>The special offers the server runs: [ offerId ]; each is activated for a player at its first shop pull and stays active until bought.</summary>
-		public JArray SpecialOffers = new JArray();
+		/// <summary>The special offers the server runs: { offerId: seconds it runs from its activation, 0 for no end }; each is activated for a player
+		/// at its first shop pull and stays active until bought or its time is up.</summary>
+		public JObject SpecialOffers = new JObject();
 		/// <summary>The boxes the server runs: { boxId: { items: { kind: { boxItemId: count } }, seconds: lifetime } }; a player's box starts full at its first shop pull.</summary>
 		public JObject Boxes = new JObject();
 		/// <summary>The store items the server offers: [ storeItemId ], each shown until bought.</summary>
@@ -18,7 +19,7 @@ namespace GameServer
 		{
 			JObject d = p.Data;
 			var bought = d["purchasedOffers"].Select(x => (string)x).ToList();
-			foreach (string id in SpecialOffers.Select(x => (string)x).Where(i => p.ActivatedOffers[i] == null && !bought.Contains(i)))
+			foreach (string id in SpecialOffers.Properties().Select(o => o.Name).Where(i => p.ActivatedOffers[i] == null && !bought.Contains(i)))
 				p.ActivatedOffers[id] = Now;
 			foreach (var box in Boxes.Properties().Where(b => p.GachaBoxes[b.Name] == null))
 				p.GachaBoxes[box.Name] = new JObject { ["inProgress"] = true, ["items"] = box.Value["items"].DeepClone(), ["expires"] = Now + (long)box.Value["seconds"] };
@@ -31,10 +32,17 @@ namespace GameServer
 				["serverTimeSeconds"] = Now, ["activeGachaBoxes"] = p.GachaBoxes.DeepClone(), ["active_gacha_boxes"] = new JArray(live.Select(b => b.Name)),
 				["expiration"] = new JObject(live.Select(b => new JProperty(b.Name, b.Value["secondsRemaining"]))),
 				["activatedSpecialOffers"] = p.ActivatedOffers.DeepClone(),
-				["activeSpecialOffers"] = new JObject(p.ActivatedOffers.Properties().Where(o => !bought.Contains(o.Name)).Select(o => new JProperty(o.Name, 0))),
+				["activeSpecialOffers"] = new JObject(p.ActivatedOffers.Properties().Where(o => !bought.Contains(o.Name) && Running(o)).Select(o => new JProperty(o.Name, 0))),
 				["store"] = new JArray(store), ["timestamps"] = new JObject(store.Select(i => new JProperty(i, Now))),
 				["premiumTimeEnd"] = d["premiumTimeEnd"], ["premiumTimeRemaining"] = d["premiumTimeRemaining"],
 			});
+		}
+
+		/// <summary>An activated offer runs until its seconds from its activation are up (none given: no end).</summary>
+		bool Running(JProperty activated)
+		{
+			long seconds = (long)(SpecialOffers[activated.Name] ?? 0);
+			return seconds == 0 || (long)activated.Value + seconds > Now;
 		}
 
 		/// <summary>Today's daily login reward is collectable when none was claimed since midnight (UTC).</summary>

@@ -258,7 +258,7 @@ public class BootJobTests : IDisposable
 		Assert.Equal(Session.Instance.PlayerId, e.Properties["server_player_id"]);
 	}
 
-	// J18: the back key closes the open message box first (the arena's building says it is closed); with nothing left open it quits
+	// J18: the back key closes the open message box first (with no arena event on the server, the arena's building says it is closed); with nothing left open it quits
 	// the game.
 	[Fact]
 	public void TheBackKeyClosesTheMessageBoxThenQuits()
@@ -267,6 +267,7 @@ public class BootJobTests : IDisposable
 		DismissPopups(); // the new player's map intro
 		Until(() => Onboarding.OnboardingManager.Instance.ActiveMessage != null);
 		Onboarding.OnboardingManager.Instance.ActiveMessage.OkButton.onClick.Invoke(); // the welcome's OK
+		lock (Server.World) Server.World.PitEvent = null; // no arena event running
 		WorldMap.Instance.mapLocations.Single(l => l.location == FrontEnd.MapLocation.KingsArena).SendMessage("OnMouseUp");
 		Until(() => MessageBoxManager.Instance.IsShowingMessage());
 		GameObject box = UnityEngine.Object.FindObjectOfType<MessageBox>().gameObject;

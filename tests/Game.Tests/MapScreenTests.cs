@@ -23,12 +23,14 @@ public class MapScreenTests : IDisposable
 
 	static BountyButton[] Cards() { return BountiesUI.Instance.BountyList.GetComponentsInChildren<BountyButton>(); }
 
-	// J15: the board shows the offered bounty; a tap on its card opens the team window, and dispatching the hero sends
-	// begin_bounty and shows the bounty running.
+	// J15/J16: the board shows the start's bounty; a tap on its card opens the team window, and dispatching the hero sends
+	// begin_bounty and shows the bounty running. Its hour over (the server's record of its start an hour back), the board opened again
+	// offers the card's collect button; collecting sends complete_bounty, gives the guaranteed gold the server picked and shows it,
+	// then (dismissed) the empty bonus panel.
 	[Fact]
-	public void AHeroIsDispatchedOnABounty()
+	public void AHeroIsDispatchedOnABountyAndItIsCollected()
 	{
-		Boot(prefs, () => Server.World.BountyIds.Add("first_bounty"));
+		Boot(prefs);
 		OpenTavernPlace(FrontEnd.MapLocation.Bounty);
 		Until(() => Cards().Length == 1);
 		Cards()[0].GetComponent<Button>().onClick.Invoke();
@@ -40,19 +42,11 @@ public class MapScreenTests : IDisposable
 		Assert.Equal("first_bounty", (string)data["bountyId"]);
 		Until(() => BountyManager.Instance.ActiveBounties.Count == 1 && Cards().Length == 1);
 		Assert.Contains(Session.Instance.Player.Archetypes[0].Id, BountyManager.Instance.UnavailableArchetypes);
-	}
+		Assert.False(Cards()[0].CollectButton.gameObject.activeSelf);
 
-	// J16: a finished bounty's card offers its collect button; collecting sends complete_bounty, gives the guaranteed gold the
-	// server picked and shows it, then (dismissed) the empty bonus panel.
-	[Fact]
-	public void AFinishedBountyIsCollected()
-	{
-		Boot(prefs);
-		lock (Server.World) Record().Bounties = JObject.FromObject(new
-		{
-			availableBounties = new string[0], bountyArchetypeCooldowns = new object[0], bountyIdsWithBonusVideoWatched = new string[0],
-			activeBounties = new[] { new { bountyId = "first_bounty", startTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 7200, archetypeIds = new[] { Session.Instance.Player.Archetypes[0].Id }, bonusLootPercentage = 0 } },
-		});
+		lock (Server.World) Record().Bounties["activeBounties"][0]["startTime"] = (long)Record().Bounties["activeBounties"][0]["startTime"] - 3600;
+		Tap(BountiesUI.Instance.BackButton);
+		Until(() => !BountiesUI.Instance.IsOpen && !WorldMap.Instance.Tavern && !WorldMap.Instance.TouchCamera.Zooming);
 		int gold = Session.Instance.Player.Gold;
 		OpenTavernPlace(FrontEnd.MapLocation.Bounty);
 		Until(() => Cards().Length == 1 && Cards()[0].CollectButton.gameObject.activeSelf);
@@ -67,16 +61,21 @@ public class MapScreenTests : IDisposable
 		Assert.Equal(new[] { "BountyNoBonus(Clone)" }, FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Select(x => x.name));
 	}
 
-	// J17: with every bounty taken the board shows its cleared card with the start's price of new bounties; its refresh button buys
-	// them for that many gems (refresh_bounties), here and on the server, and the board is rebuilt with them.
+	// J17: with every bounty taken (the player's board on the server cleared) the board shows its cleared card with the start's price
+	// of new bounties; its refresh button buys them for that many gems (refresh_bounties), here and on the server, and the board is
+	// rebuilt with the server's bounty.
 	[Fact]
 	public void ClearedBountiesAreRefreshedForGems()
 	{
 		Boot(prefs);
+		lock (Server.World)
+		{
+			Record().Bounties = JObject.FromObject(new { availableBounties = new string[0], activeBounties = new object[0], bountyArchetypeCooldowns = new object[0], bountyIdsWithBonusVideoWatched = new string[0] });
+			Record().Data["gems"] = 50;
+		}
+		Session.Instance.Player.Gems = 50;
 		OpenTavernPlace(FrontEnd.MapLocation.Bounty);
 		Until(() => BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>() != null);
-		Session.Instance.Player.Gems = 50;
-		lock (Server.World) { Server.World.BountyIds.Add("first_bounty"); Record().Data["gems"] = 50; }
 		ClearedBountiesButton cleared = BountiesUI.Instance.BountyList.GetComponentInChildren<ClearedBountiesButton>();
 		Assert.Equal("20", cleared.RefreshBountiesCost.text);
 		cleared.RefreshBountiesButton.onClick.Invoke();

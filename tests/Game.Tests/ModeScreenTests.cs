@@ -22,9 +22,9 @@ public class ModeScreenTests : IDisposable
 	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }
 
 	// Boots a new device to the front end.
-	void Boot(Action configure = null)
+	void Boot()
 	{
-		StartHelpers.Boot(prefs, configure);
+		StartHelpers.Boot(prefs);
 	}
 
 	static int CommandCount(string cmd) { lock (Server.World) return Server.World.Commands.Count(c => (string)c["cmd"] == cmd); }
@@ -253,7 +253,7 @@ public class ModeScreenTests : IDisposable
 	[Fact]
 	public void ARunningChallengeIsEnteredAndFought()
 	{
-		Boot(() => Server.World.Challenge = "first_challenge");
+		Boot();
 		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.Gauntlet).SendMessage("OnMouseUp");
 		Until(() => FrontEnd.Instance.dungeons.CurrentState == "Active");
 		Assert.Equal("challenge_sequence", FrontEnd.Instance.DungeonSequence.Id);
@@ -443,7 +443,7 @@ public class ModeScreenTests : IDisposable
 	// on the server (its record as rivalState leaves it), opens the arena from its building and closes the event's details.
 	void OpenArena(Action prepare = null, Action<PlayerRecord> rivalState = null, Action<JObject> state = null)
 	{
-		Boot(() => Server.World.PitEvent = "first_arena_event");
+		Boot();
 		if (state != null)
 		{
 			lock (Server.World) state(Record().Data);

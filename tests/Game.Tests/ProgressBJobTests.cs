@@ -26,7 +26,7 @@ public class ProgressBJobTests : IDisposable
 	static string State(Component c) { return c.GetComponent<StateMachine>().CurrentState; }
 
 	// J14: the board, from its place in the tavern, pulls v1/player/bounties, keeps the server's timers and opens its screen (with the
-	// cleared card when nothing is offered); its back button closes it and the tavern.
+	// start's bounty's card); its back button closes it and the tavern.
 	[Fact]
 	public void TheBountyBoardOpensWithTheServersTimers()
 	{
@@ -34,16 +34,17 @@ public class ProgressBJobTests : IDisposable
 		Until(() => BountiesUI.Instance.IsOpen);
 		Assert.Equal("Active", State(BountiesUI.Instance));
 		Assert.True(BountyManager.Instance.TimeUntilNewBounties > 0);
-		Assert.Equal(1, BountiesUI.Instance.BountyList.transform.childCount);
+		Assert.Equal("first_bounty", BountiesUI.Instance.BountyList.GetComponentsInChildren<BountyButton>().Single().BountyId);
 		Tap(BountiesUI.Instance.BackButton);
 		Until(() => !BountiesUI.Instance.IsOpen && !WorldMap.Instance.Tavern);
 		Assert.Equal("Inactive", State(BountiesUI.Instance));
 	}
 
-	// J20: the challenge pull names no running challenge, so the map says "coming soon".
+	// J20: with no challenge running on the server (the start's taken off), the challenge pull names none, so the map says "coming soon".
 	[Fact]
 	public void WithNoChallengeRunningTheMapSaysComingSoon()
 	{
+		lock (Server.World) Server.World.Challenge = null;
 		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.Gauntlet).SendMessage("OnMouseUp"); // the challenge's building
 		Until(() => MessageBoxManager.Instance.IsShowingMessage());
 		Assert.Null(Challenges.Instance.ActiveChallenge);

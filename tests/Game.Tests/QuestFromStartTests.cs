@@ -116,8 +116,7 @@ public class QuestFromStartTests : IDisposable
 		Tap(popup.tapToContinue);
 		Until(() => EvoOnboardingUI.Instance.SM.CurrentState == "Inactive");
 
-		lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id); // the third start, with an offer running: the step stays done
-		Setup(prefs);
+		Setup(prefs); // the third start, with the starter bundle running: the step stays done
 		ToFrontEnd();
 		Until(() => SpecialOfferController.Instance != null && SpecialOfferController.Instance.IsActive());
 		Assert.Equal("Inactive", EvoOnboardingUI.Instance.SM.CurrentState);

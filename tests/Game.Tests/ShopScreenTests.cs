@@ -156,14 +156,13 @@ public class ShopScreenTests : IDisposable
 		lock (Server.World) Assert.Equal(100, (int)Record().Data["gems"]);
 	}
 
-	// The server runs the starter bundle: the special offer side button opens the shop's offers tab with its tile, whose window shows
+	// The start runs its starter bundle for a new player: the special offer side button opens the shop's offers tab with its tile, whose window shows
 	// the store's price and the bundle's lunge card, and closes from its close button. Opened again, its buy button, unpaid, gives
 	// nothing; paid (by this test), it gives its 300 gold and its card, here and on the server.
 	[Fact]
 	public void TheSpecialOfferWindowShowsItsPriceAndCardAndIsBought()
 	{
-		StartHelpers.Boot(prefs, () => { lock (Server.World) Server.World.SpecialOffers.Add(Example.Bundle.Id); });
-		Player player = Session.Instance.Player;
+		Player player = Boot();
 		int gold = player.Gold;
 		DismissPopups(); // the map's introductions, which hide the side buttons
 		Until(() => FrontEnd.Instance.specialOfferSideButton.activeSelf);
@@ -237,15 +236,14 @@ public class ShopScreenTests : IDisposable
 		Assert.Equal(10, player.Gems);
 	}
 
-	// The server offers the lunge store item: the shop's offers list its tile, which opens its window; its buy button, with 100
-	// gems, pays its 40 gems and gives the lunge card the server made.
+	// The start offers its lunge store item: the special offer side button opens the shop's offers, which list its tile, which opens its
+	// window; its buy button, with 100 gems, pays its 40 gems and gives the lunge card the server made.
 	[Fact]
 	public void AStoreItemIsBoughtFromItsWindow()
 	{
-		StartHelpers.Boot(prefs, () => { lock (Server.World) Server.World.StoreItems.Add(Example.StoreLunge.Id); });
-		Player player = Session.Instance.Player;
-		player.Gems = 100;
-		lock (Server.World) Record().Data["gems"] = 100;
+		Player player = Boot(gems: 100);
+		DismissPopups(); // the map's introductions, which hide the side buttons
+		Until(() => FrontEnd.Instance.specialOfferSideButton.activeSelf);
 		FrontEnd.Instance.specialOfferSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
 		Until(() => Tiles<StoreItemButtons>(ui).Length == 1);
