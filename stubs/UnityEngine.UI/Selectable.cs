@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Selectable, ColorBlock, Button, Toggle, ToggleGroup, Slider, Scrollbar and InputField (Unity UI): they hold values and call their listeners; a click presses a button or turns a toggle over.
+// Stand-in for UnityEngine.UI.Selectable, ColorBlock, Button, Toggle, ToggleGroup, Slider, Scrollbar and InputField (Unity UI): they hold values and call their listeners; a click presses a button or turns a toggle over (in a group that allows no switch-off, the one toggle on stays on).
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -52,13 +52,16 @@ namespace UnityEngine.UI
 		/// <summary>The group this toggle is one of.</summary>
 		public ToggleGroup group { get { return m_Group; } set { m_Group = value; } }
 
-		/// <summary>Setting a different value calls the onValueChanged listeners with it; turned on, the group's other toggles are turned off first.</summary>
+		/// <summary>Setting a different value calls the onValueChanged listeners with it; turned on, the group's other toggles are turned off first;
+		/// the one toggle on in a group that allows no switch-off stays on.</summary>
 		public bool isOn
 		{
 			get { return m_IsOn; }
 			set
 			{
 				if (m_IsOn == value)
+					return;
+				if (!value && m_Group != null && !m_Group.allowSwitchOff && IsActive() && !m_Group.AnyOtherTogglesOn(this))
 					return;
 				m_IsOn = value;
 				if (value && m_Group != null)
@@ -75,9 +78,20 @@ namespace UnityEngine.UI
 		}
 	}
 
-	/// <summary>Toggles of which one at a time is on: the active toggles whose group it is.</summary>
+	/// <summary>Toggles of which one at a time is on: the active toggles whose group it is; unless it allows switch-off, one stays on.</summary>
 	public class ToggleGroup : UIBehaviour
 	{
+		[SerializeField] bool m_AllowSwitchOff;
+
+		public bool allowSwitchOff { get { return m_AllowSwitchOff; } set { m_AllowSwitchOff = value; } }
+
+		public bool AnyOtherTogglesOn(Toggle toggle)
+		{
+			foreach (Toggle t in FindObjectsOfType<Toggle>())
+				if (t != toggle && t.group == this && t.isOn) return true;
+			return false;
+		}
+
 		public void NotifyToggleOn(Toggle toggle)
 		{
 			foreach (Toggle t in FindObjectsOfType<Toggle>())

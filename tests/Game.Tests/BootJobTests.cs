@@ -173,6 +173,23 @@ public class BootJobTests : IDisposable
 		Assert.False(settings.english.isOn);
 	}
 
+	// Issue 35: English, the language on, tapped again among the settings' languages (one group, no switch-off) stays on and chosen.
+	[Fact]
+	public void EnglishTappedAgainWhileOnStaysOnAndChosen()
+	{
+		Boot();
+		Tap(Settings.Instance.pauseButton);
+		Run(0.1);
+		Tap(Settings.Instance.languagesButton);
+		Run(0.1);
+		Assert.True(Settings.Instance.english.isOn);
+		Tap(Settings.Instance.english);
+		Run(0.1);
+		Assert.True(Settings.Instance.english.isOn);
+		Assert.Equal("English", LocalisationManager.Instance.ActiveLanguage);
+		lock (Server.World) Assert.Equal("English", (string)Record().Data["language"]);
+	}
+
 	// J12: volumes set in the settings panel are saved when it closes and the master volume reaches the listener.
 	[Fact]
 	public void SettingsVolumesAreSavedOnClosingAndReachTheListener()
