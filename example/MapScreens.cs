@@ -44,6 +44,7 @@ public static partial class Example
 		LockedSequence.dungeons = new List<DungeonBase>();
 		LockedSequence.dungeonLock = sequence.dungeons[0];
 		DungeonManager.Instance.dungeonSequences.Add(LockedSequence);
+		SetConfigId(Catacombs.Instance, "gauntlet"); // the id the map's introduction of the Gauntlet keeps
 		// The Gauntlet's one floor: the first dungeon for one hero, no milestones, a blank consolation reward; a key bought costs 10 gems.
 		Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_1", gemCost = 10,
 			dungeons = new List<DungeonBase> { sequence.dungeons[0] }, milestones = new List<MilestoneReward>(), partySize = 1, sceneName = sequence.sceneName,

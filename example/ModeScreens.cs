@@ -86,6 +86,7 @@ public static partial class Example
 		var arenaLoadable = new OnDemandConfigResource();
 		arenaLoadable.Initialise("PitEvent", "arena", "first_arena_event", "first_arena_event", typeof(PitEvent));
 		ConfigResourceManager.Instance.onDemandResources.Add(arenaLoadable);
+		SetConfigId(Pit.Instance, "arena"); // the id the map's introduction of the arena keeps
 		Pit.Instance.lossPoints = new List<int> { 0, 0, 0 };
 		Pit.Instance.milestoneRewardsController.giveRewardsAutomatically = true; // a win's points (10 and more) pass the milestones
 		ArenaServerTables();

@@ -41,19 +41,23 @@ public class ProgressScreenTests : IDisposable
 
 	static JObject ServerPlayer() { return Record().Data; }
 
-	// progressB J1: the new player's map introduces the arena once its fame level is reached: its popup comes up at the arena's
-	// building on the front end's canvas, and the introduction reaches the server.
+	// progressB J1, issue 35: the new player's map introduces the arena once its fame level is reached: its popup comes up at the
+	// arena's building on the front end's canvas; closed by the back key, the Gauntlet's comes up at its building; the server keeps both.
 	[Fact]
-	public void TheMapIntroducesTheArenaAtItsBuilding()
+	public void TheMapIntroducesTheArenaThenTheGauntletAtTheirBuildings()
 	{
 		Boot();
+		Func<ProgressEvents.ProgressEventLocation> shown = () => (ProgressEvents.ProgressEventLocation)ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventLocationUI>().ProgressEvent;
 		var popup = ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventLocationUI>();
-		var ev = (ProgressEvents.ProgressEventLocation)popup.ProgressEvent;
-		Assert.Equal(FrontEnd.MapLocation.KingsArena, ev.location);
-		Assert.Equal(FrontEnd.MapLocation.KingsArena, ev.locationObject.GetComponent<MapLocation>().location);
+		Assert.Equal(FrontEnd.MapLocation.KingsArena, shown().location);
+		Assert.Equal(FrontEnd.MapLocation.KingsArena, shown().locationObject.GetComponent<MapLocation>().location);
 		Assert.Equal("Active", State(popup));
 		Assert.Equal(FrontEnd.Instance.FrontEndCanvas.transform, popup.transform.parent);
-		Assert.Contains(Pit.Instance.Id, ServerPlayer()["introducedLocations"].Select(x => (string)x));
+
+		Engine.TapKey(KeyCode.Escape);
+		Until(() => ProgressEvents.Instance.CurrentEventUI && ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventLocationUI>() && shown().location != FrontEnd.MapLocation.KingsArena);
+		Assert.Equal(FrontEnd.MapLocation.DoomTower, shown().locationObject.GetComponent<MapLocation>().location);
+		lock (GameServer.Server.World) Assert.Equal(new[] { "arena", "gauntlet" }, ServerPlayer()["introducedLocations"].Select(x => (string)x).Take(2));
 	}
 
 	static Reward Gold(GameObject go, int amount)
