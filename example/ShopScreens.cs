@@ -105,6 +105,8 @@ public static partial class Example
 		DailyLogin.Instance.cards = new List<OnDemandCard> { loginCard };
 
 		Globals.Instance.cardPrefab = CardButtonPrefab();
+		foreach (Graphic part in Globals.Instance.cardPrefab.GetComponentsInChildren<Graphic>(true))
+			part.raycastTarget = false; // a tap on a card of a pack's spread goes through to the spread, which finds the card tapped
 		Globals.Instance.cardFlipEffect = MetaPrefab("CardFlipEffect");
 		shop.shopUIPrefab = ShopPrefab("ShopUI", ShopUIPrefab());
 		shop.cardOpeningUIPrefab = ShopPrefab("CardOpeningUI", CardOpeningPrefab());
@@ -218,7 +220,8 @@ public static partial class Example
 		ui.PackScreen = Child(go, "PackScreen");
 		ShopButton(ui.PackScreen, "OpenPackButton", go, "Open");
 		ui.CardLayout = Child(go, "CardLayout");
-		ui.CardLayout.AddComponent<RectTransform>();
+		ui.CardLayout.AddComponent<RectTransform>().sizeDelta = new Vector2(1400f, 800f); // the screen's spread, its graphic catching the swipes and taps
+		ui.CardLayout.AddComponent<Image>();
 		ui.RevealHelper = ui.CardLayout.AddComponent<CardRevealHelper>();
 		ui.RarityGlowPrefabs = Enum.GetValues(typeof(Card.ECardRarity)).Cast<object>().Select(r => (GameObject)null).ToList();
 		Blank(ui, 0);

@@ -36,8 +36,9 @@ public class ShopScreenTests : IDisposable
 	}
 
 	// The card pack's tile, with 100 gems, buys the pack for its 50 gems; the opening screen shows the pack, whose tap shows its
-	// card, which is in the collection here and on the server; tapped, the card turns over, tapped again, its details open, and their
-	// back closes them. With 20 gems left, the tile asks for more gems and sends nothing.
+	// card, which is in the collection here and on the server; through the EventSystem, a swipe across the card turns it over, a tap
+	// on it opens its details, whose back closes them, and a tap beside it leaves the screen. With 20 gems left, the tile asks for
+	// more gems and sends nothing.
 	[Fact]
 	public void ACardPackIsBoughtWithGemsAndRevealed()
 	{
@@ -45,23 +46,25 @@ public class ShopScreenTests : IDisposable
 		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
 
-		Tiles<ShopPackButton>(ui).Single().GetComponent<Button>().onClick.Invoke();
+		Tap(Tiles<ShopPackButton>(ui).Single().GetComponent<Button>());
 		Until(() => CardOpeningUI.Instance.SM.CurrentState == "OpenPack");
-		CardOpeningUI.Instance.PackScreen.GetComponentInChildren<Button>().onClick.Invoke();
+		Tap(CardOpeningUI.Instance.PackScreen.GetComponentInChildren<Button>());
 		Until(() => CardOpeningUI.Instance.SM.CurrentState == "ShowCards");
 
 		CardButton shownButton = CardOpeningUI.Instance.CardLayout.GetComponentsInChildren<CardButton>(true).Single();
 		Card shown = shownButton.Card;
 		Card added = player.Collection.Single(c => c.Id == shown.Id);
-		Action tapCard = () => UnityEngine.EventSystems.ExecuteEvents.Execute(CardOpeningUI.Instance.CardLayout, new UnityEngine.EventSystems.PointerEventData(null) { position = shownButton.transform.position }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
-		tapCard(); // turns it over
-		Frames(5);
-		tapCard(); // its details, on the overlay
+		Vector3 at = shownButton.transform.position;
+		Drag(at + new Vector3(-300f, 0f, 0f), at + new Vector3(300f, 0f, 0f)); // a swipe across the card turns it over
+		Assert.True(shownButton.IsFaceUp);
+		TapAt(at + new Vector3(0f, -45f, 0f)); // the card's lower half (other screens' blank parts lie at the middle): its details, on the overlay
 		Until(() => CardOpeningUI.Instance.SM.CurrentState == "CardDetails");
 		CardDetails details = FrontEnd.Instance.OverlayCanvas.GetComponentInChildren<CardDetails>();
 		Assert.Equal(shown.Id, details.Card.Id);
-		details.GetComponent<Button>().onClick.Invoke(); // its back
+		Tap(details.GetComponent<Button>()); // its back
 		Until(() => CardOpeningUI.Instance.SM.CurrentState == "ShowCards" && FrontEnd.Instance.OverlayCanvas.GetComponentInChildren<CardDetails>() == null);
+		TapAt(at + new Vector3(300f, 0f, 0f)); // beside the card: the screen is left
+		Assert.Equal("Inactive", CardOpeningUI.Instance.SM.CurrentState);
 		Assert.Equal(50, player.Gems);
 		Until(() => { lock (Server.World) return (int)Record().Data["gems"] == 50 && Record().Data["cards"].Any(c => (string)c["id"] == added.PersistenceId); });
 

@@ -169,6 +169,17 @@ public static class StartHelpers
 		Example.Run(1);
 	}
 
+	/// <summary>A tap at a screen point through the start's EventSystem, as its input module does: the click handler at or above the
+	/// topmost graphic under the finger gets it.</summary>
+	public static void TapAt(Vector2 position)
+	{
+		var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = position };
+		GameObject tapped = Under<UnityEngine.EventSystems.IPointerClickHandler>(data);
+		Assert.NotNull(tapped);
+		UnityEngine.EventSystems.ExecuteEvents.Execute(tapped, data, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+		Example.Run(1);
+	}
+
 	// The nearest object at or above the topmost graphic under the pointer that handles T.
 	static GameObject Under<T>(UnityEngine.EventSystems.PointerEventData data)
 	{
