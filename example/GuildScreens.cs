@@ -232,7 +232,7 @@ public static partial class Example
 		infoUI.memberInfo = member;
 		// The pencils and arrows of the guild's fields, shown while it is made or managed.
 		infoUI.editIcons = new List<GameObject> { Clicks(Child(info, "EditMotto"), ui.EditGuildMotto), Clicks(Child(info, "NextAccessType"), ui.NextMembershipType),
-			Clicks(Child(info, "NextMinFame"), ui.NextMinFameLevel), Clicks(Child(info, "EditCrest"), ui.EditCrest) };
+			Clicks(Child(info, "NextMinFame"), ui.NextMinFameLevel), Clicks(Child(info, "EditCrest"), ui.EditCrest), Clicks(Child(info, "EditLanguage"), ui.ChooseLanguage) };
 		Blank(infoUI, 0);
 		infoUI.duelButton.AddComponent<Button>();
 		Clicks(infoUI.editNameIcon, ui.EditGuildName);
@@ -256,8 +256,26 @@ public static partial class Example
 		Clicks(Child(ui.joinGuildTabs, "SearchGuildTab"), () => ui.SM.SendEvent("SearchGuild"));
 		Clicks(ui.searchButton.gameObject, () => ui.SM.SendEvent("SearchGuild")); // a search re-enters SearchGuild
 		Clicks(Child(ui.searchGuild, "NextMinFame"), ui.NextMinFameLevel);
+		LanguageChoice(ui);
 		go.SetActive(true);
 		GuildWarScreen(prefabs, duel);
+	}
+
+	// The language choice that the search's language button and the guild's language pencil open: a toggle per language (its label
+	// the language's name) and the any toggle, one on at a time, and its OK, which confirms the choice.
+	static void LanguageChoice(GuildUI ui)
+	{
+		ToggleGroup group = ui.languages.AddComponent<ToggleGroup>();
+		ui.anyLanguageToggle.transform.SetParent(ui.languages.transform, false);
+		ui.anyLanguageToggle.group = group;
+		foreach (LocalisationManager.LocalisationPackageInfo package in LocalisationManager.Instance.packageInfos)
+		{
+			Toggle toggle = Child(ui.languages, package.language).AddComponent<Toggle>();
+			toggle.group = group;
+			Child(toggle.gameObject, "Label").AddComponent<Text>().text = package.languageString;
+		}
+		Clicks(Child(ui.languages, "OK"), ui.ConfirmLanguageChoice);
+		Clicks(Child(ui.searchGuild, "ChooseLanguage"), ui.ChooseLanguage);
 	}
 
 	// GuildWarUI with its tabs' states (GuildWarUI.cs), its log rows, and the duel screen as its battle screen.

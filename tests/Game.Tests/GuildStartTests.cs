@@ -244,6 +244,53 @@ public class GuildStartTests
 		});
 	}
 
+	// Issue 35: the search tab's language button, French among the languages and their OK, then the search button: of Ravens
+	// (English) and Loups (French), only Loups is listed.
+	[Fact]
+	public void ASearchForFrenchGuildsListsOnlyThose()
+	{
+		Boot(() =>
+		{
+			OtherGuild("g1", "Ravens");
+			OtherGuild("g2", "Loups");
+			lock (World) World.Guilds["g2"]["language"] = "French";
+			OpenGuild("JoinGuild");
+			TapOn(UI.joinGuildTabs, "SearchGuildTab");
+			Until(() => UI.SM.CurrentState == "SearchGuild");
+			TapOn(UI.searchGuild, "ChooseLanguage");
+			TapOn(UI.languages, "French");
+			TapOn(UI.languages, "OK");
+			Assert.Equal("French", UI.searchGuildLanguage.text);
+			TapOn(UI.gameObject, "searchButton");
+			Until(() => UI.guildList.GetComponentsInChildren<GuildButton>().Length > 0 && UI.searchButton.gameObject.activeSelf);
+			Assert.Equal(new[] { "Loups" }, UI.guildList.GetComponentsInChildren<GuildButton>().Select(b => b.title.text));
+		});
+	}
+
+	// Issue 35: in Manage, the language pencil, French among the languages and their OK, then save: the server's guild is French,
+	// and the next opening shows it.
+	[Fact]
+	public void AGuildEditedToFrenchIsKeptSo()
+	{
+		Boot(() =>
+		{
+			Leader();
+			OpenGuild("GuildHub");
+			TapOn(Info.guildHubElements, "ManageButton");
+			Until(() => Info.SM.CurrentState == "Manage");
+			TapOn(Info.gameObject, "EditLanguage");
+			TapOn(UI.languages, "French");
+			TapOn(UI.languages, "OK");
+			Assert.Equal("French", Info.language.text);
+			TapOn(Info.gameObject, "saveButton");
+			Until(() => Info.SM.CurrentState == "GuildHub");
+			Assert.Equal("French", (string)Sent("guild_edit")["language"]);
+			lock (World) Assert.Equal("French", (string)World.Guilds["g1"]["language"]);
+			Reopen("GuildHub");
+			Assert.Equal("French", Guilds.PlayerGuild.language);
+		});
+	}
+
 	// G5: a guild that takes approval: its row's join button opens its details, whose join button asks to join; the server keeps the
 	// request, the box says it is sent, and the button goes.
 	[Fact]
@@ -385,6 +432,13 @@ public class GuildStartTests
 	static void Click(GameObject part, string child = null)
 	{
 		part.GetComponentsInChildren<Button>(true).Single(b => child == null ? b.gameObject == part : b.gameObject.name == child).onClick.Invoke();
+		Example.Run(1);
+	}
+
+	/// <summary>A tap on the shown button or toggle of that name under the part, then a frame.</summary>
+	static void TapOn(GameObject part, string name)
+	{
+		Tap(part.GetComponentsInChildren<Selectable>().Single(s => s.name == name));
 		Example.Run(1);
 	}
 
