@@ -235,7 +235,7 @@ public static partial class Example
 	}
 
 	/// <summary>Gives every empty inspector reference to a GameObject or a plain component a blank child holding it (not singletons or config
-	/// resources, which the start sets itself); a state machine gets the Inactive/Active graph.</summary>
+	/// resources, which the start sets itself, nor a toggle's group); a state machine gets the Inactive/Active graph.</summary>
 	static void Blank(Component c, int depth)
 	{
 		if (c == null || depth > 1) return;
@@ -247,7 +247,7 @@ public static partial class Example
 					continue;
 				if (ft == typeof(GameObject))
 					f.SetValue(c, Child(c.gameObject, f.Name));
-				else if (typeof(Component).IsAssignableFrom(ft) && !typeof(IConfigResource).IsAssignableFrom(ft) && !IsSingleton(ft))
+				else if (typeof(Component).IsAssignableFrom(ft) && !typeof(IConfigResource).IsAssignableFrom(ft) && !IsSingleton(ft) && ft != typeof(ToggleGroup))
 				{
 					bool game = ft.Assembly == typeof(Session).Assembly;
 					if (ft.IsAbstract && !game) ft = ft.Assembly.GetTypes().FirstOrDefault(x => ft.IsAssignableFrom(x) && !x.IsAbstract); // e.g. a LayoutGroup
