@@ -45,6 +45,7 @@ public static partial class Example
 		LockedSequence.dungeonLock = sequence.dungeons[0];
 		DungeonManager.Instance.dungeonSequences.Add(LockedSequence);
 		SetConfigId(Catacombs.Instance, "gauntlet"); // the id the map's introduction of the Gauntlet keeps
+		SetConfigId(Challenges.Instance, "challenges"); // and that of the challenges' building
 		// The Gauntlet's one floor: the first dungeon for one hero, no milestones, a blank consolation reward; a key bought costs 10 gems.
 		Catacombs.Instance.levels = new List<Catacombs.CatacombsLevel> { new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_1", gemCost = 10,
 			dungeons = new List<DungeonBase> { sequence.dungeons[0] }, milestones = new List<MilestoneReward>(), partySize = 1, sceneName = sequence.sceneName,
