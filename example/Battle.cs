@@ -239,6 +239,8 @@ public static partial class Example
 		animator.avatar = new Avatar();
 		animator.runtimeAnimatorController = Controller(new[] { "Base Layer", "Combat", "HitReact" },
 			new[] { "Combat.Idle", "HitReact.Idle", "HitReact.Death", "HitReact.Celebrate" }, "Death", "HitReact.Death", "Celebrate", "HitReact.Celebrate");
+		// Its death clip's event, as the fall ends: the winners celebrate if its side has lost.
+		animator.runtimeAnimatorController.stateClips["HitReact.Death"] = Clip(new AnimationEvent { functionName = "Event", stringParameter = "DeathCelebration", time = 0.5f });
 		// Its chest bone, where projectiles aim.
 		Child(performer, performer.AddComponent<Performer>().ProjectileTargetBoneName).transform.localPosition = new Vector3(0f, 1f, 0f);
 		// The placement is loaded on demand with the battle, from the start's Resources (its bundle's folder).
@@ -277,6 +279,12 @@ public static partial class Example
 		var c = new RuntimeAnimatorController { layers = new List<string>(layers), states = new List<string>(states) };
 		for (int i = 0; i < triggers.Length; i += 2) c.triggerStates[triggers[i]] = triggers[i + 1];
 		return c;
+	}
+
+	// A clip (one second long) with its events, each calling its function on the animator's object at its time.
+	static AnimationClip Clip(params AnimationEvent[] events)
+	{
+		return new AnimationClip { length = 1f, events = events };
 	}
 
 	// The front end's dungeon screen (its machine on the list's own object, as its screen code reads it from there) and the map
@@ -321,6 +329,10 @@ public static partial class Example
 			Game game = go.GetComponent<Game>();
 			game.TimeLineUI = null; // optional: this scene shows no turn order
 			game.IntroUI.gameObject.SetActive(false); // Game shows it (and its music) once the fighters stand in place
+			// Its clip's events: the coin toss (of a PvP battle) or the round begins, then the intro goes.
+			game.IntroUI.gameObject.AddComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" }, new[] { "Base Layer.Intro" });
+			game.IntroUI.GetComponent<Animator>().runtimeAnimatorController.stateClips["Base Layer.Intro"] = Clip(new AnimationEvent { functionName = "StartGame", time = 0.5f },
+				new AnimationEvent { functionName = "Disable", time = 1f });
 			foreach (string type in Enum.GetNames(typeof(Game.FloatyTextType))) game.FloatyTextPrefabs.Add(Child(prefabs, type));
 			game.MainCamera = null; // made from CameraPrefab in place of the scene's "Main Camera"
 			new GameObject("Main Camera").AddComponent<Camera>();

@@ -14,6 +14,7 @@ namespace UnityEngine
 	{
 		static readonly List<GameObject> objects = new List<GameObject>();
 		static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+		static readonly List<Animator> animators = new List<Animator>();
 		static readonly List<ScriptableObject> assets = new List<ScriptableObject>();
 		static readonly List<KeyValuePair<Object, float>> pendingDestroys = new List<KeyValuePair<Object, float>>();
 		static readonly ConcurrentQueue<Action> mainThreadQueue = new ConcurrentQueue<Action>();
@@ -72,6 +73,7 @@ namespace UnityEngine
 			go.components.Add(c);
 			var mb = c as MonoBehaviour;
 			if (mb != null) behaviours.Add(mb);
+			if (c is Animator) animators.Add((Animator)c);
 			if (go.activeInHierarchy) Activate(c);
 			return c;
 		}
@@ -412,7 +414,7 @@ namespace UnityEngine
 			if (action != null) mainThreadQueue.Enqueue(action);
 		}
 
-		/// <summary>Runs one frame: main-thread actions, scene loads, Start, Update, Invoke, coroutines, LateUpdate,
+		/// <summary>Runs one frame: main-thread actions, scene loads, Start, Update, Invoke, coroutines, animation events, LateUpdate,
 		/// end-of-frame coroutines, then end-of-frame destruction. Time moves by deltaTime (scaled by Time.timeScale).</summary>
 		public static void Step(float deltaTime)
 		{
@@ -433,12 +435,16 @@ namespace UnityEngine
 					CallMessage(b, "Update");
 			RunInvokes();
 			RunCoroutines(false);
+			foreach (Animator a in animators.ToList())
+				if (!a.destroyed && a.isActiveAndEnabled)
+					a.FireEvents();
 			foreach (MonoBehaviour b in behaviours.ToList())
 				if (!b.destroyed && b.started && b.isActiveAndEnabled)
 					CallMessage(b, "LateUpdate");
 			RunCoroutines(true);
 			ProcessDestroys();
 			behaviours.RemoveAll(b => b.destroyed);
+			animators.RemoveAll(a => a.destroyed);
 		}
 
 		/// <summary>Runs the given number of frames of deltaTime seconds each.</summary>
@@ -473,6 +479,7 @@ namespace UnityEngine
 				DestroyNow(so);
 			objects.Clear();
 			behaviours.Clear();
+			animators.Clear();
 			assets.Clear();
 			pendingDestroys.Clear();
 			coroutines.Clear();

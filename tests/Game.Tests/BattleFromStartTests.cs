@@ -73,20 +73,13 @@ public class BattleFromStartTests : IDisposable
 		return played.Owner.CardInPlay == played;
 	}
 
-	// Runs frames until done(): the intro's animation event starts the round (a PvP battle's shown coin toss is tapped away);
-	// whenever the hero's turn comes (no hero given: any of the player's heroes'), turn() gets the playable cards of its hand; a
-	// death clip's event starts the winners' celebration.
+	// Runs frames until done(): the intro's clip starts the round by itself (a PvP battle's shown coin toss is tapped away);
+	// whenever the hero's turn comes (no hero given: any of the player's heroes'), turn() gets the playable cards of its hand; the
+	// death clips start the winners' celebration by themselves.
 	internal static void Battle(Combatant hero, Action<List<CardButton>> turn, Func<bool> done)
 	{
-		bool introPlayed = false;
-		var dying = new HashSet<Performer>();
 		Until(() =>
 		{
-			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
-			{
-				introPlayed = true;
-				Game.Instance.IntroUI.StartGame();
-			}
 			CoinTossSequence toss = Game.Instance.CoinTossSequence;
 			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
 			Combatant ready = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
@@ -94,9 +87,6 @@ public class BattleFromStartTests : IDisposable
 			var hand = player && player.CardUI ? player.CardUI.CardSlots.Where(s => s.CardUI && s.CardUI.Button.interactable).Select(s => s.CardUI).ToList() : null;
 			if (hand != null && hand.Count > 0 && ready == player)
 				turn(hand);
-			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
-				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
-					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
 			return done();
 		}, 30);
 	}

@@ -442,22 +442,14 @@ public class GuildScreenTests
 		return duel;
 	}
 
-	/// <summary>Runs the battle until its flow leaves the room: the intro starts the round and goes; each hero whose turn comes plays the first card of
-	/// its hand on the first living foe; a death clip's event starts the celebration.</summary>
+	/// <summary>Runs the battle until its flow leaves the room: the intro's clip starts the round (the shown coin toss tapped away); each hero whose
+	/// turn comes plays the first card of its hand on the first living foe; the death clips start the celebration.</summary>
 	internal static void Fight(Action eachFrame = null)
 	{
 		Func<string> flow = () => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState;
 		Until(() => flow() == "Room" && Game.Instance != null);
-		bool introPlayed = false;
-		var dying = new System.Collections.Generic.HashSet<Performer>();
 		Until(() =>
 		{
-			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
-			{
-				introPlayed = true;
-				Game.Instance.IntroUI.StartGame(); // the intro clip's events: the round starts, the intro goes
-				Game.Instance.IntroUI.Disable();
-			}
 			CoinTossSequence toss = Game.Instance.CoinTossSequence;
 			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<Button>().onClick.Invoke(); // the shown toss tapped
 			if (eachFrame != null) eachFrame();
@@ -468,9 +460,6 @@ public class GuildScreenTests
 				hero.TargetCombatant = Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0);
 				hero.SendMessage("UseCard", slot.CardUI.Card);
 			}
-			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
-				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
-					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
 			return flow() != "Room";
 		}, 60);
 	}

@@ -404,22 +404,14 @@ public class ModeScreenTests : IDisposable
 		Assert.Equal(points.ToString(), mine.score.text);
 	}
 
-	// The arena's fight played as a player does: the intro and the coin toss tapped through; whenever one of the player's heroes is to
-	// play, its attack (else its first playable card) dragged onto the first living foe, else onto the hero; the deaths' celebrations
-	// run.
+	// The arena's fight played as a player does: the intro's clip starts it and the shown coin toss is tapped away; whenever one of the
+	// player's heroes is to play, its attack (else its first playable card) dragged onto the first living foe, else onto the hero; the
+	// death clips start the celebration.
 	static void ArenaFight()
 	{
 		Until(() => Flow == "Room" && Game.Instance != null);
-		bool introPlayed = false;
-		var dying = new System.Collections.Generic.HashSet<Performer>();
 		Until(() =>
 		{
-			if (!introPlayed && Game.Instance.IntroUI.gameObject.activeSelf)
-			{
-				introPlayed = true; // the intro clip's events: the round starts, the intro goes
-				Game.Instance.IntroUI.StartGame();
-				Game.Instance.IntroUI.Disable();
-			}
 			CoinTossSequence toss = Game.Instance.CoinTossSequence;
 			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<Button>().onClick.Invoke();
 			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
@@ -428,9 +420,6 @@ public class ModeScreenTests : IDisposable
 			if (card && !BattleFromStartTests.Drag(card, Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0))
 				&& !BattleFromStartTests.Drag(card, hero))
 				hero.SendMessage("UseCard", card.Card); // a card with no target (the second hero's bash), as GuildScreenTests.Fight plays it
-			foreach (Performer p in UnityEngine.Object.FindObjectsOfType<Performer>())
-				if (p.GetComponent<Animator>().GetCurrentAnimatorStateInfo(2).IsName("HitReact.Death") && dying.Add(p))
-					p.Event(new AnimationEvent { stringParameter = "DeathCelebration", animatorClipInfo = new AnimatorClipInfo { weight = 1 } });
 			return Flow != "Room";
 		}, 60);
 	}

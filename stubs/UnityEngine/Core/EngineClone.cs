@@ -95,6 +95,7 @@ namespace UnityEngine
 				copy.components.Add(cc);
 				var mb = cc as MonoBehaviour;
 				if (mb != null) behaviours.Add(mb);
+				if (cc is Animator) animators.Add((Animator)cc);
 				map[c] = cc;
 				pairs.Add(new KeyValuePair<Component, Component>(c, cc));
 			}

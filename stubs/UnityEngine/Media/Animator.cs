@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.Animator and its companions (Unity engine): holds the states played and the parameters set;
 // there is no state graph, so states change only through Play/CrossFade (or a trigger the controller maps to a state); a layer
-// starts in its first listed state, and a state's normalized time runs on with the clock (clips one second long).
+// starts in its first listed state, and a state's normalized time runs on with the clock (clips one second long). Each frame
+// (after Update) the events of the clip a playing state runs fire once as the state's time passes theirs, sent to the components
+// of the animator's object as Unity's animation events are (a method taking one gets the AnimationEvent).
 using System;
 using System.Collections.Generic;
 
@@ -12,6 +14,8 @@ namespace UnityEngine
 		readonly Dictionary<int, AnimatorStateInfo> states = new Dictionary<int, AnimatorStateInfo>();
 		readonly Dictionary<int, float> entered = new Dictionary<int, float>();
 		readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
+		readonly Dictionary<int, float> fired = new Dictionary<int, float>();
+		readonly Dictionary<int, int> entries = new Dictionary<int, int>();
 
 		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 		public Avatar avatar { get; set; }
@@ -79,14 +83,50 @@ namespace UnityEngine
 			}
 			else
 				fullPath = (GetLayerName(l) ?? "Base Layer") + "." + stateName;
-			states[l] = new AnimatorStateInfo(StringToHash(fullPath), StringToHash(shortName), float.IsInfinity(normalizedTime) ? 0f : normalizedTime, speed);
-			entered[l] = Time.time;
+			Enter(l, new AnimatorStateInfo(StringToHash(fullPath), StringToHash(shortName), float.IsInfinity(normalizedTime) ? 0f : normalizedTime, speed));
 		}
 		public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f)
 		{
 			int l = layer < 0 ? 0 : layer;
-			states[l] = new AnimatorStateInfo(stateNameHash, stateNameHash, normalizedTime, speed);
-			entered[l] = Time.time;
+			Enter(l, new AnimatorStateInfo(stateNameHash, stateNameHash, normalizedTime, speed));
+		}
+
+		void Enter(int layer, AnimatorStateInfo state)
+		{
+			states[layer] = state;
+			entered[layer] = Time.time;
+			fired[layer] = state.normalizedTime;
+			int n;
+			entries[layer] = entries.TryGetValue(layer, out n) ? n + 1 : 1;
+		}
+
+		/// <summary>Called by the frame loop on an active animator: for each layer whose state runs a clip (the controller's
+		/// stateClips), the clip's events whose time the state's time has passed since the last frame are sent to the object's
+		/// components, with the state and the clip (weight 1). A state entered by an event ends its old clip's events.</summary>
+		internal void FireEvents()
+		{
+			if (runtimeAnimatorController == null || runtimeAnimatorController.stateClips.Count == 0) return;
+			for (int l = 0; l < layerCount; l++)
+			{
+				AnimatorStateInfo info = GetCurrentAnimatorStateInfo(l);
+				AnimationClip clip = null;
+				foreach (var entry in runtimeAnimatorController.stateClips)
+					if (info.IsName(entry.Key)) clip = entry.Value;
+				float from, to = info.normalizedTime;
+				if (clip == null || !fired.TryGetValue(l, out from)) continue;
+				fired[l] = to;
+				int count = entries[l];
+				foreach (AnimationEvent e in clip.events)
+				{
+					if (e.time < from || e.time >= to) continue;
+					var sent = new AnimationEvent { functionName = e.functionName, stringParameter = e.stringParameter, floatParameter = e.floatParameter,
+						intParameter = e.intParameter, objectReferenceParameter = e.objectReferenceParameter, time = e.time, animatorStateInfo = info,
+						animatorClipInfo = new AnimatorClipInfo { clip = clip, weight = 1f } };
+					Engine.SendMessage(gameObject, e.functionName, sent, SendMessageOptions.RequireReceiver);
+					if (destroyed || !isActiveAndEnabled || entries[l] != count) break;
+				}
+				if (destroyed || !isActiveAndEnabled) return;
+			}
 		}
 
 		/// <summary>Without a graph to blend through, a cross-fade enters the state at once.</summary>
@@ -167,13 +207,14 @@ namespace UnityEngine
 		public bool defaultBool { get; set; }
 	}
 
-	/// <summary>A controller held as data: its layer names, state paths ("Layer.State"), parameters, clips, and for each
-	/// trigger the state ("Layer.State") it leads to, standing in for the state graph.</summary>
+	/// <summary>A controller held as data: its layer names, state paths ("Layer.State"), parameters, clips, for each
+	/// trigger the state ("Layer.State") it leads to, standing in for the state graph, and the clip a state runs.</summary>
 	public class RuntimeAnimatorController : Object
 	{
 		public List<string> layers = new List<string> { "Base Layer" };
 		public List<string> states = new List<string>();
 		public Dictionary<string, string> triggerStates = new Dictionary<string, string>();
+		public Dictionary<string, AnimationClip> stateClips = new Dictionary<string, AnimationClip>();
 		public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
 		public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
 	}
