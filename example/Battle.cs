@@ -91,6 +91,9 @@ public static partial class Example
 	/// second floor.</summary>
 	public static List<Archetype> Squires;
 
+	/// <summary>A dungeon sequence of the ogre's lair alone, for the starting hero.</summary>
+	public static DungeonSequence OgreDen;
+
 	// The Gauntlet's second floor: an ogre's lair for a party of three, fought two at a time, so a fallen hero's place goes to
 	// the third (Game.DestroyCombatant takes the team's queue). Added after the Gauntlet's first floor; the first squire shoots
 	// arrows, the second lightning bolts.
@@ -116,8 +119,8 @@ public static partial class Example
 			ArchetypeManager.Instance.archetypes.Add(squire);
 			Squires.Add(squire);
 		}
-		// Its dungeon: an ogre's lair, one room with a strong ogre.
-		Combatant ogre = Fighter(prefabs, "Ogre", Attack(prefabs, "ogre_attack", 10));
+		// Its dungeon: an ogre's lair, one room with a strong ogre (three blows fell a hero).
+		Combatant ogre = Fighter(prefabs, "Ogre", Attack(prefabs, "ogre_attack", 40));
 		ogre.gameObject.AddComponent<HealthData>().baseValueOffset = 200;
 		Dungeon lair = Child(prefabs, "OgreLair").AddComponent<Dungeon>();
 		SetConfigId(lair, "ogre_lair");
@@ -127,6 +130,15 @@ public static partial class Example
 		lair.difficultyOffsets = first_dungeon.difficultyOffsets;
 		lair.rewardOffsets = first_dungeon.rewardOffsets;
 		lair.challengeValues = first_dungeon.challengeValues;
+		// The ogre's den: a sequence of the lair alone, open from the start, a fight that a lone hero loses.
+		OgreDen = Child(prefabs, "OgreDen").AddComponent<DungeonSequence>();
+		SetConfigId(OgreDen, "ogre_den");
+		OgreDen.dungeonSequenceName = "SEQUENCE_OGRE_DEN";
+		OgreDen.dungeons = new List<DungeonBase> { lair };
+		OgreDen.sceneName = sequence.sceneName;
+		OgreDen.staminaCost = 1;
+		OgreDen.singlePlayer = true;
+		DungeonManager.Instance.dungeonSequences.Add(OgreDen);
 		Catacombs.CatacombsLevel first = Catacombs.Instance.levels[0];
 		Catacombs.Instance.levels.Add(new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_2", dungeons = new List<DungeonBase> { lair }, milestones = new List<MilestoneReward>(),
 			partySize = 3, sceneName = first.sceneName, failureReward = first.failureReward, gemCost = first.gemCost });

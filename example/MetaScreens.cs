@@ -439,18 +439,21 @@ public static partial class Example
 		DungeonManager.Instance.dungeonSequences.Add(TeamSequence);
 	}
 
-	// Added to the frontend scene after the map's own pins: the team sequence's pin under its animated holder, and the dungeon
-	// screen's battle button (shown with the team window) wired to Battle as the prefab did.
+	// Added to the frontend scene after the map's own pins: the team sequence's and the ogre's den's pins, each under its animated
+	// holder.
 	static void TeamScreens()
 	{
-		GameObject pin = Child(Build("TeamPinHolder", null, null, typeof(Animator)), "TeamPin");
-		pin.SetActive(false);
-		DungeonSequenceLocation location = pin.AddComponent<DungeonSequenceLocation>();
-		Blank(location, 0);
-		location.dungeonSequence = TeamSequence;
-		location.PathTo.material = new Material((Shader)null);
-		pin.SetActive(true);
-		WorldMap.Instance.dungeonSequenceLocations.Add(location);
+		foreach (DungeonSequence shown in new[] { TeamSequence, OgreDen })
+		{
+			GameObject pin = Child(Build(shown.name + "PinHolder", null, null, typeof(Animator)), shown.name + "Pin");
+			pin.SetActive(false);
+			DungeonSequenceLocation location = pin.AddComponent<DungeonSequenceLocation>();
+			Blank(location, 0);
+			location.dungeonSequence = shown;
+			location.PathTo.material = new Material((Shader)null);
+			pin.SetActive(true);
+			WorldMap.Instance.dungeonSequenceLocations.Add(location);
+		}
 	}
 
 	// The crafting screen with its steps' graph, and the duplicates panel that opens it (from the card details' "evolve more" button).

@@ -22,10 +22,10 @@ public class BattleFromStartTests : IDisposable
 
 	static string Flow { get { return DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState; } }
 
-	// Boots (the hero's health set first) and enters the first dungeon from its map pin, as the taps do; returns the two sides.
-	void Enter(int heroHealth, out Combatant hero, out Combatant monster, Action atFrontEnd = null)
+	// Boots and enters the first dungeon from its map pin, as the taps do; returns the two sides.
+	void Enter(out Combatant hero, out Combatant monster, Action atFrontEnd = null)
 	{
-		Boot(prefs, () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth);
+		Boot(prefs);
 		if (atFrontEnd != null) atFrontEnd();
 		EnterFromThePin(out hero, out monster);
 	}
@@ -131,10 +131,11 @@ public class BattleFromStartTests : IDisposable
 	{
 		Combatant hero, monster;
 		int stamina = 0;
-		Enter(100, out hero, out monster, () => stamina = Session.Instance.Player.Stamina);
+		Enter(out hero, out monster, () => stamina = Session.Instance.Player.Stamina);
 		int gems = Session.Instance.Player.Gems;
 		Fight(hero);
 
+		Assert.False(Game.Instance.IntroUI.gameObject.activeSelf); // its clip took it away as the round began
 		Assert.True(DungeonFlow.Instance.Success);
 		lock (Server.World) Assert.Contains(Server.World.Commands, c => (string)c["cmd"] == "kill_enemy" && (string)c["args"]["rewards"].Single() == "monster_gems");
 		Assert.Equal(gems + 5, Session.Instance.Player.Gems);
@@ -171,19 +172,33 @@ public class BattleFromStartTests : IDisposable
 		Assert.DoesNotContain("Session: KickedOut", Example.Log);
 	}
 
+	// The ogre's den, its pin tapped on the map, its node, Battle: the lone starting hero attacks the ogre each turn and falls; the
+	// results show no stars and no loot, and the front end is back.
 	[Fact]
 	public void ALostDungeonGivesNoStarsAndReturnsToTheFrontEnd()
 	{
-		Combatant hero, monster;
-		Enter(5, out hero, out monster);
+		Boot(prefs);
+		int gems = Session.Instance.Player.Gems;
+		WorldMap.Instance.dungeonSequenceLocations.Single(l => l.dungeonSequence == Example.OgreDen).SendMessage("OnMouseUp");
+		Example.Run(2);
+		Tap(TapNode("ogre_lair").battleButton);
+		Assert.Equal("ogre_den", (string)Sent("enter_dungeon_sequence")["dungeon_sequence"]);
+		Until(() => Flow == "Room" && Game.Instance != null);
+		Combatant hero = Game.Instance.Combatants.Single(c => c.Faction == 0), ogre = Game.Instance.Combatants.Single(c => c.Faction == 1);
 		Fight(hero);
 
 		Assert.False(DungeonFlow.Instance.Success);
-		Assert.True(monster.GetComponent<HealthComponent>().CurrentHealth > 0);
-		Assert.Equal("first_sequence", (string)Sent("leave_dungeon_sequence")["dungeon_sequence"]);
+		Assert.Equal(0, Health(hero));
+		Assert.True(Health(ogre) > 0);
+		Assert.Equal("ogre_den", (string)Sent("leave_dungeon_sequence")["dungeon_sequence"]);
+		DungeonCompletionUI results = Game.Instance.completionUI;
+		Until(() => results && results.gameObject.activeSelf);
+		Assert.Empty(results.rewardCollection.GetComponentsInChildren<RewardUI>());
 		CloseResults();
-		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "set_dungeon_stars");
-		Assert.Equal(0, DungeonManager.Instance.GetDungeonStars(sequence().dungeons[0]));
+		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "set_dungeon_stars" || (string)c["cmd"] == "kill_enemy");
+		Assert.Equal(0, DungeonManager.Instance.GetDungeonStars(Example.OgreDen.dungeons[0]));
+		Assert.Equal(gems, Session.Instance.Player.Gems);
+		lock (Server.World) Assert.Equal(gems, (int)Record().Data["gems"]);
 	}
 
 	// The hero's two cards on two targets: its attack dragged onto the second monster kills it; hurt by the first monster (its AI
@@ -192,7 +207,7 @@ public class BattleFromStartTests : IDisposable
 	public void TwoCardsOnTwoTargets()
 	{
 		Combatant hero, monster;
-		Enter(100, out hero, out monster);
+		Enter(out hero, out monster);
 		Combatant imp = Game.Instance.Combatants.Single(c => c.name == "Imp(Clone)");
 		int hurt = 0;
 		Battle(hero, hand =>
@@ -218,7 +233,7 @@ public class BattleFromStartTests : IDisposable
 	public void TheLimitBreakFiresFromItsButtonOnlyWhenCharged()
 	{
 		Combatant hero, monster;
-		Enter(100, out hero, out monster, () =>
+		Enter(out hero, out monster, () =>
 		{
 			Archetype trained = Session.Instance.Player.Archetypes[0];
 			DismissPopups(); // the map's introductions, which hide the side buttons
@@ -275,7 +290,7 @@ public class BattleFromStartTests : IDisposable
 	public void TheSpeedToggleSpeedsTheBattleAndIsRemembered()
 	{
 		Combatant hero, monster;
-		Enter(100, out hero, out monster);
+		Enter(out hero, out monster);
 		Battle(hero, hand => { }, () => Game.Instance.GameManager.IsPlayingRound() && Game.Instance.SpeedButton.activeInHierarchy);
 		Assert.Equal(1f, Time.timeScale, 2);
 		Game.Instance.SpeedButton.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
@@ -295,7 +310,7 @@ public class BattleFromStartTests : IDisposable
 	public void AWeakeningShowsTheWeaknessPanel()
 	{
 		Combatant hero, monster;
-		Enter(100, out hero, out monster);
+		Enter(out hero, out monster);
 		UIFader panel = hero.UI.StrengthsAndWeaknessesFader;
 		Assert.Equal(0f, panel.GetComponent<CanvasGroup>().alpha);
 		Battle(hero, AttackTheFirstFoe, () => panel.GetComponent<CanvasGroup>().alpha > 0f);
@@ -308,7 +323,7 @@ public class BattleFromStartTests : IDisposable
 	public void ADraggedCardDrawsItsTargetingTrailToTheFoe()
 	{
 		Combatant hero, monster;
-		Enter(100, out hero, out monster);
+		Enter(out hero, out monster);
 		CardButtonMovement dragged = null;
 		var data = new PointerEventData(EventSystem.current);
 		Battle(hero, hand =>
@@ -336,9 +351,11 @@ public class BattleFromStartTests : IDisposable
 	[Fact]
 	public void AHandCardDroppedOnAnotherSwapsThem()
 	{
-		Combatant hero, monster;
-		Enter(100, out hero, out monster);
-		Battle(hero, hand => { }, () => hero.CardUI && hero.CardUI.CardSlots.Count(s => s.CardUI && s.CardUI.Card) == 2);
+		Boot(prefs);
+		Tap(OpenDungeon().battleButton);
+		Combatant hero = null; // its hand dealt as the round begins, before its first turn makes it playable
+		Until(() => (hero = Game.Instance && Game.Instance.Combatants != null ? Game.Instance.Combatants.FirstOrDefault(c => c.Faction == 0) : null)
+			&& hero.CardUI && hero.CardUI.CardSlots.Count(s => s.CardUI && s.CardUI.Card && !s.CardUI.Button.interactable) == 2);
 		CardButton[] buttons = hero.CardUI.CardSlots.Where(s => s.CardUI).Select(s => s.CardUI).ToArray();
 		Card[] cards = buttons.Select(b => b.Card).ToArray();
 
@@ -349,14 +366,12 @@ public class BattleFromStartTests : IDisposable
 		Assert.Same(cards[0], buttons[1].Card);
 	}
 
-	// Boots (the starting hero's health set first), the two squires given on the server's record and loaded by a second start,
-	// and enters the Gauntlet's second floor with all three, tapped in the order given, as the taps do (the first two fight, the
-	// third waits), the auto-battle toggle tapped that many times: an odd number turns auto battle on (and the choice is kept), an
-	// even one leaves it off.
-	void ToTheOgresLair(int heroHealth, Func<List<Archetype>, IEnumerable<Archetype>> order, int autoBattleTaps = 1)
+	// Boots, the two squires given on the server's record and loaded by a second start, and enters the Gauntlet's second floor
+	// with all three, tapped in the order given, as the taps do (the first two fight, the third waits), the auto-battle toggle
+	// tapped that many times: an odd number turns auto battle on (and the choice is kept), an even one leaves it off.
+	void ToTheOgresLair(Func<List<Archetype>, IEnumerable<Archetype>> order, int autoBattleTaps = 1)
 	{
-		Action health = () => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = heroHealth;
-		Boot(prefs, health);
+		Boot(prefs);
 		lock (Server.World)
 		{
 			GiveHero(Record().Data, "squire_1", "squire_arrow");
@@ -364,7 +379,6 @@ public class BattleFromStartTests : IDisposable
 			Record().Catacombs["completedLevels"] = new JArray(0);
 		}
 		Setup(prefs); // a second start loads them
-		health();
 		ToFrontEnd();
 		Player player = Session.Instance.Player;
 		WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).SendMessage("OnMouseUp");
@@ -388,40 +402,44 @@ public class BattleFromStartTests : IDisposable
 	}
 
 	// The Gauntlet's second floor with the starting hero and two squires taken on: two fight (auto battle), the third waits; the
-	// starting hero falls and the waiting squire takes its place.
+	// ogre fells one of the two, the waiting squire takes its place, and the ogre falls.
 	[Fact]
 	public void AFallenHeroIsReplacedFromTheQueue()
 	{
-		ToTheOgresLair(5, team => team);
+		ToTheOgresLair(team => team);
 		Archetype waiting = DungeonFlow.Instance.PlayerTeam.GetNextInQueue().Archetype;
+		List<Combatant> first = Game.Instance.Combatants.Where(c => c.Faction == 0).ToList();
 
 		Battle(null, hand => { }, () => Game.Instance.Combatants.Exists(c => c.Faction == 0 && c.Archetype == waiting));
-		Assert.DoesNotContain(Game.Instance.Combatants, c => c.Faction == 0 && c.Archetype.Id == "initial_archetype" && Health(c) > 0);
+		Assert.Contains(first, c => Health(c) == 0);
 		Assert.Equal(2, Game.Instance.Combatants.Count(c => c.Faction == 0 && Health(c) > 0));
+		Battle(null, hand => { }, () => Flow != "Room");
+		Assert.True(DungeonFlow.Instance.Success);
 	}
 
 	// The Gauntlet's second floor with auto battle tapped on and off again: every turn of the heroes' is the player's, each card
-	// dragged onto its target (the ogre, or the dragging hero for a heal) is played, and the ogre falls.
+	// dragged onto its target (the ogre, or the dragging hero for a heal; an attack first) is played, and the ogre falls.
 	[Fact]
 	public void TheOgresLairIsWonByDraggingEveryCard()
 	{
-		ToTheOgresLair(100, team => team, 2);
+		ToTheOgresLair(team => team, 2);
+		List<Archetype> first = Game.Instance.Combatants.Where(c => c.Faction == 0).Select(c => c.Archetype).ToList();
 		var played = new HashSet<Archetype>();
 		Battle(null, hand =>
 		{
 			played.Add(hand[0].Card.Owner.Archetype);
-			DragTheFirstCard(hand);
+			DragTheFirstCard(hand.OrderBy(c => c.Card.CardType != Card.ECardType.Attack).ToList()); // its attack first
 		}, () => Flow != "Room");
 
 		Assert.True(DungeonFlow.Instance.Success);
-		Assert.Equal(2, played.Count);
+		Assert.Superset(new HashSet<Archetype>(first), played); // the two first in play (and the third, once one falls)
 	}
 
 	// The two squires in play (auto battle) against the ogre; runs the fight until a squire's shot has launched the named
 	// projectile, then gives it, the squire and the ogre with its health then.
 	ParticleProjectile Shot(string projectile, out Combatant squire, out Combatant ogre, out int health)
 	{
-		ToTheOgresLair(100, team => team.Skip(1).Concat(team.Take(1)));
+		ToTheOgresLair(team => team.Skip(1).Concat(team.Take(1)));
 		Combatant foe = ogre = Game.Instance.Combatants.Single(c => c.Faction == 1);
 		ParticleProjectile shot = null;
 		int before = 0;

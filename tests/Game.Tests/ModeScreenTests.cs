@@ -365,15 +365,14 @@ public class ModeScreenTests : IDisposable
 		Assert.True(PitUI.Instance.currentRankedReward.isCurrent);
 	}
 
-	// With the second hero on the server's record and a rival whose heroes have 20 health found, the rival's battle button and the
+	// With the second hero on the server's record and a rival found, the rival's battle button and the
 	// team window's taps on both heroes make the team of two; the battle button fights the rival's two heroes (the crescendo on every fighter),
 	// every card dragged onto its target; the result goes to the server (pit_win or pit_lose), which keeps the start's points for it (a win over an easy rival: 10, a loss: 0)
 	// and the streak, and the results screen shows them with the player's row.
 	[Fact]
 	public void AnArenaMatchIsFoughtAndReported()
 	{
-		OpenArena(() => ArchetypeManager.Instance.initialArchetype.GetComponent<HealthData>().baseValueOffset = 20, // the rival's heroes, made later
-			null, d => GiveHero(d, "second_archetype", "bash"));
+		OpenArena(null, null, d => GiveHero(d, "second_archetype", "bash"));
 		Until(() => PitUI.Instance.SM.CurrentState == "ChooseOpponent" && PitUI.Instance.matchmakingList.childCount == 1);
 		PitUI.Instance.matchmakingList.GetComponentInChildren<PitOpponentUI>(true).battleButton.onClick.Invoke();
 		TeamOrderWindow team = FrontEnd.Instance.teamOrderWindow;
