@@ -91,6 +91,9 @@ public static partial class Example
 	/// second floor.</summary>
 	public static List<Archetype> Squires;
 
+	/// <summary>A dungeon sequence of the ogre's lair alone, for the starting hero.</summary>
+	public static DungeonSequence OgreDen;
+
 	// The Gauntlet's second floor: an ogre's lair for a party of three, fought two at a time, so a fallen hero's place goes to
 	// the third (Game.DestroyCombatant takes the team's queue). Added after the Gauntlet's first floor; the first squire shoots
 	// arrows, the second lightning bolts.
@@ -116,8 +119,8 @@ public static partial class Example
 			ArchetypeManager.Instance.archetypes.Add(squire);
 			Squires.Add(squire);
 		}
-		// Its dungeon: an ogre's lair, one room with a strong ogre.
-		Combatant ogre = Fighter(prefabs, "Ogre", Attack(prefabs, "ogre_attack", 10));
+		// Its dungeon: an ogre's lair, one room with a strong ogre (three blows fell a hero).
+		Combatant ogre = Fighter(prefabs, "Ogre", Attack(prefabs, "ogre_attack", 40));
 		ogre.gameObject.AddComponent<HealthData>().baseValueOffset = 200;
 		Dungeon lair = Child(prefabs, "OgreLair").AddComponent<Dungeon>();
 		SetConfigId(lair, "ogre_lair");
@@ -127,6 +130,15 @@ public static partial class Example
 		lair.difficultyOffsets = first_dungeon.difficultyOffsets;
 		lair.rewardOffsets = first_dungeon.rewardOffsets;
 		lair.challengeValues = first_dungeon.challengeValues;
+		// The ogre's den: a sequence of the lair alone, open from the start, a fight that a lone hero loses.
+		OgreDen = Child(prefabs, "OgreDen").AddComponent<DungeonSequence>();
+		SetConfigId(OgreDen, "ogre_den");
+		OgreDen.dungeonSequenceName = "SEQUENCE_OGRE_DEN";
+		OgreDen.dungeons = new List<DungeonBase> { lair };
+		OgreDen.sceneName = sequence.sceneName;
+		OgreDen.staminaCost = 1;
+		OgreDen.singlePlayer = true;
+		DungeonManager.Instance.dungeonSequences.Add(OgreDen);
 		Catacombs.CatacombsLevel first = Catacombs.Instance.levels[0];
 		Catacombs.Instance.levels.Add(new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_2", dungeons = new List<DungeonBase> { lair }, milestones = new List<MilestoneReward>(),
 			partySize = 3, sceneName = first.sceneName, failureReward = first.failureReward, gemCost = first.gemCost });
@@ -239,6 +251,8 @@ public static partial class Example
 		animator.avatar = new Avatar();
 		animator.runtimeAnimatorController = Controller(new[] { "Base Layer", "Combat", "HitReact" },
 			new[] { "Combat.Idle", "HitReact.Idle", "HitReact.Death", "HitReact.Celebrate" }, "Death", "HitReact.Death", "Celebrate", "HitReact.Celebrate");
+		// Its death clip's event, as the fall ends: the winners celebrate if its side has lost.
+		animator.runtimeAnimatorController.stateClips["HitReact.Death"] = Clip(new AnimationEvent { functionName = "Event", stringParameter = "DeathCelebration", time = 0.5f });
 		// Its chest bone, where projectiles aim.
 		Child(performer, performer.AddComponent<Performer>().ProjectileTargetBoneName).transform.localPosition = new Vector3(0f, 1f, 0f);
 		// The placement is loaded on demand with the battle, from the start's Resources (its bundle's folder).
@@ -277,6 +291,12 @@ public static partial class Example
 		var c = new RuntimeAnimatorController { layers = new List<string>(layers), states = new List<string>(states) };
 		for (int i = 0; i < triggers.Length; i += 2) c.triggerStates[triggers[i]] = triggers[i + 1];
 		return c;
+	}
+
+	// A clip (one second long) with its events, each calling its function on the animator's object at its time.
+	static AnimationClip Clip(params AnimationEvent[] events)
+	{
+		return new AnimationClip { length = 1f, events = events };
 	}
 
 	// The front end's dungeon screen (its machine on the list's own object, as its screen code reads it from there) and the map
@@ -321,6 +341,10 @@ public static partial class Example
 			Game game = go.GetComponent<Game>();
 			game.TimeLineUI = null; // optional: this scene shows no turn order
 			game.IntroUI.gameObject.SetActive(false); // Game shows it (and its music) once the fighters stand in place
+			// Its clip's events: the coin toss (of a PvP battle) or the round begins, then the intro goes.
+			game.IntroUI.gameObject.AddComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" }, new[] { "Base Layer.Intro" });
+			game.IntroUI.GetComponent<Animator>().runtimeAnimatorController.stateClips["Base Layer.Intro"] = Clip(new AnimationEvent { functionName = "StartGame", time = 0.5f },
+				new AnimationEvent { functionName = "Disable", time = 1f });
 			foreach (string type in Enum.GetNames(typeof(Game.FloatyTextType))) game.FloatyTextPrefabs.Add(Child(prefabs, type));
 			game.MainCamera = null; // made from CameraPrefab in place of the scene's "Main Camera"
 			new GameObject("Main Camera").AddComponent<Camera>();
