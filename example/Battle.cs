@@ -131,13 +131,7 @@ public static partial class Example
 		lair.rewardOffsets = first_dungeon.rewardOffsets;
 		lair.challengeValues = first_dungeon.challengeValues;
 		// The ogre's den: a sequence of the lair alone, open from the start, a fight that a lone hero loses.
-		OgreDen = Child(prefabs, "OgreDen").AddComponent<DungeonSequence>();
-		SetConfigId(OgreDen, "ogre_den");
-		OgreDen.dungeonSequenceName = "SEQUENCE_OGRE_DEN";
-		OgreDen.dungeons = new List<DungeonBase> { lair };
-		OgreDen.sceneName = sequence.sceneName;
-		OgreDen.staminaCost = 1;
-		OgreDen.singlePlayer = true;
+		OgreDen = Sequence(prefabs, "OgreDen", "ogre_den", "SEQUENCE_OGRE_DEN", true, lair);
 		DungeonManager.Instance.dungeonSequences.Add(OgreDen);
 		Catacombs.CatacombsLevel first = Catacombs.Instance.levels[0];
 		Catacombs.Instance.levels.Add(new Catacombs.CatacombsLevel { name = "GAUNTLET_FLOOR_2", dungeons = new List<DungeonBase> { lair }, milestones = new List<MilestoneReward>(),

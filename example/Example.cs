@@ -298,6 +298,18 @@ public static partial class Example
 		return go;
 	}
 
+	/// <summary>A dungeon sequence of those dungeons, in the first sequence's scene, for 1 stamina.</summary>
+	static DungeonSequence Sequence(GameObject parent, string name, string id, string title, bool singlePlayer, params DungeonBase[] dungeons)
+	{
+		DungeonSequence s = SetConfigId(Child(parent, name).AddComponent<DungeonSequence>(), id);
+		s.dungeonSequenceName = title;
+		s.dungeons = new List<DungeonBase>(dungeons);
+		s.sceneName = sequence.sceneName;
+		s.staminaCost = 1;
+		s.singlePlayer = singlePlayer;
+		return s;
+	}
+
 	/// <summary>An on-demand reference to the asset of that name (the start's Resources hold it), with the guid and bundle given.</summary>
 	static T OnDemand<T>(string name, string guid = null, string bundle = null) where T : new()
 	{

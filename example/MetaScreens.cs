@@ -429,13 +429,7 @@ public static partial class Example
 		dungeon.difficultyOffsets = new List<int> { 0, 0, 0 };
 		dungeon.rewardOffsets = new List<int> { 0, 0, 0 };
 		dungeon.challengeValues = new[] { new DungeonBase.ChallengeValues(20, 50), new DungeonBase.ChallengeValues(20, 50), new DungeonBase.ChallengeValues(20, 50) };
-		TeamSequence = Child(prefabs, "TeamSequence").AddComponent<DungeonSequence>();
-		SetConfigId(TeamSequence, "team_sequence");
-		TeamSequence.dungeonSequenceName = "SEQUENCE_TEAM";
-		TeamSequence.dungeons = new List<DungeonBase> { dungeon };
-		TeamSequence.sceneName = sequence.sceneName;
-		TeamSequence.staminaCost = 1;
-		TeamSequence.singlePlayer = false; // two places
+		TeamSequence = Sequence(prefabs, "TeamSequence", "team_sequence", "SEQUENCE_TEAM", false, dungeon); // two places
 		DungeonManager.Instance.dungeonSequences.Add(TeamSequence);
 	}
 

@@ -52,13 +52,7 @@ public static partial class Example
 		Dungeon challengeDungeon = Object.Instantiate(sequence.dungeons[0].gameObject, ContentRoot.transform).GetComponent<Dungeon>();
 		SetConfigId(challengeDungeon, "challenge_dungeon");
 		challengeDungeon.dungeonName = "DUNGEON_CHALLENGE";
-		DungeonSequence challengeSequence = Child(ContentRoot, "ChallengeSequence").AddComponent<DungeonSequence>();
-		SetConfigId(challengeSequence, "challenge_sequence");
-		challengeSequence.dungeonSequenceName = "SEQUENCE_CHALLENGE";
-		challengeSequence.dungeons = new List<DungeonBase> { challengeDungeon };
-		challengeSequence.sceneName = sequence.sceneName;
-		challengeSequence.staminaCost = 1;
-		challengeSequence.singlePlayer = true;
+		DungeonSequence challengeSequence = Sequence(ContentRoot, "ChallengeSequence", "challenge_sequence", "SEQUENCE_CHALLENGE", true, challengeDungeon);
 		Challenge challenge = Child(ContentRoot, "Challenge").AddComponent<Challenge>();
 		SetConfigId(challenge, "first_challenge");
 		challenge.dungeonSequence = challengeSequence;

@@ -87,13 +87,7 @@ public class ProgressScreenTests : IDisposable
 	[Fact]
 	public void TheAchievementsListGoesBackByItsTabAndClosesByItsBackButton()
 	{
-		StartHelpers.Boot(prefs);
-		DismissPopups(); // the map's introductions, which hide the side buttons
-		QuestUI quests = QuestUI.Instance;
-		Until(() => FrontEnd.Instance.missionsSideButton.activeInHierarchy);
-		Tap(FrontEnd.Instance.missionsSideButton.GetComponent<Button>());
-		Until(() => State(quests) == "QuestList" && quests.AchievementTab.activeInHierarchy);
-		Tap(quests.AchievementTab.GetComponent<Button>());
+		QuestUI quests = OpenAchievements();
 		Until(() => State(quests) == "AchievementList" && quests.QuestsTab.activeInHierarchy);
 		Tap(quests.QuestsTab.GetComponent<Button>());
 		Until(() => State(quests) == "QuestList" && quests.questList.activeInHierarchy && !quests.achievementsList.activeInHierarchy);
@@ -102,6 +96,20 @@ public class ProgressScreenTests : IDisposable
 		Until(() => State(quests) == "AchievementList" && quests.backButton.gameObject.activeInHierarchy);
 		Tap(quests.backButton);
 		Until(() => State(quests) == "Inactive" && !quests.ui.activeInHierarchy);
+	}
+
+	// Boots, closes the map's introductions (which hide the side buttons), opens the quest screen from its side button and taps its
+	// achievements tab.
+	QuestUI OpenAchievements()
+	{
+		StartHelpers.Boot(prefs);
+		DismissPopups();
+		QuestUI quests = QuestUI.Instance;
+		Until(() => FrontEnd.Instance.missionsSideButton.activeInHierarchy);
+		Tap(FrontEnd.Instance.missionsSideButton.GetComponent<Button>());
+		Until(() => State(quests) == "QuestList" && quests.AchievementTab.activeInHierarchy);
+		Tap(quests.AchievementTab.GetComponent<Button>());
+		return quests;
 	}
 
 	static Reward Gold(GameObject go, int amount)
@@ -141,13 +149,7 @@ public class ProgressScreenTests : IDisposable
 	[Fact]
 	public void AnAchievementsGoButtonOpensItsPlace()
 	{
-		StartHelpers.Boot(prefs);
-		DismissPopups(); // the map's introductions, which hide the side buttons
-		QuestUI quests = QuestUI.Instance;
-		Until(() => FrontEnd.Instance.missionsSideButton.activeInHierarchy);
-		Tap(FrontEnd.Instance.missionsSideButton.GetComponent<Button>());
-		Until(() => State(quests) == "QuestList" && quests.AchievementTab.activeInHierarchy);
-		Tap(quests.AchievementTab.GetComponent<Button>());
+		QuestUI quests = OpenAchievements();
 		Until(() => State(quests) == "AchievementList" && quests.achievementsList.GetComponentInChildren<AchievementButton>() != null);
 		Tap(quests.achievementsList.GetComponentInChildren<AchievementButton>().GetComponent<Button>());
 		Assert.Equal("AchievementDetails", State(quests));
