@@ -443,25 +443,16 @@ public class GuildScreenTests
 	}
 
 	/// <summary>Runs the battle until its flow leaves the room: the intro's clip starts the round (the shown coin toss tapped away); each hero whose
-	/// turn comes plays the first card of its hand on the first living foe; the death clips start the celebration.</summary>
+	/// turn comes drags the first card of its hand; the death clips start the celebration.</summary>
 	internal static void Fight(Action eachFrame = null)
 	{
 		Func<string> flow = () => DungeonFlow.Instance.GetComponent<StateMachine>().CurrentState;
 		Until(() => flow() == "Room" && Game.Instance != null);
-		Until(() =>
+		BattleFromStartTests.Battle(null, BattleFromStartTests.DragTheFirstCard, () =>
 		{
-			CoinTossSequence toss = Game.Instance.CoinTossSequence;
-			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<Button>().onClick.Invoke(); // the shown toss tapped
 			if (eachFrame != null) eachFrame();
-			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
-			var slot = hero && hero.Faction == 0 && hero.CardUI ? hero.CardUI.CardSlots.Find(s => s.CardUI) : null;
-			if (slot != null)
-			{
-				hero.TargetCombatant = Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0);
-				hero.SendMessage("UseCard", slot.CardUI.Card);
-			}
 			return flow() != "Room";
-		}, 60);
+		});
 	}
 
 	// W5: the battle log's attack button lists the enemy guild; tapping p3 (g2) loads them and opens the team choice; with the hero Bree (p2)

@@ -404,23 +404,12 @@ public class ModeScreenTests : IDisposable
 	}
 
 	// The arena's fight played as a player does: the intro's clip starts it and the shown coin toss is tapped away; whenever one of the
-	// player's heroes is to play, its attack (else its first playable card) dragged onto the first living foe, else onto the hero; the
-	// death clips start the celebration.
+	// player's heroes is to play, its attack (else its first card) dragged onto its target; the death clips start the celebration.
 	static void ArenaFight()
 	{
 		Until(() => Flow == "Room" && Game.Instance != null);
-		Until(() =>
-		{
-			CoinTossSequence toss = Game.Instance.CoinTossSequence;
-			if (toss.IsFinished() && toss.BG.gameObject.activeSelf) toss.BG.GetComponent<Button>().onClick.Invoke();
-			Combatant hero = Game.Instance.GameManager.GetCombatantReadyToPlayCard();
-			CardButton[] hand = hero && hero.Faction == 0 && hero.CardUI ? hero.CardUI.CardSlots.Select(c => c.CardUI).Where(c => c && c.Button.interactable).ToArray() : new CardButton[0];
-			CardButton card = hand.FirstOrDefault(c => c.Card.CardType == Card.ECardType.Attack) ?? hand.FirstOrDefault();
-			if (card && !BattleFromStartTests.Drag(card, Game.Instance.Combatants.First(c => c.Faction == 1 && c.GetComponent<HealthComponent>().CurrentHealth > 0))
-				&& !BattleFromStartTests.Drag(card, hero))
-				hero.SendMessage("UseCard", card.Card); // a card with no target (the second hero's bash), as GuildScreenTests.Fight plays it
-			return Flow != "Room";
-		}, 60);
+		BattleFromStartTests.Battle(null, hand => BattleFromStartTests.DragTheFirstCard(hand.OrderBy(c => c.Card.CardType != Card.ECardType.Attack).ToList()),
+			() => Flow != "Room");
 	}
 
 	static GameObject Gauntlet() { return WorldMap.Instance.mapLocations.Single(x => x.location == FrontEnd.MapLocation.DoomTower).gameObject; }
