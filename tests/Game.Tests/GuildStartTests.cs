@@ -64,8 +64,8 @@ public class GuildStartTests
 		});
 	}
 
-	// G7: the leader's manage button, the motto pencil (typed), the access (round its three to the second) and minimum fame arrows, then save: the server's guild
-	// has them, and the next opening shows them.
+	// G7: the leader's manage button, the motto pencil (typed), the access (round its three to the second) and minimum fame arrows, the
+	// language pencil (French among the languages and their OK), then save: the server's guild has them, and the next opening shows them.
 	[Fact]
 	public void EditTheGuild()
 	{
@@ -81,11 +81,16 @@ public class GuildStartTests
 			Click(Info.gameObject, "NextMinFame");
 			Click(Info.gameObject, "NextMinFame");
 			Assert.Equal("3+", Info.minFameLevel.text);
+			TapOn(Info.gameObject, "EditLanguage");
+			TapOn(UI.languages, "French");
+			TapOn(UI.languages, "OK");
+			Assert.Equal("French", Info.language.text);
 			Click(Info.saveButton);
 			Until(() => Info.SM.CurrentState == "GuildHub");
-			Sent("guild_edit");
+			Assert.Equal("French", (string)Sent("guild_edit")["language"]);
 			lock (World)
 			{
+				Assert.Equal("French", (string)World.Guilds["g1"]["language"]);
 				Assert.Equal("Howl", (string)World.Guilds["g1"]["motto"]);
 				Assert.Equal("Approval", (string)World.Guilds["g1"]["accessType"]);
 				Assert.Equal(2, (int)World.Guilds["g1"]["minFameLevel"]);
@@ -93,6 +98,7 @@ public class GuildStartTests
 			Reopen("GuildHub");
 			Assert.Equal("Howl", Info.motto.text);
 			Assert.Equal(EGuildAccess.Approval, Guilds.PlayerGuild.accessType);
+			Assert.Equal("French", Guilds.PlayerGuild.language);
 		});
 	}
 
@@ -264,30 +270,6 @@ public class GuildStartTests
 			TapOn(UI.gameObject, "searchButton");
 			Until(() => UI.guildList.GetComponentsInChildren<GuildButton>().Length > 0 && UI.searchButton.gameObject.activeSelf);
 			Assert.Equal(new[] { "Loups" }, UI.guildList.GetComponentsInChildren<GuildButton>().Select(b => b.title.text));
-		});
-	}
-
-	// Issue 35: in Manage, the language pencil, French among the languages and their OK, then save: the server's guild is French,
-	// and the next opening shows it.
-	[Fact]
-	public void AGuildEditedToFrenchIsKeptSo()
-	{
-		Boot(() =>
-		{
-			Leader();
-			OpenGuild("GuildHub");
-			TapOn(Info.guildHubElements, "ManageButton");
-			Until(() => Info.SM.CurrentState == "Manage");
-			TapOn(Info.gameObject, "EditLanguage");
-			TapOn(UI.languages, "French");
-			TapOn(UI.languages, "OK");
-			Assert.Equal("French", Info.language.text);
-			TapOn(Info.gameObject, "saveButton");
-			Until(() => Info.SM.CurrentState == "GuildHub");
-			Assert.Equal("French", (string)Sent("guild_edit")["language"]);
-			lock (World) Assert.Equal("French", (string)World.Guilds["g1"]["language"]);
-			Reopen("GuildHub");
-			Assert.Equal("French", Guilds.PlayerGuild.language);
 		});
 	}
 
