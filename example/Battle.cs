@@ -336,9 +336,9 @@ public static partial class Example
 			game.TimeLineUI = null; // optional: this scene shows no turn order
 			game.IntroUI.gameObject.SetActive(false); // Game shows it (and its music) once the fighters stand in place
 			// Its clip's events: the coin toss (of a PvP battle) or the round begins, then the intro goes.
-			game.IntroUI.gameObject.AddComponent<Animator>().runtimeAnimatorController = Controller(new[] { "Base Layer" }, new[] { "Base Layer.Intro" });
-			game.IntroUI.GetComponent<Animator>().runtimeAnimatorController.stateClips["Base Layer.Intro"] = Clip(new AnimationEvent { functionName = "StartGame", time = 0.5f },
-				new AnimationEvent { functionName = "Disable", time = 1f });
+			RuntimeAnimatorController intro = Controller(new[] { "Base Layer" }, new[] { "Base Layer.Intro" });
+			intro.stateClips["Base Layer.Intro"] = Clip(new AnimationEvent { functionName = "StartGame", time = 0.5f }, new AnimationEvent { functionName = "Disable", time = 1f });
+			game.IntroUI.gameObject.AddComponent<Animator>().runtimeAnimatorController = intro;
 			foreach (string type in Enum.GetNames(typeof(Game.FloatyTextType))) game.FloatyTextPrefabs.Add(Child(prefabs, type));
 			game.MainCamera = null; // made from CameraPrefab in place of the scene's "Main Camera"
 			new GameObject("Main Camera").AddComponent<Camera>();
