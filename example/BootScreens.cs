@@ -1,6 +1,7 @@
 // The start's boot-area content and screens: the music (a blank track of each kind), and in the front end the settings panel
 // (its rows, volume and quality sliders, power save, the language toggles in one group, its buttons), the profile's open,
-// change-name, reset-progress and close buttons, the side buttons' Buttons and their show/hide, and the Apothecary's evolution screen graph.
+// change-name, reset-progress and close buttons, the side buttons' Buttons and their show/hide, the mail box's graph, and the Apothecary's
+// evolution screen graph.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,6 +39,9 @@ public static partial class Example
 		// The side buttons wired in the scene: the card management, the mail box, the heroes' upgrade screen.
 		frontEnd.cardManagementButton.AddComponent<Button>().onClick.AddListener(() => CardManagement.Instance.Open());
 		frontEnd.mailBoxSideButton.AddComponent<Button>().onClick.AddListener(() => MailBoxUI.Instance.Open());
+		// The mail box: the back key (Back) closes it.
+		Machine(MailBoxUI.Instance.gameObject, Graph("MailBoxUI", new[] { new FsmState("Inactive"), new FsmState("Active", T("Back", "Inactive")) },
+			T("Activate", "Active"), T("Deactivate", "Inactive")));
 		frontEnd.heroesSideButton.AddComponent<Button>().onClick.AddListener(() => TavernUI.Instance.OpenUpgradeScreen());
 		frontEnd.inventorySideButton.AddComponent<Button>().onClick.AddListener(() => InventoryUI.Instance.GetComponent<StateMachine>().SendEvent("Activate"));
 		// The side buttons FrontEnd shows and hides slide in and out by their UIShowHide (UI parts: a RectTransform each).

@@ -239,6 +239,12 @@ public static partial class Example
 	static void Blank(Component c, int depth)
 	{
 		if (c == null || depth > 1) return;
+		// A screen's art and texts, and its own parts, lie under its ui, the part that it shows, so a hidden screen catches no tap; its
+		// buttons, lists and plain objects, which it may show on their own (the mail box's pip, the dungeon screen's battle button), lie beside it.
+		FieldInfo ui = c.GetType().GetField("ui", BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+		if (ui != null && ui.FieldType != typeof(GameObject)) ui = null;
+		if (ui != null && ui.GetValue(c) as Object == null) ui.SetValue(c, Child(c.gameObject, ui.Name));
+		GameObject parts = ui != null ? (GameObject)ui.GetValue(c) : c.gameObject;
 		for (Type t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
 			foreach (FieldInfo f in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
 			{
@@ -252,7 +258,7 @@ public static partial class Example
 					bool game = ft.Assembly == typeof(Session).Assembly;
 					if (ft.IsAbstract && !game) ft = ft.Assembly.GetTypes().FirstOrDefault(x => ft.IsAssignableFrom(x) && !x.IsAbstract); // e.g. a LayoutGroup
 					if (ft == null || ft.IsAbstract) continue;
-					GameObject holder = Child(c.gameObject, f.Name);
+					GameObject holder = Child(typeof(Graphic).IsAssignableFrom(ft) || game && ft != typeof(StateMachine) ? parts : c.gameObject, f.Name);
 					holder.AddComponent<RectTransform>(); // screen parts are UI: a canvas or a panel has a RectTransform
 					if (ft == typeof(StateMachine)) Machine(holder, Panel(f.Name));
 					Component placeholder = holder.GetComponent(ft) ?? holder.AddComponent(ft);

@@ -109,6 +109,7 @@ public static partial class Example
 			new FsmState("NotEnoughKeys", T("Back", "SetupParty")), new FsmState("Victory", T("Back", "Inactive")), new FsmState("Defeat", T("Back", "Inactive")) },
 			T("NotEnoughKeys", "NotEnoughKeys"), T("Victory", "Victory"), T("Defeat", "Defeat"), T("Deactivate", "Inactive")));
 		gauntlet.battleButton.gameObject.AddComponent<Image>(); // greyed until the team is complete
+		gauntlet.battleButton.transform.SetParent(gauntlet.ui.transform, false); // a part of the screen
 		gauntlet.autoBattleToggle.transform.SetParent(gauntlet.autoBattleGO.transform, false); // the auto-battle toggle, greyed and off until a full team may auto battle
 		gauntlet.autoBattleGO.AddComponent<UIDesaturate>();
 		gauntlet.floorPrefab = Part<CatacombsFloorUI>(prefabs, "Floor");
@@ -120,9 +121,12 @@ public static partial class Example
 		Machine(board.gameObject, Graph("BountiesUI", new[] { new FsmState("Inactive"), new FsmState("Active", T("Back", "Inactive")) },
 			T("Activate", "Active"), T("Deactivate", "Inactive")));
 		board.BackButton.onClick.AddListener(board.Back);
+		ShowHide(board.UI);
 		board.BountyButtonPrefab = BountyCard(Child(prefabs, "BountyCard"));
 		BountyCard(board.ChosenBounty);
 		board.DispatchButton.gameObject.AddComponent<Image>();
+		foreach (Component part in new Component[] { board.ChosenBounty.transform, board.DispatchButton })
+			part.transform.SetParent(board.UI.transform, false); // parts of the board
 		board.ClearedBountiesButtonPrefab = Prefab(prefabs, "ClearedBounties", typeof(ClearedBountiesButton));
 		board.GuaranteedRewardsReceivedUIPrefab = RewardPopup(prefabs, "BountyRewards");
 		board.BonusRewardsReceivedUIPrefab = RewardPopup(prefabs, "BountyBonus");

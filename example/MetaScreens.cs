@@ -270,6 +270,10 @@ public static partial class Example
 		deck.deckScreenCollectionList.SetParent(deck.deckScreenCollectionScrollRect.transform, false);
 		deck.deckScreenCollectionScrollRect.content = (RectTransform)deck.deckScreenCollectionList;
 		((RectTransform)deck.deckScreenCollectionScrollRect.transform).sizeDelta = new Vector2(800f, 300f);
+		// The deck screen's header, its hero and title, is a part of it, hidden with it; the prefab's blank place goes.
+		foreach (Component part in new Component[] { deck.hero, deck.heroBanner, deck.heroPanel, deck.heroName, deck.title })
+			part.transform.SetParent(deck.deckManagementUI.transform, false);
+		Object.Destroy(deck.heroPrefab.gameObject);
 		deck.heroPrefab = HeroItem("HeroItem");
 		UpgradeScreen(deck.upgradeUI);
 		DetailsScreen(deck.cardDetails);
@@ -279,6 +283,7 @@ public static partial class Example
 		TavernUI tavern = TavernUI.Instance;
 		Machine(tavern.gameObject, Graph("Tavern", new[] { new FsmState("Inactive"), new FsmState("HireScreen"), new FsmState("UpgradeScreen") },
 			T("HireScreen", "HireScreen"), T("UpgradeScreen", "UpgradeScreen"), T("Back", "Inactive"), T("HireHero", "Inactive")));
+		ShowHide(tavern.ui);
 		tavern.archetypeItemPrefab = HeroItem("TavernHero").gameObject;
 		tavern.hireHeroPrefab = tavern.trainHeroPrefab = TrainDialog();
 		AbilityUIElement tile = MetaPrefab("AbilityTile", typeof(AbilityUIElement)).GetComponent<AbilityUIElement>();
@@ -378,6 +383,13 @@ public static partial class Example
 		return new Fsm { Name = name, StartState = states[0].Name, States = states, GlobalTransitions = global };
 	}
 
+	// A screen's ui, which its activation shows and hides by its UIShowHide (a UI part: a RectTransform).
+	static void ShowHide(GameObject ui)
+	{
+		ui.AddComponent<RectTransform>();
+		ui.AddComponent<UIShowHide>();
+	}
+
 	// A UI prefab's root under the prefab holder, its game scripts blanked and working.
 	static GameObject MetaPrefab(string name, params Type[] types)
 	{
@@ -473,6 +485,7 @@ public static partial class Example
 		DuplicateEvolutionUI dupes = Build("DuplicateEvolutionUI", Panel("DuplicateEvolutionUI"), go =>
 		{
 			var ui = go.GetComponent<DuplicateEvolutionUI>();
+			ShowHide(ui.UI);
 			ui.WildcardButtonPrefab = MetaPrefab("WaysButton", typeof(Button));
 			Tagged(ui.WildcardButtonPrefab, "Label");
 			DuplicateAvailabilityTabUI tab = MetaPrefab("AvailabilityTab", typeof(DuplicateAvailabilityTabUI)).GetComponent<DuplicateAvailabilityTabUI>();

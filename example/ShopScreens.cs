@@ -228,6 +228,8 @@ public static partial class Example
 		ui.RevealHelper = ui.CardLayout.AddComponent<CardRevealHelper>();
 		ui.RarityGlowPrefabs = Enum.GetValues(typeof(Card.ECardRarity)).Cast<object>().Select(r => (GameObject)null).ToList();
 		Blank(ui, 0);
+		foreach (Component part in new Component[] { ui.CardPackImage, ui.openPackText })
+			part.transform.SetParent(ui.PackScreen.transform, false); // the pack's screen's, hidden with it
 		RewardParts(ui.rewardCollection);
 		return go;
 	}

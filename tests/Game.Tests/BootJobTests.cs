@@ -262,10 +262,10 @@ public class BootJobTests : IDisposable
 		Until(() => popup() != null && popup().SM.CurrentState == "MainScreen");
 	}
 
-	// The inventory opens from its side button and closes from its close button; opened again, the back key closes it, and the next
-	// back key, with nothing left open, goes on to quit the game.
+	// The inventory opens from its side button and closes from its close button; opened again, the back key closes it; the mail box
+	// opened from its side button closes by the back key too, and the next back key, with nothing left open, goes on to quit the game.
 	[Fact]
-	public void TheInventoryClosesFromItsButtonAndTheBackKey()
+	public void TheInventoryAndTheMailBoxCloseByTheBackKey()
 	{
 		Boot();
 		DismissPopups(); // the map's introductions, while which the side buttons hide
@@ -282,6 +282,12 @@ public class BootJobTests : IDisposable
 		Assert.Equal("Active", inventory.CurrentState);
 		Engine.TapKey(KeyCode.Escape);
 		Until(() => inventory.CurrentState == "Inactive");
+
+		StateMachine mail = MailBoxUI.Instance.GetComponent<StateMachine>();
+		Tap(FrontEnd.Instance.mailBoxSideButton.GetComponent<Button>());
+		Until(() => mail.CurrentState == "Active" && MailBoxUI.Instance.ui.activeInHierarchy);
+		Engine.TapKey(KeyCode.Escape);
+		Until(() => mail.CurrentState == "Inactive" && !MailBoxUI.Instance.ui.activeInHierarchy);
 		Assert.False(Engine.QuitRequested);
 		Engine.TapKey(KeyCode.Escape);
 		Until(() => Engine.QuitRequested);

@@ -57,7 +57,7 @@ public class ShopScreenTests : IDisposable
 		Vector3 at = shownButton.transform.position;
 		Drag(at + new Vector3(-300f, 0f, 0f), at + new Vector3(300f, 0f, 0f)); // a swipe across the card turns it over
 		Assert.True(shownButton.IsFaceUp);
-		TapAt(at + new Vector3(0f, -45f, 0f)); // the card's lower half (other screens' blank parts lie at the middle): its details, on the overlay
+		TapAt(at); // its details, on the overlay
 		Until(() => CardOpeningUI.Instance.SM.CurrentState == "CardDetails");
 		CardDetails details = FrontEnd.Instance.OverlayCanvas.GetComponentInChildren<CardDetails>();
 		Assert.Equal(shown.Id, details.Card.Id);
