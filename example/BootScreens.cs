@@ -40,8 +40,7 @@ public static partial class Example
 		frontEnd.cardManagementButton.AddComponent<Button>().onClick.AddListener(() => CardManagement.Instance.Open());
 		frontEnd.mailBoxSideButton.AddComponent<Button>().onClick.AddListener(() => MailBoxUI.Instance.Open());
 		// The mail box: the back key (Back) closes it.
-		Machine(MailBoxUI.Instance.gameObject, Graph("MailBoxUI", new[] { new FsmState("Inactive"), new FsmState("Active", T("Back", "Inactive")) },
-			T("Activate", "Active"), T("Deactivate", "Inactive")));
+		Machine(MailBoxUI.Instance.gameObject, BackPanel("MailBoxUI"));
 		frontEnd.heroesSideButton.AddComponent<Button>().onClick.AddListener(() => TavernUI.Instance.OpenUpgradeScreen());
 		frontEnd.inventorySideButton.AddComponent<Button>().onClick.AddListener(() => InventoryUI.Instance.GetComponent<StateMachine>().SendEvent("Activate"));
 		// The side buttons FrontEnd shows and hides slide in and out by their UIShowHide (UI parts: a RectTransform each).

@@ -211,6 +211,12 @@ public static partial class Example
 		};
 	}
 
+	// The graph of a screen that Back (the back key) closes too.
+	static Fsm BackPanel(string name)
+	{
+		return Graph(name, new[] { new FsmState("Inactive"), new FsmState("Active", T("Back", "Inactive")) }, T("Activate", "Active"), T("Deactivate", "Inactive"));
+	}
+
 	static FsmTransition T(string e, string to) { return new FsmTransition(e, to); }
 
 	/// <summary>A scene object as Unity loads one: components added while inactive, fields set (blanks, then set), then awoken.</summary>

@@ -118,8 +118,7 @@ public static partial class Example
 		gauntlet.floorPrefab.elementPrefab = gauntlet.currentFloor.elementPrefab;
 		gauntlet.currentFloor.enabled = true; // the chosen floor's card: its rewards button shows the floor's milestones
 		BountiesUI board = BountiesUI.Instance;
-		Machine(board.gameObject, Graph("BountiesUI", new[] { new FsmState("Inactive"), new FsmState("Active", T("Back", "Inactive")) },
-			T("Activate", "Active"), T("Deactivate", "Inactive")));
+		Machine(board.gameObject, BackPanel("BountiesUI"));
 		board.BackButton.onClick.AddListener(board.Back);
 		ShowHide(board.UI);
 		board.BountyButtonPrefab = BountyCard(Child(prefabs, "BountyCard"));

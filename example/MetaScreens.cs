@@ -304,10 +304,7 @@ public static partial class Example
 			team.CollectionItemPrefab = HeroItem("TeamHero").gameObject;
 			team.TeamItemPrefab = MetaPrefab("TeamSlot", typeof(NewHeroTeamItem));
 			foreach (GameObject panel in new[] { team.CollectionPanel, team.elementWheel })
-			{
-				panel.AddComponent<RectTransform>();
-				panel.AddComponent<UIShowHide>();
-			}
+				ShowHide(panel);
 		}, typeof(TeamOrderWindow)).GetComponent<TeamOrderWindow>();
 	}
 
@@ -383,7 +380,7 @@ public static partial class Example
 		return new Fsm { Name = name, StartState = states[0].Name, States = states, GlobalTransitions = global };
 	}
 
-	// A screen's ui, which its activation shows and hides by its UIShowHide (a UI part: a RectTransform).
+	// A screen's part that its activation shows and hides by its UIShowHide (a UI part: a RectTransform).
 	static void ShowHide(GameObject ui)
 	{
 		ui.AddComponent<RectTransform>();

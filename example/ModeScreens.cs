@@ -17,8 +17,7 @@ public static partial class Example
 	static void ModeContent()
 	{
 		// The inventory: back (the back key) closes it, as does its close button.
-		Build("InventoryUI", Graph("InventoryUI", new[] { new FsmState("Inactive"), new FsmState("Active", T("Back", "Inactive")) }, T("Activate", "Active"),
-			T("Deactivate", "Inactive")), go => Child(go, "Close").AddComponent<Button>().onClick.AddListener(() => go.GetComponent<StateMachine>().SendEvent("Deactivate")),
+		Build("InventoryUI", BackPanel("InventoryUI"), go => Child(go, "Close").AddComponent<Button>().onClick.AddListener(() => go.GetComponent<StateMachine>().SendEvent("Deactivate")),
 			typeof(InventoryUI));
 		sequence.dungeonSequenceName = "SEQUENCE_FIRST";
 		BountyLoot.Instance.RefreshBountiesCost = 20; // gems, the server's price too (ModeServerTables)
