@@ -469,7 +469,7 @@ public class ActionBase : MonoBehaviour
 				else if (current.Key == this.ProjectileName)
 				{
 					// A splash fires a single projectile; otherwise there is one per target, and
-					// spells skip same-faction targets.
+					// attacks skip same-faction targets.
 					if (this.IsSplash)
 					{
 						this.ActionCreateProp(current.Key, value, this.Performer);
@@ -542,11 +542,21 @@ public class ActionBase : MonoBehaviour
 				else if (current.Key == this.ProjectileName)
 				{
 					value.DestroyInstances();
-					// The projectile prop is recreated once for every target, with no faction
-					// filter.
+					// The projectile prop is recreated once for every target; attacks skip
+					// same-faction targets, as in CreateProps.
 					for (int i = 0; i < this.TargetList.Count; i++)
 					{
-						this.ActionCreateProp(current.Key, value, this.Performer);
+						if (this.Card && this.Card.CardType == Card.ECardType.Attack)
+						{
+							if (this.TargetList[i].Combatant.Faction != this.Performer.Combatant.Faction)
+							{
+								this.ActionCreateProp(current.Key, value, this.Performer);
+							}
+						}
+						else
+						{
+							this.ActionCreateProp(current.Key, value, this.Performer);
+						}
 					}
 				}
 			}
@@ -1453,7 +1463,14 @@ public class ActionBase : MonoBehaviour
 					while (enumerator4.MoveNext())
 					{
 						GameObject current4 = enumerator4.Current;
-						if (current4)
+						if (!this.IsSplash && this.Card && this.Card.CardType == Card.ECardType.Attack)
+						{
+							while (num6 < this.TargetList.Count && this.TargetList[num6].Combatant.Faction == this.Performer.Combatant.Faction)
+							{
+								num6++;
+							}
+						}
+						if (current4 && num6 < this.TargetList.Count)
 						{
 							Transform attachment2 = this.TargetList[0].GetAttachment(AttachmentPoint.ProjectileTarget);
 							Transform transform2 = flag4 ? attachment2 : current4.transform;
@@ -1468,9 +1485,9 @@ public class ActionBase : MonoBehaviour
 								current4.SetActive(true);
 								bool include_all_targets2 = !this.IsSplash;
 								// The projectile prop instances were created one per target in
-								// TargetList order, so the instance at position num6 is aimed at
-								// the target at that index. num6 also advances past destroyed
-								// instances to keep the pairing.
+								// TargetList order, skipping same-faction targets for attacks, so
+								// the instance is aimed at the target at index num6. num6 also
+								// advances past destroyed instances to keep the pairing.
 								Performer target_combatant = this.TargetList[num6];
 								this.LaunchProjectile(component5, target_combatant, include_all_targets2, null);
 							}
