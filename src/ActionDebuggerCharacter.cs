@@ -351,6 +351,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
 				if (!loader.Update())
 				{
 					APPDebug.LogError("Error loading character");
+					yield break;
 				}
 				else
 				{
