@@ -63,6 +63,10 @@ public abstract class AnimationStateManager : MonoBehaviour
 
 	public virtual void Update()
 	{
+		if(!Animator)
+		{
+			return;
+		}
 		int tempCurrentState = Animator.GetCurrentAnimatorStateInfo(DefaultLayer).fullPathHash;
 		
 		if(CurrentAnimationStateID != tempCurrentState)
