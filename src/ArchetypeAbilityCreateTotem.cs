@@ -27,9 +27,9 @@ public class ArchetypeAbilityCreateTotem : ArchetypeAbilityPerformer
         }
         base.GetConfig(ref o);
         var config = o as ArchetypeAbilityCreateTotemConfig;
-        // Both prefab and card must be assigned or saving throws.
-        config.combatantID = this.CombatantPrefab.Id;
-        config.cardID = this.TotemCard.Id;
+        // A missing prefab or card keeps the config's id.
+        config.combatantID = this.CombatantPrefab != null ? this.CombatantPrefab.Id : config.combatantID;
+        config.cardID = this.TotemCard != null ? this.TotemCard.Id : config.cardID;
     }
 
     public override void LoadConfig(object o)

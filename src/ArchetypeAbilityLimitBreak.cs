@@ -22,7 +22,7 @@ public class ArchetypeAbilityLimitBreak : ArchetypeAbilityPerformer
         // replacing it.
         base.GetConfig(ref o);
         var config = (o as ArchetypeAbilityLimitBreakConfig);
-        config.cardID = this.Card.Id;
+        config.cardID = this.Card != null ? this.Card.Id : config.cardID;
     }
 
     public override void LoadConfig(object o)

@@ -41,13 +41,13 @@ public class ArchetypeAbilityPlayCard : ArchetypeAbilityPerformer
 			o = new ArchetypeAbilityPlayCardConfig();
 		}
 		
-		// The base class fills its fields into the derived config created above. Card must be set,
-		// because its Id is read below.
+		// The base class fills its fields into the derived config created above. A missing Card
+		// keeps the config's card id.
 		base.GetConfig(ref o);
 		ArchetypeAbilityPlayCardConfig Config = o as ArchetypeAbilityPlayCardConfig;
 		Config.playCondition = playCondition;
 		Config.skipFirstRound = skipFirstRound;
-		Config.cardID = Card.Id;
+		Config.cardID = Card != null ? Card.Id : Config.cardID;
 	}
 	
 	public override void LoadConfig(object o)
