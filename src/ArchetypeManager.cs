@@ -85,6 +85,7 @@ public class ArchetypeManager : Singleton<ArchetypeManager>, IConfigResource
 		}
 		numberOfCardsInHand = Config.numberOfCardsInHand;
 		numberOfCardsInDeck = Config.numberOfCardsInDeck;
+		classUnlockCost = Config.classUnlockCost;
 		classNames = Config.classNames;
 		archetypeTrainCost = Config.archetypeTrainCost;
 		archetypeHireCost = Config.archetypeHireCost;
