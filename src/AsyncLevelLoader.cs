@@ -474,8 +474,8 @@ public class AsyncLevelLoader : Singleton<AsyncLevelLoader>
 		// Wait until here
 		// have to wait for all level to download before actually loading levels
 		bool downloading = false;
-		// The connecting UI is shown only when there is data to download, and it is popped after
-		// the wait loop.
+		// The connecting UI is shown only when there is data to download, and it is popped when
+		// the wait loop ends or fails.
 		if (AssetBundleManager.TotalDownloadSize > 0)
 		{
 			downloading = true;
@@ -516,6 +516,10 @@ public class AsyncLevelLoader : Singleton<AsyncLevelLoader>
 			if(failed)
 			{
                 APPDebug.Log("Failed to load");
+				if (downloading)
+				{
+					Singleton<ConnectingUI>.Instance.Pop();
+				}
 				LoadingState = ELoadingState.Failed;
 				yield break;
 			}
