@@ -102,6 +102,8 @@ public abstract class BaseShopPack : MonoBehaviour, IConfigResource
 		config.packName = PackName;
 		config.price = Price;
 		config.fragmentsPrice = FragmentsPrice;
+		config.spriteType = SpriteType;
+		config.requiredShopTier = RequiredShopTier;
 		// Rewards are appended, so a reused config that already holds entries keeps them and gains
 		// duplicates.
 		foreach (ExtraReward extra in extraRewards) {
@@ -112,8 +114,7 @@ public abstract class BaseShopPack : MonoBehaviour, IConfigResource
 				rewardConfig.craftingMaterial = ConfigBase.Save (extra.craftingMaterial);
 			else if (extra.type == Reward.RewardType.PremiumTimeItem)
 				rewardConfig.premiumTimeItem = ConfigBase.Save (extra.premiumTimeItem);
-			// Extra rewards are copied, but spriteType and requiredShopTier are never written to
-			// the config.
+			// Extra rewards are copied field by field into the config.
 			rewardConfig.type = extra.type;
 			rewardConfig.percentageChance = extra.percentageChance;
 			rewardConfig.min = extra.min;
@@ -148,7 +149,8 @@ public abstract class BaseShopPack : MonoBehaviour, IConfigResource
 			reward.max = extra.max;
 			extraRewards.Add (reward);
 		}
-		// spriteType and requiredShopTier are not read back, so they keep their inspector values.
+		SpriteType = config.spriteType;
+		RequiredShopTier = config.requiredShopTier;
 		order = config.order;
 		isFreePack = config.isFreePack;
 		this.packFrequencyInSeconds = config.packFrequencyInSeconds;
