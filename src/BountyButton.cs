@@ -475,9 +475,12 @@ public class BountyButton : MonoBehaviour
             UpdateBarFill();
             UpdateDuration();
 
-            // Each call to SetActive adds another RealtimeManager component.
-            TimeManager = gameObject.AddComponent<RealtimeManager>();
-            TimeManager.Add(UpdateRemainingDuration);
+            // A running countdown keeps its RealtimeManager; only one is added.
+            if (TimeManager == null)
+            {
+                TimeManager = gameObject.AddComponent<RealtimeManager>();
+                TimeManager.Add(UpdateRemainingDuration);
+            }
         }
         SetDirty();
     }
