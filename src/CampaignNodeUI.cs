@@ -141,9 +141,22 @@ public class CampaignNodeUI : MonoBehaviour
             // Closed dungeons are greyed out and cannot be tapped.
             if (!Singleton<DungeonManager>.Instance.IsDungeonOpen(dungeon, Singleton<DungeonFlow>.Instance.Difficulty))
             {
-                UIDesaturate desaturate = gameObject.AddComponent<UIDesaturate>();
+                UIDesaturate desaturate = gameObject.GetComponent<UIDesaturate>();
+                if (desaturate == null)
+                {
+                    desaturate = gameObject.AddComponent<UIDesaturate>();
+                }
                 desaturate.SetDesaturation(1.0f);
                 button.interactable = false;
+            }
+            else
+            {
+                UIDesaturate desaturate = gameObject.GetComponent<UIDesaturate>();
+                if (desaturate)
+                {
+                    desaturate.SetDesaturation(0.0f);
+                }
+                button.interactable = true;
             }
         }
 
