@@ -1055,9 +1055,8 @@ public class Card : EffectTarget, ICardFeeder, IConfigResource
                     EffectsToCast.Add(t.gameObject);
                 }
 
-                // This runs even when t is null, so a sequence element with an empty targeting
-                // slot throws here.
-                CombatantAttackResponse attackResponse = t.gameObject.GetComponent<CombatantAttackResponse>();
+                // An empty targeting slot has no attack response to look up.
+                CombatantAttackResponse attackResponse = t ? t.gameObject.GetComponent<CombatantAttackResponse>() : null;
                 if (attackResponse)
                 {
                     if (attackResponse.TriggeredEffect && !EffectsToCast.Contains(attackResponse.TriggeredEffect.gameObject))
