@@ -1091,6 +1091,10 @@ public class CardButton : MonoBehaviour, IOnDemandDisplayStatus
     {
         // Create a particle in 2D
         GameObject instance = CreateParticleEffect( name, persistent );
+        if ( instance == null )
+        {
+            return null;
+        }
 
         // Change the instance to a UI object
         instance.transform.SetParent( Game.Instance.MainCanvas.transform, true );
