@@ -225,7 +225,10 @@ public class CardDetailsSharedElements
         // Perk chance is shown only for an evolution result on a card with a PerkActivator. In
         // every other case it is hidden.
         if (mode == Mode.EvolutionResult && Card.GetComponent<PerkActivator>()!=null)
+        {
+            perkChanceText.gameObject.SetActive(true);
             perkChanceText.text = string.Format("{0}% <sprite=6> {1}%", EvolutionUI.Instance.PreviousPerkTriggerChance,Card.GetComponent<PerkActivator>().GetProbability(this.Card.Level));
+        }
         else if (perkChanceText !=null)
             perkChanceText.gameObject.SetActive(false);
         if (this.infoContainer != null)
