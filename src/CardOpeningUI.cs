@@ -318,7 +318,7 @@ public class CardOpeningUI : Singleton<CardOpeningUI>
 
                 float angle = cards.Count == 1 ? 0f : MaxArcAngle * r;
 
-                slot.transform.localRotation = Quaternion.EulerAngles(0, 0, angle);
+                slot.transform.localRotation = Quaternion.Euler(0, 0, angle);
             }
 
             if (PackOpenForegroundEffectPrefab)
