@@ -185,20 +185,18 @@ public class CardStatsModifier : CardEffectBase, IDataChanged, ICardLevelUp
     }
 
     /// <summary>
-    /// This overwrites the stored base amount with the levelled amount, then derives Factor or
+    /// This computes the levelled amount from the stored base amount, then derives Factor or
     /// Value from it. For example, a percentage of 25 gives a Factor of 0.25.
     /// </summary>
     public void ComputeLevelValues(int level)
     {
         if (UseAbsoluteValue)
         {
-            AbsoluteValue = levelUpData.ComputeLevelValue(level, AbsoluteValue);
-            Value = AbsoluteValue;
+            Value = levelUpData.ComputeLevelValue(level, AbsoluteValue);
         }
         else
         {
-            PercentageValue = levelUpData.ComputeLevelValue(level, PercentageValue);
-            Factor = PercentageValue / 100;
+            Factor = levelUpData.ComputeLevelValue(level, PercentageValue) / 100;
         }
     }
 
