@@ -133,6 +133,11 @@ public class CardUI : MonoBehaviour
 		if (SinglePlayer)
 		{
 			UpdateHero(SingleHeroUI);
+
+			if (Singleton<DungeonFlow>.Instance.PlayerTeam.GetAutoPlayHeroes().Count > 0 && SelectedAI != null)
+			{
+				AIControls.SetActive(true);
+			}
 		}
 		else
 		{
@@ -274,6 +279,27 @@ public class CardUI : MonoBehaviour
 			TwoHeroElemets.SetActive(false);
 
 			SingleHeroUI.Init(combatants[0]);
+
+			if (Singleton<DungeonFlow>.Instance.PlayerTeam.GetAutoPlayHeroes().Count > 0)
+			{
+				SelectedAI = SingleHeroUI.AI;
+				if (SelectedAI != null)
+				{
+					string pref = GetPrefsKey(SelectedAI);
+
+					if (PlayerPrefs.HasKey("AutoUseTrait" + pref))
+					{
+						SelectedAI.AutoUseTrait = PlayerPrefs.GetInt("AutoUseTrait" + pref) == 0 ? false : true;
+					}
+					if (PlayerPrefs.HasKey("AggressionModifier" + pref))
+					{
+						SelectedAI.AggressionModifier = PlayerPrefs.GetFloat("AggressionModifier" + pref);
+					}
+
+					AutoUseTrait.isOn = SelectedAI.AutoUseTrait;
+					AgressionSlider.value = SelectedAI.AggressionModifier;
+				}
+			}
 		}
 		else if (combatants.Count == 2)
 		{
