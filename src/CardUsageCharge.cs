@@ -82,7 +82,7 @@ public class CardUsageCharge : Charge
 		{
 			AddCharge(1.0f);		
 		}
-		else if (cardTypeTags.Intersect(modifiers).Count() == modifiers.Count)
+		else if (cardTypeTags.Intersect(modifiers).Count() == cardTypeTags.Distinct().Count())
 		{
 			AddCharge(1.0f);
 		}
