@@ -48,16 +48,19 @@ public class Cloner
             // Needs a public parameterless constructor, otherwise Activator throws; fields that
             // are null stay at the default value set by that constructor.
             object retVal = Activator.CreateInstance(obj.GetType());
-            FieldInfo[] fields = t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            foreach (FieldInfo fi in fields)
+            for (Type ct = t; ct != null; ct = ct.BaseType)
             {
-                object fieldValue = fi.GetValue(obj);
-                if (fieldValue == null)
+                FieldInfo[] fields = ct.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                foreach (FieldInfo fi in fields)
                 {
-                    continue;
-                }
+                    object fieldValue = fi.GetValue(obj);
+                    if (fieldValue == null)
+                    {
+                        continue;
+                    }
  
-                fi.SetValue(retVal, Process(fieldValue));
+                    fi.SetValue(retVal, Process(fieldValue));
+                }
             }
  
             return retVal;
