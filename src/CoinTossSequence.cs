@@ -56,6 +56,7 @@ public class CoinTossSequence : MonoBehaviour
   {
     BG.gameObject.SetActive(true);
     Playing = true;
+    Finished = false;
     var effect = won ? Instantiate(winEffectPrefab) : Instantiate(lossEffectPrefab);
     effect.transform.SetParent(BG.transform, false);
     effectInstance = effect.GetComponent<ParticleSystemAutoDestroy>();
@@ -76,8 +77,8 @@ public class CoinTossSequence : MonoBehaviour
 
   public void Dismiss()
   {
-    // Dismiss does nothing until the fade completes. Finished is never reset here, so later
-    // Dismiss calls still pass once it is set.
+    // Dismiss does nothing until the fade completes. Finished is not reset here, so later
+    // Dismiss calls still pass until the next Play.
     if (Finished)
     {
       if (effectInstance)
