@@ -147,7 +147,8 @@ public class Combatant : EffectTarget, IConfigResource
 
 		foreach (string cardPrefabId in combatant_config.cardPrefabs)
 		{
-			GameObject cardGameObject = Singleton<ConfigResourceManager>.Instance.GetResource<Card>(cardPrefabId).gameObject;
+			Card cardResource = Singleton<ConfigResourceManager>.Instance.GetResource<Card>(cardPrefabId);
+			GameObject cardGameObject = cardResource != null ? cardResource.gameObject : null;
 
 			if (cardGameObject != null)
 			{
@@ -166,7 +167,8 @@ public class Combatant : EffectTarget, IConfigResource
 		// An empty id means there is no limit break card, and the prefab is left unchanged.
 		if (combatant_config.limitBreakCardPrefab != string.Empty)
 		{
-			GameObject limitBreakCardPrefab = Singleton<ConfigResourceManager>.Instance.GetResource<Card>(combatant_config.limitBreakCardPrefab).gameObject;
+			Card limitBreakCard = Singleton<ConfigResourceManager>.Instance.GetResource<Card>(combatant_config.limitBreakCardPrefab);
+			GameObject limitBreakCardPrefab = limitBreakCard != null ? limitBreakCard.gameObject : null;
 
 			if (limitBreakCardPrefab != null)
 			{
@@ -979,11 +981,12 @@ public class Combatant : EffectTarget, IConfigResource
 				// remove from the in-game instance of the deck
 				for (int i = _Deck.Count - 1; i>= 0; --i)
 				{
-					// Every deck entry for this prefab is removed, because a fresh copy of the
+					// The last deck entry for this prefab is removed, because a fresh copy of the
 					// card goes straight back into the hand.
 					if (_Deck[i] == CardInPlay.Prefab)
 					{
 						_Deck.RemoveAt(i);
+						break;
 					}
 				}
 
@@ -1552,7 +1555,7 @@ public class Combatant : EffectTarget, IConfigResource
             {
                 var active_effects = cards[i].GetActiveEffectsOfType<DisableCard>(false);
 
-                if (active_effects.Count > 0)
+                if (active_effects.Count > 0 && !cards[i].LimitBreak)
                 {
                     disabled_cards++;
                 }
@@ -1564,7 +1567,7 @@ public class Combatant : EffectTarget, IConfigResource
             }
 
             // This runs when every non-limit-break card is disabled. Limit break cards are counted
-            // as disabled but not in the total. The whole hand except the limit break is then
+            // neither as disabled nor in the total. The whole hand except the limit break is then
             // discarded to the deck and destroyed.
             if (disabled_cards >= total_cards)
             {
@@ -1919,18 +1922,25 @@ public class Combatant : EffectTarget, IConfigResource
 		if (modify)
 		{
 			List<ModifyMaxHealth> modifiers = GetActiveEffectsOfType<ModifyMaxHealth>(false);
-			// After a removal, the offset is rebuilt from the flat directed amounts of the
-			// modifiers still active.
+			// After a removal, the offset is rebuilt from the directed amounts and percentages
+			// of the modifiers still active.
 			int amount = 0;
+			int percentage = 0;
 
 			foreach (var mod in modifiers)
 			{
 				amount += mod.GetDirectedAmount();
+				percentage += mod.GetDirectedPercent();
 			}
 
 			HealthComponent health = GetComponent<HealthComponent>();
 			if (health)
 			{
+				if (percentage != 0)
+				{
+					amount += (int)Mathf.Round(health.MaxHealth * percentage * 0.01f);
+				}
+
 				health.MaxHealthOffset = amount;
 			}
 		}
