@@ -93,6 +93,8 @@ public class CombatantCardUI : AnimationStateManager
         {
             if (Slot != null)
                 UnityEngine.Object.Destroy(Slot);
+            if (SlotContainer != null)
+                UnityEngine.Object.Destroy(SlotContainer);
             if (CardUI != null)
                 UnityEngine.Object.Destroy(CardUI);
         }
@@ -445,7 +447,7 @@ public class CombatantCardUI : AnimationStateManager
 
                     // Position is lerped only while Showing; in the other states the Slot tweens
                     // move the cards. Scale and rotation are updated in every state.
-                    if (CurrentState == State.Showing)
+                    if (IsInState(State.Showing))
                     {
                         // The lerp factor is deltaTime times speed. At 60 fps with speed 10 that
                         // is about 0.17 of the remaining distance per frame, and x uses double.
