@@ -54,7 +54,7 @@ public class ButtonInputManager : Singleton<ButtonInputManager> {
 			if(Singleton<Onboarding.OnboardingManager>.Instance && Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation) {
 				// When the Next button is fully shown the conversation is on its last step and the
 				// key ends it; otherwise the key advances one item, matching a tap.
-				if(Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton.activeSelf && Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton.GetComponent<UIShowHide>().GetState() == UIShowHide.EState.Showing)
+				if(Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton && Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton.activeSelf && Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton.GetComponent<UIShowHide>().GetState() == UIShowHide.EState.Showing)
 					Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.Close();
 				else
 					Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.ShowNextItem();
@@ -80,7 +80,7 @@ public class ButtonInputManager : Singleton<ButtonInputManager> {
 			if(Singleton<ConnectingUI>.Instance && Singleton<ConnectingUI>.Instance.IsShowing())
 				return;
 			else if(Singleton<Onboarding.OnboardingManager>.Instance && Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation) {
-				if(Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton.activeSelf && Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton.GetComponent<UIShowHide>().GetState() == UIShowHide.EState.Showing)
+				if(Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton && Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton.activeSelf && Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.NextButton.GetComponent<UIShowHide>().GetState() == UIShowHide.EState.Showing)
 					Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.Close();
 				else
 					Singleton<Onboarding.OnboardingManager>.Instance.ActiveConversation.ShowNextItem();

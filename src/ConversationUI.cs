@@ -326,8 +326,11 @@ public class ConversationUI : MonoBehaviour
 	[Inspect]
 	public void Close()
 	{
-		// Uses CurrentItem, so Close needs at least one item shown; at -1 it goes out of range.
-		ActorUI[(int)Items[CurrentItem].Side].Bubble.Hide();
+		// Uses CurrentItem to hide the current bubble; at -1 no item is shown, so none is hidden.
+		if (CurrentItem >= 0)
+		{
+			ActorUI[(int)Items[CurrentItem].Side].Bubble.Hide();
+		}
 
 		for (int i = 0; i < 2; ++i)
 		{
@@ -358,7 +361,7 @@ public class ConversationUI : MonoBehaviour
 		{
 			// With an explicit close button, advancing stops at the last item and the player
 			// closes with the button.
-			if (NextButton.activeSelf && CurrentItem == Items.Count - 1)
+			if (NextButton && NextButton.activeSelf && CurrentItem == Items.Count - 1)
 			{
 				return;
 			}
@@ -436,7 +439,7 @@ public class ConversationUI : MonoBehaviour
 				}
 
 				// The close button appears only once the last item is shown.
-				if (NextButton.activeSelf && CurrentItem == Items.Count - 1)
+				if (NextButton && NextButton.activeSelf && CurrentItem == Items.Count - 1)
 				{
 					NextButton.GetComponent<UIShowHide>().Show();
 				}
@@ -445,7 +448,7 @@ public class ConversationUI : MonoBehaviour
 			{
                 // Without a close button, going past the last item closes the conversation by
                 // itself.
-                if (!NextButton.activeSelf)
+                if (!NextButton || !NextButton.activeSelf)
                 {
                     Close();
                 }
