@@ -89,6 +89,10 @@ public class Crafting : Singleton<Crafting>, IConfigResource
             JArray array = response as JArray;
             // Assumes the first element of the response array carries a "resp" object.
             JObject rs = array[0]["resp"] as JObject;
+            if (!(bool)rs["success"])
+            {
+                return false;
+            }
 
             // Removing cards from collection and cards from manager
             foreach (Card card in used_cards)
