@@ -115,7 +115,7 @@ public class DailyLoginItem : MonoBehaviour
 
 	public void DeactivateEffects()
 	{
-		if(this.effects.activeInHierarchy)
+		if(this.effects.activeSelf)
 		{
 			this.effects.SetActive(false);
 		}
