@@ -353,9 +353,11 @@ public class DailyLoginUI : Singleton<DailyLoginUI> {
 
         void CleanUpDailyRewards() {
             if (rewardsList) { 
-                // Destroy is deferred to the end of the frame, so the children remain countable
-                // until then. RefreshDailyRewards appends new rows after the ones being destroyed.
-                foreach (Transform child in rewardsList.transform) {
+                // Destroy is deferred to the end of the frame, so children are detached first and
+                // no longer count towards the list's layout or child indices.
+                for (int i = rewardsList.transform.childCount - 1; i >= 0; i--) {
+                    var child = rewardsList.transform.GetChild(i);
+                    child.SetParent(null, false);
                     Destroy(child.gameObject);
                 }
             }
@@ -371,11 +373,13 @@ public class DailyLoginUI : Singleton<DailyLoginUI> {
                 saturation = 0;
                 interactable = true;
                 if (cardContainer && cardContainer.transform.childCount == 1) {
-                    // The listener is added without clearing old ones, so each refresh while
-                    // active adds another GiveSRCard handler.
+                    // Old listeners are cleared so each refresh leaves a single GiveSRCard handler.
+                    claimButton.onClick.RemoveAllListeners();
                     claimButton.onClick.AddListener(() => { GiveSRCard(); });
                 }
-                claimButton.gameObject.AddComponent<UIPulse>();
+                if (!claimButton.gameObject.GetComponent<UIPulse>()) {
+                    claimButton.gameObject.AddComponent<UIPulse>();
+                }
             }
             else {
                 Destroy(claimButton.gameObject.GetComponent<UIPulse>());
