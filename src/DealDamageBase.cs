@@ -369,7 +369,7 @@ public class DealDamage : DealDamageBase, ICardLevelUp
     }
     public string GetLevelValueDescription(int level)
     {
-        return levelUpData.ComputeLevelValue(level, this.Damage).ToString();
+        return levelUpData.ComputeLevelValue(level, EvolutionDamage).ToString();
     }
     public LevelUpData GetData()
     {
@@ -386,7 +386,7 @@ public class DealDamage : DealDamageBase, ICardLevelUp
         float evolve_min = max_base;
         float evolve_max = max_base;
         float max_value = 1;
-        float current_base = Damage;
+        float current_base = BaseDamage;
         Card card = GetComponentInParent<Card>();
         
         if (card)

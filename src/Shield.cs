@@ -334,7 +334,7 @@ public class Shield : CardEffectBase, ICardLevelUp
 
 	public string GetLevelValueDescription(int level)
 	{
-		return levelUpData.ComputeLevelValue(level, Health).ToString();
+		return levelUpData.ComputeLevelValue(level, EvolutionHealth).ToString();
 	}
 
 	public override string GetEffectName()
