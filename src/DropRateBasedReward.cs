@@ -113,9 +113,10 @@ public abstract class DropRateBasedReward<T> : MonoBehaviour, ISerializationCall
 		{
 			DropRateConfig thisDropRate = new DropRateConfig();
 
-			// Logs the null but carries on, so the next line throws on r.reward.Id.
+			// Logs the null and skips that entry.
 			if (r.reward == null) {
 				APPDebug.LogError ("NULL reward in " + this.name);
+				continue;
 			}
 			thisDropRate.reward = r.reward.Id;
 			thisDropRate.weight = r.weight;
