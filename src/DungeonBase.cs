@@ -743,9 +743,10 @@ public class Dungeon : DungeonBase
                     APPDebug.LogError("Invalid Dungeon setup - null combatant: " + name);
                 }
                 var d = new CombatantDataConfig();
-                // maxInRoom is not written to the config, so it is lost after a save and load.
+                // maxInRoom is written to the config, so it is kept after a save and load.
                 d.combatant = rooms[i].combatants[j].combatant.Id;
                 d.levelOffset = rooms[i].combatants[j].levelOffset;
+                d.maxInRoom = rooms[i].combatants[j].maxInRoom;
                 r.combatants.Add(d);
             }
             c.rooms.Add(r);
@@ -766,6 +767,7 @@ public class Dungeon : DungeonBase
                 var d = new CombatantData();
                 d.combatant = Singleton<ConfigResourceManager>.Instance.GetResource<Combatant>(c.rooms[i].combatants[j].combatant);
                 d.levelOffset = c.rooms[i].combatants[j].levelOffset;
+                d.maxInRoom = c.rooms[i].combatants[j].maxInRoom;
                 r.combatants.Add(d);
             }
             rooms.Add(r);
