@@ -125,9 +125,8 @@ public class DungeonCompletionUI : MonoBehaviour
 		activation.Add(upgradePrompt, () => {return CurrentScreen == EScreen.FINISHED && ShowingUpgradePrompt;});
 
 		activation.Add(duelElements, () => { return (CurrentScreen == EScreen.HERO_LEVEL || CurrentScreen == EScreen.FINISHED) && DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.GuildDuel; });
-		// The brag id is captured once at Awake, and the visibility rule reuses it.
-		string guildWarBragId = GuildWarController.Instance.EventBragId;
-		activation.Add(bragLayout, () => { return CurrentScreen == EScreen.BRAG && DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.GuildWarBattle && BragManager.Instance.IsBragCompleted(guildWarBragId); });
+		// The visibility rule reads the current brag id each time it is checked.
+		activation.Add(bragLayout, () => { return CurrentScreen == EScreen.BRAG && DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.GuildWarBattle && BragManager.Instance.IsBragCompleted(GuildWarController.Instance.EventBragId); });
 		activation.Add(guildWarsLayout, () => { return CurrentScreen == EScreen.GUILD_WARS && DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.GuildWarBattle; });
 		
 		activation.Add(PlayAgainButton.gameObject, () => {return CanPlayAgain();});
@@ -235,9 +234,12 @@ public class DungeonCompletionUI : MonoBehaviour
 		}
 		else
 		{
-			BragManager.Instance.OnBattleEnd(DungeonFlow.Instance.GameMode, DungeonFlow.Instance.Success);
+			if (!ShowingUpgradePrompt)
+			{
+				BragManager.Instance.OnBattleEnd(DungeonFlow.Instance.GameMode, DungeonFlow.Instance.Success);
+			}
 			// The first OK on a loss that needs an upgrade prompt only shows the prompt. The next
-			// OK dismisses. The battle end is reported on every press in this branch.
+			// OK dismisses. The battle end is reported only on the first press in this branch.
 			if(ShouldShowUpgradePrompt && !ShowingUpgradePrompt)
 			{
 				ShowingUpgradePrompt = true;
@@ -880,40 +882,6 @@ public class DungeonCompletionUI : MonoBehaviour
 		
 		rewardCollection.Clear();
 		
-		if (DungeonFlow.Instance)
-		{
-			switch(DungeonFlow.Instance.GameMode)
-			{
-			case DungeonFlow.EGameMode.Challenge:
-			case DungeonFlow.EGameMode.Campaign:
-				if (DungeonFlow.Instance.Success)
-				{
-					CurrentScreen = EScreen.STARS;
-				}
-				else
-				{
-					CurrentScreen = EScreen.HERO_LEVEL;
-				}
-				break;
-			case DungeonFlow.EGameMode.GuildWarBattle:
-				// The brag screen opens first only after a win that completed the event brag.
-				// Otherwise go straight to the war scores.
-				if (DungeonFlow.Instance.Success && BragManager.Instance.IsBragCompleted(GuildWarController.Instance.EventBragId))
-                {
-					CurrentScreen = EScreen.BRAG;
-				}
-				else
-				{
-					CurrentScreen = EScreen.GUILD_WARS;
-				}
-				break;
-			default:
-				CurrentScreen = EScreen.HERO_LEVEL;
-				break;
-			}
-		}
-		activation.Update();
-		
 		pitResults.SetActive(false);
 		
 		// Messages take the place of the reward list. Rewards are built only when there are no
@@ -953,6 +921,40 @@ public class DungeonCompletionUI : MonoBehaviour
 			rewardCollection.Initialise(rewards, null, feeders, null, null, materials, cards, null, null, null, true, true, true);
 			rewardCollection.Layout();
 		}
+		
+		if (DungeonFlow.Instance)
+		{
+			switch(DungeonFlow.Instance.GameMode)
+			{
+			case DungeonFlow.EGameMode.Challenge:
+			case DungeonFlow.EGameMode.Campaign:
+				if (DungeonFlow.Instance.Success)
+				{
+					CurrentScreen = EScreen.STARS;
+				}
+				else
+				{
+					CurrentScreen = EScreen.HERO_LEVEL;
+				}
+				break;
+			case DungeonFlow.EGameMode.GuildWarBattle:
+				// The brag screen opens first only after a win that completed the event brag.
+				// Otherwise go straight to the war scores.
+				if (DungeonFlow.Instance.Success && BragManager.Instance.IsBragCompleted(GuildWarController.Instance.EventBragId))
+				{
+					CurrentScreen = EScreen.BRAG;
+				}
+				else
+				{
+					CurrentScreen = EScreen.GUILD_WARS;
+				}
+				break;
+			default:
+				CurrentScreen = EScreen.HERO_LEVEL;
+				break;
+			}
+		}
+		activation.Update();
 	}
 	
 	public void SetPitInfo(int base_score, int win_streak_bonus, PitUI.LeaderboardEntries leaderboard_entries, int prev_rank)
