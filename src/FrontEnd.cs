@@ -198,7 +198,7 @@ public class FrontEnd : Singleton<FrontEnd>
         }, true);
         activation.Add(dailyQuestsSideButton, () =>
         {
-            return CanShowSideButtons() && Singleton<DailyQuests>.Instance.IsActive();
+            return CanShowSideButtons() && Singleton<DailyQuests>.Instance != null && Singleton<DailyQuests>.Instance.IsActive();
         }, false);
         // Checks DailyQuests for null first because this predicate runs every frame, including
         // when that singleton is absent.
