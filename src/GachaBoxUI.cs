@@ -107,7 +107,7 @@ public class GachaBoxUI : MonoBehaviour
 	{
 		activation.Update();
 
-		if (SM.CurrentState == "GachaBoxIntro")
+		if (SM.CurrentState == "GachaBoxIntro" && previewGachaBox)
 		{
 			introTitle.text = previewGachaBox.warBox ? "GW_WARBOX_TITLE".Localise() : "FEATURE_NAME_GACHA_BOX01".Localise();
 			previewTitle.text = previewGachaBox.warBox ? "GW_WARBOX_TITLE".Localise() : "FEATURE_NAME_GACHA_BOX01".Localise();
