@@ -281,7 +281,7 @@ public class GameCamera : MonoBehaviour
             }
         }
 
-        for (var i = PendingCameraStack.Count - 1; i >= 1; i--)
+        for (var i = PendingCameraStack.Count - 1; i >= (CameraStack.Count > 0 ? 0 : 1); i--)
         {
             if (PendingCameraStack[i].CameraObject)
             {
@@ -289,7 +289,10 @@ public class GameCamera : MonoBehaviour
             }
         }
 
-        CameraStack.Clear();
+        if (CameraStack.Count > 1)
+        {
+            CameraStack.RemoveRange(1, CameraStack.Count - 1);
+        }
         PendingCameraStack.Clear();
     }
 
@@ -763,15 +766,16 @@ public class GameCamera : MonoBehaviour
                                 // Turns the yaw only part of the way toward the look point. At
                                 // full idle weight with the default 0.2, it covers a fifth of the
                                 // angle.
-                                euler.y = Mathf.Lerp(euler.y, look.y, MaxAdjustTowardActivePlayer * IdleWeight);
+                                euler.y = Mathf.LerpAngle(euler.y * Mathf.Rad2Deg, look.y * Mathf.Rad2Deg,
+                                    MaxAdjustTowardActivePlayer * IdleWeight) * Mathf.Deg2Rad;
                                 t.rotation = UnityEngine.Quaternion.EulerAngles(euler);
 
                                 var newy = t.rotation.eulerAngles.y;
-                                var diff = (newy - py);
+                                var diff = Mathf.DeltaAngle(py, newy);
 
                                 // Sideways slide equal to the yaw change in degrees times
-                                // AngleToTranslation. Because the change comes from eulerAngles,
-                                // it can jump by about 360 when the yaw wraps past 0.
+                                // AngleToTranslation. The change is taken as the shortest signed
+                                // angle, so it stays small when the yaw wraps past 0.
                                 var pos = t.position + t.right * diff * AngleToTranslation;
                                 t.position = pos;
                             }
@@ -857,7 +861,10 @@ public class GameCamera : MonoBehaviour
             PendingCameraStack.RemoveAll(x => !x.CameraObject.gameObject.activeSelf);
             // Shake lasts one frame. Callers must call SetCameraShake every frame they want shake,
             // and the strongest request in that frame wins.
-            CameraShake = 0f;
+            if (stack_top != null && stack_top.CameraObject == this)
+            {
+                CameraShake = 0f;
+            }
 
             if (Game.Instance)
             {
