@@ -529,6 +529,9 @@ public class GuildInfoUI : GuildInfoBase
 	/// </summary>
 	public void OnStateMachineStateChange(StateMachine.StateChange change)
 	{
+		// Guild shown before this change, used when leaving Manage.
+		Guild managedGuild = this.Guild;
+		
 		// Leaving search always restores the player's own guild and reopens it in the parent UI.
 		if(change.From == "SearchGuild")
 		{
@@ -632,19 +635,19 @@ public class GuildInfoUI : GuildInfoBase
 		// already set.
 		if (change.From == "Manage")
 		{
-			if(change.EventTrigger == "Save" && this.Guild.CanEdit(Singleton<Session>.Instance.PlayerId))
+			if(change.EventTrigger == "Save" && managedGuild.CanEdit(Singleton<Session>.Instance.PlayerId))
 			{
 				Singleton<GuildController>.Instance.SendEditCommand();
 			}
-			else if(this.Guild.CanEdit(Singleton<Session>.Instance.PlayerId) && preEditedGuildData != null)
+			else if(managedGuild.CanEdit(Singleton<Session>.Instance.PlayerId) && preEditedGuildData != null)
 			{
-				this.Guild.CopyEditableData(preEditedGuildData);
+				managedGuild.CopyEditableData(preEditedGuildData);
 				RefreshUIElements();
 			}
 			
 			preEditedGuildData = null;
 			// Resets the placeholder motto text written on entering Manage.
-			motto.text = this.Guild.motto;
+			motto.text = managedGuild.motto;
 		}
 		else if(change.From == "InvitePlayers")
 		{
