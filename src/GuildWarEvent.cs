@@ -181,11 +181,13 @@ public class GuildWarEvent : TimedResource
             // as sign-ups change.
             int total = Singleton<GuildWarController>.Instance.NumSignedUpGuilds;
 
-            float minPercentageReward = rewardTier.minPercentage / 100.0f * total;
-            float maxPercentageReward = rewardTier.maxPercentage / 100.0f * total;
-            // Truncates the float span and adds one for an inclusive range. Example: 0%..10% of 25
-            // gives 0 and 2.5, so (int)2.5 + 1 = 3 ranks.
-            return (int)(maxPercentageReward - minPercentageReward) + 1;
+            // Uses the same cumulative, rounded ranges as GetTierForRank. Example: 0%..10% of 25
+            // gives ranks 1..3, so 3 ranks.
+            int firstRank = GetRankForTier(tier);
+            if (firstRank < 0)
+                return 0;
+            int lastRank = (int)Math.Round((rewardTier.maxPercentage * total / 100f), MidpointRounding.AwayFromZero);
+            return lastRank - firstRank;
         }
         else
         {
