@@ -453,9 +453,11 @@ public class GuildWarEventPopUp : MonoBehaviour {
 			}
 
 			RewardContainer reward = guildWarEvent.GetBestReward();
-			GameObject rewardGO = reward.CreateRewardGO(false, true);
-			rewardGO.transform.SetParent( bestRewardPosition.transform, false );
-			rewardGO.transform.localPosition = Vector3.zero;
+			if ( reward != null ) {
+				GameObject rewardGO = reward.CreateRewardGO(false, true);
+				rewardGO.transform.SetParent( bestRewardPosition.transform, false );
+				rewardGO.transform.localPosition = Vector3.zero;
+			}
 		}
 
 		// Update State

@@ -32,12 +32,14 @@ public class GuildWarRewardUI : MonoBehaviour
 				Destroy(child.gameObject);
 			}
 
-			// GetBestReward is null when the tier has no rewards, and the type check below then
-			// throws.
+			// GetBestReward is null when the tier has no rewards, and then no prize is shown.
 			RewardContainer bestReward = RewardsTier.GetBestReward();
 			GameObject go = null;
 
-			if (bestReward.type == RewardContainerType.OnDemandCard)
+			if (bestReward == null)
+			{
+			}
+			else if (bestReward.type == RewardContainerType.OnDemandCard)
 			{
 				// Waits for the load so GetReference returns the loaded card.
 				yield return bestReward.onDemandCard.Load(this);
