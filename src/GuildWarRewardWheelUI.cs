@@ -261,8 +261,8 @@ public class GuildWarRewardWheelUI : MonoBehaviour
 				// search for the reward container based on the reward_container_id
 				string reward_container_id = (string)resp_obj["reward_container_id"];
 				
-				// The reward is matched by id against this tier. When nothing matches, the wheel
-				// is never told to stop and nothing is granted.
+				// The reward is matched by id against this tier. When nothing matches, nothing is
+				// granted and the screen closes.
 				int index = RewardsTier != null ? RewardsTier.rewards.FindIndex(x => x.Id == reward_container_id) : -1;
 				RewardContainer reward = index != -1 ? RewardsTier.rewards[index] : null;
 				if (reward)
@@ -291,12 +291,17 @@ public class GuildWarRewardWheelUI : MonoBehaviour
 						}
 					}));
 				}
+				else
+				{
+					Destroy(gameObject);
+				}
 			}
 			else
 			{
 				APPDebug.LogError("Couldn't spin the wheel!!");
+				Destroy(gameObject);
 			}
-			// Returns true even when success is false; the failure is only logged.
+			// Returns true even when success is false; the failure is logged and the screen closes.
 			return true;
 		};
 		
