@@ -158,12 +158,12 @@ public class HTTPRequestManager : Singleton<HTTPRequestManager>, IConfigResource
 		// dropped.
 		List<RetryRequest> retries = requests.FindAll(x => x.request.CurrentUri.PathAndQuery != "/v1/packet/execute");
 		
+		requests.RemoveAll(x => x.request.CurrentUri.PathAndQuery != "/v1/packet/execute");
+		
 		foreach(RetryRequest r in retries)
 		{
 			r.request.Abort();
 		}
-		
-		requests.RemoveAll(x => x.request.CurrentUri.PathAndQuery != "/v1/packet/execute");
 	}
 	
 	public void UpdateSessionKey(string sessionKey)
@@ -210,11 +210,19 @@ public class HTTPRequestManager : Singleton<HTTPRequestManager>, IConfigResource
 	/// <summary>
 	/// Returns true only for a successful response whose signature passed, or whose signature check
 	/// was turned off. Every other path returns false and leaves the request queued, so
-	/// SendRequests either resends it or drops it.
+	/// SendRequests either resends it or drops it; a request aborted after leaving the queue is
+	/// only marked as no longer in flight.
 	/// </summary>
 	private bool HandleResponse(RetryRequest retry_request, BestHTTP.HTTPResponse response)
 	{
 		bool response_handled_by_us = true;
+		
+		// A request aborted after being dropped from the queue is not a network failure.
+		if(retry_request.request.State == HTTPRequestStates.Aborted && !requests.Contains(retry_request))
+		{
+			retry_request.inFlight = false;
+			return false;
+		}
 		
 		// Retry based on error
 		
