@@ -202,8 +202,9 @@ public abstract class HealthModifier : CardEffectBase, IChargeNotify
                 if(ramp != 0)
                 {
                     // Goes from 0 on the first charge to 1 on the last. With ramp 20, ticks fall
-                    // from x1.2 to x0.8. If EndValue is 1 this divides by zero.
-                    float factor = (ChargeComponent.ChargeCounter.CurrentValue - 1f) / (ChargeComponent.ChargeCounter.EndValue - 1f);
+                    // from x1.2 to x0.8. If EndValue is 1 the factor stays 0.
+                    float span = ChargeComponent.ChargeCounter.EndValue - 1f;
+                    float factor = span != 0f ? (ChargeComponent.ChargeCounter.CurrentValue - 1f) / span : 0f;
                     damage_over_time_ramp_factor = Mathf.Lerp(1f + ramp / 100f, 1f - (ramp / 100f), factor);
                 }
             }
