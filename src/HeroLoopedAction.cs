@@ -166,7 +166,7 @@ public class HeroLoopedAction : HeroAction {
 						WeaponAttacher wa = Performer.ActiveWeapon;
 						// If the active weapon has no ParticleProjectile, a single "Projectile"
 						// prop's WeaponAttacher is used instead.
-						if (wa.GetComponent<ParticleProjectile>() == null) {
+						if (wa == null || wa.GetComponent<ParticleProjectile>() == null) {
 							if (Props.ContainsKey("Projectile")) {
 								List<GameObject> props = Props["Projectile"].PropInstances;
 								if (props.Count == 1 && props[0].GetComponent<WeaponAttacher>() != null) {
