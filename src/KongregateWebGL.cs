@@ -11,6 +11,7 @@ public class KongregateWebGL : MonoBehaviour
 	public List<ItemsData> itemsData = new List<ItemsData>();
 }
 
+[System.Serializable]
 public class ItemsData
 {
 	public string itemId;
