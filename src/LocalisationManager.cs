@@ -155,6 +155,10 @@ public class LocalisationManager : Singleton<LocalisationManager>
             return "Brazilian Portuguese";
         if (systemLanguage == SystemLanguage.Chinese)
             return "TraditionalChinese";
+        if (systemLanguage == SystemLanguage.ChineseSimplified)
+            return "SimplifiedChinese";
+        if (systemLanguage == SystemLanguage.ChineseTraditional)
+            return "TraditionalChinese";
         return systemLanguage.ToString();
     }
 	

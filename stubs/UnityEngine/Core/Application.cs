@@ -16,6 +16,8 @@ namespace UnityEngine
 		Portuguese,
 		Russian,
 		Spanish,
+		ChineseSimplified,
+		ChineseTraditional,
 		Unknown
 	}
 
