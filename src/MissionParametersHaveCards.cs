@@ -20,7 +20,7 @@ public class MissionParametersHaveCards : MissionParametersBase<MissionParameter
 	{
 		// level is stored one lower than the card level it checks against and is shown to players
 		// as level + 1.
-		if (card.Level < level - 1)
+		if (card.Level < level)
 		{
 			return false;
 		}
