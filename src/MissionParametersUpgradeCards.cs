@@ -2,7 +2,7 @@ using UnityEngine;
 using AdvancedInspector;
 
 [System.Serializable]
-public class MissionParametersUpgradeCards : MissionParametersBase<MissionParametersHaveCards>
+public class MissionParametersUpgradeCards : MissionParametersBase<MissionParametersUpgradeCards>
 {
 	[Inspect]
 	public bool specificCardType;
