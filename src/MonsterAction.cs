@@ -82,8 +82,8 @@ public class MonsterAction : ActionBase
                     if( Performer != null ) Performer.SetTrigger(AttackTrigger);
                 }
 
-                // Unlike the null checks above, this line dereferences Performer with no check.
-                if( Performer.HasPhysicalShield() )
+                // Like the null checks above, this line checks Performer before use.
+                if( Performer != null && Performer.HasPhysicalShield() )
                 {
                     // Shield and arm weight both ease from 1 to 0 over 0.2 s, so the attack uses
                     // the whole body.
