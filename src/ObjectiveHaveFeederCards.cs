@@ -34,7 +34,7 @@ public class ObjectiveHaveFeederCards : ObjectiveFeederCards
 				{
                     // The quantity argument is passed but only the rarity fills this text's single
                     // slot.
-                    description = string.Format("Have a {0} feeder card".Localise("QS_HAVE_FEEDER_CARD_RARITY"), quantity, Card.GetRarityString(rarity));
+                    description = string.Format("Have a {0} feeder card".Localise("QS_HAVE_FEEDER_CARD_RARITY"), Card.GetRarityString(rarity), quantity);
 				}
 			}
 			else
