@@ -50,8 +50,8 @@ public class ObjectiveTrainArchetype : ObjectiveBase
     
     
 	/// <summary>
-	/// Returns whatever AddProgress returns for one step, or 0 when the hero does not match; any
-	/// other party requirement never counts.
+	/// Returns whatever AddProgress returns for one step, or 0 when the hero does not match; with
+	/// no class, element or specific hero requirement any hero counts.
 	/// </summary>
 	public int OnTrainArchetype(Archetype a)
 	{
@@ -77,6 +77,10 @@ public class ObjectiveTrainArchetype : ObjectiveBase
 			{
 				return AddProgress(1);
 			}
+		}
+		else
+		{
+			return AddProgress(1);
 		}
 		return 0;
 	}
