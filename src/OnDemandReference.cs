@@ -188,7 +188,7 @@ public class OnDemandConfigResource : OnDemandReference<GameObject,GameObject>
 		}
 		set
 		{
-			if(value.GetComponent(typeof(IConfigResource)) == null)
+			if(value != null && value.GetComponent(typeof(IConfigResource)) == null)
 			{
 				APPDebug.LogError("[OnDemandConfigResource] Trying to reference something that's not a config resource - aborting");
 				return;
@@ -254,7 +254,7 @@ public class OnDemandCard : OnDemandConfigResource
 		}
 		set
 		{
-			if(value.GetComponent<Card>() == null)
+			if(value != null && value.GetComponent<Card>() == null)
 			{
 				APPDebug.LogError("[OnDemandConfigResource] Trying to reference something that's not a card - aborting");
 				return;
