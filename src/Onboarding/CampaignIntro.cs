@@ -146,8 +146,8 @@ namespace Onboarding
 					}
 
 					// This reuses the variable to clear any pulse on the tutorial dungeon; it
-					// dereferences tutorialDungeon even when the Find returned null.
-					pulse = tutorialDungeon.gameObject.GetComponent<UIPulse>();
+					// skips the lookup when the Find returned null.
+					pulse = tutorialDungeon ? tutorialDungeon.gameObject.GetComponent<UIPulse>() : null;
 					if (pulse != null)
 					{
 						pulse.Remove();
@@ -169,8 +169,8 @@ namespace Onboarding
 					iTween.ScaleTo(GodRay, new Vector3(0.5f, 1f, 0.5f), 1.0f);
 				}
 
-				UIPulse pulse = tutorialDungeon.gameObject.GetComponent<UIPulse>();
-				if (pulse == null)
+				UIPulse pulse = tutorialDungeon ? tutorialDungeon.gameObject.GetComponent<UIPulse>() : null;
+				if (pulse == null && tutorialDungeon)
 				{
 					pulse = tutorialDungeon.gameObject.AddComponent<UIPulse>();
 				}
@@ -189,7 +189,7 @@ namespace Onboarding
 				DungeonSequenceLocation tutorialDungeon = WorldMap.Instance.dungeonSequenceLocations.Find(
 					x => (x.dungeonSequence != null && DungeonManager.Instance.OpenDungeonSequences[0].Id == x.dungeonSequence.Id));
 
-				UIPulse pulse = tutorialDungeon.gameObject.GetComponent<UIPulse>();
+				UIPulse pulse = tutorialDungeon ? tutorialDungeon.gameObject.GetComponent<UIPulse>() : null;
 				if (pulse != null)
 				{
 					pulse.Remove();
