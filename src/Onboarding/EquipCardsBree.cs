@@ -302,7 +302,7 @@ namespace Onboarding
                 // the swap instead of locking the swapped cards.
                 DestroyUIElement();
 
-                foreach (var cardButtonInCollection in Singleton<CardManagement>.Instance.deckScreenCollectionList.GetComponentsInChildren<CardButton>())
+                foreach (var cardButtonInCollection in Singleton<CardManagement>.Instance.deckScreenCollectionList.GetComponentsInChildren<CardButton>(true))
                 {
                     var drag = cardButtonInCollection.GetComponent<CardButtonDragAndDrop>();
                     if (drag != null)
@@ -320,7 +320,7 @@ namespace Onboarding
                     EnableButton(cardButtonInCollection.gameObject);
                 }
 
-                foreach (var cardButtonInDeck in Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButton>())
+                foreach (var cardButtonInDeck in Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButton>(true))
                 {
                     var drag = cardButtonInDeck.GetComponent<CardButtonDragAndDrop>();
                     if (drag != null)
