@@ -278,7 +278,8 @@ public class ParticleProjectile : MonoBehaviour
 		{
 			GameObject Attached = Instantiate(prefab) as GameObject;
 
-			Game.Instance.RegisterLights(Attached);
+			if(Game.Instance)
+				Game.Instance.RegisterLights(Attached);
 
 			Attached.transform.parent = transform;
 			Attached.transform.localPosition = Vector3.zero;
@@ -590,7 +591,8 @@ public class ParticleProjectile : MonoBehaviour
 		// Active guards against a second impact; it is cleared only at the end of this method.
 		if(Active)
 		{
-			Game.Instance.GameManager.LookAtTarget = null;
+			if(Game.Instance)
+				Game.Instance.GameManager.LookAtTarget = null;
 			
 			HasHit = true;
 			
