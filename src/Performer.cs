@@ -370,16 +370,18 @@ public class Performer : MonoBehaviour
     }
 
     /// <summary>
-    /// Gathers every renderer under the parent, not only under this transform. Rebuilding re-reads
-    /// each non-skinned renderer's current _Color as its tint.
+    /// Gathers every renderer under the parent, not only under this transform. Renderers already
+    /// collected keep their captured tint; new non-skinned renderers read their current _Color.
     /// </summary>
     private void CollectRenderers()
     {
+        List<RendererWithTint> previous = Renderers;
         Renderers = new List<RendererWithTint>();
         var found_renderers = transform.parent.GetComponentsInChildren<Renderer>();
         foreach (var found_renderer in found_renderers)
         {
-            Renderers.Add(new RendererWithTint(found_renderer));
+            RendererWithTint existing = previous != null ? previous.Find(x => x.renderer == found_renderer) : null;
+            Renderers.Add(existing ?? new RendererWithTint(found_renderer));
         }
     }
 
