@@ -110,8 +110,13 @@ public class PreviewableFeederCardReward : MonoBehaviour, IConfigResource
 
 
 			// Shuffling first makes Find return a random card of the rarity; with none left,
-			// card_to_give is null and is still handed out below.
+			// card_to_give is null and nothing is handed out.
 			card_to_give = feeder_cards.Find(x => x.rarity == rarity);
+			if (card_to_give == null)
+			{
+				APPDebug.LogError("Unable to find feeder card with rarity " + rarity);
+				return;
+			}
 		}
 
 		for (int i = 0; i < quantity; ++i)
