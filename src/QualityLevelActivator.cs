@@ -45,7 +45,7 @@ public class QualityLevelActivator : MonoBehaviour
     {
         if (Activators != null)
         {
-            foreach (var act in Activators)
+            foreach (var act in Activators.ToArray())
                 act.UpdateQualityLevel();
         }
     }
