@@ -39,7 +39,7 @@ public class QuestRewardsReceivedUI : RewardsReceivedUI
 		CraftingMaterialRewards = ReceivedRewardsManager.Instance.GetCraftingMaterialRewards(new List<string> { client });
 
 		// fame
-		PreviousLevelI = (int)Mathf.Floor(previousFame);
+		PreviousLevelI = Mathf.Min((int)Mathf.Floor(previousFame), Session.Instance.Player.fameLevelCap + 1);
 		AnimateLevelUp(previousFame, newFame, 1f, 0.3f);
 	}
 
