@@ -571,7 +571,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 						canvas_go_to = UnityEngine.Object.FindObjectOfType<Canvas>();
 					}
 
-					if (canvas_go_to) {
+					if (canvas_go_to && card != null) {
 						GameObject details_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardDetailsWindow) as GameObject;
 						details_go.transform.SetParent(canvas_go_to.transform, false);
 
