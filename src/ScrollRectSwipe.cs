@@ -9,6 +9,7 @@ using UnityEngine.EventSystems;
 public class ScrollRectSwipe : MonoBehaviour, IPointerDownHandler, IPointerUpHandler {
 	private Vector2 fingerStartPos = Vector2.zero; 
 	private float fingerStartTime = 0.0f; 
+	private Vector2 fingerEndPos = Vector2.zero;
 	private float minSwipeDist = 50.0f; 
 	private float maxSwipeTime = 0.5f;
 	private bool isSwiping;
@@ -27,9 +28,8 @@ public class ScrollRectSwipe : MonoBehaviour, IPointerDownHandler, IPointerUpHan
 	}
 	
 	Vector2 GetTouchPosition() {
-		// Reads touch 0 directly, so this only measures on touch input; with no touch active
-		// GetTouch throws.
-		return Input.GetTouch(0).position;
+		// Returns the position reported by the pointer that was released.
+		return fingerEndPos;
 	}
 	
 	void DetectSwipe()
@@ -79,6 +79,7 @@ public class ScrollRectSwipe : MonoBehaviour, IPointerDownHandler, IPointerUpHan
 
 	public void OnPointerUp(PointerEventData data)
 	{
+		fingerEndPos = data.position;
 		if(isSwiping)
 			DetectSwipe();
 	}
