@@ -30,8 +30,9 @@ public class SharedSkeleton : MonoBehaviour
 			if(!sourceBoneMap.TryGetValue(bone.name, out newBones[i]))
 			{
 				APPDebug.Log("Unable to map bone \"" + bone.name + "\" to target skeleton.");
-				// Stops at the first unmapped bone; every slot from there on stays null.
-				break;
+				// An unmapped bone keeps its own transform; the remaining bones are still mapped.
+				newBones[i] = bone.transform;
+				continue;
 			}
 		}
 		
