@@ -99,6 +99,8 @@ public class SoulSucker : MonoBehaviour
         // BakeMesh snapshots the skinned pose at this moment. Update re-bakes every frame while
         // ContinueAnimating is set, so the clone follows the animation.
         skin.BakeMesh(bakedMesh);
+        if(meshFilter.sharedMesh)
+            Destroy(meshFilter.sharedMesh);
         meshFilter.mesh = bakedMesh;
 
         clonedMeshObject.transform.position = skin.transform.position;
@@ -164,6 +166,8 @@ public class SoulSucker : MonoBehaviour
             // end my tyranny!
             if(mesh)
             {
+            	if(meshFilter && meshFilter.sharedMesh)
+            		Destroy(meshFilter.sharedMesh);
             	Destroy(mesh.gameObject);
             	distortionMaterials = null;
             }
