@@ -44,6 +44,8 @@ public class SpecificElementalDamageBrag : BragBase {
 
 	public override void OnBattleBegin() {
 		Failed = false;
+		ElementalDamageDealt = false;
+		MatchingElementalDamageDealt = false;
 
 		// 'elemental damage' bragtags fail when the player team does not include any
 		// archetypes of the specified element
