@@ -70,7 +70,7 @@ public class CombatantAI : MonoBehaviour
 			ArchetypeAbilityPlayCard playCard = playCards[i];
 			// A pending on-ally-death card (non-negative level, target assigned) blocks the AI for
 			// this frame, so those cards resolve before any normal card is chosen.
-			if (playCard.Ability.Level >= 0 && playCard.playCondition == global::ArchetypeAbilityPlayCard.EPlayCondition.OnAllyDead)
+			if (playCard.Ability && playCard.Ability.Level >= 0 && playCard.playCondition == global::ArchetypeAbilityPlayCard.EPlayCondition.OnAllyDead)
 			{
 				if (playCard.target != null)
 				{

@@ -1025,7 +1025,7 @@ public partial class Game : MonoBehaviour
 						// An unclaimed OnAllyDead ability on a living ally can claim the dead
 						// combatant. Setting target stops a second ability or a later frame from
 						// claiming it again.
-						if ( ( play_card ) && ( play_card.Ability.Level >= 0 ) && ( play_card.playCondition == ArchetypeAbilityPlayCard.EPlayCondition.OnAllyDead ) && ( play_card.target == null ) ) {
+						if ( ( play_card ) && ( play_card.Ability ) && ( play_card.Ability.Level >= 0 ) && ( play_card.playCondition == ArchetypeAbilityPlayCard.EPlayCondition.OnAllyDead ) && ( play_card.target == null ) ) {
 							Resurrect resurrect = play_card.Card.GetComponentInChildren<Resurrect>( true );
 							if ( resurrect ) {
 								play_card.target = combatant;
@@ -1278,7 +1278,7 @@ public partial class Game : MonoBehaviour
 					// destoy summons
 					ArchetypeAbilityPlayCard[] play_cards = combatant.GetComponentsInChildren<ArchetypeAbilityPlayCard>();
 					foreach ( ArchetypeAbilityPlayCard play_card in play_cards ) {
-						if ( ( play_card ) && ( play_card.Ability.Level >= 0 ) && ( play_card.playCondition == ArchetypeAbilityPlayCard.EPlayCondition.OnAllyDead ) && ( play_card.target != null ) ) {
+						if ( ( play_card ) && ( play_card.Ability ) && ( play_card.Ability.Level >= 0 ) && ( play_card.playCondition == ArchetypeAbilityPlayCard.EPlayCondition.OnAllyDead ) && ( play_card.target != null ) ) {
 							// Summons claimed by this hero's OnAllyDead abilities die with it.
 							DestroyCombatant( play_card.target );
 							OnPerformerDied( play_card.target.Performer );

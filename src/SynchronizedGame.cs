@@ -893,7 +893,7 @@ public class SynchronizedGame : MonoBehaviour, ICombatantActivityManager
                         // Only abilities with a level of at least 0, the OnAllyDead condition and
                         // a set target qualify. One card per frame is played, then the loop
                         // breaks.
-                        if( ( cc.Ability.Level >= 0 ) && ( cc.playCondition == ArchetypeAbilityPlayCard.EPlayCondition.OnAllyDead ) && ( cc.target != null ) )
+                        if( cc.Ability && ( cc.Ability.Level >= 0 ) && ( cc.playCondition == ArchetypeAbilityPlayCard.EPlayCondition.OnAllyDead ) && ( cc.target != null ) )
                         {
                             c = cc;
                             break;
