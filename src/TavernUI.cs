@@ -375,6 +375,15 @@ public class TavernUI : Singleton<TavernUI>
 				Destroy(child.gameObject);
 			}
 			
+			if (change.To == "HireScreen" && Archetype == null)
+			{
+				statusText.gameObject.SetActive(true);
+				statusText.text = "TAVERN_EMPTY".Localise();
+				heroBoard.SetActive(false);
+				content.gameObject.SetActive(false);
+				return;
+			}
+			
 			GameObject heroScreen = null;
 			
 			if (change.To == "HireScreen")
