@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -21,7 +22,7 @@ public class TextWithHyperlinks : Text
 				// If both the old and new text are empty, nothing is marked dirty.
 				if (String.IsNullOrEmpty(text))
 					return;
-				base.text = String.Empty;
+				base.text = OnBeforeValueChange(String.Empty);
 				SetVerticesDirty();
 			}
 			else if (base.text != value)
@@ -37,16 +38,30 @@ public class TextWithHyperlinks : Text
 	protected override void Start()
 	{
 		base.Start();
-		// Text from the inspector also gets its links turned into buttons.
-		base.text = OnBeforeValueChange(base.text);
+		// Text from the inspector also gets its links turned into buttons; text set before Start
+		// has them already.
+		if (linkButtons.Count == 0)
+			base.text = OnBeforeValueChange(base.text);
 	}
 
 	private static Regex hrefRegex = new Regex("<a href=\"([^>\\n\\s]+)\">(.*?)(</a>)", RegexOptions.Compiled);
 	private static string ClosingLinkTag = "</a>";
+	private readonly List<GameObject> linkButtons = new List<GameObject>();
 
 	private string OnBeforeValueChange(string stringToParse)
 	{
 		var newStringBuilder = new StringBuilder();
+
+		foreach (var oldButton in linkButtons)
+		{
+			if (oldButton == null)
+				continue;
+			if (Application.isPlaying)
+				Destroy(oldButton);
+			else
+				DestroyImmediate(oldButton);
+		}
+		linkButtons.Clear();
 
 		// The groups are spliced into the result as URL, link text and "</a>". A chunk is treated
 		// as a URL when the item two places later is the closing tag.
@@ -57,6 +72,7 @@ public class TextWithHyperlinks : Text
 			if (i + 2 < lines.Length && !chunk.EndsWith("</a") && lines[i + 2] == ClosingLinkTag)
 			{
 				var gameObj = new GameObject(chunk);
+				linkButtons.Add(gameObj);
 				gameObj.AddComponent<Button>().onClick.AddListener(() =>
 				{
 					Debug.Log("Button pressed: " + chunk);
