@@ -92,7 +92,7 @@ public class TimeCharge : Charge
 			{
                 // A card with Targeting held by the player-controlled team pauses while it is not
                 // that faction's turn to play.
-                if (!Game.Instance.GameManager.IsFactionReadyToPlayCard(CombatantParent.Faction) &&
+                if (Game.Instance.GameManager && !Game.Instance.GameManager.IsFactionReadyToPlayCard(CombatantParent.Faction) &&
                     Singleton<DungeonFlow>.Instance.PlayerTeam.IsPlayerControlled(CombatantParent))
 				{
 					addValue = 0f;
