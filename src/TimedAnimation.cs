@@ -13,6 +13,8 @@ public class TimedAnimationBase
 	
 	private float 					TriggerTime;
 	protected float					CurrentTime;
+	protected int					LastFrame = -1;
+	protected bool					Fired;
 
 	public int NameHash
 	{
@@ -37,15 +39,22 @@ public class TimedAnimationBase
 	
 	public virtual void Update(Animator animator)
 	{	
-		CurrentTime += Time.deltaTime;
+		// Time advances once per frame, however many animators share this timer.
+		bool newFrame = LastFrame != Time.frameCount;
+		if ( newFrame )
+		{
+			LastFrame = Time.frameCount;
+			Fired = false;
+			CurrentTime += Time.deltaTime;
+		}
 		
 		// A trigger time of zero or less turns off the timer, so only the key can fire.
-		if ( TriggerTime > 0 && CurrentTime > TriggerTime )
+		if ( newFrame && TriggerTime > 0 && CurrentTime > TriggerTime )
 		{
 			Trigger(animator);
 		}
 		
-		if ( Key != KeyCode.None )
+		if ( newFrame && Key != KeyCode.None )
 		{
 			if ( Input.GetKeyUp(Key) )
 				Trigger(animator);
@@ -54,6 +63,7 @@ public class TimedAnimationBase
 	
 	public virtual void Trigger(Animator animator)
 	{
+		Fired = true;
 		InitTimers();
 	}
 	
@@ -68,6 +78,16 @@ public class TimedAnimationBase
 [System.Serializable]
 public class TimedAnimationTrigger : TimedAnimationBase
 {
+	public override void Update(Animator animator)
+	{
+		bool sameFrame = LastFrame == Time.frameCount;
+		base.Update(animator);
+		
+		// Animators after the first in a frame receive a trigger fired for the first.
+		if ( sameFrame && Fired )
+			animator.SetTrigger(NameHash);
+	}
+	
 	public override void Trigger(Animator animator)
 	{
 		base.Trigger(animator);
@@ -213,8 +233,8 @@ public class TimedAnimation : MonoBehaviour
 		{
 			for(int a = 0; a < Animators.Length; a++)
 			{
-				// Every timer drives every child animator, so time advances once per animator each
-				// frame and timers run faster when several animators are present.
+				// Every timer drives every child animator; its time advances once per frame and a
+				// trigger reaches every animator.
 				Timers[i].Update(Animators[a]);
 			}
 		}
