@@ -203,6 +203,7 @@ public class TouchCamera : MonoBehaviour {
 				}
 			} else {
 				// Two or more fingers do not pan; the camera is only kept in bounds.
+				oldTouchPositions [1] = GetTouchPosition(1);
 				ConstrainPosition();
 			}
 		}
