@@ -105,13 +105,14 @@ public class UIShowHide : MonoBehaviour
             AnchorPos = rt.anchoredPosition;
         }
 
-        // Uses the preferred layout size, while the tweens below use rect size, so the two
-        // disagree when these sizes differ.
-        float width = LayoutUtility.GetPreferredWidth(rt);
-        float height = LayoutUtility.GetPreferredHeight(rt);
+        // Uses the rect size, matching the tweens below.
+        float width = rt.rect.width;
+        float height = rt.rect.height;
 
         Vector2 show_pos = AnchorPos + new Vector2( width * ShowingPosNormalized.x, height * ShowingPosNormalized.y);
         Vector2 hide_pos = AnchorPos + new Vector2( width * HiddenPosNormalized.x, height * HiddenPosNormalized.y);
+
+        iTween.Stop(gameObject);
 
         switch (new_state)
         {
