@@ -103,7 +103,7 @@ public class WeaponAttacher : MonoBehaviour {
 				}
 			}
 		}
-		if (SecondaryWeapon) {
+		if (SecondaryWeapon && SecondaryWeapon.MeleeWeaponTrail == null) {
 			SecondaryWeapon.CreateWeaponTrail();
 		}
 	}
