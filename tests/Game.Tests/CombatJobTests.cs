@@ -165,6 +165,21 @@ public class CombatJobTests
 		Assert.Equal(48, health.CurrentHealth);
 	}
 
+	// J7: a card whose sequence element has an empty targeting slot still deals its damage.
+	[Fact]
+	public void CardWithAnEmptyTargetingSlotDealsItsDamage()
+	{
+		Game game = Battle();
+		GameObject prefab = Attack(15);
+		prefab.GetComponent<CardSequencer>().Sequencer[0].targetEffects.Insert(0, null);
+		Combatant hero = Fighter(game, 0, 50, prefab), monster = Fighter(game, 1, 40);
+		Engine.Step(0.1f);
+		hero.TargetCombatant = monster;
+		hero.UseCard(hero.GetComponentInChildren<Card>());
+		hero.PerformCardAction();
+		Assert.Equal(25, monster.GetComponent<HealthComponent>().CurrentHealth);
+	}
+
 	// J7: a damage-over-time effect skips the notch of the turn it lands in (OnApply sets its NotchCharge to -1; that
 	// turn's AdvanceNotches comes when the action queue drains), then charges a notch per turn and deals its damage.
 	[Fact]
