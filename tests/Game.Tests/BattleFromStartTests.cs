@@ -366,6 +366,16 @@ public class BattleFromStartTests : IDisposable
 		Assert.Same(cards[0], buttons[1].Card);
 	}
 
+	// The hero's hand, dealt below its places, rises into them once the hand shows (its clip resting in Idle).
+	[Fact]
+	public void TheDealtHandRisesIntoItsPlaces()
+	{
+		Combatant hero, monster;
+		Enter(out hero, out monster);
+		Until(() => hero.CardUI.IsInState(CombatantCardUI.State.Showing) && hero.CardUI.CardSlots.Count(s => s.CardUI) == 2
+			&& hero.CardUI.CardSlots.Where(s => s.CardUI).All(s => s.CardUI.transform.localPosition.y > -50f), 5);
+	}
+
 	// Boots, the two squires given on the server's record and loaded by a second start, and enters the Gauntlet's second floor
 	// with all three, tapped in the order given, as the taps do (the first two fight, the third waits), the auto-battle toggle
 	// tapped that many times: an odd number turns auto battle on (and the choice is kept), an even one leaves it off.
