@@ -557,14 +557,38 @@ public class GuildScreenTests
 				Assert.Equal(gold + prize, (int)Record().Data["gold"]);
 				Assert.Equal(0, (int)World.War["playerScore"]["numSpinsRemaining"]);
 			}
-		}, () =>
+		}, WinnersAnnounced);
+	}
+
+	// W11: the wheel opened, the player's spin is used since (on another device), so the server refuses the spin: the wheel closes and
+	// nothing is given.
+	[Fact]
+	public void ARefusedSpinClosesTheRewardWheel()
+	{
+		Returning(() =>
 		{
-			lock (World)
-			{
-				World.War = new JObject { ["previousGuildWarEvent"] = "war_event", ["secondsToAnnounceWinners"] = -1, ["rank"] = 0, ["rankWithinGuild"] = 0,
-					["eventWinners"] = new JArray { new JObject { ["id"] = "g1", ["name"] = "Ravens", ["rank"] = 0, ["score"] = 50 } },
-					["ranks"] = new JArray { new JObject { ["id"] = "me", ["rank"] = 0, ["remainingSpins"] = 1, ["totalSpins"] = 1 } }, ["playerScore"] = new JObject { ["numSpinsRemaining"] = 1 } };
-			}
-		});
+			Until(() => Popup != null && Popup.SM.CurrentState == "WinnersAnnounced" && Popup.winnersAnnouncedPopUp.activeSelf);
+			Popup.winnersRewardsButton.onClick.Invoke();
+			GuildWarRewardWheelUI wheel = GuildWarController.Instance.RewardWheelUIInstance.GetComponent<GuildWarRewardWheelUI>();
+			Example.Run(2);
+			int gold = Session.Instance.Player.Gold;
+			lock (World) World.War["playerScore"]["numSpinsRemaining"] = 0;
+			wheel.spinButton.onClick.Invoke();
+			Sent("guild_war_event_spin_wheel");
+			Until(() => wheel == null);
+			Assert.Null(GuildWarController.Instance.RewardWheelUIInstance);
+			Assert.Equal(gold, Session.Instance.Player.Gold);
+		}, WinnersAnnounced);
+	}
+
+	/// <summary>The war event is over and its winners announced: g1 won, the player ranks first in it with one spin of the wheel.</summary>
+	static void WinnersAnnounced()
+	{
+		lock (World)
+		{
+			World.War = new JObject { ["previousGuildWarEvent"] = "war_event", ["secondsToAnnounceWinners"] = -1, ["rank"] = 0, ["rankWithinGuild"] = 0,
+				["eventWinners"] = new JArray { new JObject { ["id"] = "g1", ["name"] = "Ravens", ["rank"] = 0, ["score"] = 50 } },
+				["ranks"] = new JArray { new JObject { ["id"] = "me", ["rank"] = 0, ["remainingSpins"] = 1, ["totalSpins"] = 1 } }, ["playerScore"] = new JObject { ["numSpinsRemaining"] = 1 } };
+		}
 	}
 }
