@@ -208,6 +208,27 @@ public class CombatJobTests
 		Assert.Equal(34, health.CurrentHealth);
 	}
 
+	// J7: a ramped damage over time (Burn, ramping from +20%) that lasts one notch deals its one tick at the ramp's start: 6 x 1.2 = 7.
+	[Fact]
+	public void AOneNotchRampedDamageOverTimeDealsItsTick()
+	{
+		Game game = Battle();
+		CardManager.Instance.damageOverTimeRampStartPercent = new List<int>(new int[(int)Card.ECardEffect.Burn + 1]);
+		CardManager.Instance.damageOverTimeRampStartPercent[(int)Card.ECardEffect.Burn] = 20;
+		Combatant hero = Fighter(game, 0, 50, CardPrefab<DealDamage>(Targeting.ETargetFaction.Enemy,
+			d => { d.Damage = 6; d.StatusEffectType = Card.ECardEffect.Burn; d.gameObject.AddComponent<NotchCharge>().EndValue = 1; }));
+		Combatant monster = Fighter(game, 1, 40);
+		Engine.Step(0.1f);
+		hero.TargetCombatant = monster;
+		hero.UseCard(hero.GetComponentInChildren<Card>());
+		hero.PerformCardAction();
+		HealthComponent health = monster.GetComponent<HealthComponent>();
+
+		monster.SendMessageToActiveEffects("AdvanceNotches");
+		monster.SendMessageToActiveEffects("AdvanceNotches");
+		Assert.Equal(33, health.CurrentHealth);
+	}
+
 	// J5: the AI scores its hand; at full health a heal is wasted, so it plays its attack on the enemy.
 	[Fact]
 	public void AIPlaysItsBestCard()
