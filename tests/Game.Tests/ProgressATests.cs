@@ -40,4 +40,19 @@ public class ProgressATests
 
 		Assert.Empty(daily.GetRewards(Quest.ESubcategory.OpenFreePack));
 	}
+
+	// src/ObjectiveTrainArchetype.cs: a training quest with no party requirement counts the training of any hero, so it can
+	// be completed.
+	[Fact]
+	public void TrainingAnyHeroCountsWithoutAPartyRequirement()
+	{
+		Engine.Reset();
+		var go = new GameObject("TrainQuest");
+		go.AddComponent<Quest>().partyRequirement = Quest.PartyRequirement.None;
+		var objective = go.AddComponent<ObjectiveTrainArchetype>();
+		objective.quantity = 1;
+
+		Assert.Equal(1, objective.OnTrainArchetype(new GameObject("Hero").AddComponent<Archetype>()));
+		Assert.True(objective.Complete);
+	}
 }
