@@ -207,4 +207,21 @@ public class VisualScreenTests : IDisposable
 		Assert.True(list.content.anchoredPosition.x - shown.x > 100f);
 		Assert.Equal(shown.y, list.content.anchoredPosition.y, 3);
 	}
+
+	// J14: the same quick swipe made with a mouse (no finger on the screen) flings the list too.
+	[Fact]
+	public void AQuickMouseSwipeFlingsAScrollList()
+	{
+		Boot(prefs);
+		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
+		Example.Run(2);
+		ScrollRectSwipe swipe = FrontEnd.Instance.dungeonsUI.dungeonScrollRect.GetComponent<ScrollRectSwipe>();
+		ScrollRect list = swipe.GetComponent<ScrollRect>();
+
+		swipe.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(100f, 100f) });
+		Engine.Run(2, 0.1f);
+		swipe.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(300f, 120f) });
+		Assert.Equal(1000f, list.velocity.x, 1);
+		Assert.Equal(0f, list.velocity.y);
+	}
 }
