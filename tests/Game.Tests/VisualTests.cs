@@ -64,4 +64,25 @@ public class VisualTests
 		Engine.Step(0.1f);
 		Assert.Equal(3f, light.intensity);
 	}
+
+	// src/QualityLevelActivator.cs: raising the quality shows a high-quality object, and with it its own high-quality part
+	// that had never been shown.
+	[Fact]
+	public void RaisingTheQualityShowsAnObjectAndItsHiddenPart()
+	{
+		Engine.Reset();
+		QualitySettings.SetQualityLevel(1, true);
+		var go = new GameObject("HighOnly");
+		go.AddComponent<QualityLevelActivator>();
+		var part = new GameObject("HighOnlyPart");
+		part.transform.SetParent(go.transform);
+		part.AddComponent<QualityLevelActivator>();
+		Assert.False(go.activeSelf);
+
+		QualitySettings.SetQualityLevel(3, true);
+		QualityLevelActivator.OnUpdateQualityLevel();
+		Assert.True(go.activeSelf);
+		Assert.True(part.activeInHierarchy);
+		Engine.Reset();
+	}
 }
