@@ -270,6 +270,24 @@ public class CombatJobTests
 		Assert.Equal(40, heroHealth.CurrentHealth);
 	}
 
+	// J6: a hero holding a play-card ability whose ability is not set still picks its card (its AI) and acts.
+	[Fact]
+	public void TurnClockRunsWithAnUnsetPlayCardAbility()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50, Attack(15)), monster = Fighter(game, 1, 40, Attack(10));
+		new GameObject("PlayCard").AddComponent<ArchetypeAbilityPlayCard>().transform.SetParent(hero.transform, false);
+		Member(hero, true);
+		hero.gameObject.AddComponent<CombatantAI>();
+		monster.gameObject.AddComponent<CombatantAI>();
+		BeginRound(game);
+
+		HealthComponent monsterHealth = monster.GetComponent<HealthComponent>();
+		for (int i = 0; i < 200 && monsterHealth.CurrentHealth == 40; i++)
+			Engine.Step(0.1f);
+		Assert.Equal(25, monsterHealth.CurrentHealth);
+	}
+
 	// J12: a brag objective hears the cards the player's heroes use: a heal fails "use no heal/shield cards".
 	[Fact]
 	public void HealingFailsTheNoDefenseBrag()
