@@ -635,8 +635,8 @@ public class ActionBase : MonoBehaviour
 			}
 		}
 		bool flag2 = false;
-		// The blocked effect applies only to a spell's target impact prop on a shielded performer
-		// of the other faction, and only when this action can be blocked.
+		// The blocked effect applies only to an attack card's target impact prop on a shielded
+		// performer of the other faction, and only when this action can be blocked.
 		if (this.CanBeBlocked && this.Card && this.Card.CardType == Card.ECardType.Attack && performer.HasShieldEffect && prop_name == this.ImpactTargetProp && performer.Combatant && this.Performer.Combatant && performer.Combatant.Faction != this.Performer.Combatant.Faction)
 		{
 			flag2 = true;
@@ -953,8 +953,9 @@ public class ActionBase : MonoBehaviour
 		if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 		{
 			bool flag = true;
-			// For spells, if taunt rules no longer allow the current target, a random targetable
-			// enemy is chosen and the target list is rebuilt. Props are not recreated here.
+			// For attack cards, if taunt rules no longer allow the current target, a random
+			// targetable enemy is chosen and the target list is rebuilt. Props are not recreated
+			// here.
 			if (this.Performer && this.Performer.Combatant && this.Performer.Combatant.TargetCombatant && !Game.Instance.CanEnemyBeTargeted(this.Performer.Combatant, this.Performer.Combatant.TargetCombatant))
 			{
 				flag = false;
@@ -1425,7 +1426,7 @@ public class ActionBase : MonoBehaviour
 					// With cloning, the original weapon projectile goes only to the first target,
 					// and only if that target is an enemy. Every other target gets a clone with
 					// its sounds stripped, so each sound plays once. Same-faction targets are
-					// skipped only for spells.
+					// skipped only for attack cards.
 					if (this.CloneProjectileWeapon)
 					{
 						if (this.TargetList[0].Combatant.Faction != this.Performer.Combatant.Faction)
@@ -1579,8 +1580,8 @@ public class ActionBase : MonoBehaviour
 			{
 				target_combatant
 			};
-			// The primary target is listed first and is not added a second time. Spells skip
-			// same-faction targets.
+			// The primary target is listed first and is not added a second time. Attack cards
+			// skip same-faction targets.
 			if (include_all_targets)
 			{
 				for (int i = 0; i < this.TargetList.Count; i++)
