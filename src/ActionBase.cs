@@ -87,41 +87,41 @@ public class ActionBase : MonoBehaviour
 	{
 		if (Props != null)
 		{
-			foreach (string current in Props.Keys)
+			foreach (string propName in Props.Keys)
 			{
-				Prop prop = Props[current];
+				Prop prop = Props[propName];
 				// Each on-demand reference fills a field only if that field is still null and the
 				// loader knows the GUID; otherwise the field is left as it was.
 				if (Singleton<AsyncLevelLoader>.Instance && prop.PropPrefab == null && prop.onDemandPropPrefab != null && !prop.onDemandPropPrefab.IsNull && Singleton<AsyncLevelLoader>.Instance.OnDemandReferences.ContainsKey(prop.onDemandPropPrefab.GUID))
 				{
-					OnDemandGameObject onDemandGameObject = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[prop.onDemandPropPrefab.GUID] as OnDemandGameObject;
-					if (onDemandGameObject != null)
+					OnDemandGameObject onDemandPrefab = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[prop.onDemandPropPrefab.GUID] as OnDemandGameObject;
+					if (onDemandPrefab != null)
 					{
-						prop.PropPrefab = onDemandGameObject.GetReference();
+						prop.PropPrefab = onDemandPrefab.GetReference();
 					}
 				}
 				if (Singleton<AsyncLevelLoader>.Instance && prop.PerkPropPrefab == null && prop.onDemandPerkPropPrefab != null && !prop.onDemandPerkPropPrefab.IsNull && Singleton<AsyncLevelLoader>.Instance.OnDemandReferences.ContainsKey(prop.onDemandPerkPropPrefab.GUID))
 				{
-					OnDemandGameObject onDemandGameObject2 = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[prop.onDemandPerkPropPrefab.GUID] as OnDemandGameObject;
-					if (onDemandGameObject2 != null)
+					OnDemandGameObject onDemandPerkPrefab = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[prop.onDemandPerkPropPrefab.GUID] as OnDemandGameObject;
+					if (onDemandPerkPrefab != null)
 					{
-						prop.PerkPropPrefab = onDemandGameObject2.GetReference();
+						prop.PerkPropPrefab = onDemandPerkPrefab.GetReference();
 					}
 				}
 				if (Singleton<AsyncLevelLoader>.Instance && prop.SoundEffect == null && prop.onDemandSoundEffect != null && !prop.onDemandSoundEffect.IsNull && Singleton<AsyncLevelLoader>.Instance.OnDemandReferences.ContainsKey(prop.onDemandSoundEffect.GUID))
 				{
-					OnDemandAudioClip onDemandAudioClip = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[prop.onDemandSoundEffect.GUID] as OnDemandAudioClip;
-					if (onDemandAudioClip != null)
+					OnDemandAudioClip onDemandSound = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[prop.onDemandSoundEffect.GUID] as OnDemandAudioClip;
+					if (onDemandSound != null)
 					{
-						prop.SoundEffect = onDemandAudioClip.GetReference();
+						prop.SoundEffect = onDemandSound.GetReference();
 					}
 				}
 				if (Singleton<AsyncLevelLoader>.Instance && prop.PerkSoundEffect == null && prop.onDemandPerkSoundEffect != null && !prop.onDemandPerkSoundEffect.IsNull && Singleton<AsyncLevelLoader>.Instance.OnDemandReferences.ContainsKey(prop.onDemandPerkSoundEffect.GUID))
 				{
-					OnDemandAudioClip onDemandAudioClip2 = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[prop.onDemandPerkSoundEffect.GUID] as OnDemandAudioClip;
-					if (onDemandAudioClip2 != null)
+					OnDemandAudioClip onDemandPerkSound = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[prop.onDemandPerkSoundEffect.GUID] as OnDemandAudioClip;
+					if (onDemandPerkSound != null)
 					{
-						prop.PerkSoundEffect = onDemandAudioClip2.GetReference();
+						prop.PerkSoundEffect = onDemandPerkSound.GetReference();
 					}
 				}
 			}
@@ -217,12 +217,12 @@ public class ActionBase : MonoBehaviour
 
 	private List<string> RestrictProps()
 	{
-		List<string> list = new List<string>();
-		foreach (string current in this.Props.Keys)
+		List<string> propNames = new List<string>();
+		foreach (string propName in this.Props.Keys)
 		{
-			list.Add(current);
+			propNames.Add(propName);
 		}
-		return list;
+		return propNames;
 	}
 
 	[Inspect, Group(new string[]
@@ -340,24 +340,24 @@ public class ActionBase : MonoBehaviour
 		{
 			this.CanBeBlocked = true;
 			// Any Pierce damage effect on the card makes the whole action unblockable.
-			List<DealDamage> effectsToCast = this.Card.GetEffectsToCast<DealDamage>();
-			foreach (DealDamage current in effectsToCast)
+			List<DealDamage> damageEffects = this.Card.GetEffectsToCast<DealDamage>();
+			foreach (DealDamage damageEffect in damageEffects)
 			{
-				if (current.damageType == Card.ECardDamageType.Pierce)
+				if (damageEffect.damageType == Card.ECardDamageType.Pierce)
 				{
 					this.CanBeBlocked = false;
 				}
 			}
-			PerkActivator component = this.Card.GetComponent<PerkActivator>();
-			if (component && component.PerkedUp)
+			PerkActivator perkActivator = this.Card.GetComponent<PerkActivator>();
+			if (perkActivator && perkActivator.PerkedUp)
 			{
 				this.Perked = true;
 			}
 			this.IsSplash = false;
-			List<Targeting> effectsToCast2 = this.Card.GetEffectsToCast<Targeting>();
-			foreach (Targeting current2 in effectsToCast2)
+			List<Targeting> targetingEffects = this.Card.GetEffectsToCast<Targeting>();
+			foreach (Targeting targeting in targetingEffects)
 			{
-				if (current2.TargetMode == Targeting.ETargetMode.Splash)
+				if (targeting.TargetMode == Targeting.ETargetMode.Splash)
 				{
 					this.IsSplash = true;
 				}
@@ -367,14 +367,14 @@ public class ActionBase : MonoBehaviour
 		this.CreateProps();
 		if (this.Performer && this.Performer.ActiveWeapon)
 		{
-			ParticleProjectile component2 = this.Performer.ActiveWeapon.GetComponent<ParticleProjectile>();
-			if (component2)
+			ParticleProjectile weaponProjectile = this.Performer.ActiveWeapon.GetComponent<ParticleProjectile>();
+			if (weaponProjectile)
 			{
-				component2.Perked = this.Perked;
+				weaponProjectile.Perked = this.Perked;
 			}
 			// A projectile weapon or a "Projectile" prop makes this a projectile action unless
 			// ForceMelee is set.
-			if (component2 || this.Props.ContainsKey("Projectile"))
+			if (weaponProjectile || this.Props.ContainsKey("Projectile"))
 			{
 				if (!this.ForceMelee)
 				{
@@ -385,14 +385,14 @@ public class ActionBase : MonoBehaviour
 		if (this.Props.ContainsKey(this.ProjectileName))
 		{
 			Prop prop = this.Props[this.ProjectileName];
-			foreach (GameObject current3 in prop.PropInstances)
+			foreach (GameObject propInstance in prop.PropInstances)
 			{
-				if (current3)
+				if (propInstance)
 				{
-					ParticleProjectile component3 = current3.GetComponent<ParticleProjectile>();
-					if (component3)
+					ParticleProjectile projectile = propInstance.GetComponent<ParticleProjectile>();
+					if (projectile)
 					{
-						component3.Perked = this.Perked;
+						projectile.Perked = this.Perked;
 					}
 				}
 			}
@@ -401,19 +401,19 @@ public class ActionBase : MonoBehaviour
 			// prefabs.
 			if (prop.PropInstances.Count > 1)
 			{
-				ParticleProjectile component4 = prop.PropInstances[0].GetComponent<ParticleProjectile>();
+				ParticleProjectile firstProjectile = prop.PropInstances[0].GetComponent<ParticleProjectile>();
 				for (int i = 1; i < prop.PropInstances.Count; i++)
 				{
-					ParticleProjectile component5 = prop.PropInstances[i].GetComponent<ParticleProjectile>();
+					ParticleProjectile laterProjectile = prop.PropInstances[i].GetComponent<ParticleProjectile>();
 					for (int j = 0; j < 2; j++)
 					{
-						if (component4.ChargingEffectPrefab && component4.TravelEffectPrefab)
+						if (firstProjectile.ChargingEffectPrefab && firstProjectile.TravelEffectPrefab)
 						{
-							component5.Effects[j].ChargingEffectPrefab = null;
+							laterProjectile.Effects[j].ChargingEffectPrefab = null;
 						}
-						component5.Effects[j].ChargingSoundEffects.Clear();
-						component5.Effects[j].TravelSoundEffects.Clear();
-						component5.Effects[j].ImpactSoundEffects.Clear();
+						laterProjectile.Effects[j].ChargingSoundEffects.Clear();
+						laterProjectile.Effects[j].TravelSoundEffects.Clear();
+						laterProjectile.Effects[j].ImpactSoundEffects.Clear();
 					}
 				}
 			}
@@ -431,48 +431,48 @@ public class ActionBase : MonoBehaviour
 
 	private void CreateProps()
 	{
-		foreach (KeyValuePair<string, Prop> current in this.Props)
+		foreach (KeyValuePair<string, Prop> propEntry in this.Props)
 		{
-			Prop value = current.Value;
-			value.PropInstances = new List<GameObject>();
-			value.InstanceFlags = new List<Prop.InstanceFlagSet>();
-			GameObject gameObject = value.PropPrefab;
-			if (this.Perked && value.PerkPropPrefab)
+			Prop prop = propEntry.Value;
+			prop.PropInstances = new List<GameObject>();
+			prop.InstanceFlags = new List<Prop.InstanceFlagSet>();
+			GameObject prefab = prop.PropPrefab;
+			if (this.Perked && prop.PerkPropPrefab)
 			{
-				gameObject = value.PerkPropPrefab;
+				prefab = prop.PerkPropPrefab;
 			}
-			if (gameObject)
+			if (prefab)
 			{
-				if (value.Party)
+				if (prop.Party)
 				{
 					// Party props need at least one target, since they are placed from the first
 					// target.
-					this.ActionCreateProp(current.Key, value, this.TargetList[0]);
+					this.ActionCreateProp(propEntry.Key, prop, this.TargetList[0]);
 				}
-				else if (value.AttachToTarget)
+				else if (prop.AttachToTarget)
 				{
-					foreach (Performer current2 in this.TargetList)
+					foreach (Performer target in this.TargetList)
 					{
 						if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 						{
-							if (current2.Combatant.Faction != this.Performer.Combatant.Faction)
+							if (target.Combatant.Faction != this.Performer.Combatant.Faction)
 							{
-								this.ActionCreateProp(current.Key, value, current2);
+								this.ActionCreateProp(propEntry.Key, prop, target);
 							}
 						}
 						else
 						{
-							this.ActionCreateProp(current.Key, value, current2);
+							this.ActionCreateProp(propEntry.Key, prop, target);
 						}
 					}
 				}
-				else if (current.Key == this.ProjectileName)
+				else if (propEntry.Key == this.ProjectileName)
 				{
 					// A splash fires a single projectile; otherwise there is one per target, and
 					// attacks skip same-faction targets.
 					if (this.IsSplash)
 					{
-						this.ActionCreateProp(current.Key, value, this.Performer);
+						this.ActionCreateProp(propEntry.Key, prop, this.Performer);
 					}
 					else
 					{
@@ -482,27 +482,27 @@ public class ActionBase : MonoBehaviour
 							{
 								if (this.TargetList[i].Combatant.Faction != this.Performer.Combatant.Faction)
 								{
-									this.ActionCreateProp(current.Key, value, this.Performer);
+									this.ActionCreateProp(propEntry.Key, prop, this.Performer);
 								}
 							}
 							else
 							{
-								this.ActionCreateProp(current.Key, value, this.Performer);
+								this.ActionCreateProp(propEntry.Key, prop, this.Performer);
 							}
 						}
 					}
 				}
 				else
 				{
-					this.ActionCreateProp(current.Key, value, this.Performer);
+					this.ActionCreateProp(propEntry.Key, prop, this.Performer);
 				}
-				foreach (GameObject current3 in value.PropInstances)
+				foreach (GameObject propInstance in prop.PropInstances)
 				{
-					if (current3)
+					if (propInstance)
 					{
 						// When there are several instances, DrivenComponents ends up holding the
 						// components of the last non-null one.
-						value.DrivenComponents = current3.GetComponents<Prop_DrivenTransform>();
+						prop.DrivenComponents = propInstance.GetComponents<Prop_DrivenTransform>();
 					}
 				}
 			}
@@ -511,37 +511,37 @@ public class ActionBase : MonoBehaviour
 
 	private void RecreateTargetProps()
 	{
-		foreach (KeyValuePair<string, Prop> current in this.Props)
+		foreach (KeyValuePair<string, Prop> propEntry in this.Props)
 		{
-			Prop value = current.Value;
-			GameObject gameObject = value.PropPrefab;
-			if (this.Perked && value.PerkPropPrefab)
+			Prop prop = propEntry.Value;
+			GameObject prefab = prop.PropPrefab;
+			if (this.Perked && prop.PerkPropPrefab)
 			{
-				gameObject = value.PerkPropPrefab;
+				prefab = prop.PerkPropPrefab;
 			}
-			if (gameObject)
+			if (prefab)
 			{
-				if (value.AttachToTarget)
+				if (prop.AttachToTarget)
 				{
-					value.DestroyInstances();
-					foreach (Performer current2 in this.TargetList)
+					prop.DestroyInstances();
+					foreach (Performer target in this.TargetList)
 					{
 						if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 						{
-							if (current2.Combatant.Faction != this.Performer.Combatant.Faction)
+							if (target.Combatant.Faction != this.Performer.Combatant.Faction)
 							{
-								this.ActionCreateProp(current.Key, value, current2);
+								this.ActionCreateProp(propEntry.Key, prop, target);
 							}
 						}
 						else
 						{
-							this.ActionCreateProp(current.Key, value, current2);
+							this.ActionCreateProp(propEntry.Key, prop, target);
 						}
 					}
 				}
-				else if (current.Key == this.ProjectileName)
+				else if (propEntry.Key == this.ProjectileName)
 				{
-					value.DestroyInstances();
+					prop.DestroyInstances();
 					// The projectile prop is recreated once for every target; attacks skip
 					// same-faction targets, as in CreateProps.
 					for (int i = 0; i < this.TargetList.Count; i++)
@@ -550,12 +550,12 @@ public class ActionBase : MonoBehaviour
 						{
 							if (this.TargetList[i].Combatant.Faction != this.Performer.Combatant.Faction)
 							{
-								this.ActionCreateProp(current.Key, value, this.Performer);
+								this.ActionCreateProp(propEntry.Key, prop, this.Performer);
 							}
 						}
 						else
 						{
-							this.ActionCreateProp(current.Key, value, this.Performer);
+							this.ActionCreateProp(propEntry.Key, prop, this.Performer);
 						}
 					}
 				}
@@ -565,31 +565,31 @@ public class ActionBase : MonoBehaviour
 
 	private void RecreateImpactProps()
 	{
-		foreach (KeyValuePair<string, Prop> current in this.Props)
+		foreach (KeyValuePair<string, Prop> propEntry in this.Props)
 		{
-			if (current.Key == this.ImpactTargetProp)
+			if (propEntry.Key == this.ImpactTargetProp)
 			{
-				Prop value = current.Value;
-				GameObject gameObject = value.PropPrefab;
-				if (this.Perked && value.PerkPropPrefab)
+				Prop prop = propEntry.Value;
+				GameObject prefab = prop.PropPrefab;
+				if (this.Perked && prop.PerkPropPrefab)
 				{
-					gameObject = value.PerkPropPrefab;
+					prefab = prop.PerkPropPrefab;
 				}
-				if (gameObject && value.AttachToTarget)
+				if (prefab && prop.AttachToTarget)
 				{
-					value.DestroyInstances();
-					foreach (Performer current2 in this.TargetList)
+					prop.DestroyInstances();
+					foreach (Performer target in this.TargetList)
 					{
 						if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 						{
-							if (current2.Combatant.Faction != this.Performer.Combatant.Faction)
+							if (target.Combatant.Faction != this.Performer.Combatant.Faction)
 							{
-								this.ActionCreateProp(current.Key, value, current2);
+								this.ActionCreateProp(propEntry.Key, prop, target);
 							}
 						}
 						else
 						{
-							this.ActionCreateProp(current.Key, value, current2);
+							this.ActionCreateProp(propEntry.Key, prop, target);
 						}
 					}
 				}
@@ -599,142 +599,142 @@ public class ActionBase : MonoBehaviour
 
 	private void ActionCreateProp(string prop_name, Prop prop, Performer performer)
 	{
-		bool flag = false;
+		bool miss = false;
 		if (performer.Combatant && performer.Combatant.Dodging)
 		{
-			flag = true;
+			miss = true;
 		}
-		GameObject gameObject = prop.PropPrefab;
+		GameObject prefab = prop.PropPrefab;
 		// The perk prefab is not used against a dodging performer.
-		if (this.Perked && prop.PerkPropPrefab && !flag)
+		if (this.Perked && prop.PerkPropPrefab && !miss)
 		{
-			gameObject = prop.PerkPropPrefab;
+			prefab = prop.PerkPropPrefab;
 		}
-		if (gameObject == null)
+		if (prefab == null)
 		{
-			string text = (this.Card == null) ? string.Empty : this.Card.name;
-			APPDebug.LogError("Null prop prefab " + prop_name + " in " + text);
+			string cardName = (this.Card == null) ? string.Empty : this.Card.name;
+			APPDebug.LogError("Null prop prefab " + prop_name + " in " + cardName);
 			return;
 		}
 		// On a dodge the target impact prop is skipped unless AllowImpactIfMiss is set. If it is
 		// allowed, it is replaced by the generic miss effect. A dodge does not change any other
 		// prop, so the miss flag is cleared for them.
-		if (flag && !this.AllowImpactIfMiss && prop_name == this.ImpactTargetProp)
+		if (miss && !this.AllowImpactIfMiss && prop_name == this.ImpactTargetProp)
 		{
 			return;
 		}
-		if (flag)
+		if (miss)
 		{
 			if (prop_name == this.ImpactTargetProp)
 			{
-				gameObject = Singleton<Globals>.Instance.genericMissEffectPrefab;
+				prefab = Singleton<Globals>.Instance.genericMissEffectPrefab;
 			}
 			else
 			{
-				flag = false;
+				miss = false;
 			}
 		}
-		bool flag2 = false;
+		bool blocked = false;
 		// The blocked effect applies only to an attack card's target impact prop on a shielded
 		// performer of the other faction, and only when this action can be blocked.
 		if (this.CanBeBlocked && this.Card && this.Card.CardType == Card.ECardType.Attack && performer.HasShieldEffect && prop_name == this.ImpactTargetProp && performer.Combatant && this.Performer.Combatant && performer.Combatant.Faction != this.Performer.Combatant.Faction)
 		{
-			flag2 = true;
+			blocked = true;
 			if (Singleton<Globals>.Instance.genericBlockedEffectPrefab)
 			{
-				gameObject = Singleton<Globals>.Instance.genericBlockedEffectPrefab;
+				prefab = Singleton<Globals>.Instance.genericBlockedEffectPrefab;
 			}
 		}
 		// Only the first instance of a prop keeps its Light components; later instances have
 		// theirs destroyed, so a prop spawned once per target adds one set of lights, not one per
 		// target.
-		bool flag3 = prop.PropInstances.Count == 0;
-		GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(gameObject);
-		gameObject2.SetActive(prop.BeginEnabled);
-		prop.PropInstances.Add(gameObject2);
-		if (!flag3)
+		bool isFirstInstance = prop.PropInstances.Count == 0;
+		GameObject instance = UnityEngine.Object.Instantiate<GameObject>(prefab);
+		instance.SetActive(prop.BeginEnabled);
+		prop.PropInstances.Add(instance);
+		if (!isFirstInstance)
 		{
-			Light[] componentsInChildren = gameObject2.GetComponentsInChildren<Light>(true);
-			Light[] array = componentsInChildren;
+			Light[] lights = instance.GetComponentsInChildren<Light>(true);
+			Light[] array = lights;
 			for (int i = 0; i < array.Length; i++)
 			{
-				Light obj = array[i];
-				UnityEngine.Object.Destroy(obj);
+				Light light = array[i];
+				UnityEngine.Object.Destroy(light);
 			}
 		}
-		Prop.InstanceFlagSet item = new Prop.InstanceFlagSet
+		Prop.InstanceFlagSet instanceFlagSet = new Prop.InstanceFlagSet
 		{
-			Miss = flag,
-			Blocked = flag2
+			Miss = miss,
+			Blocked = blocked
 		};
 		// InstanceFlags runs in parallel with PropInstances. Both must be added to and cleared
 		// together, because DoPropSounds matches them by index.
-		prop.InstanceFlags.Add(item);
-		Game.Instance.RegisterLights(gameObject2);
+		prop.InstanceFlags.Add(instanceFlagSet);
+		Game.Instance.RegisterLights(instance);
 		if (prop.Party)
 		{
-			gameObject2.transform.localRotation = Quaternion.identity;
-			gameObject2.transform.localScale = Vector3.one;
+			instance.transform.localRotation = Quaternion.identity;
+			instance.transform.localScale = Vector3.one;
 			// A party prop sits at the average attachment position of all allies. For example,
 			// allies at x = 0 and x = 4 put it at x = 2. With no allies it falls back to the
 			// performer's own attachment.
 			List<Combatant> allies = Game.Instance.GetAllies(performer.Combatant.Faction);
 			if (allies.Count > 0)
 			{
-				Vector3 a = Vector3.zero;
-				foreach (Combatant current in allies)
+				Vector3 averagePosition = Vector3.zero;
+				foreach (Combatant ally in allies)
 				{
-					a += current.Performer.GetAttachment(prop.AttachTo).position;
+					averagePosition += ally.Performer.GetAttachment(prop.AttachTo).position;
 				}
-				a /= (float)allies.Count;
-				gameObject2.transform.position = a;
+				averagePosition /= (float)allies.Count;
+				instance.transform.position = averagePosition;
 			}
 			else
 			{
 				Transform attachment = performer.GetAttachment(prop.AttachTo);
-				gameObject2.transform.position = attachment.position;
+				instance.transform.position = attachment.position;
 			}
 		}
 		else
 		{
-			Transform transform = performer.GetAttachment(prop.AttachTo);
-			if (flag || flag2)
+			Transform attachPoint = performer.GetAttachment(prop.AttachTo);
+			if (miss || blocked)
 			{
 				// Miss and block effects are attached at the root, not at the prop's configured
 				// point.
-				transform = performer.GetAttachment(AttachmentPoint.Root);
+				attachPoint = performer.GetAttachment(AttachmentPoint.Root);
 			}
-			if (transform)
+			if (attachPoint)
 			{
-				WeaponAttacher component = transform.GetComponent<WeaponAttacher>();
+				WeaponAttacher weaponAttacher = attachPoint.GetComponent<WeaponAttacher>();
 				// A WeaponAttacher can redirect particles to its own attach point.
-				if (component && component.ParticleAttachPoint)
+				if (weaponAttacher && weaponAttacher.ParticleAttachPoint)
 				{
-					transform = component.ParticleAttachPoint;
+					attachPoint = weaponAttacher.ParticleAttachPoint;
 				}
-				gameObject2.transform.parent = transform;
-				gameObject2.transform.localPosition = Vector3.zero;
-				gameObject2.transform.localRotation = Quaternion.identity;
-				gameObject2.transform.localScale = Vector3.one;
-				if (flag)
+				instance.transform.parent = attachPoint;
+				instance.transform.localPosition = Vector3.zero;
+				instance.transform.localRotation = Quaternion.identity;
+				instance.transform.localScale = Vector3.one;
+				if (miss)
 				{
 					// A miss effect lands about 3 units in front of the root: forward 2.75 to 3.25
 					// (±0.5 scaled by 0.5) and sideways within ±0.5.
-					float d = 3f;
-					float num = 0.5f;
-					gameObject2.transform.localPosition = Vector3.forward * (d + Mathf.Lerp(-num, num, UnityEngine.Random.value) * 0.5f);
-					gameObject2.transform.localPosition += Vector3.right * Mathf.Lerp(-num, num, UnityEngine.Random.value);
+					float missDistance = 3f;
+					float missSpread = 0.5f;
+					instance.transform.localPosition = Vector3.forward * (missDistance + Mathf.Lerp(-missSpread, missSpread, UnityEngine.Random.value) * 0.5f);
+					instance.transform.localPosition += Vector3.right * Mathf.Lerp(-missSpread, missSpread, UnityEngine.Random.value);
 				}
-				if (flag2)
+				if (blocked)
 				{
 					// A block effect sits 1.5 units forward and 0.5 to 1.5 units up, with a
 					// sideways offset within ±0.5.
-					float num2 = 1.5f;
-					float num3 = 1f;
-					float num4 = 0.5f;
-					gameObject2.transform.localPosition = Vector3.forward * num2;
-					gameObject2.transform.localPosition += Vector3.right * Mathf.Lerp(-num4, num4, UnityEngine.Random.value);
-					gameObject2.transform.localPosition += Vector3.up * num3 + Vector3.up * Mathf.Lerp(-num4, num4, UnityEngine.Random.value);
+					float blockForward = 1.5f;
+					float blockHeight = 1f;
+					float blockSpread = 0.5f;
+					instance.transform.localPosition = Vector3.forward * blockForward;
+					instance.transform.localPosition += Vector3.right * Mathf.Lerp(-blockSpread, blockSpread, UnityEngine.Random.value);
+					instance.transform.localPosition += Vector3.up * blockHeight + Vector3.up * Mathf.Lerp(-blockSpread, blockSpread, UnityEngine.Random.value);
 				}
 			}
 			else
@@ -759,19 +759,19 @@ public class ActionBase : MonoBehaviour
 		this.targetList = targets;
 		if (this.Performer)
 		{
-			List<Performer> list = new List<Performer>();
-			foreach (Performer current in targets)
+			List<Performer> enemies = new List<Performer>();
+			foreach (Performer target in targets)
 			{
-				if (current.Combatant && this.Performer.Combatant && current.Combatant.Faction != this.Performer.Combatant.Faction)
+				if (target.Combatant && this.Performer.Combatant && target.Combatant.Faction != this.Performer.Combatant.Faction)
 				{
-					list.Add(current);
+					enemies.Add(target);
 				}
 			}
 			// The performer turns to face its target only when there is exactly one enemy among
 			// the targets.
-			if (list.Count == 1)
+			if (enemies.Count == 1)
 			{
-				this.Performer.transform.parent.LookAt(list[0].transform.parent);
+				this.Performer.transform.parent.LookAt(enemies[0].transform.parent);
 			}
 		}
 	}
@@ -792,59 +792,59 @@ public class ActionBase : MonoBehaviour
 
 	public void CleanupProps()
 	{
-		foreach (KeyValuePair<string, Prop> current in this.Props)
+		foreach (KeyValuePair<string, Prop> propEntry in this.Props)
 		{
-			Prop value = current.Value;
+			Prop prop = propEntry.Value;
 			// Active props that destroy themselves are detached and shut down so their particles
 			// can finish; all other instances are destroyed at once.
-			if (value.DestroyOnActionEnd)
+			if (prop.DestroyOnActionEnd)
 			{
-				using (List<GameObject>.Enumerator enumerator2 = value.PropInstances.GetEnumerator())
+				using (List<GameObject>.Enumerator instanceEnumerator = prop.PropInstances.GetEnumerator())
 				{
-					while (enumerator2.MoveNext())
+					while (instanceEnumerator.MoveNext())
 					{
-						GameObject current2 = enumerator2.Current;
-						if (current2)
+						GameObject propInstance = instanceEnumerator.Current;
+						if (propInstance)
 						{
-							ParticleSystemAutoDestroy component = current2.GetComponent<ParticleSystemAutoDestroy>();
-							if (component && current2.activeSelf)
+							ParticleSystemAutoDestroy autoDestroy = propInstance.GetComponent<ParticleSystemAutoDestroy>();
+							if (autoDestroy && propInstance.activeSelf)
 							{
-								current2.transform.SetParent(null, true);
-								component.ShutDown();
+								propInstance.transform.SetParent(null, true);
+								autoDestroy.ShutDown();
 							}
 							else
 							{
-								UnityEngine.Object.Destroy(current2);
+								UnityEngine.Object.Destroy(propInstance);
 							}
 						}
 					}
 				}
-				value.PropInstances.Clear();
-				value.InstanceFlags.Clear();
+				prop.PropInstances.Clear();
+				prop.InstanceFlags.Clear();
 			}
 			else
 			{
-				using (List<GameObject>.Enumerator enumerator3 = value.PropInstances.GetEnumerator())
+				using (List<GameObject>.Enumerator instanceEnumerator = prop.PropInstances.GetEnumerator())
 				{
-					while (enumerator3.MoveNext())
+					while (instanceEnumerator.MoveNext())
 					{
-						GameObject current3 = enumerator3.Current;
-						if (current3)
+						GameObject propInstance = instanceEnumerator.Current;
+						if (propInstance)
 						{
-							ParticleProjectile component2 = current3.GetComponent<ParticleProjectile>();
+							ParticleProjectile projectile = propInstance.GetComponent<ParticleProjectile>();
 							// Props that outlive the action are cleaned up only once their
 							// projectile is no longer active. Instances still in flight stay in
 							// the list, and instances without a ParticleProjectile are left alone.
-							if (component2 && !component2.IsActive())
+							if (projectile && !projectile.IsActive())
 							{
-								ParticleSystemAutoDestroy[] componentsInChildren = current3.GetComponentsInChildren<ParticleSystemAutoDestroy>();
-								for (int i = 0; i < componentsInChildren.Length; i++)
+								ParticleSystemAutoDestroy[] autoDestroys = propInstance.GetComponentsInChildren<ParticleSystemAutoDestroy>();
+								for (int i = 0; i < autoDestroys.Length; i++)
 								{
-									ParticleSystemAutoDestroy particleSystemAutoDestroy = componentsInChildren[i];
+									ParticleSystemAutoDestroy particleSystemAutoDestroy = autoDestroys[i];
 									particleSystemAutoDestroy.transform.SetParent(null, true);
 									particleSystemAutoDestroy.ShutDown();
 								}
-								UnityEngine.Object.Destroy(current3);
+								UnityEngine.Object.Destroy(propInstance);
 							}
 						}
 					}
@@ -881,7 +881,7 @@ public class ActionBase : MonoBehaviour
 			}
 			else
 			{
-				bool flag = true;
+				bool canShutDown = true;
 				// Breach is checked every frame while performing, but CheckForBreach reacts only
 				// once per action.
 				this.CheckForBreach();
@@ -890,7 +890,7 @@ public class ActionBase : MonoBehaviour
 				this.ActiveProjectiles.RemoveAll((ParticleProjectile x) => x == null || (x.GetComponent<WeaponAttacher>() && x.GetComponent<WeaponAttacher>().IsSheathed()));
 				// The action shuts down only when no coroutines are running, the performer is
 				// idle, the subclass agrees it can finish, and no projectiles are still active.
-				if (this.RunningCoroutines == 0 && flag && this.Performer.IsIdle() && this.IsReadyToFinishPerformingAction() && this.ActiveProjectiles.Count == 0)
+				if (this.RunningCoroutines == 0 && canShutDown && this.Performer.IsIdle() && this.IsReadyToFinishPerformingAction() && this.ActiveProjectiles.Count == 0)
 				{
 					this.CurrentState = ActionBase.State.ShutingDown;
 				}
@@ -900,29 +900,29 @@ public class ActionBase : MonoBehaviour
 		{
 			// Performing starts only once no participant is hit-reacting, no one is
 			// mid-resurrection unless already fully dead, and every combatant UI is hidden.
-			bool flag2 = true;
-			List<Performer> list = new List<Performer>(this.TargetList);
-			list.Add(this.Performer);
-			foreach (Performer current in list)
+			bool participantsReady = true;
+			List<Performer> participants = new List<Performer>(this.TargetList);
+			participants.Add(this.Performer);
+			foreach (Performer participant in participants)
 			{
-				if (current.IsHitReacting())
+				if (participant.IsHitReacting())
 				{
-					flag2 = false;
+					participantsReady = false;
 				}
-				if (current.Combatant && current.Combatant.GetComponent<HealthComponent>().Resurrecting && !current.IsFullyDead())
+				if (participant.Combatant && participant.Combatant.GetComponent<HealthComponent>().Resurrecting && !participant.IsFullyDead())
 				{
-					flag2 = false;
+					participantsReady = false;
 				}
-				if (current.Combatant && current.Combatant.UI && !current.Combatant.UI.IsHidden())
+				if (participant.Combatant && participant.Combatant.UI && !participant.Combatant.UI.IsHidden())
 				{
-					flag2 = false;
+					participantsReady = false;
 				}
 			}
 			if (this.Performer.Combatant && this.Performer.Combatant.UI && !this.Performer.Combatant.UI.IsHidden())
 			{
-				flag2 = false;
+				participantsReady = false;
 			}
-			if (flag2)
+			if (participantsReady)
 			{
 				// Impact props are rebuilt here so their miss and block flags reflect dodge and
 				// shield state at the moment the action starts.
@@ -952,28 +952,28 @@ public class ActionBase : MonoBehaviour
 	{
 		if (this.Card && this.Card.CardType == Card.ECardType.Attack)
 		{
-			bool flag = true;
+			bool targetStillValid = true;
 			// For attack cards, if taunt rules no longer allow the current target, a random
 			// targetable enemy is chosen and the target list is rebuilt. Props are not recreated
 			// here.
 			if (this.Performer && this.Performer.Combatant && this.Performer.Combatant.TargetCombatant && !Game.Instance.CanEnemyBeTargeted(this.Performer.Combatant, this.Performer.Combatant.TargetCombatant))
 			{
-				flag = false;
+				targetStillValid = false;
 			}
-			if (!flag && this.Card && this.Card.Sequencer && this.Performer && this.Performer.Combatant)
+			if (!targetStillValid && this.Card && this.Card.Sequencer && this.Performer && this.Performer.Combatant)
 			{
 				this.Performer.Combatant.TargetCombatant = Game.Instance.GetRandomEnemyWhoCanBeTargeted(this.Performer.Combatant);
-				List<GameObject> list = this.Card.Sequencer.ForceCardToReAcquireTargets();
-				List<Performer> list2 = new List<Performer>();
-				foreach (GameObject current in list)
+				List<GameObject> targetObjects = this.Card.Sequencer.ForceCardToReAcquireTargets();
+				List<Performer> newTargets = new List<Performer>();
+				foreach (GameObject targetObject in targetObjects)
 				{
-					Combatant component = current.GetComponent<Combatant>();
-					if (component && component.Performer)
+					Combatant combatant = targetObject.GetComponent<Combatant>();
+					if (combatant && combatant.Performer)
 					{
-						list2.Add(component.Performer);
+						newTargets.Add(combatant.Performer);
 					}
 				}
-				this.targetList = list2;
+				this.targetList = newTargets;
 			}
 		}
 	}
@@ -987,25 +987,25 @@ public class ActionBase : MonoBehaviour
 		else if (name == "PerformAction")
 		{
 			ActionBase.State state = ActionBase.State.WaitForParticipants;
-			bool flag = true;
+			bool targetsValid = true;
 			// A null target, or a dead one when the card has no Resurrect effect, forces the card
 			// to re-acquire targets after a living enemy has been picked at random.
-			foreach (Performer current in this.TargetList)
+			foreach (Performer target in this.TargetList)
 			{
-				if (current != null && current.Combatant)
+				if (target != null && target.Combatant)
 				{
-					HealthComponent component = current.Combatant.GetComponent<HealthComponent>();
-					if (component && !component.IsAlive() && this.Card.GetEffectsToCast<Resurrect>().Count == 0)
+					HealthComponent health = target.Combatant.GetComponent<HealthComponent>();
+					if (health && !health.IsAlive() && this.Card.GetEffectsToCast<Resurrect>().Count == 0)
 					{
-						flag = false;
+						targetsValid = false;
 					}
 				}
 				else
 				{
-					flag = false;
+					targetsValid = false;
 				}
 			}
-			if (!flag && this.Card && this.Card.Sequencer && this.Performer && this.Performer.Combatant)
+			if (!targetsValid && this.Card && this.Card.Sequencer && this.Performer && this.Performer.Combatant)
 			{
 				List<Combatant> enemies = Game.Instance.GetEnemies(this.Performer.Combatant.Faction);
 				enemies.RemoveAll((Combatant x) => x == null || !x.GetComponent<HealthComponent>().IsAlive());
@@ -1013,17 +1013,17 @@ public class ActionBase : MonoBehaviour
 				{
 					this.Performer.Combatant.TargetCombatant = enemies[UnityEngine.Random.Range(0, enemies.Count)];
 				}
-				List<GameObject> list = this.Card.Sequencer.ForceCardToReAcquireTargets();
-				List<Performer> list2 = new List<Performer>();
-				foreach (GameObject current2 in list)
+				List<GameObject> targetObjects = this.Card.Sequencer.ForceCardToReAcquireTargets();
+				List<Performer> newTargets = new List<Performer>();
+				foreach (GameObject targetObject in targetObjects)
 				{
-					Combatant component2 = current2.GetComponent<Combatant>();
-					if (component2 && component2.Performer)
+					Combatant combatant = targetObject.GetComponent<Combatant>();
+					if (combatant && combatant.Performer)
 					{
-						list2.Add(component2.Performer);
+						newTargets.Add(combatant.Performer);
 					}
 				}
-				this.targetList = list2;
+				this.targetList = newTargets;
 				// If re-acquiring finds no targets, the action goes straight to CleaningUp.
 				if (this.targetList.Count == 0)
 				{
@@ -1046,9 +1046,9 @@ public class ActionBase : MonoBehaviour
 
 	public virtual void GetAcceptedOutputEvents(ref List<string> events)
 	{
-		foreach (KeyValuePair<string, string> current in this.CustomEvents)
+		foreach (KeyValuePair<string, string> customEvent in this.CustomEvents)
 		{
-			events.Add(current.Value);
+			events.Add(customEvent.Value);
 		}
 	}
 
@@ -1232,46 +1232,46 @@ public class ActionBase : MonoBehaviour
 		}
 		if (this.EventRouting.Count > 0)
 		{
-			List<EventRouteItem> list = new List<EventRouteItem>();
-			bool flag = false;
-			foreach (EventRouteItem current in this.EventRouting)
+			List<EventRouteItem> oneOffRoutes = new List<EventRouteItem>();
+			bool ignoreInEvent = false;
+			foreach (EventRouteItem route in this.EventRouting)
 			{
-				if (current.InEvent == name)
+				if (route.InEvent == name)
 				{
 					// A route with a delay always goes through DelayedEvent, even one that routes
 					// an event to itself. A zero-delay self-route is only logged and dropped, so
 					// it cannot loop.
-					if (current.Delay > 0f)
+					if (route.Delay > 0f)
 					{
-						base.StartCoroutine(this.DelayedEvent(current.Delay, current.OutEvent));
+						base.StartCoroutine(this.DelayedEvent(route.Delay, route.OutEvent));
 					}
-					else if (current.OutEvent == name)
+					else if (route.OutEvent == name)
 					{
 						APPDebug.LogError("Event routed to itself with no delay - really?!?!");
 					}
 					else
 					{
-						this.Performer.DoEvent(current.OutEvent);
+						this.Performer.DoEvent(route.OutEvent);
 					}
-					if (current.IgnoreInEvent)
+					if (route.IgnoreInEvent)
 					{
-						flag = true;
+						ignoreInEvent = true;
 					}
-					if (current.OneOff)
+					if (route.OneOff)
 					{
-						list.Add(current);
+						oneOffRoutes.Add(route);
 					}
 				}
 			}
 			// One-off routes are removed after the loop, because EventRouting cannot be changed
 			// while the foreach is walking it.
-			foreach (EventRouteItem current2 in list)
+			foreach (EventRouteItem route in oneOffRoutes)
 			{
-				this.EventRouting.Remove(current2);
+				this.EventRouting.Remove(route);
 			}
 			// IgnoreInEvent stops all further handling of the incoming event, including the
 			// built-in handlers below, and reports it as not handled.
-			if (flag)
+			if (ignoreInEvent)
 			{
 				return false;
 			}
@@ -1286,51 +1286,51 @@ public class ActionBase : MonoBehaviour
 		}
 		if (name.StartsWith("FadeOutLights"))
 		{
-			float num = float.Parse(name.Substring("FadeOutLights".Length + 1));
+			float length = float.Parse(name.Substring("FadeOutLights".Length + 1));
 			// A length of zero or less snaps the fade to its end value and starts no coroutine.
-			if (num <= 0f)
+			if (length <= 0f)
 			{
 				this.LightsFade = 0f;
 			}
 			else
 			{
-				base.StartCoroutine(this.DoFadeOutLights(num));
+				base.StartCoroutine(this.DoFadeOutLights(length));
 			}
 		}
 		if (name.StartsWith("FadeInLights"))
 		{
-			float num2 = float.Parse(name.Substring("FadeInLights".Length + 1));
-			if (num2 <= 0f)
+			float length = float.Parse(name.Substring("FadeInLights".Length + 1));
+			if (length <= 0f)
 			{
 				this.LightsFade = 1f;
 			}
 			else
 			{
-				base.StartCoroutine(this.DoFadeInLights(num2));
+				base.StartCoroutine(this.DoFadeInLights(length));
 			}
 		}
 		if (name.StartsWith("FadeOutEnvTheme"))
 		{
-			float num3 = float.Parse(name.Substring("FadeOutEnvTheme".Length + 1));
-			if (num3 <= 0f)
+			float length = float.Parse(name.Substring("FadeOutEnvTheme".Length + 1));
+			if (length <= 0f)
 			{
 				this.EnvThemeFade = 0f;
 			}
 			else
 			{
-				base.StartCoroutine(this.DoFadeOutEnvTheme(num3));
+				base.StartCoroutine(this.DoFadeOutEnvTheme(length));
 			}
 		}
 		if (name.StartsWith("FadeInEnvTheme"))
 		{
-			float num4 = float.Parse(name.Substring("FadeInEnvTheme".Length + 1));
-			if (num4 <= 0f)
+			float length = float.Parse(name.Substring("FadeInEnvTheme".Length + 1));
+			if (length <= 0f)
 			{
 				this.EnvThemeFade = 1f;
 			}
 			else
 			{
-				base.StartCoroutine(this.DoFadeInEnvTheme(num4));
+				base.StartCoroutine(this.DoFadeInEnvTheme(length));
 			}
 		}
 		// Limit-break camera events are honoured only for the player's faction.
@@ -1353,20 +1353,20 @@ public class ActionBase : MonoBehaviour
 		}
 		if (this.Performer && this.Performer.Combatant && name.ToLower().StartsWith("customcamera "))
 		{
-			string text = name.Substring("customcamera ".Length).ToLower();
-			if (text == "blendout")
+			string cameraCommand = name.Substring("customcamera ".Length).ToLower();
+			if (cameraCommand == "blendout")
 			{
 				this.Performer.CustomCameraBlendOut();
 			}
-			else if (text.StartsWith("blendin "))
+			else if (cameraCommand.StartsWith("blendin "))
 			{
-				string value = text.Substring("blendin ".Length).ToLower();
+				string indexText = cameraCommand.Substring("blendin ".Length).ToLower();
 				// The text is "customcamera blendin <index>", matched without regard to case. An
 				// index past the end of CustomCameras is ignored.
-				int num5 = Convert.ToInt32(value);
-				if (num5 < this.CustomCameras.Count)
+				int cameraIndex = Convert.ToInt32(indexText);
+				if (cameraIndex < this.CustomCameras.Count)
 				{
-					this.Performer.CustomCameraBlendIn(this.CustomCameras[num5]);
+					this.Performer.CustomCameraBlendIn(this.CustomCameras[cameraIndex]);
 				}
 			}
 		}
@@ -1386,20 +1386,20 @@ public class ActionBase : MonoBehaviour
 		}
 		if (name == "PerformAction")
 		{
-			bool flag2 = false;
+			bool anyTargetShielded = false;
 			// If any target has a shield and this action can be blocked, the impact props are
 			// shown only when AllowImpactIfBlocked is set.
 			if (this.CanBeBlocked)
 			{
-				foreach (Performer current3 in this.TargetList)
+				foreach (Performer target in this.TargetList)
 				{
-					if (current3.HasShieldEffect)
+					if (target.HasShieldEffect)
 					{
-						flag2 = true;
+						anyTargetShielded = true;
 					}
 				}
 			}
-			if (!flag2 || this.AllowImpactIfBlocked)
+			if (!anyTargetShielded || this.AllowImpactIfBlocked)
 			{
 				if (this.Props.ContainsKey(this.ImpactWeaponProp))
 				{
@@ -1410,18 +1410,18 @@ public class ActionBase : MonoBehaviour
 					this.Performer.DoEnableProp(this.ImpactTargetProp);
 				}
 			}
-			bool flag4 = false;
+			bool lookAtTarget = false;
 			if (this.Performer && this.Performer.ActiveWeapon && !this.ForceMelee)
 			{
-				ParticleProjectile component = this.Performer.ActiveWeapon.GetComponent<ParticleProjectile>();
-				if (component)
+				ParticleProjectile weaponProjectile = this.Performer.ActiveWeapon.GetComponent<ParticleProjectile>();
+				if (weaponProjectile)
 				{
-					Transform attachment = this.TargetList[0].GetAttachment(AttachmentPoint.ProjectileTarget);
-					Transform transform = flag4 ? attachment : component.transform;
-					GameCamera component2 = Game.Instance.MainCamera.GetComponent<GameCamera>();
-					if (component2 && transform != null)
+					Transform targetAttachment = this.TargetList[0].GetAttachment(AttachmentPoint.ProjectileTarget);
+					Transform lookAtTransform = lookAtTarget ? targetAttachment : weaponProjectile.transform;
+					GameCamera gameCamera = Game.Instance.MainCamera.GetComponent<GameCamera>();
+					if (gameCamera && lookAtTransform != null)
 					{
-						Game.Instance.GameManager.LookAtTarget = transform;
+						Game.Instance.GameManager.LookAtTarget = lookAtTransform;
 					}
 					// With cloning, the original weapon projectile goes only to the first target,
 					// and only if that target is an enemy. Every other target gets a clone with
@@ -1431,16 +1431,16 @@ public class ActionBase : MonoBehaviour
 					{
 						if (this.TargetList[0].Combatant.Faction != this.Performer.Combatant.Faction)
 						{
-							this.LaunchProjectile(component, this.TargetList[0], false, null);
+							this.LaunchProjectile(weaponProjectile, this.TargetList[0], false, null);
 						}
 						for (int i = 1; i < this.TargetList.Count; i++)
 						{
 							if (this.Card.CardType != Card.ECardType.Attack || this.TargetList[i].Combatant.Faction != this.Performer.Combatant.Faction)
 							{
-								ParticleProjectile particleProjectile = this.CloneProjectile(component, false);
-								if (particleProjectile)
+								ParticleProjectile clone = this.CloneProjectile(weaponProjectile, false);
+								if (clone)
 								{
-									this.LaunchProjectile(particleProjectile, this.TargetList[i], false, null);
+									this.LaunchProjectile(clone, this.TargetList[i], false, null);
 								}
 							}
 						}
@@ -1450,67 +1450,68 @@ public class ActionBase : MonoBehaviour
 						// Without cloning, one projectile flies to the first target. Unless this
 						// is a splash, it carries all targets.
 						bool include_all_targets = !this.IsSplash;
-						this.LaunchProjectile(component, this.TargetList[0], include_all_targets, null);
+						this.LaunchProjectile(weaponProjectile, this.TargetList[0], include_all_targets, null);
 					}
 				}
 			}
 			if (this.Props.ContainsKey(this.ProjectileName))
 			{
 				Prop prop = this.Props[this.ProjectileName];
-				Targeting component3 = this.Card.GetComponent<Targeting>();
-				int num6 = 0;
-				using (List<GameObject>.Enumerator enumerator4 = prop.PropInstances.GetEnumerator())
+				Targeting targeting = this.Card.GetComponent<Targeting>();
+				int targetIndex = 0;
+				using (List<GameObject>.Enumerator instanceEnumerator = prop.PropInstances.GetEnumerator())
 				{
-					while (enumerator4.MoveNext())
+					while (instanceEnumerator.MoveNext())
 					{
-						GameObject current4 = enumerator4.Current;
+						GameObject propInstance = instanceEnumerator.Current;
 						if (!this.IsSplash && this.Card && this.Card.CardType == Card.ECardType.Attack)
 						{
-							while (num6 < this.TargetList.Count && this.TargetList[num6].Combatant.Faction == this.Performer.Combatant.Faction)
+							while (targetIndex < this.TargetList.Count && this.TargetList[targetIndex].Combatant.Faction == this.Performer.Combatant.Faction)
 							{
-								num6++;
+								targetIndex++;
 							}
 						}
-						if (current4 && num6 < this.TargetList.Count)
+						if (propInstance && targetIndex < this.TargetList.Count)
 						{
-							Transform attachment2 = this.TargetList[0].GetAttachment(AttachmentPoint.ProjectileTarget);
-							Transform transform2 = flag4 ? attachment2 : current4.transform;
-							GameCamera component4 = Game.Instance.MainCamera.GetComponent<GameCamera>();
-							if (component4 && transform2 != null)
+							Transform targetAttachment = this.TargetList[0].GetAttachment(AttachmentPoint.ProjectileTarget);
+							Transform lookAtTransform = lookAtTarget ? targetAttachment : propInstance.transform;
+							GameCamera gameCamera = Game.Instance.MainCamera.GetComponent<GameCamera>();
+							if (gameCamera && lookAtTransform != null)
 							{
-								Game.Instance.GameManager.LookAtTarget = transform2;
+								Game.Instance.GameManager.LookAtTarget = lookAtTransform;
 							}
-							ParticleProjectile component5 = current4.GetComponent<ParticleProjectile>();
-							if (component5)
+							ParticleProjectile projectile = propInstance.GetComponent<ParticleProjectile>();
+							if (projectile)
 							{
-								current4.SetActive(true);
-								bool include_all_targets2 = !this.IsSplash;
+								propInstance.SetActive(true);
+								bool include_all_targets = !this.IsSplash;
 								// The projectile prop instances were created one per target in
 								// TargetList order, skipping same-faction targets for attacks, so
-								// the instance is aimed at the target at index num6. num6 also
-								// advances past destroyed instances to keep the pairing.
-								Performer target_combatant = this.TargetList[num6];
-								this.LaunchProjectile(component5, target_combatant, include_all_targets2, null);
+								// the instance is aimed at the target at index targetIndex.
+								// targetIndex also advances past destroyed instances to keep the
+								// pairing.
+								Performer target_combatant = this.TargetList[targetIndex];
+								this.LaunchProjectile(projectile, target_combatant, include_all_targets, null);
 							}
 						}
-						num6++;
+						targetIndex++;
 					}
 				}
 			}
 		}
 		if (name == "ReleaseProjectile" && this.Props.ContainsKey(this.ProjectileName))
 		{
-			Prop prop2 = this.Props[this.ProjectileName];
-			using (List<GameObject>.Enumerator enumerator5 = prop2.PropInstances.GetEnumerator())
+			Prop prop = this.Props[this.ProjectileName];
+			using (List<GameObject>.Enumerator instanceEnumerator = prop.PropInstances.GetEnumerator())
 			{
-				while (enumerator5.MoveNext())
+				while (instanceEnumerator.MoveNext())
 				{
-					GameObject current5 = enumerator5.Current;
-					if (current5)
+					GameObject propInstance = instanceEnumerator.Current;
+					if (propInstance)
 					{
 						// Unparenting lets released projectile props stay in world space instead
 						// of following the attachment.
-						current5.transform.parent = null;
+						propInstance.transform.parent = null;
 					}
 				}
 			}
@@ -1522,33 +1523,33 @@ public class ActionBase : MonoBehaviour
 	{
 		if (source)
 		{
-			GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(source.gameObject);
-			ParticleProjectile component = gameObject.GetComponent<ParticleProjectile>();
-			if (component)
+			GameObject cloneObject = UnityEngine.Object.Instantiate<GameObject>(source.gameObject);
+			ParticleProjectile clone = cloneObject.GetComponent<ParticleProjectile>();
+			if (clone)
 			{
 				// Clones are made from the live weapon; AutoCharge clones are equipped right away
 				// and are set to be destroyed when sheathed.
-				if (component.AutoCharge)
+				if (clone.AutoCharge)
 				{
-					component.Equip();
+					clone.Equip();
 				}
-				WeaponAttacher component2 = component.GetComponent<WeaponAttacher>();
-				if (component2)
+				WeaponAttacher weaponAttacher = clone.GetComponent<WeaponAttacher>();
+				if (weaponAttacher)
 				{
-					component2.DestroyOnSheathe();
+					weaponAttacher.DestroyOnSheathe();
 				}
 				if (!keep_sounds_in_clone)
 				{
 					for (int i = 0; i < 2; i++)
 					{
-						component.Effects[i].ChargingSoundEffects.Clear();
-						component.Effects[i].TravelSoundEffects.Clear();
-						component.Effects[i].ImpactSoundEffects.Clear();
+						clone.Effects[i].ChargingSoundEffects.Clear();
+						clone.Effects[i].TravelSoundEffects.Clear();
+						clone.Effects[i].ImpactSoundEffects.Clear();
 					}
 				}
-				component.transform.position = source.transform.position;
-				component.transform.rotation = source.transform.rotation;
-				return component;
+				clone.transform.position = source.transform.position;
+				clone.transform.rotation = source.transform.rotation;
+				return clone;
 			}
 		}
 		return null;
@@ -1556,13 +1557,13 @@ public class ActionBase : MonoBehaviour
 
 	protected void LaunchProjectile(ParticleProjectile projectile, Performer target_combatant, bool include_all_targets, Action on_impact = null)
 	{
-		bool flag = false;
+		bool miss = false;
 		// A dodging primary target turns the launch into a miss.
 		if (target_combatant && target_combatant.Combatant && target_combatant.Combatant.Dodging)
 		{
-			flag = true;
+			miss = true;
 		}
-		this.LaunchProjectile(projectile, target_combatant, include_all_targets, flag, on_impact);
+		this.LaunchProjectile(projectile, target_combatant, include_all_targets, miss, on_impact);
 	}
 
 	protected void LaunchProjectile(ParticleProjectile projectile, Performer target_combatant, bool include_all_targets, bool miss, Action on_impact = null)
@@ -1599,45 +1600,45 @@ public class ActionBase : MonoBehaviour
 		}
 	}
 
-	private void DoPropSounds(Prop p)
+	private void DoPropSounds(Prop prop)
 	{
-		for (int i = 0; i < p.PropInstances.Count; i++)
+		for (int i = 0; i < prop.PropInstances.Count; i++)
 		{
-			GameObject gameObject = p.PropInstances[i];
-			bool flag = false;
-			bool flag2 = false;
+			GameObject instance = prop.PropInstances[i];
+			bool miss = false;
+			bool blocked = false;
 			// An instance with no matching flag entry is treated as a plain hit.
-			if (i < p.InstanceFlags.Count)
+			if (i < prop.InstanceFlags.Count)
 			{
-				Prop.InstanceFlagSet instanceFlagSet = p.InstanceFlags[i];
-				flag = instanceFlagSet.Miss;
-				flag2 = instanceFlagSet.Blocked;
+				Prop.InstanceFlagSet instanceFlagSet = prop.InstanceFlags[i];
+				miss = instanceFlagSet.Miss;
+				blocked = instanceFlagSet.Blocked;
 			}
-			if (gameObject && !flag)
+			if (instance && !miss)
 			{
 				// Misses stay silent. Blocks play the generic blocked sound, or the normal sounds
 				// if none is set.
-				if (flag2 && Singleton<Globals>.Instance.genericBlockedSound)
+				if (blocked && Singleton<Globals>.Instance.genericBlockedSound)
 				{
-					Performer.PlaySound(Singleton<Globals>.Instance.genericBlockedSound, gameObject.transform.position, 0f);
+					Performer.PlaySound(Singleton<Globals>.Instance.genericBlockedSound, instance.transform.position, 0f);
 				}
-				else if (p.PlayBothSoundsWhenPerked && this.Perked)
+				else if (prop.PlayBothSoundsWhenPerked && this.Perked)
 				{
-					if (p.PerkSoundEffect)
+					if (prop.PerkSoundEffect)
 					{
-						Performer.PlaySound(p.PerkSoundEffect, gameObject.transform.position, 0f);
+						Performer.PlaySound(prop.PerkSoundEffect, instance.transform.position, 0f);
 					}
-					if (p.SoundEffect)
+					if (prop.SoundEffect)
 					{
-						Performer.PlaySound(p.SoundEffect, gameObject.transform.position, 0f);
+						Performer.PlaySound(prop.SoundEffect, instance.transform.position, 0f);
 					}
 				}
 				else
 				{
-					AudioClip audioClip = (this.Perked && p.PerkSoundEffect) ? p.PerkSoundEffect : p.SoundEffect;
+					AudioClip audioClip = (this.Perked && prop.PerkSoundEffect) ? prop.PerkSoundEffect : prop.SoundEffect;
 					if (audioClip)
 					{
-						Performer.PlaySound(audioClip, gameObject.transform.position, 0f);
+						Performer.PlaySound(audioClip, instance.transform.position, 0f);
 					}
 				}
 			}
@@ -1653,16 +1654,16 @@ public class ActionBase : MonoBehaviour
 			{
 				this.DoPropSounds(this.Props[name]);
 			}
-			foreach (GameObject current in this.Props[name].PropInstances)
+			foreach (GameObject propInstance in this.Props[name].PropInstances)
 			{
-				if (current != null)
+				if (propInstance != null)
 				{
-					current.SetActive(enable);
+					propInstance.SetActive(enable);
 					// Unless ParentedToAttachment is set, the prop is detached so it stays where
 					// it is in the world.
 					if (!this.Props[name].ParentedToAttachment)
 					{
-						current.transform.parent = null;
+						propInstance.transform.parent = null;
 					}
 				}
 			}
@@ -1671,25 +1672,25 @@ public class ActionBase : MonoBehaviour
 
 	public virtual void PlayPropAnimation(string str)
 	{
-		string[] array = str.Split(new char[]
+		string[] parts = str.Split(new char[]
 		{
 			' '
 		});
 		// Expects exactly "<propName> <stateName>"; any other shape is ignored.
-		if (array.Length == 2)
+		if (parts.Length == 2)
 		{
-			string text = array[0];
-			string stateName = array[1];
-			if (this.Props.ContainsKey(text))
+			string propName = parts[0];
+			string stateName = parts[1];
+			if (this.Props.ContainsKey(propName))
 			{
-				foreach (GameObject current in this.Props[text].PropInstances)
+				foreach (GameObject propInstance in this.Props[propName].PropInstances)
 				{
-					if (current != null)
+					if (propInstance != null)
 					{
-						Animator componentInChildren = current.GetComponentInChildren<Animator>();
-						if (componentInChildren)
+						Animator animator = propInstance.GetComponentInChildren<Animator>();
+						if (animator)
 						{
-							componentInChildren.CrossFade(stateName, 0f, 0);
+							animator.CrossFade(stateName, 0f, 0);
 						}
 					}
 				}
@@ -1709,23 +1710,23 @@ public class ActionBase : MonoBehaviour
 	{
 		if (this.Props.ContainsKey(name))
 		{
-			foreach (GameObject current in this.Props[name].PropInstances)
+			foreach (GameObject propInstance in this.Props[name].PropInstances)
 			{
-				if (current != null)
+				if (propInstance != null)
 				{
-					ParticleSystemAutoDestroy component = current.GetComponent<ParticleSystemAutoDestroy>();
-					if (component)
+					ParticleSystemAutoDestroy autoDestroy = propInstance.GetComponent<ParticleSystemAutoDestroy>();
+					if (autoDestroy)
 					{
-						component.ShutDown();
+						autoDestroy.ShutDown();
 					}
 					else
 					{
 						// Without an auto-destroy component, the particle systems are stopped but
 						// the object is kept.
-						ParticleSystem[] componentsInChildren = current.GetComponentsInChildren<ParticleSystem>();
-						for (int i = 0; i < componentsInChildren.Length; i++)
+						ParticleSystem[] particleSystems = propInstance.GetComponentsInChildren<ParticleSystem>();
+						for (int i = 0; i < particleSystems.Length; i++)
 						{
-							ParticleSystem particleSystem = componentsInChildren[i];
+							ParticleSystem particleSystem = particleSystems[i];
 							particleSystem.Stop();
 						}
 					}
@@ -1739,13 +1740,13 @@ public class ActionBase : MonoBehaviour
 		bool result = true;
 		if (this.Props.ContainsKey(this.ProjectileName))
 		{
-			foreach (GameObject current in this.Props[this.ProjectileName].PropInstances)
+			foreach (GameObject propInstance in this.Props[this.ProjectileName].PropInstances)
 			{
-				if (current != null)
+				if (propInstance != null)
 				{
-					ParticleProjectile component = current.GetComponent<ParticleProjectile>();
+					ParticleProjectile projectile = propInstance.GetComponent<ParticleProjectile>();
 					// Hit reactions wait until every projectile prop instance has hit.
-					if (component && !component.HasHit)
+					if (projectile && !projectile.HasHit)
 					{
 						result = false;
 					}
@@ -1768,25 +1769,25 @@ public class ActionBase : MonoBehaviour
 		{
 			if (this.TargetList.Count > 0)
 			{
-				Transform attachment = this.Performer.GetAttachment(AttachmentPoint.ArenaCentre);
-				if (attachment)
+				Transform arenaCentre = this.Performer.GetAttachment(AttachmentPoint.ArenaCentre);
+				if (arenaCentre)
 				{
-					Performer performer = this.TargetList[0];
-					if (performer && performer.Slot && this.Performer && this.Performer.Combatant && performer.Combatant && performer.Combatant.Faction != this.Performer.Combatant.Faction)
+					Performer target = this.TargetList[0];
+					if (target && target.Slot && this.Performer && this.Performer.Combatant && target.Combatant && target.Combatant.Faction != this.Performer.Combatant.Faction)
 					{
-						float magnitude = (performer.Slot.transform.position - this.Performer.GetAttachment(AttachmentPoint.Hip).position).magnitude;
-						float magnitude2 = (performer.Slot.transform.position - this.Performer.GetAttachment(AttachmentPoint.Head).position).magnitude;
-						float magnitude3 = (performer.Slot.transform.position - attachment.position).magnitude;
+						float hipDistance = (target.Slot.transform.position - this.Performer.GetAttachment(AttachmentPoint.Hip).position).magnitude;
+						float headDistance = (target.Slot.transform.position - this.Performer.GetAttachment(AttachmentPoint.Head).position).magnitude;
+						float breachRadius = (target.Slot.transform.position - arenaCentre.position).magnitude;
 						// The breach radius is 1.2 times the distance from the target's slot to
 						// the arena centre: a slot 5 units from the centre gives a radius of 6. A
 						// breach counts if either the performer's hip or head comes inside it.
-						magnitude3 *= 1.2f;
-						if (magnitude < magnitude3 || magnitude2 < magnitude3)
+						breachRadius *= 1.2f;
+						if (hipDistance < breachRadius || headDistance < breachRadius)
 						{
-							List<CombatantAttackResponse> activeEffectsOfType = performer.Combatant.GetActiveEffectsOfType<CombatantAttackResponse>(true);
-							foreach (CombatantAttackResponse current in activeEffectsOfType)
+							List<CombatantAttackResponse> attackResponses = target.Combatant.GetActiveEffectsOfType<CombatantAttackResponse>(true);
+							foreach (CombatantAttackResponse attackResponse in attackResponses)
 							{
-								current.OnBreached(this.Performer.Combatant, performer.Combatant);
+								attackResponse.OnBreached(this.Performer.Combatant, target.Combatant);
 							}
 							// Set only after notifying the target's attack-response effects, so
 							// each action notifies them at most once.
