@@ -655,10 +655,9 @@ public class ActionBase : MonoBehaviour
 		if (!isFirstInstance)
 		{
 			Light[] lights = instance.GetComponentsInChildren<Light>(true);
-			Light[] array = lights;
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < lights.Length; i++)
 			{
-				Light light = array[i];
+				Light light = lights[i];
 				UnityEngine.Object.Destroy(light);
 			}
 		}
@@ -881,7 +880,6 @@ public class ActionBase : MonoBehaviour
 			}
 			else
 			{
-				bool canShutDown = true;
 				// Breach is checked every frame while performing, but CheckForBreach reacts only
 				// once per action.
 				this.CheckForBreach();
@@ -890,7 +888,7 @@ public class ActionBase : MonoBehaviour
 				this.ActiveProjectiles.RemoveAll((ParticleProjectile x) => x == null || (x.GetComponent<WeaponAttacher>() && x.GetComponent<WeaponAttacher>().IsSheathed()));
 				// The action shuts down only when no coroutines are running, the performer is
 				// idle, the subclass agrees it can finish, and no projectiles are still active.
-				if (this.RunningCoroutines == 0 && canShutDown && this.Performer.IsIdle() && this.IsReadyToFinishPerformingAction() && this.ActiveProjectiles.Count == 0)
+				if (this.RunningCoroutines == 0 && this.Performer.IsIdle() && this.IsReadyToFinishPerformingAction() && this.ActiveProjectiles.Count == 0)
 				{
 					this.CurrentState = ActionBase.State.ShutingDown;
 				}
