@@ -158,7 +158,7 @@ public static partial class Example
 		ModeScreens();
 	}
 
-	// The Session graph as boot.md section 0 infers it: the login chain, with failures, pause and reset from each state.
+	// The Session graph: the login chain, with failures, pause and reset from each state.
 	static Fsm SessionGraph()
 	{
 		FsmTransition[] interrupts = { T("NetworkFailure", "RecoverableDisconnect"), T("Maintenance", "RecoverableDisconnect"),
