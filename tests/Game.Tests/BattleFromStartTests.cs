@@ -346,7 +346,7 @@ public class BattleFromStartTests : IDisposable
 		Assert.Equal(Card.ECardType.Attack, hero.CardInPlay.CardType);
 	}
 
-	// J13: a hand card dragged through the EventSystem (a copy follows the pointer on the main canvas, under the hand) and dropped on
+	// A hand card dragged through the EventSystem (a copy follows the pointer on the main canvas, under the hand) and dropped on
 	// the other hand card swaps their cards.
 	[Fact]
 	public void AHandCardDroppedOnAnotherSwapsThem()
@@ -464,7 +464,7 @@ public class BattleFromStartTests : IDisposable
 		return shot;
 	}
 
-	// J7: the first squire's shot launches an arrow from the squire: it flies an arc to the ogre's chest trailing its particles,
+	// The first squire's shot launches an arrow from the squire: it flies an arc to the ogre's chest trailing its particles,
 	// its impact there deals the shot's damage, and the squire's action ends.
 	[Fact]
 	public void ASquiresShotFliesAnArrowThatHitsTheOgre()
@@ -486,7 +486,7 @@ public class BattleFromStartTests : IDisposable
 		Until(() => !squire.Performer.IsPerformingAction()); // the action ends, the battle goes on
 	}
 
-	// J12: the second squire's shot launches a lightning bolt that draws its line from the squire to the ogre's chest.
+	// The second squire's shot launches a lightning bolt that draws its line from the squire to the ogre's chest.
 	[Fact]
 	public void ASquiresShotDrawsALightningBoltToTheOgre()
 	{
