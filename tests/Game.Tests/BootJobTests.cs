@@ -9,7 +9,7 @@ using UnityEngine.UI;
 using Xunit;
 using static StartHelpers;
 
-// The boot area's jobs (survey boot.md section 1), each from the entry the game calls, against the server stand-in.
+// The boot area's jobs, each from the entry the game calls, against the server stand-in.
 public class BootJobTests : IDisposable
 {
 	readonly string prefs = NewPrefs("BootJobTests");
@@ -19,7 +19,7 @@ public class BootJobTests : IDisposable
 		Stop(prefs);
 	}
 
-	// J2: the 5-minute keep-alive regenerates the session; a pause and resume reconnects and sends a heartbeat.
+	// The 5-minute keep-alive regenerates the session; a pause and resume reconnects and sends a heartbeat.
 	[Fact]
 	public void KeepAliveRegeneratesTheSessionAndAResumeReconnects()
 	{
@@ -36,7 +36,7 @@ public class BootJobTests : IDisposable
 		Assert.Equal(new[] { "Paused", "Reconnect", "LoggedIn" }, States("Session").Skip(States("Session").Length - 3));
 	}
 
-	// J3: the profile's reset button deletes the device on the server, says so, and reboots into a brand new player.
+	// The profile's reset button deletes the device on the server, says so, and reboots into a brand new player.
 	[Fact]
 	public void ResetProgressRebootsIntoANewPlayer()
 	{
@@ -55,7 +55,7 @@ public class BootJobTests : IDisposable
 		Assert.Equal(2, Server.World.Players.Count);
 	}
 
-	// J4: the Kongregate stand-in's user is a guest, and a guest is never linked: after a pause and resume, the account check run
+	// The Kongregate stand-in's user is a guest, and a guest is never linked: after a pause and resume, the account check run
 	// when the settings' Kongregate window closes asks the server nothing (the linking path needs a signed-in user, which the
 	// stand-in has not).
 	[Fact]
@@ -74,7 +74,7 @@ public class BootJobTests : IDisposable
 		Assert.DoesNotContain(Server.Requests, r => r.Path.StartsWith("v1/auth/socialaccount") || r.Path == "v1/player/kongplayerid");
 	}
 
-	// J5: the boot initialises the downloader from the content host, which gives the size of the start's remote bundle (the
+	// The boot initialises the downloader from the content host, which gives the size of the start's remote bundle (the
 	// performers); the settings show Download All, whose yes fetches it, and Clear Cache (yes) has the cache cleaned at the next start.
 	[Fact]
 	public void ContentIsDownloadedAndTheCacheCleanedAtTheNextStart()
@@ -96,7 +96,7 @@ public class BootJobTests : IDisposable
 		Assert.Equal(0, PlayerPrefs.GetInt("clean_cache", 1));
 	}
 
-	// J9: a request refused with 403 (the server dropped the session key) while logged in reboots and logs in again.
+	// A request refused with 403 (the server dropped the session key) while logged in reboots and logs in again.
 	[Fact]
 	public void AStaleSessionKeyRebootsAndLogsInAgain()
 	{
@@ -109,7 +109,7 @@ public class BootJobTests : IDisposable
 		Assert.Equal(Server.World.Players[Session.Instance.PlayerId].SessionKey, Session.Instance.SessionKey);
 	}
 
-	// J7: loading the battle scene first loads the on-demand assets of the teams (the hero's and the monster's performers,
+	// Loading the battle scene first loads the on-demand assets of the teams (the hero's and the monster's performers,
 	// from the Resources folder), then the scene; the loaded references are kept by GUID and the fighters stand in them.
 	[Fact]
 	public void TheBattleSceneLoadsWithItsOnDemandAssets()
@@ -125,7 +125,7 @@ public class BootJobTests : IDisposable
 		Assert.All(Game.Instance.Combatants, c => Assert.NotNull(c.Performer));
 	}
 
-	// J8: the front end pulls the modes' state when it is ready (the shop's pull sets its clock to the server's), and a tap on a map
+	// The front end pulls the modes' state when it is ready (the shop's pull sets its clock to the server's), and a tap on a map
 	// location opens it.
 	[Fact]
 	public void TheFrontEndPullsTheModesAndATapOpensTheTavern()
@@ -139,7 +139,7 @@ public class BootJobTests : IDisposable
 		Assert.True(WorldMap.Instance.Tavern);
 	}
 
-	// J10: a reply that fails its packet's validation kicks the session out: the device starts with a raid key and the first
+	// A reply that fails its packet's validation kicks the session out: the device starts with a raid key and the first
 	// dungeon three-starred on the server; the key is spent since (on another device), so the team window's quick raid is refused
 	// by the server (no key to take), and the session is kicked out.
 	[Fact]
@@ -156,7 +156,7 @@ public class BootJobTests : IDisposable
 		Until(() => States("Session").Last() == "KickedOut");
 	}
 
-	// J11: French picked among the settings' languages switches the localisation, is kept in PlayerPrefs and told the server.
+	// French picked among the settings' languages switches the localisation, is kept in PlayerPrefs and told the server.
 	[Fact]
 	public void ALanguagePickedInSettingsIsSetKeptAndSentToTheServer()
 	{
@@ -173,7 +173,7 @@ public class BootJobTests : IDisposable
 		Assert.False(settings.english.isOn);
 	}
 
-	// Issue 35: English, the language on, tapped again among the settings' languages (one group, no switch-off) stays on and chosen.
+	// English, the language on, tapped again among the settings' languages (one group, no switch-off) stays on and chosen.
 	[Fact]
 	public void EnglishTappedAgainWhileOnStaysOnAndChosen()
 	{
@@ -190,7 +190,7 @@ public class BootJobTests : IDisposable
 		lock (Server.World) Assert.Equal("English", (string)Record().Data["language"]);
 	}
 
-	// J12: volumes set in the settings panel are saved when it closes and the master volume reaches the listener.
+	// Volumes set in the settings panel are saved when it closes and the master volume reaches the listener.
 	[Fact]
 	public void SettingsVolumesAreSavedOnClosingAndReachTheListener()
 	{
@@ -208,7 +208,7 @@ public class BootJobTests : IDisposable
 		Assert.Equal(0.25f, AudioListener.volume);
 	}
 
-	// J13: in the profile, a blank name typed after the change-name button is refused; a good one is shown and sent to the
+	// In the profile, a blank name typed after the change-name button is refused; a good one is shown and sent to the
 	// server (name_update).
 	[Fact]
 	public void ANameChangeIsShownAndSentToTheServer()
@@ -293,7 +293,7 @@ public class BootJobTests : IDisposable
 		Until(() => Engine.QuitRequested);
 	}
 
-	// J16: an analytics hook sends its event with the common properties of the player: the first quest's fame (a name set and
+	// An analytics hook sends its event with the common properties of the player: the first quest's fame (a name set and
 	// the quest collected) is a fame level up, sent with the new level (shown from 1: the second).
 	[Fact]
 	public void AnAnalyticsEventCarriesTheCommonProperties()
@@ -306,7 +306,7 @@ public class BootJobTests : IDisposable
 		Assert.Equal(Session.Instance.PlayerId, e.Properties["server_player_id"]);
 	}
 
-	// J18: the back key closes the open message box first (with no arena event on the server, the arena's building says it is closed); with nothing left open it quits
+	// The back key closes the open message box first (with no arena event on the server, the arena's building says it is closed); with nothing left open it quits
 	// the game.
 	[Fact]
 	public void TheBackKeyClosesTheMessageBoxThenQuits()
@@ -327,7 +327,7 @@ public class BootJobTests : IDisposable
 		Until(() => Engine.QuitRequested);
 	}
 
-	// J19: the front end plays the map's music; entering a battle crossfades to the battle's (the old track fades out and
+	// The front end plays the map's music; entering a battle crossfades to the battle's (the old track fades out and
 	// goes), played at the player's music volume.
 	[Fact]
 	public void MusicCrossfadesFromTheMapToTheBattleAtThePlayersVolume()
@@ -342,7 +342,7 @@ public class BootJobTests : IDisposable
 		Assert.Equal(0.4f, music.GetComponents<AudioSource>().Single().volume, 3);
 	}
 
-	// J20: with arena keys to come (3 on the server), the arena's pull (a tap on its building) leaves a reminder of the next key,
+	// With arena keys to come (3 on the server), the arena's pull (a tap on its building) leaves a reminder of the next key,
 	// which is scheduled with the OS when the app goes to the background and cancelled on return.
 	[Fact]
 	public void LocalNotificationsAreScheduledOnPauseAndCancelledOnResume()
@@ -359,7 +359,7 @@ public class BootJobTests : IDisposable
 		Assert.DoesNotContain(EtceteraAndroid.ScheduledNotifications, n => n.subtitle == reminder);
 	}
 
-	// J22: a tap on the Apothecary plays the button sound and opens the evolution screen's card list; its back button closes it.
+	// A tap on the Apothecary plays the button sound and opens the evolution screen's card list; its back button closes it.
 	[Fact]
 	public void TheApothecaryOpensOnItsCardList()
 	{
