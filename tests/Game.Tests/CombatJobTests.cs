@@ -5,7 +5,7 @@ using Onboarding;
 using UnityEngine;
 using Xunit;
 
-// Jobs of shared/survey/combat.md section 1, run on the smallest battle: a Game + SynchronizedGame object,
+// The combat jobs, run on the smallest battle: a Game + SynchronizedGame object,
 // the singletons the battle path reads, and bare combatants (Combatant + HealthComponent, a Performer without animation).
 [Collection("Engine")]
 public class CombatJobTests
@@ -117,7 +117,7 @@ public class CombatJobTests
 		game.GameManager.BeginRound();
 	}
 
-	// J3: on the hero's turn (enemies pick first) the card it plays (UseCard, as the drag sends it) charges for its notches.
+	// On the hero's turn (enemies pick first) the card it plays (UseCard, as the drag sends it) charges for its notches.
 	[Fact]
 	public void PlayedCardChargesForItsNotches()
 	{
@@ -137,7 +137,7 @@ public class CombatJobTests
 		Assert.True(game.GameManager.CanCombatantCharge(hero));
 	}
 
-	// J7: effects land on their targets: a shield on the caster soaks an enemy hit, the rest hurts; a heal restores.
+	// Effects land on their targets: a shield on the caster soaks an enemy hit, the rest hurts; a heal restores.
 	[Fact]
 	public void ShieldAbsorbsAndHealRestores()
 	{
@@ -165,7 +165,7 @@ public class CombatJobTests
 		Assert.Equal(48, health.CurrentHealth);
 	}
 
-	// J7: a card whose sequence element has an empty targeting slot still deals its damage.
+	// A card whose sequence element has an empty targeting slot still deals its damage.
 	[Fact]
 	public void CardWithAnEmptyTargetingSlotDealsItsDamage()
 	{
@@ -180,7 +180,7 @@ public class CombatJobTests
 		Assert.Equal(25, monster.GetComponent<HealthComponent>().CurrentHealth);
 	}
 
-	// J7: a damage-over-time effect skips the notch of the turn it lands in (OnApply sets its NotchCharge to -1; that
+	// A damage-over-time effect skips the notch of the turn it lands in (OnApply sets its NotchCharge to -1; that
 	// turn's AdvanceNotches comes when the action queue drains), then charges a notch per turn and deals its damage.
 	[Fact]
 	public void DamageOverTimeChargesPerNotch()
@@ -208,7 +208,7 @@ public class CombatJobTests
 		Assert.Equal(34, health.CurrentHealth);
 	}
 
-	// J7: a ramped damage over time (Burn, ramping from +20%) that lasts one notch deals its one tick at the ramp's start: 6 x 1.2 = 7.
+	// A ramped damage over time (Burn, ramping from +20%) that lasts one notch deals its one tick at the ramp's start: 6 x 1.2 = 7.
 	[Fact]
 	public void AOneNotchRampedDamageOverTimeDealsItsTick()
 	{
@@ -229,7 +229,7 @@ public class CombatJobTests
 		Assert.Equal(33, health.CurrentHealth);
 	}
 
-	// J5: the AI scores its hand; at full health a heal is wasted, so it plays its attack on the enemy.
+	// The AI scores its hand; at full health a heal is wasted, so it plays its attack on the enemy.
 	[Fact]
 	public void AIPlaysItsBestCard()
 	{
@@ -248,7 +248,7 @@ public class CombatJobTests
 		Assert.Equal(hero, monster.TargetCombatant);
 	}
 
-	// J6: the turn clock: both sides pick their card, charge notch by notch and act in turn order (allies first).
+	// The turn clock: both sides pick their card, charge notch by notch and act in turn order (allies first).
 	[Fact]
 	public void TurnClockChargesAndActsInOrder()
 	{
@@ -270,7 +270,7 @@ public class CombatJobTests
 		Assert.Equal(40, heroHealth.CurrentHealth);
 	}
 
-	// J6: a hero holding a play-card ability whose ability is not set still picks its card (its AI) and acts.
+	// A hero holding a play-card ability whose ability is not set still picks its card (its AI) and acts.
 	[Fact]
 	public void TurnClockRunsWithAnUnsetPlayCardAbility()
 	{
@@ -288,7 +288,7 @@ public class CombatJobTests
 		Assert.Equal(25, monsterHealth.CurrentHealth);
 	}
 
-	// J12: a brag objective hears the cards the player's heroes use: a heal fails "use no heal/shield cards".
+	// A brag objective hears the cards the player's heroes use: a heal fails "use no heal/shield cards".
 	[Fact]
 	public void HealingFailsTheNoDefenseBrag()
 	{
