@@ -7,7 +7,7 @@ using Xunit;
 using static StartHelpers;
 using static GuildJobTests;
 
-// The guild jobs of shared/survey/guild.md section 1 that start on the guild screens, each from the handler a tap calls.
+// The guild jobs that start on the guild screens, each from the handler a tap calls.
 [Collection("Engine")]
 public class GuildScreenTests
 {
