@@ -8,7 +8,7 @@ using Xunit;
 using static StartHelpers;
 using static GuildJobTests;
 
-// The guild jobs of issue 20 from the start's own buttons: making and managing a guild, its members, the live chat, message all,
+// The guild jobs from the start's own buttons: making and managing a guild, its members, the live chat, message all,
 // and the gift box.
 [Collection("Engine")]
 public class GuildStartTests
@@ -250,7 +250,7 @@ public class GuildStartTests
 		});
 	}
 
-	// Issue 35: the search tab's language button, French among the languages and their OK, then the search button: of Ravens
+	// The search tab's language button, French among the languages and their OK, then the search button: of Ravens
 	// (English) and Loups (French), only Loups is listed.
 	[Fact]
 	public void ASearchForFrenchGuildsListsOnlyThose()
