@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 using static StartHelpers;
 
-// progressB jobs reached from the map that need the start's map content and screens (example/MapScreens.cs), each from the
+// Jobs reached from the map that need the start's map content and screens (example/MapScreens.cs), each from the
 // handler the front end calls.
 [Collection("Engine")]
 public class MapScreenTests : IDisposable
@@ -23,7 +23,7 @@ public class MapScreenTests : IDisposable
 
 	static BountyButton[] Cards() { return BountiesUI.Instance.BountyList.GetComponentsInChildren<BountyButton>(); }
 
-	// J15/J16: the board shows the start's bounty; a tap on its card opens the team window, and dispatching the hero sends
+	// The board shows the start's bounty; a tap on its card opens the team window, and dispatching the hero sends
 	// begin_bounty and shows the bounty running. Its hour over (the server's record of its start an hour back), the board opened again
 	// offers the card's collect button; collecting sends complete_bounty, gives the guaranteed gold the server picked and shows it,
 	// then (dismissed) the empty bonus panel.
@@ -61,7 +61,7 @@ public class MapScreenTests : IDisposable
 		Assert.Equal(new[] { "BountyNoBonus(Clone)" }, FrontEnd.Instance.FrontEndCanvas.GetComponentsInChildren<RewardsReceivedUI>().Select(x => x.name));
 	}
 
-	// J17: with every bounty taken (the player's board on the server cleared) the board shows its cleared card with the start's price
+	// With every bounty taken (the player's board on the server cleared) the board shows its cleared card with the start's price
 	// of new bounties; its refresh button buys them for that many gems (refresh_bounties), here and on the server, and the board is
 	// rebuilt with the server's bounty.
 	[Fact]
@@ -86,7 +86,7 @@ public class MapScreenTests : IDisposable
 		Assert.Equal("first_bounty", Cards()[0].BountyId);
 	}
 
-	// J3: a tap on the campaign building opens the campaign view (the building selected, the others leave); a second tap closes it.
+	// A tap on the campaign building opens the campaign view (the building selected, the others leave); a second tap closes it.
 	[Fact]
 	public void TheCampaignViewOpensAndClosesFromItsBuilding()
 	{
@@ -103,7 +103,7 @@ public class MapScreenTests : IDisposable
 		Assert.True(building(FrontEnd.MapLocation.Campaign).GetBool("Unselect"));
 	}
 
-	// J4: a tap on a locked sequence's pin says what unlocks it; one on an open sequence's pin opens the dungeon screen on it in
+	// A tap on a locked sequence's pin says what unlocks it; one on an open sequence's pin opens the dungeon screen on it in
 	// campaign mode.
 	[Fact]
 	public void ASequencePinSaysWhatUnlocksItOrOpensItsDungeons()
@@ -120,7 +120,7 @@ public class MapScreenTests : IDisposable
 		Assert.Equal(DungeonFlow.EGameMode.Campaign, DungeonFlow.Instance.GameMode);
 	}
 
-	// J6: the dungeon screen's info button shows the dungeon's objectives with the stars already won lit, closable by the back button.
+	// The dungeon screen's info button shows the dungeon's objectives with the stars already won lit, closable by the back button.
 	[Fact]
 	public void TheObjectivesPopupShowsTheStarsWon()
 	{
@@ -137,7 +137,7 @@ public class MapScreenTests : IDisposable
 		Assert.Null(FrontEnd.Instance.FrontEndCanvas.GetComponentInChildren<CampaignObjectivesPopUp>());
 	}
 
-	// J11: the dungeon screen's more-loot button mutes the game for its rewarded video; the ad SDK's stand-in shows none and closes it,
+	// The dungeon screen's more-loot button mutes the game for its rewarded video; the ad SDK's stand-in shows none and closes it,
 	// so the player's sound comes back and no reward is claimed.
 	[Fact]
 	public void AMoreLootAdThatDoesNotPlayRestoresTheSound()
