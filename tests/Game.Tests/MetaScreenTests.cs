@@ -11,7 +11,7 @@ public class MetaScreenTests : IDisposable
 {
 	readonly string prefs = NewPrefs("MetaScreenTests");
 
-	// J19: in the deck screen (its button, then edit deck; a spare card on the server), the spare card dragged through the
+	// In the deck screen (its button, then edit deck; a spare card on the server), the spare card dragged through the
 	// EventSystem and dropped on a deck card takes its place, and the deck card dragged back onto the spare one takes it back; each
 	// deck is sent to the server.
 	[Fact]
@@ -46,7 +46,7 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(replaced.PersistenceId, serverDeck()[0]);
 	}
 
-	// J13: with 1000 gold on the server, the tavern hires the hero on offer for its price once confirmed, then trains it a level;
+	// With 1000 gold on the server, the tavern hires the hero on offer for its price once confirmed, then trains it a level;
 	// each is charged the same here and on the server, and a second start shows them.
 	[Fact]
 	public void TheTavernHiresAndTrainsAHero()
@@ -82,7 +82,7 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(1, player.Archetypes.Single(a => a.Id == Example.HireHero.Id).Level);
 	}
 
-	// J15: with 1000 gold and three copies of a card on the server, in the upgrade screen, feeding two copies (its duplicates'
+	// With 1000 gold and three copies of a card on the server, in the upgrade screen, feeding two copies (its duplicates'
 	// button tapped twice) to the first and confirming spends their gold and adds their experience, the same here and on the
 	// server, and a second start shows it.
 	[Fact]
@@ -124,7 +124,7 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(80, player.Collection.Single(c => c.Id == "lunge").Experience);
 	}
 
-	// J16: of four spare copies, one sold from its details' sell button, and then the two duplicates of the three left (from the
+	// Of four spare copies, one sold from its details' sell button, and then the two duplicates of the three left (from the
 	// collection's duplicates, with the sell-duplicates button), each once the sale is confirmed, leave the collection and pay their
 	// gems and fragments.
 	[Fact]
@@ -174,7 +174,7 @@ public class MetaScreenTests : IDisposable
 		Assert.Single(Record().Data["cards"], c => (string)c["configId"] == "lunge");
 	}
 
-	// J16: a deck card's details (tapped in the deck screen) show its info rows and its sell button; its tap is refused with "this card is in a
+	// A deck card's details (tapped in the deck screen) show its info rows and its sell button; its tap is refused with "this card is in a
 	// deck" and nothing is sold.
 	[Fact]
 	public void SellingADeckCardIsRefused()
@@ -206,7 +206,7 @@ public class MetaScreenTests : IDisposable
 		lock (Server.World) Assert.DoesNotContain(Server.World.Commands, c => (string)c["cmd"] == "sell_card");
 	}
 
-	// J17: from a card's details, "evolve more" opens the duplicates panel, whose wildcards button opens the crafting screen: the
+	// From a card's details, "evolve more" opens the duplicates panel, whose wildcards button opens the crafting screen: the
 	// uncommon wildcard needs two common cards, so with one the ready and craft buttons refuse; with two, crafting uses them up,
 	// charges its gold and adds the wildcard, here and on the server.
 	[Fact]
@@ -258,7 +258,7 @@ public class MetaScreenTests : IDisposable
 		Until(() => { lock (Server.World) return !Record().Data["cards"].Any(c => (string)c["configId"] == "lunge"); });
 	}
 
-	// J14: with 1000 gold and the first hero at level 1 on the server, in its hero screen, the locked ability's button unlocks it
+	// With 1000 gold and the first hero at level 1 on the server, in its hero screen, the locked ability's button unlocks it
 	// for its gold, and then upgrades it for more; each is charged the same here and on the server, and a second start shows it
 	// upgraded and the limit break still locked.
 	[Fact]
@@ -294,7 +294,7 @@ public class MetaScreenTests : IDisposable
 		Assert.Equal(650, player.Gold);
 	}
 
-	// J20: the team sequence's window offers two places; with the tavern's second hero hired (1000 gold on the server), both heroes
+	// The team sequence's window offers two places; with the tavern's second hero hired (1000 gold on the server), both heroes
 	// fill them, taps take them out and put them back in the other order, the battle button saves the order, and a second start
 	// shows it again.
 	[Fact]
@@ -340,7 +340,7 @@ public class MetaScreenTests : IDisposable
 		return team.TeamList.GetComponentsInChildren<NewHeroTeamItem>().Select(t => t.Archetype?.Id).ToArray();
 	}
 
-	// J18: a player holding the legendary card and its super rare evolved twice: the legendary's details' merge button opens the
+	// A player holding the legendary card and its super rare evolved twice: the legendary's details' merge button opens the
 	// merge screen with that super rare, and its merge button gives the legendary the evolution one below it and uses the super rare
 	// up, here and on the server.
 	[Fact]
