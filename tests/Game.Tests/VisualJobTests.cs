@@ -2,11 +2,11 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// The visual jobs of shared/survey/visual.md section 1, each from the call its users make.
+// The visual jobs, each from the call its users make.
 [Collection("Engine")]
 public class VisualJobTests
 {
-	// J6: Show fades a CanvasGroup in, keeps it for the display time, then fades it out (unscaled time).
+	// Show fades a CanvasGroup in, keeps it for the display time, then fades it out (unscaled time).
 	[Fact]
 	public void FaderShowsThenFadesOut()
 	{
@@ -27,7 +27,7 @@ public class VisualJobTests
 		Assert.Equal(0f, cg.alpha);
 	}
 
-	// J5: a hidden panel shown tweens to its showing scale and alpha and ends in Showing; Hide takes it back.
+	// A hidden panel shown tweens to its showing scale and alpha and ends in Showing; Hide takes it back.
 	[Fact]
 	public void ShowHidePanelTweensBetweenItsPoses()
 	{
@@ -59,7 +59,7 @@ public class VisualJobTests
 		Assert.Equal(Vector3.zero, go.transform.localScale);
 	}
 
-	// J4: desaturating greys the text of the element and its children and hands the amount to the image's material.
+	// Desaturating greys the text of the element and its children and hands the amount to the image's material.
 	[Fact]
 	public void DesaturateGreysTextAndImages()
 	{
@@ -85,7 +85,7 @@ public class VisualJobTests
 		Assert.Equal(Color.red, label.color);
 	}
 
-	// J8: a one-shot effect is destroyed once its play time and particle lifetime are over.
+	// A one-shot effect is destroyed once its play time and particle lifetime are over.
 	[Fact]
 	public void OneShotEffectDestroysItselfWhenDone()
 	{
