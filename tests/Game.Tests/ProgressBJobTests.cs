@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using static StartHelpers;
 
-// The jobs of progressB (dungeons, map, bounties, catacombs, challenges, arena), each from the entry the game calls, against a booted
+// The progress jobs (dungeons, map, bounties, catacombs, challenges, arena), each from the entry the game calls, against a booted
 // player and the server stand-in.
 [Collection("Engine")]
 public class ProgressBJobTests : IDisposable
@@ -25,7 +25,7 @@ public class ProgressBJobTests : IDisposable
 
 	static string State(Component c) { return c.GetComponent<StateMachine>().CurrentState; }
 
-	// J14: the board, from its place in the tavern, pulls v1/player/bounties, keeps the server's timers and opens its screen (with the
+	// The board, from its place in the tavern, pulls v1/player/bounties, keeps the server's timers and opens its screen (with the
 	// start's bounty's card); its back button closes it and the tavern.
 	[Fact]
 	public void TheBountyBoardOpensWithTheServersTimers()
@@ -40,7 +40,7 @@ public class ProgressBJobTests : IDisposable
 		Assert.Equal("Inactive", State(BountiesUI.Instance));
 	}
 
-	// J20: with no challenge running on the server (the start's taken off), the challenge pull names none, so the map says "coming soon".
+	// With no challenge running on the server (the start's taken off), the challenge pull names none, so the map says "coming soon".
 	[Fact]
 	public void WithNoChallengeRunningTheMapSaysComingSoon()
 	{
@@ -50,7 +50,7 @@ public class ProgressBJobTests : IDisposable
 		Assert.Null(Challenges.Instance.ActiveChallenge);
 	}
 
-	// J5/J8: in an open sequence NORMAL dungeons open one by one as the fights before them are won; ELITE opens once the last is done.
+	// In an open sequence NORMAL dungeons open one by one as the fights before them are won; ELITE opens once the last is done.
 	[Fact]
 	public void WinningADungeonOpensTheNextAndTheLastOpensElite()
 	{
