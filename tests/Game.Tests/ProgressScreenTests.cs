@@ -41,7 +41,7 @@ public class ProgressScreenTests : IDisposable
 
 	static JObject ServerPlayer() { return Record().Data; }
 
-	// progressB J1, issue 35: the new player's map introduces the arena once its fame level is reached: its popup comes up at the
+	// The new player's map introduces the arena once its fame level is reached: its popup comes up at the
 	// arena's building on the front end's canvas; closed by the back key, the Gauntlet's comes up at its building; the server keeps both.
 	[Fact]
 	public void TheMapIntroducesTheArenaThenTheGauntletAtTheirBuildings()
@@ -120,7 +120,7 @@ public class ProgressScreenTests : IDisposable
 		return r;
 	}
 
-	// progressA J5: the start's achievement (name yourself) is finished by play, a name typed through the profile's change-name
+	// The start's achievement (name yourself) is finished by play, a name typed through the profile's change-name
 	// button; the quest screen shows the achievements tab (its tutorial step done at the first front end), where the achievement's
 	// row collects it in place: its gold is given, the server completes it, and the list no longer holds it.
 	[Fact]
@@ -144,7 +144,7 @@ public class ProgressScreenTests : IDisposable
 		Assert.DoesNotContain("Exception", errors.ToString());
 	}
 
-	// progressA J7: an unfinished achievement's details (a tap on its row in the tab) show its progress and offer "Go", which takes
+	// An unfinished achievement's details (a tap on its row in the tab) show its progress and offer "Go", which takes
 	// the player to its place: for a name, the profile.
 	[Fact]
 	public void AnAchievementsGoButtonOpensItsPlace()
