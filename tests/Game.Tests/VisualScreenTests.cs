@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 using static StartHelpers;
 
-// The visual jobs of shared/survey/visual.md section 1 that run on the start's screens (example/VisualScreens.cs), from the
+// The visual jobs that run on the start's screens (example/VisualScreens.cs), from the
 // handler a tap calls; those wired only in prefabs, through the game's code that joins them.
 [Collection("Engine")]
 public class VisualScreenTests : IDisposable
@@ -33,7 +33,7 @@ public class VisualScreenTests : IDisposable
 		return screen;
 	}
 
-	// J1: a gift in the mail box opens as a scroll on the front end with its text and gold row; Back closes it and collects the gold.
+	// A gift in the mail box opens as a scroll on the front end with its text and gold row; Back closes it and collects the gold.
 	[Fact]
 	public void AMailGiftOpensAsAScrollAndBackCollectsIt()
 	{
@@ -57,7 +57,7 @@ public class VisualScreenTests : IDisposable
 		Until(() => { lock (Server.World) return Record().Inbox.Count == 0; });
 	}
 
-	// J2: a finger dragged over the map pans the camera, the flick glides on and is held within the bounds; the map flies it back.
+	// A finger dragged over the map pans the camera, the flick glides on and is held within the bounds; the map flies it back.
 	[Fact]
 	public void DraggingTheMapPansTheCameraWithinItsBounds()
 	{
@@ -89,7 +89,7 @@ public class VisualScreenTests : IDisposable
 		Assert.False(camera.Zooming);
 	}
 
-	// J10: in the deck screen, the collection list dragged sideways (a card dragged across scrolls it) far out of view gives its
+	// In the deck screen, the collection list dragged sideways (a card dragged across scrolls it) far out of view gives its
 	// card slots' buttons back to the pool; dragged back over the list, the slots take those buttons again and show their cards.
 	[Fact]
 	public void TheDeckListScrolledByADragPoolsItsButtons()
@@ -118,7 +118,7 @@ public class VisualScreenTests : IDisposable
 		Assert.All(slots, s => Assert.Same(s.Content, s.GetComponentInChildren<CardButton>().Card));
 	}
 
-	// J16: the world map fogs its camera's view: linear fog from 10 to 25 units once the map has started.
+	// The world map fogs its camera's view: linear fog from 10 to 25 units once the map has started.
 	[Fact]
 	public void TheWorldMapFogsItsCameraView()
 	{
@@ -131,7 +131,7 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(25f, RenderSettings.fogEndDistance);
 	}
 
-	// J9: a card picked up in the deck screen carries its tap effect, whose particles grow with the card.
+	// A card picked up in the deck screen carries its tap effect, whose particles grow with the card.
 	[Fact]
 	public void APickedUpCardsEffectGrowsWithTheCard()
 	{
@@ -150,7 +150,7 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(1f, card.GetComponent<CardButton>().Particles["Tap"].ParticlePrefab.GetComponent<ParticleSystem>().startSize);
 	}
 
-	// J15: the dungeon screen's battle button pulses while the team window holds a full team; a hero taken out fades the pulse out.
+	// The dungeon screen's battle button pulses while the team window holds a full team; a hero taken out fades the pulse out.
 	[Fact]
 	public void TheBattleButtonPulsesForAFullTeam()
 	{
@@ -185,7 +185,7 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(0f, panel.alpha);
 	}
 
-	// J14: a quick swipe over the dungeon screen's list flings it on along its main axis (at the swipe's speed): the list moves on.
+	// A quick swipe over the dungeon screen's list flings it on along its main axis (at the swipe's speed): the list moves on.
 	[Fact]
 	public void AQuickSwipeFlingsAScrollList()
 	{
@@ -208,7 +208,7 @@ public class VisualScreenTests : IDisposable
 		Assert.Equal(shown.y, list.content.anchoredPosition.y, 3);
 	}
 
-	// J14: the same quick swipe made with a mouse (no finger on the screen) flings the list too.
+	// The same quick swipe made with a mouse (no finger on the screen) flings the list too.
 	[Fact]
 	public void AQuickMouseSwipeFlingsAScrollList()
 	{
