@@ -9,11 +9,11 @@ using static StartHelpers;
 // The progress jobs (dungeons, map, bounties, catacombs, challenges, arena), each from the entry the game calls, against a booted
 // player and the server stand-in.
 [Collection("Engine")]
-public class ProgressBJobTests : IDisposable
+public class ModeJobTests : IDisposable
 {
-	readonly string prefs = NewPrefs("ProgressBJobTests");
+	readonly string prefs = NewPrefs("ModeJobTests");
 
-	public ProgressBJobTests()
+	public ModeJobTests()
 	{
 		Boot(prefs);
 	}

@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 
 [Collection("Engine")]
-public class ProgressATests
+public class QuestTests
 {
 	// src/MilestoneRewardsController.cs: the milestone bar fills by milestones passed plus the share of the next one,
 	// and stays full once the score is past the last milestone instead of shrinking back.

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-public class ProgressBTests
+public class ModeTests
 {
 	// Arena ranked rewards are listed bottom tier first: tier 0 is open-ended ("9+"), the sized tiers sit above it.
 	static PitRankedRewards ThreeTiers()
