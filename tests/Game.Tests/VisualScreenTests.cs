@@ -206,18 +206,10 @@ public class VisualScreenTests : IDisposable
 		Example.Run(5);
 		Assert.True(list.content.anchoredPosition.x - shown.x > 100f);
 		Assert.Equal(shown.y, list.content.anchoredPosition.y, 3);
-	}
 
-	// The same quick swipe made with a mouse (no finger on the screen) flings the list too.
-	[Fact]
-	public void AQuickMouseSwipeFlingsAScrollList()
-	{
-		Boot(prefs);
-		WorldMap.Instance.dungeonSequenceLocations[0].SendMessage("OnMouseUp");
-		Example.Run(2);
-		ScrollRectSwipe swipe = FrontEnd.Instance.dungeonsUI.dungeonScrollRect.GetComponent<ScrollRectSwipe>();
-		ScrollRect list = swipe.GetComponent<ScrollRect>();
-
+		// The same swipe made with a mouse (no finger on the screen) flings the stopped list too.
+		Engine.Touch();
+		list.velocity = Vector2.zero;
 		swipe.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(100f, 100f) });
 		Engine.Run(2, 0.1f);
 		swipe.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(300f, 120f) });
