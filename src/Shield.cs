@@ -136,12 +136,12 @@ public class Shield : CardEffectBase, ICardLevelUp
 	{
 		// Example: value 100, BuffFactor 1.2, BuffAbsolute 10 gives 130; the cast to int
 		// truncates.
-		int num = (int)((float)value * BuffFactor + BuffAbsolute);
+		int buffedValue = (int)((float)value * BuffFactor + BuffAbsolute);
 		if (CanCritical && (bool)CardManager.Instance && (bool)base.Card && (bool)base.Card.PerkActivator && base.Card.PerkActivator.PerkedUp)
 		{
-			num += (int)((float)value * CardManager.Instance.StandardCriticalPercentage * 0.01f);
+			buffedValue += (int)((float)value * CardManager.Instance.StandardCriticalPercentage * 0.01f);
 		}
-		return num;
+		return buffedValue;
 	}
 
 	public int CurrentHealth
@@ -199,9 +199,9 @@ public class Shield : CardEffectBase, ICardLevelUp
 		{
 			Onboarding.OnboardingManager.Instance.SendEvent("ShieldHit");
 		}
-		int num = _CurrentHealth;
-		int num2 = damage;
-		float num3 = 1f;
+		int scaledHealth = _CurrentHealth;
+		int scaledDamage = damage;
+		float damageMultiplier = 1f;
 		// Element 0 skips the weakness check, so an element-less shield is never weak to an
 		// element.
 		if (Element != 0)
@@ -211,36 +211,36 @@ public class Shield : CardEffectBase, ICardLevelUp
 			{
 				// Weakness and shield smash multiply together; 50% and 100% give a multiplier of
 				// 1.5 × 2 = 3.
-				num3 *= 1f + CardManager.Instance.StandardWeaknessPercentage * 0.01f;
+				damageMultiplier *= 1f + CardManager.Instance.StandardWeaknessPercentage * 0.01f;
 			}
 		}
 		if (modifiers.Contains("SHIELDSMASH"))
 		{
-			num3 *= 1f + CardManager.Instance.StandardShieldBreakPercentage * 0.01f;
+			damageMultiplier *= 1f + CardManager.Instance.StandardShieldBreakPercentage * 0.01f;
 		}
-		if (num3 != 1f)
+		if (damageMultiplier != 1f)
 		{
 			// With a multiplier above 1, the hit counts for more against the shield and the
 			// remaining health is worth less raw damage. Example: 30 health and multiplier 3 means
 			// it soaks only 10 raw damage.
-			num = (int)Mathf.Round((float)_CurrentHealth / num3);
-			num2 = (int)Mathf.Round((float)damage * num3);
+			scaledHealth = (int)Mathf.Round((float)_CurrentHealth / damageMultiplier);
+			scaledDamage = (int)Mathf.Round((float)damage * damageMultiplier);
 		}
 		int currentHealth = _CurrentHealth;
 		// The shield survives only while health stays above zero; reaching exactly zero breaks it.
-		if (_CurrentHealth + num2 > 0)
+		if (_CurrentHealth + scaledDamage > 0)
 		{
-			_CurrentHealth += num2;
+			_CurrentHealth += scaledDamage;
 			damage = 0;
 			return -(_CurrentHealth - currentHealth);
 		}
 		// On break, the scaled remaining health is added back, so only the overflow continues to
 		// the combatant.
-		damage += num;
-		Combatant component = base.transform.parent.GetComponent<Combatant>();
-		if ((bool)component && (bool)component.Performer)
+		damage += scaledHealth;
+		Combatant combatant = base.transform.parent.GetComponent<Combatant>();
+		if ((bool)combatant && (bool)combatant.Performer)
 		{
-			component.Performer.UpdateShieldStatus();
+			combatant.Performer.UpdateShieldStatus();
 		}
 		DestroyShield();
 		// A broken shield reports its full pre-hit health as absorbed.
@@ -269,20 +269,20 @@ public class Shield : CardEffectBase, ICardLevelUp
 		// don't alter a live shield.
 		_CurrentHealth = BuffedValue;
 		_TotalHealth = _CurrentHealth;
-		Combatant component = base.transform.parent.GetComponent<Combatant>();
-		if ((bool)component && (bool)component.Performer)
+		Combatant combatant = base.transform.parent.GetComponent<Combatant>();
+		if ((bool)combatant && (bool)combatant.Performer)
 		{
-			component.Performer.Set_HasShieldEffect(true);
+			combatant.Performer.Set_HasShieldEffect(true);
 		}
 		base.OnApply(target);
 		// Missions and quests count only shields cast by player-team members.
 		if (DungeonFlow.Instance.PlayerTeam.IsMember(Owner))
 		{
-			Combatant component2 = target.GetComponent<Combatant>();
-			if ((bool)component2)
+			Combatant targetCombatant = target.GetComponent<Combatant>();
+			if ((bool)targetCombatant)
 			{
-				MissionManager.Instance.OnShield(Owner, BuffedValue, component2);
-				QuestManager.Instance.OnShield(Owner, BuffedValue, component2);
+				MissionManager.Instance.OnShield(Owner, BuffedValue, targetCombatant);
+				QuestManager.Instance.OnShield(Owner, BuffedValue, targetCombatant);
 			}
 		}
 	}
@@ -294,7 +294,7 @@ public class Shield : CardEffectBase, ICardLevelUp
 			// Each evolution step scales the max-level value by min_pct plus result times the gap.
 			// Example: max-level value 200, pct range 100–120 and result 0.5 gives 200 × 110 / 100
 			// = 220.
-			float num = BaseHealth;
+			float health = BaseHealth;
 			Card componentInParent = GetComponentInParent<Card>();
 			if ((bool)componentInParent)
 			{
@@ -303,23 +303,23 @@ public class Shield : CardEffectBase, ICardLevelUp
 					float result;
 					if (componentInParent.GetEvolutionResult(Id, i, out result))
 					{
-						float num2 = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, num);
+						float maxLevelHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health);
 						int min_pct;
 						int max_pct;
 						componentInParent.GetEvolutionMinMax(i, Id, out min_pct, out max_pct);
 						// Each step feeds the next, so evolutions compound.
-						num = num2 * (float)((float)min_pct + (float)(max_pct - min_pct) * result) / 100f;
+						health = maxLevelHealth * (float)((float)min_pct + (float)(max_pct - min_pct) * result) / 100f;
 					}
 				}
 			}
-			return (int)num;
+			return (int)health;
 		}
 	}
 
 	public override int GetEvolutionFinalResult(float intermediate_result, int level)
 	{
-		int num = levelUpData.ComputeLevelValue(level, EvolutionHealth);
-		return (int)(intermediate_result / 100f * (float)num);
+		int levelHealth = levelUpData.ComputeLevelValue(level, EvolutionHealth);
+		return (int)(intermediate_result / 100f * (float)levelHealth);
 	}
 
 	public void ComputeLevelValues(int level)
@@ -353,52 +353,52 @@ public class Shield : CardEffectBase, ICardLevelUp
 		{
 			// A maxed-out card shows the unbuffed health, so the crit and buff bonuses don't
 			// appear.
-			int num = ((!maxed_out) ? GetBuffedHealth(level) : GetHealth(level));
-			TurnCharge component = GetComponent<TurnCharge>();
-			NotchCharge component2 = GetComponent<NotchCharge>();
-			if ((bool)component || (bool)component2)
+			int health = ((!maxed_out) ? GetBuffedHealth(level) : GetHealth(level));
+			TurnCharge turnCharge = GetComponent<TurnCharge>();
+			NotchCharge notchCharge = GetComponent<NotchCharge>();
+			if ((bool)turnCharge || (bool)notchCharge)
 			{
-				int num2 = 0;
-				int num3 = 0;
+				int chargeEnd = 0;
+				int chargesLeft = 0;
 				// When both charge kinds are present, "TURNS" and the NotchCharge figures take
 				// precedence.
-				string arg = ((component2 != null) ? "TURNS" : "ACTIONS");
-				if ((bool)component)
+				string chargeKind = ((notchCharge != null) ? "TURNS" : "ACTIONS");
+				if ((bool)turnCharge)
 				{
-					num2 = (int)component.EndValue;
-					float num4 = component.ChargeCounter.CurrentValue;
+					chargeEnd = (int)turnCharge.EndValue;
+					float turnChargeValue = turnCharge.ChargeCounter.CurrentValue;
 					// Negative counter values are clamped so the remaining count never goes above
 					// EndValue.
-					if (num4 < 0f)
+					if (turnChargeValue < 0f)
 					{
-						num4 = 0f;
+						turnChargeValue = 0f;
 					}
-					num3 = (int)(component.EndValue - num4);
+					chargesLeft = (int)(turnCharge.EndValue - turnChargeValue);
 				}
-				if ((bool)component2)
+				if ((bool)notchCharge)
 				{
-					num2 = (int)component2.EndValue;
-					float num5 = component2.ChargeCounter.CurrentValue;
-					if (num5 < 0f)
+					chargeEnd = (int)notchCharge.EndValue;
+					float notchChargeValue = notchCharge.ChargeCounter.CurrentValue;
+					if (notchChargeValue < 0f)
 					{
-						num5 = 0f;
+						notchChargeValue = 0f;
 					}
-					num3 = (int)(component2.EndValue - num5);
+					chargesLeft = (int)(notchCharge.EndValue - notchChargeValue);
 				}
 				if (active)
 				{
 					// Localisation keys are built from the element and charge kind, so each
 					// combination needs a matching entry.
-					return string.Format(string.Format("EFFECT_SHIELD_ACTIVE_{0}_{1}", Element.ToString().ToUpper(), arg).Localise(), _CurrentHealth, _TotalHealth, num3);
+					return string.Format(string.Format("EFFECT_SHIELD_ACTIVE_{0}_{1}", Element.ToString().ToUpper(), chargeKind).Localise(), _CurrentHealth, _TotalHealth, chargesLeft);
 				}
 				switch (combatantTargeting.TargetMode)
 				{
 				case Targeting.ETargetMode.Self:
-					return string.Format(string.Format("EFFECT_SHIELD_SELF_{0}_{1}", Element.ToString().ToUpper(), arg).Localise(), num, num3);
+					return string.Format(string.Format("EFFECT_SHIELD_SELF_{0}_{1}", Element.ToString().ToUpper(), chargeKind).Localise(), health, chargesLeft);
 				case Targeting.ETargetMode.Single:
-					return string.Format(string.Format("EFFECT_SHIELD_SINGLE_{0}_{1}", Element.ToString().ToUpper(), arg).Localise(), num, num3);
+					return string.Format(string.Format("EFFECT_SHIELD_SINGLE_{0}_{1}", Element.ToString().ToUpper(), chargeKind).Localise(), health, chargesLeft);
 				case Targeting.ETargetMode.Multi:
-					return string.Format(string.Format("EFFECT_SHIELD_MULTI_{0}_{1}", Element.ToString().ToUpper(), arg).Localise(), num, num3);
+					return string.Format(string.Format("EFFECT_SHIELD_MULTI_{0}_{1}", Element.ToString().ToUpper(), chargeKind).Localise(), health, chargesLeft);
 				}
 			}
 			else
@@ -410,11 +410,11 @@ public class Shield : CardEffectBase, ICardLevelUp
 				switch (combatantTargeting.TargetMode)
 				{
 				case Targeting.ETargetMode.Self:
-					return string.Format(("EFFECT_SHIELD_SELF_" + Element.ToString().ToUpper()).Localise(), num);
+					return string.Format(("EFFECT_SHIELD_SELF_" + Element.ToString().ToUpper()).Localise(), health);
 				case Targeting.ETargetMode.Single:
-					return string.Format(("EFFECT_SHIELD_SINGLE_" + Element.ToString().ToUpper()).Localise(), num);
+					return string.Format(("EFFECT_SHIELD_SINGLE_" + Element.ToString().ToUpper()).Localise(), health);
 				case Targeting.ETargetMode.Multi:
-					return string.Format(("EFFECT_SHIELD_MULTI_" + Element.ToString().ToUpper()).Localise(), num);
+					return string.Format(("EFFECT_SHIELD_MULTI_" + Element.ToString().ToUpper()).Localise(), health);
 				}
 			}
 		}
@@ -423,11 +423,11 @@ public class Shield : CardEffectBase, ICardLevelUp
 
 	public override void GetMinAndMaxEvoIncrease(ref int min_pct, ref int max_pct)
 	{
-		float num = EvolutionHealth;
-		float num2 = num;
-		float num3 = num;
-		float num4 = 1f;
-		float num5 = Health;
+		float evolutionHealth = EvolutionHealth;
+		float maxHealth = evolutionHealth;
+		float minHealth = evolutionHealth;
+		float maxLevelHealth = 1f;
+		float health = Health;
 		Card componentInParent = GetComponentInParent<Card>();
 		if ((bool)componentInParent)
 		{
@@ -436,21 +436,21 @@ public class Shield : CardEffectBase, ICardLevelUp
 				float result;
 				if (componentInParent.GetEvolutionResult(Id, i, out result))
 				{
-					num4 = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, num5);
-					int min_pct2;
-					int max_pct2;
-					componentInParent.GetEvolutionMinMax(i, Id, out min_pct2, out max_pct2);
-					num5 = num4 * (float)((float)min_pct2 + (float)(max_pct2 - min_pct2) * result) / 100f;
+					maxLevelHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health);
+					int step_min_pct;
+					int step_max_pct;
+					componentInParent.GetEvolutionMinMax(i, Id, out step_min_pct, out step_max_pct);
+					health = maxLevelHealth * (float)((float)step_min_pct + (float)(step_max_pct - step_min_pct) * result) / 100f;
 				}
 			}
-			num5 = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, num5);
-			num3 = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, num5 * ((float)min_pct * 0.01f));
-			num2 = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, num5 * ((float)max_pct * 0.01f));
-			num4 = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, num5);
-			// The bounds are reported as percentage gains over num5; for example, 240 against 200
-			// gives 20.
-			min_pct = (int)(100f * (num3 / num5 - 1f));
-			max_pct = (int)(100f * (num2 / num5 - 1f));
+			health = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health);
+			minHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health * ((float)min_pct * 0.01f));
+			maxHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health * ((float)max_pct * 0.01f));
+			maxLevelHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health);
+			// The bounds are reported as percentage gains over the max-level health; for example, 240
+			// against 200 gives 20.
+			min_pct = (int)(100f * (minHealth / health - 1f));
+			max_pct = (int)(100f * (maxHealth / health - 1f));
 		}
 	}
 }
