@@ -308,7 +308,7 @@ public class Shield : CardEffectBase, ICardLevelUp
 						int max_pct;
 						componentInParent.GetEvolutionMinMax(i, Id, out min_pct, out max_pct);
 						// Each step feeds the next, so evolutions compound.
-						health = maxLevelHealth * (float)((float)min_pct + (float)(max_pct - min_pct) * result) / 100f;
+						health = maxLevelHealth * ((float)min_pct + (float)(max_pct - min_pct) * result) / 100f;
 					}
 				}
 			}
@@ -440,7 +440,7 @@ public class Shield : CardEffectBase, ICardLevelUp
 					int step_min_pct;
 					int step_max_pct;
 					componentInParent.GetEvolutionMinMax(i, Id, out step_min_pct, out step_max_pct);
-					health = maxLevelHealth * (float)((float)step_min_pct + (float)(step_max_pct - step_min_pct) * result) / 100f;
+					health = maxLevelHealth * ((float)step_min_pct + (float)(step_max_pct - step_min_pct) * result) / 100f;
 				}
 			}
 			health = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health);
