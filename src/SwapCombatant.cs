@@ -52,70 +52,70 @@ public class SwapCombatant : CardEffectBase
 	/// </summary>
 	public override void OnApply(GameObject target)
 	{
-		Combatant component = target.GetComponent<Combatant>();
-		if (!component)
+		Combatant combatant = target.GetComponent<Combatant>();
+		if (!combatant)
 		{
 			return;
 		}
-		if ((bool)Effect && (bool)component.Performer)
+		if ((bool)Effect && (bool)combatant.Performer)
 		{
-			GameObject gameObject = Object.Instantiate(Effect);
-			gameObject.transform.position = component.Performer.transform.position;
+			GameObject effectInstance = Object.Instantiate(Effect);
+			effectInstance.transform.position = combatant.Performer.transform.position;
 		}
-		Performer performer = component.Performer;
-		GameObject gameObject2 = Object.Instantiate(Combatant.performerParent.GetReference());
+		Performer oldPerformer = combatant.Performer;
+		GameObject newPerformerParent = Object.Instantiate(Combatant.performerParent.GetReference());
 		// The new performer is wired up before effects are terminated, so termination hooks see
 		// the new visuals.
-		component.Performer = gameObject2.GetComponentInChildren<Performer>();
-		component.Performer.Combatant = component;
-		var activeEffectsOfType = component.GetActiveEffectsOfType<CardEffectBase>(false);
+		combatant.Performer = newPerformerParent.GetComponentInChildren<Performer>();
+		combatant.Performer.Combatant = combatant;
+		var activeEffectsOfType = combatant.GetActiveEffectsOfType<CardEffectBase>(false);
 		foreach (CardEffectBase cardEffectBase in activeEffectsOfType)
 		{
 			cardEffectBase.Terminate(EStatusEffectDestroyMode.Terminate, string.Empty, null);
 		}
-		Card[] componentsInChildren = component.GetComponentsInChildren<Card>(true);
-		for (int i = 0; i < componentsInChildren.Length; i++)
+		Card[] cards = combatant.GetComponentsInChildren<Card>(true);
+		for (int i = 0; i < cards.Length; i++)
 		{
-			Object.Destroy(componentsInChildren[i].gameObject);
+			Object.Destroy(cards[i].gameObject);
 		}
-		component.CardInPlay = null;
-		component.CardPrefabs = Combatant.CardPrefabs;
-		component.LimitBreakCardPrefab = Combatant.LimitBreakCardPrefab;
-		component.ResetCards();
-		CombatantAI component2 = component.GetComponent<CombatantAI>();
-		if ((bool)component2)
+		combatant.CardInPlay = null;
+		combatant.CardPrefabs = Combatant.CardPrefabs;
+		combatant.LimitBreakCardPrefab = Combatant.LimitBreakCardPrefab;
+		combatant.ResetCards();
+		CombatantAI ai = combatant.GetComponent<CombatantAI>();
+		if ((bool)ai)
 		{
 			// The AI is rebuilt so it picks up the new card set.
-			Object.Destroy(component2);
-			component.gameObject.AddComponent<CombatantAI>();
+			Object.Destroy(ai);
+			combatant.gameObject.AddComponent<CombatantAI>();
 		}
-		HealthComponent component3 = component.GetComponent<HealthComponent>();
-		HealthData component4 = Combatant.GetComponent<HealthData>();
-		NPCLevel component5 = component.GetComponent<NPCLevel>();
-		if ((bool)component3 && (bool)component4 && (bool)component5)
+		HealthComponent health = combatant.GetComponent<HealthComponent>();
+		HealthData templateHealth = Combatant.GetComponent<HealthData>();
+		NPCLevel npcLevel = combatant.GetComponent<NPCLevel>();
+		if ((bool)health && (bool)templateHealth && (bool)npcLevel)
 		{
 			// The health fraction is kept: at 50 of 100 with a new maximum of 300, health becomes
 			// 150.
-			float num = (float)component3.CurrentHealth / (float)component3.MaxHealth;
-			component3.MaxHealth = component4.GetHealth(component5.Level);
-			component3.SetHealth((int)((float)component3.MaxHealth * num), true);
+			float healthFraction = (float)health.CurrentHealth / (float)health.MaxHealth;
+			health.MaxHealth = templateHealth.GetHealth(npcLevel.Level);
+			health.SetHealth((int)((float)health.MaxHealth * healthFraction), true);
 		}
-		MonsterInfo component6 = component.GetComponent<MonsterInfo>();
-		MonsterInfo component7 = Combatant.GetComponent<MonsterInfo>();
-		if ((bool)component6 && (bool)component7)
+		MonsterInfo monsterInfo = combatant.GetComponent<MonsterInfo>();
+		MonsterInfo templateMonsterInfo = Combatant.GetComponent<MonsterInfo>();
+		if ((bool)monsterInfo && (bool)templateMonsterInfo)
 		{
-			component6.Data.Family = component7.Data.Family;
-			component6.Data.Type = component7.Data.Type;
-			component6.Data.Size = component7.Data.Size;
-			component6.Data.Boss = component7.Data.Boss;
+			monsterInfo.Data.Family = templateMonsterInfo.Data.Family;
+			monsterInfo.Data.Type = templateMonsterInfo.Data.Type;
+			monsterInfo.Data.Size = templateMonsterInfo.Data.Size;
+			monsterInfo.Data.Boss = templateMonsterInfo.Data.Boss;
 		}
 		// The new performer takes the old one's parent and position before the old parent is
 		// destroyed.
-		gameObject2.transform.SetParent(performer.transform.parent.parent, false);
-		gameObject2.transform.localPosition = performer.transform.localPosition;
-		component.Performer.TransformUsing(TweenPrefab, performer);
-		performer.DoShutdownParticles("ChargeParticles");
-		Object.Destroy(performer.transform.parent.gameObject);
+		newPerformerParent.transform.SetParent(oldPerformer.transform.parent.parent, false);
+		newPerformerParent.transform.localPosition = oldPerformer.transform.localPosition;
+		combatant.Performer.TransformUsing(TweenPrefab, oldPerformer);
+		oldPerformer.DoShutdownParticles("ChargeParticles");
+		Object.Destroy(oldPerformer.transform.parent.gameObject);
 	}
 
 	public override void OnFinished()
