@@ -85,14 +85,14 @@ public class TimeLine : MonoBehaviour
 
 	public void AddItem(SynchronizedGameParticipant participant, bool preview = false)
 	{
-		GameObject gameObject = Object.Instantiate(TimeLineIconPrefab);
-		if ((bool)gameObject)
+		GameObject iconObject = Object.Instantiate(TimeLineIconPrefab);
+		if ((bool)iconObject)
 		{
 			Item item = new Item();
-			item.Container = gameObject;
+			item.Container = iconObject;
 			item.Combatant = participant.Combatant;
-			item.Highlight = gameObject.transform.GetChild(0).GetComponent<Image>();
-			item.Icon = gameObject.transform.GetChild(1).GetComponent<Image>();
+			item.Highlight = iconObject.transform.GetChild(0).GetComponent<Image>();
+			item.Icon = iconObject.transform.GetChild(1).GetComponent<Image>();
 			// Parented to the main canvas first so that WorldPosToUI below yields a position in
 			// canvas space; it is reparented to the timeline afterwards, keeping world position.
 			item.Container.transform.SetParent(Game.Instance.MainCanvas.transform, true);
@@ -111,10 +111,10 @@ public class TimeLine : MonoBehaviour
 				// slot rather than snapping.
 				if (CreateEnemyIconsAtTheirLocation)
 				{
-					Vector3 result = item.Container.transform.localPosition;
-					if (Game.Instance.WorldPosToUI(item.Combatant.Performer.transform.position, ref result))
+					Vector3 uiPosition = item.Container.transform.localPosition;
+					if (Game.Instance.WorldPosToUI(item.Combatant.Performer.transform.position, ref uiPosition))
 					{
-						item.Container.transform.localPosition = result;
+						item.Container.transform.localPosition = uiPosition;
 					}
 					item.CurrentState = Item.State.Normal;
 				}
@@ -181,12 +181,12 @@ public class TimeLine : MonoBehaviour
 	{
 		FlatList.Remove(participant);
 		// Iterates backwards so RemoveAt does not skip the next item.
-		for (int num = Items.Count - 1; num >= 0; num--)
+		for (int i = Items.Count - 1; i >= 0; i--)
 		{
-			if (Items[num].Combatant == participant.Combatant)
+			if (Items[i].Combatant == participant.Combatant)
 			{
-				Object.Destroy(Items[num].Container);
-				Items.RemoveAt(num);
+				Object.Destroy(Items[i].Container);
+				Items.RemoveAt(i);
 			}
 		}
 	}
@@ -196,44 +196,44 @@ public class TimeLine : MonoBehaviour
 		if ((bool)Game.Instance && (bool)Game.Instance.GameManager)
 		{
 			SynchronizedGame gameManager = Game.Instance.GameManager;
-			foreach (Item item2 in Items)
+			foreach (Item item in Items)
 			{
 				// The list is rebuilt once per item, so the cost grows with the square of the item
 				// count.
 				RebuildTimeLineList();
-				if (gameManager.IsCombatantPerformingAction(item2.Combatant))
+				if (gameManager.IsCombatantPerformingAction(item.Combatant))
 				{
 					// Pulses between 0.5 and 1 alpha while the combatant acts.
-					float num = Mathf.Lerp(0.5f, 1f, 0.5f + 0.5f * Mathf.Sin(Time.timeSinceLevelLoad * ActionFlashSpeed));
-					item2.Icon.color = Color.Lerp(Color.clear, Color.white, num);
+					float alpha = Mathf.Lerp(0.5f, 1f, 0.5f + 0.5f * Mathf.Sin(Time.timeSinceLevelLoad * ActionFlashSpeed));
+					item.Icon.color = Color.Lerp(Color.clear, Color.white, alpha);
 				}
 				else
 				{
-					item2.Icon.color = Color.white;
+					item.Icon.color = Color.white;
 				}
-				Vector2 timeLinePosition = GetTimeLinePosition(item2.Combatant);
+				Vector2 timeLinePosition = GetTimeLinePosition(item.Combatant);
 				// Higher rows sit lower on screen; RemainingNotchCharge shifts every icon together
 				// as the current notch drains. Example: row 2, charge 0.5, icon height 40, spread
 				// 1.5 gives y = -150.
-				item2.DesiredPos = new Vector3(timeLinePosition.x * IconSize.x * HorizontalSpread, (0f - (timeLinePosition.y + gameManager.RemainingNotchCharge)) * IconSize.y * VerticalSpread, 0f);
+				item.DesiredPos = new Vector3(timeLinePosition.x * IconSize.x * HorizontalSpread, (0f - (timeLinePosition.y + gameManager.RemainingNotchCharge)) * IconSize.y * VerticalSpread, 0f);
 				if (Horizontal)
 				{
 					// Horizontal mode maps the vertical layout onto the x axis, with rows
 					// advancing to the right.
-					item2.DesiredPos = new Vector3(0f - item2.DesiredPos.y, 0f - item2.DesiredPos.x, 0f);
+					item.DesiredPos = new Vector3(0f - item.DesiredPos.y, 0f - item.DesiredPos.x, 0f);
 				}
-				switch (item2.CurrentState)
+				switch (item.CurrentState)
 				{
 				// Preview and Appear snap into place; Normal eases toward its slot each frame.
 				case Item.State.Preview:
-					item2.Container.transform.localPosition = item2.DesiredPos;
+					item.Container.transform.localPosition = item.DesiredPos;
 					break;
 				case Item.State.Appear:
-					item2.Container.transform.localPosition = item2.DesiredPos;
-					item2.CurrentState = Item.State.Normal;
+					item.Container.transform.localPosition = item.DesiredPos;
+					item.CurrentState = Item.State.Normal;
 					break;
 				default:
-					item2.Container.transform.localPosition = Vector3.Lerp(item2.Container.transform.localPosition, item2.DesiredPos, Time.deltaTime * MoveSpeed);
+					item.Container.transform.localPosition = Vector3.Lerp(item.Container.transform.localPosition, item.DesiredPos, Time.deltaTime * MoveSpeed);
 					break;
 				}
 			}
@@ -254,23 +254,23 @@ public class TimeLine : MonoBehaviour
 				state = item.CurrentState;
 			}
 		}
-		int num = GetChargeTurns(participant.Combatant);
+		int chargeTurns = GetChargeTurns(participant.Combatant);
 		if (state == Item.State.Preview)
 		{
 			if ((bool)participant.Combatant && (bool)participant.Combatant.CardUI && (bool)participant.Combatant.CardUI.DraggedCard)
 			{
-				num = participant.Combatant.CardUI.DraggedCard.GetChargeNotches();
+				chargeTurns = participant.Combatant.CardUI.DraggedCard.GetChargeNotches();
 			}
-			List<TurnSpeedModifier> list = new List<TurnSpeedModifier>(participant.Combatant.GetComponentsInChildren<TurnSpeedModifier>());
-			num += TurnSpeedModifier.GetCombinedNotches(list);
+			List<TurnSpeedModifier> speedModifiers = new List<TurnSpeedModifier>(participant.Combatant.GetComponentsInChildren<TurnSpeedModifier>());
+			chargeTurns += TurnSpeedModifier.GetCombinedNotches(speedModifiers);
 		}
-		if (TimeLineList.ContainsKey(num))
+		if (TimeLineList.ContainsKey(chargeTurns))
 		{
-			TimeLineList[num].Add(participant);
+			TimeLineList[chargeTurns].Add(participant);
 		}
 		else
 		{
-			TimeLineList.Add(num, new List<SynchronizedGameParticipant> { participant });
+			TimeLineList.Add(chargeTurns, new List<SynchronizedGameParticipant> { participant });
 		}
 	}
 
@@ -281,9 +281,9 @@ public class TimeLine : MonoBehaviour
 		{
 			UpdateTimeLineDude(flat);
 		}
-		foreach (List<SynchronizedGameParticipant> value in TimeLineList.Values)
+		foreach (List<SynchronizedGameParticipant> participants in TimeLineList.Values)
 		{
-			value.Sort((SynchronizedGameParticipant x, SynchronizedGameParticipant y) => x.CompareActionOrder(y));
+			participants.Sort((SynchronizedGameParticipant x, SynchronizedGameParticipant y) => x.CompareActionOrder(y));
 		}
 	}
 
@@ -293,20 +293,20 @@ public class TimeLine : MonoBehaviour
 	/// </summary>
 	public int GetChargeTurns(Combatant combatant)
 	{
-		int num = 0;
+		int chargeTurns = 0;
 		if ((bool)combatant.FrozenCharge)
 		{
-			int num2 = (int)combatant.FrozenCharge.ChargeCounter.EndValue;
-			int num3 = (int)combatant.FrozenCharge.ChargeCounter.CurrentValue;
-			num += num2 - num3;
+			int frozenEnd = (int)combatant.FrozenCharge.ChargeCounter.EndValue;
+			int frozenCurrent = (int)combatant.FrozenCharge.ChargeCounter.CurrentValue;
+			chargeTurns += frozenEnd - frozenCurrent;
 		}
 		if ((bool)combatant.NotchCharge)
 		{
-			int num4 = (int)combatant.NotchCharge.ChargeCounter.EndValue;
-			int num5 = (int)combatant.NotchCharge.ChargeCounter.CurrentValue;
-			num += num4 - num5;
+			int notchEnd = (int)combatant.NotchCharge.ChargeCounter.EndValue;
+			int notchCurrent = (int)combatant.NotchCharge.ChargeCounter.CurrentValue;
+			chargeTurns += notchEnd - notchCurrent;
 		}
-		return num;
+		return chargeTurns;
 	}
 
 	/// <summary>
@@ -318,10 +318,10 @@ public class TimeLine : MonoBehaviour
 		Vector2 result = Vector2.zero;
 		foreach (int key in TimeLineList.Keys)
 		{
-			List<SynchronizedGameParticipant> list = TimeLineList[key];
-			for (int i = 0; i < list.Count; i++)
+			List<SynchronizedGameParticipant> participants = TimeLineList[key];
+			for (int i = 0; i < participants.Count; i++)
 			{
-				if (list[i].Combatant == combatant)
+				if (participants[i].Combatant == combatant)
 				{
 					result = new Vector2(i, key);
 				}
