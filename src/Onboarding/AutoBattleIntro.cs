@@ -76,8 +76,8 @@ namespace Onboarding
 				Quest quest = Singleton<QuestManager>.Instance.ActiveQuests.Find((Quest x) => x.Id == autoBattleQuest.Id);
 				if ((bool)quest)
 				{
-					ObjectiveCompleteDungeon component = quest.GetComponent<ObjectiveCompleteDungeon>();
-					if ((bool)component && (bool)component.specificDungeon && component.specificDungeon.Id == FrontEnd.Instance.dungeonsUI.Dungeon.Id)
+					ObjectiveCompleteDungeon dungeonObjective = quest.GetComponent<ObjectiveCompleteDungeon>();
+					if ((bool)dungeonObjective && (bool)dungeonObjective.specificDungeon && dungeonObjective.specificDungeon.Id == FrontEnd.Instance.dungeonsUI.Dungeon.Id)
 					{
 						// While auto battle is possible but not chosen, normal entry is blocked
 						// and the auto play button pulses. Once it is chosen, the pulse is
@@ -85,8 +85,8 @@ namespace Onboarding
 						if (!FrontEnd.Instance.dungeonsUI.WantsToAutoBattle && FrontEnd.Instance.dungeonsUI.CanAutoBattle())
 						{
 							CanEnterBattle = false;
-							UIPulse uIPulse = FrontEnd.Instance.dungeonsUI.autoPlayDesaturate.gameObject.GetComponent<UIPulse>();
-							if (uIPulse == null)
+							UIPulse pulse = FrontEnd.Instance.dungeonsUI.autoPlayDesaturate.gameObject.GetComponent<UIPulse>();
+							if (pulse == null)
 							{
                                 // Added only when missing, so the pulse is not stacked each frame.
                                 FrontEnd.Instance.dungeonsUI.autoPlayDesaturate.gameObject.AddComponent<UIPulse>();
@@ -94,19 +94,19 @@ namespace Onboarding
 						}
 						else
 						{
-							UIPulse component2 = FrontEnd.Instance.dungeonsUI.autoPlayDesaturate.gameObject.GetComponent<UIPulse>();
-							if ((bool)component2)
+							UIPulse pulse = FrontEnd.Instance.dungeonsUI.autoPlayDesaturate.gameObject.GetComponent<UIPulse>();
+							if ((bool)pulse)
 							{
-								component2.Remove();
+								pulse.Remove();
 							}
 						}
 					}
 					else
 					{
-						UIPulse component3 = FrontEnd.Instance.dungeonsUI.autoPlayDesaturate.gameObject.GetComponent<UIPulse>();
-						if ((bool)component3)
+						UIPulse pulse = FrontEnd.Instance.dungeonsUI.autoPlayDesaturate.gameObject.GetComponent<UIPulse>();
+						if ((bool)pulse)
 						{
-							component3.Remove();
+							pulse.Remove();
 						}
 					}
 				}
