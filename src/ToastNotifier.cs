@@ -46,24 +46,24 @@ public class ToastNotifier : MonoBehaviour
     /// </summary>
     private void Update()
     {
-        bool flag = false;
+        bool anyActive = false;
         foreach (ToastNotificationBase message in Messages)
         {
             if (message.IsActive())
             {
                 message.UpdateToast();
-                flag = true;
+                anyActive = true;
             }
         }
         if (OneAtATime)
         {
-            if (!flag)
+            if (!anyActive)
             {
-                foreach (ToastNotificationBase message2 in Messages)
+                foreach (ToastNotificationBase message in Messages)
                 {
-                    if (message2.IsValidToDisplay() && !message2.IsActive())
+                    if (message.IsValidToDisplay() && !message.IsActive())
                     {
-                        message2.PopIn();
+                        message.PopIn();
                         break;
                     }
                 }
@@ -71,11 +71,11 @@ public class ToastNotifier : MonoBehaviour
         }
         else
         {
-            foreach (ToastNotificationBase message3 in Messages)
+            foreach (ToastNotificationBase message in Messages)
             {
-                if (message3.IsValidToDisplay() && !message3.IsActive())
+                if (message.IsValidToDisplay() && !message.IsActive())
                 {
-                    message3.PopIn();
+                    message.PopIn();
                 }
             }
         }
@@ -83,23 +83,23 @@ public class ToastNotifier : MonoBehaviour
         // height plus Padding.
         if (!OneAtATime)
         {
-            float num = 0f;
-            foreach (ToastNotificationBase message4 in Messages)
+            float y = 0f;
+            foreach (ToastNotificationBase message in Messages)
             {
-                if (message4.IsActive())
+                if (message.IsActive())
                 {
-                    message4.transform.localPosition = Vector3.Lerp(message4.transform.localPosition, new Vector3(0f, num, 0f), Time.deltaTime * 10f);
-                    num -= message4.Content.rect.height + Padding;
+                    message.transform.localPosition = Vector3.Lerp(message.transform.localPosition, new Vector3(0f, y, 0f), Time.deltaTime * 10f);
+                    y -= message.Content.rect.height + Padding;
                 }
             }
         }
         // Backwards loop so removals do not shift unvisited entries.
-        for (int num2 = Messages.Count - 1; num2 >= 0; num2--)
+        for (int i = Messages.Count - 1; i >= 0; i--)
         {
-            if (Messages[num2].IsFinished())
+            if (Messages[i].IsFinished())
             {
-                UnityEngine.Object.Destroy(Messages[num2].gameObject);
-                Messages.RemoveAt(num2);
+                UnityEngine.Object.Destroy(Messages[i].gameObject);
+                Messages.RemoveAt(i);
             }
         }
     }
@@ -108,14 +108,14 @@ public class ToastNotifier : MonoBehaviour
     {
         // Initial stacked offset sums every valid toast, active or not, so it can differ from the
         // slot Update eases toward.
-        float num = 0f;
+        float y = 0f;
         if (!OneAtATime)
         {
             foreach (ToastNotificationBase message in Messages)
             {
                 if (message.IsValidToDisplay())
                 {
-                    num -= message.Content.rect.height + Padding;
+                    y -= message.Content.rect.height + Padding;
                 }
             }
         }
@@ -123,26 +123,26 @@ public class ToastNotifier : MonoBehaviour
         {
             // Reuses a toast for the same objective Id that has not begun popping out, so repeated
             // progress updates one notice.
-            ToastNotificationBase toastNotificationBase = Messages.Find(delegate (ToastNotificationBase x)
+            ToastNotificationBase existingToast = Messages.Find(delegate (ToastNotificationBase x)
             {
                 ToastNotificationObjective toastNotificationObjective = x as ToastNotificationObjective;
                 return (bool)toastNotificationObjective && toastNotificationObjective.Objective.Id == objective.Id && toastNotificationObjective.CanBeAmmended();
             });
-            if ((bool)toastNotificationBase)
+            if ((bool)existingToast)
             {
-                (toastNotificationBase as ToastNotificationObjective).Ammend(objective, prev_value, new_value);
+                (existingToast as ToastNotificationObjective).Ammend(objective, prev_value, new_value);
                 return;
             }
-            GameObject gameObject = UnityEngine.Object.Instantiate(toastPrefab.gameObject);
+            GameObject toastObject = UnityEngine.Object.Instantiate(toastPrefab.gameObject);
             // worldPositionStays false keeps the prefab's local layout under the notifier.
-            gameObject.transform.SetParent(base.transform, worldPositionStays: false);
-            gameObject.transform.localPosition = new Vector3(0f, num, 0f);
-            ToastNotificationObjective component = gameObject.GetComponent<ToastNotificationObjective>();
-            if ((bool)component)
+            toastObject.transform.SetParent(base.transform, worldPositionStays: false);
+            toastObject.transform.localPosition = new Vector3(0f, y, 0f);
+            ToastNotificationObjective toast = toastObject.GetComponent<ToastNotificationObjective>();
+            if ((bool)toast)
             {
-                component.PopFromRight = PopFromRight;
-                component.Initialise(objective, prev_value, new_value);
-                Messages.Add(component);
+                toast.PopFromRight = PopFromRight;
+                toast.Initialise(objective, prev_value, new_value);
+                Messages.Add(toast);
             }
         }
     }
