@@ -74,12 +74,12 @@ public class Resurrect : CardEffectLevelUpBase
 		// reviving anything.
 		if ((bool)TargetCombatant)
 		{
-			HealthComponent component = TargetCombatant.GetComponent<HealthComponent>();
-			if ((bool)component)
+			HealthComponent health = TargetCombatant.GetComponent<HealthComponent>();
+			if ((bool)health)
 			{
 				// Health is raised by Value; Resurrecting is cleared only after health is set.
-				component.RawModifyHealth(Value);
-				component.Resurrecting = false;
+				health.RawModifyHealth(Value);
+				health.Resurrecting = false;
 			}
 			BragManager.Instance.OnArchetypeResurrected(TargetCombatant);
 			Game.Instance.GameManager.RegisterCombatant(TargetCombatant);
@@ -93,14 +93,14 @@ public class Resurrect : CardEffectLevelUpBase
 				TargetCombatant.Performer.SetTriggerDeath(false);
 				// Any child whose name contains "coffin" in any letter case gets the "Life"
 				// trigger to play its revival animation.
-				foreach (Transform item in TargetCombatant.Performer.transform)
+				foreach (Transform child in TargetCombatant.Performer.transform)
 				{
-					if (item.name.ToLower().Contains("coffin"))
+					if (child.name.ToLower().Contains("coffin"))
 					{
-						Animator component2 = item.gameObject.GetComponent<Animator>();
-						if ((bool)component2)
+						Animator animator = child.gameObject.GetComponent<Animator>();
+						if ((bool)animator)
 						{
-							component2.SetTrigger("Life");
+							animator.SetTrigger("Life");
 						}
 					}
 				}
