@@ -118,7 +118,7 @@ public class ArchetypeAbilityCreateTotem : ArchetypeAbilityPerformer
                 APPDebug.Log(APPDebug.Category.ARCHETYPE, "Found owner slot...");
                 // The totem is instantiated before the free slot is checked, so when no slot is
                 // free the new object stays in the scene without being set up.
-                var created_com_go = GameObject.Instantiate(CombatantPrefab.gameObject) as GameObject;
+                var created_com_go = GameObject.Instantiate(CombatantPrefab.gameObject);
                 var created_combatant = created_com_go.GetComponent<Combatant>();
                 var empty_totem_slot = my_slot.GetFreeTotemSlot();
                 if (empty_totem_slot)

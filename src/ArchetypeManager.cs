@@ -127,7 +127,7 @@ public class ArchetypeManager : Singleton<ArchetypeManager>, IConfigResource
 		if (archetype != null && Singleton<Shop>.Instance != null)
 		{
 			// Make a clone and ask it if it's available
-			GameObject clone_archetype_game_object = GameObject.Instantiate(archetype.gameObject) as GameObject;
+			GameObject clone_archetype_game_object = GameObject.Instantiate(archetype.gameObject);
 			Archetype clone_archetype = clone_archetype_game_object.GetComponent<Archetype>();
 			// The clone is asked instead of the stored object, so IsAvailable cannot change that
 			// object's state. The result is false when the id is unknown or there is no Shop.

@@ -54,7 +54,7 @@ public class CardButtonDragAndDrop : MonoBehaviour, IDragHandler, IBeginDragHand
         // The card itself stays in its list, faded out, while a clone follows the finger. The
         // clone needs the same DropAction because drop events may reach it instead of the
         // original.
-        clone = (GameObject)Instantiate(gameObject);
+        clone = Instantiate(gameObject);
         clone.GetComponent<CardButtonDragAndDrop>().DropAction = DropAction;
         // The clone is parented under CardManagement and made the last sibling so it draws above
         // the scroll content.

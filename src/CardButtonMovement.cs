@@ -194,7 +194,7 @@ public class CardButtonMovement : MonoBehaviour, IDragHandler, IBeginDragHandler
         if (TargetGroupEffect == null && Game.Instance && Game.Instance.TargetGroupPrefabs[(int)Card.CardType])
         {
             GameObject prefab = Game.Instance.TargetGroupPrefabs[(int)Card.CardType];
-            TargetGroupEffect = (GameObject)Instantiate(prefab);
+            TargetGroupEffect = Instantiate(prefab);
         }
 
         // Move the group target into the right position
@@ -424,7 +424,7 @@ public class CardButtonMovement : MonoBehaviour, IDragHandler, IBeginDragHandler
 			// Spawn the Targeting effect
 			if (!MoveCard && TargetingParticles == null)
 			{
-				GameObject obj = (GameObject)Instantiate(Game.Instance.TargetingLinePrefab);
+				GameObject obj = Instantiate(Game.Instance.TargetingLinePrefab);
 				TargetingParticles = obj.GetComponent<ParticleTargetHoming>();
 				if (TargetingParticles)
 				{

@@ -379,7 +379,7 @@ public abstract class CardEffectBase : EvolutionTarget, IConfigResource
 
 			if (statusEffectPrefab != null)
 			{
-				GameObject new_status_effect = (GameObject)Instantiate(statusEffectPrefab);
+				GameObject new_status_effect = Instantiate(statusEffectPrefab);
 				if (new_status_effect)
 				{
 					StatusEffect = new_status_effect.GetComponent<ParticleSystemAutoDestroy>();

@@ -648,7 +648,7 @@ public class CardOpeningUI : Singleton<CardOpeningUI>
         // and destroys the window.
         _SM.SendEvent("Details");
 
-        var fullDetails = (GameObject)Instantiate(Singleton<Globals>.Instance.cardDetailsWindow);
+        var fullDetails = Instantiate(Singleton<Globals>.Instance.cardDetailsWindow);
         fullDetails.transform.SetParent(CardsScreen.transform, false);
 
         var carddetails = fullDetails.GetComponent<CardDetails>();

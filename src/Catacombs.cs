@@ -354,11 +354,11 @@ public class Catacombs : Singleton<Catacombs>, IConfigResource
     /// </summary>
     void InitialiseRewards()
     {
-        GameObject failureReward = (GameObject)Instantiate(CurrentLevel.failureReward.gameObject);
+        GameObject failureReward = Instantiate(CurrentLevel.failureReward.gameObject);
         failureReward.transform.SetParent(transform);
         foreach (MilestoneReward m in CurrentLevel.milestones)
         {
-            GameObject currentMilestoneReward = (GameObject)Instantiate(m.gameObject);
+            GameObject currentMilestoneReward = Instantiate(m.gameObject);
             currentMilestoneReward.transform.SetParent(transform);
         }
     }

@@ -112,7 +112,7 @@ public class Challenge : MonoBehaviour, IConfigResource
   // challenge can then initialise or create something.
   public void InstantiateDungeonSequence()
   {
-    GameObject ds = (GameObject)Instantiate(dungeonSequence.gameObject);
+    GameObject ds = Instantiate(dungeonSequence.gameObject);
     // Parenting under this challenge lets the DungeonSequence accessor find the copy, and
     // destroying the challenge destroys it too.
     ds.transform.SetParent(transform);
@@ -145,7 +145,7 @@ public class Challenge : MonoBehaviour, IConfigResource
           }
         }
 
-        GameObject go = (GameObject)Instantiate(buildingPrefab);
+        GameObject go = Instantiate(buildingPrefab);
         // Instantiate adds "(Clone)" to the name; resetting it lets DestroyBuilding find the
         // instance by the prefab name.
         go.name = buildingPrefab.name;
@@ -398,7 +398,7 @@ public class Challenges : Singleton<Challenges>, IConfigResource
           if (ocr.GetReference() != null)
           {
             Challenge prefab = ocr.GetReference().GetComponent<Challenge>();
-            GameObject event_go = (GameObject)Instantiate(prefab.gameObject);
+            GameObject event_go = Instantiate(prefab.gameObject);
             event_go.transform.SetParent(transform);   // Needed for pausing (we're MonoBehaviours)
 
             ActiveChallenge = event_go.GetComponent<Challenge>();

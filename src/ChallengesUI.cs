@@ -32,7 +32,7 @@ public class ChallengesUI : Singleton<ChallengesUI>
         if (value.uiPrefab != null)
         {
           // create the new instance
-          GameObject ins = (GameObject)Instantiate(value.uiPrefab);
+          GameObject ins = Instantiate(value.uiPrefab);
           ins.transform.SetParent(ui.transform, false);
         }
       }

@@ -272,7 +272,7 @@ public class Combatant : EffectTarget, IConfigResource
 						List<ArchetypeAbility> guildBuffs = Singleton<GuildWarController>.Instance.GetActiveEventStaticBuffs();
 						foreach (ArchetypeAbility buff in guildBuffs)
 						{
-							GameObject gameObject = Instantiate(buff.gameObject) as GameObject;
+							GameObject gameObject = Instantiate(buff.gameObject);
 							gameObject.transform.SetParent(transform, false);
 							ArchetypeAbility archetypeAbility = gameObject.GetComponent<ArchetypeAbility>();
 							archetype_abilities.Add(archetypeAbility);
@@ -299,7 +299,7 @@ public class Combatant : EffectTarget, IConfigResource
 					// Apply battle crescendo status buffs
 					if (Singleton<BattleCrescendoManager>.Instance.IsValidGameMode(Singleton<DungeonFlow>.Instance.GameMode))
 					{
-						GameObject crescendoBuff = Instantiate(Singleton<BattleCrescendoManager>.Instance.CrescendoBuff.gameObject) as GameObject;
+						GameObject crescendoBuff = Instantiate(Singleton<BattleCrescendoManager>.Instance.CrescendoBuff.gameObject);
 						crescendoBuff.transform.SetParent(transform, false);
 						ArchetypeAbility archetypeAbility = crescendoBuff.GetComponent<ArchetypeAbility>();
 						archetype_abilities.Add(archetypeAbility);
@@ -313,7 +313,7 @@ public class Combatant : EffectTarget, IConfigResource
 					{
 						if (ability.performerPrefab)
 						{
-							GameObject performer = Instantiate(ability.performerPrefab.gameObject) as GameObject;
+							GameObject performer = Instantiate(ability.performerPrefab.gameObject);
 							var abilityPerformer = performer.GetComponent<ArchetypeAbilityPerformer>();
 							if (abilityPerformer)
 							{
@@ -471,7 +471,7 @@ public class Combatant : EffectTarget, IConfigResource
             CardEffectBase[] buffs = buff.GetComponentsInChildren<CardEffectBase>(true);
 			foreach (var b in buffs)
 			{
-				GameObject gameObject = Instantiate(b.gameObject) as GameObject;
+				GameObject gameObject = Instantiate(b.gameObject);
 				gameObject.transform.parent = transform;
 				CardEffectBase cardEffect = gameObject.GetComponent<CardEffectBase>();
 				if (cardEffect)
@@ -502,7 +502,7 @@ public class Combatant : EffectTarget, IConfigResource
 
 	public void InstantiateEffect(GameObject prefab, int level)
 	{
-		GameObject gameObject = Instantiate(prefab) as GameObject;
+		GameObject gameObject = Instantiate(prefab);
 		gameObject.transform.parent = transform;
 		CardEffectBase cardEffect = gameObject.GetComponent<CardEffectBase>();
 
@@ -1077,7 +1077,7 @@ public class Combatant : EffectTarget, IConfigResource
 			APPDebug.LogError(name + " has a null card in their card list.");
 
 		// A null prefab is only logged. Instantiating it right after will still throw.
-		GameObject gameObject = Instantiate(prefab) as GameObject;
+		GameObject gameObject = Instantiate(prefab);
 		// The new instance gets the prefab's on-demand weapon reference, so GetWeapon can look the
 		// weapon up by it later.
 		gameObject.GetComponent<Card>().onDemandWeaponPrefab.SetReference(prefab.GetComponent<Card>().onDemandWeaponPrefab.GetReference());
@@ -2356,7 +2356,7 @@ public class Combatant : EffectTarget, IConfigResource
 
 	public GameObject Instantiate()
 	{
-		var go = (GameObject)UnityEngine.Object.Instantiate(gameObject);
+		var go = UnityEngine.Object.Instantiate(gameObject);
 		var combatant = go.GetComponent<Combatant>();
         // The copy gets the same performer reference as this combatant.
         combatant.performerParent.SetReference(this.performerParent.GetReference());

@@ -60,7 +60,7 @@ public class ConnectingUI : Singleton<ConnectingUI>
 
             if (canvas != null)
             {
-                GameObject uiGO = Instantiate(uiPrefab) as GameObject;
+                GameObject uiGO = Instantiate(uiPrefab);
                 uiGO.transform.SetParent(canvas.transform, false);
                 ui = uiGO.GetComponent<ConnectingWidget>();
                 ui.text.text = "FE_CONNECTING".Localise();

@@ -246,7 +246,7 @@ public class DailyLoginUI : Singleton<DailyLoginUI> {
         /// </summary>
         GameObject InstantiateCard(GameObject reference, Transform parent, Vector3 localPosition)
         {  
-            var card_prefab_instance = Instantiate(Singleton<Globals>.Instance.cardPrefab) as GameObject;
+            var card_prefab_instance = Instantiate(Singleton<Globals>.Instance.cardPrefab);
             CardButton card_button = card_prefab_instance.GetComponent<CardButton> ();
             // Parenting happens before the null check on card_button, so a prefab without a
             // CardButton fails here.
@@ -254,7 +254,7 @@ public class DailyLoginUI : Singleton<DailyLoginUI> {
             card_button.transform.localPosition = localPosition;
             if (card_button) 
             {
-                GameObject card_instance = Instantiate(reference) as GameObject; 
+                GameObject card_instance = Instantiate(reference); 
                 card_instance.GetComponent<Card>().SetAllMaxedOut();
                 foreach (Transform child in card_instance.transform) {
                     if (child.GetComponent<Targeting> () != null) {
@@ -478,7 +478,7 @@ public class DailyLoginUI : Singleton<DailyLoginUI> {
 
             for (int i = 0; i < Singleton<DailyLogin>.Instance.GetNumDailyRewards();i++) 
             {
-                var rewardGO = Instantiate(rewardPrefab) as GameObject;
+                var rewardGO = Instantiate(rewardPrefab);
                 var daily_login_item = rewardGO.GetComponent<DailyLoginItem>();
                 if (!daily_login_item) {
                     Destroy (rewardGO);
@@ -578,7 +578,7 @@ public class DailyLoginUI : Singleton<DailyLoginUI> {
             DeactivateEffectsTodaysReward();
             ShouldShowEffects = false;
             //We only want to show the details, not have the opportunity to upgrade, SR cards have no upgrades
-            GameObject window = Instantiate(Globals.GetGlobals().cardDetailsWindow) as GameObject;
+            GameObject window = Instantiate(Globals.GetGlobals().cardDetailsWindow);
             window.transform.SetParent(transform, false);
             // CardPackOpening mode shows details only, without the upgrade options.
             window.GetComponent<CardDetails>().detailsElements.mode = CardDetailsSharedElements.Mode.CardPackOpening;

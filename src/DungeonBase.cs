@@ -463,7 +463,7 @@ public abstract class DungeonBase : MonoBehaviour, IConfigResource
 
             for (int i = 0; i < rewards.Count; ++i)
             {
-                var obj = (GameObject)Instantiate(rewards[i].gameObject);
+                var obj = Instantiate(rewards[i].gameObject);
                 obj.transform.SetParent(transform);
                 rewards[i] = obj.GetComponent<DungeonRewards>();
             }

@@ -397,7 +397,7 @@ public class DungeonFlow : Singleton<DungeonFlow> {
 			}
 
 			// Stop it being destroyed when the loading scene is removed
-			GameObject o = Instantiate(value.gameObject) as GameObject;
+			GameObject o = Instantiate(value.gameObject);
 			// The copy survives scene loads, so it stays valid while the battle scenes replace the
 			// loading scene.
 			DontDestroyOnLoad(o);

@@ -880,7 +880,7 @@ public class FrontEnd : Singleton<FrontEnd>
             parent = button.transform.GetChild(1);
         }
 
-        GameObject newobj = UnityEngine.Object.Instantiate( SideButtonHighlightPrefab ) as GameObject;
+        GameObject newobj = UnityEngine.Object.Instantiate( SideButtonHighlightPrefab );
         newobj.transform.SetParent(parent, false);
     }
     

@@ -561,7 +561,7 @@ public class GachaBox : TimedResource, IConfigResource {
 					// is parented after the display, so it is drawn above it.
 					GameObject effect = CardOpeningUI.Instance.RarityGlowPrefabs[(int)(item.rarity)];
 					if (effect) {
-						GameObject effectGO = GameObject.Instantiate(effect) as GameObject;
+						GameObject effectGO = GameObject.Instantiate(effect);
 						effectGO.transform.SetParent(container.transform, false);
 					}
 				}
@@ -581,7 +581,7 @@ public class GachaBox : TimedResource, IConfigResource {
 				if (CardOpeningUI.Instance) {
 					GameObject effect = CardOpeningUI.Instance.RarityGlowPrefabs[(int)(item.rarity)];
 					if (effect) {
-						GameObject effectGO = GameObject.Instantiate(effect) as GameObject;
+						GameObject effectGO = GameObject.Instantiate(effect);
 						effectGO.transform.SetParent(container.transform, false);
 					}
 				}
@@ -601,7 +601,7 @@ public class GachaBox : TimedResource, IConfigResource {
 				if (CardOpeningUI.Instance) {
 					GameObject effect = CardOpeningUI.Instance.RarityGlowPrefabs[(int)(item.rarity)];
 					if (effect) {
-						GameObject effectGO = GameObject.Instantiate(effect) as GameObject;
+						GameObject effectGO = GameObject.Instantiate(effect);
 						effectGO.transform.SetParent(container.transform, false);
 					}
 				}
@@ -621,7 +621,7 @@ public class GachaBox : TimedResource, IConfigResource {
 				if (CardOpeningUI.Instance) {
 					GameObject effect = CardOpeningUI.Instance.RarityGlowPrefabs[(int)(item.rarity)];
 					if (effect) {
-						GameObject effectGO = GameObject.Instantiate(effect) as GameObject;
+						GameObject effectGO = GameObject.Instantiate(effect);
 						effectGO.transform.SetParent(container.transform, false);
 					}
 				}
@@ -641,7 +641,7 @@ public class GachaBox : TimedResource, IConfigResource {
 				if (CardOpeningUI.Instance) {
 					GameObject effect = CardOpeningUI.Instance.RarityGlowPrefabs[(int)(item.rarity)];
 					if (effect) {
-						GameObject effectGO = GameObject.Instantiate(effect) as GameObject;
+						GameObject effectGO = GameObject.Instantiate(effect);
 						effectGO.transform.SetParent(container.transform, false);
 					}
 				}

@@ -395,7 +395,7 @@ public class GoldConversion : Singleton<GoldConversion>, IConfigResource
 					}
 					if ( t != null )
 					{
-						var go = GameObject.Instantiate( uiPrefab.gameObject ) as GameObject;
+						var go = GameObject.Instantiate( uiPrefab.gameObject );
 						go.transform.SetParent( t, false );
 						ui = go.GetComponent<GoldConversionUI>();
 					}

@@ -140,7 +140,7 @@ public class GoldConversionUI : MonoBehaviour
     {
         foreach(KeyValuePair<int, int> kv in result)
         {
-            GameObject g = Instantiate(resultPrefab.gameObject) as GameObject;
+            GameObject g = Instantiate(resultPrefab.gameObject);
             g.transform.SetParent(resultContainer, false);
 
             g.GetComponent<GoldConversionResult>().gems.text = gem_cost.ToString();

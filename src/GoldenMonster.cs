@@ -72,7 +72,7 @@ public class GoldenMonster : MonoBehaviour, IConfigResource
                     Transform projectileTarget = CC.Performer.GetAttachment(AttachmentPoint.ProjectileTarget);
                     if (projectileTarget)
                     {
-                        GameObject Go = (GameObject)GameObject.Instantiate(Game.Instance.GoldenMonsterImpact);
+                        GameObject Go = GameObject.Instantiate(Game.Instance.GoldenMonsterImpact);
                         Go.transform.position = projectileTarget.position;
                     }
                 }

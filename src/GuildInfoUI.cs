@@ -174,7 +174,7 @@ public class GuildInfoUI : GuildInfoBase
 		// Setting up request boosters buttons on runtime to avoid having to setup 1 button per booster type on every instance of the prefab
 		foreach(Card.ECardElement element in System.Enum.GetValues(typeof(Card.ECardElement)))
 		{
-			GameObject buttonGameObject = (GameObject)Instantiate(requestBoosterButtonPrefab);
+			GameObject buttonGameObject = Instantiate(requestBoosterButtonPrefab);
 			buttonGameObject.transform.SetParent(requestBoosterList, false);
 			
 			GuildBoosterButton b = buttonGameObject.GetComponent<GuildBoosterButton>();
@@ -687,7 +687,7 @@ public class GuildInfoUI : GuildInfoBase
 			{
 				GuildMember guildMember = this.Guild.members[i];
 				
-				GameObject go = (GameObject) Instantiate(guildMemberButtonPrefab);
+				GameObject go = Instantiate(guildMemberButtonPrefab);
 				go.transform.SetParent(guildMemberList, false);
 				GuildMemberButton button = go.GetComponent<GuildMemberButton>();
 				button.GuildMember = guildMember;
@@ -818,7 +818,7 @@ public class GuildInfoUI : GuildInfoBase
 				// Go through and add new list members.
 				foreach(PlayerInfo player in players)
 				{
-					GameObject invite_go = (GameObject) Instantiate(guildInviteButtonPrefab);
+					GameObject invite_go = Instantiate(guildInviteButtonPrefab);
 					invite_go.transform.SetParent(searchResultsList, false);
 					GuildInviteButton guildInviteButton = invite_go.GetComponent<GuildInviteButton>();
 					guildInviteButton.Player = player;
@@ -865,7 +865,7 @@ public class GuildInfoUI : GuildInfoBase
 		if(message.Message.data != string.Empty)
 		{
 			// This is an info message
-			GameObject go = (GameObject) Instantiate(infoChatPrefab);
+			GameObject go = Instantiate(infoChatPrefab);
 			message.ui = go;
 			GuildInfoMessageUI guildCharEl = go.GetComponent<GuildInfoMessageUI>();
 			guildCharEl.Message = message;
@@ -875,7 +875,7 @@ public class GuildInfoUI : GuildInfoBase
 		}
 		else
 		{
-			GameObject go = message.Message.playerId == Singleton<Session>.Instance.PlayerId ? (GameObject) Instantiate(playerChatPrefab) : (GameObject) Instantiate(neutralChatPrefab);
+			GameObject go = message.Message.playerId == Singleton<Session>.Instance.PlayerId ? Instantiate(playerChatPrefab) : Instantiate(neutralChatPrefab);
 			message.ui = go;
 			GuildChatElement guildCharEl = go.GetComponent<GuildChatElement>();
 			// "???" is treated as the unknown-name result, so the name carried in the message is
@@ -904,7 +904,7 @@ public class GuildInfoUI : GuildInfoBase
 	{
 		bool isCloseToBottomBeforeAdd = this.IsAtBottomOfChat();	
 		
-		GameObject go = (GameObject) Instantiate(requestBoosterPrefab);
+		GameObject go = Instantiate(requestBoosterPrefab);
 		GuildBoosterRequestMessageUI request_ui = go.GetComponent<GuildBoosterRequestMessageUI>();
 		request_ui.PlayerName = this.Guild.PlayerIdToName(request.Request.playerId);
 		request_ui.BoosterRequest = request;
@@ -921,7 +921,7 @@ public class GuildInfoUI : GuildInfoBase
 	{
 		bool isCloseToBottomBeforeAdd = this.IsAtBottomOfChat();	
 		
-		GameObject go = (GameObject) Instantiate(requestJoinPrefab);
+		GameObject go = Instantiate(requestJoinPrefab);
 		GuildJoinRequestMessageUI request_ui = go.GetComponent<GuildJoinRequestMessageUI>();
 		request_ui.Request = request;
 		
@@ -1033,7 +1033,7 @@ public class GuildInfoUI : GuildInfoBase
 			FeederCard card = Singleton<ConfigResourceManager>.Instance.GetResource<FeederCard>(request.donations[i].boosterId);
 			if(card != null)
 			{
-				GameObject go = (GameObject) Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab);
+				GameObject go = Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab);
 				go.transform.SetParent(donateBoosterList, false);
 				
 				FeederCardButton feederCard = go.GetComponentInChildren<FeederCardButton>();
@@ -1043,7 +1043,7 @@ public class GuildInfoUI : GuildInfoBase
 					loadingItems.Add(feederCard);
 				}
 				
-				go = (GameObject) Instantiate(boosterDonorPrefab);
+				go = Instantiate(boosterDonorPrefab);
 				go.transform.SetParent(boosterDonorList, false);
 				Text donorname = go.GetComponentInChildren<Text>(true);
 				if(donorname)
@@ -1132,7 +1132,7 @@ public class GuildInfoUI : GuildInfoBase
 				FeederCard card = Singleton<ConfigResourceManager>.Instance.GetResource<FeederCard>(i.Key);
 				if(card != null)
 				{
-					GameObject go = (GameObject) Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab);
+					GameObject go = Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab);
 					go.transform.SetParent(donateBoosterList, false);
 					
 					FeederCardButton feederCard = go.GetComponentInChildren<FeederCardButton>();

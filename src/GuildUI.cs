@@ -766,7 +766,7 @@ public class GuildUI : Singleton<GuildUI> {
 	}
 
 	public void GiveRewards(string giver) {
-		GameObject rewards_ui_go = (GameObject)GameObject.Instantiate(rewardsReceivedPrefab);
+		GameObject rewards_ui_go = GameObject.Instantiate(rewardsReceivedPrefab);
 		RewardsReceivedUI rewards_ui = rewards_ui_go.GetComponent<RewardsReceivedUI>();
 		if (rewards_ui) {
 			rewards_ui.transform.SetParent(this.ui.transform, false);

@@ -138,7 +138,7 @@ public class GuildWarEvent : TimedResource
         foreach (GuildWarEventRewardsTier prefabTier in rewardTiers)
         {
             // create an object for the prefab...
-            GameObject go = UnityEngine.Object.Instantiate(prefabTier.gameObject) as GameObject;
+            GameObject go = UnityEngine.Object.Instantiate(prefabTier.gameObject);
 
             // parent it to us
             go.transform.SetParent(transform, false);

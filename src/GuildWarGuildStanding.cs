@@ -98,7 +98,7 @@ public class GuildWarGuildStanding : MonoBehaviour
 
 		foreach (GuildWarController.GuildRankingEntry memberData in rankings) 
 		{
-			GameObject go = (GameObject)UnityEngine.Object.Instantiate(playersListEntryPrefab);
+			GameObject go = UnityEngine.Object.Instantiate(playersListEntryPrefab);
 			go.transform.SetParent(playersList.transform, false);
 			GuildWarMemberButton mb = go.GetComponent<GuildWarMemberButton>();
 			mb.SetUpScores(new GuildWar.GuildWarGuildMemberScore (memberData));

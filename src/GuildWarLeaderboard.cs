@@ -187,7 +187,7 @@ public class GuildWarLeaderboard : MonoBehaviour
 
 		// Check there's more results available above the current view
 		if (Singleton<GuildWarController>.Instance.LeaderboardEntries.Count > 0 && Singleton<GuildWarController>.Instance.LeaderboardEntries [0].rank > 0) {
-			GameObject go = (GameObject)UnityEngine.Object.Instantiate (leaderboardUpButtonPrefab);
+			GameObject go = UnityEngine.Object.Instantiate (leaderboardUpButtonPrefab);
 			go.transform.SetParent (leaderboardEntries.transform, false);
 			Button button = go.GetComponent<Button> ();
 			button.onClick.AddListener (() => {
@@ -198,7 +198,7 @@ public class GuildWarLeaderboard : MonoBehaviour
 		// Populate
 		foreach (GuildWarController.LeaderboardEntry entry in Singleton<GuildWarController>.Instance.LeaderboardEntries) 
 		{
-			GameObject go = (GameObject)UnityEngine.Object.Instantiate(leaderboardEntryPrefab);
+			GameObject go = UnityEngine.Object.Instantiate(leaderboardEntryPrefab);
 			go.transform.SetParent(leaderboardEntries.transform, false);
 			GuildWarLeaderboardEntryUI gv = go.GetComponent<GuildWarLeaderboardEntryUI>();
 			gv.LeaderboardEntry = entry;
@@ -209,7 +209,7 @@ public class GuildWarLeaderboard : MonoBehaviour
 		// Check there's more results available below the current view
 		if (Singleton<GuildWarController>.Instance.NumSignedUpGuilds > -1 && 
 			Singleton<GuildWarController>.Instance.LeaderboardRankToShow < Singleton<GuildWarController>.Instance.NumSignedUpGuilds - numLeaderboardEntries) {
-			GameObject go = (GameObject)UnityEngine.Object.Instantiate (leaderboardDownButtonPrefab);
+			GameObject go = UnityEngine.Object.Instantiate (leaderboardDownButtonPrefab);
 			go.transform.SetParent (leaderboardEntries.transform, false);
 			Button button = go.GetComponent<Button> ();
 			button.onClick.AddListener (() => {

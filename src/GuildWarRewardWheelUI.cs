@@ -182,7 +182,7 @@ public class GuildWarRewardWheelUI : MonoBehaviour
 			int i = 1;
 			foreach (RewardContainer container in RewardsTier.rewards)
 			{
-				GameObject rewardDescriptionGO = GameObject.Instantiate(rewardDescriptionPrefab) as GameObject;
+				GameObject rewardDescriptionGO = GameObject.Instantiate(rewardDescriptionPrefab);
 				rewardDescriptionGO.transform.SetParent(rewardDescriptions, false);
 				GuildWarRewardDescription description = rewardDescriptionGO.GetComponent<GuildWarRewardDescription>();
 				description.Populate(i, container);

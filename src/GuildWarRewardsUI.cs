@@ -51,7 +51,7 @@ public class GuildWarRewardsUI : MonoBehaviour
 		RectTransform initialPosition = null;
 		foreach (GuildWarEventRewardsTier rewardTier in currentEvent.RewardTiers)
 		{
-			GameObject rewardGO = GameObject.Instantiate(rewardPrefab) as GameObject;
+			GameObject rewardGO = GameObject.Instantiate(rewardPrefab);
 			rewardGO.transform.SetParent(rewardsContainer, false);
 
 			GuildWarRewardUI guildWarRewardUI = rewardGO.GetComponent<GuildWarRewardUI>();

@@ -336,13 +336,13 @@ public class GuildWarUI : Singleton<GuildWarUI> {
 
     GameObject InstantiateCard(GameObject reference, Transform parent)
     {
-        GameObject card = (GameObject)Instantiate(Singleton<Globals>.Instance.cardPrefab);
+        GameObject card = Instantiate(Singleton<Globals>.Instance.cardPrefab);
         CardButton buttonComponent = card.GetComponent<CardButton>();
         buttonComponent.transform.SetParent(parent, false);
         buttonComponent.transform.localPosition = Vector3.zero;
 
         if (buttonComponent) {
-            GameObject cardInstance = (GameObject)Instantiate(reference);
+            GameObject cardInstance = Instantiate(reference);
             cardInstance.transform.SetParent(buttonComponent.transform, false);
             Card cardComponent = cardInstance.GetComponent<Card>();
             buttonComponent.SetCard(cardComponent);
@@ -488,7 +488,7 @@ public class GuildWarUI : Singleton<GuildWarUI> {
             }
 
             if (battleUI == null) {
-                GameObject battleObject = (GameObject) GameObject.Instantiate(battleUIPrefab);
+                GameObject battleObject = GameObject.Instantiate(battleUIPrefab);
                 battleObject.transform.SetParent(transform, false);
                 
                 battleUI = battleObject.GetComponent<GuildDuelUI>();
@@ -556,7 +556,7 @@ public class GuildWarUI : Singleton<GuildWarUI> {
                         new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
                     }), null);
             } else {
-                GameObject battleKeysConfirm = (GameObject)GameObject.Instantiate(Singleton<GuildWarController>.Instance.battleKeysPopupPrefab);
+                GameObject battleKeysConfirm = GameObject.Instantiate(Singleton<GuildWarController>.Instance.battleKeysPopupPrefab);
                 battleKeysConfirm.transform.SetParent(Singleton<MessageBoxManager>.Instance.Canvas.transform, false);
                 // The popup is handed to the controller, which keeps track of it.
                 Singleton<GuildWarController>.Instance.BattleKeysPopupInstance = battleKeysConfirm;
@@ -607,7 +607,7 @@ public class GuildWarUI : Singleton<GuildWarUI> {
             startMsg.message     = string.Format("GW_BATTLELOG_BATTLE_BEGUN".Localise(), playerGuild.name, opponentGuild.name);
             startMsg.timestamp   = Singleton<GuildWarController>.Instance.CurrentGuildWar.startTime;
 
-            GameObject itemObj = (GameObject)Instantiate(logMessagePrefab);
+            GameObject itemObj = Instantiate(logMessagePrefab);
             GuildWarBattleInfoUI infoUI = itemObj.GetComponent<GuildWarBattleInfoUI>();
             infoUI.Message = startMsg;
             itemObj.transform.SetParent(logHistoryItems, false);
@@ -638,7 +638,7 @@ public class GuildWarUI : Singleton<GuildWarUI> {
 
                 // The player's own guild entries and the opponent's entries use different prefabs,
                 // chosen by comparing guild ids.
-                GameObject msgObject = (playerGuild2.id == Singleton<GuildController>.Instance.PlayerGuild.id) ? (GameObject)Instantiate(myGuildMessagePrefab) : (GameObject)Instantiate(opponentMessagePrefab);
+                GameObject msgObject = (playerGuild2.id == Singleton<GuildController>.Instance.PlayerGuild.id) ? Instantiate(myGuildMessagePrefab) : Instantiate(opponentMessagePrefab);
                 GuildWarBattleInfoUI infoUI = msgObject.GetComponent<GuildWarBattleInfoUI>();
                 infoUI.Message = bragMsg;
                 msgObject.transform.SetParent(logHistoryItems, false);
@@ -652,7 +652,7 @@ public class GuildWarUI : Singleton<GuildWarUI> {
                 battleMsg.crest_bgBorder = playerGuild2.crestBGColor;
                 battleMsg.crest_icon = playerGuild2.crestIcon;
 
-                GameObject itemObj = (playerGuild2.id == Singleton<GuildController>.Instance.PlayerGuild.id) ? (GameObject)Instantiate(myGuildMessagePrefab) : (GameObject)Instantiate(opponentMessagePrefab);
+                GameObject itemObj = (playerGuild2.id == Singleton<GuildController>.Instance.PlayerGuild.id) ? Instantiate(myGuildMessagePrefab) : Instantiate(opponentMessagePrefab);
                 GuildWarBattleInfoUI infoUI = itemObj.GetComponent<GuildWarBattleInfoUI>();
                 infoUI.Message = battleMsg;
                 itemObj.transform.SetParent(logHistoryItems, false);
@@ -698,7 +698,7 @@ public class GuildWarUI : Singleton<GuildWarUI> {
             endMsg.crest_bgBorder = Singleton<GuildController>.Instance.PlayerGuild.crestBGColor;
             endMsg.crest_icon = Singleton<GuildController>.Instance.PlayerGuild.crestIcon;
 
-            GameObject itemObj = (GameObject)Instantiate(endBattleMessagePrefab);
+            GameObject itemObj = Instantiate(endBattleMessagePrefab);
             GuildWarBattleInfoUI infoUI = itemObj.GetComponent<GuildWarBattleInfoUI>();
             infoUI.Message = endMsg;
             itemObj.transform.SetParent(logHistoryItems, false);
@@ -710,7 +710,7 @@ public class GuildWarUI : Singleton<GuildWarUI> {
             // whenever the entry asks for its message.
             battleKeysMsg.dynamicMessage = GetBattleKeyMessage;
             battleKeysMsg.messageType = GuildWarController.LogItemMessage.MessageType.BattleKeys;
-            GameObject itemObj = (GameObject)Instantiate(logMessagePrefab);
+            GameObject itemObj = Instantiate(logMessagePrefab);
             GuildWarBattleInfoUI infoUI = itemObj.GetComponent<GuildWarBattleInfoUI>();
             infoUI.Message = battleKeysMsg;
             itemObj.transform.SetParent(logHistoryItems, false);
@@ -758,7 +758,7 @@ public class GuildWarUI : Singleton<GuildWarUI> {
             return;
         }
 
-        GameObject itemObj = (GameObject)Instantiate(myGuildMessagePrefab);
+        GameObject itemObj = Instantiate(myGuildMessagePrefab);
         GuildWarBattleInfoUI infoUI = itemObj.GetComponent<GuildWarBattleInfoUI>();
         GuildWarController.LogItemMessage requestMsg = new GuildWarController.LogItemMessage();
         requestMsg.messageType = GuildWarController.LogItemMessage.MessageType.ArchetypeRequest;

@@ -85,7 +85,7 @@ public class HeroTeamMemberDragDrop : MonoBehaviour, IDragHandler, IBeginDragHan
         // keeps adding up movement and trying again.
         if (ClonedButton && ClonedButton.interactable)
         {
-            var go = GameObject.Instantiate(Singleton<FrontEnd>.Instance.teamOrderWindow.CollectionItemPrefab) as GameObject;
+            var go = GameObject.Instantiate(Singleton<FrontEnd>.Instance.teamOrderWindow.CollectionItemPrefab);
             CloneCollectionItem = go.GetComponent<HeroCollectionItem>();
             CloneCollectionItem.Archetype = Archetype;
 

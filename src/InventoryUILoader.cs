@@ -22,7 +22,7 @@ public class InventoryUILoader : Singleton<InventoryUILoader>
 		// instantiate.
 		yield return StartCoroutine(ui.Load(this));
 		APPDebug.Log(ui.GetReference());
-		instance = Object.Instantiate(ui.GetReference()) as GameObject;
+		instance = Object.Instantiate(ui.GetReference());
 		instance.transform.SetParent(transform,false);
 		APPDebug.Log(instance);
 		// Waits a frame so the new instance is set up before its state machine receives Activate.

@@ -101,7 +101,7 @@ public class LocalisationManager : Singleton<LocalisationManager>
 		} else {
 			yield return info.package.Load (this);
 			APPDebug.Log ("Our language package is: " + info.language);
-			GameObject go = (GameObject)Instantiate (info.package.GetReference ());
+			GameObject go = Instantiate (info.package.GetReference ());
 			go.transform.SetParent (transform);
 			LocalisationPackage package = go.GetComponent<LocalisationPackage> ();
 			yield return package.LoadResources ();

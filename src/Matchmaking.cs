@@ -63,7 +63,7 @@ public class Matchmaking : Singleton<Matchmaking> {
 			o.difficulty = match.Keys.First();
 			o.playerId = match.Values.First().Keys.First();
 
-			var go = (GameObject)Instantiate(playerPrefab.gameObject);
+			var go = Instantiate(playerPrefab.gameObject);
 			go.transform.SetParent(transform);
 			// Wait for Deserialize to finish, because Archetypes is read after the loop.
 			yield return StartCoroutine(go.GetComponent<Player>().Deserialize(JsonConvert.SerializeObject(match.Values.First().Values.First())));

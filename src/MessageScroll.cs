@@ -160,7 +160,7 @@ public class MessageScroll : MonoBehaviour, IBackButtonClosable
 
 		if (canvas)
 		{
-            GameObject item = Instantiate(Globals.Instance.messageScrollPrefab.gameObject) as GameObject;
+            GameObject item = Instantiate(Globals.Instance.messageScrollPrefab.gameObject);
             item.transform.SetParent(canvas.transform, false);
             
             MessageScroll script = item.GetComponent<MessageScroll>();

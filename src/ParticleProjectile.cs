@@ -276,7 +276,7 @@ public class ParticleProjectile : MonoBehaviour
 		
 		if(prefab)
 		{
-			GameObject Attached = Instantiate(prefab) as GameObject;
+			GameObject Attached = Instantiate(prefab);
 
 			if(Game.Instance)
 				Game.Instance.RegisterLights(Attached);
@@ -642,7 +642,7 @@ public class ParticleProjectile : MonoBehaviour
 	
 					if(Miss)
 					{
-						GameObject attached = Instantiate(ImpactEffectPrefab) as GameObject;
+						GameObject attached = Instantiate(ImpactEffectPrefab);
 						attached.transform.position = EndPos;
 						attached.transform.rotation = Quaternion.identity;
 					}
@@ -670,7 +670,7 @@ public class ParticleProjectile : MonoBehaviour
 
 						if(t && AttachImpactEffectTo != AttachmentPoint.Invalid)
 						{
-							GameObject attached = Instantiate(prefab) as GameObject;
+							GameObject attached = Instantiate(prefab);
 							attached.transform.position = t.position;
 
 							if(blocked)
@@ -680,7 +680,7 @@ public class ParticleProjectile : MonoBehaviour
 						}
 						else
 						{
-							GameObject attached = Instantiate(prefab) as GameObject;
+							GameObject attached = Instantiate(prefab);
 							attached.transform.position = transform.position;
 							attached.transform.rotation = Quaternion.identity;
 

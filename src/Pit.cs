@@ -978,7 +978,7 @@ public class Pit : Singleton<Pit>, IConfigResource
             if (oc != null && oc.GetReference() != null)
             {
                 PitEvent pe = oc.GetReference().GetComponent<PitEvent>();
-                GameObject go = Instantiate(pe.gameObject) as GameObject;
+                GameObject go = Instantiate(pe.gameObject);
                 go.transform.SetParent(transform);
 
                 switch (target_id)

@@ -361,7 +361,7 @@ public class PitUI : Singleton<PitUI>
             // At most three opponent cards are shown, in the order Matchmaking gives them.
             for (int i = 0; i < 3 && i < opponents.Count; ++i)
             {
-                GameObject obj = (GameObject)Instantiate(Singleton<Pit>.Instance.opponentPrefab.gameObject);
+                GameObject obj = Instantiate(Singleton<Pit>.Instance.opponentPrefab.gameObject);
                 obj.GetComponent<PitOpponentUI>().Opponent = opponents[i];
                 obj.transform.SetParent(matchmakingList, false);
                 // The card is looked up at click time through the captured obj, so each button

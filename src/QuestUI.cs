@@ -434,7 +434,7 @@ public class QuestUI : Singleton<QuestUI>
                     {
                         continue;
                     }
-                    var button = Instantiate(this.questButton) as GameObject;
+                    var button = Instantiate(this.questButton);
                     button.transform.SetParent(questList.transform, false);
                     Quest quest_copy = quest;
                     // The quest is copied into a local so each listener captures its own quest.
@@ -554,7 +554,7 @@ public class QuestUI : Singleton<QuestUI>
                 {
                     continue;
                 }
-                var button = Instantiate(this.achievementButtonPrefab) as GameObject;
+                var button = Instantiate(this.achievementButtonPrefab);
                 button.transform.SetParent(achievementsList.transform, false);
                 Quest quest_copy = quest;
                 if (quest.Complete)
@@ -578,7 +578,7 @@ public class QuestUI : Singleton<QuestUI>
         {
             this.rewardsReceivedUI.title.text = "QS_QUEST_COMPLETE".Localise();
             rewardsReceivedUI.GenerateUI("quest");
-            var effect = Instantiate(CelebrateEffect) as GameObject;
+            var effect = Instantiate(CelebrateEffect);
             effect.transform.SetParent(this.transform, false);
             // Only the "quest" rewards are cleared, after GenerateUI has read them. Chapter
             // rewards stay queued for ShowChapterRewards.
@@ -607,7 +607,7 @@ public class QuestUI : Singleton<QuestUI>
             this.description.text = this.Quest.description.Localise();
             foreach (ObjectiveBase objective in this.Quest.GetComponents<ObjectiveBase>())
             {
-                var button = Instantiate(this.objectiveButton) as GameObject;
+                var button = Instantiate(this.objectiveButton);
                 button.transform.SetParent(this.objectiveList, false);
                 ObjectiveBase objective_copy = objective;
                 if (objective.Progress < objective.quantity)
@@ -785,7 +785,7 @@ public class QuestUI : Singleton<QuestUI>
                     var button = child.GetComponent<AchievementButton>();
                     if (button && button.Quest.Id == q.Id)
                     {
-                        var effect = Instantiate(this.CelebrateEffect) as GameObject;
+                        var effect = Instantiate(this.CelebrateEffect);
                         effect.transform.SetParent(this.transform, false);
                         var effectPos = button.transform.position;
                         var pos = effect.transform.position;
@@ -835,7 +835,7 @@ public class QuestUI : Singleton<QuestUI>
         {
             return;
         }
-        var go = Instantiate(chapterRewardsPrefab) as GameObject;
+        var go = Instantiate(chapterRewardsPrefab);
         go.transform.SetParent(Singleton<FrontEnd>.Instance.FrontEndCanvas.transform, false);
         var collection = go.GetComponentInChildren<RewardCollection>();
         Singleton<FrontEnd>.Instance.activeRewardsReceivedUI = go;

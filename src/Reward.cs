@@ -334,7 +334,7 @@ public class Reward : MonoBehaviour, IConfigResource
                             Transform follow_target = combatant.Performer.GetAttachment(AttachmentPoint.ProjectileTarget);
                             if (follow_target)
                             {
-                                GameObject go = (GameObject) Instantiate(Singleton<Globals>.Instance.coinSprayPrefab);
+                                GameObject go = Instantiate(Singleton<Globals>.Instance.coinSprayPrefab);
                                 CoinSpray spray = go.GetComponent<CoinSpray>();
                                 if (spray)
                                 {

@@ -166,10 +166,10 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 		GameObject reward_ui_go = null;
 
 		if (large) {
-			reward_ui_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.largeMaterialRewardUIPrefab) as GameObject;
+			reward_ui_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.largeMaterialRewardUIPrefab);
 		}
 		else {
-			reward_ui_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallMaterialRewardUIPrefab) as GameObject;
+			reward_ui_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallMaterialRewardUIPrefab);
 		}
 
 		string body = string.Empty;
@@ -261,7 +261,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 		var custom_content_action = new Func<GameObject>(() =>
 		                                                 {
 			if (feeder_card != null) {
-				GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab) as GameObject;
+				GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab);
 				// Listeners that come with the prefab are removed, so opening this preview content
 				// does nothing.
 				card_go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
@@ -270,7 +270,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 				return card_go;
 			}
 			else {
-				GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUnknownUIPrefab) as GameObject;
+				GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUnknownUIPrefab);
 				card_go.GetComponentInChildren<UnknownCardUI>().Rarity = rarity;
 				card_go.GetComponent<RewardUI>().SetQuantityActive(false);
 				return card_go;
@@ -278,7 +278,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 		
 		if (large) {
 			if (feeder_card != null) {
-				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.completionScreenFeederCardRewardUIPrefab) as GameObject;
+				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.completionScreenFeederCardRewardUIPrefab);
 				// The prefab's own listeners are removed before the preview listener is added
 				// below, so a tap only opens the message box.
 				go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
@@ -296,7 +296,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 				}
 			}
 			else {
-				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUnknownUIPrefab) as GameObject;
+				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUnknownUIPrefab);
 				go.GetComponentInChildren<UnknownCardUI>().Rarity = rarity;
 				// For an unknown card, the large version writes the quantity text for any value
 				// and does not call SetQuantityActive, so the visibility is whatever the prefab
@@ -313,7 +313,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 			}
 		}
 		else {
-			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab) as GameObject;
+			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab);
 
 			PreviewableRewardUI ui = go.GetComponent<PreviewableRewardUI>();
 			if (ui) {
@@ -364,7 +364,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 		GameObject go = null;
 
 		if (large) {
-			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.wildcardRewardUIPrefab) as GameObject;
+			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.wildcardRewardUIPrefab);
 			go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
 			go.GetComponentInChildren<WildcardButton>().Card = card;
 			
@@ -380,7 +380,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 			}
 			
 			Func<GameObject> custom_content_action = new Func<GameObject>(() => {
-				GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.wildcardRewardUIPrefab) as GameObject;
+				GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.wildcardRewardUIPrefab);
 				card_go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
 				card_go.GetComponentInChildren<WildcardButton>().Card = card;
 				card_go.GetComponent<RewardUI>().SetQuantityActive(false);
@@ -397,7 +397,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 			}
 		}
 		else {
-			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab) as GameObject;
+			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab);
 			
 			PreviewableRewardUI ui = go.GetComponent<PreviewableRewardUI>();
 			if (ui) {
@@ -414,7 +414,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 				ui.stars.gameObject.SetActive(true);
 				
 				ui.CreateCustomContent = () => {
-					GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.wildcardRewardUIPrefab) as GameObject;
+					GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.wildcardRewardUIPrefab);
 					card_go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
 					card_go.GetComponentInChildren<WildcardButton>().Card = card;
 					card_go.GetComponent<RewardUI>().SetQuantityActive(false);
@@ -463,7 +463,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 		// caller's GetComponent call on it will throw.
 		if (large)
 		{
-			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.premiumTimeItemRewardUIPrefab) as GameObject;
+			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.premiumTimeItemRewardUIPrefab);
 			go.GetComponentInChildren<PremiumTimeItemUI>().PremiumTimeItem = item;
 
 			RewardUI ui = go.GetComponent<RewardUI>();
@@ -489,9 +489,9 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 
 		var custom_content_action = new Func<GameObject>(() => {
 			if (card != null) {
-				GameObject pack_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUIPrefab) as GameObject;
+				GameObject pack_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUIPrefab);
 				pack_go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
-				GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject) as GameObject;
+				GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject);
 				card_go.transform.SetParent(pack_go.transform);
 				CardButton card_button = pack_go.GetComponentInChildren<CardButton>();
 				card_button.SetCard(card_go.GetComponent<Card>());
@@ -500,7 +500,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 				return pack_go;
 			}
 			else {
-				GameObject pack_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUnknownUIPrefab) as GameObject;
+				GameObject pack_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUnknownUIPrefab);
 				pack_go.GetComponentInChildren<UnknownCardUI>().Rarity = rarity;
 				pack_go.GetComponent<RewardUI>().SetQuantityActive(false);
 				return pack_go;
@@ -511,8 +511,8 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 			string body = "INVENTORY_ACTION_CARD_USE".Localise();
 
 			if (card != null) {
-				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUIPrefab) as GameObject;
-				GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject) as GameObject;
+				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUIPrefab);
+				GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject);
 				card_go.transform.SetParent(go.transform);
 				go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
 				// Only the copy shown in the reward slot is set to maxed out. The copies made for
@@ -546,7 +546,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 
 			}
 			else {
-				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUnknownUIPrefab) as GameObject;
+				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUnknownUIPrefab);
 				go.GetComponentInChildren<UnknownCardUI>().Rarity = rarity;
 				go.GetComponent<RewardUI>().quantity.text = string.Format("x{0}", quantity);
 			}
@@ -572,12 +572,12 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 					}
 
 					if (canvas_go_to && card != null) {
-						GameObject details_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardDetailsWindow) as GameObject;
+						GameObject details_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardDetailsWindow);
 						details_go.transform.SetParent(canvas_go_to.transform, false);
 
 						// Child effects on the copied card are switched off before the copy is
 						// placed in the details window.
-						GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject) as GameObject;
+						GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject);
 						CardEffectBase[] effects = card_go.GetComponentsInChildren<CardEffectBase>();
 						foreach (var effect in effects) {
 							effect.gameObject.SetActive(false);
@@ -608,7 +608,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 			}
 		}
 		else {
-			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab) as GameObject;
+			go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab);
 
 			PreviewableRewardUI ui = go.GetComponent<PreviewableRewardUI>();
 			if (ui) {
@@ -657,19 +657,19 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 			// Currencies and keys use the small material frame, while other types use the small
 			// generic frame.
 			if (large) {
-				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.largeGenericRewardUIPrefab) as GameObject;
+				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.largeGenericRewardUIPrefab);
 			}
 			else {
-				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallMaterialRewardUIPrefab) as GameObject;
+				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallMaterialRewardUIPrefab);
 			}
 			break;
 
 		default:
 			if (large) {
-				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.largeGenericRewardUIPrefab) as GameObject;
+				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.largeGenericRewardUIPrefab);
 			}
 			else {
-				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallGenericRewardUIPrefab) as GameObject;
+				go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallGenericRewardUIPrefab);
 			}
 			break;
 		}
@@ -943,16 +943,16 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 
 				var custom_content_action = new Func<GameObject>(() => {
 					if (r.giveSpecificCard) {
-						GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab) as GameObject;
+						GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab);
 						card_go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
-						GameObject fc_go = UnityEngine.Object.Instantiate(r.card.gameObject) as GameObject;
+						GameObject fc_go = UnityEngine.Object.Instantiate(r.card.gameObject);
 						fc_go.transform.SetParent(card_go.transform);
 						card_go.GetComponentInChildren<FeederCardButton>().Card = fc_go.GetComponent<FeederCard>();
 						card_go.GetComponent<RewardUI>().SetQuantityActive(false);
 						return card_go;
 					}
 					else {
-						GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUnknownUIPrefab) as GameObject;
+						GameObject card_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUnknownUIPrefab);
 						card_go.GetComponentInChildren<UnknownCardUI>().Rarity = r.rarity;
 						card_go.GetComponent<RewardUI>().SetQuantityActive(false);
 						return card_go;
@@ -962,15 +962,15 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 				
 				if (large) {
 					if (r.giveSpecificCard) {
-						go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab) as GameObject;
+						go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUIPrefab);
 						go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
-						GameObject fc_go = UnityEngine.Object.Instantiate(r.card.gameObject) as GameObject;
+						GameObject fc_go = UnityEngine.Object.Instantiate(r.card.gameObject);
 						fc_go.transform.SetParent(go.transform);
 						go.GetComponentInChildren<FeederCardButton>().Card = fc_go.GetComponent<FeederCard>();
 						go.GetComponent<RewardUI>().quantity.text = string.Format("x{0}", r.quantity);
 					}
 					else {
-						go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUnknownUIPrefab) as GameObject;
+						go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.feederCardRewardUnknownUIPrefab);
 						go.GetComponentInChildren<UnknownCardUI>().Rarity = r.rarity;
 						go.GetComponent<RewardUI>().quantity.text = string.Format("x{0}", r.quantity);
 					}
@@ -987,7 +987,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 					}
 				}
 				else {
-					go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab) as GameObject;
+					go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab);
 					
 					PreviewableRewardUI ui = go.GetComponent<PreviewableRewardUI>();
 					if (ui) {
@@ -1097,7 +1097,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 				GameObject go = null;
 				
 				if (large) {
-					go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.completionScreenCardRewardUIPrefab) as GameObject;
+					go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.completionScreenCardRewardUIPrefab);
 					go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
 
 					RewardUI ui = go.GetComponent<RewardUI>();
@@ -1111,7 +1111,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 						}
 					}
 					
-					GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject) as GameObject;
+					GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject);
 					card_go.transform.SetParent(go.transform);
 					CardButton card_button = go.GetComponentInChildren<CardButton>();
 					Card c = card_go.GetComponent<Card>();
@@ -1121,7 +1121,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 					}
 				}
 				else {
-					go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab) as GameObject;
+					go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.smallCardRewardUIPrefab);
 					
 					PreviewableRewardUI ui = go.GetComponent<PreviewableRewardUI>();
 					if (ui) {
@@ -1138,9 +1138,9 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 						ui.stars.gameObject.SetActive(true);
 						
 						ui.CreateCustomContent = () => {
-							GameObject pack_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUIPrefab) as GameObject;
+							GameObject pack_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.cardRewardUIPrefab);
 							pack_go.GetComponentInChildren<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
-							GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject) as GameObject;
+							GameObject card_go = UnityEngine.Object.Instantiate(card.gameObject);
 							card_go.transform.SetParent(pack_go.transform);
 							pack_go.GetComponentInChildren<CardButton>().SetCard(card_go.GetComponent<Card>());
 							pack_go.GetComponent<RewardUI>().SetQuantityActive(false);
@@ -1281,7 +1281,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 						reward_audio.Play();
 					}
 					
-					GameObject effect_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.rewardEarnedPrefab) as GameObject;
+					GameObject effect_go = UnityEngine.Object.Instantiate(Singleton<Globals>.Instance.rewardEarnedPrefab);
 					ParticleSystemScale pss = effect_go.GetComponent<ParticleSystemScale>();
 					
 					if (pss == null) {

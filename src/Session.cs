@@ -457,7 +457,7 @@ public class Session : Singleton<Session>
 
 				foreach (var go in this.sessionObjectPrefabs )
 				{
-					var instantiatedGO = (GameObject)Instantiate(go);
+					var instantiatedGO = Instantiate(go);
 					this.sessionObjects.Add(instantiatedGO);
 					
 					if (instantiatedGO.GetComponent<Player>() != null)

@@ -763,7 +763,7 @@ public class Shop : Singleton<Shop>, IConfigResource
             // Only offers with no matching child are cloned in, so calling this again does not
             // duplicate content.
             if (!uniqueIDs.Contains(offer.Id)) {
-                GameObject instance = (GameObject)Instantiate(offer.gameObject);
+                GameObject instance = Instantiate(offer.gameObject);
                 instance.transform.SetParent(transform);
             }
         }
@@ -959,7 +959,7 @@ public class Shop : Singleton<Shop>, IConfigResource
             OnDemandConfigResource ocr = ConfigResourceManager.Instance.GetOnDemandResource<StoreItem>(id);
             if (ocr != null && ocr.GetReference() != null) {
                 if (Items.Find(x => { return x.Id == id; }) == null) {                
-                    GameObject pack_instance = (GameObject)Instantiate(ocr.GetReference().gameObject);
+                    GameObject pack_instance = Instantiate(ocr.GetReference().gameObject);
                     pack_instance.transform.SetParent(transform);
                 }
             }
@@ -975,7 +975,7 @@ public class Shop : Singleton<Shop>, IConfigResource
             BaseShopPack pack = ConfigResourceManager.Instance.GetResource<BaseShopPack>(id);
             if (pack != null) {
                 if (packs.Find(x => { return x.Id == id; }) == null) {                
-                    GameObject pack_instance = (GameObject)Instantiate(pack.gameObject);
+                    GameObject pack_instance = Instantiate(pack.gameObject);
                     pack_instance.transform.SetParent(transform);
                 }
             } else {
@@ -983,7 +983,7 @@ public class Shop : Singleton<Shop>, IConfigResource
                 OnDemandConfigResource ocr = ConfigResourceManager.Instance.GetOnDemandResource<BaseShopPack>(id);
                 if (ocr != null && ocr.GetReference() != null) {
                     if (packs.Find(x => { return x.Id == id; }) == null) {
-                        GameObject pack_instance = (GameObject)Instantiate(ocr.GetReference().gameObject);
+                        GameObject pack_instance = Instantiate(ocr.GetReference().gameObject);
                         pack_instance.transform.SetParent(transform);
                     }
                 }
@@ -1088,11 +1088,11 @@ public class Shop : Singleton<Shop>, IConfigResource
         // builds.
         yield return this.InstantiateCardPacks ();
 
-        GameObject ui_instance = (GameObject)GameObject.Instantiate (shopUIPrefab.GetReference ());
+        GameObject ui_instance = GameObject.Instantiate (shopUIPrefab.GetReference ());
         ui_instance.transform.SetParent(FrontEnd.Instance.ShopUILayer, false);
 
-        GameObject card_card_opening_ui = (GameObject)GameObject.Instantiate (cardOpeningUIPrefab.GetReference ());
-        GameObject card_opening_bg = (GameObject)GameObject.Instantiate (cardOpeningUIBGPrefab.GetReference ());
+        GameObject card_card_opening_ui = GameObject.Instantiate (cardOpeningUIPrefab.GetReference ());
+        GameObject card_opening_bg = GameObject.Instantiate (cardOpeningUIBGPrefab.GetReference ());
         // The opening background lives on the background canvas and starts hidden. CardOpeningUI
         // holds it through Background so UnloadUI can destroy it.
         card_opening_bg.transform.SetParent (FrontEnd.Instance.BGCanvas.transform, false);
@@ -1147,7 +1147,7 @@ public class Shop : Singleton<Shop>, IConfigResource
                     OnDemandConfigResource ocr = ConfigResourceManager.Instance.GetOnDemandResource<GachaBox>(pair.Key);
                     if (ocr != null) {
                         if (ocr.GetReference()) {
-                            GameObject gacha_box_instance = (GameObject)Instantiate(ocr.GetReference());
+                            GameObject gacha_box_instance = Instantiate(ocr.GetReference());
                             gacha_box_instance.transform.SetParent(transform);
                             GachaBox gacha_box = gacha_box_instance.GetComponent<GachaBox>();
                             if (gacha_box) {
@@ -1550,7 +1550,7 @@ public class Shop : Singleton<Shop>, IConfigResource
         if (StoreItemToShowFromSideButton != null) {
             if (Items.Find(x => { return x.Id == StoreItemToShowFromSideButton;}) == null) {
                 StartCoroutine(LoadStoreItem(StoreItemToShowFromSideButton, (item) => {
-                    GameObject instance = (GameObject)Instantiate(item.gameObject);
+                    GameObject instance = Instantiate(item.gameObject);
                     instance.transform.SetParent(transform);
                     Singleton<Session>.Instance.Player.StoreID(item.Id);
                     StartCoroutine(instance.GetComponent<StoreItem>().InstantiateContentUI());
@@ -1728,7 +1728,7 @@ public class Shop : Singleton<Shop>, IConfigResource
                 if (item_to_show != null) {
                     if (Items.Find(x => { return x.Id == item_to_show;}) == null) {
                         StartCoroutine(LoadStoreItem(item_to_show, (item) => {
-                            GameObject instance = (GameObject)Instantiate(item.gameObject);
+                            GameObject instance = Instantiate(item.gameObject);
                             instance.transform.SetParent(transform);
                             Singleton<Session>.Instance.Player.StoreID(item.Id);
                             StartCoroutine(instance.GetComponent<StoreItem>().InstantiateContentUI());

@@ -245,7 +245,7 @@ public class ShopUI : Singleton<ShopUI> {
     }
 
     void AddShopPackButton(BaseShopPack pack) {
-		GameObject newItem = Instantiate(cardPackPrefab) as GameObject;
+		GameObject newItem = Instantiate(cardPackPrefab);
 
 		newItem.transform.SetParent(this.itemsList.transform, false);
 
@@ -291,7 +291,7 @@ public class ShopUI : Singleton<ShopUI> {
     }
 
 	void AddPremiumTimeItemButton(PremiumTimeItem item) {
-		GameObject newItem = Instantiate(premiumTimeItemPrefab) as GameObject;
+		GameObject newItem = Instantiate(premiumTimeItemPrefab);
 
 		newItem.transform.SetParent(this.itemsList.transform, false);
 
@@ -368,11 +368,11 @@ public class ShopUI : Singleton<ShopUI> {
                 // Subscription offers use their own prefab and open the subscription screen
                 // instead of buying at once.
                 if (gemOffer as GemSubscriptionOffer != null) {
-                    newItem = Instantiate(subscriptionPackPrefab) as GameObject;
+                    newItem = Instantiate(subscriptionPackPrefab);
                     
                 }
                 else {
-                newItem = Instantiate(gemPackPrefab) as GameObject;
+                newItem = Instantiate(gemPackPrefab);
                 }
 				newItem.transform.SetParent(this.itemsList.transform, false);
 
@@ -397,7 +397,7 @@ public class ShopUI : Singleton<ShopUI> {
 				// Only boxes with items left and a running timer are listed, the same test used
 				// for the random preview.
 				if (box.totalItemsRemaining > 0 && Shop.Instance.ActiveGachaBoxTimers.ContainsKey(box.Id) && Shop.Instance.ActiveGachaBoxTimers[box.Id] > 0) {
-					GameObject newItem = Instantiate(gachaBoxOfferPrefab) as GameObject;
+					GameObject newItem = Instantiate(gachaBoxOfferPrefab);
 					newItem.transform.SetParent(this.itemsList.transform, false);
 
 					newItem.GetComponent<GachaBoxButton>().Box = box;
@@ -436,7 +436,7 @@ public class ShopUI : Singleton<ShopUI> {
 
 			// add ui for ordered
 			foreach (SpecialOffer offer in offerButtons) {
-				GameObject newItem = Instantiate(specialOfferPackPrefab) as GameObject;
+				GameObject newItem = Instantiate(specialOfferPackPrefab);
 				newItem.transform.SetParent(this.itemsList.transform, false);
 
 				newItem.GetComponent<SpecialOfferButton>().Offer = offer;

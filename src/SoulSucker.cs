@@ -77,7 +77,7 @@ public class SoulSucker : MonoBehaviour
         foreach(var src in skin.materials)
         {
             // Each copy keeps the source material's properties, and only its shader is swapped.
-            var replacementMat = GameObject.Instantiate(src) as Material;
+            var replacementMat = GameObject.Instantiate(src);
             replacementMat.shader = DistortionShader;
 
 			distortionMaterials.Add(replacementMat);

@@ -239,7 +239,7 @@ public class SpecialOffer : IAPOffer
 
 		if (Globals.Instance.specialOfferRewardsUIPrefab) 
 		{
-			var rewards_ui_go = (GameObject)GameObject.Instantiate(Globals.Instance.specialOfferRewardsUIPrefab);
+			var rewards_ui_go = GameObject.Instantiate(Globals.Instance.specialOfferRewardsUIPrefab);
 			var rewards_ui = rewards_ui_go.GetComponent<RewardsReceivedUI>();
 
 			if(rewards_ui) 

@@ -111,16 +111,16 @@ public class TargetingLine : MonoBehaviour
 				int count = (int)Mathf.Max(4, (dist - 2 * MarginDist) * SectionsPerMetre);
 				for (int i=0; i<count; ++i)
 				{
-					GameObject section = (GameObject)Instantiate(SectionPrefab);
+					GameObject section = Instantiate(SectionPrefab);
 					components.Sections.Add(section);
 					section.transform.SetParent(transform, false);
 				}
 
-				components.Head = (GameObject)Instantiate(HeadPrefab);
+				components.Head = Instantiate(HeadPrefab);
 				components.Head.transform.SetParent(transform, false);
 			}
 
-			components.Reticule = components.SplashTarget ? (GameObject)Instantiate(SplashReticulePrefab) : (GameObject)Instantiate(ReticulePrefab);
+			components.Reticule = components.SplashTarget ? Instantiate(SplashReticulePrefab) : Instantiate(ReticulePrefab);
 			components.Reticule.transform.SetParent(transform, false);
 
 			Components.Add(components);

@@ -89,7 +89,7 @@ public class WeaponAttacher : MonoBehaviour {
 
 	public void CreateWeaponTrail() {
 		if (WeaponTrailPrefab && TrailBase && TrailTip) {
-			GameObject go = (GameObject)Instantiate(WeaponTrailPrefab.gameObject);
+			GameObject go = Instantiate(WeaponTrailPrefab.gameObject);
 			MeleeWeaponTrail = go.GetComponent<MeleeWeaponTrail>();
 			if (MeleeWeaponTrail) {
 				MeleeWeaponTrail.transform.SetParent(this.transform);
@@ -241,7 +241,7 @@ public class WeaponAttacher : MonoBehaviour {
 		if (ExplodeEffect) {
 			Transform trans = (Tip != null) ? Tip : transform;
 			if (trans) {
-				GameObject fx = (GameObject)Instantiate(ExplodeEffect);	
+				GameObject fx = Instantiate(ExplodeEffect);	
 				fx.transform.position = trans.position;
 				fx.transform.rotation = trans.rotation;
 			}
@@ -353,7 +353,7 @@ public class WeaponAttacher : MonoBehaviour {
 	public void Impact() {
 		if (ImpactParticlePrefab) {
 			Transform trans = (ImpactPoint == null) ? transform : ImpactPoint;
-			GameObject go = (GameObject)Instantiate(ImpactParticlePrefab);
+			GameObject go = Instantiate(ImpactParticlePrefab);
 			go.transform.position = trans.position;
 		}
 	}

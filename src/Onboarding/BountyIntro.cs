@@ -31,7 +31,7 @@ namespace Onboarding
 				if (BountyLoc) {
 					if (GodRay == null) {
 						// Spawn the godray and put it on top of the bounty board
-						GodRay = (GameObject)GameObject.Instantiate(GodRayPrefab);
+						GodRay = GameObject.Instantiate(GodRayPrefab);
 						// Starts 9 units above the board; the tween below drops it onto the board
 						// over one second. It is spawned only once, so re-entering this state
 						// reuses it.

@@ -273,7 +273,7 @@ namespace Onboarding
 				
 				
 				if (Game.Instance.MainCanvas != null && amethystIntroBackground != null) {
-					amethystIntroBackgroundInstance = (GameObject) GameObject.Instantiate(amethystIntroBackground);
+					amethystIntroBackgroundInstance = GameObject.Instantiate(amethystIntroBackground);
 					amethystIntroBackgroundInstance.transform.SetParent(Game.Instance.OnboardingUILayer, false);
 				}
 				

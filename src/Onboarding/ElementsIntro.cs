@@ -102,7 +102,7 @@ namespace Onboarding
 			{
 				base.OnStateMachineStateChange(change);
 				if (change.To == "Intro") {
-					ElementsIntroUI = (GameObject) GameObject.Instantiate(ElementsIntroUIPrefab);	
+					ElementsIntroUI = GameObject.Instantiate(ElementsIntroUIPrefab);	
 					ElementsIntroUI.transform.SetParent(Game.Instance.OnboardingUILayer,false);		
 					CreateNextConversation(OnClickOk, null);
 					return;

@@ -162,7 +162,7 @@ namespace Onboarding
 					// second one behind.
 					if (GodRay == null)
 					{
-						GodRay = (GameObject)Instantiate(GodRayPrefab);
+						GodRay = Instantiate(GodRayPrefab);
 						GodRay.transform.position = mapLocation.transform.position + new Vector3(0, 9, 0);
 					}
 					iTween.MoveTo(GodRay, iTween.Hash("position", mapLocation.transform.position, "islocal", false, "easetype", iTween.EaseType.easeOutQuad, "time", 1f));
@@ -205,7 +205,7 @@ namespace Onboarding
 					{
 						if (GodRay == null)
 						{
-							GodRay = (GameObject)Instantiate(GodRayPrefab);
+							GodRay = Instantiate(GodRayPrefab);
 							GodRay.transform.position = pathedMapLocation.transform.position + new Vector3(0, 9, 0);
 						}
 						iTween.MoveTo(GodRay, iTween.Hash("position", pathedMapLocation.transform.position, "islocal", false, "easetype", iTween.EaseType.easeOutQuad, "time", 1f));

@@ -324,7 +324,7 @@ namespace Onboarding
 		/// </summary>
 		protected GameObject CreateUI(GameObject prefab, Transform container)
 		{
-			GameObject UIElement = GameObject.Instantiate(prefab) as GameObject; 
+			GameObject UIElement = GameObject.Instantiate(prefab); 
 			UIElement.transform.SetParent(container, false);
             return UIElement;
 		}
@@ -432,7 +432,7 @@ namespace Onboarding
 				{
 					foreach( GameObject g in Messages[message_i].ExtraUIElements)
 					{
-						GameObject UIElementInstanceTemp = GameObject.Instantiate(g) as GameObject; 
+						GameObject UIElementInstanceTemp = GameObject.Instantiate(g); 
 						UIElementInstanceTemp.transform.SetParent(messageUI.transform, false);
 						messageUI.ExtraUIElementInstances.Add(UIElementInstanceTemp);
 					}
@@ -756,7 +756,7 @@ namespace Onboarding
 			Vector3 from = Vector3.one * 12;
 			Vector3 to = Vector3.one * 1.5f;
 
-			Highlighter = GameObject.Instantiate(Singleton<OnboardingManager>.Instance.HighlightPrefab) as GameObject;
+			Highlighter = GameObject.Instantiate(Singleton<OnboardingManager>.Instance.HighlightPrefab);
 			// Placed on the target first to take its position, then reparented to the onboarding
 			// layer keeping world position, so it sits above the target. Scale tweens from 12 down
 			// to 1.5.
