@@ -311,19 +311,19 @@ public class CardDetails : MonoBehaviour, IBackButtonClosable
 		int gems = 0;
 		if(rewards.ContainsKey(Reward.RewardType.Gems))
 		{
-			gems = (int)rewards[Reward.RewardType.Gems];
+			gems = rewards[Reward.RewardType.Gems];
 		}
 
 		int gold = 0;
 		if(rewards.ContainsKey(Reward.RewardType.Gold))
 		{
-			gold = (int)rewards[Reward.RewardType.Gold];
+			gold = rewards[Reward.RewardType.Gold];
 		}
 
 		int fragments = 0;
 		if(rewards.ContainsKey(Reward.RewardType.Fragments))
 		{
-			fragments = (int)rewards[Reward.RewardType.Fragments];
+			fragments = rewards[Reward.RewardType.Fragments];
 		}
 
 		confirmSellButton.onClick.RemoveAllListeners();
@@ -429,15 +429,15 @@ public class CardDetails : MonoBehaviour, IBackButtonClosable
 			var reward_collection = go.GetComponentInChildren<RewardCollection>();
 			Singleton<FrontEnd>.Instance.activeRewardsReceivedUI = go;
 
-			Singleton<ReceivedRewardsManager>.Instance.AddReward("card_sale", Reward.RewardType.Gems, (int)server_gems);
+			Singleton<ReceivedRewardsManager>.Instance.AddReward("card_sale", Reward.RewardType.Gems, server_gems);
 			Singleton<ReceivedRewardsManager>.Instance.AddReward("card_sale", Reward.RewardType.Gold, gold);
 			Singleton<ReceivedRewardsManager>.Instance.AddReward("card_sale", Reward.RewardType.Fragments, fragments);
 
 			Singleton<Session>.Instance.Player.Gold += gold;
 			Singleton<Session>.Instance.Player.TotalGoldEarned += gold;
-			Singleton<Session>.Instance.Player.Gems += (int)server_gems;
-            Singleton<Session>.Instance.Player.TotalGemsEarned += (int)server_gems;
-			Singleton<Session>.Instance.Player.Fragments += (int)server_fragments;
+			Singleton<Session>.Instance.Player.Gems += server_gems;
+            Singleton<Session>.Instance.Player.TotalGemsEarned += server_gems;
+			Singleton<Session>.Instance.Player.Fragments += server_fragments;
 
 			var sale_rewards = Singleton<ReceivedRewardsManager>.Instance.GetRewards(new List<string>() { "card_sale" });
 			var sale_card_rewards = Singleton<ReceivedRewardsManager>.Instance.GetCardRewards(new List<string> () { "card_sale" });

@@ -232,7 +232,7 @@ public class DungeonFlow : Singleton<DungeonFlow> {
 		// base score for winning
 		flags |= 1 << 0;
 
-		if (CurrentTurn <= (int)Dungeon.GetMaxTurns(Difficulty)){
+		if (CurrentTurn <= Dungeon.GetMaxTurns(Difficulty)){
 			flags |= 1 << 1;
 			float healthPercentage = PlayerTeam.GetTeamHealthPercent();
 			float requiredHealthPercentage = Dungeon.GetRequiredHealthPercent(Difficulty);

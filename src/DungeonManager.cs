@@ -247,7 +247,7 @@ public class DungeonManager : Singleton<DungeonManager>, IConfigResource
     {
         for (int i = 0; i < OpenDungeonSequences.Count; i++)
         {
-            DungeonSequence s = OpenDungeonSequences[i] as DungeonSequence;
+            DungeonSequence s = OpenDungeonSequences[i];
             for (int j = 0; j < s.dungeons.Count; j++)
             {
                 DungeonBase dungeon = s.dungeons[j];

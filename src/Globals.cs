@@ -309,7 +309,7 @@ public class Globals : Singleton<Globals>, ISerializationCallbackReceiver, IConf
     
     public static Globals GetGlobals()
 	{
-		return ( Singleton<Globals>.Instance as Globals );
+		return Singleton<Globals>.Instance;
 	}
 
 	void Start()

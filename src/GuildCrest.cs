@@ -33,7 +33,7 @@ public class GuildCrest : MonoBehaviour
         // it already had.
         if(Singleton<GuildUI>.Instance.crestIcons[icon_i].IsLoaded)
         {
-            icon.sprite = Singleton<GuildUI>.Instance.crestIcons[icon_i].GetReference() as Sprite;
+            icon.sprite = Singleton<GuildUI>.Instance.crestIcons[icon_i].GetReference();
         }
         else
         {

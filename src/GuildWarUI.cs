@@ -661,8 +661,8 @@ public class GuildWarUI : Singleton<GuildWarUI> {
 
         // End of War
         if (Singleton<GuildWarController>.Instance.CurrentGuildWar.Ended) {
-            GuildWar.GuildWarParticipant winner = Singleton<GuildWarController>.Instance.CurrentGuildWar.Winner as GuildWar.GuildWarParticipant;
-            GuildWar.GuildWarParticipant loser  = Singleton<GuildWarController>.Instance.CurrentGuildWar.Loser as GuildWar.GuildWarParticipant;
+            GuildWar.GuildWarParticipant winner = Singleton<GuildWarController>.Instance.CurrentGuildWar.Winner;
+            GuildWar.GuildWarParticipant loser  = Singleton<GuildWarController>.Instance.CurrentGuildWar.Loser;
             // A win needs a strictly higher score as well as being the listed Winner, so on a tie
             // no bonus multiplier is applied.
             bool didWin = winner.guildId == Singleton<GuildController>.Instance.PlayerGuild.id && winner.score > loser.score;

@@ -138,7 +138,7 @@ public class HeroCollectionItem : MonoBehaviour {
 	public void AnimateLevelUp(float from, float to, float time, float delay)
 	{
 		// Starting from "from" keeps the first tween update from counting as a level-up.
-		PreviousLevel = (float)from;
+		PreviousLevel = from;
 		UpdateLevel(from);
 		iTween.ValueTo(gameObject, iTween.Hash(
 				"from", from,

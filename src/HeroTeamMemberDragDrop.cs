@@ -118,7 +118,7 @@ public class HeroTeamMemberDragDrop : MonoBehaviour, IDragHandler, IBeginDragHan
 
             // Kept so the preview team is rebuilt only when the hovered slot changes, not on every
             // drag event.
-            NewHeroTeamItem PreviousDropTeamItem = (NewHeroTeamItem)DropTeamItem;
+            NewHeroTeamItem PreviousDropTeamItem = DropTeamItem;
             DropTarget = null;
             DropTeamItem = null;
             RemoveFromTeam = false;

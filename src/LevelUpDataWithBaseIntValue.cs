@@ -21,6 +21,6 @@ public class LevelUpDataWithBaseIntValue {
     }
 
     public float ComputeFloatLevelValue(int level) {
-        return (float) levelUpData.ComputeLevelValue(level, (float) GetBaseValue());
+        return levelUpData.ComputeLevelValue(level, (float) GetBaseValue());
     }
 }

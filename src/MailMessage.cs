@@ -45,7 +45,7 @@ public class MailMessage : MonoBehaviour, IConfigResource
     public void LoadConfig(object o) {
         var data = o as MailMessageConfig;
 
-        messageType = (MessageScroll.EMessageType)data.messageType;
+        messageType = data.messageType;
         titleTag = data.titleTag;
         textTag = data.textTag;
 

@@ -37,7 +37,7 @@ public class ObjectiveHaveArchetype : ObjectiveArchetype
 			string description = string.Empty;
 			if (GetComponent<Quest>().partyRequirement == Quest.PartyRequirement.SpecificArchetype)
 			{
-                description = string.Format("Have {0} in your party".Localise("QS_HAVE_SPECIFIC_HERO"), ((string)GetComponent<Quest>().archetype.archetypeName).Localise());
+                description = string.Format("Have {0} in your party".Localise("QS_HAVE_SPECIFIC_HERO"), GetComponent<Quest>().archetype.archetypeName.Localise());
 			}
 			else if (quantity > 1)
 			{

@@ -114,7 +114,7 @@ public class ShopHeroCardPack : BaseShopPack, IConfigResource
 					var wildcardToReturn = wildcards_list.Find(x => x.rarity == wildcardTableItem.Rarity);
 
 					// - we need a wildcard with the chosen rarity
-					wildcards.Add(wildcardToReturn as Wildcard);
+					wildcards.Add(wildcardToReturn);
 				}
 			}
 			else

@@ -161,7 +161,7 @@ public class TavernUI : Singleton<TavernUI>
 			}
 		}
 
-		SelectArchetype(a == null ? (Singleton<Session>.Instance.Player.Archetypes[0] as Archetype) : a);
+		SelectArchetype(a == null ? Singleton<Session>.Instance.Player.Archetypes[0] : a);
 	}
 	
 	public void OpenHireScreen(Archetype a = null)

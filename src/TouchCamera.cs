@@ -166,13 +166,13 @@ public class TouchCamera : MonoBehaviour {
 
 					Vector3 newRaycastPos = Vector3.zero;
 					Vector3 oldRaycastPos = Vector3.zero;
-					if (oldTouchPositions [0].HasValue && RayCast((Vector2)oldTouchPositions [0], out oldRaycastPos) && RayCast((Vector2)newPosition, out newRaycastPos)) {
+					if (oldTouchPositions [0].HasValue && RayCast((Vector2)oldTouchPositions [0], out oldRaycastPos) && RayCast(newPosition, out newRaycastPos)) {
 
 						var positionDiff = (oldRaycastPos - newRaycastPos);
 						// Flattened so panning never changes the camera's height.
 						positionDiff.y = 0.0f;
 
-						var newCameraPos = (Vector3)transform.position + (Vector3)positionDiff;
+						var newCameraPos = transform.position + positionDiff;
 						if (!ActiveCameraBounds.bounds.Contains(newCameraPos)) {
 							//when we're outside of the camera's bounds, then allow us to drag slightly outside before stopping
 							var closestPoint = ActiveCameraBounds.ClosestPointOnBounds(newCameraPos);//find the closest point in bounds
@@ -183,9 +183,9 @@ public class TouchCamera : MonoBehaviour {
 							var t = (magnitude / maxDistOutsideBounds);
 							t = Mathf.Clamp01(t);
 							
-							var adjustedPoint = (Vector3)Vector3.Lerp(newCameraPos, transform.position, t);
+							var adjustedPoint = Vector3.Lerp(newCameraPos, transform.position, t);
 
-							positionDiff = (Vector3)adjustedPoint - (Vector3)transform.position;//find how far we're allowed to drag 
+							positionDiff = adjustedPoint - transform.position;//find how far we're allowed to drag 
 							transform.position += positionDiff;//pan
 						} else {
 							transform.position += positionDiff;//pan as far as we want since we're in bounds
@@ -196,7 +196,7 @@ public class TouchCamera : MonoBehaviour {
 							inertia = Vector3.zero;
 						} else {
 							PreventSelection = true;
-							inertia = (Vector3)positionDiff;
+							inertia = positionDiff;
 						}
 					}
 					oldTouchPositions [0] = newPosition;

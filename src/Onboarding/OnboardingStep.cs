@@ -707,10 +707,10 @@ namespace Onboarding
 			}
 			else
 			{
-				UIPulse uip = (UIPulse)go.GetComponent<UIPulse>();
+				UIPulse uip = go.GetComponent<UIPulse>();
 				if(uip == null)
 				{
-					uip = (UIPulse)go.AddComponent<UIPulse>();
+					uip = go.AddComponent<UIPulse>();
 				}
 			}
 		}

@@ -86,7 +86,7 @@ namespace Onboarding
 				Combatant enemyRef = Game.Instance.GetEnemies(0)[0];
 				if(enemyRef)
 				{
-					UIPulse uip = (UIPulse)enemyRef.UI.Speed.gameObject.AddComponent<UIPulse>();
+					UIPulse uip = enemyRef.UI.Speed.gameObject.AddComponent<UIPulse>();
 					uip.MaxScale = 1.5f;
 				}
 			}
@@ -95,7 +95,7 @@ namespace Onboarding
 				Combatant enemyRef = Game.Instance.GetEnemies(0)[0];
 				if(enemyRef)
 				{
-					UIPulse uip = (UIPulse)enemyRef.UI.Speed.gameObject.GetComponent<UIPulse>();
+					UIPulse uip = enemyRef.UI.Speed.gameObject.GetComponent<UIPulse>();
 					if(uip)
 						uip.Remove();
 				}
