@@ -107,25 +107,25 @@ public abstract class TurnSpeedModifier : CardEffectBase, ICardLevelUp
 	/// </summary>
 	public static float GetCombinedFactor(List<TurnSpeedModifier> modifiers)
 	{
-		float num = 1f;
+		float combinedFactor = 1f;
 		for (int i = 0; i < modifiers.Count; i++)
 		{
 			TurnSpeedModifier turnSpeedModifier = modifiers[i];
-			num += turnSpeedModifier.Factor - 1f;
+			combinedFactor += turnSpeedModifier.Factor - 1f;
 		}
-		return Mathf.Max(0f, num);
+		return Mathf.Max(0f, combinedFactor);
 	}
 
 	public static int GetCombinedNotches(List<TurnSpeedModifier> modifiers)
 	{
-		int num = 0;
+		int combinedNotches = 0;
 		for (int i = 0; i < modifiers.Count; i++)
 		{
 			TurnSpeedModifier turnSpeedModifier = modifiers[i];
 			// Notches simply add up and are not clamped, so the total may be negative.
-			num += turnSpeedModifier.directedNotches;
+			combinedNotches += turnSpeedModifier.directedNotches;
 		}
-		return num;
+		return combinedNotches;
 	}
 
 	public void ComputeLevelValues(int level)
@@ -149,8 +149,8 @@ public abstract class TurnSpeedModifier : CardEffectBase, ICardLevelUp
 	{
 		if (UseNotches)
 		{
-			int num = levelUpData.ComputeLevelValue(level, numNotches);
-			return string.Format("NOTCHES_DURATION".Localise(), num);
+			int notches = levelUpData.ComputeLevelValue(level, numNotches);
+			return string.Format("NOTCHES_DURATION".Localise(), notches);
 		}
 		// Percentage mode shows the scaled value followed by a literal "%".
 		return levelUpData.ComputeLevelValue(level, percentageValue).ToString() + "%";
