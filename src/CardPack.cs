@@ -44,35 +44,36 @@ public class CardPack : ShopPack, IConfigResource
 
 	public void GetContent(List<Card> result_cards, List<FeederCard> result_feeder_cards)
 	{
-		// num is how many slots take an equippable card. It starts at minimumActionCards, and each
-		// remaining slot adds one with probability actionCardProbability. Example: quantity 5,
-		// minimum 2 and probability 0.5 give between 2 and 5, expected 3.5.
-		int num = minimumActionCards;
-		for (int i = num; i < quantity; i++)
+		// actionCardCount is how many slots take an equippable card. It starts at
+		// minimumActionCards, and each remaining slot adds one with probability
+		// actionCardProbability. Example: quantity 5, minimum 2 and probability 0.5 give between 2
+		// and 5, expected 3.5.
+		int actionCardCount = minimumActionCards;
+		for (int i = actionCardCount; i < quantity; i++)
 		{
 			if (UnityEngine.Random.value < actionCardProbability)
 			{
-				num++;
+				actionCardCount++;
 			}
 		}
 		List<Card.ECardRarity> rarities = GetRarities();
 		System.Random rnd = new System.Random();
-		List<Card> list = Singleton<Shop>.Instance.Cards.FindAll((Card x) => Singleton<Session>.Instance.Player.CanEquip(x));
-		List<FeederCard> list2 = new List<FeederCard>(Singleton<ConfigResourceManager>.Instance.GetResources<FeederCard>());
+		List<Card> equippableCards = Singleton<Shop>.Instance.Cards.FindAll((Card x) => Singleton<Session>.Instance.Player.CanEquip(x));
+		List<FeederCard> feederCards = new List<FeederCard>(Singleton<ConfigResourceManager>.Instance.GetResources<FeederCard>());
 		foreach (Card.ECardRarity rarity in rarities)
 		{
-			// A rarity slot takes an equippable card while fewer than num are chosen and one of
-			// that rarity exists. Otherwise it takes a feeder card of that rarity.
-			if (result_cards.Count < num && list.Find((Card x) => x.CardRarity == rarity) != null)
+			// A rarity slot takes an equippable card while fewer than actionCardCount are chosen and
+			// one of that rarity exists. Otherwise it takes a feeder card of that rarity.
+			if (result_cards.Count < actionCardCount && equippableCards.Find((Card x) => x.CardRarity == rarity) != null)
 			{
 				// Find returns the first match, so shuffling first makes the pick random. Picked
 				// cards stay in the list and can repeat.
-				list = list.OrderBy((Card x) => rnd.Next()).ToList();
-				result_cards.Add(list.Find((Card x) => x.CardRarity == rarity));
+				equippableCards = equippableCards.OrderBy((Card x) => rnd.Next()).ToList();
+				result_cards.Add(equippableCards.Find((Card x) => x.CardRarity == rarity));
 				continue;
 			}
-			list2 = list2.OrderBy((FeederCard x) => rnd.Next()).ToList();
-			FeederCard feederCard = list2.Find((FeederCard x) => x.rarity == rarity);
+			feederCards = feederCards.OrderBy((FeederCard x) => rnd.Next()).ToList();
+			FeederCard feederCard = feederCards.Find((FeederCard x) => x.rarity == rarity);
 			// feederCard may be null; it is still added, and the error is logged.
 			result_feeder_cards.Add(feederCard);
 			if (feederCard == null)
