@@ -47,15 +47,15 @@ public class CraftingMaterialPack : ShopPack, IConfigResource
 
 	public Dictionary<CraftingMaterial, int> GetContent()
 	{
-		Dictionary<CraftingMaterial.MaterialType, int> dictionary = new Dictionary<CraftingMaterial.MaterialType, int>();
-		int num = 0;
+		Dictionary<CraftingMaterial.MaterialType, int> typeCounts = new Dictionary<CraftingMaterial.MaterialType, int>();
+		int total = 0;
 		for (int i = 0; i < materialTypeMinimums.Count; i++)
 		{
-			dictionary[(CraftingMaterial.MaterialType)i] = materialTypeMinimums[i];
-			num += materialTypeMinimums[i];
+			typeCounts[(CraftingMaterial.MaterialType)i] = materialTypeMinimums[i];
+			total += materialTypeMinimums[i];
 		}
 		// With too many minimums no random fill happens, so the check below also logs.
-		if (num > quantity)
+		if (total > quantity)
 		{
 			APPDebug.LogError("Crafting material pack badly setup: too many minimums!");
 		}
@@ -63,39 +63,39 @@ public class CraftingMaterialPack : ShopPack, IConfigResource
 		{
 			// Keyed by probability, so types with equal probabilities collapse and the later index
 			// wins.
-			Dictionary<float, CraftingMaterial.MaterialType> dictionary2 = new Dictionary<float, CraftingMaterial.MaterialType>();
+			Dictionary<float, CraftingMaterial.MaterialType> typeByProbability = new Dictionary<float, CraftingMaterial.MaterialType>();
 			for (int j = 0; j < materialTypeProbabilities.Count; j++)
 			{
-				dictionary2[materialTypeProbabilities[j]] = (CraftingMaterial.MaterialType)j;
+				typeByProbability[materialTypeProbabilities[j]] = (CraftingMaterial.MaterialType)j;
 			}
-			List<float> list = new List<float>(dictionary2.Keys);
+			List<float> typeProbabilities = new List<float>(typeByProbability.Keys);
 			// Ascending order. Each extra slot tests the lowest probability first, and the first
 			// passing roll wins. If none passes, the highest-probability type gets the slot.
 			// Example: 0.2 and 0.6 give the first type 0.2 and the second 0.8.
-			list.Sort();
-			for (int k = num; k < quantity; k++)
+			typeProbabilities.Sort();
+			for (int k = total; k < quantity; k++)
 			{
-				bool flag = false;
-				foreach (float item in list)
+				bool assigned = false;
+				foreach (float probability in typeProbabilities)
 				{
-					if (UnityEngine.Random.value < item)
+					if (UnityEngine.Random.value < probability)
 					{
 						// Every type in materialTypeProbabilities needs an entry in
 						// materialTypeMinimums, or this key is missing.
-						dictionary[dictionary2[item]]++;
-						num++;
-						flag = true;
+						typeCounts[typeByProbability[probability]]++;
+						total++;
+						assigned = true;
 						break;
 					}
 				}
-				if (!flag)
+				if (!assigned)
 				{
-					dictionary[dictionary2[list[list.Count - 1]]]++;
-					num++;
+					typeCounts[typeByProbability[typeProbabilities[typeProbabilities.Count - 1]]]++;
+					total++;
 				}
 			}
 		}
-		if (quantity != num)
+		if (quantity != total)
 		{
 			APPDebug.LogError("total != quantity!!!!");
 		}
@@ -103,33 +103,33 @@ public class CraftingMaterialPack : ShopPack, IConfigResource
 		// counts add up to.
 		List<Card.ECardRarity> random_rarities = GetRarities();
 		System.Random rnd = new System.Random();
-		List<CraftingMaterial> list2 = new List<CraftingMaterial>(Singleton<ConfigResourceManager>.Instance.GetResources<CraftingMaterial>());
-		list2 = list2.FindAll((CraftingMaterial x) => x.AvailableInShop());
-		Dictionary<CraftingMaterial, int> dictionary3 = new Dictionary<CraftingMaterial, int>();
+		List<CraftingMaterial> shopMaterials = new List<CraftingMaterial>(Singleton<ConfigResourceManager>.Instance.GetResources<CraftingMaterial>());
+		shopMaterials = shopMaterials.FindAll((CraftingMaterial x) => x.AvailableInShop());
+		Dictionary<CraftingMaterial, int> content = new Dictionary<CraftingMaterial, int>();
 		int index = 0;
-		foreach (CraftingMaterial.MaterialType key in dictionary.Keys)
+		foreach (CraftingMaterial.MaterialType key in typeCounts.Keys)
 		{
-			for (int l = 0; l < dictionary[key]; l++)
+			for (int l = 0; l < typeCounts[key]; l++)
 			{
 				// The shuffle makes Find return a random match. The same material can repeat, and
-				// its count accumulates in dictionary3.
-				list2 = list2.OrderBy((CraftingMaterial x) => rnd.Next()).ToList();
-				CraftingMaterial craftingMaterial = list2.Find((CraftingMaterial x) => x.rarity == random_rarities[index] && x.materialType == key);
+				// its count accumulates in content.
+				shopMaterials = shopMaterials.OrderBy((CraftingMaterial x) => rnd.Next()).ToList();
+				CraftingMaterial craftingMaterial = shopMaterials.Find((CraftingMaterial x) => x.rarity == random_rarities[index] && x.materialType == key);
 				if (craftingMaterial == null)
 				{
 					// Falls back to any rarity of the type. Each counted type needs at least one
 					// shop material, or the null key throws.
-					craftingMaterial = list2.Find((CraftingMaterial x) => x.materialType == key);
+					craftingMaterial = shopMaterials.Find((CraftingMaterial x) => x.materialType == key);
 				}
-				if (!dictionary3.ContainsKey(craftingMaterial))
+				if (!content.ContainsKey(craftingMaterial))
 				{
-					dictionary3[craftingMaterial] = 0;
+					content[craftingMaterial] = 0;
 				}
-				dictionary3[craftingMaterial]++;
+				content[craftingMaterial]++;
 				index++;
 			}
 		}
-		return dictionary3;
+		return content;
 	}
 
 	public override string Description
