@@ -76,12 +76,12 @@ public class GuildWar
 		/// </summary>
 		public int GetTotalBattleScore()
 		{
-			int num = 0;
+			int totalScore = 0;
 			foreach (KeyValuePair<string, GuildWarGuildMemberScore> score in this.scores)
 			{
-				num += score.Value.score;
+				totalScore += score.Value.score;
 			}
-			return num;
+			return totalScore;
 		}
 	}
 
@@ -111,18 +111,18 @@ public class GuildWar
 		get
 		{
 			GuildWarParticipant result = null;
-			int num = 0;
+			int highestScore = 0;
 			using (List<GuildWarParticipant>.Enumerator enumerator = this.participants.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					GuildWarParticipant current = enumerator.Current;
+					GuildWarParticipant participant = enumerator.Current;
 					// The null check lets the first participant be taken even when its score is
 					// zero or negative.
-					if (current.score > num || result == null)
+					if (participant.score > highestScore || result == null)
 					{
-						num = current.score;
-						result = current;
+						highestScore = participant.score;
+						result = participant;
 					}
 				}
 				return result;
@@ -139,16 +139,16 @@ public class GuildWar
 		get
 		{
 			GuildWarParticipant result = null;
-			int num = int.MaxValue;
+			int lowestScore = int.MaxValue;
 			using (List<GuildWarParticipant>.Enumerator enumerator = this.participants.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					GuildWarParticipant current = enumerator.Current;
-					if (current.score < num || result == null)
+					GuildWarParticipant participant = enumerator.Current;
+					if (participant.score < lowestScore || result == null)
 					{
-						num = current.score;
-						result = current;
+						lowestScore = participant.score;
+						result = participant;
 					}
 				}
 				return result;
@@ -176,10 +176,10 @@ public class GuildWar
 		{
 			while (enumerator.MoveNext())
 			{
-				GuildWarParticipant current = enumerator.Current;
-				if (current.guild.id != g.id)
+				GuildWarParticipant participant = enumerator.Current;
+				if (participant.guild.id != g.id)
 				{
-					return current;
+					return participant;
 				}
 			}
 		}
