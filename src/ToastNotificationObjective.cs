@@ -62,9 +62,9 @@ public class ToastNotificationObjective : ToastNotificationBase
     {
         // Rounded up so the count reaches the target while the lerp is still short of it; for
         // example 4.2 shows 5. A quantity of 0 makes the fill divide by zero.
-        int num = (int)Mathf.Ceil(DisplayValue);
-        Progress.fillAmount = (float)num / (float)Objective.quantity;
-        ProgressText.text = $"{num}/{Objective.quantity}";
+        int shownCount = (int)Mathf.Ceil(DisplayValue);
+        Progress.fillAmount = (float)shownCount / (float)Objective.quantity;
+        ProgressText.text = $"{shownCount}/{Objective.quantity}";
     }
 
     public override bool IsValidToDisplay()
