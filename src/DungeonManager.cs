@@ -117,16 +117,16 @@ public class DungeonManager : Singleton<DungeonManager>, IConfigResource
                 for (int i = 0; i < transform.childCount; ++i)
                 {
                     Transform child = transform.GetChild(i);
-                    DungeonSequence component = child.GetComponent<DungeonSequence>();
+                    DungeonSequence sequence = child.GetComponent<DungeonSequence>();
                     // Open when it has no lock or its lock dungeon is completed. A closing
                     // onboarding step that is done, or onboarding being skipped, then hides it.
-                    if (component.dungeonLock == null || Session.Instance.Player.CompletedDungeons.Contains(component.dungeonLock.Id))
+                    if (sequence.dungeonLock == null || Session.Instance.Player.CompletedDungeons.Contains(sequence.dungeonLock.Id))
                     {
-                        if (component.stepClose != null && (Session.Instance.Player.CompletedOnboardingSteps.Contains(component.stepClose.Id) || Onboarding.OnboardingManager.Instance.SkipOnboarding))
+                        if (sequence.stepClose != null && (Session.Instance.Player.CompletedOnboardingSteps.Contains(sequence.stepClose.Id) || Onboarding.OnboardingManager.Instance.SkipOnboarding))
                         {
                             continue;
                         }
-                        CachedOpenDungeonSequences.Add(component);
+                        CachedOpenDungeonSequences.Add(sequence);
 
                     }
                 }
