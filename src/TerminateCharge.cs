@@ -40,12 +40,12 @@ public class TerminateCharge : CardEffectBase
 
 	public override void OnApply(GameObject target)
 	{
-		Charge component = target.GetComponent<Charge>();
-		if ((bool)component)
+		Charge charge = target.GetComponent<Charge>();
+		if ((bool)charge)
 		{
 			// Adding the exact remaining amount fills the counter to EndValue at once, finishing
 			// the charge.
-			component.AddCharge(component.ChargeCounter.EndValue - component.ChargeCounter.CurrentValue);
+			charge.AddCharge(charge.ChargeCounter.EndValue - charge.ChargeCounter.CurrentValue);
 		}
 	}
 }
