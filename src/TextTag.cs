@@ -14,10 +14,10 @@ public class TextTag : MonoBehaviour
 
 	public void LocaliseTag()
 	{
-		TextMeshProUGUI component = GetComponent<TextMeshProUGUI>();
-		if (component && Singleton<LocalisationManager>.Instance)
+		TextMeshProUGUI label = GetComponent<TextMeshProUGUI>();
+		if (label && Singleton<LocalisationManager>.Instance)
 		{
-			component.text = _Tag.Localise();
+			label.text = _Tag.Localise();
 			initialised = true;
 		}
 	}
@@ -52,7 +52,7 @@ public class TextTag : MonoBehaviour
 	[Inspect]
 	public void SetText()
 	{
-		TextMeshProUGUI component = GetComponent<TextMeshProUGUI>();
-		component.text = _Tag.Localise();
+		TextMeshProUGUI label = GetComponent<TextMeshProUGUI>();
+		label.text = _Tag.Localise();
 	}
 }
