@@ -87,14 +87,14 @@ public class SummonCombatant : CardEffectBase
 		{
 			// The summon takes the owner's NPC level and reward level; an owner without NPCLevel
 			// summons nothing.
-			NPCLevel component = Owner.GetComponent<NPCLevel>();
-			if ((bool)component)
+			NPCLevel ownerLevel = Owner.GetComponent<NPCLevel>();
+			if ((bool)ownerLevel)
 			{
-				Combatant combatant = Game.Instance.CreateEnemyCombatant(Combatant.gameObject, component.Level, component.RewardLevel, null, ReservedSlot);
+				Combatant combatant = Game.Instance.CreateEnemyCombatant(Combatant.gameObject, ownerLevel.Level, ownerLevel.RewardLevel, null, ReservedSlot);
 				if ((bool)combatant.Performer && (bool)Game.Instance.SummonEffect)
 				{
-					GameObject gameObject = UnityEngine.Object.Instantiate(Game.Instance.SummonEffect);
-					gameObject.transform.SetParent(combatant.Performer.transform, false);
+					GameObject summonEffect = UnityEngine.Object.Instantiate(Game.Instance.SummonEffect);
+					summonEffect.transform.SetParent(combatant.Performer.transform, false);
 				}
 				if ((bool)combatant)
 				{
