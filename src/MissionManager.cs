@@ -51,16 +51,16 @@ public class MissionManager : Singleton<MissionManager>, IConfigResource
 		maxActiveMissions = missionManagerConfig.maxActiveMissions;
 		// The list is cleared before reloading, so a config with no IDs leaves no missions.
 		missions.Clear();
-		foreach (string mission3 in missionManagerConfig.missions)
+		foreach (string missionId in missionManagerConfig.missions)
 		{
-			Mission resource = Singleton<ConfigResourceManager>.Instance.GetResource<Mission>(mission3);
+			Mission resource = Singleton<ConfigResourceManager>.Instance.GetResource<Mission>(missionId);
 			if (resource != null)
 			{
 				missions.Add(resource);
 			}
 			else
 			{
-			    APPDebug.LogError("Failed to find mission with ID " + mission3);
+			    APPDebug.LogError("Failed to find mission with ID " + missionId);
 			}
 		}
 	}
@@ -122,9 +122,9 @@ public class MissionManager : Singleton<MissionManager>, IConfigResource
 	/// </summary>
 	public void ActivateMission(Mission m, Mission.Persistence persistence)
 	{
-		GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(m.gameObject);
-		gameObject.transform.SetParent(base.transform);
-		gameObject.GetComponent<Mission>().CopyFromPersistence(persistence);
+		GameObject missionObject = UnityEngine.Object.Instantiate<GameObject>(m.gameObject);
+		missionObject.transform.SetParent(base.transform);
+		missionObject.GetComponent<Mission>().CopyFromPersistence(persistence);
 	}
 
 	/// <summary>
@@ -135,12 +135,12 @@ public class MissionManager : Singleton<MissionManager>, IConfigResource
 	{
 		get
 		{
-			List<Mission> list = new List<Mission>();
-			foreach (Transform item in base.transform)
+			List<Mission> activeMissions = new List<Mission>();
+			foreach (Transform child in base.transform)
 			{
-				list.Add(item.GetComponent<Mission>());
+				activeMissions.Add(child.GetComponent<Mission>());
 			}
-			return list;
+			return activeMissions;
 		}
 	}
 
