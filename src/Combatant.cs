@@ -272,9 +272,9 @@ public class Combatant : EffectTarget, IConfigResource
 						List<ArchetypeAbility> guildBuffs = Singleton<GuildWarController>.Instance.GetActiveEventStaticBuffs();
 						foreach (ArchetypeAbility buff in guildBuffs)
 						{
-							GameObject gameObject = Instantiate(buff.gameObject);
-							gameObject.transform.SetParent(transform, false);
-							ArchetypeAbility archetypeAbility = gameObject.GetComponent<ArchetypeAbility>();
+							GameObject buffObject = Instantiate(buff.gameObject);
+							buffObject.transform.SetParent(transform, false);
+							ArchetypeAbility archetypeAbility = buffObject.GetComponent<ArchetypeAbility>();
 							archetype_abilities.Add(archetypeAbility);
 
 							int passive_buff = Singleton<GuildWarController>.Instance.GetRelevantEvent() != null ? Singleton<GuildWarController>.Instance.GetRelevantEvent().elementBuff : 0;
@@ -471,9 +471,9 @@ public class Combatant : EffectTarget, IConfigResource
             CardEffectBase[] buffs = buff.GetComponentsInChildren<CardEffectBase>(true);
 			foreach (var b in buffs)
 			{
-				GameObject gameObject = Instantiate(b.gameObject);
-				gameObject.transform.parent = transform;
-				CardEffectBase cardEffect = gameObject.GetComponent<CardEffectBase>();
+				GameObject effectObject = Instantiate(b.gameObject);
+				effectObject.transform.parent = transform;
+				CardEffectBase cardEffect = effectObject.GetComponent<CardEffectBase>();
 				if (cardEffect)
 				{
 					// The attack-up effect from the crescendo ability is kept so it can be found
@@ -495,16 +495,16 @@ public class Combatant : EffectTarget, IConfigResource
 
 					cardEffect.OnApply(this.gameObject);
 				}
-				OnEffectAdded(gameObject);
+				OnEffectAdded(effectObject);
 			}
 		}
     }
 
 	public void InstantiateEffect(GameObject prefab, int level)
 	{
-		GameObject gameObject = Instantiate(prefab);
-		gameObject.transform.parent = transform;
-		CardEffectBase cardEffect = gameObject.GetComponent<CardEffectBase>();
+		GameObject effectObject = Instantiate(prefab);
+		effectObject.transform.parent = transform;
+		CardEffectBase cardEffect = effectObject.GetComponent<CardEffectBase>();
 
 		if (cardEffect)
 		{
@@ -518,10 +518,10 @@ public class Combatant : EffectTarget, IConfigResource
 			cardEffect.OnApply(this.gameObject);
 		}
 
-		OnEffectAdded(gameObject);
+		OnEffectAdded(effectObject);
 
-		TurnCharge turnCharge = gameObject.GetComponent<TurnCharge>();
-		CombatantTargeting combatantTargeting = gameObject.GetComponent<CombatantTargeting>();
+		TurnCharge turnCharge = effectObject.GetComponent<TurnCharge>();
+		CombatantTargeting combatantTargeting = effectObject.GetComponent<CombatantTargeting>();
 		// Only single-target combatant effects with a turn charge are tied to this combatant's
 		// turns.
 		if (turnCharge != null && combatantTargeting != null && combatantTargeting.TargetMode == Targeting.ETargetMode.Single)
@@ -742,10 +742,10 @@ public class Combatant : EffectTarget, IConfigResource
 	{
 		if (GetLimitBreakCardPrefab() != null)
 		{
-			GameObject gameObject = CreateAndSetUpCard(GetLimitBreakCardPrefab());
-			if (gameObject)
+			GameObject limitBreakCardObject = CreateAndSetUpCard(GetLimitBreakCardPrefab());
+			if (limitBreakCardObject)
 			{
-				LimitBreakCard = gameObject.GetComponent<Card>();
+				LimitBreakCard = limitBreakCardObject.GetComponent<Card>();
 
 				var ability = GetComponentInChildren<ArchetypeAbilityLimitBreak>();
 				if (ability)
@@ -924,17 +924,17 @@ public class Combatant : EffectTarget, IConfigResource
 			GameObject card_prefab = _Deck[random];
 
 			_Deck.RemoveAt(random);
-			GameObject gameObject = CreateAndSetUpCard(card_prefab);
-			if (CardUI && gameObject != null)
+			GameObject cardObject = CreateAndSetUpCard(card_prefab);
+			if (CardUI && cardObject != null)
 			{
-				Card card = gameObject.GetComponent<Card>();
+				Card card = cardObject.GetComponent<Card>();
 
 				if (card != null)
 				{
 					if (IsPlayerControlled())
 					{
 						var deck_step = Singleton<OnboardingManager>.Instance.GetStep(typeof(IOverrideDeck)) as IOverrideDeck;
-						if (deck_step != null && deck_step.GetPlayerDeck(Archetype).Count > 0 && gameObject)
+						if (deck_step != null && deck_step.GetPlayerDeck(Archetype).Count > 0 && cardObject)
 						{
 							foreach (GameObject card_prefab_ in CardPrefabs)
 							{
@@ -1077,27 +1077,27 @@ public class Combatant : EffectTarget, IConfigResource
 			APPDebug.LogError(name + " has a null card in their card list.");
 
 		// A null prefab is only logged. Instantiating it right after will still throw.
-		GameObject gameObject = Instantiate(prefab);
+		GameObject cardObject = Instantiate(prefab);
 		// The new instance gets the prefab's on-demand weapon reference, so GetWeapon can look the
 		// weapon up by it later.
-		gameObject.GetComponent<Card>().onDemandWeaponPrefab.SetReference(prefab.GetComponent<Card>().onDemandWeaponPrefab.GetReference());
+		cardObject.GetComponent<Card>().onDemandWeaponPrefab.SetReference(prefab.GetComponent<Card>().onDemandWeaponPrefab.GetReference());
 
 		// Until FirstDungeon is completed, freeze and interrupt parts are stripped from every
 		// created card.
 		if (!Singleton<OnboardingManager>.Instance.HasCompleted("FirstDungeon"))
 		{
-			foreach (var preventCharging in gameObject.GetComponentsInChildren<PreventCharging>(true))
+			foreach (var preventCharging in cardObject.GetComponentsInChildren<PreventCharging>(true))
 			{
 				Destroy(preventCharging.gameObject);
 			}
-			foreach (var interrupt in gameObject.GetComponentsInChildren<Interrupt>(true))
+			foreach (var interrupt in cardObject.GetComponentsInChildren<Interrupt>(true))
 			{
 				Destroy(interrupt.gameObject);
 			}
 		}
 
 		// Fix up specific stuff on the new card
-		Card card = gameObject.GetComponent<Card>();
+		Card card = cardObject.GetComponent<Card>();
 		if (card)
 		{
 			card.Prefab = prefab;
@@ -1122,7 +1122,7 @@ public class Combatant : EffectTarget, IConfigResource
 
 		// Is card perked up at the correct level?
 		// this is to reflect onboarding stages etc.
-		PerkActivator activator = gameObject.GetComponent<PerkActivator>();
+		PerkActivator activator = cardObject.GetComponent<PerkActivator>();
 		if (activator)
 		{
 			var caps_step = Singleton<OnboardingManager>.Instance.GetStep(typeof(IModifyPlayerCapabilities)) as IModifyPlayerCapabilities;
@@ -1135,10 +1135,10 @@ public class Combatant : EffectTarget, IConfigResource
 			}
 		}
 
-		gameObject.transform.parent = transform;
+		cardObject.transform.parent = transform;
 
 		// Ensure any targeting UI outlines are turned off
-		foreach (Transform child in gameObject.transform)
+		foreach (Transform child in cardObject.transform)
 		{
 			if (child.GetComponent<Targeting>() != null)
 			{
@@ -1149,11 +1149,11 @@ public class Combatant : EffectTarget, IConfigResource
 			}
 		}
 
-		var effects = gameObject.GetComponentsInChildren<CardEffectBase>(true);
+		var effects = cardObject.GetComponentsInChildren<CardEffectBase>(true);
 
 		foreach (var effect in effects)
 		{
-			effect.OnCreated(this, gameObject.GetComponent<CardSequencer>(), null);
+			effect.OnCreated(this, cardObject.GetComponent<CardSequencer>(), null);
 		}
 
 		var targetings = card.GetEffectsToCast<CombatantTargeting>();
@@ -1162,7 +1162,7 @@ public class Combatant : EffectTarget, IConfigResource
 		{
 			targeting.Caster = this;
 		}
-        return gameObject;
+        return cardObject;
 	}
 
 	public int GetModifiedNotches(int charge_notches, Card card)
