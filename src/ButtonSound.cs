@@ -24,12 +24,12 @@ public class ButtonSound : MonoBehaviour, IPointerClickHandler
     public void OnPointerClick(PointerEventData data)
     {
         // A missing Button counts as interactable, so the sound still plays.
-        bool flag = true;
+        bool playSound = true;
         // check button interactable
         if (this.button && !this.button.interactable)
-            flag = false;
+            playSound = false;
 
-        if(flag)
+        if(playSound)
             Singleton<SoundManager>.Instance.PlaySound(Sound);
     }
 }
