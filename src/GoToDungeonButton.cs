@@ -68,7 +68,7 @@ public class GoToDungeonButton : MonoBehaviour
 
 			// Stars are bit flags, three per difficulty: normal uses bits 0-2, elite 3-5, epic
 			// 6-8. The count stops at the first missing star, so bits 0 and 2 give one star.
-			int flag = -1;
+			int lastStar = -1;
 			for (int i = 0; i < 3; ++i)
 			{
 				int starFlag = (1 << i);
@@ -84,13 +84,13 @@ public class GoToDungeonButton : MonoBehaviour
 				{
 					break;
 				}
-				flag = i;
+				lastStar = i;
 			}
 
 			for (int i = 0; i < starIcons.Length; ++i)
 			{
-				// flag is the index of the last consecutive star, so -1 hides every icon.
-				starIcons[i].gameObject.SetActive(i <= flag);
+				// lastStar is the index of the last consecutive star, so -1 hides every icon.
+				starIcons[i].gameObject.SetActive(i <= lastStar);
 			}
 		}
 	}
