@@ -13,11 +13,11 @@ namespace Onboarding
 		{
 			// Blocks the step while the daily login calendar can still be shown, or while its
 			// required onboarding step is not done, so the two never overlap.
-			bool flag = (bool)Singleton<DailyLogin>.Instance && (Singleton<DailyLogin>.Instance.CanShowDailyLoginCalendar() || !Singleton<Session>.Instance.Player.HasCompletedOnboardingStep(Singleton<DailyLogin>.Instance.onboardingStepRequirement));
+			bool dailyLoginPending = (bool)Singleton<DailyLogin>.Instance && (Singleton<DailyLogin>.Instance.CanShowDailyLoginCalendar() || !Singleton<Session>.Instance.Player.HasCompletedOnboardingStep(Singleton<DailyLogin>.Instance.onboardingStepRequirement));
 			if (e == "Map" || e == "CloseQuestScreen")
 			{
 				// Map and quest screen events are ignored until the Apothecary is available.
-				if (!FrontEnd.IsLocationAvailable(FrontEnd.MapLocation.Apothecary) || flag)
+				if (!FrontEnd.IsLocationAvailable(FrontEnd.MapLocation.Apothecary) || dailyLoginPending)
 				{
 					return false;
 				}
