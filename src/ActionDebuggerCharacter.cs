@@ -57,8 +57,8 @@ public class ActionDebuggerCharacter : MonoBehaviour
 		{
 			if (MyCombatant.Archetype)
 			{
-				ArchetypeAbilityLimitBreak[] componentsInChildren = MyCombatant.GetComponentsInChildren<ArchetypeAbilityLimitBreak>(true);
-				foreach (ArchetypeAbilityLimitBreak archetypeAbilityLimitBreak in componentsInChildren)
+				ArchetypeAbilityLimitBreak[] limitBreakAbilities = MyCombatant.GetComponentsInChildren<ArchetypeAbilityLimitBreak>(true);
+				foreach (ArchetypeAbilityLimitBreak archetypeAbilityLimitBreak in limitBreakAbilities)
 				{
 					if (archetypeAbilityLimitBreak)
 					{
