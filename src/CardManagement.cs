@@ -1505,12 +1505,12 @@ public class CardManagement : Singleton<CardManagement> {
     /// </summary>
     public int GetNumOwnedAndUsable(Card card) {
         var cardsInDecks = Singleton<Session>.Instance.Player.GetCardsInDecks();
-        int num = EquipableCards.FindAll(x => {
+        int ownedAndUsable = EquipableCards.FindAll(x => {
             return x == card && !cardsInDecks.Contains(x);
         }).Count +
         Duplicates.FindAll(x => { return x.Id == card.Id; }).Count;
        
-        return num;
+        return ownedAndUsable;
     }
 
     /// <summary>
