@@ -250,14 +250,14 @@ public class DungeonInfinite : DungeonBase
 	private bool CanAdd (DungeonBase.CombatantData c, DungeonBase.Room room)
 	{
 		if (c.maxInRoom > 0) {
-			int num = 0;
+			int sameInRoom = 0;
 			for (int i = 0; i < room.combatants.Count; i++) {
 				if (room.combatants [i].combatant && c.combatant &&
                     room.combatants [i].combatant.Id == c.combatant.Id) {
-					num++;
+					sameInRoom++;
 				}
 			}
-			return num < c.maxInRoom;
+			return sameInRoom < c.maxInRoom;
 		} else {
 			return true;
 		}
