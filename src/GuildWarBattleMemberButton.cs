@@ -35,8 +35,8 @@ public class GuildWarBattleMemberButton : GuildMemberInfoBase
 			strike.gameObject.SetActive(false);
 		}
 		// Five strikes, for example, light icons 0 to 2.
-		int num = (score.strikes > 3) ? 3 : score.strikes;
-		for (int i = 0; i < num; i++)
+		int litStrikes = (score.strikes > 3) ? 3 : score.strikes;
+		for (int i = 0; i < litStrikes; i++)
 		{
 			Strikes[i].gameObject.SetActive(true);
 		}
