@@ -1163,7 +1163,7 @@ public class Performer : MonoBehaviour
             if (att_enemy_centre)
             {
                 Vector3 target_position = new Vector3();
-                int num = 0;
+                int aliveEnemies = 0;
                 var enemies = Game.Instance.GetEnemies(Combatant.Faction);
                 for (int i = 0; i < enemies.Count; ++i)
                 {
@@ -1173,13 +1173,13 @@ public class Performer : MonoBehaviour
                         Vector3 p = enemies[i].Performer.transform.position;
 
                         target_position += p;
-                        num++;
+                        aliveEnemies++;
                     }
                 }
 
-                if (num > 0)
+                if (aliveEnemies > 0)
                 {
-                    target_position /= num;
+                    target_position /= aliveEnemies;
 
                     att_look_at.LookAt(target_position, Vector3.up);
                 }
