@@ -837,16 +837,16 @@ public class QuestManager : Singleton<QuestManager>, IConfigResource {
 	/// </summary>
 	public int CurrentChapterNumber {
 		get {
-			int num = 0;
+			int chapterIndex = 0;
 			int count = 0;
 			for (int i = 0; i < chapters.Count; ++i) {
 				count += chapters [i].quests;
 				if (CompletedChapterQuests.Count < count) {
-					return num;
+					return chapterIndex;
 				}
-				++num;
+				++chapterIndex;
 			}
-			return num;
+			return chapterIndex;
 		}
 	}
 
