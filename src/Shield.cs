@@ -295,18 +295,18 @@ public class Shield : CardEffectBase, ICardLevelUp
 			// Example: max-level value 200, pct range 100–120 and result 0.5 gives 200 × 110 / 100
 			// = 220.
 			float health = BaseHealth;
-			Card componentInParent = GetComponentInParent<Card>();
-			if ((bool)componentInParent)
+			Card parentCard = GetComponentInParent<Card>();
+			if ((bool)parentCard)
 			{
-				for (int i = 0; i < componentInParent.EvolutionLevel; i++)
+				for (int i = 0; i < parentCard.EvolutionLevel; i++)
 				{
 					float result;
-					if (componentInParent.GetEvolutionResult(Id, i, out result))
+					if (parentCard.GetEvolutionResult(Id, i, out result))
 					{
-						float maxLevelHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health);
+						float maxLevelHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(parentCard.CardRarity) - 1, health);
 						int min_pct;
 						int max_pct;
-						componentInParent.GetEvolutionMinMax(i, Id, out min_pct, out max_pct);
+						parentCard.GetEvolutionMinMax(i, Id, out min_pct, out max_pct);
 						// Each step feeds the next, so evolutions compound.
 						health = maxLevelHealth * ((float)min_pct + (float)(max_pct - min_pct) * result) / 100f;
 					}
@@ -428,25 +428,25 @@ public class Shield : CardEffectBase, ICardLevelUp
 		float minHealth = evolutionHealth;
 		float maxLevelHealth = 1f;
 		float health = Health;
-		Card componentInParent = GetComponentInParent<Card>();
-		if ((bool)componentInParent)
+		Card parentCard = GetComponentInParent<Card>();
+		if ((bool)parentCard)
 		{
-			for (int i = 0; i < componentInParent.EvolutionLevel; i++)
+			for (int i = 0; i < parentCard.EvolutionLevel; i++)
 			{
 				float result;
-				if (componentInParent.GetEvolutionResult(Id, i, out result))
+				if (parentCard.GetEvolutionResult(Id, i, out result))
 				{
-					maxLevelHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health);
+					maxLevelHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(parentCard.CardRarity) - 1, health);
 					int step_min_pct;
 					int step_max_pct;
-					componentInParent.GetEvolutionMinMax(i, Id, out step_min_pct, out step_max_pct);
+					parentCard.GetEvolutionMinMax(i, Id, out step_min_pct, out step_max_pct);
 					health = maxLevelHealth * ((float)step_min_pct + (float)(step_max_pct - step_min_pct) * result) / 100f;
 				}
 			}
-			health = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health);
-			minHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health * ((float)min_pct * 0.01f));
-			maxHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health * ((float)max_pct * 0.01f));
-			maxLevelHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(componentInParent.CardRarity) - 1, health);
+			health = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(parentCard.CardRarity) - 1, health);
+			minHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(parentCard.CardRarity) - 1, health * ((float)min_pct * 0.01f));
+			maxHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(parentCard.CardRarity) - 1, health * ((float)max_pct * 0.01f));
+			maxLevelHealth = levelUpData.ComputeLevelValue(CardManager.Instance.GetTotalLevels(parentCard.CardRarity) - 1, health);
 			// The bounds are reported as percentage gains over the max-level health; for example, 240
 			// against 200 gives 20.
 			min_pct = (int)(100f * (minHealth / health - 1f));
