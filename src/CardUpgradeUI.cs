@@ -73,11 +73,11 @@ public class CardUpgradeUI : MonoBehaviour
             this.detailsElements.Refresh(false);
 
             this.levelBeforeUpgrade = value.Level;
-            int temp = 0;
-            bool temp2 = false;
+            int buffedValue = 0;
+            bool percentageBuff = false;
 
             // Only the main stat is kept. The max value and the percent flag are discarded.
-            value.GetValue(ref this.mainStatBeforeUpgrade, ref temp, ref temp2);
+            value.GetValue(ref this.mainStatBeforeUpgrade, ref buffedValue, ref percentageBuff);
         }
     }
 
@@ -1287,9 +1287,9 @@ public class CardUpgradeUI : MonoBehaviour
             // level and main stat, not the ones from before this upgrade.
             this.levelBeforeUpgrade = this.Card.Level;
 
-            int temp = 0;
-            bool temp2 = false;
-            this.Card.GetValue(ref this.mainStatBeforeUpgrade, ref temp, ref temp2);
+            int buffedValue = 0;
+            bool percentageBuff = false;
+            this.Card.GetValue(ref this.mainStatBeforeUpgrade, ref buffedValue, ref percentageBuff);
 
             if (this.detailsElements != null && this.detailsElements.cardButton)
             {
