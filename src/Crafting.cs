@@ -56,25 +56,25 @@ public class Crafting : Singleton<Crafting>, IConfigResource
         Singleton<ConnectingUI>.Instance.Push();
 
         // Cards travel as persistence data and wildcards as ids only.
-        List<Card.CardPersistence> tmp = new List<Card.CardPersistence>();
+        List<Card.CardPersistence> usedCardsData = new List<Card.CardPersistence>();
 
         foreach (Card card in used_cards)
         {
-            tmp.Add(card.GetPersistentData());
+            usedCardsData.Add(card.GetPersistentData());
         }
 
-        List<string> tmp4 = new List<string>();
+        List<string> usedWildcardIds = new List<string>();
         foreach (Wildcard card in used_wc)
         {
-            tmp4.Add(card.Id);
+            usedWildcardIds.Add(card.Id);
         }
         
         // build command
         CommandManager.Command craftCommand = new CommandManager.Command();
         craftCommand.cmd = "craft_wildcard";
         craftCommand.args.Add("wildcard_id", wildcard.Id);
-        craftCommand.args.Add("used_cards", tmp);
-        craftCommand.args.Add("used_wc", tmp4);
+        craftCommand.args.Add("used_cards", usedCardsData);
+        craftCommand.args.Add("used_wc", usedWildcardIds);
         
         // build packet
         CommandManager.Packet removablePacket = new CommandManager.Packet();
