@@ -1100,14 +1100,14 @@ public class Performer : MonoBehaviour
             {
                 // With this blend fixed at 1, the Lerp returns AdjustmentScale exactly. For
                 // example, 0.8 shortens the bone's local z offset to 80%.
-                float whattodoafter60 = 1.0f;
+                float adjustmentBlend = 1.0f;
                 if (AttachmentPoints != null)
                 {
                     foreach (ScaleAdjuster adj in ScaleAdjusters)
                     {
                         if (AttachmentPoints[(int)adj.Bone])
                         {
-                            float scale = Mathf.Lerp(1.0f, adj.AdjustmentScale, whattodoafter60);
+                            float scale = Mathf.Lerp(1.0f, adj.AdjustmentScale, adjustmentBlend);
                             Transform bone = AttachmentPoints[(int)adj.Bone];
                             bone.localPosition = new Vector3(bone.localPosition.x, bone.localPosition.y, bone.localPosition.z * scale);
                         }
