@@ -76,7 +76,7 @@ public class CardUpgradeUI : MonoBehaviour
             int buffedValue = 0;
             bool percentageBuff = false;
 
-            // Only the main stat is kept. The max value and the percent flag are discarded.
+            // Only the main stat is kept. The buffed value and the percent flag are discarded.
             value.GetValue(ref this.mainStatBeforeUpgrade, ref buffedValue, ref percentageBuff);
         }
     }
