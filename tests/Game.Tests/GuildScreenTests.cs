@@ -16,7 +16,7 @@ public class GuildScreenTests
 	static GameServer.World World { get { return GameServer.Server.World; } }
 	static string Me { get { return Session.Instance.PlayerId; } }
 
-	// G1: tapping the guild on the map opens GuildUI on the player's guild: its hub with a row per member.
+	// Tapping the guild on the map opens GuildUI on the player's guild: its hub with a row per member.
 	[Fact]
 	public void GuildTapOpensThePlayersGuild()
 	{
@@ -32,7 +32,7 @@ public class GuildScreenTests
 		});
 	}
 
-	// G5: without a guild the screen lists the guilds to join; the join button of a row joins it and opens it.
+	// Without a guild the screen lists the guilds to join; the join button of a row joins it and opens it.
 	[Fact]
 	public void JoinButtonOfAListedGuildJoinsIt()
 	{
@@ -50,7 +50,7 @@ public class GuildScreenTests
 		});
 	}
 
-	// G3: the heartbeat (every heartBeatPeriodInSeconds) takes the count of active members from the server.
+	// The heartbeat (every heartBeatPeriodInSeconds) takes the count of active members from the server.
 	[Fact]
 	public void HeartbeatCountsTheActiveMembers()
 	{
@@ -65,7 +65,7 @@ public class GuildScreenTests
 		});
 	}
 
-	// G9: a join request shows in the guild chat; its accept button tells the server and the row goes.
+	// A join request shows in the guild chat; its accept button tells the server and the row goes.
 	[Fact]
 	public void AcceptButtonOfAJoinRequest()
 	{
@@ -87,7 +87,7 @@ public class GuildScreenTests
 		});
 	}
 
-	// G15: the donate button of a guildmate's booster request opens the window of fitting boosters; a tap gives one.
+	// The donate button of a guildmate's booster request opens the window of fitting boosters; a tap gives one.
 	[Fact]
 	public void DonateABoosterToAGuildmate()
 	{
@@ -107,7 +107,7 @@ public class GuildScreenTests
 		});
 	}
 
-	// G16: opening the chat collects the boosters guildmates gave to the player's request.
+	// Opening the chat collects the boosters guildmates gave to the player's request.
 	[Fact]
 	public void ChatCollectsDonatedBoosters()
 	{
@@ -122,7 +122,7 @@ public class GuildScreenTests
 		});
 	}
 
-	// W4: during a war, the guild screen's war button opens the battle log: the two guilds, the war's start, the keys, the attack.
+	// During a war, the guild screen's war button opens the battle log: the two guilds, the war's start, the keys, the attack.
 	[Fact]
 	public void WarButtonOpensTheBattleLog()
 	{
@@ -137,7 +137,7 @@ public class GuildScreenTests
 		}, RunningWar);
 	}
 
-	// W7: the battle log's request button asks the guild for a hero (a row for it); a guildmate's request row donates one of the player's.
+	// The battle log's request button asks the guild for a hero (a row for it); a guildmate's request row donates one of the player's.
 	[Fact]
 	public void RequestAndDonateAHeroInTheWar()
 	{
@@ -158,7 +158,7 @@ public class GuildScreenTests
 		}, RunningWar);
 	}
 
-	// W6: the battle log's buy-keys button opens the keys popup; its one-key button buys a key for the start's 10 gems, charged the same on the
+	// The battle log's buy-keys button opens the keys popup; its one-key button buys a key for the start's 10 gems, charged the same on the
 	// server; a second start shows the key and the gems left.
 	[Fact]
 	public void BuyABattleKey()
@@ -191,7 +191,7 @@ public class GuildScreenTests
 		}
 	}
 
-	// W8, W9: the war screen's guild tab lists the guild's members by their scores in the running war (Bree's 30 over the player's 10);
+	// The war screen's guild tab lists the guild's members by their scores in the running war (Bree's 30 over the player's 10);
 	// the leaderboard tab ranks the warring guilds (Wolves' 50 over Ravens' 40, whose members won 4 and lost 2); the battle tab goes back.
 	[Fact]
 	public void WarTabsShowTheStandings()
@@ -229,7 +229,7 @@ public class GuildScreenTests
 		Example.Run(1);
 	}
 
-	// W2: a war event to announce shows the event popup on the front end: its name, the top prize, and (guildless) the join-guild button.
+	// A war event to announce shows the event popup on the front end: its name, the top prize, and (guildless) the join-guild button.
 	[Fact]
 	public void AnnouncedWarShowsTheEventPopup()
 	{
@@ -245,7 +245,7 @@ public class GuildScreenTests
 		}, AnnouncedWar);
 	}
 
-	// W3: the guild's leader, from the war side button's popup, signs the guild up for the running event; the battle log opens.
+	// The guild's leader, from the war side button's popup, signs the guild up for the running event; the battle log opens.
 	[Fact]
 	public void LeaderSignsTheGuildUpForTheWar()
 	{
@@ -269,7 +269,7 @@ public class GuildScreenTests
 		}, RunningWar);
 	}
 
-	// W10: the event popup's rewards button lists the event's reward tiers, each with its name, ranks and top prize.
+	// The event popup's rewards button lists the event's reward tiers, each with its name, ranks and top prize.
 	[Fact]
 	public void PopupRewardsButtonListsTheTiers()
 	{
@@ -390,7 +390,7 @@ public class GuildScreenTests
 		Play("GuildScreenTests", job, before);
 	}
 
-	// G18: the chat's duel button lists the guildmates; tapping one loads that player as the opponent (two heroes) and opens the team
+	// The chat's duel button lists the guildmates; tapping one loads that player as the opponent (two heroes) and opens the team
 	// choice; the duel fought to its result from the team choice's battle button (the player's one hero against two); the duel's line
 	// goes to the guild chat.
 	[Fact]
@@ -414,7 +414,7 @@ public class GuildScreenTests
 		});
 	}
 
-	// G18: the duel's battle button with no hero chosen is refused: the team-incomplete box, no battle.
+	// The duel's battle button with no hero chosen is refused: the team-incomplete box, no battle.
 	[Fact]
 	public void DuelWithNoHeroChosenIsRefused()
 	{
@@ -455,7 +455,7 @@ public class GuildScreenTests
 		});
 	}
 
-	// W5: the battle log's attack button lists the enemy guild; tapping p3 (g2) loads them and opens the team choice; with the hero Bree (p2)
+	// The battle log's attack button lists the enemy guild; tapping p3 (g2) loads them and opens the team choice; with the hero Bree (p2)
 	// lent, the battle button starts a war battle against p3's two heroes: every fighter has the fire battleground's 20% attack up and the
 	// crescendo's, 10% from turn 2 and 20% from turn 4; the lent hero takes the fallen hero's place; guild_war_battle_end tells the turns, the
 	// lent hero and no brag (failed: not within 5 turns). The results show the start's 5 points for a loss; a key is spent here and on the
@@ -531,7 +531,7 @@ public class GuildScreenTests
 		}, RunningWar);
 	}
 
-	// W11: after the event, its winners popup shows at the start; its rewards button opens the wheel of the guild's tier (a row per prize:
+	// After the event, its winners popup shows at the start; its rewards button opens the wheel of the guild's tier (a row per prize:
 	// 500 gold, 200 gold); the spin button spins it, the server draws one of the prizes, gives it and counts the spin; the wheel stops and
 	// the same gold is given and shown.
 	[Fact]
@@ -560,7 +560,7 @@ public class GuildScreenTests
 		}, WinnersAnnounced);
 	}
 
-	// W11: the wheel opened, the player's spin is used since (on another device), so the server refuses the spin: the wheel closes and
+	// The wheel opened, the player's spin is used since (on another device), so the server refuses the spin: the wheel closes and
 	// nothing is given.
 	[Fact]
 	public void ARefusedSpinClosesTheRewardWheel()

@@ -19,7 +19,7 @@ public class GuildStartTests
 	static World World { get { return Server.World; } }
 	static string Me { get { return Session.Instance.PlayerId; } }
 
-	// G6, G8: on the join screen the create tab opens a blank guild; create is refused without a name (a blank one typed too); with
+	// On the join screen the create tab opens a blank guild; create is refused without a name (a blank one typed too); with
 	// one the guild is made on the server, its price spent there and here, and the new guild, its leader its one member, asks for
 	// players to invite: it lists the guildless player the server finds, whose invite button invites them to it.
 	[Fact]
@@ -64,7 +64,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G7: the leader's manage button, the motto pencil (typed), the access (round its three to the second) and minimum fame arrows, the
+	// The leader's manage button, the motto pencil (typed), the access (round its three to the second) and minimum fame arrows, the
 	// language pencil (French among the languages and their OK), then save: the server's guild has them, and the next opening shows them.
 	[Fact]
 	public void EditTheGuild()
@@ -102,7 +102,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G10: in Manage, a member's row opens the member panel; its promote button makes them an elder, demote a member again, and
+	// In Manage, a member's row opens the member panel; its promote button makes them an elder, demote a member again, and
 	// kick takes them out of the guild, on the server and in the list.
 	[Fact]
 	public void PromoteDemoteAndKickAMember()
@@ -128,7 +128,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G12: the chat tab's say button, a line typed: it shows at once on the sayer's chat through the chat server; a second one too;
+	// The chat tab's say button, a line typed: it shows at once on the sayer's chat through the chat server; a second one too;
 	// opened again, the chat's history holds both.
 	[Fact]
 	public void TwoChatLinesSaidAndSeen()
@@ -153,7 +153,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G13: the leader's message-all button, a message typed: the server keeps it and starts the cooldown; after the pull that the
+	// The leader's message-all button, a message typed: the server keeps it and starts the cooldown; after the pull that the
 	// chat's signal brings, a second tap is refused with the time left.
 	[Fact]
 	public void MessageAllThenRefusedWhileCoolingDown()
@@ -181,7 +181,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G15-G17: opening the chat collects the two boosters given to the player's request (the donors named), and its rows' donate
+	// Opening the chat collects the two boosters given to the player's request (the donors named), and its rows' donate
 	// buttons then give them to two guildmates; their gift points fill the gift box, which the next opening shows ready; a tap
 	// gives its 100 gold.
 	[Fact]
@@ -227,7 +227,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G4: the join screen's search tab, the minimum fame raised once with its arrow, a name typed in the search field and the search
+	// The join screen's search tab, the minimum fame raised once with its arrow, a name typed in the search field and the search
 	// button: of Ravens (fame 1+), Ravenloft (fame 2+) and Wolves (fame 2+), only Ravenloft is listed.
 	[Fact]
 	public void SearchByNameWithAFameFilter()
@@ -273,7 +273,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G5: a guild that takes approval: its row's join button opens its details, whose join button asks to join; the server keeps the
+	// A guild that takes approval: its row's join button opens its details, whose join button asks to join; the server keeps the
 	// request, the box says it is sent, and the button goes.
 	[Fact]
 	public void AskToJoinAnApprovalGuild()
@@ -297,7 +297,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G5: a guild listed open that its leader has closed since: the row's join button is refused by the server; the player stays out.
+	// A guild listed open that its leader has closed since: the row's join button is refused by the server; the player stays out.
 	[Fact]
 	public void AClosedGuildRefusesToBeJoined()
 	{
@@ -315,7 +315,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G11: the hub's leave button and the box's yes: the player is out of the guild here and on the server, and the screen closes.
+	// The hub's leave button and the box's yes: the player is out of the guild here and on the server, and the screen closes.
 	[Fact]
 	public void LeaveTheGuild()
 	{
@@ -332,7 +332,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G7: in Manage, the crest pencil opens the crests; the red one tapped and saved: the server's guild has its colour, and the next
+	// In Manage, the crest pencil opens the crests; the red one tapped and saved: the server's guild has its colour, and the next
 	// opening shows it.
 	[Fact]
 	public void TheCrestChangedAndKept()
@@ -357,7 +357,7 @@ public class GuildStartTests
 		});
 	}
 
-	// G14: the chat's request button opens the elements; the fire one asks the guild for boosters: the server keeps the request and starts
+	// The chat's request button opens the elements; the fire one asks the guild for boosters: the server keeps the request and starts
 	// the cooldown, the chat shows it, and the button waits.
 	[Fact]
 	public void RequestBoostersFromTheGuildsDetails()
