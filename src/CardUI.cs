@@ -285,17 +285,7 @@ public class CardUI : MonoBehaviour
 				SelectedAI = SingleHeroUI.AI;
 				if (SelectedAI != null)
 				{
-					string pref = GetPrefsKey(SelectedAI);
-
-					if (PlayerPrefs.HasKey("AutoUseTrait" + pref))
-					{
-						SelectedAI.AutoUseTrait = PlayerPrefs.GetInt("AutoUseTrait" + pref) == 0 ? false : true;
-					}
-					if (PlayerPrefs.HasKey("AggressionModifier" + pref))
-					{
-						SelectedAI.AggressionModifier = PlayerPrefs.GetFloat("AggressionModifier" + pref);
-					}
-
+					LoadPrefs(SelectedAI, GetPrefsKey(SelectedAI));
 					AutoUseTrait.isOn = SelectedAI.AutoUseTrait;
 					AgressionSlider.value = SelectedAI.AggressionModifier;
 				}
@@ -327,14 +317,7 @@ public class CardUI : MonoBehaviour
 						// keeps its own settings. GetPrefsKey must build the same key.
 						string pref = Singleton<DungeonFlow>.Instance.GameMode.ToString() + j.ToString(); 
 
-						if (PlayerPrefs.HasKey("AutoUseTrait" + pref))
-						{
-							TwoHeroUI[j].AI.AutoUseTrait = PlayerPrefs.GetInt("AutoUseTrait" + pref) == 0 ? false : true;
-						}
-						if (PlayerPrefs.HasKey("AggressionModifier" + pref))
-						{
-						  TwoHeroUI[j].AI.AggressionModifier = PlayerPrefs.GetFloat("AggressionModifier" + pref);
-						}
+						LoadPrefs(TwoHeroUI[j].AI, pref);
 					}
 				}
 
@@ -348,6 +331,21 @@ public class CardUI : MonoBehaviour
 		else
 		{
 			APPDebug.LogError("Initialising card UI with unsupported number of combatants: " + combatants.Count);
+		}
+	}
+
+	/// <summary>
+	/// Reads the AI's saved auto-use and aggression settings under the given key, where saved.
+	/// </summary>
+	private void LoadPrefs(CombatantAI ai, string pref)
+	{
+		if (PlayerPrefs.HasKey("AutoUseTrait" + pref))
+		{
+			ai.AutoUseTrait = PlayerPrefs.GetInt("AutoUseTrait" + pref) == 0 ? false : true;
+		}
+		if (PlayerPrefs.HasKey("AggressionModifier" + pref))
+		{
+			ai.AggressionModifier = PlayerPrefs.GetFloat("AggressionModifier" + pref);
 		}
 	}
 
