@@ -539,10 +539,7 @@ public class GuildScreenTests
 	{
 		Returning(() =>
 		{
-			Until(() => Popup != null && Popup.SM.CurrentState == "WinnersAnnounced" && Popup.winnersAnnouncedPopUp.activeSelf);
-			Popup.winnersRewardsButton.onClick.Invoke();
-			GuildWarRewardWheelUI wheel = GuildWarController.Instance.RewardWheelUIInstance.GetComponent<GuildWarRewardWheelUI>();
-			Example.Run(2);
+			GuildWarRewardWheelUI wheel = OpenTheWheel();
 			Assert.Equal(2, wheel.rewardDescriptions.childCount);
 			int gold = Session.Instance.Player.Gold;
 			wheel.spinButton.onClick.Invoke();
@@ -567,10 +564,7 @@ public class GuildScreenTests
 	{
 		Returning(() =>
 		{
-			Until(() => Popup != null && Popup.SM.CurrentState == "WinnersAnnounced" && Popup.winnersAnnouncedPopUp.activeSelf);
-			Popup.winnersRewardsButton.onClick.Invoke();
-			GuildWarRewardWheelUI wheel = GuildWarController.Instance.RewardWheelUIInstance.GetComponent<GuildWarRewardWheelUI>();
-			Example.Run(2);
+			GuildWarRewardWheelUI wheel = OpenTheWheel();
 			int gold = Session.Instance.Player.Gold;
 			lock (World) World.War["playerScore"]["numSpinsRemaining"] = 0;
 			wheel.spinButton.onClick.Invoke();
@@ -579,6 +573,16 @@ public class GuildScreenTests
 			Assert.Null(GuildWarController.Instance.RewardWheelUIInstance);
 			Assert.Equal(gold, Session.Instance.Player.Gold);
 		}, WinnersAnnounced);
+	}
+
+	/// <summary>Waits for the winners popup and opens the reward wheel from its rewards button.</summary>
+	static GuildWarRewardWheelUI OpenTheWheel()
+	{
+		Until(() => Popup != null && Popup.SM.CurrentState == "WinnersAnnounced" && Popup.winnersAnnouncedPopUp.activeSelf);
+		Popup.winnersRewardsButton.onClick.Invoke();
+		GuildWarRewardWheelUI wheel = GuildWarController.Instance.RewardWheelUIInstance.GetComponent<GuildWarRewardWheelUI>();
+		Example.Run(2);
+		return wheel;
 	}
 
 	/// <summary>The war event is over and its winners announced: g1 won, the player ranks first in it with one spin of the wheel.</summary>
