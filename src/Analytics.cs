@@ -2076,9 +2076,9 @@ public static class Analytics
             return;
         }
 
-        // If no team member matches, Find returns null and the next line throws.
-        CombatTeamMember member = DungeonFlow.Instance.PlayerTeam.Members.Find(x => x.Archetype.Id == a.Id);
-        if (member.Archetype != null)
+        // Empty slots and slots with no hero are skipped; a hero outside the team is not counted.
+        CombatTeamMember member = DungeonFlow.Instance.PlayerTeam.Members.Find(x => x != null && x.Archetype != null && x.Archetype.Id == a.Id);
+        if (member != null)
         {
             // The key uses the hero's index among the team members with an archetype.
             int playerTeamIndex = DungeonFlow.Instance.PlayerTeam.Members.FindAll(x => x != null && x.Archetype != null).IndexOf(member);
