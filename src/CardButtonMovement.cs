@@ -542,6 +542,11 @@ public class CardButtonMovement : MonoBehaviour, IDragHandler, IBeginDragHandler
             }
 
 		}
+		else if (Combatant && Combatant.CardUI && Combatant.CardUI.DraggedCard == Card)
+		{
+			// A drag begun while the owner could not play took the lock but no group.
+			Combatant.CardUI.DraggedCard = null;
+		}
 		
 		group = null;
 	}
