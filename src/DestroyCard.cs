@@ -73,9 +73,9 @@ public class DestroyCard : DisableCard
 	/// </remarks>
 	public override void OnFinished()
 	{
-		// Nothing happens unless the card is inactive (in the hand), so the effect only finishes for
-		// a card in that state.
-		if (TargetCard.CurrentState == global::Card.ECardState.Inactive)
+		// Nothing happens unless the card has been set and is inactive (in the hand), so the effect
+		// only finishes for a card in that state.
+		if (TargetCard && TargetCard.CurrentState == global::Card.ECardState.Inactive)
 		{
 			if (TargetCard)
 			{
