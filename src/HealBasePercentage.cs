@@ -116,15 +116,13 @@ public class HealBasePercentage : HealBase, ICardLevelUp
 				{
 					health_mod_factors.Add(health_mod);
 				}
+			}
 
-				// This loop runs once for every health scaler, so a matching stat modifier can be
-				// added more than once.
-				foreach (CardStatsModifier stat_mod in all_stat_factors)
+			foreach (CardStatsModifier stat_mod in all_stat_factors)
+			{
+				if (stat_mod.ModifierTypes.Count > 0 && stat_mod.Match(base_heal_modifier_types))
 				{
-					if (stat_mod.ModifierTypes.Count > 0 && stat_mod.Match(base_heal_modifier_types))
-					{
-						stat_factors.Add(stat_mod);
-					}
+					stat_factors.Add(stat_mod);
 				}
 			}
 
