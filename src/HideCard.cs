@@ -52,8 +52,8 @@ public class HideCard : DisableCard
 	/// <param name="target"> The target card </param>
 	public override void OnApply(GameObject target)
 	{
-		// Unlike DestroyCard, the base apply is not called here, so only the target card reference
-		// is stored.
+		base.OnApply(target);
+
 		TargetCard = target.GetComponent<Card>();
 	}
 
