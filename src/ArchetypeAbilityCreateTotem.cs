@@ -116,8 +116,8 @@ public class ArchetypeAbilityCreateTotem : ArchetypeAbilityPerformer
             if (my_slot)
             {
                 APPDebug.Log(APPDebug.Category.ARCHETYPE, "Found owner slot...");
-                // The totem is instantiated before the free slot is checked, so when no slot is
-                // free the new object stays in the scene without being set up.
+                // The totem is instantiated before the free slot is checked, and destroyed again
+                // when no slot is free.
                 var created_com_go = GameObject.Instantiate(CombatantPrefab.gameObject);
                 var created_combatant = created_com_go.GetComponent<Combatant>();
                 var empty_totem_slot = my_slot.GetFreeTotemSlot();
@@ -132,6 +132,7 @@ public class ArchetypeAbilityCreateTotem : ArchetypeAbilityPerformer
                 else
                 {
                     APPDebug.LogError(APPDebug.Category.ARCHETYPE, "No free totem slots");
+                    GameObject.Destroy(created_com_go);
                 }
             }
         }
