@@ -129,9 +129,11 @@ public class SensitiveInt : SensitiveValue<int>
 public class HealthComponent : MonoBehaviour
 {
     /// <summary>
-    /// Starts at 0, then Awake resets it to MaxHealth.
+    /// Made by ResetValues (from Awake or the MaxHealth setter) at MaxHealth, not in a field
+    /// initializer: it draws on the engine's random generator and the Session, which a
+    /// constructor may not call.
     /// </summary>
-    SensitiveInt _CurrentHealth = new SensitiveInt(0);
+    SensitiveInt _CurrentHealth;
     int baseHealth = 0;
     float _DelayedHealthValue = 0;
 
@@ -216,7 +218,7 @@ public class HealthComponent : MonoBehaviour
 
     public void ResetValues()
     {
-        _CurrentHealth.SetValue(MaxHealth);
+        _CurrentHealth = new SensitiveInt(MaxHealth);
         _DelayedHealthValue = MaxHealth;
     }
 
