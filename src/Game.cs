@@ -1572,8 +1572,8 @@ public partial class Game : MonoBehaviour
 		List<Combatant> potential_targets = new List<Combatant>();
 		List<Combatant> enemies = Instance.GetEnemies( caster.Faction );
 		foreach ( Combatant enemy in enemies ) {
-			// Living taunting enemies must be chosen first. With no taunters, any enemy is picked,
-			// including dead or resurrecting ones.
+			// Living taunting enemies must be chosen first. With no taunters, any enemy that is not
+			// resurrecting is picked, dead ones included.
 			List<Taunt> taunts = enemy.GetActiveEffectsOfType<Taunt>(false);
 			if ( taunts.Count > 0 ) {
 				HealthComponent health = enemy.GetComponent<HealthComponent>();
@@ -1587,8 +1587,9 @@ public partial class Game : MonoBehaviour
 			return potential_targets[UnityEngine.Random.Range( 0, potential_targets.Count )];
 		}
 
-		// This throws when there are no enemies.
-		return enemies[UnityEngine.Random.Range( 0, enemies.Count )];
+		// Null when no enemy can be targeted.
+		enemies = enemies.FindAll( x => CanEnemyBeTargeted( caster, x ) );
+		return enemies.Count > 0 ? enemies[UnityEngine.Random.Range( 0, enemies.Count )] : null;
 	}
 
 	public bool CanEnemyBeTargeted( Combatant caster, Combatant target )
