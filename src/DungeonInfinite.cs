@@ -151,18 +151,19 @@ public class DungeonInfinite : DungeonBase
             // Each pool entry's offset is measured from the base minimum. Example: base range (5,
             // 8), offsets -2 and 4 give (3, 9).
             var range = base.EnemiesLevelRange;
+            int baseMinimum = range.Key;
             // critters in pool can modify the level range for this dungeon 
             foreach (var combatant in CreaturePool)
             {
-                if (combatant.combatant.levelOffset + range.Key < range.Key)
+                if (combatant.combatant.levelOffset + baseMinimum < range.Key)
                 {
                     range = new KeyValuePair<int, int>(
-                        combatant.combatant.levelOffset + range.Key, range.Value);
+                        combatant.combatant.levelOffset + baseMinimum, range.Value);
                 }
-                else if (combatant.combatant.levelOffset + range.Key > range.Value)
+                else if (combatant.combatant.levelOffset + baseMinimum > range.Value)
                 {
                     range = new KeyValuePair<int, int>(
-                        range.Key, combatant.combatant.levelOffset + range.Key);
+                        range.Key, combatant.combatant.levelOffset + baseMinimum);
                 }
             }
             return range;
@@ -225,8 +226,10 @@ public class DungeonInfinite : DungeonBase
 			var combatant = new CombatantData();
 			var c = GetRandomCombatant ();
 
-			// Redraws until the per-room cap allows it. This never ends if every pool entry is
-			// capped below the count already in the room.
+			// Redraws until the per-room cap allows it. The room stays short when the caps allow
+			// no pool entry.
+			if (!CreaturePool.Exists(x => CanAdd(x.combatant, room)))
+				break;
 			while (!CanAdd(c, room)) {
 				c = GetRandomCombatant ();
 			}
