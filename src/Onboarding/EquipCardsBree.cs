@@ -370,8 +370,15 @@ namespace Onboarding
             }
             else if (change.To == "Finished")
             {
-                // Only the sort and done buttons are restored here; the other card management
-                // buttons are restored in EditedDeck or not at all.
+                // The card management buttons locked in CardManagement are restored here, as
+                // EquipCards does.
+                EnableButton(Singleton<CardManagement>.Instance.heroAbilitiesButton.gameObject);
+                EnableButton(Singleton<CardManagement>.Instance.collectionButton.gameObject);
+                EnableButton(Singleton<CardManagement>.Instance.backButton.gameObject);
+                EnableButton(Singleton<CardManagement>.Instance.storeButton.gameObject);
+                Singleton<CardManagement>.Instance.deckManagementUI.GetComponent<UnityEngine.UI.Button>().interactable = true;
+                Singleton<CardManagement>.Instance.upgradeUI.GetComponent<UnityEngine.UI.Button>().interactable = true;
+                Singleton<CardManagement>.Instance.EnableChangingArchetype();
                 EnableButton(Singleton<CardManagement>.Instance.sortButton.gameObject);
                 RemovePulse(Singleton<CardManagement>.Instance.doneButton.gameObject);
 
