@@ -470,6 +470,7 @@ public class Shop : Singleton<Shop>, IConfigResource
             StoreItemTimeStamps.Clear();
             ServerCardPacksLeft.Clear();
             ServerSecondsToNextFreePacks.Clear();
+            ActiveGachaBoxTimers.Clear();
 
             GachaBoxData = null;
 
@@ -564,7 +565,7 @@ public class Shop : Singleton<Shop>, IConfigResource
             }
 
             // Gacha box timers are only tracked once the player reaches the fame level needed for
-            // card downloads. Timers for boxes that are no longer listed are kept.
+            // card downloads. Timers for boxes that are no longer listed were cleared above.
             if (Session.Instance.Player.FameLevel >= requiredFameLevelForCardsDownload) {
                 JArray activeGachaBoxes = (JArray)respObj["active_gacha_boxes"];
                 if (activeGachaBoxes != null) {
@@ -696,6 +697,8 @@ public class Shop : Singleton<Shop>, IConfigResource
     }
 
     void ActivateSpecialOffer(SpecialOffer offer) {
+        if (offer == null)
+            return;
         CommandManager.Command cmd = new CommandManager.Command();
         cmd.cmd = "activate_special_offer";
         cmd.args.Add("offer", offer.Id);
@@ -1367,7 +1370,7 @@ public class Shop : Singleton<Shop>, IConfigResource
                 List<Wildcard> wildcards = new List<Wildcard> ();
                 Dictionary<CraftingMaterial, int> materials = new Dictionary<CraftingMaterial, int> ();
                 
-                if (pack.GetComponent<BaseShopPack>() != null) {
+                if (pack.GetComponent<CraftingMaterialPack>() == null) {
                     // While onboarding defines fixed contents, those are granted instead of
                     // rolling the pack.
                     if (buy_cards_onboarding != null && (buy_cards_onboarding.cardsInPack.Count > 0 || buy_cards_onboarding.feederCardsInPack.Count > 0)) {
