@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -57,5 +60,41 @@ public class ModeTests
 		Assert.Equal(2, room.combatants.Count);
 		Assert.All(room.combatants, c => Assert.Equal(5, c.levelOffset));
 		Assert.Equal(3, entry.combatant.levelOffset);
+	}
+
+	// The pool's offsets widen the dungeon's level range each from the dungeon's own level, both ways.
+	[Fact]
+	public void InfiniteDungeonPoolOffsetsWidenTheLevelRangeFromItsLevel()
+	{
+		Engine.Reset();
+		var dungeon = new GameObject("Infinite").AddComponent<DungeonInfinite>();
+		typeof(DungeonBase).GetField("level", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(dungeon, 5);
+		dungeon.CreaturePool = new List<DungeonInfinite.CreaturePoolEntry>();
+		foreach (int offset in new[] { -2, 4 })
+		{
+			var entry = new DungeonInfinite.CreaturePoolEntry { Probability = 1f };
+			entry.combatant.levelOffset = offset;
+			dungeon.CreaturePool.Add(entry);
+		}
+
+		Assert.Equal(new KeyValuePair<int, int>(3, 9), dungeon.EnemiesLevelRange);
+	}
+
+	// A pool whose only creature is capped at one per room fills one slot of the room and stops.
+	[Fact]
+	public void InfiniteDungeonRoomStopsFillingWhenThePoolIsCapped()
+	{
+		Engine.Reset();
+		var dungeon = new GameObject("Infinite").AddComponent<DungeonInfinite>();
+		dungeon.IncreaseLevelEveryNRooms = 1;
+		var entry = new DungeonInfinite.CreaturePoolEntry { Probability = 1f };
+		entry.combatant.combatant = new GameObject("Critter").AddComponent<Combatant>();
+		entry.combatant.maxInRoom = 1;
+		dungeon.CreaturePool = new List<DungeonInfinite.CreaturePoolEntry> { entry };
+
+		var build = Task.Run(() => dungeon.BuildRoom(0));
+
+		Assert.True(build.Wait(TimeSpan.FromSeconds(5)));
+		Assert.Single(build.Result.combatants);
 	}
 }
