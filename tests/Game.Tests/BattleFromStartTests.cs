@@ -201,8 +201,8 @@ public class BattleFromStartTests : IDisposable
 		lock (Server.World) Assert.Equal(gems, (int)Record().Data["gems"]);
 	}
 
-	// The hero's two cards on two targets: its attack dragged onto the second monster kills it; hurt by the first monster (its AI
-	// plays its card), it drags its heal onto itself.
+	// The hero's two cards on two targets: its attack dragged onto the second monster kills it (its heal, dragged at once after,
+	// is not played, the hero's turn being over); hurt by the first monster (its AI plays its card), it drags its heal onto itself.
 	[Fact]
 	public void TwoCardsOnTwoTargets()
 	{
@@ -213,7 +213,11 @@ public class BattleFromStartTests : IDisposable
 		Battle(hero, hand =>
 		{
 			CardButton attack = hand.Find(c => c.Card.CardType == Card.ECardType.Attack), heal = hand.Find(c => c.Card.CardType == Card.ECardType.Defense);
-			if (Health(imp) > 0 && attack) Assert.True(Drag(attack, imp));
+			if (Health(imp) > 0 && attack)
+			{
+				Assert.True(Drag(attack, imp));
+				if (heal) Assert.False(Drag(heal, hero));
+			}
 			else if (!imp && Health(hero) < 100 && heal)
 			{
 				hurt = Health(hero);
