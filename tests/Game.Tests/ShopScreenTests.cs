@@ -13,12 +13,14 @@ public class ShopScreenTests : IDisposable
 {
 	readonly string prefs = NewPrefs("ShopScreenTests");
 
-	// The card shop side button opens the shop on its card packs; the gems tab shows the gem pack and the subscription; its back
-	// button closes it; the deck screen's store button opens it again.
+	// The card shop side button opens the shop on its card packs, even with an offer the server once activated that the start does
+	// not hold; the gems tab shows the gem pack and the subscription; its back button closes it; the deck screen's store button
+	// opens it again.
 	[Fact]
 	public void TheShopOpensFromItsSideButtonAndTheDeckScreen()
 	{
 		Boot();
+		lock (Server.World) Record().ActivatedOffers["retired_offer"] = 0;
 
 		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
 		ShopUI ui = OpenedShop();
@@ -237,6 +239,24 @@ public class ShopScreenTests : IDisposable
 		Frames(30);
 		Assert.Equal(commands, Commands());
 		Assert.Equal(10, player.Gems);
+	}
+
+	// The well's time runs out while the shop is open: the shop is pulled as it ends, and once the server no longer lists the
+	// well, no more pulls follow.
+	[Fact]
+	public void TheShopStopsPullingOnceTheWellsTimeIsUp()
+	{
+		Boot();
+		Until(() => { lock (Server.World) return Record().GachaBoxes[Example.Well.Id] != null; });
+		lock (Server.World) Record().GachaBoxes[Example.Well.Id]["expires"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 2;
+		FrontEnd.Instance.cardShopSideButton.GetComponent<Button>().onClick.Invoke();
+		OpenedShop();
+		Run(4); // the well's last seconds, and the pull as they end
+
+		Func<int> pulls = () => Server.Requests.Count(r => r.Path == "v1/player/shop");
+		int pulled = pulls();
+		Run(3);
+		Assert.Equal(pulled, pulls());
 	}
 
 	// The start offers its lunge store item: the special offer side button opens the shop's offers, which list its tile, which opens its
