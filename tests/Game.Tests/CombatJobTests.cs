@@ -306,4 +306,50 @@ public class CombatJobTests
 		hero.PerformCardAction();
 		Assert.False(brag.Completed);
 	}
+
+	// A stat buff on the caster naming a percentage heal's type raises that heal when no health scaler is active.
+	// The card carries an action, so its values are fixed when it is charged: 10 (base heal) + 100% of 10 raised by 50% = 25.
+	[Fact]
+	public void StatBuffRaisesAPercentageHeal()
+	{
+		Game game = Battle();
+		GameObject heal = CardPrefab<Heal>(Targeting.ETargetFaction.Ally, h =>
+		{
+			h.Amount = 10;
+			HealBasePercentage extra = h.gameObject.AddComponent<HealBasePercentage>();
+			extra.BaseHeal = h;
+			extra.Percentage = 100;
+			extra.ModifierTypes = new List<string> { "HOLY" };
+		});
+		heal.AddComponent<ActionBase>();
+		Combatant hero = Fighter(game, 0, 50, CardPrefab<CardStatsModifier>(Targeting.ETargetFaction.Ally, m =>
+		{
+			m.PercentageValue = 50;
+			m.ModifierTypes = new List<string> { "HOLY" };
+		}), heal);
+		Engine.Step(0.1f);
+		Card[] cards = hero.GetComponentsInChildren<Card>();
+		HealthComponent health = hero.GetComponent<HealthComponent>();
+		health.ModifyHealth(-40, new List<string>(), null, true);
+
+		hero.UseCard(Array.Find(cards, c => c.GetComponentInChildren<CardStatsModifier>(true)));
+		hero.PerformCardAction();
+		hero.UseCard(Array.Find(cards, c => c.GetComponentInChildren<Heal>(true)));
+		hero.PerformCardAction();
+		Assert.Equal(35, health.CurrentHealth);
+	}
+
+	// With no taunter, a random target is never an enemy being resurrected.
+	[Fact]
+	public void RandomTargetSkipsAResurrectingEnemy()
+	{
+		Game game = Battle();
+		Combatant hero = Fighter(game, 0, 50), rising = Fighter(game, 1, 40);
+		Fighter(game, 1, 40);
+		Engine.Step(0.1f);
+		rising.GetComponent<HealthComponent>().Resurrecting = true;
+
+		for (int i = 0; i < 40; i++)
+			Assert.False(game.GetRandomEnemyWhoCanBeTargeted(hero).GetComponent<HealthComponent>().Resurrecting);
+	}
 }
