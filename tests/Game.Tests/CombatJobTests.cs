@@ -352,4 +352,91 @@ public class CombatJobTests
 		for (int i = 0; i < 40; i++)
 			Assert.False(game.GetRandomEnemyWhoCanBeTargeted(hero).GetComponent<HealthComponent>().Resurrecting);
 	}
+
+	// A card prefab whose one effect lands on a card in the enemy's hand and lasts the given turns (a TurnCharge counted on the caster's actions).
+	static GameObject CardEffectPrefab<T>(float turns) where T : DisableCard
+	{
+		var root = new GameObject("Card");
+		root.SetActive(false);
+		var effect = new GameObject("Effect");
+		effect.SetActive(false);
+		effect.transform.SetParent(root.transform, false);
+		effect.AddComponent<T>();
+		CardTargeting targeting = effect.GetComponent<CardTargeting>();
+		targeting.TargetMode = Targeting.ETargetMode.Single;
+		targeting.TargetFaction = Targeting.ETargetFaction.Enemy;
+		TurnCharge charge = effect.AddComponent<TurnCharge>();
+		charge.WhichCombatant = TurnCharge.EWhichCombatant.Caster;
+		charge.EndValue = turns;
+		effect.AddComponent<DestroyOnCharge>();
+		CardSequencer sequencer = root.AddComponent<CardSequencer>();
+		var element = new CardSequenceElement { Engine = sequencer, WhenToTrigger = CardSequencer.TriggerType.OnCharged };
+		element.targetEffects.Add(targeting);
+		sequencer.Sequencer = new List<CardSequenceElement> { element };
+		Card card = root.AddComponent<Card>();
+		card.CardSpeed = "Custom";
+		card.ChargeTurns = 2;
+		card.CardType = Card.ECardType.DeBuff;
+		root.SetActive(true);
+		return root;
+	}
+
+	// The hero (the battle's first combatant) plays its one card on the monster's hand; returns the monster's card.
+	static Card PlayOnMonsterCard(Game game, GameObject prefab)
+	{
+		Combatant hero = Fighter(game, 0, 50, prefab), monster = Fighter(game, 1, 40, Attack(10));
+		Engine.Step(0.1f);
+		hero.TargetCombatant = monster;
+		hero.UseCard(hero.GetComponentInChildren<Card>());
+		hero.PerformCardAction();
+		return monster.GetComponentInChildren<Card>();
+	}
+
+	// A destroy effect whose charge is already full when it lands goes away at once and leaves the card playable.
+	[Fact]
+	public void DestroyWithAFullChargeLeavesTheCardPlayable()
+	{
+		Card card = PlayOnMonsterCard(Battle(), CardEffectPrefab<DestroyCard>(0));
+		Engine.Step(0.1f);
+		Assert.Empty(card.GetActiveEffects());
+		Assert.False(card.IsDisabled());
+	}
+
+	// A one-turn hide counts the caster's actions after the one that cast it, then the card comes back.
+	[Fact]
+	public void HiddenCardComesBackAfterItsTurns()
+	{
+		Game game = Battle();
+		Card card = PlayOnMonsterCard(game, CardEffectPrefab<HideCard>(1));
+		for (int action = 0; action < 2; action++)
+		{
+			Assert.True(card.IsDisabled());
+			// Every combatant hears that the hero's action is over, as the turn clock tells them.
+			foreach (Combatant c in game.Combatants)
+				c.BroadcastMessage("OnActionComplete", game.Combatants[0], SendMessageOptions.DontRequireReceiver);
+			Engine.Step(0.1f);
+		}
+		Assert.False(card.IsDisabled());
+	}
+
+	// A hero's totem ability summons when the hero starts; with the totem slots of the hero's slot all taken it summons
+	// nothing and leaves no stray combatant in the scene.
+	[Fact]
+	public void TotemWithNoFreeSlotLeavesNoCombatantBehind()
+	{
+		Game game = Battle();
+		CombatantSlot slot = Make<CombatantSlot>();
+		slot.InitialiseTotemSlots(1);
+		slot.TotemSlots[0].Occupant = Fighter(game, 0, 10);
+		Combatant hero = Fighter(game, 0, 50);
+		hero.transform.SetParent(slot.transform, false);
+		ArchetypeAbilityCreateTotem totem = Make<ArchetypeAbilityCreateTotem>();
+		totem.transform.SetParent(hero.transform, false);
+		totem.Ability = Make<ArchetypeAbility>();
+		totem.CombatantPrefab = Make<Combatant>();
+		int before = UnityEngine.Object.FindObjectsOfType<Combatant>().Length;
+
+		Engine.Step(0.1f);
+		Assert.Equal(before, UnityEngine.Object.FindObjectsOfType<Combatant>().Length);
+	}
 }
