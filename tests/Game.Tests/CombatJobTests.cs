@@ -81,10 +81,14 @@ public class CombatJobTests
 		var effect = new GameObject("Effect");
 		effect.SetActive(false);
 		effect.transform.SetParent(root.transform, false);
-		CombatantTargeting targeting = effect.AddComponent<CombatantTargeting>();
+		T component = effect.AddComponent<T>();
+		// A deck effector brings its own CardTargeting; the others target combatants.
+		Targeting targeting = effect.GetComponent<Targeting>();
+		if (!targeting)
+			targeting = effect.AddComponent<CombatantTargeting>();
 		targeting.TargetMode = Targeting.ETargetMode.Single;
 		targeting.TargetFaction = faction;
-		set(effect.AddComponent<T>());
+		set(component);
 		CardSequencer sequencer = root.AddComponent<CardSequencer>();
 		var element = new CardSequenceElement { Engine = sequencer, WhenToTrigger = CardSequencer.TriggerType.OnCharged };
 		element.targetEffects.Add(targeting);
@@ -356,28 +360,14 @@ public class CombatJobTests
 	// A card prefab whose one effect lands on a card in the enemy's hand and lasts the given turns (a TurnCharge counted on the caster's actions).
 	static GameObject CardEffectPrefab<T>(float turns) where T : DisableCard
 	{
-		var root = new GameObject("Card");
-		root.SetActive(false);
-		var effect = new GameObject("Effect");
-		effect.SetActive(false);
-		effect.transform.SetParent(root.transform, false);
-		effect.AddComponent<T>();
-		CardTargeting targeting = effect.GetComponent<CardTargeting>();
-		targeting.TargetMode = Targeting.ETargetMode.Single;
-		targeting.TargetFaction = Targeting.ETargetFaction.Enemy;
-		TurnCharge charge = effect.AddComponent<TurnCharge>();
-		charge.WhichCombatant = TurnCharge.EWhichCombatant.Caster;
-		charge.EndValue = turns;
-		effect.AddComponent<DestroyOnCharge>();
-		CardSequencer sequencer = root.AddComponent<CardSequencer>();
-		var element = new CardSequenceElement { Engine = sequencer, WhenToTrigger = CardSequencer.TriggerType.OnCharged };
-		element.targetEffects.Add(targeting);
-		sequencer.Sequencer = new List<CardSequenceElement> { element };
-		Card card = root.AddComponent<Card>();
-		card.CardSpeed = "Custom";
-		card.ChargeTurns = 2;
-		card.CardType = Card.ECardType.DeBuff;
-		root.SetActive(true);
+		GameObject root = CardPrefab<T>(Targeting.ETargetFaction.Enemy, e =>
+		{
+			TurnCharge charge = e.gameObject.AddComponent<TurnCharge>();
+			charge.WhichCombatant = TurnCharge.EWhichCombatant.Caster;
+			charge.EndValue = turns;
+			e.gameObject.AddComponent<DestroyOnCharge>();
+		});
+		root.GetComponent<Card>().CardType = Card.ECardType.DeBuff;
 		return root;
 	}
 
